@@ -1,0 +1,73 @@
+using App.Core;
+
+public class StateMenuLoginFb : State
+{
+	public string Nick = null;
+	
+	///////////////////////////////////////////////////////////////////////////
+	// <-------------------------------- INIT -------------------------------->
+	///////////////////////////////////////////////////////////////////////////
+	
+	public override void OnEnter ()
+	{
+		base.OnEnter ();
+		if (string.IsNullOrEmpty (Nick)) {
+			Global.LogCategoryMessage (LogCat.FACEBOOK, "fblogin can't login because nick is null or empty");
+			aV ();
+		} else {
+			ai<StateCheckVersion> ();
+		}
+	}
+
+	public override void OnExit ()
+	{
+		Nick = null;
+		base.OnExit ();
+	}
+
+	///////////////////////////////////////////////////////////////////////////
+	// <-------------------------------- EVENTS ------------------------------>
+	///////////////////////////////////////////////////////////////////////////
+	
+	public override void OnMessage (ControlNode n)
+	{
+		base.OnMessage (n);
+		
+		if (n is StateCheckVersion) {
+			StateCheckVersion stckv = n as StateCheckVersion;
+			
+			if (stckv.CanPlayOnline) {
+				Global.LogCategoryMessage (LogCat.FACEBOOK, "LOGIN");
+				
+				aq<StateNetworkTransfer> ().AddLoginCommand (Nick, string.Empty);
+				ai<StateNetworkTransfer> ();
+			}
+		}
+		
+		if (n is StateNetworkTransfer) {
+			StateNetworkTransfer stnt = n as StateNetworkTransfer;
+			
+			if (stnt != null && !stnt.HadError && stnt.IsBatchEmpty ()) {
+				Http.GhostServerProtocol p = aq<StateNetworkTransfer> ().Protocol;
+				Global.Assert ((stnt.HadError || p != null));
+				
+				if (!stnt.HadError && p != null) {
+					ProfileManager pm = aq<ProfileManager> ();
+					Magic.Game.Common.Profile.XmlProfile prof = aq<ProfileManager> ().CurrentProfile;
+					
+					if (prof.IsDefaultProfile) {
+						pm.UpdateCurrentPlayer (p.SessionToken, p.AuthKey);
+						prof.Settings.OnlineSaved = false;
+						prof.Controls.OnlineSaved = false;
+						prof.TrackList.OnlineSaved = false;
+					}
+					
+					pm.LoginProfile (p.SessionToken, p.AuthKey);
+					pm.ak ();
+				}
+			}
+			
+			aV ();
+		}
+	}
+}

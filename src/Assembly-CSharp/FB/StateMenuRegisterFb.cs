@@ -1,0 +1,108 @@
+using App.Core;
+
+public class StateMenuRegisterFb : State
+{	
+	///////////////////////////////////////////////////////////////////////////
+	// <-------------------------------- PRIVATE ----------------------------->
+	///////////////////////////////////////////////////////////////////////////
+	
+	private string Nick = null;
+	
+	///////////////////////////////////////////////////////////////////////////
+	// <-------------------------------- EVENTS ------------------------------>
+	///////////////////////////////////////////////////////////////////////////
+	
+	public override void OnMessage (ControlNode n)
+	{
+		base.OnMessage (n);
+		
+		if (n is StateMenuFbConnect) {
+			aV ();
+		} else if (n is StateCreateNickname) {
+			StateCreateNickname stck = n as StateCreateNickname;
+			if (!string.IsNullOrEmpty (stck.Nick)) {
+				Nick = stck.Nick;
+				Register ();
+			}
+		} else if (n is StateMenuLoginFb) {
+			ConnectFacebook ();
+		} else if (n is StateNetworkTransfer) {
+			StateNetworkTransfer stnt = n as StateNetworkTransfer;
+			if (stnt != null && !stnt.HadError && stnt.HasRegisterCommand ()) {
+				Achievements2.RegisterCommand reg = stnt.FindCommand<Achievements2.RegisterCommand> ();
+				if (!reg.HasError ()) { 
+					TrackLogin (true);
+
+					aq<StateMenuLoginFb> ().Nick = Nick;
+					ai<StateMenuLoginFb> ();
+
+					return;
+				}
+			}
+		}
+	}
+
+	///////////////////////////////////////////////////////////////////////////
+	// <-------------------------------- FLOW -------------------------------->
+	///////////////////////////////////////////////////////////////////////////
+
+	public override void OnEnter ()
+	{
+		base.OnEnter ();
+		
+		Nick = null;
+		GenerateNickname ();
+	}
+
+	///////////////////////////////////////////////////////////////////////////
+	// <-------------------------------- METHODS ----------------------------->
+	///////////////////////////////////////////////////////////////////////////
+	
+	private void ConnectFacebook ()
+	{
+		Global.LogCategoryMessage (LogCat.FACEBOOK, "FB CONNECT");
+
+		aq<StateMenuFbConnect> ().ConfirmMessage = null;
+		aq<StateMenuFbConnect> ().IsSilent = true;
+		ai<StateMenuFbConnect> ();
+	}
+	
+	private void GenerateNickname ()
+	{
+		Global.LogCategoryMessage (LogCat.FACEBOOK, "GENERATE NICK");
+		ai<StateCreateNickname> ();
+	}
+
+	private void Register ()
+	{
+		Global.LogCategoryMessage (LogCat.FACEBOOK, "REGISTER");
+		
+		Achievements2.RegistrationData mr = aq<StateMenuRegister> ().CreateRegistrationRequest ();
+		mr.Nickname = Nick;
+		mr.FbId = aq<FbSession> ().UserInfo.aKd;
+		mr.Email = aq<FbSession> ().UserInfo.aKD;
+		mr.Password = null;
+		
+		aq<StateNetworkTransfer> ().AddRegisterCommand (mr);
+		ai<StateNetworkTransfer> ();
+	}
+
+	private void TrackLogin (bool reg)
+	{
+		Magic.Game.Common.Profile.XmlProfile prof = aq<ProfileManager> ().CurrentProfile;
+		Magic.Game.Common.User.XmlUserConfig cfg = aq<UserConfigManager> ().Config;
+
+		string eventId = 
+				"online";
+		
+		System.Collections.Generic.Dictionary<string, string> parameters =
+				new System.Collections.Generic.Dictionary<string, string> ();
+		parameters.Add ("register", reg ? "1" : "0");
+		parameters.Add ("edition", aq<GameArgumentsBase> ().Edition.Id);
+		parameters.Add ("language", cfg.Language);
+		parameters.Add ("location", "" + prof.Player.Location);
+		parameters.Add ("country", aq<StateCheckCountry> ().Country);
+
+		State.B (eventId, parameters);
+	}
+}

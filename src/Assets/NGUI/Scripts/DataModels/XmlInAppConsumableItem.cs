@@ -1,0 +1,11 @@
+using System.Xml.Serialization;
+
+[XmlType("Item")]
+public class XmlInAppConsumableItem
+{
+	[XmlAttribute]
+	public string Id;
+
+	[XmlAttribute]
+	public string Value;
+}

@@ -1,0 +1,19 @@
+using Magic.Gui.Unity.Reader;
+
+public class StateMenuHelp : State
+{
+    #region ImplicitElements
+    public override void OnDeactivate()
+    {
+        Get<ModeMenu>().SetHelpButtonVisible(true);
+        base.OnDeactivate();
+    }
+
+    public override void OnShow()
+    {
+        base.OnShow();
+        Initialize(GuiReader.LoadGui(this, "StateMenuHelp", null));
+        Get<ModeMenu>().SetHelpButtonVisible(false);
+    }
+    #endregion
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+
+[ObfuscatorSkipTypeAttribute(Fields = true, Properties = true, Methods = true)]
+public class TextureAtlasForbiddenTag : MonoBehaviour
+{
+}

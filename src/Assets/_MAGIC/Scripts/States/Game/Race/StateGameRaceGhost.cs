@@ -1,0 +1,6 @@
+using Magic.Gui.Unity.Model;
+using Magic.Gui.Unity.Controls;
+using Magic.Game.Common.User;
+
+public class StateGameRaceGhost : State {
+}

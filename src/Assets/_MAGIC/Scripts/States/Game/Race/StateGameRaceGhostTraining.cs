@@ -1,0 +1,7 @@
+using Magic.Gui.Unity.Controls;
+using Magic.Gui.Unity.Model;
+using Magic.Game.Common.Profile;
+using RaceControls;
+
+public class StateGameRaceGhostTraining : State {
+}

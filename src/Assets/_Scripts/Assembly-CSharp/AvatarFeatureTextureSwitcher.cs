@@ -1,0 +1,6 @@
+using CustomAvatar;
+
+public class AvatarFeatureTextureSwitcher : TextureSwitcher
+{
+    public FeatureId Id = FeatureId.END;
+}

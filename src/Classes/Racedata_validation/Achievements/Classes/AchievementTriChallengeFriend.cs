@@ -1,0 +1,28 @@
+using UnityEngine;
+using System.Collections.Generic;
+using Magic.Game.Common.User;
+
+public class AchievementTriChallengeFriend : AchievementTri
+{
+	public AchievementTriChallengeFriend()
+	{
+	}
+	
+	public override void OnStateTransition(ControlNode anchor, ControlNode fscreen)
+	{
+		base.OnStateTransition(anchor, fscreen);
+		if(!raceMode.IsDuel) return;
+		if(raceMode.Duel.amR) return;
+		if(fscreen is StateGameRaceFinishedDuel && 
+		   raceMode.CurrentRaceType == RaceType.DUEL_FRIEND && 
+		   !raceMode.Duel.amr)
+		{
+			string player = raceMode.Duel.aNJ.aLE;
+			if(achievementManager.AddTriggeredProgressEntry(triggerId, new KeyValuePair<string, int>(player, 1)).Value == triggerData.TriggerAtValue)
+			{
+				achievementManager.TriggerAchievement(triggerId, null);
+			}
+		}
+	}
+
+}

@@ -1,0 +1,50 @@
+using UnityEngine;
+using System.Collections.Generic;
+using Magic.Game.Common.User;
+
+public class AchievementTriNemesis : AchievementTri
+{
+	public AchievementTriNemesis()
+	{
+	}
+	
+	public override void OnEvent(object o)
+	{
+		base.OnEvent(o);
+		
+		if(o is StateGameFriendDuel.ReplayState)
+		{
+			StateGameFriendDuel.ReplayState args = o as StateGameFriendDuel.ReplayState;
+			bool isWinner = args.Replay.A();
+			string player = args.Replay.sx.aNC.aNF.aLE;
+			UpdateConclusion(isWinner, player);
+		}
+	}
+	
+	public override void OnStateTransition(ControlNode anchor, ControlNode fscreen)
+	{
+		base.OnStateTransition(anchor, fscreen);
+		if(!raceMode.IsDuel) return;
+		if(raceMode.Duel.amR) return;
+		if(fscreen is StateGameRaceFinishedDuel && raceMode.CurrentRaceType == RaceType.DUEL_FRIEND && State.aq<StateGameRaceFinishedDuel>().FriendDuelResult != null)
+		{
+			string player = raceMode.Duel.aNJ.aLE;
+			UpdateConclusion(raceMode.Duel.amS, player);
+		}
+	}
+	
+	private void UpdateConclusion(bool isWinner, string name)
+	{
+		if(isWinner)
+		{
+			if(achievementManager.AddTriggeredProgressEntry(triggerId, new KeyValuePair<string, int>(name, 1)).Value == triggerData.TriggerAtValue)
+			{
+				achievementManager.TriggerAchievement(triggerId, name);
+			}
+		}
+		else
+		{
+			achievementManager.RemoveTriggeredProgress(triggerId, name);
+		}
+	}
+}

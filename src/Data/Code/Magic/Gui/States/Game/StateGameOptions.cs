@@ -1,0 +1,5 @@
+using Magic.Gui.Unity.Controls.Messageboxes;
+
+public class StateGameOptions : State
+{
+}

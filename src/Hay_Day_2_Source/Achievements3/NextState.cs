@@ -1,0 +1,11 @@
+namespace Achievements3
+{
+	public class NextState
+	{
+		public State ResultState;
+
+		public NextState()
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace Achievements3
+{
+	public class PreviousState2
+	{
+		public State SourceState;
+
+		public PreviousState2()
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace Achievements3
+{
+	public class ReturnState
+	{
+		public State TargetState;
+
+		public ReturnState()
+		{
+		}
+	}
+}

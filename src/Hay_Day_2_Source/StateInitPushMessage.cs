@@ -1,0 +1,76 @@
+using Magic.Game.Common.User;
+using Magic.Game.SharedUnity.App;
+using Magic.Gui.Unity.Controls;
+using Magic.Gui.Unity.Reader;
+using Magic.Gui.Unity.Texts;
+using Magic.Tracking;
+using System;
+using UnityEngine;
+using Magic.Shop;
+using App.Core;
+using GameServerCalls;
+
+public class
+StateInitPushMessage : State {
+
+    private PushMessagePluginManager pushMessagePluginManager = null;
+
+    public StateInitPushMessage () {
+    }
+
+    public override void OnControlNode ( ControlNode n ) {
+        base.OnControlNode( n );
+        StateNetworkTransferShop register = n as StateNetworkTransferShop;
+        if ( register != null ) {
+            this.aV();
+        }
+    }
+
+    public override void OnEnter () {
+        base.OnEnter();
+        XmlGameSettings gameSettings = aq<GameArgumentsBase>().GameSettings;
+        pushMessagePluginManager = aq<PushMessagePluginManager>();
+        pushMessagePluginManager.I(gameSettings.PushMessageId);
+    }
+
+    public override void UpdateOrdered () {
+        base.UpdateOrdered();
+        if ( pushMessagePluginManager != null && pushMessagePluginManager.HasReturnParams() ) {
+            string unregisterResult; string registerResult;
+            switch ( pushMessagePluginManager.ReturnParams[0] ) {
+                case "register":
+                registerResult = pushMessagePluginManager.ReturnParams[1]; this.UpdatePushToken( registerResult, true );
+                break;
+                case "unregister":
+                unregisterResult = pushMessagePluginManager.ReturnParams[1]; this.UpdatePushToken( unregisterResult,false );
+                break;
+                case "general":
+                if ( pushMessagePluginManager.ReturnParams[1] == "error" ) {
+                        this.aV();
+                    }
+                break;
+            }
+            pushMessagePluginManager.ReturnParams = null;
+        }
+    }
+
+    private void UpdatePushToken ( string token, bool tokenValid ) {
+        XmlUserConfig config = aq<UserConfigManager>().Config;
+        bool flag = !( config.PushMessageToken.Equals( token ) && config.PushMessageTokenValid == tokenValid );
+        if ( Application.isEditor ) {
+            flag = true;
+        }
+        if ( flag ) {
+            Global.LogCategoryMessage( LogCat.PLUGINS, "StateInitPushMessage: token or tokenValid changed, updating token on server" );
+            config.PushMessageToken = token; config.PushMessageTokenValid = tokenValid;
+            aq<UserConfigManager>().ak();
+            GameArgumentsBase gameArguments = aq<GameArgumentsBase>();
+            string id = gameArguments.Edition.Id;
+            aq<StateNetworkTransferShop>().AddCommand( new RegisterInstallationDeviceRequest( this, id, config.Language, tokenValid ? token : null ) );
+            ai<StateNetworkTransferShop>();
+        } else {
+            aV();
+        }
+    }
+
+}

@@ -1,0 +1,9 @@
+namespace Networking
+{
+    public class ServerCommand : ClientCommand
+    {
+        public ServerCommand() : base(null, "server")
+        {
+        }
+    }
+}

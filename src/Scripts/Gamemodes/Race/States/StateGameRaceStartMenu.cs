@@ -1,0 +1,428 @@
+using System;
+using System.Collections.Generic;
+
+using Magic;
+using Magic.Gui.Unity;
+using Magic.Gui.Unity.Controls;
+using Magic.Gui.Unity.Extended;
+using Magic.Gui.Unity.Reader;
+using Magic.Game.Common.User;
+using Magic.Game.Common.Assets;
+using Magic.Game.Common.Race.Parser.Xml;
+
+using UnityEngine;
+
+using App.Core;
+using App.Configuration;
+using Networking;
+using RaceControls;
+using i;
+
+public class StateGameRaceStartMenu : StateGameMenuBar
+{
+	public Button ButtonBack;
+	public Button ButtonSettings;
+	public Button ButtonSki;
+	public Button ButtonGhost;
+	public Button ButtonStart;
+	[OptionalField]
+	public Button ButtonAvatar;
+
+	public bool ForceNewGame = false;
+
+	private AdMobPluginManager m_AdMobManager;
+
+	private GameObject m_GameObject; // race camera attached to the orbit animation
+	private bool menuBarDisabled;
+	private MenuBarManager mbManager;
+	private bool multiGhost;
+	private bool multiModeManual;
+	private List<string> ghostList;
+	private Transform m_PreviousParent;
+	protected bool IsMenuActive = false;
+
+	private GameObject m_OrbitAnimation = null;
+
+
+	protected override void A(State n)
+	{
+		base.A(n);
+		IsMenuActive = false;
+	}
+
+	protected override void Q()
+	{
+		if (! Y())
+		{
+			A(new Action(ResumePlayMode), true);
+		}
+	}
+
+	public override void OnTransferCompleted(ControlNode n)
+	{
+		base.OnTransferCompleted(n);
+
+		if (n is StateWorldLeaders)
+		{
+			aj<StateGameRaceNewGame>();
+			return;
+		}
+
+		StateNetworkTransfer sntn = n as StateNetworkTransfer;
+		if (sntn != null)
+		{
+			// let achievement manager parse result
+			aq<AchievementManager>().OnNetworkTransferComplete(sntn);
+		}
+	}
+
+	public override void C()
+	{
+		aq<MenuBarManager>().ShowLast(this);
+		base.C();
+		aq<StateIga>().UnregisterState(this);
+		ForceNewGame = false;
+
+		if (m_OrbitAnimation != null)
+		{
+			m_OrbitAnimation.animation.Stop();
+			m_GameObject.transform.parent = m_PreviousParent;
+		}
+		m_GameObject = null;
+		m_PreviousParent = null;
+		m_OrbitAnimation = null;
+		IsMenuActive = false;
+		m_AdMobManager.SetVisible(false);
+	}
+
+	public override void A()
+	{
+		base.A();
+
+		mbManager = aq<MenuBarManager>();
+		mbManager.Register(this);
+		menuBarDisabled = IsDisabledByModalState;
+
+		// remember ghost selection to detect changes later
+		XmlGameUserConfig userConfig = (XmlGameUserConfig)aq<UserConfigManager>().Config;
+		multiGhost = userConfig.MultiGhost;
+		multiModeManual = userConfig.MultiModeManual;
+		ghostList = new List<string>();
+		foreach (XmlReplayGhost xrg in userConfig.MultiGhosts)
+		{
+			ghostList.Add(xrg.Name);
+		}
+
+		// show banner ad
+		m_AdMobManager = aq<AdMobPluginManager>();
+		IsMenuActive = true;
+		m_AdMobManager.SetVisible(true);
+		aq<AdMobPluginManager>().RequestNewAd();
+		// reset timeScale in case we returned from the ongoing race menu
+		((ModeRace)aq<ModeGameRace>()).SetTimeScale(1.0f);
+
+		// set up once the scene is initialized, otherwise directly
+		StateLoading loadingState = aq<StateLoading>();
+		bool init = loadingState.at();
+
+		if (init)
+		{
+			aq<ModeGameRace>().A("InitScene", new InitWorldAction(SetupStartMenu));
+		}
+		else
+		{
+			SetupStartMenu();
+		}
+
+		if (!aq<ModeGameRace>().IsTraining)
+		{
+			StateNetworkTransfer stn = aq<StateNetworkTransfer>();
+
+			// send achievements
+			ClientCommand achi = aq<AchievementManager>().CreateSendCommand();
+			if (achi != null)
+				stn.AddCommand(achi);
+
+			List<ClientCommand> achiMulti = aq<AchievementManager>().CreateSyncCommands();
+			if (achiMulti.Count > 0)
+				stn.AddCommands(achiMulti);
+
+			// send messages
+			if (achi != null || achiMulti.Count > 0)
+				ai<StateNetworkTransfer>();
+
+		}
+	}
+
+	public override void A(ref bool n)
+	{
+		if (!CanvasMenuBar.Visible)
+		{
+			return;
+		}
+		n = true;
+		Q();
+	}
+
+	protected override void OnLateEnable()
+	{
+		base.OnLateEnable();
+		State.B("racestartmenu", null);
+	}
+
+	protected override bool Y()
+	{
+		State m = am();
+
+		if (base.Y())
+		{
+			IsMenuActive = true;
+
+			if (m is StateGameAvatar)
+			{
+				aq<ModeGameRace>().RefreshPlayerSettings();
+			}
+			else if (m is StateGameSki)
+			{
+				StateGameSki sgs = aq<StateGameSki>();
+				if (! sgs.WasLocked)
+				{
+					ModeGameRace mgr = aq<ModeGameRace>();
+					SkiSettings ski = sgs.EditedSki;
+					XmlDictionary<string> settings = aq<ProfileManager>().CurrentProfile.Settings;
+					bool onlineSaved = settings.OnlineSaved.HasValue() ? settings.OnlineSaved.GetRawValue() : false;
+					if (mgr != null && !ski.IsValid2(mgr.CurrentGameMode, mgr.CurrentTrackName, mgr.CurrentWeather))
+					{
+						ski.ResetToDefault();
+					}
+					if (onlineSaved)
+					{
+						settings.OnlineSaved = (NullableValue<bool>)!sgs.HasSkiChanged;
+					}
+					if (mgr != null)
+					{
+						mgr.ApplySettings(ski);
+					}
+					ski.SaveToProfile();
+				}
+			}
+
+			return true;
+		}
+
+		return false;
+	}
+
+	public override void UpdateOrdered()
+	{
+		base.UpdateOrdered();
+
+		// AdMobManager - check if the banner should be hidden or shown
+		if (m_AdMobManager.IsVisible() != IsMenuActive)
+		{
+			m_AdMobManager.SetVisible(IsMenuActive);
+		}
+
+		if (RootControl != null && am() == null && menuBarDisabled != IsDisabledByModalState)
+		{
+			bool enable = !IsDisabledByModalState;
+			menuBarDisabled = IsDisabledByModalState;
+			mbManager.ShowBar(this, enable);
+		}
+	}
+
+	protected virtual void GoToGhostRace()
+	{
+		if (aq<ModeGameRace>().IsTraining)
+		{
+			A(aq<StateGameRaceGhostTraining>());
+		}
+		else
+		{
+			A(aq<StateGameRaceGhost>());
+		}
+	}
+
+	protected virtual void QueueStartRace()
+	{
+		A(new Action(OnStart), true);
+	}
+
+	protected virtual void HandleMenuButton(Button b)
+	{
+		A(b);
+
+		if (b == ButtonSettings)
+		{
+			A(aq<StateGameOptions>());
+		}
+		else if (b == ButtonSki)
+		{
+			ModeGameRace mgr = aq<ModeGameRace>();
+			if (mgr.IsPrivateTournament && mgr.ForceSkiSettings != null)
+			{
+				aq<StateGameSki>().SetOriginalSki(mgr.ForceSkiSettings);
+				aq<StateGameSki>().SetControlsLocked(true);
+			}
+			else
+			{
+				aq<StateGameSki>().SetOriginalSki(aq<ModeGameRace>().GetRaceSettings());
+			}
+			A(aq<StateGameSki>());
+		}
+		else if (b == ButtonGhost)
+		{
+			GoToGhostRace();
+		}
+		else if (b == ButtonAvatar)
+		{
+			A(aq<StateGameAvatar>());
+		}
+	}
+
+	protected void ResumePlayMode()
+	{
+		if(!aq<StateLoading>().at()) aq<ModePlay>().ReturnToModeMenu();
+	}
+
+	protected virtual bool SetupStartMenu()
+	{
+		ModeGameRace mgr = aq<ModeGameRace>();
+
+		if (mgr.RaceWorld == null || !mgr.RaceWorld.Oy)
+		{
+			return false;
+		}
+
+		mgr.SetupRace();
+		mgr.SetReplay(false);
+		if (!mgr.CurrentTrackTypeIsParallel)
+		{
+			mgr.CreateSkier();
+		}
+		mgr.RaceInfo.B();
+		aq<Hud>().Reset();
+
+		A((GuiLayout)GuiReader.LoadGui(this, "StateGameRaceStartMenu", GetLayoutTags()));
+
+		aq<StateIga>().RegisterState(this);
+		aq<StateIga>().RefreshIgaControls(RootControl, null, true);
+
+		ButtonStart.OnClick = OnStartButton;
+		if (mgr.IsPrivateTournament)
+			ButtonStart.SetEnabled(aq<ProfileManager>().CurrentProfile.StartsLeft(mgr.CurrentTournamentId) > 0);
+
+		ButtonBack.OnClick = OnBackButton;
+		ButtonSettings.OnClick = OnSettingsButton;
+		if (ButtonAvatar != null)
+			ButtonAvatar.OnClick = OnAvatarButton;
+
+		ButtonSki.OnClick = HandleMenuButton;
+		ButtonGhost.OnClick = HandleMenuButton;
+
+		RootControl.InvokeLayout();
+
+		m_OrbitAnimation = GameObject.Find("StartMenuCam");
+		if (m_OrbitAnimation != null)
+		{
+			// let the race camera orbit with the start menu animation
+			m_GameObject = mgr.RaceWorld.Ox;
+			m_PreviousParent = m_GameObject.transform.parent;
+			m_GameObject.transform.parent = m_OrbitAnimation.transform;
+			m_GameObject.transform.localPosition = Vector3.zero;
+			m_GameObject.transform.localRotation = Quaternion.identity;
+			m_GameObject.transform.localScale = Vector3.one;
+
+			TargetCameraBase tcb = m_GameObject.GetComponent<TargetCameraBase>();
+			tcb.Pause = true;
+
+			m_OrbitAnimation.animation.Play();
+		}
+
+		aq<AdMobPluginManager>().SetPosition(AdMobPluginManager.AdToggle.On, AdMobPluginManager.AdAlignment.Right);
+
+		return true;
+	}
+
+	protected virtual List<string> GetLayoutTags()
+	{
+		XmlGameEdition ge = (XmlGameEdition)aq<GameArgumentsBase>().Edition;
+		string path = ge.DressCustomization ? "avatar" : "non-avatar";
+
+		return new List<string> { path };
+	}
+
+	private bool RequestStartMenu()
+	{
+
+		XmlGameUserConfig userConfig = (XmlGameUserConfig)aq<UserConfigManager>().Config;
+		// force new game when the ghost selection has changed
+		if (multiGhost != userConfig.MultiGhost || multiModeManual != userConfig.MultiModeManual)
+			return true;
+
+		if (ghostList.Count != userConfig.MultiGhosts.Count)
+			return true;
+
+		for (int idx = 0; idx < userConfig.MultiGhosts.Count; idx++)
+		{
+			XmlReplayGhost xrg = userConfig.MultiGhosts[idx];
+			if (xrg.Name != ghostList[idx])
+				return true;
+		}
+
+		return false;
+	}
+
+	private void OnAfterStart()
+	{
+		ModeGameRace mgr = aq<ModeGameRace>();
+		if (!ForceNewGame)
+		{
+			ForceNewGame |= RequestStartMenu();
+		}
+
+		if (!mgr.IsTraining)
+		{
+			if (!mgr.IsCreditValid || mgr.RaceInfo.GH || ForceNewGame)
+			{
+				ai<StateWorldLeaders>();
+			}
+			else
+			{
+				aj<StateGameRaceRacing>();
+			}
+		}
+		else
+		{
+			aj<StateGameRaceRacing>();
+		}
+
+		// unload assets now before StateGameRaceRacing.A
+		AssetBundleManager.ReleaseUnusedAssets();
+	}
+
+	private void OnStart()
+	{
+		OnAfterStart();
+	}
+
+	private void OnStartButton(Button b)
+	{
+		QueueStartRace();
+	}
+
+	private void OnBackButton(Button b)
+	{
+		Q();
+	}
+
+	private void OnSettingsButton(Button b)
+	{
+		DialogService.A(this, new Action(() => HandleMenuButton(b)));
+	}
+
+	private void OnAvatarButton(Button b)
+	{
+		DialogService.A(this, new Action(() => HandleMenuButton(b)));
+	}
+}

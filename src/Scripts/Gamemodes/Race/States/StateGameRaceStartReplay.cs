@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+
+using Magic;
+using Magic.Game.Common.Race.Parser.Xml;
+using Magic.Game.Common.User;
+using App.Core;
+using Achievements2;
+using RaceControls;
+
+public class StateGameRaceStartReplay : State
+{
+    public RaceGameData	ReplayData;
+	public GetRankingCommand.RankingEntry 	RankInfo;
+	public bool 		IsSingleGhostReplay;
+
+	public override void C()
+	{
+		base.C();
+
+		ReplayData = null;
+		RankInfo = null;
+		IsSingleGhostReplay = false;
+	}
+
+	public override void A()
+	{
+		base.A();
+
+		
+		ModeGameRace mgr = aq<ModeGameRace>();
+		
+		if (IsSingleGhostReplay)
+		{
+			mgr.RaceInfo.a((List<GhostData.Ghost>)null);
+			mgr.RaceInfo.GH = true;
+			
+		}
+		
+		if (RankInfo == null)
+		{
+			RankInfo = new GetRankingCommand.RankingEntry();
+			RankInfo.Nickname = ReplayData.Info.Nickname;
+			RankInfo.Points = ReplayData.TotalFinalTime();
+			RankInfo.Country = ReplayData.Info.Country;
+		}
+		ReplayData.currentRoundIndex = 0;
+		mgr.SetRaceSession(ReplayData, RankInfo);
+		mgr.SetReplay(true);
+		if (!mgr.CurrentTrackTypeIsParallel)
+		{
+			mgr.CreateSkier();
+		}
+		
+		StateGameRaceRacing raceRacing = aq<StateGameRaceRacing>();
+		raceRacing.IsSingleGhostReplay = IsSingleGhostReplay;
+		aj<StateGameRaceRacing>();
+	}
+
+	protected override void OnLateEnable()
+	{
+		base.OnLateEnable();
+        State.B("racestartreplay", null);
+	}
+}

@@ -1,0 +1,6 @@
+public class StateGameMobileRaceDuelResult : StateGameRaceDuelResult
+{
+    public StateGameMobileRaceDuelResult()
+    {
+    }
+}

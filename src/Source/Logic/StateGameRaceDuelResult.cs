@@ -1,0 +1,226 @@
+using App.Core;
+using Cute;
+using GameServerCalls;
+using Magic.Game.Common.User;
+using Magic.Gui.Unity;
+using Magic.Gui.Unity.Controls;
+using UnityEngine;
+
+public class StateGameRaceDuelResult : StateGameMenuBar
+{
+
+	public Button ButtonHome;
+
+	[OptionalField]
+	public Button ButtonNextDuel;
+
+	[OptionalField]
+	public Button ButtonNewFriendDuel;
+
+	[OptionalField]
+	public Button ButtonNextFriendDuel;
+
+	public Button ButtonAddFriend;
+	public Button ButtonReplay;
+	public Image ImageBackground;
+
+	public Image ImageDuel;
+
+	[OptionalField]
+	public Label LabelInvitations;
+
+	public Label LabelP1;
+	public Label LabelP2;
+	public Label LabelWinsP1;
+	public Label LabelWinsP2;
+
+	public bool SkipToReplay;
+	
+	public Canvas CanvasDuel;
+
+
+	public StateGameRaceDuelResult()
+	{
+	}
+
+	public override void OnExit()
+	{
+		SkipToReplay = false;
+		State.aq<MenuBarManager>().ShowLast(this);
+		base.OnExit();
+	}
+
+	public override void OnEnter()
+	{
+		base.OnEnter();
+		IsModal = true;
+		State.aq<ModeGameRace>().SetPaused(true);
+		State.aq<MenuBarManager>().Register(this);
+
+		SetupResultScreen();
+	}
+
+	public override void CanClose(ref bool canClose)
+	{
+		canClose = true;
+	}
+
+	protected void StartDuel(bool next)
+	{
+		var duelInfo = new StateGameMenuDuel.DuelInfo(
+			State.aq<ModeGameRace>().CurrentRaceType,
+			next,
+			false);
+		
+		StateGameMenuDuel stateGameMenuDuel = State.aq<StateGameMenuDuel>();
+		
+		stateGameMenuDuel.NextDuelInfo = duelInfo;
+		
+		State.aq<ModeGameMenu>().SetActiveChild(stateGameMenuDuel);
+
+		if (!State.aq<StateLoading>().at()) {
+			State.aq<ModePlay>().ReturnToModeMenu();
+		}
+	}
+
+	private void StartReplay()
+	{
+		if (!(Parent is State)) {
+			return;
+		}
+		
+		ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+		
+		modeGameRace.RaceWorld.j();
+		
+		StateGameRaceStartReplay stateGameRaceStartReplay = State.aq<StateGameRaceStartReplay>();
+		stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.b().ls;
+		stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.Gh;
+		
+		aj<StateGameRaceStartReplay>();
+	}
+	
+	
+	private void SetupResultScreen()
+	{
+		bool isPublic = State.aq<ModeGameRace>().CurrentRaceType == RaceType.DUEL_PUBLIC;
+		
+		string guiElement = !isPublic ? "private" : "public";
+		
+		int challengeCount = 0;
+		if (!isPublic)
+        {
+			challengeCount = State.aq<StateGameMenuFriendDuel>().CountChallengesForOpponent();
+			guiElement += challengeCount <= 0 ? "new" : "next";
+		}
+
+		A((GuiLayout)Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateGameRaceDuelResult", new System.Collections.Generic.List<string>
+		{
+			guiElement
+		}));
+		aO();
+		
+		if (LabelInvitations != null) {
+			LabelInvitations.SetCaption(string.Concat(string.Empty, (challengeCount > 99) ? "99+" : challengeCount.ToString()));
+		}
+		
+		if (SkipToReplay) {
+			State.aq<MenuBarManager>().ShowBar(this, false);
+			Timer.A(StartReplay, 2.0);
+		}
+		
+		ButtonHome.OnClick = OnHomeClicked;
+		ButtonReplay.OnClick = OnReplayClicked;
+		ButtonReplay.SetEnabled(State.aq<ModeGameRace>().RaceWorld.B());
+		
+		if (ButtonNextDuel != null) {
+			ButtonNextDuel.OnClick = OnNextDuelClicked;
+		}
+		
+		if (ButtonNextFriendDuel != null) {
+			ButtonNextFriendDuel.OnClick = OnNextFriendDuelClicked;
+		}
+		
+		if (ButtonNewFriendDuel != null) {
+			ButtonNewFriendDuel.OnClick = OnNewFriendDuelClicked;
+		}
+		
+		if (ButtonAddFriend != null) {
+			ButtonAddFriend.OnClick = OnAddFriendClicked;
+		}
+		
+		RootControl.Focus();
+		
+		ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+		
+		FriendDuelData duel = modeGameRace.Duel;
+		
+		CanvasDuel.Visible = State.aq<ModeGameRace>().Duel.IsActive;
+		LabelP1.SetCaption(duel.OwnRecord.aLE);
+		LabelP2.SetCaption(duel.OpponentRecord.aLE);
+
+		ImageDuel.SetTexture(
+			AssetBundleManager.LoadAssetForOwner(this,
+			"Gui/Textures/BackgroundDuel" + (duel.IsHost ? "P1Wins.png" : "P2Wins.png")) as Texture2D);
+		if (modeGameRace.CurrentRaceType == RaceType.DUEL_FRIEND) {
+			if (duel.IsHost) {
+				LabelWinsP1.SetCaption(string.Concat(string.Empty, (duel.Played + 1)));
+				LabelWinsP2.SetCaption(string.Concat(string.Empty, duel.Won));
+				return;
+			}
+			LabelWinsP1.SetCaption(string.Concat(string.Empty, duel.Played));
+			LabelWinsP2.SetCaption(string.Concat(string.Empty, (duel.Won + 1)));
+			return;
+
+		} else {
+			if (duel.IsHost) {
+				LabelWinsP1.SetCaption((duel.OwnRecord.aLH + 1).ToString());
+				LabelWinsP2.SetCaption(duel.OpponentRecord.aLH.ToString());
+				return;
+			}
+				LabelWinsP1.SetCaption(duel.OwnRecord.aLH.ToString());
+				LabelWinsP2.SetCaption(duel.OpponentRecord.aLH.ToString());
+		}
+	}
+
+	private void AddOpponentAsFriend()
+	{
+		ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+		if (modeGameRace.RaceWorld == null || !modeGameRace.RaceWorld.Oy) {
+			return;
+		}
+		string name = modeGameRace.Duel.OpponentRecord.aLE;
+		State.aq<StateAddFriends>().FriendName = name;
+		ai<StateAddFriends>();
+	}
+
+	private void OnHomeClicked(Button button)
+	{
+		StartDuel(false);
+	}
+
+	private void OnReplayClicked(Button button)
+	{
+		SaveProfileThen(new System.Action(StartReplay), true);
+	}
+
+	private void OnNextDuelClicked(Button button)
+	{
+		StartDuel(true);
+	}
+
+	private void OnNextFriendDuelClicked(Button button)
+	{
+		StartDuel(true);
+	}
+
+	private void OnNewFriendDuelClicked(Button button)
+	{
+		StartDuel(true);
+	}
+
+	private void OnAddFriendClicked(Button button)
+	{
+		AddOpponentAsFriend();
+	}
+}

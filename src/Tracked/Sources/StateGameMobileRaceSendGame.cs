@@ -1,0 +1,43 @@
+using Achievements2;
+using Magic.Framework;
+using Magic.Game;
+using Magic.Game.Common.User;
+using Magic.Game.Common.Xml;
+using UnityEngine;
+
+public class StateGameMobileRaceSendGame : StateGameRaceSendGame
+{
+    public StateGameMobileRaceSendGame()
+    {
+    }
+    
+    protected override void SendRaceRequests()
+    {
+        base.SendRaceRequests();
+        XmlGameEdition edition = (XmlGameEdition)State.aq<GameArgumentsBase>().Edition;
+        if (edition.InAppBilling)
+        {
+            State.aq<StateNetworkTransfer>().AddCommand(new GetBestRank(null));
+        }
+    }
+    
+    public override void OnTransferComplete(ControlNode callback)
+    {
+        StateNetworkTransfer stateNetworkTransfer = callback as StateNetworkTransfer;
+        if (stateNetworkTransfer != null && !stateNetworkTransfer.HadError)
+        {
+        	GetBestRank getBestRank = stateNetworkTransfer.FindCommand<GetBestRank>();
+        	if(getBestRank != null)
+        	{
+        		StateGameMobileRaceFinished finished = State.aq<StateGameMobileRaceFinished>();
+        		EconomyManager economyManager = State.aq<EconomyManager>();
+        		bool justWon, justLost;
+        		economyManager.UpdateSponsoredSki(getBestRank.rank, out justWon, out justLost);
+        		finished.JustWonSponsoredSki = justWon;
+        		finished.JustLostSponsoredSki = justLost;
+        	}
+        }
+        
+        base.OnTransferComplete(callback);
+    }
+}

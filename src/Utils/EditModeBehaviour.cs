@@ -1,0 +1,13 @@
+using UnityEngine;
+
+namespace AppConfig
+{
+	[ObfuscatorSkipMonoWarning]
+	[ExecuteInEditMode]
+	public class EditModeBehaviour : MonoBehaviour
+	{
+		public void Awake()
+		{
+		}
+	}
+}

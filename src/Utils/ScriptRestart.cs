@@ -1,0 +1,29 @@
+using UnityEngine;
+using App.Core;
+
+public class ScriptRestart : MagicBehaviour 
+{
+	public void Update ()
+	{
+		ControlNode.aQ().DeparentUnlessSelected();
+		StringTable.Destroy();
+		foreach( ControlNode nc in FindObjectsOfType(typeof(ControlNode)))
+		{
+			if(nc != ControlNode.aQ())
+			{
+				DestroyImmediate(nc.gameObject);
+			}
+		}
+		Object.DontDestroyOnLoad(this);
+		
+		if(Application.isEditor)
+		{
+			Application.LoadLevel("Init");
+		}
+		else
+		{
+			Application.LoadLevel("Init__PRECACHED__");
+		}
+		Destroy(gameObject);
+	}
+}

@@ -1,0 +1,80 @@
+namespace App.Core {
+    public class DigestTransform : BlockDigest {
+        public DigestTransform() : base() {}
+        protected override void TransformBlock(Md5State context,byte[] block,int offset) {
+            uint a = context.state[0];
+            uint b = context.state[1];
+            uint c = context.state[2];
+            uint d = context.state[3];
+            uint[] words = this.A(block,64,offset);
+            a = this.A(a,b,c,d,words[0],7,2043424484u);
+            d = this.A(d,a,b,c,words[1],12,700302722u);
+            c = this.A(c,d,a,b,words[2],17,4280084654u);
+            b = this.A(b,c,d,a,words[3],22,360374589u);
+            a = this.A(a,b,c,d,words[4],7,2641404799u);
+            d = this.A(d,a,b,c,words[5],12,3582965852u);
+            c = this.A(c,d,a,b,words[6],17,2906070915u);
+            b = this.A(b,c,d,a,words[7],22,3155261108u);
+            a = this.A(a,b,c,d,words[8],7,133325640u);
+            d = this.A(d,a,b,c,words[9],12,4165638658u);
+            c = this.A(c,d,a,b,words[10],17,1128677909u);
+            b = this.A(b,c,d,a,words[11],22,1404299637u);
+            a = this.A(a,b,c,d,words[12],7,695933277u);
+            d = this.A(d,a,b,c,words[13],12,1666425354u);
+            c = this.A(c,d,a,b,words[14],17,3928033339u);
+            b = this.A(b,c,d,a,words[15],22,13558615u);
+            a = this.a(a,b,c,d,words[1],5,3603553089u);
+            d = this.a(d,a,b,c,words[6],9,2237230720u);
+            c = this.a(c,d,a,b,words[11],14,16288421u);
+            b = this.a(b,c,d,a,words[0],20,2029083003u);
+            a = this.a(a,b,c,d,words[5],5,709242937u);
+            d = this.a(d,a,b,c,words[10],9,4278699067u);
+            c = this.a(c,d,a,b,words[15],14,353871811u);
+            b = this.a(b,c,d,a,words[4],20,2654229666u);
+            a = this.a(a,b,c,d,words[9],5,3566907925u);
+            d = this.a(d,a,b,c,words[14],9,2921494148u);
+            c = this.a(c,d,a,b,words[3],14,3144187447u);
+            b = this.a(b,c,d,a,words[8],20,137382498u);
+            a = this.a(a,b,c,d,words[13],5,4169575748u);
+            d = this.a(d,a,b,c,words[2],9,1117695170u);
+            c = this.a(c,d,a,b,words[7],14,1419682696u);
+            b = this.a(b,c,d,a,words[12],20,679855101u);
+            a = this.B(a,b,c,d,words[5],4,1679326017u);
+            d = this.B(d,a,b,c,words[8],11,3921417476u);
+            c = this.B(c,d,a,b,words[11],16,12296165u);
+            b = this.B(b,c,d,a,words[14],23,3612389775u);
+            a = this.B(a,b,c,d,words[1],4,2222948225u);
+            d = this.B(d,a,b,c,words[4],11,32576609u);
+            c = this.B(c,d,a,b,words[7],16,2014712338u);
+            b = this.B(b,c,d,a,words[10],23,718234725u);
+            a = this.B(a,b,c,d,words[13],4,4277251941u);
+            d = this.B(d,a,b,c,words[0],11,347425717u);
+            c = this.B(c,d,a,b,words[3],16,2667016359u);
+            b = this.B(b,c,d,a,words[6],23,3550860471u);
+            a = this.B(a,b,c,d,words[9],4,2936937135u);
+            d = this.B(d,a,b,c,words[12],11,3133068565u);
+            c = this.B(c,d,a,b,words[15],16,141499153u);
+            b = this.B(b,c,d,a,words[2],23,4173452867u);
+            a = this.b(a,b,c,d,words[0],6,1106758128u);
+            d = this.b(d,a,b,c,words[7],10,1435045336u);
+            c = this.b(c,d,a,b,words[14],15,663767147u);
+            b = this.b(b,c,d,a,words[5],21,1692264300u);
+            a = this.b(a,b,c,d,words[12],6,3914745212u);
+            d = this.b(d,a,b,c,words[3],10,11095312u);
+            c = this.b(c,d,a,b,words[10],15,3621174505u);
+            b = this.b(b,c,d,a,words[1],21,2208695530u);
+            a = this.b(a,b,c,d,words[8],6,48864327u);
+            d = this.b(d,a,b,c,words[15],10,2000312696u);
+            c = this.b(c,d,a,b,words[6],15,727277956u);
+            b = this.b(b,c,d,a,words[13],21,4275743296u);
+            a = this.b(a,b,c,d,words[4],6,341036399u);
+            d = this.b(d,a,b,c,words[11],10,2679764692u);
+            c = this.b(c,d,a,b,words[2],15,3534823718u);
+            b = this.b(b,c,d,a,words[9],21,2952399654u);
+            context.state[0] += a;
+            context.state[1] += b;
+            context.state[2] += c;
+            context.state[3] += d;
+        }
+     }
+}
