@@ -1,0 +1,119 @@
+// The start: does the engine's part and no more. It makes the first scene's root GameObject with
+// the game's start behaviour, feeds the input file's events on their frames and runs the engine
+// stand-in's frame loop, printing the log and each frame's GUI when it changed.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace Player
+{
+    public static class Program
+    {
+        /// <summary>The behaviour that the first scene holds; --start names another.</summary>
+        public const string StartBehaviour = "ParticleWrapper";
+
+        public static int Main(string[] args)
+        {
+            int frames = 100;
+            string input = null;
+            string start = StartBehaviour;
+            for (int i = 0; i + 1 < args.Length; i += 2)
+            {
+                switch (args[i])
+                {
+                    case "--frames": frames = int.Parse(args[i + 1]); break;
+                    case "--input": input = args[i + 1]; break;
+                    case "--start": start = args[i + 1]; break;
+                    default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
+                }
+            }
+            InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
+            Run(start, frames, script, Console.Out);
+            return 0;
+        }
+
+        /// <summary>Boots the start behaviour and runs the frames, writing the log and the GUI to output.</summary>
+        public static void Run(string start, int frames, InputScript script, TextWriter output)
+        {
+            Type type = Type.GetType(start + ", Assembly-CSharp", true);
+            Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text);
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += log;
+            try
+            {
+                EngineLoop.StartScene(type);
+                for (int frame = 1; frame <= frames && !Application.isQuitting; frame++)
+                {
+                    script.Feed(frame, output);
+                    if (EngineLoop.RunFrame())
+                    {
+                        output.WriteLine("--- frame " + frame + " GUI ---");
+                        output.Write(EngineLoop.GuiText);
+                    }
+                }
+            }
+            finally
+            {
+                EngineLoop.LogWritten -= log;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The input file: one event a line, "FRAME WHAT ARGS". WHAT is click X Y, click TEXT (the drawn
+    /// text of a button), down X Y, up X Y, key NAME (down on the frame, up on the next), keydown NAME,
+    /// keyup NAME or type TEXT. GUI coordinates: pixels from the top left. Lines starting with # are notes.
+    /// </summary>
+    public sealed class InputScript
+    {
+        private readonly List<KeyValuePair<int, string[]>> events = new List<KeyValuePair<int, string[]>>();
+
+        public static InputScript Parse(IEnumerable<string> lines)
+        {
+            var script = new InputScript();
+            foreach (string raw in lines)
+            {
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                string[] parts = line.Split(new[] { ' ' }, 3);
+                if (parts.Length < 2) throw new FormatException("input line needs a frame and an event: " + line);
+                script.events.Add(new KeyValuePair<int, string[]>(int.Parse(parts[0]), new[] { parts[1], parts.Length > 2 ? parts[2] : "" }));
+                if (parts[1] == "key") script.events.Add(new KeyValuePair<int, string[]>(int.Parse(parts[0]) + 1, new[] { "keyup", parts[2] }));
+            }
+            return script;
+        }
+
+        internal void Feed(int frame, TextWriter output)
+        {
+            foreach (KeyValuePair<int, string[]> e in events)
+            {
+                if (e.Key != frame) continue;
+                string what = e.Value[0], arg = e.Value[1];
+                string[] xy = arg.Split(' ');
+                bool point = xy.Length == 2 && float.TryParse(xy[0], out _) && float.TryParse(xy[1], out _);
+                switch (what)
+                {
+                    case "click":
+                        if (point)
+                        {
+                            EngineLoop.MouseDown(float.Parse(xy[0]), float.Parse(xy[1]));
+                            EngineLoop.MouseUp(float.Parse(xy[0]), float.Parse(xy[1]));
+                        }
+                        else if (!EngineLoop.Click(arg.Trim('"')))
+                        {
+                            output.WriteLine("[input] frame " + frame + ": nothing drawn reads \"" + arg + "\"");
+                        }
+                        break;
+                    case "down": EngineLoop.MouseDown(float.Parse(xy[0]), float.Parse(xy[1])); break;
+                    case "up": EngineLoop.MouseUp(float.Parse(xy[0]), float.Parse(xy[1])); break;
+                    case "key":
+                    case "keydown": EngineLoop.KeyDown((KeyCode)Enum.Parse(typeof(KeyCode), arg)); break;
+                    case "keyup": EngineLoop.KeyUp((KeyCode)Enum.Parse(typeof(KeyCode), arg)); break;
+                    case "type": EngineLoop.Type(arg); break;
+                    default: throw new FormatException("unknown input event " + what);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,186 @@
+// Stand-in for the Unity engine's player loop: what Unity does between frames. The Player start
+// and the tests drive it: Feed queues input for the next frame, RunFrame runs one frame with a
+// fixed time step and calls the behaviours' messages in Unity's order.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class EngineLoop
+    {
+        public const float TimeStep = 0.02f;
+
+        internal static readonly Stopwatch Clock = Stopwatch.StartNew();
+        private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        private static readonly List<Object> toDestroy = new List<Object>();
+        private static readonly List<Event> pending = new List<Event>();
+        private static readonly List<string> pendingText = new List<string>();
+        private static List<GuiDraw> lastGui = new List<GuiDraw>();
+
+        /// <summary>Every log line that the game writes: its type and text.</summary>
+        public static event Action<LogType, string> LogWritten;
+
+        /// <summary>The draw calls of the last frame's Repaint pass.</summary>
+        public static IList<GuiDraw> Gui { get { return lastGui; } }
+
+        /// <summary>The last frame's GUI as text, one draw call a line.</summary>
+        public static string GuiText { get; private set; } = "";
+
+        internal static void WriteLog(LogType type, object message)
+        {
+            string text = message == null ? "Null" : message.ToString();
+            if (LogWritten != null) LogWritten(type, text);
+        }
+
+        internal static void Register(MonoBehaviour b) { behaviours.Add(b); }
+        internal static void Unregister(MonoBehaviour b) { behaviours.Remove(b); }
+        internal static void DestroyLater(Object obj) { toDestroy.Add(obj); }
+
+        /// <summary>Makes the first scene's root GameObject with the given behaviour (Awake and OnEnable run now).</summary>
+        public static MonoBehaviour StartScene(Type behaviour)
+        {
+            var root = new GameObject(behaviour.Name);
+            return (MonoBehaviour)root.AddComponent(behaviour);
+        }
+
+        /// <summary>Forgets every behaviour and all state, as a new run of the player would.</summary>
+        public static void Reset()
+        {
+            behaviours.Clear();
+            toDestroy.Clear();
+            pending.Clear();
+            pendingText.Clear();
+            lastGui = new List<GuiDraw>();
+            GuiText = "";
+            Time.time = 0f;
+            Time.deltaTime = 0f;
+            Time.frameCount = 0;
+            Input.held.Clear();
+        }
+
+        public static void MouseDown(float x, float y) { pending.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y) }); }
+        public static void MouseUp(float x, float y) { pending.Add(new Event { type = EventType.MouseUp, mousePosition = new Vector2(x, y) }); }
+        public static void KeyDown(KeyCode key) { pending.Add(new Event { type = EventType.KeyDown, keyCode = key }); }
+        public static void KeyUp(KeyCode key) { pending.Add(new Event { type = EventType.KeyUp, keyCode = key }); }
+
+        public static void Type(string text)
+        {
+            pendingText.Add(text);
+            foreach (char c in text) pending.Add(new Event { type = EventType.KeyDown, character = c });
+        }
+
+        /// <summary>Clicks the middle of the last frame's draw call whose text is the given one; false if none is drawn.</summary>
+        public static bool Click(string text)
+        {
+            GuiDraw d = lastGui.LastOrDefault(g => g.Text == text);
+            if (d == null) return false;
+            float x = d.Position.x + d.Position.width / 2f, y = d.Position.y + d.Position.height / 2f;
+            MouseDown(x, y);
+            MouseUp(x, y);
+            return true;
+        }
+
+        /// <summary>Runs one frame; true when the GUI differs from the frame before.</summary>
+        public static bool RunFrame()
+        {
+            Time.frameCount++;
+            Time.deltaTime = TimeStep;
+            Time.time += TimeStep;
+            List<Event> events = new List<Event>(pending);
+            pending.Clear();
+            ApplyInput(events);
+
+            foreach (Object o in toDestroy.ToArray()) o.DestroyNow();
+            toDestroy.Clear();
+
+            MonoBehaviour[] live = behaviours.ToArray();
+            foreach (MonoBehaviour b in live)
+            {
+                if (Runs(b) && !b.started)
+                {
+                    b.started = true;
+                    b.Call("Start");
+                }
+            }
+            Each(live, "FixedUpdate");
+            Each(live, "Update");
+            foreach (MonoBehaviour b in live)
+            {
+                if (!Runs(b)) continue;
+                foreach (Coroutine c in b.coroutines.ToArray()) c.Step();
+                b.coroutines.RemoveAll(c => c.done);
+            }
+            Each(live, "LateUpdate");
+
+            GUI.draws.Clear();
+            events.Add(new Event { type = EventType.Repaint, mousePosition = GuiPoint(Input.mousePosition) });
+            foreach (Event e in events)
+            {
+                foreach (MonoBehaviour b in behaviours.ToArray())
+                {
+                    if (!Runs(b) || !b.Has("OnGUI")) continue;
+                    Event.current = new Event { type = e.type, mousePosition = e.mousePosition, keyCode = e.keyCode, character = e.character };
+                    b.Call("OnGUI");
+                }
+            }
+            Event.current = null;
+            Input.down.Clear();
+            Input.up.Clear();
+            Input.inputString = "";
+            lastGui = new List<GuiDraw>(GUI.draws);
+            string text = GUI.Dump();
+            bool changed = text != GuiText;
+            GuiText = text;
+            return changed;
+        }
+
+        private static bool Runs(MonoBehaviour b)
+        {
+            return !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
+        }
+
+        private static void Each(MonoBehaviour[] live, string message)
+        {
+            foreach (MonoBehaviour b in live) if (Runs(b) && b.started) b.Call(message);
+        }
+
+        private static Vector2 GuiPoint(Vector3 mouse) { return new Vector2(mouse.x, Screen.height - mouse.y); }
+
+        private static void ApplyInput(List<Event> events)
+        {
+            Input.inputString = string.Concat(pendingText);
+            pendingText.Clear();
+            foreach (Event e in events)
+            {
+                switch (e.type)
+                {
+                    case EventType.MouseDown:
+                    case EventType.MouseUp:
+                        Input.mousePosition = new Vector3(e.mousePosition.x, Screen.height - e.mousePosition.y, 0f);
+                        Press(KeyCode.Mouse0, e.type == EventType.MouseDown);
+                        break;
+                    case EventType.KeyDown:
+                    case EventType.KeyUp:
+                        if (e.keyCode != KeyCode.None) Press(e.keyCode, e.type == EventType.KeyDown);
+                        break;
+                }
+            }
+        }
+
+        private static void Press(KeyCode key, bool isDown)
+        {
+            if (isDown)
+            {
+                Input.held.Add(key);
+                Input.down.Add(key);
+            }
+            else
+            {
+                Input.held.Remove(key);
+                Input.up.Add(key);
+            }
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using Networking;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J9: the colour picker's HSB colour.</summary>
+    public class GuiTests
+    {
+        [Fact]
+        public void HsbColorConvertsBothWaysAndLerpsTheShortWayRound()
+        {
+            HsbColor green = HsbColor.FromColor(new Color(0f, 1f, 0f, 0.5f));
+            Assert.Equal(1f / 3f, green.Hue, 4);
+            Assert.Equal(1f, green.Saturation);
+            Assert.Equal(0.5f, green.Alpha);
+
+            Color orange = new HsbColor(new Color(1f, 0.5f, 0f)).ToColor();
+            Assert.Equal(new[] { 1f, 0.5f, 0f }, new[] { orange.r, orange.g, orange.b });
+
+            HsbColor mid = HsbColor.Lerp(new HsbColor(350f / 360f, 1f, 1f), new HsbColor(10f / 360f, 1f, 1f), 0.5f);
+            Assert.True(mid.Hue < 0.01f || mid.Hue > 0.99f, "hue " + mid.Hue);
+        }
+    }
+}
