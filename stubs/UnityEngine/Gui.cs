@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
 
-    public sealed class Event
+    public sealed partial class Event
     {
         public static Event current { get; internal set; }
 
@@ -21,7 +21,7 @@ namespace UnityEngine
     }
 
     /// <summary>One recorded GUI draw call.</summary>
-    public sealed class GuiDraw
+    public sealed partial class GuiDraw
     {
         public string Kind;
         public Rect Position;
@@ -33,7 +33,7 @@ namespace UnityEngine
         }
     }
 
-    public static class GUI
+    public static partial class GUI
     {
         internal static readonly List<GuiDraw> draws = new List<GuiDraw>();
         internal static Vector2 pressedAt = new Vector2(-1f, -1f);

@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static class EngineLoop
+    public static partial class EngineLoop
     {
         public const float TimeStep = 0.02f;
 

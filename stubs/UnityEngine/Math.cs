@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public static class Mathf
+    public static partial class Mathf
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
@@ -49,7 +49,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Vector2
+    public partial struct Vector2
     {
         public float x;
         public float y;
@@ -70,7 +70,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Vector3
+    public partial struct Vector3
     {
         public float x;
         public float y;
@@ -124,7 +124,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Quaternion
+    public partial struct Quaternion
     {
         public float x;
         public float y;
@@ -161,7 +161,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Color
+    public partial struct Color
     {
         public float r;
         public float g;
@@ -178,7 +178,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Rect
+    public partial struct Rect
     {
         public float x;
         public float y;

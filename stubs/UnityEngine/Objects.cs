@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public class Object
+    public partial class Object
     {
         public string name { get; set; }
 
@@ -20,7 +20,7 @@ namespace UnityEngine
         internal virtual void DestroyNow() { }
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
@@ -72,7 +72,7 @@ namespace UnityEngine
         }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         internal GameObject gameObjectField;
 
@@ -88,7 +88,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         private Transform parentField;
         internal readonly List<Transform> children = new List<Transform>();
@@ -134,7 +134,7 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         private bool enabledField = true;
 
@@ -152,7 +152,7 @@ namespace UnityEngine
     }
 
     /// <summary>Base of the game's behaviours; EngineLoop calls the messages that a subclass declares.</summary>
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         internal bool awake;
         internal bool started;
@@ -223,19 +223,19 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
+    public partial class YieldInstruction
     {
         internal virtual bool KeepWaiting() { return false; }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed partial class WaitForSeconds : YieldInstruction
     {
         private readonly float until;
         public WaitForSeconds(float seconds) { until = Time.time + seconds; }
         internal override bool KeepWaiting() { return Time.time < until; }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed partial class Coroutine : YieldInstruction
     {
         private readonly Stack<IEnumerator> routines = new Stack<IEnumerator>();
         private YieldInstruction waitingFor;
@@ -272,7 +272,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponentAttribute : Attribute
+    public sealed partial class RequireComponentAttribute : Attribute
     {
         public RequireComponentAttribute(Type type) { }
     }
@@ -281,5 +281,5 @@ namespace UnityEngine
 namespace UnityEngine
 {
     [System.AttributeUsage(System.AttributeTargets.Class)]
-    public sealed class ExecuteInEditModeAttribute : System.Attribute { }
+    public sealed partial class ExecuteInEditModeAttribute : System.Attribute { }
 }

@@ -2,11 +2,11 @@
 // are set on it and draws nothing.
 namespace UnityEngine
 {
-    public sealed class ParticleSystem : Component
+    public sealed partial class ParticleSystem : Component
     {
         private Particle[] particles = new Particle[0];
 
-        public struct Particle
+        public partial struct Particle
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }

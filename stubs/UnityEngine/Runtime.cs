@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
@@ -15,7 +15,7 @@ namespace UnityEngine
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) { EngineLoop.WriteLog(LogType.Log, message); }
         public static void LogWarning(object message) { EngineLoop.WriteLog(LogType.Warning, message); }
@@ -37,7 +37,7 @@ namespace UnityEngine
         Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, Unknown
     }
 
-    public static class Application
+    public static partial class Application
     {
         /// <summary>The stand-in runs as the Linux player unless a test or the Player says otherwise.</summary>
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
@@ -48,7 +48,7 @@ namespace UnityEngine
         public static void Quit() { isQuitting = true; }
     }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width { get; set; } = 1024;
         public static int height { get; set; } = 768;
@@ -65,7 +65,7 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2
     }
 
-    public static class Input
+    public static partial class Input
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();

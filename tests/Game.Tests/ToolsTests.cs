@@ -25,5 +25,22 @@ namespace Game.Tests
             Assert.Equal(new[] { "Title" }, rules.DicProperties["Ui.Menu"]);
             Assert.Empty(rules.DicMethods);
         }
+    
+        [Fact]
+        public void ObfuscatorRuleMatchesByRegexThenWildcardThenNameAndNamesItsScope()
+        {
+            var rule = new ObfuscatorSkipFieldsAttribute { Wild = "m*" };
+            Assert.Equal("m*", rule.GetPattern("score"));
+            rule.RegEx = "Player\\..*";
+            Assert.Equal("^Player\\..*", rule.GetPattern("score"));
+            Assert.Equal("score", new ObfuscatorSkipNamespaceAttribute().GetPattern("score"));
+
+            Assert.Equal("ObfuscatorSkipFields", rule.ToString());
+            Assert.Equal(AccessLevel.all, rule.Scope);
+            Assert.Equal("public", ObfuscatorAttribute.ScopeName(rule.Scope));
+            Assert.Equal("private", ObfuscatorAttribute.ScopeName(AccessLevel.none));
+            Assert.Equal("*", ObfuscatorAttribute.ScopeName(AccessLevel.any));
+            Assert.Equal("Outer/Inner", ObfuscatorAttribute.NormalizeNestedName("Outer+Inner"));
+        }
     }
 }
