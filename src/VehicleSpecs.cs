@@ -14,7 +14,7 @@ namespace VehiclePhysics
 		
 		public WheelSettings Geometry = new WheelSettings();
 		public float AntiRollRear = 5000f;
-		public Vec3 BodySize = Vec3.ahQ;
+		public Vec3 BodySize = Vec3.Zero;
 		public float DragArea = 0.21780002f;
 		public float BrakeBias = 0.6f;
 		public float SpecificAirDensity = 1.2f;
@@ -22,28 +22,28 @@ namespace VehiclePhysics
 		public float MaxTractiveForce = 40000f;
 		public BrakeSettings AxleSettings = new BrakeSettings();
 		public float Epsilon = 0.0000001f;
-		public Vec3 InitialVelocity = Vec3.ahQ;
+		public Vec3 InitialVelocity = Vec3.Zero;
 		public Vec3 CenterOfMass = new Vec3(0f, 1.6f, 0f);
 		public float ShiftThreshold = 0.3f;
-		public Vec3 ColliderCenter = Vec3.ahQ;
+		public Vec3 ColliderCenter = Vec3.Zero;
 
 		public EngineCurve Powertrain = new EngineCurve();
 
 		public Vec3[] WheelOffsets = new Vec3[] { new Vec3(-1f, 0f, 1.5f), new Vec3(1f, 0f, 1.5f), new Vec3(-1f, 0f, -1.5f), new Vec3(1f, 0f, -1.5f) };
 
-		public Vec3 DragCenter = Vec3.ahQ;
+		public Vec3 DragCenter = Vec3.Zero;
 		public Vec3 ChassisCenter = new Vec3(0f, 3.1f, 0f);
-		public Vec3 SteeringPivot = Vec3.ahQ;
+		public Vec3 SteeringPivot = Vec3.Zero;
 		public Vec3 FrontAxlePosition = new Vec3(0f, 0.675f, 2.2f);
 
 		public float Mass = 1600f;
 
-		public Vec3 GroundOffset = Vec3.ahQ;
+		public Vec3 GroundOffset = Vec3.Zero;
 
 		public float MaxRollSpeed = 6f;
 		public float RollInertia = 5f;
-		public Vec3 ForceOffset = Vec3.ahQ;
-		public Vec3 ForceOrigin = Vec3.ahQ;
+		public Vec3 ForceOffset = Vec3.Zero;
+		public Vec3 ForceOrigin = Vec3.Zero;
 		public Vec3 SuspensionAnchor = new Vec3(0f, 1.6f, 0f);
 		public float FrontDiffRatio = 1f;
 		public float SteerAngleLowSpeed = 35f;

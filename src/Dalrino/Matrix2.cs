@@ -156,7 +156,7 @@ namespace Skiing
         {
             Matrix2 Abs = new Matrix2(true);
             float det = Elements[0] * Elements[3] - Elements[1] * Elements[2];
-            if (MathUtil.d(det) > 1.1920929E-12F)
+            if (MathUtil.Abs(det) > 1.1920929E-12F)
             {
                 float invDet = 1.0f / det;
                 Abs.Elements[Index(0,0)] = Elements[3] * invDet;

@@ -66,7 +66,7 @@ namespace Skiing
             M31 = 0f;
             M32 = 0f;
             M33 = 1.0f;
-            Matrix3x3 value = Matrix3x3.a(rotation);
+            Matrix3x3 value = Matrix3x3.FromQuaternion(rotation);
             SetColumns(value.A(0), value.A(1), value.A(2), true);
         }
         public Matrix3(UnityEngine.Quaternion axisAngle)
@@ -128,27 +128,27 @@ namespace Skiing
         {
             if (colMajor)
             {
-                M11 = col0.ahK;
-                M12 = col1.ahK;
-                M13 = col2.ahK;
-                M21 = col0.ahk;
-                M22 = col1.ahk;
-                M23 = col2.ahk;
-                M31 = col0.ahL;
-                M32 = col1.ahL;
-                M33 = col2.ahL;
+                M11 = col0.X;
+                M12 = col1.X;
+                M13 = col2.X;
+                M21 = col0.Y;
+                M22 = col1.Y;
+                M23 = col2.Y;
+                M31 = col0.Z;
+                M32 = col1.Z;
+                M33 = col2.Z;
             }
             else
             {
-                M11 = col0.ahK;
-                M12 = col0.ahk;
-                M13 = col0.ahL;
-                M21 = col1.ahK;
-                M22 = col1.ahk;
-                M23 = col1.ahL;
-                M31 = col2.ahK;
-                M32 = col2.ahk;
-                M33 = col2.ahL;
+                M11 = col0.X;
+                M12 = col0.Y;
+                M13 = col0.Z;
+                M21 = col1.X;
+                M22 = col1.Y;
+                M23 = col1.Z;
+                M31 = col2.X;
+                M32 = col2.Y;
+                M33 = col2.Z;
             }
         }
 
@@ -200,17 +200,17 @@ namespace Skiing
             float sin = MathUtil.g(radians);
             float compCos = 1.0f - cos;
 
-            float axisSqX = axis.ahK * axis.ahK;
-            float axisSqY = axis.ahk * axis.ahk;
-            float axisSqZ = axis.ahL * axis.ahL;
+            float axisSqX = axis.X * axis.X;
+            float axisSqY = axis.Y * axis.Y;
+            float axisSqZ = axis.Z * axis.Z;
 
-            float sinXY = axis.ahK * axis.ahk * compCos;
-            float sinXZ = axis.ahK * axis.ahL * compCos;
-            float sinYZ = axis.ahk * axis.ahL * compCos;
+            float sinXY = axis.X * axis.Y * compCos;
+            float sinXZ = axis.X * axis.Z * compCos;
+            float sinYZ = axis.Y * axis.Z * compCos;
 
-            float xSin = axis.ahK * sin;
-            float ySin = axis.ahk * sin;
-            float zSin = axis.ahL * sin;
+            float xSin = axis.X * sin;
+            float ySin = axis.Y * sin;
+            float zSin = axis.Z * sin;
             return new Matrix3
             {
                 M11 = axisSqX * compCos + cos,
@@ -226,7 +226,7 @@ namespace Skiing
         }
         public static Matrix3 FromRotation(Quat rotation)
         {
-            Matrix3x3 axisAngle = Matrix3x3.a(rotation);
+            Matrix3x3 axisAngle = Matrix3x3.FromQuaternion(rotation);
             Matrix3 result = new Matrix3();
             result.SetColumns(axisAngle.A(0), axisAngle.A(1), axisAngle.A(2), true);
             return result;
@@ -265,21 +265,21 @@ namespace Skiing
         {
             if (whichColumn == 0)
             {
-                value.ahK = M11;
-                value.ahk = M21;
-                value.ahL = M31;
+                value.X = M11;
+                value.Y = M21;
+                value.Z = M31;
             }
             else if (whichColumn == 1)
             {
-                value.ahK = M12;
-                value.ahk = M22;
-                value.ahL = M32;
+                value.X = M12;
+                value.Y = M22;
+                value.Z = M32;
             }
             else
             {
-                value.ahK = M13;
-                value.ahk = M23;
-                value.ahL = M33;
+                value.X = M13;
+                value.Y = M23;
+                value.Z = M33;
             }
         }
 
@@ -313,27 +313,27 @@ namespace Skiing
         {
             if (colMajor)
             {
-                M11 = col0.ahK;
-                M12 = col1.ahK;
-                M13 = col2.ahK;
-                M21 = col0.ahk;
-                M22 = col1.ahk;
-                M23 = col2.ahk;
-                M31 = col0.ahL;
-                M32 = col1.ahL;
-                M33 = col2.ahL;
+                M11 = col0.X;
+                M12 = col1.X;
+                M13 = col2.X;
+                M21 = col0.Y;
+                M22 = col1.Y;
+                M23 = col2.Y;
+                M31 = col0.Z;
+                M32 = col1.Z;
+                M33 = col2.Z;
             }
             else
             {
-                M11 = col0.ahK;
-                M12 = col0.ahk;
-                M13 = col0.ahL;
-                M21 = col1.ahK;
-                M22 = col1.ahk;
-                M23 = col1.ahL;
-                M31 = col2.ahK;
-                M32 = col2.ahk;
-                M33 = col2.ahL;
+                M11 = col0.X;
+                M12 = col0.Y;
+                M13 = col0.Z;
+                M21 = col1.X;
+                M22 = col1.Y;
+                M23 = col1.Z;
+                M31 = col2.X;
+                M32 = col2.Y;
+                M33 = col2.Z;
             }
         }
 
@@ -354,7 +354,7 @@ namespace Skiing
 
             //compute determinant via sum-of-products along first row
             float det = M11 * Inv.M11 + M12 * Inv.M21 + M13 * Inv.M31;
-            if (MathUtil.d(det) <= 1.1920929E-12F)
+            if (MathUtil.Abs(det) <= 1.1920929E-12F)
             {
                 return Zero();
             }
@@ -395,15 +395,15 @@ namespace Skiing
         {
             return new Matrix3
             {
-                M11 = U.ahK * V.ahK,
-                M12 = U.ahK * V.ahk,
-                M13 = U.ahK * V.ahL,
-                M21 = U.ahk * V.ahK,
-                M22 = U.ahk * V.ahk,
-                M23 = U.ahk * V.ahL,
-                M31 = U.ahL * V.ahK,
-                M32 = U.ahL * V.ahk,
-                M33 = U.ahL * V.ahL
+                M11 = U.X * V.X,
+                M12 = U.X * V.Y,
+                M13 = U.X * V.Z,
+                M21 = U.Y * V.X,
+                M22 = U.Y * V.Y,
+                M23 = U.Y * V.Z,
+                M31 = U.Z * V.X,
+                M32 = U.Z * V.Y,
+                M33 = U.Z * V.Z
             };
         }
         public static Matrix3 Zero()
@@ -479,9 +479,9 @@ namespace Skiing
         //matrix-vector multiplication
         public static void TransformVector(ref Matrix3 lhs, ref Vec3 rhs, out Vec3 result)
         {
-            result.ahK = lhs.M11 * rhs.ahK + lhs.M12 * rhs.ahk + lhs.M13 * rhs.ahL;
-            result.ahk = lhs.M21 * rhs.ahK + lhs.M22 * rhs.ahk + lhs.M23 * rhs.ahL;
-            result.ahL = lhs.M31 * rhs.ahK + lhs.M32 * rhs.ahk + lhs.M33 * rhs.ahL;
+            result.X = lhs.M11 * rhs.X + lhs.M12 * rhs.Y + lhs.M13 * rhs.Z;
+            result.Y = lhs.M21 * rhs.X + lhs.M22 * rhs.Y + lhs.M23 * rhs.Z;
+            result.Z = lhs.M31 * rhs.X + lhs.M32 * rhs.Y + lhs.M33 * rhs.Z;
         }
 
         //matrix negation
@@ -531,21 +531,21 @@ namespace Skiing
         {
             if (whichColumn == 0)
             {
-                M11 = value.ahK;
-                M21 = value.ahk;
-                M31 = value.ahL;
+                M11 = value.X;
+                M21 = value.Y;
+                M31 = value.Z;
             }
             else if (whichColumn == 1)
             {
-                M12 = value.ahK;
-                M22 = value.ahk;
-                M32 = value.ahL;
+                M12 = value.X;
+                M22 = value.Y;
+                M32 = value.Z;
             }
             else
             {
-                M13 = value.ahK;
-                M23 = value.ahk;
-                M33 = value.ahL;
+                M13 = value.X;
+                M23 = value.Y;
+                M33 = value.Z;
             }
         }
 
@@ -564,40 +564,40 @@ namespace Skiing
         }
         public void SetFromMatrix3x3(Matrix3x3 axisAngle)
         {
-            M11 = axisAngle.aHW;
-            M12 = axisAngle.aHw;
-            M13 = axisAngle.aHX;
-            M21 = axisAngle.aHx;
-            M22 = axisAngle.aHY;
-            M23 = axisAngle.aHy;
-            M31 = axisAngle.aHZ;
-            M32 = axisAngle.aHz;
-            M33 = axisAngle.ahA;
+            M11 = axisAngle.M11;
+            M12 = axisAngle.M12;
+            M13 = axisAngle.M13;
+            M21 = axisAngle.M21;
+            M22 = axisAngle.M22;
+            M23 = axisAngle.M23;
+            M31 = axisAngle.M31;
+            M32 = axisAngle.M32;
+            M33 = axisAngle.M33;
         }
         public void SetFromQuaternion(UnityEngine.Quaternion axisAngle)
         {
-            Matrix3x3 value = Matrix3x3.a(new Quat(axisAngle));
+            Matrix3x3 value = Matrix3x3.FromQuaternion(new Quat(axisAngle));
             this.SetColumns(value.A(0), value.A(1), value.A(2), true);
         }
         public void SetRow(int whichColumn, Vec3 value)
         {
             if (whichColumn == 0)
             {
-                M11 = value.ahK;
-                M12 = value.ahk;
-                M13 = value.ahL;
+                M11 = value.X;
+                M12 = value.Y;
+                M13 = value.Z;
             }
             else if (whichColumn == 1)
             {
-                M21 = value.ahK;
-                M22 = value.ahk;
-                M23 = value.ahL;
+                M21 = value.X;
+                M22 = value.Y;
+                M23 = value.Z;
             }
             else
             {
-                M31 = value.ahK;
-                M32 = value.ahk;
-                M33 = value.ahL;
+                M31 = value.X;
+                M32 = value.Y;
+                M33 = value.Z;
             }
         }
 
@@ -719,38 +719,38 @@ namespace Skiing
             if (trace > 0.0f)
             {
                 float root = MathUtil.H(trace + 1.0f);
-                Quaternion.ahB = (0.5f) * root;
+                Quaternion.W = (0.5f) * root;
                 root = (0.5f) / root;
-                Quaternion.ahb = (M23 - M32) * root;
-                Quaternion.ahC = (M31 - M13) * root;
-                Quaternion.ahc = (M12 - M21) * root;
+                Quaternion.X = (M23 - M32) * root;
+                Quaternion.Y = (M31 - M13) * root;
+                Quaternion.Z = (M12 - M21) * root;
             }
             else if (M11 >= M22 && M11 >= M33)
             {
                 float root = MathUtil.H(1.0f + M11 - M22 - M33);
                 float invRoot = 0.5f / root;
-                Quaternion.ahb = 0.5f * root;
-                Quaternion.ahC = (M12 + M21) * invRoot;
-                Quaternion.ahc = (M13 + M31) * invRoot;
-                Quaternion.ahB = (M23 - M32) * invRoot;
+                Quaternion.X = 0.5f * root;
+                Quaternion.Y = (M12 + M21) * invRoot;
+                Quaternion.Z = (M13 + M31) * invRoot;
+                Quaternion.W = (M23 - M32) * invRoot;
             }
             else if (M22 > M33)
             {
                 float root = MathUtil.H(1.0f + M22 - M11 - M33);
                 float invRoot = 0.5f / root;
-                Quaternion.ahb = (M21 + M12) * invRoot;
-                Quaternion.ahC = 0.5f * root;
-                Quaternion.ahc = (M32 + M23) * invRoot;
-                Quaternion.ahB = (M31 - M13) * invRoot;
+                Quaternion.X = (M21 + M12) * invRoot;
+                Quaternion.Y = 0.5f * root;
+                Quaternion.Z = (M32 + M23) * invRoot;
+                Quaternion.W = (M31 - M13) * invRoot;
             }
             else
             {
                 float root = MathUtil.H(1.0f + M33 - M11 - M22);
                 float invroot = 0.5f / root;
-                Quaternion.ahb = (M31 + M13) * invroot;
-                Quaternion.ahC = (M32 + M23) * invroot;
-                Quaternion.ahc = 0.5f * root;
-                Quaternion.ahB = (M12 - M21) * invroot;
+                Quaternion.X = (M31 + M13) * invroot;
+                Quaternion.Y = (M32 + M23) * invroot;
+                Quaternion.Z = 0.5f * root;
+                Quaternion.W = (M12 - M21) * invroot;
             }
             return Quaternion;
         }

@@ -149,9 +149,9 @@ namespace Geometry
 
         public static void TransformInto(ref Vector32 vector, ref Matrix4x42 matrix, out Vector32 result)
         {
-            float value = vector.X * matrix.wb + vector.Y * matrix.wD + vector.Z * matrix.we;
-            float value2 = vector.X * matrix.wC + vector.Y * matrix.wd + vector.Z * matrix.wF;
-            float value3 = vector.X * matrix.wc + vector.Y * matrix.wE + vector.Z * matrix.wf;
+            float value = vector.X * matrix.M11 + vector.Y * matrix.M21 + vector.Z * matrix.M31;
+            float value2 = vector.X * matrix.M12 + vector.Y * matrix.M22 + vector.Z * matrix.M32;
+            float value3 = vector.X * matrix.M13 + vector.Y * matrix.M23 + vector.Z * matrix.M33;
             result.X = value;
             result.Y = value2;
             result.Z = value3;

@@ -1,0 +1,110 @@
+using System;
+
+namespace Achievements
+{
+	// Two poses of a moving thing, the last and the one before, so that a frame drawn between two
+	// simulation steps can show it in between. A transition made without interpolation always shows the last pose.
+	public class CameraTransition
+	{
+		private readonly bool interpolate;
+		private bool hasPosition;
+		private bool hasRotation;
+		private Vec3 previousPosition;
+		private Vec3 position;
+		private Quat previousRotation;
+		private Quat rotation = new Quat(0f, 0f, 0f, 1f);
+
+		public CameraTransition(bool interpolate)
+		{
+			this.interpolate = interpolate;
+			this.previousRotation = this.rotation;
+		}
+
+		// a new step's pose: the last one becomes the one before
+		public void Push(Vec3 position, Quat rotation)
+		{
+			this.previousPosition = this.hasPosition ? this.position : position;
+			this.previousRotation = this.hasRotation ? this.rotation : rotation;
+			this.position = position;
+			this.rotation = rotation;
+			this.hasPosition = true;
+			this.hasRotation = true;
+		}
+
+		// jumps to a pose: nothing to interpolate from
+		public void a(Vec3 position, Quat rotation)
+		{
+			this.SetPosition(position);
+			this.SetRotation(rotation);
+		}
+
+		public void SetPosition(Vec3 position)
+		{
+			this.previousPosition = position;
+			this.position = position;
+			this.hasPosition = true;
+		}
+
+		public void SetRotation(Quat rotation)
+		{
+			this.previousRotation = rotation;
+			this.rotation = rotation;
+			this.hasRotation = true;
+		}
+
+		public bool HasPosition()
+		{
+			return this.hasPosition;
+		}
+
+		public bool HasRotation()
+		{
+			return this.hasRotation;
+		}
+
+		public Vec3 GetPosition()
+		{
+			return this.position;
+		}
+
+		public Quat GetRotation()
+		{
+			return this.rotation;
+		}
+
+		public void Clear()
+		{
+			this.hasPosition = false;
+			this.hasRotation = false;
+		}
+
+		// the position at t between the step before (0) and the last (1)
+		public Vec3 InterpolatePosition(float t)
+		{
+			if (!this.interpolate)
+			{
+				return this.position;
+			}
+			return this.previousPosition + (this.position - this.previousPosition) * t;
+		}
+
+		// the rotation at t between the step before (0) and the last (1), along the shorter way
+		public Quat InterpolateRotation(float t)
+		{
+			if (!this.interpolate)
+			{
+				return this.rotation;
+			}
+			Quat from = this.previousRotation;
+			Quat to = this.rotation;
+			float dot = from.X * to.X + from.Y * to.Y + from.Z * to.Z + from.W * to.W;
+			if (dot < 0f)
+			{
+				to = Quat.Scale(to, -1f);
+			}
+			Quat blend = Quat.Lerp(from, to, t);
+			float length = (float)Math.Sqrt(blend.X * blend.X + blend.Y * blend.Y + blend.Z * blend.Z + blend.W * blend.W);
+			return length > 0f ? Quat.Scale(blend, 1f / length) : to;
+		}
+	}
+}

@@ -1,0 +1,100 @@
+using System;
+using UnityEngine;
+
+namespace Achievements
+{
+    // The game's own 3x3 rotation matrix of the physics code. Its rows are the rotated basis vectors:
+    // row 0 the X (right) axis, row 1 the Y (up) axis, row 2 the Z (forward) axis.
+    public struct Matrix3x3
+    {
+        public float M11;
+        public float M12;
+        public float M13;
+        public float M21;
+        public float M22;
+        public float M23;
+        public float M31;
+        public float M32;
+        public float M33;
+
+        public Matrix3x3(float m11, float m12, float m13, float m21, float m22, float m23, float m31, float m32, float m33)
+        {
+            this.M11 = m11;
+            this.M12 = m12;
+            this.M13 = m13;
+            this.M21 = m21;
+            this.M22 = m22;
+            this.M23 = m23;
+            this.M31 = m31;
+            this.M32 = m32;
+            this.M33 = m33;
+        }
+
+        public static Matrix3x3 FromQuaternion(Quat rotation)
+        {
+            float xx = rotation.X * rotation.X;
+            float yy = rotation.Y * rotation.Y;
+            float zz = rotation.Z * rotation.Z;
+            float xy = rotation.X * rotation.Y;
+            float zw = rotation.Z * rotation.W;
+            float zx = rotation.Z * rotation.X;
+            float yw = rotation.Y * rotation.W;
+            float yz = rotation.Y * rotation.Z;
+            float xw = rotation.X * rotation.W;
+            return new Matrix3x3(
+                1f - 2f * (yy + zz), 2f * (xy + zw), 2f * (zx - yw),
+                2f * (xy - zw), 1f - 2f * (zz + xx), 2f * (yz + xw),
+                2f * (zx + yw), 2f * (yz - xw), 1f - 2f * (yy + xx));
+        }
+
+        // the matrix of a Unity rotation
+        public static Matrix3x3 A(Quaternion rotation)
+        {
+            return FromQuaternion(new Quat(rotation));
+        }
+
+        // the rotation by angle (radians) about axis (a unit vector)
+        public static Matrix3x3 A(Vec3 axis, float angle)
+        {
+            float sin = (float)Math.Sin(angle);
+            float cos = (float)Math.Cos(angle);
+            float xx = axis.X * axis.X;
+            float yy = axis.Y * axis.Y;
+            float zz = axis.Z * axis.Z;
+            float xy = axis.X * axis.Y;
+            float xz = axis.X * axis.Z;
+            float yz = axis.Y * axis.Z;
+            return new Matrix3x3(
+                xx + cos * (1f - xx), xy - cos * xy + sin * axis.Z, xz - cos * xz - sin * axis.Y,
+                xy - cos * xy - sin * axis.Z, yy + cos * (1f - yy), yz - cos * yz + sin * axis.X,
+                xz - cos * xz + sin * axis.Y, yz - cos * yz - sin * axis.X, zz + cos * (1f - zz));
+        }
+
+        // row 0, 1 or 2: the X, Y or Z axis of the rotation
+        public Vec3 A(int row)
+        {
+            switch (row)
+            {
+                case 0: return new Vec3(this.M11, this.M12, this.M13);
+                case 1: return new Vec3(this.M21, this.M22, this.M23);
+                case 2: return new Vec3(this.M31, this.M32, this.M33);
+            }
+            throw new IndexOutOfRangeException("Matrix3x3 row " + row);
+        }
+
+        // first this rotation, then rhs (row vectors: v * lhs * rhs)
+        public static Matrix3x3 operator *(Matrix3x3 lhs, Matrix3x3 rhs)
+        {
+            return new Matrix3x3(
+                lhs.M11 * rhs.M11 + lhs.M12 * rhs.M21 + lhs.M13 * rhs.M31,
+                lhs.M11 * rhs.M12 + lhs.M12 * rhs.M22 + lhs.M13 * rhs.M32,
+                lhs.M11 * rhs.M13 + lhs.M12 * rhs.M23 + lhs.M13 * rhs.M33,
+                lhs.M21 * rhs.M11 + lhs.M22 * rhs.M21 + lhs.M23 * rhs.M31,
+                lhs.M21 * rhs.M12 + lhs.M22 * rhs.M22 + lhs.M23 * rhs.M32,
+                lhs.M21 * rhs.M13 + lhs.M22 * rhs.M23 + lhs.M23 * rhs.M33,
+                lhs.M31 * rhs.M11 + lhs.M32 * rhs.M21 + lhs.M33 * rhs.M31,
+                lhs.M31 * rhs.M12 + lhs.M32 * rhs.M22 + lhs.M33 * rhs.M32,
+                lhs.M31 * rhs.M13 + lhs.M32 * rhs.M23 + lhs.M33 * rhs.M33);
+        }
+    }
+}

@@ -1,0 +1,140 @@
+using System;
+using UnityEngine;
+
+namespace Achievements
+{
+    // The game's own 3D vector of the physics code (X, Y, Z), converted to and from Unity's Vector3.
+    public struct Vec3
+    {
+        public float X;
+        public float Y;
+        public float Z;
+
+        public static readonly Vec3 Zero = new Vec3(0f, 0f, 0f);
+
+        // the world's up axis (0, 1, 0)
+        public static readonly Vec3 ahp = new Vec3(0f, 1f, 0f);
+
+        public Vec3(float x, float y, float z)
+        {
+            this.X = x;
+            this.Y = y;
+            this.Z = z;
+        }
+
+        public Vec3(Vector3 vector)
+        {
+            this.X = vector.x;
+            this.Y = vector.y;
+            this.Z = vector.z;
+        }
+
+        // dot product
+        public static float a(Vec3 lhs, Vec3 rhs)
+        {
+            return lhs.X * rhs.X + lhs.Y * rhs.Y + lhs.Z * rhs.Z;
+        }
+
+        public static Vec3 Cross(Vec3 lhs, Vec3 rhs)
+        {
+            return new Vec3(lhs.Y * rhs.Z - lhs.Z * rhs.Y, lhs.Z * rhs.X - lhs.X * rhs.Z, lhs.X * rhs.Y - lhs.Y * rhs.X);
+        }
+
+        // component 0, 1 or 2 (X, Y, Z)
+        public float A(int index)
+        {
+            switch (index)
+            {
+                case 0: return this.X;
+                case 1: return this.Y;
+                case 2: return this.Z;
+            }
+            throw new IndexOutOfRangeException("Vec3 index " + index);
+        }
+
+        // sets component 0, 1 or 2 (X, Y, Z)
+        public void A(int index, float value)
+        {
+            switch (index)
+            {
+                case 0: this.X = value; return;
+                case 1: this.Y = value; return;
+                case 2: this.Z = value; return;
+            }
+            throw new IndexOutOfRangeException("Vec3 index " + index);
+        }
+
+        // the part of value along direction
+        public static Vec3 Project(Vec3 value, Vec3 direction)
+        {
+            float lengthSquared = a(direction, direction);
+            if (lengthSquared <= 0f)
+            {
+                return Zero;
+            }
+            return direction * (a(value, direction) / lengthSquared);
+        }
+
+        public float SqrMagnitude()
+        {
+            return this.X * this.X + this.Y * this.Y + this.Z * this.Z;
+        }
+
+        public float Magnitude()
+        {
+            return (float)Math.Sqrt(this.X * this.X + this.Y * this.Y + this.Z * this.Z);
+        }
+
+        // scales the vector to length 1 in place (a zero vector stays zero)
+        public void B()
+        {
+            float length = this.Magnitude();
+            if (length > 0f)
+            {
+                this.X /= length;
+                this.Y /= length;
+                this.Z /= length;
+            }
+        }
+
+        public Vector3 ToVector3()
+        {
+            return new Vector3(this.X, this.Y, this.Z);
+        }
+
+        public static Vec3 operator +(Vec3 lhs, Vec3 rhs)
+        {
+            return new Vec3(lhs.X + rhs.X, lhs.Y + rhs.Y, lhs.Z + rhs.Z);
+        }
+
+        public static Vec3 operator -(Vec3 lhs, Vec3 rhs)
+        {
+            return new Vec3(lhs.X - rhs.X, lhs.Y - rhs.Y, lhs.Z - rhs.Z);
+        }
+
+        public static Vec3 operator -(Vec3 value)
+        {
+            return new Vec3(-value.X, -value.Y, -value.Z);
+        }
+
+        public static Vec3 operator *(Vec3 lhs, float rhs)
+        {
+            return new Vec3(lhs.X * rhs, lhs.Y * rhs, lhs.Z * rhs);
+        }
+
+        public static Vec3 operator *(float lhs, Vec3 rhs)
+        {
+            return new Vec3(lhs * rhs.X, lhs * rhs.Y, lhs * rhs.Z);
+        }
+
+        public static Vec3 operator /(Vec3 lhs, float rhs)
+        {
+            return new Vec3(lhs.X / rhs, lhs.Y / rhs, lhs.Z / rhs);
+        }
+
+        public override string ToString()
+        {
+            return "(" + this.X + ", " + this.Y + ", " + this.Z + ")";
+        }
+    }
+}
