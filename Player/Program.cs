@@ -11,7 +11,7 @@ namespace Player
     public static class Program
     {
         /// <summary>The behaviour that the first scene holds; --start names another.</summary>
-        public const string StartBehaviour = "ParticleWrapper";
+        public const string StartBehaviour = "RootNode";
 
         public static int Main(string[] args)
         {
@@ -37,7 +37,7 @@ namespace Player
         public static void Run(string start, int frames, InputScript script, TextWriter output)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
-            Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text);
+            Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
             EngineLoop.Reset();
             EngineLoop.LogWritten += log;
             try

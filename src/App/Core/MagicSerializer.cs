@@ -121,19 +121,19 @@ namespace App.Core
             {
               ProtoContractAttribute childContract = GetContractAttribute(matcher.ContractType);
 
-              if (childContract.IdForParent <= 0)
+              if (ProtoContractIds.IdForParent(matcher.ContractType) <= 0)
               {
                 Global.LogError(string.Format("InitProtoTypes AddSubType failed for ({0}).\nFound multiple childs for the parent but this type is missing a neccessary IdForParent.\nParent: ({1}), Child: ({0})", matcher.ContractType, parentType));
                 continue;
               }
 
-              if (usedIds.ContainsKey(childContract.IdForParent))
+              if (usedIds.ContainsKey(ProtoContractIds.IdForParent(matcher.ContractType)))
               {
-                Global.LogError(string.Format("InitProtoTypes AddSubType failed for ({0}).\nThe same IdForParent ({2}) is used for type ({0}) and ({1})", matcher.ContractType, usedIds[childContract.IdForParent], childContract.IdForParent));
+                Global.LogError(string.Format("InitProtoTypes AddSubType failed for ({0}).\nThe same IdForParent ({2}) is used for type ({0}) and ({1})", matcher.ContractType, usedIds[ProtoContractIds.IdForParent(matcher.ContractType)], ProtoContractIds.IdForParent(matcher.ContractType)));
                 continue;
               }
 
-              fieldNumber = childContract.IdForParent;
+              fieldNumber = ProtoContractIds.IdForParent(matcher.ContractType);
             }
 
             usedIds[fieldNumber] = matcher.ContractType;

@@ -10,6 +10,7 @@ using App.Core;
 using AppConfig;
 using Geometry;
 using Utilities;
+using i;
 
 public class AssetBundleManager : State
 {
@@ -210,7 +211,7 @@ public class AssetBundleManager : State
 	
 	public override void ResetBundles()
 	{
-		Timer.Add();
+		Timer.Clear();
 	
 		base.ResetBundles();
         
@@ -1307,7 +1308,7 @@ public class AssetBundleManager : State
 		
 		Global.LogCategoryInfo(LogCat.STREAMING, "State '" + request.owner + "' requested scene '" + request.levelName + "', loaded from AssetDatabase or Assets/Resources (blocking) in " + timeNeeded.ToString("0.000") + "s", null);
 		
-		Timer.Add(() => CompleteSceneLoad(request), 1);
+		Timer.AddAfterFrames(() => CompleteSceneLoad(request), 1);
     }
 	
 	private void DestroyAssetBundleAfterDelayIfNeeded(AssetBundle bundle)
@@ -1319,7 +1320,7 @@ public class AssetBundleManager : State
 		System.Action action = () => bundle.Unload(Application.isEditor);
 		
 		if(UseAssetBundleCaching) {
-			Timer.Add(action, 1);
+			Timer.AddAfterFrames(action, 1);
 		} else {
 			action();
 		}

@@ -27,7 +27,7 @@ public class LiveAssetManager : State
 		base.Initialize();
 		
 		StartDownload();
-		State.Get<ServerSyncManager>().Subscribe( OnServerSyncFinished );
+		State.Get<ServerSyncManager>().OnSync( OnServerSyncFinished );
 	}
 
 	public override void UpdateOrdered()

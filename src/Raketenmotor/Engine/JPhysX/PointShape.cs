@@ -4,7 +4,7 @@ using ProtoBuf;
 
 namespace Http
 {
-    [ProtoContract(IdForParent = 1000)]
+    [ProtoContract, IdForParent(1000)]
     public class PointShape : ColliderShape, IPointShape
     {
         public PointShape() : base()

@@ -322,7 +322,7 @@ namespace App.Core
         }
 
         [AssertionMethod]
-        public static void Assert([AssertionCondition(AssertionConditions.Tf)] bool condition)
+        public static void Assert([AssertionCondition(AssertionConditionType.IS_TRUE)] bool condition)
         {
         }
 
@@ -331,7 +331,7 @@ namespace App.Core
         }
 
         [AssertionMethod]
-        public static void AssertWithMessage([AssertionCondition(AssertionConditions.Tf)] bool condition, string message)
+        public static void AssertWithMessage([AssertionCondition(AssertionConditionType.IS_TRUE)] bool condition, string message)
         {
             if (Application.isEditor && (!condition))
             {
@@ -356,6 +356,7 @@ namespace App.Core
             {
                 return default(T);
             }
+#pragma warning disable SYSLIB0011 // BinaryFormatter is obsolete in .NET 5+ (and throws there); kept as Unity built it
             IFormatter formatter = new BinaryFormatter();
             Stream stream = new MemoryStream();
             using (stream)
@@ -478,7 +479,7 @@ namespace App.Core
         {
             if (node == null)
             {
-                node = ControlNode.aQ();
+                node = ControlNode.GetRoot();
             }
             StringBuilder builder = new StringBuilder();
             for (int i = 0; i < depth; i++)
@@ -884,7 +885,7 @@ namespace App.Core
             {
                 byte[] buffer = Convert.FromBase64String(value);
                 XorCipher cipher = new XorCipher(new byte[] { 0x00, 0x01, 0x02, 0x03 });
-                byte[] bytes = cipher.a(buffer, 0);
+                byte[] bytes = cipher.Decrypt(buffer, 0);
                 return Encoding.UTF8.GetString(bytes);
             }
             return string.Empty;
@@ -897,7 +898,7 @@ namespace App.Core
                 return string.Empty;
             }
             XorCipher cipher = new XorCipher(new byte[] { 0x00, 0x01, 0x02, 0x03 });
-            return Convert.ToBase64String(cipher.A(new ASCIIEncoding().GetBytes(value), 0));
+            return Convert.ToBase64String(cipher.Encrypt(new ASCIIEncoding().GetBytes(value), 0));
         }
 
         public static string EncodeUtf8ToBase64(string value)
@@ -907,7 +908,7 @@ namespace App.Core
                 return string.Empty;
             }
             XorCipher cipher = new XorCipher(new byte[] { 0x00, 0x01, 0x02, 0x03 });
-            return Convert.ToBase64String(cipher.A(Encoding.UTF8.GetBytes(value), 0));
+            return Convert.ToBase64String(cipher.Encrypt(Encoding.UTF8.GetBytes(value), 0));
         }
 
         public static void CopyFileCreatingDirs(string source, string destination, bool overwrite)

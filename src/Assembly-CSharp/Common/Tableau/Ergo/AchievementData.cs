@@ -58,7 +58,7 @@ namespace Achievements
 		}
 	}
 
-	[ProtoContract (IdForParent = 1000)]
+	[ProtoContract, IdForParent(1000)]
 	public class TriggeredAchievement : AchievementBase
 	{
 		protected XmlAppTriggeredAchievement triggeredData;
@@ -114,7 +114,7 @@ namespace Achievements
 		}
 	}
 
-	[ProtoContract (IdForParent = 1002)]
+	[ProtoContract, IdForParent(1002)]
 	public class LevelAchievement : AchievementBase, System.IEquatable<LevelAchievement>
 	{
 		[ProtoMember(1)]
@@ -221,7 +221,7 @@ namespace Achievements
 		}
 	}
 
-	[ProtoContract (IdForParent = 1001)]
+	[ProtoContract, IdForParent(1001)]
 	public class TrackAchievement : AchievementBase, System.IEquatable<TrackAchievement>
 	{
 		public const int AttendedTrackId = 39;

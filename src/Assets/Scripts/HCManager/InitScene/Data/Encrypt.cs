@@ -20,7 +20,7 @@ namespace Achievements
 
         public static byte[] DecryptBytes(byte[] encrypted)
         {
-            byte[] decryptedData = EncryptedFile.Encryptor.a(encrypted, 0);
+            byte[] decryptedData = EncryptedFile.Encryptor.Decrypt(encrypted, 0);
             return decryptedData;
         }
 
@@ -48,13 +48,13 @@ namespace Achievements
         [Conditional("UNITY_EDITOR")]
         public static void WriteEncryptedFile(byte[] data, FileInfo fileInfo)
         {
-            byte[] rbEncrypted = EncryptedFile.Encryptor.A(data, 0);
+            byte[] rbEncrypted = EncryptedFile.Encryptor.Encrypt(data, 0);
             Global.WriteFile2(fileInfo.FullName, rbEncrypted);
         }
 
         public static byte[] EncryptBytes(byte[] plainText)
         {
-            byte[] encryptedData = EncryptedFile.Encryptor.A(plainText, 0);
+            byte[] encryptedData = EncryptedFile.Encryptor.Encrypt(plainText, 0);
             return encryptedData;
         }
     }

@@ -3,7 +3,7 @@ using ProtoBuf;
 
 namespace Http
 {
-    [ProtoContract(IdForParent = 1006)]
+    [ProtoContract, IdForParent(1006)]
     public class CapsuleShape : ColliderShape, ICapsuleShape
     {
         public CapsuleShape() : base()

@@ -5,7 +5,7 @@ using ProtoBuf;
 
 namespace Http
 {
-    [ProtoContract(IdForParent = 1001)]
+    [ProtoContract, IdForParent(1001)]
     public class CompoundShape : ColliderShape, ICompoundShape
     {
         [ProtoMember(1)]

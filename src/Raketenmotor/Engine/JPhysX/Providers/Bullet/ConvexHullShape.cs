@@ -5,7 +5,7 @@ using ProtoBuf;
 
 namespace Http
 {
-    [ProtoContract(IdForParent = 1002)]
+    [ProtoContract, IdForParent(1002)]
     public class ConvexHullShape : ColliderShape, IConvexHullShape
     {
         public ConvexHullShape() : base()

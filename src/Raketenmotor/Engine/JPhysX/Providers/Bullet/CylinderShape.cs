@@ -3,7 +3,7 @@ using ProtoBuf;
 
 namespace Http
 {
-    [ProtoContract(IdForParent = 1003)]
+    [ProtoContract, IdForParent(1003)]
     public class CylinderShape : ColliderShape, ICylinderShape
     {
         public CylinderShape() : base()

@@ -3,7 +3,7 @@ using ProtoBuf;
 
 namespace Http
 {
-    [ProtoContract(IdForParent = 1004)]
+    [ProtoContract, IdForParent(1004)]
     public class SphereShape : ColliderShape, ISphereShape
     {
         public SphereShape() : base()

@@ -7,7 +7,7 @@ using ProtoBuf;
 
 namespace Http
 {
-    [ProtoContract(IdForParent = 1005)]
+    [ProtoContract, IdForParent(1005)]
     public class TriangleMeshGridShape : ColliderShape, ITriangleMeshGridShape
     {
         [ProtoMember(1)]

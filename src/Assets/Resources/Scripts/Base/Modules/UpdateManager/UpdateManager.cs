@@ -58,7 +58,7 @@ public class UpdateManager : State
     get
     {
       if (Global.CurrentMagicPlatform () == MagicPlatform.WEBPLAYER) {
-        return aq<ApplicationArguments>().BuildInfo.MainBundleVersion;
+        return Get<ApplicationArguments>().BuildInfo.MainBundleVersion;
       }
       return GetCachedVersionInfo(true).Id;
     }
@@ -79,7 +79,7 @@ public class UpdateManager : State
   {
     get
     {
-      ApplicationArguments applicationArguments = aq<ApplicationArguments>();
+      ApplicationArguments applicationArguments = Get<ApplicationArguments>();
       switch (Global.UpdateServer ()) {
         case MagicUpdateServer.DEV:
           return UPDATE_SERVER_URL_DEV + "/" + applicationArguments.GameId + "/" +
@@ -101,8 +101,8 @@ public class UpdateManager : State
   {
     get
     {
-      ApplicationArguments applicationArguments = aq<ApplicationArguments>();
-      XmlBuildInfo        xmlBuildInfo = aq<ApplicationArguments>().BuildInfo;
+      ApplicationArguments applicationArguments = Get<ApplicationArguments>();
+      XmlBuildInfo        xmlBuildInfo = Get<ApplicationArguments>().BuildInfo;
       string defaultEdition = "UNKNOWN";
       if (xmlBuildInfo == null) {
         Global.Placeholder ();
@@ -114,16 +114,16 @@ public class UpdateManager : State
       string queryString;
       if (packageType != null) {
         queryString = string.Format ("r={0}&d={1}&i={2}&p={3}&e={4}&h={5}",
-          new object[]{UpdateManager.GenerateRequestId(),WWW.EscapeURL(Global.GetServiceHub().a()),Global.LoadOrCreateInstallationId(),packageType,defaultEdition,Global.GetServiceHub().A()});
+          new object[]{UpdateManager.GenerateRequestId(),WWW.EscapeURL(Global.GetServiceHub().GetInfo),Global.LoadOrCreateInstallationId(),packageType,defaultEdition,Global.GetServiceHub().DeviceId});
       }
       else {
         queryString = string.Format("r={0}&d={1}&i={2}&e={3}&h={4}", new object[]
 				{
 					UpdateManager.GenerateRequestId(),
-					WWW.EscapeURL(Global.GetServiceHub().a()),
+					WWW.EscapeURL(Global.GetServiceHub().GetInfo),
           Global.LoadOrCreateInstallationId(),
 					defaultEdition,
-					Global.GetServiceHub().A()
+					Global.GetServiceHub().DeviceId
 				});
       }
       string url = UpdateBaseUrl + "/" + VERSION_HISTORY_PREFIX + applicationArguments.PackageTemplateId + VERSION_HISTORY_FILE_ENDING + "?" + queryString;
@@ -156,7 +156,7 @@ public class UpdateManager : State
               return true;
             }
             else {
-              return aq<ApplicationArguments> ().BuildInfo.BuildId != cachedVersionInfo.BuildId;
+              return Get<ApplicationArguments> ().BuildInfo.BuildId != cachedVersionInfo.BuildId;
             }
           }
         default:
@@ -175,11 +175,11 @@ public class UpdateManager : State
     base.Initialize ();
     if (isUpdateAvailable) {
       Global.LogCategoryInfo (LogCat.STREAMING, "Main bundle updated!", null);
-      SetCachedVersion (aq<ApplicationArguments> ().BuildInfo.MainBundleVersion, false);
+      SetCachedVersion (Get<ApplicationArguments> ().BuildInfo.MainBundleVersion, false);
     }
     if (SafeMode) {
       Global.LogCategoryInfo (LogCat.STREAMING, "UpdateManager: safe mode active", null);
-      SetCachedVersion (aq<ApplicationArguments> ().BuildInfo.MainBundleVersion, true);
+      SetCachedVersion (Get<ApplicationArguments> ().BuildInfo.MainBundleVersion, true);
     }
     if (IsEnabled ()) {
       LoadCachedVersionHistory ();
@@ -200,7 +200,7 @@ public class UpdateManager : State
           Global.LogCategoryInfo (LogCat.STREAMING, "UpdateManager.UpdateOrdered() - creating VersionHistory from downloaded data\n" + Encoding.UTF8.GetString (versionHistoryData), null);
           VersionHistory downloadedVersionHistory = new VersionHistory(versionHistoryData);
 
-          if (downloadedVersionHistory.GetLatestVersion().Id < aq<ApplicationArguments>().BuildInfo.MainBundleVersion) {
+          if (downloadedVersionHistory.GetLatestVersion().Id < Get<ApplicationArguments>().BuildInfo.MainBundleVersion) {
             Global.LogCategoryError (LogCat.STREAMING, "UpdateManager.UpdateOrdered() - old version file on server, last version " + downloadedVersionHistory.GetLatestVersion().Id, null);
           } else {
             UpdateHistory(downloadedVersionHistory);
@@ -401,13 +401,13 @@ public class UpdateManager : State
   {
     if (Global.CurrentMagicPlatform () == MagicPlatform.WEBPLAYER) {
       Global.Fail ("GetCachedVersionInfo(): must not be called in webplayer mode");
-      return new XmlCachedVersionInfo (){ Id = aq<ApplicationArguments> ().BuildInfo.MainBundleVersion };
+      return new XmlCachedVersionInfo (){ Id = Get<ApplicationArguments> ().BuildInfo.MainBundleVersion };
     }
     if (mCachedVersionInfo == null) {
       mCachedVersionInfo = LoadCachedVersionInfo ();
     }
     if (mCachedVersionInfo == null && createIfNonExistent) {
-      SetCachedVersion (aq<ApplicationArguments>().BuildInfo.MainBundleVersion, false);
+      SetCachedVersion (Get<ApplicationArguments>().BuildInfo.MainBundleVersion, false);
     }
     return mCachedVersionInfo;
   }
@@ -429,7 +429,7 @@ public class UpdateManager : State
   {
     int maxPossibleVersion = mVersionHistory.GetLatestVersion().Id;
     int maxReachableVersion = GetMaxReachableVersionAfterRestart ();
-    AssetBundleManager assetBundleManager = State.aq<AssetBundleManager> ();
+    AssetBundleManager assetBundleManager = State.Get<AssetBundleManager> ();
     foreach (string bundlenName in mVersionHistory.GetBundleIdsUpTo(maxPossibleVersion)) {
       int currentVersion = assetBundleManager.GetBundleVersion (bundlenName);
       if (currentVersion < 0) {
@@ -546,7 +546,7 @@ public class UpdateManager : State
     }
     mCachedVersionInfo.Id = revision;
     mCachedVersionInfo.SafeMode = safeMode;
-    mCachedVersionInfo.BuildId = aq<ApplicationArguments>().BuildInfo.BuildId;
+    mCachedVersionInfo.BuildId = Get<ApplicationArguments>().BuildInfo.BuildId;
     DirectoryInfo directoryInfo = new DirectoryInfo (cachedUpdateRootDir);
     if (!directoryInfo.Exists) {
       Global.EnsureDirectory (cachedUpdateRootDir);

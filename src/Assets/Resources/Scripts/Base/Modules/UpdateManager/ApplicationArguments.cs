@@ -1,0 +1,62 @@
+using App.Configuration;
+using AppConfig;
+using Achievements;
+
+/// <summary>What the application was started with: the package's game settings (package.xml), the build info
+/// (__VERSION__.txt) and the package template of the app config that they name.</summary>
+public class ApplicationArguments : State
+{
+	private XmlBuildInfo buildInfo;
+	private XmlAppPackage package;
+
+	public string GameId { get; set; }
+
+	public XmlGameSettingsBase GameSettings { get; set; }
+
+	public XmlBuildInfo BuildInfo
+	{
+		get { return buildInfo ?? (buildInfo = VersionInfo.GetBuildInfo()); }
+	}
+
+	/// <summary>The package id of the game settings, read on first use.</summary>
+	public string PackageTemplateId
+	{
+		get
+		{
+			if (GameSettings == null)
+			{
+				LoadSettings();
+			}
+			return GameSettings == null ? null : GameSettings.PackageId;
+		}
+	}
+
+	/// <summary>The build target's name as the update server's folders name it.</summary>
+	public string BuildTargetId
+	{
+		get { return App.Core.Global.BuildTarget().ToString(); }
+	}
+
+	/// <summary>The package template of the app config for this build target and package id.</summary>
+	public XmlAppPackage Package
+	{
+		get
+		{
+			if (package == null && PackageTemplateId != null && AppConfig2.HasSection<XmlAppSectionPackages>())
+			{
+				package = AppConfig2.GetSection<XmlAppSectionPackages>().GetPackageTemplate(App.Core.Global.BuildTarget(), PackageTemplateId);
+			}
+			return package;
+		}
+	}
+
+	/// <summary>Reads the game settings of the package.</summary>
+	public virtual void LoadSettings()
+	{
+		if (GameSettings == null)
+		{
+			GameSettings = PackageSettings.ReadGameSettings();
+		}
+		package = null;
+	}
+}

@@ -1,0 +1,4 @@
+/// <summary>Broadcast down the control tree when AssetBundleManager has finished loading bundles and scenes.</summary>
+public class BundleLoadedMessage
+{
+}

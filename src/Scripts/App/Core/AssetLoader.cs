@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.Net.NetworkInformation;
+using UnityEngine;
+
+namespace AppConfig
+{
+	/// <summary>Loading of assets outside the asset bundles and the engine facts that loading depends on.</summary>
+	public static class AssetLoader
+	{
+		private const string ResourcesFolder = "Assets/Resources/";
+
+		/// <summary>True when log lines carry their time (development builds).</summary>
+		public static bool a()
+		{
+			return Debug.isDebugBuild;
+		}
+
+		/// <summary>Stops the application (the editor's play mode, or the player).</summary>
+		public static void C()
+		{
+			Application.Quit();
+		}
+
+		/// <summary>The Android texture subtargets, in the order of XmlLocalSettingsDialogApp.BsAndroidBuildSubtarget.</summary>
+		public static string[] D()
+		{
+			return new string[] { "Generic", "DXT", "PVRTC", "ATC", "ETC" };
+		}
+
+		/// <summary>The hardware addresses of the machine's network interfaces.</summary>
+		public static string[] GetNetworkInterfaces()
+		{
+			List<string> addresses = new List<string>();
+			try
+			{
+				foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
+				{
+					string address = networkInterface.GetPhysicalAddress().ToString();
+					if (!string.IsNullOrEmpty(address))
+					{
+						addresses.Add(address);
+					}
+				}
+			}
+			catch (NetworkInformationException)
+			{
+				return null;
+			}
+			return addresses.ToArray();
+		}
+
+		/// <summary>Scenes load blocking where the engine has no asynchronous level loading (Unity without Pro licence).</summary>
+		public static bool IsBlockingMode()
+		{
+			return !Application.HasProLicense();
+		}
+
+		public static bool IsLoading()
+		{
+			return Application.isLoadingLevel;
+		}
+
+		/// <summary>Loads a project path ("Assets/Resources/dir/name.ext") through Resources; null when absent or outside Resources.</summary>
+		public static Object LoadFromAssetDatabaseOrResources(string path)
+		{
+			if (string.IsNullOrEmpty(path) || !path.StartsWith(ResourcesFolder))
+			{
+				return null;
+			}
+			string resourcePath = path.Substring(ResourcesFolder.Length);
+			int extension = resourcePath.LastIndexOf('.');
+			if (extension > resourcePath.LastIndexOf('/'))
+			{
+				resourcePath = resourcePath.Remove(extension);
+			}
+			return Resources.Load(resourcePath);
+		}
+	}
+}

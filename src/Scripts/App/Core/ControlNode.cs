@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using App.Core;
+using UnityEngine;
+
+/// <summary>A node of the application's control tree. RootNode holds the root; every node lives as a component on
+/// its own GameObject under its parent's. Active nodes get UpdateOrdered each frame (parents before children) and
+/// the messages that are broadcast down the tree.</summary>
+public class ControlNode : MonoBehaviour
+{
+	private static ControlNode root;
+
+	private readonly List<ControlNode> children = new List<ControlNode>();
+	private ControlNode parent;
+	private bool active;
+	private bool initialized;
+	private bool lateEnablePending;
+
+	/// <summary>The root of the control tree (made by RootNode on Awake, or here on first use).</summary>
+	public static ControlNode GetRoot()
+	{
+		if (root == null)
+		{
+			GameObject rootObject = new GameObject("ControlRoot");
+			SetRoot(rootObject.AddComponent<ControlNode>());
+		}
+		return root;
+	}
+
+	internal static void SetRoot(ControlNode node)
+	{
+		root = node;
+		if (node != null && !node.active)
+		{
+			node.Activate();
+		}
+	}
+
+	internal static void ForgetRoot()
+	{
+		root = null;
+	}
+
+	/// <summary>Sends the message to every node of the tree, parents first, until a node consumes it;
+	/// with includeInactive false only active nodes get it.</summary>
+	public static void Broadcast(object message, bool includeInactive)
+	{
+		if (root == null)
+		{
+			return;
+		}
+		bool consumed = false;
+		root.Deliver(message, includeInactive, ref consumed);
+	}
+
+	public static void Create(object message, bool includeInactive) { Broadcast(message, includeInactive); }
+
+	private void Deliver(object message, bool includeInactive, ref bool consumed)
+	{
+		if (!includeInactive && !active)
+		{
+			return;
+		}
+		HandleMessage(message, ref consumed);
+		foreach (ControlNode child in children.ToArray())
+		{
+			if (consumed)
+			{
+				return;
+			}
+			child.Deliver(message, includeInactive, ref consumed);
+		}
+	}
+
+	public List<ControlNode> ChildList
+	{
+		get { return children; }
+	}
+
+	public ControlNode Parent
+	{
+		get { return parent; }
+	}
+
+	public void AddChild(ControlNode child)
+	{
+		if (child == null || child == this || children.Contains(child))
+		{
+			return;
+		}
+		if (child.parent != null)
+		{
+			child.parent.RemoveChild(child);
+		}
+		children.Add(child);
+		child.parent = this;
+		child.transform.parent = transform;
+		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": added " + child.GetType().Name, null);
+		if (active)
+		{
+			child.Activate();
+		}
+	}
+
+	public void RemoveChild(ControlNode child)
+	{
+		if (child == null || !children.Remove(child))
+		{
+			return;
+		}
+		child.Deactivate();
+		child.parent = null;
+		child.transform.parent = null;
+	}
+
+	/// <summary>Activates the node: Initialize on its first activation, then OnActivateStateNode; its children
+	/// are activated with it and OnLateEnable follows on the next update.</summary>
+	public void Activate()
+	{
+		if (active)
+		{
+			return;
+		}
+		active = true;
+		if (!initialized)
+		{
+			initialized = true;
+			Initialize();
+		}
+		OnActivateStateNode();
+		lateEnablePending = true;
+		foreach (ControlNode child in children.ToArray())
+		{
+			child.Activate();
+		}
+	}
+
+	public virtual void Deactivate()
+	{
+		if (!active)
+		{
+			return;
+		}
+		foreach (ControlNode child in children.ToArray())
+		{
+			child.Deactivate();
+		}
+		active = false;
+		lateEnablePending = false;
+	}
+
+	public bool IsActive()
+	{
+		return active;
+	}
+
+	public bool IsEnabled() { return IsActive(); }
+
+	/// <summary>True once the node has been initialized.</summary>
+	public bool IsReady()
+	{
+		return initialized;
+	}
+
+	/// <summary>Ends the node: it leaves its parent, which hears of it in OnChildFinished.</summary>
+	public void Finish()
+	{
+		ControlNode oldParent = parent;
+		Deactivate();
+		if (oldParent != null)
+		{
+			oldParent.RemoveChild(this);
+			oldParent.OnChildFinished(this);
+		}
+	}
+
+	/// <summary>Adds the state as a child and runs it.</summary>
+	public void RunChildState(State child) { AddChild(child); }
+
+	/// <summary>Runs one frame of this node and its active children (RootNode calls it on the root).</summary>
+	internal void UpdateTree()
+	{
+		if (!active)
+		{
+			return;
+		}
+		State state = this as State;
+		if (state != null)
+		{
+			state.Timer.Update();
+		}
+		if (lateEnablePending)
+		{
+			lateEnablePending = false;
+			OnLateEnable();
+		}
+		UpdateOrdered();
+		foreach (ControlNode child in children.ToArray())
+		{
+			if (child.parent == this)
+			{
+				child.UpdateTree();
+			}
+		}
+	}
+
+	public virtual void Awake()
+	{
+	}
+
+	public virtual void Initialize()
+	{
+	}
+
+	public virtual void UpdateOrdered()
+	{
+	}
+
+	public virtual void OnActivateStateNode()
+	{
+	}
+
+	protected virtual void OnLateEnable()
+	{
+	}
+
+	public virtual void OnChildFinished(ControlNode child)
+	{
+	}
+
+	public virtual void HandleMessage(object message, ref bool consumed)
+	{
+	}
+
+	/// <summary>Drops what the node holds of the loaded bundles (on a restart of the loading).</summary>
+	public virtual void ResetBundles()
+	{
+	}
+
+	/// <summary>Puts the node's own fields back to their starting values (on a restart of the loading).</summary>
+	public virtual void ResetState()
+	{
+	}
+}

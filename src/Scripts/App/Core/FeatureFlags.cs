@@ -1,0 +1,11 @@
+namespace AppConfig
+{
+	/// <summary>Runtime feature flags: XmlLocalSettingsApp.GsRuntimeFlags holds one bool per value, in this order
+	/// (Global.IsRuntimeFlagEnabled / SetRuntimeFlag).</summary>
+	public enum FeatureFlags
+	{
+		aCF,
+		aCj,
+		SimulateBundleLoading
+	}
+}

@@ -1,0 +1,69 @@
+using App.Core;
+using UnityEngine;
+
+/// <summary>The start behaviour: the first scene's root GameObject holds it. On Awake it reads the cached
+/// settings and builds the root of the control tree; each frame it runs the tree and keeps the application
+/// clocks.</summary>
+public class RootNode : MonoBehaviour
+{
+	private static float appTime;
+	private static float appTimeFocused;
+	private static bool focused = true;
+
+	/// <summary>Seconds of play since the application started.</summary>
+	public static float AppTime
+	{
+		get { return appTime; }
+	}
+
+	/// <summary>Seconds of play while the application had the focus.</summary>
+	public static float AppTimeFocused
+	{
+		get { return appTimeFocused; }
+	}
+
+	public static float RealtimeSinceStartup
+	{
+		get { return Time.realtimeSinceStartup; }
+	}
+
+	public void Awake()
+	{
+		appTime = 0f;
+		appTimeFocused = 0f;
+		focused = true;
+		State.ClearInstances();
+		Global.LogInfo("RootNode.Awake: platform " + Application.platform + ", data path " + Application.dataPath, null);
+		Global.InitCachedSettings();
+		if (Global.Settings() != null)
+		{
+			LogCategoryLoader.ApplyCategories();
+			Global.LogInfo("RootNode: settings read, update server " + Global.UpdateServer() + ", platform " + Global.CurrentMagicPlatform(), null);
+		}
+		ControlNode root = gameObject.AddComponent<ControlNode>();
+		ControlNode.SetRoot(root);
+		Global.LogInfo("RootNode: control tree root built (" + root.ChildList.Count + " children)", null);
+	}
+
+	public void Update()
+	{
+		appTime += Time.deltaTime;
+		if (focused)
+		{
+			appTimeFocused += Time.deltaTime;
+		}
+		ControlNode root = ControlNode.GetRoot();
+		root.UpdateTree();
+	}
+
+	public void OnApplicationFocus(bool hasFocus)
+	{
+		focused = hasFocus;
+	}
+
+	public void OnDestroy()
+	{
+		ControlNode.ForgetRoot();
+		Global.LogInfo("RootNode: stopped after " + appTime.ToString("0.00") + "s", null);
+	}
+}

@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using App.Configuration;
+using App.Core;
+using AppConfig;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J1/J3/J5/J6/J7: the framework boots, reads its config XML, logs by category and stores settings encrypted.</summary>
+    public class FrameworkTests
+    {
+        private static string AssetsPath()
+        {
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) return Path.Combine(dir, "Assets");
+            throw new InvalidOperationException("Game.sln not found");
+        }
+
+        private static List<string> Boot()
+        {
+            Application.dataPath = AssetsPath();
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            var log = new List<string>();
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+            return log;
+        }
+
+        [Fact]
+        public void BootReadsProjectSettingsFromXmlAndBuildsTheControlTree()
+        {
+            List<string> log = Boot();
+
+            XmlLocalSettingsDialogApp dialog = Global.DialogSettings();
+            Assert.NotNull(dialog);
+            Assert.Equal(MagicBuildTarget.StandaloneLinux, dialog.BsPlatform);
+            Assert.Equal("SkiGame", dialog.BsSelectedPackage);
+            Assert.Equal(MagicUpdateServer.DEV, Global.UpdateServer());
+            Assert.Equal(3, Global.Settings().GsRuntimeFlags.Length);
+            Assert.False(Global.IsRuntimeFlagEnabled(FeatureFlags.SimulateBundleLoading));
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            Assert.Contains(log, l => l.Contains("control tree root built"));
+            Assert.True(ControlNode.GetRoot().IsActive());
+        }
+
+        [Fact]
+        public void RuntimeFlagsFollowTheirGroupAndIndexOutOfRangeIsOff()
+        {
+            Boot();
+            XmlLocalSettingsApp settings = Global.Settings();
+            settings.GsRuntimeGroups = new[] { (int)Results.RuntimeGroupState.yL };
+            settings.GsRuntimeFlags = null;
+            Global.InitCachedSettings();
+            // the group of every flag is switched on, so all flags are on after the sync
+            Assert.True(Global.IsRuntimeFlagEnabled(FeatureFlags.aCF));
+            Assert.True(Global.IsRuntimeFlagEnabled(FeatureFlags.SimulateBundleLoading));
+            Global.SetRuntimeFlag(FeatureFlags.aCj, false);
+            Assert.False(Global.IsRuntimeFlagEnabled(FeatureFlags.aCj));
+            Assert.False(Global.IsRuntimeFlagEnabled((FeatureFlags)99));
+            settings.GsRuntimeGroups = new[] { 0 };
+            settings.GsRuntimeFlags = new bool[3];
+        }
+
+        [Fact]
+        public void LogCategoriesSwitchRingBufferRecordsAndLogFileMarksErrors()
+        {
+            Boot();
+            var log = new List<string>();
+            EngineLoop.LogWritten += (type, text) => log.Add(text);
+
+            Global.SetLogCategoryEnabled(LogCat.STREAMING, false);
+            Global.LogCategoryInfo(LogCat.STREAMING, "hidden", null);
+            Global.SetLogCategoryEnabled(LogCat.STREAMING, true);
+            Global.LogCategoryInfo(LogCat.STREAMING, "shown", null);
+            Global.LogCategoryWarning(LogCat.BUILD, "warnings always pass", null);
+            Assert.DoesNotContain(log, l => l.Contains("hidden"));
+            Assert.Contains(log, l => l.StartsWith("STREAMING|shown"));
+            Assert.Contains(log, l => l.StartsWith("BUILD|warnings always pass"));
+
+            LogRingBuffer.IsEnabled = true;
+            LogRingBuffer.Reset();
+            Global.LogInfo("ring one", null);
+            Assert.Equal(1, LogRingBuffer.TotalAdded);
+            LogRingBuffer.IsEnabled = false;
+
+            string file = Path.Combine(Path.GetTempPath(), "fwtest-" + Guid.NewGuid().ToString("N") + ".log");
+            LogFileWriter.Open(file);
+            Global.LogInfo("to file", null);
+            Global.LogError("broken", null);
+            LogFileWriter.Close();
+            string[] lines = File.ReadAllLines(file);
+            Assert.Contains(lines, l => l == "|to file");
+            Assert.Contains(lines, l => l == "(Error)|broken");
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void PlayerStorageSavesEncryptedAndReadsBack()
+        {
+            Boot();
+            string folder = Path.Combine(Path.GetTempPath(), "fwstore-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Application.dataPath = folder;
+            Application.persistentDataPath = folder;
+            try
+            {
+                var storage = new PlayerStorage();
+                storage.SaveString("nickname", "Skier One");
+                string onDisk = File.ReadAllText(Path.Combine(folder, "nickname"));
+                Assert.DoesNotContain("Skier", onDisk);
+                Assert.Equal("Skier One", new PlayerStorage().LoadString("nickname"));
+                Assert.Null(new PlayerStorage().LoadString("missing"));
+            }
+            finally
+            {
+                Application.dataPath = AssetsPath();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void Md5AndAltChecksumDiffer()
+        {
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", HashUtility.Md5OfString("abc"));
+            Assert.Equal("d41d8cd98f00b204e9800998ecf8427e", HashUtility.Md5OfString(""));
+            Assert.NotEqual(HashUtility.Md5OfString("abc"), HashUtility.AltChecksumOfString("abc"));
+            Assert.Equal(Global.EncodeUtf8ToBase64("Grüße"), Global.EncodeUtf8ToBase64("Grüße"));
+            Assert.Equal("Grüße", Global.DecodeBase64ToUtf8(Global.EncodeUtf8ToBase64("Grüße")));
+        }
+
+        [Fact]
+        public void StatesAreSingleInstancesAndMessagesStopWhenConsumed()
+        {
+            Boot();
+            ServerSyncManager sync = State.Get<ServerSyncManager>();
+            Assert.Same(sync, State.Get<ServerSyncManager>());
+            ControlNode.GetRoot().AddChild(sync);
+            Assert.True(sync.IsActive());
+            int synced = 0;
+            sync.OnSync(s => synced++);
+            sync.StartSync();
+            Assert.Equal(1, synced);
+            sync.Finish();
+            Assert.False(sync.IsActive());
+            Assert.DoesNotContain(sync, ControlNode.GetRoot().ChildList);
+        }
+    }
+}
