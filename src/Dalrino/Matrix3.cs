@@ -627,7 +627,7 @@ namespace Skiing
                     axis.A(0, M32 - M23);
                     axis.A(1, M13 - M31);
                     axis.A(2, M21 - M12);
-                    axis.B();
+                    axis.Normalize();
                 }
                 else
                 {

@@ -85,8 +85,8 @@ namespace Achievements
             return (float)Math.Sqrt(this.X * this.X + this.Y * this.Y + this.Z * this.Z);
         }
 
-        // scales the vector to length 1 in place (a zero vector stays zero)
-        public void B()
+        // scales the vector to unit length and answers the length it had (callers read it as the speed)
+        public float Normalize()
         {
             float length = this.Magnitude();
             if (length > 0f)
@@ -95,6 +95,7 @@ namespace Achievements
                 this.Y /= length;
                 this.Z /= length;
             }
+            return length;
         }
 
         public Vector3 ToVector3()

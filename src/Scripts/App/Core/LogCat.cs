@@ -9,6 +9,7 @@ public enum LogCat
 	ECONOMY,
 	NETWORK,
 	PERFORMANCE,
+	PHYSICS,
 	STATE,
 	STREAMING
 }

@@ -40,7 +40,7 @@ namespace Http
 			Achievements.Vec3 scale = new Achievements.Vec3( transform.lossyScale );
 			Achievements.Vec3 position = new Achievements.Vec3( transform.position );
 			Achievements.Quat rotation = new Achievements.Quat( transform.rotation );
-			Achievements.Matrix3x3 basis = Achievements.Matrix3x3.a( rotation );
+			Achievements.Matrix3x3 basis = Achievements.Matrix3x3.FromQuaternion( rotation );
 			float mass = 0f;
 			Rigidbody rigidbody = collider.gameObject.GetComponent<Rigidbody>();
 			if ( rigidbody != null )
@@ -51,11 +51,11 @@ namespace Http
 			if ( boxCollider != null )
 			{
 				Achievements.Vec3 size = new Achievements.Vec3();
-				size.ahK = boxCollider.size.x * scale.ahK;
-				size.ahk = boxCollider.size.y * scale.ahk;
-				size.ahL = boxCollider.size.z * scale.ahL;
+				size.X = boxCollider.size.x * scale.X;
+				size.Y = boxCollider.size.y * scale.Y;
+				size.Z = boxCollider.size.z * scale.Z;
 				Achievements.Vec3 boxCenter = new Achievements.Vec3( boxCollider.center );
-				boxCenter = basis.A( 0 ) * boxCenter.ahK * scale.ahK + basis.A( 1 ) * boxCenter.ahk * scale.ahk + basis.A( 2 ) * boxCenter.ahL * scale.ahL;
+				boxCenter = basis.A( 0 ) * boxCenter.X * scale.X + basis.A( 1 ) * boxCenter.Y * scale.Y + basis.A( 2 ) * boxCenter.Z * scale.Z;
 				Shape boxShape = this.GetBoxShape( size );
 				return new BodyDescription( boxShape, position, rotation, boxCenter, mass );
 			}
@@ -66,13 +66,13 @@ namespace Http
 				{
 					App.Core.Global.LogWarning( "Capsule Collider on " + collider.gameObject.name + " does not have Y-Axis direction!", collider.gameObject );
 				}
-				float height = capsuleCollider.height * scale.ahk;
-				float radius = capsuleCollider.radius * Mathf.Max( scale.ahK, scale.ahL );
+				float height = capsuleCollider.height * scale.Y;
+				float radius = capsuleCollider.radius * Mathf.Max( scale.X, scale.Z );
 				float cylinderHeight = height - 2f * radius;
 				cylinderHeight = ( ( cylinderHeight >= 0f ) ? cylinderHeight : 0f );
 				Shape capsuleShape = this.GetCapsuleShape( cylinderHeight, radius );
 				Achievements.Vec3 capsuleCenter = new Achievements.Vec3( capsuleCollider.center );
-				capsuleCenter = basis.A( 0 ) * capsuleCenter.ahK * radius + basis.A( 1 ) * capsuleCenter.ahk * scale.ahk + basis.A( 2 ) * capsuleCenter.ahL * radius;
+				capsuleCenter = basis.A( 0 ) * capsuleCenter.X * radius + basis.A( 1 ) * capsuleCenter.Y * scale.Y + basis.A( 2 ) * capsuleCenter.Z * radius;
 				return new BodyDescription( capsuleShape, position, rotation, capsuleCenter, mass );
 			}
 			else
@@ -80,10 +80,10 @@ namespace Http
 				SphereCollider sphereCollider = collider as SphereCollider;
 				if ( sphereCollider != null )
 				{
-					float maxScale = Mathf.Max( Mathf.Max( scale.ahK, scale.ahk ), scale.ahL );
+					float maxScale = Mathf.Max( Mathf.Max( scale.X, scale.Y ), scale.Z );
 					Shape sphereShape = this.GetSphereShape( sphereCollider.radius * maxScale );
 					Achievements.Vec3 sphereCenter = new Achievements.Vec3( sphereCollider.center );
-					sphereCenter = basis.A( 0 ) * sphereCenter.ahK * maxScale + basis.A( 1 ) * sphereCenter.ahk * maxScale + basis.A( 2 ) * sphereCenter.ahL * maxScale;
+					sphereCenter = basis.A( 0 ) * sphereCenter.X * maxScale + basis.A( 1 ) * sphereCenter.Y * maxScale + basis.A( 2 ) * sphereCenter.Z * maxScale;
 					return new BodyDescription( sphereShape, position, rotation, sphereCenter, mass );
 				}
 				App.Core.Global.LogError( collider.GetType() + " on " + collider.gameObject.name + " not supported!", collider.gameObject );
@@ -98,9 +98,9 @@ namespace Http
 			this.BoxReturns++;
 			if ( this.RoundingDigits != 0 )
 			{
-				size.ahK = (float)System.Math.Round( (double)size.ahK, this.RoundingDigits );
-				size.ahk = (float)System.Math.Round( (double)size.ahk, this.RoundingDigits );
-				size.ahL = (float)System.Math.Round( (double)size.ahL, this.RoundingDigits );
+				size.X = (float)System.Math.Round( (double)size.X, this.RoundingDigits );
+				size.Y = (float)System.Math.Round( (double)size.Y, this.RoundingDigits );
+				size.Z = (float)System.Math.Round( (double)size.Z, this.RoundingDigits );
 			}
 			Shape result;
 			this.BoxShapes.TryGetValue( size, out result );
