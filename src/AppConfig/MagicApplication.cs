@@ -1,13 +1,43 @@
 using App.Core;
 using UnityEngine;
 
-/// <summary>The application: the state at the top of the control tree that the game's application classes derive from.</summary>
-public abstract class MagicApplication : State
+/// <summary>The application: the state at the top of the control tree that the game's application classes derive from.
+/// RootNode adds it to the root; it runs the start-up states one after another: StateInitApplication (arguments,
+/// edition, language), StateInitLoad (the config bundle, the managers) and StateLoading (the package's bundles).</summary>
+public class MagicApplication : State
 {
 	/// <summary>A fatal error: it is logged and the application stops.</summary>
 	public static void F(string message)
 	{
 		Global.LogError("FATAL: " + message, null);
 		Application.Quit();
+	}
+
+	/// <summary>False while the application is quitting; user input then goes nowhere.</summary>
+	public static bool IsUserInputAllowed()
+	{
+		return !Application.isQuitting;
+	}
+
+	public override void Initialize()
+	{
+		base.Initialize();
+		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": starting, state StateInitApplication", null);
+		AddChild(State.Get<StateInitApplication>());
+	}
+
+	public override void OnChildChanged(ControlNode child)
+	{
+		base.OnChildChanged(child);
+		if (child is StateInitApplication)
+		{
+			Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": application initialised, state StateInitLoad", null);
+			AddChild(State.Get<StateInitLoad>());
+		}
+		else if (child is StateInitLoad)
+		{
+			Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": init load done, state StateLoading", null);
+			AddChild(State.Get<StateLoading>());
+		}
 	}
 }

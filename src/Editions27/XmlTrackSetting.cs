@@ -6,4 +6,7 @@ using System.Xml.Serialization;
 [XmlType("TrackSetting")]
 public class XmlTrackSetting
 {
+	[ProtoMember(1)]
+	[XmlAttribute]
+	public string Name;
 }

@@ -23,6 +23,8 @@ namespace Game.Tests
         {
             Application.dataPath = AssetsPath();
             Application.platform = RuntimePlatform.LinuxPlayer;
+            // a standalone player reads package.xml from its working folder, the project folder
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(AssetsPath()));
             var log = new List<string>();
             EngineLoop.Reset();
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
@@ -46,6 +48,51 @@ namespace Game.Tests
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
             Assert.Contains(log, l => l.Contains("control tree root built"));
             Assert.True(ControlNode.GetRoot().IsActive());
+        }
+
+        [Fact]
+        public void BootRunsInitApplicationInitLoadAndLoadingAndTheBundlesAssetsLoad()
+        {
+            List<string> log = Boot();
+            for (int i = 0; i < 5; i++) EngineLoop.RunFrame();
+
+            Assert.Contains(log, l => l.Contains("StateInitApplication: package SkiGame, editions WorldCup"));
+            Assert.Contains(log, l => l.Contains("StateInitLoad: app config read"));
+            Assert.True(State.Get<StateLoading>().IsLoaded());
+            Assert.False(State.Get<StateLoading>().LoadingFailed);
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            // J7: the precached Menu bundle's index and asset load through the AssetBundleManager
+            Assert.Contains("Menu/MenuTitle.txt", State.Get<AssetBundleManager>().GetBundleContents("Menu"));
+            var title = (TextAsset)AssetBundleManager.LoadAssetForOwner(null, "Menu/MenuTitle.txt");
+            Assert.Equal("Ski World Cup", title.text.Trim());
+            Assert.Null(State.Get<AssetBundleManager>().GetBundleContents("Track", false));
+        }
+
+        [Fact]
+        public void UserConfigStartsFromTheAppConfigSectionAndIsSavedEncrypted()
+        {
+            Boot();
+            for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
+            string folder = Path.Combine(Path.GetTempPath(), "fwuser-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Application.dataPath = folder;
+            try
+            {
+                var manager = State.Get<Magic.Game.Common.User.UserConfigManager>();
+                Assert.Equal("en", manager.Config.Language);
+                Assert.IsType<Magic.Game.Common.User.XmlGameUserConfig>(manager.Config);
+                manager.Config.Language = "de";
+                manager.Save();
+                Assert.DoesNotContain("Kitzbuehel", File.ReadAllText(Path.Combine(folder, "userconfig")));
+                manager.MarkForReload();
+                Assert.Equal("de", manager.Config.Language);
+                Assert.Equal("Kitzbuehel", manager.Config.TrackName);
+            }
+            finally
+            {
+                Application.dataPath = AssetsPath();
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using Magic.Common;
 using ProtoBuf;
 using ProtoBuf.Meta;
 using System.Xml;

@@ -43,6 +43,9 @@ public class RootNode : MonoBehaviour
 		ControlNode root = gameObject.AddComponent<ControlNode>();
 		ControlNode.SetRoot(root);
 		Global.LogInfo("RootNode: control tree root built (" + root.ChildList.Count + " children)", null);
+		MagicApplication application = State.Get<MagicApplication>();
+		Global.LogInfo("RootNode: booting " + application.GetType().Name, null);
+		root.AddChild(application);
 	}
 
 	public void Update()

@@ -44,6 +44,43 @@ public abstract class State : ControlNode
 
 	public static T GetManager<T>() where T : ControlNode { return Get<T>(); }
 
+	/// <summary>Called each time the state becomes active (after Initialize on the first time).</summary>
+	public virtual void Enter()
+	{
+	}
+
+	/// <summary>Called when the active state is deactivated.</summary>
+	public virtual void OnExit()
+	{
+	}
+
+	/// <summary>Called when a child state has finished or changed what it shows.</summary>
+	public virtual void OnChildChanged(ControlNode child)
+	{
+	}
+
+	public override void OnActivateStateNode()
+	{
+		base.OnActivateStateNode();
+		Enter();
+	}
+
+	public override void Deactivate()
+	{
+		bool wasActive = IsActive();
+		base.Deactivate();
+		if (wasActive)
+		{
+			OnExit();
+		}
+	}
+
+	public override void OnChildFinished(ControlNode child)
+	{
+		base.OnChildFinished(child);
+		OnChildChanged(child);
+	}
+
 	public static T GetSystem<T>() where T : ControlNode { return Get<T>(); }
 
 	/// <summary>Forgets every instance (a new run of the application).</summary>

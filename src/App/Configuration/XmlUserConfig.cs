@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+using System.Xml.Serialization;
+using ProtoBuf;
+
+namespace Magic.Game.Common.User
+{
+	/// <summary>The user's settings: its defaults are a section of the app config, the user's own copy is kept
+	/// by the UserConfigManager.</summary>
+	[ProtoContract]
+	[ProtoInclude(100, typeof(XmlGameUserConfig))]
+	[XmlType("UserConfig")]
+	public class XmlUserConfig : XmlSection
+	{
+		[ProtoMember(1)]
+		[XmlAttribute]
+		public string Language;
+
+		[ProtoMember(2)]
+		[XmlArray]
+		public List<SoundGroupPair> SoundVolumes = new List<SoundGroupPair>();
+
+		[ProtoMember(3)]
+		[XmlAttribute]
+		public GameMode GameMode;
+
+		[ProtoMember(4)]
+		[XmlAttribute]
+		public int RaceType;
+
+		[ProtoMember(5)]
+		[XmlAttribute]
+		public string TrackName;
+
+		[ProtoMember(6)]
+		[XmlAttribute]
+		public int Weather;
+	}
+}

@@ -1,0 +1,6 @@
+/// <summary>The social network a profile is registered with (stored as int in XmlPlayer.SocialNetworkType).</summary>
+public enum SocialNetworkType
+{
+	NONE,
+	FACEBOOK
+}

@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using App.Core;
+
+/// <summary>The loading state: requests the package's asset bundles that are not loaded yet through the
+/// AssetBundleManager and waits for them; IsLoaded() once all are in, LoadingFailed if one could not be loaded.</summary>
+public class StateLoading : State
+{
+	/// <summary>Set by a mode that goes on as soon as the bundles are in.</summary>
+	public bool NoDelay;
+
+	private readonly List<string> pending = new List<string>();
+	private bool loadingFailed;
+	private bool loaded;
+
+	public bool LoadingFailed
+	{
+		get { return loadingFailed; }
+	}
+
+	public bool IsLoaded()
+	{
+		return loaded;
+	}
+
+	public override void Enter()
+	{
+		base.Enter();
+		loaded = false;
+		loadingFailed = false;
+		pending.Clear();
+		OnEnterLoading();
+		XmlAppPackage package = State.Get<ApplicationArguments>().Package;
+		if (package != null && package.Bundles != null)
+		{
+			foreach (XmlAppBundleImport import in package.Bundles)
+			{
+				pending.Add(import.Id);
+			}
+		}
+		OnLoadingStarted();
+		foreach (string id in pending.ToArray())
+		{
+			string bundle = id;
+			Global.LogCategoryInfo(LogCat.STATE, "StateLoading: requesting bundle " + bundle, null);
+			State.Get<AssetBundleManager>().RequestBundle(this, bundle, () => OnBundleDone(bundle, true), () => OnBundleDone(bundle, false));
+		}
+	}
+
+	protected virtual void OnEnterLoading()
+	{
+		Global.LogCategoryInfo(LogCat.STATE, "StateLoading: entered", null);
+	}
+
+	protected virtual void OnLoadingStarted()
+	{
+		Global.LogCategoryInfo(LogCat.STATE, "StateLoading: loading " + pending.Count + " bundles", null);
+	}
+
+	private void OnBundleDone(string id, bool ok)
+	{
+		pending.Remove(id);
+		if (!ok)
+		{
+			loadingFailed = true;
+			Global.LogCategoryError(LogCat.STATE, "StateLoading: bundle " + id + " could not be loaded", null);
+		}
+	}
+
+	public override void UpdateOrdered()
+	{
+		base.UpdateOrdered();
+		if (!loaded && pending.Count == 0)
+		{
+			loaded = true;
+			Global.LogCategoryInfo(LogCat.STATE, "StateLoading: loading " + (loadingFailed ? "failed" : "finished"), null);
+		}
+	}
+}

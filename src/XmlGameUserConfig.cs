@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using System.Xml.Serialization;
+using ProtoBuf;
+
+namespace Magic.Game.Common.User
+{
+	/// <summary>The ski game's user settings: the loading hints already seen.</summary>
+	[ProtoContract]
+	[XmlType("GameUserConfig")]
+	public class XmlGameUserConfig : XmlUserConfig
+	{
+		[ProtoMember(1)]
+		[XmlAttribute]
+		public string LastLoadingHint;
+
+		[ProtoMember(2)]
+		[XmlArray]
+		public List<string> SeenLoadingHints = new List<string>();
+	}
+}
