@@ -22,6 +22,10 @@ public class MagicApplication : State
 	public override void Initialize()
 	{
 		base.Initialize();
+		// the string table comes first: the application's own Initialize already sets its runtime values
+		StringTable.Create();
+		// the screen manager follows the screen's size for the whole run
+		ControlNode.GetRoot().AddChild(State.GetSystem<ScreenManager>());
 		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": starting, state StateInitApplication", null);
 		AddChild(State.Get<StateInitApplication>());
 	}

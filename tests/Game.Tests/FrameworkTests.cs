@@ -27,6 +27,7 @@ namespace Game.Tests
             Directory.SetCurrentDirectory(Path.GetDirectoryName(AssetsPath()));
             var log = new List<string>();
             EngineLoop.Reset();
+            StringTable.Destroy(); // a new process starts without one
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
             EngineLoop.RunFrame();
@@ -66,6 +67,12 @@ namespace Game.Tests
             var title = (TextAsset)AssetBundleManager.LoadAssetForOwner(null, "Menu/MenuTitle.txt");
             Assert.Equal("Ski World Cup", title.text.Trim());
             Assert.Null(State.Get<AssetBundleManager>().GetBundleContents("Track", false));
+            // the screen manager follows a new resolution on the next frame
+            State.Get<ScreenManager>().SetResolution(1280, 720, false);
+            EngineLoop.RunFrame();
+            Assert.Equal(1280, ScreenManager.Width);
+            Assert.Equal(720, ScreenManager.Height);
+            Assert.Equal(1280, ScreenManager.WidthScaled);
         }
 
         [Fact]
@@ -93,6 +100,21 @@ namespace Game.Tests
                 Application.dataPath = AssetsPath();
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void StringsTranslateByLanguageAndFallBackWhereAKeyIsMissing()
+        {
+            Boot();
+            StringTable.SetValue("language", "en");
+            Assert.Equal("Play", StringTable.Translate("StateGameMenuMain.ButtonPlay"));
+            Assert.Equal("Welcome to Ski World Cup", StringTable.Translate("StateGameMenuMain.LabelWelcome"));
+            StringTable.SetValue("language", "de");
+            Assert.Equal("Spielen", StringTable.Translate("StateGameMenuMain.ButtonPlay"));
+            Assert.Equal("Willkommen bei Ski World Cup", StringTable.Translate("StateGameMenuMain.LabelWelcome"));
+            // no German text: Translate gives the id back, TranslateWithFallback the caller's default
+            Assert.Equal("StateGameMenuMain.ButtonCredits", StringTable.Translate("StateGameMenuMain.ButtonCredits"));
+            Assert.Equal("Credits", StringTable.TranslateWithFallback("StateGameMenuMain.ButtonCredits", "Credits"));
         }
 
         [Fact]
