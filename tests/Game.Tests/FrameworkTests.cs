@@ -59,6 +59,7 @@ namespace Game.Tests
 
             Assert.Contains(log, l => l.Contains("StateInitApplication: package SkiGame, editions WorldCup"));
             Assert.Contains(log, l => l.Contains("StateInitLoad: app config read"));
+            Assert.Equal("com.magic.skigame", State.Get<ApplicationArguments>().Package.ProductIdentifier);
             Assert.True(State.Get<StateLoading>().IsLoaded());
             Assert.False(State.Get<StateLoading>().LoadingFailed);
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
