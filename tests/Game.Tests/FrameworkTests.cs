@@ -23,8 +23,11 @@ namespace Game.Tests
         {
             Application.dataPath = AssetsPath();
             Application.platform = RuntimePlatform.LinuxPlayer;
+            // a standalone player reads package.xml from its working folder, the project folder
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(AssetsPath()));
             var log = new List<string>();
             EngineLoop.Reset();
+            StringTable.Destroy(); // a new process starts without one
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
             EngineLoop.RunFrame();
@@ -46,6 +49,73 @@ namespace Game.Tests
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
             Assert.Contains(log, l => l.Contains("control tree root built"));
             Assert.True(ControlNode.GetRoot().IsActive());
+        }
+
+        [Fact]
+        public void BootRunsInitApplicationInitLoadAndLoadingAndTheBundlesAssetsLoad()
+        {
+            List<string> log = Boot();
+            for (int i = 0; i < 5; i++) EngineLoop.RunFrame();
+
+            Assert.Contains(log, l => l.Contains("StateInitApplication: package SkiGame, editions WorldCup"));
+            Assert.Contains(log, l => l.Contains("StateInitLoad: app config read"));
+            Assert.Equal("com.magic.skigame", State.Get<ApplicationArguments>().Package.ProductIdentifier);
+            Assert.True(State.Get<StateLoading>().IsLoaded());
+            Assert.False(State.Get<StateLoading>().LoadingFailed);
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            // J7: the precached Menu bundle's index and asset load through the AssetBundleManager
+            Assert.Contains("Menu/MenuTitle.txt", State.Get<AssetBundleManager>().GetBundleContents("Menu"));
+            var title = (TextAsset)AssetBundleManager.LoadAssetForOwner(null, "Menu/MenuTitle.txt");
+            Assert.Equal("Ski World Cup", title.text.Trim());
+            Assert.Null(State.Get<AssetBundleManager>().GetBundleContents("Track", false));
+            // the screen manager follows a new resolution on the next frame
+            State.Get<ScreenManager>().SetResolution(1280, 720, false);
+            EngineLoop.RunFrame();
+            Assert.Equal(1280, ScreenManager.Width);
+            Assert.Equal(720, ScreenManager.Height);
+            Assert.Equal(1280, ScreenManager.WidthScaled);
+        }
+
+        [Fact]
+        public void UserConfigStartsFromTheAppConfigSectionAndIsSavedEncrypted()
+        {
+            Boot();
+            for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
+            string folder = Path.Combine(Path.GetTempPath(), "fwuser-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Application.dataPath = folder;
+            try
+            {
+                var manager = State.Get<Magic.Game.Common.User.UserConfigManager>();
+                Assert.Equal("en", manager.Config.Language);
+                Assert.IsType<Magic.Game.Common.User.XmlGameUserConfig>(manager.Config);
+                manager.Config.Language = "de";
+                manager.Save();
+                Assert.DoesNotContain("Kitzbuehel", File.ReadAllText(Path.Combine(folder, "userconfig")));
+                manager.MarkForReload();
+                Assert.Equal("de", manager.Config.Language);
+                Assert.Equal("Kitzbuehel", manager.Config.TrackName);
+            }
+            finally
+            {
+                Application.dataPath = AssetsPath();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void StringsTranslateByLanguageAndFallBackWhereAKeyIsMissing()
+        {
+            Boot();
+            StringTable.SetValue("language", "en");
+            Assert.Equal("Play", StringTable.Translate("StateGameMenuMain.ButtonPlay"));
+            Assert.Equal("Welcome to Ski World Cup", StringTable.Translate("StateGameMenuMain.LabelWelcome"));
+            StringTable.SetValue("language", "de");
+            Assert.Equal("Spielen", StringTable.Translate("StateGameMenuMain.ButtonPlay"));
+            Assert.Equal("Willkommen bei Ski World Cup", StringTable.Translate("StateGameMenuMain.LabelWelcome"));
+            // no German text: Translate gives the id back, TranslateWithFallback the caller's default
+            Assert.Equal("StateGameMenuMain.ButtonCredits", StringTable.Translate("StateGameMenuMain.ButtonCredits"));
+            Assert.Equal("Credits", StringTable.TranslateWithFallback("StateGameMenuMain.ButtonCredits", "Credits"));
         }
 
         [Fact]
