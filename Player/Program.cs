@@ -63,7 +63,7 @@ namespace Player
     /// <summary>
     /// The input file: one event a line, "FRAME WHAT ARGS". WHAT is click X Y, click TEXT (the drawn
     /// text of a button), down X Y, up X Y, key NAME (down on the frame, up on the next), keydown NAME,
-    /// keyup NAME or type TEXT. GUI coordinates: pixels from the top left. Lines starting with # are notes.
+    /// keyup NAME, type TEXT, drag X Y (the held mouse moves) or wheel LINES (positive: down). GUI coordinates: pixels from the top left. Lines starting with # are notes.
     /// </summary>
     public sealed class InputScript
     {
@@ -107,6 +107,8 @@ namespace Player
                         break;
                     case "down": EngineLoop.MouseDown(float.Parse(xy[0]), float.Parse(xy[1])); break;
                     case "up": EngineLoop.MouseUp(float.Parse(xy[0]), float.Parse(xy[1])); break;
+                    case "drag": EngineLoop.MouseDrag(float.Parse(xy[0]), float.Parse(xy[1])); break;
+                    case "wheel": EngineLoop.Wheel(float.Parse(arg)); break;
                     case "key":
                     case "keydown": EngineLoop.KeyDown((KeyCode)Enum.Parse(typeof(KeyCode), arg)); break;
                     case "keyup": EngineLoop.KeyUp((KeyCode)Enum.Parse(typeof(KeyCode), arg)); break;

@@ -58,6 +58,7 @@ namespace UnityEngine
             Time.deltaTime = 0f;
             Time.frameCount = 0;
             Input.held.Clear();
+            GUI.ResetAll();
         }
 
         public static void MouseDown(float x, float y) { pending.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y) }); }
@@ -121,7 +122,7 @@ namespace UnityEngine
                 foreach (MonoBehaviour b in behaviours.ToArray())
                 {
                     if (!Runs(b) || !b.Has("OnGUI")) continue;
-                    Event.current = new Event { type = e.type, mousePosition = e.mousePosition, keyCode = e.keyCode, character = e.character };
+                    Event.current = new Event { type = e.type, mousePosition = e.mousePosition, keyCode = e.keyCode, character = e.character, delta = e.delta };
                     b.Call("OnGUI");
                 }
             }
@@ -152,6 +153,7 @@ namespace UnityEngine
         {
             Input.inputString = string.Concat(pendingText);
             pendingText.Clear();
+            ApplyPointer(events);
             foreach (Event e in events)
             {
                 switch (e.type)

@@ -6,7 +6,7 @@ using UnityEngine;
 /// <summary>A node of the application's control tree. RootNode holds the root; every node lives as a component on
 /// its own GameObject under its parent's. Active nodes get UpdateOrdered each frame (parents before children) and
 /// the messages that are broadcast down the tree.</summary>
-public class ControlNode : MonoBehaviour
+public class ControlNode : MagicBehaviour
 {
 	private static ControlNode root;
 
@@ -202,6 +202,28 @@ public class ControlNode : MonoBehaviour
 				child.UpdateTree();
 			}
 		}
+	}
+
+	/// <summary>Runs a GUI event through this node and its active children, parents first (RootNode's OnGUI calls it on the root).</summary>
+	internal void GuiTree()
+	{
+		if (!active)
+		{
+			return;
+		}
+		OnGui();
+		foreach (ControlNode child in children.ToArray())
+		{
+			if (child.parent == this)
+			{
+				child.GuiTree();
+			}
+		}
+	}
+
+	/// <summary>Draws the node's GUI and answers the current GUI event.</summary>
+	public virtual void OnGui()
+	{
 	}
 
 	public virtual void Awake()

@@ -10,5 +10,6 @@ public enum LogCat
 	NETWORK,
 	PERFORMANCE,
 	STATE,
-	STREAMING
+	STREAMING,
+	GUI
 }

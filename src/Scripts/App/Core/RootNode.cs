@@ -27,6 +27,37 @@ public class RootNode : MonoBehaviour
 		get { return Time.realtimeSinceStartup; }
 	}
 
+	/// <summary>The action a GUI control asked for in this frame's GUI pass (a click handler); it runs once after
+	/// the pass, when the tree gets its next update.</summary>
+	public static System.Action GuiAction;
+
+	/// <summary>Whether the GUI can be navigated with the keys.</summary>
+	public static bool GuiNavigationEnabled = true;
+
+	/// <summary>The mouse position in pixels, origin at the bottom left.</summary>
+	public static Vector2 MousePosition
+	{
+		get { return Input.mousePosition; }
+	}
+
+	/// <summary>The touches of this frame.</summary>
+	public static Touch[] TouchInputs
+	{
+		get { return Input.touches; }
+	}
+
+	/// <summary>The horizontal scaling of the GUI from its layout width to the screen's pixels.</summary>
+	public static float PixelScaling
+	{
+		get { return ScreenManager.PixelScaling; }
+	}
+
+	/// <summary>The screen width in GUI layout units (the pixels divided by the pixel scaling).</summary>
+	public static int ScreenWidthScaled
+	{
+		get { return ScreenManager.WidthScaled; }
+	}
+
 	public void Awake()
 	{
 		appTime = 0f;
@@ -52,8 +83,20 @@ public class RootNode : MonoBehaviour
 		{
 			appTimeFocused += Time.deltaTime;
 		}
+		if (GuiAction != null)
+		{
+			System.Action action = GuiAction;
+			GuiAction = null;
+			action();
+		}
 		ControlNode root = ControlNode.GetRoot();
 		root.UpdateTree();
+	}
+
+	/// <summary>Each GUI event: the active states of the tree draw their GUI and answer the event.</summary>
+	public void OnGUI()
+	{
+		ControlNode.GetRoot().GuiTree();
 	}
 
 	public void OnApplicationFocus(bool hasFocus)

@@ -44,6 +44,96 @@ public abstract class State : ControlNode
 
 	public static T GetManager<T>() where T : ControlNode { return Get<T>(); }
 
+	/// <summary>When set, every button of the GUI is drawn disabled.</summary>
+	public static bool ButtonsDisabled;
+
+	/// <summary>When set, buttons are drawn as they are but do not react to clicks.</summary>
+	public static bool ButtonsDeactivated;
+
+	/// <summary>A modal state disables the GUI of the states that were active before it while it is open.</summary>
+	public bool IsModal;
+
+	private Magic.Gui.Unity.Controls.GuiLayout rootControl;
+	private bool blockInput;
+
+	/// <summary>The root of the state's GUI layout (loaded from its .mxml), drawn each GUI pass while the state is active.</summary>
+	public Magic.Gui.Unity.Controls.GuiLayout RootControl
+	{
+		get { return rootControl; }
+	}
+
+	/// <summary>Makes the layout the state's GUI and binds its controls to the state's public fields of the same id.</summary>
+	public void SetLayout(Magic.Gui.Unity.Controls.GuiLayout layout)
+	{
+		rootControl = layout;
+		Magic.Gui.Unity.Controls.Control control = layout as Magic.Gui.Unity.Controls.Control;
+		if (control != null)
+		{
+			control.BindState(this);
+		}
+	}
+
+	/// <summary>True while the state's GUI must not take the action keys (input blocked during a transition).</summary>
+	public bool IsGuiActionKeyBlocked
+	{
+		get { return blockInput; }
+	}
+
+	/// <summary>True while an active modal state, opened outside this state's own subtree, covers it.</summary>
+	public bool IsDisabledByModalState
+	{
+		get { return ModalCovers(GetRoot()); }
+	}
+
+	private bool ModalCovers(ControlNode node)
+	{
+		if (node == null || !node.IsActive() || node == this)
+		{
+			return false;
+		}
+		State state = node as State;
+		if (state != null && state.IsModal && !IsBelow(state))
+		{
+			return true;
+		}
+		foreach (ControlNode child in node.ChildList)
+		{
+			if (ModalCovers(child))
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	private bool IsBelow(ControlNode ancestor)
+	{
+		for (ControlNode node = Parent; node != null; node = node.Parent)
+		{
+			if (node == ancestor)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	/// <summary>The GUI pass of the state: it draws its layout.</summary>
+	public override void OnGui()
+	{
+		DrawGui();
+	}
+
+	/// <summary>Draws the state's layout (states that draw more override it and call it first).</summary>
+	public virtual void DrawGui()
+	{
+		Magic.Gui.Unity.Controls.Control control = rootControl as Magic.Gui.Unity.Controls.Control;
+		if (control != null)
+		{
+			control.Draw();
+		}
+	}
+
 	public static T GetSystem<T>() where T : ControlNode { return Get<T>(); }
 
 	/// <summary>Forgets every instance (a new run of the application).</summary>

@@ -1462,7 +1462,7 @@ namespace Magic.Gui.Unity.Controls
         /// </summary>
         /// <param name="currentStyle">Current style of the control</param>
         /// <returns>Revised style</returns>
-        protected GUIStyle GetHoverAdjustedStyle(GUIStyle currentStyle)
+        public GUIStyle GetHoverAdjustedStyle(GUIStyle currentStyle)
         {
             if (GuiHelper.IsGuiNavigationAvailable())
             {
@@ -1859,7 +1859,7 @@ namespace Magic.Gui.Unity.Controls
         /// </param>
         protected virtual void HandleEvent(object message, ref bool done)
         {
-            if ((object)this != (object)focusedControl || this.GetState() == null || !((ControlNode)this.GetState()).at() || this.GetState().IsDisabledByModalState)
+            if ((object)this != (object)focusedControl || this.GetState() == null || !((ControlNode)this.GetState()).IsActive() || this.GetState().IsDisabledByModalState)
             {
                 return;
             }
@@ -1918,11 +1918,11 @@ namespace Magic.Gui.Unity.Controls
                 GUI.enabled = true;
                 if (this.IsOccluded)
                 {
-                    GUI.Box(this.Bounds, string.Empty, GuiHelper.RedBoxStyle());
+                    GUI.Box(this.Bounds, string.Empty, GuiHelper.RedBoxStyle);
                 }
                 else
                 {
-                    GUI.Box(this.Bounds, string.Empty, GuiHelper.GreenBoxStyle());
+                    GUI.Box(this.Bounds, string.Empty, GuiHelper.GreenBoxStyle);
                 }
 
                 GUI.enabled = stateCache;
@@ -2253,7 +2253,7 @@ namespace Magic.Gui.Unity.Controls
 
             currentFrame = Time.frameCount;
             allControls.Clear();
-            this.FindControlsForCollisionCheck((ControlNode)ControlNode.aQ());
+            this.FindControlsForCollisionCheck((ControlNode)ControlNode.GetRoot());
 
             for (int i = 0; i < allControls.Count; i++)
             {

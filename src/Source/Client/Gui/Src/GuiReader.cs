@@ -62,7 +62,7 @@ namespace Magic.Gui.Unity.Reader
         
         public static Control LoadGui(State state, string docName, List<string> conditions = null)
         {
-            var resourceMappers = State.aq<ResourceMapper>().GetBundleFolders();
+            var resourceMappers = State.Get<ResourceMapper>().GetBundleFolders();
             foreach (var locationPostfix in resourceMappers)
             {
                 try
@@ -366,7 +366,7 @@ namespace Magic.Gui.Unity.Reader
             string source = null;
 
 
-            var resourceMappers = State.aq<ResourceMapper>().GetBundleFolders();
+            var resourceMappers = State.Get<ResourceMapper>().GetBundleFolders();
             var depObj = AppConfig2.GetSection<XmlAppSectionDependencies>();
 
             for (int i = 0; String.IsNullOrEmpty(source) && i < resourceMappers.Length; i++)

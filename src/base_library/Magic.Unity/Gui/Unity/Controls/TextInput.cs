@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Xml;
 using App.Core;
-using Magic.Gui.Resolver;
 using Magic.Gui.Unity.Reader;
 using UnityEngine;
 
@@ -150,12 +149,9 @@ namespace Magic.Gui.Unity.Controls
         // ===========================================================================
         //                           Events
         // ===========================================================================
-        protected override bool ShouldDrawFrame
+        protected override bool ShouldDrawFrame()
         {
-            get
-            {
-                return false;
-            }
+            return false;
         }
 
         protected override void Focus()
@@ -179,7 +175,7 @@ namespace Magic.Gui.Unity.Controls
         {
             base.DrawBackground();
 
-            if (IsOccluded || !IsEnabledInTree() || GetState().IsDisabledByModalState)
+            if (IsOccluded || !((Control)this).IsEnabledInTree() || GetState().IsDisabledByModalState)
             {
                 GUI.enabled = true;
                 GUI.Label(Bounds, GetDisplayText(IsPassword, GetChildren()), style);
@@ -254,7 +250,7 @@ namespace Magic.Gui.Unity.Controls
                 GUI.skin.settings.selectionColor = oldSelectionColor.GetValueOrDefault();
             }
 
-            if (button != null && button.IsEnabledInTree() && button.Visible && button.OnClick != null && _enterControlId == GUIUtility.keyboardControl && Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Return)
+            if (button != null && ((Control)button).IsEnabledInTree() && button.Visible && button.OnClick != null && _enterControlId == GUIUtility.keyboardControl && Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Return)
             {
                 RootNode.GuiAction = EnterKeyState;
             }

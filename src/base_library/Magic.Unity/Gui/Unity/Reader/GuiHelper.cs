@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using App.Core;
 using Networking;
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.Sound;
 using UnityEngine;
 
 namespace Magic.Gui.Unity.Reader
@@ -272,7 +271,7 @@ namespace Magic.Gui.Unity.Reader
         {
             textureName = textureName.Replace('\\', '/');
             Texture2D texture2D = null;
-            var directories = State.aq<ResourceMapper>().GetBundleFolders();
+            var directories = State.Get<ResourceMapper>().GetBundleFolders();
             for (int i = 0; texture2D == null && i < directories.Length; texture2D = (AssetBundleManager.LoadAssetForOwner(state, directories[i] + "/" + textureName) as Texture2D), i++)
             { }
             return texture2D;

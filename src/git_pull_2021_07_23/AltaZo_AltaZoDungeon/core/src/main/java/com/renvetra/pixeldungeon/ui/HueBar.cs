@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using App.Core;
+using Networking;
 using Magic.Gui.Unity.Controls;
 using UnityEngine;
 

@@ -1,0 +1,9 @@
+namespace Magic.Gui.Unity.Controls
+{
+	/// <summary>
+	/// The root of the GUI class hierarchy: what is laid out on the screen (Control and every control derive from it)
+	/// </summary>
+	public abstract class GuiLayout
+	{
+	}
+}
