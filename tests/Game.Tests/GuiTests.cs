@@ -1,12 +1,13 @@
 using System;
 using System.IO;
 using Magic.Gui.Unity.Reader;
+using Networking;
 using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J8 (partly): the tree's GUI pass, the pending GUI action, and the GUI helper's parsing rules.</summary>
+    /// <summary>J8 (partly): the tree's GUI pass, the pending GUI action, the GUI helper's parsing rules; J9: the colour picker's HSB colour.</summary>
     public class GuiTests
     {
         /// <summary>A state of the tree whose GUI is one button; a click hands its handler on as RootNode's GUI action.</summary>
@@ -53,6 +54,21 @@ namespace Game.Tests
             state.Deactivate();
             EngineLoop.RunFrame();
             Assert.DoesNotContain("\"Ok\"", EngineLoop.GuiText);
+        }
+
+        [Fact]
+        public void HsbColorConvertsBothWaysAndLerpsTheShortWayRound()
+        {
+            HsbColor green = HsbColor.FromColor(new Color(0f, 1f, 0f, 0.5f));
+            Assert.Equal(1f / 3f, green.Hue, 4);
+            Assert.Equal(1f, green.Saturation);
+            Assert.Equal(0.5f, green.Alpha);
+
+            Color orange = new HsbColor(new Color(1f, 0.5f, 0f)).ToColor();
+            Assert.Equal(new[] { 1f, 0.5f, 0f }, new[] { orange.r, orange.g, orange.b });
+
+            HsbColor mid = HsbColor.Lerp(new HsbColor(350f / 360f, 1f, 1f), new HsbColor(10f / 360f, 1f, 1f), 0.5f);
+            Assert.True(mid.Hue < 0.01f || mid.Hue > 0.99f, "hue " + mid.Hue);
         }
 
         [Fact]
