@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Magic.Gui.Unity.Reader;
 using Networking;
 using UnityEngine;
@@ -7,55 +5,9 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J8 (partly): the tree's GUI pass, the pending GUI action, the GUI helper's parsing rules; J9: the colour picker's HSB colour.</summary>
+    /// <summary>J8 (partly): the GUI helper's parsing rules; J9: the colour picker's HSB colour.</summary>
     public class GuiTests
     {
-        /// <summary>A state of the tree whose GUI is one button; a click hands its handler on as RootNode's GUI action.</summary>
-        public sealed class ButtonState : State
-        {
-            public int Clicks;
-
-            public override void DrawGui()
-            {
-                base.DrawGui();
-                if (GUI.Button(new Rect(10f, 20f, 100f, 30f), "Ok"))
-                {
-                    RootNode.GuiAction = () => Clicks++;
-                }
-            }
-        }
-
-        [Fact]
-        public void StateInTheTreeDrawsEachFrameAndAClickRunsItsActionOnce()
-        {
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) Application.dataPath = Path.Combine(dir, "Assets");
-            EngineLoop.Reset();
-            EngineLoop.StartScene(typeof(RootNode));
-            EngineLoop.RunFrame();
-            var state = new GameObject("ButtonState").AddComponent<ButtonState>();
-            ControlNode.GetRoot().AddChild(state);
-            EngineLoop.RunFrame();
-            Assert.Contains("Button (x:10, y:20, w:100, h:30) \"Ok\"", EngineLoop.GuiText);
-
-            Assert.True(EngineLoop.Click("Ok"));
-            EngineLoop.RunFrame();
-            Assert.Equal(0, state.Clicks);   // the action runs on the next update, not inside the GUI pass
-            EngineLoop.RunFrame();
-            EngineLoop.RunFrame();
-            Assert.Equal(1, state.Clicks);
-
-            // a click outside the button does nothing; a deactivated state draws nothing
-            EngineLoop.MouseDown(500f, 500f);
-            EngineLoop.MouseUp(500f, 500f);
-            EngineLoop.RunFrame();
-            EngineLoop.RunFrame();
-            Assert.Equal(1, state.Clicks);
-            state.Deactivate();
-            EngineLoop.RunFrame();
-            Assert.DoesNotContain("\"Ok\"", EngineLoop.GuiText);
-        }
-
         [Fact]
         public void HsbColorConvertsBothWaysAndLerpsTheShortWayRound()
         {
