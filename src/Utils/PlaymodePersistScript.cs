@@ -8,7 +8,7 @@ public class PlaymodePersistScript : MonoBehaviour
 	// Use this for initialization
 	public void Awake () 
 	{
-		XmlAppSceneImport csc = State.aq<AssetBundleManager>().CurrentlyLoadedScene;
+		XmlAppSceneImport csc = State.Get<AssetBundleManager>().CurrentlyLoadedScene;
 		if(csc == null)
 		{
 			Global.LogError("AssetBundleManager.CurrentlyLoadedScene is NULL", null);

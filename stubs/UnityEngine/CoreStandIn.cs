@@ -280,10 +280,10 @@ namespace UnityEngine
         /// <summary>The live behaviours of the given type.</summary>
         public static Object[] FindObjectsOfType(Type type)
         {
-            var found = new List<Object>();
-            foreach (MonoBehaviour b in EngineLoop.Behaviours)
-                if (type.IsInstanceOfType(b) && !b.destroyed) found.Add(b);
-            return found.ToArray();
+            List<Component> found = EngineLoop.AllComponents(type);
+            var result = (Object[])Array.CreateInstance(type, found.Count);
+            for (int i = 0; i < found.Count; i++) result.SetValue(found[i], i);
+            return result;
         }
     }
 

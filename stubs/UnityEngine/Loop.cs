@@ -58,6 +58,7 @@ namespace UnityEngine
             Time.deltaTime = 0f;
             Time.frameCount = 0;
             Input.held.Clear();
+            ResetScene();
         }
 
         public static void MouseDown(float x, float y) { pending.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y) }); }
@@ -92,6 +93,7 @@ namespace UnityEngine
             pending.Clear();
             ApplyInput(events);
 
+            DestroyDue();
             foreach (Object o in toDestroy.ToArray()) o.DestroyNow();
             toDestroy.Clear();
 
@@ -113,6 +115,7 @@ namespace UnityEngine
                 b.coroutines.RemoveAll(c => c.done);
             }
             Each(live, "LateUpdate");
+            RenderCameras();
 
             GUI.draws.Clear();
             events.Add(new Event { type = EventType.Repaint, mousePosition = GuiPoint(Input.mousePosition) });

@@ -33,6 +33,7 @@ namespace UnityEngine
             var t = new Transform();
             t.gameObjectField = this;
             components.Add(t);
+            EngineLoop.AddToScene(this);
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
@@ -69,6 +70,7 @@ namespace UnityEngine
             foreach (Transform child in new List<Transform>(transform.children)) child.gameObject.DestroyNow();
             foreach (var c in new List<Component>(components)) c.DestroyNow();
             transform.parent = null;
+            EngineLoop.RemoveFromScene(this);
         }
     }
 

@@ -82,7 +82,7 @@ public class FeatureMap : MonoBehaviour
     /// <param name="bilinearlyFiltered">If set to <c>true</c> bilinearly filteref.</param>
     public bool GetFeature(Vec3 pos, out Color color, bool bilinearlyFiltered = false)
     {
-        return GetFeature(new Vector2(pos.x, pos.z), out color, bilinearlyFiltered);
+        return GetFeature(new Vector2(pos.X, pos.Z), out color, bilinearlyFiltered);
     }
 
     /// <summary>

@@ -6,6 +6,8 @@ namespace AppConfig
 	{
 		aCF,
 		aCj,
-		SimulateBundleLoading
+		SimulateBundleLoading,
+		EDITOR,
+		ShowStats
 	}
 }

@@ -81,4 +81,30 @@ public abstract class State : ControlNode
 			}
 		}
 	}
+
+	/// <summary>Keeps list equal to the components of type T on this state's object and below it: onAdded for each new one, onRemoved for each gone.</summary>
+	protected void CollectChildren<T>(List<T> list, Action<T> onAdded, Action<T> onRemoved) where T : Component
+	{
+		List<T> current = new List<T>(gameObject.GetComponentsInChildren<T>(true));
+		foreach (T gone in list.FindAll(o => !current.Contains(o)))
+		{
+			list.Remove(gone);
+			if (onRemoved != null)
+			{
+				onRemoved(gone);
+			}
+		}
+		foreach (T added in current)
+		{
+			if (list.Contains(added))
+			{
+				continue;
+			}
+			list.Add(added);
+			if (onAdded != null)
+			{
+				onAdded(added);
+			}
+		}
+	}
 }

@@ -1,0 +1,35 @@
+using UnityEngine;
+
+/// <summary>
+/// Holds the materials of this object's renderer that the switchers (TextureSwitcher, DressCustomizer,
+/// AvatarCustomizer, FeatureMapModulator) change. When none are set, they are the renderer's own materials.
+/// </summary>
+[ObfuscatorSkipMonoBehaviour]
+public class MaterialSwitcher : MonoBehaviour
+{
+	/// <summary>
+	/// The materials that this switcher changes.
+	/// </summary>
+	public Material[] Materials;
+
+	public void Awake()
+	{
+		if ((Materials == null || Materials.Length == 0) && GetComponent<Renderer>() != null)
+		{
+			Materials = GetComponent<Renderer>().sharedMaterials;
+		}
+	}
+
+	/// <summary>
+	/// The material that the renderer shows now.
+	/// </summary>
+	public Material GetActiveMaterial()
+	{
+		Renderer target = GetComponent<Renderer>();
+		if (target != null && target.sharedMaterial != null)
+		{
+			return target.sharedMaterial;
+		}
+		return Materials != null && Materials.Length > 0 ? Materials[0] : null;
+	}
+}
