@@ -18,6 +18,7 @@ namespace Player
             int frames = 100;
             string input = null;
             string start = StartBehaviour;
+            var added = new List<string>();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -25,16 +26,17 @@ namespace Player
                     case "--frames": frames = int.Parse(args[i + 1]); break;
                     case "--input": input = args[i + 1]; break;
                     case "--start": start = args[i + 1]; break;
+                    case "--add": added.Add(args[i + 1]); break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
             }
             InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
-            Run(start, frames, script, Console.Out);
+            Run(start, frames, script, Console.Out, added);
             return 0;
         }
 
         /// <summary>Boots the start behaviour and runs the frames, writing the log and the GUI to output.</summary>
-        public static void Run(string start, int frames, InputScript script, TextWriter output)
+        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
@@ -43,6 +45,7 @@ namespace Player
             try
             {
                 EngineLoop.StartScene(type);
+                foreach (string name in added ?? new string[0]) AddToScene(name);
                 for (int frame = 1; frame <= frames && !Application.isQuitting; frame++)
                 {
                     script.Feed(frame, output);
@@ -57,6 +60,20 @@ namespace Player
             {
                 EngineLoop.LogWritten -= log;
             }
+        }
+
+        /// <summary>--add CLASS[,CLASS...]: a new GameObject named after the first class, holding those behaviours or engine
+        /// components (and what they require), as a Unity scene would hold it.</summary>
+        public static GameObject AddToScene(string classes)
+        {
+            string[] names = classes.Split(',');
+            var holder = new GameObject(names[0]);
+            foreach (string name in names)
+            {
+                Type type = Type.GetType(name + ", Assembly-CSharp") ?? Type.GetType("UnityEngine." + name + ", UnityEngine", true);
+                holder.AddComponent(type);
+            }
+            return holder;
         }
     }
 

@@ -129,6 +129,7 @@ namespace UnityEngine
                 }
             }
             Event.current = null;
+            DrawGuiTexts();
             Input.down.Clear();
             Input.up.Clear();
             Input.inputString = "";

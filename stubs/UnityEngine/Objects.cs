@@ -46,6 +46,7 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            AddRequired(type);
             var c = (Component)Activator.CreateInstance(type);
             c.gameObjectField = this;
             components.Add(c);
@@ -276,7 +277,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed partial class RequireComponentAttribute : Attribute
     {
-        public RequireComponentAttribute(Type type) { }
+        public readonly Type m_Type0;
+
+        public RequireComponentAttribute(Type type) { m_Type0 = type; }
     }
 }
 

@@ -967,6 +967,153 @@ namespace UnityEngine
         }
     }
 
+    public partial struct Quaternion
+    {
+        /// <summary>The rotation by angle degrees around axis.</summary>
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            Vector3 n = axis.normalized;
+            double half = angle * Math.PI / 360.0;
+            float sin = (float)Math.Sin(half);
+            return new Quaternion(n.x * sin, n.y * sin, n.z * sin, (float)Math.Cos(half));
+        }
+
+        /// <summary>The shortest rotation that turns fromDirection to toDirection.</summary>
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            Vector3 f = fromDirection.normalized, t = toDirection.normalized;
+            float dot = Vector3.Dot(f, t);
+            if (dot < -0.999999f)
+            {
+                Vector3 axis = Vector3.Cross(Vector3.right, f);
+                if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(Vector3.up, f);
+                return AngleAxis(180f, axis);
+            }
+            Vector3 c = Vector3.Cross(f, t);
+            var q = new Quaternion(c.x, c.y, c.z, 1f + dot);
+            float len = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
+            return new Quaternion(q.x / len, q.y / len, q.z / len, q.w / len);
+        }
+
+        /// <summary>The rotation as Euler angles in degrees (Unity's Z, X, Y order), each from 0 to 360.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                float sinX = 2f * (w * x - y * z);
+                float ex = Math.Abs(sinX) >= 1f ? (float)(Math.Sign(sinX) * Math.PI / 2) : (float)Math.Asin(sinX);
+                float ey = (float)Math.Atan2(2f * (w * y + x * z), 1f - 2f * (x * x + y * y));
+                float ez = (float)Math.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z));
+                return new Vector3(Degrees(ex), Degrees(ey), Degrees(ez));
+            }
+        }
+
+        private static float Degrees(float radians)
+        {
+            float d = (float)(radians * 180.0 / Math.PI);
+            return d < 0f ? d + 360f : d;
+        }
+    }
+
+    public partial struct Ray
+    {
+        private Vector3 directionField;
+
+        public Ray(Vector3 origin, Vector3 direction)
+        {
+            this.origin = origin;
+            directionField = direction.normalized;
+        }
+
+        public Vector3 origin { get; set; }
+        public Vector3 direction { get { return directionField; } set { directionField = value.normalized; } }
+        public Vector3 GetPoint(float distance) { return origin + directionField * distance; }
+    }
+
+    public partial struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+    }
+
+    public partial class Collider
+    {
+        /// <summary>The collider's world box: that of the mesh of the object's MeshFilter.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                MeshFilter filter = GetComponent<MeshFilter>();
+                Mesh mesh = filter == null ? null : filter.sharedMesh;
+                if (mesh == null || mesh.vertices.Length == 0) return new Bounds(transform.position, Vector3.zero);
+                var b = new Bounds(transform.TransformPoint(mesh.vertices[0]), Vector3.zero);
+                foreach (Vector3 v in mesh.vertices) b.Encapsulate(transform.TransformPoint(v));
+                return b;
+            }
+        }
+
+        /// <summary>Casts the ray against the collider's box; true with the nearest hit within maxDistance.</summary>
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default(RaycastHit);
+            Bounds b = bounds;
+            Vector3 lo = b.min, hi = b.max, o = ray.origin, d = ray.direction;
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                float oi = i == 0 ? o.x : i == 1 ? o.y : o.z, di = i == 0 ? d.x : i == 1 ? d.y : d.z;
+                float loi = i == 0 ? lo.x : i == 1 ? lo.y : lo.z, hii = i == 0 ? hi.x : i == 1 ? hi.y : hi.z;
+                if (Math.Abs(di) < 1e-9f)
+                {
+                    if (oi < loi || oi > hii) return false;
+                    continue;
+                }
+                float t1 = (loi - oi) / di, t2 = (hii - oi) / di;
+                if (t1 > t2) { float tmp = t1; t1 = t2; t2 = tmp; }
+                if (t1 > near) { near = t1; axis = i; }
+                if (t2 < far) far = t2;
+                if (near > far) return false;
+            }
+            if (near < 0f || near > maxDistance || axis < 0) return false;
+            float sign = (axis == 0 ? d.x : axis == 1 ? d.y : d.z) > 0f ? -1f : 1f;
+            hitInfo.point = ray.GetPoint(near);
+            hitInfo.normal = axis == 0 ? new Vector3(sign, 0f, 0f) : axis == 1 ? new Vector3(0f, sign, 0f) : new Vector3(0f, 0f, sign);
+            hitInfo.distance = near;
+            hitInfo.collider = this;
+            return true;
+        }
+    }
+
+    public partial class GameObject
+    {
+        /// <summary>As Unity does, adds the components that the type's RequireComponent attributes name and the object lacks.</summary>
+        private void AddRequired(Type type)
+        {
+            foreach (RequireComponentAttribute r in type.GetCustomAttributes(typeof(RequireComponentAttribute), true))
+            {
+                if (r.m_Type0 != null && GetComponent(r.m_Type0) == null && !r.m_Type0.IsAbstract) AddComponent(r.m_Type0);
+            }
+        }
+    }
+
+    public static partial class EngineLoop
+    {
+        /// <summary>Records each enabled GUI text as a draw call, at its object's viewport position (x, y from the bottom left).</summary>
+        internal static void DrawGuiTexts()
+        {
+            foreach (Component c in AllComponents(typeof(GUIText)))
+            {
+                var t = (GUIText)c;
+                if (!t.enabled || !t.gameObject.activeInHierarchy) continue;
+                Vector3 p = t.transform.position;
+                GUI.draws.Add(new GuiDraw { Kind = "GUIText", Position = new Rect(p.x * Screen.width, (1f - p.y) * Screen.height, 0f, 0f), Text = t.text });
+            }
+        }
+    }
+
     public static partial class EngineLoop
     {
         private static readonly List<GameObject> sceneObjects = new List<GameObject>();

@@ -10,6 +10,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>J1/J3/J5/J6/J7: the framework boots, reads its config XML, logs by category and stores settings encrypted.</summary>
+    [Collection("EngineLoop")]
     public class FrameworkTests
     {
         private static string AssetsPath()
@@ -41,7 +42,7 @@ namespace Game.Tests
             Assert.Equal(MagicBuildTarget.StandaloneLinux, dialog.BsPlatform);
             Assert.Equal("SkiGame", dialog.BsSelectedPackage);
             Assert.Equal(MagicUpdateServer.DEV, Global.UpdateServer());
-            Assert.Equal(3, Global.Settings().GsRuntimeFlags.Length);
+            Assert.Equal(5, Global.Settings().GsRuntimeFlags.Length);
             Assert.False(Global.IsRuntimeFlagEnabled(FeatureFlags.SimulateBundleLoading));
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
             Assert.Contains(log, l => l.Contains("control tree root built"));
@@ -53,6 +54,7 @@ namespace Game.Tests
         {
             Boot();
             XmlLocalSettingsApp settings = Global.Settings();
+            bool[] configured = settings.GsRuntimeFlags;
             settings.GsRuntimeGroups = new[] { (int)Results.RuntimeGroupState.yL };
             settings.GsRuntimeFlags = null;
             Global.InitCachedSettings();
@@ -63,7 +65,7 @@ namespace Game.Tests
             Assert.False(Global.IsRuntimeFlagEnabled(FeatureFlags.aCj));
             Assert.False(Global.IsRuntimeFlagEnabled((FeatureFlags)99));
             settings.GsRuntimeGroups = new[] { 0 };
-            settings.GsRuntimeFlags = new bool[3];
+            settings.GsRuntimeFlags = configured;
         }
 
         [Fact]

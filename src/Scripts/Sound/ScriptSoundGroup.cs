@@ -161,7 +161,7 @@ public class ScriptSoundGroup : MagicBehaviour {
             relativeVolume = 1f - relativeVolume;
         }
 
-        Volume = Mathf.Max(0f, relativeVolume) * mFadeOutDuration;
+        Volume = Mathf.Clamp01(relativeVolume) * mFadeOutDuration;
 
         if (relativeVolume <= 0f || relativeVolume >= 1f) {
             mFadeIsRunning = false;

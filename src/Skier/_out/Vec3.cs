@@ -102,6 +102,8 @@ namespace Achievements
             return new Vector3(this.X, this.Y, this.Z);
         }
 
+        public Vector3 GetValue() { return this.ToVector3(); }
+
         public static Vec3 operator +(Vec3 lhs, Vec3 rhs)
         {
             return new Vec3(lhs.X + rhs.X, lhs.Y + rhs.Y, lhs.Z + rhs.Z);

@@ -31,6 +31,10 @@ namespace Achievements
 			this.hasRotation = true;
 		}
 
+		public void GetSet(Vec3 position, Quat rotation) { this.Push(position, rotation); }
+
+		public Vec3 GetLerped(float t) { return this.InterpolatePosition(t); }
+
 		// jumps to a pose: nothing to interpolate from
 		public void a(Vec3 position, Quat rotation)
 		{

@@ -1,0 +1,341 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Configuration;
+using App.Core;
+using AppConfig;
+using CustomAvatar;
+using Results;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J41-J44: the scene behaviours (avatar textures, decals, LOD, shadow blobs, image effects, sound, FPS display)
+    /// in a scene made as a Unity scene holds it, after RootNode has started.</summary>
+    [Collection("EngineLoop")]
+    public class SceneTests
+    {
+        private static List<string> Boot()
+        {
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) Application.dataPath = Path.Combine(dir, "Assets");
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            var log = new List<string>();
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+            return log;
+        }
+
+        private static Camera MainCamera(Vector3 position)
+        {
+            var go = new GameObject("Main Camera") { tag = "MainCamera" };
+            go.transform.position = position;
+            return go.AddComponent<Camera>();
+        }
+
+        private static GameObject MeshObject(string name, Vector3 position, int triangles)
+        {
+            var go = new GameObject(name);
+            go.transform.position = position;
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh
+            {
+                vertices = new[] { new Vector3(-1f, 0f, -1f), new Vector3(1f, 0f, -1f), new Vector3(1f, 0f, 1f), new Vector3(-1f, 0f, 1f) },
+                triangles = new int[triangles * 3]
+            };
+            go.AddComponent<MeshRenderer>();
+            return go;
+        }
+
+        private static Texture2D Filled(string name, int w, int h, Color32 c)
+        {
+            var t = new Texture2D(w, h) { name = name };
+            t.SetPixels32(Enumerable.Repeat(c, w * h).ToArray());
+            return t;
+        }
+
+        [Fact]
+        public void J41_AvatarFeatureSelectionSwitchesTheTextureOfItsMaterialsAndKeepsIt()
+        {
+            Boot();
+            Texture2D red = Filled("red", 2, 2, new Color32(255, 0, 0, 255)), blue = Filled("blue", 2, 2, new Color32(0, 0, 255, 255));
+            var helmet = new Material(Shader.Find("Skier")) { mainTexture = red };
+            var skier = new GameObject("Skier");
+            skier.AddComponent<MeshRenderer>().sharedMaterial = helmet;
+            var switcher = skier.AddComponent<AvatarFeatureTextureSwitcher>();  // brings its MaterialSwitcher
+            switcher.Id = FeatureId.Helmet;
+            switcher.OriginalTexture = red;
+            switcher.Textures = new List<Texture> { red, blue };
+
+            var feature = new AvatarFeature { Id = FeatureId.Helmet, TextureSwitchers = skier.GetComponents<AvatarFeatureTextureSwitcher>() };
+            feature.EnsureVariationCount(feature.TextureSwitchers[0].Textures.Count);
+            feature.SetSelectedIndex(5);  // clamped to the last variation
+            Assert.True(feature.IsDirty());
+            feature.ApplySwitchers(true);
+
+            Assert.Equal(1, feature.GetSelectedIndex());
+            Assert.False(feature.IsDirty());
+            Assert.Same(blue, helmet.mainTexture);
+            Assert.Same(blue, switcher.OriginalTexture);
+            feature.SetSelectedIndex(1);  // the same choice again: nothing to apply
+            Assert.False(feature.IsDirty());
+        }
+
+        [Fact]
+        public void TextureBlenderOverwritesFromTheTopAndBlendsColourByThePatchAlpha()
+        {
+            Texture2D target = Filled("dress", 4, 4, new Color32(0, 0, 0, 255));
+            Texture2D solid = Filled("number", 2, 1, new Color32(200, 100, 50, 255));
+            Texture2D half = Filled("logo", 1, 1, new Color32(255, 255, 255, 128));
+            var blender = new TextureBlender(target);
+            blender.Start();
+            blender.DrawPatch(solid, 1, 0, TextureBlender.BlendMode.Overwrite);        // top row, from the left + 1
+            blender.DrawPatch(half, 0, 3, TextureBlender.BlendMode.BlendColorByAlpha); // bottom row
+            blender.Commit(true);
+
+            Color32[] p = target.GetPixels32();
+            Assert.Equal(new Color32(200, 100, 50, 255).ToString(), p[1 + 3 * 4].ToString());  // rows count from the bottom
+            Assert.Equal(new Color32(0, 0, 0, 255).ToString(), p[0 + 3 * 4].ToString());
+            Assert.Equal(new Color32(128, 128, 128, 255).ToString(), p[0].ToString());
+            Assert.Equal(1, target.AppliedCount);
+        }
+
+        [Fact]
+        public void J42_DecalMeshIsBuiltFromItsStripesInView()
+        {
+            Boot();
+            MainCamera(new Vector3(0f, 5f, -10f));
+            var decals = new GameObject("Ski tracks (DecalMesh)").AddComponent<DecalMesh>();  // brings MeshFilter and MeshRenderer
+            var stripe = new DecalStripe(40, 40, 0.5f, 1f, 4f, 20f, 1f, true);
+            for (float z = 0f; z <= 6f; z += 1.5f) stripe.Update(new Vector3(0f, 0f, z), Vector3.right);
+            decals.AddDecal(stripe);
+            var behind = new DecalStripe(8, 8, 0.5f, 1f, 4f, 20f, 1f, true);
+            for (float z = 0f; z <= 3f; z += 1.5f) behind.Update(new Vector3(0f, 0f, -40f - z), Vector3.right);
+            decals.AddDecal(behind);
+            EngineLoop.RunFrame();
+
+            Mesh mesh = decals.GetComponent<MeshFilter>().mesh;
+            Assert.True(stripe.IndexCount >= 6);
+            Assert.Equal(stripe.VertexCount, mesh.vertices.Length);
+            Assert.Equal(stripe.GetTriangles().Take(stripe.IndexCount), mesh.triangles);
+            Assert.True(stripe.IsInView);
+            Assert.False(behind.IsInView);  // behind the camera: left out of the mesh
+
+            decals.RemoveDecals(true);
+            EngineLoop.RunFrame();
+            Assert.Empty(mesh.vertices);
+        }
+
+        [Fact]
+        public void DecalStripeHeadFollowsUntilItsSegmentIsTooLongOrBends()
+        {
+            var stripe = new DecalStripe(40, 40, 1f, 2f, 10f, 30f, 1f, true);
+            stripe.Update(new Vector3(0f, 0f, 0f), Vector3.right);
+            stripe.Update(new Vector3(0f, 0f, 3f), Vector3.right);
+            Assert.Equal(4, stripe.VertexCount);
+            stripe.Update(new Vector3(0f, 0f, 4f), Vector3.right);  // straight on: the newest pair moves along
+            Assert.Equal(4, stripe.VertexCount);
+            Assert.Equal(4f, stripe.GetVertices()[2].z);
+            stripe.Update(new Vector3(0f, 0f, 11f), Vector3.right);  // longer than 10 from the pair before: a new pair
+            Assert.Equal(6, stripe.VertexCount);
+            Assert.Equal(12, stripe.IndexCount);
+            stripe.Update(new Vector3(2.5f, 0f, 12f), Vector3.right);  // a bend sharper than 30 degrees: a new pair
+            Assert.Equal(8, stripe.VertexCount);
+            Assert.Equal(new Bounds(new Vector3(1.25f, 0f, 6f), new Vector3(3.5f, 0f, 12f)).ToString(), stripe.BoundingBox.ToString());
+        }
+
+        [Fact]
+        public void J42_LevelOfDetailSwitchesItsLevelsWithCameraDistance()
+        {
+            Boot();
+            LevelOfDetail.CameraMain = null;
+            LevelOfDetail.CameraTransform = null;
+            Camera cam = MainCamera(new Vector3(0f, 0f, -5f));
+            var tree = new GameObject("Tree");
+            GameObject high = MeshObject("Tree LOD0", Vector3.zero, 100), low = MeshObject("Tree LOD1", Vector3.zero, 10);
+            high.transform.parent = tree.transform;
+            low.transform.parent = tree.transform;
+            var lod = tree.AddComponent<LevelOfDetail>();
+            lod.AddLodRoot(low.transform);
+            lod.AddLodRoot(high.transform);  // ordered by triangles: high first
+            lod.Distances = new List<float> { 20f, 1000f };
+            EngineLoop.RunFrame();
+            Assert.Same(high.transform, lod.LodRoot[0]);
+            Assert.True(high.GetComponent<MeshRenderer>().enabled);
+            Assert.False(low.GetComponent<MeshRenderer>().enabled);
+
+            cam.transform.position = new Vector3(0f, 0f, -30f);
+            EngineLoop.RunFrame();
+            Assert.False(high.GetComponent<MeshRenderer>().enabled);
+            Assert.True(low.GetComponent<MeshRenderer>().enabled);
+
+            cam.fieldOfView = 20f;  // zoomed in: the object counts as three times nearer
+            EngineLoop.RunFrame();
+            Assert.True(high.GetComponent<MeshRenderer>().enabled);
+        }
+
+        [Fact]
+        public void J42_ShadowBlobFollowsTheGroundUnderItsSourceInTheShadowDecalMesh()
+        {
+            List<string> log = Boot();
+            MainCamera(new Vector3(0f, 5f, -10f));
+            var blobs = new GameObject("ShadowBlobs (DecalMesh)").AddComponent<DecalMesh>();
+            GameObject ground = MeshObject("Track", Vector3.zero, 2);
+            ground.transform.localScale = new Vector3(20f, 1f, 20f);
+            ground.AddComponent<Collider>();
+            var skier = new GameObject("Skier");
+            skier.transform.position = new Vector3(2f, 1.5f, 3f);
+            GameObject blob = MeshObject("Blob", Vector3.zero, 2);
+            blob.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Shadow")) { color = new Color(0f, 0f, 0f, 0.5f) };
+            var caster = blob.AddComponent<ShadowBlobCaster>();
+            caster.Source = skier.transform;
+            caster.SetTrackColliders(new List<GameObject> { ground });
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+
+            Assert.False(blob.GetComponent<MeshRenderer>().enabled);  // the decal shows the blob now
+            Mesh mesh = blobs.GetComponent<MeshFilter>().mesh;
+            Assert.Equal(4, mesh.vertices.Length);
+            Vector3 centre = mesh.vertices.Aggregate(Vector3.zero, (a, v) => a + v) / 4f;
+            Assert.Equal(2f, centre.x, 3);
+            Assert.Equal(0.1f, centre.y, 3);  // just above the ground hit under the skier
+            Assert.Equal(3f, centre.z, 3);
+            Assert.Equal(128, mesh.colors32[0].a);
+            Assert.DoesNotContain(log, l => l.StartsWith("Warning Could not find"));
+
+            caster.enabled = false;  // its decal leaves the mesh
+            EngineLoop.RunFrame();
+            Assert.Empty(mesh.vertices);
+        }
+
+        [Fact]
+        public void J42_ImageEffectChainRendersTheCamerasIntoItsTextureAndTheFinalBlitShowsIt()
+        {
+            Boot();
+            Camera world = MainCamera(new Vector3(0f, 0f, -10f));
+            var chain = world.gameObject.AddComponent<ImageEffectChain>();
+            chain.Cameras = new List<Camera> { world };
+            var screen = new GameObject("Screen camera").AddComponent<Camera>();
+            screen.gameObject.AddComponent<FinalBlitToScreen>().ImageEffectChain = chain;
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+
+            RenderTexture target = world.targetTexture;
+            Assert.NotNull(target);
+            Assert.Equal(Screen.width, target.width);
+            Assert.Same(target, chain.TargetTexture);
+            Assert.Same(target, Graphics.ScreenSource);
+
+            Screen.width = 640;  // a new size makes a new texture
+            try
+            {
+                EngineLoop.RunFrame();
+                Assert.Equal(640, world.targetTexture.width);
+                chain.enabled = false;
+                Assert.Null(world.targetTexture);
+            }
+            finally
+            {
+                Screen.width = 1024;
+            }
+        }
+
+        private static ScriptSoundGroup Sound(GameObject parent, string name, SoundGroupManager.SoundGroup group, float length)
+        {
+            var go = new GameObject(name);
+            go.transform.parent = parent.transform;
+            go.AddComponent<AudioSource>().clip = new AudioClip(name, length);
+            var sound = go.AddComponent<ScriptSoundGroup>();
+            sound.SoundGroup = group;
+            return sound;
+        }
+
+        [Fact]
+        public void J43_SoundGroupsChangeVolumeAndACollisionPlaysTheLoudestSoundItExceeds()
+        {
+            Boot();
+            var manager = State.Get<SoundGroupManager>();
+            ScriptSoundGroup music = Sound(manager.gameObject, "Music", SoundGroupManager.SoundGroup.MUSIC, 60f);
+            ScriptSoundGroup soft = Sound(manager.gameObject, "Bump", SoundGroupManager.SoundGroup.PLAYER, 0.5f);
+            ScriptSoundGroup hard = Sound(manager.gameObject, "Crash", SoundGroupManager.SoundGroup.PLAYER, 0.5f);
+            ControlNode.GetRoot().AddChild(manager);  // activated: Initialize collects its sound groups
+
+            manager.ApplyVolume(SoundGroupManager.SoundGroup.MUSIC, 0.25f);
+            Assert.Equal(0.25f, music.AudioSource.volume);
+            Assert.Equal(1f, hard.AudioSource.volume);
+            manager.SetMaxVolume(SoundGroupManager.SoundGroup.PLAYER, 0.5f);
+            Assert.Equal(0.5f, hard.AudioSource.volume);
+            manager.SetMuted(true);
+            Assert.Equal(0f, music.AudioSource.volume);
+            Assert.Equal(0f, manager.GetVolume(SoundGroupManager.SoundGroup.MUSIC));
+            manager.SetMuted(false);
+            Assert.Equal(0.25f, music.AudioSource.volume);
+
+            var fence = new GameObject("Fence").AddComponent<CollisionSound>();
+            fence.Sounds = new List<ScriptSoundGroup> { soft, hard };
+            fence.VelocityTriggerValue = new List<float> { 1f, 5f };
+            EngineLoop.Collide(fence.gameObject, new Collision { relativeVelocity = new Vector3(0f, 0f, 7f) });
+            Assert.True(hard.IsPlaying);
+            Assert.False(soft.IsPlaying);
+            EngineLoop.Collide(fence.gameObject, new Collision { relativeVelocity = new Vector3(0f, 0f, 3f) });  // quieter while the crash plays
+            Assert.Equal(0, soft.AudioSource.PlayCount);
+            for (int i = 0; i < 30; i++) EngineLoop.RunFrame();  // the crash is over
+            EngineLoop.Collide(fence.gameObject, new Collision { relativeVelocity = new Vector3(0f, 0f, 3f) });
+            Assert.True(soft.IsPlaying);
+            EngineLoop.Collide(fence.gameObject, new Collision { relativeVelocity = new Vector3(0f, 0f, 0.5f) });  // below every trigger
+            Assert.True(soft.IsPlaying);
+            Assert.Equal(1, hard.AudioSource.PlayCount);
+        }
+
+        [Fact]
+        public void SoundFadeInRisesToItsVolumeAndFadeOutStops()
+        {
+            Boot();
+            var manager = State.Get<SoundGroupManager>();
+            ScriptSoundGroup wind = Sound(manager.gameObject, "Wind", SoundGroupManager.SoundGroup.AMBIENCE, 100f);
+            wind.AudioSource.loop = true;
+            ControlNode.GetRoot().AddChild(manager);
+            wind.PlayFadeIn(0.2f);
+            Assert.Equal(0f, wind.AudioSource.volume);
+            EngineLoop.RunFrame();
+            Assert.Equal(0.1f, wind.AudioSource.volume, 3);
+            for (int i = 0; i < 10; i++) EngineLoop.RunFrame();
+            Assert.False(wind.mFadeIsRunning);
+            Assert.Equal(1f, wind.AudioSource.volume, 3);  // not beyond its volume
+            Assert.True(wind.IsPlaying);
+
+            wind.FadeOut(0.1f);
+            for (int i = 0; i < 10; i++) EngineLoop.RunFrame();
+            Assert.False(wind.AudioSource.isPlaying);
+            Assert.False(wind.IsPlaying);
+            Assert.Equal(1f, wind.Volume, 3);  // back to its volume for the next play
+        }
+
+        [Fact]
+        public void J44_FpsDisplayCountsFramesWhenShowStatsIsOnInTheConfig()
+        {
+            var output = new StringWriter();
+            Player.Program.Run("RootNode", 0, new Player.InputScript(), output, new[] { "HUDFPS" });  // the scene, before its first frame
+            Assert.True(Global.IsRuntimeFlagEnabled(FeatureFlags.ShowStats));
+            var hud = (HUDFPS)UnityEngine.Object.FindObjectsOfType(typeof(HUDFPS))[0];
+            hud.UpdateInterval = 0.01f;  // as set on the scene's object
+            string text = "";
+            for (int i = 0; i < 100000 && text == ""; i++)
+            {
+                EngineLoop.RunFrame();
+                text = hud.guiText.text;
+            }
+            Assert.Matches(@"^\d+\.\d\d FPS\n\d+\.\d\d Best\n\d+\.\d\d Worst\n$", text);
+            Assert.Contains(EngineLoop.Gui, d => d.Kind == "GUIText" && d.Text == text);
+
+            Global.SetRuntimeFlag(FeatureFlags.ShowStats, false);
+            var off = new GameObject("HUD").AddComponent<HUDFPS>();
+            EngineLoop.RunFrame();
+            Assert.False(off.enabled);
+            Assert.False(off.guiText.enabled);
+        }
+    }
+}
