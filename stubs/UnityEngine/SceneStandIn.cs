@@ -645,8 +645,8 @@ namespace UnityEngine
         public void Play()
         {
             PlayCount++;
-            if (pausedTime >= 0f) startOffset = pausedTime;
-            else if (!isPlaying) startOffset = startedAt < 0f ? startOffset : 0f;
+            if (pausedTime >= 0f) startOffset = pausedTime;  // resumes
+            else if (startedAt >= 0f) startOffset = 0f;      // starts again from the beginning
             pausedTime = -1f;
             startedAt = Time.time;
         }

@@ -212,6 +212,48 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void FeatureMapReadsThePixelUnderAPositionWithinItsMesh()
+        {
+            Boot();
+            GameObject ground = MeshObject("Slope", new Vector3(10f, 0f, 10f), 2);
+            ground.transform.localScale = new Vector3(10f, 1f, 10f);  // x and z from 0 to 20: 5 units a pixel
+            Texture2D bitmap = Filled("features", 4, 4, new Color32(0, 0, 0, 255));
+            bitmap.SetPixel(0, 0, Color.red);
+            bitmap.SetPixel(3, 0, Color.green);
+            var map = ground.AddComponent<FeatureMap>();  // Awake: no bounds yet without a bitmap
+            map.Bitmap = bitmap;
+            map.InitializeBounds();
+
+            Color c;
+            Assert.True(map.GetFeature(new Vector2(17.5f, 17.5f), out c));  // flipped both ways: the far corner is pixel 0, 0
+            Assert.Equal(Color.red, c);
+            Assert.True(map.GetFeature(new Vector2(2.5f, 17.5f), out c));
+            Assert.Equal(Color.black, c);
+            Assert.False(map.GetFeature(new Vector2(25f, 5f), out c));  // outside the mesh
+            map.FlipHorizontal = map.FlipVertical = false;
+            Assert.True(map.GetFeature(new Vector2(2.5f, 2.5f), out c));
+            Assert.Equal(Color.red, c);
+            Assert.True(map.GetFeature(new Vector2(17.5f, 2.5f), out c));
+            Assert.Equal(Color.green, c);
+            Assert.True(map.GetFeature(new Vector2(16.25f, 0f), out c, true));  // in the last column: still green
+            Assert.Equal(Color.green, c);
+            Assert.True(map.GetFeature(new Vector2(13.75f, 0f), out c, true));  // three quarters of the way to the green pixel
+            Assert.Equal(0.75f, c.g, 3);
+        }
+
+        [Fact]
+        public void ObjectTrackerLogsWhatWasMadeSinceItsSnapshot()
+        {
+            List<string> log = Boot();
+            var tracker = State.Get<ObjectTracker>();
+            tracker.TakeSnapshot();
+            var extra = new GameObject("Leaked").AddComponent<Camera>();
+            tracker.LogObjectsSinceSnapshot();
+            Assert.Single(log, l => l.StartsWith("Error") && l.Contains("(UnityEngine.Camera) ID: " + extra.GetInstanceID()));
+            Assert.Single(log, l => l.StartsWith("Error") && l.Contains("(UnityEngine.Transform)"));
+        }
+
+        [Fact]
         public void J42_ImageEffectChainRendersTheCamerasIntoItsTextureAndTheFinalBlitShowsIt()
         {
             Boot();
