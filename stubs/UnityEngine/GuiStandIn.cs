@@ -218,16 +218,7 @@ namespace UnityEngine
 
     public partial struct Vector4
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
-
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
-        public static implicit operator Vector4(Vector3 v) { return new Vector4(v.x, v.y, v.z, 0f); }
         public static implicit operator Vector4(Vector2 v) { return new Vector4(v.x, v.y, 0f, 0f); }
-        public static implicit operator Vector3(Vector4 v) { return new Vector3(v.x, v.y, v.z); }
         public static implicit operator Vector2(Vector4 v) { return new Vector2(v.x, v.y); }
     }
 
@@ -653,33 +644,10 @@ namespace UnityEngine
 
     public partial struct Color
     {
-        public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
-        public static Color red { get { return new Color(1f, 0f, 0f, 1f); } }
-        public static Color green { get { return new Color(0f, 1f, 0f, 1f); } }
         public static Color operator *(Color c, float d) { return new Color(c.r * d, c.g * d, c.b * d, c.a * d); }
         public static Color operator /(Color c, float d) { return new Color(c.r / d, c.g / d, c.b / d, c.a / d); }
         public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
         public static Color operator -(Color a, Color b) { return new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a); }
-    }
-
-    public partial struct Vector3
-    {
-        /// <summary>The angle in degrees between two vectors.</summary>
-        public static float Angle(Vector3 from, Vector3 to)
-        {
-            float d = Mathf.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-            return d < 1e-15f ? 0f : (float)Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg;
-        }
-    }
-
-    public partial struct Quaternion
-    {
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            Vector3 n = axis.normalized;
-            float half = angle * Mathf.Deg2Rad * 0.5f, s = Mathf.Sin(half);
-            return new Quaternion(n.x * s, n.y * s, n.z * s, Mathf.Cos(half));
-        }
     }
 
     public partial struct Matrix4x4
@@ -687,57 +655,17 @@ namespace UnityEngine
         public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
     }
 
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-
-    public partial class Texture
-    {
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-    }
-
-    /// <summary>Textures keep their pixels (white until set) so that what the game reads back is what it wrote.</summary>
-    public partial class Texture2D
-    {
-        private Color[] pixels;
-
-        public Texture2D(int width, int height, TextureFormat format, bool mipmap) : this(width, height) { }
-
-        public Color[] GetPixels()
-        {
-            if (pixels == null)
-            {
-                pixels = new Color[width * height];
-                for (int i = 0; i < pixels.Length; i++) pixels[i] = Color.white;
-            }
-            return (Color[])pixels.Clone();
-        }
-
-        public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public void Apply() { }
-    }
-
     public partial class AudioClip : Object { }
 
     /// <summary>An audio source keeps its clip and counts its plays; it plays nothing.</summary>
     public partial class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public int PlayCount { get; private set; }
-        public void Play() { PlayCount++; }
         public void PlayOneShot(AudioClip clip) { PlayCount++; }
-    }
-
-    public sealed partial class GameObject
-    {
-        public AudioSource audio { get { return GetComponent<AudioSource>(); } }
     }
 
     public partial class Camera
     {
         public bool orthographic { get; set; }
-        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
 

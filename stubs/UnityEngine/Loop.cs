@@ -59,6 +59,7 @@ namespace UnityEngine
             Time.frameCount = 0;
             Input.held.Clear();
             GUI.ResetAll();
+            ResetScene();
         }
 
         public static void MouseDown(float x, float y) { pending.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y) }); }
@@ -93,6 +94,7 @@ namespace UnityEngine
             pending.Clear();
             ApplyInput(events);
 
+            DestroyDue();
             foreach (Object o in toDestroy.ToArray()) o.DestroyNow();
             toDestroy.Clear();
 
@@ -114,6 +116,7 @@ namespace UnityEngine
                 b.coroutines.RemoveAll(c => c.done);
             }
             Each(live, "LateUpdate");
+            RenderCameras();
 
             GUI.draws.Clear();
             events.Add(new Event { type = EventType.Repaint, mousePosition = GuiPoint(Input.mousePosition) });
@@ -127,6 +130,7 @@ namespace UnityEngine
                 }
             }
             Event.current = null;
+            DrawGuiTexts();
             Input.down.Clear();
             Input.up.Clear();
             Input.inputString = "";

@@ -33,6 +33,7 @@ namespace UnityEngine
             var t = new Transform();
             t.gameObjectField = this;
             components.Add(t);
+            EngineLoop.AddToScene(this);
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
@@ -45,6 +46,7 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            AddRequired(type);
             var c = (Component)Activator.CreateInstance(type);
             c.gameObjectField = this;
             components.Add(c);
@@ -69,6 +71,7 @@ namespace UnityEngine
             foreach (Transform child in new List<Transform>(transform.children)) child.gameObject.DestroyNow();
             foreach (var c in new List<Component>(components)) c.DestroyNow();
             transform.parent = null;
+            EngineLoop.RemoveFromScene(this);
         }
     }
 
@@ -274,7 +277,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed partial class RequireComponentAttribute : Attribute
     {
-        public RequireComponentAttribute(Type type) { }
+        public readonly Type m_Type0;
+
+        public RequireComponentAttribute(Type type) { m_Type0 = type; }
     }
 }
 

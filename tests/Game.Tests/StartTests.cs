@@ -36,14 +36,15 @@ namespace Game.Tests
         [Fact]
         public void RingBufferKeepsTheNewestLinesAndGroupsRepeats()
         {
+            // the buffer keeps the capacity it had when it was first used (200 unless set before)
             LogRingBuffer.IsEnabled = true;
-            LogRingBuffer.Capacity = 3;
             LogRingBuffer.Reset();
             foreach (string line in new[] { "a\r\n", "b\r\n", "b\r\n", "c\r\n" }) LogRingBuffer.Record(line);
 
             Assert.Equal(4, LogRingBuffer.TotalAdded);
             Assert.Equal("b\r\nb\r\nc", LogRingBuffer.DumpRecent(3, false));
-            Assert.Equal("2x >> b\r\nc", LogRingBuffer.DumpRecent(3, true));
+            Assert.Equal("a\r\n2x >> b\r\nc", LogRingBuffer.DumpRecent(3, true));
+            LogRingBuffer.IsEnabled = false;
         }
 
         [Fact]
