@@ -24,8 +24,8 @@ namespace Networking
             this.AddParameter("installationid", global::App.Core.Global.LoadOrCreateInstallationId());
             if (sessionId == 0)
             {
-                this.AddParameter("hardwareinfo", global::App.Core.Global.GetServiceHub().a());
-                this.AddParameter("devicehash", global::App.Core.Global.GetServiceHub().A());
+                this.AddParameter("hardwareinfo", global::App.Core.Global.GetServiceHub().GetHardwareInfo());
+                this.AddParameter("devicehash", global::App.Core.Global.GetServiceHub().GetDeviceHash());
             }
             this.AddParameter("username", userName);
         }

@@ -28,9 +28,9 @@ namespace Networking
             {
                 if (local.Owner != null)
                 {
-                    if (local.Owner.at())
+                    if (local.Owner.IsActive())
                     {
-                        local.Owner.A(local);
+                        local.Owner.OnCommandCompleted(local);
                     }
                     else
                     {

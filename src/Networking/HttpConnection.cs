@@ -94,20 +94,20 @@ namespace Networking
             {
                 return true;
             }
-            if (this.request.a() != null)
+            if (this.request.GetErrorMessage() != null)
             {
-                if ((this.retryCount >= 5) || (this.request.B() >= 0.0))
+                if ((this.retryCount >= 5) || (this.request.GetErrorCode() >= 0.0))
                 {
                     if (!this.failed)
                     {
-                        global::App.Core.Global.LogCategoryError(LogCat.NETWORK, string.Format("ConnectionHttp('{1}'): transmission error '{0}' occured, giving up", this.request.a(), this.host), null);
+                        global::App.Core.Global.LogCategoryError(LogCat.NETWORK, string.Format("ConnectionHttp('{1}'): transmission error '{0}' occured, giving up", this.request.GetErrorMessage(), this.host), null);
                         this.failed = true;
                     }
                     return false;
                 }
                 if ((this.retryCount == 0) && !this.failed)
                 {
-                    global::App.Core.Global.LogCategoryInfo(LogCat.NETWORK, string.Format("ConnectionHttp('{1}'): transmission error '{0}' occured, starting with retry", this.request.a(), this.host), null);
+                    global::App.Core.Global.LogCategoryInfo(LogCat.NETWORK, string.Format("ConnectionHttp('{1}'): transmission error '{0}' occured, starting with retry", this.request.GetErrorMessage(), this.host), null);
                 }
                 this.retryCount++;
                 this.Retry();
@@ -135,19 +135,19 @@ namespace Networking
             }
             if (this.request != null)
             {
-                if (this.request.a() != null)
+                if (this.request.GetErrorMessage() != null)
                 {
                     if (!this.receiveErrorLogged)
                     {
                         this.receiveErrorLogged = true;
-                        global::App.Core.Global.LogCategoryError(LogCat.NETWORK, "ConnectionHTTP.Receive: " + this.request.a(), null);
+                        global::App.Core.Global.LogCategoryError(LogCat.NETWORK, "ConnectionHTTP.Receive: " + this.request.GetErrorMessage(), null);
                     }
                     return null;
                 }
-                if (this.request.b())
+                if (this.request.IsDone())
                 {
                     this.receiveErrorLogged = false;
-                    byte[] buffer1 = this.request.A();
+                    byte[] buffer1 = this.request.GetResponseBody();
                     this.request = null;
                     this.lastMessage = string.Empty;
                     this.lastBuffer = null;

@@ -17,8 +17,8 @@ namespace Networking
             this.AddParameter("language", language);
             this.AddParameter("edition", edition);
             this.AddParameter("installationid", global::App.Core.Global.LoadOrCreateInstallationId());
-            this.AddParameter("hardwareinfo", global::App.Core.Global.GetServiceHub().a());
-            this.AddParameter("devicehash", global::App.Core.Global.GetServiceHub().A());
+            this.AddParameter("hardwareinfo", global::App.Core.Global.GetServiceHub().GetHardwareInfo());
+            this.AddParameter("devicehash", global::App.Core.Global.GetServiceHub().GetDeviceHash());
             this.AddParameter("physicsversion", physicsVersion);
         }
 

@@ -5,5 +5,8 @@ namespace Networking
         public ServerCommand() : base(null, "server")
         {
         }
+
+        public override bool ParseResponse() => 
+            !this.HasError();
     }
 }

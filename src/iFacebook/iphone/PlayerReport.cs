@@ -40,6 +40,10 @@ namespace App.Core
 		}
 		#endregion
 
+		public string GetHardwareInfo() { return this.GetInfo; }
+
+		public string GetDeviceHash() { return this.DeviceId; }
+
 		#region Static Methods
 		public static string GetCpuInfo()
 		{

@@ -15,6 +15,37 @@ namespace AppConfig
 			return Debug.isDebugBuild;
 		}
 
+		/// <summary>The server address that every HTTP request tries before the host of its URL (HttpRequest): the
+		/// environment's GAME_SERVER ("ip:port"), else Assets/Config/ServerOverride.xml
+		/// (&lt;ServerOverride&gt;&lt;Ip/&gt;&lt;Port/&gt;&lt;/ServerOverride&gt;); empty ip when neither is set.</summary>
+		public static void A(out string ip, out int port)
+		{
+			ip = string.Empty;
+			port = 0;
+			string address = System.Environment.GetEnvironmentVariable("GAME_SERVER");
+			if (!string.IsNullOrEmpty(address))
+			{
+				int colon = address.LastIndexOf(':');
+				ip = colon < 0 ? address : address.Substring(0, colon);
+				port = colon < 0 ? 80 : int.Parse(address.Substring(colon + 1));
+				return;
+			}
+			string path = System.IO.Path.Combine(Application.dataPath, "Config/ServerOverride.xml");
+			if (!System.IO.File.Exists(path))
+			{
+				return;
+			}
+			System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+			document.Load(path);
+			System.Xml.XmlNode ipNode = document.SelectSingleNode("/ServerOverride/Ip");
+			System.Xml.XmlNode portNode = document.SelectSingleNode("/ServerOverride/Port");
+			if (ipNode != null && portNode != null)
+			{
+				ip = ipNode.InnerText.Trim();
+				port = int.Parse(portNode.InnerText.Trim());
+			}
+		}
+
 		/// <summary>Stops the application (the editor's play mode, or the player).</summary>
 		public static void C()
 		{

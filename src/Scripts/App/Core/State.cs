@@ -81,4 +81,84 @@ public abstract class State : ControlNode
 			}
 		}
 	}
+
+	/// <summary>Hands a message (a connection's event) to OnNotify of this state and, with toChildren, of its
+	/// child states in turn until one consumes it; an inactive state hears it only with evenIfInactive.</summary>
+	public void A(object message, bool toChildren, bool evenIfInactive)
+	{
+		bool consumed = false;
+		NotifyTree(message, toChildren, evenIfInactive, ref consumed);
+	}
+
+	private void NotifyTree(object message, bool toChildren, bool evenIfInactive, ref bool consumed)
+	{
+		if (!evenIfInactive && !IsActive())
+		{
+			return;
+		}
+		OnNotify(message, ref consumed);
+		if (!toChildren)
+		{
+			return;
+		}
+		foreach (ControlNode child in ChildList.ToArray())
+		{
+			State childState = child as State;
+			if (consumed)
+			{
+				return;
+			}
+			if (childState != null)
+			{
+				childState.NotifyTree(message, true, evenIfInactive, ref consumed);
+			}
+		}
+	}
+
+	/// <summary>A message for the state (a connection opened, closed or failed, a server error); set consumed to stop it.</summary>
+	public virtual void OnNotify(object message, ref bool consumed)
+	{
+	}
+
+	/// <summary>A command that this state sent has its answer (BatchRequest.DispatchEvents).</summary>
+	public virtual void OnCommandCompleted(object command)
+	{
+	}
+
+	/// <summary>The state became active: it shows what it shows.</summary>
+	public virtual void OnShow()
+	{
+	}
+
+	/// <summary>The state became inactive: it drops what it held while shown.</summary>
+	public virtual void OnHide()
+	{
+	}
+
+	public override void OnActivateStateNode()
+	{
+		base.OnActivateStateNode();
+		OnShow();
+	}
+
+	public override void Deactivate()
+	{
+		bool wasActive = IsActive();
+		base.Deactivate();
+		if (wasActive)
+		{
+			OnHide();
+		}
+	}
+
+	/// <summary>Ends the state: it leaves its parent.</summary>
+	public void Close()
+	{
+		Finish();
+	}
+
+	/// <summary>The application is quitting.</summary>
+	public virtual void OnApplicationQuit()
+	{
+	}
 }

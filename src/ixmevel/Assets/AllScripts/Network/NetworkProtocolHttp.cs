@@ -46,7 +46,7 @@ namespace Http
         {
             Global.LogCategoryInfo(LogCat.NETWORK, "ProtocolGhostserver.Close()", null);
 
-            Connection.C();
+            Connection.Cancel();
             ConnectionStatus = ProtocolState.IDLE;
         }
 
@@ -89,12 +89,12 @@ namespace Http
                 case BatchRequest.Error.ERROR_PROTOCOL:
                     ConnectionStatus = ProtocolState.IDLE;
                     StateConnectionManager.GetInstance().RemoveByConnection(Connection);
-                    Connection.A().A(new ConnectionClosedEvent(false), true, true);
+                    Connection.GetOwner().A(new ConnectionClosedEvent(false), true, true);
                     break;
                 case BatchRequest.Error.ERROR_STOPPED:
                     ConnectionStatus = ProtocolState.IDLE;
                     StateConnectionManager.GetInstance().RemoveByConnection(Connection);
-                    Connection.A().A(new ConnectionClosedEvent(false), true, true);
+                    Connection.GetOwner().A(new ConnectionClosedEvent(false), true, true);
                     break;
                 case BatchRequest.Error.ERROR_COMMAND:
                     switch (request.GetErrorCode())
@@ -136,7 +136,7 @@ namespace Http
                             if (ShouldAuthorize)
                             {
                                 StateConnectionManager.GetInstance().RemoveByConnection(Connection);
-                                Connection.A().A(new ConnectionClosedEvent(true), true, true);
+                                Connection.GetOwner().A(new ConnectionClosedEvent(true), true, true);
                             }
                         }
                         else
@@ -171,7 +171,7 @@ namespace Http
                     }
                     else if (request.FindFailedIndex() == 0 && request.GetAt(0) is AuthorizeCommand)
                     {
-                        Connection.A().A(new ErrorEvent(request.GetErrorCode(),
+                        Connection.GetOwner().A(new ErrorEvent(request.GetErrorCode(),
                             request.GetErrorMessage()), true, true);
                     }
 
@@ -180,12 +180,12 @@ namespace Http
 
             CopyHeaderValues(request);
 
-            if (ConnectionStatus == ProtocolState.CONNECTING2 && request.GetError() == BatchRequest.Error.ERROR_SUCCESS)
+            if (ConnectionStatus == ProtocolState.CONNECTING2 && request.GetError() == BatchRequest.Error.ERROR_NONE)
             {
                 Global.LogCategoryInfo(LogCat.NETWORK, "got response to second authorize, setting username.", null);
                 ConnectionStatus = ProtocolState.CONNECTED;
 
-                Connection.A().A(new ConnectionOpenedEvent(), true, true);
+                Connection.GetOwner().A(new ConnectionOpenedEvent(), true, true);
             }
 
             if (currentrequest != null)
@@ -202,7 +202,7 @@ namespace Http
         {
             if (ConnectionStatus != ProtocolState.IDLE) Global.Fail("ProtocolGhostserver:Open: state is not idle");
 
-            Connection.A(GetUrl(), GetPort(), false /* no tcp no delay */, null, null);
+            Connection.Open(GetUrl(), GetPort(), false /* no tcp no delay */, null, null);
 
             ShouldAuthorize = login;
             if (ShouldAuthorize)
@@ -217,7 +217,7 @@ namespace Http
 
                 var data = Encoding.UTF8.GetBytes(requeststr);
 
-                Connection.A(data);
+                Connection.SendBinary(data);
                 ConnectionStatus = ProtocolState.CONNECTING;
             }
             else
@@ -238,7 +238,7 @@ namespace Http
             {
                 Global.LogCategoryInfo(LogCat.NETWORK, "retrying last request", null);
                 ConnectionStatus = ProtocolState.CONNECTED;
-                GetConnection().c();
+                GetConnection().ResetRetry();
                 SendCurrentRequest();
             }
             else
@@ -261,7 +261,7 @@ namespace Http
 
             if (GetConnection().Update())
             {
-                var data = GetConnection().b();
+                var data = GetConnection().Receive();
                 if (data != null && data.Length > 0)
                     Global.LogCategoryInfo(LogCat.NETWORK, "update, received " + data.Length + " bytes", null);
 
@@ -277,7 +277,7 @@ namespace Http
 
                 ConnectionStatus = ProtocolState.RETRYABLE;
                 Global.LogCategoryInfo(LogCat.NETWORK, "sending networkeventconnectionerror", null);
-                Connection.A().A(new ConnectionErrorEvent(), true, true);
+                Connection.GetOwner().A(new ConnectionErrorEvent(), true, true);
             }
 
             if (ConnectionStatus == ProtocolState.CONNECTED)
@@ -325,7 +325,7 @@ namespace Http
                 var request3 = Convert.FromBase64String(response);
                 var key = Encoding.ASCII.GetBytes("CIPHER_KEY_PLACEHOLDER");
                 var cipher = new XorCipher(key);
-                var decrypt = cipher.a(request3, 0);
+                var decrypt = cipher.Decrypt(request3, 0);
                 response = Encoding.UTF8.GetString(decrypt);
             }
 
@@ -501,7 +501,7 @@ namespace Http
 
             var data = Encoding.UTF8.GetBytes(requeststr);
 
-            Connection.A(data);
+            Connection.SendBinary(data);
         }
 
         protected void QueueNewRequest()
@@ -518,7 +518,7 @@ namespace Http
 
             var data = Encoding.UTF8.GetBytes(requeststr);
 
-            Connection.A(data);
+            Connection.SendBinary(data);
 
             requests.RemoveAt(0);
         }
@@ -567,7 +567,7 @@ namespace Http
             var data = Encoding.UTF8.GetBytes(allrequests);
             var key = Encoding.ASCII.GetBytes("CIPHER_KEY_PLACEHOLDER");
             var cipher = new XorCipher(key);
-            return Convert.ToBase64String(cipher.A(data, 0));
+            return Convert.ToBase64String(cipher.Encrypt(data, 0));
         }
 
         public enum HttpProtocolErrors

@@ -18,8 +18,8 @@ public class StateConnectionManager : State {
         CloseAll();
     }
 
-    public override void C() {
-        base.C();
+    public override void OnHide() {
+        base.OnHide();
         CloseAll();
     }
 
@@ -33,7 +33,7 @@ public class StateConnectionManager : State {
     // singleton accessor
 
     public static StateConnectionManager GetInstance() {
-        return State.aq<StateConnectionManager>();
+        return State.Get<StateConnectionManager>();
     }
 
     // -------------------------------------------------
@@ -56,7 +56,7 @@ public class StateConnectionManager : State {
 
             var mConnection = n.GetConnection();
             if (mConnection != null)
-                mConnection.B();
+                mConnection.Reset();
             else
                 Global.Placeholder();
         }

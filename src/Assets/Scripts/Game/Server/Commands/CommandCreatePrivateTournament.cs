@@ -1,7 +1,6 @@
 using System;
 using Networking;
 using Magic.Game.Common.User;
-using Magic.Instrumentation;
 using App.Core;
 
 
