@@ -176,6 +176,8 @@ namespace Networking
 
         protected void Retry()
         {
+            int retries = this.retryCount;
+            this.request = null;
             if (!string.IsNullOrEmpty(this.lastMessage))
             {
                 this.SendText(this.lastMessage);
@@ -184,6 +186,7 @@ namespace Networking
             {
                 this.SendBinary(this.lastBuffer);
             }
+            this.retryCount = retries;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            var c = (Component)Activator.CreateInstance(type);
+            var c = (Component)Activator.CreateInstance(type, true);
             c.gameObjectField = this;
             components.Add(c);
             var b = c as MonoBehaviour;

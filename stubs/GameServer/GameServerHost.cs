@@ -1,0 +1,127 @@
+// Stand-in for the game's server (not rebuilt): a plain HTTP/1.1 listener on 127.0.0.1 that hands each request's
+// body (POST) or query (GET) under /server (other paths: 404) to GhostServer and answers with its text. Started by Program (console) or in-process
+// by the tests (port 0 = a free port).
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace GameServer
+{
+    public sealed class GameServerHost : IDisposable
+    {
+        private readonly TcpListener listener;
+        private readonly GhostServer server;
+        private readonly Thread thread;
+        private volatile bool stopped;
+        private int dropCount;
+
+        public Action<string> Log = s => { };
+
+        public GameServerHost(GhostServer server, int port)
+        {
+            this.server = server;
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            thread = new Thread(Serve) { IsBackground = true, Name = "GameServerHost" };
+            thread.Start();
+        }
+
+        public int Port { get; private set; }
+
+        /// <summary>Requests read so far (answered, refused or dropped).</summary>
+        public int Requests;
+
+        public string Url(string path = "server") { return "http://127.0.0.1:" + Port + "/" + path; }
+
+        /// <summary>The next count requests are read and then hung up on without an answer (a lost connection).</summary>
+        public void DropNext(int count) { Interlocked.Exchange(ref dropCount, count); }
+
+        private void Serve()
+        {
+            while (!stopped)
+            {
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); }
+                catch (SocketException) { return; }
+                catch (ObjectDisposedException) { return; }
+                try { Handle(client); }
+                catch (Exception e) { Log("game server: " + e.GetType().Name + ": " + e.Message); }
+                finally { client.Close(); }
+            }
+        }
+
+        private void Handle(TcpClient client)
+        {
+            NetworkStream stream = client.GetStream();
+            byte[] buffer = new byte[65536];
+            var received = new System.IO.MemoryStream();
+            int headerEnd = -1;
+            int contentLength = 0;
+            string head = null;
+            while (true)
+            {
+                int n = stream.Read(buffer, 0, buffer.Length);
+                if (n <= 0) return;
+                received.Write(buffer, 0, n);
+                byte[] all = received.ToArray();
+                if (headerEnd < 0)
+                {
+                    headerEnd = IndexOf(all, "\r\n\r\n");
+                    if (headerEnd < 0) continue;
+                    head = Encoding.ASCII.GetString(all, 0, headerEnd);
+                    foreach (string line in head.Split(new[] { "\r\n" }, StringSplitOptions.None))
+                        if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                            contentLength = int.Parse(line.Substring(15).Trim());
+                }
+                if (all.Length >= headerEnd + 4 + contentLength)
+                {
+                    string[] requestLine = head.Substring(0, head.IndexOf("\r\n", StringComparison.Ordinal) < 0 ? head.Length : head.IndexOf("\r\n", StringComparison.Ordinal)).Split(' ');
+                    Uri uri = new Uri(requestLine[1].StartsWith("/") ? "http://127.0.0.1" + requestLine[1] : requestLine[1]);
+                    string body = requestLine[0] == "GET"
+                        ? Uri.UnescapeDataString(uri.Query.TrimStart('?'))
+                        : Encoding.UTF8.GetString(all, headerEnd + 4, contentLength);
+                    Interlocked.Increment(ref Requests);
+                    if (!uri.AbsolutePath.StartsWith("/server"))
+                    {
+                        byte[] refused = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        stream.Write(refused, 0, refused.Length);
+                        return;
+                    }
+                    if (Interlocked.Decrement(ref dropCount) >= 0)
+                    {
+                        Log("game server: dropped a request");
+                        return;
+                    }
+                    Interlocked.Exchange(ref dropCount, 0);
+                    string answer = server.Answer(uri.AbsolutePath, body);
+                    byte[] payload = Encoding.UTF8.GetBytes(answer);
+                    byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " + payload.Length + "\r\nConnection: close\r\n\r\n");
+                    stream.Write(header, 0, header.Length);
+                    stream.Write(payload, 0, payload.Length);
+                    return;
+                }
+            }
+        }
+
+        private static int IndexOf(byte[] data, string text)
+        {
+            byte[] needle = Encoding.ASCII.GetBytes(text);
+            for (int i = 0; i <= data.Length - needle.Length; i++)
+            {
+                int j = 0;
+                while (j < needle.Length && data[i + j] == needle[j]) j++;
+                if (j == needle.Length) return i;
+            }
+            return -1;
+        }
+
+        public void Dispose()
+        {
+            stopped = true;
+            listener.Stop();
+        }
+    }
+}

@@ -1,0 +1,323 @@
+// Stand-in for the game's server (not rebuilt): reads a batch of commands as the client's GhostServerProtocol
+// writes it (one "command=NAME&key=value..." line a command, values escaped \92 \61 \38 \10 \59, the last line the
+// hex alt checksum of the command lines; base64 of the XOR cipher per line under a URL with "/encrypted") and
+// answers one line a command, "NAME;ERRORCODE;value;value..." (an error: "NAME;CODE;message"), from its own
+// in-memory state: players, sessions, versions, nicknames, results and rankings, friends, properties, profiles.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using App.Configuration;
+using App.Core;
+using Networking;
+using E = Networking.ClientCommand.ErrorCodes;
+
+namespace GameServer
+{
+    public class GhostServer
+    {
+        private const string CipherKey = "CIPHER_KEY_PLACEHOLDER";
+
+        public class Player
+        {
+            public int Id;
+            public string Nick;
+            public string Password;
+            public string Email;
+            public string Country = "AT";
+            public int Location;
+            public readonly List<string> Friends = new List<string>();
+            public readonly Dictionary<string, string> Properties = new Dictionary<string, string>();
+            public readonly Dictionary<string, string> Profiles = new Dictionary<string, string>();
+        }
+
+        private class Session
+        {
+            public int Id;
+            public Player Player;
+            public int LastTimestamp;
+            public bool IsNew;
+            public string Game;
+        }
+
+        private readonly object sync = new object();
+        private readonly Dictionary<string, Player> players = new Dictionary<string, Player>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<int, Session> sessions = new Dictionary<int, Session>();
+        // best time (ms) of each player, per "track,weather,raceclass"
+        private readonly Dictionary<string, Dictionary<string, int>> results = new Dictionary<string, Dictionary<string, int>>();
+        private int nextPlayerId = 1000;
+        private int nextSessionId = 1;
+        private int nextGeneratedNick = 1;
+
+        /// <summary>The lowest client version accepted (the middle part of "game.version.package"); 0 accepts all.</summary>
+        public int RequiredVersion;
+
+        /// <summary>Every batch line received (plain), for a look at what the client sent.</summary>
+        public readonly List<string> Received = new List<string>();
+
+        public Player FindPlayer(string nick)
+        {
+            lock (sync)
+            {
+                Player player;
+                return players.TryGetValue(nick ?? string.Empty, out player) ? player : null;
+            }
+        }
+
+        public string Answer(string path, string body)
+        {
+            lock (sync)
+            {
+                bool encrypted = path.Contains("/encrypted");
+                List<string> lines = body.Split('\n').Where(l => l.Length > 0).ToList();
+                if (encrypted) lines = lines.Select(Decrypt).ToList();
+                string hash = lines.Count > 0 ? lines[lines.Count - 1] : string.Empty;
+                lines.RemoveAt(lines.Count - 1 < 0 ? 0 : lines.Count - 1);
+                Received.AddRange(lines);
+                byte[] data = Encoding.UTF8.GetBytes(string.Concat(lines));
+                byte[] digest;
+                HashUtility.ComputeAltChecksum(out digest, data, data.Length);
+                bool hashOk = string.Concat(digest.Select(b => b.ToString("x2"))) == hash;
+
+                Session session = null;
+                var answers = new List<string>();
+                foreach (string line in lines)
+                {
+                    Dictionary<string, string> args = Decode(line);
+                    string name = Arg(args, "command");
+                    string answer = hashOk ? Run(name, args, ref session) : Error(name, E.ERROR_WRONGPACKETHASH, "packet hash wrong");
+                    answers.Add(answer);
+                }
+                string response = string.Join("\n", answers);
+                if (encrypted)
+                    response = Convert.ToBase64String(new XorCipher(Encoding.ASCII.GetBytes(CipherKey)).Encrypt(Encoding.UTF8.GetBytes(response), 0));
+                return response;
+            }
+        }
+
+        private static string Decrypt(string line)
+        {
+            byte[] data = new XorCipher(Encoding.ASCII.GetBytes(CipherKey)).Decrypt(Convert.FromBase64String(line), 0);
+            return Encoding.UTF8.GetString(data);
+        }
+
+        private static Dictionary<string, string> Decode(string line)
+        {
+            var args = new Dictionary<string, string>();
+            foreach (string pair in line.Split('&'))
+            {
+                int eq = pair.IndexOf('=');
+                if (eq < 0) continue;
+                args[Unescape(pair.Substring(0, eq))] = Unescape(pair.Substring(eq + 1));
+            }
+            return args;
+        }
+
+        private static string Unescape(string s)
+        {
+            return s.Replace("\\92", "\\").Replace("\\61", "=").Replace("\\38", "&").Replace("\\10", "\n").Replace("\\59", ";");
+        }
+
+        private static string Escape(string s)
+        {
+            return s.Replace("\\", "\\92").Replace("=", "\\61").Replace("&", "\\38").Replace("\n", "\\10").Replace(";", "\\59");
+        }
+
+        private static string Arg(Dictionary<string, string> args, string key)
+        {
+            string value;
+            return args.TryGetValue(key, out value) ? value : string.Empty;
+        }
+
+        private static int IntArg(Dictionary<string, string> args, string key)
+        {
+            int value;
+            return int.TryParse(Arg(args, key), out value) ? value : 0;
+        }
+
+        private static string Ok(string name, params object[] values)
+        {
+            return name + ";0" + string.Concat(values.Select(v => ";" + Escape(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture))));
+        }
+
+        private static string Error(string name, E code, string message)
+        {
+            return name + ";" + (int)code + ";" + Escape(message);
+        }
+
+        private static long NowMs()
+        {
+            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+        }
+
+        private string Run(string name, Dictionary<string, string> args, ref Session session)
+        {
+            switch (name)
+            {
+                case "authorize": return Authorize(args, ref session);
+                case "login": return Login(args, ref session);
+                case "register": return Register(args);
+                case "namegenerator": return Ok(name, FreeNick());
+                case "getservertime": return Ok(name, NowMs());
+                case "getcountry": return Ok(name, session != null && session.Player != null ? session.Player.Country : "AT");
+                case "findplayers": return FindPlayers(args);
+                case "getranking": return Ok(name, RankingList(Key(args), IntArg(args, "maxquantity"), null));
+                case "errorproducer": return Error(name, (E)IntArg(args, "errorcode"), "error " + IntArg(args, "errorcode") + " as asked");
+            }
+            if (session == null || session.Player == null)
+                return Error(name, E.ERROR_NOTLOGGEDIN, "not logged in");
+            Player me = session.Player;
+            switch (name)
+            {
+                case "newgame":
+                    session.Game = Key(args);
+                    return Ok(name, session.Id * 100 + 1, 0);
+                case "sendgame":
+                    return SendGame(session, args);
+                case "setfriend":
+                    return SetFriend(me, args);
+                case "getfriends":
+                    return Ok(name, RankingList(Key(args), int.MaxValue, me.Friends), "()");
+                case "getlocation":
+                    return Ok(name, me.Location);
+                case "setlocation":
+                    me.Location = IntArg(args, "location");
+                    return Ok(name);
+                case "setproperty":
+                    me.Properties[Arg(args, "name").ToLowerInvariant()] = Arg(args, "value");
+                    return Ok(name);
+                case "getproperty":
+                    return Ok(name, me.Properties.Where(p => Arg(args, "name") == string.Empty || p.Key == Arg(args, "name").ToLowerInvariant())
+                        .Select(p => "(" + p.Key + "," + p.Value + ")").Cast<object>().ToArray());
+                case "uploadprofile":
+                    me.Profiles[Arg(args, "name")] = Arg(args, "data");
+                    return Ok(name);
+            }
+            return Error(name, E.ERROR_UNKNOWNCOMMAND, "unknown command " + name);
+        }
+
+        private string CheckVersion(Dictionary<string, string> args)
+        {
+            string[] parts = Arg(args, "versionhash").Split('.');
+            int version;
+            if (RequiredVersion > 0 && (parts.Length < 2 || !int.TryParse(parts[1], out version) || version < RequiredVersion))
+                return "client version " + Arg(args, "versionhash") + " is too old, " + RequiredVersion + " required";
+            return null;
+        }
+
+        private string Authorize(Dictionary<string, string> args, ref Session session)
+        {
+            const string name = "authorize";
+            int sessionId = IntArg(args, "sessionid");
+            int timestamp = IntArg(args, "timestamp");
+            if (sessionId == 0)
+            {
+                string versionError = CheckVersion(args);
+                if (versionError != null) return Error(name, E.ERROR_INVALIDVERSION, versionError);
+                string nick = Arg(args, "nickname");
+                Player player = null;
+                if (nick.Length > 0)
+                {
+                    player = FindPlayer(nick);
+                    if (player == null) return Error(name, E.ERROR_AUTHORIZEFAILED, "unknown player " + nick);
+                    if (player.Password != Arg(args, "password")) return Error(name, E.ERROR_WRONGPASSWORD, "wrong password");
+                }
+                var created = new Session { Id = nextSessionId++, Player = player, LastTimestamp = timestamp };
+                sessions[created.Id] = created;
+                return Error(name, E.ERROR_NEWSESSIONID, created.Id.ToString());
+            }
+            Session known;
+            if (!sessions.TryGetValue(sessionId, out known)) return Error(name, E.ERROR_NOTAUTHORIZED, "no such session");
+            if (timestamp <= known.LastTimestamp) return Error(name, E.ERROR_ILLEGALTIMESTAMP, "old request");
+            known.LastTimestamp = timestamp;
+            session = known;
+            string token = known.Player != null ? known.Player.Nick : string.Empty;
+            bool isNew = known.IsNew;
+            known.IsNew = false;
+            return Ok(name, isNew ? 1 : 0, token, known.Id, (int)(NowMs() / 1000));
+        }
+
+        private string Login(Dictionary<string, string> args, ref Session session)
+        {
+            string versionError = CheckVersion(args);
+            if (versionError != null) return Error("login", E.ERROR_INVALIDVERSION, versionError);
+            Player player = FindPlayer(Arg(args, "nick"));
+            if (player == null) return Error("login", E.ERROR_PLAYERNOTFOUND, "unknown player " + Arg(args, "nick"));
+            if (player.Password != Arg(args, "password")) return Error("login", E.ERROR_WRONGPASSWORD, "wrong password");
+            session = new Session { Id = nextSessionId++, Player = player };
+            sessions[session.Id] = session;
+            return Ok("login", "welcome " + player.Nick, string.Empty, 0, player.Nick, player.Id);
+        }
+
+        private string Register(Dictionary<string, string> args)
+        {
+            const string name = "register";
+            string nick = Arg(args, "nick");
+            if (nick.Length < 3 || nick.Any(c => !char.IsLetterOrDigit(c) && c != '_' && c != '-'))
+                return Error(name, E.ERROR_REG_NICK, "nickname not allowed");
+            if (FindPlayer(nick) != null) return Error(name, E.ERROR_REG_NICKNAMEEXISTS, "nickname " + nick + " is taken");
+            if (Arg(args, "pass").Length == 0 && Arg(args, "fbid").Length == 0) return Error(name, E.ERROR_REG_PASSWORD, "password missing");
+            var player = new Player { Id = nextPlayerId++, Nick = nick, Password = Arg(args, "pass"), Email = Arg(args, "email") };
+            if (IntArg(args, "fk_country") > 0) player.Country = Arg(args, "fk_country");
+            player.Location = IntArg(args, "location");
+            players[nick] = player;
+            return Ok(name, player.Id);
+        }
+
+        private string FreeNick()
+        {
+            string nick;
+            do nick = "Skier" + nextGeneratedNick++; while (players.ContainsKey(nick));
+            return nick;
+        }
+
+        private string FindPlayers(Dictionary<string, string> args)
+        {
+            string pattern = Arg(args, "pattern");
+            if (pattern.Length < 3) return Error("findplayers", E.ERROR_PATTERN_TOO_SHORT, "pattern too short");
+            var found = players.Values.Where(p => p.Nick.IndexOf(pattern, StringComparison.OrdinalIgnoreCase) >= 0)
+                .OrderBy(p => p.Nick).Select(p => "(" + p.Id + "," + p.Nick + ")");
+            return Ok("findplayers", "(" + string.Join(",", found) + ")");
+        }
+
+        private static string Key(Dictionary<string, string> args)
+        {
+            return IntArg(args, "track") + "," + IntArg(args, "weather") + "," + IntArg(args, "raceclass");
+        }
+
+        private string SendGame(Session session, Dictionary<string, string> args)
+        {
+            if (session.Game == null) return Error("sendgame", E.ERROR_INVALID_STATE, "no game started");
+            int time = IntArg(args, "time");
+            Dictionary<string, int> best;
+            if (!results.TryGetValue(session.Game, out best)) results[session.Game] = best = new Dictionary<string, int>();
+            int old;
+            bool improved = !best.TryGetValue(session.Player.Nick, out old) || time < old;
+            if (improved) best[session.Player.Nick] = time;
+            session.Game = null;
+            return Ok("sendgame", improved ? "new best time" : string.Empty, 0);
+        }
+
+        /// <summary>"((id,nick,time,0,country),...)" by time, fastest first; only the given nicks when a list is given.</summary>
+        private string RankingList(string key, int max, List<string> only)
+        {
+            Dictionary<string, int> best;
+            results.TryGetValue(key, out best);
+            IEnumerable<KeyValuePair<string, int>> rows = best ?? new Dictionary<string, int>();
+            if (only != null)
+                rows = only.Select(n => new KeyValuePair<string, int>(n, best != null && best.ContainsKey(n) ? best[n] : 0));
+            var entries = rows.OrderBy(r => r.Value == 0 ? int.MaxValue : r.Value).Take(max <= 0 ? int.MaxValue : max)
+                .Select(r => { Player p = FindPlayer(r.Key); return "(" + p.Id + "," + p.Nick + "," + r.Value + ",0," + p.Country + ")"; });
+            return "(" + string.Join(",", entries) + ")";
+        }
+
+        private string SetFriend(Player me, Dictionary<string, string> args)
+        {
+            Player friend = FindPlayer(Arg(args, "nick"));
+            if (friend == null || friend == me) return Error("setfriend", E.ERROR_PLAYERNOTFOUND, "no player " + Arg(args, "nick"));
+            me.Friends.Remove(friend.Nick);
+            if (IntArg(args, "active") == 1) me.Friends.Add(friend.Nick);
+            return Ok("setfriend", "(1)");
+        }
+    }
+}

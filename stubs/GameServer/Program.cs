@@ -1,0 +1,30 @@
+// Stand-in for the game's server (not rebuilt): the console start of GameServerHost.
+using System;
+using System.Threading;
+
+namespace GameServer
+{
+    public static class Program
+    {
+        /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N]</summary>
+        public static int Main(string[] args)
+        {
+            int port = 8770;
+            var server = new GhostServer();
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--port") port = int.Parse(args[i + 1]);
+                if (args[i] == "--version") server.RequiredVersion = int.Parse(args[i + 1]);
+            }
+            using (var host = new GameServerHost(server, port))
+            {
+                host.Log = Console.WriteLine;
+                Console.WriteLine("game server stand-in listening on http://127.0.0.1:" + host.Port + "/");
+                var quit = new ManualResetEvent(false);
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; quit.Set(); };
+                quit.WaitOne();
+            }
+            return 0;
+        }
+    }
+}

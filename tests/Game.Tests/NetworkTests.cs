@@ -1,0 +1,301 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using AdGeometry;
+using Achievements2;
+using App.Core;
+using GameServer;
+using Http;
+using Magic.Game.Common.User;
+using Networking;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>A state of the test that sends commands and keeps what it hears back (the network states' part).</summary>
+    public abstract class ProbeBase : State
+    {
+        public readonly List<ClientCommand> Completed = new List<ClientCommand>();
+        public readonly List<object> Events = new List<object>();
+        public readonly List<ClientCommand> ToSendOnShow = new List<ClientCommand>();
+        public string Url, Nick, Password;
+        public GhostServerProtocol Protocol;
+
+        public override void OnNotify(object message, ref bool consumed)
+        {
+            Events.Add(message);
+            // as StateNetworkTransfer: the batch goes once the login has opened the connection
+            if (message is ConnectionOpenedEvent && ToSendOnShow.Count > 0)
+            {
+                var batch = new BatchRequest();
+                foreach (ClientCommand c in ToSendOnShow) { c.Owner = this; batch.Add(c); }
+                Protocol.Enqueue(batch);
+            }
+        }
+
+        public override void OnCommandCompleted(object command)
+        {
+            Completed.Add((ClientCommand)command);
+            if (ToSendOnShow.Count > 0 && Completed.Count == ToSendOnShow.Count) Close();
+        }
+
+        // a queued sync step: sends its commands when run, and ends when they are answered
+        public override void OnShow()
+        {
+            if (ToSendOnShow.Count == 0) return;
+            Protocol = NetworkTests.Connect(this, Url, Nick, Password);
+        }
+    }
+
+    public class NetworkProbe : ProbeBase { }
+
+    public class UploadProbe : ProbeBase { }
+
+    /// <summary>The network tests run frames for seconds: alone, so that no other test's boot shares the engine loop.</summary>
+    [CollectionDefinition("network", DisableParallelization = true)]
+    public class NetworkCollection { }
+
+    /// <summary>J10–J13 against the game-server stand-in (stubs/GameServer), started in-process on a free port.</summary>
+    [Collection("network")]
+    public class NetworkTests : IDisposable
+    {
+        private readonly GhostServer server = new GhostServer();
+        private GameServerHost host;
+
+        public NetworkTests()
+        {
+            host = new GameServerHost(server, 0);
+            // the game's override address (Assets/Config/ServerOverride.xml) is tried first: point it at this server
+            Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) { Application.dataPath = Path.Combine(dir, "Assets"); break; }
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            EngineLoop.Reset();
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+        }
+
+        public void Dispose()
+        {
+            host.Dispose();
+            Environment.SetEnvironmentVariable("GAME_SERVER", null);
+        }
+
+        private static T Probe<T>() where T : ProbeBase
+        {
+            T probe = State.Get<T>();
+            ControlNode.GetRoot().RunChildState(probe);
+            return probe;
+        }
+
+        /// <summary>A protocol as the network states open it: without login (nick null) or logging in.</summary>
+        internal static GhostServerProtocol Connect(State owner, string url, string nick, string password, string version = "ski.5.SkiGame")
+        {
+            var protocol = new GhostServerProtocol(new HttpConnection(owner), url, 0, false);
+            protocol.SessionToken = nick;
+            protocol.AuthKey = password;
+            protocol.Nickname = "SkiGame";
+            protocol.Platform = "en";
+            protocol.Device = version;
+            protocol.Locale = string.Empty;
+            protocol.Open(nick != null);
+            return protocol;
+        }
+
+        private static void RunUntil(Func<bool> done, double seconds = 10)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
+                EngineLoop.RunFrame();
+                Thread.Sleep(2);
+            }
+        }
+
+        private static List<ClientCommand> Send(ProbeBase probe, GhostServerProtocol protocol, params ClientCommand[] commands)
+        {
+            int before = probe.Completed.Count;
+            var batch = new BatchRequest();
+            foreach (ClientCommand c in commands) { c.Owner = probe; batch.Add(c); }
+            protocol.Enqueue(batch);
+            RunUntil(() => probe.Completed.Count >= before + commands.Length);
+            return probe.Completed.Skip(before).ToList();
+        }
+
+        private void Register(NetworkProbe probe, string nick, string password)
+        {
+            var register = new RegisterCommand(probe, new RegistrationData { Nickname = nick, Password = password, Email = nick + "@example.org" });
+            Send(probe, Connect(probe, host.Url(), null, null), register);
+            Assert.False(register.HasError());
+        }
+
+        private GhostServerProtocol Login(NetworkProbe probe, string nick, string password)
+        {
+            int before = probe.Events.Count;
+            GhostServerProtocol protocol = Connect(probe, host.Url(), nick, password);
+            RunUntil(() => protocol.IsConnected() || probe.Events.Skip(before).OfType<ErrorEvent>().Any());
+            return protocol;
+        }
+
+        [Fact]
+        public void J10_BatchOfCommandsIsAnsweredInOrder()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            GhostServerProtocol protocol = Connect(probe, host.Url(), null, null);
+            var time = new GetServerTimeCommand(probe);
+            var nick = new NameGeneratorCommand(probe);
+            var ranking = new GetRankingCommand(probe, 3, 1, 10);
+            List<ClientCommand> done = Send(probe, protocol, time, nick, ranking);
+
+            Assert.Equal(new ClientCommand[] { time, nick, ranking }, done);
+            Assert.True(Math.Abs((time.ServerTime.ToUniversalTime() - DateTime.UtcNow).TotalSeconds) < 60);
+            Assert.Equal("Skier1", nick.Name);
+            Assert.Empty(ranking.Entries);
+            Assert.Equal(new[] { "command=getservertime", "command=namegenerator" }, server.Received.Take(2));
+        }
+
+        [Fact]
+        public void J11_RegisterTakenNicknameAndLogin()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            Register(probe, "Anna", "secret1");
+            Register(probe, "Ben", "secret2");
+            var taken = new RegisterCommand(probe, new RegistrationData { Nickname = "anna", Password = "x" });
+            Send(probe, Connect(probe, host.Url(), null, null), taken);
+            Assert.Equal(ClientCommand.ErrorCodes.ERROR_REG_NICKNAMEEXISTS, taken.GetErrorCode());
+            Assert.Equal("nickname anna is taken", taken.GetMessage());
+
+            GhostServerProtocol wrong = Login(probe, "Anna", "guess");
+            ErrorEvent refused = probe.Events.OfType<ErrorEvent>().Single();
+            Assert.Equal(ClientCommand.ErrorCodes.ERROR_WRONGPASSWORD, refused.ErrorCode);
+            Assert.False(wrong.IsConnected());
+
+            GhostServerProtocol right = Login(probe, "Anna", "secret1");
+            Assert.True(right.IsConnected());
+            Assert.Single(probe.Events.OfType<ConnectionOpenedEvent>());
+            Assert.Equal("Anna", right.SessionToken);
+            Assert.Equal(new[] { "Anna", "Ben" }, new[] { server.FindPlayer("anna").Nick, server.FindPlayer("ben").Nick });
+        }
+
+        [Fact]
+        public void J12_RankingsHoldTheResultsSentAndFriendsAreFound()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            Register(probe, "Anna", "a1");
+            Register(probe, "Ben", "b1");
+            foreach (var run in new[] { Tuple.Create("Ben", "b1", 71500), Tuple.Create("Anna", "a1", 69250) })
+            {
+                GhostServerProtocol session = Login(probe, run.Item1, run.Item2);
+                var result = new GameResultRequest(probe, new GameResultRequest.GameResultData { Credit = 1, Time = run.Item3, Data = "" });
+                Send(probe, session, new NewGameCommand(probe, 3, 1, GameMode.DEFAULT), result);
+                Assert.False(result.HasError());
+                Assert.Equal("new best time", result.Title);
+            }
+
+            GhostServerProtocol anna = Login(probe, "Anna", "a1");
+            var ranking = new GetRankingCommand(probe, 3, 1, 10);
+            var befriend = new SetFriendRequest(probe, "Ben", true);
+            var friends = new GetFriends(probe, 3, (Weather)1, GameMode.DEFAULT);
+            var search = new FindPlayers(probe, "ben");
+            Send(probe, anna, ranking, befriend, friends, search);
+
+            Assert.Equal(new[] { "Anna: 69250", "Ben: 71500" }, ranking.Entries.Select(e => e.ToString()));
+            Assert.True(befriend.Result);
+            Assert.Equal("Ben: 71500", friends.friends.Single().ToString());
+            Assert.Equal("Ben", search.players.Single().name);
+        }
+
+        [Fact]
+        public void J13_SyncManagerRunsItsQueuedUpload()
+        {
+            NetworkProbe login = Probe<NetworkProbe>();
+            Register(login, "Anna", "a1");
+            var sync = State.Get<ServerSyncManager>();
+            var upload = State.Get<UploadProbe>();
+            upload.Url = host.Url();
+            upload.Nick = "Anna";
+            upload.Password = "a1";
+            var profile = new byte[] { 1, 2, 3 };
+            upload.ToSendOnShow.Add(new UploadProfileCommand(upload, "anna-profile", profile));
+            var steps = new List<string>();
+            sync.OnSync(m => { steps.Add("sync"); m.AddSyncState(upload); });
+            ControlNode.GetRoot().RunChildState(sync);
+
+            RunUntil(() => upload.Completed.Count == 1 && !upload.IsActive());
+            Assert.Equal(new[] { "sync" }, steps);
+            Assert.False(upload.Completed[0].HasError());
+            Assert.Equal("AQID", server.FindPlayer("Anna").Profiles["anna-profile"]);
+        }
+
+        [Fact]
+        public void LostConnectionIsReportedAfterRetriesAndTheRetrySendsTheBatchAgain()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            GhostServerProtocol protocol = Connect(probe, host.Url(), null, null);
+            int port = host.Port;
+            host.Dispose();
+            var time = new GetServerTimeCommand(probe);
+            time.Owner = probe;
+            protocol.SendCommand(time);
+            RunUntil(() => probe.Events.OfType<ConnectionErrorEvent>().Any());
+            Assert.True(protocol.CanRetry());
+            Assert.Empty(probe.Completed);
+
+            host = new GameServerHost(server, port);
+            protocol.Retry();
+            RunUntil(() => probe.Completed.Count == 1);
+            Assert.False(time.HasError());
+            Assert.Single(probe.Events.OfType<ConnectionErrorEvent>());
+        }
+
+        [Fact]
+        public void DroppedRequestsAreRetriedButARefusedOneIsNot()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            host.DropNext(2);
+            var nick = new NameGeneratorCommand(probe);
+            Send(probe, Connect(probe, host.Url(), null, null), nick);
+            Assert.Equal("Skier1", nick.Name);
+            Assert.Equal(3, host.Requests);
+            Assert.Empty(probe.Events);
+
+            GhostServerProtocol refused = Connect(probe, host.Url("elsewhere"), null, null);
+            refused.SendCommand(new NameGeneratorCommand(probe));
+            RunUntil(() => probe.Events.OfType<ConnectionErrorEvent>().Any());
+            Assert.Equal(4, host.Requests);
+        }
+
+        [Fact]
+        public void AFailedCommandCarriesItsErrorAndTheRestOfTheBatchIsAnswered()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            var before = new GetServerTimeCommand(probe);
+            var failing = new ErrorProducer(probe, (int)ClientCommand.ErrorCodes.ERROR_DB);
+            var after = new NameGeneratorCommand(probe);
+            Send(probe, Connect(probe, host.Url(), null, null), before, failing, after);
+            Assert.Equal(ClientCommand.ErrorCodes.ERROR_DB, failing.GetErrorCode());
+            Assert.Equal("error 50 as asked", failing.GetMessage());
+            Assert.False(before.HasError() || after.HasError());
+            Assert.Equal("Skier1", after.Name);
+        }
+
+        [Fact]
+        public void VersionCheckRefusesAnOldClientAtLogin()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            Register(probe, "Anna", "a1");
+            server.RequiredVersion = 6;
+            Connect(probe, host.Url(), "Anna", "a1", "ski.5.SkiGame");
+            RunUntil(() => probe.Events.OfType<ErrorEvent>().Any());
+            Assert.Equal(ClientCommand.ErrorCodes.ERROR_INVALIDVERSION, probe.Events.OfType<ErrorEvent>().Single().ErrorCode);
+
+            GhostServerProtocol current = Connect(probe, host.Url(), "Anna", "a1", "ski.6.SkiGame");
+            RunUntil(() => current.IsConnected());
+        }
+    }
+}
