@@ -2,7 +2,8 @@
 // writes it (one "command=NAME&key=value..." line a command, values escaped \92 \61 \38 \10 \59, the last line the
 // hex alt checksum of the command lines; base64 of the XOR cipher per line under a URL with "/encrypted") and
 // answers one line a command, "NAME;ERRORCODE;value;value..." (an error: "NAME;CODE;message"), from its own
-// in-memory state: players, sessions, versions, nicknames, results and rankings, friends, properties, profiles.
+// in-memory state: players, sessions, versions, nicknames, results and rankings, friends, groups, private tournaments,
+// properties, profiles.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +32,23 @@ namespace GameServer
             public readonly Dictionary<string, string> Profiles = new Dictionary<string, string>();
         }
 
+        private class Group
+        {
+            public int Id;
+            public string Name;
+            public readonly List<Player> Members = new List<Player>();
+        }
+
+        private class Tournament
+        {
+            public int Id;
+            public Player Owner;
+            public int Track;
+            public long StartMs;
+            public int DurationSecs;
+            public string Properties;
+        }
+
         private class Session
         {
             public int Id;
@@ -45,6 +63,8 @@ namespace GameServer
         private readonly Dictionary<int, Session> sessions = new Dictionary<int, Session>();
         // best time (ms) of each player, per "track,weather,raceclass"
         private readonly Dictionary<string, Dictionary<string, int>> results = new Dictionary<string, Dictionary<string, int>>();
+        private readonly List<Group> groups = new List<Group>();
+        private readonly List<Tournament> tournaments = new List<Tournament>();
         private int nextPlayerId = 1000;
         private int nextSessionId = 1;
         private int nextGeneratedNick = 1;
@@ -189,6 +209,19 @@ namespace GameServer
                 case "getproperty":
                     return Ok(name, me.Properties.Where(p => Arg(args, "name") == string.Empty || p.Key == Arg(args, "name").ToLowerInvariant())
                         .Select(p => "(" + p.Key + "," + p.Value + ")").Cast<object>().ToArray());
+                case "creategroup":
+                    return CreateGroup(me, args);
+                case "getgroup":
+                    return GetGroup(me);
+                case "createprivatetournament":
+                    var created = new Tournament { Id = 500 + tournaments.Count, Owner = me, Track = IntArg(args, "tournamentid"), StartMs = long.Parse(Arg(args, "starttime")), DurationSecs = IntArg(args, "duration"), Properties = Arg(args, "properties") };
+                    tournaments.Add(created);
+                    return Ok(name, created.Id);
+                case "deleteprivatetournament":
+                    return tournaments.RemoveAll(t => t.Id == IntArg(args, "ptid") && t.Owner == me) > 0
+                        ? Ok(name) : Error(name, E.ERROR_PRIVATETOURNAMENT_ILLEGAL, "no such tournament of yours");
+                case "getprivatetournaments":
+                    return Ok(name, "(" + NowMs() + ")", "(" + string.Join(",", tournaments.Select(TournamentEntry)) + ")");
                 case "uploadprofile":
                     me.Profiles[Arg(args, "name")] = Arg(args, "data");
                     return Ok(name);
@@ -309,6 +342,36 @@ namespace GameServer
             var entries = rows.OrderBy(r => r.Value == 0 ? int.MaxValue : r.Value).Take(max <= 0 ? int.MaxValue : max)
                 .Select(r => { Player p = FindPlayer(r.Key); return "(" + p.Id + "," + p.Nick + "," + r.Value + ",0," + p.Country + ")"; });
             return "(" + string.Join(",", entries) + ")";
+        }
+
+        private string CreateGroup(Player me, Dictionary<string, string> args)
+        {
+            string groupName = Encoding.UTF8.GetString(Convert.FromBase64String(Arg(args, "groupname")));
+            if (groups.Any(g => g.Name == groupName)) return Error("creategroup", E.ERROR_GROUP_EXISTS, "group " + groupName + " exists");
+            if (groups.Any(g => g.Members.Contains(me))) return Error("creategroup", E.ERROR_INVALID_GROUP_ACTION, "already in a group");
+            var group = new Group { Id = 700 + groups.Count, Name = groupName };
+            group.Members.Add(me);
+            groups.Add(group);
+            return Ok("creategroup", group.Id);
+        }
+
+        /// <summary>"(groupid)" and the members "((id,nick,base64 group name,role),...)"; the founder has role 1.</summary>
+        private string GetGroup(Player me)
+        {
+            Group group = groups.FirstOrDefault(g => g.Members.Contains(me));
+            if (group == null) return Error("getgroup", E.ERROR_NO_GROUP, "not in a group");
+            string name64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(group.Name));
+            var members = group.Members.Select((p, i) => "(" + p.Id + "," + p.Nick + "," + name64 + "," + (i == 0 ? 1 : 0) + ")");
+            return Ok("getgroup", "(" + group.Id + ")", "(" + string.Join(",", members) + ")");
+        }
+
+        /// <summary>"(track,owner,players,id,start ms,status,base64 of ((1,duration s),(3,properties)))"; status 1 while it runs.</summary>
+        private static string TournamentEntry(Tournament t)
+        {
+            long now = NowMs();
+            int status = now < t.StartMs ? 0 : now < t.StartMs + t.DurationSecs * 1000L ? 1 : 2;
+            string attributes = "((1," + t.DurationSecs + "),(3," + t.Properties + "))";
+            return "(" + t.Track + "," + t.Owner.Nick + ",1," + t.Id + "," + t.StartMs + "," + status + "," + Convert.ToBase64String(Encoding.UTF8.GetBytes(attributes)) + ")";
         }
 
         private string SetFriend(Player me, Dictionary<string, string> args)

@@ -13,6 +13,7 @@ using Magic.Game.Common.User;
 using Networking;
 using UnityEngine;
 using Xunit;
+using PrivateTournament = Achievements2.GetPrivateTournamentsCommand.PrivateTournament;
 
 namespace Game.Tests
 {
@@ -202,12 +203,20 @@ namespace Game.Tests
             var befriend = new SetFriendRequest(probe, "Ben", true);
             var friends = new GetFriends(probe, 3, (Weather)1, GameMode.DEFAULT);
             var search = new FindPlayers(probe, "ben");
-            Send(probe, anna, ranking, befriend, friends, search);
+            var group = new CreateGroup(probe, "Powder Hounds");
+            var members = new GetGroupCommand(probe);
+            var cup = new CreatePrivateTournament(probe, DateTime.Now.AddHours(1), CreatePrivateTournament.Duration.MIN_30, 3, "night race");
+            var cups = new GetPrivateTournamentsCommand(probe);
+            Send(probe, anna, ranking, befriend, friends, search, group, members, cup, cups);
 
             Assert.Equal(new[] { "Anna: 69250", "Ben: 71500" }, ranking.Entries.Select(e => e.ToString()));
             Assert.True(befriend.Result);
             Assert.Equal("Ben: 71500", friends.friends.Single().ToString());
             Assert.Equal("Ben", search.players.Single().name);
+            Assert.Equal(group.groupId, members.GroupId);
+            Assert.Equal("Anna Powder Hounds", members.Members.Select(m => m.Tag + " " + m.Name).Single());
+            PrivateTournament night = cups.Tournaments.Single();
+            Assert.Equal(new object[] { 3, "Anna", 0, 1800, "night race" }, new object[] { night.Kind, night.Name, night.Status, night.GetIntAttribute(), night.GetStringAttribute() });
         }
 
         [Fact]
