@@ -182,6 +182,8 @@ namespace GameServer
                 case "getcountry": return Ok(name, session != null && session.Player != null ? session.Player.Country : "AT");
                 case "findplayers": return FindPlayers(args);
                 case "getranking": return Ok(name, RankingList(Key(args), IntArg(args, "maxquantity"), null));
+                case "getworldcupleaders": return Ok(name, "(" + string.Join(",", Leaders()) + ")");
+                case "queryplayers": return QueryPlayers(args);
                 case "errorproducer": return Error(name, (E)IntArg(args, "errorcode"), "error " + IntArg(args, "errorcode") + " as asked");
             }
             if (session == null || session.Player == null)
@@ -201,7 +203,7 @@ namespace GameServer
                 case "getlocation":
                     return Ok(name, me.Location);
                 case "setlocation":
-                    me.Location = IntArg(args, "location");
+                    me.Location = IntArg(args, "locationid");
                     return Ok(name);
                 case "setproperty":
                     me.Properties[Arg(args, "name").ToLowerInvariant()] = Arg(args, "value");
@@ -372,6 +374,22 @@ namespace GameServer
             int status = now < t.StartMs ? 0 : now < t.StartMs + t.DurationSecs * 1000L ? 1 : 2;
             string attributes = "((1," + t.DurationSecs + "),(3," + t.Properties + "))";
             return "(" + t.Track + "," + t.Owner.Nick + ",1," + t.Id + "," + t.StartMs + "," + status + "," + Convert.ToBase64String(Encoding.UTF8.GetBytes(attributes)) + ")";
+        }
+
+        /// <summary>The players with the most first places over all rankings.</summary>
+        private IEnumerable<string> Leaders()
+        {
+            return results.Values.Where(r => r.Count > 0).Select(r => r.OrderBy(e => e.Value).First().Key)
+                .GroupBy(n => n).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).Select(g => g.Key);
+        }
+
+        /// <summary>The players whose nick holds the pattern, with their time on the track: "(..),(..)" and an empty second field.</summary>
+        private string QueryPlayers(Dictionary<string, string> args)
+        {
+            string key = IntArg(args, "trackid") + "," + IntArg(args, "weatherid") + "," + IntArg(args, "raceclass");
+            List<string> nicks = players.Values.Where(p => p.Nick.IndexOf(Arg(args, "pattern"), StringComparison.OrdinalIgnoreCase) >= 0).Select(p => p.Nick).ToList();
+            string list = RankingList(key, int.MaxValue, nicks);
+            return Ok("queryplayers", list.Substring(1, list.Length - 2), string.Empty);
         }
 
         private string SetFriend(Player me, Dictionary<string, string> args)

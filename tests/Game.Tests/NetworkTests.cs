@@ -207,7 +207,13 @@ namespace Game.Tests
             var members = new GetGroupCommand(probe);
             var cup = new CreatePrivateTournament(probe, DateTime.Now.AddHours(1), CreatePrivateTournament.Duration.MIN_30, 3, "night race");
             var cups = new GetPrivateTournamentsCommand(probe);
-            Send(probe, anna, ranking, befriend, friends, search, group, members, cup, cups);
+            var leaders = new GetWorldCupLeadersCommand();
+            var query = new QueryPlayersCommand(probe, "n", 3, (Weather)1, GameMode.DEFAULT);
+            Send(probe, anna, ranking, befriend, friends, search, group, members, cup, cups, leaders, query,
+                new SetPropertyRequest(Property.CONTROLS, "tilt"), new SetLocationRequest(7));
+            var controls = new GetPropertyCommand(Property.CONTROLS);
+            var location = new GetLocationCommand();
+            Send(probe, anna, controls, location);
 
             Assert.Equal(new[] { "Anna: 69250", "Ben: 71500" }, ranking.Entries.Select(e => e.ToString()));
             Assert.True(befriend.Result);
@@ -215,6 +221,10 @@ namespace Game.Tests
             Assert.Equal("Ben", search.players.Single().name);
             Assert.Equal(group.groupId, members.GroupId);
             Assert.Equal("Anna Powder Hounds", members.Members.Select(m => m.Tag + " " + m.Name).Single());
+            Assert.Equal("Anna", leaders.Leaders.Single().Name);
+            Assert.Equal(new[] { "Anna: 69250", "Ben: 71500" }, query.Players.Select(e => e.ToString()));
+            Assert.Equal("tilt", controls.Properties[Property.CONTROLS]);
+            Assert.Equal(7, location.LocationId);
             PrivateTournament night = cups.Tournaments.Single();
             Assert.Equal(new object[] { 3, "Anna", 0, 1800, "night race" }, new object[] { night.Kind, night.Name, night.Status, night.GetIntAttribute(), night.GetStringAttribute() });
         }
