@@ -165,7 +165,7 @@ namespace Achievements3 {
 	}
 	public float Sample(int j){
 		int k= 0;
-		int l= 0;
+		int l= Keys.Count - 1;
 		int m = -1;
 		for (int n= 0; n < Keys.Count; n++) {
 			if (Keys [n].Frame == j) { m= n; break; }
