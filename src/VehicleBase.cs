@@ -180,9 +180,9 @@ namespace VehiclePhysics
 		public void PlaceOnGround(Vec3 j, Matrix3x3 k, Vec3 l)
 		{
 			Vec3 m = j;
-			m.ahk = 5000f;
+			m.Y = 5000f;
 			Vec3 n = m;
-			n.ahk = -n.ahk;
+			n.Y = -n.Y;
 			
 			PhysicsHitInfo o;
 			
@@ -196,7 +196,7 @@ namespace VehiclePhysics
 			
 			l += new Vec3(0f, 1f, 0f) + this.Specs.GroundOffset;
 				
-			this.Body.interpolator.a(o.Point + l, Quat.A(k));
+			this.Body.interpolator.a(o.Point + l, Quat.FromMatrix(k));
 			this.IsPlaced = true;
 		}
 		
@@ -269,7 +269,7 @@ namespace VehiclePhysics
 		public Vec3 GetForwardAxis()
 		{
 			Vec3 j = GetVelocity();
-			j.B();
+			j.Normalize();
 			return j;
 		}
 		
@@ -285,7 +285,7 @@ namespace VehiclePhysics
 			for (int p = 0; p < k.Count; p = p + 1)
 			{
 				Vec3 q = Body.GetPointVelocity(k[p]);
-				n += q.C();
+				n += q.Magnitude();
 				o += m[p];
 			}
 			this.totalForce += n;
@@ -340,8 +340,8 @@ namespace VehiclePhysics
 			{
 				this.Gearbox.Reset();
 			}
-			Body.SetForce(Vec3.ahQ);
-			Body.SetVelocity(Vec3.ahQ);
+			Body.SetForce(Vec3.Zero);
+			Body.SetVelocity(Vec3.Zero);
 			this.contactTime = 0f;
 			this.contactIndex = 0;
 			this.IsLimpMode = false;
@@ -362,8 +362,8 @@ namespace VehiclePhysics
 		
 		public virtual void Update(float timeStep)
 		{
-			Position = Body.interpolator.b();
-			Orientation = Matrix3x3.a(Body.interpolator.C());
+			Position = Body.interpolator.GetPosition();
+			Orientation = Matrix3x3.FromQuaternion(Body.interpolator.GetRotation());
 			FillSnapshot(timeStep);
 			this.totalForce = 0f;
 			this.TotalLoad = 0f;
@@ -395,11 +395,11 @@ namespace VehiclePhysics
 					this.State.WheelGrounded[l] = m.InContact;
 					if (m.InContact && m.Tyre.Tag != null)
 					{
-						this.State.SurfaceIds[l] = m.Tyre.Tag.aVM;
+						this.State.SurfaceIds[l] = m.Tyre.Tag.GroupId;
 					}
 					if (m.GetInertia())
 					{
-						k = MathUtil.b(k, MathUtil.d(m.GetRatio()));
+						k = MathUtil.b(k, MathUtil.Abs(m.GetRatio()));
 					}
 				}
 			}

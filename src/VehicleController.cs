@@ -226,7 +226,7 @@ namespace VehiclePhysics
 			}
 			float s = q / ((PoweredNode) k).GetInverseRatio() / ((PoweredNode) k).GetInverseInertia() / j;
 			s += k.Torque;
-			s = MathUtil.d(s);
+			s = MathUtil.Abs(s);
 			o = MathUtil.C(s, o);
 			float t = o * r;
 			return t;
@@ -305,10 +305,10 @@ namespace VehiclePhysics
 			
 			if (this.Specs.ColliderShape != null)
 			{
-				this.bodyShape = base.World.Shapes.A(this.Specs.ColliderShape, this.Specs.ColliderCenter - this.Specs.GroundOffset, default(Quat));
+				this.bodyShape = base.World.Shapes.GetScaledShape(this.Specs.ColliderShape, this.Specs.ColliderCenter - this.Specs.GroundOffset, default(Quat));
 				this.Body = base.World.CreateObject(this.bodyShape, false, false);
 				
-				if (0f == this.Specs.ColliderSize.ahK && 0f == this.Specs.ColliderSize.ahk && 0f == this.Specs.ColliderSize.ahL)
+				if (0f == this.Specs.ColliderSize.X && 0f == this.Specs.ColliderSize.Y && 0f == this.Specs.ColliderSize.Z)
 				{
 					float j = this.Specs.Mass;
 					Vec3 k = UnityConversions.ComputeBoxInertia(this.Specs.BodySize, j);
@@ -325,7 +325,7 @@ namespace VehiclePhysics
 			}
 			else
 			{
-				if (0f >= this.Specs.BodySize.ahK && 0f >= this.Specs.BodySize.ahk && 0f >= this.Specs.BodySize.ahL)
+				if (0f >= this.Specs.BodySize.X && 0f >= this.Specs.BodySize.Y && 0f >= this.Specs.BodySize.Z)
 				{
 					Global.Fail("Invalid body size for tensor calculation (col-box set up)");
 					return false;
@@ -333,8 +333,8 @@ namespace VehiclePhysics
 				
 				Vec3 n = this.Specs.BodySize;
 				float o = this.Specs.Mass;
-				this.boxShape = base.World.Shapes.A(n);
-				this.bodyShape = base.World.Shapes.A(this.boxShape, this.Specs.ColliderCenter - this.Specs.GroundOffset, default(Quat));
+				this.boxShape = base.World.Shapes.GetBoxShape(n);
+				this.bodyShape = base.World.Shapes.GetScaledShape(this.boxShape, this.Specs.ColliderCenter - this.Specs.GroundOffset, default(Quat));
 				this.Body = base.World.CreateObject(this.bodyShape, false, false);
 				
 				Vec3 p = UnityConversions.ComputeBoxInertia(this.Specs.ColliderSize, o);
@@ -434,11 +434,11 @@ namespace VehiclePhysics
 		
 		private void ApplyAerodynamics()
 		{
-			float j = MathUtil.d(base.GetForwardSpeed());
+			float j = MathUtil.Abs(base.GetForwardSpeed());
 			float k = j * j;
 			
-			Quat r = base.Body.interpolator.C();
-			Matrix3x3 s = Matrix3x3.a(r);
+			Quat r = base.Body.interpolator.GetRotation();
+			Matrix3x3 s = Matrix3x3.FromQuaternion(r);
 			Vec3 k0 = s.A(1);
 			Vec3 k1 = s.A(2);
 			
@@ -460,9 +460,9 @@ namespace VehiclePhysics
 			
 			if (this.DebugTrace)
 			{
-				Global.LogInfo(string.Format("force X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) k9.ahK), BitConverter.DoubleToInt64Bits((double) k9.ahk), BitConverter.DoubleToInt64Bits((double) k9.ahL)), null);
-				Global.LogInfo(string.Format("worldPosFront X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) k7.ahK), BitConverter.DoubleToInt64Bits((double) k7.ahk), BitConverter.DoubleToInt64Bits((double) k7.ahL)), null);
-				Global.LogInfo(string.Format("worldPosRear X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) k8.ahK), BitConverter.DoubleToInt64Bits((double) k8.ahk), BitConverter.DoubleToInt64Bits((double) k8.ahL)), null);
+				Global.LogInfo(string.Format("force X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) k9.X), BitConverter.DoubleToInt64Bits((double) k9.Y), BitConverter.DoubleToInt64Bits((double) k9.Z)), null);
+				Global.LogInfo(string.Format("worldPosFront X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) k7.X), BitConverter.DoubleToInt64Bits((double) k7.Y), BitConverter.DoubleToInt64Bits((double) k7.Z)), null);
+				Global.LogInfo(string.Format("worldPosRear X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) k8.X), BitConverter.DoubleToInt64Bits((double) k8.Y), BitConverter.DoubleToInt64Bits((double) k8.Z)), null);
 			}
 		}
 		
@@ -477,7 +477,7 @@ namespace VehiclePhysics
 			Vec3 l = base.Body.GetVelocity();
 			
 			Vec3 m = l;
-			float n = m.B();
+			float n = m.Normalize();
 			n *= n;
 			
 			float o = 0.4f + 0.4f * this.DragCoefficient;
@@ -493,7 +493,7 @@ namespace VehiclePhysics
 			
 			if (this.DebugTrace)
 			{
-				Global.LogInfo(string.Format("dragVec*drag X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) (m * r).ahK), BitConverter.DoubleToInt64Bits((double) (m * r).ahk), BitConverter.DoubleToInt64Bits((double) (m * r).ahL)), null);
+				Global.LogInfo(string.Format("dragVec*drag X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) (m * r).X), BitConverter.DoubleToInt64Bits((double) (m * r).Y), BitConverter.DoubleToInt64Bits((double) (m * r).Z)), null);
 			}
 		}
 		
@@ -511,8 +511,8 @@ namespace VehiclePhysics
 			
 			if (this.DebugTrace)
 			{
-				Global.LogInfo(string.Format("(upVec*-force) X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) (r * -q).ahK), BitConverter.DoubleToInt64Bits((double) (r * -q).ahk), BitConverter.DoubleToInt64Bits((double) (r * -q).ahL)), null);
-				Global.LogInfo(string.Format("(upVec*force) X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) (r * q).ahK), BitConverter.DoubleToInt64Bits((double) (r * q).ahk), BitConverter.DoubleToInt64Bits((double) (r * q).ahL)), null);
+				Global.LogInfo(string.Format("(upVec*-force) X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) (r * -q).X), BitConverter.DoubleToInt64Bits((double) (r * -q).Y), BitConverter.DoubleToInt64Bits((double) (r * -q).Z)), null);
+				Global.LogInfo(string.Format("(upVec*force) X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double) (r * q).X), BitConverter.DoubleToInt64Bits((double) (r * q).Y), BitConverter.DoubleToInt64Bits((double) (r * q).Z)), null);
 			}
 		}
 		
@@ -521,7 +521,7 @@ namespace VehiclePhysics
 			this.InputActive = false;
 			this.steerAmount = 0f;
 			
-			float k = MathUtil.d(base.GetForwardSpeed());
+			float k = MathUtil.Abs(base.GetForwardSpeed());
 			bool l = this.LockRequested;
 			if (l != base.IsActive)
 			{

@@ -82,6 +82,15 @@ namespace Achievements
             throw new IndexOutOfRangeException("Matrix3x3 row " + row);
         }
 
+        // the vector turned by the rotation: its X, Y and Z along the rows (the rotation's axes)
+        public static Vec3 operator *(Matrix3x3 lhs, Vec3 rhs)
+        {
+            return new Vec3(
+                rhs.X * lhs.M11 + rhs.Y * lhs.M21 + rhs.Z * lhs.M31,
+                rhs.X * lhs.M12 + rhs.Y * lhs.M22 + rhs.Z * lhs.M32,
+                rhs.X * lhs.M13 + rhs.Y * lhs.M23 + rhs.Z * lhs.M33);
+        }
+
         // first this rotation, then rhs (row vectors: v * lhs * rhs)
         public static Matrix3x3 operator *(Matrix3x3 lhs, Matrix3x3 rhs)
         {

@@ -101,5 +101,11 @@ namespace Achievements
         {
             return (float)Math.Exp(value);
         }
+
+        // whether the two values have opposite signs (a velocity that reversed between two steps)
+        public static bool B(float previous, float current)
+        {
+            return previous * current < 0f;
+        }
     }
 }

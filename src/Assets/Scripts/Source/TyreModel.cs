@@ -34,8 +34,8 @@ namespace VehiclePhysics
             this.UpdateSlipRatio(deltaTime);
             if (!this.InContact)
             {
-                point = Vec3.ahQ;
-                force = Vec3.ahQ;
+                point = Vec3.Zero;
+                force = Vec3.Zero;
                 this.SetSlip(false);
                 SlipFade = 0f;
                 return false;
@@ -64,9 +64,9 @@ namespace VehiclePhysics
 
         public override void Reset()
         {
-            this.patchLateral = Vec3.ahQ;
-            this.patchLongitudinal = Vec3.ahQ;
-            this.velocityWorld = Vec3.ahQ;
+            this.patchLateral = Vec3.Zero;
+            this.patchLongitudinal = Vec3.Zero;
+            this.velocityWorld = Vec3.Zero;
             this.DifferentialSlipVelocity = 0f;
             this.LastLongitudinalVelocity = 0f;
             this.LateralSlipState = 0f;
@@ -85,11 +85,11 @@ namespace VehiclePhysics
             Vec3 side = frame.A(0);
             float projection = Vec3.a(side, normal);
             side += normal * -projection;
-            side.B();
+            side.Normalize();
             Vec3 forward = frame.A(2);
             projection = Vec3.a(forward, normal);
             forward += normal * -projection;
-            forward.B();
+            forward.Normalize();
             lateral = side;
             longitudinal = forward;
         }
@@ -113,7 +113,7 @@ namespace VehiclePhysics
             float normSlipRatio = longitudinalStiffness * this.SlipVelocity / (muX * planeReaction);
             float k2 = normSlipAngle * normSlipAngle + normSlipRatio * normSlipRatio;
             float k = MathUtil.H(k2);
-            if (((PoweredNode)this).GetVehicle().aws)
+            if (((PoweredNode)this).GetVehicle().EnableLogging)
             {
                 Global.LogInfo("muY=" + System.BitConverter.DoubleToInt64Bits((double)muY).ToString("X"), null);
                 Global.LogInfo("muX=" + System.BitConverter.DoubleToInt64Bits((double)muX).ToString("X"), null);
@@ -130,7 +130,7 @@ namespace VehiclePhysics
             {
                 longForce = longitudinalStiffness * this.SlipVelocity;
                 latForce = lateralStiffness * this.TanSlipAngle;
-                if (((PoweredNode)this).GetVehicle().aws)
+                if (((PoweredNode)this).GetVehicle().EnableLogging)
                 {
                     Global.LogInfo("longStiff=" + longitudinalStiffness + " SlipVelocity=" + this.SlipVelocity, null);
                     Global.LogInfo("TanSlipAngle=" + System.BitConverter.DoubleToInt64Bits((double)this.TanSlipAngle).ToString("X"), null);
@@ -140,7 +140,7 @@ namespace VehiclePhysics
             else
             {
                 float curveForce = this.tireModel.ComputeForce(k, shapeFactor, asymmetry);
-                if (((PoweredNode)this).GetVehicle().aws)
+                if (((PoweredNode)this).GetVehicle().EnableLogging)
                 {
                     Global.LogInfo("R=" + System.BitConverter.DoubleToInt64Bits((double)curveForce).ToString("X") + " SlipCurveMulti=" + System.BitConverter.DoubleToInt64Bits((double)this.SlipCurveMultiplier).ToString("X"), null);
                 }
@@ -154,7 +154,7 @@ namespace VehiclePhysics
                 float normFy = -scale * fy;
                 latForce = normFy * muY * planeReaction;
                 longForce = normFx * muX * planeReaction;
-                if (((PoweredNode)this).GetVehicle().aws)
+                if (((PoweredNode)this).GetVehicle().EnableLogging)
                 {
                     Global.LogInfo("normFx=" + System.BitConverter.DoubleToInt64Bits((double)normFx).ToString("X") + " muX=" + System.BitConverter.DoubleToInt64Bits((double)muX).ToString("X"), null);
                 }
@@ -164,7 +164,7 @@ namespace VehiclePhysics
             float maxForce = planeReaction * muX * 0.85f;
             float maxForce2 = maxForce * maxForce;
             maxForce2 = maxForce2 * this.MaxForceMultiplier;
-            if (((PoweredNode)this).GetVehicle().aws)
+            if (((PoweredNode)this).GetVehicle().EnableLogging)
             {
                 Global.LogInfo("longForce=" + longForce + " k=" + k, null);
                 Global.LogInfo("longForce=" + System.BitConverter.DoubleToInt64Bits((double)longForce).ToString("X"), null);
@@ -183,9 +183,9 @@ namespace VehiclePhysics
                 longForce = longForce * ratio;
             }
 
-            if (MathUtil.d(k) > curvature)
+            if (MathUtil.Abs(k) > curvature)
             {
-                float fade = 1f - curvature / MathUtil.d(k);
+                float fade = 1f - curvature / MathUtil.Abs(k);
                 this.SetSlip(true);
                 SlipFade = fade;
             }
@@ -196,14 +196,14 @@ namespace VehiclePhysics
                 sign = -1f;
             }
 
-            Vec3 lateralVector = this.patchLateral * MathUtil.d(latForce) * sign;
+            Vec3 lateralVector = this.patchLateral * MathUtil.Abs(latForce) * sign;
             Vec3 longitudinalVector = this.patchLongitudinal * longForce * -this.LongitudinalSign;
             force = lateralVector + longitudinalVector;
-            if (((PoweredNode)this).GetVehicle().awW)
+            if (((PoweredNode)this).GetVehicle().DebugTrace)
             {
-                string components = "x=" + System.BitConverter.DoubleToInt64Bits((double)force.ahK).ToString("X")
-                    + " y=" + System.BitConverter.DoubleToInt64Bits((double)force.ahL).ToString("X")
-                    + " z=" + System.BitConverter.DoubleToInt64Bits((double)force.ahk).ToString("X");
+                string components = "x=" + System.BitConverter.DoubleToInt64Bits((double)force.X).ToString("X")
+                    + " y=" + System.BitConverter.DoubleToInt64Bits((double)force.Z).ToString("X")
+                    + " z=" + System.BitConverter.DoubleToInt64Bits((double)force.Y).ToString("X");
                 Global.LogInfo("forceOut=" + components, null);
             }
 
@@ -224,15 +224,15 @@ namespace VehiclePhysics
 
             Vec3 lateral = this.patchLateral;
             Vec3 longitudinal = this.patchLongitudinal;
-            if (((PoweredNode)this).GetVehicle().awW)
+            if (((PoweredNode)this).GetVehicle().DebugTrace)
             {
-                Global.LogInfo(string.Format("mVelWorld X={0,16:X} Y={1,16:X} Z={2,16:X}", System.BitConverter.DoubleToInt64Bits((double)this.velocityWorld.ahK), System.BitConverter.DoubleToInt64Bits((double)this.velocityWorld.ahk), System.BitConverter.DoubleToInt64Bits((double)this.velocityWorld.ahL)), null);
+                Global.LogInfo(string.Format("mVelWorld X={0,16:X} Y={1,16:X} Z={2,16:X}", System.BitConverter.DoubleToInt64Bits((double)this.velocityWorld.X), System.BitConverter.DoubleToInt64Bits((double)this.velocityWorld.Y), System.BitConverter.DoubleToInt64Bits((double)this.velocityWorld.Z)), null);
             }
 
             float lateralVelocity = Vec3.a(lateral, this.velocityWorld);
             float longitudinalVelocity = Vec3.a(longitudinal, this.velocityWorld);
             float velocitySquared = lateralVelocity * lateralVelocity + longitudinalVelocity * longitudinalVelocity;
-            if (((PoweredNode)this).GetVehicle().aws)
+            if (((PoweredNode)this).GetVehicle().EnableLogging)
             {
                 Global.LogInfo(string.Format("lV={0,16:X}", System.BitConverter.DoubleToInt64Bits((double)lateralVelocity)), null);
                 Global.LogInfo(string.Format("lU={0,16:X}", System.BitConverter.DoubleToInt64Bits((double)longitudinalVelocity)), null);
@@ -247,7 +247,7 @@ namespace VehiclePhysics
                 this.SlipAngle = MathUtil.A(lateralVelocity, longitudinalVelocity);
                 this.TanSlipAngle = MathUtil.h(this.SlipAngle);
                 this.LateralSlipState = 0f;
-                if (((PoweredNode)this).GetVehicle().aws)
+                if (((PoweredNode)this).GetVehicle().EnableLogging)
                 {
                     Global.LogInfo(string.Format("SlipAngle={0,16:X}", System.BitConverter.DoubleToInt64Bits((double)this.SlipAngle)), null);
                     Global.LogInfo(string.Format("TanSlipAngle={0,16:X}", System.BitConverter.DoubleToInt64Bits((double)this.TanSlipAngle)), null);
@@ -262,14 +262,14 @@ namespace VehiclePhysics
             }
 
             this.LastLateralVelocity = lateralVelocity;
-            float absLongitudinal = MathUtil.d(longitudinalVelocity);
+            float absLongitudinal = MathUtil.Abs(longitudinalVelocity);
             float delta = lateralVelocity / relaxationLength - absLongitudinal / relaxationLength * this.LateralSlipState;
             this.LateralSlipState = this.LateralSlipState + delta * deltaTime;
             this.TanSlipAngle = this.LateralSlipState + damping * delta;
             this.TanSlipAngle = MathUtil.C(10f, this.TanSlipAngle);
             this.TanSlipAngle = MathUtil.b(-10f, this.TanSlipAngle);
             this.SlipAngle = MathUtil.b(this.TanSlipAngle);
-            if (((PoweredNode)this).GetVehicle().aws)
+            if (((PoweredNode)this).GetVehicle().EnableLogging)
             {
                 Global.LogInfo("lDelta=" + System.BitConverter.DoubleToInt64Bits((double)delta).ToString("X"), null);
                 Global.LogInfo(string.Format("TanSlipAngle={0,16:X}", System.BitConverter.DoubleToInt64Bits((double)this.TanSlipAngle)), null);
@@ -287,7 +287,7 @@ namespace VehiclePhysics
             }
 
             Vec3 longitudinal = this.patchLongitudinal;
-            if (((PoweredNode)this).GetVehicle().aws)
+            if (((PoweredNode)this).GetVehicle().EnableLogging)
             {
                 Global.LogInfo("mVelWorld=" + this.velocityWorld + " mPatchLong=" + this.patchLongitudinal, null);
             }
@@ -304,14 +304,14 @@ namespace VehiclePhysics
             }
 
             float relaxationLength = 0.11f;
-            float travel = MathUtil.d(patchSpeed) * deltaTime / relaxationLength;
+            float travel = MathUtil.Abs(patchSpeed) * deltaTime / relaxationLength;
             if (travel > 0.5f)
             {
                 float slipRatio = wheelSpeed / patchSpeed - 1f;
                 slipRatio = MathUtil.b(-10f, slipRatio);
                 slipRatio = MathUtil.C(10f, slipRatio);
                 this.SlipVelocity = -slipRatio;
-                if (((PoweredNode)this).GetVehicle().aws)
+                if (((PoweredNode)this).GetVehicle().EnableLogging)
                 {
                     Global.LogInfo("SlipVelocity=" + this.SlipVelocity + " lLongWheelSpeed=" + wheelSpeed + "lLongPatchSpeed=" + patchSpeed, null);
                 }
@@ -319,7 +319,7 @@ namespace VehiclePhysics
                 return;
             }
 
-            if (((PoweredNode)this).GetVehicle().aws)
+            if (((PoweredNode)this).GetVehicle().EnableLogging)
             {
                 Global.LogInfo("LastLongVel=" + this.LastLongitudinalVelocity + " lLongPatchSpeed=" + patchSpeed + " DifferentialSlipVelocity=" + this.DifferentialSlipVelocity, null);
             }
@@ -350,14 +350,14 @@ namespace VehiclePhysics
         {
             if (!this.InContact)
             {
-                this.patchLateral = Vec3.ahQ;
-                this.patchLongitudinal = Vec3.ahQ;
-                this.velocityWorld = Vec3.ahQ;
+                this.patchLateral = Vec3.Zero;
+                this.patchLongitudinal = Vec3.Zero;
+                this.velocityWorld = Vec3.Zero;
             }
             else
             {
                 Vec3 contact = this.ContactPoint;
-                this.velocityWorld = ((PoweredNode)this).GetVehicle().d().a(contact);
+                this.velocityWorld = ((PoweredNode)this).GetVehicle().Body.GetPointVelocity(contact);
                 this.ComputePatchAxes(out this.patchLongitudinal, out this.patchLateral, this.Tyre.Normal);
             }
         }

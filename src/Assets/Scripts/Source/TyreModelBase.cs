@@ -89,12 +89,12 @@ namespace VehiclePhysics
 
         public virtual bool ApplyForce(Vec3 point, Vec3 force)
         {
-            base.GetVehicle().d().A(point, force);
+            base.GetVehicle().Body.SetTransformAndVelocity(point, force);
             Matrix3x3 frame = this.WheelTransform;
             Vec3 axis = frame.A(0);
             Vec3 previous = this.PreviousPosition;
             Vec3 arm = point - previous;
-            Vec3 torque = Vec3.A(arm, force);
+            Vec3 torque = Vec3.Cross(arm, force);
             float axialTorque = Vec3.a(torque, axis);
             Torque += axialTorque;
             return true;
@@ -102,8 +102,8 @@ namespace VehiclePhysics
 
         public virtual bool ComputeForces(float deltaTime, out Vec3 point, out Vec3 force)
         {
-            point = Vec3.ahQ;
-            force = Vec3.ahQ;
+            point = Vec3.Zero;
+            force = Vec3.Zero;
             return false;
         }
 
@@ -124,7 +124,7 @@ namespace VehiclePhysics
 
         protected Matrix3x3 GetWheelFrame()
         {
-            Matrix3x3 frame = base.GetVehicle().a();
+            Matrix3x3 frame = base.GetVehicle().Orientation;
             if (this.GetVehicle() == 0f)
             {
                 return frame;
@@ -140,7 +140,7 @@ namespace VehiclePhysics
             Source = differential;
             this.SetRatio(this.GetInverseRatio().Damping);
             this.SetInertia(this.GetInverseRatio().Inertia);
-            return base.Attach(this.differential.c());
+            return base.Attach(this.differential.GetVehicle());
         }
 
         public void Integrate(float deltaTime)
@@ -173,7 +173,7 @@ namespace VehiclePhysics
                 this.Damping = (from.Damping * (1f - t)) + (to.Damping * t);
                 this.Offset = (from.Offset * (1f - t)) + (to.Offset * t);
                 this.Direction = (from.Direction * (1f - t)) + (to.Direction * t);
-                this.Direction.B();
+                this.Direction.Normalize();
                 return;
             }
         }

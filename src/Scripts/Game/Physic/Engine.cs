@@ -66,7 +66,7 @@ namespace VehiclePhysics
 			{
 				return false;
 			}
-			this.Curve = vehicle.Specs.axA;
+			this.Curve = vehicle.Specs.Powertrain;
 			if ( this.Curve == null )
 			{
 				App.Core.Global.Fail( "Wheeled vehicle data has no engine part" );
@@ -116,7 +116,7 @@ namespace VehiclePhysics
 			}
 			if ( newVelocity < AngularVelocity )
 			{
-				if ( Achievements.MathUtil.d( this.GetVehicle().SpeedKmh() ) > 5f )
+				if ( Achievements.MathUtil.Abs( this.GetVehicle().SpeedKmh ) > 5f )
 				{
 					this.Torque = -AngularVelocity * Curve.EngineBrake;
 				}

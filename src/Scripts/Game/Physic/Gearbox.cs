@@ -38,7 +38,7 @@ namespace VehiclePhysics
 		{
 			if ( base.Attach( vehicle ) )
 			{
-				transmission = this.GetVehicle().Specs.axm;
+				transmission = this.GetVehicle().Specs.Driveline;
 			    return (transmission != null) ? true : false;
 			}
 			return false;

@@ -15,7 +15,8 @@ namespace VehiclePhysics
 			Idle,
 			Engaging,
 			Engaged,
-			Slipping
+			Slipping,
+			StaticFront
 		}
 		public float BaseRatio = 1f;
 		public float EfficiencyLoss = 0.2388f;

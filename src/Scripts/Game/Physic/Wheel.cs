@@ -37,8 +37,8 @@ namespace VehiclePhysics
 
 		public void GetContactPoints(out Achievements.Vec3 start, out Achievements.Vec3 end)
 		{
-			float halfWidth = this.State.GetInverseRatio().aYi * 0.5f;
-			if ( this.LocalPosition.ahK < 0f )
+			float halfWidth = this.State.GetInverseRatio().TyreWidth * 0.5f;
+			if ( this.LocalPosition.X < 0f )
 			{
 				halfWidth = -halfWidth;
 			}
@@ -75,19 +75,19 @@ namespace VehiclePhysics
 		public void Update( float timeStep )
 		{
 			float wheelHeight = this.GetWheelHeight();
-			Achievements.Matrix3x3 orientation = this.Vehicle.Orientation();
-			Achievements.Vec3 rayStart = orientation * this.LocalPosition + this.Vehicle.Position();
+			Achievements.Matrix3x3 orientation = this.Vehicle.Orientation;
+			Achievements.Vec3 rayStart = orientation * this.LocalPosition + this.Vehicle.Position;
 			Achievements.Vec3 up = orientation.A( 1 );
 			Achievements.Vec3 rayEnd = rayStart + up * -1f * wheelHeight;
 			this.State.ContactPoint = rayStart;
-			this.Vehicle.Body().SetCollidable( true );
+			this.Vehicle.Body.SetCollidable( true );
 			Http.PhysicsHitInfo hit;
-			bool hasHit = this.Vehicle.World().Raycast( out hit, rayStart, rayEnd, true );
-			this.Vehicle.Body().SetCollidable( false );
+			bool hasHit = this.Vehicle.World.Raycast( out hit, rayStart, rayEnd, true );
+			this.Vehicle.Body.SetCollidable( false );
 			if ( !hasHit )
 			{
 				this.State.InContact = false;
-				this.State.Tyre = new Http.PhysicsHitInfo( 0f, Achievements.Vec3.ahQ, Achievements.Vec3.ahQ, null, null );
+				this.State.Tyre = new Http.PhysicsHitInfo( 0f, Achievements.Vec3.Zero, Achievements.Vec3.Zero, null, null );
 				this.State.PlaneReaction = 0f;
 				this.SetLengths( this.Config.RestLength, this.Config.RestLength );
 				this.State.PreviousPosition = rayStart - Achievements.Vec3.ahp * this.GetLength();
@@ -118,18 +118,18 @@ namespace VehiclePhysics
 			float force = springForce + dampingForce;
 			force *= Achievements.Vec3.a( Achievements.Vec3.ahp, up );
 			Achievements.Vec3 forceVector = up * force;
-			this.Vehicle.Body().SetTransformAndVelocity( rayStart, forceVector );
+			this.Vehicle.Body.SetTransformAndVelocity( rayStart, forceVector );
 			this.State.PlaneReaction = force;
 			if ( this.Vehicle.DebugTrace )
 			{
 				App.Core.Global.LogInfo(string.Format( "forceVec X={0,16:X} Y={1,16:X} Z={2,16:X}",
-					BitConverter.DoubleToInt64Bits(forceVector.ahK),
-					BitConverter.DoubleToInt64Bits(forceVector.ahk),
-					BitConverter.DoubleToInt64Bits(forceVector.ahL)), null );
+					BitConverter.DoubleToInt64Bits(forceVector.X),
+					BitConverter.DoubleToInt64Bits(forceVector.Y),
+					BitConverter.DoubleToInt64Bits(forceVector.Z)), null );
 				App.Core.Global.LogInfo(string.Format( "rayStart X={0,16:X} Y={1,16:X} Z={2,16:X}",
-					BitConverter.DoubleToInt64Bits(rayStart.ahK),
-					BitConverter.DoubleToInt64Bits(rayStart.ahk),
-					BitConverter.DoubleToInt64Bits(rayStart.ahL)), null );
+					BitConverter.DoubleToInt64Bits(rayStart.X),
+					BitConverter.DoubleToInt64Bits(rayStart.Y),
+					BitConverter.DoubleToInt64Bits(rayStart.Z)), null );
 			}
 		}
 	}
