@@ -171,7 +171,7 @@ namespace VehiclePhysics
 
 		private float FromRpm(float rpm)
 		{
-			float angularSpeed = rpm / 376.99112f;
+			float angularSpeed = rpm * 6.2831855f / 60f;
 			return angularSpeed;
 		}
 	}
