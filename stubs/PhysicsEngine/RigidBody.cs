@@ -145,19 +145,16 @@ namespace Geometry
 
         public float GetMass() { return this.mass; }
 
-        /// <summary>Sets the mass; the inertia grows with it in proportion.</summary>
+        /// <summary>The factor that the game's only caller (VehicleController.Update) sets each step by the
+        /// wheels' contact: 0 on the ground, 0.5 in the air, beside its damping. It cannot be the mass (0 is
+        /// no mass, and the vehicle's mass and inertia are set once through ApplyForce), so the stand-in keeps
+        /// it and the mass stays as set.</summary>
         public void SetMass(float value)
         {
-            if (!(value > 0f))
-            {
-                throw new ArgumentOutOfRangeException("value", "RigidBody.SetMass: the mass must be above 0, not " + value);
-            }
-            float ratio = this.mass / value;
-            this.inverseInertia = PhysicsMath.Scale(this.inverseInertia, ratio);
-            this.mass = value;
-            this.inverseMass = 1f / value;
-            this.Update();
+            this.MassFactor = value;
         }
+
+        public float MassFactor { get; private set; }
 
         /// <summary>Sets the inertia tensor (in the body's frame) and the mass; with asInverse both are given as their inverses.</summary>
         public void ApplyForce(Matrix4x42 inertia, float mass, bool asInverse)

@@ -32,55 +32,70 @@ namespace Game.Tests
             Assert.Equal(gearbox.ReverseOffset, gearbox.GetGearRatio(-1));
         }
     
-        [Fact]
-        public void DrivetrainAcceleratesThroughItsGearsAndBrakes()
+        // a rear-wheel-drive car with five gears on a flat frozen ground slab, placed as the game places it
+        private static VehicleController CarOnGround(out PhysicsWorld world)
         {
-            var specs = new VehicleSpecs { BodySize = new Vec3(1.9f, 1.32f, 4.8f) };
+            world = new PhysicsWorld(60f);
+            world.IsReady();
+            BodyBase ground = world.CreateObject(world.Shapes.GetBoxShape(new Vec3(2000f, 1f, 2000f)), true, false);
+            ground.interpolator.SetPosition(new Vec3(0f, -0.5f, 0f));
+            ground.RestoreState();
+            world.AddObject(ground);
+            var specs = new VehicleSpecs { DriveMode = Transmission.ShiftState.Engaging, BodySize = new Vec3(1.9f, 1.32f, 4.8f) };
             specs.Powertrain.RpmPoints.AddRange(new[] { 1000f, 3000f, 5000f, 6000f });
             specs.Powertrain.TorquePoints.AddRange(new[] { 200f, 350f, 300f, 200f });
             specs.Driveline.GearRatios.AddRange(new[] { 0.28f, 0.45f, 0.65f, 0.85f, 1.05f });
-            var world = new PhysicsWorld(60f);
-            world.IsReady();
             var car = new VehicleController(world) { Specs = specs };
             Assert.True(car.Position());
-            var engine = new Engine();
-            var gearbox = new Gearbox { AutoShift = true };
-            var axle = new Differential();
-            var left = new TyreModel();
-            var right = new TyreModel();
-            var brake = new Brake();
-            Assert.True(engine.Attach(car) && gearbox.Attach(car) && axle.Attach(car));
-            engine.ConnectOutput(0, gearbox);
-            gearbox.ConnectOutput(0, axle);
-            axle.ConnectOutputs(left, right);
-            left.Attach(axle, specs.Chassis);
-            right.Attach(axle, specs.Chassis);
-            brake.Attach(specs.AxleSettings);
+            car.PlaceOnGround(Vec3.Zero, new Matrix3x3(1, 0, 0, 0, 1, 0, 0, 0, 1), Vec3.Zero);
+            return car;
+        }
 
-            var gears = new List<int>();
-            float top = 0f;
-            engine.Throttle = 1f;
-            for (int i = 0; i < 60 * 16; i++)
+        private static void Drive(PhysicsWorld world, VehicleController car, float seconds, List<int> gears = null)
+        {
+            for (int i = 0; i < seconds * 60f; i++)
             {
-                bool braking = i >= 60 * 12;
-                if (braking) engine.Throttle = 0f;
-                foreach (TyreModel tyre in new[] { left, right })
-                    tyre.Torque = 0f;
-                engine.Update(1f / 60f);
-                foreach (TyreModel tyre in new[] { left, right })
-                {
-                    if (braking) tyre.Torque -= brake.ComputeTorque(1f, 1f / 60f) * Math.Sign(tyre.WheelAngularVelocity);
-                    tyre.Integrate(1f / 60f);
-                }
-                engine.ComputeOutput(1f / 60f);
-                if (gears.Count == 0 || gears[gears.Count - 1] != gearbox.GearIndex) gears.Add(gearbox.GearIndex);
-                top = Math.Max(top, left.WheelAngularVelocity);
+                world.Step();
+                car.Update(world.GetUnitScale());
+                if (gears != null && (gears.Count == 0 || gears[gears.Count - 1] != car.GearIndex)) gears.Add(car.GearIndex);
             }
-            // up through every gear under throttle, then down to first as the brakes stop the wheels
-            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, gears.GetRange(0, 5));
-            Assert.Equal(1, gearbox.GearIndex);
-            Assert.True(top > 100f, "top wheel speed " + top);
-            Assert.InRange(left.WheelAngularVelocity, -5f, 5f);
+        }
+
+        [Fact]
+        public void VehicleAcceleratesThroughItsGearsAndBrakes()
+        {
+            PhysicsWorld world;
+            VehicleController car = CarOnGround(out world);
+            car.LockRequested = false;
+            car.ThrottleInput = 1f;
+            var gears = new List<int>();
+            Drive(world, car, 20f, gears);
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, gears);
+            Assert.InRange(car.SpeedKmh, 120f, 250f);
+            Assert.All(car.WheelSimulators, w => Assert.True(w.InContact));
+
+            car.ThrottleInput = 0f;
+            car.BrakeInput = 1f;
+            Drive(world, car, 3.5f);
+            Assert.InRange(car.SpeedKmh, -5f, 5f);
+        }
+
+        [Fact]
+        public void BrakeHeldAtAStandstillReversesAndALockedVehicleStaysInNeutral()
+        {
+            PhysicsWorld world;
+            VehicleController car = CarOnGround(out world);
+            car.LockRequested = false;
+            car.BrakeInput = 1f;
+            Drive(world, car, 3f);
+            Assert.Equal(-1, car.GearIndex);
+            Assert.True(car.SpeedKmh < -5f, "backing up at " + car.SpeedKmh);
+
+            car.BrakeInput = 0f;
+            car.LockRequested = true;
+            car.ThrottleInput = 1f;
+            Drive(world, car, 1f);
+            Assert.Equal(0, car.GearIndex);
         }
     }
 }
