@@ -1,12 +1,20 @@
 // Stand-in for the Unity engine (UnityEngine.dll): the members that the game's physics, spline and
 // curve code calls, beyond the other stand-in files. Math is computed for real (Quaternion.LookRotation,
 // Transform.up); GameObject.SetActive sends OnEnable/OnDisable as Unity does; Gizmos draws nothing and
-// only keeps its colour and the last line asked for; AddComponentMenu is an editor marker.
+// only keeps its colour and the last line asked for; AddComponentMenu is an editor marker. Time's scale and
+// fixed/maximum step keep what is set (Unity's defaults to start).
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    public static partial class Time
+    {
+        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+    }
+
     public partial struct Quaternion
     {
         /// <summary>The rotation that turns +Z to forward and +Y as near to upwards as it can.</summary>

@@ -145,5 +145,30 @@ namespace Game.Tests
 
             public int GetHashCode(float obj) { return 0; }
         }
+    
+
+        [Fact]
+        public void TimeScalerRunsPhysicsFastAndGivesTheGameItsTimeScaleBack()
+        {
+            Time.timeScale = 0.5f;
+            var scaler = new PhysicsTimeScaler(0.01f, 0.1f);
+            Assert.True(scaler.IsRunning);
+            scaler.Prepare();
+            Assert.Equal(99f, Time.timeScale);
+            Assert.Equal(0.01f, Time.fixedDeltaTime);
+            Assert.Equal(0.1f, Time.maximumDeltaTime);
+            scaler.Prepare();
+            scaler.Restore();
+            Assert.Equal(0.5f, Time.timeScale);
+            Assert.True(scaler.NeedsInit);
+            scaler.Initialize();
+            Assert.False(scaler.NeedsInit);
+            // stopping outside the fast run keeps the game's scale and parks the steps
+            scaler.Stop();
+            Assert.False(scaler.IsRunning);
+            Assert.Equal(0.5f, Time.timeScale);
+            Assert.Equal(10f, Time.fixedDeltaTime);
+            Time.timeScale = 1f;
+        }
     }
 }
