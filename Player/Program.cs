@@ -18,6 +18,7 @@ namespace Player
             int frames = 100;
             string input = null;
             string start = StartBehaviour;
+            var added = new List<string>();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -25,16 +26,17 @@ namespace Player
                     case "--frames": frames = int.Parse(args[i + 1]); break;
                     case "--input": input = args[i + 1]; break;
                     case "--start": start = args[i + 1]; break;
+                    case "--add": added.Add(args[i + 1]); break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
             }
             InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
-            Run(start, frames, script, Console.Out);
+            Run(start, frames, script, Console.Out, added.ToArray());
             return 0;
         }
 
         /// <summary>Boots the start behaviour and runs the frames, writing the log and the GUI to output.</summary>
-        public static void Run(string start, int frames, InputScript script, TextWriter output)
+        public static void Run(string start, int frames, InputScript script, TextWriter output, params string[] added)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
@@ -43,6 +45,8 @@ namespace Player
             try
             {
                 EngineLoop.StartScene(type);
+                // --add CLASS: a scene behaviour on its own GameObject beside the start
+                foreach (string name in added) new GameObject(name).AddComponent(Type.GetType(name + ", Assembly-CSharp", true));
                 for (int frame = 1; frame <= frames && !Application.isQuitting; frame++)
                 {
                     script.Feed(frame, output);

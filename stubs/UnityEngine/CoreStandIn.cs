@@ -283,7 +283,10 @@ namespace UnityEngine
             var found = new List<Object>();
             foreach (MonoBehaviour b in EngineLoop.Behaviours)
                 if (type.IsInstanceOfType(b) && !b.destroyed) found.Add(b);
-            return found.ToArray();
+            // an array of the type asked for, as Unity's: callers cast it to T[]
+            var typed = (Object[])Array.CreateInstance(type, found.Count);
+            found.CopyTo(typed);
+            return typed;
         }
     }
 

@@ -103,5 +103,6 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public float mass { get; set; } = 1f;
+        public bool isKinematic { get; set; }
     }
 }

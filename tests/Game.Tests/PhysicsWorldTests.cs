@@ -185,5 +185,38 @@ namespace Game.Tests
             Assert.InRange(PositionOf(ball).Y, 0.38f, 0.52f);
             Assert.InRange(PositionOf(ball).X, 2.95f, 3.05f);
         }
+    
+
+        [Fact]
+        public void SceneObjectPutsItsBodyBackAtItsPlaceAndNeedsARigidbody()
+        {
+            var errors = new System.Collections.Generic.List<string>();
+            Action<LogType, string> log = (kind, text) => { if (kind == LogType.Error) errors.Add(text); };
+            EngineLoop.LogWritten += log;
+            try
+            {
+                new GameObject("bare").AddComponent<PhysicsSceneObject>();
+            }
+            finally
+            {
+                EngineLoop.LogWritten -= log;
+            }
+            Assert.Contains(errors, e => e.Contains("PhysicsSceneObject on bare needs a Rigidbody component."));
+
+            PhysicsWorld world = NewWorld();
+            var flag = new GameObject("flag");
+            flag.AddComponent<Rigidbody>();
+            flag.AddComponent<BoxCollider>();
+            var scene = flag.AddComponent<PhysicsSceneObject>();
+            scene.PhysicsObjectInfo = new BodyDescription { Position = new Vec3(1f, 2f, 3f), Rotation = new Quat(0f, 0f, 0f, 1f), CenterOffset = new Vec3(0f, 0.5f, 0f) };
+            BodyBase body = Place(world, world.Shapes.GetBoxShape(new Vec3(1f, 1f, 1f)), new Vec3(0f, 9f, 0f), false);
+            scene.SetBody(body);
+            for (int i = 0; i < 10; i++) world.Step();
+            PhysicsSceneObject.SyncAllBodies();
+            Assert.Equal(new Vec3(1f, 2f, 3f).ToString(), PositionOf(body).ToString());
+            Assert.Equal(0f, body.GetVelocity().Magnitude());
+            scene.LateUpdate();
+            Assert.Equal(new Vector3(1f, 1.5f, 3f), flag.transform.position);
+        }
     }
 }
