@@ -825,7 +825,6 @@ namespace UnityEngine
     /// <summary>A rigid body keeps its settings and the forces added to it; the stand-in's physics moves nothing.</summary>
     public sealed partial class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
 
