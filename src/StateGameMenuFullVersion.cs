@@ -8,7 +8,7 @@ public class StateGameMenuFullVersion : State
 
     public override void OnHide()
     {
-        aq<MenuBarManager>().ShowLast(this);
+        Get<MenuBarManager>().ShowLast(this);
         base.OnHide();
     }
 
@@ -16,9 +16,9 @@ public class StateGameMenuFullVersion : State
     {
         base.OnShow();
 
-        aq<MenuBarManager>().Register(this);
+        Get<MenuBarManager>().Register(this);
 
-        A(Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateGameMenuFullVersion", null));
+        SetLayout(Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateGameMenuFullVersion", null));
 
         ButtonCancel.OnClick = OnCancelClicked;
         ButtonStore.OnClick = OnStoreClicked;
@@ -28,7 +28,7 @@ public class StateGameMenuFullVersion : State
     {
         string url_txt = "UpdateFullVersionUrl";
         string url = StringTable.Translate(url_txt);
-        url = url.Replace("%bundleId%", aq<ApplicationArguments>().Package.ProductIdentifier);
+        url = url.Replace("%bundleId%", Get<ApplicationArguments>().Package.ProductIdentifier);
         url = url.Replace("%platform%", Enum.GetName(typeof(MagicBuildTarget), Global.BuildTarget()));
 
         Global.LogCategoryInfo(LogCat.WEB, "opening " + url_txt + " " + url, null);
@@ -37,7 +37,7 @@ public class StateGameMenuFullVersion : State
 
     private void OnCancelClicked(Magic.Gui.Unity.Controls.Button button)
     {
-        aV();
+        Close();
     }
 
     private void OnStoreClicked(Magic.Gui.Unity.Controls.Button button)

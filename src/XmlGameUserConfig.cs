@@ -16,5 +16,9 @@ namespace Magic.Game.Common.User
 		[ProtoMember(2)]
 		[XmlArray]
 		public List<string> SeenLoadingHints = new List<string>();
+
+		/// <summary>The rate-app prompt's counters (RateAppManager).</summary>
+		[ProtoMember(10)]
+		public XmlRateDialog RateDialog = new XmlRateDialog();
 	}
 }

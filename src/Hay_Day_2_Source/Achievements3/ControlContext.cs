@@ -1,5 +1,4 @@
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.Texts;
 
 namespace Achievements3
 {

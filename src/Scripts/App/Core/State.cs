@@ -63,6 +63,8 @@ public abstract class State : ControlNode
 	{
 		base.OnActivateStateNode();
 		Enter();
+		OnEnter();
+		A();
 		OnShow();
 	}
 
@@ -73,6 +75,8 @@ public abstract class State : ControlNode
 		if (wasActive)
 		{
 			OnExit();
+			Leave();
+			Deinit();
 			OnHide();
 		}
 	}
@@ -96,9 +100,9 @@ public abstract class State : ControlNode
 	private bool blockInput;
 
 	/// <summary>The root of the state's GUI layout (loaded from its .mxml), drawn each GUI pass while the state is active.</summary>
-	public Magic.Gui.Unity.Controls.GuiLayout RootControl
+	public Magic.Gui.Unity.Controls.Control RootControl
 	{
-		get { return rootControl; }
+		get { return rootControl as Magic.Gui.Unity.Controls.Control; }
 	}
 
 	/// <summary>Makes the layout the state's GUI and binds its controls to the state's public fields of the same id.</summary>
@@ -300,4 +304,131 @@ public abstract class State : ControlNode
 	public virtual void OnApplicationQuit()
 	{
 	}
+
+	// The menu screens' state calls: the same hooks and moves under the names the screens use.
+
+	/// <summary>Called each time the state becomes active, after Enter.</summary>
+	public virtual void OnEnter()
+	{
+	}
+
+	/// <summary>Called each time the state becomes active, after OnEnter.</summary>
+	public virtual void A()
+	{
+	}
+
+	/// <summary>Called when the active state is left, after OnExit.</summary>
+	public virtual void Leave()
+	{
+	}
+
+	/// <summary>Called when the active state is left, after Leave: it drops what it registered on entering.</summary>
+	public virtual void Deinit()
+	{
+	}
+
+	/// <summary>Asked when a state that was left is opened again: true reenters the same instance, false (the
+	/// default) makes a new one, with its fields unbound.</summary>
+	public virtual void ReEnter(ref bool result)
+	{
+	}
+
+	/// <summary>The back key: true in back takes it (the state goes back itself).</summary>
+	public virtual void HandleBackRequest(ref bool back)
+	{
+	}
+
+	/// <summary>Hands the back key to the innermost active state first, then outwards, until one takes it.</summary>
+	public static bool SendBack(ControlNode node)
+	{
+		if (node == null || !node.IsActive())
+		{
+			return false;
+		}
+		foreach (ControlNode child in node.ChildList.ToArray())
+		{
+			if (SendBack(child))
+			{
+				return true;
+			}
+		}
+		bool back = false;
+		State state = node as State;
+		if (state != null)
+		{
+			state.HandleBackRequest(ref back);
+		}
+		return back;
+	}
+
+	public static T Store<T>() where T : ControlNode { return Get<T>(); }
+
+	/// <summary>Forgets the instance, so that the next Get makes a new one.</summary>
+	private static void Forget(ControlNode instance)
+	{
+		instances.Remove(instance);
+		UnityEngine.Object.Destroy(instance.gameObject);
+	}
+
+	/// <summary>Opens the state of type T as a child of this one and returns it (a new instance when it was left
+	/// before and does not ReEnter).</summary>
+	public T OpenState<T>() where T : State
+	{
+		T state = Get<T>();
+		if (state.IsReady() && !state.IsActive())
+		{
+			bool reenter = false;
+			state.ReEnter(ref reenter);
+			if (!reenter)
+			{
+				Forget(state);
+				state = Get<T>();
+			}
+		}
+		AddChild(state);
+		return state;
+	}
+
+	/// <summary>The state that switched to this one.</summary>
+	public State PreviousState { get; set; }
+
+	/// <summary>Replaces this state in its parent by next; next remembers this one as its previous state (unless it
+	/// is this one's previous state, which goes back). Without next, the state ends.</summary>
+	public void SwitchToState(State next)
+	{
+		if (next == null)
+		{
+			LeaveState();
+			return;
+		}
+		if (next != PreviousState)
+		{
+			next.PreviousState = this;
+		}
+		ControlNode parent = Parent;
+		if (parent != null)
+		{
+			parent.RemoveChild(this);
+			parent.AddChild(next);
+		}
+	}
+
+	public void GotoPreviousState() { SwitchToState(PreviousState); }
+
+	/// <summary>Ends the state: it leaves its parent, which hears of it in OnChildChanged.</summary>
+	public void LeaveState() { Finish(); }
+
+	public void OnBack() { Finish(); }
+
+	/// <summary>Makes the layout the state's GUI (the same as SetLayout).</summary>
+	public void Enter(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	public void Initialize(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	public void PopulateContentAndComps(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	/// <summary>True while the state's menu bar stays shown over the others (the last bar).</summary>
+	public bool LastMenuBar;
+
+	public void dispatchEvent(object message, bool toChildren, bool evenIfInactive) { A(message, toChildren, evenIfInactive); }
 }

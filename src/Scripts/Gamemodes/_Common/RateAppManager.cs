@@ -24,7 +24,7 @@ public class RateAppManager : State
 
 	public override void A()
 	{
-		m_UserConfig = (XmlGameUserConfig)aq<UserConfigManager>().Config;
+		m_UserConfig = (XmlGameUserConfig)Get<UserConfigManager>().Config;
 
 		if (m_UserConfig.RateDialog.Enabled)
 		{
@@ -39,7 +39,7 @@ public class RateAppManager : State
 				m_UserConfig.RateDialog.TimestampTicks = fts.Ticks;
 			}
 
-			aq<UserConfigManager>().ak();
+			Get<UserConfigManager>().Save();
 		}
 	}
 	
@@ -48,14 +48,14 @@ public class RateAppManager : State
 		if (m_UserConfig.RateDialog.Enabled)
 		{
 			m_UserConfig.RateDialog.BestTimes++;
-			aq<UserConfigManager>().ak();
+			Get<UserConfigManager>().Save();
 		}
 	}
 
 	public void DisableRating()
 	{
 		m_UserConfig.RateDialog.Enabled = false;
-		aq<UserConfigManager>().ak();
+		Get<UserConfigManager>().Save();
 	}
 
 	public void PostponeRating()
@@ -64,7 +64,7 @@ public class RateAppManager : State
 		m_UserConfig.RateDialog.AppStarts = 0;
 		m_UserConfig.RateDialog.BestTimes = 0;
 		m_UserConfig.RateDialog.TimestampTicks = 0;
-		aq<UserConfigManager>().ak();
+		Get<UserConfigManager>().Save();
 	}
 
 	public bool ShouldShowRating()

@@ -46,7 +46,7 @@ namespace Magic.Gui.Unity.Controls
 
         protected override void ArrangeAt(int width, int height, bool emit = false)
         {
-            this.GetQualifiedId();
+            this.FitFontSize();
             this.calcAutoHeight();
             base.ArrangeAt(width, height, emit);
         }

@@ -174,13 +174,13 @@ namespace Magic.Gui.Unity.Controls
             if (cause is CultureProvider.LocaleTag)
             {
                 this.setupFont();
-                this.GetQualifiedId();
+                this.FitFontSize();
             }
         }
 
         protected override void ArrangeAt(int width, int height, bool emit = false)
         {
-            this.GetQualifiedId();
+            this.FitFontSize();
             base.ArrangeAt(width, height, emit);
         }
 
@@ -193,7 +193,7 @@ namespace Magic.Gui.Unity.Controls
             }
         }
 
-        public new void GetQualifiedId()
+        public void FitFontSize()
         {
             if (scaleFont && !UseDefaultLayout)
             {
@@ -237,7 +237,7 @@ namespace Magic.Gui.Unity.Controls
             GuiHelper.SplitFontStyle(value, out fontWeight, out fontStyle);
             if (scaleFont)
             {
-                this.GetQualifiedId();
+                this.FitFontSize();
             }
             else
             {

@@ -1,4 +1,3 @@
-using Magic.Gui.Unity.Controls.Messageboxes;
 
 public class StateGameOptions : State
 {
