@@ -48,6 +48,7 @@ namespace UnityEngine
         {
             AddRequired(type);
             var c = (Component)Activator.CreateInstance(type, true);
+            c.name = name;
             c.gameObjectField = this;
             components.Add(c);
             var b = c as MonoBehaviour;

@@ -154,6 +154,7 @@ namespace UnityEngine
                 if (Path.GetFileNameWithoutExtension(file) != name) continue;
                 if (Array.IndexOf(TextExtensions, ext) >= 0) return new TextAsset(name, File.ReadAllBytes(file));
                 if (Array.IndexOf(ImageExtensions, ext) >= 0) return new Texture2D(0, 0) { name = name };
+                if (ext == ".ttf") return new Font { name = name };
             }
             return null;
         }
