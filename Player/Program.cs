@@ -71,13 +71,14 @@ namespace Player
 
         /// <summary>--state CLASS: once the application has loaded its bundles, opens the game's state CLASS as a child
         /// of the application, through the game's own State API (the application classes that open the menus are not built yet).
-        /// The menu bar manager goes on the root first, as the application puts it there.</summary>
+        /// The menu bar and rate-app managers go in first, where the application puts them.</summary>
         public static State OpenState(string name)
         {
             Type type = Type.GetType(name + ", Assembly-CSharp", true);
             var state = (State)typeof(State).GetMethod("Get").MakeGenericMethod(type).Invoke(null, null);
-            // the menu bar manager, which the game's application adds to the root before any menu
+            // what the game's application adds before any menu: the menu bar manager on the root, the rate-app manager below it
             ControlNode.GetRoot().AddChild(State.Get<MenuBarManager>());
+            State.Get<MagicApplication>().AddChild(State.Get<RateAppManager>());
             State.Get<MagicApplication>().AddChild(state);
             return state;
         }

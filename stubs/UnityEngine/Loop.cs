@@ -59,6 +59,7 @@ namespace UnityEngine
             Time.frameCount = 0;
             Input.held.Clear();
             GUI.ResetAll();
+            Application.isQuitting = false;
             ResetScene();
         }
 

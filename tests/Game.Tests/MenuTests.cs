@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using App.Core;
+using Magic.Game.Common.User;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J27/J30: the menu screens that build open from the Player start (--state) and are driven by clicks.</summary>
+    [Collection("EngineLoop")]
+    public class MenuTests
+    {
+        private readonly List<string> log = new List<string>();
+
+        /// <summary>Boots the game with a fresh user config and opens the state as the Player's --state does.</summary>
+        private T Open<T>() where T : State
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "menus-" + Path.GetRandomFileName());
+            // a standalone player keeps the user config beside its data (ignored by git): each test starts without one
+            File.Delete(Path.Combine(assets, "userconfig"));
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            StringTable.Destroy();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            var state = (T)Player.Program.OpenState(typeof(T).Name);
+            Frames(2);
+            return state;
+        }
+
+        private static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) EngineLoop.RunFrame();
+        }
+
+        private static void Click(string text)
+        {
+            Assert.True(EngineLoop.Click(text), "nothing drawn reads " + text + ":\n" + EngineLoop.GuiText);
+            Frames(2);
+        }
+
+        [Fact]
+        public void J27ExitAsksAndQuitsOnlyWhenConfirmed()
+        {
+            var exit = Open<StateMenuExit>();
+            Assert.Contains("Do you really want to quit?", EngineLoop.GuiText);
+            Click("Cancel");
+            Assert.False(Application.isQuitting);
+            Assert.False(exit.IsActive());
+            Assert.DoesNotContain("Do you really want to quit?", EngineLoop.GuiText);
+
+            // asked again: a new confirmation (it does not re-enter), bound to its new layout
+            State.Get<MagicApplication>().OpenState<StateMenuExit>();
+            Frames(2);
+            Click("Ok");
+            Assert.True(Application.isQuitting);
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+        }
+
+        [Fact]
+        public void J30RateAppPromptPostponesOrDisablesAndClosesEachTime()
+        {
+            var rate = Open<StateGameRateApp>();
+            var config = (XmlGameUserConfig)State.Get<UserConfigManager>().Config;
+            Assert.Equal(1, config.RateDialog.AppStarts);
+            Click("Later");
+            Assert.False(rate.IsActive());
+            Assert.Equal(1, config.RateDialog.Later);
+            Assert.Equal(0, config.RateDialog.AppStarts);
+
+            // opened again: a new prompt (it does not re-enter), bound to its new layout
+            Assert.NotSame(rate, State.Get<MagicApplication>().OpenState<StateGameRateApp>());
+            Frames(2);
+            Click("Rate now");
+            Assert.False(config.RateDialog.Enabled);
+            Assert.Equal("http://127.0.0.1/rate?app=com.magic.skigame&platform=StandaloneLinux", Application.openedUrl);
+            Assert.False(State.Get<RateAppManager>().ShouldShowRating());
+            // what was saved is read back on the next start
+            State.Get<UserConfigManager>().MarkForReload();
+            Assert.False(((XmlGameUserConfig)State.Get<UserConfigManager>().Config).RateDialog.Enabled);
+        }
+
+        [Fact]
+        public void RatingShowsAfterTheFibonacciCountOfStartsWhichGrowsWithEachPostponement()
+        {
+            Open<StateGameMenuFullVersion>();
+            var manager = State.Get<RateAppManager>();
+            var config = (XmlGameUserConfig)State.Get<UserConfigManager>().Config;
+            config.RateDialog.AppStarts = 6;
+            manager.A();
+            Assert.True(manager.ShouldShowRating()); // 7 starts, never postponed
+            manager.PostponeRating();
+            config.RateDialog.AppStarts = 12;
+            manager.A();
+            Assert.False(manager.ShouldShowRating()); // postponed once: 7 + 7 = 14 starts
+            config.RateDialog.AppStarts = 13;
+            manager.A();
+            Assert.True(manager.ShouldShowRating());
+        }
+
+        [Fact]
+        public void J30FullVersionOpensTheStoreAndCancelCloses()
+        {
+            var full = Open<StateGameMenuFullVersion>();
+            Click("To the store");
+            Assert.Equal("http://127.0.0.1/store?app=com.magic.skigame&platform=StandaloneLinux", Application.openedUrl);
+            Assert.True(full.IsActive());
+            Click("Cancel");
+            Assert.False(full.IsActive());
+            Assert.DoesNotContain("To the store", EngineLoop.GuiText);
+        }
+
+        [Fact]
+        public void ErrorReentersTheSameStateAndTheMenuBarComesBackWhenItCloses()
+        {
+            var error = Open<StateError>();
+            Assert.True(error.CanvasMenuBar.Visible);
+            var help = error.OpenState<StateMenuQuickHelp>();
+            Frames(2);
+            Assert.Contains("Read the error, then press Ok.", EngineLoop.GuiText);
+            Assert.False(error.CanvasMenuBar.Visible);
+            Click("Ok");
+            Assert.False(help.IsActive());
+            Assert.True(error.CanvasMenuBar.Visible);
+
+            Click("Ok");
+            Assert.False(error.IsActive());
+            Assert.Same(error, State.Get<MagicApplication>().OpenState<StateError>());
+            Assert.True(error.IsActive());
+        }
+    }
+}
