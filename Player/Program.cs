@@ -70,13 +70,12 @@ namespace Player
         }
 
         /// <summary>--state CLASS: once the application has loaded its bundles, opens the game's state CLASS as a child
-        /// of the application, through the game's own State API (the application classes that open the menus are not built yet).
-        /// The menu bar and rate-app managers go in first, where the application puts them.</summary>
+        /// of the application, through the game's own State API (the application classes that open them are not built yet).</summary>
         public static State OpenState(string name)
         {
             Type type = Type.GetType(name + ", Assembly-CSharp", true);
             var state = (State)typeof(State).GetMethod("Get").MakeGenericMethod(type).Invoke(null, null);
-            // what the game's application adds before any menu: the menu bar manager on the root, the rate-app manager below it
+            // what the application adds before any menu: the menu bar manager on the root, the rate-app manager below it
             ControlNode.GetRoot().AddChild(State.Get<MenuBarManager>());
             State.Get<MagicApplication>().AddChild(State.Get<RateAppManager>());
             State.Get<MagicApplication>().AddChild(state);

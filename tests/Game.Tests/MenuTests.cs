@@ -57,6 +57,19 @@ namespace Game.Tests
             Assert.False(exit.IsActive());
             Assert.DoesNotContain("Do you really want to quit?", EngineLoop.GuiText);
 
+            // switched to from another screen, it goes back to that screen in its place
+            var app = State.Get<MagicApplication>();
+            var full = app.OpenState<StateGameMenuFullVersion>();
+            app.RemoveChild(full);
+            exit = app.OpenState<StateMenuExit>();
+            exit.PreviousState = full;
+            Frames(2);
+            Click("Cancel");
+            Assert.True(full.IsActive());
+            Assert.Same(app, full.Parent);
+            Assert.Null(exit.Parent);
+            full.Close();
+
             // asked again: a new confirmation (it does not re-enter), bound to its new layout
             State.Get<MagicApplication>().OpenState<StateMenuExit>();
             Frames(2);
@@ -119,7 +132,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ErrorReentersTheSameStateAndTheMenuBarComesBackWhenItCloses()
+        public void ErrorReentersTheSameStateWithItsNewLayoutAndTheMenuBarComesBackWhenHelpCloses()
         {
             var error = Open<StateError>();
             Assert.True(error.CanvasMenuBar.Visible);
@@ -133,8 +146,12 @@ namespace Game.Tests
 
             Click("Ok");
             Assert.False(error.IsActive());
+            // reentered, the same state binds the controls of its new layout
             Assert.Same(error, State.Get<MagicApplication>().OpenState<StateError>());
-            Assert.True(error.IsActive());
+            Frames(2);
+            Click("Ok");
+            Assert.False(error.IsActive());
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
         }
     }
 }

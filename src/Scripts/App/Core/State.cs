@@ -108,11 +108,30 @@ public abstract class State : ControlNode
 	/// <summary>Makes the layout the state's GUI and binds its controls to the state's public fields of the same id.</summary>
 	public void SetLayout(Magic.Gui.Unity.Controls.GuiLayout layout)
 	{
+		if (rootControl != null && rootControl != layout)
+		{
+			UnbindLayout();
+		}
 		rootControl = layout;
 		Magic.Gui.Unity.Controls.Control control = layout as Magic.Gui.Unity.Controls.Control;
 		if (control != null)
 		{
 			control.BindState(this);
+		}
+	}
+
+	/// <summary>A state that loads its layout again (on entering anew) first lets go of the old one: the fields bound
+	/// to its controls are emptied, so that the new layout's controls bind to them.</summary>
+	private void UnbindLayout()
+	{
+		Magic.Gui.Unity.Controls.Control oldRoot = rootControl as Magic.Gui.Unity.Controls.Control;
+		foreach (System.Reflection.FieldInfo field in GetType().GetFields())
+		{
+			Magic.Gui.Unity.Controls.Control bound = field.GetValue(this) as Magic.Gui.Unity.Controls.Control;
+			if (bound != null && bound.GetRootControl() == oldRoot)
+			{
+				field.SetValue(this, null);
+			}
 		}
 	}
 
@@ -333,34 +352,6 @@ public abstract class State : ControlNode
 	{
 	}
 
-	/// <summary>The back key: true in back takes it (the state goes back itself).</summary>
-	public virtual void HandleBackRequest(ref bool back)
-	{
-	}
-
-	/// <summary>Hands the back key to the innermost active state first, then outwards, until one takes it.</summary>
-	public static bool SendBack(ControlNode node)
-	{
-		if (node == null || !node.IsActive())
-		{
-			return false;
-		}
-		foreach (ControlNode child in node.ChildList.ToArray())
-		{
-			if (SendBack(child))
-			{
-				return true;
-			}
-		}
-		bool back = false;
-		State state = node as State;
-		if (state != null)
-		{
-			state.HandleBackRequest(ref back);
-		}
-		return back;
-	}
-
 	public static T Store<T>() where T : ControlNode { return Get<T>(); }
 
 	/// <summary>Forgets the instance, so that the next Get makes a new one.</summary>
@@ -389,31 +380,22 @@ public abstract class State : ControlNode
 		return state;
 	}
 
-	/// <summary>The state that switched to this one.</summary>
+	/// <summary>The state that this one was switched from (none for a state opened over its parent).</summary>
 	public State PreviousState { get; set; }
 
-	/// <summary>Replaces this state in its parent by next; next remembers this one as its previous state (unless it
-	/// is this one's previous state, which goes back). Without next, the state ends.</summary>
-	public void SwitchToState(State next)
+	/// <summary>Goes back: the previous state takes this one's place in its parent; a state opened over its parent
+	/// goes back by leaving it.</summary>
+	public void GotoPreviousState()
 	{
-		if (next == null)
+		ControlNode parent = Parent;
+		if (PreviousState == null || parent == null)
 		{
 			LeaveState();
 			return;
 		}
-		if (next != PreviousState)
-		{
-			next.PreviousState = this;
-		}
-		ControlNode parent = Parent;
-		if (parent != null)
-		{
-			parent.RemoveChild(this);
-			parent.AddChild(next);
-		}
+		parent.RemoveChild(this);
+		parent.AddChild(PreviousState);
 	}
-
-	public void GotoPreviousState() { SwitchToState(PreviousState); }
 
 	/// <summary>Ends the state: it leaves its parent, which hears of it in OnChildChanged.</summary>
 	public void LeaveState() { Finish(); }
@@ -422,8 +404,6 @@ public abstract class State : ControlNode
 
 	/// <summary>Makes the layout the state's GUI (the same as SetLayout).</summary>
 	public void Enter(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
-
-	public void Initialize(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
 
 	public void PopulateContentAndComps(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
 
