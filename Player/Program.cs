@@ -18,39 +18,49 @@ namespace Player
             int frames = 100;
             string input = null;
             string start = StartBehaviour;
-            for (int i = 0; i + 1 < args.Length; i += 2)
+            bool realtime = false;
+            for (int i = 0; i + 1 < args.Length || (i < args.Length && args[i] == "--realtime"); i += 2)
             {
                 switch (args[i])
                 {
+                    case "--realtime": realtime = true; i--; break;
                     case "--frames": frames = int.Parse(args[i + 1]); break;
                     case "--input": input = args[i + 1]; break;
                     case "--start": start = args[i + 1]; break;
-                    default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
+                    default:
+                        // "-name value" is a player argument that the game reads itself (e.g. the launcher's -pipein/-pipeout)
+                        if (args[i].StartsWith("-") && !args[i].StartsWith("--")) break;
+                        Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
             }
             InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
-            Run(start, frames, script, Console.Out);
+            Run(start, frames, script, Console.Out, realtime);
             return 0;
         }
 
         /// <summary>Boots the start behaviour and runs the frames, writing the log and the GUI to output.</summary>
-        public static void Run(string start, int frames, InputScript script, TextWriter output)
+        /// <param name="realtime">each frame waits for its time (a time step of real time), as Unity's frames take real time:
+        /// the launcher's pipe and the network answer while the game runs</param>
+        public static void Run(string start, int frames, InputScript script, TextWriter output, bool realtime = false)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
             EngineLoop.Reset();
             EngineLoop.LogWritten += log;
+            var paced = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 EngineLoop.StartScene(type);
                 for (int frame = 1; frame <= frames && !Application.isQuitting; frame++)
                 {
                     script.Feed(frame, output);
+                    if (realtime) System.Threading.Thread.Sleep(Math.Max(0, (int)(frame * EngineLoop.TimeStep * 1000 - paced.ElapsedMilliseconds)));
                     if (EngineLoop.RunFrame())
                     {
                         output.WriteLine("--- frame " + frame + " GUI ---");
                         output.Write(EngineLoop.GuiText);
                     }
+                    if (Application.isQuitting) output.WriteLine("[Player] the game quit (Application.Quit) in frame " + frame);
                 }
             }
             finally

@@ -15,7 +15,7 @@ namespace Achievements
             {
                 global::App.Core.Global.LogMessage("SetMute: " + arguments[0]);
                 bool value = arguments[0].Equals("1", StringComparison.OrdinalIgnoreCase);
-                State.aq<SoundGroupManager>().SetMuted(value);
+                State.Get<SoundGroupManager>().SetMuted(value);
             }
             results = new List<string>();
             return true;

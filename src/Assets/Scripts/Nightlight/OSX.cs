@@ -25,7 +25,7 @@ namespace Achievements
         [DllImport("c", EntryPoint="open")]
         public static extern int open(string path, int flags);
         [DllImport("c", EntryPoint="select")]
-        public static extern int select(int descriptorCount, [In] FdSet readDescriptors, IntPtr writeDescriptors, IntPtr errorDescriptors, ref TimeVal timeout);
+        public static extern int select(int descriptorCount, [In] int[] readDescriptors, IntPtr writeDescriptors, IntPtr errorDescriptors, ref TimeVal timeout);
         [DllImport("c", EntryPoint="fflush")]
         public static extern int fflush(IntPtr stream);
 

@@ -8,11 +8,11 @@ namespace Achievements { public class UnixPipeChannel : PipeClient {
   /// Close the handles and descriptors.
   /// </summary>
   override public bool IsAvailable() {
-    if (inputFileHandle.ToInt32() != 0) {
+    if (inputFileHandle.ToInt64() != 0) {
       PosixNative.fclose(inputFileHandle);
       inputFileHandle = System.IntPtr.Zero;
     }
-    if (outputFileHandle.ToInt32() != 0) {
+    if (outputFileHandle.ToInt64() != 0) {
       PosixNative.fclose(outputFileHandle);
       outputFileHandle = System.IntPtr.Zero;
     }
@@ -89,7 +89,7 @@ namespace Achievements { public class UnixPipeChannel : PipeClient {
     PosixNative.TimeVal timeout = new PosixNative.TimeVal();
 
     // check the input pipe
-    int readyFDs = PosixNative.select(inputPipeFD + 1, readFDs, System.IntPtr.Zero, System.IntPtr.Zero, ref timeout);
+    int readyFDs = PosixNative.select(inputPipeFD + 1, readFDs.Bits, System.IntPtr.Zero, System.IntPtr.Zero, ref timeout);
 
     // check error cases
     if (readyFDs < 0) {
@@ -102,7 +102,7 @@ namespace Achievements { public class UnixPipeChannel : PipeClient {
       System.IntPtr result = PosixNative.fgets(buffer, 512, inputFileHandle);
       
       // message handling
-      if (result.ToInt32() == 0) {
+      if (result.ToInt64() == 0) {
         App.Core.Global.LogError("could not read from pipe.", null);
         return false;
       }
@@ -171,7 +171,7 @@ namespace Achievements { public class UnixPipeChannel : PipeClient {
     outputFileHandle = PosixNative.fdopen(outputFD, "w");
 
     // handle file handle errors
-    if (inputFileHandle.ToInt32() == 0 || outputFileHandle.ToInt32() == 0)
+    if (inputFileHandle.ToInt64() == 0 || outputFileHandle.ToInt64() == 0)
     {
       App.Core.Global.LogError("fdopen failed.", null);
       return false;

@@ -58,6 +58,31 @@ public class WindowsNamedPipeChannel : PipeClient {
   }
 
   /// <summary>
+  /// Read the data available on the input pipe (nothing waiting: an empty content).
+  /// </summary>
+  override protected bool TryReadLine(out string content) {
+    content = System.String.Empty;
+    byte[] peekBuffer;
+    uint peeked = 0;
+    uint available = 0;
+    uint leftThisMessage = 0;
+    if (WinNative.PeekNamedPipe(mInHandle, out peekBuffer, 0, out peeked, out available, out leftThisMessage) == 0) {
+      App.Core.Global.LogError("PeekNamedPipe error: " + System.Runtime.InteropServices.Marshal.GetLastWin32Error(), null);
+      return false;
+    }
+    if (available > 0) {
+      byte[] buffer = new byte[512];
+      uint bytesRead = 0;
+      if (WinNative.ReadFile(mInHandle, buffer, (uint)System.Math.Min(available, 512u), out bytesRead, System.IntPtr.Zero) == 0) {
+        App.Core.Global.LogError("could not read from pipe.", null);
+        return false;
+      }
+      content += new System.Text.ASCIIEncoding().GetString(buffer, 0, (int)bytesRead);
+    }
+    return true;
+  }
+
+  /// <summary>
   /// Try to write a single message.
   /// If peding (progress) is true, do some updates (checkWrite) until we are finished
   /// Make sure to not overwrite any pending message

@@ -43,6 +43,8 @@ public class RootNode : MonoBehaviour
 		ControlNode root = gameObject.AddComponent<ControlNode>();
 		ControlNode.SetRoot(root);
 		Global.LogInfo("RootNode: control tree root built (" + root.ChildList.Count + " children)", null);
+		// the launcher's pipe (the watchdog) runs from the start: the game's settings read what it answers
+		root.AddChild(State.Get<StateWatchdog>());
 	}
 
 	public void Update()

@@ -52,6 +52,8 @@ public abstract class State : ControlNode
 		instances.Clear();
 	}
 
+	protected void CollectChildren<T>(List<T> list, Action<T> onAdded, Action<T> onRemoved) where T : UnityEngine.Object { RegisterAllObjectsOfType(list, onAdded, onRemoved); }
+
 	/// <summary>Keeps list equal to the objects of type T in the scene: OnAdded for each new one, onRemoved for each gone.</summary>
 	protected void RegisterAllObjectsOfType<T>(List<T> list, Action<T> onAdded, Action<T> onRemoved) where T : UnityEngine.Object
 	{
