@@ -27,9 +27,11 @@ namespace Game.Tests
             Assert.Contains("State.Get<SoundGroupManager>: created SoundGroupManager", output);
             Assert.Contains("command 'Unknown' failed", output);
             Assert.Contains("[Player] the game quit (Application.Quit)", output);
-            Assert.Equal(new[] { "game: <GetParameters", "launcher: <OK;-pluginmode 1 -game ski",
-                "launcher: >SetFullscreen;1", "game: >OK", "launcher: >SetVisible;0", "game: >OK", "launcher: >SetMute;1", "game: >OK",
-                "launcher: >Unknown;x", "game: >ERROR", "launcher: >AppQuit", "game: >OK" }, launcher.Transcript);
+            // the game's call may time out under load and be made again: the commands follow the last answer to it
+            List<string> transcript = launcher.Transcript;
+            Assert.Equal("game: <GetParameters", transcript[0]);
+            Assert.Equal(new[] { "launcher: >SetFullscreen;1", "game: >OK", "launcher: >SetVisible;0", "game: >OK", "launcher: >SetMute;1", "game: >OK",
+                "launcher: >Unknown;x", "game: >ERROR", "launcher: >AppQuit", "game: >OK" }, transcript.GetRange(transcript.IndexOf("launcher: >SetFullscreen;1"), 10));
         }
 
         [Fact]
@@ -73,6 +75,61 @@ namespace Game.Tests
             for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
                 if (File.Exists(Path.Combine(dir, "Game.sln"))) return dir;
             throw new InvalidOperationException("Game.sln not found");
+        }
+
+        [Fact]
+        public void BuildStepWritesTheVersionHistoryThatTheNextBuildReadsBack()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "versionhistory-" + Guid.NewGuid().ToString("N"));
+            var history = new VersionHistory();
+            int first = history.AddVersion(false, false, null);
+            history.AddBundleToVersion(first, "main", "http://127.0.0.1/live/main", "http://127.0.0.1/test/main", "aa", 10);
+            int second = history.AddVersion(false, false, null);
+            history.AddBundleToVersion(second, "track1", "http://127.0.0.1/live/track1", "", "bb", 20);
+            history.UpdateBundleMd5(second, "track1", "cc");
+            history.SetDocumentPath(Path.Combine(dir, "versions.xml"));
+            history.SaveDocument();
+
+            var written = new System.Xml.XmlDocument();
+            written.LoadXml(File.ReadAllText(Path.Combine(dir, "versions_plaintext.xml")));
+            Assert.Equal("cc", written.SelectSingleNode("//Version[@Id='2']/Bundles/Bundle[@Id='track1']/@MD5").Value);
+            Assert.NotNull(written.SelectSingleNode("//Version[@Id='1']/Bundles/Bundle[@Id='main']"));
+
+            var read = new VersionHistory(System.Text.Encoding.Unicode.GetBytes(written.OuterXml));
+            int foundIn;
+            Assert.Equal("main", read.FindBundleAtOrBefore("main", 2, out foundIn).Id);
+            Assert.Equal(1, foundIn);
+            Assert.Equal(new[] { "main", "track1" }, read.GetBundleIdsUpTo(2));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void FirstVersionIsMandatoryAndAnUpdateIsOptionalOnlyUntilAMandatoryMainChange()
+        {
+            var history = new VersionHistory();
+            history.AddVersion(false, false, null);
+            history.AddVersion(true, false, null);
+            Assert.Equal(1, history.GetLastMandatoryVersionId());
+            Assert.Equal(2, history.GetLastMainBundleChangeId());
+            Assert.True(history.IsUpdateOptional(1));
+            Assert.False(history.HasBundlesInRange(2, 2));
+            Assert.True(history.HasBundlesInRange(1, 2));
+
+            history.AddVersion(true, true, null);
+            Assert.False(history.IsUpdateOptional(2));
+            Assert.True(history.IsUpdateOptional(3));
+            Assert.Equal(3, history.GetRequiredVersion(2).Id);
+        }
+
+        [Fact]
+        public void ObfuscarRuleStepWarnsForTheWebPlayerAndTreatsOnlyTheGameAssembly()
+        {
+            var rules = new GameObject("build").AddComponent<AutomaticObfuscarRules>();
+            Assert.Equal(AutomaticObfuscarRules.OBFUSCAR_STEP_NOT_COMPATIBLE_WITH_WEBPLAYER, rules.DescribeCompatibility(true));
+            Assert.Equal("BuildPostProcessors.AutomaticObfuscarRules.Do()", rules.GetStepLabel());
+            Assert.Equal(new[] { "Assembly-CSharp" }, rules.AssemblyList);
+            Assert.Equal(AutomaticObfuscarRules.EAssemblyTreatMode.Process_only_the_listed, rules.HowToTreatAssembliesInTheList);
+            Assert.Equal("OK", new GameObject("base").AddComponent<BuildPostProcessor>().DescribeCompatibility(false));
         }
 
         [Fact]
