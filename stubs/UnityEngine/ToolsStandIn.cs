@@ -1,6 +1,6 @@
-// Stand-in for the Unity engine (UnityEngine.dll): audio sources and clips that the sound groups muted by the
-// launcher pipe call, and Random.Range. An audio source keeps its clip, volume, loop, time and rolloff settings and whether it was
-// told to play; it plays nothing. Destroy with a delay destroys the object once that many seconds have passed.
+// Stand-in for the Unity engine (UnityEngine.dll): what the sound groups muted by the launcher pipe call of audio
+// sources and clips, Random.Range, and the search for one scene object of a type. An audio source keeps its volume,
+// loop, time and rolloff settings and whether it was told to play; it plays nothing. Destroy with a delay destroys the object once that many seconds have passed.
 using System;
 
 namespace UnityEngine
@@ -12,7 +12,7 @@ namespace UnityEngine
         Custom = 2
     }
 
-    public sealed partial class AudioClip : Object
+    public partial class AudioClip : Object
     {
         /// <summary>Length of the clip in seconds.</summary>
         public float length { get; set; }
@@ -20,9 +20,8 @@ namespace UnityEngine
 
     public partial class AudioSource : Behaviour
     {
-        private bool playing;
+        private int playsWhenStopped;
 
-        public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public bool loop { get; set; }
         public float time { get; set; }
@@ -31,13 +30,11 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
 
         /// <summary>True from Play until Stop (nothing is heard, so a clip never ends by itself).</summary>
-        public bool isPlaying { get { return playing; } }
-
-        public void Play() { playing = true; }
+        public bool isPlaying { get { return PlayCount > playsWhenStopped; } }
 
         public void Stop()
         {
-            playing = false;
+            playsWhenStopped = PlayCount;
             time = 0f;
         }
     }
@@ -49,6 +46,13 @@ namespace UnityEngine
 
     public partial class Object
     {
+        /// <summary>The first live object of the type, or null.</summary>
+        public static Object FindObjectOfType(Type type)
+        {
+            Object[] found = FindObjectsOfType(type);
+            return found.Length > 0 ? found[0] : null;
+        }
+
         /// <summary>Destroys the object once t seconds of game time have passed.</summary>
         public static void Destroy(Object obj, float t)
         {

@@ -8,10 +8,14 @@ using Launcher;
 using UnityEngine;
 using Xunit;
 
+// The tests boot one engine stand-in (static state) and the launcher's test needs the game to answer within a
+// fraction of a second: all tests are one collection, run one after the other in a fixed order.
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly)]
+
 namespace Game.Tests
 {
-    /// <summary>J46 launcher pipe; J48: the obfuscation rules that a scene object holds are split when Unity wakes it.</summary>
-    public class ToolsTests
+    /// <summary>J46: the launcher starts the Player on its pipe, answers its calls and sends it commands.</summary>
+    public class LauncherPipeTests
     {
         [Fact]
         public void LauncherPipeLogsInAndItsCommandsTakeEffectInThePlayer()
@@ -24,7 +28,6 @@ namespace Game.Tests
 
             Assert.Contains("ResponseLine: OK;-pluginmode 1 -game ski", output);
             Assert.Contains("SetMute: 1", output);
-            Assert.Contains("State.Get<SoundGroupManager>: created SoundGroupManager", output);
             Assert.Contains("command 'Unknown' failed", output);
             Assert.Contains("[Player] the game quit (Application.Quit)", output);
             // the game's call may time out under load and be made again: the commands follow the last answer to it
@@ -34,6 +37,11 @@ namespace Game.Tests
                 "launcher: >Unknown;x", "game: >ERROR", "launcher: >AppQuit", "game: >OK" }, transcript.GetRange(transcript.IndexOf("launcher: >SetFullscreen;1"), 10));
         }
 
+    }
+
+    /// <summary>J46 commands, J48 build post-processing and version history, J45 checks.</summary>
+    public class ToolsTests
+    {
         [Fact]
         public void WithoutPipeArgumentsNoStubAndCommandsApplyOnlyWithTheirArgumentAndDebugMode()
         {

@@ -156,6 +156,18 @@ public class ControlNode : MagicBehaviour
 
 	public bool IsEnabled() { return IsActive(); }
 
+	/// <summary>True while the node and every node above it are active.</summary>
+	public bool GetEnabledWithParent()
+	{
+		return active && (parent == null || parent.GetEnabledWithParent());
+	}
+
+	/// <summary>True once OnLateEnable has run after the node's last activation.</summary>
+	public bool IsLateEnabled
+	{
+		get { return active && !lateEnablePending; }
+	}
+
 	/// <summary>True once the node has been initialized.</summary>
 	public bool IsReady()
 	{
