@@ -6,6 +6,8 @@ using App.Core;
 using BuildPostProcessors;
 using Launcher;
 using UnityEngine;
+using Networking;
+using VehiclePhysics;
 using Xunit;
 
 // The tests boot one engine stand-in (static state) and the launcher's test needs the game to answer within a
@@ -76,6 +78,86 @@ namespace Game.Tests
                 foreach (ServerCommand command in commands) command.Unregister();
                 Global.SetDebugEnabled(false);
             }
+        }
+
+        private static List<string> BootAndRunChecks(ActionSource source, CheckContext context, out TestExecutionRuntime run)
+        {
+            Application.dataPath = Path.Combine(FindRoot(), "Assets");
+            var log = new List<string>();
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += (type, text) => log.Add(text);
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+            run = TestExecutionRuntime.AddConsoleCommand(source, context);
+            for (int frame = 0; frame < 500 && !run.IsRunning; frame++)
+            {
+                EngineLoop.RunFrame();
+                System.Threading.Thread.Sleep(5);
+            }
+            Global.IsLogSilenced = false;
+            Global.LogFilter = null;
+            return log;
+        }
+
+        [Fact]
+        public void ProbeRunWaitsThenMeasuresTheFrameRateAndReportsToTheBuildServer()
+        {
+            TestExecutionRuntime run;
+            List<string> log = BootAndRunChecks(new ExecutionProbe(), new CheckContext(), out run);
+
+            Assert.True(run.IsRunning);
+            Assert.False(run.Failed);
+            Assert.Contains("##teamcity[testStarted name='MagicApplication: settle (Delay = 0.5)']", log);
+            Assert.Contains("##teamcity[testFinished name='MagicApplication: settle (Delay = 0.5)']", log);
+            Assert.Contains(log, l => l.StartsWith("##teamcity[buildStatisticValue key='GameFPS' value='"));
+            Assert.Contains(log, l => l.StartsWith("##teamcity[buildStatisticValue key='GameFPSWorst' value='"));
+            Assert.Contains("##teamcity[testFinished name='Check Unity Log']", log);
+            Assert.Contains(log, l => l.Contains("Run check passed"));
+        }
+
+        private sealed class StateNobodyOpens : State { }
+
+        private sealed class OneCheck : ActionSource
+        {
+            public TimedCheck Check;
+            public override List<TimedCheck> Get(CheckContext context) { return new List<TimedCheck> { Check }; }
+        }
+
+        private sealed class CancelledBy : CheckContext
+        {
+            public override string DescribeTarget() { return "user cancelled"; }
+        }
+
+        [Fact]
+        public void CheckRunsOnlyOnAnActiveStateAndTimesOutFailingTheRunUnlessSkipped()
+        {
+            int actions = 0;
+            TestExecutionRuntime run;
+            List<string> log = BootAndRunChecks(new OneCheck { Check = new ActionTrigger(typeof(StateWatchdog), () => actions++, "act") }, new CheckContext(), out run);
+            Assert.Equal(1, actions);
+            Assert.False(run.Failed);
+
+            log = BootAndRunChecks(new OneCheck { Check = new ActionTrigger(typeof(StateNobodyOpens), () => actions++, "never", 0.1f) }, new CheckContext(), out run);
+            Assert.Equal(1, actions);
+            Assert.True(run.Failed);
+            Assert.Contains(log, l => l.StartsWith("##teamcity[testFailed name='StateNobodyOpens: never' message='Action failed. nr=1"));
+            Assert.Contains(log, l => l.Contains("Run check failed"));
+
+            var skipped = new ActionTrigger(typeof(StateNobodyOpens), () => actions++, "skipped", 0.1f) { SkipOnTimeout = true };
+            BootAndRunChecks(new OneCheck { Check = skipped }, new CheckContext(), out run);
+            Assert.False(run.Failed);
+        }
+
+        [Fact]
+        public void AnErrorNamingTheContextsTargetCancelsTheRunWithoutFailing()
+        {
+            TestExecutionRuntime run;
+            var check = new ActionTrigger(typeof(StateWatchdog), () => Global.LogError("user cancelled the run", null), "cancel");
+            Global.HasLoggedError = false;
+            List<string> log = BootAndRunChecks(new OneCheck { Check = check }, new CancelledBy(), out run);
+            Assert.False(run.Failed);
+            Assert.Contains("##teamcity[message text='Detected cancel message. Cancel RunCheck without error.' status='FAILURE']", log);
+            Global.HasLoggedError = false;
         }
 
         private static string FindRoot()

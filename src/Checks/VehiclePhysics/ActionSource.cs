@@ -16,10 +16,10 @@ namespace VehiclePhysics
 
 		public abstract List<TimedCheck> Get(CheckContext context);
 
-		/// <summary>A check passed: it is logged with its number.</summary>
+		/// <summary>A check passed: the runner reports it with its number (the log stays quiet while checks run).</summary>
 		public virtual void Report(TimedCheck check, int index)
 		{
-			Global.LogInfo("check " + (index + 1) + " passed: " + check.Describe(), null);
+			this.context.Report("##teamcity[message text='" + LogFileWriter.Escape("check " + (index + 1) + " passed: " + check.Describe()) + "']");
 		}
 	}
 }
