@@ -1,7 +1,9 @@
 // Stand-in for the game's launcher: starts the game on pipes and sends it commands.
-// dotnet run --project stubs/Launcher -- [--params "LINE"] [--send "Name;args"]... -- GAME [GAME ARGUMENTS]
+// dotnet run --project stubs/Launcher -- [--params "LINE"] [--send "Name;args"]... [--commands FILE] -- GAME [GAME ARGUMENTS]
+// A commands file holds one command a line ("Name;arg;arg"); lines starting with # are notes.
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace Launcher
 {
@@ -17,11 +19,16 @@ namespace Launcher
 				if (i + 1 >= args.Length) break;
 				if (args[i] == "--params") parameterLine = args[i + 1];
 				else if (args[i] == "--send") sends.Add(args[i + 1]);
+				else if (args[i] == "--commands")
+				{
+					foreach (string line in File.ReadAllLines(args[i + 1]))
+						if (line.Trim().Length > 0 && !line.TrimStart().StartsWith("#")) sends.Add(line.Trim());
+				}
 				else { Console.Error.WriteLine("unknown option " + args[i]); return 2; }
 			}
 			if (i + 1 >= args.Length)
 			{
-				Console.Error.WriteLine("usage: Launcher [--params LINE] [--send COMMAND]... -- GAME [ARGUMENTS]");
+				Console.Error.WriteLine("usage: Launcher [--params LINE] [--send COMMAND]... [--commands FILE] -- GAME [ARGUMENTS]");
 				return 2;
 			}
 			var peer = new LauncherPeer(parameterLine);
