@@ -3,8 +3,8 @@
 // (the arguments the game's Posix/Unix pipe channels read), answers the game's calls ("<Name;args" lines, each
 // answered "<OK;results" or "<ERROR;reason") and sends its own commands (">Name;args"), one at a time, each
 // once the game has answered the one before (">OK" or ">ERROR") and the pipe has been quiet for a moment (the
-// game reads the pipe a line at a time through a buffered stream, so lines written together would wait). Values are escaped as the game escapes them
-// (\92 \61 \38 \10 \59).
+// game reads the pipe a line at a time through a buffered stream, so lines written together would wait).
+// Values are escaped as the game escapes them (\92 \61 \38 \10 \59).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -23,19 +23,20 @@ namespace Game.Tests
         public void LauncherPipeLogsInAndItsCommandsTakeEffectInThePlayer()
         {
             var launcher = new LauncherPeer("-pluginmode 1 -game ski");
-            foreach (string command in new[] { "SetFullscreen;1", "SetVisible;0", "SetMute;1", "Unknown;x", "AppQuit" }) launcher.Send(command);
+            foreach (string command in new[] { "SetFullscreen;1", "SetVisible;0\\59shown", "SetMute;1", "Unknown;x", "AppQuit" }) launcher.Send(command);
             string player = Path.Combine(AppContext.BaseDirectory, "Player.dll");
 
             string output = launcher.Run("dotnet", "\"" + player + "\" --frames 500 --realtime", TimeSpan.FromSeconds(60));
 
             Assert.Contains("ResponseLine: OK;-pluginmode 1 -game ski", output);
+            Assert.Contains("SetVisible: 0;shown", output);
             Assert.Contains("SetMute: 1", output);
             Assert.Contains("command 'Unknown' failed", output);
             Assert.Contains("[Player] the game quit (Application.Quit)", output);
             // the game's call may time out under load and be made again: the commands follow the last answer to it
             List<string> transcript = launcher.Transcript;
             Assert.Equal("game: <GetParameters", transcript[0]);
-            Assert.Equal(new[] { "launcher: >SetFullscreen;1", "game: >OK", "launcher: >SetVisible;0", "game: >OK", "launcher: >SetMute;1", "game: >OK",
+            Assert.Equal(new[] { "launcher: >SetFullscreen;1", "game: >OK", "launcher: >SetVisible;0\\59shown", "game: >OK", "launcher: >SetMute;1", "game: >OK",
                 "launcher: >Unknown;x", "game: >ERROR", "launcher: >AppQuit", "game: >OK" }, transcript.GetRange(transcript.IndexOf("launcher: >SetFullscreen;1"), 10));
         }
 
