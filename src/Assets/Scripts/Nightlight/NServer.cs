@@ -386,7 +386,7 @@ namespace Achievements
                 }
                 if (this.responseLines.Count == 0)
                 {
-                    elapsed += UnityEngine.Time.realtimeSinceStartup - realtimeSinceStartup;
+                    elapsed = UnityEngine.Time.realtimeSinceStartup - realtimeSinceStartup;
                     if (elapsed > timeout)
                     {
                         if (timeout > 0f)
