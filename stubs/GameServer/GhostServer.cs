@@ -3,7 +3,7 @@
 // hex alt checksum of the command lines; base64 of the XOR cipher per line under a URL with "/encrypted") and
 // answers one line a command, "NAME;ERRORCODE;value;value..." (an error: "NAME;CODE;message"), from its own
 // in-memory state: players, sessions, versions, nicknames, results and rankings, friends, groups, private tournaments,
-// properties, profiles.
+// properties, profiles, achievement settings.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -71,6 +71,9 @@ namespace GameServer
 
         /// <summary>The lowest client version accepted (the middle part of "game.version.package"); 0 accepts all.</summary>
         public int RequiredVersion;
+
+        /// <summary>The achievement settings that getachievementconfig answers: (id, level, weather, from frame, to frame).</summary>
+        public readonly List<int[]> AchievementConfigs = new List<int[]>();
 
         /// <summary>Every batch line received (plain), for a look at what the client sent.</summary>
         public readonly List<string> Received = new List<string>();
@@ -224,6 +227,8 @@ namespace GameServer
                         ? Ok(name) : Error(name, E.ERROR_PRIVATETOURNAMENT_ILLEGAL, "no such tournament of yours");
                 case "getprivatetournaments":
                     return Ok(name, "(" + NowMs() + ")", "(" + string.Join(",", tournaments.Select(TournamentEntry)) + ")");
+                case "getachievementconfig":
+                    return Ok(name, string.Concat(AchievementConfigs.Select(c => "(" + string.Join(",", c) + ")")));
                 case "uploadprofile":
                     me.Profiles[Arg(args, "name")] = Arg(args, "data");
                     return Ok(name);

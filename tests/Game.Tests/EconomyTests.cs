@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using AdGeometry;
+using Achievements2;
+using GameServer;
+using Http;
+using Networking;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class AchievementProbe : ProbeBase { }
+
+    /// <summary>The economy and achievements as far as they build: the inventory's counts and their wire form, and the
+    /// achievement settings read from the game-server stand-in.</summary>
+    [Collection("network")]
+    public class EconomyTests : IDisposable
+    {
+        private readonly GhostServer server = new GhostServer();
+        private readonly GameServerHost host;
+
+        public EconomyTests()
+        {
+            host = new GameServerHost(server, 0);
+            Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) { Application.dataPath = Path.Combine(dir, "Assets"); break; }
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            EngineLoop.Reset();
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+        }
+
+        public void Dispose()
+        {
+            host.Dispose();
+            Environment.SetEnvironmentVariable("GAME_SERVER", null);
+        }
+
+        private static void Send(ProbeBase probe, GhostServerProtocol protocol, ClientCommand command)
+        {
+            int before = probe.Completed.Count;
+            command.Owner = probe;
+            var batch = new BatchRequest();
+            batch.Add(command);
+            protocol.Enqueue(batch);
+            var clock = Stopwatch.StartNew();
+            while (probe.Completed.Count == before)
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 10, "timed out");
+                EngineLoop.RunFrame();
+                Thread.Sleep(2);
+            }
+        }
+
+        [Fact]
+        public void J33_AchievementSettingsComeFromTheServer()
+        {
+            server.AchievementConfigs.Add(new[] { 12, 41, 2, 100, 250 });
+            server.AchievementConfigs.Add(new[] { 7, -1, 1, 0, 0 });
+            var probe = State.Get<AchievementProbe>();
+            ControlNode.GetRoot().RunChildState(probe);
+            Send(probe, NetworkTests.Connect(probe, host.Url(), null, null),
+                new RegisterCommand(probe, new RegistrationData { Nickname = "Cleo", Password = "c1", Email = "cleo@example.org" }));
+            GhostServerProtocol session = NetworkTests.Connect(probe, host.Url(), "Cleo", "c1");
+            for (int frame = 0; frame < 5000 && !session.IsConnected(); frame++) { EngineLoop.RunFrame(); Thread.Sleep(2); }
+            var config = new GetAchievementConfig();
+            Send(probe, session, config);
+
+            Assert.False(config.HasError());
+            Assert.Equal(new[] { "12 41 2 100 250", "7 -1 1 0 0" },
+                config.configs.Select(c => c.id + " " + c.level + " " + c.weather + " " + c.fromFrame + " " + c.toFrame));
+        }
+
+        [Fact]
+        public void InventoryCountsMergeClampAndTravelAsText()
+        {
+            string rest;
+            ItemCounts inventory = ItemCounts.Deserialize2("credits,50,ski_1,1,v3", out rest);
+            Assert.Equal("v3", rest);
+
+            var purchase = new ItemCounts();
+            purchase.Set("credits", -80);
+            purchase.Set("ski_2", 1);
+            inventory.Merge(purchase);
+            Assert.Equal(0, inventory.GetCount("credits"));          // a count never goes below zero
+            Assert.Equal(2, inventory.GetCountByPrefix("ski_"));
+            Assert.Equal("credits,0,ski_1,1,ski_2,1,v4", inventory.Serialize("v4"));
+
+            var reset = new ItemCounts();
+            reset.Set("*", 0);
+            reset.Set("credits", 10);
+            inventory.Merge(reset);                                   // "*" clears the inventory first
+            Assert.Equal("*,0,credits,10,", inventory.Serialize(string.Empty));
+        }
+    }
+}
