@@ -63,7 +63,6 @@ public abstract class State : ControlNode
 	{
 		base.OnActivateStateNode();
 		Enter();
-		OnEnter();
 		OnShow();
 	}
 
@@ -82,22 +81,6 @@ public abstract class State : ControlNode
 	{
 		base.OnChildFinished(child);
 		OnChildChanged(child);
-		OnChildClosed(child);
-		OnControlNodeAdded(child);
-	}
-
-	/// <summary>Called each time the state becomes active, after Enter (the name some states override).</summary>
-	public virtual void OnEnter()
-	{
-	}
-
-	/// <summary>A child state has closed (the names some states override).</summary>
-	public virtual void OnChildClosed(ControlNode child)
-	{
-	}
-
-	public virtual void OnControlNodeAdded(ControlNode child)
-	{
 	}
 
 	/// <summary>When set, every button of the GUI is drawn disabled.</summary>
