@@ -64,8 +64,12 @@ namespace Game.Tests
             server.AchievementConfigs.Add(new[] { 7, -1, 1, 0, 0 });
             var probe = State.Get<AchievementProbe>();
             ControlNode.GetRoot().RunChildState(probe);
-            Send(probe, NetworkTests.Connect(probe, host.Url(), null, null),
-                new RegisterCommand(probe, new RegistrationData { Nickname = "Cleo", Password = "c1", Email = "cleo@example.org" }));
+            GhostServerProtocol guest = NetworkTests.Connect(probe, host.Url(), null, null);
+            var refused = new GetAchievementConfig();
+            Send(probe, guest, refused);
+            Assert.True(refused.HasError());                      // the settings are a player's: none without a login
+            Assert.Null(refused.configs);
+            Send(probe, guest, new RegisterCommand(probe, new RegistrationData { Nickname = "Cleo", Password = "c1", Email = "cleo@example.org" }));
             GhostServerProtocol session = NetworkTests.Connect(probe, host.Url(), "Cleo", "c1");
             for (int frame = 0; frame < 5000 && !session.IsConnected(); frame++) { EngineLoop.RunFrame(); Thread.Sleep(2); }
             var config = new GetAchievementConfig();
