@@ -1,13 +1,227 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using Achievements;
+using App.Core;
 using BuildPostProcessors;
+using Launcher;
 using UnityEngine;
+using Networking;
+using VehiclePhysics;
 using Xunit;
+using ServerCommand = Achievements.ServerCommand;
 
 namespace Game.Tests
 {
-    /// <summary>J48: the obfuscation rules that a scene object holds are split when Unity wakes it.</summary>
+    /// <summary>J46: the launcher starts the Player on its pipe, answers its calls and sends it commands.</summary>
+    public class LauncherPipeTests
+    {
+        [Fact]
+        public void LauncherPipeLogsInAndItsCommandsTakeEffectInThePlayer()
+        {
+            var launcher = new LauncherPeer("-pluginmode 1 -game ski");
+            foreach (string command in new[] { "SetFullscreen;1", "SetVisible;0\\59shown", "SetMute;1", "Unknown;x", "AppQuit" }) launcher.Send(command);
+            string player = Path.Combine(AppContext.BaseDirectory, "Player.dll");
+
+            string output = launcher.Run("dotnet", "\"" + player + "\" --frames 500 --realtime", TimeSpan.FromSeconds(60));
+
+            Assert.Contains("ResponseLine: OK;-pluginmode 1 -game ski", output);
+            Assert.Contains("SetVisible: 0;shown", output);
+            Assert.Contains("SetMute: 1", output);
+            Assert.Contains("command 'Unknown' failed", output);
+            Assert.Contains("[Player] the game quit (Application.Quit)", output);
+            // the game's call may time out under load and be made again: the commands follow the last answer to it
+            List<string> transcript = launcher.Transcript;
+            Assert.Equal("game: <GetParameters", transcript[0]);
+            Assert.Equal(new[] { "launcher: >SetFullscreen;1", "game: >OK", "launcher: >SetVisible;0\\59shown", "game: >OK", "launcher: >SetMute;1", "game: >OK",
+                "launcher: >Unknown;x", "game: >ERROR", "launcher: >AppQuit", "game: >OK" }, transcript.GetRange(transcript.IndexOf("launcher: >SetFullscreen;1"), 10));
+        }
+
+    }
+
+    /// <summary>J46 commands, J48 build post-processing and version history, J45 checks.</summary>
     public class ToolsTests
     {
+        [Fact]
+        public void WithoutPipeArgumentsNoStubAndCommandsApplyOnlyWithTheirArgumentAndDebugMode()
+        {
+            Application.dataPath = Path.Combine(FindRoot(), "Assets");
+            EngineLoop.Reset();
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+            Assert.Null(State.Get<StateWatchdog>().WatchdogStub);
+            List<string> results;
+            Assert.False(ServerCommand.Dispatch("SetMute", new List<string> { "1" }, out results));
+
+            var commands = new ServerCommand[] { new SetMuteCommand(), new SetFullscreenCommand() };
+            try
+            {
+                Assert.True(ServerCommand.Dispatch("SetMute", new List<string> { "1" }, out results));
+                Assert.True(State.Get<SoundGroupManager>().IsMuted());
+                Assert.True(ServerCommand.Dispatch("SetMute", new List<string>(), out results));
+                Assert.True(State.Get<SoundGroupManager>().IsMuted());
+                Assert.True(ServerCommand.Dispatch("SetMute", new List<string> { "0" }, out results));
+                Assert.False(State.Get<SoundGroupManager>().IsMuted());
+
+                Global.SetLoggingEnabled(true);
+                Global.SetDebugEnabled(false);
+                ServerCommand.Dispatch("SetFullscreen", new List<string> { "0" }, out results);
+                Assert.True(Global.IsLoggingEnabled());
+                Global.SetDebugEnabled(true);
+                ServerCommand.Dispatch("SetFullscreen", new List<string> { "0" }, out results);
+                Assert.False(Global.IsLoggingEnabled());
+            }
+            finally
+            {
+                foreach (ServerCommand command in commands) command.Unregister();
+                Global.SetDebugEnabled(false);
+            }
+        }
+
+        private static List<string> BootAndRunChecks(ActionSource source, CheckContext context, out TestExecutionRuntime run)
+        {
+            Application.dataPath = Path.Combine(FindRoot(), "Assets");
+            // a standalone player reads package.xml from its working folder, the project folder
+            Directory.SetCurrentDirectory(FindRoot());
+            var log = new List<string>();
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += (type, text) => log.Add(text);
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+            run = TestExecutionRuntime.AddConsoleCommand(source, context);
+            for (int frame = 0; frame < 500 && !run.IsRunning; frame++)
+            {
+                EngineLoop.RunFrame();
+                System.Threading.Thread.Sleep(5);
+            }
+            Global.IsLogSilenced = false;
+            Global.LogFilter = null;
+            return log;
+        }
+
+        [Fact]
+        public void ProbeRunWaitsThenMeasuresTheFrameRateAndReportsToTheBuildServer()
+        {
+            TestExecutionRuntime run;
+            List<string> log = BootAndRunChecks(new ExecutionProbe(), new CheckContext(), out run);
+
+            Assert.True(run.IsRunning);
+            Assert.False(run.Failed);
+            Assert.Contains("##teamcity[testStarted name='MagicApplication: settle (Delay = 0.5)']", log);
+            Assert.Contains("##teamcity[testFinished name='MagicApplication: settle (Delay = 0.5)']", log);
+            Assert.Contains(log, l => l.StartsWith("##teamcity[buildStatisticValue key='GameFPS' value='"));
+            Assert.Contains(log, l => l.StartsWith("##teamcity[buildStatisticValue key='GameFPSWorst' value='"));
+            Assert.Contains("##teamcity[testFinished name='Check Unity Log']", log);
+            Assert.Contains(log, l => l.Contains("Run check passed"));
+        }
+
+        private sealed class StateNobodyOpens : State { }
+
+        private sealed class OneCheck : ActionSource
+        {
+            public TimedCheck Check;
+            public override List<TimedCheck> Get(CheckContext context) { return new List<TimedCheck> { Check }; }
+        }
+
+        private sealed class CancelledBy : CheckContext
+        {
+            public override string DescribeTarget() { return "user cancelled"; }
+        }
+
+        [Fact]
+        public void CheckRunsOnlyOnAnActiveStateAndTimesOutFailingTheRunUnlessSkipped()
+        {
+            int actions = 0;
+            TestExecutionRuntime run;
+            List<string> log = BootAndRunChecks(new OneCheck { Check = new ActionTrigger(typeof(StateWatchdog), () => actions++, "act") }, new CheckContext(), out run);
+            Assert.Equal(1, actions);
+            Assert.False(run.Failed);
+
+            log = BootAndRunChecks(new OneCheck { Check = new ActionTrigger(typeof(StateNobodyOpens), () => actions++, "never", 0.1f) }, new CheckContext(), out run);
+            Assert.Equal(1, actions);
+            Assert.True(run.Failed);
+            Assert.Contains(log, l => l.StartsWith("##teamcity[testFailed name='StateNobodyOpens: never' message='Action failed. nr=1"));
+            Assert.Contains(log, l => l.Contains("Run check failed"));
+
+            var skipped = new ActionTrigger(typeof(StateNobodyOpens), () => actions++, "skipped", 0.1f) { SkipOnTimeout = true };
+            BootAndRunChecks(new OneCheck { Check = skipped }, new CheckContext(), out run);
+            Assert.False(run.Failed);
+        }
+
+        [Fact]
+        public void AnErrorNamingTheContextsTargetCancelsTheRunWithoutFailing()
+        {
+            TestExecutionRuntime run;
+            var check = new ActionTrigger(typeof(StateWatchdog), () => Global.LogError("user cancelled the run", null), "cancel");
+            Global.HasLoggedError = false;
+            List<string> log = BootAndRunChecks(new OneCheck { Check = check }, new CancelledBy(), out run);
+            Assert.False(run.Failed);
+            Assert.Contains("##teamcity[message text='Detected cancel message. Cancel RunCheck without error.' status='FAILURE']", log);
+            Global.HasLoggedError = false;
+        }
+
+        private static string FindRoot()
+        {
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) return dir;
+            throw new InvalidOperationException("Game.sln not found");
+        }
+
+        [Fact]
+        public void BuildStepWritesTheVersionHistoryThatTheNextBuildReadsBack()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "versionhistory-" + Guid.NewGuid().ToString("N"));
+            var history = new VersionHistory();
+            int first = history.AddVersion(false, false, null);
+            history.AddBundleToVersion(first, "main", "http://127.0.0.1/live/main", "http://127.0.0.1/test/main", "aa", 10);
+            int second = history.AddVersion(false, false, null);
+            history.AddBundleToVersion(second, "track1", "http://127.0.0.1/live/track1", "", "bb", 20);
+            history.UpdateBundleMd5(second, "track1", "cc");
+            history.SetDocumentPath(Path.Combine(dir, "versions.xml"));
+            history.SaveDocument();
+
+            var written = new System.Xml.XmlDocument();
+            written.LoadXml(File.ReadAllText(Path.Combine(dir, "versions_plaintext.xml")));
+            Assert.Equal("cc", written.SelectSingleNode("//Version[@Id='2']/Bundles/Bundle[@Id='track1']/@MD5").Value);
+            Assert.NotNull(written.SelectSingleNode("//Version[@Id='1']/Bundles/Bundle[@Id='main']"));
+
+            var read = new VersionHistory(System.Text.Encoding.Unicode.GetBytes(written.OuterXml));
+            int foundIn;
+            Assert.Equal("main", read.FindBundleAtOrBefore("main", 2, out foundIn).Id);
+            Assert.Equal(1, foundIn);
+            Assert.Equal(new[] { "main", "track1" }, read.GetBundleIdsUpTo(2));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void FirstVersionIsMandatoryAndAnUpdateIsOptionalOnlyUntilAMandatoryMainChange()
+        {
+            var history = new VersionHistory();
+            history.AddVersion(false, false, null);
+            history.AddVersion(true, false, null);
+            Assert.Equal(1, history.GetLastMandatoryVersionId());
+            Assert.Equal(2, history.GetLastMainBundleChangeId());
+            Assert.True(history.IsUpdateOptional(1));
+            Assert.False(history.HasBundlesInRange(2, 2));
+            Assert.True(history.HasBundlesInRange(1, 2));
+
+            history.AddVersion(true, true, null);
+            Assert.False(history.IsUpdateOptional(2));
+            Assert.True(history.IsUpdateOptional(3));
+            Assert.Equal(3, history.GetRequiredVersion(2).Id);
+        }
+
+        [Fact]
+        public void ObfuscarRuleStepWarnsForTheWebPlayerAndTreatsOnlyTheGameAssembly()
+        {
+            var rules = new GameObject("build").AddComponent<AutomaticObfuscarRules>();
+            Assert.Equal(AutomaticObfuscarRules.OBFUSCAR_STEP_NOT_COMPATIBLE_WITH_WEBPLAYER, rules.DescribeCompatibility(true));
+            Assert.Equal("BuildPostProcessors.AutomaticObfuscarRules.Do()", rules.GetStepLabel());
+            Assert.Equal(new[] { "Assembly-CSharp" }, rules.AssemblyList);
+            Assert.Equal(AutomaticObfuscarRules.EAssemblyTreatMode.Process_only_the_listed, rules.HowToTreatAssembliesInTheList);
+            Assert.Equal("OK", new GameObject("base").AddComponent<BuildPostProcessor>().DescribeCompatibility(false));
+        }
+
         [Fact]
         public void ObfuscatorSkipsAreGroupedByTypeOnAwake()
         {

@@ -77,6 +77,8 @@ public class RootNode : MonoBehaviour
 		MagicApplication application = State.Get<MagicApplication>();
 		Global.LogInfo("RootNode: booting " + application.GetType().Name, null);
 		root.AddChild(application);
+		// the launcher's pipe (the watchdog) runs from the start: the game's settings read what it answers
+		root.AddChild(State.Get<StateWatchdog>());
 	}
 
 	public void Update()
