@@ -22,6 +22,10 @@ namespace Game.Tests
             var launcher = new LauncherPeer("-pluginmode 1 -game ski");
             foreach (string command in new[] { "SetFullscreen;1", "SetVisible;0\\59shown", "SetMute;1", "Unknown;x", "AppQuit" }) launcher.Send(command);
             string player = Path.Combine(AppContext.BaseDirectory, "Player.dll");
+            // the player runs in the project folder, where a standalone player reads package.xml
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Game.sln"))) root = Path.GetDirectoryName(root);
+            Directory.SetCurrentDirectory(root);
 
             string output = launcher.Run("dotnet", "\"" + player + "\" --frames 500 --realtime", TimeSpan.FromSeconds(60));
 
