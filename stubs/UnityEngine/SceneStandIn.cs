@@ -976,6 +976,7 @@ namespace UnityEngine
                 float ez = (float)Math.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z));
                 return new Vector3(Degrees(ex), Degrees(ey), Degrees(ez));
             }
+            set { this = Euler(value); }
         }
 
         private static float Degrees(float radians)

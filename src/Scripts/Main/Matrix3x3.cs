@@ -47,6 +47,10 @@ namespace Achievements
                 2f * (zx + yw), 2f * (yz - xw), 1f - 2f * (yy + xx));
         }
 
+        public static Matrix3x3 FromQuaternion(Quaternion rotation) { return A(rotation); }
+
+        public Vec3 GetAxis(int axis) { return this.A(axis); }
+
         // the matrix of a Unity rotation
         public static Matrix3x3 A(Quaternion rotation)
         {

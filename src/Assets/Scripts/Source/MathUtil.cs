@@ -5,6 +5,17 @@ namespace Achievements
     // Float math helpers of the physics code. The obfuscator left them short names; what each does is read off its callers.
     public static class MathUtil
     {
+        public static float Lerp(float from, float to, float t)
+        {
+            return from + (to - from) * t;
+        }
+
+        // of two damping controls (1: no damping, below 1: damped), the one that damps more
+        public static float DampBetweenValues(float control, float other)
+        {
+            return Math.Min(control, other);
+        }
+
         public static float Abs(float value)
         {
             return Math.Abs(value);

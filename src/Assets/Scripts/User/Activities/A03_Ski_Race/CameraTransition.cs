@@ -76,6 +76,35 @@ namespace Achievements
 			return this.rotation;
 		}
 
+		public Quat GetOrientation() { return this.GetRotation(); }
+
+		public void MakeLastCopySafeAndSet(Vec3 position, Quat rotation) { this.Push(position, rotation); }
+
+		public Vec3 LerpPosition(float t) { return this.InterpolatePosition(t); }
+
+		public Quat SlerpRotation(float t) { return this.InterpolateRotation(t); }
+
+		public Vec3 GetPosition(float t) { return this.InterpolatePosition(t); }
+
+		public Quat GetOrientation(float t) { return this.InterpolateRotation(t); }
+
+		// a camera's new step: it moves to a pose (or a position, or a rotation), interpolated from the last
+		public void CorrectTo(Vec3 position, Quat rotation) { this.Push(position, rotation); }
+
+		public void CorrectToPos(Vec3 position)
+		{
+			this.previousPosition = this.hasPosition ? this.position : position;
+			this.position = position;
+			this.hasPosition = true;
+		}
+
+		public void CorrectTo(Quat rotation)
+		{
+			this.previousRotation = this.hasRotation ? this.rotation : rotation;
+			this.rotation = rotation;
+			this.hasRotation = true;
+		}
+
 		public void Clear()
 		{
 			this.hasPosition = false;

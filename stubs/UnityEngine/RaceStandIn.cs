@@ -1,0 +1,120 @@
+// Stand-in for the Unity engine (UnityEngine.dll): the quaternion and random members that the race's
+// cameras call: spherical blend, look rotations, Euler angles, LookAt, a random value, the device's
+// acceleration (settable; zero unless a test or the Player's input tilts it), a ray cast against the
+// scene's colliders (the colliders' own ray/box hit, nearest first).
+using System;
+
+namespace UnityEngine
+{
+    public partial struct Quaternion
+    {
+        /// <summary>The rotation t of the way from a to b along the shorter arc (t held in 0..1).</summary>
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Math.Max(0f, Math.Min(1f, t));
+            float dot = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+            if (dot < 0f)
+            {
+                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+                dot = -dot;
+            }
+            float wa;
+            float wb;
+            if (dot > 0.9995f)
+            {
+                wa = 1f - t;
+                wb = t;
+            }
+            else
+            {
+                double theta = Math.Acos(dot);
+                double sin = Math.Sin(theta);
+                wa = (float)(Math.Sin((1f - t) * theta) / sin);
+                wb = (float)(Math.Sin(t * theta) / sin);
+            }
+            var q = new Quaternion(wa * a.x + wb * b.x, wa * a.y + wb * b.y, wa * a.z + wb * b.z, wa * a.w + wb * b.w);
+            float len = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
+            return new Quaternion(q.x / len, q.y / len, q.z / len, q.w / len);
+        }
+
+        /// <summary>Makes this the rotation that looks along view with up as near to upwards as it can.</summary>
+        public void SetLookRotation(Vector3 view, Vector3 up)
+        {
+            this = LookRotation(view, up);
+        }
+
+        public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
+
+        public static Quaternion Euler(float x, float y, float z) { return Euler(new Vector3(x, y, z)); }
+
+        /// <summary>The rotation of Euler angles in degrees, in Unity's order: Z first, then X, then Y.</summary>
+        public static Quaternion Euler(Vector3 euler)
+        {
+            Quaternion qx = AngleAxis(euler.x, new Vector3(1f, 0f, 0f));
+            Quaternion qy = AngleAxis(euler.y, new Vector3(0f, 1f, 0f));
+            Quaternion qz = AngleAxis(euler.z, new Vector3(0f, 0f, 1f));
+            return qy * qx * qz;
+        }
+    }
+
+    public static partial class Random
+    {
+        /// <summary>A random number from 0 to 1.</summary>
+        public static float value { get { return (float)generator.NextDouble(); } }
+    }
+
+    public partial class Transform
+    {
+        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+
+        /// <summary>Turns the transform so that its forward points at the target, its up as near to world up as it can.</summary>
+        public void LookAt(Transform target) { rotation = Quaternion.LookRotation(target.position - position, Vector3.up); }
+    }
+
+    public partial struct Vector3
+    {
+        public static Vector3 left { get { return new Vector3(-1f, 0f, 0f); } }
+    }
+
+    public static partial class Mathf
+    {
+        public static float Asin(float f) { return (float)Math.Asin(f); }
+    }
+
+    public static partial class Input
+    {
+        /// <summary>The device's acceleration in g (x: tilt left/right, y: up/down, z: forward/back).</summary>
+        public static Vector3 acceleration { get; set; }
+    }
+
+    public partial class Component
+    {
+        public Rigidbody rigidbody { get { return GetComponent<Rigidbody>(); } }
+    }
+
+    public sealed partial class Rigidbody
+    {
+        public bool freezeRotation { get; set; }
+    }
+
+    public static partial class Physics
+    {
+        /// <summary>The nearest hit of the ray on the active colliders of the scene.</summary>
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo)
+        {
+            hitInfo = default(RaycastHit);
+            bool found = false;
+            foreach (Collider collider in (Collider[])Object.FindObjectsOfType(typeof(Collider)))
+            {
+                RaycastHit hit;
+                if (collider.enabled && collider.gameObject.activeInHierarchy && collider.Raycast(ray, out hit, float.PositiveInfinity)
+                    && (!found || hit.distance < hitInfo.distance))
+                {
+                    hitInfo = hit;
+                    found = true;
+                }
+            }
+            return found;
+        }
+    }
+}
