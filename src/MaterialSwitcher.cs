@@ -8,6 +8,16 @@ using UnityEngine;
 public class MaterialSwitcher : MonoBehaviour
 {
 	/// <summary>
+	/// The kinds of material, each the index of its material in Materials.
+	/// </summary>
+	public enum EMaterial
+	{
+		OPAQUE = 0,
+		TRANSPARENT = 1,
+		TRANSPARENT_LEGACY = 2
+	}
+
+	/// <summary>
 	/// The materials that this switcher changes.
 	/// </summary>
 	public Material[] Materials;
@@ -18,6 +28,23 @@ public class MaterialSwitcher : MonoBehaviour
 		{
 			Materials = GetComponent<Renderer>().sharedMaterials;
 		}
+	}
+
+	/// <summary>
+	/// Shows the material of the kind on the renderer, or hides the renderer.
+	/// </summary>
+	public void SetMaterial(EMaterial material, bool visible)
+	{
+		Renderer target = GetComponent<Renderer>();
+		if (target == null)
+		{
+			return;
+		}
+		if (Materials != null && (int)material < Materials.Length)
+		{
+			target.sharedMaterial = Materials[(int)material];
+		}
+		target.enabled = visible;
 	}
 
 	/// <summary>

@@ -1,8 +1,10 @@
 // Stand-in for the Unity engine (UnityEngine.dll): the quaternion and random members that the race's
 // cameras call: spherical blend, look rotations, Euler angles, LookAt, a random value, the device's
 // acceleration (settable; zero unless a test or the Player's input tilts it), a ray cast against the
-// scene's colliders (the colliders' own ray/box hit, nearest first).
+// scene's colliders (the colliders' own ray/box hit, nearest first); the legacy Animation component: named
+// states over clips that keep their time, weight, speed and enabled flag (nothing is posed or advanced); a mesh collider is a collider.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -116,5 +118,69 @@ namespace UnityEngine
             }
             return found;
         }
+    }
+
+    public sealed partial class AnimationClip : Object
+    {
+        public float length { get; set; }
+    }
+
+    public sealed partial class AnimationState
+    {
+        public AnimationClip clip { get; internal set; }
+        public string name { get; internal set; }
+        public bool enabled { get; set; }
+        public float weight { get; set; }
+        public float speed { get; set; } = 1f;
+        public float time { get; set; }
+        public float length { get { return clip == null ? 0f : clip.length; } }
+    }
+
+    /// <summary>The legacy animation component: its states by name; Play enables one at full weight and rewinds it.</summary>
+    public sealed partial class Animation : Behaviour
+    {
+        private readonly List<AnimationState> states = new List<AnimationState>();
+
+        public AnimationClip clip { get; set; }
+
+        public AnimationState this[string name] { get { return states.Find(s => s.name == name); } }
+
+        public void AddClip(AnimationClip clip, string newName)
+        {
+            AnimationState state = this[newName];
+            if (state == null) { state = new AnimationState { name = newName }; states.Add(state); }
+            state.clip = clip;
+            if (this.clip == null) this.clip = clip;
+        }
+
+        public AnimationClip GetClip(string name) { AnimationState s = this[name]; return s == null ? null : s.clip; }
+
+        public bool IsPlaying(string name) { AnimationState s = this[name]; return s != null && s.enabled; }
+
+        public bool Play() { return clip != null && Play(states.Find(s => s.clip == clip).name); }
+
+        public bool Play(string name)
+        {
+            AnimationState s = this[name];
+            if (s == null) return false;
+            foreach (AnimationState other in states) if (other != s) other.enabled = false;
+            s.enabled = true;
+            s.weight = 1f;
+            s.time = 0f;
+            return true;
+        }
+
+        public void Stop() { foreach (AnimationState s in states) { s.enabled = false; s.time = 0f; } }
+
+        public void Stop(string name) { AnimationState s = this[name]; if (s != null) { s.enabled = false; s.time = 0f; } }
+    }
+
+    public partial class Component
+    {
+        public Animation animation { get { return GetComponent<Animation>(); } }
+    }
+
+    public sealed partial class MeshCollider : Collider
+    {
     }
 }

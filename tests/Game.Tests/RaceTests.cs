@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J19/J23/J24: the race's cameras, the tilt camera and the ghost fade as scene behaviours, after RootNode has started.</summary>
+    [Collection("EngineLoop")]
+    public class RaceTests
+    {
+        private static void Boot(RuntimePlatform platform)
+        {
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) Application.dataPath = Path.Combine(dir, "Assets");
+            Application.platform = platform;
+            EngineLoop.Reset();
+            Input.acceleration = Vector3.zero;
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+        }
+
+        private static Transform Skier(Vector3 position, float heading)
+        {
+            var skier = new GameObject("Skier").transform;
+            skier.position = position;
+            skier.rotation = Quaternion.Euler(0f, heading, 0f);
+            return skier;
+        }
+
+        [Fact]
+        public void J24_FirstPersonCamSitsBehindTheSkiersEyesAndTurnsWithHim()
+        {
+            Boot(RuntimePlatform.LinuxPlayer);
+            Transform skier = Skier(new Vector3(5f, 2f, 20f), 90f);
+            var cam = new GameObject("Camera").AddComponent<FirstPersonCam>();
+            cam.Target = skier;
+            EngineLoop.RunFrame();
+            ((TargetCameraBase)cam).ApplyTransform();
+
+            // the offset (0, 0, 0.3) is taken off along the skier's forward, which is +X at a heading of 90 degrees
+            Vector3 p = cam.transform.position;
+            Assert.Equal(4.7f, p.x, 3);
+            Assert.Equal(2f, p.y, 3);
+            Assert.Equal(20f, p.z, 3);
+            Assert.Equal(90f, cam.transform.eulerAngles.y, 2);
+
+            skier.rotation = Quaternion.Euler(0f, 180f, 0f);
+            EngineLoop.RunFrame();
+            ((TargetCameraBase)cam).ApplyTransform();
+            Assert.Equal(20.3f, cam.transform.position.z, 3);
+
+            cam.Pause = true;  // a paused camera keeps where it is
+            skier.position = new Vector3(50f, 2f, 20f);
+            EngineLoop.RunFrame();
+            ((TargetCameraBase)cam).ApplyTransform();
+            Assert.Equal(5f, cam.transform.position.x, 3);
+        }
+
+        [Fact]
+        public void J24_HelicopterCamCirclesAtItsZoomAndNeverLooksUpFromBelowTheGround()
+        {
+            Boot(RuntimePlatform.LinuxPlayer);
+            Transform skier = Skier(new Vector3(0f, 0f, 0f), 0f);
+            GameObject slope = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            slope.GetComponent<MeshFilter>().sharedMesh.vertices = new[] { new Vector3(-50f, -1f, -50f), new Vector3(50f, 5f, 50f) };
+            var cam = new GameObject("Camera").AddComponent<HelicopterCam>();
+            cam.GroundColliders.Add(slope);
+            cam.Target = skier;
+            for (int i = 0; i < 30; i++) EngineLoop.RunFrame();
+
+            // zoom 6 (the wheel's start of 60, over 10) from the skier, looking down at it over the ground (top at 5)
+            Assert.Equal(6f, Vector3.Distance(cam.transform.position, skier.position), 3);
+            Vector3 toSkier = (skier.position - cam.transform.position).normalized;
+            Assert.True(Vector3.Dot(cam.transform.rotation * Vector3.forward, toSkier) > 0.999f);
+            Assert.True(cam.transform.position.y > skier.position.y);
+        }
+
+        [Fact]
+        public void J23_TiltCamRollsWithTheDevicesTiltOnlyOnAPhone()
+        {
+            Boot(RuntimePlatform.Android);
+            var cam = new GameObject("Camera").AddComponent<MobileTiltCam>();
+            cam.Damping = 0f;
+            EngineLoop.RunFrame();  // Start: it finds it runs on a phone
+            cam.Enabled = true;
+            Input.acceleration = new Vector3(-0.5f, 0f, 0f);
+            EngineLoop.RunFrame();
+            Assert.Equal(0.5f, cam.Angle, 3);
+            Assert.Equal(45f, cam.transform.localRotation.eulerAngles.z, 2);
+
+            cam.Enabled = false;  // switched off, it rolls back level
+            Assert.Equal(0f, cam.transform.localRotation.eulerAngles.z, 2);
+
+            Boot(RuntimePlatform.LinuxPlayer);
+            var desk = new GameObject("Camera").AddComponent<MobileTiltCam>();
+            EngineLoop.RunFrame();
+            desk.Enabled = true;  // a desktop has no tilt: it stays off
+            Input.acceleration = new Vector3(-0.5f, 0f, 0f);
+            EngineLoop.RunFrame();
+            Assert.False(desk.Enabled);
+            Assert.Equal(0f, desk.Angle);
+        }
+
+        [Fact]
+        public void J19_GhostFadesOutAsThePlayerNearsItAndTurnsOpaqueFarAway()
+        {
+            Boot(RuntimePlatform.LinuxPlayer);
+            Material opaque = new Material(Shader.Find("Skier")) { name = "opaque" };
+            Material clear = new Material(Shader.Find("Skier")) { name = "clear", color = Color.white };
+            var ghost = new GameObject("Ghost");
+            ghost.AddComponent<MeshRenderer>();
+            ghost.AddComponent<MaterialSwitcher>().Materials = new[] { opaque, clear };
+            var blender = ghost.AddComponent<GhostAlphaBlender>();
+            blender.MinDistance = 2f;
+            blender.MaxDistance = 10f;
+            Transform player = Skier(new Vector3(0f, 0f, 6f), 0f);
+            blender.Target = player;
+            EngineLoop.RunFrame();
+
+            Renderer r = ghost.GetComponent<Renderer>();
+            Assert.Equal(0.5f, blender.Alpha, 3);
+            Assert.Same(clear, r.sharedMaterial);
+            Assert.Equal(0.5f, clear.color.a, 3);
+
+            player.position = new Vector3(0f, 0f, 1f);  // closer than the least distance: fully clear
+            EngineLoop.RunFrame();
+            Assert.Equal(0f, blender.Alpha);
+
+            player.position = new Vector3(0f, 0f, 30f);
+            EngineLoop.RunFrame();
+            Assert.Equal(1f, blender.Alpha);
+            Assert.Same(opaque, r.sharedMaterial);
+        }
+    }
+}
