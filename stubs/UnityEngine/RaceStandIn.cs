@@ -2,7 +2,8 @@
 // cameras call: spherical blend, look rotations, Euler angles, LookAt, a random value, the device's
 // acceleration (settable; zero unless a test or the Player's input tilts it), a ray cast against the
 // scene's colliders (the colliders' own ray/box hit, nearest first); the legacy Animation component: named
-// states over clips that keep their time, weight, speed and enabled flag (nothing is posed or advanced); a mesh collider is a collider.
+// states over clips that keep their time, weight, speed and enabled flag (nothing is posed or advanced); a mesh collider is a collider; the particle renderer's
+// velocity scales and an audio source's doppler level are kept.
 using System;
 using System.Collections.Generic;
 
@@ -182,5 +183,16 @@ namespace UnityEngine
 
     public sealed partial class MeshCollider : Collider
     {
+    }
+
+    public sealed partial class ParticleSystemRenderer : Renderer
+    {
+        public float cameraVelocityScale { get; set; }
+        public float velocityScale { get; set; }
+    }
+
+    public sealed partial class AudioSource
+    {
+        public float dopplerLevel { get; set; } = 1f;
     }
 }

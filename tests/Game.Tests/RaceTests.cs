@@ -132,5 +132,56 @@ namespace Game.Tests
             Assert.Equal(1f, blender.Alpha);
             Assert.Same(opaque, r.sharedMaterial);
         }
+        private static ReplaySegment Segment(string name, Vector3 camera, Vector3 min, Vector3 max, int priority, ReplaySegment.CamType type)
+        {
+            GameObject volume = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            volume.name = name;
+            volume.transform.position = camera;
+            volume.GetComponent<MeshFilter>().sharedMesh.vertices = new[] { min - camera, max - camera };
+            ReplaySegment segment = volume.AddComponent<ReplaySegment>();
+            segment.Priority = priority;
+            segment.CameraType = type;
+            return segment;
+        }
+
+        [Fact]
+        public void J19_ReplayCameraCutsToTheSegmentTheSkierIsInAndZoomsAlongIt()
+        {
+            Boot(RuntimePlatform.LinuxPlayer);
+            var root = new GameObject("ReplaySegments");
+            ReplaySegment first = Segment("first", new Vector3(10f, 5f, 0f), new Vector3(-5f, -5f, -1f), new Vector3(5f, 5f, 50f), 0, ReplaySegment.CamType.REPLAY);
+            ReplaySegment second = Segment("second", new Vector3(-10f, 5f, 75f), new Vector3(-5f, -5f, 50f), new Vector3(5f, 5f, 101f), 0, ReplaySegment.CamType.REPLAY);
+            ReplaySegment crash = Segment("crash", new Vector3(0f, 20f, 25f), new Vector3(-5f, -5f, -1f), new Vector3(5f, 5f, 101f), 5, ReplaySegment.CamType.CRASH);
+            first.StartFov = 60f;
+            first.EndFov = 30f;
+            foreach (ReplaySegment s in new[] { first, second, crash }) s.transform.parent = root.transform;
+            var track = new GameObject("TrackSpline").AddComponent<SplineController>();
+            for (int i = 0; i <= 4; i++)
+                new GameObject("p" + i).transform.parent = track.transform;
+            for (int i = 0; i <= 4; i++)
+                track.transform.GetChild(i).position = new Vector3(0f, 0f, i * 25f);
+
+            Transform skier = Skier(new Vector3(0f, 0f, 10f), 0f);
+            var camObject = new GameObject("ReplayCamera");
+            Camera lens = camObject.AddComponent<Camera>();
+            var cam = camObject.AddComponent<ReplayCameraControl>();
+            cam.TrackSpline = track;
+            cam.ReplaySegmentRoot = root;
+            cam.Target = skier;
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+
+            Assert.Equal(new Vector3(10f, 5f, 0f), cam.transform.position);
+            Assert.True(Vector3.Dot(cam.transform.rotation * Vector3.forward, (skier.position - cam.transform.position).normalized) > 0.999f);
+            Assert.InRange(lens.fieldOfView, 51f, 55f);  // a fifth of the way through the first segment: zoomed from 60 towards 30
+
+            skier.position = new Vector3(0f, 0f, 80f);
+            EngineLoop.RunFrame();
+            Assert.Equal(new Vector3(-10f, 5f, 75f), cam.transform.position);
+
+            cam.CurrentCamType = ReplaySegment.CamType.CRASH;  // the crash camera takes over where it covers the skier
+            EngineLoop.RunFrame();
+            Assert.Equal(new Vector3(0f, 20f, 25f), cam.transform.position);
+        }
     }
 }

@@ -96,6 +96,55 @@ public class DSplineInterpolator : SplineInterpolatorBase {
         return position;
     }
 
+    private const int LengthSamples = 200;
+
+    // the length of the spline in metres, measured along LengthSamples points
+    public float Length {
+        get {
+            float length = 0f;
+            Vec3 last = PositionAt(0f);
+            for (int i = 1; i <= LengthSamples; i++) {
+                Vec3 p = PositionAt(i / (float)LengthSamples);
+                length += (p - last).Magnitude();
+                last = p;
+            }
+            return length;
+        }
+    }
+
+    public UnityEngine.Vector3 interp(float t) {
+        return PositionAt(t).ToVector3();
+    }
+
+    // the t (0..1) of the spline point nearest to point, and that point: the nearest of LengthSamples
+    // points, then refined between its neighbours
+    public float calcIntersectPointAndThetaFromPoint(UnityEngine.Vector3 point, out UnityEngine.Vector3 nearest) {
+        float step = 1f / LengthSamples;
+        float best = 0f;
+        float bestSqr = float.MaxValue;
+        for (int i = 0; i <= LengthSamples; i++) {
+            float sqr = (interp(i * step) - point).sqrMagnitude;
+            if (sqr < bestSqr) {
+                bestSqr = sqr;
+                best = i * step;
+            }
+        }
+        float lo = Math.Max(0f, best - step);
+        float hi = Math.Min(1f, best + step);
+        for (int i = 0; i < 20; i++) {
+            float a = lo + (hi - lo) / 3f;
+            float b = hi - (hi - lo) / 3f;
+            if ((interp(a) - point).sqrMagnitude < (interp(b) - point).sqrMagnitude) {
+                hi = b;
+            } else {
+                lo = a;
+            }
+        }
+        best = (lo + hi) / 2f;
+        nearest = interp(best);
+        return best;
+    }
+
     // the pose at t; the rotation is only set when the spline was calculated with rotations
     public void Interpolate(float t, ref Vec3 position, ref Quat rotation) {
         Vec3 samplePosition;

@@ -78,6 +78,8 @@ namespace Achievements
 
 		public Quat GetOrientation() { return this.GetRotation(); }
 
+		public void SetAndMakeCopySafe(Vec3 position, Quat rotation) { this.a(position, rotation); }
+
 		public void MakeLastCopySafeAndSet(Vec3 position, Quat rotation) { this.Push(position, rotation); }
 
 		public Vec3 LerpPosition(float t) { return this.InterpolatePosition(t); }
