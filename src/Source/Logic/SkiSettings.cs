@@ -5,8 +5,6 @@ using App.Core;
 using Magic.Game.Common.User;
 using ProtoBuf;
 using ProtoBuf.Meta;
-using USkiUtility;
-using xxDebug;
 using UnityEngine;
 
 namespace RaceControls
@@ -87,7 +85,7 @@ namespace RaceControls
 			Track = k;
 			Weather = l;
 
-			XmlDictionary<string> m = State.aq<ProfileManager>().CurrentProfile.Settings;
+			XmlDictionary<string> m = State.Get<ProfileManager>().CurrentProfile.Settings;
 			string n;
 			string o = j + k + l;
 			if (m.TryGetValue(o, out n)) {
@@ -152,11 +150,11 @@ namespace RaceControls
 
 		public void SaveToProfile()
 		{
-			XmlDictionary<string> j = State.aq<ProfileManager>().CurrentProfile.Settings;
+			XmlDictionary<string> j = State.Get<ProfileManager>().CurrentProfile.Settings;
 			string k = string.Concat(Mode, Track, Weather);
 			string l = FirstValue + "-" + SecondValue + "-" + ThirdValue;
 			j[k] = l;
-			State.aq<ProfileManager>().ak();
+			State.Get<ProfileManager>().SaveConfig();
 		}
 
 		public void ApplyPreset(Preset j)
@@ -243,7 +241,7 @@ namespace RaceControls
 					// placeholder key
 					0x00, 0x00, 0x00
 				});
-				byte[] n = m.a(l, 0);
+				byte[] n = m.Decrypt(l, 0);
 
 				k = Deserialize<SkiSettings>(n);
 			}

@@ -1,0 +1,62 @@
+using Achievements;
+using Skiing;
+using UnityEngine;
+
+/// <summary>
+/// Places the skier's model on the rig with the give of his body (MuscleSimulation): while an animation is
+/// forced (start, finish, crash) the model sits on the rig, else it lags behind the rig's acceleration.
+/// With CalculateExtraHeight the model stands on the rig by its stance height.
+/// </summary>
+[ObfuscatorSkipMonoBehaviour]
+public class MuscleTestScript : MonoBehaviour
+{
+	public bool ForceAnimation;
+	public bool ForceForceAnimation;
+	public bool CalculateExtraHeight = true;
+	public float ExtraHeight = 0.1f;
+	public Vec3 ApplyAcceleration;
+
+	private readonly MuscleSimulation simulation = new MuscleSimulation();
+
+	// back on the rig: the body rests
+	public void A(RigidBody rig)
+	{
+		simulation.Reset();
+		Place(rig);
+	}
+
+	// one step with the rig: the body gives under ApplyAcceleration unless an animation is forced
+	public void a(RigidBody rig)
+	{
+		if (ForceAnimation || ForceForceAnimation)
+		{
+			simulation.Reset();
+		}
+		else
+		{
+			simulation.Step(ApplyAcceleration, Time.fixedDeltaTime);
+		}
+		Place(rig);
+	}
+
+	public MuscleSimulation.MuscleState aE()
+	{
+		return simulation.Capture();
+	}
+
+	public void A(MuscleSimulation.MuscleState state)
+	{
+		simulation.Restore(state);
+	}
+
+	private void Place(RigidBody rig)
+	{
+		Vec3 position = rig.Lw + simulation.Offset;
+		if (CalculateExtraHeight)
+		{
+			position = position + rig.Lx.GetColumn(1) * ExtraHeight;
+		}
+		transform.position = position.ToVector3();
+		transform.rotation = rig.Lx.ToRotation().ToQuaternion();
+	}
+}
