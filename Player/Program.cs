@@ -19,6 +19,7 @@ namespace Player
             string input = null;
             string start = StartBehaviour;
             var added = new List<string>();
+            string opened = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -27,16 +28,17 @@ namespace Player
                     case "--input": input = args[i + 1]; break;
                     case "--start": start = args[i + 1]; break;
                     case "--add": added.Add(args[i + 1]); break;
+                    case "--state": opened = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
             }
             InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
-            Run(start, frames, script, Console.Out, added);
+            Run(start, frames, script, Console.Out, added, opened);
             return 0;
         }
 
         /// <summary>Boots the start behaviour and runs the frames, writing the log and the GUI to output.</summary>
-        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null)
+        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null, string opened = null)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
@@ -48,6 +50,7 @@ namespace Player
                 foreach (string name in added ?? new string[0]) AddToScene(name);
                 for (int frame = 1; frame <= frames && !Application.isQuitting; frame++)
                 {
+                    if (opened != null && OpenStateAfterBoot(opened)) opened = null;
                     script.Feed(frame, output);
                     if (EngineLoop.RunFrame())
                     {
@@ -60,6 +63,18 @@ namespace Player
             {
                 EngineLoop.LogWritten -= log;
             }
+        }
+
+        /// <summary>--state CLASS: once the boot has loaded its bundles (StateLoading is loaded), the state of that class
+        /// is opened as a child of the control tree's root through the game's State API. False while the boot still runs.</summary>
+        public static bool OpenStateAfterBoot(string className)
+        {
+            ControlNode root = ControlNode.GetRoot();
+            if (root == null || !State.Get<StateLoading>().IsLoaded()) return false;
+            Type type = Type.GetType(className + ", Assembly-CSharp", true);
+            var state = (ControlNode)typeof(State).GetMethod("Get").MakeGenericMethod(type).Invoke(null, null);
+            root.AddChild(state);
+            return true;
         }
 
         /// <summary>--add CLASS[,CLASS...]: a new GameObject named after the first class, holding those behaviours or engine

@@ -140,8 +140,9 @@ namespace UnityEngine
     {
         private static readonly string[] TextExtensions = { ".txt", ".xml", ".bytes", ".mxml", ".json", ".csv", ".html" };
         private static readonly string[] ImageExtensions = { ".png", ".jpg", ".tga", ".psd" };
+        private static readonly string[] FontExtensions = { ".ttf", ".otf" };
 
-        /// <summary>Loads Assets/Resources/PATH.* (path without its extension): text files as TextAsset, images as Texture2D; null when absent.</summary>
+        /// <summary>Loads Assets/Resources/PATH.* (path without its extension): text files as TextAsset, images as Texture2D, fonts as Font; null when absent.</summary>
         public static Object Load(string path)
         {
             string root = Path.Combine(Application.dataPath, "Resources");
@@ -154,6 +155,7 @@ namespace UnityEngine
                 if (Path.GetFileNameWithoutExtension(file) != name) continue;
                 if (Array.IndexOf(TextExtensions, ext) >= 0) return new TextAsset(name, File.ReadAllBytes(file));
                 if (Array.IndexOf(ImageExtensions, ext) >= 0) return new Texture2D(0, 0) { name = name };
+                if (Array.IndexOf(FontExtensions, ext) >= 0) return new Font { name = name };
             }
             return null;
         }

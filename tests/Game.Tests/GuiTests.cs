@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Core;
 using Magic.Gui.Unity.Reader;
 using Networking;
 using UnityEngine;
@@ -5,9 +10,66 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J8 (partly): the GUI helper's parsing rules; J9: the colour picker's HSB colour.</summary>
+    /// <summary>J8: a state's mxml layout loads, draws, binds and takes clicks; the GUI helper's parsing rules; J9: the colour picker's HSB colour.</summary>
+    [Collection("EngineLoop")]
     public class GuiTests
     {
+        private readonly List<string> log = new List<string>();
+
+        /// <summary>Boots RootNode as the Player does and, once the boot has loaded its bundles, opens the state as a child of the root.</summary>
+        private T BootAndOpen<T>() where T : State
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            T state = State.Get<T>();
+            ControlNode.GetRoot().AddChild(state);
+            EngineLoop.RunFrame();
+            return state;
+        }
+
+        [Fact]
+        public void ConsoleScreenIsDrawnFromItsMxmlAndItsButtonsRunTheStatesHandlers()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+
+            Assert.Contains("Button (x:100, y:738, w:100, h:30) \"Collapse-\"", EngineLoop.GuiText);
+            Assert.Contains("StateConsole", console.Text.GetChildren()); // the log ring buffer shows in the bound text
+            Assert.True(EngineLoop.Click("Collapse-"));
+            EngineLoop.RunFrame(); // the click runs the handler in this frame's GUI pass, the next frame draws the caption
+            EngineLoop.RunFrame();
+            Assert.Contains("\"Collapse+\"", EngineLoop.GuiText);
+            EngineLoop.MouseDown(974, 753); // the close button, drawn without a caption
+            EngineLoop.MouseUp(974, 753);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Assert.False(console.IsEntered);
+            Assert.DoesNotContain("Collapse", EngineLoop.GuiText);
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+        }
+
+        [Fact]
+        public void LayoutBindsEachIdOnceAndAMissingDocumentLoadsNothing()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            Magic.Gui.Unity.Controls.Button first = console.ButtonClear;
+
+            // a second layout does not take over fields that are already bound
+            console.SetLayout(GuiReader.LoadGui(console, "StateConsole"));
+            Assert.Same(first, console.ButtonClear);
+            Assert.Contains(log, l => l.Contains("StateConsole: ButtonClear specified multiple times!"));
+
+            Assert.Null(GuiReader.LoadGui(console, "NoSuchScreen"));
+            Assert.Contains(log, l => l.Contains("failed to load document 'NoSuchScreen'"));
+        }
+
         [Fact]
         public void HsbColorConvertsBothWaysAndLerpsTheShortWayRound()
         {

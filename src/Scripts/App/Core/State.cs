@@ -96,9 +96,9 @@ public abstract class State : ControlNode
 	private bool blockInput;
 
 	/// <summary>The root of the state's GUI layout (loaded from its .mxml), drawn each GUI pass while the state is active.</summary>
-	public Magic.Gui.Unity.Controls.GuiLayout RootControl
+	public Magic.Gui.Unity.Controls.Control RootControl
 	{
-		get { return rootControl; }
+		get { return rootControl as Magic.Gui.Unity.Controls.Control; }
 	}
 
 	/// <summary>Makes the layout the state's GUI and binds its controls to the state's public fields of the same id.</summary>

@@ -81,7 +81,7 @@ public class StateConsole : StateConsoleBase
     {
         base.Initialize();
 
-        A((GuiLayout)GuiReader.LoadGui(this, "StateConsole"));
+        SetLayout((GuiLayout)GuiReader.LoadGui(this, "StateConsole"));
 
         RootControl.InvokeLayout();
 
@@ -102,7 +102,7 @@ public class StateConsole : StateConsoleBase
     {
         base.UpdateOrdered();
 
-        if (MagicApplication.c())
+        if (MagicApplication.IsUserInputAllowed())
         {
             if (Input.GetKeyDown(KeyCode.LeftArrow))
             {
@@ -174,7 +174,7 @@ public class StateConsole : StateConsoleBase
 
     private void ButtonClose_Click(Button button)
     {
-        aV();
+        Close();
     }
 
     #endregion //- Events
