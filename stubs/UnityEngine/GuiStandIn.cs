@@ -144,12 +144,13 @@ namespace UnityEngine
         public float CalcHeight(GUIContent content, float width)
         {
             string text = content == null || content.text == null ? string.Empty : content.text;
-            int lines = 1;
-            if (wordWrap)
+            int lines = 0;
+            foreach (string line in text.Split('\n'))
             {
+                if (!wordWrap) { lines++; continue; }
                 float inner = Mathf.Max(width - padding.horizontal, CharWidth);
                 int perLine = Mathf.Max(1, (int)(inner / CharWidth));
-                lines = Mathf.Max(1, (text.Length + perLine - 1) / perLine);
+                lines += Mathf.Max(1, (line.Length + perLine - 1) / perLine);
             }
             return fixedHeight > 0f ? fixedHeight : lines * lineHeight + padding.vertical;
         }

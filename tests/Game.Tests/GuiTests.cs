@@ -42,6 +42,14 @@ namespace Game.Tests
 
             Assert.Contains("Button (x:100, y:738, w:100, h:30) \"Collapse-\"", EngineLoop.GuiText);
             Assert.Contains("StateConsole", console.Text.GetChildren()); // the log ring buffer shows in the bound text
+            float newest = console.CanvasText.ScrollPosition.y; // the log list starts at its newest line
+            Assert.True(newest > 0f);
+            EngineLoop.MouseDown(500, 600);
+            EngineLoop.MouseUp(500, 600);
+            EngineLoop.RunFrame(); // the wheel turns where the mouse is
+            EngineLoop.Wheel(-3);
+            EngineLoop.RunFrame();
+            Assert.Equal(newest - 60f, console.CanvasText.ScrollPosition.y);
             Assert.True(EngineLoop.Click("Collapse-"));
             EngineLoop.RunFrame(); // the click runs the handler in this frame's GUI pass, the next frame draws the caption
             EngineLoop.RunFrame();

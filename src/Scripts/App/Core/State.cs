@@ -112,6 +112,32 @@ public abstract class State : ControlNode
 		}
 	}
 
+	/// <summary>Blocks the state's GUI action keys while a transition runs (FadeTransition), or frees them.</summary>
+	public void SetBlockInput(bool block)
+	{
+		blockInput = block;
+	}
+
+	/// <summary>Runs the state of class T as a child of this state (initialised on its first run).</summary>
+	public void AddInitChildState<T>() where T : State
+	{
+		AddChild(Get<T>());
+	}
+
+	/// <summary>Goes over to the child state of class T: the child states running now end, T runs in their place.</summary>
+	public void GotoChildState<T>() where T : State
+	{
+		T next = Get<T>();
+		foreach (ControlNode child in ChildList.ToArray())
+		{
+			if (child is State && child != next)
+			{
+				child.Finish();
+			}
+		}
+		AddChild(next);
+	}
+
 	/// <summary>True while the state's GUI must not take the action keys (input blocked during a transition).</summary>
 	public bool IsGuiActionKeyBlocked
 	{

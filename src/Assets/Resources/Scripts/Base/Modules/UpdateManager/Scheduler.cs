@@ -29,6 +29,11 @@ namespace AppConfig
       mTimeQueue.Add (App.Core.Global.RealtimeSeconds () + seconds, callback);
     }
 
+    public void Schedule (System.Action callback, float seconds)
+    {
+      AddAfterSeconds (callback, seconds);
+    }
+
     public void AddRepeating (Scheduler.IndexedCallback callback, double delay, double interval, int count)
     {
       Scheduler.CallbackHolder holder = new Scheduler.CallbackHolder ();
