@@ -63,6 +63,71 @@ namespace Game.Tests
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
         }
 
+        /// <summary>Runs the action in each frame's update of the state (its timer), as a state's UpdateOrdered runs its animators.</summary>
+        private static void EveryFrame(State state, Action action)
+        {
+            Action tick = null;
+            tick = () => { action(); state.Timer.AddAfterFrames(tick, 1); };
+            state.Timer.AddAfterFrames(tick, 1);
+        }
+
+        [Fact]
+        public void ListSwipesWithMomentumAndAFadeRollsItsCurtainDownAndUp()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            Magic.Gui.Unity.Controls.Canvas list = console.CanvasText;
+
+            // the log list swiped as the licence screen swipes its text: drag, release, momentum, rest
+            var swipe = new MomentumSwipeAnimator(list, SwipeAnimatorBase.SwipeAxis.Vertical);
+            swipe.Activate();
+            EveryFrame(console, swipe.Update);
+            Action frame = () => EngineLoop.RunFrame();
+            frame();
+            EngineLoop.MouseDown(500, 600);
+            frame();
+            float origin = list.ScrollPosition.y;
+            EngineLoop.MouseDrag(500, 640);
+            frame();
+            float dragged = list.ScrollPosition.y;
+            Assert.Equal(SwipeAnimatorBase.SwipePhase.Dragging, swipe.Phase);
+            Assert.Equal(origin + 30f, dragged); // the 40 pixels moved less the 10 of the direction lock
+            EngineLoop.MouseUp(500, 640);
+            frame();
+            frame();
+            Assert.Equal(SwipeAnimatorBase.SwipePhase.Snapping, swipe.Phase);
+            Assert.True(list.ScrollPosition.y > dragged);
+            for (int i = 0; i < 60; i++) frame();
+            Assert.Equal(SwipeAnimatorBase.SwipePhase.Idle, swipe.Phase);
+
+            // a curtain (the list) rolled by a button: down in 0.25 s of frames, up again on a press outside it
+            var fade = new FadeTransition(console.ButtonCollapse, list);
+            fade.Update(true);
+            EveryFrame(console, () => fade.Update(false));
+            Action fadeFrame = () => EngineLoop.RunFrame();
+            Assert.True(EngineLoop.Click("Collapse-"));
+            fadeFrame();
+            fadeFrame();
+            Assert.True(fade.IsTransitioning());
+            for (int i = 0; i < 15; i++) fadeFrame();
+            Assert.True(fade.IsFadedIn());
+            Assert.Equal(518f, list.GetBounds().y);
+            EngineLoop.MouseDown(500, 100);
+            EngineLoop.MouseUp(500, 100);
+            for (int i = 0; i < 16; i++) fadeFrame();
+            Assert.True(fade.IsFadedOut());
+            Assert.False(list.Visible);
+
+            // an action through the fade waits for the curtain with the state's input blocked
+            bool ran = false;
+            fade.ToggleTarget();
+            for (int i = 0; i < 16; i++) fadeFrame();
+            fade.FadeAndInvoke(console, () => ran = true);
+            Assert.True(console.IsGuiActionKeyBlocked);
+            for (int i = 0; i < 200 && !ran; i++) { System.Threading.Thread.Sleep(5); fadeFrame(); }
+            Assert.True(ran);
+            Assert.False(console.IsGuiActionKeyBlocked);
+        }
+
         [Fact]
         public void LayoutBindsEachIdOnceAndAMissingDocumentLoadsNothing()
         {
