@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J8: a state's mxml layout loads, draws, binds and takes clicks; the GUI helper's parsing rules; J9: the colour picker's HSB colour.</summary>
+    /// <summary>J8: a state's mxml layout loads, draws, binds and takes clicks; controls keep their rules; J9: swipe, fade, HSB colour.</summary>
     [Collection("EngineLoop")]
     public class GuiTests
     {
@@ -126,6 +126,59 @@ namespace Game.Tests
             for (int i = 0; i < 200 && !ran; i++) { System.Threading.Thread.Sleep(5); fadeFrame(); }
             Assert.True(ran);
             Assert.False(console.IsGuiActionKeyBlocked);
+        }
+
+        /// <summary>Controls made by the reader's factories from mxml elements, placed on the open state's layout.</summary>
+        private static T Place<T>(StateConsole state, Func<State, System.Xml.XmlNode, Magic.Gui.Unity.Controls.Control> create, string element)
+            where T : Magic.Gui.Unity.Controls.Control
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<root xmlns:mx='library://ns.adobe.com/flex/mx'>" + element + "</root>");
+            var control = (T)create(state, doc.DocumentElement.FirstChild);
+            state.RootControl.AddChild(control);
+            state.RootControl.RelayoutPending = true;
+            state.RootControl.InvokeLayout();
+            return control;
+        }
+
+        [Fact]
+        public void RadioButtonsSelectOneOfTheirGroupSliderMovesAndTextInputKeepsItsRules()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            var fast = Place<Magic.Gui.Unity.Controls.RadioButton>(console, Magic.Gui.Unity.Controls.RadioButton.Create,
+                "<mx:RadioButton id='RadioFast' x='10' y='10' width='80' height='30' groupName='Speed' selected='true'/>");
+            var slow = Place<Magic.Gui.Unity.Controls.RadioButton>(console, Magic.Gui.Unity.Controls.RadioButton.Create,
+                "<mx:RadioButton id='RadioSlow' x='100' y='10' width='80' height='30' groupName='Speed'/>");
+            var slider = Place<Magic.Gui.Unity.Controls.Slider>(console, Magic.Gui.Unity.Controls.Slider.Create,
+                "<mx:HSlider id='SliderVolume' x='10' y='60' width='200' height='20' minimum='0' maximum='10'/>");
+            var name = Place<Magic.Gui.Unity.Controls.TextInput>(console, Magic.Gui.Unity.Controls.TextInput.Create,
+                "<mx:TextInput id='TextInputNickname' x='10' y='100' width='200' height='30' minChars='3' maxChars='8' constrain='nickname'/>");
+            EngineLoop.RunFrame();
+
+            EngineLoop.MouseDown(140, 25);
+            EngineLoop.MouseUp(140, 25);
+            EngineLoop.RunFrame();
+            Assert.True(slow.GetBottom());
+            Assert.False(fast.GetBottom());
+
+            float before = slider.Value;
+            EngineLoop.MouseDown(160, 70);
+            EngineLoop.RunFrame();
+            EngineLoop.MouseUp(160, 70);
+            EngineLoop.RunFrame();
+            Assert.Equal(7.5f, slider.Value, 2);
+
+            Assert.False(name.GetBottom()); // empty: below its minimum, refused
+            EngineLoop.MouseDown(100, 115);
+            EngineLoop.MouseUp(100, 115);
+            EngineLoop.RunFrame();
+            EngineLoop.Type("Ski!");
+            EngineLoop.RunFrame();
+            Assert.Equal("Ski", name.GetChildren()); // the nickname rule drops what it does not allow
+            Assert.True(name.GetBottom());
+            EngineLoop.Type("er_World");
+            EngineLoop.RunFrame();
+            Assert.Equal("Skier_Wo", name.GetChildren()); // cut at its maximum
         }
 
         [Fact]
