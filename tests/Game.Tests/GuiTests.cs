@@ -54,8 +54,7 @@ namespace Game.Tests
             EngineLoop.RunFrame(); // the click runs the handler in this frame's GUI pass, the next frame draws the caption
             EngineLoop.RunFrame();
             Assert.Contains("\"Collapse+\"", EngineLoop.GuiText);
-            EngineLoop.MouseDown(974, 753); // the close button, drawn without a caption
-            EngineLoop.MouseUp(974, 753);
+            Assert.True(EngineLoop.Click("Close")); // its caption from the string table
             EngineLoop.RunFrame();
             EngineLoop.RunFrame();
             Assert.False(console.IsEntered);
