@@ -181,6 +181,30 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void OptionSelectorStopsAtItsEndsUnlessItWraps()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            var picked = new List<object>();
+            // the console's canvas: its first button steps down, its second up
+            var selector = new Client.OptionSelector(console.Canvas, new object[] { "Easy", "Medium", "Hard" }, "Hard", (up, index, value) => picked.Add(value));
+            Action click = () => { EngineLoop.RunFrame(); EngineLoop.RunFrame(); };
+
+            Assert.True(EngineLoop.Click("Collapse-")); // up at the end: disabled
+            click();
+            Assert.Equal(2, selector.SelectedIndex());
+            Assert.True(EngineLoop.Click("Clear"));
+            click();
+            Assert.Equal(new object[] { "Medium" }, picked);
+
+            selector.SetWrapping(true);
+            Assert.True(EngineLoop.Click("Collapse-"));
+            click();
+            Assert.True(EngineLoop.Click("Collapse-"));
+            click();
+            Assert.Equal(new object[] { "Medium", "Hard", "Easy" }, picked);
+        }
+
+        [Fact]
         public void LayoutBindsEachIdOnceAndAMissingDocumentLoadsNothing()
         {
             StateConsole console = BootAndOpen<StateConsole>();
