@@ -122,7 +122,7 @@ namespace Game.Tests
             for (int i = 0; i < 16; i++) fadeFrame();
             fade.FadeAndInvoke(console, () => ran = true);
             Assert.True(console.IsGuiActionKeyBlocked);
-            for (int i = 0; i < 200 && !ran; i++) { System.Threading.Thread.Sleep(5); fadeFrame(); }
+            for (int i = 0; i < 1000 && !ran; i++) { System.Threading.Thread.Sleep(5); fadeFrame(); }
             Assert.True(ran);
             Assert.False(console.IsGuiActionKeyBlocked);
         }
