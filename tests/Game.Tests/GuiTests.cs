@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Core;
 using Magic.Gui.Unity.Reader;
 using Networking;
 using UnityEngine;
@@ -5,9 +10,215 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J8 (partly): the GUI helper's parsing rules; J9: the colour picker's HSB colour.</summary>
+    /// <summary>J8: a state's mxml layout loads, draws, binds and takes clicks; controls keep their rules; J9: swipe, fade, HSB colour.</summary>
+    [Collection("EngineLoop")]
     public class GuiTests
     {
+        private readonly List<string> log = new List<string>();
+
+        /// <summary>Boots RootNode as the Player does and, once the boot has loaded its bundles, opens the state as a child of the root.</summary>
+        private T BootAndOpen<T>() where T : State
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            T state = State.Get<T>();
+            ControlNode.GetRoot().AddChild(state);
+            EngineLoop.RunFrame();
+            return state;
+        }
+
+        [Fact]
+        public void ConsoleScreenIsDrawnFromItsMxmlAndItsButtonsRunTheStatesHandlers()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+
+            Assert.Contains("Button (x:100, y:738, w:100, h:30) \"Collapse-\"", EngineLoop.GuiText);
+            Assert.Contains("StateConsole", console.Text.GetChildren()); // the log ring buffer shows in the bound text
+            float newest = console.CanvasText.ScrollPosition.y; // the log list starts at its newest line
+            Assert.True(newest > 0f);
+            EngineLoop.MouseDown(500, 600);
+            EngineLoop.MouseUp(500, 600);
+            EngineLoop.RunFrame(); // the wheel turns where the mouse is
+            EngineLoop.Wheel(-3);
+            EngineLoop.RunFrame();
+            Assert.Equal(newest - 60f, console.CanvasText.ScrollPosition.y);
+            Assert.True(EngineLoop.Click("Collapse-"));
+            EngineLoop.RunFrame(); // the click runs the handler in this frame's GUI pass, the next frame draws the caption
+            EngineLoop.RunFrame();
+            Assert.Contains("\"Collapse+\"", EngineLoop.GuiText);
+            Assert.True(EngineLoop.Click("Close")); // its caption from the string table
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Assert.False(console.IsEntered);
+            Assert.DoesNotContain("Collapse", EngineLoop.GuiText);
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+        }
+
+        /// <summary>Runs the action in each frame's update of the state (its timer), as a state's UpdateOrdered runs its animators.</summary>
+        private static void EveryFrame(State state, Action action)
+        {
+            Action tick = null;
+            tick = () => { action(); state.Timer.AddAfterFrames(tick, 1); };
+            state.Timer.AddAfterFrames(tick, 1);
+        }
+
+        [Fact]
+        public void ListSwipesWithMomentumAndAFadeRollsItsCurtainDownAndUp()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            Magic.Gui.Unity.Controls.Canvas list = console.CanvasText;
+
+            // the log list swiped as the licence screen swipes its text: drag, release, momentum, rest
+            var swipe = new MomentumSwipeAnimator(list, SwipeAnimatorBase.SwipeAxis.Vertical);
+            swipe.Activate();
+            EveryFrame(console, swipe.Update);
+            Action frame = () => EngineLoop.RunFrame();
+            frame();
+            EngineLoop.MouseDown(500, 600);
+            frame();
+            float origin = list.ScrollPosition.y;
+            EngineLoop.MouseDrag(500, 640);
+            frame();
+            float dragged = list.ScrollPosition.y;
+            Assert.Equal(SwipeAnimatorBase.SwipePhase.Dragging, swipe.Phase);
+            Assert.Equal(origin + 30f, dragged); // the 40 pixels moved less the 10 of the direction lock
+            EngineLoop.MouseUp(500, 640);
+            frame();
+            frame();
+            Assert.Equal(SwipeAnimatorBase.SwipePhase.Snapping, swipe.Phase);
+            Assert.True(list.ScrollPosition.y > dragged);
+            for (int i = 0; i < 60; i++) frame();
+            Assert.Equal(SwipeAnimatorBase.SwipePhase.Idle, swipe.Phase);
+
+            // a curtain (the list) rolled by a button: down in 0.25 s of frames, up again on a press outside it
+            var fade = new FadeTransition(console.ButtonCollapse, list);
+            fade.Update(true);
+            EveryFrame(console, () => fade.Update(false));
+            Action fadeFrame = () => EngineLoop.RunFrame();
+            Assert.True(EngineLoop.Click("Collapse-"));
+            fadeFrame();
+            fadeFrame();
+            Assert.True(fade.IsTransitioning());
+            for (int i = 0; i < 15; i++) fadeFrame();
+            Assert.True(fade.IsFadedIn());
+            Assert.Equal(518f, list.GetBounds().y);
+            EngineLoop.MouseDown(500, 100);
+            EngineLoop.MouseUp(500, 100);
+            for (int i = 0; i < 16; i++) fadeFrame();
+            Assert.True(fade.IsFadedOut());
+            Assert.False(list.Visible);
+
+            // an action through the fade waits for the curtain with the state's input blocked
+            bool ran = false;
+            fade.ToggleTarget();
+            for (int i = 0; i < 16; i++) fadeFrame();
+            fade.FadeAndInvoke(console, () => ran = true);
+            Assert.True(console.IsGuiActionKeyBlocked);
+            for (int i = 0; i < 1000 && !ran; i++) { System.Threading.Thread.Sleep(5); fadeFrame(); }
+            Assert.True(ran);
+            Assert.False(console.IsGuiActionKeyBlocked);
+        }
+
+        /// <summary>Controls made by the reader's factories from mxml elements, placed on the open state's layout.</summary>
+        private static T Place<T>(StateConsole state, Func<State, System.Xml.XmlNode, Magic.Gui.Unity.Controls.Control> create, string element)
+            where T : Magic.Gui.Unity.Controls.Control
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<root xmlns:mx='library://ns.adobe.com/flex/mx'>" + element + "</root>");
+            var control = (T)create(state, doc.DocumentElement.FirstChild);
+            state.RootControl.AddChild(control);
+            state.RootControl.RelayoutPending = true;
+            state.RootControl.InvokeLayout();
+            return control;
+        }
+
+        [Fact]
+        public void RadioButtonsSelectOneOfTheirGroupSliderMovesAndTextInputKeepsItsRules()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            var fast = Place<Magic.Gui.Unity.Controls.RadioButton>(console, Magic.Gui.Unity.Controls.RadioButton.Create,
+                "<mx:RadioButton id='RadioFast' x='10' y='10' width='80' height='30' groupName='Speed' selected='true'/>");
+            var slow = Place<Magic.Gui.Unity.Controls.RadioButton>(console, Magic.Gui.Unity.Controls.RadioButton.Create,
+                "<mx:RadioButton id='RadioSlow' x='100' y='10' width='80' height='30' groupName='Speed'/>");
+            var slider = Place<Magic.Gui.Unity.Controls.Slider>(console, Magic.Gui.Unity.Controls.Slider.Create,
+                "<mx:HSlider id='SliderVolume' x='10' y='60' width='200' height='20' minimum='0' maximum='10'/>");
+            var name = Place<Magic.Gui.Unity.Controls.TextInput>(console, Magic.Gui.Unity.Controls.TextInput.Create,
+                "<mx:TextInput id='TextInputNickname' x='10' y='100' width='200' height='30' minChars='3' maxChars='8' constrain='nickname'/>");
+            EngineLoop.RunFrame();
+
+            EngineLoop.MouseDown(140, 25);
+            EngineLoop.MouseUp(140, 25);
+            EngineLoop.RunFrame();
+            Assert.True(slow.GetBottom());
+            Assert.False(fast.GetBottom());
+
+            float before = slider.Value;
+            EngineLoop.MouseDown(160, 70);
+            EngineLoop.RunFrame();
+            EngineLoop.MouseUp(160, 70);
+            EngineLoop.RunFrame();
+            Assert.Equal(7.5f, slider.Value, 2);
+
+            Assert.False(name.GetBottom()); // empty: below its minimum, refused
+            EngineLoop.MouseDown(100, 115);
+            EngineLoop.MouseUp(100, 115);
+            EngineLoop.RunFrame();
+            EngineLoop.Type("Ski!");
+            EngineLoop.RunFrame();
+            Assert.Equal("Ski", name.GetChildren()); // the nickname rule drops what it does not allow
+            Assert.True(name.GetBottom());
+            EngineLoop.Type("er_World");
+            EngineLoop.RunFrame();
+            Assert.Equal("Skier_Wo", name.GetChildren()); // cut at its maximum
+        }
+
+        [Fact]
+        public void OptionSelectorStopsAtItsEndsUnlessItWraps()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            var picked = new List<object>();
+            // the console's canvas: its first button steps down, its second up
+            var selector = new Client.OptionSelector(console.Canvas, new object[] { "Easy", "Medium", "Hard" }, "Hard", (up, index, value) => picked.Add(value));
+            Action click = () => { EngineLoop.RunFrame(); EngineLoop.RunFrame(); };
+
+            Assert.True(EngineLoop.Click("Collapse-")); // up at the end: disabled
+            click();
+            Assert.Equal(2, selector.SelectedIndex());
+            Assert.True(EngineLoop.Click("Clear"));
+            click();
+            Assert.Equal(new object[] { "Medium" }, picked);
+
+            selector.SetWrapping(true);
+            Assert.True(EngineLoop.Click("Collapse-"));
+            click();
+            Assert.True(EngineLoop.Click("Collapse-"));
+            click();
+            Assert.Equal(new object[] { "Medium", "Hard", "Easy" }, picked);
+        }
+
+        [Fact]
+        public void LayoutBindsEachIdOnceAndAMissingDocumentLoadsNothing()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            Magic.Gui.Unity.Controls.Button first = console.ButtonClear;
+
+            // a second layout does not take over fields that are already bound
+            console.SetLayout(GuiReader.LoadGui(console, "StateConsole"));
+            Assert.Same(first, console.ButtonClear);
+            Assert.Contains(log, l => l.Contains("StateConsole: ButtonClear specified multiple times!"));
+
+            Assert.Null(GuiReader.LoadGui(console, "NoSuchScreen"));
+            Assert.Contains(log, l => l.Contains("failed to load document 'NoSuchScreen'"));
+        }
+
         [Fact]
         public void HsbColorConvertsBothWaysAndLerpsTheShortWayRound()
         {

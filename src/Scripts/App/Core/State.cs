@@ -96,9 +96,9 @@ public abstract class State : ControlNode
 	private bool blockInput;
 
 	/// <summary>The root of the state's GUI layout (loaded from its .mxml), drawn each GUI pass while the state is active.</summary>
-	public Magic.Gui.Unity.Controls.GuiLayout RootControl
+	public Magic.Gui.Unity.Controls.Control RootControl
 	{
-		get { return rootControl; }
+		get { return rootControl as Magic.Gui.Unity.Controls.Control; }
 	}
 
 	/// <summary>Makes the layout the state's GUI and binds its controls to the state's public fields of the same id.</summary>
@@ -110,6 +110,32 @@ public abstract class State : ControlNode
 		{
 			control.BindState(this);
 		}
+	}
+
+	/// <summary>Blocks the state's GUI action keys while a transition runs (FadeTransition), or frees them.</summary>
+	public void SetBlockInput(bool block)
+	{
+		blockInput = block;
+	}
+
+	/// <summary>Runs the state of class T as a child of this state (initialised on its first run).</summary>
+	public void AddInitChildState<T>() where T : State
+	{
+		AddChild(Get<T>());
+	}
+
+	/// <summary>Goes over to the child state of class T: the child states running now end, T runs in their place.</summary>
+	public void GotoChildState<T>() where T : State
+	{
+		T next = Get<T>();
+		foreach (ControlNode child in ChildList.ToArray())
+		{
+			if (child is State && child != next)
+			{
+				child.Finish();
+			}
+		}
+		AddChild(next);
 	}
 
 	/// <summary>True while the state's GUI must not take the action keys (input blocked during a transition).</summary>
