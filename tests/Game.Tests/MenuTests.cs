@@ -31,7 +31,8 @@ namespace Game.Tests
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
-            var state = (T)Player.Program.OpenState(typeof(T).Name);
+            Assert.True(Player.Program.OpenStateAfterBoot(typeof(T).Name));
+            var state = State.Get<T>();
             Frames(2);
             return state;
         }

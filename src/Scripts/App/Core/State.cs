@@ -74,6 +74,7 @@ public abstract class State : ControlNode
 		base.Deactivate();
 		if (wasActive)
 		{
+			leaves++;
 			OnExit();
 			Leave();
 			Deinit();
@@ -108,11 +109,12 @@ public abstract class State : ControlNode
 	/// <summary>Makes the layout the state's GUI and binds its controls to the state's public fields of the same id.</summary>
 	public void SetLayout(Magic.Gui.Unity.Controls.GuiLayout layout)
 	{
-		if (rootControl != null && rootControl != layout)
+		if (rootControl != null && rootControl != layout && layoutLeaves != leaves)
 		{
 			UnbindLayout();
 		}
 		rootControl = layout;
+		layoutLeaves = leaves;
 		Magic.Gui.Unity.Controls.Control control = layout as Magic.Gui.Unity.Controls.Control;
 		if (control != null)
 		{
@@ -120,8 +122,12 @@ public abstract class State : ControlNode
 		}
 	}
 
-	/// <summary>A state that loads its layout again (on entering anew) first lets go of the old one: the fields bound
-	/// to its controls are emptied, so that the new layout's controls bind to them.</summary>
+	private int leaves;
+	private int layoutLeaves;
+
+	/// <summary>A state that loads its layout again on entering anew first lets go of the layout of its earlier entry:
+	/// the fields bound to its controls are emptied, so that the new layout's controls bind to them. (Within one entry a
+	/// second layout does not take over the bound fields.)</summary>
 	private void UnbindLayout()
 	{
 		Magic.Gui.Unity.Controls.Control oldRoot = rootControl as Magic.Gui.Unity.Controls.Control;
@@ -133,6 +139,32 @@ public abstract class State : ControlNode
 				field.SetValue(this, null);
 			}
 		}
+	}
+
+	/// <summary>Blocks the state's GUI action keys while a transition runs (FadeTransition), or frees them.</summary>
+	public void SetBlockInput(bool block)
+	{
+		blockInput = block;
+	}
+
+	/// <summary>Runs the state of class T as a child of this state (initialised on its first run).</summary>
+	public void AddInitChildState<T>() where T : State
+	{
+		AddChild(Get<T>());
+	}
+
+	/// <summary>Goes over to the child state of class T: the child states running now end, T runs in their place.</summary>
+	public void GotoChildState<T>() where T : State
+	{
+		T next = Get<T>();
+		foreach (ControlNode child in ChildList.ToArray())
+		{
+			if (child is State && child != next)
+			{
+				child.Finish();
+			}
+		}
+		AddChild(next);
 	}
 
 	/// <summary>True while the state's GUI must not take the action keys (input blocked during a transition).</summary>
