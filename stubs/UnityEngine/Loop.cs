@@ -57,6 +57,8 @@ namespace UnityEngine
             Time.time = 0f;
             Time.deltaTime = 0f;
             Time.frameCount = 0;
+            Clock.Restart(); // realtimeSinceStartup counts from the start of the run
+            Application.isQuitting = false;
             Input.held.Clear();
             GUI.ResetAll();
             ResetScene();

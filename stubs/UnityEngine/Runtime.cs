@@ -43,7 +43,7 @@ namespace UnityEngine
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static bool isEditor { get { return platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.WindowsEditor; } }
-        public static bool isQuitting { get; private set; }
+        public static bool isQuitting { get; internal set; }
 
         public static void Quit() { isQuitting = true; }
     }

@@ -22,8 +22,11 @@ namespace Game.Tests
             var launcher = new LauncherPeer("-pluginmode 1 -game ski");
             foreach (string command in new[] { "SetFullscreen;1", "SetVisible;0\\59shown", "SetMute;1", "Unknown;x", "AppQuit" }) launcher.Send(command);
             string player = Path.Combine(AppContext.BaseDirectory, "Player.dll");
+            // the Player starts in the project folder (it reads package.xml there); it quits on AppQuit, the frames
+            // and the timeout only bound a run that goes wrong (a loaded machine starts it slowly)
+            Directory.SetCurrentDirectory(ToolsTests.FindRoot());
 
-            string output = launcher.Run("dotnet", "\"" + player + "\" --frames 500 --realtime", TimeSpan.FromSeconds(60));
+            string output = launcher.Run("dotnet", "\"" + player + "\" --frames 6000 --realtime", TimeSpan.FromSeconds(180));
 
             Assert.Contains("ResponseLine: OK;-pluginmode 1 -game ski", output);
             Assert.Contains("SetVisible: 0;shown", output);
@@ -78,16 +81,23 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>Boots the game as a new run of the standalone player would (its project folder, no check
+        /// that timed out before) and runs frames until the checks are done; the delay and frame-rate checks wait
+        /// for real time, so the frames go on (a few milliseconds apart) within a generous real-time bound.</summary>
         private static List<string> BootAndRunChecks(ActionSource source, CheckContext context, out TestExecutionRuntime run)
         {
             Application.dataPath = Path.Combine(FindRoot(), "Assets");
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Directory.SetCurrentDirectory(FindRoot());
+            NewRun.ForgetTimedOutCheck();
             var log = new List<string>();
             EngineLoop.Reset();
             EngineLoop.LogWritten += (type, text) => log.Add(text);
             EngineLoop.StartScene(typeof(RootNode));
             EngineLoop.RunFrame();
             run = TestExecutionRuntime.AddConsoleCommand(source, context);
-            for (int frame = 0; frame < 500 && !run.IsRunning; frame++)
+            var bound = System.Diagnostics.Stopwatch.StartNew();
+            while (!run.IsRunning && bound.Elapsed < TimeSpan.FromSeconds(120))
             {
                 EngineLoop.RunFrame();
                 System.Threading.Thread.Sleep(5);
@@ -114,6 +124,13 @@ namespace Game.Tests
         }
 
         private sealed class StateNobodyOpens : State { }
+
+        /// <summary>The checks' memory of a check that timed out (process-wide) is empty in a new run.</summary>
+        private sealed class NewRun : ActionTrigger
+        {
+            private NewRun() : base(null, null) { }
+            public static void ForgetTimedOutCheck() { TimedOutCheck = null; }
+        }
 
         private sealed class OneCheck : ActionSource
         {
@@ -158,7 +175,7 @@ namespace Game.Tests
             Global.HasLoggedError = false;
         }
 
-        private static string FindRoot()
+        internal static string FindRoot()
         {
             for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
                 if (File.Exists(Path.Combine(dir, "Game.sln"))) return dir;
