@@ -1,12 +1,7 @@
 using Magic.Game.Common.User;
-using Magic.Game.Screen;
-using Magic.Game.SharedUnity.App;
 using App.Core;
 using Magic.Gui.Unity.Controls;
 using Magic.Gui.Unity.Reader;
-using Magic.Tracking;
-using Magic.Utils.ThreadFileSystem;
-using Magic.Utils.XmlReader;
 using UnityEngine;
 
 public class StateLicenseFeedback : State
@@ -26,11 +21,11 @@ public class StateLicenseFeedback : State
 	{
 	}
 
-	public override void OnEnter()
+	public override void Enter()
 	{
-        base.OnEnter();
+        base.Enter();
         IsModal = true;
-        base.A( GuiReader.LoadGui( this, "StateNetworkTransfer", null ) );
+        SetLayout( GuiReader.LoadGui( this, "StateNetworkTransfer", null ) );
         this.Text.SetCaption( StringTable.Translate( "StateLicenseFeedback.Text" ) );
         this.ShowCanvas( this.CanRetry ? this.CanvasCancelRetry : this.CanvasCancel );
     }
@@ -40,7 +35,7 @@ public class StateLicenseFeedback : State
 		base.HandleMessage( n, ref ok );
 		if ( n is LicensePluginManager.LicensedEvent )
 		{
-            aV();
+            Finish();
             return;
 		}
 	}
@@ -54,7 +49,7 @@ public class StateLicenseFeedback : State
 	{
 		Text.SetCaption( StringTable.Translate( "StateLicenseFeedback.Inprogress.Text" ) );
 		ShowCanvas( CanvasCancel );
-		aq<LicensePluginManager>().RequestLicenseCheck( false );
+		Get<LicensePluginManager>().RequestLicenseCheck( false );
 	}
 
 	private void ShowCanvas( Magic.Gui.Unity.Controls.Canvas n )

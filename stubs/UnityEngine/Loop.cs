@@ -93,6 +93,7 @@ namespace UnityEngine
             List<Event> events = new List<Event>(pending);
             pending.Clear();
             ApplyInput(events);
+            DeliverJavaMessages();
 
             DestroyDue();
             foreach (Object o in toDestroy.ToArray()) o.DestroyNow();

@@ -34,5 +34,21 @@ namespace Magic.Game.Common.User
 		[ProtoMember(6)]
 		[XmlAttribute]
 		public int Weather;
+
+		/// <summary>The tracking events already reported for this player (TrackEventOnce).</summary>
+		[ProtoMember(7)]
+		[XmlElement("TrackedEvent")]
+		public List<string> TrackedEvents = new List<string>();
+
+		/// <summary>True the first time the event is asked for (it is then remembered), false after.</summary>
+		public bool TrackEventOnce(string eventName)
+		{
+			if (TrackedEvents.Contains(eventName))
+			{
+				return false;
+			}
+			TrackedEvents.Add(eventName);
+			return true;
+		}
 	}
 }

@@ -8,6 +8,7 @@ namespace AppConfig
 		aCj,
 		SimulateBundleLoading,
 		EDITOR,
-		ShowStats
+		ShowStats,
+		aCG
 	}
 }

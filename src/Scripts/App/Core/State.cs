@@ -44,6 +44,9 @@ public abstract class State : ControlNode
 
 	public static T GetManager<T>() where T : ControlNode { return Get<T>(); }
 
+	/// <summary>The analytics plug-in that hears the application's tracking (set by the plug-in's Setup).</summary>
+	public static ITrackingListener TrackingListener;
+
 	/// <summary>Called each time the state becomes active (after Initialize on the first time).</summary>
 	public virtual void Enter()
 	{

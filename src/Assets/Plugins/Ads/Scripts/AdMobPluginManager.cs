@@ -29,15 +29,14 @@ public class AdMobPluginManager : PluginManager
 		}
 	}
 
-	protected override string PluginClassName
+	protected override string PluginClassName()
 	{
-		get
 		{
 			return "AdMobPlugin";
 		}
 	}
 
-	protected void Callback(string message)
+	protected override void Callback(string message)
 	{
 		if (!string.IsNullOrEmpty(message))
 		{

@@ -25,6 +25,19 @@ public abstract class PluginManager : State
 		base.UpdateOrdered();
 	}
 
+	public override void Initialize()
+	{
+		base.Initialize();
+		Setup();
+	}
+
+	/// <summary>Prepares the manager on its first activation: it starts without an answer (a tracking plug-in also
+	/// registers itself as the application's tracking listener).</summary>
+	public virtual void Setup()
+	{
+		this.ReturnParams = null;
+	}
+
 	public virtual void SendCommand(string methodName, params string[] args)
 	{
 		mSimulateNetworkDelayTimeout = App.Core.Global.RealtimeSeconds() + App.Core.Global.DialogSettings().GsSimulateNetworkDelay;
@@ -51,9 +64,9 @@ public abstract class PluginManager : State
 		{
 			this.ReturnParams = message.Split(';');
 		}
-		if (((ControlNode)this).at())
+		if (IsActive())
 		{
-			aV();
+			Finish();
 		}
 	}
 

@@ -102,7 +102,7 @@ public class LicensePluginManager : PluginManager
 		mTimeout.Update();
 	}
 
-	protected void Callback(string message)
+	protected override void Callback(string message)
 	{
 		if (!string.IsNullOrEmpty(message))
 		{
@@ -305,14 +305,14 @@ public class LicensePluginManager : PluginManager
 
 	protected new void LogReturnParams()
 	{
-		ControlNode.A(new LicensePluginManager.LicensedEvent(), true);
+		ControlNode.Broadcast(new LicensePluginManager.LicensedEvent(), true);
 		this.mInProgress = false;
 		this.mTimeout.Clear();
 	}
 
 	protected void Deny(bool terminal = true)
 	{
-		ControlNode.A(new LicensePluginManager.LicenseFailedEvent
+		ControlNode.Broadcast(new LicensePluginManager.LicenseFailedEvent
 		{
 			Terminal = terminal
 		}, true);
@@ -455,7 +455,7 @@ public class LicensePluginManager : PluginManager
 		try
 		{
 			byte[] bytes = System.Convert.FromBase64String(@string);
-			byte[] bytes2 = this.mObfuscator.a(bytes, 0);
+			byte[] bytes2 = this.mObfuscator.Decrypt(bytes, 0);
 			return System.Text.Encoding.UTF8.GetString(bytes2);
 		}
 		catch (System.Exception)
@@ -489,7 +489,7 @@ public class LicensePluginManager : PluginManager
 	{
 		UnityEngine.PlayerPrefs.DeleteKey(key);
 		byte[] bytes = System.Text.Encoding.UTF8.GetBytes(value);
-		byte[] inBuf = this.mObfuscator.A(bytes, 0);
+		byte[] inBuf = this.mObfuscator.Encrypt(bytes, 0);
 		string encoded = System.Convert.ToBase64String(inBuf);
 		UnityEngine.PlayerPrefs.SetString(key, encoded);
 		if (!UnityEngine.PlayerPrefs.GetString(key).Equals(encoded))

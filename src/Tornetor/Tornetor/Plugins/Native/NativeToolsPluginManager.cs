@@ -10,7 +10,7 @@ public class NativeToolsPluginManager : PluginManager
 		return "NativeToolsPlugin";
 	}
 
-	public override void ConfigureLogging()
+	public void ConfigureLogging()
 	{
 		if (App.Core.Global.IsRuntimeFlagEnabled(AppConfig.FeatureFlags.aCG))
 		{
@@ -28,7 +28,7 @@ public class NativeToolsPluginManager : PluginManager
 
 	public static new NativeToolsPluginManager HasReturnParams()
 	{
-		return sInstance ?? (sInstance = State.aq<NativeToolsPluginManager>());
+		return sInstance ?? (sInstance = State.Get<NativeToolsPluginManager>());
 	}
 
 	public static new string LogReturnParams()

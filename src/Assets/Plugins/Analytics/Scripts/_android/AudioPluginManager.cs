@@ -17,14 +17,13 @@ public class AudioPluginManager : PluginManager
 			this.deviceIsMuted = value;
 		}
 	}
-	protected override string PluginClassName
+	protected override string PluginClassName()
 	{
-		get
 		{
 			return "AudioPlugin";
 		}
 	}
-	protected void Callback(string message)
+	protected override void Callback(string message)
 	{
 		if (!string.IsNullOrEmpty(message))
 		{
@@ -42,9 +41,9 @@ public class AudioPluginManager : PluginManager
 				{
 					this.DeviceIsMuted = base.ReturnParams[1].Equals("muted");
 				}
-				if (this.SetSoundGroupManagerMute && State.aq<SoundGroupManager>() != null)
+				if (this.SetSoundGroupManagerMute && State.Get<SoundGroupManager>() != null)
 				{
-					State.aq<SoundGroupManager>().SetMuted(this.DeviceIsMuted);
+					State.Get<SoundGroupManager>().SetMuted(this.DeviceIsMuted);
 				}
 				break;
 			}

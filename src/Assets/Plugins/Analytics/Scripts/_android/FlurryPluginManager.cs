@@ -5,9 +5,8 @@ using App.Core;
 public class FlurryPluginManager : PluginManager, ITrackingListener
 {
 	private bool sessionStarted;
-	protected override string PluginClassName
+	protected override string PluginClassName()
 	{
-		get
 		{
 			return "FlurryPlugin";
 		}

@@ -3,9 +3,8 @@ using App.Core;
 public class HasOffersPluginManager : PluginManager
 {
 	private bool sessionStarted;
-	protected override string PluginClassName
+	protected override string PluginClassName()
 	{
-		get
 		{
 			return "HasOffersPlugin";
 		}

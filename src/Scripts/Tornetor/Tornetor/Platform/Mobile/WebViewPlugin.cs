@@ -37,13 +37,13 @@ public class WebViewPluginManager : PluginManager
 		return value.Replace("\\", "\\\\").Replace("'", "\\'");
 	}
 
-	public override void A(object message, ref bool handled)
+	public override void HandleMessage(object message, ref bool handled)
 	{
-		if (message is App.Core.EscapeKeyBinding && ((ControlNode)State.aq<WebViewPluginManager>()).at())
+		if (message is App.Core.EscapeKeyBinding && State.Get<WebViewPluginManager>().IsActive())
 		{
-			State.aq<WebViewPluginManager>().SendCommand("onBackPressed", new string[0]);
+			State.Get<WebViewPluginManager>().SendCommand("onBackPressed", new string[0]);
 			handled = true;
 		}
-		base.A(message, ref handled);
+		base.HandleMessage(message, ref handled);
 	}
 }

@@ -4,8 +4,8 @@ public class HasOffers : State, Achievements3.IPluginHost {
 	private HasOffersPluginManager plugin;
 
 	public void StartTracking(string advertiserId, string key) {
-		plugin = State.aq<HasOffersPluginManager>();
-		D(plugin);
+		plugin = State.Get<HasOffersPluginManager>();
+		AddChild(plugin);
 		plugin.StartSession(advertiserId, key);
 		TrackInstall();
 	}
@@ -34,9 +34,9 @@ public class HasOffers : State, Achievements3.IPluginHost {
 
 	public void TrackEventOnce(string eventName) {
 		var str = "HasOffers-" + eventName;
-		var xmlUserConfig = State.aq<UserConfigManager>().Config;
+		var xmlUserConfig = State.Get<UserConfigManager>().Config;
 		if (!xmlUserConfig.TrackEventOnce(str)) return;
-		State.aq<UserConfigManager>().ak();
+		State.Get<UserConfigManager>().SaveConfig();
 		TrackEvent(eventName);
 	}
 }
