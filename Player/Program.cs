@@ -19,6 +19,7 @@ namespace Player
             string input = null;
             string start = StartBehaviour;
             var added = new List<string>();
+            string state = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -27,16 +28,18 @@ namespace Player
                     case "--input": input = args[i + 1]; break;
                     case "--start": start = args[i + 1]; break;
                     case "--add": added.Add(args[i + 1]); break;
+                    case "--state": state = args[i + 1]; break;
+                    case "--platform": UsePlatform((RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), args[i + 1])); break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
             }
             InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
-            Run(start, frames, script, Console.Out, added);
+            Run(start, frames, script, Console.Out, added, state);
             return 0;
         }
 
         /// <summary>Boots the start behaviour and runs the frames, writing the log and the GUI to output.</summary>
-        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null)
+        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null, string state = null)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
@@ -48,6 +51,11 @@ namespace Player
                 foreach (string name in added ?? new string[0]) AddToScene(name);
                 for (int frame = 1; frame <= frames && !Application.isQuitting; frame++)
                 {
+                    if (state != null && State.Get<StateLoading>().IsLoaded())
+                    {
+                        OpenState(state);
+                        state = null;
+                    }
                     script.Feed(frame, output);
                     if (EngineLoop.RunFrame())
                     {
@@ -60,6 +68,24 @@ namespace Player
             {
                 EngineLoop.LogWritten -= log;
             }
+        }
+
+        /// <summary>--state CLASS: once the application has loaded its bundles, opens the game's state CLASS as a child
+        /// of the application, through the game's own State API (the application classes that open them are not built yet).</summary>
+        public static State OpenState(string name)
+        {
+            Type type = Type.GetType(name + ", Assembly-CSharp", true);
+            var state = (State)typeof(State).GetMethod("Get").MakeGenericMethod(type).Invoke(null, null);
+            State.Get<MagicApplication>().AddChild(state);
+            return state;
+        }
+
+        /// <summary>--platform NAME: the device the game runs on; on Android the device's platform plug-ins
+        /// (stubs/Plugins) are there for the game's Java bridge to find.</summary>
+        public static void UsePlatform(RuntimePlatform platform)
+        {
+            Application.platform = platform;
+            if (platform == RuntimePlatform.Android) System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Plugins.AndroidPlugin).TypeHandle);
         }
 
         /// <summary>--add CLASS[,CLASS...]: a new GameObject named after the first class, holding those behaviours or engine

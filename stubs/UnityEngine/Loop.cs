@@ -60,6 +60,7 @@ namespace UnityEngine
             Input.held.Clear();
             GUI.ResetAll();
             ResetScene();
+            ResetDevice();
         }
 
         public static void MouseDown(float x, float y) { pending.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y) }); }

@@ -95,6 +95,13 @@ namespace UnityEngine
 
     public static partial class EngineLoop
     {
+        /// <summary>A new run: no message of the Java side is pending and the application is not quitting.</summary>
+        internal static void ResetDevice()
+        {
+            lock (UnityPlayer.queued) UnityPlayer.queued.Clear();
+            Application.ResetQuit();
+        }
+
         /// <summary>Hands each message that the Java side sent to the method of that name on the named object's behaviours.</summary>
         internal static void DeliverJavaMessages()
         {
@@ -125,5 +132,7 @@ namespace UnityEngine
         public static string evaluatedScript;
 
         public static void ExternalEval(string script) { evaluatedScript = script; }
+
+        internal static void ResetQuit() { isQuitting = false; }
     }
 }

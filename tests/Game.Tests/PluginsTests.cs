@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using App.Core;
 using Plugins;
 using UnityEngine;
@@ -38,12 +39,15 @@ namespace Game.Tests
             AndroidPlugin.Reset();
             PlayerPrefs.DeleteKey("licenseMaxRetries");
             PlayerPrefs.DeleteKey("licenseTimestamp");
+            PlayerPrefs.DeleteKey(Magic.Game.Common.User.UserConfigManager.StorageKey);
+            State.TrackingListener = null;
             var log = new List<string>();
             EngineLoop.Reset();
             StringTable.Destroy();
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 6; i++) EngineLoop.RunFrame();
+            State.Get<Magic.Game.Common.User.UserConfigManager>().Config.TrackedEvents.Clear(); // a new player
             return log;
         }
 
@@ -55,7 +59,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J39LicenceCheckIsRefusedByTheLicenceServer()
+        public void J39LicenceCheckIsRefusedAndTheFeedbackOffersRetryThenQuit()
         {
             List<string> log = BootOnDevice();
             Listener listener = new GameObject("listener").AddComponent<Listener>();
@@ -65,11 +69,33 @@ namespace Game.Tests
             licence.StartLicensing("com.magic.skigame", "SkiGame", AndroidPlugin.LicenseForwarder.PublicKey);
             for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
 
-            Assert.Equal(new[] { "Init com.magic.skigame", "CheckLicense" }, AndroidPlugin.LicenseForwarder.Calls.ConvertAll(c => c.Split(' ')[0] == "Init" ? c : c.Split(' ')[0]));
-            var failed = Assert.Single(listener.Heard.FindAll(m => m is LicensePluginManager.LicenseFailedEvent));
-            Assert.False(((LicensePluginManager.LicenseFailedEvent)failed).Terminal);
-            Assert.DoesNotContain(listener.Heard, m => m is LicensePluginManager.LicensedEvent);
+            Assert.Equal(new[] { "Init", "CheckLicense" }, AndroidPlugin.LicenseForwarder.Calls.ConvertAll(c => c.Split(' ')[0]));
             Assert.Contains(log, l => l.Contains("not licensed"));
+            var refused = (LicensePluginManager.LicenseFailedEvent)Assert.Single(listener.Heard.FindAll(m => m is LicensePluginManager.LicenseFailedEvent));
+            Assert.False(refused.Terminal);
+
+            // the application shows the refusal; a refusal that is not for good may be retried
+            StateLicenseFeedback feedback = State.Get<StateLicenseFeedback>();
+            feedback.CanRetry = !refused.Terminal;
+            State.Get<MagicApplication>().AddChild(feedback);
+            EngineLoop.RunFrame();
+            Assert.Contains("Label (x:220, y:160, w:360, h:100) \"StateLicenseFeedback.Text\"", EngineLoop.GuiText);
+            Assert.Equal(2, EngineLoop.Gui.Count(d => d.Kind == "Button"));
+
+            EngineLoop.MouseDown(510, 310); // Retry
+            EngineLoop.MouseUp(510, 310);
+            for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
+            Assert.Equal(2, AndroidPlugin.LicenseForwarder.Calls.Count(c => c.StartsWith("CheckLicense")));
+            Assert.Equal(2, listener.Heard.Count(m => m is LicensePluginManager.LicenseFailedEvent));
+            Assert.DoesNotContain(listener.Heard, m => m is LicensePluginManager.LicensedEvent);
+            Assert.Contains("StateLicenseFeedback.Inprogress.Text", EngineLoop.GuiText);
+            Assert.True(feedback.IsActive());
+
+            EngineLoop.MouseDown(400, 310); // Cancel
+            EngineLoop.MouseUp(400, 310);
+            EngineLoop.RunFrame(); // the click's action runs on the next frame
+            EngineLoop.RunFrame();
+            Assert.True(Application.isQuitting);
         }
 
         [Fact]
@@ -92,6 +118,55 @@ namespace Game.Tests
             licence.OnCheckTimeout();
             Assert.DoesNotContain(listener.Heard, m => m is LicensePluginManager.LicensedEvent);
             Assert.True(((LicensePluginManager.LicenseFailedEvent)listener.Heard.Find(m => m is LicensePluginManager.LicenseFailedEvent)).Terminal);
+        }
+
+        [Fact]
+        public void J38TrackingSessionsStartAndLogEvents()
+        {
+            BootOnDevice();
+            FlurryPluginManager flurry = Run<FlurryPluginManager>();
+            flurry.LogEvent("before");
+            flurry.StartSession("flurry-key");
+            flurry.LogEvent("RaceStarted", new Dictionary<string, string> { { "track", "Kitz" } });
+            HasOffers hasOffers = Run<HasOffers>();
+            hasOffers.StartTracking("adv", "ho-key");
+            hasOffers.TrackPurchase();
+            hasOffers.StartTracking("adv", "ho-key");
+
+            Assert.Same(flurry, State.TrackingListener);
+            Assert.Equal("flurry-key", AndroidPlugin.FlurryPlugin.SessionKey);
+            Assert.Contains("logEvent RaceStarted;track,Kitz", AndroidPlugin.FlurryPlugin.Calls);
+            Assert.Equal(new[] { "RaceStarted" }, AndroidPlugin.FlurryPlugin.Events);
+            Assert.Equal("adv;ho-key", AndroidPlugin.HasOffersPlugin.SessionKey);
+            // the install is tracked once per player, a purchase each time
+            Assert.Equal(new[] { "Install", "Purchase" }, AndroidPlugin.HasOffersPlugin.Events);
+        }
+
+        [Fact]
+        public void J40WebViewNativeToolsAndAudioPlugins()
+        {
+            BootOnDevice();
+            WebViewPluginManager webView = Run<WebViewPluginManager>();
+            webView.SendCommand("Open", "http://127.0.0.1/news");
+            Assert.Equal("http://127.0.0.1/news", AndroidPlugin.WebViewPlugin.OpenedUrl);
+            ControlNode.Broadcast(new EscapeKeyBinding(), false);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Assert.Null(AndroidPlugin.WebViewPlugin.OpenedUrl);
+            Assert.Equal(new[] { "close" }, webView.ReturnParams);
+            Assert.False(webView.IsActive());
+
+            NativeToolsPluginManager tools = Run<NativeToolsPluginManager>();
+            tools.ConfigureLogging();
+            Assert.Equal(Global.IsLogCategoryEnabled(LogCat.PLUGINS), AndroidPlugin.NativeToolsPlugin.LogEnabled);
+            Assert.Equal("262144", NativeToolsPluginManager.GetTotalMemoryConsumption());
+
+            AudioPluginManager audio = Run<AudioPluginManager>();
+            audio.Initialize(20);
+            AndroidPlugin.AudioPlugin.SetMuted(true);
+            EngineLoop.RunFrame();
+            Assert.True(audio.DeviceIsMuted);
+            Assert.True(State.Get<SoundGroupManager>().IsMuted());
         }
     }
 }
