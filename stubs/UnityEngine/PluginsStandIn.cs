@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.dll): the Java bridge that the game's plug-in managers call on an
 // Android device (AndroidJavaObject, AndroidJavaClass, AndroidJNI), UnityPlayer.UnitySendMessage by which a Java
 // plug-in answers (delivered at the start of the next frame, as Unity does), Profiler's heap size and
-// Application.ExternalEval. A "Java class" is a loaded .NET type of the same simple name (the platform plug-in
+// Application.ExternalEval and WWWForm (a request's form fields). A "Java class" is a loaded .NET type of the same simple name (the platform plug-in
 // stand-ins in stubs/Plugins); its static fields are the plug-in objects.
 using System;
 using System.Collections.Generic;
@@ -134,5 +134,27 @@ namespace UnityEngine
         public static void ExternalEval(string script) { evaluatedScript = script; }
 
         internal static void ResetQuit() { isQuitting = false; }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>Form data of a web request: its fields and binary parts by name.</summary>
+    public class WWWForm
+    {
+        public readonly Dictionary<string, string> fields = new Dictionary<string, string>();
+
+        public readonly Dictionary<string, byte[]> binaryData = new Dictionary<string, byte[]>();
+
+        public void AddField(string fieldName, string value)
+        {
+            fields[fieldName] = value;
+        }
+
+        public void AddBinaryData(string fieldName, byte[] contents, string fileName = null, string mimeType = null)
+        {
+            binaryData[fieldName] = contents;
+            fields[fieldName] = fileName ?? fieldName;
+        }
     }
 }

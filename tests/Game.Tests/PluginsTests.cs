@@ -168,5 +168,57 @@ namespace Game.Tests
             Assert.True(audio.DeviceIsMuted);
             Assert.True(State.Get<SoundGroupManager>().IsMuted());
         }
+
+        [Fact]
+        public void J35FacebookConnectUserInfoPostInviteAndFriendsGoThroughTheSdk()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            FacebookGraph.PageSize = 2;
+            FbPluginManager fb = Run<FbPluginManager>();
+
+            fb.Call("init", "app-1");
+            Assert.True(fb.Initialized);
+            Assert.Equal(new[] { "ActivatedApp" }, FacebookGraph.AppEvents);
+
+            fb.Call("getUserInfo");
+            Assert.Equal(new[] { "getUserInfo", "100000000000001", "Test User1", "test.user@mail.example" }, fb.ReturnParams);
+            Assert.False(fb.IsActive()); // the answer hands control back
+
+            fb.Call("post", "{\"link\":\"http://127.0.0.1/ski\",\"name\":\"Ski\",\"caption\":\"Kitz\",\"description\":\"1:58.20\",\"picture\":\"\"}");
+            Assert.Equal(new[] { "post" }, fb.ReturnParams);
+            Assert.Equal("1:58.20", FacebookGraph.Feeds["100000000000001"][0]["description"]);
+
+            fb.Call("inviteFriends", "{\"message\":\"Race me\",\"title\":\"Ski\"}");
+            Assert.Equal(new[] { "inviteFriends" }, fb.ReturnParams);
+            Assert.Equal(3, Assert.Single(FacebookGraph.Requests).To.Count);
+
+            fb.Call("getAppFriends"); // two pages
+            Assert.Equal(new[] { "getAppFriends", "100000000000002", "100000000000004" }, fb.ReturnParams);
+            fb.Call("getFriends");
+            Assert.Equal(new[] { "getFriends", "100000000000002", "Test User2", "100000000000003", "Test User3" }, fb.ReturnParams); // the first page only
+        }
+
+        [Fact]
+        public void FacebookCancelledLoginAndMissingArgumentsAnswerErrors()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            FbPluginManager fb = Run<FbPluginManager>();
+            fb.Call("init", "app-1");
+
+            FacebookGraph.AcceptsLogin = false;
+            fb.Call("getUserInfo");
+            Assert.Equal(new[] { "general", "error" }, fb.ReturnParams);
+
+            FacebookGraph.AcceptsLogin = true;
+            fb.Call("post");
+            Assert.Equal(new[] { "general", "facebook-error" }, fb.ReturnParams);
+            Assert.Empty(FacebookGraph.Feeds);
+
+            FacebookGraph.Friends.Clear(); // the invite dialog is closed without anyone chosen
+            fb.Call("inviteFriends", "{\"message\":\"Race me\",\"title\":\"Ski\"}");
+            Assert.Equal(new[] { "general", "cancel" }, fb.ReturnParams);
+        }
     }
 }

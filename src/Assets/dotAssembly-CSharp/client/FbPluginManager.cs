@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using App.Core;
+using Magic.Game.Common.User;
 using Facebook;
 using Facebook.MiniJSON;
 using UnityEngine;
@@ -530,7 +531,7 @@ public class FbPluginManager : State, Achievements3.IPluginHost
             Dictionary<string, object> dictionary = (Dictionary<string, object>) Json.Deserialize(result.Text);
             if (dictionary.ContainsKey("data"))
             {
-                List<Dictionary<string, object>> list = (List<Dictionary<string, object>>) dictionary["data"];
+                List<object> list = (List<object>) dictionary["data"];
                 foreach (Dictionary<string, object> dictionary2 in list)
                 {
                     str = str + ";";

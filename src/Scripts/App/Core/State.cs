@@ -47,6 +47,12 @@ public abstract class State : ControlNode
 	/// <summary>The analytics plug-in that hears the application's tracking (set by the plug-in's Setup).</summary>
 	public static ITrackingListener TrackingListener;
 
+	/// <summary>True while the state runs in the tree.</summary>
+	public bool IsRunning() { return IsActive(); }
+
+	/// <summary>A state that ran while waiting for an answer hands control back to its parent: it finishes.</summary>
+	public void Resume() { Finish(); }
+
 	/// <summary>Called each time the state becomes active (after Initialize on the first time).</summary>
 	public virtual void Enter()
 	{
