@@ -220,5 +220,30 @@ namespace Game.Tests
             fb.Call("inviteFriends", "{\"message\":\"Race me\",\"title\":\"Ski\"}");
             Assert.Equal(new[] { "general", "cancel" }, fb.ReturnParams);
         }
+
+        [Fact]
+        public void J36AdMobBannerShowsOnceForNestedRequestsAndReportsItsHeight()
+        {
+            BootOnDevice();
+            AdMobPluginManager adMob = Run<AdMobPluginManager>();
+            adMob.RequestNewAd(); // not initialised: nothing reaches the plug-in
+            Assert.Empty(AndroidPlugin.AdMobPlugin.Calls);
+
+            adMob.Initialize("admob-app", true);
+            adMob.SetPosition(AdMobPluginManager.AdToggle.On, AdMobPluginManager.AdAlignment.Center);
+            adMob.SetVisible(true);
+            adMob.SetVisible(true);
+            adMob.RequestNewAd();
+            adMob.SetVisible(false);
+            EngineLoop.RunFrame();
+
+            Assert.Equal(new[] { "Init admob-app;true", "SetPosition true;center", "SetVisible true", "RequestNewAd " }, AndroidPlugin.AdMobPlugin.Calls);
+            Assert.True(adMob.IsVisible());
+            Assert.Equal(50, adMob.AdHeight);
+            adMob.SetVisible(false);
+            Assert.False(AndroidPlugin.AdMobPlugin.Visible);
+            adMob.Release();
+            Assert.Equal("DestroyAd ", AndroidPlugin.AdMobPlugin.Calls[AndroidPlugin.AdMobPlugin.Calls.Count - 1]);
+        }
     }
 }
