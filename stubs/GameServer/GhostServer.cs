@@ -3,7 +3,7 @@
 // hex alt checksum of the command lines; base64 of the XOR cipher per line under a URL with "/encrypted") and
 // answers one line a command, "NAME;ERRORCODE;value;value..." (an error: "NAME;CODE;message"), from its own
 // in-memory state: players, sessions, versions, nicknames, results and rankings, friends, groups, private tournaments,
-// properties, profiles.
+// properties, profiles, the Facebook account each player connected.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,6 +27,7 @@ namespace GameServer
             public string Email;
             public string Country = "AT";
             public int Location;
+            public string FacebookId;
             public readonly List<string> Friends = new List<string>();
             public readonly Dictionary<string, string> Properties = new Dictionary<string, string>();
             public readonly Dictionary<string, string> Profiles = new Dictionary<string, string>();
@@ -224,6 +225,11 @@ namespace GameServer
                         ? Ok(name) : Error(name, E.ERROR_PRIVATETOURNAMENT_ILLEGAL, "no such tournament of yours");
                 case "getprivatetournaments":
                     return Ok(name, "(" + NowMs() + ")", "(" + string.Join(",", tournaments.Select(TournamentEntry)) + ")");
+                case "facebookconnect":
+                    me.FacebookId = Arg(args, "fbid");
+                    return Ok(name);
+                case "getplayersbyfbid":
+                    return Ok(name, "(" + string.Join(",", players.Values.Where(p => p.FacebookId != null && p.FacebookId == Arg(args, "fbid")).Select(p => p.Nick)) + ")");
                 case "uploadprofile":
                     me.Profiles[Arg(args, "name")] = Arg(args, "data");
                     return Ok(name);
