@@ -2,13 +2,12 @@
 // Facebook.HttpMethod): no network; it answers from its own state, a small social graph (FacebookGraph): the player's
 // account, their friends (and which have the game), their feed and the app requests sent. Login succeeds while the
 // account accepts it (the player confirms the dialog); the Graph API answers "me", "me/friends", "<id>/feed" and
-// "me/photos" as the real one does, in JSON. Callbacks run at once, before the call returns.
+// "me/photos" and the game's product objects as the real one does, in JSON; a canvas payment is not paid unless the test
+// approved it. Callbacks run at once, before the call returns.
 using System.Collections.Generic;
 using Facebook;
 using Facebook.MiniJSON;
 using UnityEngine;
-
-public delegate void FacebookDelegate(FBResult result);
 
 public delegate void InitDelegate();
 
@@ -121,6 +120,22 @@ public sealed class FB
         Answer(callback, Json.Serialize(new Dictionary<string, object> { { "post_id", id } }), null);
     }
 
+    /// <summary>The game running on Facebook's canvas (the player is signed in there): payments. Facebook answers a payment without a payment id (not
+    /// paid) unless the test has approved it (FacebookGraph.ApprovePayment).</summary>
+    public sealed class Canvas
+    {
+        public static void Pay(string product, string action = "purchaseitem", int quantity = 1, int? quantityMin = null, int? quantityMax = null,
+            string requestId = null, string pricepointId = null, string testCurrency = null, FacebookDelegate callback = null)
+        {
+            FacebookGraph.PaymentRequests.Add(product);
+            string paymentId;
+            if (FacebookGraph.TakeApprovedPayment(product, out paymentId))
+                Answer(callback, Json.Serialize(new Dictionary<string, object> { { "payment_id", paymentId }, { "status", "completed" }, { "quantity", quantity } }), null);
+            else
+                Answer(callback, Json.Serialize(new Dictionary<string, object> { { "error_code", 1383010 }, { "error_message", "User canceled the order." } }), null);
+        }
+    }
+
     public sealed class AppEventLogger
     {
         public static void LogEvent(string logEvent, float? valueToSum = null, Dictionary<string, object> parameters = null)
@@ -152,6 +167,8 @@ public sealed class FB
 
 namespace Facebook
 {
+    public delegate void FacebookDelegate(FBResult result);
+
     public enum HttpMethod
     {
         GET,

@@ -1,6 +1,7 @@
 // Stand-in for Facebook's servers behind the SDK stand-in (FB.cs): the social graph it answers from. The player's
 // account (Me), their friends with whether each has the game installed, the posts of each feed, the app requests
-// sent and the app events logged. A test or the Player sets it up; Reset brings back the default account.
+// sent, the app events logged, the graph objects (the game's products) and the payments asked for and approved (only a
+// test's own call approves one). A test or the Player sets it up; Reset brings back the default account.
 using System.Collections.Generic;
 using Facebook;
 using Facebook.MiniJSON;
@@ -35,6 +36,14 @@ public static class FacebookGraph
 
     public static List<string> AppEvents;
 
+    /// <summary>Graph objects by id (the game's products: title, description, url, data.price).</summary>
+    public static Dictionary<string, string> Objects;
+
+    /// <summary>The product URLs a payment dialog was opened for.</summary>
+    public static List<string> PaymentRequests;
+
+    private static List<string> approvedPayments;
+
     /// <summary>False when the player cancels the login dialog.</summary>
     public static bool AcceptsLogin;
 
@@ -62,11 +71,28 @@ public static class FacebookGraph
         Feeds = new Dictionary<string, List<Dictionary<string, string>>>();
         Requests = new List<Request>();
         AppEvents = new List<string>();
+        Objects = new Dictionary<string, string>();
+        PaymentRequests = new List<string>();
+        approvedPayments = new List<string>();
         AcceptsLogin = true;
         GrantedScope = null;
         PageSize = 25;
         lastId = 0;
         FB.Reset();
+    }
+
+    /// <summary>A test's own call: the player pays for the next payment of this product URL.</summary>
+    public static void ApprovePayment(string productUrl)
+    {
+        approvedPayments.Add(productUrl);
+    }
+
+    internal static bool TakeApprovedPayment(string productUrl, out string paymentId)
+    {
+        paymentId = null;
+        if (!approvedPayments.Remove(productUrl)) return false;
+        paymentId = NextId();
+        return true;
     }
 
     internal static string NextId()
@@ -88,6 +114,11 @@ public static class FacebookGraph
     internal static string Query(HttpMethod method, string query, Dictionary<string, string> fields, out string error)
     {
         error = null;
+        string graphObject;
+        if (method == HttpMethod.GET && Objects.TryGetValue(query, out graphObject))
+        {
+            return graphObject; // public objects (the game's products) are read with the app's own token
+        }
         if (!FB.IsLoggedIn)
         {
             error = "OAuthException: an active access token must be used";

@@ -1,7 +1,7 @@
 // Stand-in for the game's Android plug-in (the Java class <product id>.AndroidPlugin that the game's PluginManager
 // reaches through the engine's Java bridge): its static fields are the platform plug-ins, each a plain working
-// stand-in that keeps what it is told and answers its manager as the Java side does, by UnitySendMessage to the
-// manager's object ("Callback", the answer's fields joined by ';').
+// stand-in (IabPlugin: the app store's billing, which answers unpaid) that keeps what it is told and answers its
+// manager as the Java side does, by UnitySendMessage to the manager's object ("Callback", the fields joined by ';').
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -16,6 +16,7 @@ namespace Plugins
         public static TrackingPlugin FlurryPlugin = new TrackingPlugin();
         public static TrackingPlugin HasOffersPlugin = new TrackingPlugin();
         public static AdMobPlugin AdMobPlugin = new AdMobPlugin();
+        public static AppStore IabPlugin = new AppStore();
 
         /// <summary>Makes new plug-ins (a fresh device).</summary>
         public static void Reset()
@@ -27,6 +28,7 @@ namespace Plugins
             FlurryPlugin = new TrackingPlugin();
             HasOffersPlugin = new TrackingPlugin();
             AdMobPlugin = new AdMobPlugin();
+            IabPlugin = new AppStore();
         }
     }
 

@@ -24,6 +24,28 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>The game's side of billing as the store plug-ins call it (the IabManager, built with the economy):
+        /// it keeps each answer.</summary>
+        private class BillingAnswers : VehiclePhysics.IBillingHandler
+        {
+            public readonly List<string> Heard = new List<string>();
+
+            public bool OnPurchaseResponse(string[] response) { Heard.Add(string.Join(";", response)); return true; }
+            public void OnProductsLoaded(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnEmptyResponse(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnSetupComplete(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnInventoryRefresh(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnRestoreResponse(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnOpenPurchasesResponse(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnErrorResponse(string[] response) { Heard.Add(string.Join(";", response)); }
+            public string GetServerBaseUrl() { return "http://127.0.0.1:8770/"; }
+        }
+
+        private static string Decode(string field)
+        {
+            return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(field));
+        }
+
         private static string AssetsPath()
         {
             for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
@@ -31,10 +53,10 @@ namespace Game.Tests
             throw new InvalidOperationException("Game.sln not found");
         }
 
-        private static List<string> BootOnDevice()
+        private static List<string> BootOnDevice(RuntimePlatform device = RuntimePlatform.Android)
         {
             Application.dataPath = AssetsPath();
-            Application.platform = RuntimePlatform.Android;
+            Application.platform = device;
             Directory.SetCurrentDirectory(Path.GetDirectoryName(AssetsPath()));
             AndroidPlugin.Reset();
             PlayerPrefs.DeleteKey("licenseMaxRetries");
@@ -244,6 +266,69 @@ namespace Game.Tests
             Assert.False(AndroidPlugin.AdMobPlugin.Visible);
             adMob.Release();
             Assert.Equal("DestroyAd ", AndroidPlugin.AdMobPlugin.Calls[AndroidPlugin.AdMobPlugin.Calls.Count - 1]);
+        }
+
+        [Fact]
+        public void J34ProductsAreListedAndAPurchaseIsNotPaidUnlessTheStoreWasToldTo()
+        {
+            BootOnDevice(RuntimePlatform.IPhonePlayer);
+            var billing = new BillingAnswers();
+            IabIosPlugin store = Run<IabIosPlugin>();
+
+            store.Initialize(billing);
+            EngineLoop.RunFrame();
+            Assert.Equal("init com.magic.skigame;credits1;1;megapack;2;http://127.0.0.1:8770/", AndroidPlugin.IabPlugin.Calls[0]);
+            string[] products = billing.Heard[0].Split(';');
+            Assert.Equal("getProducts", products[0]);
+            Assert.Equal(new[] { "credits1;€ 0,99;credits1;credits1;1", "megapack;€ 0,99;megapack;megapack;2" }, products.Skip(1).Select(Decode));
+
+            store.Purchase("credits1");
+            EngineLoop.RunFrame();
+            Assert.Equal("error;paymentnotavailable", billing.Heard[1]);
+
+            AndroidPlugin.IabPlugin.Approve("credits1");
+            store.Purchase("credits1");
+            store.RestoreTransactions();
+            EngineLoop.RunFrame();
+            Assert.StartsWith("purchase;credits1;GPA.", billing.Heard[2]);
+            string[] restored = billing.Heard[3].Split(';');
+            Assert.Equal("restore", restored[0]);
+            Assert.StartsWith("credits1;GPA.", Decode(Assert.Single(restored.Skip(1))));
+
+            store.SaveData("b", "inventory");
+            Assert.Equal("inventory", store.LoadData("b"));
+            store.DeleteInventory();
+            Assert.Equal("", store.LoadData("b"));
+        }
+
+        [Fact]
+        public void FacebookPaymentsListTheProductsAndAreNotPaidUnlessApproved()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            FacebookGraph.Objects["7001"] = "{\"title\":\"Stack of coins\",\"description\":\"5.000 coins\",\"url\":\"http://127.0.0.1/ski/products/credits1.html\",\"data\":{\"price\":[{\"amount\":\"0.89\",\"currency\":\"EUR\"}]}}";
+            FacebookGraph.Objects["7002"] = "{\"title\":\"Mega Pack\",\"description\":\"All tracks\",\"url\":\"http://127.0.0.1/ski/products/megapack.html\",\"data\":{\"price\":[{\"amount\":\"5.49\",\"currency\":\"EUR\"}]}}";
+            var billing = new BillingAnswers();
+            IabFacebookPlugin store = Run<IabFacebookPlugin>();
+            store.Initialize(billing);
+            store.Purchase("credits1"); // before Facebook is up
+            EngineLoop.RunFrame();
+            Assert.Equal("error;", billing.Heard[0]);
+
+            FbPluginManager fb = State.Get<FbPluginManager>();
+            fb.Call("init", "app-1");
+            EngineLoop.RunFrame();
+            string[] products = billing.Heard[1].Split(';');
+            Assert.Equal(new[] { "credits1;EUR 0.89;89;Stack of coins;5.000 coins;0", "megapack;EUR 5.49;549;Mega Pack;All tracks;0" }, products.Skip(1).Select(Decode));
+
+            store.Purchase("credits1");
+            EngineLoop.RunFrame();
+            Assert.Equal("error;", billing.Heard[2]);
+            FacebookGraph.ApprovePayment("http://127.0.0.1/ski/products/credits1.html");
+            store.Purchase("credits1");
+            EngineLoop.RunFrame();
+            Assert.StartsWith("purchase;credits1;", billing.Heard[3]);
+            Assert.Equal(2, FacebookGraph.PaymentRequests.Count);
         }
     }
 }

@@ -335,7 +335,7 @@ internal class IabFacebookPlugin : IabPlugin
 	private void retreiveProductInfo(string id)
 	{
 		string fbApi = string.Empty + id + string.Empty;
-		FB.API(fbApi, Facebook.HttpMethod.GET, getProductInfoCallback, null);
+		FB.API(fbApi, Facebook.HttpMethod.GET, getProductInfoCallback, (Dictionary<string, string>) null);
 	}
 
 	private void purchaseItemCallback(FBResult result)

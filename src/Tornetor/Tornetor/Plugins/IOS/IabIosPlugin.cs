@@ -2,7 +2,7 @@ public class IabIosPlugin : IabPlugin
 {
     protected override string BuildProductList()
     {
-        string package = State.aq<ApplicationArguments>().Package.ProductIdentifier;
+        string package = State.Get<ApplicationArguments>().Package.ProductIdentifier;
         var products = App.Configuration.AppConfig2.GetSection<XmlInAppBilling>().GetProductsForApplication(package);
         string buildParams = string.Empty;
         foreach (XmlInAppProduct product in products)
@@ -20,12 +20,12 @@ public class IabIosPlugin : IabPlugin
     public override void Initialize(VehiclePhysics.IBillingHandler dispatcher)
     {
         Listener = dispatcher;
-        string package = State.aq<ApplicationArguments>().Package.ProductIdentifier;
+        string package = State.Get<ApplicationArguments>().Package.ProductIdentifier;
         string buildParams = BuildProductList();
         App.Core.Global.LogCategoryMessage(LogCat.PLUGINS, "initializing with items: " + buildParams);
         this.SendCommand(METHOD_INIT, new string[3]
 		{
-			package, buildParams, dispatcher.aL()
+			package, buildParams, dispatcher.GetServerBaseUrl()
 		});
     }
 }

@@ -111,28 +111,28 @@ public class IabPlugin : PluginManager, VehiclePhysics.BillingService
 			switch (this.ReturnParams[0])
 			{
 			case METHOD_PURCHASE:
-				Listener.A(this.ReturnParams);
+				Listener.OnPurchaseResponse(this.ReturnParams);
 				break;
 			case METHOD_GETPRODUCTS:
-				Listener.a(this.ReturnParams);
+				Listener.OnProductsLoaded(this.ReturnParams);
 				break;
 			case METHOD_TERMINATE:
-				Listener.C(this.ReturnParams);
+				Listener.OnEmptyResponse(this.ReturnParams);
 				break;
 			case METHOD_CONSUME_PURCHASES:
-				Listener.B(this.ReturnParams);
+				Listener.OnSetupComplete(this.ReturnParams);
 				break;
 			case METHOD_DELETE:
-				Listener.d(this.ReturnParams);
+				Listener.OnInventoryRefresh(this.ReturnParams);
 				break;
 			case METHOD_RESTORE:
-				Listener.c(this.ReturnParams);
+				Listener.OnRestoreResponse(this.ReturnParams);
 				break;
 			case "openPurchases":
-				Listener.b(this.ReturnParams);
+				Listener.OnOpenPurchasesResponse(this.ReturnParams);
 				break;
 			case "error":
-				Listener.D(this.ReturnParams);
+				Listener.OnErrorResponse(this.ReturnParams);
 				break;
 			}
 		}
