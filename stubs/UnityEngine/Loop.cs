@@ -62,6 +62,7 @@ namespace UnityEngine
             Input.held.Clear();
             GUI.ResetAll();
             ResetScene();
+            ResetDevice();
         }
 
         public static void MouseDown(float x, float y) { pending.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y) }); }
@@ -95,6 +96,7 @@ namespace UnityEngine
             List<Event> events = new List<Event>(pending);
             pending.Clear();
             ApplyInput(events);
+            DeliverJavaMessages();
 
             DestroyDue();
             foreach (Object o in toDestroy.ToArray()) o.DestroyNow();
