@@ -31,6 +31,7 @@ namespace Player
                     case "--start": start = args[i + 1]; break;
                     case "--add": added.Add(args[i + 1]); break;
                     case "--state": opened = args[i + 1]; break;
+                    case "--platform": UsePlatform((RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), args[i + 1])); break;
                     default:
                         // "-name value" is a player argument that the game reads itself (e.g. the launcher's -pipein/-pipeout)
                         if (args[i].StartsWith("-") && !args[i].StartsWith("--")) break;
@@ -88,6 +89,14 @@ namespace Player
             State.Get<MagicApplication>().AddChild(State.Get<RateAppManager>());
             root.AddChild(state);
             return true;
+        }
+
+        /// <summary>--platform NAME: the device the game runs on; on Android the device's platform plug-ins
+        /// (stubs/Plugins) are there for the game's Java bridge to find.</summary>
+        public static void UsePlatform(RuntimePlatform platform)
+        {
+            Application.platform = platform;
+            if (platform == RuntimePlatform.Android) System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Plugins.AndroidPlugin).TypeHandle);
         }
 
         /// <summary>--add CLASS[,CLASS...]: a new GameObject named after the first class, holding those behaviours or engine

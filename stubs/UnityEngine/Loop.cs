@@ -57,10 +57,13 @@ namespace UnityEngine
             Time.time = 0f;
             Time.deltaTime = 0f;
             Time.frameCount = 0;
+            Clock.Restart(); // realtimeSinceStartup counts from the start of the run
+            Application.isQuitting = false;
             Input.held.Clear();
             GUI.ResetAll();
             Application.isQuitting = false;
             ResetScene();
+            ResetDevice();
         }
 
         public static void MouseDown(float x, float y) { pending.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y) }); }
@@ -94,6 +97,7 @@ namespace UnityEngine
             List<Event> events = new List<Event>(pending);
             pending.Clear();
             ApplyInput(events);
+            DeliverJavaMessages();
 
             DestroyDue();
             foreach (Object o in toDestroy.ToArray()) o.DestroyNow();

@@ -1,0 +1,404 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Core;
+using Plugins;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J36–J40: the platform plug-ins on an Android device (the plug-in stand-ins of stubs/Plugins answer).</summary>
+    [Collection("EngineLoop")]
+    public class PluginsTests
+    {
+        /// <summary>A node of the control tree that keeps the messages broadcast to it.</summary>
+        private class Listener : ControlNode
+        {
+            public readonly List<object> Heard = new List<object>();
+
+            public override void HandleMessage(object message, ref bool consumed)
+            {
+                Heard.Add(message);
+            }
+        }
+
+        /// <summary>The game's side of billing as the store plug-ins call it (the IabManager, built with the economy):
+        /// it keeps each answer.</summary>
+        private class BillingAnswers : VehiclePhysics.IBillingHandler
+        {
+            public readonly List<string> Heard = new List<string>();
+
+            public bool OnPurchaseResponse(string[] response) { Heard.Add(string.Join(";", response)); return true; }
+            public void OnProductsLoaded(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnEmptyResponse(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnSetupComplete(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnInventoryRefresh(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnRestoreResponse(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnOpenPurchasesResponse(string[] response) { Heard.Add(string.Join(";", response)); }
+            public void OnErrorResponse(string[] response) { Heard.Add(string.Join(";", response)); }
+            public string GetServerBaseUrl() { return "http://127.0.0.1:8770/"; }
+        }
+
+        private static string Decode(string field)
+        {
+            return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(field));
+        }
+
+        private static string AssetsPath()
+        {
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) return Path.Combine(dir, "Assets");
+            throw new InvalidOperationException("Game.sln not found");
+        }
+
+        private static List<string> BootOnDevice(RuntimePlatform device = RuntimePlatform.Android)
+        {
+            Application.dataPath = AssetsPath();
+            Application.platform = device;
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(AssetsPath()));
+            AndroidPlugin.Reset();
+            PlayerPrefs.DeleteKey("licenseMaxRetries");
+            PlayerPrefs.DeleteKey("licenseTimestamp");
+            PlayerPrefs.DeleteKey(Magic.Game.Common.User.UserConfigManager.StorageKey);
+            State.TrackingListener = null;
+            var log = new List<string>();
+            EngineLoop.Reset();
+            StringTable.Destroy();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 6; i++) EngineLoop.RunFrame();
+            State.Get<Magic.Game.Common.User.UserConfigManager>().Config.TrackedEvents.Clear(); // a new player
+            return log;
+        }
+
+        private static T Run<T>() where T : ControlNode
+        {
+            T node = State.Get<T>();
+            ControlNode.GetRoot().AddChild(node);
+            return node;
+        }
+
+        [Fact]
+        public void J39LicenceCheckIsRefusedAndTheFeedbackOffersRetryThenQuit()
+        {
+            List<string> log = BootOnDevice();
+            Listener listener = new GameObject("listener").AddComponent<Listener>();
+            ControlNode.GetRoot().AddChild(listener);
+            LicensePluginManager licence = Run<LicensePluginManager>();
+
+            licence.StartLicensing("com.magic.skigame", "SkiGame", AndroidPlugin.LicenseForwarder.PublicKey);
+            for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
+
+            Assert.Equal(new[] { "Init", "CheckLicense" }, AndroidPlugin.LicenseForwarder.Calls.ConvertAll(c => c.Split(' ')[0]));
+            Assert.Contains(log, l => l.Contains("not licensed"));
+            var refused = (LicensePluginManager.LicenseFailedEvent)Assert.Single(listener.Heard.FindAll(m => m is LicensePluginManager.LicenseFailedEvent));
+            Assert.False(refused.Terminal);
+
+            // the application shows the refusal; a refusal that is not for good may be retried
+            StateLicenseFeedback feedback = State.Get<StateLicenseFeedback>();
+            feedback.CanRetry = !refused.Terminal;
+            State.Get<MagicApplication>().AddChild(feedback);
+            EngineLoop.RunFrame();
+            Assert.Contains("Label (x:220, y:160, w:360, h:100) \"StateLicenseFeedback.Text\"", EngineLoop.GuiText);
+            Assert.Equal(2, EngineLoop.Gui.Count(d => d.Kind == "Button"));
+
+            EngineLoop.MouseDown(510, 310); // Retry
+            EngineLoop.MouseUp(510, 310);
+            for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
+            Assert.Equal(2, AndroidPlugin.LicenseForwarder.Calls.Count(c => c.StartsWith("CheckLicense")));
+            Assert.Equal(2, listener.Heard.Count(m => m is LicensePluginManager.LicenseFailedEvent));
+            Assert.DoesNotContain(listener.Heard, m => m is LicensePluginManager.LicensedEvent);
+            Assert.Contains("StateLicenseFeedback.Inprogress.Text", EngineLoop.GuiText);
+            Assert.True(feedback.IsActive());
+
+            EngineLoop.MouseDown(400, 310); // Cancel
+            EngineLoop.MouseUp(400, 310);
+            EngineLoop.RunFrame(); // the click's action runs on the next frame
+            EngineLoop.RunFrame();
+            Assert.True(Application.isQuitting);
+        }
+
+        [Fact]
+        public void ForgedLicensedAnswerAndNoAnswerAreRefusedForGood()
+        {
+            BootOnDevice();
+            Listener listener = new GameObject("listener").AddComponent<Listener>();
+            ControlNode.GetRoot().AddChild(listener);
+            LicensePluginManager licence = Run<LicensePluginManager>();
+            licence.StartLicensing("com.magic.skigame", "SkiGame", AndroidPlugin.LicenseForwarder.PublicKey);
+            UnityPlayer.UnitySendMessage("LicensePluginManager", "Callback",
+                "data;0;0|1|com.magic.skigame|1|user|0;" + Convert.ToBase64String(new byte[256]));
+            EngineLoop.RunFrame();
+
+            var forged = (LicensePluginManager.LicenseFailedEvent)listener.Heard.Find(m => m is LicensePluginManager.LicenseFailedEvent);
+            Assert.True(forged.Terminal);
+
+            // a check started before the plug-in said it is ready fails as well, and no timeout lets it through
+            listener.Heard.Clear();
+            licence.OnCheckTimeout();
+            Assert.DoesNotContain(listener.Heard, m => m is LicensePluginManager.LicensedEvent);
+            Assert.True(((LicensePluginManager.LicenseFailedEvent)listener.Heard.Find(m => m is LicensePluginManager.LicenseFailedEvent)).Terminal);
+        }
+
+        [Fact]
+        public void J38TrackingSessionsStartAndLogEvents()
+        {
+            BootOnDevice();
+            FlurryPluginManager flurry = Run<FlurryPluginManager>();
+            flurry.LogEvent("before");
+            flurry.StartSession("flurry-key");
+            flurry.LogEvent("RaceStarted", new Dictionary<string, string> { { "track", "Kitz" } });
+            HasOffers hasOffers = Run<HasOffers>();
+            hasOffers.StartTracking("adv", "ho-key");
+            hasOffers.TrackPurchase();
+            hasOffers.StartTracking("adv", "ho-key");
+
+            Assert.Same(flurry, State.TrackingListener);
+            Assert.Equal("flurry-key", AndroidPlugin.FlurryPlugin.SessionKey);
+            Assert.Contains("logEvent RaceStarted;track,Kitz", AndroidPlugin.FlurryPlugin.Calls);
+            Assert.Equal(new[] { "RaceStarted" }, AndroidPlugin.FlurryPlugin.Events);
+            Assert.Equal("adv;ho-key", AndroidPlugin.HasOffersPlugin.SessionKey);
+            // the install is tracked once per player, a purchase each time
+            Assert.Equal(new[] { "Install", "Purchase" }, AndroidPlugin.HasOffersPlugin.Events);
+        }
+
+        [Fact]
+        public void J40WebViewNativeToolsAndAudioPlugins()
+        {
+            BootOnDevice();
+            WebViewPluginManager webView = Run<WebViewPluginManager>();
+            webView.SendCommand("Open", "http://127.0.0.1/news");
+            Assert.Equal("http://127.0.0.1/news", AndroidPlugin.WebViewPlugin.OpenedUrl);
+            ControlNode.Broadcast(new EscapeKeyBinding(), false);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Assert.Null(AndroidPlugin.WebViewPlugin.OpenedUrl);
+            Assert.Equal(new[] { "close" }, webView.ReturnParams);
+            Assert.False(webView.IsActive());
+
+            NativeToolsPluginManager tools = Run<NativeToolsPluginManager>();
+            tools.ConfigureLogging();
+            Assert.Equal(Global.IsLogCategoryEnabled(LogCat.PLUGINS), AndroidPlugin.NativeToolsPlugin.LogEnabled);
+            Assert.Equal("262144", NativeToolsPluginManager.GetTotalMemoryConsumption());
+
+            AudioPluginManager audio = Run<AudioPluginManager>();
+            audio.Initialize(20);
+            AndroidPlugin.AudioPlugin.SetMuted(true);
+            EngineLoop.RunFrame();
+            Assert.True(audio.DeviceIsMuted);
+            Assert.True(State.Get<SoundGroupManager>().IsMuted());
+        }
+
+        [Fact]
+        public void J35FacebookConnectUserInfoPostInviteAndFriendsGoThroughTheSdk()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            FacebookGraph.PageSize = 2;
+            FbPluginManager fb = Run<FbPluginManager>();
+
+            fb.Call("init", "app-1");
+            Assert.True(fb.Initialized);
+            Assert.Equal(new[] { "ActivatedApp" }, FacebookGraph.AppEvents);
+
+            fb.Call("getUserInfo");
+            Assert.Equal(new[] { "getUserInfo", "100000000000001", "Test User1", "test.user@mail.example" }, fb.ReturnParams);
+            Assert.False(fb.IsActive()); // the answer hands control back
+
+            fb.Call("post", "{\"link\":\"http://127.0.0.1/ski\",\"name\":\"Ski\",\"caption\":\"Kitz\",\"description\":\"1:58.20\",\"picture\":\"\"}");
+            Assert.Equal(new[] { "post" }, fb.ReturnParams);
+            Assert.Equal("1:58.20", FacebookGraph.Feeds["100000000000001"][0]["description"]);
+
+            fb.Call("inviteFriends", "{\"message\":\"Race me\",\"title\":\"Ski\"}");
+            Assert.Equal(new[] { "inviteFriends" }, fb.ReturnParams);
+            Assert.Equal(3, Assert.Single(FacebookGraph.Requests).To.Count);
+
+            fb.Call("getAppFriends"); // two pages
+            Assert.Equal(new[] { "getAppFriends", "100000000000002", "100000000000004" }, fb.ReturnParams);
+            fb.Call("getFriends");
+            Assert.Equal(new[] { "getFriends", "100000000000002", "Test User2", "100000000000003", "Test User3" }, fb.ReturnParams); // the first page only
+        }
+
+        [Fact]
+        public void FacebookCancelledLoginAndMissingArgumentsAnswerErrors()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            FbPluginManager fb = Run<FbPluginManager>();
+            fb.Call("init", "app-1");
+
+            FacebookGraph.AcceptsLogin = false;
+            fb.Call("getUserInfo");
+            Assert.Equal(new[] { "general", "error" }, fb.ReturnParams);
+
+            FacebookGraph.AcceptsLogin = true;
+            fb.Call("post");
+            Assert.Equal(new[] { "general", "facebook-error" }, fb.ReturnParams);
+            Assert.Empty(FacebookGraph.Feeds);
+
+            FacebookGraph.Friends.Clear(); // the invite dialog is closed without anyone chosen
+            fb.Call("inviteFriends", "{\"message\":\"Race me\",\"title\":\"Ski\"}");
+            Assert.Equal(new[] { "general", "cancel" }, fb.ReturnParams);
+        }
+
+        [Fact]
+        public void J36AdMobBannerShowsOnceForNestedRequestsAndReportsItsHeight()
+        {
+            BootOnDevice();
+            AdMobPluginManager adMob = Run<AdMobPluginManager>();
+            adMob.RequestNewAd(); // not initialised: nothing reaches the plug-in
+            Assert.Empty(AndroidPlugin.AdMobPlugin.Calls);
+
+            adMob.Initialize("admob-app", true);
+            adMob.SetPosition(AdMobPluginManager.AdToggle.On, AdMobPluginManager.AdAlignment.Center);
+            adMob.SetVisible(true);
+            adMob.SetVisible(true);
+            adMob.RequestNewAd();
+            adMob.SetVisible(false);
+            EngineLoop.RunFrame();
+
+            Assert.Equal(new[] { "Init admob-app;true", "SetPosition true;center", "SetVisible true", "RequestNewAd " }, AndroidPlugin.AdMobPlugin.Calls);
+            Assert.True(adMob.IsVisible());
+            Assert.Equal(50, adMob.AdHeight);
+            adMob.SetVisible(false);
+            Assert.False(AndroidPlugin.AdMobPlugin.Visible);
+            adMob.Release();
+            Assert.Equal("DestroyAd ", AndroidPlugin.AdMobPlugin.Calls[AndroidPlugin.AdMobPlugin.Calls.Count - 1]);
+        }
+
+        [Fact]
+        public void J34ProductsAreListedAndAPurchaseIsNotPaidUnlessTheStoreWasToldTo()
+        {
+            BootOnDevice(RuntimePlatform.IPhonePlayer);
+            var billing = new BillingAnswers();
+            IabIosPlugin store = Run<IabIosPlugin>();
+
+            store.Initialize(billing);
+            EngineLoop.RunFrame();
+            Assert.Equal("init com.magic.skigame;credits1;1;megapack;2;http://127.0.0.1:8770/", AndroidPlugin.IabPlugin.Calls[0]);
+            string[] products = billing.Heard[0].Split(';');
+            Assert.Equal("getProducts", products[0]);
+            Assert.Equal(new[] { "credits1;€ 0,99;credits1;credits1;1", "megapack;€ 0,99;megapack;megapack;2" }, products.Skip(1).Select(Decode));
+
+            store.Purchase("credits1");
+            EngineLoop.RunFrame();
+            Assert.Equal("error;paymentnotavailable", billing.Heard[1]);
+
+            AndroidPlugin.IabPlugin.Approve("credits1");
+            store.Purchase("credits1");
+            store.RestoreTransactions();
+            EngineLoop.RunFrame();
+            Assert.StartsWith("purchase;credits1;GPA.", billing.Heard[2]);
+            string[] restored = billing.Heard[3].Split(';');
+            Assert.Equal("restore", restored[0]);
+            Assert.StartsWith("credits1;GPA.", Decode(Assert.Single(restored.Skip(1))));
+
+            store.SaveData("b", "inventory");
+            Assert.Equal("inventory", store.LoadData("b"));
+            store.DeleteInventory();
+            Assert.Equal("", store.LoadData("b"));
+        }
+
+        [Fact]
+        public void FacebookPaymentsListTheProductsAndAreNotPaidUnlessApproved()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            FacebookGraph.Objects["7001"] = "{\"title\":\"Stack of coins\",\"description\":\"5.000 coins\",\"url\":\"http://127.0.0.1/ski/products/credits1.html\",\"data\":{\"price\":[{\"amount\":\"0.89\",\"currency\":\"EUR\"}]}}";
+            FacebookGraph.Objects["7002"] = "{\"title\":\"Mega Pack\",\"description\":\"All tracks\",\"url\":\"http://127.0.0.1/ski/products/megapack.html\",\"data\":{\"price\":[{\"amount\":\"5.49\",\"currency\":\"EUR\"}]}}";
+            var billing = new BillingAnswers();
+            IabFacebookPlugin store = Run<IabFacebookPlugin>();
+            store.Initialize(billing);
+            store.Purchase("credits1"); // before Facebook is up
+            EngineLoop.RunFrame();
+            Assert.Equal("error;", billing.Heard[0]);
+
+            FbPluginManager fb = State.Get<FbPluginManager>();
+            fb.Call("init", "app-1");
+            EngineLoop.RunFrame();
+            string[] products = billing.Heard[1].Split(';');
+            Assert.Equal(new[] { "credits1;EUR 0.89;89;Stack of coins;5.000 coins;0", "megapack;EUR 5.49;549;Mega Pack;All tracks;0" }, products.Skip(1).Select(Decode));
+
+            store.Purchase("credits1");
+            EngineLoop.RunFrame();
+            Assert.Equal("error;", billing.Heard[2]);
+            FacebookGraph.ApprovePayment("http://127.0.0.1/ski/products/credits1.html");
+            store.Purchase("credits1");
+            EngineLoop.RunFrame();
+            Assert.StartsWith("purchase;credits1;", billing.Heard[3]);
+            Assert.Equal(2, FacebookGraph.PaymentRequests.Count);
+        }
+    }
+}
+
+namespace Game.Tests
+{
+    /// <summary>J35 on the game's server: a player connects their Facebook account and is found by it.</summary>
+    [Collection("network")]
+    public class FacebookServerTests : IDisposable
+    {
+        private readonly GameServer.GhostServer server = new GameServer.GhostServer();
+        private readonly GameServer.GameServerHost host;
+
+        public FacebookServerTests()
+        {
+            host = new GameServer.GameServerHost(server, 0);
+            Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) { Application.dataPath = Path.Combine(dir, "Assets"); break; }
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            EngineLoop.Reset();
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+        }
+
+        public void Dispose()
+        {
+            host.Dispose();
+            Environment.SetEnvironmentVariable("GAME_SERVER", null);
+        }
+
+        private static void RunUntil(Func<bool> done)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 10, "timed out");
+                EngineLoop.RunFrame();
+                System.Threading.Thread.Sleep(2);
+            }
+        }
+
+        private static void Send(NetworkProbe probe, Http.GhostServerProtocol protocol, params Networking.ClientCommand[] commands)
+        {
+            int before = probe.Completed.Count;
+            var batch = new Networking.BatchRequest();
+            foreach (Networking.ClientCommand c in commands) { c.Owner = probe; batch.Add(c); }
+            protocol.Enqueue(batch);
+            RunUntil(() => probe.Completed.Count >= before + commands.Length);
+        }
+
+        [Fact]
+        public void PlayersAreFoundByTheFacebookAccountTheyConnected()
+        {
+            NetworkProbe probe = State.Get<NetworkProbe>();
+            ControlNode.GetRoot().RunChildState(probe);
+            Send(probe, NetworkTests.Connect(probe, host.Url(), null, null),
+                new Achievements2.RegisterCommand(probe, new Achievements2.RegistrationData { Nickname = "FbRacer", Password = "pw1", Email = "fb@example.org" }));
+            Http.GhostServerProtocol protocol = NetworkTests.Connect(probe, host.Url(), "FbRacer", "pw1");
+            RunUntil(protocol.IsConnected);
+            var before = new Achievements2.GetPlayersByFbIdCommand(probe, "100000000000001");
+            var connect = new AdGeometry.FacebookConnect("100000000000001", "Test User1");
+            var after = new Achievements2.GetPlayersByFbIdCommand(probe, "100000000000001");
+            var other = new Achievements2.GetPlayersByFbIdCommand(probe, "100000000000002");
+            Send(probe, protocol, before, connect, after, other);
+
+            Assert.Empty(before.PlayerNames);
+            Assert.False(connect.HasError());
+            Assert.Equal(new[] { "FbRacer" }, after.PlayerNames);
+            Assert.Empty(other.PlayerNames);
+        }
+    }
+}
