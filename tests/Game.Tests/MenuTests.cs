@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using App.Core;
 using Magic.Game.Common.User;
 using UnityEngine;
@@ -58,24 +59,42 @@ namespace Game.Tests
             Assert.False(exit.IsActive());
             Assert.DoesNotContain("Do you really want to quit?", EngineLoop.GuiText);
 
-            // switched to from another screen, it goes back to that screen in its place
-            var app = State.Get<MagicApplication>();
-            var full = app.OpenState<StateGameMenuFullVersion>();
-            app.RemoveChild(full);
-            exit = app.OpenState<StateMenuExit>();
-            exit.PreviousState = full;
-            Frames(2);
-            Click("Cancel");
-            Assert.True(full.IsActive());
-            Assert.Same(app, full.Parent);
-            Assert.Null(exit.Parent);
-            full.Close();
 
             // asked again: a new confirmation (it does not re-enter), bound to its new layout
             State.Get<MagicApplication>().OpenState<StateMenuExit>();
             Frames(2);
             Click("Ok");
             Assert.True(Application.isQuitting);
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+        }
+
+        [Fact]
+        public void J27CreditsScrollUpOpenTheTermsAndGoBackByButtonOrBackKey()
+        {
+            var credits = Open<StateMenuCredits>();
+            const string line = "Ski World Cup - made by the Magic team";
+            float y = EngineLoop.Gui.First(d => d.Text == line).Position.y;
+            Frames(3);
+            Assert.True(EngineLoop.Gui.First(d => d.Text == line).Position.y < y);
+
+            Click("Terms");
+            Assert.Equal("http://127.0.0.1/agb?lang=en", Application.openedUrl);
+            Click("Back");
+            Assert.False(credits.IsActive());
+
+            // switched to from another screen, the back key returns to it
+            var app = State.Get<MagicApplication>();
+            var full = app.OpenState<StateGameMenuFullVersion>();
+            app.RemoveChild(full);
+            credits = app.OpenState<StateMenuCredits>();
+            credits.PreviousState = full;
+            Frames(2);
+            EngineLoop.KeyDown(KeyCode.Escape);
+            Frames(1);
+            EngineLoop.KeyUp(KeyCode.Escape);
+            Frames(1);
+            Assert.False(credits.IsActive());
+            Assert.True(full.IsActive());
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
         }
 

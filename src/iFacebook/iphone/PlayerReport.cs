@@ -44,6 +44,15 @@ namespace App.Core
 
 		public string GetDeviceHash() { return this.DeviceId; }
 
+		/// <summary>The servers the game talks to: the address its requests try first and the update server.</summary>
+		public string GetServerInfo()
+		{
+			string ip;
+			int port;
+			AssetLoader.A(out ip, out port);
+			return "Server " + (string.IsNullOrEmpty(ip) ? "-" : ip + ":" + port) + ", update server " + Global.UpdateServer();
+		}
+
 		#region Static Methods
 		public static string GetCpuInfo()
 		{

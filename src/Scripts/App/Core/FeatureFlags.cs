@@ -9,6 +9,7 @@ namespace AppConfig
 		SimulateBundleLoading,
 		EDITOR,
 		ShowStats,
-		aCG
+		aCG,
+		ShowServerInfo
 	}
 }

@@ -95,6 +95,10 @@ public class RootNode : MonoBehaviour
 			action();
 		}
 		ControlNode root = ControlNode.GetRoot();
+		if (Input.GetKeyDown(KeyCode.Escape))
+		{
+			State.SendBack(root);
+		}
 		root.UpdateTree();
 	}
 

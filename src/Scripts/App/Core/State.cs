@@ -425,18 +425,53 @@ public abstract class State : ControlNode
 	/// <summary>The state that this one was switched from (none for a state opened over its parent).</summary>
 	public State PreviousState { get; set; }
 
-	/// <summary>Goes back: the previous state takes this one's place in its parent; a state opened over its parent
-	/// goes back by leaving it.</summary>
-	public void GotoPreviousState()
+	/// <summary>Goes over to next in this state's place in its parent; next remembers this one as the state to go
+	/// back to, unless next is where this one came from. Without next (or a parent) the state just leaves.</summary>
+	public void SwitchToState(State next)
 	{
 		ControlNode parent = Parent;
-		if (PreviousState == null || parent == null)
+		if (next == null || parent == null)
 		{
 			LeaveState();
 			return;
 		}
 		parent.RemoveChild(this);
-		parent.AddChild(PreviousState);
+		if (next != PreviousState)
+		{
+			next.PreviousState = this;
+		}
+		parent.AddChild(next);
+	}
+
+	/// <summary>Goes back to the previous state; a state opened over its parent goes back by leaving it.</summary>
+	public void GotoPreviousState() { SwitchToState(PreviousState); }
+
+	/// <summary>The back key (Escape; a device's back button): a state that goes back itself sets back.</summary>
+	public virtual void HandleBackRequest(ref bool back)
+	{
+	}
+
+	/// <summary>Hands the back key to the innermost active states first, then outwards, until one takes it.</summary>
+	public static bool SendBack(ControlNode node)
+	{
+		if (node == null || !node.IsActive())
+		{
+			return false;
+		}
+		foreach (ControlNode child in node.ChildList.ToArray())
+		{
+			if (SendBack(child))
+			{
+				return true;
+			}
+		}
+		bool back = false;
+		State state = node as State;
+		if (state != null)
+		{
+			state.HandleBackRequest(ref back);
+		}
+		return back;
 	}
 
 	/// <summary>Ends the state: it leaves its parent, which hears of it in OnChildChanged.</summary>
@@ -448,6 +483,8 @@ public abstract class State : ControlNode
 	public void Enter(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
 
 	public void PopulateContentAndComps(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	public void Initialize(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
 
 	/// <summary>True while the state's menu bar stays shown over the others (the last bar).</summary>
 	public bool LastMenuBar;

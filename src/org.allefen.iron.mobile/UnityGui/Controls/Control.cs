@@ -964,6 +964,11 @@ namespace Magic.Gui.Unity.Controls
         }
 
         /// <summary>
+        /// Layouts the root control and its children if needed (as InvokeLayout)
+        /// </summary>
+        public void Update() { this.InvokeLayout(); }
+
+        /// <summary>
         /// Layouts the root control and its children if needed
         /// </summary>
         public void InvokeLayout()
