@@ -87,9 +87,9 @@ namespace Game.Tests
             Application.dataPath = folder;
             try
             {
-                var manager = State.Get<Magic.Game.Common.User.UserConfigManager>();
+                var manager = State.Get<UserConfigManager>();
                 Assert.Equal("en", manager.Config.Language);
-                Assert.IsType<Magic.Game.Common.User.XmlGameUserConfig>(manager.Config);
+                Assert.IsType<XmlGameUserConfig>(manager.Config);
                 manager.Config.Language = "de";
                 manager.Save();
                 Assert.DoesNotContain("Kitzbuehel", File.ReadAllText(Path.Combine(folder, "userconfig")));

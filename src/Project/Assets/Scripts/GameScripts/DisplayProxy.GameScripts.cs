@@ -205,7 +205,7 @@ namespace Skiing
     
     protected const float UnitSpeed = 1f;
     
-    private global::Magic.Game.Common.User.XmlGameUserConfig userConfig;
+    private XmlGameUserConfig userConfig;
     
     private bool simulationMode;
     
@@ -260,7 +260,7 @@ namespace Skiing
       {
         this.timeScaler.Stop();
       }
-      this.userConfig = (global::Magic.Game.Common.User.XmlGameUserConfig)global::State.Get<global::UserConfigManager>().Config;
+      this.userConfig = (global::XmlGameUserConfig)global::State.Get<global::UserConfigManager>().Config;
     }
     
     public global::Skiing.SkierRun GetPlayerSkier()
