@@ -5,11 +5,11 @@ public class ScriptRestart : MagicBehaviour
 {
 	public void Update ()
 	{
-		ControlNode.aQ().DeparentUnlessSelected();
+		ControlNode.GetRoot().DeparentUnlessSelected();
 		StringTable.Destroy();
 		foreach( ControlNode nc in FindObjectsOfType(typeof(ControlNode)))
 		{
-			if(nc != ControlNode.aQ())
+			if(nc != ControlNode.GetRoot())
 			{
 				DestroyImmediate(nc.gameObject);
 			}

@@ -1145,3 +1145,12 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine
+{
+    public partial class WWW
+    {
+        /// <summary>Decodes a URL-encoded string (%XX escapes, '+' as a space), as the tracking pixel reads the page's query.</summary>
+        public static string UnEscapeURL(string s) { return System.Uri.UnescapeDataString((s ?? "").Replace('+', ' ')); }
+    }
+}

@@ -357,6 +357,42 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ScriptRestartTakesTheControlTreeApartKeepsTheRootAndLoadsTheInitScene()
+        {
+            Boot();
+            ControlNode root = ControlNode.GetRoot();
+            ControlNode parent = new GameObject("Parent").AddComponent<ControlNode>(), child = new GameObject("Child").AddComponent<ControlNode>();
+            root.AddChild(parent);
+            parent.AddChild(child);
+            new GameObject("Restart").AddComponent<ScriptRestart>();
+            EngineLoop.RunFrame();
+
+            Assert.Empty(root.ChildList);  // no destroyed node is left in the tree
+            Assert.False(parent);
+            Assert.False(child);
+            Assert.True(root && root.IsActive());
+            Assert.Equal("Init__PRECACHED__", Application.loadedLevelName);
+        }
+
+        [Fact]
+        public void PixelsAskThePageForItsParametersOnFirstEntryAndTrackACampaignsInstallOnce()
+        {
+            List<string> log = Boot();
+            Global.SetLogCategoryEnabled(LogCat.TRACKING, true);
+            State.Get<UserConfigManager>().Config.TrackedEvents.Clear();  // a new player
+            var pixels = State.Get<Pixels>();
+            ControlNode.GetRoot().AddChild(pixels);
+            Assert.Contains("SendMessage('Pixels', 'SetParameters', document.location.search)", Application.evaluatedScript);
+
+            pixels.SetParameters("?sb_src=spring%20promo&debug");
+            pixels.TrackEventOnce("Install");  // already sent for this player
+            Assert.Single(log, l => l.Contains("sending pixel Install: ") && l.Contains("&l=1&sb_src=spring promo\n"));
+            Assert.Contains("Pixels-Install", State.Get<UserConfigManager>().Config.TrackedEvents);
+            pixels.TrackEvent("Install");  // TrackEvent sends each time
+            Assert.Equal(2, log.Count(l => l.Contains("sending pixel Install: ")));
+        }
+
+        [Fact]
         public void J44_FpsDisplayCountsFramesWhenShowStatsIsOnInTheConfig()
         {
             var output = new StringWriter();

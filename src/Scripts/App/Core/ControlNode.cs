@@ -102,6 +102,18 @@ public class ControlNode : MagicBehaviour
 		}
 	}
 
+	/// <summary>Takes every node below this one out of the tree, each from its own parent (deactivated, its GameObject
+	/// no longer under its parent's), so that each can be destroyed on its own (ScriptRestart destroys every node but the
+	/// root). Unless selected: a node selected in the editor's hierarchy would keep its place; a player has no selection.</summary>
+	public void DeparentUnlessSelected()
+	{
+		foreach (ControlNode child in children.ToArray())
+		{
+			child.DeparentUnlessSelected();
+			RemoveChild(child);
+		}
+	}
+
 	public void RemoveChild(ControlNode child)
 	{
 		if (child == null || !children.Remove(child))

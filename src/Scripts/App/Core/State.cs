@@ -71,6 +71,11 @@ public abstract class State : ControlNode
 	public override void OnActivateStateNode()
 	{
 		base.OnActivateStateNode();
+		if (!parametersHooked)
+		{
+			parametersHooked = true;
+			HookExternalParameters();
+		}
 		Enter();
 		OnEnter();
 		A();
@@ -359,6 +364,14 @@ public abstract class State : ControlNode
 	public void Close()
 	{
 		Finish();
+	}
+
+	private bool parametersHooked;
+
+	/// <summary>Called when the state first becomes active: a state that takes parameters from outside the game (the web
+	/// page that embeds the player) asks for them here.</summary>
+	public virtual void HookExternalParameters()
+	{
 	}
 
 	/// <summary>The application is quitting.</summary>

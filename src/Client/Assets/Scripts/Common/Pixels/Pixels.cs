@@ -106,7 +106,7 @@ public class Pixels : State, IPluginHost
 		if (string.IsNullOrEmpty(campaignId))
 		{
 			Global.LogCategoryMessage(LogCat.TRACKING, "Pixel sb_src not found, removing");
-			aV();
+			Close();
 		}
 		else
 		{
@@ -122,7 +122,7 @@ public class Pixels : State, IPluginHost
 
 	private bool IsTrackingAllowed()
 	{
-		bool allowed = aq<Pixels>().at();
+		bool allowed = Get<Pixels>().IsActive();
 		if (!allowed)
 		{
 			Global.LogCategoryMessage(LogCat.TRACKING, "Usage of Pixels not allowed, either sb_src is null or it's the wrong platform");
@@ -136,9 +136,9 @@ public class Pixels : State, IPluginHost
 		{
 			return;
 		}
-		if (!at())
+		if (!IsActive())
 		{
-			aV();
+			Close();
 		}
 		pixel.Send();
 	}
@@ -149,15 +149,15 @@ public class Pixels : State, IPluginHost
 		{
 			return;
 		}
-		if (!at())
+		if (!IsActive())
 		{
-			aV();
+			Close();
 		}
 		string arg = "Pixels-" + pixel.Name;
-		Magic.Game.Common.User.XmlUserConfig config = aq<UserConfigManager>().Config;
+		Magic.Game.Common.User.XmlUserConfig config = Get<UserConfigManager>().Config;
 		if (config.TrackEventOnce(arg))
 		{
-			aq<UserConfigManager>().SaveConfig();
+			Get<UserConfigManager>().SaveConfig();
 			pixel.Send();
 		}
 	}
