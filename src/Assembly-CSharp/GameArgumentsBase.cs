@@ -33,7 +33,7 @@ public class GameArgumentsBase : ApplicationArguments
 			}
 			if (Global.CurrentMagicPlatform() != ApplicationRuntimePlatform.WindowsPlayer)
 			{
-				return this.GameId + "." + base.State.aq<UpdateManager>().ClientVersion + "." + this.PackageTemplateId;
+				return this.GameId + "." + State.Get<UpdateManager>().ClientVersion + "." + this.PackageTemplateId;
 			}
 			return (this.ValidVersionHash ? this.versionHash : string.Empty);
 		}
@@ -50,15 +50,15 @@ public class GameArgumentsBase : ApplicationArguments
 	{
 		if (Global.CurrentMagicPlatform() == ApplicationRuntimePlatform.WindowsPlayer && !Global.IsRuntimeFlagEnabled(AppConfig.FeatureFlags.aCC))
 		{
-			StateWatchdog stateWatchdog = base.State.aq<StateWatchdog>();
+			StateWatchdog stateWatchdog = State.Get<StateWatchdog>();
 			if (stateWatchdog.WatchdogStub != null)
 			{
 				Global.LogMessage("get watchdog info...");
-				string game = stateWatchdog.WatchdogStub.a("game");
-				string edition = stateWatchdog.WatchdogStub.a("edition");
-				string installation = stateWatchdog.WatchdogStub.a("installation");
-				string language = stateWatchdog.WatchdogStub.a("language");
-				string testServer = stateWatchdog.WatchdogStub.a("testserver");
+				string game = stateWatchdog.WatchdogStub.GetParameter("game");
+				string edition = stateWatchdog.WatchdogStub.GetParameter("edition");
+				string installation = stateWatchdog.WatchdogStub.GetParameter("installation");
+				string language = stateWatchdog.WatchdogStub.GetParameter("language");
+				string testServer = stateWatchdog.WatchdogStub.GetParameter("testserver");
 				Global.LogMessage(string.Concat(new string[]
 				{
 					"watchdoginfo: gamid=",
@@ -106,8 +106,8 @@ public class GameArgumentsBase : ApplicationArguments
 					{
 						editionArg
 					};
-					base.State.aq<GameArgumentsBase>().ValidVersionHash = true;
-					base.State.aq<GameArgumentsBase>().VersionHash = versionHashArg;
+					State.Get<GameArgumentsBase>().ValidVersionHash = true;
+					State.Get<GameArgumentsBase>().VersionHash = versionHashArg;
 					int server;
 					if (!string.IsNullOrEmpty(testServerArg) && int.TryParse(testServerArg, out server))
 					{

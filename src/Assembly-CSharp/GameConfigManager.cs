@@ -45,9 +45,9 @@ public class GameConfigManager<TType> : State where TType : XmlSection, new()
 
 	public override void OnUpdate()
 	{
-		if (base.State.aq<StateInit>().LoadingFinished)
+		if (State.Get<StateInit>().LoadingFinished)
 		{
-			base.State.aq<AdManagerIga>().SaveData(true);
+			State.Get<AdManagerIga>().SaveData(true);
 			this.SaveConfig();
 		}
 		base.OnUpdate();

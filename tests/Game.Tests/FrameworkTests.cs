@@ -45,7 +45,7 @@ namespace Game.Tests
             Assert.Equal(MagicBuildTarget.StandaloneLinux, dialog.BsPlatform);
             Assert.Equal("SkiGame", dialog.BsSelectedPackage);
             Assert.Equal(MagicUpdateServer.DEV, Global.UpdateServer());
-            Assert.Equal(5, Global.Settings().GsRuntimeFlags.Length);
+            Assert.Equal(7, Global.Settings().GsRuntimeFlags.Length);
             Assert.False(Global.IsRuntimeFlagEnabled(FeatureFlags.SimulateBundleLoading));
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
             Assert.Contains(log, l => l.Contains("control tree root built"));
@@ -87,7 +87,7 @@ namespace Game.Tests
             Application.dataPath = folder;
             try
             {
-                var manager = State.Get<Magic.Game.Common.User.UserConfigManager>();
+                var manager = State.Get<UserConfigManager>();
                 Assert.Equal("en", manager.Config.Language);
                 Assert.IsType<Magic.Game.Common.User.XmlGameUserConfig>(manager.Config);
                 manager.Config.Language = "de";

@@ -61,7 +61,7 @@ namespace Game.Tests
             AndroidPlugin.Reset();
             PlayerPrefs.DeleteKey("licenseMaxRetries");
             PlayerPrefs.DeleteKey("licenseTimestamp");
-            PlayerPrefs.DeleteKey(Magic.Game.Common.User.UserConfigManager.StorageKey);
+            PlayerPrefs.DeleteKey(UserConfigManager.StorageKey);
             State.TrackingListener = null;
             var log = new List<string>();
             EngineLoop.Reset();
@@ -69,7 +69,7 @@ namespace Game.Tests
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 6; i++) EngineLoop.RunFrame();
-            State.Get<Magic.Game.Common.User.UserConfigManager>().Config.TrackedEvents.Clear(); // a new player
+            State.Get<UserConfigManager>().Config.TrackedEvents.Clear(); // a new player
             return log;
         }
 

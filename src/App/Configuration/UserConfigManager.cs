@@ -2,10 +2,9 @@ using System;
 using App.Configuration;
 using App.Core;
 using AppConfig;
+using Magic.Game.Common.User;
 using ProtoBuf;
 
-namespace Magic.Game.Common.User
-{
 	/// <summary>Keeps the user config: read on first use from the player storage (encrypted), or made from the
 	/// app config's UserConfig section when the user has none yet; Save writes it back.</summary>
 	public class UserConfigManager : State
@@ -59,4 +58,3 @@ namespace Magic.Game.Common.User
 			Global.LogCategoryInfo(LogCat.STATE, "UserConfigManager: no saved config, defaults with language " + config.Language, null);
 		}
 	}
-}

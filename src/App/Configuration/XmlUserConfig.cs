@@ -40,6 +40,11 @@ namespace Magic.Game.Common.User
 		[XmlElement("TrackedEvent")]
 		public List<string> TrackedEvents = new List<string>();
 
+		/// <summary>The IGA ad statistics of each profile, encoded (ProfileStats.ToLocationCommand), kept until they are sent.</summary>
+		[ProtoMember(8)]
+		[XmlElement("ProfileStats")]
+		public List<string> ProfileStats = new List<string>();
+
 		/// <summary>True the first time the event is asked for (it is then remembered), false after.</summary>
 		public bool TrackEventOnce(string eventName)
 		{

@@ -260,7 +260,7 @@ namespace Magic.Game.Common.Profile
             Settings.OnlineSaved = false;
 
             ProfileManager pm = State.Get<ProfileManager>();
-            pm.Save();
+            pm.SaveConfig();
         }
 
         /// <summary>

@@ -61,7 +61,7 @@ namespace AdGeometry
 							Global.LogCategoryError (LogCat.DIGA, "could not create texture from downloaded ad image data");
 						} else {
 							myAd.Texture = kvp.Value.texture;
-							ControlNode.A (new AdItemMessage (myAd), true);
+							ControlNode.Broadcast (new AdItemMessage (myAd), true);
 							Global.LogCategoryInfo (LogCat.DIGA, "ad texture " + myAd.ResourceUrl + ", resourceId = " + myAd.ResourceId);
 						}
 					} else {
@@ -89,18 +89,18 @@ namespace AdGeometry
 					}
 				} else {
 					Texture2D result;
-					if (AssetLoader.a ()) {
+					if (AssetLoader.UseBundles ()) {
 						Global.LogCategoryInfo (LogCat.DIGA, "loading through assetbundlemanager");
 						result = AssetBundleManager.LoadAssetForOwner (null, kvp.Value.ResourceUrl) as Texture2D;						
 					} else {
 						Global.LogCategoryInfo (LogCat.DIGA, "loading platformspecific");
 					
-						result = AssetLoader.A ("Assets/" + kvp.Value.ResourceUrl) as Texture2D;
+						result = AssetLoader.Load ("Assets/" + kvp.Value.ResourceUrl) as Texture2D;
 					}
 					if (result != null) {
 						kvp.Value.Texture = result;
 						Global.LogCategoryInfo (LogCat.DIGA, "loaded offline texture " + kvp.Value.ResourceUrl + " resourceId = " + kvp.Value.ResourceId);
-						ControlNode.A (new AdItemMessage (kvp.Value), true);							
+						ControlNode.Broadcast (new AdItemMessage (kvp.Value), true);							
 					} else {
 						Global.LogCategoryError (LogCat.DIGA, "could not load texture " + kvp.Value.ResourceUrl);
 					}
@@ -126,7 +126,7 @@ namespace AdGeometry
 		public void LoadConfig (string config)
 		{
 			items = new Dictionary<int, AdContentItem> ();
-			GameArgumentsBase gameArgumentsBase = State.aq<GameArgumentsBase> ();
+			GameArgumentsBase gameArgumentsBase = State.Get<GameArgumentsBase> ();
 			if (config.Length == 0) {
 				Global.LogCategoryWarning (LogCat.DIGA, "adcontents string is empty, no configuration loaded");
 				return;

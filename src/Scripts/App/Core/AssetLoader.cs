@@ -91,6 +91,18 @@ namespace AppConfig
 			return Application.isLoadingLevel;
 		}
 
+		/// <summary>True where assets come from the asset bundles: a player, or the editor simulating the bundle loading.</summary>
+		public static bool UseBundles()
+		{
+			return !Application.isEditor || App.Core.Global.IsRuntimeFlagEnabled(FeatureFlags.SimulateBundleLoading);
+		}
+
+		/// <summary>Loads an asset by its project path where the assets are not bundled (the editor's asset database).</summary>
+		public static Object Load(string path)
+		{
+			return LoadFromAssetDatabaseOrResources(path);
+		}
+
 		/// <summary>Loads a project path ("Assets/Resources/dir/name.ext") through Resources; null when absent or outside Resources.</summary>
 		public static Object LoadFromAssetDatabaseOrResources(string path)
 		{

@@ -9,6 +9,9 @@ namespace AppConfig
 		SimulateBundleLoading,
 		EDITOR,
 		ShowStats,
-		aCG
+		aCG,
+		aCC,
+		PerfHalfAdvert,
+		AD_GROUP_DISABLE
 	}
 }

@@ -44,6 +44,8 @@ public abstract class State : ControlNode
 
 	public static T GetManager<T>() where T : ControlNode { return Get<T>(); }
 
+	public static T GetInstance<T>() where T : ControlNode { return Get<T>(); }
+
 	/// <summary>The analytics plug-in that hears the application's tracking (set by the plug-in's Setup).</summary>
 	public static ITrackingListener TrackingListener;
 
@@ -314,6 +316,55 @@ public abstract class State : ControlNode
 	/// <summary>A command that this state sent has its answer (BatchRequest.DispatchEvents).</summary>
 	public virtual void OnCommandCompleted(object command)
 	{
+		HandleCommandResult(command);
+	}
+
+	/// <summary>The same hook under the name that the managers override: a command that this state sent has its answer.</summary>
+	public virtual void HandleCommandResult(object result)
+	{
+	}
+
+	/// <summary>The state's per-frame update under the name that the managers override (called from UpdateOrdered).</summary>
+	public virtual void OnUpdate()
+	{
+	}
+
+	public override void UpdateOrdered()
+	{
+		base.UpdateOrdered();
+		OnUpdate();
+	}
+
+	private readonly List<string> bundlesToLoad = new List<string>();
+
+	/// <summary>Requests a bundle for this state through the AssetBundleManager: BundleLoaded when it is in, OnBundleError if not.</summary>
+	public void AddBundleToLoad(string name)
+	{
+		bundlesToLoad.Add(name);
+		State.Get<AssetBundleManager>().RequestBundle(this, name, () => BundleLoaded(name), () => OnBundleError(name));
+	}
+
+	/// <summary>The bundle is in (or is given up on): the state no longer waits for it.</summary>
+	public void BundleLoaded(string name)
+	{
+		bundlesToLoad.Remove(name);
+	}
+
+	/// <summary>True while a bundle that the state asked for is not in yet.</summary>
+	public bool IsLoadingBundles
+	{
+		get { return bundlesToLoad.Count > 0; }
+	}
+
+	/// <summary>A bundle that the state asked for could not be loaded.</summary>
+	protected virtual void OnBundleError(string name)
+	{
+		Global.LogCategoryError(LogCat.STATE, GetType().Name + ": could not load bundle " + name, null);
+	}
+
+	/// <summary>The state shuts down with the application (OnApplicationQuit).</summary>
+	public virtual void Shutdown()
+	{
 	}
 
 	/// <summary>The state became active: it shows what it shows.</summary>
@@ -335,5 +386,6 @@ public abstract class State : ControlNode
 	/// <summary>The application is quitting.</summary>
 	public virtual void OnApplicationQuit()
 	{
+		Shutdown();
 	}
 }

@@ -86,7 +86,7 @@ public class XmlAppEdition
 
     public bool IsFacebookEnabled()
     {
-        if (Global.CurrentMagicPlatform() == MagicPlatform.DESKTOP)
+        if (Global.CurrentMagicPlatform() == MagicPlatform.STANDALONE)
         {
             return Facebook && Global.IsDebugFeatureEnabled();
         }

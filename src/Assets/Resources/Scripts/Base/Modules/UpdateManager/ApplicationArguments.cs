@@ -50,6 +50,26 @@ public class ApplicationArguments : State
 		}
 	}
 
+	/// <summary>The index-th game server URL of the package for the server type of the settings (GsServer: DEV, LIVE),
+	/// from the comma-separated list of its Servers entry; null when the package names none.</summary>
+	public string ServerName(int index)
+	{
+		if (Package == null || Package.Servers == null)
+		{
+			return null;
+		}
+		ServerType type = (ServerType)App.Core.Global.Settings().GsServer;
+		foreach (XmlAppServer server in Package.Servers)
+		{
+			if (server.Type == type && !string.IsNullOrEmpty(server.UrlList))
+			{
+				string[] urls = server.UrlList.Split(',');
+				return index >= 0 && index < urls.Length ? urls[index].Trim() : null;
+			}
+		}
+		return null;
+	}
+
 	/// <summary>Reads the game settings of the package.</summary>
 	public virtual void LoadSettings()
 	{

@@ -308,7 +308,7 @@ namespace Magic.Game.Common.Profile
 				}
 			}
 			Progress = Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-			State.aq<OfflineProfileManager>().SaveConfig();
+			State.Get<OfflineProfileManager>().SaveConfig();
 		}
 	}
 }

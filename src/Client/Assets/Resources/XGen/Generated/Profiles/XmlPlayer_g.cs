@@ -50,7 +50,7 @@ namespace Magic.Game.Common.Profile
 		{
 			get
 			{
-				XmlAppLocation[] locations = State.aq<GameArgumentsBase>().Edition.Locations;
+				XmlAppLocation[] locations = State.Get<GameArgumentsBase>().Edition.Locations;
 				if (locations.Length > 0)
 				{
 					if (!locations.Any((location) => location.Id == RawLocation))

@@ -12,7 +12,7 @@ public class OfflineProfileManager : GameConfigManager<XmlOfflineProfiles>
 			{
 				Config.ProfilList = new List<XmlOfflineProfile>();
 			}
-			string nickname = aq<ProfileManager>().CurrentProfile.Player.Nickname;
+			string nickname = Get<ProfileManager>().CurrentProfile.Player.Nickname;
 			XmlOfflineProfile xmlOfflineProfile = Config.ProfilList.Find((profile) => profile.Nickname.Equals(nickname));
 			if (xmlOfflineProfile == null)
 			{

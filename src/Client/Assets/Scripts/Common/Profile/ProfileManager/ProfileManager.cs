@@ -45,8 +45,8 @@ public class ProfileManager : GameConfigManager<XmlProfiles>
 			xmlProfile = Config.ProfilList[Config.CurrentProfile];
 			isNewProfile = true;
 		}
-		A(new ProfileRefreshArgs { isNewProfile = isNewProfile }, true);
-		aq<OfflineProfileManager>().GetOrCreateProfile(nickname);
+		Broadcast(new ProfileRefreshArgs { isNewProfile = isNewProfile }, true);
+		Get<OfflineProfileManager>().GetOrCreateProfile(nickname);
 		return xmlProfile;
 	}
 
@@ -103,13 +103,13 @@ public class ProfileManager : GameConfigManager<XmlProfiles>
 			{
 				Config.CurrentProfile %= Config.ProfilList.Count;
 			}
-			A(new ProfileRefreshArgs(), true);
+			Broadcast(new ProfileRefreshArgs(), true);
 		}
 	}
 
 	public virtual XmlProfile UpdateCurrentPlayer(string nickname, string password)
 	{
-		aq<OfflineProfileManager>().RenameCurrentProfile(nickname);
+		Get<OfflineProfileManager>().RenameCurrentProfile(nickname);
 		XmlProfile xmlProfile = Config.ProfilList[Config.CurrentProfile];
 		xmlProfile.Player.Nickname = nickname;
 		xmlProfile.Player.Password = password;

@@ -36,7 +36,7 @@ namespace AdGeometry
 				return null;
 			}
 			var text = string.Empty;
-			var id = State.aq<GameArgumentsBase>().Edition.Id;
+			var id = State.Get<GameArgumentsBase>().Edition.Id;
 			for (var i = 0; i < profileStats.Count; i++)
 			{
 				if (profileStats[i] == currentProfile)
@@ -69,7 +69,7 @@ namespace AdGeometry
 				return null;
 			}
 			var text = string.Empty;
-			var id = State.aq<GameArgumentsBase>().Edition.Id;
+			var id = State.Get<GameArgumentsBase>().Edition.Id;
 			for (var i = 0; i < profileStats.Count; i++)
 			{
 				if (profileStats[i] == currentProfile)
@@ -91,7 +91,7 @@ namespace AdGeometry
 
 		public void LoadStats()
 		{
-			var state = State.aq<UserConfigManager>();
+			var state = State.Get<UserConfigManager>();
 			foreach (var text in state.Config.ProfileStats)
 			{
 				var stats = ProfileStats.Create(text);
@@ -104,7 +104,7 @@ namespace AdGeometry
 
 		public void SaveStats()
 		{
-			var state = State.aq<UserConfigManager>();
+			var state = State.Get<UserConfigManager>();
 			state.Config.ProfileStats.Clear();
 			foreach (var stats in profileStats)
 			{
@@ -126,7 +126,7 @@ namespace AdGeometry
 			{
 				currentProfile.ImportIgaData();
 			}
-			AdManagerIga state = State.aq<AdManagerIga>();
+			AdManagerIga state = State.Get<AdManagerIga>();
 			state.ClearAdContents();
 			this.currentProfile = null;
 			foreach (var stats in profileStats.Where(stats => stats.GetProfileName() == profileName))
