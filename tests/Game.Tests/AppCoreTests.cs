@@ -4,6 +4,8 @@ using System.IO;
 using App.Core;
 using AppConfig;
 using Magic.Game.Common.Profile;
+using Magic.Game.Common.User;
+using RaceControls;
 using UnityEngine;
 using Xunit;
 
@@ -114,6 +116,26 @@ namespace Game.Tests
             Assert.Equal("Bert", offline.CurrentProfile.Nickname);
             Assert.False(profiles.SelectBySocialId(""));
             Assert.False(profiles.SelectBySocialId("fb-1"));
+        }
+
+        [Fact]
+        public void SkiSettingsAreKeptPerModeTrackAndWeatherInTheProfileAndAnInvalidSkiFallsBackToThePreset()
+        {
+            Boot();
+            Open<ProfileManager>().LoginProfile("Anna", "a");
+            var ski = new SkiSettings(GameMode.DEFAULT, "Wengen", Weather.ICE);
+            Assert.Equal(SkiSettings.BeginnerFirstValue, ski.FirstValue); // nothing saved yet: the beginner's ski
+            ski.ApplyPreset(SkiSettings.Preset.EXTREME);
+            ski.SaveToProfile();
+            Assert.Contains("DEFAULTWengenICE", Saved("Profiles"));
+
+            Assert.True(ski.Matches(new SkiSettings(GameMode.DEFAULT, "Wengen", Weather.ICE)));
+            Assert.Equal(SkiSettings.BeginnerFirstValue, new SkiSettings(GameMode.DEFAULT, "Wengen", Weather.SUN).FirstValue);
+            Assert.Equal(SkiSettings.MmExtremeIceSecondValue, new SkiSettings(GameMode.MINIMODE_EXTREMEICE, "Wengen", Weather.ICE).SecondValue);
+
+            State.Get<ProfileManager>().CurrentProfile.Settings["DEFAULTWengenICE"] = "60-30-20"; // more than 100
+            Assert.Equal(SkiSettings.BeginnerFirstValue, new SkiSettings(GameMode.DEFAULT, "Wengen", Weather.ICE).FirstValue);
+            Assert.Contains(log, l => l.Contains("60-30-20 is not a valid ski"));
         }
 
         [Fact]
