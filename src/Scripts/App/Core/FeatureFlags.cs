@@ -10,6 +10,9 @@ namespace AppConfig
 		EDITOR,
 		ShowStats,
 		aCG,
+		aCC,
+		PerfHalfAdvert,
+		AD_GROUP_DISABLE,
 		ShowServerInfo
 	}
 }
