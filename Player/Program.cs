@@ -21,6 +21,7 @@ namespace Player
             var added = new List<string>();
             string opened = null;
             bool realtime = false;
+            string checks = null;
             for (int i = 0; i + 1 < args.Length || (i < args.Length && args[i] == "--realtime"); i += 2)
             {
                 switch (args[i])
@@ -31,6 +32,7 @@ namespace Player
                     case "--start": start = args[i + 1]; break;
                     case "--add": added.Add(args[i + 1]); break;
                     case "--state": opened = args[i + 1]; break;
+                    case "--checks": checks = args[i + 1]; break;
                     case "--platform": UsePlatform((RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), args[i + 1])); break;
                     default:
                         // "-name value" is a player argument that the game reads itself (e.g. the launcher's -pipein/-pipeout)
@@ -39,14 +41,15 @@ namespace Player
                 }
             }
             InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
-            Run(start, frames, script, Console.Out, added, realtime, opened);
+            Run(start, frames, script, Console.Out, added, realtime, opened, checks);
             return 0;
         }
 
         /// <summary>Boots the start behaviour and runs the frames, writing the log and the GUI to output.</summary>
         /// <param name="realtime">each frame waits for its time (a time step of real time), as Unity's frames take real time:
         /// the launcher's pipe and the network answer while the game runs</param>
-        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null, bool realtime = false, string opened = null)
+        /// <param name="checks">a check list file (--checks, see CheckList) whose run starts after the first frame</param>
+        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null, bool realtime = false, string opened = null, string checks = null)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
@@ -68,6 +71,7 @@ namespace Player
                         output.Write(EngineLoop.GuiText);
                     }
                     if (Application.isQuitting) output.WriteLine("[Player] the game quit (Application.Quit) in frame " + frame);
+                    if (checks != null && frame == 1) { CheckList.Start(checks); checks = null; }
                 }
             }
             finally

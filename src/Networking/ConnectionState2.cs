@@ -2,13 +2,47 @@ using UnityEngine;
 
 namespace App.Core
 {
-	/// <summary>The player's input as the GUI transitions read it: whether the screen was pressed.</summary>
+	/// <summary>The player's input as the game reads it: whether the screen was pressed, whether a key went down.
+	/// A check run simulates input here (SimulatedKeyPress): a simulated key or screen press reads as one press
+	/// the next time the game asks, beside the device's own input.</summary>
 	public static class ConnectionState2
 	{
-		/// <summary>True on the frame the mouse button (or a finger on a touch screen) went down.</summary>
+		private static KeyCode simulatedKey = KeyCode.None;
+		private static bool simulatedPress;
+
+		/// <summary>True on the frame the mouse button (or a finger on a touch screen) went down, or once for a
+		/// simulated press of the screen.</summary>
 		public static bool WasPressed()
 		{
+			if (simulatedPress)
+			{
+				simulatedPress = false;
+				return true;
+			}
 			return Input.GetMouseButtonDown(0);
+		}
+
+		/// <summary>True on the frame the key went down, or once for a simulated press of that key.</summary>
+		public static bool GetKeyDown(KeyCode key)
+		{
+			if (simulatedKey == key && key != KeyCode.None)
+			{
+				simulatedKey = KeyCode.None;
+				return true;
+			}
+			return Input.GetKeyDown(key);
+		}
+
+		/// <summary>Simulates a press of the screen (held for the given seconds, which the caller waits out).</summary>
+		public static void A(float duration)
+		{
+			simulatedPress = duration > 0f;
+		}
+
+		/// <summary>Simulates a press of the key.</summary>
+		public static void b(KeyCode key)
+		{
+			simulatedKey = key;
 		}
 	}
 }

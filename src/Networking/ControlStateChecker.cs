@@ -10,7 +10,7 @@ namespace Networking
         public static bool IsControlEnabled(Type type, string controlName)
         {
             global::State state = UnityEngine.Object.FindObjectOfType(type) as global::State;
-            if ((state != null) && state.at())
+            if ((state != null) && state.IsActive())
             {
                 if (!state.IsLateEnabled)
                 {

@@ -35,7 +35,7 @@ namespace Networking
                         }
                     }
                 }
-                if (((this.radioButton != null) && this.radioButton.IsEnabledInTree()) && this.radioButton.Visible)
+                if (((this.radioButton != null) && ((Magic.Gui.Unity.Controls.Control)this.radioButton).IsEnabledInTree()) && this.radioButton.Visible)
                 {
                     this.radioButton.SetEnabled(!this.radioButton.GetBottom());
                     if (this.radioButton.OnClick != null)

@@ -36,7 +36,7 @@ namespace Networking
                         }
                     }
                 }
-                if (((this.textInput != null) && this.textInput.IsEnabledInTree()) && this.textInput.Visible)
+                if (((this.textInput != null) && ((Magic.Gui.Unity.Controls.Control)this.textInput).IsEnabledInTree()) && this.textInput.Visible)
                 {
                     this.textInput.SetCaption(this.text);
                     failed = false;

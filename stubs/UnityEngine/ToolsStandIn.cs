@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.dll): the search for one scene object of a type.
+// Stand-in for the Unity engine (UnityEngine.dll): the search for one scene object of a type; PlayerPrefs.DeleteAll.
 using System;
 
 namespace UnityEngine
@@ -11,5 +11,11 @@ namespace UnityEngine
             Object[] found = FindObjectsOfType(type);
             return found.Length > 0 ? found[0] : null;
         }
+    }
+
+    public static partial class PlayerPrefs
+    {
+        /// <summary>Removes every key (saved with the next Save, as the other changes).</summary>
+        public static void DeleteAll() { Values.Clear(); }
     }
 }

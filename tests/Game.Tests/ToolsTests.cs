@@ -123,6 +123,137 @@ namespace Game.Tests
             Assert.Contains(log, l => l.Contains("Run check passed"));
         }
 
+        /// <summary>Boots a new run of the standalone player with a fresh user config, opens the debug menu as the Player's
+        /// --state does and, with checks, runs them through the game's check runner until the run is over.</summary>
+        private static List<string> OnDebugMenu(out TestExecutionRuntime run, params TimedCheck[] checks)
+        {
+            Application.dataPath = Path.Combine(FindRoot(), "Assets");
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "tools-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(FindRoot(), "Assets", "userconfig"));
+            Directory.SetCurrentDirectory(FindRoot());
+            NewRun.ForgetTimedOutCheck();
+            var log = new List<string>();
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += (type, text) => log.Add(text);
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+            run = checks.Length == 0 ? null : TestExecutionRuntime.AddConsoleCommand(new Checks(checks), new CheckContext());
+            bool opened = false;
+            var bound = System.Diagnostics.Stopwatch.StartNew();
+            while ((!opened || (run != null && !run.IsRunning)) && bound.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                opened = opened || Player.Program.OpenStateAfterBoot("StateDebugMenuImpl");
+                EngineLoop.RunFrame();
+                if (run != null) System.Threading.Thread.Sleep(5);
+            }
+            EngineLoop.RunFrame();
+            Global.IsLogSilenced = false;
+            Global.LogFilter = null;
+            return log;
+        }
+
+        private sealed class Checks : ActionSource
+        {
+            private readonly TimedCheck[] checks;
+            public Checks(TimedCheck[] checks) { this.checks = checks; }
+            public override List<TimedCheck> Get(CheckContext context) { return new List<TimedCheck>(checks); }
+        }
+
+        [Fact]
+        public void PlayerCheckRunClicksTypesSelectsAndPressesKeysOnTheDebugMenuAndReportsEachCheck()
+        {
+            // the Player in its own process, as it is started: a new run in the project folder with a fresh user config
+            File.Delete(Path.Combine(FindRoot(), "Assets", "userconfig"));
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll")
+                + "\" --frames 150 --realtime --state StateDebugMenuImpl --checks Player/examples/checks.txt")
+                { WorkingDirectory = FindRoot(), RedirectStandardOutput = true, UseShellExecute = false };
+            start.Environment["GAME_PERSISTENT"] = Path.Combine(Path.GetTempPath(), "tools-" + Path.GetRandomFileName());
+            string text;
+            using (var player = System.Diagnostics.Process.Start(start))
+            {
+                text = player.StandardOutput.ReadToEnd();
+                player.WaitForExit();
+            }
+
+            foreach (string passed in new[] { "check 1 passed: StateDebugMenuImpl: click ButtonMenu1", "check 2 passed: StateConsole: click ButtonClose",
+                "check 3 passed: StateDebugMenuImpl: type TextInputFilter", "check 4 passed: StateDebugMenuImpl: select RadioButtonErrors",
+                "check 5 passed: StateDebugMenuImpl: key Escape" })
+                Assert.Contains("##teamcity[message text='" + passed, text);
+            Assert.Contains("TextField (x:210, y:10, w:300, h:30) \"race\"", text);
+            Assert.Contains("##teamcity[testFailed name='StateDebugMenuImpl: click ButtonMenu2", text);
+            Assert.Contains("state 'StateDebugMenuImpl' not active", text);
+            Assert.Contains("Run check failed", text);
+        }
+
+        [Fact]
+        public void GuiChecksFailAtOnceOnAMissingControlAndButtonTriggerWaitsForAShownButton()
+        {
+            TestExecutionRuntime run;
+            List<string> log = OnDebugMenu(out run, new TextInputAction(typeof(StateDebugMenuImpl), "TextInputMissing", "x", "type"));
+            Assert.True(run.Failed);
+            Assert.DoesNotContain(log, l => l.Contains("reached for TextInputAction"));
+
+            OnDebugMenu(out run, new RadioButtonSelect(typeof(StateDebugMenuImpl), "RadioButtonMissing", "select"));
+            Assert.True(run.Failed);
+
+            // the function buttons' canvas is hidden until Functions is clicked: ButtonTrigger waits, ButtonClickAction clicks
+            log = OnDebugMenu(out run, new ButtonTrigger(typeof(StateDebugMenuImpl), "ButtonFunction1", "hidden", 0.2f));
+            Assert.True(run.Failed);
+            Assert.Contains(log, l => l.Contains("Button ButtonFunction1 not visible, state=StateDebugMenuImpl"));
+
+            PlayerPrefs.SetString("Probe", "1");
+            OnDebugMenu(out run, new ButtonClickAction(typeof(StateDebugMenuImpl), "ButtonFunction1", "delete prefs"));
+            Assert.False(run.Failed);
+            Assert.False(PlayerPrefs.HasKey("Probe"));
+
+            // a key press without a key presses the screen; the radio button switches on and off with each selection
+            OnDebugMenu(out run, new SimulatedKeyPress(typeof(StateDebugMenuImpl)), new RadioButtonSelect(typeof(StateDebugMenuImpl), "RadioButtonAll", "off"));
+            Assert.False(run.Failed);
+            Assert.True(ConnectionState2.WasPressed());
+            Assert.False(ConnectionState2.WasPressed());
+            Assert.False(ControlStateChecker.IsControlEnabled(typeof(StateConsole), "ButtonClose"));
+            Assert.True(ControlStateChecker.IsControlEnabled(typeof(StateDebugMenuImpl), "RadioButtonAll"));
+        }
+
+        [Fact]
+        public void DebugMenuOpensTheConsoleRunsItsFunctionsAndTheBackKeyStepsBackUntilItCloses()
+        {
+            TestExecutionRuntime run;
+            OnDebugMenu(out run);
+            var menu = State.Get<StateDebugMenuImpl>();
+            Assert.True(EngineLoop.Click("Console"));
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Assert.True(State.Get<StateConsoleBase>().IsEntered);
+            Assert.Contains("\"Close\"", EngineLoop.GuiText);
+
+            EngineLoop.KeyDown(KeyCode.Escape);
+            EngineLoop.RunFrame();
+            EngineLoop.KeyUp(KeyCode.Escape);
+            EngineLoop.RunFrame();
+            Assert.False(State.Get<StateConsoleBase>().IsEntered);
+            Assert.True(menu.IsActive());
+
+            Assert.True(EngineLoop.Click("Functions"));
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            PlayerPrefs.SetString("Probe", "1");
+            Assert.True(EngineLoop.Click("Delete Player Prefs"));
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Assert.False(PlayerPrefs.HasKey("Probe"));
+
+            ConnectionState2.b(KeyCode.Escape);
+            EngineLoop.RunFrame();
+            Assert.True(menu.CanvasMenu.Visible);
+            Assert.False(menu.CanvasFunctions.Visible);
+            Assert.True(menu.IsActive());
+            ConnectionState2.b(KeyCode.Escape);
+            EngineLoop.RunFrame();
+            Assert.False(menu.IsActive());
+        }
+
         private sealed class StateNobodyOpens : State { }
 
         /// <summary>The checks' memory of a check that timed out (process-wide) is empty in a new run.</summary>

@@ -72,9 +72,10 @@ public class ControlNode : MagicBehaviour
 		}
 	}
 
+	/// <summary>The children as they are now (a copy: a caller may remove children while it goes over them).</summary>
 	public List<ControlNode> ChildList
 	{
-		get { return children; }
+		get { return new List<ControlNode>(children); }
 	}
 
 	public ControlNode Parent

@@ -95,7 +95,7 @@ public class RootNode : MonoBehaviour
 			action();
 		}
 		ControlNode root = ControlNode.GetRoot();
-		if (Input.GetKeyDown(KeyCode.Escape))
+		if (ConnectionState2.GetKeyDown(KeyCode.Escape))
 		{
 			State.SendBack(root);
 		}

@@ -33,7 +33,7 @@ namespace Networking
                     }
                 }
 
-                if (btn != null  && btn.IsEnabledInTree() && IsControlVisible(btn))
+                if (btn != null  && ((Control)btn).IsEnabledInTree() && IsControlVisible(btn))
                 {
                     if(btn.OnClick != null)
                         btn.OnClick.Invoke(btn);
@@ -74,7 +74,7 @@ namespace Networking
                 {
                     Global.LogInfo("Button " + buttonId + " not found, state=" + state.GetType().Name);
                 }
-                else if (button.IsEnabledInTree() == false)
+                else if (((Control)button).IsEnabledInTree() == false)
                 {
                     Global.LogInfo("Button " + buttonId + " not enabled, state=" + state.GetType().Name);
                 }
