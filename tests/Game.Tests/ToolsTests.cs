@@ -217,6 +217,16 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void MemoryCheckReportsTheHeapAsABuildStatistic()
+        {
+            TestExecutionRuntime run;
+            List<string> log = BootAndRunChecks(new OneCheck { Check = new MemoryUsageCheck(typeof(MagicApplication), "Game", "memory") }, new CheckContext(), out run);
+            Assert.False(run.Failed);
+            string stat = log.Find(l => l.StartsWith("##teamcity[buildStatisticValue key='GameMEM' value='"));
+            Assert.True(int.Parse(stat.Split('\'')[3]) > 0);  // the used heap in KB
+        }
+
+        [Fact]
         public void DebugMenuOpensTheConsoleRunsItsFunctionsAndTheBackKeyStepsBackUntilItCloses()
         {
             TestExecutionRuntime run;
