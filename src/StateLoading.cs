@@ -22,6 +22,12 @@ public class StateLoading : State
 		return loaded;
 	}
 
+	/// <summary>While active and bundles are still coming in, a blocking operation (ModePlay's return to the menu) waits.</summary>
+	public override bool wouldBlockingOperationWait()
+	{
+		return IsActive() && !loaded;
+	}
+
 	public override void Enter()
 	{
 		base.Enter();

@@ -161,6 +161,12 @@ public class ControlNode : MagicBehaviour
 		lateEnablePending = false;
 	}
 
+	/// <summary>Whether an operation that blocks the display would have to wait for this node now (a loading still running).</summary>
+	public virtual bool wouldBlockingOperationWait()
+	{
+		return false;
+	}
+
 	public bool IsActive()
 	{
 		return active;

@@ -46,6 +46,11 @@ public abstract class State : ControlNode
 
 	public static T GetInstance<T>() where T : ControlNode { return Get<T>(); }
 
+	public static T GetState<T>() where T : ControlNode { return Get<T>(); }
+
+	/// <summary>Deactivates the state of type T (ModePlay closes the loading screen so).</summary>
+	public void DeactivateState<T>() where T : ControlNode { Get<T>().Deactivate(); }
+
 	/// <summary>The analytics plug-in that hears the application's tracking (set by the plug-in's Setup).</summary>
 	public static ITrackingListener TrackingListener;
 
