@@ -183,5 +183,24 @@ namespace Game.Tests
             EngineLoop.RunFrame();
             Assert.Equal(new Vector3(0f, 20f, 25f), cam.transform.position);
         }
+
+        [Fact]
+        public void ModePlayReturnsToTheModeMenuOnlyOnceTheLoadingHasFinished()
+        {
+            Boot(RuntimePlatform.LinuxPlayer);
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));  // package.xml's folder
+            var play = new GameObject("ModePlay").AddComponent<ModePlay>();
+            int menus = 0;
+            play.GotoModeMenuAction = () => menus++;
+            StateLoading loading = State.Get<StateLoading>();
+            loading.Activate();
+            play.ReturnToModeMenu();  // the bundles are still coming in: the display would flicker
+            Assert.Equal(0, menus);
+            for (int i = 0; i < 20 && !loading.IsLoaded(); i++) EngineLoop.RunFrame();
+            Assert.True(loading.IsLoaded());
+            play.ReturnToModeMenu();
+            Assert.Equal(1, menus);
+            Assert.False(loading.IsActive());  // the loading screen is closed on the way
+        }
     }
 }
