@@ -330,6 +330,21 @@ namespace Game.Tests
             Assert.StartsWith("purchase;credits1;", billing.Heard[3]);
             Assert.Equal(2, FacebookGraph.PaymentRequests.Count);
         }
+
+        [Fact]
+        public void J36IgaItemsLoadFromTheAppConfigAndOnlyConfiguredLocationsAreCounted()
+        {
+            List<string> log = BootOnDevice();
+            StateIga iga = State.Get<StateIga>();
+            Assert.Contains(log, l => l.Contains("The Button ButtonIgaShop has duplicated id 2"));
+
+            iga.RequestAdForLocation(1); // configured: the IGA ad manager is asked to count the view
+            Assert.Single(log.FindAll(l => l.Contains("accessing AdManagerIga before initialization")));
+            int before = log.Count;
+            iga.RequestAdForLocation(7); // not configured: nothing is counted
+            iga.RefreshIgaControls(null, null, true); // the ad manager is not initialized: nothing is applied
+            Assert.Equal(before, log.Count);
+        }
     }
 }
 

@@ -46,6 +46,12 @@ public abstract class State : ControlNode
 
 	public static T GetInstance<T>() where T : ControlNode { return Get<T>(); }
 
+	/// <summary>The platform plug-in manager of the type (the same as Get).</summary>
+	public T GetPlugin<T>() where T : PluginManager { return Get<T>(); }
+
+	/// <summary>True once the state's GUI layout is built and the bundles it asked for are in.</summary>
+	public bool IsBuildFinished() { return rootControl != null && !IsLoadingBundles; }
+
 	/// <summary>The analytics plug-in that hears the application's tracking (set by the plug-in's Setup).</summary>
 	public static ITrackingListener TrackingListener;
 

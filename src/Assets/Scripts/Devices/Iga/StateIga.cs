@@ -17,9 +17,9 @@ public class StateIga : State
     {
     }
 
-    public override void Reset()
+    public override void Awake()
     {
-        base.Reset();
+        base.Awake();
         LoadIgaItems();
         controlsApplied = false; 
     }
