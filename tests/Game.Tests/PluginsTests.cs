@@ -332,6 +332,50 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J35InviteStateLogsInGetsTheUserInfoAndInvitesThroughTheSdk()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup"); // a mobile edition, not a Facebook game
+            Run<MenuBarManager>(); // the application puts it on the root
+            State.Get<FbPluginManager>().Call("init", "app-1");
+            StateMenuFbInvite invite = State.Get<StateMenuFbInvite>();
+            invite.IsSilent = true;
+            ControlNode.GetRoot().AddChild(invite);
+            for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
+
+            Assert.Equal("Test User1", invite.FbUserInfo.UserName);
+            Assert.Equal(3, Assert.Single(FacebookGraph.Requests).To.Count);
+            Assert.True(invite.WasSuccess);
+            Assert.False(invite.IsActive());
+        }
+
+        [Fact]
+        public void FacebookUserInfoStateFailsOnARefusedLoginAndOnAnotherAccountThanTheProfiles()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            Run<MenuBarManager>();
+            State.Get<FbPluginManager>().Call("init", "app-1");
+
+            FacebookGraph.AcceptsLogin = false; // the player closes the login dialog
+            StateMenuFbGetUserInfo info = State.Get<StateMenuFbGetUserInfo>();
+            info.IsSilent = true;
+            ControlNode.GetRoot().AddChild(info);
+            Assert.False(info.IsActive());
+            Assert.False(info.WasSuccess);
+            Assert.Null(info.UserInfo);
+
+            FacebookGraph.AcceptsLogin = true;
+            State.Get<ProfileManager>().CurrentProfile.Player.SocialId = "another-token"; // the profile is tied to another account
+            ControlNode.GetRoot().AddChild(info);
+            Assert.Equal("Test User1", info.FbUserInfo.UserName); // the answer came, the retry is declined
+            Assert.Null(info.UserInfo);
+            Assert.False(info.WasSuccess);
+        }
+
+        [Fact]
         public void J36IgaItemsLoadFromTheAppConfigAndOnlyConfiguredLocationsAreCounted()
         {
             List<string> log = BootOnDevice();

@@ -45,6 +45,11 @@ namespace Magic.Game.Common.User
 		[XmlElement("ProfileStats")]
 		public List<string> ProfileStats = new List<string>();
 
+		/// <summary>True when Facebook asks the player to log in (after a logout); cleared when the user info is asked for.</summary>
+		[ProtoMember(20)]
+		[XmlAttribute]
+		public bool ShowSocialLogin;
+
 		/// <summary>True the first time the event is asked for (it is then remembered), false after.</summary>
 		public bool TrackEventOnce(string eventName)
 		{

@@ -74,6 +74,12 @@ public abstract class State : ControlNode
 	/// <summary>Called when a child state has finished or changed what it shows.</summary>
 	public virtual void OnChildChanged(ControlNode child)
 	{
+		OnControlNodeChanged(child);
+	}
+
+	/// <summary>The same hook under the name that the Facebook states override: a child state finished or changed.</summary>
+	public virtual void OnControlNodeChanged(ControlNode sender)
+	{
 	}
 
 	public override void OnActivateStateNode()
@@ -493,6 +499,9 @@ public abstract class State : ControlNode
 		return state;
 	}
 
+	/// <summary>Runs the one state of type T (a manager keeps what it holds) as a child of this one and returns it.</summary>
+	public T Activate<T>() where T : State { T state = Get<T>(); AddChild(state); return state; }
+
 	/// <summary>The state that this one was switched from (none for a state opened over its parent).</summary>
 	public State PreviousState { get; set; }
 
@@ -519,6 +528,12 @@ public abstract class State : ControlNode
 
 	/// <summary>The back key (Escape; a device's back button): a state that goes back itself sets back.</summary>
 	public virtual void HandleBackRequest(ref bool back)
+	{
+		OnBackPressed(ref back);
+	}
+
+	/// <summary>The same hook under the name that some states override: the back key; a state that takes it sets back.</summary>
+	public virtual void OnBackPressed(ref bool back)
 	{
 	}
 
@@ -547,6 +562,9 @@ public abstract class State : ControlNode
 
 	/// <summary>Ends the state: it leaves its parent, which hears of it in OnChildChanged.</summary>
 	public void LeaveState() { Finish(); }
+
+	/// <summary>Ends a child state that this state runs (a message box it opened).</summary>
+	public void LeaveState(State child) { child.Finish(); }
 
 	public void OnBack() { Finish(); }
 
