@@ -376,6 +376,32 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J36AdRectInViewIsTrackedAndOneBehindTheCameraIsNot()
+        {
+            BootOnDevice();
+            Camera camera = new GameObject("Main Camera").AddComponent<Camera>(); // at the origin, looking along z
+            Camera.current = camera; // the slot's tracker runs while the camera renders
+            Transform slot = new GameObject("banner").transform;
+            Plane[] frustum = GeometryUtility.CalculateFrustumPlanes(camera);
+            try
+            {
+                var seen = new AdGeometry.AdRectTracker(new Vector3(-2, -2, 10), new Vector3(2, -2, 10), new Vector3(2, 2, 10), new Vector3(-2, 2, 10), true);
+                var behind = new AdGeometry.AdRectTracker(new Vector3(-2, -2, -10), new Vector3(2, -2, -10), new Vector3(2, 2, -10), new Vector3(-2, 2, -10), true);
+                seen.Tick(slot, frustum, 0.1f);
+                behind.Tick(slot, frustum, 0.1f);
+                seen.UpdateCreative(0);
+                behind.UpdateCreative(0);
+
+                Assert.True(seen.IsShowing);
+                Assert.Equal(0.1f, seen.Creative.GetTime(0), 4);
+                Assert.True(seen.Creative.GetIntegral(0) > 0f);
+                Assert.False(behind.IsShowing);
+                Assert.Equal(0f, behind.Creative.GetTime(0));
+            }
+            finally { Camera.current = null; }
+        }
+
+        [Fact]
         public void J36IgaItemsLoadFromTheAppConfigAndOnlyConfiguredLocationsAreCounted()
         {
             List<string> log = BootOnDevice();

@@ -50,7 +50,7 @@ namespace AdGeometry
 
 		public void LoadBanners()
 		{
-			GameArgumentsBase gameArguments = State.aq<GameArgumentsBase>();
+			GameArgumentsBase gameArguments = State.Get<GameArgumentsBase>();
 			String storageKey = "Ads/" + gameArguments.Edition.Id + "/" + BannersFileName;
 			TextAsset xmlDoc = AssetBundleManager.LoadAssetForOwner(null, storageKey) as TextAsset;
 			if (xmlDoc == null)
