@@ -330,6 +330,91 @@ namespace Game.Tests
             Assert.StartsWith("purchase;credits1;", billing.Heard[3]);
             Assert.Equal(2, FacebookGraph.PaymentRequests.Count);
         }
+
+        [Fact]
+        public void J35InviteStateLogsInGetsTheUserInfoAndInvitesThroughTheSdk()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup"); // a mobile edition, not a Facebook game
+            Run<MenuBarManager>(); // the application puts it on the root
+            State.Get<FbPluginManager>().Call("init", "app-1");
+            StateMenuFbInvite invite = State.Get<StateMenuFbInvite>();
+            invite.IsSilent = true;
+            ControlNode.GetRoot().AddChild(invite);
+            for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
+
+            Assert.Equal("Test User1", invite.FbUserInfo.UserName);
+            Assert.Equal(3, Assert.Single(FacebookGraph.Requests).To.Count);
+            Assert.True(invite.WasSuccess);
+            Assert.False(invite.IsActive());
+        }
+
+        [Fact]
+        public void FacebookUserInfoStateFailsOnARefusedLoginAndOnAnotherAccountThanTheProfiles()
+        {
+            BootOnDevice();
+            FacebookGraph.Reset();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            Run<MenuBarManager>();
+            State.Get<FbPluginManager>().Call("init", "app-1");
+
+            FacebookGraph.AcceptsLogin = false; // the player closes the login dialog
+            StateMenuFbGetUserInfo info = State.Get<StateMenuFbGetUserInfo>();
+            info.IsSilent = true;
+            ControlNode.GetRoot().AddChild(info);
+            Assert.False(info.IsActive());
+            Assert.False(info.WasSuccess);
+            Assert.Null(info.UserInfo);
+
+            FacebookGraph.AcceptsLogin = true;
+            State.Get<ProfileManager>().CurrentProfile.Player.SocialId = "another-token"; // the profile is tied to another account
+            ControlNode.GetRoot().AddChild(info);
+            Assert.Equal("Test User1", info.FbUserInfo.UserName); // the answer came, the retry is declined
+            Assert.Null(info.UserInfo);
+            Assert.False(info.WasSuccess);
+        }
+
+        [Fact]
+        public void J36AdRectInViewIsTrackedAndOneBehindTheCameraIsNot()
+        {
+            BootOnDevice();
+            Camera camera = new GameObject("Main Camera").AddComponent<Camera>(); // at the origin, looking along z
+            Camera.current = camera; // the slot's tracker runs while the camera renders
+            Transform slot = new GameObject("banner").transform;
+            Plane[] frustum = GeometryUtility.CalculateFrustumPlanes(camera);
+            try
+            {
+                var seen = new AdGeometry.AdRectTracker(new Vector3(-2, -2, 10), new Vector3(2, -2, 10), new Vector3(2, 2, 10), new Vector3(-2, 2, 10), true);
+                var behind = new AdGeometry.AdRectTracker(new Vector3(-2, -2, -10), new Vector3(2, -2, -10), new Vector3(2, 2, -10), new Vector3(-2, 2, -10), true);
+                seen.Tick(slot, frustum, 0.1f);
+                behind.Tick(slot, frustum, 0.1f);
+                seen.UpdateCreative(0);
+                behind.UpdateCreative(0);
+
+                Assert.True(seen.IsShowing);
+                Assert.Equal(0.1f, seen.Creative.GetTime(0), 4);
+                Assert.True(seen.Creative.GetIntegral(0) > 0f);
+                Assert.False(behind.IsShowing);
+                Assert.Equal(0f, behind.Creative.GetTime(0));
+            }
+            finally { Camera.current = null; }
+        }
+
+        [Fact]
+        public void J36IgaItemsLoadFromTheAppConfigAndOnlyConfiguredLocationsAreCounted()
+        {
+            List<string> log = BootOnDevice();
+            StateIga iga = State.Get<StateIga>();
+            Assert.Contains(log, l => l.Contains("The Button ButtonIgaShop has duplicated id 2"));
+
+            iga.RequestAdForLocation(1); // configured: the IGA ad manager is asked to count the view
+            Assert.Single(log.FindAll(l => l.Contains("accessing AdManagerIga before initialization")));
+            int before = log.Count;
+            iga.RequestAdForLocation(7); // not configured: nothing is counted
+            iga.RefreshIgaControls(null, null, true); // the ad manager is not initialized: nothing is applied
+            Assert.Equal(before, log.Count);
+        }
     }
 }
 
