@@ -94,7 +94,7 @@ namespace AdGeometry
 			foreach (IabManager.Product product in products)
 			{
 				IabManager.Purchase existing = this.GetPurchases().Find((IabManager.Purchase candidate) => candidate.ProductId.Equals(product.ProductId));
-				if (existing == null && product.@and && !product.IsConsumable())
+				if (existing == null && product.Owned && !product.IsConsumable())
 				{
 					Global.LogCategoryMessage(LogCat.IN_APP_PURCHASE, "14" + product.ProductId + " " + product.ProductType);
 					changed = true;
@@ -156,7 +156,7 @@ namespace AdGeometry
 		{
 			iabManager = manager;
 			Global.LogCategoryMessage(LogCat.IN_APP_PURCHASE, "loading in app inventory");
-			InAppInventory inventory = string.IsNullOrEmpty(data) ? null : manager.SecureStorage.B<InAppInventory>(data);
+			InAppInventory inventory = string.IsNullOrEmpty(data) ? null : manager.SecureStorage.Deserialize<InAppInventory>(data);
 			if (inventory == null)
 			{
 				Global.LogCategoryMessage(LogCat.IN_APP_PURCHASE, "16");
@@ -214,7 +214,7 @@ namespace AdGeometry
 		{
 			try
 			{
-				string data = iabManager.SecureStorage.A<InAppInventory>(this);
+				string data = iabManager.SecureStorage.SerializeObject<InAppInventory>(this);
 				iabManager.OnPurchaseChanged(data);
 			}
 			catch (Exception ex)
@@ -285,7 +285,7 @@ namespace AdGeometry
 			Global.LogCategoryMessage(LogCat.IN_APP_PURCHASE, "Transfer " + record);
 			this.GetTransfers().Add(record);
 			this.hasChanges = true;
-			ControlNode.A(new IabManager.InventoryMessage
+			ControlNode.Broadcast(new IabManager.InventoryMessage
 			{
 				Item = record
 			}, true);

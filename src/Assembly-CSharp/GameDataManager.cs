@@ -13,12 +13,12 @@ public class GameDataManager : State
 		get
 		{
 			Dictionary<int, Achievements2.RankInfo> result;
-			this.ranksByNickname.TryGetValue(base.State.aq<ProfileManager>().CurrentProfile.Player.Nickname, out result);
+			this.ranksByNickname.TryGetValue(State.Get<ProfileManager>().CurrentProfile.Player.Nickname, out result);
 			return result;
 		}
 		set
 		{
-			XmlProfile currentProfile = base.State.aq<ProfileManager>().CurrentProfile;
+			XmlProfile currentProfile = State.Get<ProfileManager>().CurrentProfile;
 			if (currentProfile.IsDefaultProfile)
 			{
 				Global.LogError("Trying to add competition ranks for the default profile", null);

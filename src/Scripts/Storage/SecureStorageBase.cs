@@ -40,6 +40,9 @@ namespace AppConfig {
             }
         }
 
+        /// <summary>The stored value of the key as it was saved (the billing managers' name for ReadValue).</summary>
+        public string GetString(string key) { return this.ReadValue(key); }
+
         public T LoadObject<T>(string key) where T : class {
             string value = this.ReadValue(key);
             if (value == null) {

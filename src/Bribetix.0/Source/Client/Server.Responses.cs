@@ -1023,7 +1023,7 @@ namespace GameServerCalls
 		{
 			base.AddParameter("installationid", global::App.Core.Global.LoadOrCreateInstallationId());
 			base.AddParameter("devicehash", global::App.Core.Global.GetServiceHub().GetDeviceHash());
-			base.AddParameter("devicedetails", global::App.Core.Global.GetServiceHub().GetDeviceDetails());
+			base.AddParameter("devicedetails", global::App.Core.Global.GetServiceHub().GetHardwareInfo());
 			base.AddParameter("clientedition", edition);
 			base.AddParameter("language", language);
 			if (string.IsNullOrEmpty(token))

@@ -202,6 +202,9 @@ public class ControlNode : MagicBehaviour
 	/// <summary>Adds the state as a child and runs it.</summary>
 	public void RunChildState(State child) { AddChild(child); }
 
+	/// <summary>The same under the name that the mobile screens call: adds the state as a child and runs it.</summary>
+	public void RequireState(State child) { AddChild(child); }
+
 	/// <summary>Runs one frame of this node and its active children (RootNode calls it on the root).</summary>
 	internal void UpdateTree()
 	{

@@ -32,7 +32,7 @@ namespace VehiclePhysics
 			}
 			if (UnityEngine.Application.platform == RuntimePlatform.IPhonePlayer)
 			{
-				IabIosPlugin plugin = State.aq<IabIosPlugin>();
+				IabIosPlugin plugin = State.Get<IabIosPlugin>();
 				return plugin.LoadData(key);
 			}
 			return null;
@@ -51,7 +51,7 @@ namespace VehiclePhysics
 			}
 			if (UnityEngine.Application.platform == RuntimePlatform.IPhonePlayer)
 			{
-				IabIosPlugin plugin = State.aq<IabIosPlugin>();
+				IabIosPlugin plugin = State.Get<IabIosPlugin>();
 				plugin.SaveData(key, value);
 			}
 		}

@@ -252,7 +252,7 @@ public class StateNotificationPopup : State
         notifications.Enqueue(n);
         if (!this.IsActive())
         {
-            ControlNode.GetRoot().AddChildNode(this);
+            ControlNode.GetRoot().AddChild(this);
         }
     }
 
@@ -319,8 +319,8 @@ public class StateNotificationPopup : State
                 scrCopy = new Vector2(ScreenManager.Width, ScreenManager.Height);
                 scrCopyChanged = false;
                 // attach controls and display
-                Show(GuiReader.LoadGui(this, "StateNotificationPopup", null));
-                RootControl.UpdateLanguage();
+                SetLayout(GuiReader.LoadGui(this, "StateNotificationPopup", null));
+                RootControl.RefreshTooltipTree();
 
                 // calculate positions
                 positionY = CanvasDialog.GetBounds().y;

@@ -252,7 +252,7 @@ namespace Achievements
 
 		public override string GetDescription ()
 		{
-			string trackD = State.aq<GameArgumentsBase> ().FindTrackNameById (System.Convert.ToInt32 (TrackId));
+			string trackD = State.Get<GameArgumentsBase> ().FindTrackNameById (System.Convert.ToInt32 (TrackId));
 			string trackName = StringTable.Translate (trackD);
 			string desc = StringTable.Translate ("AchievementTrackDesc");
 			desc = desc.Replace ("%t%", trackName);
@@ -267,7 +267,7 @@ namespace Achievements
 
 		public override string GetTitle ()
 		{
-			string trackD = State.aq<GameArgumentsBase> ().FindTrackNameById (System.Convert.ToInt32 (TrackId));
+			string trackD = State.Get<GameArgumentsBase> ().FindTrackNameById (System.Convert.ToInt32 (TrackId));
 			string trackName = StringTable.Translate (trackD);
 			string name = trackName + ": ";
 			name += GetProgressText ();
@@ -287,8 +287,8 @@ namespace Achievements
 				res = StringTable.Translate ("AchievementTrackAttended");
 			} else {
 				Achievements2.RankInfo cr;
-				if (State.aq<GameDataManager> ().CompetitionRanks != null &&
-				    State.aq<GameDataManager> ().CompetitionRanks.TryGetValue (TournamentId, out cr)) {
+				if (State.Get<GameDataManager> ().CompetitionRanks != null &&
+				    State.Get<GameDataManager> ().CompetitionRanks.TryGetValue (TournamentId, out cr)) {
 					res = StringTable.Translate ("AchievementTrackValue");
 					res = res.Replace ("%r%", cr.Score.ToString ());
 				} else {

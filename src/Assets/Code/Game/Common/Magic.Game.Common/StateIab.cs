@@ -115,9 +115,9 @@ public class StateIab : State
     /// <param name="consumed">
     /// A <see cref="System.Boolean"/>
     /// </param>
-    public override void OnStateEvent(object evt, ref bool consumed)
+    public override void HandleMessage(object evt, ref bool consumed)
     {
-        base.OnStateEvent(evt, ref consumed);
+        base.HandleMessage(evt, ref consumed);
 
         if (evt is IabManager.IabResultMessage)
         {
@@ -134,7 +134,7 @@ public class StateIab : State
         else if (evt is IabManager.PurchaseMessage)
         {
             IabManager.PurchaseMessage purchased = evt as IabManager.PurchaseMessage;
-            string key = purchased.Purchase.isConsumable() ? "StateIab.Purchased.Consumable" : "StateIab.Purchased";
+            string key = purchased.Purchase.IsConsumable() ? "StateIab.Purchased.Consumable" : "StateIab.Purchased";
             string msg = StringTable.Translate(key);
             this.SetState(IabState.Succeeded, msg);
         }
@@ -195,7 +195,7 @@ public class StateIab : State
         StateMultiMessage msgState = State.Get<StateMultiMessage>();
         if (!msgState.IsEntered)
         {
-            this.AddState<StateMultiMessage>();
+            this.OpenState<StateMultiMessage>();
         }
 
         this.UpdateMessageAdapter();

@@ -41,8 +41,8 @@ public class StateGameMobileWalletStatus : State {
         this.Refresh();
     }
 
-    public override void OnChildClosed(ControlNode comp) {
-        base.OnChildClosed(comp);
+    public override void OnChildChanged(ControlNode comp) {
+        base.OnChildChanged(comp);
         if (comp is StateMultiMessage) {
             StateMultiMessage mm = comp as StateMultiMessage;
 

@@ -4,10 +4,8 @@ using System.Text;
 using App.Configuration;
 using App.Core;
 using Magic.Game;
-using Magic.Game.Common.Economy;
 using Magic.Game.Common.User;
 using UnityEngine;
-using Profile;
 using ProtoBuf;
 
 /// <summary>
@@ -237,8 +235,8 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
 
     public string GetServerBaseUrl()
     {
-        var arguments = State.aq<GameArgumentsBase>();
-        var str = arguments.B(2);
+        var arguments = State.Get<GameArgumentsBase>();
+        var str = arguments.ServerName(2);
         if (!str.EndsWith("/"))
             str += "/";
         return str;
@@ -257,7 +255,7 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
         ProcessPurchase(LastPurchase);
 
         // on purchase
-        ControlNode.A(new PurchaseMessage {
+        ControlNode.Broadcast(new PurchaseMessage {
             Purchase = LastPurchase
         }, true);
 
@@ -279,7 +277,7 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
         ProductList = list;
         AddOwnedBundleContents();
         PurchaseInventory.AddMissingPurchases(list);
-        ControlNode.A(new ProductsMessage {
+        ControlNode.Broadcast(new ProductsMessage {
             Products2 = list
         }, true);
     }
@@ -304,7 +302,7 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
     }
 
     public void OnSetupComplete(string[] response) {
-        ControlNode.A(new IabResultMessage(), true);
+        ControlNode.Broadcast(new IabResultMessage(), true);
     }
 
     // this method expects data in the form of string[] in which array[0] is the call and
@@ -313,7 +311,7 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
         var restored = ParseRestoredPurchases(response);
         global::App.Core.Global.LogCategoryMessage(LogCat.IN_APP_PURCHASE, restored.Count + " restored purchases");
         if (restored.Count > 0) foreach (var s in restored) ProcessPurchase(s);
-        ControlNode.A(new RestoreMessage {
+        ControlNode.Broadcast(new RestoreMessage {
             Purchases = restored
         }, true);
     }
@@ -353,8 +351,8 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
             Inventory.Reset();
     }
 
-    public override void A(object message, ref bool handled) {
-        base.A(message, ref handled);
+    public override void HandleMessage(object message, ref bool handled) {
+        base.HandleMessage(message, ref handled);
 
         // redeemed voucher
         if (message is RedeemMessage) {
@@ -375,7 +373,7 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
             if (redeem.Result == PendingRedeem.RedeemResult.SUCCESS) {
                 if (PurchaseInventory.RedeemVoucher(redeem.Voucher, redeem.Purchase))
                     // redemeed successfully
-                    ControlNode.A(new RedeemMessage {
+                    ControlNode.Broadcast(new RedeemMessage {
                         Purchase = redeem.Purchase,
                         Voucher = redeem.Voucher
                     }, true);
@@ -445,26 +443,26 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
     }
 
     public void SaveInventory() {
-        Billing.aO();
+        Billing.ConsumePurchases();
     }
 
-    public virtual void ResetBillingState() => Billing.ao();
+    public virtual void ResetBillingState() => Billing.DeleteInventory();
 
-    protected void ShowResult(IabResult result) => ControlNode.A(new IabResultMessage {
+    protected void ShowResult(IabResult result) => ControlNode.Broadcast(new IabResultMessage {
         Result = result
     }, true);
 
-    public void RefreshBilling() => Billing.af();
+    public void RefreshBilling() => Billing.RequestProducts();
 
     public virtual void RequeueRedeems() => QueueRedeems();
 
-    public virtual void SendBillingMessage(string message) => Billing.i(message);
+    public virtual void SendBillingMessage(string message) => Billing.LoadData(message);
 
     public virtual void OnUnknownResponse(string[] response) {}
 
-    public void StartBillingSession() => Billing.ap();
+    public void StartBillingSession() => Billing.RestoreTransactions();
 
-    public void ProcessBillingEvent(string message) => Billing.f(message);
+    public void ProcessBillingEvent(string message) => Billing.Purchase(message);
 
     /// <summary>
     /// decodes each base64 string of the response and creates a Product for each of them.
@@ -503,14 +501,14 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
                 continue;
             }
 
-            var arguments = State.aq<GameArgumentsBase>();
-            var str = arguments.B(2);
+            var arguments = State.Get<GameArgumentsBase>();
+            var str = arguments.ServerName(2);
             if (!str.EndsWith("/"))
                 str += "/";
             global::App.Core.Global.LogCategoryMessage(LogCat.IN_APP_PURCHASE, "30" + purchase + " on server: " + str);
             var stringBuilder = new StringBuilder("?");
-            stringBuilder.Append("devicehash=" + global::App.Core.Global.GetServiceHub().A());
-            stringBuilder.Append("&edition=" + State.aq<GameArgumentsBase>().Edition.Id);
+            stringBuilder.Append("devicehash=" + global::App.Core.Global.GetServiceHub().GetDeviceHash());
+            stringBuilder.Append("&edition=" + State.Get<GameArgumentsBase>().Edition.Id);
             stringBuilder.Append("&installationid=" + global::App.Core.Global.LoadOrCreateInstallationId());
             stringBuilder.Append("&itemid=" + purchase.ProductId);
             stringBuilder.Append("&orderid=" + WWW.EscapeURL(purchase.OrderId));
@@ -519,20 +517,20 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
             var serverType = (ServerType) global::App.Core.Global.Settings().GsServer;
             var serverName = serverType == ServerType.DEV ? "dev" : "live";
             stringBuilder.Append("&server=" + serverName);
-            if (!State.aq<ProfileManager>().CurrentProfile.IsDefaultProfile)
-                stringBuilder.Append("&playerid=" + WWW.EscapeURL(State.aq<ProfileManager>().CurrentProfile.Player.Nickname));
+            if (!State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile)
+                stringBuilder.Append("&playerid=" + WWW.EscapeURL(State.Get<ProfileManager>().CurrentProfile.Player.Nickname));
             pendingRedeems.Add(new PendingRedeem(str + "IabRedeem.php" + stringBuilder, purchase));
         }
     }
 
     public virtual void NotifyBillingEvent(string name, string value) {
-        Billing.B(name, value);
+        Billing.SaveData(name, value);
     }
 
     public virtual void OnPurchaseChanged(string productId) {}
 
     public void PersistBilling() {
-        Billing.aP();
+        Billing.Terminate();
     }
 
     /// google play could contain delimiters in identifiers, so we need to cope with that
@@ -567,11 +565,11 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
     /// add bundled items/products to inventory.
     /// </summary>
     private void AddBundleContents(Product bundle, bool save = true) {
-        var identifier = State.aq<ApplicationArguments>().Package.ProductIdentifier;
+        var identifier = State.Get<ApplicationArguments>().Package.ProductIdentifier;
         var bundleItems = AppConfig2.GetSection<XmlInAppBilling>().GetProductsForBundle(identifier, bundle.ProductId);
         if (bundleItems.Count > 0) {
             foreach (var xmlInAppProduct in bundleItems) {
-                if (Inventory.GetItemCounts().A(xmlInAppProduct.Id) == 0) {
+                if (Inventory.GetItemCounts().GetCount(xmlInAppProduct.Id) == 0) {
                     global::App.Core.Global.LogCategoryMessage(LogCat.IN_APP_PURCHASE, "adding product from bundle: " + xmlInAppProduct.Id);
                     Inventory.GrantItem(string.Empty, 0, xmlInAppProduct.Id, 1, false);
                 }
@@ -585,7 +583,7 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
         var bundleProducts = AppConfig2.GetSection<XmlInAppBilling>().GetItemsForBundle(identifier, bundle.ProductId);
         if (bundleProducts.Count <= 0) return;
         foreach (var xmlInAppItem in bundleProducts) {
-            if (Inventory.GetItemCounts().A(xmlInAppItem.Id) == 0) {
+            if (Inventory.GetItemCounts().GetCount(xmlInAppItem.Id) == 0) {
                 global::App.Core.Global.LogCategoryMessage(LogCat.IN_APP_PURCHASE, "adding item from bundle: " + xmlInAppItem.Id);
                 Inventory.GrantItem(string.Empty, 0, xmlInAppItem.Id, 1, false);
             }
@@ -640,13 +638,13 @@ public abstract class IabManager : State, VehiclePhysics.IBillingHandler
     }
 
     private void ShowRedeemNotifications(RedeemMessage message) {
-        var instance = State.aq<StateNotificationPopup>();
+        var instance = State.Get<StateNotificationPopup>();
         foreach (var xmlInAppConsumableItem in message.Voucher.ConsumableItems) {
             var num = global::App.Core.Global.ParseIntOrDefault(xmlInAppConsumableItem.Value, 0, 10);
             var entry = new StateNotificationPopup.NotificationEntry {
                 title = StringTable.Translate("StateNotificationPopup.LabelTitle.Redeem." + xmlInAppConsumableItem.Id)
             };
-            entry.title = entry.title.Replace("%x%", State.aq<EconomyManagerBase>().GetInventoryName(num, false));
+            entry.title = entry.title.Replace("%x%", State.Get<EconomyManagerBase>().GetInventoryName(num, false));
             entry.description = StringTable.Translate("StateNotificationPopup.TextDesc.Redeem." + xmlInAppConsumableItem.Id);
             entry.iconPath = StringTable.Translate("StateNotificationPopup.IconPath.Redeem." + xmlInAppConsumableItem.Id);
             instance.EnqueueEntry(entry);
