@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Core;
+using Plugins;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J34: in-app billing on an iPhone through the game's IabManager and StateIab, against the app store
+    /// stand-in (a purchase is not paid unless the test approves it).</summary>
+    [Collection("EngineLoop")]
+    public class BillingTests
+    {
+        private class Listener : ControlNode
+        {
+            public readonly List<object> Heard = new List<object>();
+
+            public override void HandleMessage(object message, ref bool consumed)
+            {
+                Heard.Add(message);
+            }
+        }
+
+        private static IabManager BootOnIPhone(List<string> log)
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; dir != null && assets == null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "billing-" + Path.GetRandomFileName());
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            AndroidPlugin.Reset();
+            PlayerPrefs.DeleteAll();
+            EngineLoop.Reset();
+            StringTable.Destroy();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 6; i++) EngineLoop.RunFrame();
+            ControlNode.GetRoot().AddChild(State.Get<MenuBarManager>()); // where the application puts it
+            // where the mobile game puts it once the edition has in-app billing (MobileGame.CreateIabManager)
+            IabManager iab = State.Get<IabIosManager>();
+            ControlNode.GetRoot().AddChild(iab);
+            iab.RequeueRedeems();
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            return iab;
+        }
+
+        [Fact]
+        public void J34_ProductsAreListedAPurchaseIsRefusedUnpaidAndAPaidOneIsKeptAndRestored()
+        {
+            var log = new List<string>();
+            IabManager iab = BootOnIPhone(log);
+            Listener listener = new GameObject("listener").AddComponent<Listener>();
+            ControlNode.GetRoot().AddChild(listener);
+
+            Assert.Equal(new[] { "credits1 € 0,99 CONSUMABLE", "megapack € 0,99 BUNDLE_NON_CONSUMABLE" },
+                iab.Products.Select(p => p.ProductId + " " + p.Price + " " + p.ProductType));
+            Assert.True(iab.Inventory.IsEmpty());
+
+            StateIab shop = State.Get<StateIab>();
+            ControlNode.GetRoot().AddChild(shop);
+            shop.Purchase("credits1");
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            var unpaid = (IabManager.IabResultMessage)Assert.Single(listener.Heard.OfType<IabManager.IabResultMessage>());
+            Assert.Equal(IabManager.IabResult.ERROR_PAYMENT_NOT_AVAILABLE, unpaid.Result);
+            Assert.True(shop.WasError);
+            Assert.Contains("ERROR_PAYMENT_NOT_AVAILABLE", EngineLoop.GuiText); // the message box shows the refusal
+            Assert.Contains("Retry", EngineLoop.GuiText);
+            Assert.Empty(iab.Inventory.GetPurchases());
+
+            AndroidPlugin.IabPlugin.Approve("megapack");
+            iab.ProcessBillingEvent("megapack");
+            EngineLoop.RunFrame();
+            IabManager.Purchase bought = Assert.Single(listener.Heard.OfType<IabManager.PurchaseMessage>()).Purchase;
+            Assert.Equal("megapack", bought.ProductId);
+            Assert.True(iab.Inventory.OwnsProduct("megapack"));
+            Assert.True(iab.Products.Single(p => p.ProductId == "megapack").Owned);
+            Assert.Equal(IabManager.RedeemState.Idle, iab.RedeemStatus); // nothing consumable to redeem
+
+            // the inventory was saved: a new manager loads the purchase from the secure storage
+            string saved = iab.SecureStorage.GetString("b");
+            Assert.True(AdGeometry.InAppInventory.Load(iab, saved).OwnsProduct("megapack"));
+
+            iab.StartBillingSession(); // restore: the store gives the paid purchase back, the inventory knows it already
+            EngineLoop.RunFrame();
+            var restored = Assert.Single(listener.Heard.OfType<IabManager.RestoreMessage>());
+            Assert.Equal("megapack", Assert.Single(restored.Purchases).ProductId);
+            Assert.Single(iab.Inventory.GetPurchases());
+        }
+    }
+}
