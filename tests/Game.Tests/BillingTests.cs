@@ -41,6 +41,7 @@ namespace Game.Tests
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 6; i++) EngineLoop.RunFrame();
             ControlNode.GetRoot().AddChild(State.Get<MenuBarManager>()); // where the application puts it
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
             // where the mobile game puts it once the edition has in-app billing (MobileGame.CreateIabManager)
             IabManager iab = State.Get<IabIosManager>();
             ControlNode.GetRoot().AddChild(iab);
@@ -92,6 +93,32 @@ namespace Game.Tests
             var restored = Assert.Single(listener.Heard.OfType<IabManager.RestoreMessage>());
             Assert.Equal("megapack", Assert.Single(restored.Purchases).ProductId);
             Assert.Single(iab.Inventory.GetPurchases());
+        }
+
+        [Fact]
+        public void AConsumableWaitsForItsRedemptionAndTheWalletOffersRetryWhenTheServerCannotBeReached()
+        {
+            var log = new List<string>();
+            IabManager iab = BootOnIPhone(log);
+            AndroidPlugin.IabPlugin.Approve("credits1");
+            iab.ProcessBillingEvent("credits1");
+            EngineLoop.RunFrame();
+            IabManager.Purchase bought = Assert.Single(iab.Inventory.GetUnredeemedPurchases());
+            Assert.Equal("credits1", bought.ProductId);
+            Assert.False(iab.Inventory.OwnsProduct("credits1")); // a consumable is not owned: its voucher brings the items
+
+            EngineLoop.RunFrame(); // the redemption request fails: no voucher server
+            Assert.Equal(IabManager.RedeemState.Failed, iab.RedeemStatus);
+            Assert.Single(iab.Inventory.GetUnredeemedPurchases()); // kept for the next attempt
+
+            StateGameMobileWalletStatus wallet = State.Get<StateGameMobileWalletStatus>();
+            ControlNode.GetRoot().AddChild(wallet);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Assert.Contains("StateGameMobileWalletStatus.Error", EngineLoop.GuiText);
+            Assert.True(EngineLoop.Click("Retry"));
+            EngineLoop.RunFrame();
+            Assert.Equal(IabManager.RedeemState.Pending, iab.RedeemStatus); // queued again
         }
     }
 }
