@@ -14,6 +14,12 @@ public class MagicApplication : State
 		return Get<MagicApplication>();
 	}
 
+	/// <summary>What the application was started with (its arguments, platform and launcher parameters).</summary>
+	public ApplicationArguments Application
+	{
+		get { return Get<ApplicationArguments>(); }
+	}
+
 	/// <summary>The skin that the application's GUI draws with (the engine's skin unless one is set).</summary>
 	public GUISkin GuiSkin
 	{
@@ -25,13 +31,13 @@ public class MagicApplication : State
 	public static void F(string message)
 	{
 		Global.LogError("FATAL: " + message, null);
-		Application.Quit();
+		UnityEngine.Application.Quit();
 	}
 
 	/// <summary>False while the application is quitting; user input then goes nowhere.</summary>
 	public static bool IsUserInputAllowed()
 	{
-		return !Application.isQuitting;
+		return !UnityEngine.Application.isQuitting;
 	}
 
 	public override void Initialize()

@@ -21,8 +21,8 @@ public class MagicGame : MagicApplication
     {
         base.OnExit();
 
-        Parent.RemoveChild(get<StateConnectionManager>());
-        Parent.RemoveChild(get<AssetReplacementManager>());
+        Parent.RemoveChild(Get<StateConnectionManager>());
+        Parent.RemoveChild(Get<AssetReplacementManager>());
     }
 
     public override void Initialize()
@@ -40,8 +40,8 @@ public class MagicGame : MagicApplication
 
                  Global.LogInfo("got versionhash " + versionHash, null);
 
-                 get<GameArgumentsBase>().ValidVersionHash = true;
-                 get<GameArgumentsBase>().VersionHash = versionHash;
+                 Get<GameArgumentsBase>().ValidVersionHash = true;
+                 Get<GameArgumentsBase>().VersionHash = versionHash;
 
              }
              else
@@ -56,28 +56,28 @@ public class MagicGame : MagicApplication
 
         ApplyAudioSettings();
 
-        ControlNode.GetRoot().AddChild(get<StateConnectionManager>());
-        ControlNode.GetRoot().AddChild(get<AssetReplacementManager>());
+        ControlNode.GetRoot().AddChild(Get<StateConnectionManager>());
+        ControlNode.GetRoot().AddChild(Get<AssetReplacementManager>());
 
-        get<AssetReplacementManager>().Edition = get<GameArgumentsBase>().Edition.Id;
+        Get<AssetReplacementManager>().Edition = Get<GameArgumentsBase>().Edition.Id;
 
-        ControlNode.GetRoot().AddChild(get<MenuBarManager>());
-        ControlNode.GetRoot().AddChild(get<GameDataManager>());
+        ControlNode.GetRoot().AddChild(Get<MenuBarManager>());
+        ControlNode.GetRoot().AddChild(Get<GameDataManager>());
         
-        get<ModeMenu>().GotoModePlayAction = OpenPlayMode;
-        get<ModePlay>().GotoModeMenuAction = OpenMenuMode;
+        Get<ModeMenu>().GotoModePlayAction = OpenPlayMode;
+        Get<ModePlay>().GotoModeMenuAction = OpenMenuMode;
 
         Global.LogCategoryInfo(LogCat.DIGA, "sending IGA data", null);
-        get<AdManagerIga>().SendIgaData();
+        Get<AdManagerIga>().SendIgaData();
 
 
         if (Global.BuildTarget() == MagicBuildTarget.Android && KeyStore.HasKey)
         {
-            string packageId = get<ApplicationArguments>().Package.ProductIdentifier;
+            string packageId = Get<ApplicationArguments>().Package.ProductIdentifier;
             string deviceId = KeyStore.PublicKey;
 
-            ControlNode.GetRoot().AddChild(get<LicensePluginManager>());
-            get<LicensePluginManager>().StartLicensing(packageId, SystemInfo.deviceUniqueIdentifier, deviceId);
+            ControlNode.GetRoot().AddChild(Get<LicensePluginManager>());
+            Get<LicensePluginManager>().StartLicensing(packageId, SystemInfo.deviceUniqueIdentifier, deviceId);
         }
     }
 
@@ -89,14 +89,14 @@ public class MagicGame : MagicApplication
 
         if (devChkEvent != null)
         {
-            State stateLicensePlugin = get<StateLicenseFeedback>();
+            State stateLicensePlugin = Get<StateLicenseFeedback>();
 
             if (stateLicensePlugin.IsActive())
             {
                 stateLicensePlugin.Finish();
             }
 
-            StateLicenseFeedback stateLicensePluginFb  = get<StateLicenseFeedback>();
+            StateLicenseFeedback stateLicensePluginFb  = Get<StateLicenseFeedback>();
             stateLicensePluginFb.CanRetry = devChkEvent.Terminal;
 
             AddChild(stateLicensePluginFb);
@@ -118,16 +118,16 @@ public class MagicGame : MagicApplication
 
     public virtual void OpenMenuMode()
     {
-        int raceType = get<UserConfigManager>().Config.RaceType;
+        int raceType = Get<UserConfigManager>().Config.RaceType;
         if (raceType != 0)
         {
-            get<ModeMenu>().TournamentInfo = null;
+            Get<ModeMenu>().TournamentInfo = null;
         }
 
         GotoMode<ModeMenu>(0);
 
         if (hasReturned<AdManagerIga>())
-            get<AdManagerIga>().SendIgaData();
+            Get<AdManagerIga>().SendIgaData();
     }
 
     public virtual void OpenPlayMode()
@@ -135,7 +135,7 @@ public class MagicGame : MagicApplication
         GotoMode<ModePlay>(0);
 
         if (hasReturned<AdManagerIga>())
-            get<AdManagerIga>().SendIgaData();
+            Get<AdManagerIga>().SendIgaData();
     }
 
     public void ShowDebugPanel()
@@ -151,7 +151,7 @@ public class MagicGame : MagicApplication
         AudioListener.volume = FindVolume("VOLUME");
 
         // sound group volumes
-        SoundGroupManager soundGroupManager = get<SoundGroupManager>();
+        SoundGroupManager soundGroupManager = Get<SoundGroupManager>();
         float ambienceVolume = FindVolume(SoundGroupManager.SoundGroup.AMBIENCE.ToString());
         soundGroupManager.ApplyVolume(SoundGroupManager.SoundGroup.AMBIENCE, ambienceVolume);
         soundGroupManager.ApplyVolume(SoundGroupManager.SoundGroup.MUSIC, FindVolume(SoundGroupManager.SoundGroup.MUSIC.ToString()));
@@ -180,7 +180,7 @@ public class MagicGame : MagicApplication
     private float FindVolume(string soundGroupId)
     {
         // search in user configuration
-        SoundGroupPair soundVolume = get<UserConfigManager>().Config.SoundVolumes.Find((pair) => { return pair.Id == soundGroupId; });
+        SoundGroupPair soundVolume = Get<UserConfigManager>().Config.SoundVolumes.Find((pair) => { return pair.Id == soundGroupId; });
 
         // search in default configuration
         if (soundVolume == null)
@@ -229,8 +229,8 @@ public class MagicGame : MagicApplication
 
     private void FillBreadcrumbs()
     {
-        XmlUserConfig userConfig = get<UserConfigManager>().Config;
-        GameArgumentsBase app = get<GameArgumentsBase>();
+        XmlUserConfig userConfig = Get<UserConfigManager>().Config;
+        GameArgumentsBase app = Get<GameArgumentsBase>();
         XmlAppEdition edition = app.Edition;
 
         StringTable.ClearTranslations();
@@ -269,14 +269,14 @@ public class StateGameEditionChooserBase : State
             }
         }
 
-        string[] editions = get<GameArgumentsBase>().GameSettings.Editions;
+        string[] editions = Get<GameArgumentsBase>().GameSettings.Editions;
         if (string.IsNullOrEmpty(edition) && editions != null && editions.Length > 0)
         {
             // select first edition as default
             edition = editions[0];
         }
         
-        get<GameArgumentsBase>().SetEdition(edition);
+        Get<GameArgumentsBase>().SetEdition(edition);
     }
 }
 
@@ -305,7 +305,7 @@ public class StateGameInitApplication : StateInitApplication
         AddInitChildState<StateGameEditionChooserBase>();
 
         // add plugin manager to tree
-        ControlNode.GetRoot().AddChild(get<NativeToolsPluginManager>());
+        ControlNode.GetRoot().AddChild(Get<NativeToolsPluginManager>());
 
         // add optional ads asset
         AddOptionalAsset("Ads_Tracks");
@@ -322,7 +322,7 @@ public class StateGameInitApplication : StateInitApplication
         System.Globalization.CultureInfo gbCulture = new System.Globalization.CultureInfo("en-GB");
 
         System.Globalization.CultureInfo culture = null;
-        string cultureLang = get<GameArgumentsBase>().Edition.Culture;
+        string cultureLang = Get<GameArgumentsBase>().Edition.Culture;
         if (!string.IsNullOrEmpty(cultureLang))
         {
             try
@@ -345,15 +345,15 @@ public class StateGameInitApplication : StateInitApplication
 
     private void UpdateUserLanguage()
     {
-        XmlUserConfig config = get<UserConfigManager>().Config;
+        XmlUserConfig config = Get<UserConfigManager>().Config;
         if (string.IsNullOrEmpty(config.Language))
         {
             string fallBackLang = CultureProvider.DefaultLanguageCode();
-            string[] availableLangs = get<GameArgumentsBase>().Edition.Languages;
+            string[] availableLangs = Get<GameArgumentsBase>().Edition.Languages;
 
             if (availableLangs.Length == 0)
             {
-                Global.LogError("UserConfigManager: no languages defined for edition " + get<GameArgumentsBase>().Edition, null);
+                Global.LogError("UserConfigManager: no languages defined for edition " + Get<GameArgumentsBase>().Edition, null);
                 return;
             }
 
@@ -391,11 +391,11 @@ public class StateGameInitLoadBase : StateInitLoad
         base.Enter();
 
         // add managers to tree
-        ControlNode.GetRoot().AddChild(get<ProfileManager>());
+        ControlNode.GetRoot().AddChild(Get<ProfileManager>());
 
-        ControlNode.GetRoot().AddChild(get<OfflineProfileManager>());
+        ControlNode.GetRoot().AddChild(Get<OfflineProfileManager>());
 
-        ControlNode.GetRoot().AddChild(get<UserConfigManager>());
+        ControlNode.GetRoot().AddChild(Get<UserConfigManager>());
     }
 
     protected override void OnBundleError(string id)

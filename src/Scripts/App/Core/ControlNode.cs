@@ -27,6 +27,8 @@ public class ControlNode : MagicBehaviour
 		return root;
 	}
 
+	public static ControlNode Root() { return GetRoot(); }
+
 	internal static void SetRoot(ControlNode node)
 	{
 		root = node;

@@ -13,6 +13,8 @@ namespace AppConfig
 		aCC,
 		PerfHalfAdvert,
 		AD_GROUP_DISABLE,
-		ShowServerInfo
+		ShowServerInfo,
+		USER_CONFIG_EDITOR,
+		AdTesting
 	}
 }

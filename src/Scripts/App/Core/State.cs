@@ -560,4 +560,57 @@ public abstract class State : ControlNode
 	public bool LastMenuBar;
 
 	public void dispatchEvent(object message, bool toChildren, bool evenIfInactive) { A(message, toChildren, evenIfInactive); }
+
+	// The application's modes (ModeMenu, ModePlay): the stack of modes that run as children of this state.
+	private readonly List<State> modes = new List<State>();
+
+	/// <summary>Goes over to the mode T at the given level of this state's mode stack (0: the bottom one): the modes
+	/// at that level and above are cleaned up and leave, those below stay; T runs as this state's child and every
+	/// mode of the stack hears which mode runs now.</summary>
+	public T GotoMode<T>(int level) where T : State
+	{
+		T next = Get<T>();
+		while (modes.Count > level)
+		{
+			State left = modes[modes.Count - 1];
+			modes.RemoveAt(modes.Count - 1);
+			if (left != next)
+			{
+				left.Cleanup();
+				RemoveChild(left);
+			}
+		}
+		modes.Remove(next);
+		modes.Add(next);
+		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": mode " + next.GetType().Name, null);
+		AddChild(next);
+		foreach (State mode in modes.ToArray())
+		{
+			mode.OnModeChanged(next.GetType().Name);
+		}
+		return next;
+	}
+
+	/// <summary>The mode is left (GotoMode): it drops what it made for its run.</summary>
+	public virtual void Cleanup()
+	{
+	}
+
+	/// <summary>GotoMode went over to the named mode (this one or one above it in the stack).</summary>
+	protected virtual void OnModeChanged(string mode)
+	{
+	}
+
+	/// <summary>True once Get has made the instance of T (a manager that was never asked for is not made just to be told).</summary>
+	public static bool hasReturned<T>() where T : ControlNode
+	{
+		foreach (ControlNode instance in instances)
+		{
+			if (instance is T)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
 }

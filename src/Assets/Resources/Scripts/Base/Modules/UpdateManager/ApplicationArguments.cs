@@ -11,6 +11,22 @@ public class ApplicationArguments : State
 
 	public string GameId { get; set; }
 
+	/// <summary>The platform that the application runs on (the engine's).</summary>
+	public UnityEngine.RuntimePlatform platform
+	{
+		get { return UnityEngine.Application.platform; }
+	}
+
+	/// <summary>The launcher's parameters when a launcher started the game on its pipe (StateWatchdog's channel), else null.</summary>
+	public XmlWatchdog WatchdogStub
+	{
+		get
+		{
+			PipeClient channel = State.Get<StateWatchdog>().WatchdogStub;
+			return channel != null ? new XmlWatchdog(channel) : null;
+		}
+	}
+
 	public XmlGameSettingsBase GameSettings { get; set; }
 
 	public XmlBuildInfo BuildInfo
