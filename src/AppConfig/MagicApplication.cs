@@ -20,6 +20,21 @@ public class MagicApplication : State
 		get { return Get<ApplicationArguments>(); }
 	}
 
+	/// <summary>The server that the developers' profiles are exchanged with (DevProfileUpload); null: the
+	/// application has none, and the upload says so.</summary>
+	public virtual string ProfileExchangeServer
+	{
+		get { return null; }
+	}
+
+	/// <summary>Saves what the application keeps of the player: the user config and the profiles.</summary>
+	public virtual void SaveAllData()
+	{
+		State.Get<UserConfigManager>().Save();
+		State.Get<ProfileManager>().SaveConfig();
+		State.Get<OfflineProfileManager>().SaveConfig();
+	}
+
 	/// <summary>The skin that the application's GUI draws with (the engine's skin unless one is set).</summary>
 	public GUISkin GuiSkin
 	{

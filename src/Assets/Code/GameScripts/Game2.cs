@@ -101,7 +101,7 @@ public class Game : MagicGame
 			}
 		}
 		
-		offlineProfileManager.Save();		
+		offlineProfileManager.SaveConfig();		
 	}
 
     public override void UpdateOrdered()
