@@ -8,6 +8,10 @@ public class StateLoading : State
 	/// <summary>Set by a mode that goes on as soon as the bundles are in.</summary>
 	public bool NoDelay;
 
+	/// <summary>Once the bundles are in, the loading leaves its parent, which hears of it in OnChildChanged (a mode
+	/// that closes the loading screen itself clears it).</summary>
+	public bool RemoveParent = true;
+
 	private readonly List<string> pending = new List<string>();
 	private bool loadingFailed;
 	private bool loaded;
@@ -79,6 +83,10 @@ public class StateLoading : State
 		{
 			loaded = true;
 			Global.LogCategoryInfo(LogCat.STATE, "StateLoading: loading " + (loadingFailed ? "failed" : "finished"), null);
+			if (RemoveParent && Parent != null)
+			{
+				Finish();
+			}
 		}
 	}
 }

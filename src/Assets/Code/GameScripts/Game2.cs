@@ -174,7 +174,7 @@ public class Game : MagicGame
             Add<PushMessageAndroidManager>();
         }
 
-        State.Get<ServerSyncManager>().RegisterOnStartCompleteCallback(OnStartComplete);
+        State.Get<ServerSyncManager>().OnSync(OnStartComplete);
 
 		Add<AchievementObserver>();
 		Add<RateAppManager>();
@@ -187,7 +187,7 @@ public class Game : MagicGame
     {
         if (State.Get<StateGameMenuActivateTracks>().RealtimeSinceLastCalendar > 0) return;
 
-        manager.AddSyncAction(State.Get<StateGetCompetitionCalendar>());
-        manager.AddSyncAction(State.Get<StateScheduleNotifications>());
+        manager.AddSyncState(State.Get<StateGetCompetitionCalendar>());
+        manager.AddSyncState(State.Get<StateScheduleNotifications>());
     }
 }

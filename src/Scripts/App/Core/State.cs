@@ -601,6 +601,14 @@ public abstract class State : ControlNode
 	{
 	}
 
+	/// <summary>Runs the one instance of T as a child of this state.</summary>
+	public T Add<T>() where T : State
+	{
+		T state = Get<T>();
+		AddChild(state);
+		return state;
+	}
+
 	/// <summary>True once Get has made the instance of T (a manager that was never asked for is not made just to be told).</summary>
 	public static bool hasReturned<T>() where T : ControlNode
 	{
