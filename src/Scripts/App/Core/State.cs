@@ -570,6 +570,10 @@ public abstract class State : ControlNode
 	public T GotoMode<T>(int level) where T : State
 	{
 		T next = Get<T>();
+		if (next == null)
+		{
+			return null;  // no class to make (Get logged it): the running modes stay
+		}
 		while (modes.Count > level)
 		{
 			State left = modes[modes.Count - 1];

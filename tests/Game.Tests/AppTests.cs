@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>The application's mode switching (the framework of J2) and the loading that a mode opens.</summary>
+    [Collection("EngineLoop")]
+    public class AppTests
+    {
+        public class BaseMode : State
+        {
+        }
+
+        public class OverlayMode : State
+        {
+            public int CleanedUp;
+            public string LastMode;
+            public override void Cleanup() { CleanedUp++; }
+            protected override void OnModeChanged(string mode) { LastMode = mode; }
+        }
+
+        private static MagicApplication Boot()
+        {
+            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) Application.dataPath = Path.Combine(dir, "Assets");
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));  // package.xml's folder
+            EngineLoop.Reset();
+            EngineLoop.StartScene(typeof(RootNode));
+            EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            return State.Get<MagicApplication>();
+        }
+
+        [Fact]
+        public void GotoModeLeavesTheModesFromItsLevelUpAndKeepsTheOnesBelow()
+        {
+            MagicApplication app = Boot();
+            BaseMode play = app.GotoMode<BaseMode>(0);
+            OverlayMode overlay = app.GotoMode<OverlayMode>(1);  // over the play mode
+            Assert.True(play.IsActive() && overlay.IsActive());
+            Assert.Equal(typeof(OverlayMode).Name, overlay.LastMode);
+
+            Assert.Same(play, app.GotoMode<BaseMode>(0));  // back to the bottom: the overlay is cleaned up and leaves
+            Assert.Equal(1, overlay.CleanedUp);
+            Assert.False(overlay.IsActive());
+            Assert.Null(overlay.Parent);
+            Assert.True(play.IsActive());  // the same mode is not restarted
+            Assert.Same(app, play.Parent);
+        }
+
+        [Fact]
+        public void LoadingLeavesItsParentWhenDoneUnlessTheModeKeepsIt()
+        {
+            MagicApplication app = Boot();
+            BaseMode play = app.GotoMode<BaseMode>(0);
+            StateLoading loading = play.OpenState<StateLoading>();
+            for (int i = 0; i < 20 && !loading.IsLoaded(); i++) EngineLoop.RunFrame();
+            Assert.True(loading.IsLoaded());
+            Assert.Null(loading.Parent);  // done: it left the mode, which heard of it
+
+            loading = play.OpenState<StateLoading>();
+            loading.RemoveParent = false;  // the mode closes the loading screen itself (as ModePlay.ReturnToModeMenu does)
+            for (int i = 0; i < 20 && !loading.IsLoaded(); i++) EngineLoop.RunFrame();
+            Assert.Same(play, loading.Parent);
+            Assert.True(loading.IsActive());
+        }
+    }
+}
