@@ -29,6 +29,17 @@ public class ControlNode : MagicBehaviour
 
 	public static ControlNode Root() { return GetRoot(); }
 
+	// The application classes' calls: the same moves under the names they use.
+	public void AttachNode(ControlNode child) { AddChild(child); }
+
+	public void DetachNode(ControlNode child) { RemoveChild(child); }
+
+	/// <summary>Runs the node as a child of this one.</summary>
+	public void Activate(ControlNode child) { AddChild(child); }
+
+	/// <summary>Takes the child out of this node: it stops running.</summary>
+	public void Deactivate(ControlNode child) { RemoveChild(child); }
+
 	internal static void SetRoot(ControlNode node)
 	{
 		root = node;
@@ -209,17 +220,6 @@ public class ControlNode : MagicBehaviour
 
 	/// <summary>Adds the state as a child and runs it.</summary>
 	public void RunChildState(State child) { AddChild(child); }
-
-	// The application classes' calls: the same moves under the names they use.
-	public void AttachNode(ControlNode child) { AddChild(child); }
-
-	public void DetachNode(ControlNode child) { RemoveChild(child); }
-
-	/// <summary>Runs the node as a child of this one.</summary>
-	public void Activate(ControlNode child) { AddChild(child); }
-
-	/// <summary>Takes the child out of this node: it stops running.</summary>
-	public void Deactivate(ControlNode child) { RemoveChild(child); }
 
 	/// <summary>Runs one frame of this node and its active children (RootNode calls it on the root).</summary>
 	internal void UpdateTree()
