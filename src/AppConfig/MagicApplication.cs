@@ -14,6 +14,27 @@ public class MagicApplication : State
 		return Get<MagicApplication>();
 	}
 
+	/// <summary>What the application was started with (its arguments, platform and launcher parameters).</summary>
+	public ApplicationArguments Application
+	{
+		get { return Get<ApplicationArguments>(); }
+	}
+
+	/// <summary>The server that the developers' profiles are exchanged with (DevProfileUpload); null: the
+	/// application has none, and the upload says so.</summary>
+	public virtual string ProfileExchangeServer
+	{
+		get { return null; }
+	}
+
+	/// <summary>Saves what the application keeps of the player: the user config and the profiles.</summary>
+	public virtual void SaveAllData()
+	{
+		State.Get<UserConfigManager>().Save();
+		State.Get<ProfileManager>().SaveConfig();
+		State.Get<OfflineProfileManager>().SaveConfig();
+	}
+
 	/// <summary>The skin that the application's GUI draws with (the engine's skin unless one is set).</summary>
 	public GUISkin GuiSkin
 	{
@@ -25,13 +46,13 @@ public class MagicApplication : State
 	public static void F(string message)
 	{
 		Global.LogError("FATAL: " + message, null);
-		Application.Quit();
+		UnityEngine.Application.Quit();
 	}
 
 	/// <summary>False while the application is quitting; user input then goes nowhere.</summary>
 	public static bool IsUserInputAllowed()
 	{
-		return !Application.isQuitting;
+		return !UnityEngine.Application.isQuitting;
 	}
 
 	public override void Initialize()

@@ -27,6 +27,19 @@ public class ControlNode : MagicBehaviour
 		return root;
 	}
 
+	public static ControlNode Root() { return GetRoot(); }
+
+	// The application classes' calls: the same moves under the names they use.
+	public void AttachNode(ControlNode child) { AddChild(child); }
+
+	public void DetachNode(ControlNode child) { RemoveChild(child); }
+
+	/// <summary>Runs the node as a child of this one.</summary>
+	public void Activate(ControlNode child) { AddChild(child); }
+
+	/// <summary>Takes the child out of this node: it stops running.</summary>
+	public void Deactivate(ControlNode child) { RemoveChild(child); }
+
 	internal static void SetRoot(ControlNode node)
 	{
 		root = node;
