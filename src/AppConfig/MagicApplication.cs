@@ -34,6 +34,12 @@ public class MagicApplication : State
 		return !Application.isQuitting;
 	}
 
+	/// <summary>Restarts the application: ScriptRestart takes the control tree apart and loads the start scene.</summary>
+	public static void Restart()
+	{
+		new GameObject("ScriptRestart").AddComponent<ScriptRestart>();
+	}
+
 	public override void Initialize()
 	{
 		base.Initialize();

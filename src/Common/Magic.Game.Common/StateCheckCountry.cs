@@ -68,7 +68,7 @@ public class StateCheckCountry : State
             }
             if (getCountry.HadError)
             {
-                string error = getCountry.FinishedBatchRequest.Error();
+                string error = getCountry.FinishedBatchRequest.GetErrorMessage();
                 ShowFailureMessage(error);
                 return;
             }
@@ -108,7 +108,7 @@ public class StateCheckCountry : State
     /// <summary>
     /// Updates the controls.
     /// </summary>
-    public override void OnUpdateControls()
+    public override void DrawGui()
     {
         if (Global.IsRuntimeFlagEnabled(FeatureFlags.Debug) == false
             && Global.IsRuntimeFlagEnabled(FeatureFlags.Build) == false)

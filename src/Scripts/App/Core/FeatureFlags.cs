@@ -14,5 +14,9 @@ namespace AppConfig
 		PerfHalfAdvert,
 		AD_GROUP_DISABLE,
 		ShowServerInfo
+,
+		// the same flags under the names that the game's checks use
+		Debug = aCj,
+		Build = aCC
 	}
 }

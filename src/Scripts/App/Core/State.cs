@@ -551,6 +551,69 @@ public abstract class State : ControlNode
 
 	public void Initialize(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
 
+	// The network states' calls: the same moves under the names those states use.
+
+	/// <summary>True while the state runs in the tree (entered and not left).</summary>
+	public bool IsEntered
+	{
+		get { return IsActive(); }
+	}
+
+	public T AddState<T>() where T : State { return OpenState<T>(); }
+
+	public void AddState(State state) { AddChild(state); }
+
+	public T OpenChild<T>() where T : State { return OpenState<T>(); }
+
+	/// <summary>The state of class T opened as a child of this one, to show or ask something (an error, a check).</summary>
+	public T Find<T>() where T : State { return OpenState<T>(); }
+
+	public void AddChildNode(ControlNode node) { AddChild(node); }
+
+	/// <summary>The running child of class T, or null.</summary>
+	public T GetChild<T>() where T : ControlNode
+	{
+		foreach (ControlNode child in ChildList)
+		{
+			T found = child as T;
+			if (found != null)
+			{
+				return found;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>True when an instance of T is made (State.Get would not make a new one).</summary>
+	public static bool Exists<T>() where T : ControlNode
+	{
+		foreach (ControlNode instance in instances)
+		{
+			if (instance is T)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	public void Show(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	public void BlockInput(bool block) { SetBlockInput(block); }
+
+	/// <summary>Keeps the device's screen awake while the state works (a transfer runs), or lets it sleep again.</summary>
+	public void KeepAlive(bool keep)
+	{
+		Screen.sleepTimeout = keep ? SleepTimeout.NeverSleep : SleepTimeout.SystemSetting;
+	}
+
+	/// <summary>While the state waits (a check runs), its layout's input is blocked and it keeps the screen awake.</summary>
+	public void ShowWaitScreen(bool wait)
+	{
+		SetBlockInput(wait);
+		KeepAlive(wait);
+	}
+
 	/// <summary>True while the state's menu bar stays shown over the others (the last bar).</summary>
 	public bool LastMenuBar;
 

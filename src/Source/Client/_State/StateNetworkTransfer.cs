@@ -202,9 +202,9 @@ public class StateNetworkTransfer : State
         backupBatch = null; // for loggin purposes on timeout...
     }
 
-    public override void OnControlNodeAdded(ControlNode n)
+    public override void OnChildChanged(ControlNode n)
     {
-        base.OnControlNodeAdded(n);
+        base.OnChildChanged(n);
         if (n is StateCheckVersion)
         {
             Close();
@@ -346,11 +346,11 @@ public class StateNetworkTransfer : State
     /// Fired when the user 'escapes' the current state ('Esc', press back button).
     /// </summary>
     /// <param name="o">if set to <c>true</c> [o].</param>
-    public override void OnBackPressed(ref bool o)
+    public override void HandleBackRequest(ref bool o)
     {
         o = true;
         Button cancelButton = canvas.GetControlById<Button>("ButtonCancel");
-        if (cancelButton != null && cancelButton.IsEnabledInTree() && cancelButton.Visible)
+        if (cancelButton != null && ((Control)cancelButton).IsEnabledInTree() && cancelButton.Visible)
         {
             cancelAction();
         }
@@ -762,7 +762,7 @@ public class StateNetworkTransfer : State
         // do relogin, lets keep pending commands in mind
         if (connectAction == null && BatchRequest.GetCount() > 0)
         {
-            if (protocol == null || !protocol.GetUrl())
+            if (protocol == null || !protocol.IsConnected())
             {
                 XmlProfile profile = State.Get<ProfileManager>().CurrentProfile;
                 if (!profile.IsDefaultProfile)

@@ -21,9 +21,9 @@ public class StateSearchPlayers : State
 
     #endregion
 
-    public override void OnControlNodeAdded(ControlNode n)
+    public override void OnChildChanged(ControlNode n)
     {
-        base.OnControlNodeAdded(n);
+        base.OnChildChanged(n);
         StateNetworkTransfer con = n as StateNetworkTransfer;
         if (con != null && !con.HadError)
         {

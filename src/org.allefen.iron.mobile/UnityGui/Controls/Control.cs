@@ -2246,6 +2246,12 @@ namespace Magic.Gui.Unity.Controls
             }
         }
 
+        /// <summary>Takes the texts of this control and its children from the string table again</summary>
+        public void UpdateLanguage() { this.RefreshTooltipTree(); }
+
+        /// <summary>Lays this control and its children out again</summary>
+        public void ApplyRecursive() { this.RefreshLayout(); }
+
         /// <summary>
         /// Collects the navigable controls once per frame and marks the overlapping ones
         /// </summary>

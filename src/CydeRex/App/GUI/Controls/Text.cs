@@ -66,6 +66,8 @@ namespace Magic.Gui.Unity.Controls
             }
         }
 
+        public void SetText(string value) { this.SetCaption(value); }
+
         /// <summary>
         /// Factory method
         /// </summary>

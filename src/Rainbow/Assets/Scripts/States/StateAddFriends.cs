@@ -5,9 +5,9 @@ public class StateAddFriends : State
 {
 	public string FriendName;
 
-	public override void HandleNodeResult(ControlNode n)
+	public override void OnChildChanged(ControlNode n)
 	{
-		base.HandleNodeResult(n);
+		base.OnChildChanged(n);
 		if (n is StateNetworkTransfer)
 		{
 			StateNetworkTransfer stateNetworkTransferBase = n as StateNetworkTransfer;
@@ -49,9 +49,9 @@ public class StateAddFriends : State
         FriendName = null;
     }
 
-	public override void SendFriendRequest()
+	public override void Enter()
 	{
-		base.SendFriendRequest();
+		base.Enter();
 		IsModal = true;
 		if (string.IsNullOrEmpty(FriendName))
 		{

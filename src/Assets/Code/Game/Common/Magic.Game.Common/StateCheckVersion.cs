@@ -4,6 +4,7 @@ using Magic.Gui.Unity;
 
 using Magic.Gui.Unity.Reader;
 using App.Core;
+using Magic.Gui.Unity.Controls;
 using UnityEngine;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using Client;
+using Networking;
 using Magic.Gui.Unity.Controls;
 using Magic.Gui.Unity.Reader;
 using Canvas = Magic.Gui.Unity.Controls.Canvas;

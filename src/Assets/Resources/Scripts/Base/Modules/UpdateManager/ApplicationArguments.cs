@@ -70,6 +70,10 @@ public class ApplicationArguments : State
 		return null;
 	}
 
+	public string GetServerUrl(int index) { return ServerName(index); }
+
+	public string GetServerHost(int index) { return ServerName(index); }
+
 	/// <summary>Reads the game settings of the package.</summary>
 	public virtual void LoadSettings()
 	{

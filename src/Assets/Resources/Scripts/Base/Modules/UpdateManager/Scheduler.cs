@@ -34,6 +34,14 @@ namespace AppConfig
       AddAfterSeconds (callback, seconds);
     }
 
+    public void Create (System.Action callback, float seconds) { AddAfterSeconds (callback, seconds); }
+
+    public void Start (System.Action callback, double seconds) { AddAfterSeconds (callback, seconds); }
+
+    public void Destroy () { Clear (); }
+
+    public void StopAll () { Clear (); }
+
     public void AddRepeating (Scheduler.IndexedCallback callback, double delay, double interval, int count)
     {
       Scheduler.CallbackHolder holder = new Scheduler.CallbackHolder ();

@@ -150,7 +150,10 @@ namespace Client
     }
   }
 
+}
 
+namespace Networking
+{
   public class ImageSpinner
   {
     private const float FullTurn = 360.0f;
