@@ -154,10 +154,10 @@ namespace Game.Tests
             Assert.Equal(string.Empty, args.FindTrackNameById(3));
 
             Global.Settings().GsServer = (int)ServerType.DEV;
-            Assert.Equal("http://dev2.skigame.magic-game.com/gs", args.ServerName(1));
+            Assert.Equal("http://127.0.0.1:8771/server", args.ServerName(1));
             Assert.Null(args.ServerName(2));
             Global.Settings().GsServer = (int)ServerType.LIVE;
-            Assert.Equal("http://skigame.magic-game.com/gs", args.ServerName(0));
+            Assert.Equal("http://127.0.0.1:8770/server", args.ServerName(0));
 
             args.SetEdition("");
             Assert.Contains(log, l => l.Contains("can not set empty edition"));

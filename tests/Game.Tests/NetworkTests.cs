@@ -144,6 +144,37 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void SearchStateSendsThroughTheNetworkTransferAndRefusesAShortPatternOrAnOfflineProfile()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath)); // package.xml is read from the project folder
+            Register(Probe<NetworkProbe>(), "Ben", "b1");
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            var search = State.Get<StateSearchPlayers>();
+            search.Pattern = "be";
+            Assert.True(Player.Program.OpenStateAfterBoot("StateSearchPlayers"));
+            EngineLoop.RunFrame();
+            Assert.True(State.Get<StateError>().IsActive()); // too short: refused without a request
+            State.Get<StateError>().Close();
+            search.Close();
+
+            search.Pattern = "ben";
+            ControlNode.GetRoot().AddChild(search);
+            EngineLoop.RunFrame();
+            Assert.True(State.Get<StateError>().IsActive()); // the default profile is not online: nothing is sent
+            Assert.DoesNotContain(server.Received, r => r.StartsWith("command=findplayers"));
+            State.Get<StateError>().Close();
+            search.Close();
+
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup"); // the application (MobileGame) sets it at its start
+            State.Get<ProfileManager>().LoginProfile("Ben", "b1");
+            search.Pattern = "ben"; // cleared when the search closed
+            ControlNode.GetRoot().AddChild(search);
+            RunUntil(() => !search.IsActive());
+            Assert.Equal("Ben", search.SelectedPlayer.name);
+            Assert.Contains("command=findplayers&pattern=ben", server.Received);
+        }
+
+        [Fact]
         public void J10_BatchOfCommandsIsAnsweredInOrder()
         {
             NetworkProbe probe = Probe<NetworkProbe>();

@@ -219,9 +219,9 @@ public class StateMenuRegisterDesktop : StateMenuRegister
     /// Handles the network request's server reply.
     /// </summary>
     /// <param name="aRequestingState">a state that had issued a network request.</param>
-    public override void ApplyTransferResult(ControlNode aRequestingState)
+    public override void OnChildChanged(ControlNode aRequestingState)
     {
-        base.ApplyTransferResult(aRequestingState);
+        base.OnChildChanged(aRequestingState);
 
         StateNetworkTransfer nt = aRequestingState as StateNetworkTransfer;
         if (nt != null && !nt.HadError)

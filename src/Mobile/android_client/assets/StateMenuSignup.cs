@@ -30,10 +30,10 @@ public class StateMenuSignup : State
     /// <summary>
     /// this method is called prior to our state removal to be able to introduce any operation.
     /// </summary>
-    public override void OnLeave()
+    public override void Leave()
     {
         State.Get<MenuBarManager>().ShowLast(this);
-        base.OnLeave();
+        base.Leave();
     }
 
     /// <summary>

@@ -39,9 +39,9 @@ public class StateMenuLogin:State
 		}
 	}
 
-	public override void ApplyTransferResult(ControlNode commandNode)
+	public override void OnChildChanged(ControlNode commandNode)
 	{
-		base.ApplyTransferResult(commandNode);
+		base.OnChildChanged(commandNode);
 		if (commandNode is StateCheckVersion)
 		{
 			StateCheckVersion checkVersionState = commandNode as StateCheckVersion;

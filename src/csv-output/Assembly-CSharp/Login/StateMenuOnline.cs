@@ -13,9 +13,9 @@ public class StateMenuOnline:State
 
 	}
 
-	public override void ApplyTransferResult(ControlNode commandNode)
+	public override void OnChildChanged(ControlNode commandNode)
 	{
-		base.ApplyTransferResult(commandNode);
+		base.OnChildChanged(commandNode);
 
 		if (this.IsSignupState(commandNode))
 		{

@@ -16,7 +16,7 @@ public class StateMenuProfileDelete:State
 
 	public System.Boolean Cancelled;
 
-	public override void ApplyTransferResult(ControlNode commandNode)
+	public override void OnChildChanged(ControlNode commandNode)
 	{
 		if (commandNode is StateConfirm)
 		{
@@ -36,7 +36,7 @@ public class StateMenuProfileDelete:State
 			this.FinishDelete();
 		}
 
-		base.ApplyTransferResult(commandNode);
+		base.OnChildChanged(commandNode);
 	}
 
 	public override void Deinit()

@@ -56,9 +56,9 @@ public class StateMenuRegister:State
 		}
 	}
 
-	public override void ApplyTransferResult(ControlNode commandNode)
+	public override void OnChildChanged(ControlNode commandNode)
 	{
-		base.ApplyTransferResult(commandNode);
+		base.OnChildChanged(commandNode);
 
 		if (commandNode is StateCheckVersion)
 		{

@@ -46,10 +46,10 @@ public class StateMenuAgb : State
 
 
     #region ImplicitElements
-    public override void OnDeactivate()
+    public override void OnHide()
     {
         Get<MenuBarManager>().ShowLast(this);
-        base.OnDeactivate();
+        base.OnHide();
     }
 
     public override void OnShow()
