@@ -84,6 +84,9 @@ namespace Game.Tests
         {
             host.Dispose();
             Environment.SetEnvironmentVariable("GAME_SERVER", null);
+            // a standalone player saves the profiles beside its data: the next boot (another test's copy) starts without them
+            foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml" })
+                File.Delete(Path.Combine(Application.dataPath, saved));
         }
 
         private static T Probe<T>() where T : ProbeBase
@@ -172,6 +175,28 @@ namespace Game.Tests
             RunUntil(() => !search.IsActive());
             Assert.Equal("Ben", search.SelectedPlayer.name);
             Assert.Contains("command=findplayers&pattern=ben", server.Received);
+        }
+
+        [Fact]
+        public void J26_DeletingAProfileAsksThenLogsTheNextProfileIn()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
+            Register(Probe<NetworkProbe>(), "Anna", "a1");
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            ProfileManager profiles = State.Get<ProfileManager>();
+            profiles.LoginProfile("Anna", "a1");
+            profiles.LoginProfile("Ben", "b1");
+            Assert.True(Player.Program.OpenStateAfterBoot("StateMenuProfileDelete"));
+            var delete = State.Get<StateMenuProfileDelete>();
+            RunUntil(() => EngineLoop.GuiText.Contains("Cancel"));
+            Assert.True(EngineLoop.Click("Ok"));
+            RunUntil(() => !delete.IsActive());
+            Assert.False(delete.Cancelled);
+            Assert.Equal("Anna", profiles.CurrentProfile.Player.Nickname);
+            Assert.DoesNotContain(profiles.Config.ProfilList, p => p.Player.Nickname == "Ben");
+            Assert.Contains(server.Received, r => r.StartsWith("command=authorize"));
         }
 
         [Fact]

@@ -614,6 +614,19 @@ public abstract class State : ControlNode
 		KeepAlive(wait);
 	}
 
+	public T Open<T>() where T : State { return OpenState<T>(); }
+
+	public void ReturnTo(State previous) { SwitchToState(previous); }
+
+	/// <summary>An event of the application for the analytics plug-in (none listening: nothing is tracked).</summary>
+	public static void TrackEvent(string eventName, Dictionary<string, string> arguments)
+	{
+		if (TrackingListener != null)
+		{
+			TrackingListener.LogEvent(eventName, arguments);
+		}
+	}
+
 	/// <summary>True while the state's menu bar stays shown over the others (the last bar).</summary>
 	public bool LastMenuBar;
 
