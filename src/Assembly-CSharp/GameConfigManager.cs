@@ -73,6 +73,8 @@ public class GameConfigManager<TType> : State where TType : XmlSection, new()
 
 	public void Save() { SaveConfig(); }
 
+	public void WriteMetaData() { SaveConfig(); }
+
 	public void MarkForReload()
 	{
 		this.reloadMarked = true;

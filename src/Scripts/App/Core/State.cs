@@ -618,6 +618,18 @@ public abstract class State : ControlNode
 
 	public void ReturnTo(State previous) { SwitchToState(previous); }
 
+	public void SwitchTo<T>() where T : State { SwitchToState(Get<T>()); }
+
+	public void switchToState<T>() where T : State { SwitchToState(Get<T>()); }
+
+	public void GotoState<T>() where T : State { SwitchToState(Get<T>()); }
+
+	public void Run(State state) { AddChild(state); }
+
+	public void SetRootControl(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	public void deactivate() { LeaveState(); }
+
 	/// <summary>An event of the application for the analytics plug-in (none listening: nothing is tracked).</summary>
 	public static void TrackEvent(string eventName, Dictionary<string, string> arguments)
 	{

@@ -203,7 +203,7 @@ public class StateMenuAgb : State
 
     private void HandleAcceptPressed(Button sender)
     {
-        var accepted = !ButtonNext.IsEnabledInTree();
+        var accepted = !((Control)ButtonNext).IsEnabledInTree();
         ButtonNext.SetEnabled(accepted);
         ImageAccepted.Visible = accepted;
         ImageDeclined.Visible = !ImageAccepted.Visible;
