@@ -200,6 +200,32 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J26_LoginScreenSendsTheLoginAndShowsAWrongPasswordRefused()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
+            Register(Probe<NetworkProbe>(), "Anna", "a1");
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            Assert.True(Player.Program.OpenStateAfterBoot("StateMenuLogin"));
+            var login = State.Get<StateMenuLogin>();
+            EngineLoop.RunFrame();
+            foreach (var field in new[] { Tuple.Create(170, "Anna"), Tuple.Create(240, "wrong") })
+            {
+                EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
+                EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
+            }
+            EngineLoop.MouseDown(520, 340); EngineLoop.MouseUp(520, 340);
+            RunUntil(() => server.Received.Any(r => r.Contains("command=authorize")) && State.Get<StateNetworkTransfer>().HadError);
+            Assert.True(State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile);
+            EngineLoop.RunFrame();
+            Assert.Contains("wrong password", EngineLoop.GuiText);
+            Assert.True(EngineLoop.Click("Ok"));
+            EngineLoop.RunFrame();
+            Assert.True(login.IsActive());
+        }
+
+        [Fact]
         public void J10_BatchOfCommandsIsAnsweredInOrder()
         {
             NetworkProbe probe = Probe<NetworkProbe>();
