@@ -55,6 +55,12 @@ public class MagicApplication : State
 		return !UnityEngine.Application.isQuitting;
 	}
 
+	/// <summary>Restarts the application: ScriptRestart takes the control tree apart and loads the start scene.</summary>
+	public static void Restart()
+	{
+		new GameObject("ScriptRestart").AddComponent<ScriptRestart>();
+	}
+
 	public override void Initialize()
 	{
 		base.Initialize();

@@ -84,6 +84,9 @@ namespace Game.Tests
         {
             host.Dispose();
             Environment.SetEnvironmentVariable("GAME_SERVER", null);
+            // a standalone player saves the profiles beside its data: the next boot (another test's copy) starts without them
+            foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml" })
+                File.Delete(Path.Combine(Application.dataPath, saved));
         }
 
         private static T Probe<T>() where T : ProbeBase
@@ -141,6 +144,85 @@ namespace Game.Tests
             GhostServerProtocol protocol = Connect(probe, host.Url(), nick, password);
             RunUntil(() => protocol.IsConnected() || probe.Events.Skip(before).OfType<ErrorEvent>().Any());
             return protocol;
+        }
+
+        [Fact]
+        public void SearchStateSendsThroughTheNetworkTransferAndRefusesAShortPatternOrAnOfflineProfile()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath)); // package.xml is read from the project folder
+            Register(Probe<NetworkProbe>(), "Ben", "b1");
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            var search = State.Get<StateSearchPlayers>();
+            search.Pattern = "be";
+            Assert.True(Player.Program.OpenStateAfterBoot("StateSearchPlayers"));
+            EngineLoop.RunFrame();
+            Assert.True(State.Get<StateError>().IsActive()); // too short: refused without a request
+            State.Get<StateError>().Close();
+            search.Close();
+
+            search.Pattern = "ben";
+            ControlNode.GetRoot().AddChild(search);
+            EngineLoop.RunFrame();
+            Assert.True(State.Get<StateError>().IsActive()); // the default profile is not online: nothing is sent
+            Assert.DoesNotContain(server.Received, r => r.StartsWith("command=findplayers"));
+            State.Get<StateError>().Close();
+            search.Close();
+
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup"); // the application (MobileGame) sets it at its start
+            State.Get<ProfileManager>().LoginProfile("Ben", "b1");
+            search.Pattern = "ben"; // cleared when the search closed
+            ControlNode.GetRoot().AddChild(search);
+            RunUntil(() => !search.IsActive());
+            Assert.Equal("Ben", search.SelectedPlayer.name);
+            Assert.Contains("command=findplayers&pattern=ben", server.Received);
+        }
+
+        [Fact]
+        public void J26_DeletingAProfileAsksThenLogsTheNextProfileIn()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
+            Register(Probe<NetworkProbe>(), "Anna", "a1");
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            ProfileManager profiles = State.Get<ProfileManager>();
+            profiles.LoginProfile("Anna", "a1");
+            profiles.LoginProfile("Ben", "b1");
+            Assert.True(Player.Program.OpenStateAfterBoot("StateMenuProfileDelete"));
+            var delete = State.Get<StateMenuProfileDelete>();
+            RunUntil(() => EngineLoop.GuiText.Contains("Cancel"));
+            Assert.True(EngineLoop.Click("Ok"));
+            RunUntil(() => !delete.IsActive());
+            Assert.False(delete.Cancelled);
+            Assert.Equal("Anna", profiles.CurrentProfile.Player.Nickname);
+            Assert.DoesNotContain(profiles.Config.ProfilList, p => p.Player.Nickname == "Ben");
+            Assert.Contains(server.Received, r => r.StartsWith("command=authorize"));
+        }
+
+        [Fact]
+        public void J26_LoginScreenSendsTheLoginAndShowsAWrongPasswordRefused()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
+            Register(Probe<NetworkProbe>(), "Anna", "a1");
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            Assert.True(Player.Program.OpenStateAfterBoot("StateMenuLogin"));
+            var login = State.Get<StateMenuLogin>();
+            EngineLoop.RunFrame();
+            foreach (var field in new[] { Tuple.Create(170, "Anna"), Tuple.Create(240, "wrong") })
+            {
+                EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
+                EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
+            }
+            EngineLoop.MouseDown(520, 340); EngineLoop.MouseUp(520, 340);
+            RunUntil(() => server.Received.Any(r => r.Contains("command=authorize")) && State.Get<StateNetworkTransfer>().HadError);
+            Assert.True(State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile);
+            EngineLoop.RunFrame();
+            Assert.Contains("wrong password", EngineLoop.GuiText);
+            Assert.True(EngineLoop.Click("Ok"));
+            EngineLoop.RunFrame();
+            Assert.True(login.IsActive());
         }
 
         [Fact]

@@ -15,6 +15,9 @@ namespace AppConfig
 		AD_GROUP_DISABLE,
 		ShowServerInfo,
 		USER_CONFIG_EDITOR,
-		AdTesting
+		AdTesting,
+		// the same flags under the names that the game's checks use
+		Debug = aCj,
+		Build = aCC
 	}
 }

@@ -46,10 +46,10 @@ public class StateMenuAgb : State
 
 
     #region ImplicitElements
-    public override void OnDeactivate()
+    public override void OnHide()
     {
         Get<MenuBarManager>().ShowLast(this);
-        base.OnDeactivate();
+        base.OnHide();
     }
 
     public override void OnShow()
@@ -203,7 +203,7 @@ public class StateMenuAgb : State
 
     private void HandleAcceptPressed(Button sender)
     {
-        var accepted = !ButtonNext.IsEnabledInTree();
+        var accepted = !((Control)ButtonNext).IsEnabledInTree();
         ButtonNext.SetEnabled(accepted);
         ImageAccepted.Visible = accepted;
         ImageDeclined.Visible = !ImageAccepted.Visible;
