@@ -278,6 +278,12 @@ public abstract class State : ControlNode
 		{
 			current.Add((T)found);
 		}
+		SyncList(list, current, onAdded, onRemoved);
+	}
+
+	/// <summary>Makes list equal to current: onRemoved for each one gone, onAdded for each new one.</summary>
+	private static void SyncList<T>(List<T> list, List<T> current, Action<T> onAdded, Action<T> onRemoved)
+	{
 		foreach (T gone in list.FindAll(o => !current.Contains(o)))
 		{
 			list.Remove(gone);
@@ -304,26 +310,7 @@ public abstract class State : ControlNode
 	protected void CollectChildren<T>(List<T> list, Action<T> onAdded, Action<T> onRemoved) where T : Component
 	{
 		List<T> current = new List<T>(gameObject.GetComponentsInChildren<T>(true));
-		foreach (T gone in list.FindAll(o => !current.Contains(o)))
-		{
-			list.Remove(gone);
-			if (onRemoved != null)
-			{
-				onRemoved(gone);
-			}
-		}
-		foreach (T added in current)
-		{
-			if (list.Contains(added))
-			{
-				continue;
-			}
-			list.Add(added);
-			if (onAdded != null)
-			{
-				onAdded(added);
-			}
-		}
+		SyncList(list, current, onAdded, onRemoved);
 	}
 
 	/// <summary>Hands a message (a connection's event) to OnNotify of this state and, with toChildren, of its
