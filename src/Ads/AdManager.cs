@@ -337,7 +337,7 @@ public class AdManager : State
 	public bool InitializeScenes()
 	{
         IsInitialized = true;
-		if (!m_BannerLoader.IsLoaded())
+		if (!m_BannerLoader.IsLoaded)
 		{
 			return true;
 		}
@@ -433,7 +433,7 @@ public class AdManager : State
 	/// </summary>
 	public bool ApplyAdTextures()
 	{
-		if(!m_BannerLoader.IsLoaded())
+		if(!m_BannerLoader.IsLoaded)
 		{
 			return true;
 		}
@@ -593,7 +593,7 @@ public class AdManager : State
 
 	private bool AddAdSlotToDigaSystem(AdSlotBase adSlot)
 	{
-		if (!m_BannerLoader.IsLoaded())
+		if (!m_BannerLoader.IsLoaded)
 		{
 			return false;
 		}

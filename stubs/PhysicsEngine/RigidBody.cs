@@ -10,7 +10,7 @@ using Results;
 
 namespace Geometry
 {
-    public class Material
+    public class SurfaceMaterial
     {
         internal float KineticFriction = 0.3f;
 
@@ -46,7 +46,7 @@ namespace Geometry
 
         private readonly CollisionShapeBase shape;
 
-        private readonly Material material = new Material();
+        private readonly SurfaceMaterial material = new SurfaceMaterial();
 
         private Vector32 position;
 
@@ -98,7 +98,7 @@ namespace Geometry
 
         public CollisionShapeBase GetShape() { return this.shape; }
 
-        public Material GetMaterial() { return this.material; }
+        public SurfaceMaterial GetMaterial() { return this.material; }
 
         /// <summary>The box around the body in the world.</summary>
         public BoundingBox BoundingBox { get { return this.box; } }

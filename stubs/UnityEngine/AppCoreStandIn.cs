@@ -7,7 +7,7 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
     }
 

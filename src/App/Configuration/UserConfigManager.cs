@@ -33,6 +33,8 @@ public class UserConfigManager : State
 
 	public void SaveConfig() { Save(); }
 
+	public void SaveProfileAndPlayerSettings() { Save(); }
+
 	/// <summary>The config is read again on its next use.</summary>
 	public void MarkForReload()
 	{

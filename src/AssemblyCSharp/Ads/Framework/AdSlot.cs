@@ -356,7 +356,7 @@ public class AdSlot : AdSlotBase
 			
 			if (mr != null && mr.enabled)
 			{
-				Color col = instance.Area() > 0 ? new Color(1, 0, 0) : new Color(0, 0, 1);
+				Color col = instance.Area > 0 ? new Color(1, 0, 0) : new Color(0, 0, 1);
 				
 				this.DrawRect(instance.WorldVertices, col);
 			}
@@ -414,7 +414,7 @@ public class AdSlot : AdSlotBase
 		{			
 			ai.Tick(this.mTransform, planes, dt);
 			
-			this.VisibleArea += ai.Area();
+			this.VisibleArea += ai.Area;
 			if (!ai.IsShowing && ai.SqrDistance > ai.MaxDistance * ai.MaxDistance * 2)
 			{
 				ai.IsPlaneFacing = true;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using App.Core;
 using AppConfig;
 using UnityEngine;
@@ -49,5 +50,53 @@ public abstract class AdSlotBase : MagicBehaviour
 	public virtual void ResetVisibility()
 	{
 		this.VisibleArea = 0;
+	}
+
+	private static readonly List<AdSlotBase> mEnabledSlots = new List<AdSlotBase>();
+	private static List<AdSlotBase> mTrackedSlots;
+	private static Action<AdSlotBase> mOnEnter;
+	private static Action<AdSlotBase> mOnLeave;
+
+	/// <summary>The enabled ad slots enter the list, those enabled now and each one as it is enabled (onEnter hears it);
+	/// a slot that is disabled leaves it (onLeave hears it).</summary>
+	public static void Track(List<AdSlotBase> slots, Action<AdSlotBase> onEnter, Action<AdSlotBase> onLeave)
+	{
+		mTrackedSlots = slots;
+		mOnEnter = onEnter;
+		mOnLeave = onLeave;
+		foreach (AdSlotBase slot in mEnabledSlots.ToArray())
+		{
+			slot.EnterTracking();
+		}
+	}
+
+	private void EnterTracking()
+	{
+		if (mTrackedSlots != null && !mTrackedSlots.Contains(this))
+		{
+			mTrackedSlots.Add(this);
+			mOnEnter(this);
+		}
+	}
+
+	public override void OnEnable()
+	{
+		base.OnEnable();
+		if (!mEnabledSlots.Contains(this))
+		{
+			mEnabledSlots.Add(this);
+		}
+		EnterTracking();
+	}
+
+	public override void OnDisable()
+	{
+		base.OnDisable();
+		mEnabledSlots.Remove(this);
+		if (mTrackedSlots != null)
+		{
+			mTrackedSlots.Remove(this);
+			mOnLeave(this);
+		}
 	}
 }

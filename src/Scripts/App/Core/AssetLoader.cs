@@ -97,6 +97,9 @@ namespace AppConfig
 			return !Application.isEditor || App.Core.Global.IsRuntimeFlagEnabled(FeatureFlags.SimulateBundleLoading);
 		}
 
+		/// <summary>The same under the name that the ad manager calls.</summary>
+		public static bool UseAssetBundles() { return UseBundles(); }
+
 		/// <summary>Loads an asset by its project path where the assets are not bundled (the editor's asset database).</summary>
 		public static Object Load(string path)
 		{

@@ -15,6 +15,7 @@ namespace AppConfig
 		AD_GROUP_DISABLE,
 		ShowServerInfo,
 		USER_CONFIG_EDITOR,
-		AdTesting
+		AdTesting,
+		DEV_MODE
 	}
 }

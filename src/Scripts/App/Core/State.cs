@@ -373,6 +373,12 @@ public abstract class State : ControlNode
 	/// <summary>The same hook under the name that the managers override: a command that this state sent has its answer.</summary>
 	public virtual void HandleCommandResult(object result)
 	{
+		HandleCommand(result);
+	}
+
+	/// <summary>The same hook under the name that the ad manager overrides: a command that this state sent has its answer.</summary>
+	public virtual void HandleCommand(object context)
+	{
 	}
 
 	/// <summary>The state's per-frame update under the name that the managers override (called from UpdateOrdered).</summary>
@@ -446,6 +452,23 @@ public abstract class State : ControlNode
 	public virtual void OnApplicationQuit()
 	{
 		Shutdown();
+		ReleaseMaterials();
+	}
+
+	/// <summary>The application is quitting: the state takes the textures it put on shared materials off them again.</summary>
+	public virtual void ReleaseMaterials()
+	{
+	}
+
+	/// <summary>Unity's Start under the State's lifecycle: runs once, on the state's first activation (from Initialize).</summary>
+	public virtual void Start()
+	{
+	}
+
+	public override void Initialize()
+	{
+		base.Initialize();
+		Start();
 	}
 
 	// The menu screens' state calls: the same hooks and moves under the names the screens use.
@@ -477,6 +500,11 @@ public abstract class State : ControlNode
 	}
 
 	public static T Store<T>() where T : ControlNode { return Get<T>(); }
+
+	public static T GetAspect<T>() where T : ControlNode { return Get<T>(); }
+
+	/// <summary>The ad slots enter the list as they are enabled and leave it as they are disabled (AdSlotBase.Track).</summary>
+	public static void AdSlotsEnter(List<AdSlotBase> slots, Action<AdSlotBase> add, Action<AdSlotBase> remove) { AdSlotBase.Track(slots, add, remove); }
 
 	/// <summary>Forgets the instance, so that the next Get makes a new one.</summary>
 	private static void Forget(ControlNode instance)

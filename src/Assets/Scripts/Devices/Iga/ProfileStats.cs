@@ -401,6 +401,8 @@ namespace AdGeometry
         /// object passed to us.
         /// </summary>
         /// <param name="slot">The AD we want to refresh statistics on</param>
+        public void HideGroup(AdSlotBase slot) { RecordSlot(slot); }
+
         internal void RecordSlot(AdSlotBase slot)
         {
             bool found = false;

@@ -66,6 +66,9 @@ public class ApplicationArguments : State
 		}
 	}
 
+	/// <summary>The same under the name that the network states and the ad manager call.</summary>
+	public string GetServerUrl(int index) { return ServerName(index); }
+
 	/// <summary>The index-th game server URL of the package for the server type of the settings (GsServer: DEV, LIVE),
 	/// from the comma-separated list of its Servers entry; null when the package names none.</summary>
 	public string ServerName(int index)

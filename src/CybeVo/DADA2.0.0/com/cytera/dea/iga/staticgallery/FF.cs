@@ -19,6 +19,10 @@ namespace AdGeometry
 			}
 		}
 
+		public double Get(int index) { return this[index]; }
+
+		public void Set(int index, double value) { this[index] = value; }
+
 		public int Length()
 		{
 			return length;
