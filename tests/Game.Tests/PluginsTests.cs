@@ -402,6 +402,34 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J36AdSlotEnabledInTheSceneGetsItsBannerFromTheAdManagerAndItsViewsAreRecorded()
+        {
+            List<string> log = BootOnDevice();
+            Global.SetRuntimeFlag(AppConfig.FeatureFlags.PerfHalfAdvert, true); // every slot is evaluated
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup"); // as the application sets it
+            AdManager ads = Run<AdManager>(); // the edition's banners.xml: group 7 shows banner 4711
+            var slot = new GameObject("billboard").AddComponent<AdSlotGui>();
+            slot.enabled = false;
+            slot.Id = 3;
+            slot.AdGroup = (AdGroup)ScriptableObject.CreateInstance(typeof(AdGroup));
+            slot.AdGroup.Id = 7;
+            slot.enabled = true; // the slot enters the manager's list
+
+            Assert.Contains(slot, ads.AdSlots);
+            Assert.Equal(4711, slot.AdGroup.BannerId);
+            EngineLoop.RunFrame();
+            slot.UpdateVisibleArea(new Rect(0, 0, Screen.width / 2, Screen.height));
+            EngineLoop.RunFrame();
+            slot.UpdateVisibleArea(new Rect(0, 0, Screen.width / 2, Screen.height));
+            Assert.True(slot.VisibleArea > 0f);
+            ads.Update(); // the whole visible area is this banner's: the slot is ranked in the top band
+            Assert.True(slot.CollectAdData().GetIntegral(4) > 0f);
+
+            slot.enabled = false; // it leaves the list
+            Assert.DoesNotContain(slot, ads.AdSlots);
+        }
+
+        [Fact]
         public void J36IgaItemsLoadFromTheAppConfigAndOnlyConfiguredLocationsAreCounted()
         {
             List<string> log = BootOnDevice();
