@@ -32,6 +32,18 @@ namespace AdGeometry
 			return this.itemCounts;
 		}
 
+		public ItemCounts GetCounts()
+		{
+			return this.GetItemCounts();
+		}
+
+		/// <summary>Adds a modification that the server already holds (StateApplyInventoryModification uploads the merged
+		/// counts first), so unlike MergeItems no transfer is recorded to be sent again.</summary>
+		public void Apply(ItemCounts modification)
+		{
+			this.GetItemCounts().Merge(modification);
+		}
+
 		public List<IabManager.Purchase> GetPurchases()
 		{
 			return this.purchases ?? (this.purchases = new List<IabManager.Purchase>());

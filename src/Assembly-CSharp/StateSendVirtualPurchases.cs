@@ -15,7 +15,7 @@ public class StateSendVirtualPurchases : StateSendSessionless
 	{
 		InAppInventory.TransferRecord transfer = this.pendingTransfers.First<InAppInventory.TransferRecord>();
 		this.pendingTransfers.RemoveAt(0);
-		base.State.aq<IabManager>().Inventory.GetTransfers().Remove(transfer);
+		State.Get<IabManager>().Inventory.GetTransfers().Remove(transfer);
 		if (this.pendingTransfers.Count == 0)
 		{
 			this.Finish();
@@ -26,14 +26,14 @@ public class StateSendVirtualPurchases : StateSendSessionless
 	{
 		base.Execute();
 		this.ProtocolIndex = 1;
-		InAppInventory inventory = base.State.aq<IabManager>().Inventory;
+		InAppInventory inventory = State.Get<IabManager>().Inventory;
 		if (inventory.GetTransfers().Count == 0)
 		{
 			this.Finish();
 			return;
 		}
 		this.pendingTransfers = new List<InAppInventory.TransferRecord>(inventory.GetTransfers());
-		GameArgumentsBase gameArgumentsBase = base.State.aq<GameArgumentsBase>();
+		GameArgumentsBase gameArgumentsBase = State.Get<GameArgumentsBase>();
 		string id = gameArgumentsBase.Edition.Id;
 		foreach (InAppInventory.TransferRecord transfer in this.pendingTransfers)
 		{
@@ -49,7 +49,7 @@ public class StateSendVirtualPurchases : StateSendSessionless
 		{
 			StateSendVirtualPurchases.RollbackHelper helper = new StateSendVirtualPurchases.RollbackHelper();
 			Global.LogError(base.GetType().Name + " failed, command error", null);
-			helper.iabManager = base.State.aq<IabManager>();
+			helper.iabManager = State.Get<IabManager>();
 			this.pendingTransfers.ForEach(helper.RemoveFromInventory);
 		}
 	}

@@ -28,12 +28,12 @@ public class StateSetInventory : StateSendSessionless
 		}
 		else
 		{
-			base.State.aq<IabManager>().Inventory.hasChanges = false;
+			State.Get<IabManager>().Inventory.hasChanges = false;
 			this.ProtocolIndex = 1;
-			GameArgumentsBase gameArgumentsBase = base.State.aq<GameArgumentsBase>();
-			InAppInventory inventory = base.State.aq<IabManager>().Inventory;
+			GameArgumentsBase gameArgumentsBase = State.Get<GameArgumentsBase>();
+			InAppInventory inventory = State.Get<IabManager>().Inventory;
 			string id = gameArgumentsBase.Edition.Id;
-			string inventoryKey = base.State.aq<EconomyManagerBase>().GetInventoryKey();
+			string inventoryKey = State.Get<EconomyManagerBase>().GetInventoryKey();
 			string serializedItems = inventory.GetItemCounts().Serialize(inventoryKey);
 			this.AddCommand(new GameServerCalls.SetInventoryRequest(this, id, serializedItems, false));
 			this.Send();
@@ -45,7 +45,7 @@ public class StateSetInventory : StateSendSessionless
 		base.Finish();
 		if (this.HadError)
 		{
-			base.State.aq<IabManager>().Inventory.hasChanges = true;
+			State.Get<IabManager>().Inventory.hasChanges = true;
 			if (!this.HadConnectionError)
 			{
 				Global.LogError(base.GetType().Name + " failed, command error", null);

@@ -50,6 +50,15 @@ namespace Magic.Game.Common.User
 		[XmlAttribute]
 		public bool ShowSocialLogin;
 
+		/// <summary>The push-message token of the device (StateInitPushMessage) and whether the plug-in registered it; sent to the shop server.</summary>
+		[ProtoMember(21)]
+		[XmlAttribute]
+		public string PushMessageToken = string.Empty;
+
+		[ProtoMember(22)]
+		[XmlAttribute]
+		public bool PushMessageTokenValid;
+
 		/// <summary>True the first time the event is asked for (it is then remembered), false after.</summary>
 		public bool TrackEventOnce(string eventName)
 		{

@@ -166,7 +166,7 @@ public class StateNetworkTransferShop : State
         XmlUserConfig config = State.Get<UserConfigManager>().Config;
         GameArgumentsBase gameArgumentsBase = State.Get<GameArgumentsBase>();
         string editionId = gameArgumentsBase.Edition.Id;
-        Language language = config.Language;
+        string language = config.Language;
         string pushMessageToken;
         if (config.PushMessageTokenValid)
         {

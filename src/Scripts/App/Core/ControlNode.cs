@@ -68,6 +68,8 @@ public class ControlNode : MagicBehaviour
 
 	public static void Create(object message, bool includeInactive) { Broadcast(message, includeInactive); }
 
+	public static void DispatchMessage(object message, bool includeInactive) { Broadcast(message, includeInactive); }
+
 	private void Deliver(object message, bool includeInactive, ref bool consumed)
 	{
 		if (!includeInactive && !active)

@@ -16,6 +16,7 @@ namespace AppConfig
 		ShowServerInfo,
 		USER_CONFIG_EDITOR,
 		AdTesting,
+		ShowRepeatedAchievements,
 		// the same flags under the names that the game's checks use
 		Debug = aCj,
 		Build = aCC

@@ -69,6 +69,12 @@ public abstract class State : ControlNode
 	/// <summary>Called each time the state becomes active (after Initialize on the first time).</summary>
 	public virtual void Enter()
 	{
+		Execute();
+	}
+
+	/// <summary>The same under the name that the inventory sends override: the state starts its work.</summary>
+	public virtual void Execute()
+	{
 	}
 
 	/// <summary>Called when the active state is deactivated.</summary>
@@ -84,6 +90,34 @@ public abstract class State : ControlNode
 
 	/// <summary>The same hook under the name that the Facebook states override: a child state finished or changed.</summary>
 	public virtual void OnControlNodeChanged(ControlNode sender)
+	{
+		OnControlNodeAdded(sender);
+		OnChildClosed(sender);
+	}
+
+	/// <summary>The same hook under the names that the economy states (OnControlNodeAdded) and the shop (OnChildClosed) override.</summary>
+	public virtual void OnControlNodeAdded(ControlNode child)
+	{
+	}
+
+	public virtual void OnChildClosed(ControlNode child)
+	{
+	}
+
+	/// <summary>A broadcast message (ControlNode.Broadcast), under the names that the achievement manager
+	/// (ProcessMessage) and the economy manager (OnAssetChanged) override.</summary>
+	public override void HandleMessage(object message, ref bool consumed)
+	{
+		base.HandleMessage(message, ref consumed);
+		ProcessMessage(message, ref consumed);
+		OnAssetChanged(message, ref consumed);
+	}
+
+	public virtual void ProcessMessage(object message, ref bool consumed)
+	{
+	}
+
+	public virtual void OnAssetChanged(object sender, ref bool refused)
 	{
 	}
 
@@ -654,6 +688,15 @@ public abstract class State : ControlNode
 	public void GotoState<T>() where T : State { SwitchToState(Get<T>()); }
 
 	public void Run(State state) { AddChild(state); }
+
+	/// <summary>The same under the name that the economy states call: adds the state as a child and runs it.</summary>
+	public void PushChild(State state) { AddChild(state); }
+
+	/// <summary>The shop's transfer is busy (or no longer): the same as ShowWaitScreen.</summary>
+	public void SetBusy(bool busy) { ShowWaitScreen(busy); }
+
+	/// <summary>Short name only (the inventory send, the push-message and sponsored-ski screens): the state is done and closes.</summary>
+	public void aV() { Close(); }
 
 	public void SetRootControl(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
 
