@@ -17,6 +17,7 @@ namespace AppConfig
 		USER_CONFIG_EDITOR,
 		AdTesting,
 		DEV_MODE,
+		ShowRepeatedAchievements,
 		// the same flags under the names that the game's checks use
 		Debug = aCj,
 		Build = aCC
