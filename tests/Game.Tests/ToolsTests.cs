@@ -413,4 +413,25 @@ namespace Game.Tests
             Assert.Equal("Outer/Inner", ObfuscatorAttribute.NormalizeNestedName("Outer+Inner"));
         }
     }
+
+    /// <summary>J48: the speed test times the engine's and the physics code's vector and matrix operations.</summary>
+    public class SpeedTestTests
+    {
+        [Fact]
+        public void SpeedTestLogsATimeForEachOperationEachFrame()
+        {
+            EngineLoop.Reset();
+            var log = new List<string>();
+            Action<LogType, string> onLog = (type, text) => log.Add(text);
+            EngineLoop.LogWritten += onLog;
+            new GameObject("SpeedTest").AddComponent<SpeedTest>();
+            EngineLoop.RunFrame();
+            EngineLoop.LogWritten -= onLog;
+
+            var timed = log.FindAll(line => System.Text.RegularExpressions.Regex.IsMatch(line, @"\t\d+ ms$"));
+            Assert.Equal(29, timed.Count);
+            Assert.Contains(timed, line => line.Contains("DMatrix3 (mullV2):\t"));
+            Assert.Contains(timed, line => line.Contains("Vector3ToDVector3_2:\t"));
+        }
+    }
 }

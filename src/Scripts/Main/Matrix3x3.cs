@@ -30,6 +30,57 @@ namespace Achievements
             this.M33 = m33;
         }
 
+        // the diagonal matrix (a scale along X, Y and Z)
+        public Matrix3x3(float xDiag, float yDiag, float zDiag)
+            : this(xDiag, 0f, 0f, 0f, yDiag, 0f, 0f, 0f, zDiag)
+        {
+        }
+
+        public static readonly Matrix3x3 identity = new Matrix3x3(1f, 1f, 1f);
+
+        // result = lhs + rhs, element by element, without copying the operands
+        public static void Add(ref Matrix3x3 lhs, ref Matrix3x3 rhs, out Matrix3x3 result)
+        {
+            result.M11 = lhs.M11 + rhs.M11;
+            result.M12 = lhs.M12 + rhs.M12;
+            result.M13 = lhs.M13 + rhs.M13;
+            result.M21 = lhs.M21 + rhs.M21;
+            result.M22 = lhs.M22 + rhs.M22;
+            result.M23 = lhs.M23 + rhs.M23;
+            result.M31 = lhs.M31 + rhs.M31;
+            result.M32 = lhs.M32 + rhs.M32;
+            result.M33 = lhs.M33 + rhs.M33;
+        }
+
+        // result = lhs * rhs (as the * operator), without copying the operands
+        public static void Mull(ref Matrix3x3 lhs, ref Matrix3x3 rhs, out Matrix3x3 result)
+        {
+            result.M11 = lhs.M11 * rhs.M11 + lhs.M12 * rhs.M21 + lhs.M13 * rhs.M31;
+            result.M12 = lhs.M11 * rhs.M12 + lhs.M12 * rhs.M22 + lhs.M13 * rhs.M32;
+            result.M13 = lhs.M11 * rhs.M13 + lhs.M12 * rhs.M23 + lhs.M13 * rhs.M33;
+            result.M21 = lhs.M21 * rhs.M11 + lhs.M22 * rhs.M21 + lhs.M23 * rhs.M31;
+            result.M22 = lhs.M21 * rhs.M12 + lhs.M22 * rhs.M22 + lhs.M23 * rhs.M32;
+            result.M23 = lhs.M21 * rhs.M13 + lhs.M22 * rhs.M23 + lhs.M23 * rhs.M33;
+            result.M31 = lhs.M31 * rhs.M11 + lhs.M32 * rhs.M21 + lhs.M33 * rhs.M31;
+            result.M32 = lhs.M31 * rhs.M12 + lhs.M32 * rhs.M22 + lhs.M33 * rhs.M32;
+            result.M33 = lhs.M31 * rhs.M13 + lhs.M32 * rhs.M23 + lhs.M33 * rhs.M33;
+        }
+
+        // result = lhs * rhs (the vector turned, as the * operator), without copying the operands
+        public static void MullV(ref Matrix3x3 lhs, ref Vec3 rhs, out Vec3 result)
+        {
+            result.X = rhs.X * lhs.M11 + rhs.Y * lhs.M21 + rhs.Z * lhs.M31;
+            result.Y = rhs.X * lhs.M12 + rhs.Y * lhs.M22 + rhs.Z * lhs.M32;
+            result.Z = rhs.X * lhs.M13 + rhs.Y * lhs.M23 + rhs.Z * lhs.M33;
+        }
+
+        public static Matrix3x3 operator +(Matrix3x3 lhs, Matrix3x3 rhs)
+        {
+            Matrix3x3 result;
+            Add(ref lhs, ref rhs, out result);
+            return result;
+        }
+
         public static Matrix3x3 FromQuaternion(Quat rotation)
         {
             float xx = rotation.X * rotation.X;

@@ -202,7 +202,7 @@ public class SpeedTest : MonoBehaviour
         for (int i = 0; i < d24.Length; i++)
             d10 = d24[i] + d24[d24.Length - 1];
         SW.Stop();
-        d10.z = 0;
+        d10.Z = 0;
     }
     void ResetStart17()
     {
@@ -241,7 +241,7 @@ public class SpeedTest : MonoBehaviour
         SW.Reset(); SW.Start();
         for (int i = 0; i < d25.Length; i++)
             dm_add = d25[i] + d25[d25.Length - 1];
-        SW.Stop(); dm_add.m00 = 1;
+        SW.Stop(); dm_add.M11 = 1;
     }
     void ResetStart16()
     {
@@ -311,7 +311,7 @@ public class SpeedTest : MonoBehaviour
         for (int i = 0; i < d24.Length; i++)
             Vec3.Add(ref d24[i], ref d25[i], out d10);
         SW.Stop();
-        d10.z = 0;
+        d10.Z = 0;
     }
     void ResetStart10()
     {
@@ -347,7 +347,7 @@ public class SpeedTest : MonoBehaviour
         for (int i = 0; i < v16.Length; i++)
         {
             v16[i] = new Vector3(Random.value, Random.value, Random.value);
-            dv1[i] = Vec3.zero;
+            dv1[i] = Vec3.Zero;
         }
         SW.Reset(); SW.Start();
         for (int i = 0; i < v16.Length; i++)
@@ -361,7 +361,7 @@ public class SpeedTest : MonoBehaviour
         for (int i = 0; i < v16.Length; i++)
         {
             v16[i] = new Vector3(Random.value, Random.value, Random.value);
-            dv1[i] = Vec3.zero;
+            dv1[i] = Vec3.Zero;
         }
         SW.Reset(); SW.Start();
         for (int i = 0; i < v16.Length; i++)
@@ -389,7 +389,7 @@ public class SpeedTest : MonoBehaviour
         SW.Reset(); SW.Start();
         Vec3[] d24 = new Vec3[SL];
         for (int i = 0; i < d24.Length; i++)
-            d24[i] = Vec3.zero;
+            d24[i] = Vec3.Zero;
         SW.Stop();
     }
     void ResetStart05()

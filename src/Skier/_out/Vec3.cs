@@ -29,6 +29,30 @@ namespace Achievements
             this.Z = vector.z;
         }
 
+        // the conversion without copying the Unity vector
+        public Vec3(ref Vector3 vector)
+        {
+            this.X = vector.x;
+            this.Y = vector.y;
+            this.Z = vector.z;
+        }
+
+        // takes the components of a Unity vector
+        public void Assign(ref Vector3 vector)
+        {
+            this.X = vector.x;
+            this.Y = vector.y;
+            this.Z = vector.z;
+        }
+
+        // result = lhs + rhs, without copying the operands
+        public static void Add(ref Vec3 lhs, ref Vec3 rhs, out Vec3 result)
+        {
+            result.X = lhs.X + rhs.X;
+            result.Y = lhs.Y + rhs.Y;
+            result.Z = lhs.Z + rhs.Z;
+        }
+
         // dot product
         public static float a(Vec3 lhs, Vec3 rhs)
         {
