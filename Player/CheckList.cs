@@ -6,6 +6,7 @@
 //   type STATE TEXTINPUT TEXT       TextInputAction: the text input's caption becomes TEXT
 //   radio STATE RADIOBUTTON         RadioButtonSelect: the radio button switches and its click handler runs
 //   wait STATE SECONDS              DelayTrigger: the state is active for that long
+//   servers                         ServerAvailabilityCheck: each game server URL of the package answers (at the override address)
 // SECONDS is the check's time-out (default 30). Lines starting with # are notes.
 using System;
 using System.Collections.Generic;
@@ -37,6 +38,7 @@ namespace Player
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line == "servers") { checks.Add(new ServerAvailabilityCheck()); continue; }
                 string[] p = line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
                 if (p.Length < 3) throw new FormatException("check line needs a kind, a state and an argument: " + line);
                 Type state = Type.GetType(p[1] + ", Assembly-CSharp", true);

@@ -138,6 +138,10 @@ namespace UnityEngine
                 else if (Directory.Exists(path)) folder = path;
                 else error = "Couldn't open file " + path;
             }
+            else if (url != null && url.StartsWith("http://"))
+            {
+                data = Http(url);
+            }
             else
             {
                 error = "Could not resolve host: " + url;

@@ -227,6 +227,52 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ServerAvailabilityCheckPassesWhenEachPackageServerAnswersAndFailsWhenOneIsDown()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var paths = new List<string>();
+            var answering = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                        using (var stream = client.GetStream())
+                        {
+                            var reader = new StreamReader(stream);
+                            lock (paths) paths.Add(reader.ReadLine().Split(' ')[1]);
+                            while (reader.ReadLine() != "") { }
+                            byte[] ok = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
+                            stream.Write(ok, 0, ok.Length);
+                        }
+                }
+                catch (System.Net.Sockets.SocketException) { }
+            }) { IsBackground = true };
+            answering.Start();
+            string previous = Environment.GetEnvironmentVariable("GAME_SERVER");
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + port);
+            try
+            {
+                TestExecutionRuntime run;
+                BootAndRunChecks(new OneCheck { Check = new ServerAvailabilityCheck() }, new CheckContext(), out run);
+                Assert.False(run.Failed);
+                Assert.Equal(new[] { "/gs", "/gs", "/iab/" }, paths);  // the LIVE servers of the package, at the override address
+
+                listener.Stop();
+                List<string> log = BootAndRunChecks(new OneCheck { Check = new ServerAvailabilityCheck() }, new CheckContext(), out run);
+                Assert.True(run.Failed);
+                Assert.Contains(log, l => l.StartsWith("##teamcity[testFailed name=") && l.Contains("check server availability"));
+            }
+            finally
+            {
+                listener.Stop();
+                Environment.SetEnvironmentVariable("GAME_SERVER", previous);
+            }
+        }
+
+        [Fact]
         public void DebugMenuOpensTheConsoleRunsItsFunctionsAndTheBackKeyStepsBackUntilItCloses()
         {
             TestExecutionRuntime run;

@@ -86,6 +86,34 @@ public class ApplicationArguments : State
 		return null;
 	}
 
+	/// <summary>True when the package names game server URLs for the server type of the settings.</summary>
+	public bool Contains()
+	{
+		return ServerName(0) != null;
+	}
+
+	/// <summary>The package's game server URLs for the server type of the settings, each at the address that the
+	/// game's HTTP requests try before the host of their URL (AssetLoader.A: GAME_SERVER or Config/ServerOverride.xml)
+	/// when one is set.</summary>
+	public System.Collections.Generic.List<string> Get()
+	{
+		string ip;
+		int port;
+		AssetLoader.A(out ip, out port);
+		System.Collections.Generic.List<string> urls = new System.Collections.Generic.List<string>();
+		for (int index = 0; ServerName(index) != null; index++)
+		{
+			System.UriBuilder url = new System.UriBuilder(ServerName(index));
+			if (!string.IsNullOrEmpty(ip))
+			{
+				url.Host = ip;
+				url.Port = port;
+			}
+			urls.Add(url.Uri.ToString());
+		}
+		return urls;
+	}
+
 	/// <summary>Reads the game settings of the package.</summary>
 	public virtual void LoadSettings()
 	{
