@@ -20,13 +20,13 @@ public class DevProfileUpload : State
 		base.StartUpload ();
 
 		// attach to the root node
-		if (Parent != ControlNode.aQ())
+		if (Parent != ControlNode.GetRoot())
 		{
-			Parent.E (this);
-			((ControlNode)ControlNode.aQ()).D(this);
+			Parent.DetachNode (this);
+			((ControlNode)ControlNode.GetRoot()).AttachNode(this);
 		}
 
-		string profileServer = State.aq<MagicApplication>().ProfileExchangeServer;
+		string profileServer = State.Get<MagicApplication>().ProfileExchangeServer;
 		if (profileServer == null)
 		{
 			status = "Overload MagicApplication.ProfileExchangeServer to enable this feature";

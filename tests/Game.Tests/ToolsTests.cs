@@ -480,4 +480,19 @@ namespace Game.Tests
             Assert.Contains(timed, line => line.Contains("Vector3ToDVector3_2:\t"));
         }
     }
+
+    /// <summary>J48: the developers' profile upload starts on its first activation and draws its status.</summary>
+    public class DevProfileUploadTests
+    {
+        [Fact]
+        public void ProfileUploadMovesUnderTheRootAndSaysWhenTheApplicationNamesNoExchangeServer()
+        {
+            Application.dataPath = Path.Combine(ToolsTests.FindRoot(), "Assets");
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            var output = new StringWriter();
+            Player.Program.Run("RootNode", 10, new Player.InputScript(), output, null, false, "DevProfileUpload");
+            Assert.Same(ControlNode.GetRoot(), State.Get<DevProfileUpload>().Parent);
+            Assert.Contains("Label (x:0, y:0, w:300, h:50) \"Overload MagicApplication.ProfileExchangeServer to enable this feature\"", output.ToString());
+        }
+    }
 }

@@ -249,6 +249,7 @@ public abstract class State : ControlNode
 	public override void OnGui()
 	{
 		DrawGui();
+		DrawStatus();
 	}
 
 	/// <summary>Draws the state's layout (states that draw more override it and call it first).</summary>
@@ -372,6 +373,28 @@ public abstract class State : ControlNode
 
 	/// <summary>The same hook under the name that the managers override: a command that this state sent has its answer.</summary>
 	public virtual void HandleCommandResult(object result)
+	{
+		HandleResponse(result);
+	}
+
+	/// <summary>The same hook under the name that the profile upload overrides: a command that this state sent has its answer.</summary>
+	public virtual void HandleResponse(object response)
+	{
+	}
+
+	/// <summary>The GUI pass's hook under the name that the profile upload overrides: drawn after the layout.</summary>
+	public virtual void DrawStatus()
+	{
+	}
+
+	/// <summary>The first activation (Initialize) under the name that the profile upload overrides: it starts its work.</summary>
+	public override void Initialize()
+	{
+		base.Initialize();
+		StartUpload();
+	}
+
+	public virtual void StartUpload()
 	{
 	}
 
