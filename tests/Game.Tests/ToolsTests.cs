@@ -227,6 +227,52 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ServerAvailabilityCheckPassesWhenEachPackageServerAnswersAndFailsWhenOneIsDown()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var paths = new List<string>();
+            var answering = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                        using (var stream = client.GetStream())
+                        {
+                            var reader = new StreamReader(stream);
+                            lock (paths) paths.Add(reader.ReadLine().Split(' ')[1]);
+                            while (reader.ReadLine() != "") { }
+                            byte[] ok = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
+                            stream.Write(ok, 0, ok.Length);
+                        }
+                }
+                catch (System.Net.Sockets.SocketException) { }
+            }) { IsBackground = true };
+            answering.Start();
+            string previous = Environment.GetEnvironmentVariable("GAME_SERVER");
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + port);
+            try
+            {
+                TestExecutionRuntime run;
+                BootAndRunChecks(new OneCheck { Check = new ServerAvailabilityCheck() }, new CheckContext(), out run);
+                Assert.False(run.Failed);
+                Assert.Equal(new[] { "/server", "/server", "/iab/" }, paths);  // the LIVE servers of the package, at the override address
+
+                listener.Stop();
+                List<string> log = BootAndRunChecks(new OneCheck { Check = new ServerAvailabilityCheck() }, new CheckContext(), out run);
+                Assert.True(run.Failed);
+                Assert.Contains(log, l => l.StartsWith("##teamcity[testFailed name=") && l.Contains("check server availability"));
+            }
+            finally
+            {
+                listener.Stop();
+                Environment.SetEnvironmentVariable("GAME_SERVER", previous);
+            }
+        }
+
+        [Fact]
         public void DebugMenuOpensTheConsoleRunsItsFunctionsAndTheBackKeyStepsBackUntilItCloses()
         {
             TestExecutionRuntime run;
@@ -411,6 +457,42 @@ namespace Game.Tests
             Assert.Equal("private", ObfuscatorAttribute.ScopeName(AccessLevel.none));
             Assert.Equal("*", ObfuscatorAttribute.ScopeName(AccessLevel.any));
             Assert.Equal("Outer/Inner", ObfuscatorAttribute.NormalizeNestedName("Outer+Inner"));
+        }
+    }
+
+    /// <summary>J48: the speed test times the engine's and the physics code's vector and matrix operations.</summary>
+    public class SpeedTestTests
+    {
+        [Fact]
+        public void SpeedTestLogsATimeForEachOperationEachFrame()
+        {
+            EngineLoop.Reset();
+            var log = new List<string>();
+            Action<LogType, string> onLog = (type, text) => log.Add(text);
+            EngineLoop.LogWritten += onLog;
+            new GameObject("SpeedTest").AddComponent<SpeedTest>();
+            EngineLoop.RunFrame();
+            EngineLoop.LogWritten -= onLog;
+
+            var timed = log.FindAll(line => System.Text.RegularExpressions.Regex.IsMatch(line, @"\t\d+ ms$"));
+            Assert.Equal(29, timed.Count);
+            Assert.Contains(timed, line => line.Contains("DMatrix3 (mullV2):\t"));
+            Assert.Contains(timed, line => line.Contains("Vector3ToDVector3_2:\t"));
+        }
+    }
+
+    /// <summary>J48: the developers' profile upload starts on its first activation and draws its status.</summary>
+    public class DevProfileUploadTests
+    {
+        [Fact]
+        public void ProfileUploadMovesUnderTheRootAndSaysWhenTheApplicationNamesNoExchangeServer()
+        {
+            Application.dataPath = Path.Combine(ToolsTests.FindRoot(), "Assets");
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            var output = new StringWriter();
+            Player.Program.Run("RootNode", 10, new Player.InputScript(), output, null, false, "DevProfileUpload");
+            Assert.Same(ControlNode.GetRoot(), State.Get<DevProfileUpload>().Parent);
+            Assert.Contains("Label (x:0, y:0, w:300, h:50) \"Overload MagicApplication.ProfileExchangeServer to enable this feature\"", output.ToString());
         }
     }
 }

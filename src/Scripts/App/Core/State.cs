@@ -283,6 +283,7 @@ public abstract class State : ControlNode
 	public override void OnGui()
 	{
 		DrawGui();
+		DrawStatus();
 	}
 
 	/// <summary>Draws the state's layout (states that draw more override it and call it first).</summary>
@@ -395,10 +396,26 @@ public abstract class State : ControlNode
 	public virtual void HandleCommandResult(object result)
 	{
 		HandleCommand(result);
+		HandleResponse(result);
 	}
 
 	/// <summary>The same hook under the name that the ad manager overrides: a command that this state sent has its answer.</summary>
 	public virtual void HandleCommand(object context)
+	{
+	}
+
+	/// <summary>The same hook under the name that the profile upload overrides: a command that this state sent has its answer.</summary>
+	public virtual void HandleResponse(object response)
+	{
+	}
+
+	/// <summary>The GUI pass's hook under the name that the profile upload overrides: drawn after the layout.</summary>
+	public virtual void DrawStatus()
+	{
+	}
+
+	/// <summary>The first activation's hook under the name that the profile upload overrides: it starts its work (from Initialize).</summary>
+	public virtual void StartUpload()
 	{
 	}
 
@@ -490,6 +507,7 @@ public abstract class State : ControlNode
 	{
 		base.Initialize();
 		Start();
+		StartUpload();
 	}
 
 	// The menu screens' state calls: the same hooks and moves under the names the screens use.
