@@ -200,11 +200,11 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J26_LoginScreenSendsTheLoginAndShowsAWrongPasswordRefused()
+        public void J26_LoginScreenRefusesAWrongPasswordThenLogsInWithTheRightOne()
         {
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
-            Register(Probe<NetworkProbe>(), "Anna", "a1");
+            Register(Probe<NetworkProbe>(), "Anna", Global.EncodeValue("a1")); // the screen sends the password encoded
             for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
             State.Get<GameArgumentsBase>().SetEdition("WorldCup");
             Assert.True(Player.Program.OpenStateAfterBoot("StateMenuLogin"));
@@ -223,6 +223,15 @@ namespace Game.Tests
             Assert.True(EngineLoop.Click("Ok"));
             EngineLoop.RunFrame();
             Assert.True(login.IsActive());
+
+            // the same screen again: the password mended, the login goes on the transfer that it opens
+            EngineLoop.MouseDown(400, 240); EngineLoop.MouseUp(400, 240); EngineLoop.RunFrame();
+            for (int i = 0; i < 5; i++) { EngineLoop.KeyDown(KeyCode.Backspace); EngineLoop.RunFrame(); }
+            EngineLoop.Type("a1"); EngineLoop.RunFrame();
+            EngineLoop.MouseDown(520, 340); EngineLoop.MouseUp(520, 340);
+            RunUntil(() => !login.IsActive());
+            Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+            Assert.False(State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile);
         }
 
         [Fact]

@@ -119,6 +119,18 @@ public abstract class State : ControlNode
 	{
 		base.OnChildFinished(child);
 		OnChildChanged(child);
+		// once the parent has heard (and not run it again), a state opened by OpenState that does not ReEnter is made
+		// anew: the next Get<T>() (that hands it work before it is opened) reaches the new instance
+		State left = child as State;
+		bool reenter = false;
+		if (left != null && left.opened && !left.IsActive() && instances.Contains(left))
+		{
+			left.ReEnter(ref reenter);
+			if (!reenter)
+			{
+				Forget(left);
+			}
+		}
 	}
 
 	/// <summary>When set, every button of the GUI is drawn disabled.</summary>
@@ -500,9 +512,12 @@ public abstract class State : ControlNode
 				state = Get<T>();
 			}
 		}
+		state.opened = true;
 		AddChild(state);
 		return state;
 	}
+
+	private bool opened;
 
 	/// <summary>Runs the one state of type T (a manager keeps what it holds) as a child of this one and returns it.</summary>
 	public T Activate<T>() where T : State { T state = Get<T>(); AddChild(state); return state; }
