@@ -146,7 +146,7 @@ namespace Avatars
 		{
 			if (worldLeaders == null)
 			{
-				worldLeaders = State.GetComponent<StateWorldLeaders>();
+				worldLeaders = State.Get<StateWorldLeaders>();
 			}
 			AvatarData.LeaderState state = AvatarData.LeaderState.None;
 			if (worldLeaders != null && worldLeaders.RedLeaderData != null)
