@@ -16,6 +16,16 @@ public class XmlGameUserConfig : XmlUserConfig
 	[XmlArray]
 	public List<string> SeenLoadingHints = new List<string>();
 
+	/// <summary>The graphics effects (radial blur, skier particles) are on; the options turn them off on slow devices.</summary>
+	[ProtoMember(3)]
+	[XmlAttribute]
+	public bool GraphicsFx = true;
+
+	/// <summary>The race camera shakes with the skier's speed.</summary>
+	[ProtoMember(4)]
+	[XmlAttribute]
+	public bool CamJitter = true;
+
 	/// <summary>The rate-app prompt's counters (RateAppManager).</summary>
 	[ProtoMember(10)]
 	public XmlRateDialog RateDialog = new XmlRateDialog();

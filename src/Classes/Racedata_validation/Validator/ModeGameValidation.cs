@@ -96,9 +96,9 @@ public class ModeGameValidation : ModeValidation
 			this.apx++;
 			Global.LogInfo("4" + racedatavalid, null);
 			
-			StateNetworkTransfer sp_transfer = State.aq<StateNetworkTransfer>();
+			StateNetworkTransfer sp_transfer = State.Get<StateNetworkTransfer>();
 			sp_transfer.AddCommand(fw);
-			this.ai<StateNetworkTransfer>();
+			this.Open<StateNetworkTransfer>();
 		}
 	}
 
@@ -169,7 +169,7 @@ public class ModeGameValidation : ModeValidation
 
 	public string GetUnityTrackName()
 	{
-		XmlAppTrack xmlAppTrack = State.aq<GameArgumentsBase>().Edition.GetTracks().Find(new Predicate<XmlAppTrack>(this.IsCurrentTrack));
+		XmlAppTrack xmlAppTrack = State.Get<GameArgumentsBase>().Edition.GetTracks().Find(new Predicate<XmlAppTrack>(this.IsCurrentTrack));
 		if (xmlAppTrack != null && !string.IsNullOrEmpty(xmlAppTrack.UnityTrack))
 		{
 			return xmlAppTrack.UnityTrack;
@@ -196,16 +196,16 @@ public class ModeGameValidation : ModeValidation
 			B("Arcade", true);
 		}
 		J("PhysicCO");
-		StateLoading sp_loading = State.aq<StateLoading>();
+		StateLoading sp_loading = State.Get<StateLoading>();
 		if (!sp_loading.at())
 		{
-			this.D(sp_loading);
+			this.AddChild(sp_loading);
 			sp_loading.RemoveParent = false;
 		}
 
-		this.mParallelMode = (State.aq<GameArgumentsBase>().Edition as XmlGameEdition).IsParallelTrack(CurrentTrackName);
+		this.mParallelMode = (State.Get<GameArgumentsBase>().Edition as XmlGameEdition).IsParallelTrack(CurrentTrackName);
 		
-		ModeGameRace rr = State.aq<ModeGameRace>();
+		ModeGameRace rr = State.Get<ModeGameRace>();
 		rr.CurrentTrackName = CurrentTrackName;
 		rr.CurrentTrackId = CurrentTrackId;
 		rr.CurrentWeather = CurrentWeather;
@@ -219,9 +219,9 @@ public class ModeGameValidation : ModeValidation
 	{
 		base.SendLogin();
 		Global.LogInfo("sending login", null);
-		StateNetworkTransfer sp_transfer = State.aq<StateNetworkTransfer>();
+		StateNetworkTransfer sp_transfer = State.Get<StateNetworkTransfer>();
 		sp_transfer.AddLoginCommand(AdminUser, Global.EncodeValue(AdminPass));
-		this.ai<StateNetworkTransfer>();
+		this.Open<StateNetworkTransfer>();
 	}
 
 	public override void UpdateRace()

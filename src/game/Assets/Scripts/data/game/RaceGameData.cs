@@ -5,7 +5,6 @@ using Achievements3;
 using AdGeometry;
 using App.Core;
 using Avatars;
-using Magic.AssetBundles;
 using Magic.Game.Common.User;
 using UnityEngine;
 
