@@ -97,9 +97,9 @@ namespace Skiing
         private Vec3 gravity = new Vec3(0f, -5.41f, 0f);
         private List<PhysicsHitInfo> contacts = new List<PhysicsHitInfo>();
         private Vec3 surfaceNormal = new Vec3(0f, 1f, 0f);
-        private Vec3 groundPoint = Vec3.ahQ;
+        private Vec3 groundPoint = Vec3.Zero;
         private float smoothedCarveAngle = 1.5707964f;
-        private Vec3 liftOffPoint = Vec3.ahQ;
+        private Vec3 liftOffPoint = Vec3.Zero;
         private SkyPalette palette = new SkyPalette();
         private float snowBlend = 0.5f;
 
@@ -117,7 +117,7 @@ namespace Skiing
 
             random = new SeededRandom(seed);
             Matrix3 lhs_ = Matrix3.FromDiagonal(80f, 80f, 80f);
-            body = new RigidBody(lhs_, 40f, Vec3.ahQ, Matrix3.Zero());
+            body = new RigidBody(lhs_, 40f, Vec3.Zero, Matrix3.Zero());
 
             contactPoints.Add(new Vec3(0.4f, -0.1f, 1.2f));
             contactPoints.Add(new Vec3(-0.4f, -0.1f, 1.2f));
@@ -359,21 +359,21 @@ namespace Skiing
         {
             PhysicsHitInfo hit;
             Vec3 from = position;
-            from.ahk = 5000f;
+            from.Y = 5000f;
             Vec3 to = from;
-            to.ahk = -to.ahk;
+            to.Y = -to.Y;
             bool found = physics.Raycast(out hit, from, to, true);
-            hit.Normal.B();
+            hit.Normal.Normalize();
             if (found)
             {
                 body.Lw = hit.Point;
                 if (keepLow)
                 {
-                    body.Lw.ahk += IsAdvanced ? 0.06f : 0.1f;
+                    body.Lw.Y += IsAdvanced ? 0.06f : 0.1f;
                 }
                 else
                 {
-                    body.Lw.ahk += IsAdvanced ? 0.5f : 0.1f;
+                    body.Lw.Y += IsAdvanced ? 0.5f : 0.1f;
                 }
                 body.Lx = new Matrix3(rotation);
                 UpdateRenderTransform();
@@ -382,7 +382,7 @@ namespace Skiing
                 surfaceNormal = hit.Normal;
                 this.SetGrip(0f);
                 flatForward = body.Lx.GetColumn(2);
-                flatForward.ahk = 0f;
+                flatForward.Y = 0f;
                 missedGroundFrames = 0;
             }
             this.SetBracing(true);
@@ -432,15 +432,15 @@ namespace Skiing
             body.a(physics.GetUnitScale());
             if (DebugLog)
             {
-                Global.LogInfo(string.Format("mPrevPosition X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double)previousRenderPosition.ahK), BitConverter.DoubleToInt64Bits((double)previousRenderPosition.ahk), BitConverter.DoubleToInt64Bits((double)previousRenderPosition.ahL)), null);
-                Global.LogInfo(string.Format("mPosition X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double)body.Lw.ahK), BitConverter.DoubleToInt64Bits((double)body.Lw.ahk), BitConverter.DoubleToInt64Bits((double)body.Lw.ahL)), null);
+                Global.LogInfo(string.Format("mPrevPosition X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double)previousRenderPosition.X), BitConverter.DoubleToInt64Bits((double)previousRenderPosition.Y), BitConverter.DoubleToInt64Bits((double)previousRenderPosition.Z)), null);
+                Global.LogInfo(string.Format("mPosition X={0,16:X} Y={1,16:X} Z={2,16:X}", BitConverter.DoubleToInt64Bits((double)body.Lw.X), BitConverter.DoubleToInt64Bits((double)body.Lw.Y), BitConverter.DoubleToInt64Bits((double)body.Lw.Z)), null);
             }
             if (!IsStopped)
             {
                 Airborne = ProbeGround();
                 if (!Airborne)
                 {
-                    this.SetVelocity(Vec3.ahQ);
+                    this.SetVelocity(Vec3.Zero);
                     this.ApplySkiForce(0f);
                     return;
                 }
@@ -462,13 +462,13 @@ namespace Skiing
                 body.a(physics.GetUnitScale());
                 if (!IsAdvanced && groundDepth > 0.1f)
                 {
-                    body.Lw.ahk += groundDepth - 0.1f;
+                    body.Lw.Y += groundDepth - 0.1f;
                 }
             }
             UpdateAirborneState();
             UpdateRenderTransform();
             flatForward = body.Lx.GetColumn(2);
-            flatForward.ahk = 0f;
+            flatForward.Y = 0f;
             previousVelocity = velocity;
             velocity = (renderPosition - previousRenderPosition) * (1f / (physics.GetUnitScale() * 1f));
             if (IsAdvanced)
@@ -502,7 +502,7 @@ namespace Skiing
             surfaceNormal = groundHit.Normal;
             this.SetGrip(groundHit.Fraction * 2000f - 1000f);
             hasContacts = false;
-            groundDepth = (groundPoint - body.Lw).ahk;
+            groundDepth = (groundPoint - body.Lw).Y;
             contacts.Clear();
             if (IsAdvanced)
             {
@@ -517,7 +517,7 @@ namespace Skiing
                 Vec3 forward = body.Lx.GetColumn(2);
                 Vec3 normal = surfaceNormal;
                 Vec3 sideOnSlope = side - Vec3.a(side, normal) * normal;
-                sideOnSlope.B();
+                sideOnSlope.Normalize();
                 Vec3 forwardOnSlope = forward - Vec3.a(forward, normal) * normal;
                 groundFrame = new Matrix3(sideOnSlope, normal, forwardOnSlope, true);
                 foreach (Vec3 point in contactPoints)
@@ -537,9 +537,9 @@ namespace Skiing
             {
                 return;
             }
-            if (point.ahk < hit.Point.ahk)
+            if (point.Y < hit.Point.Y)
             {
-                hit.Fraction = hit.Point.ahk - point.ahk;
+                hit.Fraction = hit.Point.Y - point.Y;
                 hit.Point = point;
                 contacts.Add(hit);
                 hasContacts = true;
@@ -555,9 +555,9 @@ namespace Skiing
             Vec3 worldPoint = body.Lx * localPoint + body.Lw;
             contact.Point = worldPoint;
             contact.Normal = surfaceNormal;
-            if (worldPoint.ahk < surfacePoint.ahk)
+            if (worldPoint.Y < surfacePoint.Y)
             {
-                contact.Fraction = surfacePoint.ahk - worldPoint.ahk;
+                contact.Fraction = surfacePoint.Y - worldPoint.Y;
                 contacts.Add(contact);
                 hasContacts = true;
             }
@@ -606,7 +606,7 @@ namespace Skiing
                 float along = Vec3.a(pointVelocity, up);
                 float closing = along * -1f;
                 depth = MathUtil.b(0f, depth - 0.02f);
-                Vec3 impulse = closing > 0f ? massFactor * closing * up * 0.075f : Vec3.ahQ;
+                Vec3 impulse = closing > 0f ? massFactor * closing * up * 0.075f : Vec3.Zero;
                 impulse += up * depth * 50f;
                 body.a(offset, impulse);
             }
@@ -627,14 +627,14 @@ namespace Skiing
 
         private void ResetForces()
         {
-            body.LY = Vec3.ahQ;
+            body.LY = Vec3.Zero;
             if (!IsStopped)
             {
                 body.b(gravity * body.LW);
             }
             else
             {
-                body.b(Vec3.ahQ);
+                body.b(Vec3.Zero);
             }
         }
 
@@ -762,7 +762,7 @@ namespace Skiing
 
             if (!this.GetBracing())
             {
-                if (body.Lw.ahk > groundPoint.ahk + liftOffHeight)
+                if (body.Lw.Y > groundPoint.Y + liftOffHeight)
                 {
                     this.SetBracing(true);
                     liftOffPoint = body.Lw;
@@ -796,8 +796,8 @@ namespace Skiing
 
             Vec3 flatSide = side - side.A(1) * Vec3.ahp;
             load.A(1, 9.81f);
-            flatSide.B();
-            load.B();
+            flatSide.Normalize();
+            load.Normalize();
             float loadSide = Vec3.a(flatSide, load);
             float loadUp = load.A(1);
             float sideTilt = Vec3.a(flatSide, up);
@@ -819,7 +819,7 @@ namespace Skiing
         {
             float dt = physics.GetUnitScale();
             float inv_dt = 1.0f / dt;
-            SlideVelocity = Vec3.ahQ;
+            SlideVelocity = Vec3.Zero;
             SlipSpeed = 0;
             Vec3 side = body.Lx.GetColumn(0);
             Vec3 forward = body.Lx.GetColumn(2);
@@ -828,14 +828,14 @@ namespace Skiing
             {
                 debugCube.transform.rotation = Quaternion.FromToRotation(UnityEngine.Vector3.up, side.A());
                 Vec3 objb = GetGroundPoint();
-                objb.ahk = objb.ahk + 1;
+                objb.Y = objb.Y + 1;
                 debugCube.transform.position = objb.A();
             }
 
             Vec3 slopeNormal_ = this.GetSurfaceNormal();
             bool obj = !this.GetBracing();
             Vec3 velocity_ = bodyVelocity;
-            float speed = velocity_.B();
+            float speed = velocity_.Normalize();
             Vec3 resistance = body.Ly * body.LX;
 
             if (ContactTime > 0.0f)
@@ -877,8 +877,8 @@ namespace Skiing
                 }
 
                 Vec3 lhs = side - (Vec3.a(side, slopeNormal_) * slopeNormal_);
-                lhs.B();
-                this.SetCarveRadius(-lhs.ahk);
+                lhs.Normalize();
+                this.SetCarveRadius(-lhs.Y);
 
                 float dot_prod = Vec3.a(body.Lt, lhs) * body.LV;
                 float alpha_scaled_with_dt_ = (turnRateDegrees + random.NextFloat()) * 3.1415927f / 180.0f * dt;
@@ -889,11 +889,11 @@ namespace Skiing
                 body.LY += obj1 * inv_dt;
                 Vec3 tmp_called_mV0_2 = body.LU * Vec3.ahp * alpha_scaled_with_dt_ * ww_clamped * inv_dt;
                 Vec3 s_r = body.Lv * resistance;
-                this.SetPlaneCarveRate(s_r.ahk);
+                this.SetPlaneCarveRate(s_r.Y);
                 if (ww_clamped != 0.0f && EdgeOverride == 0.0f)
                 {
                     Vec3 scaledSpin = body.Lu * tmp_called_mV0_2 / 2f;
-                    float swerve_ = (((scaledSpin - s_r) * inv_dt + s_r * 2f) / (inv_dt * alpha_scaled_with_dt_)).ahk;
+                    float swerve_ = (((scaledSpin - s_r) * inv_dt + s_r * 2f) / (inv_dt * alpha_scaled_with_dt_)).Y;
                     swerve_ = MathUtil.C(2.0f, swerve_);
                     swerve_ = MathUtil.b(-2.0f, swerve_);
                     float new_ww = swerve_ - ww_clamped;
@@ -962,7 +962,7 @@ namespace Skiing
                 // gram schmidt orthogonal
                 Vec3 mV4 = curr_rotation_;
                 Vec3 initialX = Vec3.A(prev_rotation_, mV4);
-                initialX.B();
+                initialX.Normalize();
                 Vec3 mV0 = Vec3.A(mV4, initialX);
                 Matrix3x3 r = new Matrix3x3(ref initialX, ref mV0, ref mV4, false);
                 Quat.A(ref r, out renderRotation);

@@ -280,7 +280,7 @@ namespace RaceControls
 				{
 					Achievements.Vec3 es = this.game.GetVelocityDirection();
 					Achievements.Vec3 dir = es;
-					dir.B();
+					dir.Normalize();
 					this.startPosition = es + (dir * 10f);
 					this.SetBoosting(true);
 					this.speedPowerups--;
@@ -328,9 +328,9 @@ namespace RaceControls
 						bU.bobDirection = es;
 						bU.basePosition = m + es * ox;
 						Achievements.Vec3 value = bU.basePosition;
-						value.ahk = 5000f;
+						value.Y = 5000f;
 						Achievements.Vec3 value2 = value;
-						value2.ahk = -value2.ahk;
+						value2.Y = -value2.Y;
 						Http.PhysicsHitInfo hit;
 						bool flag = this.clock.Raycast(out hit, value, value2, true);
 						if (!flag)
@@ -339,7 +339,7 @@ namespace RaceControls
 						}
 						else
 						{
-							bU.basePosition.ahk = hit.Point.ahk + 0.8f;
+							bU.basePosition.Y = hit.Point.Y + 0.8f;
 							if (this.itemTemplates[(int)bU.Type])
 							{
 								bU.instance = (UnityEngine.Object.Instantiate(this.itemTemplates[(int)bU.Type]) as UnityEngine.GameObject);

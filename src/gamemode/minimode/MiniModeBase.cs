@@ -299,7 +299,7 @@ namespace RaceControls
 		
 		public SkiSettings rideSettings = new SkiSettings();
 		
-		public Achievements.Vec3 startPosition = Achievements.Vec3.ahQ;
+		public Achievements.Vec3 startPosition = Achievements.Vec3.Zero;
 		
 		protected float crashLimit = 1f;
 

@@ -104,10 +104,10 @@ namespace Skiing {
 				Achievements.Vec3 point = spline.B(middle);
 				Achievements.Vec3 tangent;
 				(this.spline).A(out tangent, middle);
-				Achievements.Point2 normal = new Achievements.Point2(tangent.ahL, -tangent.ahK);
+				Achievements.Point2 normal = new Achievements.Point2(tangent.Z, -tangent.X);
 
-				Line2D line = new Line2D(normal, new Achievements.Point2(point.ahK, point.ahL));
-				float side = line.A(new Achievements.Point2(firstCenter.ahK, firstCenter.ahL));
+				Line2D line = new Line2D(normal, new Achievements.Point2(point.X, point.Z));
+				float side = line.A(new Achievements.Point2(firstCenter.X, firstCenter.Z));
 				RaceControls.GateCrossing gate = (side < 0F ? new RaceControls.GateCrossing(gateIndex, firstCenter, secondCenter) : new RaceControls.GateCrossing(gateIndex, secondCenter, firstCenter));
 
 				gate.Width = ((first + second) / 2F);
@@ -131,7 +131,7 @@ namespace Skiing {
 				Achievements.Vec3 direction = end - start;
 				Achievements.Vec3 up = Achievements.Vec3.ahp;
 				direction -= direction.a(up) * up;
-				direction.B();
+				direction.Normalize();
 				Achievements.Vec3 side = direction.A(up);
 				Matrix3 rotation = new Matrix3(direction, up, side, true);
 				float offset = 0.22F;
@@ -163,16 +163,16 @@ namespace Skiing {
 			Http.PhysicsHitInfo hit;
 			Achievements.Vec3 from = position;
 
-			from.ahk = 5000F;
+			from.Y = 5000F;
 
 			Achievements.Vec3 to = from;
 
-			to.ahk = -to.ahk;
+			to.Y = -to.Y;
 
 			bool hasHit = this.physics.Raycast(out hit, from, to, true);
 
 			if (hasHit) {
-				return hit.Point.ahk;
+				return hit.Point.Y;
 			}
 
 			Global.LogError("no hit.", null);

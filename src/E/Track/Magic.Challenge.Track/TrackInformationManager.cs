@@ -192,21 +192,21 @@ namespace RaceControls
 		{
 			p_outOfBounds = false;
 			var flagDirVector = EndPoint - StartPoint;
-			Point2 flagNormal = new Point2(flagDirVector.ahL, -flagDirVector.ahK);
+			Point2 flagNormal = new Point2(flagDirVector.Z, -flagDirVector.X);
 
 			var p1 = p_carPath.ReapplyDress();
 			var p2 = p_carPath.StopShadow();
 
 			var pathDirVector = p1 - p2;
 
-			Line2D leftRightDividePlane = new Line2D(flagNormal, Point2.B(flagNormal, new Point2(StartPoint.ahK, StartPoint.ahL)));
+			Line2D leftRightDividePlane = new Line2D(flagNormal, Point2.B(flagNormal, new Point2(StartPoint.X, StartPoint.Z)));
 
-			bool isLeftSegmentSideNegativ = MathUtil.G(leftRightDividePlane.A(new Point2(p2.ahK, p2.ahL)));
-			bool isRightSegmentSideNegativ = MathUtil.G(leftRightDividePlane.A(new Point2(p1.ahK, p1.ahL)));
+			bool isLeftSegmentSideNegativ = MathUtil.G(leftRightDividePlane.A(new Point2(p2.X, p2.Z)));
+			bool isRightSegmentSideNegativ = MathUtil.G(leftRightDividePlane.A(new Point2(p1.X, p1.Z)));
 			if (isLeftSegmentSideNegativ != isRightSegmentSideNegativ)
 			{
-				float denominator = pathDirVector.ahK * flagDirVector.ahL - flagDirVector.ahK * pathDirVector.ahL;
-				float numerator = -((p2.ahK - StartPoint.ahK) * pathDirVector.ahL - (p2.ahL - StartPoint.ahL) * pathDirVector.ahK);
+				float denominator = pathDirVector.X * flagDirVector.Z - flagDirVector.X * pathDirVector.Z;
+				float numerator = -((p2.X - StartPoint.X) * pathDirVector.Z - (p2.Z - StartPoint.Z) * pathDirVector.X);
 				float t = numerator / denominator;
 
 				// magnitude of the p4-p3

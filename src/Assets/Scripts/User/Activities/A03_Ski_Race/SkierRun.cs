@@ -239,13 +239,13 @@ namespace Skiing
 			if (ShadowBlob != null)
 			{
 				Vec3 shadowPosition = controller.GetGroundPoint();
-				shadowPosition.ahk += 0.15f;
+				shadowPosition.Y += 0.15f;
 				ShadowBlob.A(shadowPosition, controller.GetSurfaceNormal(), controller.GetGrip());
 			}
 			if (RacingLineTrail != null)
 			{
 				Vec3 linePosition = controller.GetGroundPoint();
-				linePosition.ahk += 0.125f;
+				linePosition.Y += 0.125f;
 				RacingLineTrail.A(linePosition, controller.LeftSkiDirection());
 			}
 			if (IsVisible)
@@ -414,20 +414,20 @@ namespace Skiing
 			SetPreviousTrackPosition(position);
 
 			Vec3 point = TrackSpline.a(GetTrackPosition());
-			point.ahk = 0f;
+			point.Y = 0f;
 			float curveParameter = TrackSpline.b(GetTrackPosition());
 			Vec3 tangent;
 			TrackSpline.A(out tangent, curveParameter);
 
 			Vec3 forward = tangent;
-			forward.ahk = 0f;
-			forward.B();
+			forward.Y = 0f;
+			forward.Normalize();
 			Vec3 axisX = Vec3.A(Vec3.ahp, forward);
 			Vec3 axisY = Vec3.A(forward, axisX);
 			Vec3 axisZ = forward;
-			axisX.B();
-			axisY.B();
-			axisZ.B();
+			axisX.Normalize();
+			axisY.Normalize();
+			axisZ.Normalize();
 			Matrix3x3 basis = new Matrix3x3(ref axisX, ref axisY, ref axisZ, false);
 
 			float speed = controller.GetGroundAlignment();
@@ -490,7 +490,7 @@ namespace Skiing
 					Session.CurrentRound().GE.b(SkierState.StepCount);
 				}
 
-				base.SetActiveState(IsStopped(), Vec3.ahQ);
+				base.SetActiveState(IsStopped(), Vec3.Zero);
 
 				if (MuscleTest != null && !IsStopped())
 				{
@@ -512,7 +512,7 @@ namespace Skiing
 		public void BeginRace(float position)
 		{
 			base.SetStatus(SkierStatus.RACING);
-			base.SetActiveState(false, Vec3.ahQ);
+			base.SetActiveState(false, Vec3.Zero);
 			GameContext.SetGhostBlendTargets();
 			ImpactSpeed = 0f;
 			if (position < 0f)
@@ -558,7 +558,7 @@ namespace Skiing
 			{
 				if (!IsStopped())
 					Global.LogCategoryInfo(LogCat.PHYSICS, "Skicrash: backwards driving", null);
-				controller.A(Vec3.ahQ);
+				controller.A(Vec3.Zero);
 				Crash();
 				return true;
 			}
@@ -588,7 +588,7 @@ namespace Skiing
 				Vec3 from = controller.GetPreviousPosition() + offset;
 				float speed = controller.GetVelocity().C();
 				Vec3 direction = speed >= 1f ? controller.GetVelocity() : controller.RightSkiDirection();
-				direction.B();
+				direction.Normalize();
 				float speedFactor = speed / 20f;
 				speedFactor = MathUtil.C(1f, speedFactor);
 				speedFactor = MathUtil.b(0f, speedFactor);
@@ -810,7 +810,7 @@ namespace Skiing
 				if (base.GetData().startPosition.b() > controller.GetVelocity().b())
 				{
 					boost = controller.GetProjectedForce();
-					boost.B();
+					boost.Normalize();
 					boost *= base.GetData().startPosition.C();
 				}
 				else
@@ -952,7 +952,7 @@ namespace Skiing
 				cameraPivot.A(controller.GetBodyRotation());
 				cameraAnchor.A(controller.GetBodyPosition());
 				cameraAnchor.A(controller.GetBodyRotation());
-				pivot.ahk -= MinCameraHeight;
+				pivot.Y -= MinCameraHeight;
 				cameraLookAt.A(pivot);
 				cameraLookAt.A(controller.GetBodyRotation());
 			}
@@ -961,7 +961,7 @@ namespace Skiing
 				PhysicsSettings.A(controller.GetBodyPosition(), controller.GetBodyRotation());
 				cameraPivot.A(pivot, new Quat(lookRotation));
 				cameraAnchor.A(controller.GetBodyPosition(), controller.GetBodyRotation());
-				pivot.ahk -= MinCameraHeight;
+				pivot.Y -= MinCameraHeight;
 				cameraLookAt.A(pivot, controller.GetBodyRotation());
 			}
 		}

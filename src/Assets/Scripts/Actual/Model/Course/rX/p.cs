@@ -71,11 +71,11 @@ namespace Skiing
                         this.skier.ApplyState(new Vec3(this.FinishTarget.position), new Quat(this.FinishTarget.rotation), true);
                         this.skier.Physics.RandomFinish = this.RandomFinish;
                         this.controller.IsStopped = true;
-                        this.controller.A(Vec3.ahQ);
-                        this.controller.GetRig().LY = Vec3.ahQ;
-                        this.controller.GetRig().LT = Vec3.ahQ;
-                        this.controller.GetRig().Lt = Vec3.ahQ;
-                        this.controller.GetRig().LX = Vec3.ahQ;
+                        this.controller.A(Vec3.Zero);
+                        this.controller.GetRig().LY = Vec3.Zero;
+                        this.controller.GetRig().LT = Vec3.Zero;
+                        this.controller.GetRig().Lt = Vec3.Zero;
+                        this.controller.GetRig().LX = Vec3.Zero;
                     }
                 }
             }
@@ -95,7 +95,7 @@ namespace Skiing
                 if (this.controller.GetEdgeAlignment() < 0f)
                 {
                     this.mirrored = true;
-                    this.startDirection.ahk = 0f;
+                    this.startDirection.Y = 0f;
                     this.startDirection = -1f * this.startDirection;
                 }
                 float curveLength = this.curve.b();
@@ -116,14 +116,14 @@ namespace Skiing
                 float curveParameter = this.curve.b(distance);
                 this.curve.A(out direction, curveParameter);
                 direction.A(1, 0f);
-                direction.B();
+                direction.Normalize();
             }
             else
             {
                 Vec3 ahead = this.GetPathPoint(time + 0.1f);
                 direction = ahead - position;
                 direction.A(1, 0f);
-                direction.B();
+                direction.Normalize();
             }
             if (this.mirrored)
             {
@@ -132,13 +132,13 @@ namespace Skiing
             Vec3 velocity = (this.startSpeed + (this.deceleration * time)) * direction;
             PhysicsHitInfo hit;
             Vec3 rayStart = position;
-            rayStart.ahk = 5000f;
+            rayStart.Y = 5000f;
             Vec3 rayEnd = rayStart;
-            rayEnd.ahk = -rayEnd.ahk;
+            rayEnd.Y = -rayEnd.Y;
             float groundOffset = 0.12f;
             if (this.physics.Raycast(out hit, rayStart, rayEnd, true))
             {
-                position.A(1, hit.Point.ahk + groundOffset);
+                position.A(1, hit.Point.Y + groundOffset);
                 if (this.normalHistory == null)
                 {
                     this.normalHistory = new Vec3[10];
@@ -157,22 +157,22 @@ namespace Skiing
                     this.normalIndex = 0;
                 }
             }
-            Vec3 averageNormal = Vec3.ahQ;
+            Vec3 averageNormal = Vec3.Zero;
             foreach (Vec3 normal in this.normalHistory)
             {
                 averageNormal += normal;
             }
-            averageNormal.B();
+            averageNormal.Normalize();
             Vec3 correction = (position - this.skier.ReapplyDress()) / deltaTime;
             velocity += correction;
             this.controller.GetRig().C(velocity * this.controller.GetRig().LW);
             Vec3 up = averageNormal;
             Vec3 forward = direction;
-            forward.B();
+            forward.Normalize();
             Vec3 side = up.A(forward);
             forward = side.A(up);
-            side.B();
-            forward.B();
+            side.Normalize();
+            forward.Normalize();
             Matrix3 targetRotation = new Matrix3(side, up, forward, true);
             Matrix3 deltaRotation = targetRotation * this.controller.GetRig().Lx.Transposed();
             Vec3 axis;
@@ -189,11 +189,11 @@ namespace Skiing
                 this.skier.Show();
                 this.skier.Physics.RandomFinish = this.RandomFinish;
                 this.controller.IsStopped = true;
-                this.controller.A(Vec3.ahQ);
-                this.controller.GetRig().LY = Vec3.ahQ;
-                this.controller.GetRig().LT = Vec3.ahQ;
-                this.controller.GetRig().Lt = Vec3.ahQ;
-                this.controller.GetRig().LX = Vec3.ahQ;
+                this.controller.A(Vec3.Zero);
+                this.controller.GetRig().LY = Vec3.Zero;
+                this.controller.GetRig().LT = Vec3.Zero;
+                this.controller.GetRig().Lt = Vec3.Zero;
+                this.controller.GetRig().LX = Vec3.Zero;
             }
         }
 
