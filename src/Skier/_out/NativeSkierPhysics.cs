@@ -771,12 +771,12 @@ namespace Skiing
             }
             else if (!hasContacts)
             {
-                this.SetSlopeAngle((liftOffPoint - body.Lw).C());
+                this.SetSlopeAngle((liftOffPoint - body.Lw).Magnitude());
             }
             else
             {
                 this.SetBracing(false);
-                this.SetSlopeAngle((liftOffPoint - body.Lw).C());
+                this.SetSlopeAngle((liftOffPoint - body.Lw).Magnitude());
                 if (!IsAdvanced && this.GetSlopeAngle() > 30.0f)
                 {
                     pendingPush = true;
@@ -951,9 +951,9 @@ namespace Skiing
                 Vec3 curr_rotation_ = body.Lx.GetColumn(2);
                 Vec3 prev_rotation_ = body.Lx.GetColumn(1);
 
-                if (projectedForward.b() != 0.0f)
+                if (projectedForward.SqrMagnitude() != 0.0f)
                 {
-                    float v01_dup = (velocity.C() - 11.0f) / 10.0f;
+                    float v01_dup = (velocity.Magnitude() - 11.0f) / 10.0f;
                     v01_dup = MathUtil.b(0.2f, v01_dup);
                     v01_dup = MathUtil.C(0.75f, v01_dup);
                     curr_rotation_ = Vec3.A(curr_rotation_, projectedForward, v01_dup);

@@ -193,7 +193,7 @@ namespace RaceControls
 						this.SetRenderersEnabled(this.items[i].instance, false);
 					}
 					Achievements.Vec3 es2 = es - this.game.ReapplyDress();
-					if (es2.b() < num2)
+					if (es2.SqrMagnitude() < num2)
 					{
 						ArcadeMode.ArcadeItemType bt = this.items[i].Type;
 						if (bt == ArcadeMode.ArcadeItemType.RandomType)

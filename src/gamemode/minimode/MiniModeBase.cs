@@ -675,7 +675,7 @@ namespace RaceControls
 
 		public virtual float GetTrackProgress()
 		{
-			float num = (this.game.ReapplyDress() - this.game.StopShadow()).C();
+			float num = (this.game.ReapplyDress() - this.game.StopShadow()).Magnitude();
 			float num2 = 2f * num;
 			float num3 = this.game.GetTrackPosition() - num2 - 1f;
 			float num4 = this.game.GetTrackPosition() + num2 + 1f;

@@ -210,7 +210,7 @@ namespace RaceControls
 				float t = numerator / denominator;
 
 				// magnitude of the p4-p3
-				float magnitude = flagDirVector.C();
+				float magnitude = flagDirVector.Magnitude();
 
 				// find the point of intersection
 				float d = magnitude * t;

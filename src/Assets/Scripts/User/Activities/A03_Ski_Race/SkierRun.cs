@@ -549,7 +549,7 @@ namespace Skiing
 			{
 				if (!IsStopped())
 					Global.LogCategoryInfo(LogCat.PHYSICS, "Skicrash: ground obstacle.", null);
-				ImpactSpeed = controller.GetVelocity().C();
+				ImpactSpeed = controller.GetVelocity().Magnitude();
 				Crash();
 				return true;
 			}
@@ -586,7 +586,7 @@ namespace Skiing
 				PhysicsHitInfo hit;
 				Vec3 offset = new Vec3(0f, 0.5f, 0f);
 				Vec3 from = controller.GetPreviousPosition() + offset;
-				float speed = controller.GetVelocity().C();
+				float speed = controller.GetVelocity().Magnitude();
 				Vec3 direction = speed >= 1f ? controller.GetVelocity() : controller.RightSkiDirection();
 				direction.Normalize();
 				float speedFactor = speed / 20f;
@@ -604,7 +604,7 @@ namespace Skiing
 				{
 					if (!IsStopped())
 						Global.LogCategoryInfo(LogCat.PHYSICS, "Skicrash: obstacle", null);
-					ImpactSpeed = controller.GetVelocity().C();
+					ImpactSpeed = controller.GetVelocity().Magnitude();
 					Crash();
 					return true;
 				}
@@ -807,11 +807,11 @@ namespace Skiing
 			if (base.GetData().Boosting())
 			{
 				Vec3 boost;
-				if (base.GetData().startPosition.b() > controller.GetVelocity().b())
+				if (base.GetData().startPosition.SqrMagnitude() > controller.GetVelocity().SqrMagnitude())
 				{
 					boost = controller.GetProjectedForce();
 					boost.Normalize();
-					boost *= base.GetData().startPosition.C();
+					boost *= base.GetData().startPosition.Magnitude();
 				}
 				else
 				{
@@ -933,7 +933,7 @@ namespace Skiing
 		private void UpdateCamera(bool snap = false)
 		{
 			Vec3 direction;
-			if (MathUtil.A(controller.GetEdgeAlignment()) > 10f && controller.GetVelocity().b() > 15f)
+			if (MathUtil.A(controller.GetEdgeAlignment()) > 10f && controller.GetVelocity().SqrMagnitude() > 15f)
 				direction = controller.GetVelocity();
 			else
 				direction = controller.RightSkiDirection();

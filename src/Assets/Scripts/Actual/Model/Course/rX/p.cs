@@ -89,7 +89,7 @@ namespace Skiing
                 this.controller.IsStopped = true;
                 this.startVelocity = this.controller.GetVelocity();
                 this.startVelocity.A(1, 0f);
-                this.startSpeed = this.startVelocity.C();
+                this.startSpeed = this.startVelocity.Magnitude();
                 this.startPosition = this.skier.ReapplyDress();
                 this.startDirection = this.skier.GetStatus();
                 if (this.controller.GetEdgeAlignment() < 0f)
@@ -209,7 +209,7 @@ namespace Skiing
             {
                 FinishCurve candidate = this.PathSegments[i];
                 Vec3 curveStart = candidate.a(0f);
-                float distance = (curveStart - position).b();
+                float distance = (curveStart - position).SqrMagnitude();
                 if (distance < nearestDistance)
                 {
                     nearestDistance = distance;
