@@ -299,7 +299,7 @@ namespace RaceControls
 		
 		public SkiSettings rideSettings = new SkiSettings();
 		
-		public Achievements.Vec3 startPosition = Achievements.Vec3.ahQ;
+		public Achievements.Vec3 startPosition = Achievements.Vec3.Zero;
 		
 		protected float crashLimit = 1f;
 
@@ -675,7 +675,7 @@ namespace RaceControls
 
 		public virtual float GetTrackProgress()
 		{
-			float num = (this.game.ReapplyDress() - this.game.StopShadow()).C();
+			float num = (this.game.ReapplyDress() - this.game.StopShadow()).Magnitude();
 			float num2 = 2f * num;
 			float num3 = this.game.GetTrackPosition() - num2 - 1f;
 			float num4 = this.game.GetTrackPosition() + num2 + 1f;
