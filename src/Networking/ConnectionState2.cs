@@ -10,6 +10,12 @@ namespace App.Core
 		private static KeyCode simulatedKey = KeyCode.None;
 		private static bool simulatedPress;
 
+		/// <summary>True while a debugger is attached to the game (the developer's test-data shortcuts).</summary>
+		public static bool IsDebugger()
+		{
+			return System.Diagnostics.Debugger.IsAttached;
+		}
+
 		/// <summary>True on the frame the mouse button (or a finger on a touch screen) went down, or once for a
 		/// simulated press of the screen.</summary>
 		public static bool WasPressed()

@@ -34,6 +34,10 @@ namespace Achievements2
 
         public string StreetNumber = string.Empty;
 
+        /// <summary>The country's number (the key "Country" + id in the string table), as the server sends it in
+        /// the field read into Phone (the form has no phone input).</summary>
+        public string CountryId { get { return this.Phone; } }
+
 		public GetRegisterDataCommand(State state) : base(state, "getregisterdata")
 		{
 		}

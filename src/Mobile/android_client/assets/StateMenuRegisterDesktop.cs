@@ -346,24 +346,24 @@ public class StateMenuRegisterDesktop : StateMenuRegister
     protected override bool ValidateForm()
     {
         bool nameValid = this.TextInputName.GetBottom();
-        this.LabelNameD.SetCaption(nameValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
+        this.LabelNameD.SetTextColor(nameValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
         bool lastNameValid = this.TextInputLastName.GetBottom();
-        this.LabelLastNameD.SetCaption(lastNameValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
+        this.LabelLastNameD.SetTextColor(lastNameValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
         bool dateValid = this.TextInputBirthDay.GetBottom() && this.TextInputBirthMonth.GetBottom() && this.TextInputBirthYear.GetBottom() &&
             DateTime.TryParseExact(this.TextInputBirthDay.GetChildren() + "." + this.TextInputBirthMonth.GetChildren() + "." + this.TextInputBirthYear.GetChildren(), "d.M.yyyy", _de, DateTimeStyles.None, out DateTime birthdate) && birthdate < DateTime.Now && birthdate > _minBirthdate;
-        this.LabelBirthDateD.SetCaption(dateValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
+        this.LabelBirthDateD.SetTextColor(dateValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
 
         bool genderValid = this.RadioButtonGenderF.GetBottom() || this.RadioButtonGenderM.GetBottom();
-        this.LabelGender.SetCaption(genderValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
+        this.LabelGender.SetTextColor(genderValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
 
         bool streetValid = this.TextInputStreet.GetBottom();
-        this.LabelStreetD.SetCaption(streetValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
+        this.LabelStreetD.SetTextColor(streetValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
         bool nrValid = this.TextInputNr.GetBottom();
-        this.LabelNrD.SetCaption(nrValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
+        this.LabelNrD.SetTextColor(nrValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
         bool placeValid = this.TextInputPlace.GetBottom();
-        this.LabelPlaceD.SetCaption(placeValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
+        this.LabelPlaceD.SetTextColor(placeValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
         bool postcodeValid = this.isPostCodeValid();
-        this.LabelPostcodeD.SetCaption(postcodeValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
+        this.LabelPostcodeD.SetTextColor(postcodeValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
 
         return base.ValidateForm() && nameValid && lastNameValid && dateValid && genderValid && streetValid && nrValid && placeValid && postcodeValid;
     }

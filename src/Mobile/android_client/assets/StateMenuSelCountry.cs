@@ -121,7 +121,7 @@ public class StateMenuSelCountry : State
                 }
                 else
                 {
-                    height = height + this.ButtonCountry.GetHeight() + addVert;
+                    height = height + ((Control)this.ButtonCountry).GetHeight() + addVert;
                 }
 
                 button.SetTop(height);

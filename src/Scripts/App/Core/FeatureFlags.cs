@@ -20,6 +20,7 @@ namespace AppConfig
 		ShowRepeatedAchievements,
 		// the same flags under the names that the game's checks use
 		Debug = aCj,
-		Build = aCC
+		Build = aCC,
+		DevMode = DEV_MODE
 	}
 }

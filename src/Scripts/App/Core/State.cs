@@ -144,6 +144,7 @@ public abstract class State : ControlNode
 			leaves++;
 			OnExit();
 			Leave();
+			OnLeave();
 			Deinit();
 			OnHide();
 		}
@@ -539,6 +540,11 @@ public abstract class State : ControlNode
 	{
 	}
 
+	/// <summary>Called when the active state is left, after Leave, before it is removed.</summary>
+	public virtual void OnLeave()
+	{
+	}
+
 	/// <summary>Called when the active state is left, after Leave: it drops what it registered on entering.</summary>
 	public virtual void Deinit()
 	{
@@ -726,6 +732,9 @@ public abstract class State : ControlNode
 	}
 
 	public T Open<T>() where T : State { return OpenState<T>(); }
+
+	/// <summary>Opens the state of class T as a child (a transfer, a choice); OnChildChanged hears it finish.</summary>
+	public T gotoState<T>() where T : State { return OpenState<T>(); }
 
 	public void ReturnTo(State previous) { SwitchToState(previous); }
 
