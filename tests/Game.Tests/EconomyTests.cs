@@ -18,45 +18,8 @@ namespace Game.Tests
     /// <summary>The economy and achievements as far as they build: the inventory's counts and their wire form, and the
     /// achievement settings read from the game-server stand-in.</summary>
     [Collection("network")]
-    public class EconomyTests : IDisposable
+    public class EconomyTests : ServerBootTest
     {
-        private readonly GhostServer server = new GhostServer();
-        private readonly GameServerHost host;
-
-        public EconomyTests()
-        {
-            host = new GameServerHost(server, 0);
-            Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) { Application.dataPath = Path.Combine(dir, "Assets"); break; }
-            Application.platform = RuntimePlatform.LinuxPlayer;
-            EngineLoop.Reset();
-            EngineLoop.StartScene(typeof(RootNode));
-            EngineLoop.RunFrame();
-        }
-
-        public void Dispose()
-        {
-            host.Dispose();
-            Environment.SetEnvironmentVariable("GAME_SERVER", null);
-        }
-
-        private static void Send(ProbeBase probe, GhostServerProtocol protocol, ClientCommand command)
-        {
-            int before = probe.Completed.Count;
-            command.Owner = probe;
-            var batch = new BatchRequest();
-            batch.Add(command);
-            protocol.Enqueue(batch);
-            var clock = Stopwatch.StartNew();
-            while (probe.Completed.Count == before)
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < 10, "timed out");
-                EngineLoop.RunFrame();
-                Thread.Sleep(2);
-            }
-        }
-
         [Fact]
         public void J33_AchievementSettingsComeFromTheServer()
         {

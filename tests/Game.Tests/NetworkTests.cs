@@ -60,14 +60,13 @@ namespace Game.Tests
     [CollectionDefinition("network", DisableParallelization = true)]
     public class NetworkCollection { }
 
-    /// <summary>J10–J13 against the game-server stand-in (stubs/GameServer), started in-process on a free port.</summary>
-    [Collection("network")]
-    public class NetworkTests : IDisposable
+    /// <summary>Boots the game from RootNode with the game-server stand-in started in-process on a free port.</summary>
+    public abstract class ServerBootTest : IDisposable
     {
-        private readonly GhostServer server = new GhostServer();
-        private GameServerHost host;
+        protected readonly GhostServer server = new GhostServer();
+        protected GameServerHost host;
 
-        public NetworkTests()
+        protected ServerBootTest()
         {
             host = new GameServerHost(server, 0);
             // the game's override address (Assets/Config/ServerOverride.xml) is tried first: point it at this server
@@ -80,7 +79,7 @@ namespace Game.Tests
             EngineLoop.RunFrame();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             host.Dispose();
             Environment.SetEnvironmentVariable("GAME_SERVER", null);
@@ -89,6 +88,32 @@ namespace Game.Tests
                 File.Delete(Path.Combine(Application.dataPath, saved));
         }
 
+        protected static void RunUntil(Func<bool> done, double seconds = 10)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
+                EngineLoop.RunFrame();
+                Thread.Sleep(2);
+            }
+        }
+
+        protected static List<ClientCommand> Send(ProbeBase probe, GhostServerProtocol protocol, params ClientCommand[] commands)
+        {
+            int before = probe.Completed.Count;
+            var batch = new BatchRequest();
+            foreach (ClientCommand c in commands) { c.Owner = probe; batch.Add(c); }
+            protocol.Enqueue(batch);
+            RunUntil(() => probe.Completed.Count >= before + commands.Length);
+            return probe.Completed.Skip(before).ToList();
+        }
+    }
+
+    /// <summary>J10–J13 against the game-server stand-in (stubs/GameServer), started in-process on a free port.</summary>
+    [Collection("network")]
+    public class NetworkTests : ServerBootTest
+    {
         private static T Probe<T>() where T : ProbeBase
         {
             T probe = State.Get<T>();
@@ -108,27 +133,6 @@ namespace Game.Tests
             protocol.Locale = string.Empty;
             protocol.Open(nick != null);
             return protocol;
-        }
-
-        private static void RunUntil(Func<bool> done, double seconds = 10)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
-                EngineLoop.RunFrame();
-                Thread.Sleep(2);
-            }
-        }
-
-        private static List<ClientCommand> Send(ProbeBase probe, GhostServerProtocol protocol, params ClientCommand[] commands)
-        {
-            int before = probe.Completed.Count;
-            var batch = new BatchRequest();
-            foreach (ClientCommand c in commands) { c.Owner = probe; batch.Add(c); }
-            protocol.Enqueue(batch);
-            RunUntil(() => probe.Completed.Count >= before + commands.Length);
-            return probe.Completed.Skip(before).ToList();
         }
 
         private void Register(NetworkProbe probe, string nick, string password)

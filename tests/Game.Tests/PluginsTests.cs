@@ -450,49 +450,8 @@ namespace Game.Tests
 {
     /// <summary>J35 on the game's server: a player connects their Facebook account and is found by it.</summary>
     [Collection("network")]
-    public class FacebookServerTests : IDisposable
+    public class FacebookServerTests : ServerBootTest
     {
-        private readonly GameServer.GhostServer server = new GameServer.GhostServer();
-        private readonly GameServer.GameServerHost host;
-
-        public FacebookServerTests()
-        {
-            host = new GameServer.GameServerHost(server, 0);
-            Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) { Application.dataPath = Path.Combine(dir, "Assets"); break; }
-            Application.platform = RuntimePlatform.LinuxPlayer;
-            EngineLoop.Reset();
-            EngineLoop.StartScene(typeof(RootNode));
-            EngineLoop.RunFrame();
-        }
-
-        public void Dispose()
-        {
-            host.Dispose();
-            Environment.SetEnvironmentVariable("GAME_SERVER", null);
-        }
-
-        private static void RunUntil(Func<bool> done)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < 10, "timed out");
-                EngineLoop.RunFrame();
-                System.Threading.Thread.Sleep(2);
-            }
-        }
-
-        private static void Send(NetworkProbe probe, Http.GhostServerProtocol protocol, params Networking.ClientCommand[] commands)
-        {
-            int before = probe.Completed.Count;
-            var batch = new Networking.BatchRequest();
-            foreach (Networking.ClientCommand c in commands) { c.Owner = probe; batch.Add(c); }
-            protocol.Enqueue(batch);
-            RunUntil(() => probe.Completed.Count >= before + commands.Length);
-        }
-
         [Fact]
         public void PlayersAreFoundByTheFacebookAccountTheyConnected()
         {
