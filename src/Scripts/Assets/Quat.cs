@@ -30,45 +30,13 @@ namespace Achievements
 		// the rotation whose basis vectors are the rows of the matrix (row 0 the X axis, row 1 Y, row 2 Z)
 		public static Quat FromMatrix(Matrix3x3 matrix)
 		{
-			Quat result = new Quat();
-			float trace = matrix.M11 + matrix.M22 + matrix.M33;
-			if (trace > 0f)
+			Geometry.Quaternion2 q = Geometry.Quaternion2.CreateFromMatrix(new Geometry.Matrix4x42
 			{
-				float root = (float)Math.Sqrt(trace + 1f);
-				result.W = root * 0.5f;
-				root = 0.5f / root;
-				result.X = (matrix.M23 - matrix.M32) * root;
-				result.Y = (matrix.M31 - matrix.M13) * root;
-				result.Z = (matrix.M12 - matrix.M21) * root;
-			}
-			else if (matrix.M11 >= matrix.M22 && matrix.M11 >= matrix.M33)
-			{
-				float root = (float)Math.Sqrt(1f + matrix.M11 - matrix.M22 - matrix.M33);
-				float half = 0.5f / root;
-				result.X = 0.5f * root;
-				result.Y = (matrix.M12 + matrix.M21) * half;
-				result.Z = (matrix.M13 + matrix.M31) * half;
-				result.W = (matrix.M23 - matrix.M32) * half;
-			}
-			else if (matrix.M22 > matrix.M33)
-			{
-				float root = (float)Math.Sqrt(1f + matrix.M22 - matrix.M11 - matrix.M33);
-				float half = 0.5f / root;
-				result.X = (matrix.M21 + matrix.M12) * half;
-				result.Y = 0.5f * root;
-				result.Z = (matrix.M32 + matrix.M23) * half;
-				result.W = (matrix.M31 - matrix.M13) * half;
-			}
-			else
-			{
-				float root = (float)Math.Sqrt(1f + matrix.M33 - matrix.M11 - matrix.M22);
-				float half = 0.5f / root;
-				result.X = (matrix.M31 + matrix.M13) * half;
-				result.Y = (matrix.M32 + matrix.M23) * half;
-				result.Z = 0.5f * root;
-				result.W = (matrix.M12 - matrix.M21) * half;
-			}
-			return result;
+				M11 = matrix.M11, M12 = matrix.M12, M13 = matrix.M13,
+				M21 = matrix.M21, M22 = matrix.M22, M23 = matrix.M23,
+				M31 = matrix.M31, M32 = matrix.M32, M33 = matrix.M33
+			});
+			return new Quat { X = q.X, Y = q.Y, Z = q.Z, W = q.W };
 		}
 
 		// component-wise linear blend from a (t = 0) to b (t = 1)
