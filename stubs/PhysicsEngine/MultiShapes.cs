@@ -334,29 +334,10 @@ namespace Results
         }
     }
 
-    /// <summary>A triangle mesh whose triangles are found through an octree.</summary>
-    public class TriangleMeshCollisionShape : MultiShape
+    /// <summary>A triangle mesh: its sub-shapes are the triangles of its set, the one selected is the current one.</summary>
+    public abstract class TriangleSetShape : MultiShape
     {
-        private readonly TriangleSet triangles;
-
-        public TriangleMeshCollisionShape(Octree octree)
-        {
-            if (octree == null)
-            {
-                throw new ArgumentNullException("octree");
-            }
-            this.triangles = new TriangleSet(octree);
-        }
-
-        private TriangleMeshCollisionShape(TriangleSet source)
-        {
-            this.triangles = new TriangleSet(source.Index);
-        }
-
-        internal override MultiShape CreateWorkingClone()
-        {
-            return new TriangleMeshCollisionShape(this.triangles);
-        }
+        internal TriangleSet triangles;
 
         internal override BoundingBox LocalBounds
         {
@@ -389,10 +370,34 @@ namespace Results
         }
     }
 
+    /// <summary>A triangle mesh whose triangles are found through an octree.</summary>
+    public class TriangleMeshCollisionShape : TriangleSetShape
+    {
+
+        public TriangleMeshCollisionShape(Octree octree)
+        {
+            if (octree == null)
+            {
+                throw new ArgumentNullException("octree");
+            }
+            this.triangles = new TriangleSet(octree);
+        }
+
+        private TriangleMeshCollisionShape(TriangleSet source)
+        {
+            this.triangles = new TriangleSet(source.Index);
+        }
+
+        internal override MultiShape CreateWorkingClone()
+        {
+            return new TriangleMeshCollisionShape(this.triangles);
+        }
+    }
+
     /// <summary>A triangle mesh whose triangles are found through a uniform grid (the track's shape);
     /// it can be saved with protobuf (vertices, triangle indices and the grid's cell size).</summary>
     [ProtoContract]
-    public class CollisionShape : MultiShape
+    public class CollisionShape : TriangleSetShape
     {
         [ProtoMember(1)]
         private Vector32[] vertices;
@@ -402,8 +407,6 @@ namespace Results
 
         [ProtoMember(3)]
         private float cellSize;
-
-        private TriangleSet triangles;
 
         public CollisionShape(TriangleGrid grid)
         {
@@ -449,36 +452,6 @@ namespace Results
             clone.cellSize = this.cellSize;
             clone.triangles = new TriangleSet(this.triangles.Index);
             return clone;
-        }
-
-        internal override BoundingBox LocalBounds
-        {
-            get { return this.triangles.Index.Bounds; }
-        }
-
-        internal override void CollectSubShapes(ref BoundingBox box, List<int> result)
-        {
-            this.triangles.Index.Query(ref box, result);
-        }
-
-        internal override void SelectSubShape(int subShape)
-        {
-            this.triangles.Select(subShape);
-        }
-
-        internal override void SupportMapping(ref Vector32 direction, out Vector32 result)
-        {
-            this.triangles.Support(ref direction, out result);
-        }
-
-        internal override void GetCenter(out Vector32 center)
-        {
-            center = this.triangles.Center;
-        }
-
-        internal override bool RaycastCurrent(Vector32 origin, Vector32 direction, out float fraction, out Vector32 normal)
-        {
-            return this.triangles.Raycast(origin, direction, out fraction, out normal);
         }
     }
 }
