@@ -1,9 +1,7 @@
-using System.Collections.Generic;
-
 /// <summary>
 /// in-app billing on Android: Google Play through the Android billing plug-in; products come as "id;price;title;description;type"
 /// </summary>
-public class IabAndroidManager : IabManager
+public class IabAndroidManager : IabStoreManager
 {
     public override void Initialize()
     {
@@ -13,31 +11,5 @@ public class IabAndroidManager : IabManager
         IabPlugin plugin = new UnityEngine.GameObject("IabAndroidPlugin").AddComponent<IabPlugin>();
         AddChild(plugin);
         Billing = plugin;
-    }
-
-    /// <summary>
-    /// the purchases are loaded from the secure storage and the store is started before the redemption is queued
-    /// </summary>
-    public override void RequeueRedeems()
-    {
-        if (PurchaseInventory == null)
-        {
-            PurchaseInventory = AdGeometry.InAppInventory.Load(this, SecureStorage.GetString("b"));
-        }
-        Billing.Initialize(this);
-        base.RequeueRedeems();
-    }
-
-    /// <summary>
-    /// the inventory saves itself serialized: it is kept in the secure storage under the key it is loaded from
-    /// </summary>
-    public override void OnPurchaseChanged(string data)
-    {
-        SecureStorage.SaveObject("b", data);
-    }
-
-    protected override Product FindProduct(string data)
-    {
-        return IabIosManager.ParseStoreProduct(SplitEscapedList(data), data);
     }
 }
