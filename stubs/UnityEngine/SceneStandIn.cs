@@ -635,8 +635,21 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>The legacy screen-space GUI element: base of GUIText and GUITexture.</summary>
+    public partial class GUIElement : Behaviour
+    {
+    }
+
+    /// <summary>A GUI texture keeps its texture, colour and pixel inset and draws nothing.</summary>
+    public sealed partial class GUITexture : GUIElement
+    {
+        public Texture texture { get; set; }
+        public Color color { get; set; } = new Color(0.5f, 0.5f, 0.5f, 0.5f);
+        public Rect pixelInset { get; set; }
+    }
+
     /// <summary>A GUI text keeps its text and material and draws nothing.</summary>
-    public sealed partial class GUIText : Behaviour
+    public sealed partial class GUIText : GUIElement
     {
         private Material materialField;
 
