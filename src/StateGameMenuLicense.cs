@@ -28,10 +28,10 @@ public class StateGameMenuLicense : State
     /// </summary>
     private MomentumSwipeAnimator mSwipeAnimator;
 
-    public override void Exit()
+    public override void OnExit()
     {
         State.GetManager<MenuBarManager>().ShowLast(this);
-        base.Exit();
+        base.OnExit();
     }
 
     public override void Enter()

@@ -12,6 +12,9 @@ public class StateLoading : State
 	/// that closes the loading screen itself clears it).</summary>
 	public bool RemoveParent = true;
 
+	/// <summary>The layout's cancel option (a loading screen with a layout binds it).</summary>
+	public Magic.Gui.Unity.Controls.Canvas CanvasCancelLoading;
+
 	private readonly List<string> pending = new List<string>();
 	private bool loadingFailed;
 	private bool loaded;
@@ -66,6 +69,11 @@ public class StateLoading : State
 		Global.LogCategoryInfo(LogCat.STATE, "StateLoading: loading " + pending.Count + " bundles", null);
 	}
 
+	/// <summary>The loading screen's images follow whether the cancel option shows (loading screens with a layout).</summary>
+	protected virtual void RefreshDisciplineImage()
+	{
+	}
+
 	private void OnBundleDone(string id, bool ok)
 	{
 		pending.Remove(id);
@@ -82,6 +90,7 @@ public class StateLoading : State
 		if (!loaded && pending.Count == 0)
 		{
 			loaded = true;
+			RefreshDisciplineImage();
 			Global.LogCategoryInfo(LogCat.STATE, "StateLoading: loading " + (loadingFailed ? "failed" : "finished"), null);
 			if (RemoveParent && Parent != null)
 			{

@@ -18,8 +18,8 @@ StateInitPushMessage : State {
     public StateInitPushMessage () {
     }
 
-    public override void OnControlNode ( ControlNode n ) {
-        base.OnControlNode( n );
+    public override void OnChildChanged ( ControlNode n ) {
+        base.OnChildChanged( n );
         StateNetworkTransferShop register = n as StateNetworkTransferShop;
         if ( register != null ) {
             this.aV();

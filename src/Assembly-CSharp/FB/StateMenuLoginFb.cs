@@ -29,9 +29,9 @@ public class StateMenuLoginFb : State
 	// <-------------------------------- EVENTS ------------------------------>
 	///////////////////////////////////////////////////////////////////////////
 	
-	public override void OnMessage (ControlNode n)
+	public override void OnChildChanged (ControlNode n)
 	{
-		base.OnMessage (n);
+		base.OnChildChanged (n);
 		
 		if (n is StateCheckVersion) {
 			StateCheckVersion stckv = n as StateCheckVersion;

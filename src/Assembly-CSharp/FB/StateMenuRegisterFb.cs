@@ -12,9 +12,9 @@ public class StateMenuRegisterFb : State
 	// <-------------------------------- EVENTS ------------------------------>
 	///////////////////////////////////////////////////////////////////////////
 	
-	public override void OnMessage (ControlNode n)
+	public override void OnChildChanged (ControlNode n)
 	{
-		base.OnMessage (n);
+		base.OnChildChanged (n);
 		
 		if (n is StateMenuFbConnect) {
 			aV ();

@@ -200,9 +200,9 @@ public class StateGameShop : State
         }
     }
 
-    public override void HandleEvent(object message, ref bool handled)
+    public override void HandleMessage(object message, ref bool handled)
     {
-        base.HandleEvent(message, ref handled);
+        base.HandleMessage(message, ref handled);
         Dictionary<string, string> parameters;
         if (message is IabManager.ProductsMessage)
         {

@@ -383,14 +383,14 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
         base.OnHide();
     }
 
-    public override void OnInitialize() {
-        base.OnInitialize();
+    public override void Initialize() {
+        base.Initialize();
         this.IsNetworkPending = false;
         this.UserConfig = (XmlGameUserConfig) GetState<UserConfigManager>().Config;
         this.mProfileManager = GetState<ProfileManager>();
     }
 
-	public override void OnEvent(object args, ref bool handled)
+	public override void HandleMessage(object args, ref bool handled)
 	{
         if (args is global::ProfileManager.ProfileRefreshArgs) {
             foreach (var tr in from sstm in this.TrackPages from track in sstm.Tracks select track) {
@@ -407,7 +407,7 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
             this.RefreshTrackInfo();
             this.RefreshProfileInfo();
         }
-        base.OnEvent(args, ref handled);
+        base.HandleMessage(args, ref handled);
     }
 
     protected override void OnLateEnable() {

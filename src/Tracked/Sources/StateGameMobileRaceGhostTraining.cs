@@ -1,3 +1,4 @@
+using Client;
 using System;
 using System.Collections.Generic;
 using Achievements2;

@@ -175,9 +175,9 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
                                                                         
     /////////////////////////////////////////////////////////////////////////////
 
-    public override void OnKeyEvent(object callback, ref bool isBusy)
+    public override void HandleMessage(object callback, ref bool isBusy)
     {
-        base.OnKeyEvent(callback, ref isBusy);
+        base.HandleMessage(callback, ref isBusy);
         if (callback is StateGameMobileRaceControls.ControlsClosedNotice && this.RaceMode.LiveControls != null)
         {
             ControlSchemeManager liveControls = this.RaceMode.LiveControls as ControlSchemeManager;

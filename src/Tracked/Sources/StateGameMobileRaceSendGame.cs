@@ -21,7 +21,7 @@ public class StateGameMobileRaceSendGame : StateGameRaceSendGame
         }
     }
     
-    public override void OnTransferComplete(ControlNode callback)
+    public override void OnChildChanged(ControlNode callback)
     {
         StateNetworkTransfer stateNetworkTransfer = callback as StateNetworkTransfer;
         if (stateNetworkTransfer != null && !stateNetworkTransfer.HadError)
@@ -38,6 +38,6 @@ public class StateGameMobileRaceSendGame : StateGameRaceSendGame
         	}
         }
         
-        base.OnTransferComplete(callback);
+        base.OnChildChanged(callback);
     }
 }

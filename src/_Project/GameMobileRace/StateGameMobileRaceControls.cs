@@ -1,3 +1,4 @@
+using Client;
 using System.Collections.Generic;
 using UnityEngine;
 using Magic.Gui.Unity;

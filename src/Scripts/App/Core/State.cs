@@ -80,6 +80,12 @@ public abstract class State : ControlNode
 	/// <summary>Called when the active state is deactivated.</summary>
 	public virtual void OnExit()
 	{
+		OnStateExit();
+	}
+
+	/// <summary>The same under the name that the mode selection overrides: the state is left.</summary>
+	public virtual void OnStateExit()
+	{
 	}
 
 	/// <summary>Called when a child state has finished or changed what it shows.</summary>
@@ -93,6 +99,12 @@ public abstract class State : ControlNode
 	{
 		OnControlNodeAdded(sender);
 		OnChildClosed(sender);
+		OnTransferCompleted(sender);
+	}
+
+	/// <summary>The same hook under the name that the menu bar screens override: a child state (a network transfer) finished.</summary>
+	public virtual void OnTransferCompleted(ControlNode node)
+	{
 	}
 
 	/// <summary>The same hook under the names that the economy states (OnControlNodeAdded) and the shop (OnChildClosed) override.</summary>
@@ -111,6 +123,18 @@ public abstract class State : ControlNode
 		base.HandleMessage(message, ref consumed);
 		ProcessMessage(message, ref consumed);
 		OnAssetChanged(message, ref consumed);
+		OnDataChanged(message, ref consumed);
+		HandleLoginNotification(message, ref consumed);
+	}
+
+	/// <summary>The same under the names that the mode selection (a profile or the language changed) and the
+	/// menu mode (the login's notifications) override.</summary>
+	public virtual void OnDataChanged(object message, ref bool consumed)
+	{
+	}
+
+	public virtual void HandleLoginNotification(object notification, ref bool consumed)
+	{
 	}
 
 	public virtual void ProcessMessage(object message, ref bool consumed)
@@ -800,8 +824,17 @@ public abstract class State : ControlNode
 		foreach (State mode in modes.ToArray())
 		{
 			mode.OnModeChanged(next.GetType().Name);
+			if (mode != next)
+			{
+				mode.Hide();
+			}
 		}
 		return next;
+	}
+
+	/// <summary>The mode stays in the stack under the mode that GotoMode runs now.</summary>
+	public virtual void Hide()
+	{
 	}
 
 	/// <summary>The mode is left (GotoMode): it drops what it made for its run.</summary>

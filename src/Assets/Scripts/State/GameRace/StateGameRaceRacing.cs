@@ -64,9 +64,9 @@ public class StateGameRaceRacing : State
 		return SpeedSteps[SpeedIndex];
 	}
 
-	public override void OnChildActivated( ControlNode previous )
+	public override void OnChildChanged( ControlNode previous )
 	{
-		base.OnChildActivated( previous );
+		base.OnChildChanged( previous );
 		// can't hide cursor on web, make sure we don't start again if we come here from the options submenu
 		if ( previous is StateGameRaceResume && Global.CurrentMagicPlatform() != MagicPlatform.MOBILE ) {
 			UnityEngine.Screen.showCursor = false;
@@ -237,9 +237,9 @@ public class StateGameRaceRacing : State
 		IsFinishHandled = false;
 	}
 
-	public override void OnKeyEvent( object message, ref bool block )
+	public override void HandleMessage( object message, ref bool block )
 	{
-		base.OnKeyEvent( message, ref block );
+		base.HandleMessage( message, ref block );
 
 		if ( message is EscapeKeyBinding )
 		{

@@ -126,7 +126,7 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
 
     #region MonoBehaviours callbacks
 
-    protected override void Awake() {
+    public override void Awake() {
         base.Awake();
         isAdBannerSizeSetted_ = true;
     }

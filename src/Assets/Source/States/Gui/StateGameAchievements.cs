@@ -169,9 +169,9 @@ public class StateGameAchievements : State
   /// </summary>
   protected XmlAppSectionAchievements Section;
 
-  public override void OnControlNodeReceived(ControlNode n)
+  public override void OnChildChanged(ControlNode n)
   {
-    base.OnControlNodeReceived(n);
+    base.OnChildChanged(n);
     StateNetworkTransfer stateNetworkTransfer = n as StateNetworkTransfer;
     if (stateNetworkTransfer != null)
     {

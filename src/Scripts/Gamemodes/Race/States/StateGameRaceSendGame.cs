@@ -16,9 +16,9 @@ using Achievements2;
 
 public class StateGameRaceSendGame : State
 {
-	public override void OnTransferComplete(ControlNode n)
+	public override void OnChildChanged(ControlNode n)
 	{
-		base.OnTransferComplete(n);
+		base.OnChildChanged(n);
 
 		StateNetworkTransfer sntn = n as StateNetworkTransfer;
 

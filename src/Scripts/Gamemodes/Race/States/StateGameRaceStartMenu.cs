@@ -44,15 +44,15 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 	private GameObject m_OrbitAnimation = null;
 
 
-	protected override void A(State n)
+	protected override void OpenSubState(State n)
 	{
-		base.A(n);
+		base.OpenSubState(n);
 		IsMenuActive = false;
 	}
 
-	protected override void Q()
+	protected override void UpdateButtonVisibility()
 	{
-		if (! Y())
+		if (! CanReturnFromState())
 		{
 			A(new Action(ResumePlayMode), true);
 		}
@@ -76,10 +76,10 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		}
 	}
 
-	public override void C()
+	public override void ExitRace()
 	{
 		aq<MenuBarManager>().ShowLast(this);
-		base.C();
+		base.ExitRace();
 		aq<StateIga>().UnregisterState(this);
 		ForceNewGame = false;
 
@@ -95,9 +95,9 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		m_AdMobManager.SetVisible(false);
 	}
 
-	public override void A()
+	public override void EnterRace()
 	{
-		base.A();
+		base.EnterRace();
 
 		mbManager = aq<MenuBarManager>();
 		mbManager.Register(this);
@@ -154,14 +154,14 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		}
 	}
 
-	public override void A(ref bool n)
+	public override void OnBackPressed(ref bool n)
 	{
 		if (!CanvasMenuBar.Visible)
 		{
 			return;
 		}
 		n = true;
-		Q();
+		UpdateButtonVisibility();
 	}
 
 	protected override void OnLateEnable()
@@ -170,11 +170,11 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		State.B("racestartmenu", null);
 	}
 
-	protected override bool Y()
+	protected override bool CanReturnFromState()
 	{
 		State m = am();
 
-		if (base.Y())
+		if (base.CanReturnFromState())
 		{
 			IsMenuActive = true;
 
@@ -413,7 +413,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 	private void OnBackButton(Button b)
 	{
-		Q();
+		UpdateButtonVisibility();
 	}
 
 	private void OnSettingsButton(Button b)

@@ -13,9 +13,9 @@ public class StateGameRaceStartReplay : State
 	public GetRankingCommand.RankingEntry 	RankInfo;
 	public bool 		IsSingleGhostReplay;
 
-	public override void C()
+	public override void Deinit()
 	{
-		base.C();
+		base.Deinit();
 
 		ReplayData = null;
 		RankInfo = null;

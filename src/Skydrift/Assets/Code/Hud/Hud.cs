@@ -88,15 +88,15 @@ public abstract class Hud : State {
 
 	public abstract void SetupHud ();
 	
-	public override void OnDeactivate ()
+	public override void OnExit ()
 	{
 		HideAllHudObjects ();
-		base.OnDeactivate ();
+		base.OnExit ();
 	}
 	
-	public override void OnActivate ()
+	public override void Enter ()
 	{
-		base.OnActivate ();
+		base.Enter ();
 		this.ResetState();
 		if (!this.gameMode.IsReplay) {
 			this.UpdateInputView();
@@ -107,9 +107,9 @@ public abstract class Hud : State {
 		this.FindFastestGhosts();
 	}
 
-	public override void OnMessage (object p, ref bool q)
+	public override void HandleMessage (object p, ref bool q)
 	{
-		base.OnMessage (p, ref q);
+		base.HandleMessage (p, ref q);
 		if (p is Placeholder) {
 			Global.LogCategoryInfo (LogCat.HUD, "received " + p, null);
 			if (Global.DialogSettings ().GsGuiHide)

@@ -77,9 +77,9 @@ public class StateGameMobileMenuTrackSelection : StateGameMenuTrackSelection
         }
     }
 
-    public override void OnEvent(object sender, ref bool handled)
+    public override void HandleMessage(object sender, ref bool handled)
     {
-        base.OnEvent(sender, ref handled);
+        base.HandleMessage(sender, ref handled);
         if (this.m_iabController != null)
         {
             this.m_iabController.ReceiveMessage(sender);

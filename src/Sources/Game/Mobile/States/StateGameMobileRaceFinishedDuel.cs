@@ -72,9 +72,9 @@ public class StateGameMobileRaceFinishedDuel : StateGameRaceFinishedDuel
         ButtonControls.SetEnabled(!(this.RaceMode.LiveControls == null));
     }
 
-    public override void OnStateMessage(object sender, ref bool handled)
+    public override void HandleMessage(object sender, ref bool handled)
     {
-        base.OnStateMessage(sender, ref handled);
+        base.HandleMessage(sender, ref handled);
         if (sender is StateGameShop.StateHolder)
         {
             this.OnButtonPressed(this.ButtonShop);

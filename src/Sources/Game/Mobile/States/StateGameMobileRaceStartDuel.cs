@@ -22,9 +22,9 @@ public class StateGameMobileRaceStartDuel : StateGameRaceStartDuel
         }
     }
 
-    public override void OnStateMessage(object sender, ref bool handled)
+    public override void HandleMessage(object sender, ref bool handled)
     {
-        base.OnStateMessage(sender, ref handled);
+        base.HandleMessage(sender, ref handled);
         if (sender is StateGameShop.StateHolder)
         {
             OnButtonClicked(ButtonShop);

@@ -102,7 +102,7 @@ public class StateCheckAdOverride : State
     /// <param name="result">
     /// A <see cref="System.Boolean"/>
     /// </param>
-    public override void OnStateEvent(object sender, ref bool result)
+    public override void HandleMessage(object sender, ref bool result)
     {
         if (sender is ProfileManager.ProfileRefreshArgs
             && string.IsNullOrEmpty(this.countryCode))

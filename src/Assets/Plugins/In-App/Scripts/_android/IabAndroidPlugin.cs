@@ -5,9 +5,9 @@ using System;
 public class IabAndroidPlugin : IabPlugin
 {
 	private string purchasedProductId;
-	protected override string BuildProductList
+	protected override string BuildProductList()
 	{
-		get
+
 		{
 			string productIdentifier = State.aq<ApplicationArguments>().Package.ProductIdentifier;
 			System.Collections.Generic.List<XmlInAppProduct> list = AppConfig2.GetSection<XmlInAppBilling>().GetProductsForApplication(productIdentifier);
@@ -83,7 +83,7 @@ public class IabAndroidPlugin : IabPlugin
 	public override void Initialize(VehiclePhysics.IBillingHandler listener)
 	{
 		this.Listener = listener;
-		string billingItems = this.BuildProductList;
+		string billingItems = this.BuildProductList();
 		Global.LogCategoryMessage(LogCat.PLUGINS, "initializing with items: " + billingItems);
 		this.SendCommand(METHOD_INIT, new string[]
 		{

@@ -3,10 +3,10 @@ using Magic.Gui.Unity.Reader;
 public class StateMenuHelp : State
 {
     #region ImplicitElements
-    public override void OnDeactivate()
+    public override void OnHide()
     {
         Get<ModeMenu>().SetHelpButtonVisible(true);
-        base.OnDeactivate();
+        base.OnHide();
     }
 
     public override void OnShow()

@@ -14,9 +14,9 @@ public class AchievementObserver : State
 	public AchievementObserver()
 	{}
 
-	public override void OnStart()
+	public override void Start()
 	{
-		base.OnStart();
+		base.Start();
 		Global.LogCategoryMessage(LogCat.ACHIEVEMENTS, "enabling achievement observer");
 		this.mGameRaceMode = State.aq<ModeGameRace>();
 		
@@ -46,9 +46,9 @@ public class AchievementObserver : State
 		}
 	}
 
-	public override void OnObserve(object obj, ref bool pass)
+	public override void HandleMessage(object obj, ref bool pass)
 	{
-		base.OnObserve(obj, ref pass);
+		base.HandleMessage(obj, ref pass);
 		if(!mIsLocalRace) return;
 		foreach (AchievementTri tri in mTriggers)
 		{

@@ -49,10 +49,10 @@ public class StateGameMenuDuel : StateGameMenuBar
 		}
 	}
 
-	public override void OnDisappear()
+	public override void OnHide()
 	{
 		State.Get<MenuBarManager>().ShowLast(this);
-		base.OnDisappear();
+		base.OnHide();
 	}
 
 	protected override void OnLateEnable()

@@ -36,11 +36,11 @@ public class StateGameMenuFriendDuelWatch : State
 
 	private string MyNick;
 
-	public override void OnDisappear()
+	public override void OnHide()
 	{
 		State.Get<OfflineProfileManager>().Save();
 		State.Get<MenuBarManager>().ShowLast(this);
-		base.OnDisappear();
+		base.OnHide();
 	}
 
 	public override void OnEnter()

@@ -20,9 +20,9 @@ public class StateGameDebugMenu : StateDebugMenuImpl
 {
     public Magic.Gui.Unity.Controls.Canvas CanvasEconomy;
 
-    public override void PopulateMenu()
+    public override void Enter()
     {
-        base.PopulateMenu();
+        base.Enter();
 
         AddFunctionButton("Add 60k Coins", button => OnAdd60kCoins());
         AddFunctionButton("Print Inventory", button => OnPrintInventory());

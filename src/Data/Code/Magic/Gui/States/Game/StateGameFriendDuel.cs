@@ -34,9 +34,9 @@ public class StateGameFriendDuel : State
     protected XmlGameOfflineProfile OfflineProfile;
     protected GetFriendDuelsRequest.FriendDuelEntry SelectedDuel;
 
-    public override void OnNodeUpdated(ControlNode newState)
+    public override void OnChildChanged(ControlNode newState)
     {
-        base.OnNodeUpdated(newState);
+        base.OnChildChanged(newState);
 
         if (newState is StateEditGroup)
         {

@@ -63,4 +63,21 @@ public class ModeGameRace : ModeRace
 		Global.LogError("loading the race track " + CurrentTrackName + " failed", null);
 		ReturnToModeMenu();
 	}
+
+	/// <summary>The player's controls of this race (made by CreateLiveControls when the race world is set up).</summary>
+	public ControlInputBase LiveControls;
+
+	public virtual ControlInputBase CreateLiveControls()
+	{
+		return null;
+	}
+
+	/// <summary>The race world has its track and skiers: the controls and HUD are joined to it.</summary>
+	public virtual void OnRaceWorldReady()
+	{
+	}
+
+	protected virtual void SetRacingLinesVisible(bool visible)
+	{
+	}
 }

@@ -14,9 +14,9 @@ public class StateGameRaceStartDuelReplay : State
     {
     }
 
-    public override void EnterReplayRace()
+    public override void Enter()
     {
-        base.EnterReplayRace();
+        base.Enter();
         ModeGameRaceRef = GetState<ModeGameRace>();
         ((ModeRace)ModeGameRaceRef).SetTimeScale(1f);
         StateLoading lStateLoading = GetState<StateLoading>();

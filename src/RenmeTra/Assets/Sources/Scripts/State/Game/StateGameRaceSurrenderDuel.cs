@@ -11,9 +11,9 @@ public class StateGameRaceSurrenderDuel : State
     {
     }
 
-    public override void HandleTransferResult(ControlNode aParent)
+    public override void OnChildChanged(ControlNode aParent)
     {
-        base.HandleTransferResult(aParent);
+        base.OnChildChanged(aParent);
 
         StateNetworkTransfer lState = aParent as StateNetworkTransfer;
         if (lState != null && !lState.HadError)
@@ -41,9 +41,9 @@ public class StateGameRaceSurrenderDuel : State
         }
     }
 
-    public override void EnterSurrender()
+    public override void Enter()
     {
-        base.EnterSurrender();
+        base.Enter();
         GetState<ModeGameRace>().Duel.IsActive = true;
         GetState<ModeGameRace>().SetPaused(true);
 

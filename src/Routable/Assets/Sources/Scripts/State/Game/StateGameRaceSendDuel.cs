@@ -11,9 +11,9 @@ public class StateGameRaceSendDuel : State
     {
     }
 
-    public override void HandleTransferResult(ControlNode aParent)
+    public override void OnChildChanged(ControlNode aParent)
     {
-        base.HandleTransferResult(aParent);
+        base.OnChildChanged(aParent);
 
         StateNetworkTransfer lState = aParent as StateNetworkTransfer;
         if (lState != null && lState.HadError == false)

@@ -247,7 +247,7 @@ public partial class StateGameMenuMain : StateGameMenuBar
     }
 
         /// <see cref="StateGameMenuBar.OnProfileEvent"/>
-    public override void OnProfileEvent(object n, ref bool o)
+    public override void HandleMessage(object n, ref bool o)
     {
         if (n is ProfileManager.ProfileRefreshArgs || n is CultureProvider.LocaleTag) 
         {
@@ -263,7 +263,7 @@ public partial class StateGameMenuMain : StateGameMenuBar
             State.Get<StateGameMenuFriendDuel>().NewChallenges = nNewChallenges;
             RefreshInvitations();
         }
-        base.OnProfileEvent(n, ref o);
+        base.HandleMessage(n, ref o);
     }
 
         /// <see cref="StateGameMenuBar.OnBackRequested"/>
