@@ -13,7 +13,7 @@ public class StateGameMenuActivateSingleTrack : State
 
         if (n is StateMessage || n is StateError)
         {
-            aV();
+            Close();
             return;
         }
 
@@ -25,7 +25,7 @@ public class StateGameMenuActivateSingleTrack : State
             {
                 Global.LogCategoryMessage(LogCat.TRACK_ACTIVATION, "result is undefined for track " + Track);
                 Result = StateGameMenuActivateTracks.ActivationResult.RESULT_UNDEFINED;
-                aV();
+                Close();
                 return;
             }
             else if (stateTracks.Results.ContainsKey(Track))
@@ -42,16 +42,16 @@ public class StateGameMenuActivateSingleTrack : State
 
         string custom_network_msg = StringTable.Translate("StateGameMenuActivateTracks.Text.ActivatingTrack");
         custom_network_msg = custom_network_msg.Replace("%track%", StringTable.Translate(this.Track));
-        State.aq<StateGameMenuActivateTracks>().CustomNetworkMsg = custom_network_msg;
+        State.Get<StateGameMenuActivateTracks>().CustomNetworkMsg = custom_network_msg;
 
-        State.aq<StateGameMenuActivateTracks>().TracksToTest = new List<string>() { this.Track };
-        ai<StateGameMenuActivateTracks>();
+        State.Get<StateGameMenuActivateTracks>().TracksToTest = new List<string>() { this.Track };
+        Open<StateGameMenuActivateTracks>();
     }
 
     private string FormatDate(DateTime date)
     {
-        string loca = aq<UserConfigManager>().Config.Language;
-        string gamecult = aq<GameArgumentsBase>().Edition.Culture;
+        string loca = Get<UserConfigManager>().Config.Language;
+        string gamecult = Get<GameArgumentsBase>().Edition.Culture;
 
         var cultureinfo = CultureProvider.GetCulture(gamecult, loca);
         return date.ToString("g", cultureinfo);
@@ -59,8 +59,8 @@ public class StateGameMenuActivateSingleTrack : State
 
     private XmlTrackActivatorEntry FindQualifierEntry(string trackName)
     {
-        int id = State.aq<GameArgumentsBase>().FindTrackIdByName(trackName);
-        List<XmlTrackActivatorEntry> entries = new List<XmlTrackActivatorEntry>(aq<UserConfigManager>().Config.TrackActivation.GetDecoded().Tracks);
+        int id = State.Get<GameArgumentsBase>().FindTrackIdByName(trackName);
+        List<XmlTrackActivatorEntry> entries = new List<XmlTrackActivatorEntry>(Get<UserConfigManager>().Config.TrackActivation.GetDecoded().Tracks);
 
         return entries.Find(n => n.TrackId == id && n.IsQualifier);
     }
@@ -88,7 +88,7 @@ public class StateGameMenuActivateSingleTrack : State
         bool success = qualifier && open;
         if (qualifier && !open)
         {
-            DateTime startdateclient = start.AddMilliseconds(State.aq<StateGameMenuActivateTracks>().ServerDiffMs);
+            DateTime startdateclient = start.AddMilliseconds(State.Get<StateGameMenuActivateTracks>().ServerDiffMs);
             long diff = (DateTime.Now.Ticks - startdateclient.Ticks) / TimeSpan.TicksPerMillisecond;
             TimeSpan tsdiff = TimeSpan.FromMilliseconds(diff * -1);
 
@@ -111,11 +111,11 @@ public class StateGameMenuActivateSingleTrack : State
 
         if (success)
         {
-            ai<StateMessage>().Text.SetCaption(result_txt);
+            Open<StateMessage>().Text.SetCaption(result_txt);
         }
         else
         {
-            ai<StateError>().Text.SetCaption(result_txt);
+            Open<StateError>().Text.SetCaption(result_txt);
         }
     }
 }

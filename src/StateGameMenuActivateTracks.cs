@@ -36,7 +36,7 @@ public class StateGameMenuActivateTracks : State
                 {
                     Results[tr] = ActivationResult.RESULT_UPDATE_FAILED;
                 }
-                aV();
+                Close();
                 return;
             }
 
@@ -46,8 +46,8 @@ public class StateGameMenuActivateTracks : State
                 if (calendar.details != null)
                 {
                     ServerDiffMs = (DateTime.Now.Ticks - calendar.calendarDate.Ticks) / TimeSpan.TicksPerMillisecond;
-                    aq<EconomyManager>().SetServerTimeDiff(ServerDiffMs);
-                    aq<UserConfigManager>().Config.TrackActivation.UpdateXml(calendar.details);
+                    Get<EconomyManager>().SetServerTimeDiff(ServerDiffMs);
+                    Get<UserConfigManager>().Config.TrackActivation.UpdateXml(calendar.details);
                     LastServerTime = calendar.calendarDate;
                     RealtimeSinceLastCalendar = calendar.clientTimestamp;
                 }
@@ -57,7 +57,7 @@ public class StateGameMenuActivateTracks : State
                     ResolveResult(tr);
                 }
 
-                aV();
+                Close();
 
                 return;
             }
@@ -118,7 +118,7 @@ public class StateGameMenuActivateTracks : State
 
         if (TracksToTest == null)
         {
-            aV();
+            Close();
             return;
         }
 
@@ -137,25 +137,25 @@ public class StateGameMenuActivateTracks : State
             {
                 ResolveResult(tr);
             }
-            aV();
+            Close();
             return;
         }
 
-        string edition = aq<GameArgumentsBase>().Edition.Id;
-        aq<StateNetworkTransfer>().AddCommand(new GetCompetitionCalendar(null, edition));
+        string edition = Get<GameArgumentsBase>().Edition.Id;
+        Get<StateNetworkTransfer>().AddCommand(new GetCompetitionCalendar(null, edition));
 
         if (!string.IsNullOrEmpty(CustomNetworkMsg))
         {
-            (State.aq<StateNetworkTransfer>()).CustomSendingText = CustomNetworkMsg;
+            (State.Get<StateNetworkTransfer>()).CustomSendingText = CustomNetworkMsg;
         }
 
-        ai<StateNetworkTransfer>();
+        Open<StateNetworkTransfer>();
     }
 
     private XmlTrackActivatorEntry FindQualifierEntry(string tr)
     {
-        int track_id = State.aq<GameArgumentsBase>().FindTrackIdByName(tr);
-        List<XmlTrackActivatorEntry> entries = new List<XmlTrackActivatorEntry>(aq<UserConfigManager>().Config.TrackActivation.GetDecoded().Tracks);
+        int track_id = State.Get<GameArgumentsBase>().FindTrackIdByName(tr);
+        List<XmlTrackActivatorEntry> entries = new List<XmlTrackActivatorEntry>(Get<UserConfigManager>().Config.TrackActivation.GetDecoded().Tracks);
 
         return entries.Find(n => n.TrackId == track_id && n.IsQualifier);
     }
@@ -171,9 +171,9 @@ public class StateGameMenuActivateTracks : State
 
         Results[tr] = open ? ActivationResult.RESULT_TRACK_ACTIVE : ActivationResult.RESULT_TRACK_INACTIVE;
 
-        if (Results[tr] == ActivationResult.RESULT_TRACK_ACTIVE && aq<IabManager>().Inventory != null)
+        if (Results[tr] == ActivationResult.RESULT_TRACK_ACTIVE && Get<IabManager>().Inventory != null)
         {
-            (aq<IabManager>().Inventory).a(String.Empty, 0, tr, 1, true);
+            (Get<IabManager>().Inventory).a(String.Empty, 0, tr, 1, true);
         }
     }
 }

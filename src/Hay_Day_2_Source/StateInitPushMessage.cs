@@ -22,14 +22,14 @@ StateInitPushMessage : State {
         base.OnChildChanged( n );
         StateNetworkTransferShop register = n as StateNetworkTransferShop;
         if ( register != null ) {
-            this.aV();
+            this.Close();
         }
     }
 
     public override void OnEnter () {
         base.OnEnter();
-        XmlGameSettings gameSettings = aq<GameArgumentsBase>().GameSettings;
-        pushMessagePluginManager = aq<PushMessagePluginManager>();
+        XmlGameSettings gameSettings = Get<GameArgumentsBase>().GameSettings;
+        pushMessagePluginManager = Get<PushMessagePluginManager>();
         pushMessagePluginManager.I(gameSettings.PushMessageId);
     }
 
@@ -46,7 +46,7 @@ StateInitPushMessage : State {
                 break;
                 case "general":
                 if ( pushMessagePluginManager.ReturnParams[1] == "error" ) {
-                        this.aV();
+                        this.Close();
                     }
                 break;
             }
@@ -55,7 +55,7 @@ StateInitPushMessage : State {
     }
 
     private void UpdatePushToken ( string token, bool tokenValid ) {
-        XmlUserConfig config = aq<UserConfigManager>().Config;
+        XmlUserConfig config = Get<UserConfigManager>().Config;
         bool flag = !( config.PushMessageToken.Equals( token ) && config.PushMessageTokenValid == tokenValid );
         if ( Application.isEditor ) {
             flag = true;
@@ -63,13 +63,13 @@ StateInitPushMessage : State {
         if ( flag ) {
             Global.LogCategoryMessage( LogCat.PLUGINS, "StateInitPushMessage: token or tokenValid changed, updating token on server" );
             config.PushMessageToken = token; config.PushMessageTokenValid = tokenValid;
-            aq<UserConfigManager>().ak();
-            GameArgumentsBase gameArguments = aq<GameArgumentsBase>();
+            Get<UserConfigManager>().ak();
+            GameArgumentsBase gameArguments = Get<GameArgumentsBase>();
             string id = gameArguments.Edition.Id;
-            aq<StateNetworkTransferShop>().AddCommand( new RegisterInstallationDeviceRequest( this, id, config.Language, tokenValid ? token : null ) );
-            ai<StateNetworkTransferShop>();
+            Get<StateNetworkTransferShop>().AddCommand( new RegisterInstallationDeviceRequest( this, id, config.Language, tokenValid ? token : null ) );
+            Open<StateNetworkTransferShop>();
         } else {
-            aV();
+            Close();
         }
     }
 

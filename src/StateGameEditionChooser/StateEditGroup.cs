@@ -69,10 +69,10 @@ public class StateEditGroup : State
         else if (n is StateRaceFbRanking)
         {
             GetGroupCommand nextGroup = new GetGroupCommand(this, GroupType);
-            aq<StateNetworkTransfer>().AddCommand(nextGroup);
+            Get<StateNetworkTransfer>().AddCommand(nextGroup);
             GetGroupCommand nextGroup2 = new GetGroupCommand(this, GetGroupCommand.GroupType.Facebook);
-            aq<StateNetworkTransfer>().AddCommand(nextGroup2);
-            ai<StateNetworkTransfer>();
+            Get<StateNetworkTransfer>().AddCommand(nextGroup2);
+            Open<StateNetworkTransfer>();
             return;
         }
         var networkTransfer = n as StateNetworkTransfer;
@@ -101,10 +101,10 @@ public class StateEditGroup : State
                         }
                         else if (GroupType == 0)
                         {
-                            string nickname = aq<ProfileManager>().CurrentProfile.Player.Nickname;
+                            string nickname = Get<ProfileManager>().CurrentProfile.Player.Nickname;
                             CreateGroup createGroupCommand = new CreateGroup(this, nickname);
-                            aq<StateNetworkTransfer>().AddCommand(createGroupCommand);
-                            ai<StateNetworkTransfer>();
+                            Get<StateNetworkTransfer>().AddCommand(createGroupCommand);
+                            Open<StateNetworkTransfer>();
                         }
                         GroupEntries.Clear();
                         GroupEntries = groupCommand.Members;
@@ -151,7 +151,7 @@ public class StateEditGroup : State
         this.CurrentTrackId = -1;
         this.CurrentGameMode = Magic.Game.Common.User.GameMode.DEFAULT;
 
-        aq<MenuBarManager>().ShowLast(this);
+        Get<MenuBarManager>().ShowLast(this);
         base.OnHide();
     }
 
@@ -161,15 +161,15 @@ public class StateEditGroup : State
 
         this.MembersDict.Clear();
 
-        aq<MenuBarManager>().Register(this);
+        Get<MenuBarManager>().Register(this);
 
-        if (aq<ProfileManager>().CurrentProfile.IsDefaultProfile)
+        if (Get<ProfileManager>().CurrentProfile.IsDefaultProfile)
         {
             Close();
             return;
         }
 
-        this.CurrentPlayerNick = aq<ProfileManager>().CurrentProfile.Player.Nickname;
+        this.CurrentPlayerNick = Get<ProfileManager>().CurrentProfile.Player.Nickname;
 
         base.A(Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateEditGroup", null));
 
@@ -186,22 +186,22 @@ public class StateEditGroup : State
 
         this.UpdateHeader();
 
-        Magic.Game.Common.Profile.XmlProfile profile = aq<ProfileManager>().CurrentProfile;
+        Magic.Game.Common.Profile.XmlProfile profile = Get<ProfileManager>().CurrentProfile;
         if (profile.Player.SocialNetworkType == 2 &&
             !string.IsNullOrEmpty(profile.Player.SocialId) &&
             Global.CurrentMagicPlatform() == MagicPlatform.MOBILE)
         {
-            StateRaceFbRanking raceState = StateEditGroup.aq<StateRaceFbRanking>();
+            StateRaceFbRanking raceState = StateEditGroup.Get<StateRaceFbRanking>();
             raceState.CurrentTrackId = this.CurrentTrackId;
             raceState.CurrentGameMode = this.CurrentGameMode;
             raceState.CurrentWeather = Magic.Game.Common.User.Weather.SUN;
-            ai<StateRaceFbRanking>();
+            Open<StateRaceFbRanking>();
         }
         else
         {
             GetGroupCommand nextGroup = new GetGroupCommand(this, this.GroupType);
-            aq<StateNetworkTransfer>().AddCommand(nextGroup);
-            ai<StateNetworkTransfer>();
+            Get<StateNetworkTransfer>().AddCommand(nextGroup);
+            Open<StateNetworkTransfer>();
         }
     }
 
@@ -239,7 +239,7 @@ public class StateEditGroup : State
         // player is not allowed to add themselves
         if (searchPattern.Equals(CurrentPlayerNick, StringComparison.CurrentCultureIgnoreCase))
         {
-            ai<StateError>().Text.SetCaption(StringTable.Translate("StateEditGroup.MemberAlreadyAdded"));
+            Open<StateError>().Text.SetCaption(StringTable.Translate("StateEditGroup.MemberAlreadyAdded"));
             return;
         }
 
@@ -247,7 +247,7 @@ public class StateEditGroup : State
         {
             if (entry.Value.Tag.Equals(searchPattern, StringComparison.CurrentCultureIgnoreCase))
             {
-                ai<StateError>().Text.SetCaption(StringTable.Translate("StateEditGroup.MemberAlreadyAdded"));
+                Open<StateError>().Text.SetCaption(StringTable.Translate("StateEditGroup.MemberAlreadyAdded"));
                 return;
             }
         }
@@ -256,9 +256,9 @@ public class StateEditGroup : State
         List<string> existingNicks = memberslist.Select(x => x.Tag).ToList<string>();
         existingNicks.Add(CurrentPlayerNick);
 
-        aq<StateSearchPlayers>().ExistingNicks = existingNicks;
-        aq<StateSearchPlayers>().Pattern = TextInputSearch.GetChildren();
-        ai<StateSearchPlayers>();
+        Get<StateSearchPlayers>().ExistingNicks = existingNicks;
+        Get<StateSearchPlayers>().Pattern = TextInputSearch.GetChildren();
+        Open<StateSearchPlayers>();
     }
 
     private void AddMember(int memberId)
@@ -339,7 +339,7 @@ public class StateEditGroup : State
    
     private void Close()
     {
-        aV();
+        Close();
     }
 
     private Magic.Gui.Unity.Controls.Canvas PrepareListTemplate(Magic.Gui.Unity.Controls.Canvas list)
@@ -431,16 +431,16 @@ public class StateEditGroup : State
             {
                 bool accept = current.Value == SetGroupPlayerRequest.GroupAction.Immediate ? true : false;
                 SetFriendRequest friendRequest = new SetFriendRequest(this, current.Key.Tag, accept);
-                aq<StateNetworkTransfer>().AddCommand(friendRequest);
+                Get<StateNetworkTransfer>().AddCommand(friendRequest);
             }
             else
             {
                 SetGroupPlayerRequest setPlayerRequest = new SetGroupPlayerRequest(this, current.Value, AddToGroupInsteadOf, current.Key.Tag);
-                aq<StateNetworkTransfer>().AddCommand(setPlayerRequest);
+                Get<StateNetworkTransfer>().AddCommand(setPlayerRequest);
             }
         }
-        aq<StateNetworkTransfer>().AddCommand(new GetGroupCommand(this, GroupType));
-        ai<StateNetworkTransfer>();
+        Get<StateNetworkTransfer>().AddCommand(new GetGroupCommand(this, GroupType));
+        Open<StateNetworkTransfer>();
     }
 
     private void FillListItem(StateEditGroup.MemberListItem listItem, GetGroupCommand.GroupEntry entry)
@@ -522,7 +522,7 @@ public class StateEditGroup : State
         if (GroupType == 0)
         {
             text2 = "Group";
-            string nickname = aq<ProfileManager>().CurrentProfile.Player.Nickname;
+            string nickname = Get<ProfileManager>().CurrentProfile.Player.Nickname;
             text = text + " " + nickname;
             LabelAdd.SetCaption(StringTable.Translate("StateEditGroup.AddToGroup"));
             LabelMembers.SetCaption(StringTable.Translate("StateEditGroup.GroupMembers"));

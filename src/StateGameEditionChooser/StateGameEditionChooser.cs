@@ -7,7 +7,7 @@ public class StateGameEditionChooser : StateGameEditionChooserBase
 
     public override void OnShow()
     {
-        var settings = (XmlGameSettings)State.aq<GameArgumentsBase>().GameSettings;
+        var settings = (XmlGameSettings)State.Get<GameArgumentsBase>().GameSettings;
         var editions = settings.Editions;
         if (editions == null || editions.Length <= 1)
         {

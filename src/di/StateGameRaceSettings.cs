@@ -11,13 +11,13 @@ namespace RaceControls
 
 		public RaceRules()
 		{
-			Race = State.aq<StateGameRaceRacing>();
+			Race = State.Get<StateGameRaceRacing>();
 		}
 
 		public static RaceRules Create(GameMode p_gameMode, RaceType p_raceType, bool p_isFromTutorial, bool p_ignoreRestriction)
 		{
 			var dqOnCrash = p_raceType == RaceType.QUALIFYING || p_raceType == RaceType.TOURNAMENT || p_raceType == RaceType.PRIVATETOURNAMENT;
-			if(!p_ignoreRestriction) dqOnCrash = dqOnCrash && !State.aq<ModeGameRace>().IsReplay;
+			if(!p_ignoreRestriction) dqOnCrash = dqOnCrash && !State.Get<ModeGameRace>().IsReplay;
 			if (dqOnCrash) dqOnCrash = !p_isFromTutorial && p_gameMode == GameMode.DEFAULT;
 
 			if (dqOnCrash) return new RaceRules();

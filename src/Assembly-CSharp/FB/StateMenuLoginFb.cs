@@ -13,9 +13,9 @@ public class StateMenuLoginFb : State
 		base.OnEnter ();
 		if (string.IsNullOrEmpty (Nick)) {
 			Global.LogCategoryMessage (LogCat.FACEBOOK, "fblogin can't login because nick is null or empty");
-			aV ();
+			Close ();
 		} else {
-			ai<StateCheckVersion> ();
+			Open<StateCheckVersion> ();
 		}
 	}
 
@@ -39,8 +39,8 @@ public class StateMenuLoginFb : State
 			if (stckv.CanPlayOnline) {
 				Global.LogCategoryMessage (LogCat.FACEBOOK, "LOGIN");
 				
-				aq<StateNetworkTransfer> ().AddLoginCommand (Nick, string.Empty);
-				ai<StateNetworkTransfer> ();
+				Get<StateNetworkTransfer> ().AddLoginCommand (Nick, string.Empty);
+				Open<StateNetworkTransfer> ();
 			}
 		}
 		
@@ -48,12 +48,12 @@ public class StateMenuLoginFb : State
 			StateNetworkTransfer stnt = n as StateNetworkTransfer;
 			
 			if (stnt != null && !stnt.HadError && stnt.IsBatchEmpty ()) {
-				Http.GhostServerProtocol p = aq<StateNetworkTransfer> ().Protocol;
+				Http.GhostServerProtocol p = Get<StateNetworkTransfer> ().Protocol;
 				Global.Assert ((stnt.HadError || p != null));
 				
 				if (!stnt.HadError && p != null) {
-					ProfileManager pm = aq<ProfileManager> ();
-					Magic.Game.Common.Profile.XmlProfile prof = aq<ProfileManager> ().CurrentProfile;
+					ProfileManager pm = Get<ProfileManager> ();
+					Magic.Game.Common.Profile.XmlProfile prof = Get<ProfileManager> ().CurrentProfile;
 					
 					if (prof.IsDefaultProfile) {
 						pm.UpdateCurrentPlayer (p.SessionToken, p.AuthKey);
@@ -67,7 +67,7 @@ public class StateMenuLoginFb : State
 				}
 			}
 			
-			aV ();
+			Close ();
 		}
 	}
 }

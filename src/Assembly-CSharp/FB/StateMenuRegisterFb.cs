@@ -17,7 +17,7 @@ public class StateMenuRegisterFb : State
 		base.OnChildChanged (n);
 		
 		if (n is StateMenuFbConnect) {
-			aV ();
+			Close ();
 		} else if (n is StateCreateNickname) {
 			StateCreateNickname stck = n as StateCreateNickname;
 			if (!string.IsNullOrEmpty (stck.Nick)) {
@@ -33,8 +33,8 @@ public class StateMenuRegisterFb : State
 				if (!reg.HasError ()) { 
 					TrackLogin (true);
 
-					aq<StateMenuLoginFb> ().Nick = Nick;
-					ai<StateMenuLoginFb> ();
+					Get<StateMenuLoginFb> ().Nick = Nick;
+					Open<StateMenuLoginFb> ();
 
 					return;
 				}
@@ -62,35 +62,35 @@ public class StateMenuRegisterFb : State
 	{
 		Global.LogCategoryMessage (LogCat.FACEBOOK, "FB CONNECT");
 
-		aq<StateMenuFbConnect> ().ConfirmMessage = null;
-		aq<StateMenuFbConnect> ().IsSilent = true;
-		ai<StateMenuFbConnect> ();
+		Get<StateMenuFbConnect> ().ConfirmMessage = null;
+		Get<StateMenuFbConnect> ().IsSilent = true;
+		Open<StateMenuFbConnect> ();
 	}
 	
 	private void GenerateNickname ()
 	{
 		Global.LogCategoryMessage (LogCat.FACEBOOK, "GENERATE NICK");
-		ai<StateCreateNickname> ();
+		Open<StateCreateNickname> ();
 	}
 
 	private void Register ()
 	{
 		Global.LogCategoryMessage (LogCat.FACEBOOK, "REGISTER");
 		
-		Achievements2.RegistrationData mr = aq<StateMenuRegister> ().CreateRegistrationRequest ();
+		Achievements2.RegistrationData mr = Get<StateMenuRegister> ().CreateRegistrationRequest ();
 		mr.Nickname = Nick;
-		mr.FbId = aq<FbSession> ().UserInfo.aKd;
-		mr.Email = aq<FbSession> ().UserInfo.aKD;
+		mr.FbId = Get<FbSession> ().UserInfo.aKd;
+		mr.Email = Get<FbSession> ().UserInfo.aKD;
 		mr.Password = null;
 		
-		aq<StateNetworkTransfer> ().AddRegisterCommand (mr);
-		ai<StateNetworkTransfer> ();
+		Get<StateNetworkTransfer> ().AddRegisterCommand (mr);
+		Open<StateNetworkTransfer> ();
 	}
 
 	private void TrackLogin (bool reg)
 	{
-		Magic.Game.Common.Profile.XmlProfile prof = aq<ProfileManager> ().CurrentProfile;
-		Magic.Game.Common.User.XmlUserConfig cfg = aq<UserConfigManager> ().Config;
+		Magic.Game.Common.Profile.XmlProfile prof = Get<ProfileManager> ().CurrentProfile;
+		Magic.Game.Common.User.XmlUserConfig cfg = Get<UserConfigManager> ().Config;
 
 		string eventId = 
 				"online";
@@ -98,10 +98,10 @@ public class StateMenuRegisterFb : State
 		System.Collections.Generic.Dictionary<string, string> parameters =
 				new System.Collections.Generic.Dictionary<string, string> ();
 		parameters.Add ("register", reg ? "1" : "0");
-		parameters.Add ("edition", aq<GameArgumentsBase> ().Edition.Id);
+		parameters.Add ("edition", Get<GameArgumentsBase> ().Edition.Id);
 		parameters.Add ("language", cfg.Language);
 		parameters.Add ("location", "" + prof.Player.Location);
-		parameters.Add ("country", aq<StateCheckCountry> ().Country);
+		parameters.Add ("country", Get<StateCheckCountry> ().Country);
 
 		State.B (eventId, parameters);
 	}

@@ -18,7 +18,7 @@ public class StateRaceFbRanking : StateFb
 	{
 		RankingFb = null;
 
-		ai<FbPluginManager> ().Call ("getAppFriends", new string[0]);
+		Open<FbPluginManager> ().Call ("getAppFriends", new string[0]);
 	}
 
 	protected override string GetMessage ()
@@ -48,16 +48,16 @@ public class StateRaceFbRanking : StateFb
 
 		if (fbpm != null && fbpm.HasReturnParams ()) {
 			
-			StateNetworkTransfer stnt = aq<StateNetworkTransfer> ();
+			StateNetworkTransfer stnt = Get<StateNetworkTransfer> ();
 
 			switch (fbpm.ReturnParams [0]) {
 			case "getAppFriends":
 				if (fbpm.ReturnParams.Length > 1) {
 					List<string> ids = fbpm.ReturnParams.ToList ();
-					ids [0] = aq<ProfileManager> ().CurrentProfile.Player.SocialId;
+					ids [0] = Get<ProfileManager> ().CurrentProfile.Player.SocialId;
 
 					if (CurrentTrackId < 0) {
-						ModeRace mr = aq<ModeRace> ();
+						ModeRace mr = Get<ModeRace> ();
 						bool isCup = (mr.CurrentRaceType == RaceType.TOURNAMENT);
 						stnt.AddCommand (isCup ?
 								new GameServerCalls.UpdateFriendRankingRequest (mr.CurrentTournamentId, ids) :

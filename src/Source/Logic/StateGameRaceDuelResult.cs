@@ -46,7 +46,7 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 	public override void OnExit()
 	{
 		SkipToReplay = false;
-		State.aq<MenuBarManager>().ShowLast(this);
+		State.Get<MenuBarManager>().ShowLast(this);
 		base.OnExit();
 	}
 
@@ -54,8 +54,8 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 	{
 		base.OnEnter();
 		IsModal = true;
-		State.aq<ModeGameRace>().SetPaused(true);
-		State.aq<MenuBarManager>().Register(this);
+		State.Get<ModeGameRace>().SetPaused(true);
+		State.Get<MenuBarManager>().Register(this);
 
 		SetupResultScreen();
 	}
@@ -68,18 +68,18 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 	protected void StartDuel(bool next)
 	{
 		var duelInfo = new StateGameMenuDuel.DuelInfo(
-			State.aq<ModeGameRace>().CurrentRaceType,
+			State.Get<ModeGameRace>().CurrentRaceType,
 			next,
 			false);
 		
-		StateGameMenuDuel stateGameMenuDuel = State.aq<StateGameMenuDuel>();
+		StateGameMenuDuel stateGameMenuDuel = State.Get<StateGameMenuDuel>();
 		
 		stateGameMenuDuel.NextDuelInfo = duelInfo;
 		
-		State.aq<ModeGameMenu>().SetActiveChild(stateGameMenuDuel);
+		State.Get<ModeGameMenu>().SetActiveChild(stateGameMenuDuel);
 
-		if (!State.aq<StateLoading>().at()) {
-			State.aq<ModePlay>().ReturnToModeMenu();
+		if (!State.Get<StateLoading>().IsActive()) {
+			State.Get<ModePlay>().ReturnToModeMenu();
 		}
 	}
 
@@ -89,28 +89,28 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 			return;
 		}
 		
-		ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		
 		modeGameRace.RaceWorld.j();
 		
-		StateGameRaceStartReplay stateGameRaceStartReplay = State.aq<StateGameRaceStartReplay>();
+		StateGameRaceStartReplay stateGameRaceStartReplay = State.Get<StateGameRaceStartReplay>();
 		stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.b().ls;
 		stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.Gh;
 		
-		aj<StateGameRaceStartReplay>();
+		SwitchTo<StateGameRaceStartReplay>();
 	}
 	
 	
 	private void SetupResultScreen()
 	{
-		bool isPublic = State.aq<ModeGameRace>().CurrentRaceType == RaceType.DUEL_PUBLIC;
+		bool isPublic = State.Get<ModeGameRace>().CurrentRaceType == RaceType.DUEL_PUBLIC;
 		
 		string guiElement = !isPublic ? "private" : "public";
 		
 		int challengeCount = 0;
 		if (!isPublic)
         {
-			challengeCount = State.aq<StateGameMenuFriendDuel>().CountChallengesForOpponent();
+			challengeCount = State.Get<StateGameMenuFriendDuel>().CountChallengesForOpponent();
 			guiElement += challengeCount <= 0 ? "new" : "next";
 		}
 
@@ -118,20 +118,20 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 		{
 			guiElement
 		}));
-		aO();
+		SetupMenuBar();
 		
 		if (LabelInvitations != null) {
 			LabelInvitations.SetCaption(string.Concat(string.Empty, (challengeCount > 99) ? "99+" : challengeCount.ToString()));
 		}
 		
 		if (SkipToReplay) {
-			State.aq<MenuBarManager>().ShowBar(this, false);
+			State.Get<MenuBarManager>().ShowBar(this, false);
 			Timer.A(StartReplay, 2.0);
 		}
 		
 		ButtonHome.OnClick = OnHomeClicked;
 		ButtonReplay.OnClick = OnReplayClicked;
-		ButtonReplay.SetEnabled(State.aq<ModeGameRace>().RaceWorld.B());
+		ButtonReplay.SetEnabled(State.Get<ModeGameRace>().RaceWorld.B());
 		
 		if (ButtonNextDuel != null) {
 			ButtonNextDuel.OnClick = OnNextDuelClicked;
@@ -151,11 +151,11 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 		
 		RootControl.Focus();
 		
-		ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		
 		FriendDuelData duel = modeGameRace.Duel;
 		
-		CanvasDuel.Visible = State.aq<ModeGameRace>().Duel.IsActive;
+		CanvasDuel.Visible = State.Get<ModeGameRace>().Duel.IsActive;
 		LabelP1.SetCaption(duel.OwnRecord.aLE);
 		LabelP2.SetCaption(duel.OpponentRecord.aLE);
 
@@ -185,13 +185,13 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 
 	private void AddOpponentAsFriend()
 	{
-		ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		if (modeGameRace.RaceWorld == null || !modeGameRace.RaceWorld.Oy) {
 			return;
 		}
 		string name = modeGameRace.Duel.OpponentRecord.aLE;
-		State.aq<StateAddFriends>().FriendName = name;
-		ai<StateAddFriends>();
+		State.Get<StateAddFriends>().FriendName = name;
+		Open<StateAddFriends>();
 	}
 
 	private void OnHomeClicked(Button button)

@@ -38,7 +38,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
         if (userConfig != null)
         {
             userConfig.ShowGhost = showGhost;
-            State.aq<UserConfigManager>().ak();
+            State.Get<UserConfigManager>().ak();
         }
         base.OnLeave();
     }
@@ -48,13 +48,13 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
     public override void OnEnter()
     {
         base.OnEnter();
-        raceMode = State.aq<ModeGameRace>();
+        raceMode = State.Get<ModeGameRace>();
 
         List<string> sub = null;
 
         A(GuiReader.LoadGui(this, "StateGameRaceGhostTraining", sub));
 
-        this.userConfig = (XmlGameUserConfig)State.aq<UserConfigManager>().Config;
+        this.userConfig = (XmlGameUserConfig)State.Get<UserConfigManager>().Config;
         this.ghostNetLabelBestPlayer = new ToggleButton(this.CanvasShowGhost, new Action(this.ButtonShowGhost_OnMouseUp));
 
         this.ButtonReplayOwnGhost.OnClick = new Action<global::Magic.Gui.Unity.Controls.Button>(this.ButtonReplayOwnGhost_OnMouseUp);
@@ -65,7 +65,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
         var currentWeather = this.raceMode.CurrentWeather;
         var currentGameMode = this.raceMode.CurrentGameMode;
         string data = string.Empty;
-        this.offlineProfile = (XmlGameOfflineProfile)State.aq<OfflineProfileManager>().CurrentProfile;
+        this.offlineProfile = (XmlGameOfflineProfile)State.Get<OfflineProfileManager>().CurrentProfile;
         XmlGameOfflineProfile.GhostDataPair trainingGhost = this.offlineProfile.GetTrainingGhost(currentTrackName, currentWeather, currentGameMode);
         
         if (trainingGhost != null)
@@ -133,11 +133,11 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
 
     private void StartGhostReplay(GhostData.Ghost allLeaderBoardGetUserInfoResponse)
     {
-        StateGameRaceStartReplay ghostingStartReplay = State.aq<StateGameRaceStartReplay>();
+        StateGameRaceStartReplay ghostingStartReplay = State.Get<StateGameRaceStartReplay>();
 
         if (!RaceGameData.TryParse(allLeaderBoardGetUserInfoResponse.akv, out ghostingStartReplay.ReplayData))
         {
-            this.ai<StateError>().Text.SetCaption(StringTable.Translate("StateGameRaceGhost.InvalidGhost"));
+            this.Open<StateError>().Text.SetCaption(StringTable.Translate("StateGameRaceGhost.InvalidGhost"));
         }
         
         else

@@ -21,12 +21,12 @@ public class StateGameMobileRacePaused : StateGameRacePaused
         base.OnButtonClicked(sender);
         if (sender == ButtonControls)
         {
-            A(State.aq<StateGameMobileRaceControls>());
+            A(State.Get<StateGameMobileRaceControls>());
         }
         else if (sender == ButtonShop)
         {
-            A(State.aq<StateGameShop>());
-        	State.aq<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
+            A(State.Get<StateGameShop>());
+        	State.Get<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
         }
     }
 
@@ -35,13 +35,13 @@ public class StateGameMobileRacePaused : StateGameRacePaused
     public override void OnEnter()
     {
         base.OnEnter();
-        ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+        ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 
         ButtonControls.OnClick = new Action<global::Magic.Gui.Unity.Controls.Button>(this.ButtonControls_Click);
         ButtonControls.SetEnabled(modeGameRace.LiveControls != null);
         
         ButtonShop.OnClick = ButtonShop_Click;
-        ButtonShop.Visible = ((XmlGameEdition)State.aq<GameArgumentsBase>().Edition).InAppBilling;
+        ButtonShop.Visible = ((XmlGameEdition)State.Get<GameArgumentsBase>().Edition).InAppBilling;
     }
 
     

@@ -21,8 +21,8 @@ public class StateGameMobileRacePersonalBest : StateGameRacePersonalBest
     protected override List<string> BuildSharingTargets()
     {
         List<string> list = base.BuildSharingTargets();
-        bool flag = pN.IsFacebookEnabled() && State.aq<ProfileManager>().CurrentProfile.Player.SocialNetworkType == 2;
-        int num = State.aq<EconomyManager>().GetItemCreditsById("gfp");
+        bool flag = pN.IsFacebookEnabled() && State.Get<ProfileManager>().CurrentProfile.Player.SocialNetworkType == 2;
+        int num = State.Get<EconomyManager>().GetItemCreditsById("gfp");
         if (flag)
         {
             list.Add("fb");
@@ -48,14 +48,14 @@ public class StateGameMobileRacePersonalBest : StateGameRacePersonalBest
         
         if (LabelPrice != null)
         {
-            int price = State.aq<EconomyManager>().GetItemCreditsById("gfp");
-            LabelPrice.SetCaption(State.aq<EconomyManager>().GetInventoryName(price, true));
+            int price = State.Get<EconomyManager>().GetItemCreditsById("gfp");
+            LabelPrice.SetCaption(State.Get<EconomyManager>().GetInventoryName(price, true));
         }
     }
     
     protected void PostBestTime()
     {
-        StateFbPost stateFbPost = State.aq<StateFbPost>();
+        StateFbPost stateFbPost = State.Get<StateFbPost>();
         stateFbPost.ConfirmMessage = null;
         if (this.pm.CurrentGameMode != GameMode.DEFAULT || this.pm.CurrentTrackTypeIsParallel)
         {
@@ -78,7 +78,7 @@ public class StateGameMobileRacePersonalBest : StateGameRacePersonalBest
         stateFbPost.PostMessage = stateFbPost.PostMessage.Replace("%time%", ModeGameRace.FormatTime(this.pn.d()));
         stateFbPost.PostMessage = stateFbPost.PostMessage.Replace("%w%", StringTable.Translate(this.pm.CurrentWeather.ToString()));
         stateFbPost.PostMessage = stateFbPost.PostMessage.Replace("%t%", StringTable.Translate(this.pm.CurrentTrackName));
-        this.ai<StateFbPost>();
+        this.Open<StateFbPost>();
     }
     
     

@@ -37,14 +37,14 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
     {
     	base.SubmitRaceStats();
     	
-    	XmlGameEdition edition = (XmlGameEdition)State.aq<GameArgumentsBase>().Edition;
+    	XmlGameEdition edition = (XmlGameEdition)State.Get<GameArgumentsBase>().Edition;
         if (edition.InAppBilling)
         {
         	if (this.RaceMode != null && this.RaceMode.RaceWorld != null)
         	{
 		        RaceGameData race = this.RaceMode.RaceWorld.b().ls;
 		        int meters = race.TotalDistance() * 1000;
-		        State.aq<EconomyManager>().AddRaceMeters(meters);
+		        State.Get<EconomyManager>().AddRaceMeters(meters);
 		    }
 		    else
 		    {
@@ -66,7 +66,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
     {
         if (this.A(node => node is StateGameMobileRaceControlHint) != null)
         {
-            this.E(State.aq<StateGameMobileRaceControlHint>());
+            this.E(State.Get<StateGameMobileRaceControlHint>());
         }
 
         base.PauseRace();
@@ -101,7 +101,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
 
                 string name = racePlayer.aps.apP;
 
-                StateNotificationPopup notification = State.aq<StateNotificationPopup>();
+                StateNotificationPopup notification = State.Get<StateNotificationPopup>();
                 
                 var msg = new StateNotificationPopup.NotificationEntry();
                 msg.title = StringTable.Translate("StateNotificationPopup.LabelTitle.Decryptor");
@@ -131,15 +131,15 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
         base.OnEnter();
         showDecryptorAcquired = false;
         
-        XmlGameEdition edition = (XmlGameEdition)State.aq<GameArgumentsBase>().Edition;
+        XmlGameEdition edition = (XmlGameEdition)State.Get<GameArgumentsBase>().Edition;
         if (edition.InAppBilling)
         {        	
-        	showDecryptorAcquired = State.aq<EconomyManager>().IsProductOwned("Decryptor");
+        	showDecryptorAcquired = State.Get<EconomyManager>().IsProductOwned("Decryptor");
         }
     	
     	this.ShowDecryptorNotification();
         
-        this.hudMobile = (State.aq<Hud>() as MobileHud);
+        this.hudMobile = (State.Get<Hud>() as MobileHud);
         if (this.RaceMode.LiveControls is ControlSchemeManager && ((ControlSchemeManager)this.RaceMode.LiveControls).IsCameraTilted() && ((ControlSchemeManager)this.RaceMode.LiveControls).ResetSent() is TiltSteering)
         {
             MobileTiltCam componentInChildren =  this.RaceMode.RaceWorld.Ox.GetComponentInChildren<MobileTiltCam>();
@@ -151,13 +151,13 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
         
         if (!this.RaceMode.IsReplay)
         {
-            this.ai<StateGameMobileRaceControlHint>();
+            this.Open<StateGameMobileRaceControlHint>();
         }
         
         if (this.RaceMode.IsReplay)
         {
             this.SpeedIndex = 1;
-            var hudMobile = (State.aq<Hud>() as MobileHud);
+            var hudMobile = (State.Get<Hud>() as MobileHud);
             hudMobile.ReplayView.TextSpeed.text = this.SpeedSteps[this.SpeedIndex]+"x";
         }
     }
@@ -197,7 +197,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
     {
         if (this.A(node => node is StateGameMobileRaceControlHint) != null)
         {
-            this.E(State.aq<StateGameMobileRaceControlHint>());
+            this.E(State.Get<StateGameMobileRaceControlHint>());
         }
    		 
         base.StartRace();

@@ -14,10 +14,10 @@ public class StateGameMobileRaceSendGame : StateGameRaceSendGame
     protected override void SendRaceRequests()
     {
         base.SendRaceRequests();
-        XmlGameEdition edition = (XmlGameEdition)State.aq<GameArgumentsBase>().Edition;
+        XmlGameEdition edition = (XmlGameEdition)State.Get<GameArgumentsBase>().Edition;
         if (edition.InAppBilling)
         {
-            State.aq<StateNetworkTransfer>().AddCommand(new GetBestRank(null));
+            State.Get<StateNetworkTransfer>().AddCommand(new GetBestRank(null));
         }
     }
     
@@ -29,8 +29,8 @@ public class StateGameMobileRaceSendGame : StateGameRaceSendGame
         	GetBestRank getBestRank = stateNetworkTransfer.FindCommand<GetBestRank>();
         	if(getBestRank != null)
         	{
-        		StateGameMobileRaceFinished finished = State.aq<StateGameMobileRaceFinished>();
-        		EconomyManager economyManager = State.aq<EconomyManager>();
+        		StateGameMobileRaceFinished finished = State.Get<StateGameMobileRaceFinished>();
+        		EconomyManager economyManager = State.Get<EconomyManager>();
         		bool justWon, justLost;
         		economyManager.UpdateSponsoredSki(getBestRank.rank, out justWon, out justLost);
         		finished.JustWonSponsoredSki = justWon;

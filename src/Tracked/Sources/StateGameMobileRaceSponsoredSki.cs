@@ -28,7 +28,7 @@ public class StateGameMobileRaceSponsoredSki : State
         Text.SetCaption(StringTable.Translate(this.Text.GetQualifiedId() + ".Won"));
         ButtonOk.OnClick = new Action<global::Magic.Gui.Unity.Controls.Button>(delegate(Button b)
         {
-            this.aV();
+            this.Close();
         });
     }
 }

@@ -24,12 +24,12 @@ public class StateGameMobileRaceStartMenu : StateGameRaceStartMenu
         base.HandleMenuButton(n);
         if (n == this.ButtonControls)
         {
-            this.A(State.aq<StateGameMobileRaceControls>());
+            this.A(State.Get<StateGameMobileRaceControls>());
         }
         else if (n == ButtonShop)
         {
-            this.A(State.aq<StateGameShop>());
-        	State.aq<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
+            this.A(State.Get<StateGameShop>());
+        	State.Get<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
         }
     }
 
@@ -44,7 +44,7 @@ public class StateGameMobileRaceStartMenu : StateGameRaceStartMenu
         ButtonControls.OnClick = new Action<global::Magic.Gui.Unity.Controls.Button>(this.HandleMenuButton);
 
         ButtonShop.OnClick = new Action<global::Magic.Gui.Unity.Controls.Button>(this.HandleMenuButton);
-        ButtonShop.Visible = ((XmlGameEdition)State.aq<GameArgumentsBase>().Edition).InAppBilling;
+        ButtonShop.Visible = ((XmlGameEdition)State.Get<GameArgumentsBase>().Edition).InAppBilling;
 
         return true;
     }

@@ -197,7 +197,7 @@ public class ModeGameValidation : ModeValidation
 		}
 		J("PhysicCO");
 		StateLoading sp_loading = State.Get<StateLoading>();
-		if (!sp_loading.at())
+		if (!sp_loading.IsActive())
 		{
 			this.AddChild(sp_loading);
 			sp_loading.RemoveParent = false;

@@ -366,7 +366,7 @@ namespace Networking
 
 		private void NotifyClosed (bool force)
 		{
-			State.aq<StateConnectionManager>().RemoveByConnection (this);
+			State.Get<StateConnectionManager>().RemoveByConnection (this);
 			GetOwner().A (new ConnectionClosedEvent (force), true, true);
 		}
 

@@ -560,7 +560,7 @@ namespace Skiing
         private void ApplyDress()
         {
             DressCustomizer[] dressCustomizers = this.Model.GetComponentsInChildren<DressCustomizer>();
-            XmlGameEdition edition = (XmlGameEdition)State.aq<GameArgumentsBase>().Edition;
+            XmlGameEdition edition = (XmlGameEdition)State.Get<GameArgumentsBase>().Edition;
 
             if (dressCustomizers != null && edition.DressCustomization)
             {

@@ -192,7 +192,7 @@ public class StateGameAchievements : State
   {
     base.OnEnter();
     this.IsModal = true;
-    this.Manager = State.aq<AchievementManager>();
+    this.Manager = State.Get<AchievementManager>();
     this.Section = AppConfig2.GetSection<XmlAppSectionAchievements>();
     this.LoadData();
   }
@@ -348,13 +348,13 @@ public class StateGameAchievements : State
     if (q.Achievement is TrackAchievement)
     {
       TrackAchievement trackAchievement = q.Achievement as TrackAchievement;
-      string key = State.aq<GameArgumentsBase>().FindTrackNameById(Convert.ToInt32(trackAchievement.TrackId));
+      string key = State.Get<GameArgumentsBase>().FindTrackNameById(Convert.ToInt32(trackAchievement.TrackId));
       string name = StringTable.Translate(key);
       this.TextName.SetCaption(name);
       this.TextDescription.SetCaption(trackAchievement.GetDescription());
       string f = StringTable.Translate("AchievementTrackValue");
       RankInfo rank;
-      if (State.aq<GameDataManager>().CompetitionRanks != null && State.aq<GameDataManager>().CompetitionRanks.TryGetValue(trackAchievement.TournamentId, out rank) == true)
+      if (State.Get<GameDataManager>().CompetitionRanks != null && State.Get<GameDataManager>().CompetitionRanks.TryGetValue(trackAchievement.TournamentId, out rank) == true)
       {
         f = f.Replace("%r%", rank.Score.ToString());
       }
@@ -521,7 +521,7 @@ public class StateGameAchievements : State
     }
     if (eData is TriggeredAchievement)
     {
-      bool test = State.aq<OfflineProfileManager>().CurrentProfile.Achievements.HasTriggeredAchievement(eData.Id);
+      bool test = State.Get<OfflineProfileManager>().CurrentProfile.Achievements.HasTriggeredAchievement(eData.Id);
       this.SetImageOpacity(image, q, test == true || eData.Variant > 0);
       return test || eData.Variant > 0;
     }
@@ -647,7 +647,7 @@ public class StateGameAchievements : State
       string gameId = ct.Name;
       var trackFilter = new TrackFilter
       {
-        TrackId = Convert.ToString(State.aq<GameArgumentsBase>().FindTrackIdByName(gameId))
+        TrackId = Convert.ToString(State.Get<GameArgumentsBase>().FindTrackIdByName(gameId))
       };
       var trackLevels = this.Manager.TournamentAchievements.FindAll(trackFilter.MatchesTrack);
       TrackAchievement eData = trackLevels.Count > 0 ? trackLevels[0] : null;
@@ -711,7 +711,7 @@ public class StateGameAchievements : State
       if (eData == null)
       {
         unlocked = false;
-        var eStatus = State.aq<OfflineProfileManager>().CurrentProfile.Achievements.HasTriggeredAchievement(Convert.ToInt32(triggeredFilter.TriggeredId));
+        var eStatus = State.Get<OfflineProfileManager>().CurrentProfile.Achievements.HasTriggeredAchievement(Convert.ToInt32(triggeredFilter.TriggeredId));
         eData = new TriggeredAchievement(Convert.ToInt32(triggeredFilter.TriggeredId), eStatus == true ? 1 : 0);
       }
       var q = new AchievementEntry(iconFrame, string.Empty, eData, unlocked);
@@ -721,7 +721,7 @@ public class StateGameAchievements : State
 
   private void LoadData()
   {
-    bool isConnected = State.aq<ProfileManager>().CurrentProfile.IsDefaultProfile == false;
+    bool isConnected = State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile == false;
     bool needsDownload = false;
    
     // Merge configs and local data.
@@ -729,25 +729,25 @@ public class StateGameAchievements : State
     {
       if (this.Manager.Configs.Count == 0)
       {
-        State.aq<StateNetworkTransfer>().AddCommand(new GetAchievementConfig());
+        State.Get<StateNetworkTransfer>().AddCommand(new GetAchievementConfig());
         needsDownload = true;
       }
       List<ClientCommand> downloads = this.Manager.CreateSyncCommands();
       if (downloads.Count > 0)
       {
-        State.aq<StateNetworkTransfer>().AddCommands(downloads);
+        State.Get<StateNetworkTransfer>().AddCommands(downloads);
         needsDownload = true;
       }
     }
     else if (this.Manager.Configs.Count == 0)
     {
-      State.aq<StateNetworkTransfer>().AddOfflineCommand(new GetAchievementConfig());
-      State.aq<StateNetworkTransfer>().SilentError = true;
+      State.Get<StateNetworkTransfer>().AddOfflineCommand(new GetAchievementConfig());
+      State.Get<StateNetworkTransfer>().SilentError = true;
       needsDownload = true;
     }
     if (needsDownload == true)
     {
-      this.D(State.aq<StateNetworkTransfer>());
+      this.D(State.Get<StateNetworkTransfer>());
       return;
     }
     this.BuildGui();
@@ -784,7 +784,7 @@ public class StateGameAchievements : State
     {
       this.BaseIcon = baseIcon;
       this.IconSuffix = iconSuffix;
-      this.Texture = AssetBundleManager.LoadAssetForOwner(State.aq<StateGameAchievements>(), "Gui/Textures/" + this.BaseIcon + this.IconSuffix + ".png") as Texture2D;
+      this.Texture = AssetBundleManager.LoadAssetForOwner(State.Get<StateGameAchievements>(), "Gui/Textures/" + this.BaseIcon + this.IconSuffix + ".png") as Texture2D;
       this.Achievement = achievement;
       this.IsProgressive = isProgressive;
     }

@@ -15,7 +15,7 @@ public class AchievementTriExplorer : AchievementTri
 	{
 		base.Initialize(xml);
 		
-		XmlGameEdition edition = (XmlGameEdition)State.aq<GameArgumentsBase>().Edition;
+		XmlGameEdition edition = (XmlGameEdition)State.Get<GameArgumentsBase>().Edition;
 		count = edition.GetGameModes().Count + (edition.SupportsParallelMode() ? 1 : 0);
 	}
 	

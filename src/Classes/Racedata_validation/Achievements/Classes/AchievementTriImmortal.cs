@@ -15,7 +15,7 @@ public class AchievementTriImmortal : AchievementTri
 	{
 		base.Initialize(xml);
 		// cache list of  activated tracks
-		XmlGameUserConfig globalUserConfig = (XmlGameUserConfig)State.aq<UserConfigManager>().Config;
+		XmlGameUserConfig globalUserConfig = (XmlGameUserConfig)State.Get<UserConfigManager>().Config;
 		mTracks = globalUserConfig.TrackActivation.GetDecoded().Tracks.ToList();
 	}
 

@@ -26,7 +26,7 @@ public class AchievementTriNemesis : AchievementTri
 		base.OnStateTransition(anchor, fscreen);
 		if(!raceMode.IsDuel) return;
 		if(raceMode.Duel.amR) return;
-		if(fscreen is StateGameRaceFinishedDuel && raceMode.CurrentRaceType == RaceType.DUEL_FRIEND && State.aq<StateGameRaceFinishedDuel>().FriendDuelResult != null)
+		if(fscreen is StateGameRaceFinishedDuel && raceMode.CurrentRaceType == RaceType.DUEL_FRIEND && State.Get<StateGameRaceFinishedDuel>().FriendDuelResult != null)
 		{
 			string player = raceMode.Duel.aNJ.aLE;
 			UpdateConclusion(raceMode.Duel.amS, player);

@@ -24,23 +24,23 @@ public class StateGameRaceSendGame : State
 
 		if (sntn != null && !sntn.HadError)
 		{
-			ModeGameRace mgr = aq<ModeGameRace>();
-			StateGameRaceFinished rf = aq<StateGameRaceFinished>();
+			ModeGameRace mgr = Get<ModeGameRace>();
+			StateGameRaceFinished rf = Get<StateGameRaceFinished>();
 
 			// let achievement manager parse result
-			aq<AchievementManager>().OnNetworkTransferComplete(sntn);
+			Get<AchievementManager>().OnNetworkTransferComplete(sntn);
 
 			GetNumInvitationsRequest ga = sntn.FindCommand<GetNumInvitationsRequest>();
 
-			if (ga != null && ga.Count > aq<StateGameMenuFriendDuel>().NewChallenges)
+			if (ga != null && ga.Count > Get<StateGameMenuFriendDuel>().NewChallenges)
 			{
-				aq<StateGameMenuFriendDuel>().NewChallenges = ga.Count;
+				Get<StateGameMenuFriendDuel>().NewChallenges = ga.Count;
 				StateNotificationPopup.NotificationEntry npp = new StateNotificationPopup.NotificationEntry();
 				npp.title = StringTable.Translate("StateNotificationPopup.LabelTitle.DuelInvitation");
 				npp.description = StringTable.Translate("StateNotificationPopup.TextDesc.DuelInvitation");
 				npp.description = npp.description.Replace("%c%", ga.Count.ToString());
 				npp.iconPath = StringTable.Translate("StateNotificationPopup.IconPath.DuelInvitation");
-				aq<StateNotificationPopup>().EnqueueEntry(npp);
+				Get<StateNotificationPopup>().EnqueueEntry(npp);
 			}
 
 			GetServerTimeCommand gpa = sntn.FindCommand<GetServerTimeCommand>();
@@ -48,7 +48,7 @@ public class StateGameRaceSendGame : State
 			{
 				DateTime dtCur = DateTime.Now;
 				long diffMSec = (dtCur.Ticks - gpa.ServerTime.Ticks) / TimeSpan.TicksPerMillisecond;
-				aq<EconomyManager>().SetServerTimeDiff(diffMSec);
+				Get<EconomyManager>().SetServerTimeDiff(diffMSec);
 			}
 
 			GetRankingCommand iqta = sntn.FindCommand<GetRankingCommand>();
@@ -113,7 +113,7 @@ public class StateGameRaceSendGame : State
 		}
 		else
 		{
-			a(aq<StateGameRaceStartMenu>());
+			a(Get<StateGameRaceStartMenu>());
 		}
 	}
 
@@ -121,11 +121,11 @@ public class StateGameRaceSendGame : State
 	{
 		base.A();
 
-		ModeGameRace mgr = aq<ModeGameRace>();
+		ModeGameRace mgr = Get<ModeGameRace>();
 
 		SendRaceRequests();
 
-		ai<StateNetworkTransfer>();
+		Open<StateNetworkTransfer>();
 
 		mgr.SetCredit(0, 0f);
 		mgr.RaceInfo.A((List<GhostData.Ghost>)null);
@@ -133,7 +133,7 @@ public class StateGameRaceSendGame : State
 
 	protected virtual void SendRaceRequests()
 	{
-		ModeGameRace mgr = aq<ModeGameRace>();
+		ModeGameRace mgr = Get<ModeGameRace>();
 
 		RaceWorldInfo raceInfo = mgr.RaceWorld.b();
 		RaceGameData reply = raceInfo.ls;
@@ -148,33 +148,33 @@ public class StateGameRaceSendGame : State
 		int DevServerTimeOffsetMs = mgr.CurrentGameMode != GameMode.MINIMODE_TIMEATTACK && Global.IsRuntimeFlagEnabled(FeatureFlags.AddServerTimeOffset) ? 3600 * 1000 : 0;
 		replay.Time = reply.TotalFinalTime() + DevServerTimeOffsetMs;
 
-		XmlGameEdition edition = (XmlGameEdition)aq<GameArgumentsBase>().Edition;
-		XmlGameUserConfig config = (XmlGameUserConfig)aq<UserConfigManager>().Config;
+		XmlGameEdition edition = (XmlGameEdition)Get<GameArgumentsBase>().Edition;
+		XmlGameUserConfig config = (XmlGameUserConfig)Get<UserConfigManager>().Config;
 
 		GetRankingCommand.RankingType tkm = (GetRankingCommand.RankingType)(edition.Locations.Length > 0 ? 1 : 0);
 
-		ClientCommand achi = aq<AchievementManager>().CreateSendCommand();
+		ClientCommand achi = Get<AchievementManager>().CreateSendCommand();
 		if (achi != null)
-			aq<StateNetworkTransfer>().AddCommand(achi);
+			Get<StateNetworkTransfer>().AddCommand(achi);
 
-		List<ClientCommand> achiMulti = aq<AchievementManager>().CreateSyncCommands();
+		List<ClientCommand> achiMulti = Get<AchievementManager>().CreateSyncCommands();
 		if (achiMulti.Count > 0)
-			aq<StateNetworkTransfer>().AddCommands(achiMulti);
+			Get<StateNetworkTransfer>().AddCommands(achiMulti);
 
 		// query duel invitations
-		aq<StateNetworkTransfer>().AddCommand(new GetNumInvitationsRequest(this));
+		Get<StateNetworkTransfer>().AddCommand(new GetNumInvitationsRequest(this));
 
 		// submit ending time
 		if (mgr.CurrentRaceType == RaceType.PRIVATETOURNAMENT)
-			aq<StateNetworkTransfer>().AddCommand(new SetPrivateTournamentBestTimeRequest((State)null, replay, mgr.CurrentTournamentId));
+			Get<StateNetworkTransfer>().AddCommand(new SetPrivateTournamentBestTimeRequest((State)null, replay, mgr.CurrentTournamentId));
 		else
-			aq<StateNetworkTransfer>().AddCommand(new GameResultRequest((State)null, replay));
+			Get<StateNetworkTransfer>().AddCommand(new GameResultRequest((State)null, replay));
 
 		// get qualifying ranking, ghosts etc.
 		if (mgr.CurrentRaceType == RaceType.QUALIFYING)
 		{
-			aq<StateNetworkTransfer>().AddCommand(new GetRankingCommand((State)null, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.GetMaxPlayerCount(), mgr.CurrentGameMode, tkm));
-			aq<StateNetworkTransfer>().AddCommand(new NewGameCommand((State)null, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.CurrentGameMode));
+			Get<StateNetworkTransfer>().AddCommand(new GetRankingCommand((State)null, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.GetMaxPlayerCount(), mgr.CurrentGameMode, tkm));
+			Get<StateNetworkTransfer>().AddCommand(new NewGameCommand((State)null, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.CurrentGameMode));
 
 			// player vs ghost
 			if (config.MultiGhost)
@@ -184,20 +184,20 @@ public class StateGameRaceSendGame : State
 					List<XmlReplayGhost> manualGhosts = config.MultiGhosts.FindAll(delegate(XmlReplayGhost n) { return n.GhostType == ModeRace.GhostType.QUALIFYING;});
 					foreach (XmlReplayGhost xrg in manualGhosts)
 					{
-						aq<StateNetworkTransfer>().AddCommand(new GhostData((State)null, GhostData.GhostModes.NAME, xrg.Name, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.CurrentGameMode));
+						Get<StateNetworkTransfer>().AddCommand(new GhostData((State)null, GhostData.GhostModes.NAME, xrg.Name, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.CurrentGameMode));
 					}
 				}
 				else
 				{
-					aq<StateNetworkTransfer>().AddCommand(new GetMultiGhostsCommand((State)null, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.MultiGhostHighRange, mgr.MultiGhostLowRange, mgr.MultiGhostCount, mgr.CurrentGameMode));
+					Get<StateNetworkTransfer>().AddCommand(new GetMultiGhostsCommand((State)null, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.MultiGhostHighRange, mgr.MultiGhostLowRange, mgr.MultiGhostCount, mgr.CurrentGameMode));
 				}
 			}
 			else
 			{
-				aq<StateNetworkTransfer>().AddCommand(new GhostData((State)null, mgr.SingleGhostMode, mgr.SingleGhostModeParameter, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.CurrentGameMode));
+				Get<StateNetworkTransfer>().AddCommand(new GhostData((State)null, mgr.SingleGhostMode, mgr.SingleGhostModeParameter, mgr.CurrentTrackId, (int)mgr.CurrentWeather, mgr.CurrentGameMode));
 			}
 
-			aq<StateNetworkTransfer>().AddCommand(new GetServerTimeCommand((State) null));
+			Get<StateNetworkTransfer>().AddCommand(new GetServerTimeCommand((State) null));
 		}
 		else if (mgr.CurrentRaceType == RaceType.TOURNAMENT || mgr.CurrentRaceType == RaceType.PRIVATETOURNAMENT)
 		{
@@ -205,11 +205,11 @@ public class StateGameRaceSendGame : State
 
 			// get global ranking
 			if (isPrivate)
-				aq<StateNetworkTransfer>().AddCommand(new GetPrivateTournamentCommand((State)null, mgr.CurrentTournamentId, mgr.GetMaxPlayerCount()));
+				Get<StateNetworkTransfer>().AddCommand(new GetPrivateTournamentCommand((State)null, mgr.CurrentTournamentId, mgr.GetMaxPlayerCount()));
 			else
-				aq<StateNetworkTransfer>().AddCommand(new GetRankingCommand((State)null, mgr.CurrentTournamentId, mgr.GetMaxPlayerCount(), tkm));
+				Get<StateNetworkTransfer>().AddCommand(new GetRankingCommand((State)null, mgr.CurrentTournamentId, mgr.GetMaxPlayerCount(), tkm));
 
-			aq<StateNetworkTransfer>().AddCommand(new NewGameCommand((State)null, mgr.CurrentTournamentId, isPrivate));
+			Get<StateNetworkTransfer>().AddCommand(new NewGameCommand((State)null, mgr.CurrentTournamentId, isPrivate));
 
 			// player vs ghost
 			if (config.MultiGhost)
@@ -220,20 +220,20 @@ public class StateGameRaceSendGame : State
 					List<XmlReplayGhost> manualGhosts = config.MultiGhosts.FindAll(delegate(XmlReplayGhost n) { return n.GhostType == gt;});
 					foreach (XmlReplayGhost xrg in manualGhosts)
 					{
-						aq<StateNetworkTransfer>().AddCommand(new GhostData((State)null, GhostData.GhostModes.NAME, xrg.Name, mgr.CurrentTournamentId, isPrivate));
+						Get<StateNetworkTransfer>().AddCommand(new GhostData((State)null, GhostData.GhostModes.NAME, xrg.Name, mgr.CurrentTournamentId, isPrivate));
 					}
 				}
 				else
 				{
-					aq<StateNetworkTransfer>().AddCommand(new GetMultiGhostsCommand((State)null, mgr.CurrentTournamentId, isPrivate, mgr.MultiGhostHighRange, mgr.MultiGhostLowRange, mgr.MultiGhostCount));
+					Get<StateNetworkTransfer>().AddCommand(new GetMultiGhostsCommand((State)null, mgr.CurrentTournamentId, isPrivate, mgr.MultiGhostHighRange, mgr.MultiGhostLowRange, mgr.MultiGhostCount));
 				}
 			}
 			else
 			{
-				aq<StateNetworkTransfer>().AddCommand(new GhostData((State)null, mgr.SingleGhostMode, mgr.SingleGhostModeParameter, mgr.CurrentTournamentId, isPrivate));
+				Get<StateNetworkTransfer>().AddCommand(new GhostData((State)null, mgr.SingleGhostMode, mgr.SingleGhostModeParameter, mgr.CurrentTournamentId, isPrivate));
 			}
 
-			aq<StateNetworkTransfer>().AddCommand(new GetServerTimeCommand((State)null));
+			Get<StateNetworkTransfer>().AddCommand(new GetServerTimeCommand((State)null));
 		}
 	}
 

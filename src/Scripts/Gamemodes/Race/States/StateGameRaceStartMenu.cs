@@ -64,7 +64,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 		if (n is StateWorldLeaders)
 		{
-			aj<StateGameRaceNewGame>();
+			SwitchTo<StateGameRaceNewGame>();
 			return;
 		}
 
@@ -72,15 +72,15 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		if (sntn != null)
 		{
 			// let achievement manager parse result
-			aq<AchievementManager>().OnNetworkTransferComplete(sntn);
+			Get<AchievementManager>().OnNetworkTransferComplete(sntn);
 		}
 	}
 
 	public override void ExitRace()
 	{
-		aq<MenuBarManager>().ShowLast(this);
+		Get<MenuBarManager>().ShowLast(this);
 		base.ExitRace();
-		aq<StateIga>().UnregisterState(this);
+		Get<StateIga>().UnregisterState(this);
 		ForceNewGame = false;
 
 		if (m_OrbitAnimation != null)
@@ -99,12 +99,12 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 	{
 		base.EnterRace();
 
-		mbManager = aq<MenuBarManager>();
+		mbManager = Get<MenuBarManager>();
 		mbManager.Register(this);
 		menuBarDisabled = IsDisabledByModalState;
 
 		// remember ghost selection to detect changes later
-		XmlGameUserConfig userConfig = (XmlGameUserConfig)aq<UserConfigManager>().Config;
+		XmlGameUserConfig userConfig = (XmlGameUserConfig)Get<UserConfigManager>().Config;
 		multiGhost = userConfig.MultiGhost;
 		multiModeManual = userConfig.MultiModeManual;
 		ghostList = new List<string>();
@@ -114,42 +114,42 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		}
 
 		// show banner ad
-		m_AdMobManager = aq<AdMobPluginManager>();
+		m_AdMobManager = Get<AdMobPluginManager>();
 		IsMenuActive = true;
 		m_AdMobManager.SetVisible(true);
-		aq<AdMobPluginManager>().RequestNewAd();
+		Get<AdMobPluginManager>().RequestNewAd();
 		// reset timeScale in case we returned from the ongoing race menu
-		((ModeRace)aq<ModeGameRace>()).SetTimeScale(1.0f);
+		((ModeRace)Get<ModeGameRace>()).SetTimeScale(1.0f);
 
 		// set up once the scene is initialized, otherwise directly
-		StateLoading loadingState = aq<StateLoading>();
-		bool init = loadingState.at();
+		StateLoading loadingState = Get<StateLoading>();
+		bool init = loadingState.IsActive();
 
 		if (init)
 		{
-			aq<ModeGameRace>().A("InitScene", new InitWorldAction(SetupStartMenu));
+			Get<ModeGameRace>().A("InitScene", new InitWorldAction(SetupStartMenu));
 		}
 		else
 		{
 			SetupStartMenu();
 		}
 
-		if (!aq<ModeGameRace>().IsTraining)
+		if (!Get<ModeGameRace>().IsTraining)
 		{
-			StateNetworkTransfer stn = aq<StateNetworkTransfer>();
+			StateNetworkTransfer stn = Get<StateNetworkTransfer>();
 
 			// send achievements
-			ClientCommand achi = aq<AchievementManager>().CreateSendCommand();
+			ClientCommand achi = Get<AchievementManager>().CreateSendCommand();
 			if (achi != null)
 				stn.AddCommand(achi);
 
-			List<ClientCommand> achiMulti = aq<AchievementManager>().CreateSyncCommands();
+			List<ClientCommand> achiMulti = Get<AchievementManager>().CreateSyncCommands();
 			if (achiMulti.Count > 0)
 				stn.AddCommands(achiMulti);
 
 			// send messages
 			if (achi != null || achiMulti.Count > 0)
-				ai<StateNetworkTransfer>();
+				Open<StateNetworkTransfer>();
 
 		}
 	}
@@ -172,7 +172,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 	protected override bool CanReturnFromState()
 	{
-		State m = am();
+		State m = GetCurrentState();
 
 		if (base.CanReturnFromState())
 		{
@@ -180,16 +180,16 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 			if (m is StateGameAvatar)
 			{
-				aq<ModeGameRace>().RefreshPlayerSettings();
+				Get<ModeGameRace>().RefreshPlayerSettings();
 			}
 			else if (m is StateGameSki)
 			{
-				StateGameSki sgs = aq<StateGameSki>();
+				StateGameSki sgs = Get<StateGameSki>();
 				if (! sgs.WasLocked)
 				{
-					ModeGameRace mgr = aq<ModeGameRace>();
+					ModeGameRace mgr = Get<ModeGameRace>();
 					SkiSettings ski = sgs.EditedSki;
-					XmlDictionary<string> settings = aq<ProfileManager>().CurrentProfile.Settings;
+					XmlDictionary<string> settings = Get<ProfileManager>().CurrentProfile.Settings;
 					bool onlineSaved = settings.OnlineSaved.HasValue() ? settings.OnlineSaved.GetRawValue() : false;
 					if (mgr != null && !ski.IsValid2(mgr.CurrentGameMode, mgr.CurrentTrackName, mgr.CurrentWeather))
 					{
@@ -223,7 +223,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 			m_AdMobManager.SetVisible(IsMenuActive);
 		}
 
-		if (RootControl != null && am() == null && menuBarDisabled != IsDisabledByModalState)
+		if (RootControl != null && GetCurrentState() == null && menuBarDisabled != IsDisabledByModalState)
 		{
 			bool enable = !IsDisabledByModalState;
 			menuBarDisabled = IsDisabledByModalState;
@@ -233,13 +233,13 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 	protected virtual void GoToGhostRace()
 	{
-		if (aq<ModeGameRace>().IsTraining)
+		if (Get<ModeGameRace>().IsTraining)
 		{
-			A(aq<StateGameRaceGhostTraining>());
+			A(Get<StateGameRaceGhostTraining>());
 		}
 		else
 		{
-			A(aq<StateGameRaceGhost>());
+			A(Get<StateGameRaceGhost>());
 		}
 	}
 
@@ -254,21 +254,21 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 		if (b == ButtonSettings)
 		{
-			A(aq<StateGameOptions>());
+			A(Get<StateGameOptions>());
 		}
 		else if (b == ButtonSki)
 		{
-			ModeGameRace mgr = aq<ModeGameRace>();
+			ModeGameRace mgr = Get<ModeGameRace>();
 			if (mgr.IsPrivateTournament && mgr.ForceSkiSettings != null)
 			{
-				aq<StateGameSki>().SetOriginalSki(mgr.ForceSkiSettings);
-				aq<StateGameSki>().SetControlsLocked(true);
+				Get<StateGameSki>().SetOriginalSki(mgr.ForceSkiSettings);
+				Get<StateGameSki>().SetControlsLocked(true);
 			}
 			else
 			{
-				aq<StateGameSki>().SetOriginalSki(aq<ModeGameRace>().GetRaceSettings());
+				Get<StateGameSki>().SetOriginalSki(Get<ModeGameRace>().GetRaceSettings());
 			}
-			A(aq<StateGameSki>());
+			A(Get<StateGameSki>());
 		}
 		else if (b == ButtonGhost)
 		{
@@ -276,18 +276,18 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		}
 		else if (b == ButtonAvatar)
 		{
-			A(aq<StateGameAvatar>());
+			A(Get<StateGameAvatar>());
 		}
 	}
 
 	protected void ResumePlayMode()
 	{
-		if(!aq<StateLoading>().at()) aq<ModePlay>().ReturnToModeMenu();
+		if(!Get<StateLoading>().IsActive()) Get<ModePlay>().ReturnToModeMenu();
 	}
 
 	protected virtual bool SetupStartMenu()
 	{
-		ModeGameRace mgr = aq<ModeGameRace>();
+		ModeGameRace mgr = Get<ModeGameRace>();
 
 		if (mgr.RaceWorld == null || !mgr.RaceWorld.Oy)
 		{
@@ -301,16 +301,16 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 			mgr.CreateSkier();
 		}
 		mgr.RaceInfo.B();
-		aq<Hud>().Reset();
+		Get<Hud>().Reset();
 
 		A((GuiLayout)GuiReader.LoadGui(this, "StateGameRaceStartMenu", GetLayoutTags()));
 
-		aq<StateIga>().RegisterState(this);
-		aq<StateIga>().RefreshIgaControls(RootControl, null, true);
+		Get<StateIga>().RegisterState(this);
+		Get<StateIga>().RefreshIgaControls(RootControl, null, true);
 
 		ButtonStart.OnClick = OnStartButton;
 		if (mgr.IsPrivateTournament)
-			ButtonStart.SetEnabled(aq<ProfileManager>().CurrentProfile.StartsLeft(mgr.CurrentTournamentId) > 0);
+			ButtonStart.SetEnabled(Get<ProfileManager>().CurrentProfile.StartsLeft(mgr.CurrentTournamentId) > 0);
 
 		ButtonBack.OnClick = OnBackButton;
 		ButtonSettings.OnClick = OnSettingsButton;
@@ -339,14 +339,14 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 			m_OrbitAnimation.animation.Play();
 		}
 
-		aq<AdMobPluginManager>().SetPosition(AdMobPluginManager.AdToggle.On, AdMobPluginManager.AdAlignment.Right);
+		Get<AdMobPluginManager>().SetPosition(AdMobPluginManager.AdToggle.On, AdMobPluginManager.AdAlignment.Right);
 
 		return true;
 	}
 
 	protected virtual List<string> GetLayoutTags()
 	{
-		XmlGameEdition ge = (XmlGameEdition)aq<GameArgumentsBase>().Edition;
+		XmlGameEdition ge = (XmlGameEdition)Get<GameArgumentsBase>().Edition;
 		string path = ge.DressCustomization ? "avatar" : "non-avatar";
 
 		return new List<string> { path };
@@ -355,7 +355,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 	private bool RequestStartMenu()
 	{
 
-		XmlGameUserConfig userConfig = (XmlGameUserConfig)aq<UserConfigManager>().Config;
+		XmlGameUserConfig userConfig = (XmlGameUserConfig)Get<UserConfigManager>().Config;
 		// force new game when the ghost selection has changed
 		if (multiGhost != userConfig.MultiGhost || multiModeManual != userConfig.MultiModeManual)
 			return true;
@@ -375,7 +375,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 	private void OnAfterStart()
 	{
-		ModeGameRace mgr = aq<ModeGameRace>();
+		ModeGameRace mgr = Get<ModeGameRace>();
 		if (!ForceNewGame)
 		{
 			ForceNewGame |= RequestStartMenu();
@@ -385,16 +385,16 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		{
 			if (!mgr.IsCreditValid || mgr.RaceInfo.GH || ForceNewGame)
 			{
-				ai<StateWorldLeaders>();
+				Open<StateWorldLeaders>();
 			}
 			else
 			{
-				aj<StateGameRaceRacing>();
+				SwitchTo<StateGameRaceRacing>();
 			}
 		}
 		else
 		{
-			aj<StateGameRaceRacing>();
+			SwitchTo<StateGameRaceRacing>();
 		}
 
 		// unload assets now before StateGameRaceRacing.A

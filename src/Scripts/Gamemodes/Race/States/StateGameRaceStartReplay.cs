@@ -27,7 +27,7 @@ public class StateGameRaceStartReplay : State
 		base.A();
 
 		
-		ModeGameRace mgr = aq<ModeGameRace>();
+		ModeGameRace mgr = Get<ModeGameRace>();
 		
 		if (IsSingleGhostReplay)
 		{
@@ -51,9 +51,9 @@ public class StateGameRaceStartReplay : State
 			mgr.CreateSkier();
 		}
 		
-		StateGameRaceRacing raceRacing = aq<StateGameRaceRacing>();
+		StateGameRaceRacing raceRacing = Get<StateGameRaceRacing>();
 		raceRacing.IsSingleGhostReplay = IsSingleGhostReplay;
-		aj<StateGameRaceRacing>();
+		SwitchTo<StateGameRaceRacing>();
 	}
 
 	protected override void OnLateEnable()

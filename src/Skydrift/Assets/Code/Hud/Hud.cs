@@ -448,7 +448,7 @@ public abstract class Hud : State {
 	public virtual void Initialize ()
 	{
         Global.LogCategoryMessage(LogCat.HUD, "Init Hud");
-		gameMode = State.aq<ModeGameRace> ();
+		gameMode = State.Get<ModeGameRace> ();
 		inputViewPanel = null;
 		SetupHud ();
 	}
@@ -891,12 +891,12 @@ public abstract class Hud : State {
 	
 	private void UpdateNicknames ()
 	{
-		Magic.Game.Common.Profile.XmlProfile currentProfile = State.aq<ProfileManager>().CurrentProfile;
+		Magic.Game.Common.Profile.XmlProfile currentProfile = State.Get<ProfileManager>().CurrentProfile;
 		this.playerNickname = ((!currentProfile.IsDefaultProfile) ? this.currentRacer.Session.Info.apP : StringTable.Translate(currentProfile.Player.Nickname));
 		this.ghostNickname = string.Empty;
 		if (this.ghostRecord != null) {
 			this.ghostNickname = ghostRecord.Info.apP;
-			if (this.ghostNickname.Equals(State.aq<OfflineProfileManager>().DefaultProfile.Nickname))
+			if (this.ghostNickname.Equals(State.Get<OfflineProfileManager>().DefaultProfile.Nickname))
 			{
 				this.ghostNickname = StringTable.Translate(this.ghostNickname);
 			}

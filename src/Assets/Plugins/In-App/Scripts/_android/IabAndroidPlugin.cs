@@ -9,7 +9,7 @@ public class IabAndroidPlugin : IabPlugin
 	{
 
 		{
-			string productIdentifier = State.aq<ApplicationArguments>().Package.ProductIdentifier;
+			string productIdentifier = State.Get<ApplicationArguments>().Package.ProductIdentifier;
 			System.Collections.Generic.List<XmlInAppProduct> list = AppConfig2.GetSection<XmlInAppBilling>().GetProductsForApplication(productIdentifier);
 			string prefix = string.Empty;
 			if (Global.IsRuntimeFlagEnabled(AppConfig.FeatureFlags.aCk))
@@ -45,7 +45,7 @@ public class IabAndroidPlugin : IabPlugin
 			return null;
 		case METHOD_INIT:
 		case METHOD_GETPRODUCTS:
-			string packageName = State.aq<ApplicationArguments>().Package.ProductIdentifier + ".";
+			string packageName = State.Get<ApplicationArguments>().Package.ProductIdentifier + ".";
 			string credits1 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(packageName + "credits1;€ 0,89;Stack of coins;5.000 coins;0"));
 			string credits2 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(packageName + "credits2;€ 1,79;Pile of coins;12.500 coins;0"));
 			string credits3 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(packageName + "credits3;€ 2,69;Chest of coins;20.000 coins;0"));
@@ -70,7 +70,7 @@ public class IabAndroidPlugin : IabPlugin
 			response = "consumePurchases;test.consumable;" + random.Next(0, 9999999);
 			return null;
 		case METHOD_RESTORE:
-			string restorePackage = State.aq<ApplicationArguments>().Package.ProductIdentifier + ".";
+			string restorePackage = State.Get<ApplicationArguments>().Package.ProductIdentifier + ".";
 			string restored = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(restorePackage + "credits2;34049430;112343545"));
 			response = "restore;" + restored;
 			return null;

@@ -18,7 +18,7 @@ public class AchievementObserver : State
 	{
 		base.Start();
 		Global.LogCategoryMessage(LogCat.ACHIEVEMENTS, "enabling achievement observer");
-		this.mGameRaceMode = State.aq<ModeGameRace>();
+		this.mGameRaceMode = State.Get<ModeGameRace>();
 		
 		IsLocalRace();
 		mTriggers = new List<AchievementTri>();

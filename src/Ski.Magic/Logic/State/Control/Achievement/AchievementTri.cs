@@ -29,8 +29,8 @@ public class AchievementTri
 		triggerData = xml;
 		triggerId = Global.ParseIntOrDefault(triggerData.Id, 0, 10);
 
-		raceMode = State.aq<ModeGameRace>();
-		achievementManager = State.aq<AchievementManager>();
+		raceMode = State.Get<ModeGameRace>();
+		achievementManager = State.Get<AchievementManager>();
 		raceTick = null;
 		hasTriggered = false;
 		isMobile = Global.CurrentMagicPlatform() == MagicPlatform.MOBILE;

@@ -64,28 +64,28 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 		base.Deactivate();
 		pauseTime = 0f;
 		AdRequested = false;
-		State.aq<ModeGameRace>().SetPaused(false);
-		State.aq<AdMobPluginManager>().SetVisible(false);
-		State.aq<MenuBarManager>().ShowLast(this);
+		State.Get<ModeGameRace>().SetPaused(false);
+		State.Get<AdMobPluginManager>().SetVisible(false);
+		State.Get<MenuBarManager>().ShowLast(this);
 		adLayoutPending = false;
 	}
 
 	public override void Initialize()
 	{
 		base.Initialize();
-		adManager = State.aq<AdMobPluginManager>();
+		adManager = State.Get<AdMobPluginManager>();
 		AdRequested = true;
 		adManager.SetVisible(true);
 		adManager.RequestNewAd();
 		A((GuiLayout)Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateGameRaceDisqualified", null));
-		State.aq<MenuBarManager>().Register(this);
-		aO();
+		State.Get<MenuBarManager>().Register(this);
+		SetupMenuBar();
 		ButtonRestart.OnClick = OnRestartClicked;
 		ButtonReplay.OnClick = OnReplayClicked;
 		ButtonBack.OnClick = OnBackClicked;
-		if (State.aq<ModeGameRace>().IsPrivateTournament)
+		if (State.Get<ModeGameRace>().IsPrivateTournament)
 		{
-			ButtonRestart.SetEnabled(State.aq<ProfileManager>().CurrentProfile.StartsLeft(State.aq<ModeGameRace>().CurrentTournamentId) > 0);
+			ButtonRestart.SetEnabled(State.Get<ProfileManager>().CurrentProfile.StartsLeft(State.Get<ModeGameRace>().CurrentTournamentId) > 0);
 		}
 		ButtonSettings.OnClick = OnSettingsClicked;
 		switch (Reason)
@@ -100,7 +100,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 			TextReason.SetCaption(StringTable.Translate(TextReason.GetQualifiedId() + ".FlagMissed"));
 			break;
 		}
-		State.aq<Hud>().HideAllHudObjects();
+		State.Get<Hud>().HideAllHudObjects();
 		pauseTime = Global.RealtimeSeconds() + RestartDelay;
 	}
 
@@ -126,7 +126,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 		{
 			adManager.SetVisible(AdRequested);
 		}
-		ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		if (!modeGameRace.IsPaused && Global.RealtimeSeconds() > pauseTime)
 		{
 			modeGameRace.RaceWorld.j();
@@ -139,7 +139,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 		CanvasContent.Visible = false;
 		if (button == ButtonSettings)
 		{
-			OnActivated(State.aq<StateGameOptions>());
+			OnActivated(State.Get<StateGameOptions>());
 		}
 	}
 
@@ -147,22 +147,22 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 	{
 		if (showReplay)
 		{
-			ModeGameRace modeGameRace = State.aq<ModeGameRace>();
+			ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 			modeGameRace.RaceWorld.j();
-			StateGameRaceStartReplay stateGameRaceStartReplay = State.aq<StateGameRaceStartReplay>();
+			StateGameRaceStartReplay stateGameRaceStartReplay = State.Get<StateGameRaceStartReplay>();
 			stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.b().Session;
 			stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.Gh;
-			aj<StateGameRaceStartReplay>();
+			SwitchTo<StateGameRaceStartReplay>();
 		}
 		else
 		{
-			aj<StateGameRaceStartMenu>();
+			SwitchTo<StateGameRaceStartMenu>();
 		}
 	}
 
 	private void Restart()
 	{
-		aj<StateGameRaceRestart>();
+		SwitchTo<StateGameRaceRestart>();
 	}
 
 	private void GoToMenu()

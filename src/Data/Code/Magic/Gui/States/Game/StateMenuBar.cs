@@ -193,4 +193,22 @@ public class StateMenuBar : State
 	protected virtual void LayoutPages()
 	{
 	}
+
+	// --- members called by the race states ---
+	// (end of race states)
+
+	// --- members called by the menus ---
+	// (end of menus)
+
+	// --- members called by the duels ---
+	// (end of duels)
+
+	// --- members called by the economy, achievements and plug-ins ---
+	// (end of economy, achievements and plug-ins)
+
+	// --- members called by the scene ---
+	// (end of scene)
+
+	// --- members called by the application ---
+	// (end of application)
 }

@@ -18,17 +18,17 @@ public class PushMessageAndroidManager : PushMessagePluginManager
             }
         }
 
-        if (global::App.Core.Global.CurrentPlatform() == ApplicationPlatform.MOBILE && at()) aV();
+        if (global::App.Core.Global.CurrentPlatform() == ApplicationPlatform.MOBILE && IsActive()) Close();
     }
 
     public override void CancelAllSchedules() {
-        var xmlUserConfig = State.aq<UserConfigManager>().Config;
+        var xmlUserConfig = State.Get<UserConfigManager>().Config;
         foreach (var notification in xmlUserConfig.ScheduledNotifications) CancelSchedule(notification.Id);
     }
 
     public override void CancelSchedulesWithPrefix(string idPrefix) {
         global::App.Core.Global.LogCategoryMessage(LogCat.PLUGINS, "cancel all scheduled messages with id " + idPrefix);
-        var xmlUserConfig = State.aq<UserConfigManager>().Config;
+        var xmlUserConfig = State.Get<UserConfigManager>().Config;
         var list = xmlUserConfig.ScheduledNotifications.FindAll(x => x.Id.StartsWith(idPrefix));
         foreach (var notification in list) CancelSchedule(notification.Id);
     }
@@ -36,7 +36,7 @@ public class PushMessageAndroidManager : PushMessagePluginManager
     public override void CancelSchedule(string id) {
         if (global::App.Core.Global.CurrentPlatform() != ApplicationPlatform.MOBILE) Timer.A();
 
-        var xmlUserConfig = State.aq<UserConfigManager>().Config;
+        var xmlUserConfig = State.Get<UserConfigManager>().Config;
         var scheduledNotification = xmlUserConfig.ScheduledNotifications.Find(x => x.Id.Equals(id));
         if (scheduledNotification == null) return;
         global::App.Core.Global.LogCategoryMessage(LogCat.PLUGINS,
@@ -80,11 +80,11 @@ public class PushMessageAndroidManager : PushMessagePluginManager
         global::App.Core.Global.LogCategoryMessage(LogCat.PLUGINS, "scheduling message " + id + " in " + seconds + " seconds");
         SendCommand("schedule", requestCode.ToString(), ticker, title, text, seconds.ToString());
         StoreSchedule(id, requestCode, ticker, title, text);
-        State.aq<UserConfigManager>().ak();
+        State.Get<UserConfigManager>().ak();
     }
 
     private int GetRequestCode(string id) {
-        var xmlUserConfig = State.aq<UserConfigManager>().Config;
+        var xmlUserConfig = State.Get<UserConfigManager>().Config;
         var scheduledNotification = xmlUserConfig.ScheduledNotifications.Find(x => x.Id.Equals(id));
         if (scheduledNotification != null) return scheduledNotification.RequestCode;
         var num = 0;
@@ -96,7 +96,7 @@ public class PushMessageAndroidManager : PushMessagePluginManager
     }
 
     private void StoreSchedule(string id, int requestCode, string ticker, string title, string text) {
-        var xmlUserConfig = State.aq<UserConfigManager>().Config;
+        var xmlUserConfig = State.Get<UserConfigManager>().Config;
         var scheduledNotification = xmlUserConfig.ScheduledNotifications.Find(x => x.Id.Equals(id));
         if (scheduledNotification != null) {
             scheduledNotification.RequestCode = requestCode;

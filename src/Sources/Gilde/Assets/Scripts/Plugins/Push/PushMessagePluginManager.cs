@@ -17,7 +17,7 @@ public abstract class PushMessagePluginManager : PluginManager
     public virtual void CancelSchedulesWithPrefix(string idPrefix) {}
 
     protected void ShowPushMessage(string title, string description) {
-        var instance = State.aq<StateNotificationPopup>();
+        var instance = State.Get<StateNotificationPopup>();
         var entry = new StateNotificationPopup.NotificationEntry {
             title = title,
             description = description,
