@@ -45,7 +45,7 @@ namespace Game.Tests
             Assert.Equal(MagicBuildTarget.StandaloneLinux, dialog.BsPlatform);
             Assert.Equal("SkiGame", dialog.BsSelectedPackage);
             Assert.Equal(MagicUpdateServer.DEV, Global.UpdateServer());
-            Assert.Equal(14, Global.Settings().GsRuntimeFlags.Length);
+            Assert.Equal(27, Global.Settings().GsRuntimeFlags.Length);
             Assert.False(Global.IsRuntimeFlagEnabled(FeatureFlags.SimulateBundleLoading));
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
             Assert.Contains(log, l => l.Contains("control tree root built"));
