@@ -170,10 +170,10 @@ public class StateGameMenuLoading : StateLoading
 				switch (this.userConfig.Weather)
 				{
 					// weather icon
-					case WeatherScenario.ICE:
+					case Weather.ICE:
 						weathertype = "Ice";
 						break;
-					case WeatherScenario.SNOW:
+					case Weather.SNOW:
 						weathertype = "Snow";
 						break;
 					default:
@@ -419,7 +419,7 @@ public class StateGameMenuLoading : StateLoading
 			}
 			if (isTournament || this.userConfig.GameMode != GameMode.DEFAULT)
 			{
-				if (this.userConfig.RaceType != GameManifestRaceType.ONLINE_SPLIT_SCREEN)
+				if (this.userConfig.RaceType != RaceType.ONLINE_SPLIT_SCREEN)
 				{
 					modeInfo = StringTable.Translate("Online");
 				}

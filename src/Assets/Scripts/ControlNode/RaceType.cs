@@ -14,6 +14,7 @@ namespace Magic.Game.Common.User
 		CASH,
 		DUEL_PUBLIC,
 		DUEL_FRIEND,
-		VIDEO
+		VIDEO,
+		ONLINE_SPLIT_SCREEN
 	}
 }

@@ -884,5 +884,23 @@ public abstract class State : ControlNode
 	// (end of scene)
 
 	// --- members called by the application ---
+	/// <summary>Shows child as this state's running child (attached again if it was taken off).</summary>
+	public void ShowChild(ControlNode child)
+	{
+		if (child != null && child.Parent != this)
+		{
+			AddChild(child);
+		}
+	}
+
+	/// <summary>Shows or hides the scene's root object of that name (a mode's scene that it loaded).</summary>
+	public void SetSceneVisible(string sceneName, bool visible)
+	{
+		UnityEngine.GameObject root = UnityEngine.GameObject.Find(sceneName);
+		if (root != null)
+		{
+			root.SetActive(visible);
+		}
+	}
 	// (end of application)
 }
