@@ -170,10 +170,10 @@ public class StateGameMenuLoading : StateLoading
 				switch (this.userConfig.Weather)
 				{
 					// weather icon
-					case Weather.ICE:
+					case (int)Weather.ICE:
 						weathertype = "Ice";
 						break;
-					case Weather.SNOW:
+					case (int)Weather.SNOW:
 						weathertype = "Snow";
 						break;
 					default:
@@ -419,7 +419,7 @@ public class StateGameMenuLoading : StateLoading
 			}
 			if (isTournament || this.userConfig.GameMode != GameMode.DEFAULT)
 			{
-				if (this.userConfig.RaceType != RaceType.ONLINE_SPLIT_SCREEN)
+				if (this.userConfig.RaceType != (int)RaceType.ONLINE_SPLIT_SCREEN)
 				{
 					modeInfo = StringTable.Translate("Online");
 				}
