@@ -355,6 +355,18 @@ namespace AdGeometry
 					this.timestamp
 				});
 			}
+
+			// read by the purchase achievements under the names of the older record
+			public string m_id { get { return this.destId; } }
+
+			public int m_value { get { return this.destCount; } }
+
+			public string m_store { get { return this.sourceId; } }
+		}
+
+		public bool HasPurchase(string productId)
+		{
+			return this.OwnsProduct(productId);
 		}
 	}
 }

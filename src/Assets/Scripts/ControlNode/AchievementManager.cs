@@ -577,4 +577,20 @@ public class AchievementManager : State
     public class AchievementsSetMessage
     {
     }
+
+    // --- progress calls of the achievement triggers (AchievementsTri.cs) ---
+    public int SetProgressState(int id, int progress) { return this.AddTriggeredProgress(id, progress); }
+
+    public KeyValuePair<string, int> SetProgressState(int id, KeyValuePair<string, int> progress) { return this.AddTriggeredProgressEntry(id, progress); }
+
+    /// <summary>No progress given: the achievement is reached.</summary>
+    public void SetProgressState(int id, string nickname) { this.TriggerAchievement(id, nickname); }
+
+    public KeyValuePair<string, int> GetProgressState(int id, string nickname) { return this.GetTriggeredProgressEntry(id, nickname); }
+
+    public Dictionary<string, int> GetProgressStateData(int id) { return this.GetTriggeredProgressMap(id); }
+
+    public int GetTotalProgressState(int id) { return this.GetTriggeredProgressCount(id); }
+
+    public bool HasProgressState(int id) { return this.IsTriggeredAchievement(id); }
 }

@@ -80,4 +80,16 @@ public class ModeGameRace : ModeRace
 	protected virtual void SetRacingLinesVisible(bool visible)
 	{
 	}
+
+	// --- read by the achievement triggers ---
+	/// <summary>The friend duel this race is run for (null when the race is no duel).</summary>
+	public GameServerCalls.FriendDuelData Duel;
+
+	public bool IsDuel
+	{
+		get { return Duel != null; }
+	}
+
+	/// <summary>The ski that a private tournament forces on its racers (null when free).</summary>
+	public SkiSettings ForceSkiSettings;
 }

@@ -18,7 +18,7 @@ public class AchievementTriWorldcup : AchievementTri
 	public override void Initialize( XmlAppTriggeredAchievement p_xml )
 	{
 		base.Initialize( p_xml );
-		XmlGameEdition xgeEdition = (XmlGameEdition) State.GetComponent< GameArgumentsBase >().Edition;
+		XmlGameEdition xgeEdition = (XmlGameEdition) State.Get<GameArgumentsBase>().Edition;
 		
 		m_allOnlineTracks = xgeEdition.GetTracksByGroup( TrackGroup.DEFAULT );
 	}
@@ -153,7 +153,7 @@ public class AchievementTriTheReal : AchievementTri
 		
 		int iTournamentId = raceMode.CurrentTournamentId;
 		
-		XmlProfile.PtRestrictions prRestricts = State.GetComponent< ProfileManager >().CurrentProfile.GetRestrictions( iTournamentId );
+		XmlProfile.PtRestrictions prRestricts = State.Get<ProfileManager>().CurrentProfile.GetRestrictions( iTournamentId );
 		
 		if( prRestricts == null )
 		{
@@ -180,7 +180,7 @@ public class AchievementTriAllGoodThings : AchievementTri
 	{
 		base.Initialize( p_xml );
 		
-		string sStoreId = State.GetComponent< ApplicationArguments >().Package.ProductIdentifier;
+		string sStoreId = State.Get<ApplicationArguments>().Package.ProductIdentifier;
 		m_allItems = AppConfig2.GetSection< XmlInAppBilling >().GetItemsForApplication( sStoreId );
 		m_allOneTimePurchases = AppConfig2.GetSection< XmlInAppBilling >().GetProductsForApplication( sStoreId ).FindAll( delegate(XmlInAppProduct obj) { return obj.Type == XmlInAppProduct.InAppType.NON_CONSUMABLE; } );
 	}
@@ -269,28 +269,28 @@ public class AchievementTriShoppingSpree : AchievementTri
 	{
 		base.Initialize( p_xml );
 		
-		string sStoreId = State.GetComponent< ApplicationArguments >().Package.ProductIdentifier;
+		string sStoreId = State.Get<ApplicationArguments>().Package.ProductIdentifier;
 		m_allItems = AppConfig2.GetSection< XmlInAppBilling >().GetItemsForApplication( sStoreId );
 		m_allOneTimePurchases = AppConfig2.GetSection< XmlInAppBilling >().GetProductsForApplication( sStoreId ).FindAll( delegate(XmlInAppProduct obj) { return obj.Type == XmlInAppProduct.InAppType.NON_CONSUMABLE; } );
 	}
 
 	private void Check()
 	{
-		if (State.GetComponent<IabManager>().Inventory == null)
+		if (State.Get<IabManager>().Inventory == null)
 		{
 			return;
 		}
 
 		foreach (XmlInAppProduct xip in m_allOneTimePurchases)
 		{
-			if (!State.GetComponent<IabManager>().Inventory.HasPurchase(xip.Id))
+			if (!State.Get<IabManager>().Inventory.HasPurchase(xip.Id))
 			{
 				return;
 			}
 		}
 		foreach (XmlInAppItem xip in m_allItems)
 		{
-			if (!State.GetComponent<IabManager>().Inventory.HasPurchase(xip.Id))
+			if (!State.Get<IabManager>().Inventory.HasPurchase(xip.Id))
 			{
 				return;
 			}
@@ -315,11 +315,11 @@ public class AchievementTriTrackManiac : AchievementTri
 	public override void Initialize( XmlAppTriggeredAchievement p_xml )
 	{
 		base.Initialize( p_xml );
-		m_allTracks = State.GetComponent< GameArgumentsBase >().Edition.GetTracks();
+		m_allTracks = State.Get<GameArgumentsBase>().Edition.GetTracks();
 
-		string sStoreId = State.GetComponent< ApplicationArguments >().Package.ProductIdentifier;
+		string sStoreId = State.Get<ApplicationArguments>().Package.ProductIdentifier;
 		m_allTrackItems = AppConfig2.GetSection< XmlInAppBilling >().GetItemsForApplication(sStoreId);
-		m_xgeEdition = (XmlGameEdition) State.GetComponent< GameArgumentsBase >().Edition;
+		m_xgeEdition = (XmlGameEdition) State.Get<GameArgumentsBase>().Edition;
 	}
 
 	public override void OnEvent( object p_objData )
@@ -342,7 +342,7 @@ public class AchievementTriTrackManiac : AchievementTri
 
 	public void CheckCompletion()
 	{
-		if (State.GetComponent<IabManager>().Inventory == null)
+		if (State.Get<IabManager>().Inventory == null)
 		{
 			return;
 		}
@@ -358,7 +358,7 @@ public class AchievementTriTrackManiac : AchievementTri
 				continue;
 			}
 			
-			if( !State.GetComponent<IabManager>().Inventory.HasPurchase( sName ) )
+			if( !State.Get<IabManager>().Inventory.HasPurchase( sName ) )
 			{
 				Global.LogCategoryMessage( LogCat.ACHIEVEMENTS, sName + " not yet in inventory" );
 				return;
