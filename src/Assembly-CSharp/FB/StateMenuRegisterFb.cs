@@ -103,6 +103,6 @@ public class StateMenuRegisterFb : State
 		parameters.Add ("location", "" + prof.Player.Location);
 		parameters.Add ("country", Get<StateCheckCountry> ().Country);
 
-		State.B (eventId, parameters);
+		State.TrackEvent (eventId, parameters);
 	}
 }

@@ -66,7 +66,7 @@ public class StateRaceFbRanking : StateFb
 						stnt.AddCommand (new GameServerCalls.UpdateFriendRankingRequest (CurrentTrackId, (int)CurrentWeather, CurrentGameMode, ids));
 					}
 
-					D (stnt);
+					RunChildState (stnt);
 				} else {
 					RankingFb = new List<Achievements2.GetRankingCommand.RankingEntry> ();
 					

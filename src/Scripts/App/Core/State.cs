@@ -878,6 +878,17 @@ public abstract class State : ControlNode
 	// (end of duels)
 
 	// --- members called by the economy, achievements and plug-ins ---
+	public T RequireState<T>() where T : State { return OpenState<T>(); }
+
+	public T ShowChild<T>() where T : State { return OpenState<T>(); }
+
+	public void ShowChild(State child) { AddChild(child); }
+
+	public bool IsOpen() { return IsActive(); }
+
+	public static void TrackEvent(string eventName) { TrackEvent(eventName, null); }
+
+	public static void TrackForgetOld(string eventName, Dictionary<string, string> arguments) { TrackEvent(eventName, arguments); }
 	// (end of economy, achievements and plug-ins)
 
 	// --- members called by the scene ---

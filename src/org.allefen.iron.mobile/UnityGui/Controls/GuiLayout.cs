@@ -5,5 +5,11 @@ namespace Magic.Gui.Unity.Controls
 	/// </summary>
 	public abstract class GuiLayout
 	{
+		/// <summary>The layout's name: the id of its root control.</summary>
+		public string GetName()
+		{
+			Control control = this as Control;
+			return control != null ? control.GetId() : string.Empty;
+		}
 	}
 }

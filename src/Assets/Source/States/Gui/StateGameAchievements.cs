@@ -285,7 +285,7 @@ public class StateGameAchievements : State
 
   protected virtual void BuildGui()
   {
-    this.A((GuiLayout)GuiReader.LoadGui(this, "StateGameAchievements", null));
+    this.SetLayout((GuiLayout)GuiReader.LoadGui(this, "StateGameAchievements", null));
     (this.RootControl as Control).LayoutCallback = this.LayoutPages;
     this.LevelImages = new List<Image>();
     this.LevelImages.Add(this.ImageLevelB);
@@ -747,7 +747,7 @@ public class StateGameAchievements : State
     }
     if (needsDownload == true)
     {
-      this.D(State.Get<StateNetworkTransfer>());
+      this.RunChildState(State.Get<StateNetworkTransfer>());
       return;
     }
     this.BuildGui();

@@ -204,7 +204,7 @@ public class StateGameBuyVirtualItem : State {
         GuiLayout control = ((State)this.Parent).RootControl;
 
 	    if (control != null) {
-            return control.getName();
+            return control.GetName();
 	    } else {
 		    return this.Parent.GetType().Name;
 	    }
