@@ -29,4 +29,9 @@ public class XmlGameUserConfig : XmlUserConfig
 	/// <summary>The rate-app prompt's counters (RateAppManager).</summary>
 	[ProtoMember(10)]
 	public XmlRateDialog RateDialog = new XmlRateDialog();
+
+	/// <summary>The player's race time summed over all races (milliseconds), reported to the analytics.</summary>
+	[ProtoMember(11)]
+	[XmlAttribute]
+	public long TotalRaceTime;
 }

@@ -30,7 +30,7 @@ StateInitPushMessage : State {
         base.OnEnter();
         XmlGameSettings gameSettings = Get<GameArgumentsBase>().GameSettings;
         pushMessagePluginManager = Get<PushMessagePluginManager>();
-        pushMessagePluginManager.I(gameSettings.PushMessageId);
+        pushMessagePluginManager.Register(gameSettings.PushMessageId);
     }
 
     public override void UpdateOrdered () {
@@ -63,7 +63,7 @@ StateInitPushMessage : State {
         if ( flag ) {
             Global.LogCategoryMessage( LogCat.PLUGINS, "StateInitPushMessage: token or tokenValid changed, updating token on server" );
             config.PushMessageToken = token; config.PushMessageTokenValid = tokenValid;
-            Get<UserConfigManager>().ak();
+            Get<UserConfigManager>().Save();
             GameArgumentsBase gameArguments = Get<GameArgumentsBase>();
             string id = gameArguments.Edition.Id;
             Get<StateNetworkTransferShop>().AddCommand( new RegisterInstallationDeviceRequest( this, id, config.Language, tokenValid ? token : null ) );

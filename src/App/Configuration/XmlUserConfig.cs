@@ -69,5 +69,15 @@ namespace Magic.Game.Common.User
 			TrackedEvents.Add(eventName);
 			return true;
 		}
+
+		/// <summary>True once the inventory was registered on the shop server (StateInitEconomy); cleared when the economy is reset.</summary>
+		[ProtoMember(23)]
+		[XmlAttribute]
+		public bool ShopServerRegistered;
+
+		/// <summary>The local push messages scheduled with the plug-in (PushMessageAndroidManager).</summary>
+		[ProtoMember(24)]
+		[XmlElement("ScheduledNotification")]
+		public List<ScheduledNotification> ScheduledNotifications = new List<ScheduledNotification>();
 	}
 }

@@ -63,7 +63,7 @@ public class StateMenuLoginFb : State
 					}
 					
 					pm.LoginProfile (p.SessionToken, p.AuthKey);
-					pm.ak ();
+					pm.Save ();
 				}
 			}
 			

@@ -83,4 +83,11 @@ public class ServerSyncManager : State {
         Global.LogCategoryMessage(LogCat.ECONOMY, "ServerSyncManager syncing finished");
         mSyncIsActive = false;
     } 
+
+    // --- called by the economy manager under the names of its sync hooks ---
+    public void AddSyncAction(State state) { AddSyncState(state); }
+
+    public void RegisterOnStartCompleteCallback(Action<ServerSyncManager> action) { OnSync(action); }
+
+    public void DeregisterOnStartCompleteCallback(Action<ServerSyncManager> action) { RemoveSyncListener(action); }
 }

@@ -85,6 +85,14 @@ namespace AppConfig {
                 return Convert.ToBase64String(encoded);
             }
         }
+
+        // --- the economy manager's names for LoadObject/SaveObject/SerializeObject(key) ---
+        public T Load<T>(string key) where T : class { return this.LoadObject<T>(key); }
+
+        public void Save<T>(string key, T value) { this.SaveObject<T>(key, value); }
+
+        /// <summary>Drops what is stored under the key.</summary>
+        public void Remove(string key) { this.SerializeObject(key); }
     }
 
 }

@@ -55,6 +55,10 @@ namespace AppConfig
       }
     }
 
+    public void Add (System.Action callback, double seconds) { AddAfterSeconds (callback, seconds); }
+
+    public void Reset () { Clear (); }
+
     public void Clear ()
     {
       mTimeQueue.Clear ();

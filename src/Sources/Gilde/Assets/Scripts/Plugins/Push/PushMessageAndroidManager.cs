@@ -34,7 +34,7 @@ public class PushMessageAndroidManager : PushMessagePluginManager
     }
 
     public override void CancelSchedule(string id) {
-        if (global::App.Core.Global.CurrentPlatform() != ApplicationPlatform.MOBILE) Timer.A();
+        if (global::App.Core.Global.CurrentPlatform() != ApplicationPlatform.MOBILE) Timer.Clear();
 
         var xmlUserConfig = State.Get<UserConfigManager>().Config;
         var scheduledNotification = xmlUserConfig.ScheduledNotifications.Find(x => x.Id.Equals(id));
@@ -58,7 +58,7 @@ public class PushMessageAndroidManager : PushMessagePluginManager
             case "schedule":
                 result = "schedule";
                 var num = Convert.ToInt32(args[4]);
-                Timer.A(() => ShowPushMessage(args[2], args[3]), num);
+                Timer.AddAfterSeconds(() => ShowPushMessage(args[2], args[3]), num);
                 return null;
             default:
                 global::App.Core.Global.LogCategoryInfo(LogCat.PLUGINS, "PushMessagePluginManager.ForgeCall(" + command + ")", null);
@@ -80,7 +80,7 @@ public class PushMessageAndroidManager : PushMessagePluginManager
         global::App.Core.Global.LogCategoryMessage(LogCat.PLUGINS, "scheduling message " + id + " in " + seconds + " seconds");
         SendCommand("schedule", requestCode.ToString(), ticker, title, text, seconds.ToString());
         StoreSchedule(id, requestCode, ticker, title, text);
-        State.Get<UserConfigManager>().ak();
+        State.Get<UserConfigManager>().Save();
     }
 
     private int GetRequestCode(string id) {
