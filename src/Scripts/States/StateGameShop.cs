@@ -627,7 +627,7 @@ public class StateGameShop : State
         ShopCardView card = FindCard(item.Id);
         if (card != null)
         {
-            bool owned = item.Type == XmlInAppItem.InAppType.CONSUMABLE && inventory.GetItemCounts().GetCount(item.Id) > 0;
+            bool owned = item.Type == XmlInAppProduct.InAppType.CONSUMABLE && inventory.GetItemCounts().GetCount(item.Id) > 0;
             bool obsolete = IsItemObsolete(item);
             card.ButtonBuy.Visible = false;
             card.ImageObsolete.Visible = obsolete;

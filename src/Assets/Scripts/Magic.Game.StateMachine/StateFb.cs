@@ -321,7 +321,7 @@ public class StateFb : State
 		}
 	}
 
-	protected virtual void OnSuccess()
+	protected override void OnSuccess()
 	{
 		this.step = StateFb.FbLoginStep.Succeeded;
 		this.Close();

@@ -889,6 +889,9 @@ public abstract class State : ControlNode
 	public static void TrackEvent(string eventName) { TrackEvent(eventName, null); }
 
 	public static void TrackForgetOld(string eventName, Dictionary<string, string> arguments) { TrackEvent(eventName, arguments); }
+
+	/// <summary>The state's work is done: it closes.</summary>
+	protected virtual void OnSuccess() { Close(); }
 	// (end of economy, achievements and plug-ins)
 
 	// --- members called by the scene ---
