@@ -35,5 +35,11 @@ namespace Achievements
             }
             throw new IndexOutOfRangeException("Point2 index " + index);
         }
+    
+        // dot product
+        public static float B(Point2 lhs, Point2 rhs)
+        {
+            return lhs.X * rhs.X + lhs.Y * rhs.Y;
+        }
     }
 }

@@ -267,7 +267,7 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour b in EngineLoop.Behaviours)
                 if (b.gameObject.name == name && b.gameObject.activeInHierarchy) return b.gameObject;
-            return null;
+            return EngineLoop.FindSceneObject(name);
         }
     }
 

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J19/J23/J24: the race's cameras, the tilt camera and the ghost fade as scene behaviours, after RootNode has started.</summary>
+    /// <summary>J14: the skier's physics on a built track. J19/J23/J24: the race's cameras, the tilt camera and the ghost fade as scene behaviours, after RootNode has started.</summary>
     [Collection("EngineLoop")]
     public class RaceTests
     {
@@ -201,6 +201,56 @@ namespace Game.Tests
             play.ReturnToModeMenu();
             Assert.Equal(1, menus);
             Assert.False(loading.IsActive());  // the loading screen is closed on the way
+        }
+            [Fact]
+        public void J14_SkierRunsDownABuiltTrackThroughTheGate()
+        {
+            Boot(RuntimePlatform.LinuxPlayer);
+            // the track's scene as Unity would load it: "Track" and its collision mesh "trackColl", a slope
+            // 40 m wide that falls 30 m over 150 m along +z
+            new GameObject("Track");
+            var slope = new GameObject("trackColl");
+            var mesh = new Mesh();
+            mesh.vertices = new[] { new Vector3(-20f, 0f, -10f), new Vector3(20f, 0f, -10f), new Vector3(20f, -30f, 140f), new Vector3(-20f, -30f, 140f) };
+            mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
+            slope.AddComponent<MeshFilter>().sharedMesh = mesh;
+
+            var world = new Http.PhysicsWorld(100f);
+            world.IsReady();
+            var track = new Skiing.PhysicTrackBuilder(world, "TestSlope");
+            Assert.True(track.LoadOrCreate(true));
+            track.RegisterObjects();
+
+            var skier = new Skiing.SkierController(world, Magic.Game.Common.User.Weather.SUN, 7, 0, false);
+            // the all-round ski (the values the ski selection offers first)
+            var ski = new RaceControls.SkiSettings { FirstValue = RaceControls.SkiSettings.AllRoundFirstValue, SecondValue = RaceControls.SkiSettings.AllRoundSecondValue, ThirdValue = RaceControls.SkiSettings.AllRoundThirdValue, Track = "TestSlope", Weather = Magic.Game.Common.User.Weather.SUN };
+            skier.SetTuning(ski, 1f);
+            skier.PlaceOnGround(new Achievements.Vec3(0f, 0f, 0f), new Achievements.Quat(0f, 0f, 0f, 1f));
+            skier.ApplySkiForce(5f);
+            Achievements.Vec3 start = skier.GetBodyPosition();
+
+            // nine seconds of the physics steps (100 a second) with the skier pushing on; a gate 50 m down the
+            // slope has its flags at x = -4 and x = 4
+            bool passedGate = false;
+            for (int step = 0; step < 900; step++)
+            {
+                skier.SteerInput = 1f;
+                Achievements.Vec3 before = skier.GetBodyPosition();
+                skier.Step();
+                Achievements.Vec3 after = skier.GetBodyPosition();
+                if (before.Z < 50f && after.Z >= 50f)
+                {
+                    passedGate = after.X > -4f && after.X < 4f;
+                }
+            }
+
+            Achievements.Vec3 end = skier.GetBodyPosition();
+            // the controller's Airborne holds whether its last ground probe found the snow under the skis
+            Assert.True(skier.Airborne, "the skier keeps his skis on the snow");
+            Assert.True(end.Z - start.Z > 60f, "down the slope: " + start + " -> " + end);
+            Assert.True(end.Y < start.Y - 10f, "downhill: " + start + " -> " + end);
+            Assert.True(skier.GetVelocity().Magnitude() > 10f, "speed " + skier.GetVelocity().Magnitude());
+            Assert.True(passedGate, "through the gate");
         }
     }
 }

@@ -81,5 +81,22 @@ namespace Achievements
 		{
 			return "(" + this.X + ", " + this.Y + ", " + this.Z + ", " + this.W + ")";
 		}
+	
+		// the engine's rotation of this one
+		public Quaternion A()
+		{
+			return this.ToQuaternion();
+		}
+
+		// the rotation of a basis matrix (rows: the X, Y and Z axes)
+		public static Quat A(Matrix3x3 matrix)
+		{
+			return FromMatrix(matrix);
+		}
+
+		public static void A(ref Matrix3x3 matrix, out Quat rotation)
+		{
+			rotation = FromMatrix(matrix);
+		}
 	}
 }

@@ -30,6 +30,16 @@ namespace Achievements
             this.M33 = m33;
         }
 
+        // the basis of three axes: the rows (or, with columns set, the columns) are x, y and z
+        public Matrix3x3(ref Vec3 x, ref Vec3 y, ref Vec3 z, bool columns)
+            : this(x.X, x.Y, x.Z, y.X, y.Y, y.Z, z.X, z.Y, z.Z)
+        {
+            if (columns)
+            {
+                this = new Matrix3x3(x.X, y.X, z.X, x.Y, y.Y, z.Y, x.Z, y.Z, z.Z);
+            }
+        }
+
         // the diagonal matrix (a scale along X, Y and Z)
         public Matrix3x3(float xDiag, float yDiag, float zDiag)
             : this(xDiag, 0f, 0f, 0f, yDiag, 0f, 0f, 0f, zDiag)

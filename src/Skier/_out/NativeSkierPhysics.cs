@@ -493,7 +493,7 @@ namespace Skiing
                 missedGroundFrames++;
                 return false;
             }
-            if (groundHit.Tag.aVM != ownerId)
+            if (groundHit.Tag.GroupId != ownerId)
             {
                 return true;
             }

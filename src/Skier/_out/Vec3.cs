@@ -163,5 +163,45 @@ namespace Achievements
         {
             return "(" + this.X + ", " + this.Y + ", " + this.Z + ")";
         }
+    
+        // dot product with another vector
+        public float a(Vec3 rhs)
+        {
+            return a(this, rhs);
+        }
+
+        // cross product with another vector
+        public Vec3 A(Vec3 rhs)
+        {
+            return Cross(this, rhs);
+        }
+
+        // the engine's vector of this one
+        public Vector3 A()
+        {
+            return this.ToVector3();
+        }
+
+        // cross product
+        public static Vec3 A(Vec3 lhs, Vec3 rhs)
+        {
+            return Cross(lhs, rhs);
+        }
+
+        // linear blend from lhs (t = 0) to rhs (t = 1)
+        public static Vec3 A(Vec3 lhs, Vec3 rhs, float t)
+        {
+            return lhs + (rhs - lhs) * t;
+        }
+
+        public static bool operator ==(Vec3 lhs, Vec3 rhs)
+        {
+            return lhs.X == rhs.X && lhs.Y == rhs.Y && lhs.Z == rhs.Z;
+        }
+
+        public static bool operator !=(Vec3 lhs, Vec3 rhs)
+        {
+            return !(lhs == rhs);
+        }
     }
 }

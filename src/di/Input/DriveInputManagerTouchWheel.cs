@@ -57,7 +57,7 @@ namespace RaceControls
 		{
 			base.ResetControls();
 
-			var properties = State.aq<ProfileManager>().CurrentProfile.Controls;
+			var properties = State.Get<ProfileManager>().CurrentProfile.Controls;
 			string value;
 			
 			if (properties.TryGetValue(name + "Sensitivity", out value))
@@ -74,7 +74,7 @@ namespace RaceControls
 		{
 			var result = base.IsSteeringActive();
 
-			var properties = State.aq<ProfileManager>().CurrentProfile.Controls;
+			var properties = State.Get<ProfileManager>().CurrentProfile.Controls;
 			string value;
 			if (properties.TryGetValue(name + "Sensitivity", out value))
 			{

@@ -466,9 +466,9 @@ namespace RaceControls
 			int num = 2147483647;
 			foreach (Achievements2.GhostData.Ghost current in this.course.activeResults)
 			{
-				if (current.akW != null && current.akW.aLG < num)
+				if (current.Entry != null && current.Entry.Points < num)
 				{
-					num = current.akW.aLG;
+					num = current.Entry.Points;
 				}
 			}
 			if (num < 2147483647)
@@ -548,17 +548,17 @@ namespace RaceControls
 			int num4 = (int)(num3 * 1000f);
 			ScoreEvent item = new ScoreEvent(this.NextTimeIndex2, num4, false);
 			this.events.Add(item);
-			this.game.Session.CurrentRound().GC.Add(num4);
+			this.game.Session.CurrentRound().checkPointTimes.Add(num4);
 			this.NextTimeIndex2++;
 			if (this.NextTimeIndex2 >= this.flagTimes.Count)
 			{
 				Global.LogCategoryMessage(LogCat.PHYSICS, "Finish, finaltime = " + num4);
-				this.game.Session.CurrentRound().Gd = num4;
+				this.game.Session.CurrentRound().finalTime = num4;
 				bool flag;
 				if (this.lapCount > 1 && (int)this.game.Session.currentRoundIndex < this.lapCount - 1)
 				{
 					int value = this.GetBestTimeForFlag(this.game.Session.currentRoundIndex);
-					int value2 = value - this.game.Session.CurrentRound().Gd;
+					int value2 = value - this.game.Session.CurrentRound().finalTime;
 					flag = (value == 0 || value2 >= 0);
 				}
 				else
@@ -594,7 +594,7 @@ namespace RaceControls
 		{
 			int num;
 			float num2;
-			bool flag = this.game.Session.CurrentRound().GE.A(((Skiing.SkierBase)this.game).GetStateIndex(), out num, out num2);
+			bool flag = this.game.Session.CurrentRound().keyEvents.ReadEvent(((Skiing.SkierBase)this.game).GetStateIndex(), out num, out num2);
 			while (flag)
 			{
 				switch (num)
@@ -628,7 +628,7 @@ namespace RaceControls
 					}
 					break;
 				}
-				flag = this.game.Session.CurrentRound().GE.A(((Skiing.SkierBase)this.game).GetStateIndex(), out num, out num2);
+				flag = this.game.Session.CurrentRound().keyEvents.ReadEvent(((Skiing.SkierBase)this.game).GetStateIndex(), out num, out num2);
 			}
 		}
 

@@ -119,7 +119,7 @@ namespace Skiing {
 		}
 
 		public void CreateSegmentBodies() {
-			Http.Shape shape = this.physics.Shapes.A(new Achievements.Vec3(0.42F, 0.54F, 0.84F));
+			Http.Shape shape = this.physics.Shapes.GetBoxShape(new Achievements.Vec3(0.42F, 0.54F, 0.84F));
 
 			if (this.segments == null) {
 				return;

@@ -115,7 +115,7 @@ namespace Skiing {
 		}
 
 		private Results.CollisionShape BuildShape(List<MeshFilter> meshFilters) {
-			Http.TriangleMeshGridShape gridShape = this.physics.Shapes.a(meshFilters[0].sharedMesh, meshFilters[0].transform) as Http.TriangleMeshGridShape;
+			Http.TriangleMeshGridShape gridShape = this.physics.Shapes.GetConvexMeshShape(meshFilters[0].sharedMesh, meshFilters[0].transform) as Http.TriangleMeshGridShape;
 
 			if (gridShape != null) {
 				for (int i = 1; i < meshFilters.Count;  i++) {

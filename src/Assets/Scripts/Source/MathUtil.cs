@@ -118,5 +118,29 @@ namespace Achievements
         {
             return previous * current < 0f;
         }
+    
+        // absolute value
+        public static float d(float value)
+        {
+            return Math.Abs(value);
+        }
+
+        // absolute value
+        public static float A(float value)
+        {
+            return Math.Abs(value);
+        }
+
+        // the largest whole number not above value
+        public static float E(float value)
+        {
+            return (float)Math.Floor(value);
+        }
+
+        // whether the value is below zero (the side of a line a point lies on)
+        public static bool G(float value)
+        {
+            return value < 0f;
+        }
     }
 }

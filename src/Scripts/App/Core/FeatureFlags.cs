@@ -18,6 +18,10 @@ namespace AppConfig
 		AdTesting,
 		DEV_MODE,
 		ShowRepeatedAchievements,
+		aCa,
+		IgnoreCrashMapErrors,
+		ForceTouchInput,
+		SimulateMobileInput,
 		// the same flags under the names that the game's checks use
 		Debug = aCj,
 		Build = aCC,

@@ -30,11 +30,11 @@ namespace RaceControls
 			if (this.restoreRequested)
 			{
 				this.restoreRequested = false;
-				this.game.Session.a().GE.D(((global::Skiing.SkierBase)this.game).GetStateIndex() - delay);
+				this.game.Session.CurrentRound().keyEvents.SeekEventBack(((global::Skiing.SkierBase)this.game).GetStateIndex() - delay);
 			}
 			int code;
 			float value;
-			bool hasEvent = this.game.Session.a().GE.A(((global::Skiing.SkierBase)this.game).GetStateIndex() - delay, out code, out value);
+			bool hasEvent = this.game.Session.CurrentRound().keyEvents.ReadEvent(((global::Skiing.SkierBase)this.game).GetStateIndex() - delay, out code, out value);
 			while (hasEvent)
 			{
 				if (code != 255)
@@ -69,7 +69,7 @@ namespace RaceControls
 						global::App.Core.Global.LogError("Crash triggerd: found rewind char, but it is not allowed", null);
 					}
 				}
-				hasEvent = this.game.Session.a().GE.A(((global::Skiing.SkierBase)this.game).GetStateIndex() - delay, out code, out value);
+				hasEvent = this.game.Session.CurrentRound().keyEvents.ReadEvent(((global::Skiing.SkierBase)this.game).GetStateIndex() - delay, out code, out value);
 			}
 			this.extraTime += this.rewindBonus;
 		}

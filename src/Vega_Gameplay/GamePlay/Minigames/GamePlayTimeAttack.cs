@@ -42,11 +42,11 @@ namespace RaceControls
 		protected override void ComputeBestTime()
 		{
 			this.bestFinishTime = 0;
-			foreach (Achievements2.GhostData.Ghost ghost in this.course.Gg)
+			foreach (Achievements2.GhostData.Ghost ghost in this.course.activeResults)
 			{
-				if (ghost.akW.aLG > this.bestFinishTime)
+				if (ghost.Entry.Points > this.bestFinishTime)
 				{
-					this.bestFinishTime = ghost.akW.aLG;
+					this.bestFinishTime = ghost.Entry.Points;
 				}
 			}
 		}
@@ -88,13 +88,13 @@ namespace RaceControls
 		protected override bool TryPassTimeFlag()
 		{
 			float flagTime = this.flagTimes[this.NextTimeIndex2];
-			if (this.game.k() >= flagTime)
+			if (this.game.GetTrackPosition() >= flagTime)
 			{
-				float fraction = (flagTime - this.game.l()) / (this.game.k() - this.game.l());
-				float overshoot = this.clock.c() * fraction;
-				float clockTime = this.clock.C();
+				float fraction = (flagTime - this.game.GetPreviousTrackPosition()) / (this.game.GetTrackPosition() - this.game.GetPreviousTrackPosition());
+				float overshoot = this.clock.GetUnitScale() * fraction;
+				float clockTime = this.clock.GetElapsedTime();
 				int splitTime = (int)((clockTime + overshoot) * 1000f);
-				this.game.Session.a().GC.Add(splitTime);
+				this.game.Session.CurrentRound().checkPointTimes.Add(splitTime);
 				this.NextTimeIndex2++;
 				this.checkpointTimer -= overshoot;
 				float factor = (float)((double)this.checkpointTimer / 240.0);
@@ -129,7 +129,7 @@ namespace RaceControls
 				if (this.NextTimeIndex2 >= this.flagTimes.Count)
 				{
 					lapCompleted = true;
-					this.game.a(10f, false);
+					this.game.PlaceAndAnimate(10f, false);
 					this.NextTimeIndex2 = 0;
 					this.NextFlagIndex2 = 0;
 					this.flagWindowStart = 0;
@@ -152,7 +152,7 @@ namespace RaceControls
 		
 		protected override void UpdateClock()
 		{
-			float dt = this.clock.c();
+			float dt = this.clock.GetUnitScale();
 			this.checkpointTimer -= dt;
 			this.elapsedTime += dt;
 			if (this.displayTimer > 0f)
@@ -183,9 +183,9 @@ namespace RaceControls
 			if (this.remainingTime <= 0f)
 			{
 				this.displayTimer = 10f;
-				this.game.Session.a().Gd = (int)((this.elapsedTime + this.remainingTime) * 1000.0);
+				this.game.Session.CurrentRound().finalTime = (int)((this.elapsedTime + this.remainingTime) * 1000.0);
 				global::App.Core.Global.LogCategoryInfo(LogCat.GAMEPLAY, "finaltime = " + (int)((this.elapsedTime + this.remainingTime) * 1000.0), null);
-				int difference = this.game.Session.a().Gd - this.bestFinishTime;
+				int difference = this.game.Session.CurrentRound().finalTime - this.bestFinishTime;
 				if (this.bestFinishTime == 0 || difference >= 0)
 				{
 					this.finishResult = 1;

@@ -259,7 +259,7 @@ namespace Skiing
 
         public virtual void Reset()
         {
-            this.Session.CurrentRound().GE.D(0);
+            this.Session.CurrentRound().keyEvents.SeekEventBack(0);
         }
 
         public void SetGhostTarget(SkierBase target)
@@ -414,7 +414,7 @@ namespace Skiing
             else
             {
                 ShadowBlob.ManualMode = true;
-                ShadowBlob.SetTrackColliders(GameContext.GetPhysicsScene().lL.TrackCollisionUnity);
+                ShadowBlob.SetTrackColliders(GameContext.GetPhysicsScene().Setup.TrackCollisionUnity);
             }
             Tracks = Model.GetComponentsInChildren<SkierTracks>();
 
@@ -481,7 +481,7 @@ namespace Skiing
                     }
                 }
             }
-            foreach (GameObject collisionObject in this.GameContext.GetPhysicsScene().lL.TrackCollisionUnity)
+            foreach (GameObject collisionObject in this.GameContext.GetPhysicsScene().Setup.TrackCollisionUnity)
             {
                 if (collisionObject != null)
                 {
@@ -560,7 +560,7 @@ namespace Skiing
         private void ApplyDress()
         {
             DressCustomizer[] dressCustomizers = this.Model.GetComponentsInChildren<DressCustomizer>();
-            XmlGameEdition edition = (XmlGameEdition)State.aq<GameArgumentsBase>().Edition;
+            XmlGameEdition edition = (XmlGameEdition)State.Get<GameArgumentsBase>().Edition;
 
             if (dressCustomizers != null && edition.DressCustomization)
             {

@@ -54,8 +54,8 @@ namespace Skiing
     public override void Update(bool triggerFlagSound)
     {
       base.Update(triggerFlagSound);
-      global::Skiing.SkierBase.SkierStatus status = this.skier.GetStatus();
-      if (status >= global::Skiing.SkierBase.SkierStatus.FALLING && status <= global::Skiing.SkierBase.SkierStatus.RIGHT)
+      global::Skiing.SkierBase.SkierStatus status = ((global::Skiing.SkierBase)this.skier).GetStatus();
+      if (status >= global::Skiing.SkierBase.SkierStatus.STARTING && status <= global::Skiing.SkierBase.SkierStatus.RACING)
       {
         this.UpdateSkiSounds();
       }
@@ -99,10 +99,10 @@ namespace Skiing
       }
       this.windSound.Volume = windVolume;
       this.windSound.AudioSource.pitch = pitchValue / 25500f;
-      float edge = (this.previousEdge + this.skier.GetEdgeAngle()) * 0.5f;
-      float slip = (this.previousSlip + this.skier.GetSlipAngle()) * 0.5f;
-      this.previousEdge = this.skier.GetEdgeAngle();
-      this.previousSlip = this.skier.GetSlipAngle();
+      float edge = (this.previousEdge + this.skier.DisablePhysics()) * 0.5f;
+      float slip = (this.previousSlip + this.skier.Hide()) * 0.5f;
+      this.previousEdge = this.skier.DisablePhysics();
+      this.previousSlip = this.skier.Hide();
       float hardVolume = 0f;
       if (global::UnityEngine.Mathf.Abs(edge) > global::UnityEngine.Mathf.Abs(slip))
       {
@@ -362,7 +362,7 @@ namespace Skiing
       }
       global::XmlAppTrack trackInfo = global::State.Get<global::GameArgumentsBase>().Edition.GetTrack(track);
       global::XmlAppTrackAirfriction[] airfrictions = trackInfo.Airfrictions;
-      int lane = data.CurrentRound().LaneIndex;
+      int lane = data.CurrentRound().laneIndex;
       if (lane < 0 || lane >= this.trackCurves.curves.Count || lane >= this.physicFlags.lanes.Count)
       {
         global::App.Core.Global.LogError("invalid lane idx " + lane, null);
@@ -393,20 +393,20 @@ namespace Skiing
         return -1;
       }
       skier.TrackSpline = curve;
-      skier.GetData().crashMap = this.crashMap;
-      skier.GetData().boostMap = this.groundMap;
-      skier.GetData().flagTimes = this.checkpointDistances;
-      skier.GetData().flags = flagLane.segments;
-      skier.GetData().trackSamples = this.endPositions.GetCurves(lane);
-      skier.GetData().AllowRewind = (race.CurrentRaceType == Magic.Game.Common.User.RaceType.TRAINING || race.CurrentRaceType == Magic.Game.Common.User.RaceType.VIDEO);
-      skier.GetData().SetState(global::RaceControls.MiniModeBase.ModeState.Running);
+      ((global::Skiing.SkierBase)skier).GetData().crashMap = this.crashMap;
+      ((global::Skiing.SkierBase)skier).GetData().boostMap = this.groundMap;
+      ((global::Skiing.SkierBase)skier).GetData().flagTimes = this.checkpointDistances;
+      ((global::Skiing.SkierBase)skier).GetData().flags = flagLane.segments;
+      ((global::Skiing.SkierBase)skier).GetData().trackSamples = this.endPositions.GetCurves(lane);
+      ((global::Skiing.SkierBase)skier).GetData().AllowRewind = (race.CurrentRaceType == Magic.Game.Common.User.RaceType.TRAINING || race.CurrentRaceType == Magic.Game.Common.User.RaceType.VIDEO);
+      ((global::Skiing.SkierBase)skier).GetData().SetState(global::RaceControls.MiniModeBase.ModeState.Running);
       if (race.CurrentTrackTypeIsParallel)
       {
-        skier.GetData().lapCount = 2;
+        ((global::Skiing.SkierBase)skier).GetData().lapCount = 2;
       }
       skier.ResetToOrigin();
       skier.UpdateFrame(0f, 1f);
-      skier.GetData().SetActive(false);
+      ((global::Skiing.SkierBase)skier).GetData().SetActive(false);
       int index = this.GetSkiers().Count;
       this.GetSkiers().Add(skier);
       skier.SetLineColor(this.GetLaneColor(index));
@@ -424,7 +424,7 @@ namespace Skiing
           this.cameraRig.SetFixedStartTransform(startCam.transform);
         }
         this.cameraFrozen = false;
-        this.GetPlayerSkier().GetData().SetActive(true);
+        ((global::Skiing.SkierBase)this.GetPlayerSkier()).GetData().SetActive(true);
       }
       return index;
     }
@@ -436,10 +436,10 @@ namespace Skiing
         return;
       }
       this.GetSpectatedSkier().CutFutureSnapshots();
-      int finishStep = this.GetSpectatedSkier().Session.CurrentRound().FinishStep;
+      int finishStep = this.GetSpectatedSkier().Session.CurrentRound().rank;
       if (finishStep > 0 && this.GetClock().StepCount < finishStep)
       {
-        this.GetSpectatedSkier().Session.CurrentRound().FinishStep = 0;
+        this.GetSpectatedSkier().Session.CurrentRound().rank = 0;
       }
     }
     
@@ -621,7 +621,7 @@ namespace Skiing
       {
         if (skier != null)
         {
-          skier.ReapplyDress();
+          ((global::Skiing.SkierBase)skier).ReapplyDress();
         }
       }
     }
@@ -748,9 +748,9 @@ namespace Skiing
       {
         return;
       }
-      if (this.GetSpectatedSkier().Session.CurrentRound().FinishStep <= 0)
+      if (this.GetSpectatedSkier().Session.CurrentRound().rank <= 0)
       {
-        this.GetSpectatedSkier().Session.CurrentRound().FinishStep = this.GetClock().StepCount;
+        this.GetSpectatedSkier().Session.CurrentRound().rank = this.GetClock().StepCount;
       }
     }
     
@@ -805,7 +805,7 @@ namespace Skiing
       int latestFinish = -1;
       foreach (global::Skiing.SkierRun skier in this.GetSkiers())
       {
-        int finishStep = skier.Session.CurrentRound().FinishStep;
+        int finishStep = skier.Session.CurrentRound().rank;
         if (latestFinish != 0)
         {
           if (finishStep == 0)
@@ -819,10 +819,10 @@ namespace Skiing
         }
         if (skier != this.GetPlayerSkier() && this.GetPlayerSkier() != null && finishStep > 0 && finishStep >= this.GetClock().StepCount)
         {
-          offset = (skier.PhysicsSettings.GetBody().GetPosition() - this.GetPlayerSkier().PhysicsSettings.GetBody().GetPosition());
+          offset = (skier.PhysicsSettings.GetPosition() - this.GetPlayerSkier().PhysicsSettings.GetPosition()).A();
           if (!skier.IsHidden && offset.sqrMagnitude > skier.MaxLodDistance * skier.MaxLodDistance)
           {
-            skier.Hide();
+            ((global::Skiing.SkierBase)skier).Hide();
           }
           else if (skier.IsHidden && offset.sqrMagnitude < skier.MaxLodDistance * skier.MaxLodDistance)
           {
@@ -833,7 +833,7 @@ namespace Skiing
         {
           if (!skier.IsHidden)
           {
-            skier.Hide();
+            ((global::Skiing.SkierBase)skier).Hide();
           }
           if (!this.simulationMode && skier == this.GetPlayerSkier())
           {
@@ -859,7 +859,7 @@ namespace Skiing
       {
         if (skier != null)
         {
-          skier.SetupModels();
+          ((global::Skiing.SkierBase)skier).SetupModels();
         }
       }
     }
@@ -889,7 +889,7 @@ namespace Skiing
         }
         if (this.timeScaler.IsRunning && skier.IsRagdollActive)
         {
-          skier.EnableRagdoll();
+          ((global::Skiing.SkierBase)skier).EnableRagdoll();
         }
         if (skier.IsActive2())
         {
@@ -1003,13 +1003,13 @@ namespace Skiing
       }
       global::Skiing.SkierRun previous = this.GetPlayerSkier();
       this.ApplySkierQuality(previous, true);
-      previous.ApplyQualitySettings();
+      ((global::Skiing.SkierBase)previous).ApplyQualitySettings();
       previous.SetGhostTarget(skier);
-      previous.GetData().SetActive(false);
+      ((global::Skiing.SkierBase)previous).GetData().SetActive(false);
       this.ApplySkierQuality(skier, false);
-      skier.ApplyQualitySettings();
+      ((global::Skiing.SkierBase)skier).ApplyQualitySettings();
       skier.SetGhostTarget(null);
-      skier.GetData().SetActive(true);
+      ((global::Skiing.SkierBase)skier).GetData().SetActive(true);
       this.cameraRig.SetSkier(skier);
       this.SetPlayerSkier(skier);
     }

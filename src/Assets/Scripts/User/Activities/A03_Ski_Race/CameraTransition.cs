@@ -13,6 +13,7 @@ namespace Achievements
 		private Vec3 position;
 		private Quat previousRotation;
 		private Quat rotation = new Quat(0f, 0f, 0f, 1f);
+		private bool jumped;
 
 		public CameraTransition(bool interpolate)
 		{
@@ -140,6 +141,68 @@ namespace Achievements
 			Quat blend = Quat.Lerp(from, to, t);
 			float length = (float)Math.Sqrt(blend.X * blend.X + blend.Y * blend.Y + blend.Z * blend.Z + blend.W * blend.W);
 			return length > 0f ? Quat.Scale(blend, 1f / length) : to;
+		}
+	
+		// jumps to a position (or a rotation): nothing to interpolate from; what shows it must start over
+		public void A(Vec3 position)
+		{
+			this.SetPosition(position);
+			this.jumped = true;
+		}
+
+		public void A(Quat rotation)
+		{
+			this.SetRotation(rotation);
+			this.jumped = true;
+		}
+
+		// a new step's pose, interpolated from the last
+		public void A(Vec3 position, Quat rotation)
+		{
+			this.Push(position, rotation);
+		}
+
+		public Vec3 A(float t)
+		{
+			return this.InterpolatePosition(t);
+		}
+
+		public Quat a(float t)
+		{
+			return this.InterpolateRotation(t);
+		}
+
+		// whether it jumped since the jump was last taken note of (B)
+		public bool A()
+		{
+			return this.jumped;
+		}
+
+		public void B()
+		{
+			this.jumped = false;
+		}
+
+		public Vec3 b()
+		{
+			return this.position;
+		}
+
+		public Quat C()
+		{
+			return this.rotation;
+		}
+
+		// takes over the whole state of another
+		public void A(CameraTransition other)
+		{
+			this.hasPosition = other.hasPosition;
+			this.hasRotation = other.hasRotation;
+			this.previousPosition = other.previousPosition;
+			this.position = other.position;
+			this.previousRotation = other.previousRotation;
+			this.rotation = other.rotation;
+			this.jumped = other.jumped;
 		}
 	}
 }

@@ -74,7 +74,7 @@ namespace Skiing
 
 			if (advancedMode)
 			{
-				Shape shape = SkierState.Shapes.A(new Vec3(0.8f, 0.2f, 2.4f));
+				Shape shape = SkierState.Shapes.GetBoxShape(new Vec3(0.8f, 0.2f, 2.4f));
 				obstacles = SkierState.CreateObject(shape, true, true);
 				SkierState.AddObject(obstacles);
 				rewindDistance = 5f;
@@ -82,7 +82,7 @@ namespace Skiing
 				snapshots = new List<TrackSnapshot>();
 			}
 
-			if (Session.CurrentRound().GE.d().Count > 0)
+			if (Session.CurrentRound().keyEvents.GetStates().Count > 0)
 				usesGhostData = true;
 
 			ResetStatistics();
@@ -90,8 +90,8 @@ namespace Skiing
 			airFrictionIndex = -1;
 
 			finishJump = new FinishJumpController(SkierState, this, controller);
-			finishJump.FinishTarget = GameContext.finishCurves.A(raceData.CurrentRound().Ge);
-			finishJump.PathSegments = GameContext.endPositions.A(raceData.CurrentRound().Ge);
+			finishJump.FinishTarget = GameContext.finishCurves.GetEndPosition(raceData.CurrentRound().laneIndex);
+			finishJump.PathSegments = GameContext.endPositions.GetCurves(raceData.CurrentRound().laneIndex);
 		}
 
 		public new Vec3 GetStatus()
@@ -240,7 +240,7 @@ namespace Skiing
 			{
 				Vec3 shadowPosition = controller.GetGroundPoint();
 				shadowPosition.Y += 0.15f;
-				ShadowBlob.A(shadowPosition, controller.GetSurfaceNormal(), controller.GetGrip());
+				ShadowBlob.RecordPose(shadowPosition, controller.GetSurfaceNormal(), controller.GetGrip());
 			}
 			if (RacingLineTrail != null)
 			{
@@ -286,12 +286,12 @@ namespace Skiing
 				if (!usesGhostData)
 				{
 					if (SkierState.StepCount % 300 == 0)
-						Session.CurrentRound().GE.A(SkierState.StepCount, controller.GetBodyPosition());
+						Session.CurrentRound().keyEvents.AddState(SkierState.StepCount, controller.GetBodyPosition());
 				}
 				else
 				{
 					Vec3 recordedPosition;
-					bool found = Session.CurrentRound().GE.A(SkierState.StepCount, out recordedPosition);
+					bool found = Session.CurrentRound().keyEvents.ReadState(SkierState.StepCount, out recordedPosition);
 					if (found && recordedPosition != controller.GetBodyPosition())
 					{
 						Global.LogError("Physic is asynchron! " + SkierState.StepCount, null);
@@ -311,8 +311,8 @@ namespace Skiing
 				Physics.Reset();
 				if (ShadowBlob != null)
 				{
-					ShadowBlob.A(controller.GetGroundPoint(), controller.GetSurfaceNormal(), 0f);
-					ShadowBlob.A(controller.GetGroundPoint(), controller.GetSurfaceNormal(), 0f);
+					ShadowBlob.RecordPose(controller.GetGroundPoint(), controller.GetSurfaceNormal(), 0f);
+					ShadowBlob.RecordPose(controller.GetGroundPoint(), controller.GetSurfaceNormal(), 0f);
 				}
 				if (RacingLineTrail != null)
 				{
@@ -340,7 +340,7 @@ namespace Skiing
 			base.UpdateFrame(deltaTime, interpolation);
 
 			if (ShadowBlob != null)
-				ShadowBlob.A(interpolation);
+				ShadowBlob.ApplyInterpolated(interpolation);
 
 			UpdateTracks();
 			UpdateRacingLine(interpolation);
@@ -396,7 +396,7 @@ namespace Skiing
 
 		public void ApplyState(Vec3 position, Quat rotation, bool resetVelocity = false)
 		{
-			controller.A(position, rotation, resetVelocity);
+			controller.PlaceOnGround(position, rotation, resetVelocity);
 			if (MuscleTest != null)
 				MuscleTest.A(controller.GetRig());
 			PhysicsSettings.A(controller.GetBodyPosition());
@@ -431,10 +431,10 @@ namespace Skiing
 			Matrix3x3 basis = new Matrix3x3(ref axisX, ref axisY, ref axisZ, false);
 
 			float speed = controller.GetGroundAlignment();
-			controller.A(point, Quat.A(basis), resetVelocity);
+			controller.PlaceOnGround(point, Quat.A(basis), resetVelocity);
 			if (MuscleTest != null)
 				MuscleTest.A(controller.GetRig());
-			controller.A(tangent * speed);
+			controller.SetVelocity(tangent * speed);
 
 			missedFlagTimer = 0f;
 			UpdateCamera(true);
@@ -454,7 +454,7 @@ namespace Skiing
 		{
 			int currentFrame = SkierState.StepCount;
 			Global.LogCategoryInfo(LogCat.PHYSICS, "CutFutureOff: " + currentFrame, null);
-			Session.CurrentRound().GE.B(currentFrame);
+			Session.CurrentRound().keyEvents.Rewind(currentFrame);
 			for (int i = snapshots.Count - 1; i >= 0; i--)
 			{
 				if (snapshots[i].frame > currentFrame)
@@ -481,13 +481,13 @@ namespace Skiing
 				snapshotIndex = index;
 				if (goingBack)
 				{
-					Session.CurrentRound().GE.D(SkierState.StepCount);
-					Session.CurrentRound().GE.c(SkierState.StepCount);
+					Session.CurrentRound().keyEvents.SeekEventBack(SkierState.StepCount);
+					Session.CurrentRound().keyEvents.SeekStateBack(SkierState.StepCount);
 				}
 				else
 				{
-					Session.CurrentRound().GE.C(SkierState.StepCount);
-					Session.CurrentRound().GE.b(SkierState.StepCount);
+					Session.CurrentRound().keyEvents.SeekEvent(SkierState.StepCount);
+					Session.CurrentRound().keyEvents.SeekState(SkierState.StepCount);
 				}
 
 				base.SetActiveState(IsStopped(), Vec3.Zero);
@@ -545,7 +545,7 @@ namespace Skiing
 
 		private bool CheckCrash()
 		{
-			if (controller.GetLastHit().Tag.aVM == 1)
+			if (controller.GetLastHit().Tag.GroupId == 1)
 			{
 				if (!IsStopped())
 					Global.LogCategoryInfo(LogCat.PHYSICS, "Skicrash: ground obstacle.", null);
@@ -558,7 +558,7 @@ namespace Skiing
 			{
 				if (!IsStopped())
 					Global.LogCategoryInfo(LogCat.PHYSICS, "Skicrash: backwards driving", null);
-				controller.A(Vec3.Zero);
+				controller.SetVelocity(Vec3.Zero);
 				Crash();
 				return true;
 			}
@@ -596,11 +596,11 @@ namespace Skiing
 				Vec3 to = controller.GetBodyPosition() + direction * reach;
 				to += offset;
 
-				GameContext.GetPhysicsScene().A("trackColl", true);
+				GameContext.GetPhysicsScene().SetGhost("trackColl", true);
 				bool hasHit = SkierState.Raycast(out hit, from, to, true);
-				GameContext.GetPhysicsScene().A("trackColl", false);
+				GameContext.GetPhysicsScene().SetGhost("trackColl", false);
 
-				if (hasHit && hit.Tag.aVM == 1)
+				if (hasHit && hit.Tag.GroupId == 1)
 				{
 					if (!IsStopped())
 						Global.LogCategoryInfo(LogCat.PHYSICS, "Skicrash: obstacle", null);
@@ -644,7 +644,7 @@ namespace Skiing
 			{
 				ResetEvent resetEvent = new ResetEvent();
 				base.GetData().events.Add(resetEvent);
-				Session.CurrentRound().Gc = Session.CurrentRound().Gc + 1;
+				Session.CurrentRound().duration = Session.CurrentRound().duration + 1;
 
 				float rewindTime, rewindTarget;
 				if (base.GetData().TryGetRewind(out rewindTime, out rewindTarget))
@@ -663,12 +663,12 @@ namespace Skiing
 
 		private void ResetStatistics()
 		{
-			Session.CurrentRound().GC.Clear();
-			Session.CurrentRound().Gc = 0;
-			Session.CurrentRound().GD = 0;
-			Session.CurrentRound().Gd = 0;
-			Session.CurrentRound().A(0);
-			Session.CurrentRound().a(0);
+			Session.CurrentRound().checkPointTimes.Clear();
+			Session.CurrentRound().duration = 0;
+			Session.CurrentRound().distance = 0;
+			Session.CurrentRound().finalTime = 0;
+			Session.CurrentRound().SetMaxJumpDistance(0);
+			Session.CurrentRound().SetTopSpeed(0);
 		}
 
 		private void Finish(bool crashed)
@@ -691,7 +691,7 @@ namespace Skiing
 
 		private void UpdatePhysics()
 		{
-			if (Session.CurrentRound().GF > 0 && SkierState.StepCount > Session.CurrentRound().GF)
+			if (Session.CurrentRound().rank > 0 && SkierState.StepCount > Session.CurrentRound().rank)
 			{
 				if ((int)base.GetStatus() < (int)SkierStatus.STOPPED)
 				{
@@ -746,17 +746,17 @@ namespace Skiing
 			UpdateAirFriction();
 			controller.ForcedCurveIndex = base.GetData().GetBoostValue();
 
-			GameContext.GetPhysicsScene().A("obstacleColl", true);
+			GameContext.GetPhysicsScene().SetGhost("obstacleColl", true);
 			controller.Step();
-			GameContext.GetPhysicsScene().A("obstacleColl", false);
+			GameContext.GetPhysicsScene().SetGhost("obstacleColl", false);
 
 			if (obstacles != null)
 			{
 				obstacles.interpolator.a(controller.GetBodyPosition(), controller.GetBodyRotation());
 				obstacles.RestoreState();
-				GameContext.GetPhysicsScene().A("trackColl", true);
+				GameContext.GetPhysicsScene().SetGhost("trackColl", true);
 				SkierState.OnObjectAdded(obstacles);
-				GameContext.GetPhysicsScene().A("trackColl", false);
+				GameContext.GetPhysicsScene().SetGhost("trackColl", false);
 			}
 
 			if (MuscleTest != null)
@@ -817,7 +817,7 @@ namespace Skiing
 				{
 					boost = base.GetData().startPosition;
 				}
-				controller.A(boost);
+				controller.SetVelocity(boost);
 			}
 
 			UpdateRaceProgress();
@@ -833,20 +833,20 @@ namespace Skiing
 			if (!controller.GetBracing() && controller.GetCanTurn())
 			{
 				int jumpDistance = (int)(controller.GetSlopeAngle() * 1000f);
-				if (jumpDistance > Session.CurrentRound().A())
-					Session.CurrentRound().A(jumpDistance);
+				if (jumpDistance > Session.CurrentRound().GetMaxJumpDistance())
+					Session.CurrentRound().SetMaxJumpDistance(jumpDistance);
 			}
 
 			int speed = (int)(controller.GetGroundAlignment() * 1000f);
-			if (speed > Session.CurrentRound().a())
-				Session.CurrentRound().a(speed);
+			if (speed > Session.CurrentRound().GetTopSpeed())
+				Session.CurrentRound().SetTopSpeed(speed);
 		}
 
 		private void UpdateTrackPosition()
 		{
 			SetPreviousTrackPosition(GetTrackPosition());
 			SetTrackPosition(base.GetData().GetTrackProgress());
-			Session.CurrentRound().GD = (int)GetTrackPosition();
+			Session.CurrentRound().distance = (int)GetTrackPosition();
 		}
 
 		private void UpdateAirFriction()
@@ -1064,17 +1064,17 @@ namespace Skiing
 				skier.IsStopped2 = stopped;
 				modeState.ApplyTo(((SkierBase)skier).GetData());
 
-				skier.Session.CurrentRound().GC.Clear();
-				skier.Session.CurrentRound().GC.AddRange(roundEntries);
-				skier.Session.CurrentRound().Gc = crashCount;
-				skier.Session.CurrentRound().GD = distance;
-				skier.Session.CurrentRound().Gd = roundCounter;
-				skier.Session.CurrentRound().A(maxJump);
-				skier.Session.CurrentRound().a(maxSpeed);
+				skier.Session.CurrentRound().checkPointTimes.Clear();
+				skier.Session.CurrentRound().checkPointTimes.AddRange(roundEntries);
+				skier.Session.CurrentRound().duration = crashCount;
+				skier.Session.CurrentRound().distance = distance;
+				skier.Session.CurrentRound().finalTime = roundCounter;
+				skier.Session.CurrentRound().SetMaxJumpDistance(maxJump);
+				skier.Session.CurrentRound().SetTopSpeed(maxSpeed);
 
 				if (skier.MuscleTest != null)
 					skier.MuscleTest.ForceAnimation = forceAnimation;
-				animatorState.A(skier.Physics);
+				animatorState.Restore(skier.Physics);
 				if (skier.MuscleTest != null)
 					skier.MuscleTest.A(muscleState);
 			}
@@ -1105,17 +1105,17 @@ namespace Skiing
 				modeState.CaptureFrom(((SkierBase)skier).GetData());
 
 				roundEntries = new List<int>();
-				roundEntries.AddRange(skier.Session.CurrentRound().GC);
-				crashCount = skier.Session.CurrentRound().Gc;
-				distance = skier.Session.CurrentRound().GD;
-				roundCounter = skier.Session.CurrentRound().Gd;
-				maxJump = skier.Session.CurrentRound().A();
-				maxSpeed = skier.Session.CurrentRound().a();
+				roundEntries.AddRange(skier.Session.CurrentRound().checkPointTimes);
+				crashCount = skier.Session.CurrentRound().duration;
+				distance = skier.Session.CurrentRound().distance;
+				roundCounter = skier.Session.CurrentRound().finalTime;
+				maxJump = skier.Session.CurrentRound().GetMaxJumpDistance();
+				maxSpeed = skier.Session.CurrentRound().GetTopSpeed();
 
 				if (skier.MuscleTest != null)
 					forceAnimation = skier.MuscleTest.ForceAnimation;
 				animatorState = default(SkierAnimator.SkierAnimatorState);
-				animatorState.a(skier.Physics);
+				animatorState.Capture(skier.Physics);
 				if (skier.MuscleTest != null)
 					muscleState = skier.MuscleTest.aE();
 			}

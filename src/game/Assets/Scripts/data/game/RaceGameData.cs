@@ -273,7 +273,7 @@ namespace RaceControls
 	{
 		public class SkierRank
 		{
-			public GhostData.Ghost result = null;
+			public GhostData.Ghost result;
 			
 			public RaceGameData race = null;
 			
@@ -287,10 +287,10 @@ namespace RaceControls
 				this.skierId = id;
 				this.updateRank = isUpdatingRank;
 				RaceGameData.TryParse(ghost.Data, out this.race);
-				if (this.result.IsTrainer)
+				if (this.result.IsLoaded)
 				{
 					this.race.Info.OsName = StringTable.Translate("Trainer");
-					this.result.RankInfo.Nickname = StringTable.Translate("Trainer");
+					this.result.Entry.Nickname = StringTable.Translate("Trainer");
 				}
 			}
 		}
@@ -322,7 +322,7 @@ namespace RaceControls
 			this.skiers.Add(skierRank);
 			if (isUpdatingRank)
 			{
-				this.rankInfo = ghost.RankInfo;
+				this.rankInfo = ghost.Entry;
 			}
 			return skierRank;
 		}
@@ -372,7 +372,7 @@ namespace RaceControls
 				{
 					if (current.skierId == id)
 					{
-						return current.result.RankInfo;
+						return current.result.Entry;
 					}
 				}
 			}
@@ -434,7 +434,7 @@ namespace RaceControls
 			{
 				if (current.updateRank)
 				{
-					current.result.RankInfo = entry;
+					current.result.Entry = entry;
 				}
 			}
 		}

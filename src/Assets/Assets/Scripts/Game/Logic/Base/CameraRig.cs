@@ -395,7 +395,7 @@ namespace Skiing
 			}
 			bool num = ((SkierBase)skier).GetStatus() != lastStatus;
 			lastStatus = ((SkierBase)skier).GetStatus();
-			if (!lightweightMode && ((SkierBase)skier).GetStatus() >= SkierBase.SkierStatus.SKIINGPOSSIBLEFALL1)
+			if (!lightweightMode && ((SkierBase)skier).GetStatus() >= SkierBase.SkierStatus.FINISHED)
 			{
 				if (followCam is SmoothFollowGame)
 				{

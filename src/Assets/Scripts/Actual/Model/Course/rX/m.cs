@@ -16,7 +16,7 @@ namespace Skiing
 
         public ControlInputBase()
         {
-            this.Race = State.aq<ModeGameRace>();
+            this.Race = State.Get<ModeGameRace>();
         }
 
         protected abstract void SampleInputs();

@@ -71,7 +71,7 @@ namespace Skiing
                         this.skier.ApplyState(new Vec3(this.FinishTarget.position), new Quat(this.FinishTarget.rotation), true);
                         this.skier.Physics.RandomFinish = this.RandomFinish;
                         this.controller.IsStopped = true;
-                        this.controller.A(Vec3.Zero);
+                        this.controller.SetVelocity(Vec3.Zero);
                         this.controller.GetRig().LY = Vec3.Zero;
                         this.controller.GetRig().LT = Vec3.Zero;
                         this.controller.GetRig().Lt = Vec3.Zero;
@@ -189,7 +189,7 @@ namespace Skiing
                 this.skier.Show();
                 this.skier.Physics.RandomFinish = this.RandomFinish;
                 this.controller.IsStopped = true;
-                this.controller.A(Vec3.Zero);
+                this.controller.SetVelocity(Vec3.Zero);
                 this.controller.GetRig().LY = Vec3.Zero;
                 this.controller.GetRig().LT = Vec3.Zero;
                 this.controller.GetRig().Lt = Vec3.Zero;
