@@ -43,5 +43,4 @@ public class LimbSegment {} public abstract class IPoseSolver { public abstract 
 public class ConnectionState {} public interface IConnection {} public class CryptoSession {} public class WalletPanel {}
 public class StateGameRacePersonalBest : StateGameMenuBar { protected virtual System.Collections.Generic.List<string> BuildSharingTargets() { return null; } }
 public class StateGameRacePaused : StateGameMenuBar { protected virtual void OnButtonClicked(Magic.Gui.Unity.Controls.Button sender) {} }
-public class StateGameAvatar : State { protected virtual void OnPurchaseRequested() {} protected virtual void OnPrepareFlow() {} }
 namespace Magic.Game.Common.Race.Parser.Xml { }

@@ -881,6 +881,11 @@ public abstract class State : ControlNode
 	// (end of economy, achievements and plug-ins)
 
 	// --- members called by the scene ---
+	/// <summary>Opens the one state of type T (as handed its work before) as a child of this one and returns it.</summary>
+	public T RequireState<T>() where T : State { T state = Get<T>(); RequireState(state); return state; }
+
+	/// <summary>The one instance of T (the same as Get).</summary>
+	public static T Value<T>() where T : ControlNode { return Get<T>(); }
 	// (end of scene)
 
 	// --- members called by the application ---

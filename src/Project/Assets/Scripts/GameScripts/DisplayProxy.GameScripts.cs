@@ -1028,5 +1028,11 @@ namespace Skiing
     {
       return skier == this.GetPlayerSkier();
     }
+
+    /// <summary>The skier of the local player (the same as GetPlayerSkier).</summary>
+    public global::Skiing.SkierRun GetLocalSkier()
+    {
+      return this.GetPlayerSkier();
+    }
   }
 }
