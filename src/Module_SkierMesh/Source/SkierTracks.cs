@@ -144,7 +144,7 @@ public class SkierTracks : MonoBehaviour
 		}
 		else
 		{
-			if (this._stripes[this._stripes.Count - 1].GetVertices())
+			if (this._stripes[this._stripes.Count - 1].IsFull())
 			{
 				this.AddStripe(this._stripes[this._stripes.Count - 1].KeepAlive, true);
 				DecalStripe previousStripe = this._stripes[this._stripes.Count - 2];

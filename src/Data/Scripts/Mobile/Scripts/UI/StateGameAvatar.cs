@@ -124,6 +124,7 @@ public class StateGameAvatar : State {
 	/// <inheritdoc />
 	public override void OnEnter() {
 		base.OnEnter();
+		AvatarCustomizer2.GetInstance().EnsureDressColors();
 		this.m_Avatar = new AvatarData(State.Get<ProfileManager>().CurrentProfile.Settings);
 		this.OnPrepareFlow();
 		this.BuildFeatures();
