@@ -878,11 +878,9 @@ public abstract class State : ControlNode
 	// (end of duels)
 
 	// --- members called by the economy, achievements and plug-ins ---
-	public T RequireState<T>() where T : State { return OpenState<T>(); }
 
 	public T ShowChild<T>() where T : State { return OpenState<T>(); }
 
-	public void ShowChild(State child) { AddChild(child); }
 
 	public bool IsOpen() { return IsActive(); }
 
