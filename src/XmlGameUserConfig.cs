@@ -29,4 +29,54 @@ public class XmlGameUserConfig : XmlUserConfig
 	/// <summary>The rate-app prompt's counters (RateAppManager).</summary>
 	[ProtoMember(10)]
 	public XmlRateDialog RateDialog = new XmlRateDialog();
+
+	/// <summary>The hints of the user interface already shown.</summary>
+	[ProtoMember(11)]
+	[XmlArray]
+	public List<UiHintPair> UiHints = new List<UiHintPair>();
+
+	/// <summary>The licence agreement was accepted (the main menu asks for it until then).</summary>
+	[ProtoMember(12)]
+	[XmlAttribute]
+	public bool AcceptedLicense;
+
+	/// <summary>The track that the track selection activated last.</summary>
+	[ProtoMember(13)]
+	[XmlAttribute]
+	public string LastActivatedTrack = string.Empty;
+
+	/// <summary>The player chose a location (the location screen is not asked again).</summary>
+	[ProtoMember(14)]
+	[XmlAttribute]
+	public bool LocationChosen;
+
+	/// <summary>How often the main menu was shown (-1: not counted).</summary>
+	[ProtoMember(15)]
+	[XmlAttribute]
+	public int MainMenuVisits = -1;
+
+	/// <summary>The race shows the control hint (until the player has raced with it).</summary>
+	[ProtoMember(16)]
+	[XmlAttribute]
+	public bool ShowControlHint = true;
+
+	/// <summary>The device vibrates on crashes.</summary>
+	[ProtoMember(17)]
+	[XmlAttribute]
+	public bool Vibration = true;
+
+	/// <summary>The group of tracks that the track selection shows (world cup, championship, a mini mode's).</summary>
+	[ProtoMember(18)]
+	[XmlAttribute]
+	public TrackGroup TrackGroup;
+
+	/// <summary>The mini mode chosen in the mode selection.</summary>
+	[ProtoMember(19)]
+	[XmlAttribute]
+	public GameMode SelectedMiniMode;
+
+	/// <summary>The chosen track type is a parallel race (a mini mode of its own).</summary>
+	[ProtoMember(20)]
+	[XmlAttribute]
+	public bool TrackTypeIsParallel;
 }

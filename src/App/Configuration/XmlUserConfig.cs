@@ -69,5 +69,15 @@ namespace Magic.Game.Common.User
 			TrackedEvents.Add(eventName);
 			return true;
 		}
+
+		/// <summary>The server's competition calendar (the track activation), as last received.</summary>
+		[ProtoMember(23)]
+		[XmlElement]
+		public XmlTrackActivatorContainer TrackActivation = new XmlTrackActivatorContainer();
+
+		/// <summary>The tournament that the player entered last (sent with the analytics of a track activation).</summary>
+		[ProtoMember(24)]
+		[XmlAttribute]
+		public int TournamentId;
 	}
 }

@@ -83,4 +83,9 @@ public class ServerSyncManager : State {
         Global.LogCategoryMessage(LogCat.ECONOMY, "ServerSyncManager syncing finished");
         mSyncIsActive = false;
     } 
+
+    /// <summary>Sends the achievement progress that was triggered since the last sync (the sync listeners queue their transfers).</summary>
+    public void PutTriggeredAchievementProgress() {
+        StartSync();
+    }
 }

@@ -337,6 +337,12 @@ namespace Achievements2
         {
             return base.HasError();
         }
+
+        /// <summary>The property's name and its value as sent.</summary>
+        public System.Collections.Generic.List<string> GetKeyValue()
+        {
+            return GetParameterValues();
+        }
     }
 
     public class SetRegisterDataRequest : Networking.ClientCommand

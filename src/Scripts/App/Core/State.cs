@@ -872,6 +872,8 @@ public abstract class State : ControlNode
 	// (end of race states)
 
 	// --- members called by the menus ---
+	/// <summary>Runs the state as a child of this one (a transfer, a sub screen); OnChildChanged hears it finish.</summary>
+	public void ActivateState(State state) { AddChild(state); }
 	// (end of menus)
 
 	// --- members called by the duels ---

@@ -198,6 +198,189 @@ public class StateMenuBar : State
 	// (end of race states)
 
 	// --- members called by the menus ---
+	/// <summary>The screen's content (hidden while a sub screen is open over it).</summary>
+	public Canvas CanvasContent;
+
+	/// <summary>The menu bar of the screen's layout (the MenuBarManager shows and hides it).</summary>
+	public Canvas CanvasMenuBar;
+
+	/// <summary>The menu bar's back button.</summary>
+	public Button ButtonBack;
+
+	/// <summary>The menu bar's home button: back to the main menu.</summary>
+	public Button ButtonHome;
+
+	/// <summary>The menu bar's user sub menu (made by GetButtonSubMenuHandler or SetupMenuBar).</summary>
+	private Networking.FadeTransition subMenuTransition;
+
+	/// <summary>Actions that run on the next update (AddOnceDelegate).</summary>
+	private readonly System.Collections.Generic.List<Action> onceDelegates = new System.Collections.Generic.List<Action>();
+
+	/// <summary>The user sub menu of the menu bar: it closes before a button's action runs (FadeAndInvoke).</summary>
+	protected Networking.FadeTransition DialogService
+	{
+		get { return subMenuTransition; }
+	}
+
+	/// <summary>Plays the short sound of a menu action (the scene's SoundBlip object).</summary>
+	protected void PlayBlipSound()
+	{
+		UnityEngine.GameObject blip = UnityEngine.GameObject.Find("SoundBlip");
+		if (blip != null && blip.audio != null)
+		{
+			blip.audio.PlayOneShot(blip.audio.clip);
+		}
+	}
+
+	/// <summary>Sets up the menu bar of the loaded layout: home leads to the main menu, back goes back, and the user
+	/// sub menu (ButtonToggleUserMenu over CanvasSubUserMenu) opens and closes.</summary>
+	protected void SetupMenuBar()
+	{
+		if (ButtonHome != null)
+		{
+			ButtonHome.OnClick = b => AddOnceDelegate(GoHome, true);
+		}
+		if (ButtonBack != null && ButtonBack.OnClick == null)
+		{
+			ButtonBack.OnClick = b => HandleBack();
+		}
+		Control root = RootControl;
+		if (subMenuTransition == null && root != null)
+		{
+			Button toggle = root.GetControlById<Button>("ButtonToggleUserMenu");
+			Canvas subMenu = root.GetControlById<Canvas>("CanvasSubUserMenu");
+			if (toggle != null && subMenu != null)
+			{
+				subMenuTransition = new Networking.FadeTransition(toggle, subMenu);
+			}
+		}
+	}
+
+	/// <summary>The home button: the screens over the main menu leave, the main menu shows its content again.</summary>
+	protected virtual void GoHome()
+	{
+		StateGameMenuMain main = State.Get<StateGameMenuMain>();
+		if (main == this)
+		{
+			HandleBack();
+			return;
+		}
+		for (ControlNode node = this; node != null && node != main; node = node.Parent)
+		{
+			if (node.Parent == main)
+			{
+				node.Finish();
+				return;
+			}
+		}
+		GotoPreviousState();
+	}
+
+	/// <summary>The toggle button opens and closes the sub menu canvas (the image turns with it); the menu bar's
+	/// actions close it before they run.</summary>
+	protected Networking.FadeTransition GetButtonSubMenuHandler(Button toggle, Canvas subMenu, Control rotated, Action onToggle, Action<float> onPosition)
+	{
+		subMenuTransition = new Networking.FadeTransition(toggle, subMenu, rotated, onToggle, onPosition);
+		return subMenuTransition;
+	}
+
+	/// <summary>Runs action on the next update, once; takeover drops the actions waiting before it (the last
+	/// choice wins) and blocks the screen's input until it ran.</summary>
+	protected void AddOnceDelegate(Action action, bool takeover)
+	{
+		if (takeover)
+		{
+			onceDelegates.Clear();
+			SetBlockInput(true);
+		}
+		onceDelegates.Add(action);
+	}
+
+	public override void UpdateOrdered()
+	{
+		base.UpdateOrdered();
+		if (subMenuTransition != null)
+		{
+			subMenuTransition.Update(false);
+		}
+		if (onceDelegates.Count > 0)
+		{
+			Action[] run = onceDelegates.ToArray();
+			onceDelegates.Clear();
+			SetBlockInput(false);
+			foreach (Action action in run)
+			{
+				action();
+			}
+		}
+	}
+
+	/// <summary>Opens the state of class T over this screen (a dialog, a login), unless it is open already.</summary>
+	protected T InjectOverOnce<T>() where T : State
+	{
+		T open = GetChild<T>();
+		if (open != null && open.IsActive())
+		{
+			return open;
+		}
+		return OpenState<T>();
+	}
+
+	/// <summary>Opens the sub screen of class T in this screen's place (its content hidden); the sub screen open
+	/// before it leaves.</summary>
+	protected T OpenAt<T>() where T : State
+	{
+		T next = Get<T>();
+		OpenAt(next);
+		return next;
+	}
+
+	/// <summary>Opens the sub screen in this screen's content area; the sub screen open before it leaves.</summary>
+	protected void OpenAt(State next)
+	{
+		foreach (ControlNode child in ChildList.ToArray())
+		{
+			if (child is StateMenuBar && child != next)
+			{
+				child.Finish();
+			}
+		}
+		if (CanvasContent != null)
+		{
+			CanvasContent.Visible = false;
+		}
+		if (!next.IsActive())
+		{
+			next.PreviousState = null;
+			AddChild(next);
+		}
+	}
+
+	/// <summary>The sub screen (a running child state) open over this screen, or null.</summary>
+	protected State GetActiveChild()
+	{
+		for (int i = ChildList.Count - 1; i >= 0; i--)
+		{
+			State child = ChildList[i] as State;
+			if (child != null && child.IsActive())
+			{
+				return child;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>Makes the loaded layout the screen's GUI (its controls bound to the fields of the same id).</summary>
+	protected void AddElements(GuiLayout layout)
+	{
+		SetLayout(layout);
+	}
+
+	/// <summary>The same under the name that the mode selection calls.</summary>
+	protected void Inline(Control layout)
+	{
+		SetLayout((GuiLayout)layout);
+	}
 	// (end of menus)
 
 	// --- members called by the duels ---

@@ -50,7 +50,7 @@ public partial class StateGameMenuMain
         /// <param name="n">button instance calling the callback</param>
     private void OnPressButtonSettings(Magic.Gui.Unity.Controls.Button n) 
     {
-        DialogService.CloseAndRun(this, () => HandleButton(n));
+        DialogService.FadeAndInvoke(this, () => HandleButton(n));
     }
 
         /// <summary>
@@ -60,7 +60,7 @@ public partial class StateGameMenuMain
         /// <param name="n">button instance calling the callback</param>
     private void OnPressButtonCredits(Magic.Gui.Unity.Controls.Button n) 
     {
-        DialogService.CloseAndRun(this, () => HandleButton(n));
+        DialogService.FadeAndInvoke(this, () => HandleButton(n));
     }
 
         /// <summary>

@@ -10,7 +10,6 @@ using App.Core;
 using Achievements2;
 using GameServerCalls;
 using Networking;
-using State = Magic.Gui.Unity.States.State;
 
 /// <summary>
 /// Represents the state of the game's main menu.
