@@ -52,7 +52,7 @@ public class XmlTrackActivatorContainer
 		}
 		catch (Exception e)
 		{
-			App.Core.Global.LogCategoryError(App.Core.LogCat.STATE, "TrackActivation: calendar can't be read: " + e.Message, null);
+			App.Core.Global.LogCategoryError(LogCat.STATE, "TrackActivation: calendar can't be read: " + e.Message, null);
 			return new XmlTrackActivatorContainer();
 		}
 	}
