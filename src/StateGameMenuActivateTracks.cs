@@ -173,7 +173,7 @@ public class StateGameMenuActivateTracks : State
 
         if (Results[tr] == ActivationResult.RESULT_TRACK_ACTIVE && Get<IabManager>().Inventory != null)
         {
-            (Get<IabManager>().Inventory).a(String.Empty, 0, tr, 1, true);
+            (Get<IabManager>().Inventory).GrantItem(String.Empty, 0, tr, 1, true);
         }
     }
 }

@@ -33,8 +33,8 @@ public class StateGameMenuLogin : StateMenuLogin
             {
                 State.GetManager<StateGameMenuFriendDuel>().NewChallenges = request.Count;
                 // Die Anzahl neuer Herausforderungen weiterleiten
-                this.ControlNode
-                    .SendMessage(new ChallengeNotification(){challengeCount = request.Count}, true);
+                ControlNode
+                    .Broadcast(new ChallengeNotification(){challengeCount = request.Count}, true);
             }
         }
         base.ApplyNetworkResult(stateNetwork);

@@ -135,9 +135,9 @@ public class StateGameMobileOptions : StateGameOptions {
 		//- APPLY Language change to running app.
 		State.Store<MagicGame>().ShowDebugPanel();
 		
-		ControlNode.Destroy(new CultureProvider.LocaleTag(), true);
+		ControlNode.Broadcast(new CultureProvider.LocaleTag(), true);
 		if (State.Store<StateNetworkTransfer>().Protocol != null) {
-			State.Store<StateNetworkTransfer>().Protocol.Language = this.m_UserConfig.Language;
+			State.Store<StateNetworkTransfer>().Protocol.Locale = this.m_UserConfig.Language;
 			
 		}
 		

@@ -76,7 +76,7 @@ public class StateGameDebugMenu : StateDebugMenuImpl
 
     private void OnAdd60kCoins()
     {
-        State.Get<IabManager>().Inventory.Add(string.Empty, 0, "c", 60000, true);
+        State.Get<IabManager>().Inventory.GrantItem(string.Empty, 0, "c", 60000, true);
     }
     
     private void OnAdd0Coins()
@@ -86,14 +86,14 @@ public class StateGameDebugMenu : StateDebugMenuImpl
     
     private void OnPrintInventory()
     {
-        State.Get<IabManager>().Inventory.PrintInventory();
+        State.Get<IabManager>().Inventory.LogInventory();
     }
     
     public void OpenEconomy()
     {
         CanvasEconomy.Visible = true;
         CanvasMenu.Visible = false;
-        ControlNode.LoadGUI(new EconomyMenuState(), true);
+        ControlNode.Broadcast(new EconomyMenuState(), true);
     }
 
     public override void GoBack()
