@@ -253,9 +253,9 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
             var cgetMotd = networkState.FindCommand<global::GameServerCalls.StartQualifyingModeRequest>();
             if(!networkState.HadError && cgetMotd != null) {
 				if(!cgetMotd.HasError()) {
-					if(!string.IsNullOrEmpty(cgetMotd.Response) && !(GetState<ModeGameMenu>().MessageOfTheDay.Equals(cgetMotd.Response))) {
-						GetState<ModeGameMenu>().MessageOfTheDay = cgetMotd.Response;
-						this.CreateState<StateMessage>().Text.SetCaption(cgetMotd.Response);
+					if(!string.IsNullOrEmpty(cgetMotd.FirstValue) && !(GetState<ModeGameMenu>().MessageOfTheDay.Equals(cgetMotd.FirstValue))) {
+						GetState<ModeGameMenu>().MessageOfTheDay = cgetMotd.FirstValue;
+						this.CreateState<StateMessage>().Text.SetCaption(cgetMotd.FirstValue);
 					}
 					else {
 						this.HandleLoadingRace();
@@ -413,7 +413,7 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
     protected override void OnLateEnable() {
         base.OnLateEnable();
 
-        State.TrackStateAppsFlyer("trackselection", null);
+        State.TrackEvent("trackselection", null);
 
         this.GameMode = this.UserConfig.GameMode;
         this.mIsMiniMode = this.GameMode != GameMode.DEFAULT || this.UserConfig.TrackTypeIsParallel;
@@ -1225,7 +1225,7 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
         dict.Add("racetype", ((RaceType) config.RaceType).ToString());
         dict.Add("tournament", ""+config.TournamentId);
 
-        State.TrackEventAppsFlyer(stateName, dict);
+        State.TrackEvent(stateName, dict);
     }
 
     private void UpdateCompetitionState(StateGameMenuTrackSelection.TrackEntry track) {
@@ -1267,11 +1267,11 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
     }
 
     private void HandleButtonClicked_Settings(Button btn) {
-        DialogService.Run(this, () => this.OnMenuButton(btn));
+        DialogService.FadeAndInvoke(this, () => this.OnMenuButton(btn));
     }
 
     private void HandleButtonClicked_Credits(Button btn) {
-        DialogService.Run(this, () => this.OnMenuButton(btn));
+        DialogService.FadeAndInvoke(this, () => this.OnMenuButton(btn));
     }
 
     private void HandleUserMenuClicked_UserEntrySelected(Button btn) {

@@ -349,6 +349,7 @@ public class StateMenuBar : State
 		{
 			CanvasContent.Visible = false;
 		}
+		openedAt = next;
 		if (!next.IsActive())
 		{
 			next.PreviousState = null;
@@ -380,6 +381,73 @@ public class StateMenuBar : State
 	protected void Inline(Control layout)
 	{
 		SetLayout((GuiLayout)layout);
+	}
+
+	/// <summary>The sub screen that OpenAt opened in the content area (none when the content shows).</summary>
+	private State openedAt;
+
+	/// <summary>The sub screen that OpenAt opened left: the content shows again.</summary>
+	public override void OnTransferCompleted(ControlNode node)
+	{
+		base.OnTransferCompleted(node);
+		if (node != null && node == openedAt && !openedAt.IsActive())
+		{
+			openedAt = null;
+			if (CanvasContent != null)
+			{
+				CanvasContent.Visible = true;
+			}
+		}
+	}
+
+	/// <summary>The sub screen asked for over this one (the running child state), or null.</summary>
+	protected State AskedForState
+	{
+		get { return GetActiveChild(); }
+	}
+
+	/// <summary>True while a sub screen that the menu opened covers the content (back shows the content again).</summary>
+	protected bool IsAdByMenu()
+	{
+		return openedAt != null && openedAt.IsActive();
+	}
+
+	/// <summary>The same as InjectOverOnce under the name that the track selection calls.</summary>
+	protected T CreateState<T>() where T : State { return InjectOverOnce<T>(); }
+
+	/// <summary>The same as OpenAt under the names that the track selections call.</summary>
+	protected void LoadState(State next) { OpenAt(next); }
+
+	protected void ChangeState(State next) { OpenAt(next); }
+
+	/// <summary>The same as GetButtonSubMenuHandler under the name that the track selection calls.</summary>
+	protected Networking.FadeTransition CreateToggleUserMenu(Button toggle, Canvas subMenu, Control rotated, Action onToggle, Action<float> onPosition)
+	{
+		return GetButtonSubMenuHandler(toggle, subMenu, rotated, onToggle, onPosition);
+	}
+
+	/// <summary>Goes over to the screen of class T: back to it when it is open under this one (the screens over it
+	/// leave), else it opens in the content area of the screen that holds this one.</summary>
+	protected void OnStateChange<T>() where T : State
+	{
+		T target = Get<T>();
+		for (ControlNode node = this; node != null; node = node.Parent)
+		{
+			if (node.Parent == target)
+			{
+				node.Finish();
+				return;
+			}
+		}
+		StateMenuBar holder = Parent as StateMenuBar;
+		if (holder != null)
+		{
+			holder.OpenAt(target);
+		}
+		else
+		{
+			OpenAt(target);
+		}
 	}
 	// (end of menus)
 
