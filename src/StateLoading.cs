@@ -98,4 +98,7 @@ public class StateLoading : State
 			}
 		}
 	}
+
+	/// <summary>The menu screen that started the loading (the track selection): where the player comes back to.</summary>
+	public State FallbackState;
 }

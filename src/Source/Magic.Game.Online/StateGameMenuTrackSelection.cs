@@ -421,7 +421,7 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
         GetState<ModeGameMenu>().EnabledCameraAds = false;
 
         this.Initialize((GuiLayout) GuiReader.LoadGui(this, "StateMenuTrackSelection", this.GetStateTags()));
-        this.InitializeHandheFrame();
+        this.SetupMenuBar();
         this.InitializeTrackCanvases();
 
         this.mMenuBarManager = GetState<MenuBarManager>();

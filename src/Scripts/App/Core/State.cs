@@ -874,6 +874,8 @@ public abstract class State : ControlNode
 	// --- members called by the menus ---
 	/// <summary>Runs the state as a child of this one (a transfer, a sub screen); OnChildChanged hears it finish.</summary>
 	public void ActivateState(State state) { AddChild(state); }
+
+	public static T Current<T>() where T : ControlNode { return Get<T>(); }
 	// (end of menus)
 
 	// --- members called by the duels ---

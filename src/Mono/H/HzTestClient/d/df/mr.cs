@@ -37,7 +37,7 @@ public class StateGameMenuModeSelection : StateGameMenuBar
 
 	protected override void GoBack()
 	{
-		if (this.HadError())
+		if (this.IsAdByMenu())
 		{
 			CanvasContent.Visible = true;
 			return;
@@ -97,7 +97,7 @@ public class StateGameMenuModeSelection : StateGameMenuBar
 				this.RefreshProfileState();
 				if (!this.IsFlowComplete(n))
 				{
-					if (this.Current is StateGameAchievements)
+					if (this.GetActiveChild() is StateGameAchievements)
 					{
 						State.Current<StateGameAchievements>().Reload();
 					}

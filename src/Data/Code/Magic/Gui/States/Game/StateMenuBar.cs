@@ -449,6 +449,23 @@ public class StateMenuBar : State
 			OpenAt(target);
 		}
 	}
+
+	/// <summary>The same as InjectOverOnce and OpenAt under the names that the mode selection calls.</summary>
+	protected T ChangeTo<T>() where T : State { return InjectOverOnce<T>(); }
+
+	protected void ChangeTo(State next) { OpenAt(next); }
+
+	/// <summary>The same as DialogService under the name that the mode selection calls.</summary>
+	protected Networking.FadeTransition Fade
+	{
+		get { return DialogService; }
+	}
+
+	/// <summary>The same as GetButtonSubMenuHandler under the name that the mode selection calls.</summary>
+	protected Networking.FadeTransition AddGestureHelper(Button toggle, Canvas subMenu, Control rotated, Action onToggle, Action<float> onPosition)
+	{
+		return GetButtonSubMenuHandler(toggle, subMenu, rotated, onToggle, onPosition);
+	}
 	// (end of menus)
 
 	// --- members called by the duels ---

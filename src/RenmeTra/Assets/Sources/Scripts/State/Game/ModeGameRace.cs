@@ -80,4 +80,11 @@ public class ModeGameRace : ModeRace
 	protected virtual void SetRacingLinesVisible(bool visible)
 	{
 	}
+
+	/// <summary>A race time in milliseconds as minutes:seconds.milliseconds ("01:23.456").</summary>
+	public static string FormatTime(int milliseconds)
+	{
+		System.TimeSpan time = System.TimeSpan.FromMilliseconds(milliseconds);
+		return ((int)time.TotalMinutes).ToString("00") + ":" + time.Seconds.ToString("00") + "." + time.Milliseconds.ToString("000");
+	}
 }
