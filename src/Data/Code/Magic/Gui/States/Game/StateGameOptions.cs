@@ -5,4 +5,11 @@ public class StateGameOptions : State
 	public virtual void SaveConfig()
 	{
 	}
+
+	/// <summary>The options close (back on the screen that opened them): what they changed is saved.</summary>
+	public override void OnExit()
+	{
+		SaveConfig();
+		base.OnExit();
+	}
 }

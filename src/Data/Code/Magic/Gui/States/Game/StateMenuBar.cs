@@ -148,10 +148,11 @@ public class StateMenuBar : State
 		return !CheckBackAvailable();
 	}
 
-	/// <summary>True when there is a screen to go back to.</summary>
+	/// <summary>True when there is a screen to go back to; a sub screen open in the content area (OpenAt) is closed
+	/// first (the screen then shows its content again).</summary>
 	protected virtual bool CheckBackAvailable()
 	{
-		return PreviousState != null;
+		return CloseOpenedAt() || PreviousState != null;
 	}
 
 	/// <summary>The screen goes back: by default to where it came from (GoBack).</summary>
@@ -465,6 +466,17 @@ public class StateMenuBar : State
 	protected Networking.FadeTransition AddGestureHelper(Button toggle, Canvas subMenu, Control rotated, Action onToggle, Action<float> onPosition)
 	{
 		return GetButtonSubMenuHandler(toggle, subMenu, rotated, onToggle, onPosition);
+	}
+
+	/// <summary>Closes the sub screen that OpenAt opened in the content area; true if one was open.</summary>
+	protected bool CloseOpenedAt()
+	{
+		if (openedAt == null || !openedAt.IsActive())
+		{
+			return false;
+		}
+		openedAt.Finish();
+		return true;
 	}
 	// (end of menus)
 
