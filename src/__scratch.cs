@@ -30,7 +30,6 @@ namespace Magic.Gui.Unity.Extended { }
 namespace Magic.Gui.Unity.Iterator { }
 namespace Magic.Gui.Unity.Model { }
 namespace Magic.Gui.Unity.States { }
-namespace Magic.Gui.Unity.States.State { }
 namespace Magic.Gui.Unity.Texts { }
 namespace Magic.Net { }
 namespace Magic.Shop { }

@@ -266,11 +266,19 @@ public class StateMenuBar : State
 			HandleBack();
 			return;
 		}
+		StateMenuBar home = main;
 		for (ControlNode node = this; node != null && node != main; node = node.Parent)
 		{
 			if (node.Parent == main)
 			{
-				node.Finish();
+				if (node == home.openedAt)
+				{
+					home.HandleBack();  // the main menu closes its sub screen and shows its content
+				}
+				else
+				{
+					node.Finish();
+				}
 				return;
 			}
 		}
