@@ -79,5 +79,14 @@ namespace Magic.Game.Common.User
 		[ProtoMember(24)]
 		[XmlElement("ScheduledNotification")]
 		public List<ScheduledNotification> ScheduledNotifications = new List<ScheduledNotification>();
+		/// <summary>The server's competition calendar (the track activation), as last received.</summary>
+		[ProtoMember(25)]
+		[XmlElement]
+		public XmlTrackActivatorContainer TrackActivation = new XmlTrackActivatorContainer();
+
+		/// <summary>The tournament that the player entered last (sent with the analytics of a track activation).</summary>
+		[ProtoMember(26)]
+		[XmlAttribute]
+		public int TournamentId;
 	}
 }

@@ -90,4 +90,8 @@ public class ServerSyncManager : State {
     public void RegisterOnStartCompleteCallback(Action<ServerSyncManager> action) { OnSync(action); }
 
     public void DeregisterOnStartCompleteCallback(Action<ServerSyncManager> action) { RemoveSyncListener(action); }
+    /// <summary>Sends the achievement progress that was triggered since the last sync (the sync listeners queue their transfers).</summary>
+    public void PutTriggeredAchievementProgress() {
+        StartSync();
+    }
 }

@@ -148,10 +148,11 @@ public class StateMenuBar : State
 		return !CheckBackAvailable();
 	}
 
-	/// <summary>True when there is a screen to go back to.</summary>
+	/// <summary>True when there is a screen to go back to; a sub screen open in the content area (OpenAt) is closed
+	/// first (the screen then shows its content again).</summary>
 	protected virtual bool CheckBackAvailable()
 	{
-		return PreviousState != null;
+		return CloseOpenedAt() || PreviousState != null;
 	}
 
 	/// <summary>The screen goes back: by default to where it came from (GoBack).</summary>
@@ -198,6 +199,293 @@ public class StateMenuBar : State
 	// (end of race states)
 
 	// --- members called by the menus ---
+	/// <summary>The screen's content (hidden while a sub screen is open over it).</summary>
+	public Canvas CanvasContent;
+
+	/// <summary>The menu bar of the screen's layout (the MenuBarManager shows and hides it).</summary>
+	public Canvas CanvasMenuBar;
+
+	/// <summary>The menu bar's back button.</summary>
+	public Button ButtonBack;
+
+	/// <summary>The menu bar's home button: back to the main menu.</summary>
+	public Button ButtonHome;
+
+	/// <summary>The menu bar's user sub menu (made by GetButtonSubMenuHandler or SetupMenuBar).</summary>
+	private Networking.FadeTransition subMenuTransition;
+
+	/// <summary>Actions that run on the next update (AddOnceDelegate).</summary>
+	private readonly System.Collections.Generic.List<Action> onceDelegates = new System.Collections.Generic.List<Action>();
+
+	/// <summary>The user sub menu of the menu bar: it closes before a button's action runs (FadeAndInvoke).</summary>
+	protected Networking.FadeTransition DialogService
+	{
+		get { return subMenuTransition; }
+	}
+
+	/// <summary>Plays the short sound of a menu action (the scene's SoundBlip object).</summary>
+	protected void PlayBlipSound()
+	{
+		UnityEngine.GameObject blip = UnityEngine.GameObject.Find("SoundBlip");
+		if (blip != null && blip.audio != null)
+		{
+			blip.audio.PlayOneShot(blip.audio.clip);
+		}
+	}
+
+	/// <summary>Sets up the menu bar of the loaded layout: home leads to the main menu, back goes back, and the user
+	/// sub menu (ButtonToggleUserMenu over CanvasSubUserMenu) opens and closes.</summary>
+	protected void SetupMenuBar()
+	{
+		if (ButtonHome != null)
+		{
+			ButtonHome.OnClick = b => AddOnceDelegate(GoHome, true);
+		}
+		if (ButtonBack != null && ButtonBack.OnClick == null)
+		{
+			ButtonBack.OnClick = b => HandleBack();
+		}
+		Control root = RootControl;
+		if (subMenuTransition == null && root != null)
+		{
+			Button toggle = root.GetControlById<Button>("ButtonToggleUserMenu");
+			Canvas subMenu = root.GetControlById<Canvas>("CanvasSubUserMenu");
+			if (toggle != null && subMenu != null)
+			{
+				subMenuTransition = new Networking.FadeTransition(toggle, subMenu);
+			}
+		}
+	}
+
+	/// <summary>The home button: the screens over the main menu leave, the main menu shows its content again.</summary>
+	protected virtual void GoHome()
+	{
+		StateGameMenuMain main = State.Get<StateGameMenuMain>();
+		if (main == this)
+		{
+			HandleBack();
+			return;
+		}
+		StateMenuBar home = main;
+		for (ControlNode node = this; node != null && node != main; node = node.Parent)
+		{
+			if (node.Parent == main)
+			{
+				if (node == home.openedAt)
+				{
+					home.HandleBack();  // the main menu closes its sub screen and shows its content
+				}
+				else
+				{
+					node.Finish();
+				}
+				return;
+			}
+		}
+		GotoPreviousState();
+	}
+
+	/// <summary>The toggle button opens and closes the sub menu canvas (the image turns with it); the menu bar's
+	/// actions close it before they run.</summary>
+	protected Networking.FadeTransition GetButtonSubMenuHandler(Button toggle, Canvas subMenu, Control rotated, Action onToggle, Action<float> onPosition)
+	{
+		subMenuTransition = new Networking.FadeTransition(toggle, subMenu, rotated, onToggle, onPosition);
+		return subMenuTransition;
+	}
+
+	/// <summary>Runs action on the next update, once; takeover drops the actions waiting before it (the last
+	/// choice wins) and blocks the screen's input until it ran.</summary>
+	protected void AddOnceDelegate(Action action, bool takeover)
+	{
+		if (takeover)
+		{
+			onceDelegates.Clear();
+			SetBlockInput(true);
+		}
+		onceDelegates.Add(action);
+	}
+
+	public override void UpdateOrdered()
+	{
+		base.UpdateOrdered();
+		if (subMenuTransition != null)
+		{
+			subMenuTransition.Update(false);
+		}
+		if (onceDelegates.Count > 0)
+		{
+			Action[] run = onceDelegates.ToArray();
+			onceDelegates.Clear();
+			SetBlockInput(false);
+			foreach (Action action in run)
+			{
+				action();
+			}
+		}
+	}
+
+	/// <summary>Opens the state of class T over this screen (a dialog, a login), unless it is open already.</summary>
+	protected T InjectOverOnce<T>() where T : State
+	{
+		T open = GetChild<T>();
+		if (open != null && open.IsActive())
+		{
+			return open;
+		}
+		return OpenState<T>();
+	}
+
+	/// <summary>Opens the sub screen of class T in this screen's place (its content hidden); the sub screen open
+	/// before it leaves.</summary>
+	protected T OpenAt<T>() where T : State
+	{
+		T next = Get<T>();
+		OpenAt(next);
+		return next;
+	}
+
+	/// <summary>Opens the sub screen in this screen's content area; the sub screen open before it leaves.</summary>
+	protected void OpenAt(State next)
+	{
+		foreach (ControlNode child in ChildList.ToArray())
+		{
+			if (child is StateMenuBar && child != next)
+			{
+				child.Finish();
+			}
+		}
+		if (CanvasContent != null)
+		{
+			CanvasContent.Visible = false;
+		}
+		openedAt = next;
+		if (!next.IsActive())
+		{
+			next.PreviousState = null;
+			AddChild(next);
+		}
+	}
+
+	/// <summary>The sub screen (a running child state) open over this screen, or null.</summary>
+	protected State GetActiveChild()
+	{
+		for (int i = ChildList.Count - 1; i >= 0; i--)
+		{
+			State child = ChildList[i] as State;
+			if (child != null && child.IsActive())
+			{
+				return child;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>Makes the loaded layout the screen's GUI (its controls bound to the fields of the same id).</summary>
+	protected void AddElements(GuiLayout layout)
+	{
+		SetLayout(layout);
+	}
+
+	/// <summary>The same under the name that the mode selection calls.</summary>
+	protected void Inline(Control layout)
+	{
+		SetLayout((GuiLayout)layout);
+	}
+
+	/// <summary>The sub screen that OpenAt opened in the content area (none when the content shows).</summary>
+	private State openedAt;
+
+	/// <summary>The sub screen that OpenAt opened left: the content shows again.</summary>
+	public override void OnTransferCompleted(ControlNode node)
+	{
+		base.OnTransferCompleted(node);
+		if (node != null && node == openedAt && !openedAt.IsActive())
+		{
+			openedAt = null;
+			if (CanvasContent != null)
+			{
+				CanvasContent.Visible = true;
+			}
+		}
+	}
+
+	/// <summary>The sub screen asked for over this one (the running child state), or null.</summary>
+	protected State AskedForState
+	{
+		get { return GetActiveChild(); }
+	}
+
+	/// <summary>True while a sub screen that the menu opened covers the content (back shows the content again).</summary>
+	protected bool IsAdByMenu()
+	{
+		return openedAt != null && openedAt.IsActive();
+	}
+
+	/// <summary>The same as InjectOverOnce under the name that the track selection calls.</summary>
+	protected T CreateState<T>() where T : State { return InjectOverOnce<T>(); }
+
+	/// <summary>The same as OpenAt under the names that the track selections call.</summary>
+	protected void LoadState(State next) { OpenAt(next); }
+
+	protected void ChangeState(State next) { OpenAt(next); }
+
+	/// <summary>The same as GetButtonSubMenuHandler under the name that the track selection calls.</summary>
+	protected Networking.FadeTransition CreateToggleUserMenu(Button toggle, Canvas subMenu, Control rotated, Action onToggle, Action<float> onPosition)
+	{
+		return GetButtonSubMenuHandler(toggle, subMenu, rotated, onToggle, onPosition);
+	}
+
+	/// <summary>Goes over to the screen of class T: back to it when it is open under this one (the screens over it
+	/// leave), else it opens in the content area of the screen that holds this one.</summary>
+	protected void OnStateChange<T>() where T : State
+	{
+		T target = Get<T>();
+		for (ControlNode node = this; node != null; node = node.Parent)
+		{
+			if (node.Parent == target)
+			{
+				node.Finish();
+				return;
+			}
+		}
+		StateMenuBar holder = Parent as StateMenuBar;
+		if (holder != null)
+		{
+			holder.OpenAt(target);
+		}
+		else
+		{
+			OpenAt(target);
+		}
+	}
+
+	/// <summary>The same as InjectOverOnce and OpenAt under the names that the mode selection calls.</summary>
+	protected T ChangeTo<T>() where T : State { return InjectOverOnce<T>(); }
+
+	protected void ChangeTo(State next) { OpenAt(next); }
+
+	/// <summary>The same as DialogService under the name that the mode selection calls.</summary>
+	protected Networking.FadeTransition Fade
+	{
+		get { return DialogService; }
+	}
+
+	/// <summary>The same as GetButtonSubMenuHandler under the name that the mode selection calls.</summary>
+	protected Networking.FadeTransition AddGestureHelper(Button toggle, Canvas subMenu, Control rotated, Action onToggle, Action<float> onPosition)
+	{
+		return GetButtonSubMenuHandler(toggle, subMenu, rotated, onToggle, onPosition);
+	}
+
+	/// <summary>Closes the sub screen that OpenAt opened in the content area; true if one was open.</summary>
+	protected bool CloseOpenedAt()
+	{
+		if (openedAt == null || !openedAt.IsActive())
+		{
+			return false;
+		}
+		openedAt.Finish();
+		return true;
+	}
 	// (end of menus)
 
 	// --- members called by the duels ---

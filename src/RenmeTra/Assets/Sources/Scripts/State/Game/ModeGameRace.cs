@@ -92,4 +92,10 @@ public class ModeGameRace : ModeRace
 
 	/// <summary>The ski that a private tournament forces on its racers (null when free).</summary>
 	public SkiSettings ForceSkiSettings;
+	/// <summary>A race time in milliseconds as minutes:seconds.milliseconds ("01:23.456").</summary>
+	public static string FormatTime(int milliseconds)
+	{
+		System.TimeSpan time = System.TimeSpan.FromMilliseconds(milliseconds);
+		return ((int)time.TotalMinutes).ToString("00") + ":" + time.Seconds.ToString("00") + "." + time.Milliseconds.ToString("000");
+	}
 }
