@@ -50,5 +50,17 @@ namespace App.Core
 		{
 			simulatedKey = key;
 		}
+
+		/// <summary>True while the mouse button (a finger on a touch screen) is held, or once for a simulated press.</summary>
+		public static bool CheckMouse()
+		{
+			return WasPressed() || Input.GetMouseButton(0);
+		}
+
+		/// <summary>True while any key or the mouse button is held.</summary>
+		public static bool CheckButtonAny()
+		{
+			return Input.anyKey || Input.GetMouseButton(0);
+		}
 	}
 }

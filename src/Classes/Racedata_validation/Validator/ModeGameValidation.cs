@@ -59,7 +59,7 @@ public class ModeGameValidation : ModeValidation
 			}), null);
 			racedatavalid = false;
 		}
-		else if (this.RaceWorld.simTime > this.mCurrentRaceData.CurrentRound().Gd)
+		else if (this.RaceWorld.simTime > this.mCurrentRaceData.CurrentRound().finalTime)
 		{
 			Global.LogWarning("validation failed, nick=" + this.mCurrentRaceData.Info.apP + ", final time is wrong", null);
 			racedatavalid = false;

@@ -100,6 +100,9 @@ namespace AppConfig
 		/// <summary>The same under the name that the ad manager calls.</summary>
 		public static bool UseAssetBundles() { return UseBundles(); }
 
+		/// <summary>Lets the device vibrate (a crash in the race).</summary>
+		public static void Vibrate() { UnityEngine.Handheld.Vibrate(); }
+
 		/// <summary>Loads an asset by its project path where the assets are not bundled (the editor's asset database).</summary>
 		public static Object Load(string path)
 		{

@@ -275,6 +275,7 @@ public abstract class State : ControlNode
 	public bool IsGuiActionKeyBlocked
 	{
 		get { return blockInput; }
+		set { blockInput = value; }
 	}
 
 	/// <summary>True while an active modal state, opened outside this state's own subtree, covers it.</summary>
@@ -869,6 +870,96 @@ public abstract class State : ControlNode
 	}
 
 	// --- members called by the race states ---
+	public static T GetProperty<T>() where T : ControlNode { return Get<T>(); }
+
+	/// <summary>Goes over to the state of class T in this state's place (SwitchTo).</summary>
+	public void SetDesiredState<T>() where T : State { SwitchTo<T>(); }
+
+	public void changeState<T>() where T : State { SetDesiredState<T>(); }
+
+	/// <summary>Runs the one state of class T as a dialog over this one (a child) and returns it.</summary>
+	public T PushDialogState<T>() where T : State { return Activate<T>(); }
+
+	public T getChild<T>() where T : State { return PushDialogState<T>(); }
+
+	/// <summary>The dialog state closes: it leaves its parent, which is on top again.</summary>
+	public void PopDialogState() { LeaveState(); }
+
+	public void SetGui(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	public void layout(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	/// <summary>Binds the controls of the state's layout to its public fields of the same id again.</summary>
+	public void autoAssign()
+	{
+		Magic.Gui.Unity.Controls.Control control = RootControl;
+		if (control != null)
+		{
+			control.BindState(this);
+		}
+	}
+
+	/// <summary>The running child state that is on top (the last one opened), or null.</summary>
+	public State GetCurrentState()
+	{
+		for (int i = ChildList.Count - 1; i >= 0; i--)
+		{
+			State child = ChildList[i] as State;
+			if (child != null && child.IsActive())
+			{
+				return child;
+			}
+		}
+		return null;
+	}
+
+	public State getTopChild() { return GetCurrentState(); }
+
+	/// <summary>The first running child that matches, or null.</summary>
+	public ControlNode findChild(Predicate<ControlNode> match)
+	{
+		foreach (ControlNode child in ChildList)
+		{
+			if (match(child))
+			{
+				return child;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>Locks the mouse cursor to the game view (racing) or frees it.</summary>
+	public void LockCursor(bool locked) { Screen.lockCursor = locked; }
+
+	/// <summary>True while an action key (or button) is still held: the menu's action keys stay blocked until it is let go.</summary>
+	public bool IsThereAnActionButtonInMenu() { return ConnectionState2.CheckButtonAny(); }
+
+	public bool isGuiActionKeyPressed() { return IsThereAnActionButtonInMenu(); }
+
+	/// <summary>The state hears broadcast messages even while a dialog covers it.</summary>
+	public bool AlwaysReceiveEvents;
+
+	/// <summary>A timed event for the analytics plug-in (ended by EndTimedEvent).</summary>
+	public static void StartTimedEvent(string eventName, Dictionary<string, string> parameters)
+	{
+		if (TrackingListener != null)
+		{
+			TrackingListener.LogTimedEvent(eventName, parameters);
+		}
+	}
+
+	public static void EndTimedEvent(string eventName)
+	{
+		if (TrackingListener != null)
+		{
+			TrackingListener.EndTimedEvent(eventName);
+		}
+	}
+
+	/// <summary>Goes over to next in this state's place (SwitchToState).</summary>
+	public void SwitchTo(State next) { SwitchToState(next); }
+
+	public static void PostEvent(string eventName, Dictionary<string, string> parameters) { TrackEvent(eventName, parameters); }
 	// (end of race states)
 
 	// --- members called by the menus ---

@@ -54,7 +54,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 	{
 		if (! CanReturnFromState())
 		{
-			A(new Action(ResumePlayMode), true);
+			SaveProfileThen(new Action(ResumePlayMode), true);
 		}
 	}
 
@@ -167,7 +167,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 	protected override void OnLateEnable()
 	{
 		base.OnLateEnable();
-		State.B("racestartmenu", null);
+		State.TrackEvent("racestartmenu", null);
 	}
 
 	protected override bool CanReturnFromState()
@@ -235,26 +235,26 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 	{
 		if (Get<ModeGameRace>().IsTraining)
 		{
-			A(Get<StateGameRaceGhostTraining>());
+			OpenSubState(Get<StateGameRaceGhostTraining>());
 		}
 		else
 		{
-			A(Get<StateGameRaceGhost>());
+			OpenSubState(Get<StateGameRaceGhost>());
 		}
 	}
 
 	protected virtual void QueueStartRace()
 	{
-		A(new Action(OnStart), true);
+		SaveProfileThen(new Action(OnStart), true);
 	}
 
 	protected virtual void HandleMenuButton(Button b)
 	{
-		A(b);
+		ButtonClickedFade(b);
 
 		if (b == ButtonSettings)
 		{
-			A(Get<StateGameOptions>());
+			OpenSubState(Get<StateGameOptions>());
 		}
 		else if (b == ButtonSki)
 		{
@@ -268,7 +268,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 			{
 				Get<StateGameSki>().SetOriginalSki(Get<ModeGameRace>().GetRaceSettings());
 			}
-			A(Get<StateGameSki>());
+			OpenSubState(Get<StateGameSki>());
 		}
 		else if (b == ButtonGhost)
 		{
@@ -276,7 +276,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		}
 		else if (b == ButtonAvatar)
 		{
-			A(Get<StateGameAvatar>());
+			OpenSubState(Get<StateGameAvatar>());
 		}
 	}
 
@@ -300,10 +300,10 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		{
 			mgr.CreateSkier();
 		}
-		mgr.RaceInfo.B();
+		mgr.RaceInfo.CommitPending();
 		Get<Hud>().Reset();
 
-		A((GuiLayout)GuiReader.LoadGui(this, "StateGameRaceStartMenu", GetLayoutTags()));
+		SetLayout((GuiLayout)GuiReader.LoadGui(this, "StateGameRaceStartMenu", GetLayoutTags()));
 
 		Get<StateIga>().RegisterState(this);
 		Get<StateIga>().RefreshIgaControls(RootControl, null, true);
@@ -383,7 +383,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 		if (!mgr.IsTraining)
 		{
-			if (!mgr.IsCreditValid || mgr.RaceInfo.GH || ForceNewGame)
+			if (!mgr.IsCreditValid || mgr.RaceInfo.isFinished || ForceNewGame)
 			{
 				Open<StateWorldLeaders>();
 			}
@@ -418,11 +418,11 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 	private void OnSettingsButton(Button b)
 	{
-		DialogService.A(this, new Action(() => HandleMenuButton(b)));
+		DialogService.Run(this, new Action(() => HandleMenuButton(b)));
 	}
 
 	private void OnAvatarButton(Button b)
 	{
-		DialogService.A(this, new Action(() => HandleMenuButton(b)));
+		DialogService.Run(this, new Action(() => HandleMenuButton(b)));
 	}
 }

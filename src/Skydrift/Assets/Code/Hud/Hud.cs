@@ -122,7 +122,7 @@ public abstract class Hud : State {
 	protected bool IsAhead (int p = -1, int q = -1)
 	{
 		if (p < 0) {
-			p = this.currentRacer.Session.CurrentRound ().Gd;
+			p = this.currentRacer.Session.CurrentRound ().finalTime;
 			if (this.IsSecondParallelPlayer ())
                 p = currentRacer.Session.TotalFinalTime ();
         }
@@ -130,7 +130,7 @@ public abstract class Hud : State {
 		if (q < 0) {
 			q = 0;
 			if (ghostRecord != null) {
-				q = ghostRecord.CurrentRound ().Gd;
+				q = ghostRecord.CurrentRound ().finalTime;
 				if (this.IsSecondParallelPlayer ())
                     q = ghostRecord.TotalFinalTime ();
             }
@@ -226,15 +226,15 @@ public abstract class Hud : State {
 	{
 		q = 0;
 		if (this.gameMode.IsTraining) {
-			p = this.currentRacer.Session.CurrentRound ().Gd;
+			p = this.currentRacer.Session.CurrentRound ().finalTime;
 			if (ghostRecord != null) {
-				q = ghostRecord.CurrentRound ().Gd;
+				q = ghostRecord.CurrentRound ().finalTime;
 			}
 			if (q > 0 && ghostRecord != null && ghostRecord.Info.apP.Equals (this.currentRacer.Session.Info.apP)) {
 				p = q;
 			}
 		} else if (this.gameMode.IsReplay) {
-			p = this.currentRacer.Session.CurrentRound ().Gd;
+			p = this.currentRacer.Session.CurrentRound ().finalTime;
 		} else {
 			GetRankingCommand.RankingEntry ranking = this.gameMode.RaceInfo.GetRankForSkier (this.gameMode.RaceWorld.a ());
 			p = ((ranking == null) ? 0 : ranking.Points);
@@ -246,7 +246,7 @@ public abstract class Hud : State {
 	{
 		int p = 0;
 		if (ghostRecord != null) {
-			p = ghostRecord.rounds [0].Gd;
+			p = ghostRecord.rounds [0].finalTime;
 		}
 		if (this.gameMode.GetRaceTick () == 0) {
 			this.ShowCheckpointTime (0);
@@ -255,7 +255,7 @@ public abstract class Hud : State {
 			int num = currentRacer.Session.TotalFinalTime ();
 			p = num;
 			if (ghostRecord != null) {
-				p = ghostRecord.rounds [0].Gd;
+				p = ghostRecord.rounds [0].finalTime;
 			}
 			this.EnterCheckpoint (num, p);
 		}
@@ -263,10 +263,10 @@ public abstract class Hud : State {
 	
 	protected virtual void ShowGhostDelta ()
 	{
-		this.ShowCheckpointTime (this.currentRacer.Session.CurrentRound ().Gd);
+		this.ShowCheckpointTime (this.currentRacer.Session.CurrentRound ().finalTime);
 		if (ghostRecord != null) {
-			int p = ghostRecord.CurrentRound ().Gd;
-			int num = (p != 0) ? (this.currentRacer.Session.CurrentRound ().Gd - p) : 0;
+			int p = ghostRecord.CurrentRound ().finalTime;
+			int num = (p != 0) ? (this.currentRacer.Session.CurrentRound ().finalTime - p) : 0;
 			string s = ModeGameRace.FormatSignedTime (num);
 			this.SetDeltaText (s);
 		}
@@ -291,10 +291,10 @@ public abstract class Hud : State {
 	{
 		if (ghostRecord != null) {
 			int p = 0;
-			if (this.preCheckpointIndex < ghostRecord.CurrentRound ().GC.Count) {
-				p = ghostRecord.CurrentRound ().GC [this.preCheckpointIndex];
+			if (this.preCheckpointIndex < ghostRecord.CurrentRound ().checkPointTimes.Count) {
+				p = ghostRecord.CurrentRound ().checkPointTimes [this.preCheckpointIndex];
 				if (this.IsSecondParallelPlayer ())
-                    p += ghostRecord.rounds [0].Gd;
+                    p += ghostRecord.rounds [0].finalTime;
             }
 			this.ShowRaceTime (p);
 		}
@@ -303,14 +303,14 @@ public abstract class Hud : State {
 	protected virtual void ShowGhostTime ()
 	{
 		if (ghostRecord != null) {
-			this.ShowRaceTime (ghostRecord.CurrentRound ().Gd);
+			this.ShowRaceTime (ghostRecord.CurrentRound ().finalTime);
 		}
 	}
 	
 	protected virtual void ShowStartingTime ()
 	{
 		if (ghostRecord != null) {
-			int p = (this.gameMode.GetRaceTick () != 0) ? ghostRecord.TotalFinalTime () : ghostRecord.CurrentRound ().Gd;
+			int p = (this.gameMode.GetRaceTick () != 0) ? ghostRecord.TotalFinalTime () : ghostRecord.CurrentRound ().finalTime;
 			this.ShowRaceTime (p);
 		}
 	}
@@ -385,13 +385,13 @@ public abstract class Hud : State {
 		case Hud.HudState.CHECKPOINT:
 			int q = 0;
 			int r = this.lastCheckpoint.Rank;
-			if (this.ghostRecord != null && this.lastCheckpoint.Lap < ghostRecord.CurrentRound ().GC.Count) {
-				q = ghostRecord.CurrentRound ().GC [this.lastCheckpoint.Lap];
+			if (this.ghostRecord != null && this.lastCheckpoint.Lap < ghostRecord.CurrentRound ().checkPointTimes.Count) {
+				q = ghostRecord.CurrentRound ().checkPointTimes [this.lastCheckpoint.Lap];
 			}
 			if (this.IsSecondParallelPlayer ()) {
-				r += this.currentRacer.Session.rounds [0].Gd;
+				r += this.currentRacer.Session.rounds [0].finalTime;
 				if (this.ghostRecord != null) {
-					q += ghostRecord.rounds [0].Gd;
+					q += ghostRecord.rounds [0].finalTime;
 				}
 			}
 			this.EnterCheckpoint (r, q);
@@ -493,10 +493,10 @@ public abstract class Hud : State {
 			ChangeState (HudState.PRE_CHECKPOINT);
 		} else if (k >= 0 && k == p) {
 			float num = Mathf.Max (gameMode.RaceWorld.D ().C (), 0f);
-			float num2 = currentRacer.Session.CurrentRound ().GC[p] * 0.001f;
+			float num2 = currentRacer.Session.CurrentRound ().checkPointTimes[p] * 0.001f;
 
 			if (num - num2 < 3f) {
-				lastCheckpoint = new ScoreEvent (p, currentRacer.Session.CurrentRound ().GC [p], false);
+				lastCheckpoint = new ScoreEvent (p, currentRacer.Session.CurrentRound ().checkPointTimes [p], false);
 				ChangeState (HudState.CHECKPOINT);
 				checkpointTimer = 3f - (num - num2);
 			} else {
@@ -787,7 +787,7 @@ public abstract class Hud : State {
 			float atime = ((SkierBase)this.currentRacer).GetData ().IX;
 			atime = Mathf.Max (atime, 0f);
 			if (this.IsSecondParallelPlayer ()) {
-				atime += currentRacer.Session.rounds [0].Gd * 0.001f;
+				atime += currentRacer.Session.rounds [0].finalTime * 0.001f;
 			}
 			this.ShowCheckpointTime ((int)(atime * 1000f));
 		}
@@ -856,7 +856,7 @@ public abstract class Hud : State {
 		for (int t = 0; t < this.gameMode.RaceInfo.SkierCount (); t++) {
 			RaceInfo.SkierRank rank = this.gameMode.RaceInfo.GetSkier (t);
 			if (rank.race != null) {
-				int ccTime = rank.race.CurrentRound ().Gd;
+				int ccTime = rank.race.CurrentRound ().finalTime;
 				if (p == 0 || ccTime < p) {
 					q = p;
 					s = r;

@@ -105,7 +105,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 	{
 		if (IsBlocked())
 		{
-			if ((CanvasContent != null) && (!State.get<ModeGameRace>().IsReplay))
+			if ((CanvasContent != null) && (!State.Get<ModeGameRace>().IsReplay))
 				CanvasContent.Visible = true;
 			
 			return;
@@ -173,7 +173,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 
 	public override void ResetState()
 	{
-		State.get<MenuBarManager>().ShowLast(this);
+		State.Get<MenuBarManager>().ShowLast(this);
 		
 		base.ResetState();
 		
@@ -189,7 +189,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 		menuLocked = false;
 		_fbMessageShown = false;
 		
-		State.get<AdMobPluginManager>().SetVisible(false);
+		State.Get<AdMobPluginManager>().SetVisible(false);
 		
 		if ((_camera != null) && (_originalParent != null))
 			_camera.parent = _originalParent;
@@ -202,19 +202,19 @@ public class StateGameRaceFinished : StateGameMenuBar
 	{
 		base.Initialize();
 		
-		_worldLeaders = State.get<StateWorldLeaders>();
+		_worldLeaders = State.Get<StateWorldLeaders>();
 		
 		AlwaysReceiveEvents = true;
 		introTimer = 5f;
 		
-		_adMobManager = State.get<AdMobPluginManager>();
+		_adMobManager = State.Get<AdMobPluginManager>();
 		
-		ModeGameRace modeGameRace = State.get<ModeGameRace>();
-		_edition = State.get<GameArgumentsBase>().Edition;
+		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
+		_edition = State.Get<GameArgumentsBase>().Edition;
 		
-        State.get<MenuBarManager>().Register(this);
+        State.Get<MenuBarManager>().Register(this);
         
-		_hud = State.get<Hud>();
+		_hud = State.Get<Hud>();
 		getChild<Hud>().ChangeState(Hud.HudState.FINISHED);
 		
 		layout(GuiReader.LoadGui(this, "StateGameRaceFinished", null));
@@ -249,7 +249,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 		
 		if (!modeGameRace.IsDuel && !modeGameRace.IsPrivateTournament)
 		{
-			StateGameMenuTrackSelection trackSelection = State.get<StateGameMenuTrackSelection>();
+			StateGameMenuTrackSelection trackSelection = State.Get<StateGameMenuTrackSelection>();
 			_isExtraTrack = trackSelection.CurrentTrack.Entry.IsExtraTrack();
 		}
 		
@@ -260,14 +260,14 @@ public class StateGameRaceFinished : StateGameMenuBar
 
 		if (!string.IsNullOrEmpty(url))
 		{
-			string nick = State.get<ProfileManager>().CurrentProfile.Player.Nickname;
+			string nick = State.Get<ProfileManager>().CurrentProfile.Player.Nickname;
 			string track = _findTrackId();
 
             if (track != string.Empty)
             {
                 url = url.Replace("%nick%", nick);
                 url = url.Replace("%id%", track);
-                url = url.Replace("%lang%", State.get<UserConfigManager>().Config.Language);
+                url = url.Replace("%lang%", State.Get<UserConfigManager>().Config.Language);
                 
                 ButtonWebRanking.OnClick = (Button btn) => {
                     getChild<WebViewPluginManager>().SendCommand("Open", new string[] { url });
@@ -297,7 +297,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 		
 		CanvasContent.Visible = false;
 		
-		State.get<AdManagerIga>().SendIgaData();
+		State.Get<AdManagerIga>().SendIgaData();
 
 		if (modeGameRace.IsReplay)
 			return;
@@ -320,7 +320,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			}
 			
 			if (GhostDataTraining != null && _isFirstPlace)
-				State.get<RateAppManager>().RecordBestTime();
+				State.Get<RateAppManager>().RecordBestTime();
 			
 			GetRankingCommand.RankingEntry currentGhost = new GetRankingCommand.RankingEntry()
 			{
@@ -358,7 +358,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			
 			_layoutRanking(new RankingGroup(ghosts, rankingIndex));
 			
-			XmlGameOfflineProfile gameDataTraining = (XmlGameOfflineProfile) State.get<OfflineProfileManager>().CurrentProfile;			
+			XmlGameOfflineProfile gameDataTraining = (XmlGameOfflineProfile) State.Get<OfflineProfileManager>().CurrentProfile;			
 			XmlGameOfflineProfile.GhostDataPair prevTrainingGhost = gameDataTraining.GetTrainingGhost(modeGameRace.CurrentTrackName, modeGameRace.CurrentWeather, modeGameRace.CurrentGameMode);		
 			
 			bool isBestTime = prevTrainingGhost == null;
@@ -385,13 +385,13 @@ public class StateGameRaceFinished : StateGameMenuBar
 				
 				gameDataTraining.SetTrainingGhost(newTrainingGhost);
 				
-				State.get<OfflineProfileManager>().Save();
+				State.Get<OfflineProfileManager>().Save();
 			}
 		}
 		else
 		{
 			if (QualifiedMessages.Count == 0 && !string.IsNullOrEmpty(BestTimeMessage))
-				State.get<RateAppManager>().RecordBestTime();
+				State.Get<RateAppManager>().RecordBestTime();
 			
 			_rankingPages = new List<RankingGroup>();
 			_rankingPages.Add(new RankingGroup(RankingInt, _findMyRanking(RankingInt)));
@@ -400,7 +400,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			if (modeGameRace.IsPrivateTournament)
                 CanvasRankingSwitch.Visible = false;
 
-			XmlProfile profile = State.get<ProfileManager>().CurrentProfile;
+			XmlProfile profile = State.Get<ProfileManager>().CurrentProfile;
 
 			if (_edition.IsFacebookEnabled() 
 				&& profile.Player.SocialNetworkType == SocialNetworkType.Facebook
@@ -442,7 +442,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 
     public override void HandleMenuKey(ref bool pauseButtonPlugin)
 	{
-		if (State.get<WebViewPluginManager>().IsOpen())
+		if (State.Get<WebViewPluginManager>().IsOpen())
 		{
 			pauseButtonPlugin = false;
 			return;
@@ -542,7 +542,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			CanvasContent.Visible = false;
 		
 		if (btn == ButtonSettings)
-			OnStateEntered(State.get<StateGameOptions>());
+			OnStateEntered(State.Get<StateGameOptions>());
 	}
 	
 	protected void ReturnToRaceRestart()
@@ -574,7 +574,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			_fbMessageShown = true;
 			
 			if (QualifiedMessages.Count > 0 && !_isExtraTrack)
-				State.get<StateGameRacePersonalBest>().QualifiedMsg = QualifiedMessages[0];
+				State.Get<StateGameRacePersonalBest>().QualifiedMsg = QualifiedMessages[0];
 			
 			getChild<StateGameRacePersonalBest>();
 
@@ -605,11 +605,11 @@ public class StateGameRaceFinished : StateGameMenuBar
 	private bool _blockRetry()
 	{
 		bool blockRetry = false;
-		ModeGameRace modeGameRace = State.get<ModeGameRace>();
+		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		
 		if (modeGameRace.IsPrivateTournament)
 		{
-			bool hasStartsLeft = State.get<ProfileManager>().CurrentProfile.StartsLeft(modeGameRace.CurrentTournamentId) > 0;
+			bool hasStartsLeft = State.Get<ProfileManager>().CurrentProfile.StartsLeft(modeGameRace.CurrentTournamentId) > 0;
 				
 			blockRetry = !hasStartsLeft;
 		}
@@ -788,14 +788,14 @@ public class StateGameRaceFinished : StateGameMenuBar
 
 	private string _findTrackId()
 	{
-		ModeGameRace modeGameRace = State.get<ModeGameRace>();
+		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		
 		if (modeGameRace.CurrentRaceType == RaceType.TOURNAMENT)
 		{
 			return modeGameRace.CurrentTournamentId.ToString();
 		}
 		
-		XmlTrackActivatorEntry[] trackActivations = State.get<UserConfigManager>().Config.TrackActivation.GetDecoded().Tracks;
+		XmlTrackActivatorEntry[] trackActivations = State.Get<UserConfigManager>().Config.TrackActivation.GetDecoded().Tracks;
 		XmlTrackActivatorEntry entry = trackActivations.FirstOrDefault((XmlTrackActivatorEntry activator) => activator.TrackId == modeGameRace.CurrentTrackId 
 			&& activator.WeatherId == (int) modeGameRace.CurrentWeather && activator.RaceClass == (int) modeGameRace.CurrentGameMode);
 		
@@ -849,8 +849,8 @@ public class StateGameRaceFinished : StateGameMenuBar
 		}
 		else
 		{
-			ModeGameRace modeGameRace = State.get<ModeGameRace>();
-			StateGameRaceStartReplay stateGameRaceStartReplay = State.get<StateGameRaceStartReplay>();
+			ModeGameRace modeGameRace = State.Get<ModeGameRace>();
+			StateGameRaceStartReplay stateGameRaceStartReplay = State.Get<StateGameRaceStartReplay>();
 			stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.GetActiveSkier().Session;
 			stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.RankInfo;
 			changeState<StateGameRaceStartReplay>();
@@ -889,8 +889,8 @@ public class StateGameRaceFinished : StateGameMenuBar
 			
             case 1:
 
-            c = State.get<ProfileManager>().CurrentProfile.Player.Location;
-			ImageRanking.SetTexture(_getFlagTexture(State.get<GameArgumentsBase>().Edition, c));
+            c = State.Get<ProfileManager>().CurrentProfile.Player.Location;
+			ImageRanking.SetTexture(_getFlagTexture(State.Get<GameArgumentsBase>().Edition, c));
             ImageRanking.Visible = true;
             ImageFb.Visible = false;
 			_showReverseTimer = -1;
@@ -934,13 +934,13 @@ public class StateGameRaceFinished : StateGameMenuBar
 		
 		if (HasActiveOverlay()) return;
 		
-		if (State.get<ModeGameRace>().IsReplay) 
+		if (State.Get<ModeGameRace>().IsReplay) 
 		{
 			CanvasMenuBar.Visible = true;
 		} 
 		else if (!TryShowBonus()) 
 		{
-			State.get<Hud>().HideAllHudObjects();
+			State.Get<Hud>().HideAllHudObjects();
 			
 			CanvasContent.Visible = true;
 			CanvasMenuBar.Visible = true;
@@ -949,11 +949,11 @@ public class StateGameRaceFinished : StateGameMenuBar
 	
 	private void StatusBest()
 	{
-		var playerIdentities = State.get<GameDataManager>().CompetitionRanks;
+		var playerIdentities = State.Get<GameDataManager>().CompetitionRanks;
 		
 		if (playerIdentities == null) return;
 		
-		RaceGameData activeGhost = State.get<ModeGameRace>().RaceWorld.GetActiveSkier().Session;
+		RaceGameData activeGhost = State.Get<ModeGameRace>().RaceWorld.GetActiveSkier().Session;
 		string ident = activeGhost.Info.PlayerId;
 		
 		if (RankingInt == null)
@@ -963,10 +963,10 @@ public class StateGameRaceFinished : StateGameMenuBar
 		{
 			if (RankingInt[i].Nickname.Equals (ident)) 
 			{
-				if (State.get<ModeGameRace>().CurrentRaceType == RaceType.TOURNAMENT 
-					|| State.get<ModeGameRace>().CurrentRaceType == RaceType.TOURNAMENT_CLOSED)
+				if (State.Get<ModeGameRace>().CurrentRaceType == RaceType.TOURNAMENT 
+					|| State.Get<ModeGameRace>().CurrentRaceType == RaceType.TOURNAMENT_CLOSED)
 				{
-					int tournamentId = State.get<ModeGameRace>().CurrentTournamentId;
+					int tournamentId = State.Get<ModeGameRace>().CurrentTournamentId;
 					RankInfo gameIdentity;
 					
 					if (playerIdentities.TryGetValue(tournamentId, out gameIdentity))

@@ -77,7 +77,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 		AdRequested = true;
 		adManager.SetVisible(true);
 		adManager.RequestNewAd();
-		A((GuiLayout)Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateGameRaceDisqualified", null));
+		SetLayout((GuiLayout)Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateGameRaceDisqualified", null));
 		State.Get<MenuBarManager>().Register(this);
 		SetupMenuBar();
 		ButtonRestart.OnClick = OnRestartClicked;
@@ -150,8 +150,8 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 			ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 			modeGameRace.RaceWorld.j();
 			StateGameRaceStartReplay stateGameRaceStartReplay = State.Get<StateGameRaceStartReplay>();
-			stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.b().Session;
-			stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.Gh;
+			stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.GetSkier().Session;
+			stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.rankInfo;
 			SwitchTo<StateGameRaceStartReplay>();
 		}
 		else
@@ -187,7 +187,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 
 	private void OnSettingsClicked(Button button)
 	{
-		DialogService.A(this, delegate
+		DialogService.Run(this, delegate
 		{
 			HandleButtonClick(button);
 		});

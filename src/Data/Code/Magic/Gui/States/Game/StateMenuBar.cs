@@ -67,6 +67,10 @@ public class StateMenuBar : State
 	/// <summary>A sub screen (options, avatar) opened over this one, which came from previous.</summary>
 	protected virtual void OpenSubState(State previous)
 	{
+		if (previous != null)
+		{
+			AddChild(previous);
+		}
 	}
 
 	/// <summary>True when the screen is on top again (no sub screen open).</summary>
@@ -195,6 +199,21 @@ public class StateMenuBar : State
 	}
 
 	// --- members called by the race states ---
+	/// <summary>The layout's menu bar and content canvases (bound by id; null when the layout has none).</summary>
+	public Canvas CanvasMenuBar;
+	public Canvas CanvasContent;
+
+	/// <summary>A menu button was clicked: the click is heard (the blip).</summary>
+	protected void ButtonClickedFade(Button button)
+	{
+		PlayBlipSound();
+	}
+
+	/// <summary>The screen's menu bar shows with it (hidden while a modal state covers the screen).</summary>
+	protected void SetupMenuBar()
+	{
+		Get<MenuBarManager>().ShowBar(this, !IsDisabledByModalState);
+	}
 	// (end of race states)
 
 	// --- members called by the menus ---
