@@ -29,4 +29,65 @@ public class XmlGameUserConfig : XmlUserConfig
 	/// <summary>The rate-app prompt's counters (RateAppManager).</summary>
 	[ProtoMember(10)]
 	public XmlRateDialog RateDialog = new XmlRateDialog();
+
+	// --- members read by the race states ---
+	/// <summary>The race time (ms) that the player has raced in all, over the sessions.</summary>
+	[ProtoMember(60)]
+	[XmlAttribute]
+	public int TotalRaceTime;
+
+	/// <summary>The ghost of the race is shown (single ghost mode).</summary>
+	[ProtoMember(61)]
+	[XmlAttribute]
+	public bool ShowGhost = true;
+
+	/// <summary>Several ghosts race along (multi ghost mode) instead of one.</summary>
+	[ProtoMember(62)]
+	[XmlAttribute]
+	public bool MultiGhost;
+
+	/// <summary>The multi ghosts are the ones the player chose by name (MultiGhosts), not picked by the server.</summary>
+	[ProtoMember(63)]
+	[XmlAttribute]
+	public bool MultiModeManual;
+
+	/// <summary>The ghosts the player chose by name, each for its kind of race.</summary>
+	[ProtoMember(64)]
+	[XmlArray]
+	public List<XmlReplayGhost> MultiGhosts = new List<XmlReplayGhost>();
+
+	/// <summary>The single ghost mode (a GhostData.GhostModes name) and its parameter (a player's name).</summary>
+	[ProtoMember(65)]
+	[XmlAttribute]
+	public string GhostMode;
+
+	[ProtoMember(66)]
+	[XmlAttribute]
+	public string GhostParam;
+
+	/// <summary>The race camera is the first person one.</summary>
+	[ProtoMember(67)]
+	[XmlAttribute]
+	public bool FirstPerson;
+
+	/// <summary>The device vibrates when the skier crashes.</summary>
+	[ProtoMember(68)]
+	[XmlAttribute]
+	public bool Vibration = true;
+
+	/// <summary>The control hint shows before the race (until the first race starts).</summary>
+	[ProtoMember(69)]
+	[XmlAttribute]
+	public bool ShowControlHint = true;
+
+	/// <summary>The settings sent with the race's tracking events.</summary>
+	public Dictionary<string, string> GetTrackingParameters()
+	{
+		Dictionary<string, string> parameters = new Dictionary<string, string>();
+		parameters.Add("camera", FirstPerson ? "firstperson" : "thirdperson");
+		parameters.Add("ghost", MultiGhost ? "multi" : ShowGhost ? "single" : "none");
+		parameters.Add("vibration", Vibration ? "on" : "off");
+		return parameters;
+	}
+	// (end of members read by the race states)
 }

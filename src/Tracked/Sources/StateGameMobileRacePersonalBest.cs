@@ -75,7 +75,7 @@ public class StateGameMobileRacePersonalBest : StateGameRacePersonalBest
         }
         StateGameMenuModeSelection.Mode mode = StateGameMenuModeSelection.ToMode(this.pm.CurrentGameMode, this.pm.CurrentTrackTypeIsParallel);
         stateFbPost.PostMessage = stateFbPost.PostMessage.Replace("%mode%", StringTable.Translate("StateMenuModeSelection." + mode));
-        stateFbPost.PostMessage = stateFbPost.PostMessage.Replace("%time%", ModeGameRace.FormatTime(this.pn.d()));
+        stateFbPost.PostMessage = stateFbPost.PostMessage.Replace("%time%", ModeGameRace.FormatTime(this.pn.TotalFinalTime()));
         stateFbPost.PostMessage = stateFbPost.PostMessage.Replace("%w%", StringTable.Translate(this.pm.CurrentWeather.ToString()));
         stateFbPost.PostMessage = stateFbPost.PostMessage.Replace("%t%", StringTable.Translate(this.pm.CurrentTrackName));
         this.Open<StateFbPost>();

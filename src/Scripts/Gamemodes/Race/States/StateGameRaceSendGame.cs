@@ -68,14 +68,14 @@ public class StateGameRaceSendGame : State
 			List<GhostData> ggas = sntn.FindCommands<GhostData>();
 			foreach (GhostData gga in ggas)
 			{
-				mgr.RaceInfo.a(gga.Ghosts);
+				mgr.RaceInfo.SetResults(gga.Ghosts);
 				mgr.PlayerRankingInfo = gga.PlayerRankingInfo;
 			}
 
 			GetMultiGhostsCommand mgha = sntn.FindCommand<GetMultiGhostsCommand>();
 			if (mgha != null)
 			{
-				mgr.RaceInfo.A(mgha.Ghosts);
+				mgr.RaceInfo.SetPending(mgha.Ghosts);
 				mgr.PlayerRankingInfo = mgha.Primary;
 			}
 
@@ -103,17 +103,17 @@ public class StateGameRaceSendGame : State
 					Weather = mgr.CurrentWeather,
 					TrackId = mgr.CurrentTrackId
 				};
-				ControlNode.A(raceData, true);
-				a(rf);
+				ControlNode.Broadcast(raceData, true);
+				SwitchToState(rf);
 			}
 			else
 			{
-				a(rf);
+				SwitchToState(rf);
 			}
 		}
 		else
 		{
-			a(Get<StateGameRaceStartMenu>());
+			SwitchToState(Get<StateGameRaceStartMenu>());
 		}
 	}
 
@@ -128,7 +128,7 @@ public class StateGameRaceSendGame : State
 		Open<StateNetworkTransfer>();
 
 		mgr.SetCredit(0, 0f);
-		mgr.RaceInfo.A((List<GhostData.Ghost>)null);
+		mgr.RaceInfo.SetPending((List<GhostData.Ghost>)null);
 	}
 
 	protected virtual void SendRaceRequests()

@@ -31,8 +31,8 @@ public class StateGameRaceStartReplay : State
 		
 		if (IsSingleGhostReplay)
 		{
-			mgr.RaceInfo.a((List<GhostData.Ghost>)null);
-			mgr.RaceInfo.GH = true;
+			mgr.RaceInfo.SetResults((List<GhostData.Ghost>)null);
+			mgr.RaceInfo.isFinished = true;
 			
 		}
 		
@@ -59,6 +59,6 @@ public class StateGameRaceStartReplay : State
 	protected override void OnLateEnable()
 	{
 		base.OnLateEnable();
-        State.B("racestartreplay", null);
+        State.TrackEvent("racestartreplay", null);
 	}
 }
