@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using RaceControls;
 using Magic.Gui.Unity.Controls;
 using Magic.Gui.Unity.Reader;
 
