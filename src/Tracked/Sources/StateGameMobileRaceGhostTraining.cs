@@ -52,7 +52,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
 
         List<string> sub = null;
 
-        A(GuiReader.LoadGui(this, "StateGameRaceGhostTraining", sub));
+        SetGui(GuiReader.LoadGui(this, "StateGameRaceGhostTraining", sub));
 
         this.userConfig = (XmlGameUserConfig)State.Get<UserConfigManager>().Config;
         this.ghostNetLabelBestPlayer = new ToggleButton(this.CanvasShowGhost, new Action(this.ButtonShowGhost_OnMouseUp));

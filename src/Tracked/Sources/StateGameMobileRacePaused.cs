@@ -21,11 +21,11 @@ public class StateGameMobileRacePaused : StateGameRacePaused
         base.OnButtonClicked(sender);
         if (sender == ButtonControls)
         {
-            A(State.Get<StateGameMobileRaceControls>());
+            OpenSubState(State.Get<StateGameMobileRaceControls>());
         }
         else if (sender == ButtonShop)
         {
-            A(State.Get<StateGameShop>());
+            OpenSubState(State.Get<StateGameShop>());
         	State.Get<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
         }
     }
@@ -56,7 +56,7 @@ public class StateGameMobileRacePaused : StateGameRacePaused
     
     void ButtonControls_Click(Button sender)
     {
-        DialogService.A(this, () => this.OnButtonClicked(sender));
+        DialogService.Run(this, () => this.OnButtonClicked(sender));
     }
     
     void ButtonShop_Click(Button sender)

@@ -64,9 +64,9 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
     
     protected override void PauseRace()
     {
-        if (this.A(node => node is StateGameMobileRaceControlHint) != null)
+        if (this.findChild(node => node is StateGameMobileRaceControlHint) != null)
         {
-            this.E(State.Get<StateGameMobileRaceControlHint>());
+            this.LeaveState(State.Get<StateGameMobileRaceControlHint>());
         }
 
         base.PauseRace();
@@ -195,9 +195,9 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
 
     public override void StartRace()
     {
-        if (this.A(node => node is StateGameMobileRaceControlHint) != null)
+        if (this.findChild(node => node is StateGameMobileRaceControlHint) != null)
         {
-            this.E(State.Get<StateGameMobileRaceControlHint>());
+            this.LeaveState(State.Get<StateGameMobileRaceControlHint>());
         }
    		 
         base.StartRace();
@@ -227,7 +227,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
             case MobileHud.HudAction.CameraButton:
             {
                 bool firstPerson = !this.UserConfig.FirstPerson;
-                this.RaceMode.RaceWorld.A(firstPerson ? CameraRig.CameraType.SHOW_HUD_SHORT : CameraRig.CameraType.SHOW_MOVING_CAMERA);
+                this.RaceMode.RaceWorld.DelegateSetCamera(firstPerson ? CameraRig.CameraType.SHOW_HUD_SHORT : CameraRig.CameraType.SHOW_MOVING_CAMERA);
                 this.UserConfig.FirstPerson = firstPerson;
             }
                 break;

@@ -49,7 +49,7 @@ public class StateGameMobileRaceRepair : State
 
     public override void OnLeave()
     {
-        Timer.A();
+        Timer.DeactivateImmediately();
         base.OnLeave();
     }
     
@@ -58,7 +58,7 @@ public class StateGameMobileRaceRepair : State
         base.OnEnter();
 
         List<string> sub = null;
-        A(GuiReader.LoadGui(this,"StateGameRaceRepair", sub));
+        SetGui(GuiReader.LoadGui(this,"StateGameRaceRepair", sub));
         
         ButtonRepair.Visible = false;
         ButtonShop.Visible = false;

@@ -23,7 +23,7 @@ public class StateGameMobileRaceSponsoredSki : State
         IsModal = true;
         
         List<string> sub = null;
-        A(GuiReader.LoadGui(this,"StateGameRaceSponsoredSki", sub));
+        SetGui(GuiReader.LoadGui(this,"StateGameRaceSponsoredSki", sub));
 
         Text.SetCaption(StringTable.Translate(this.Text.GetQualifiedId() + ".Won"));
         ButtonOk.OnClick = new Action<global::Magic.Gui.Unity.Controls.Button>(delegate(Button b)

@@ -24,11 +24,11 @@ public class StateGameMobileRaceStartMenu : StateGameRaceStartMenu
         base.HandleMenuButton(n);
         if (n == this.ButtonControls)
         {
-            this.A(State.Get<StateGameMobileRaceControls>());
+            this.OpenSubState(State.Get<StateGameMobileRaceControls>());
         }
         else if (n == ButtonShop)
         {
-            this.A(State.Get<StateGameShop>());
+            this.OpenSubState(State.Get<StateGameShop>());
         	State.Get<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
         }
     }

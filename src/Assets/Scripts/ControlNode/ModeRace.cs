@@ -190,4 +190,11 @@ public abstract class ModeRace : ModePlay
         _speedScale = _scale;
 		UnityEngine.Time.timeScale = _scale;
     }
+
+	/// <summary>Runs the action once the scene's bundles are loaded (the asset bundle manager's post loading
+	/// actions); an action that answers false is asked again.</summary>
+	public void InitScene(string reason, i.InitWorldAction action)
+	{
+		Get<AssetBundleManager>().SchedulePostLoadingAction(this, reason, action, null, null);
+	}
 }

@@ -212,7 +212,7 @@ public class ModeGameValidation : ModeValidation
 		rr.CurrentGameMode = CurrentGameMode;
 		rr.CurrentTrackTypeIsParallel = this.mParallelMode;
 
-		this.A("InitWorld", new InitWorldAction(loadingFinished));
+		this.InitScene("InitWorld", new InitWorldAction(loadingFinished));
 	}
 	
 	protected override void SendLogin()

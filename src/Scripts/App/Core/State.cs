@@ -959,6 +959,12 @@ public abstract class State : ControlNode
 	/// <summary>Goes over to next in this state's place (SwitchToState).</summary>
 	public void SwitchTo(State next) { SwitchToState(next); }
 
+	/// <summary>Goes back to the state that this one was switched from.</summary>
+	public void SwitchBack() { GotoPreviousState(); }
+
+	/// <summary>Makes the layout the state's GUI (the state's layout is laid into its parent's place).</summary>
+	public void MapLayoutRootToParent(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
 	public static void PostEvent(string eventName, Dictionary<string, string> parameters) { TrackEvent(eventName, parameters); }
 	// (end of race states)
 

@@ -127,7 +127,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 		if (init)
 		{
-			Get<ModeGameRace>().A("InitScene", new InitWorldAction(SetupStartMenu));
+			Get<ModeGameRace>().InitScene("InitScene", new InitWorldAction(SetupStartMenu));
 		}
 		else
 		{

@@ -42,6 +42,8 @@ namespace AppConfig
 
     public void StopAll () { Clear (); }
 
+    public void DeactivateImmediately () { Clear (); }
+
     public void AddRepeating (Scheduler.IndexedCallback callback, double delay, double interval, int count)
     {
       Scheduler.CallbackHolder holder = new Scheduler.CallbackHolder ();

@@ -209,6 +209,16 @@ public class StateMenuBar : State
 		PlayBlipSound();
 	}
 
+	/// <summary>The menu's blip: the scene's blip sound object plays its clip once.</summary>
+	protected void PlayBlipSound()
+	{
+		UnityEngine.GameObject blip = UnityEngine.GameObject.Find("SoundBlip");
+		if (blip != null && blip.audio != null && blip.audio.clip != null)
+		{
+			blip.audio.PlayOneShot(blip.audio.clip);
+		}
+	}
+
 	/// <summary>The screen's menu bar shows with it (hidden while a modal state covers the screen).</summary>
 	protected void SetupMenuBar()
 	{

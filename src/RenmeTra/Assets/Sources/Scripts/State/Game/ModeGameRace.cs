@@ -80,4 +80,52 @@ public class ModeGameRace : ModeRace
 	protected virtual void SetRacingLinesVisible(bool visible)
 	{
 	}
+
+	// --- members read by the race states ---
+	/// <summary>The kind of the race now (training, private tournament, duel).</summary>
+	public bool IsTraining
+	{
+		get { return CurrentRaceType == Magic.Game.Common.User.RaceType.TRAINING; }
+	}
+
+	public bool IsPrivateTournament
+	{
+		get { return CurrentRaceType == Magic.Game.Common.User.RaceType.PRIVATETOURNAMENT; }
+	}
+
+	public bool IsDuel
+	{
+		get { return CurrentRaceType == Magic.Game.Common.User.RaceType.DUEL_PUBLIC || CurrentRaceType == Magic.Game.Common.User.RaceType.DUEL_FRIEND; }
+	}
+
+	/// <summary>The player's ranking entry that the server sent with the ghosts.</summary>
+	public Achievements2.GetRankingCommand.RankingEntry PlayerRankingInfo;
+
+	/// <summary>The ski that a private tournament makes every racer use (null: the player's own).</summary>
+	public SkiSettings ForceSkiSettings;
+
+	/// <summary>The single ghost that the race asks the server for, and its parameter (a name, a rank).</summary>
+	public Achievements2.GhostData.GhostModes SingleGhostMode = Achievements2.GhostData.GhostModes.NEXT;
+	public string SingleGhostModeParameter = string.Empty;
+
+	/// <summary>A race time (ms) as minutes, seconds and milliseconds: 01:02.345.</summary>
+	public static string FormatTime(int ms)
+	{
+		ms = System.Math.Max(ms, 0);
+		return string.Format("{0:00}:{1:00}.{2:000}", ms / 60000, (ms / 1000) % 60, ms % 1000);
+	}
+
+	/// <summary>A running race time (ms) to the tenth of a second: 01:02.3.</summary>
+	public static string FormatShortTime(int ms)
+	{
+		ms = System.Math.Max(ms, 0);
+		return string.Format("{0:00}:{1:00}.{2}", ms / 60000, (ms / 1000) % 60, (ms % 1000) / 100);
+	}
+
+	/// <summary>A time difference (ms) with its sign: +00:01.234, -00:00.500.</summary>
+	public static string FormatSignedTime(int ms)
+	{
+		return (ms < 0 ? "-" : "+") + FormatTime(System.Math.Abs(ms));
+	}
+	// (end of members read by the race states)
 }
