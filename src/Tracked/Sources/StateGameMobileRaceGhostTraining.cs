@@ -118,7 +118,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
 		GhostData.Ghost leaderBoardGetUserInfoResponse;
 		leaderBoardGetUserInfoResponse = new GhostData.Ghost();
         GhostData.Ghost value = leaderBoardGetUserInfoResponse;
-        value.akv = data;
+        value.Data = data;
         leaderBoardGetUserInfoResponse = value;
         this.StartGhostReplay(leaderBoardGetUserInfoResponse);
     }
@@ -135,7 +135,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
     {
         StateGameRaceStartReplay ghostingStartReplay = State.Get<StateGameRaceStartReplay>();
 
-        if (!RaceGameData.TryParse(allLeaderBoardGetUserInfoResponse.akv, out ghostingStartReplay.ReplayData))
+        if (!RaceGameData.TryParse(allLeaderBoardGetUserInfoResponse.Data, out ghostingStartReplay.ReplayData))
         {
             this.Open<StateError>().Text.SetCaption(StringTable.Translate("StateGameRaceGhost.InvalidGhost"));
         }

@@ -135,8 +135,8 @@ public class StateGameRaceSendGame : State
 	{
 		ModeGameRace mgr = Get<ModeGameRace>();
 
-		RaceWorldInfo raceInfo = mgr.RaceWorld.b();
-		RaceGameData reply = raceInfo.ls;
+		SkierRun raceInfo = mgr.RaceWorld.GetSkier();
+		RaceGameData reply = raceInfo.Session;
 		if (reply.Credit == 0)
 			Global.LogError("Credit in race data is 0");
 

@@ -329,7 +329,7 @@ public abstract class Hud : State {
 				rank = this.gameMode.RaceInfo.GetSkier (0);
 			}
 			p = rank.race;
-			q = rank.result.akW;
+			q = rank.result.Entry;
 		} else if (this.anySkierFinished) {
 			if (this.nearestGhostIndex == -1)
                 this.FindFastestGhosts();
@@ -337,17 +337,17 @@ public abstract class Hud : State {
 			if (nearest.skierId == racerID)
                 nearest = this.gameMode.RaceInfo.GetSkier (secondNearestIndex);
             p = nearest.race;
-			q = nearest.result.akW;
+			q = nearest.result.Entry;
 		} else if (this.CurrentState == Hud.HudState.BEFORE_STARTING || this.CurrentState == Hud.HudState.STARTING) {
 			RaceInfo.SkierRank leading = this.gameMode.RaceInfo.GetSkier (this.nearestGhostIndex);
 			p = leading.race;
-			q = leading.result.akW;
+			q = leading.result.Entry;
 		} else {
             int index = FindNearestRacerIndex();
 			if (index >= 0) {
 				RaceInfo.SkierRank closest = this.gameMode.RaceInfo.GetSkier (index);
 				p = closest.race;
-				q = closest.result.akW;
+				q = closest.result.Entry;
 			}
         }
 	}

@@ -32,6 +32,14 @@ namespace Achievements2
 			public string Data;
 
 			public GetRankingCommand.RankingEntry Entry;
+
+			/// <summary>The race of the ghost (Data) and its ranking entry (Entry) under the names the race states use.</summary>
+			public string RaceString { get { return Data; } set { Data = value; } }
+
+			public GetRankingCommand.RankingEntry Ranking { get { return Entry; } set { Entry = value; } }
+
+			/// <summary>The ghost is the player's own earlier race (a training ghost).</summary>
+			public bool IsOwnGhost;
 		}
 
 		public Ghost ghost;
@@ -185,5 +193,25 @@ namespace Achievements2
 			}
 			return result;
 		}
+
+		/// <summary>The ghost that the server sent (the race states' name for it).</summary>
+		public Ghost Result { get { return ghost; } }
+
+		/// <summary>The results of the command: the ghost, when the server sent one.</summary>
+		public List<Ghost> Ghosts
+		{
+			get
+			{
+				List<Ghost> ghosts = new List<Ghost>();
+				if (!string.IsNullOrEmpty(ghost.Data))
+				{
+					ghosts.Add(ghost);
+				}
+				return ghosts;
+			}
+		}
+
+		/// <summary>The player's own ranking entry that came with the ghost.</summary>
+		public GetRankingCommand.RankingEntry PlayerRankingInfo { get { return playerEntry; } }
 	}
 }
