@@ -2,5 +2,7 @@
 public enum SocialNetworkType
 {
 	NONE,
-	FACEBOOK
+	FACEBOOK,
+	/// <summary>The same network under the name the race screens use.</summary>
+	Facebook = FACEBOOK
 }

@@ -18,6 +18,25 @@ namespace Achievements3
         
         [ProtoMember(1)]
         public string OsName = string.Empty;
+
+        /// <summary>The racer's name, country and flags (shown with the ghost, as in a ranking entry).</summary>
+        [ProtoMember(4)]
+        public string Nickname = string.Empty;
+
+        [ProtoMember(5)]
+        public string Country = string.Empty;
+
+        [ProtoMember(6)]
+        public int Flags;
+
+        /// <summary>The same under the names that the race screens read.</summary>
+        public string PlayerName { get { return Nickname; } set { Nickname = value; } }
+
+        public string PlayerId { get { return Nickname; } }
+
+        public string CountryCode { get { return Country; } }
+
+        public int Location { get { return Flags; } }
     }
 
     /// <summary>

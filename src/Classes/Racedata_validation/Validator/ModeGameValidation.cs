@@ -38,12 +38,12 @@ public class ModeGameValidation : ModeValidation
 		}
 		else if (((SkierBase)this.RaceWorld.GetSpectatedSkier()).GetStatus() == SkierBase.SkierStatus.CRASHING && !CanCrashOrMissFlag)
 		{
-			Global.LogWarning("validation failed, nick=" + this.mCurrentRaceData.Info.apP + ", skier crashed", null);
+			Global.LogWarning("validation failed, nick=" + this.mCurrentRaceData.Info.Nickname + ", skier crashed", null);
 			racedatavalid = false;
 		}
 		else if (this.RaceWorld.GetSpectatedSkier().GetData() && !CanCrashOrMissFlag)
 		{
-			Global.LogWarning("validation failed, nick=" + this.mCurrentRaceData.Info.apP + ", skier missed flag", null);
+			Global.LogWarning("validation failed, nick=" + this.mCurrentRaceData.Info.Nickname + ", skier missed flag", null);
 			racedatavalid = false;
 		}
 		else if (current.Id != this.mCurrentRaceData.TotalFinalTime())
@@ -51,7 +51,7 @@ public class ModeGameValidation : ModeValidation
 			Global.LogWarning(string.Concat(new object[]
 			{
 				"validation failed, nick=",
-				this.mCurrentRaceData.Info.apP,
+				this.mCurrentRaceData.Info.Nickname,
 				", final time does not match (server time ",
 				current.Id,
 				", replay time ",
@@ -61,7 +61,7 @@ public class ModeGameValidation : ModeValidation
 		}
 		else if (this.RaceWorld.simTime > this.mCurrentRaceData.CurrentRound().finalTime)
 		{
-			Global.LogWarning("validation failed, nick=" + this.mCurrentRaceData.Info.apP + ", final time is wrong", null);
+			Global.LogWarning("validation failed, nick=" + this.mCurrentRaceData.Info.Nickname + ", final time is wrong", null);
 			racedatavalid = false;
 		}
 		
@@ -73,7 +73,7 @@ public class ModeGameValidation : ModeValidation
 		}
 		else
 		{
-			Global.LogInfo("validation succeeded, nick=" + this.mCurrentRaceData.Info.apP, null);
+			Global.LogInfo("validation succeeded, nick=" + this.mCurrentRaceData.Info.Nickname, null);
 		}
 
 		if (TestMode || finalScore < 0 && KeepDisqualified)

@@ -230,7 +230,7 @@ public abstract class Hud : State {
 			if (ghostRecord != null) {
 				q = ghostRecord.CurrentRound ().finalTime;
 			}
-			if (q > 0 && ghostRecord != null && ghostRecord.Info.apP.Equals (this.currentRacer.Session.Info.apP)) {
+			if (q > 0 && ghostRecord != null && ghostRecord.Info.Nickname.Equals (this.currentRacer.Session.Info.Nickname)) {
 				p = q;
 			}
 		} else if (this.gameMode.IsReplay) {
@@ -892,10 +892,10 @@ public abstract class Hud : State {
 	private void UpdateNicknames ()
 	{
 		Magic.Game.Common.Profile.XmlProfile currentProfile = State.Get<ProfileManager>().CurrentProfile;
-		this.playerNickname = ((!currentProfile.IsDefaultProfile) ? this.currentRacer.Session.Info.apP : StringTable.Translate(currentProfile.Player.Nickname));
+		this.playerNickname = ((!currentProfile.IsDefaultProfile) ? this.currentRacer.Session.Info.Nickname : StringTable.Translate(currentProfile.Player.Nickname));
 		this.ghostNickname = string.Empty;
 		if (this.ghostRecord != null) {
-			this.ghostNickname = ghostRecord.Info.apP;
+			this.ghostNickname = ghostRecord.Info.Nickname;
 			if (this.ghostNickname.Equals(State.Get<OfflineProfileManager>().DefaultProfile.Nickname))
 			{
 				this.ghostNickname = StringTable.Translate(this.ghostNickname);

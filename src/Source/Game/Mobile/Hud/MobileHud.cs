@@ -309,11 +309,11 @@ public class MobileHud : Hud
 		{
     		if (Input.GetMouseButtonDown(0))
     		{
-    			if (this.HudCameraButton.IsActive() && this.ButtonFarCameraCoord.Contains(this.RootNode.MousePosition))
+    			if (this.HudCameraButton.IsActive() && this.ButtonFarCameraCoord.Contains(RootNode.MousePosition))
     			{
     				return MobileHud.HudAction.CameraButton;
     			}
-    			if (this.ButtonCameraCoord.Contains(this.RootNode.MousePosition))
+    			if (this.ButtonCameraCoord.Contains(RootNode.MousePosition))
     			{
     				return MobileHud.HudAction.Touch;
     			}

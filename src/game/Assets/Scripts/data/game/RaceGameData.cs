@@ -267,6 +267,12 @@ namespace RaceControls
 			text = text + " TopSpeed=" + this.GetTopSpeed();
 			return text + " MaxJumpDistance=" + this.GetMaxJumpDistance();
 		}
+	
+		/// <summary>The lane the racer ran in this round (0: the player's own side) and the round's time (ms), under the
+		/// names the race screens read.</summary>
+		public int PlayerIndex { get { return laneIndex; } }
+
+		public int TimeMs { get { return finalTime; } }
 	}
 	
 	public class RaceInfo
@@ -438,5 +444,8 @@ namespace RaceControls
 				}
 			}
 		}
+
+		/// <summary>The ranking entry of the race (rankInfo) under the name the result screens read.</summary>
+		public GetRankingCommand.RankingEntry RankInfo { get { return rankInfo; } }
 	}
 }
