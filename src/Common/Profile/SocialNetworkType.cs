@@ -2,7 +2,5 @@
 public enum SocialNetworkType
 {
 	NONE,
-	FACEBOOK,
-	/// <summary>The same network under the name the race screens use.</summary>
-	Facebook = FACEBOOK
+	FACEBOOK
 }

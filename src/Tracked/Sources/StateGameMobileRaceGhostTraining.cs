@@ -38,7 +38,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
         if (userConfig != null)
         {
             userConfig.ShowGhost = showGhost;
-            State.Get<UserConfigManager>().ak();
+            State.Get<UserConfigManager>().Save();
         }
         base.OnLeave();
     }
@@ -144,9 +144,9 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
         {
             ghostingStartReplay.IsSingleGhostReplay = true;
             
-			this.raceMode.aU();
+			this.raceMode.HandleSinglePlayerArgs();
             
-            ((ControlNode)this.raceMode).D(ghostingStartReplay);
+            ((ControlNode)this.raceMode).AddChild(ghostingStartReplay);
         }
     }
 

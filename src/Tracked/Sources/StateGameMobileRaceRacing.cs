@@ -99,7 +99,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
                 string trackCode = (ski + "-" + uniqueID + "-" + position);
 
 
-                string name = racePlayer.aps.apP;
+                string name = racePlayer.Info.Nickname;
 
                 StateNotificationPopup notification = State.Get<StateNotificationPopup>();
                 
@@ -227,7 +227,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
             case MobileHud.HudAction.CameraButton:
             {
                 bool firstPerson = !this.UserConfig.FirstPerson;
-                this.RaceMode.RaceWorld.DelegateSetCamera(firstPerson ? CameraRig.CameraType.SHOW_HUD_SHORT : CameraRig.CameraType.SHOW_MOVING_CAMERA);
+                this.RaceMode.RaceWorld.DelegateSetCamera(firstPerson ? CameraRig.CameraType.CAM_FIRST_PERSON : CameraRig.CameraType.CAM_THIRD_PERSON);
                 this.UserConfig.FirstPerson = firstPerson;
             }
                 break;

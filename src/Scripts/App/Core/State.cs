@@ -965,6 +965,9 @@ public abstract class State : ControlNode
 	/// <summary>Makes the layout the state's GUI (the state's layout is laid into its parent's place).</summary>
 	public void MapLayoutRootToParent(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
 
+	/// <summary>Runs the state as a child of this one (the race mode runs the race's states so).</summary>
+	public void Add(State state) { AddChild(state); }
+
 	public static void PostEvent(string eventName, Dictionary<string, string> parameters) { TrackEvent(eventName, parameters); }
 	// (end of race states)
 

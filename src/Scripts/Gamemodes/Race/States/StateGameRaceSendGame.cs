@@ -135,7 +135,7 @@ public class StateGameRaceSendGame : State
 	{
 		ModeGameRace mgr = Get<ModeGameRace>();
 
-		SkierRun raceInfo = mgr.RaceWorld.GetSkier();
+		Skiing.SkierRun raceInfo = mgr.RaceWorld.GetSkier();
 		RaceGameData reply = raceInfo.Session;
 		if (reply.Credit == 0)
 			Global.LogError("Credit in race data is 0");

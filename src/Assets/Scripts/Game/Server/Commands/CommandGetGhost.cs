@@ -20,7 +20,9 @@ namespace Achievements2
 			POINTS,
 			DISTANCE,
 			OWN,
-			QUANTITY
+			QUANTITY,
+			/// <summary>No ghost mode chosen yet.</summary>
+			NULL = -1
 		}
 
 		public struct Ghost
