@@ -38,7 +38,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
         if (userConfig != null)
         {
             userConfig.ShowGhost = showGhost;
-            State.Get<UserConfigManager>().ak();
+            State.Get<UserConfigManager>().Save();
         }
         base.OnLeave();
     }
@@ -52,7 +52,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
 
         List<string> sub = null;
 
-        A(GuiReader.LoadGui(this, "StateGameRaceGhostTraining", sub));
+        SetGui(GuiReader.LoadGui(this, "StateGameRaceGhostTraining", sub));
 
         this.userConfig = (XmlGameUserConfig)State.Get<UserConfigManager>().Config;
         this.ghostNetLabelBestPlayer = new ToggleButton(this.CanvasShowGhost, new Action(this.ButtonShowGhost_OnMouseUp));
@@ -118,7 +118,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
 		GhostData.Ghost leaderBoardGetUserInfoResponse;
 		leaderBoardGetUserInfoResponse = new GhostData.Ghost();
         GhostData.Ghost value = leaderBoardGetUserInfoResponse;
-        value.akv = data;
+        value.Data = data;
         leaderBoardGetUserInfoResponse = value;
         this.StartGhostReplay(leaderBoardGetUserInfoResponse);
     }
@@ -135,7 +135,7 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
     {
         StateGameRaceStartReplay ghostingStartReplay = State.Get<StateGameRaceStartReplay>();
 
-        if (!RaceGameData.TryParse(allLeaderBoardGetUserInfoResponse.akv, out ghostingStartReplay.ReplayData))
+        if (!RaceGameData.TryParse(allLeaderBoardGetUserInfoResponse.Data, out ghostingStartReplay.ReplayData))
         {
             this.Open<StateError>().Text.SetCaption(StringTable.Translate("StateGameRaceGhost.InvalidGhost"));
         }
@@ -144,9 +144,9 @@ public class StateGameMobileRaceGhostTraining : StateGameRaceGhostTraining
         {
             ghostingStartReplay.IsSingleGhostReplay = true;
             
-			this.raceMode.aU();
+			this.raceMode.HandleSinglePlayerArgs();
             
-            ((ControlNode)this.raceMode).D(ghostingStartReplay);
+            ((ControlNode)this.raceMode).AddChild(ghostingStartReplay);
         }
     }
 
