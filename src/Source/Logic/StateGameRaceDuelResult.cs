@@ -126,7 +126,7 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 		
 		if (SkipToReplay) {
 			State.Get<MenuBarManager>().ShowBar(this, false);
-			Timer.A(StartReplay, 2.0);
+			Timer.AddAfterSeconds(StartReplay, 2.0);
 		}
 		
 		ButtonHome.OnClick = OnHomeClicked;

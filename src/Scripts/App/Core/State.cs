@@ -875,6 +875,59 @@ public abstract class State : ControlNode
 	// (end of menus)
 
 	// --- members called by the duels ---
+	/// <summary>The state of type T (the same as Get), under the name that the duel result screen calls.</summary>
+	public static T GetRoot<T>() where T : ControlNode { return Get<T>(); }
+
+	/// <summary>The sub screen (a state) open over this one, or null.</summary>
+	public State GetTopScreenState()
+	{
+		List<ControlNode> children = ChildList;
+		for (int i = children.Count - 1; i >= 0; i--)
+		{
+			State state = children[i] as State;
+			if (state != null && state.IsActive())
+			{
+				return state;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>Opens the state of type T over this one and returns it (the same as OpenState), under the names the duel screens call.</summary>
+	public T RemoveSelfState<T>() where T : State { return OpenState<T>(); }
+
+	public T PushState<T>() where T : State { return OpenState<T>(); }
+
+	public T QueueForActivation<T>() where T : State { return OpenState<T>(); }
+
+	/// <summary>Opens the state over this one (its own content hidden by the caller).</summary>
+	public void SetClear(State state) { AddChild(state); }
+
+	/// <summary>Goes over to the state of type T in this one's place (the same as GotoState).</summary>
+	public void SetNextScreen<T>() where T : State { GotoState<T>(); }
+
+	public void Set<T>() where T : State { GotoState<T>(); }
+
+	/// <summary>Goes over to next in this state's place (the same as SwitchToState).</summary>
+	public void ChangeState(State next) { SwitchToState(next); }
+
+	/// <summary>Makes the loaded layout the state's GUI (the same as SetLayout), under the names the duel screens call.</summary>
+	public void Add(Magic.Gui.Unity.Controls.Control layout) { SetLayout(layout); }
+
+	public void SetupGui(Magic.Gui.Unity.Controls.Control layout) { SetLayout(layout); }
+
+	public void ApplyLayout(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	public void Resize(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+
+	/// <summary>The state goes back to where it came from (the same as GotoPreviousState).</summary>
+	public void Back() { GotoPreviousState(); }
+
+	/// <summary>True while this mode (state) is the one running.</summary>
+	public bool IsActiveMode
+	{
+		get { return IsActive(); }
+	}
 	// (end of duels)
 
 	// --- members called by the economy, achievements and plug-ins ---

@@ -113,7 +113,7 @@ public class StateGameMenuFriendDuel : StateGameFriendDuel
 
 	protected virtual void StartSelectedDuel()
 	{
-		swipeController = new MomentumSwipeAnimator(CanvasSwipe, SwipeAnimatorBase.SwipeAxis.Horizontal2);
+		swipeController = new MomentumSwipeAnimator(CanvasSwipe, SwipeAnimatorBase.SwipeAxis.Horizontal);
 		swipeController.FadeEdges = false;
 	}
 

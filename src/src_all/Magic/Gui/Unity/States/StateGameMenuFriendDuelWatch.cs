@@ -61,7 +61,7 @@ public class StateGameMenuFriendDuelWatch : State
 		PopulateReplays();
 		ButtonRemoveAll.OnClick = OnClickButtonRemoveAll;
 		ButtonBack.OnClick = OnClickButtonBack;
-		m_swiper = new MomentumSwipeAnimator(CanvasSwipe, SwipeAnimatorBase.SwipeAxis.Horizontal2);
+		m_swiper = new MomentumSwipeAnimator(CanvasSwipe, SwipeAnimatorBase.SwipeAxis.Horizontal);
 		m_swiper.FadeEdges = false;
 	}
 

@@ -104,5 +104,9 @@ namespace AppConfig
         Holder.Callback (Index);
       }
     }
+
+    public void CancelAll () { Clear (); }
+
+    public void DelayedCall (System.Action callback, double seconds) { AddAfterSeconds (callback, seconds); }
   }
 }

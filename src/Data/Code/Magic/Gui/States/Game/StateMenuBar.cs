@@ -201,6 +201,26 @@ public class StateMenuBar : State
 	// (end of menus)
 
 	// --- members called by the duels ---
+	/// <summary>True while the screen can't go back (the same as IsBlocked).</summary>
+	protected bool IsBackDisabled()
+	{
+		return IsBlocked();
+	}
+
+	/// <summary>The clicked button's fade as the screen leaves (drawn only; screens with a fade animation override it).</summary>
+	protected virtual void ButtonClickedFade(Button button)
+	{
+	}
+
+	/// <summary>The layout is loaded: screens that show the edition's own logo set it up here.</summary>
+	protected virtual void MakeForInternalLogo()
+	{
+	}
+
+	/// <summary>The layout is loaded: screens set their captions that depend on the language here.</summary>
+	protected virtual void SetupLocalization()
+	{
+	}
 	// (end of duels)
 
 	// --- members called by the economy, achievements and plug-ins ---

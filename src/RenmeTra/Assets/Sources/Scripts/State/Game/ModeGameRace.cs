@@ -80,4 +80,10 @@ public class ModeGameRace : ModeRace
 	protected virtual void SetRacingLinesVisible(bool visible)
 	{
 	}
+
+	/// <summary>The duel this race is run for (public or friend duel; set by the duel menus).</summary>
+	public GameServerCalls.FriendDuelData Duel;
+
+	/// <summary>The player's own ranking entry in this race.</summary>
+	public Achievements2.GetRankingCommand.RankingEntry PlayerRankingInfo;
 }
