@@ -98,4 +98,16 @@ public class StateLoading : State
 			}
 		}
 	}
+
+	/// <summary>The menu that the race goes back to when its loading is left (the duel menus set it).</summary>
+	public State FallbackState;
+
+	/// <summary>Whether the player may cancel the loading (the duel menus turn it off).</summary>
+	public bool CanCancelDownload = true;
+
+	/// <summary>True while the loading is still running (the same as wouldBlockingOperationWait).</summary>
+	public bool IsBusy()
+	{
+		return wouldBlockingOperationWait();
+	}
 }

@@ -51,12 +51,12 @@ public class StateEditGroup : State
         if (n is StateSearchPlayers)
         {
             StateSearchPlayers stateSearchPlayers = n as StateSearchPlayers;
-            if (stateSearchPlayers.SelectedPlayer != null && !stateSearchPlayers.SelectedPlayer.akh.Equals(CurrentPlayerNick, StringComparison.CurrentCultureIgnoreCase))
+            if (stateSearchPlayers.SelectedPlayer != null && !stateSearchPlayers.SelectedPlayer.name.Equals(CurrentPlayerNick, StringComparison.CurrentCultureIgnoreCase))
             {
                 GetGroupCommand.GroupEntry currentPlayer = new GetGroupCommand.GroupEntry
                 {
-                    Tag = stateSearchPlayers.SelectedPlayer.akh,
-                    Key = stateSearchPlayers.SelectedPlayer.akI
+                    Tag = stateSearchPlayers.SelectedPlayer.name,
+                    Key = stateSearchPlayers.SelectedPlayer.id
                 };
                 if (!AvailableDict.ContainsKey(currentPlayer.Key))
                 {
@@ -171,7 +171,7 @@ public class StateEditGroup : State
 
         this.CurrentPlayerNick = Get<ProfileManager>().CurrentProfile.Player.Nickname;
 
-        base.A(Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateEditGroup", null));
+        base.SetLayout(Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateEditGroup", null));
 
         RootControl.LayoutCallback = new Action(this.ActivateSwipeAnimators);
 

@@ -95,7 +95,7 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 		
 		StateGameRaceStartReplay stateGameRaceStartReplay = State.Get<StateGameRaceStartReplay>();
 		stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.b().ls;
-		stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.Gh;
+		stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.rankInfo;
 		
 		SwitchTo<StateGameRaceStartReplay>();
 	}
@@ -114,7 +114,7 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 			guiElement += challengeCount <= 0 ? "new" : "next";
 		}
 
-		A((GuiLayout)Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateGameRaceDuelResult", new System.Collections.Generic.List<string>
+		SetLayout((GuiLayout)Magic.Gui.Unity.Reader.GuiReader.LoadGui(this, "StateGameRaceDuelResult", new System.Collections.Generic.List<string>
 		{
 			guiElement
 		}));
@@ -156,8 +156,8 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 		FriendDuelData duel = modeGameRace.Duel;
 		
 		CanvasDuel.Visible = State.Get<ModeGameRace>().Duel.IsActive;
-		LabelP1.SetCaption(duel.OwnRecord.aLE);
-		LabelP2.SetCaption(duel.OpponentRecord.aLE);
+		LabelP1.SetCaption(duel.OwnRecord.Nickname);
+		LabelP2.SetCaption(duel.OpponentRecord.Nickname);
 
 		ImageDuel.SetTexture(
 			AssetBundleManager.LoadAssetForOwner(this,
@@ -174,12 +174,12 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 
 		} else {
 			if (duel.IsHost) {
-				LabelWinsP1.SetCaption((duel.OwnRecord.aLH + 1).ToString());
-				LabelWinsP2.SetCaption(duel.OpponentRecord.aLH.ToString());
+				LabelWinsP1.SetCaption((duel.OwnRecord.Extra + 1).ToString());
+				LabelWinsP2.SetCaption(duel.OpponentRecord.Extra.ToString());
 				return;
 			}
-				LabelWinsP1.SetCaption(duel.OwnRecord.aLH.ToString());
-				LabelWinsP2.SetCaption(duel.OpponentRecord.aLH.ToString());
+				LabelWinsP1.SetCaption(duel.OwnRecord.Extra.ToString());
+				LabelWinsP2.SetCaption(duel.OpponentRecord.Extra.ToString());
 		}
 	}
 
@@ -189,7 +189,7 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 		if (modeGameRace.RaceWorld == null || !modeGameRace.RaceWorld.Oy) {
 			return;
 		}
-		string name = modeGameRace.Duel.OpponentRecord.aLE;
+		string name = modeGameRace.Duel.OpponentRecord.Nickname;
 		State.Get<StateAddFriends>().FriendName = name;
 		Open<StateAddFriends>();
 	}

@@ -388,19 +388,19 @@ public class StateGameMenuPublicDuel : State
 
         GhostData.Ghost ghost = new GhostData.Ghost();
 
-        ghost.Name = this.mDuel.OpponentName;
-        ghost.Owner = this.mDuel.PlayerName;
-        ghost.IsLocal = false;
+        ghost.Data = this.mDuel.OpponentName;
+        ghost.Id = this.mDuel.PlayerName;
+        ghost.IsLoaded = false;
 
-        ghost.Ranking = this.mDuel.OpponentRecord;
-        ghost.Ranking.Points = this.mDuel.Score.Value;
+        ghost.Entry = this.mDuel.OpponentRecord;
+        ghost.Entry.Points = this.mDuel.Score.Value;
 
         State.Get<StateLoading>().FallbackState = State.Get<StateGameMenuDuel>();
         State.Get<ModeMenu>().CheckSettingsAndContinue();
         State.Get<StateLoading>().CanCancelDownload = false;
 
-        State.Get<ModeGameRace>().RaceInfo.AddGhost(ghost);
-        State.Get<ModeGameRace>().RaceInfo.SetRanking(this.mDuel.OwnRecord);
+        State.Get<ModeGameRace>().RaceInfo.AddResult(ghost);
+        State.Get<ModeGameRace>().RaceInfo.SetRankInfo(this.mDuel.OwnRecord);
 
         State.Get<ModeGameRace>().PlayerRankingInfo = this.mDuel.OwnRecord;
     }

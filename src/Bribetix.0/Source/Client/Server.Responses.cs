@@ -583,6 +583,30 @@ namespace GameServerCalls
 				this.Secondary.Resolve();
 			}
 		}
+
+		/// <summary>The player who sent the challenge (the first of the pair).</summary>
+		public FriendDuelInfo Challenger
+		{
+			get { return this.Primary; }
+		}
+
+		/// <summary>The player who was challenged (the second of the pair).</summary>
+		public FriendDuelInfo Challenged
+		{
+			get { return this.Secondary; }
+		}
+
+		/// <summary>A pair read back from the saved replays: its scores and records are parsed (the same as Normalize).</summary>
+		public void Load()
+		{
+			this.Normalize();
+		}
+
+		/// <summary>The race times of both players are parsed from their score texts (the same as Normalize).</summary>
+		public void SetRaceTimes()
+		{
+			this.Normalize();
+		}
 	}
 
 	[ProtoBuf.ProtoContract]
@@ -636,6 +660,30 @@ namespace GameServerCalls
 					this.Record.Points = this.ScoreParsed.Value;
 				}
 			}
+		}
+
+		/// <summary>The player's ranking record of the duel.</summary>
+		public Achievements2.GetRankingCommand.RankingEntry Ranking
+		{
+			get { return this.Record; }
+		}
+
+		/// <summary>The player's score: its key and the points (the race time).</summary>
+		public System.Collections.Generic.KeyValuePair<string, int> Score
+		{
+			get { return this.ScoreParsed; }
+		}
+
+		/// <summary>The player's ghost data (the second field of the answer, as a ghost's data comes after its id).</summary>
+		public string GhostStream
+		{
+			get { return this.Status; }
+		}
+
+		/// <summary>The id of the player's ghost (the first field of the answer).</summary>
+		public string GhostLapTime
+		{
+			get { return this.Name; }
 		}
 	}
 

@@ -928,6 +928,12 @@ public abstract class State : ControlNode
 	{
 		get { return IsActive(); }
 	}
+
+	/// <summary>True when a running child matches the predicate (a popup open over the state).</summary>
+	public bool GetChild(Predicate<ControlNode> match)
+	{
+		return ChildList.Exists(match);
+	}
 	// (end of duels)
 
 	// --- members called by the economy, achievements and plug-ins ---

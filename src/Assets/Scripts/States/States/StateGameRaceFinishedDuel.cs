@@ -639,7 +639,7 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
             ModeGameRace raceMode = State.GetRoot<ModeGameRace>();
             StateGameRaceStartReplay replayState = State.GetRoot<StateGameRaceStartReplay>();
             replayState.ReplayData = raceMode.RaceWorld.GetPlayer().Session;
-            replayState.RankInfo = raceMode.RaceInfo.Rank;
+            replayState.RankInfo = raceMode.RaceInfo.rankInfo;
             SetNextScreen<StateGameRaceStartReplay>();
         }
         else if (ButtonHome != null) {

@@ -154,5 +154,23 @@ public class StateGameMenuDuel : StateGameMenuBar
 			IsOpen = isOpen;
 			IsLocked = isLocked;
 		}
+
+		/// <summary>The next duel starts at once (the duel menu opens with its loading).</summary>
+		public bool AutoStart
+		{
+			get { return IsOpen; }
+		}
+
+		/// <summary>The friend duel menu goes straight on to the selected duel.</summary>
+		public bool IsWatch
+		{
+			get { return IsOpen; }
+		}
+
+		/// <summary>A new challenge (a revenge) to the same opponent, after the last duel.</summary>
+		public bool IsNew
+		{
+			get { return IsLocked; }
+		}
 	}
 }

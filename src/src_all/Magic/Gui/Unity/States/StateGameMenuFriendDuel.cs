@@ -161,8 +161,8 @@ public class StateGameMenuFriendDuel : StateGameFriendDuel
 		Label controlById = c.GetControlById<Label>("LabelName");
 		if (friendGroup != null && friendGroup.OpponentRecord != null)
 		{
-			controlById.SetCaption(friendGroup.OpponentRecord.Name);
-			nameAccount = friendGroup.OpponentRecord.Name;
+			controlById.SetCaption(friendGroup.OpponentRecord.Nickname);
+			nameAccount = friendGroup.OpponentRecord.Nickname;
 		}
 		else
 		{
@@ -220,8 +220,8 @@ public class StateGameMenuFriendDuel : StateGameFriendDuel
 		Label controlById = c.GetControlById<Label>("LabelName");
 		if (friend != null && friend.OpponentRecord != null)
 		{
-			controlById.SetCaption(friend.OpponentRecord.Name);
-			nameAccount = friend.OpponentRecord.Name;
+			controlById.SetCaption(friend.OpponentRecord.Nickname);
+			nameAccount = friend.OpponentRecord.Nickname;
 		}
 		else
 		{

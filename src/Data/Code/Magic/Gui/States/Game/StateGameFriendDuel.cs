@@ -48,7 +48,7 @@ public class StateGameFriendDuel : State
             StateSearchPlayers statePlayers = newState as StateSearchPlayers;
             if (statePlayers.SelectedPlayer != null)
             {
-                CreateChallenge(statePlayers.SelectedPlayer.Nick);
+                CreateChallenge(statePlayers.SelectedPlayer.name);
             }
         }
         else if (newState is StateGameMenuFriendDuelWatch)
@@ -535,17 +535,17 @@ public class StateGameFriendDuel : State
             State.Get<ModeGameRace>().StartDuel(this.CurrentDuel);
         }
 
-        State.Get<ModeGameRace>().RaceInfo.UpdateGhostMotionList(null);
+        State.Get<ModeGameRace>().RaceInfo.SetResults(null);
         if (!string.IsNullOrEmpty(this.CurrentDuel.OpponentName))
         {
             GhostData.Ghost syncUnTrack = new GhostData.Ghost();
-            syncUnTrack.CompressedStream = this.CurrentDuel.OpponentName;
-            syncUnTrack.UnTrackLapTimeM = this.CurrentDuel.PlayerName;
-            syncUnTrack.IsUnTrack = false;
-            syncUnTrack.Player = this.CurrentDuel.OpponentRecord;
-            State.Get<ModeGameRace>().RaceInfo.AddGhostMotionData(syncUnTrack);
+            syncUnTrack.Data = this.CurrentDuel.OpponentName;
+            syncUnTrack.Id = this.CurrentDuel.PlayerName;
+            syncUnTrack.IsLoaded = false;
+            syncUnTrack.Entry = this.CurrentDuel.OpponentRecord;
+            State.Get<ModeGameRace>().RaceInfo.AddResult(syncUnTrack);
         }
-        State.Get<ModeGameRace>().RaceInfo.AddGhostMotionData(this.CurrentDuel.OwnRecord);
+        State.Get<ModeGameRace>().RaceInfo.SetRankInfo(this.CurrentDuel.OwnRecord);
         State.Get<ModeGameRace>().PlayerRankingInfo = this.CurrentDuel.OwnRecord;
     }
 

@@ -288,7 +288,7 @@ public class StateGameRaceStartDuel : StateGameMenuBar
         {
             lModeGameRace.CreateSkier();
         }
-        lModeGameRace.RaceInfo.Initialize();
+        lModeGameRace.RaceInfo.CommitPending();
         GetState<Hud>().Reset();
 
         XmlGameEdition lXGE = (XmlGameEdition)GetState<GameArgumentsBase>().Edition;
@@ -311,8 +311,8 @@ public class StateGameRaceStartDuel : StateGameMenuBar
             ButtonAvatar.OnClick = OnAvatarChanging;
         }
         ButtonSki.OnClick = OnButtonClicked;
-        LabelP1.SetCaption(lModeGameRace.Duel.OwnRecord.Name);
-        LabelP2.SetCaption(lModeGameRace.Duel.OpponentRecord.Name);
+        LabelP1.SetCaption(lModeGameRace.Duel.OwnRecord.Nickname);
+        LabelP2.SetCaption(lModeGameRace.Duel.OpponentRecord.Nickname);
         if (lModeGameRace.CurrentRaceType == RaceType.DUEL_FRIEND)
         {
             LabelWinsP1.SetCaption(lModeGameRace.Duel.Played.ToString());
@@ -320,8 +320,8 @@ public class StateGameRaceStartDuel : StateGameMenuBar
         }
         else
         {
-            LabelWinsP1.SetCaption(lModeGameRace.Duel.OwnRecord.Credit.ToString());
-            LabelWinsP2.SetCaption(lModeGameRace.Duel.OpponentRecord.Credit.ToString());
+            LabelWinsP1.SetCaption(lModeGameRace.Duel.OwnRecord.Extra.ToString());
+            LabelWinsP2.SetCaption(lModeGameRace.Duel.OpponentRecord.Extra.ToString());
         }
         RootControl.InvokeLayout();
         StartMenuCam = GameObject.Find("StartMenuCam");
@@ -349,7 +349,7 @@ public class StateGameRaceStartDuel : StateGameMenuBar
         {
             return;
         }
-        string lFriendName = lModeGameRace.Duel.OpponentRecord.Name;
+        string lFriendName = lModeGameRace.Duel.OpponentRecord.Nickname;
         GetState<StateAddFriends>().FriendName = lFriendName;
         RemoveSelfState<StateAddFriends>();
     }

@@ -88,7 +88,7 @@ public class StateGameRaceSendDuel : State
         RemoveSelfState<StateNetworkTransfer>();
 
         lModeGameRace.SetCredit(0, 0f);
-        lModeGameRace.RaceInfo.ResetPlayerInstances((List<GhostData.Ghost>)null);
+        lModeGameRace.RaceInfo.SetResults((List<GhostData.Ghost>)null);
     }
 
     /// <summary>
