@@ -75,6 +75,8 @@ public class GameConfigManager<TType> : State where TType : XmlSection, new()
 
 	public void WriteMetaData() { SaveConfig(); }
 
+	public void SaveProfiles() { SaveConfig(); }
+
 	public void MarkForReload()
 	{
 		this.reloadMarked = true;

@@ -149,7 +149,7 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 			ButtonAddFriend.OnClick = OnAddFriendClicked;
 		}
 		
-		RootControl.Focus();
+		RootControl.SetFocused(true);
 		
 		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		

@@ -685,6 +685,18 @@ namespace GameServerCalls
 		{
 			get { return this.Name; }
 		}
+
+		/// <summary>The player's race, as its serialized text (the ghost data).</summary>
+		public string RaceDataText
+		{
+			get { return this.Status; }
+		}
+
+		/// <summary>The player's ranking record of the duel (the same as Ranking).</summary>
+		public Achievements2.GetRankingCommand.RankingEntry RankingInfo
+		{
+			get { return this.Record; }
+		}
 	}
 
 	public class GetFriendDuelRequest : Networking.ClientCommand

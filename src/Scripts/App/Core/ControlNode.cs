@@ -70,6 +70,8 @@ public class ControlNode : MagicBehaviour
 
 	public static void DispatchMessage(object message, bool includeInactive) { Broadcast(message, includeInactive); }
 
+	public static void LoadGUI(object message, bool includeInactive) { Broadcast(message, includeInactive); }
+
 	private void Deliver(object message, bool includeInactive, ref bool consumed)
 	{
 		if (!includeInactive && !active)

@@ -281,6 +281,24 @@ public class StateGameFriendDuel : State
         return OfflineProfile.DuelReplays.FirstOrDefault(isActiveReplay) != null ? true : false;
     }
 
+    /// <summary>The open challenges from the current opponent (the same as CountChallengesForOpponent).</summary>
+    public int GetInvitationsQty()
+    {
+        return CountChallengesForOpponent();
+    }
+
+    /// <summary>True when a replay of the finished duel is ready to watch (the same as HasDuelReplay).</summary>
+    public bool IsDuelMatchEnded()
+    {
+        return HasDuelReplay();
+    }
+
+    /// <summary>The duel's result counts for the selected opponent (the same as UpdateDuelCounters).</summary>
+    public void SetDuelMatchStatus_(bool won)
+    {
+        UpdateDuelCounters(won);
+    }
+
     protected virtual void BuildRootControl() { }
 
     protected virtual void RefreshDuelState()

@@ -123,7 +123,7 @@ public class StateGameRaceSendDuel : State
             GetState<StateNetworkTransfer>().AddCommand(lSendChallengeResultRequest);
 
             XmlGameEdition lGameEdition = (XmlGameEdition)GetState<GameArgumentsBase>().Edition;
-            GetDuelRankingRequest.RankingType lRankingRequestType = lGameEdition.Locations.Length > 0 ? GetDuelRankingRequest.RankingType.NONVISA_RANK : GetDuelRankingRequest.RankingType.VISA_RANK;
+            GetDuelRankingRequest.RankingType lRankingRequestType = lGameEdition.Locations.Length > 0 ? GetDuelRankingRequest.RankingType.Local : GetDuelRankingRequest.RankingType.Global;
 
             GetDuelRankingRequest lRankingRequest = new GetDuelRankingRequest(this, lModeGameRace.GetMaxPlayerCount(), lRankingRequestType);
             GetState<StateNetworkTransfer>().AddCommand(lRankingRequest);
