@@ -101,4 +101,15 @@ public class StateLoading : State
 
 	/// <summary>The menu screen that started the loading (the track selection): where the player comes back to.</summary>
 	public State FallbackState;
+	/// <summary>The menu that the race goes back to when its loading is left (the duel menus set it).</summary>
+	public State FallbackState;
+
+	/// <summary>Whether the player may cancel the loading (the duel menus turn it off).</summary>
+	public bool CanCancelDownload = true;
+
+	/// <summary>True while the loading is still running (the same as wouldBlockingOperationWait).</summary>
+	public bool IsBusy()
+	{
+		return wouldBlockingOperationWait();
+	}
 }

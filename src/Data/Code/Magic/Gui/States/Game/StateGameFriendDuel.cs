@@ -48,7 +48,7 @@ public class StateGameFriendDuel : State
             StateSearchPlayers statePlayers = newState as StateSearchPlayers;
             if (statePlayers.SelectedPlayer != null)
             {
-                CreateChallenge(statePlayers.SelectedPlayer.Nick);
+                CreateChallenge(statePlayers.SelectedPlayer.name);
             }
         }
         else if (newState is StateGameMenuFriendDuelWatch)
@@ -279,6 +279,24 @@ public class StateGameFriendDuel : State
     public bool HasDuelReplay()
     {
         return OfflineProfile.DuelReplays.FirstOrDefault(isActiveReplay) != null ? true : false;
+    }
+
+    /// <summary>The open challenges from the current opponent (the same as CountChallengesForOpponent).</summary>
+    public int GetInvitationsQty()
+    {
+        return CountChallengesForOpponent();
+    }
+
+    /// <summary>True when a replay of the finished duel is ready to watch (the same as HasDuelReplay).</summary>
+    public bool IsDuelMatchEnded()
+    {
+        return HasDuelReplay();
+    }
+
+    /// <summary>The duel's result counts for the selected opponent (the same as UpdateDuelCounters).</summary>
+    public void SetDuelMatchStatus_(bool won)
+    {
+        UpdateDuelCounters(won);
     }
 
     protected virtual void BuildRootControl() { }
@@ -535,17 +553,17 @@ public class StateGameFriendDuel : State
             State.Get<ModeGameRace>().StartDuel(this.CurrentDuel);
         }
 
-        State.Get<ModeGameRace>().RaceInfo.UpdateGhostMotionList(null);
+        State.Get<ModeGameRace>().RaceInfo.SetResults(null);
         if (!string.IsNullOrEmpty(this.CurrentDuel.OpponentName))
         {
             GhostData.Ghost syncUnTrack = new GhostData.Ghost();
-            syncUnTrack.CompressedStream = this.CurrentDuel.OpponentName;
-            syncUnTrack.UnTrackLapTimeM = this.CurrentDuel.PlayerName;
-            syncUnTrack.IsUnTrack = false;
-            syncUnTrack.Player = this.CurrentDuel.OpponentRecord;
-            State.Get<ModeGameRace>().RaceInfo.AddGhostMotionData(syncUnTrack);
+            syncUnTrack.Data = this.CurrentDuel.OpponentName;
+            syncUnTrack.Id = this.CurrentDuel.PlayerName;
+            syncUnTrack.IsLoaded = false;
+            syncUnTrack.Entry = this.CurrentDuel.OpponentRecord;
+            State.Get<ModeGameRace>().RaceInfo.AddResult(syncUnTrack);
         }
-        State.Get<ModeGameRace>().RaceInfo.AddGhostMotionData(this.CurrentDuel.OwnRecord);
+        State.Get<ModeGameRace>().RaceInfo.SetRankInfo(this.CurrentDuel.OwnRecord);
         State.Get<ModeGameRace>().PlayerRankingInfo = this.CurrentDuel.OwnRecord;
     }
 

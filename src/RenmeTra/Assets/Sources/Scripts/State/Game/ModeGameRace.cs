@@ -145,4 +145,9 @@ public class ModeGameRace : ModeRace
 		return (ms < 0 ? "-" : "+") + FormatTime(System.Math.Abs(ms));
 	}
 	// (end of members read by the race states)
+	/// <summary>The duel this race is run for (public or friend duel; set by the duel menus).</summary>
+	public GameServerCalls.FriendDuelData Duel;
+
+	/// <summary>The player's own ranking entry in this race.</summary>
+	public Achievements2.GetRankingCommand.RankingEntry PlayerRankingInfo;
 }
