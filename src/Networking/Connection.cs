@@ -7,6 +7,9 @@ namespace Networking
 		/// <summary>The state that hears of the connection's events and gets the answered commands.</summary>
 		global::State GetOwner();
 
+		/// <summary>Whether the connection is open (the Mmx and direct protocols report it as theirs).</summary>
+		ConnectionState GetConnectionState();
+
 		void Open(string host, int port, bool isEncrypted, object encrAlgorithm, object compressor);
 
 		/// <summary>Drops what is pending (all connections closed).</summary>

@@ -29,6 +29,9 @@ namespace Networking
         public global::State GetOwner() => 
             this.owner;
 
+        public ConnectionState GetConnectionState() => 
+            (((this.host == null) || this.failed) ? ConnectionState.DISCONNECTED : ConnectionState.CONNECTED);
+
         public void Open(string host, int port, bool isEncrypted, object encrAlgorithm, object compressor)
         {
             this.host = host;

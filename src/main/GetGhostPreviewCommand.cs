@@ -65,7 +65,7 @@ namespace Achievements2
                 int outParams = GetResponseCount();
                 if (outParams > 2)
                 {
-                    this.GetResponseAt(0, out Ghost.Header);
+                    this.GetResponseAt(0, out Ghost.Id);
                     this.GetResponseAt(1, out Ghost.Data);
                     string opponent;
                     this.GetResponseAt(2, out opponent);
@@ -86,7 +86,7 @@ namespace Achievements2
 
                     if (playerHighscores.Count >= 2)
                     {
-                        this.Ghost.Player = playerHighscores[0];
+                        this.Ghost.Entry = playerHighscores[0];
                         this.OpponentEntry = playerHighscores[1];
                     }
 
@@ -105,7 +105,7 @@ namespace Achievements2
             if (ghostmode == GhostData.GhostModes.OWN)
             {
                 string name = State.GetManager<ProfileManager>().CurrentProfile.Player.Nickname;
-                this.AddParameter("mode", (int)GhostData.GhostModes.PLAYER);
+                this.AddParameter("mode", (int)GhostData.GhostModes.NAME);
                 this.AddParameter("parameter", name);
             }
             else

@@ -62,7 +62,7 @@ namespace Achievements2
 						GhostData.Ghost ghost;
                         ghost = new GhostData.Ghost();
                         ValueReader ghostReader = new ValueReader(ref ghostString);
-                        ghost.Header = ghostReader.NextToken();
+                        ghost.Id = ghostReader.NextToken();
                         ghost.Data = ghostReader.NextToken();
                         string ghostPlayerString= ghostReader.NextToken();
                         GetRankingCommand.RankingEntry ghostPlayer = new GetRankingCommand.RankingEntry();
@@ -71,7 +71,7 @@ namespace Achievements2
                         {
                             return false;
                         }
-                        ghost.Player = ghostPlayer;
+                        ghost.Entry = ghostPlayer;
 
                         this.Ghosts.Add(ghost);
 					}

@@ -12,7 +12,7 @@ using UnityEngine;
 namespace Networking
 {
 	///<summary>Connection over a polling web server, using WWW requests</summary>
-	public class WwwConnection : IConnection
+	public class WwwConnection : Connection
 	{
 		public WwwConnection (State parent)
 		{
@@ -60,14 +60,14 @@ namespace Networking
 		}
 
 		///<summary>Close the connection.</summary>
-		public void RequestClose ()
+		public void Cancel ()
 		{
 			closeRequested = true;
 		}
 
 		///<summary>Return next received packet or null if none is available,
 		/// packets in same order as the send calls on the other end</summary>
-		public byte[] DequeueReceived ()
+		public byte[] Receive ()
 		{
 			if (receiveReadyTime > Global.RealtimeSeconds ())
 			{
@@ -84,11 +84,11 @@ namespace Networking
 		public void SendText (string data)
 		{
 			byte[] bytes = System.Text.Encoding.UTF8.GetBytes (data);
-			Send (bytes);
+			SendBinary (bytes);
 		}
 
 		///<summary>Queue data to be sent when the pending send is done, send in same order</summary>
-		public void Send (byte[] data)
+		public void SendBinary (byte[] data)
 		{
 			if (sendRequest != null)
 			{
@@ -124,13 +124,13 @@ namespace Networking
 		}
 
 		///<summary>Drop the pending send request.</summary>
-		public void ClearSendRequest ()
+		public void ResetRetry ()
 		{
 			sendRequest = null;
 		}
 
 		///<summary>Dispose all pending requests.</summary>
-		public void DisposeRequests ()
+		public void Reset ()
         {
             if (openRequest != null)
 			    openRequest.Dispose ();
@@ -366,7 +366,7 @@ namespace Networking
 
 		private void NotifyClosed (bool force)
 		{
-			State.aq<StateConnectionManager>().RemoveByConnection (this);
+			State.Get<StateConnectionManager>().RemoveByConnection (this);
 			GetOwner().A (new ConnectionClosedEvent (force), true, true);
 		}
 
@@ -459,7 +459,7 @@ namespace Networking
 			{
 				if (Global.IsLogCategoryEnabled (LogCat.NETWORK_RAW))
 					Global.LogCategoryInfo (LogCat.NETWORK_RAW, "sending ping", null);
-				Send (ping);
+				SendBinary (ping);
 			}
 
 			if (sendRequest != null)

@@ -15,7 +15,7 @@ namespace Http {
         }
 
         public override ProtocolState GetState() {
-            switch (Connection.a()) {
+            switch (Connection.GetConnectionState()) {
                 case ConnectionState.DISCONNECTED:
                     return ProtocolState.IDLE;
                 case ConnectionState.CONNECTING:

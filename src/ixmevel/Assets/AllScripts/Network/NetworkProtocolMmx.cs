@@ -24,15 +24,15 @@ namespace Http {
         }
 
         public override void Connect() {
-            Connection.c();
+            Connection.ResetRetry();
         }
 
         public override void Close() {
-            Connection.C();
+            Connection.Cancel();
         }
 
         public override ProtocolState GetState() {
-            switch (Connection.a()) {
+            switch (Connection.GetConnectionState()) {
                 case ConnectionState.DISCONNECTED:
                     return ProtocolState.IDLE;
                 case ConnectionState.CONNECTING:
@@ -78,13 +78,13 @@ namespace Http {
                 case SEND_BYTE_ROUTING:
                     var r = DecodeRoutingResponse(message);
                     if (r != null)
-                        Connection.A().A(
+                        Connection.GetOwner().A(
                             new ResponseEvent(r),
                             true, true);
 
                     break;
                 case RECV_RESHUFFLE:
-                    Connection.A().A(new ConnectionErrorEvent(), true, true);
+                    Connection.GetOwner().A(new ConnectionErrorEvent(), true, true);
                     break;
                 default:
                     Global.Fail("ProtocolMMX: an undefined response value was received");
@@ -94,13 +94,13 @@ namespace Http {
 
         public override void Open(bool login) {
             ShouldAuthorize = login;
-            Connection.A(GetUrl(), GetPort(), false, null, null);
+            Connection.Open(GetUrl(), GetPort(), false, null, null);
         }
 
         public override void Retry() {
             if (currentrequest != null) {
                 var data = SmartRequest(currentrequest);
-                Connection.A(data);
+                Connection.SendBinary(data);
             }
         }
 
@@ -119,7 +119,7 @@ namespace Http {
         public override void Update() {
             GetConnection().Update();
             byte[] returnData;
-            while ((returnData = GetConnection().b()) != null) ProcessResponse(returnData);
+            while ((returnData = GetConnection().Receive()) != null) ProcessResponse(returnData);
         }
 
         protected string AppendCommand(ClientCommand command) {
@@ -227,7 +227,7 @@ namespace Http {
             currentrequest = requests[0];
 
             var smartrequest = SmartRequest(currentrequest);
-            Connection.A(smartrequest);
+            Connection.SendBinary(smartrequest);
 
             requests.RemoveAt(0);
         }
