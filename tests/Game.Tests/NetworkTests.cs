@@ -239,6 +239,30 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J26_RegisterScreenRegistersThenLogsTheNewPlayerIn()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            State.Get<StateMenuRegisterMobile>().Register = true;
+            Assert.True(Player.Program.OpenStateAfterBoot("StateMenuRegisterMobile"));
+            var register = State.Get<StateMenuRegisterMobile>();
+            EngineLoop.RunFrame();
+            foreach (var field in new[] { Tuple.Create(120, "Cleo"), Tuple.Create(170, "cleo@example.org"), Tuple.Create(220, "c1"), Tuple.Create(270, "c1") })
+            {
+                EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
+                EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
+            }
+            EngineLoop.MouseDown(520, 340); EngineLoop.MouseUp(520, 340);
+            RunUntil(() => !register.IsActive());
+            Assert.Equal(Global.EncodeValue("c1"), server.FindPlayer("Cleo").Password);
+            Assert.Contains(server.Received, r => r.StartsWith("command=authorize") && r.Contains("nickname=Cleo"));
+            Assert.Equal("Cleo", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+            Assert.False(State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile);
+        }
+
+        [Fact]
         public void J10_BatchOfCommandsIsAnsweredInOrder()
         {
             NetworkProbe probe = Probe<NetworkProbe>();

@@ -571,11 +571,12 @@ public abstract class State : ControlNode
 	}
 
 	/// <summary>Opens the state of type T as a child of this one and returns it (a new instance when it was left
-	/// before and does not ReEnter).</summary>
+	/// before and does not ReEnter). A state opened before is made anew once its parent has heard it finish
+	/// (OnChildFinished): while the parent still hears it, the work that Get&lt;T&gt;() hands it is for this opening.</summary>
 	public T OpenState<T>() where T : State
 	{
 		T state = Get<T>();
-		if (state.IsReady() && !state.IsActive())
+		if (state.IsReady() && !state.IsActive() && !state.opened)
 		{
 			bool reenter = false;
 			state.ReEnter(ref reenter);
