@@ -101,8 +101,6 @@ public class StateLoading : State
 
 	/// <summary>The menu screen that started the loading (the track selection): where the player comes back to.</summary>
 	public State FallbackState;
-	/// <summary>The menu that the race goes back to when its loading is left (the duel menus set it).</summary>
-	public State FallbackState;
 
 	/// <summary>Whether the player may cancel the loading (the duel menus turn it off).</summary>
 	public bool CanCancelDownload = true;

@@ -84,10 +84,6 @@ public class XmlGameUserConfig : XmlUserConfig
 	[XmlAttribute]
 	public bool TrackTypeIsParallel;
 	// --- members read by the race states ---
-	/// <summary>The race time (ms) that the player has raced in all, over the sessions.</summary>
-	[ProtoMember(60)]
-	[XmlAttribute]
-	public int TotalRaceTime;
 
 	/// <summary>The ghost of the race is shown (single ghost mode).</summary>
 	[ProtoMember(61)]
@@ -123,15 +119,7 @@ public class XmlGameUserConfig : XmlUserConfig
 	[XmlAttribute]
 	public bool FirstPerson;
 
-	/// <summary>The device vibrates when the skier crashes.</summary>
-	[ProtoMember(68)]
-	[XmlAttribute]
-	public bool Vibration = true;
 
-	/// <summary>The control hint shows before the race (until the first race starts).</summary>
-	[ProtoMember(69)]
-	[XmlAttribute]
-	public bool ShowControlHint = true;
 
 	/// <summary>The settings sent with the race's tracking events.</summary>
 	public Dictionary<string, string> GetTrackingParameters()

@@ -200,31 +200,6 @@ public class StateMenuBar : State
 	}
 
 	// --- members called by the race states ---
-	/// <summary>The layout's menu bar and content canvases (bound by id; null when the layout has none).</summary>
-	public Canvas CanvasMenuBar;
-	public Canvas CanvasContent;
-
-	/// <summary>A menu button was clicked: the click is heard (the blip).</summary>
-	protected void ButtonClickedFade(Button button)
-	{
-		PlayBlipSound();
-	}
-
-	/// <summary>The menu's blip: the scene's blip sound object plays its clip once.</summary>
-	protected void PlayBlipSound()
-	{
-		UnityEngine.GameObject blip = UnityEngine.GameObject.Find("SoundBlip");
-		if (blip != null && blip.audio != null && blip.audio.clip != null)
-		{
-			blip.audio.PlayOneShot(blip.audio.clip);
-		}
-	}
-
-	/// <summary>The screen's menu bar shows with it (hidden while a modal state covers the screen).</summary>
-	protected void SetupMenuBar()
-	{
-		Get<MenuBarManager>().ShowBar(this, !IsDisabledByModalState);
-	}
 	// (end of race states)
 
 	// --- members called by the menus ---
@@ -527,6 +502,7 @@ public class StateMenuBar : State
 	/// <summary>The clicked button's fade as the screen leaves (drawn only; screens with a fade animation override it).</summary>
 	protected virtual void ButtonClickedFade(Button button)
 	{
+		PlayBlipSound();
 	}
 
 	/// <summary>The layout is loaded: screens that show the edition's own logo set it up here.</summary>

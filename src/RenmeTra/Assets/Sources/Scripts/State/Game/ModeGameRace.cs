@@ -85,19 +85,6 @@ public class ModeGameRace : ModeRace
 	/// <summary>The friend duel this race is run for (null when the race is no duel).</summary>
 	public GameServerCalls.FriendDuelData Duel;
 
-	public bool IsDuel
-	{
-		get { return Duel != null; }
-	}
-
-	/// <summary>The ski that a private tournament forces on its racers (null when free).</summary>
-	public SkiSettings ForceSkiSettings;
-	/// <summary>A race time in milliseconds as minutes:seconds.milliseconds ("01:23.456").</summary>
-	public static string FormatTime(int milliseconds)
-	{
-		System.TimeSpan time = System.TimeSpan.FromMilliseconds(milliseconds);
-		return ((int)time.TotalMinutes).ToString("00") + ":" + time.Seconds.ToString("00") + "." + time.Milliseconds.ToString("000");
-	}
 	// --- members read by the race states ---
 	/// <summary>The kind of the race now (training, private tournament, duel).</summary>
 	public bool IsTraining
@@ -145,9 +132,4 @@ public class ModeGameRace : ModeRace
 		return (ms < 0 ? "-" : "+") + FormatTime(System.Math.Abs(ms));
 	}
 	// (end of members read by the race states)
-	/// <summary>The duel this race is run for (public or friend duel; set by the duel menus).</summary>
-	public GameServerCalls.FriendDuelData Duel;
-
-	/// <summary>The player's own ranking entry in this race.</summary>
-	public Achievements2.GetRankingCommand.RankingEntry PlayerRankingInfo;
 }
