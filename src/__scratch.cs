@@ -40,7 +40,4 @@ namespace Cute { }
 // SCRATCH placeholders (not to be committed to main): each is replaced by the real class
 public class LimbSegment {} public abstract class IPoseSolver { public abstract void SolveStep(Http.PhysicsManager physics, int k, int l); public abstract void ApplyPose(Http.PhysicsManager physics); }
 public class ConnectionState {} public interface IConnection {} public class CryptoSession {} public class WalletPanel {}
-public class StateGameRacePersonalBest : StateGameMenuBar { protected virtual System.Collections.Generic.List<string> BuildSharingTargets() { return null; } }
-public class StateGameRacePaused : StateGameMenuBar { protected virtual void OnButtonClicked(Magic.Gui.Unity.Controls.Button sender) {} }
-public class StateGameAvatar : State { protected virtual void OnPurchaseRequested() {} protected virtual void OnPrepareFlow() {} }
 namespace Magic.Game.Common.Race.Parser.Xml { }
