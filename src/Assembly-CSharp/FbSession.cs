@@ -7,5 +7,7 @@ public class FbSession : State
 		public string UserId;
 		public string AccessToken;
 		public string UserName;
+		/// <summary>The player's e-mail address on Facebook (sent with a registration through Facebook).</summary>
+		public string aKD;
 	}
 }

@@ -62,5 +62,11 @@ namespace App.Core
 		{
 			return Input.anyKey || Input.GetMouseButton(0);
 		}
+
+		/// <summary>True while the device has network access (the finished duel waits to go online otherwise).</summary>
+		public static bool IsConnected()
+		{
+			return Application.internetReachability != NetworkReachability.NotReachable;
+		}
 	}
 }

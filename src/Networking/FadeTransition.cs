@@ -193,5 +193,16 @@ namespace Networking
         {
             ToggleTarget();
         }
+
+        /// <summary>The same as FadeAndInvoke, under the names that the duel screens call.</summary>
+        public void Show(State state, Action run)
+        {
+            FadeAndInvoke(state, run);
+        }
+
+        public void Request(State state, Action run)
+        {
+            FadeAndInvoke(state, run);
+        }
     }
 }

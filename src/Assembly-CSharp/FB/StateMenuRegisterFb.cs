@@ -79,7 +79,7 @@ public class StateMenuRegisterFb : State
 		
 		Achievements2.RegistrationData mr = Get<StateMenuRegister> ().CreateRegistrationRequest ();
 		mr.Nickname = Nick;
-		mr.FbId = Get<FbSession> ().UserInfo.aKd;
+		mr.FbId = Get<FbSession> ().UserInfo.UserId;
 		mr.Email = Get<FbSession> ().UserInfo.aKD;
 		mr.Password = null;
 		

@@ -91,10 +91,10 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 		
 		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		
-		modeGameRace.RaceWorld.j();
+		modeGameRace.RaceWorld.SaveGhostTiming();
 		
 		StateGameRaceStartReplay stateGameRaceStartReplay = State.Get<StateGameRaceStartReplay>();
-		stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.b().ls;
+		stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.GetPlayerSkier().Session;
 		stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.rankInfo;
 		
 		SwitchTo<StateGameRaceStartReplay>();
@@ -131,7 +131,7 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 		
 		ButtonHome.OnClick = OnHomeClicked;
 		ButtonReplay.OnClick = OnReplayClicked;
-		ButtonReplay.SetEnabled(State.Get<ModeGameRace>().RaceWorld.B());
+		ButtonReplay.SetEnabled(State.Get<ModeGameRace>().RaceWorld.IsRaceStarted());
 		
 		if (ButtonNextDuel != null) {
 			ButtonNextDuel.OnClick = OnNextDuelClicked;
@@ -186,7 +186,7 @@ public class StateGameRaceDuelResult : StateGameMenuBar
 	private void AddOpponentAsFriend()
 	{
 		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
-		if (modeGameRace.RaceWorld == null || !modeGameRace.RaceWorld.Oy) {
+		if (modeGameRace.RaceWorld == null || !modeGameRace.RaceWorld.IsReady) {
 			return;
 		}
 		string name = modeGameRace.Duel.OpponentRecord.Nickname;

@@ -379,6 +379,51 @@ namespace GameServerCalls
 		public bool IsHost;
 
 		public bool IsRematch;
+
+		/// <summary>The duel's result is in and the player won it (the finished-duel screen keeps its result in IsActive, and
+		/// whether the player won in IsHost).</summary>
+		public bool amS
+		{
+			get { return this.IsActive && this.IsHost; }
+		}
+
+		/// <summary>The duel's result is in and the player lost it.</summary>
+		public bool ams
+		{
+			get { return this.IsActive && !this.IsHost; }
+		}
+
+		/// <summary>The opponent of the duel: the name and the race time (ms) that the player races against.</summary>
+		public class OpponentInfo
+		{
+			public string Name;
+
+			public int Time;
+		}
+
+		public FriendDuelData.OpponentInfo Opponent
+		{
+			get
+			{
+				return new FriendDuelData.OpponentInfo
+				{
+					Name = (this.OpponentRecord != null) ? this.OpponentRecord.Nickname : this.OpponentName,
+					Time = (int)(this.Time * 1000f)
+				};
+			}
+		}
+
+		/// <summary>A won duel may be shared on Facebook (the post tells by how much the player beat the opponent).</summary>
+		public bool IsFacebookShareEnabled
+		{
+			get { return this.amS; }
+		}
+
+		/// <summary>The opponent's online record is known (the post names the opponent).</summary>
+		public bool EnableOnlineTitles
+		{
+			get { return this.OpponentRecord != null; }
+		}
 	}
 
 	public class AcquiredDuelData : FriendDuelData

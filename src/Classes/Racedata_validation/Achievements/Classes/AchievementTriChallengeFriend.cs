@@ -12,12 +12,12 @@ public class AchievementTriChallengeFriend : AchievementTri
 	{
 		base.OnStateTransition(anchor, fscreen);
 		if(!raceMode.IsDuel) return;
-		if(raceMode.Duel.amR) return;
+		if(raceMode.Duel.IsFinished) return;
 		if(fscreen is StateGameRaceFinishedDuel && 
 		   raceMode.CurrentRaceType == RaceType.DUEL_FRIEND && 
-		   !raceMode.Duel.amr)
+		   !raceMode.Duel.IsRematch)
 		{
-			string player = raceMode.Duel.aNJ.aLE;
+			string player = raceMode.Duel.OpponentRecord.Nickname;
 			if(achievementManager.AddTriggeredProgressEntry(triggerId, new KeyValuePair<string, int>(player, 1)).Value == triggerData.TriggerAtValue)
 			{
 				achievementManager.TriggerAchievement(triggerId, null);

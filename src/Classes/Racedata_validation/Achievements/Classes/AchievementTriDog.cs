@@ -11,7 +11,7 @@ public class AchievementTriDog : AchievementTri
 	{
 		base.OnStateTransition(anchor, fscreen);
 		if(!raceMode.IsDuel) return;
-		if(raceMode.Duel.amR) return;
+		if(raceMode.Duel.IsFinished) return;
 		
 		if(fscreen is StateGameRaceFinishedDuel && 
 		   raceMode.Duel.amS && 

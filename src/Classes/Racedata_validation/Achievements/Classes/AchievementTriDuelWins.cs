@@ -13,7 +13,7 @@ public class AchievementTriDuelWins : AchievementTri
 		if(o is StateGameFriendDuel.ReplayState)
 		{
 			StateGameFriendDuel.ReplayState args = o as StateGameFriendDuel.ReplayState;
-			if(args.Replay.A() && achievementManager.AddTriggeredProgress(triggerId, 1) == triggerData.TriggerAtValue)
+			if(args.Replay.IsPlayer1Winner() && achievementManager.AddTriggeredProgress(triggerId, 1) == triggerData.TriggerAtValue)
 			{
 				achievementManager.TriggerAchievement(triggerId, null);
 			}
@@ -24,7 +24,7 @@ public class AchievementTriDuelWins : AchievementTri
 	{
 		base.OnStateTransition(anchor, fscreen);
 		if(!raceMode.IsDuel) return;
-		if(raceMode.Duel.amR) return;
+		if(raceMode.Duel.IsFinished) return;
 
 		if(fscreen is StateGameRaceFinishedDuel && raceMode.Duel.amS)
 		{

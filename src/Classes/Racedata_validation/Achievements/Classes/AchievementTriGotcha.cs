@@ -27,8 +27,8 @@ public class AchievementTriGotcha : AchievementTri
 		   
 		   if(myRaceRun.rounds.Count == 2 && portRaceRun.rounds.Count == 2)
 		   {
-				bool tOfRun1 = ((SkierBase)raceTick).GetData().GetResultKind() == MiniModeBase.ResultKind.Pending ? myRaceRun.rounds[0].Gd >= portRaceRun.rounds[0].Gd : myRaceRun.rounds[0].Gd <= portRaceRun.rounds[0].Gd;
-				bool tOfRun2 = ((SkierBase)raceTick).GetData().GetResultKind() == MiniModeBase.ResultKind.Pending ? myRaceRun.rounds[1].Gd < portRaceRun.rounds[1].Gd : myRaceRun.rounds[1].Gd > portRaceRun.rounds[1].Gd;
+				bool tOfRun1 = ((SkierBase)raceTick).GetData().GetResultKind() == MiniModeBase.ResultKind.Pending ? myRaceRun.rounds[0].finalTime >= portRaceRun.rounds[0].finalTime : myRaceRun.rounds[0].finalTime <= portRaceRun.rounds[0].finalTime;
+				bool tOfRun2 = ((SkierBase)raceTick).GetData().GetResultKind() == MiniModeBase.ResultKind.Pending ? myRaceRun.rounds[1].finalTime < portRaceRun.rounds[1].finalTime : myRaceRun.rounds[1].finalTime > portRaceRun.rounds[1].finalTime;
 
 				if(tOfRun1 && tOfRun2)
 				{

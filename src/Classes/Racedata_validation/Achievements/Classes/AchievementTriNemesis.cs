@@ -15,8 +15,8 @@ public class AchievementTriNemesis : AchievementTri
 		if(o is StateGameFriendDuel.ReplayState)
 		{
 			StateGameFriendDuel.ReplayState args = o as StateGameFriendDuel.ReplayState;
-			bool isWinner = args.Replay.A();
-			string player = args.Replay.sx.aNC.aNF.aLE;
+			bool isWinner = args.Replay.IsPlayer1Winner();
+			string player = args.Replay.Players.Secondary.Ranking.Nickname;
 			UpdateConclusion(isWinner, player);
 		}
 	}
@@ -25,10 +25,10 @@ public class AchievementTriNemesis : AchievementTri
 	{
 		base.OnStateTransition(anchor, fscreen);
 		if(!raceMode.IsDuel) return;
-		if(raceMode.Duel.amR) return;
+		if(raceMode.Duel.IsFinished) return;
 		if(fscreen is StateGameRaceFinishedDuel && raceMode.CurrentRaceType == RaceType.DUEL_FRIEND && State.Get<StateGameRaceFinishedDuel>().FriendDuelResult != null)
 		{
-			string player = raceMode.Duel.aNJ.aLE;
+			string player = raceMode.Duel.OpponentRecord.Nickname;
 			UpdateConclusion(raceMode.Duel.amS, player);
 		}
 	}

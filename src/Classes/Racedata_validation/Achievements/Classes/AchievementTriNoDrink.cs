@@ -16,7 +16,7 @@ public class AchievementTriNoDrink : AchievementTri
 		if(raceMode.CurrentGameMode == GameMode.MINIMODE_LASTDOWNSWING)
 		{
 			bool isWinner = ((SkierBase)raceTick).GetData().CheckFlagCounts();
-			bool causedNoCollision = raceTick.Session.CurrentRound().Gc == 0;
+			bool causedNoCollision = raceTick.Session.CurrentRound().duration == 0;
 			
 			if(isWinner && causedNoCollision)
 			{

@@ -12,7 +12,7 @@ public class AchievementTriNotImpressed : AchievementTri
 	public override void OnFlagEvent(ReplayEventInfo replayEvent) 
 	{
 		base.OnFlagEvent (replayEvent);
-		if(replayEvent.Mode == EyeCandyType.JUMP)
+		if(replayEvent.Mode == ReplayEventInfo.ReplaySpeedMode.Fast)
 		{
 			numEyecandy++;
 		}

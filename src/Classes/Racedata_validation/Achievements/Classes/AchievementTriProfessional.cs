@@ -19,7 +19,7 @@ public class AchievementTriProfessional : AchievementTri
 	{
 		base.OnRaceFinished(pauseEvent);
 
-		if(raceTick.Session.CurrentRound().Gc == 0)
+		if(raceTick.Session.CurrentRound().duration == 0)
 		{
 			if(achievementManager.AddTriggeredProgress(triggerId, 1) >= triggerData.TriggerAtValue)
 			{

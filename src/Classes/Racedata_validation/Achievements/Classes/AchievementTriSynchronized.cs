@@ -22,8 +22,8 @@ public class AchievementTriSynchronized : AchievementTri
 			if(((SkierBase)raceTick).GetData() is TimeAttackMode && raceTick.Session.rounds.Count < 1) return;
 			RaceGameData replication = replicationInfo.race;
 			
-			int currentTime = replication.CurrentRound().Gd;
-			int runTime = raceTick.Session.CurrentRound().Gd;
+			int currentTime = replication.CurrentRound().finalTime;
+			int runTime = raceTick.Session.CurrentRound().finalTime;
 			
 			if(currentTime > 0 && runTime > 0 && currentTime == runTime)
 			{

@@ -17,8 +17,8 @@ public class AchievementTriVengeance : AchievementTri
 		if(o is StateGameFriendDuel.ReplayState)
 		{
 			StateGameFriendDuel.ReplayState args = o as StateGameFriendDuel.ReplayState;
-			bool isWinner = args.Replay.A();
-			bool hasLost = HasLostDuel(args.Replay.sw);
+			bool isWinner = args.Replay.IsPlayer1Winner();
+			bool hasLost = HasLostDuel(args.Replay.Slot);
 			if(isWinner && hasLost)
 			{
 				if(achievementManager.AddTriggeredProgress(triggerId, 1) == triggerData.TriggerAtValue)
@@ -40,13 +40,13 @@ public class AchievementTriVengeance : AchievementTri
 	{
 		base.OnStateTransition(anchor, fscreen);
 		if(!raceMode.IsDuel) return;
-		if(raceMode.Duel.amR) return;
+		if(raceMode.Duel.IsFinished) return;
 
 		if(fscreen is StateGameRaceFinishedDuel && 
 		   raceMode.CurrentRaceType == RaceType.DUEL_FRIEND && 
 		   raceMode.Duel.ams)
 		{
-			achievementManager.AddTriggeredProgressEntry(triggerId, new KeyValuePair<string, int>(kPrefix + raceMode.Duel.amp, 1));
+			achievementManager.AddTriggeredProgressEntry(triggerId, new KeyValuePair<string, int>(kPrefix + raceMode.Duel.Id, 1));
 		}
 	}
 }

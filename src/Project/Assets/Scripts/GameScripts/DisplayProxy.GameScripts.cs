@@ -1034,5 +1034,72 @@ namespace Skiing
     {
       return this.GetPlayerSkier();
     }
+
+    // --- members read by the duels ---
+    /// <summary>The track is loaded: skiers can be created.</summary>
+    public bool IsReady
+    {
+      get { return this.trackLoaded; }
+    }
+
+    /// <summary>Every ghost skier (all but the player's) has stopped or finished.</summary>
+    public bool IsGhostFinished
+    {
+      get
+      {
+        foreach (global::Skiing.SkierRun skier in this.GetSkiers())
+        {
+          if (skier != null && skier != this.GetPlayerSkier() && !((global::Skiing.SkierBase)skier).IsStopped())
+          {
+            return false;
+          }
+        }
+        return true;
+      }
+    }
+
+    /// <summary>The same as GetPlayerSkier / GetSkiers, under the names that the duel screens call.</summary>
+    public global::Skiing.SkierRun GetPlayer()
+    {
+      return this.GetPlayerSkier();
+    }
+
+    public global::Skiing.SkierRun GetLocalPlayer()
+    {
+      return this.GetPlayerSkier();
+    }
+
+    public System.Collections.Generic.List<global::Skiing.SkierRun> GetPlayers()
+    {
+      return this.GetSkiers();
+    }
+
+    /// <summary>The camera object that holds the race's target cameras (TargetCameraBase).</summary>
+    public UnityEngine.GameObject targetCamera3d
+    {
+      get { return this.cameraObject; }
+    }
+
+    public UnityEngine.GameObject CachedCamCtrlObj
+    {
+      get { return this.cameraObject; }
+    }
+
+    /// <summary>The rig of the race cameras (made with the first skier).</summary>
+    public global::Skiing.CameraRig GetRaceUiCameraRig()
+    {
+      return this.cameraRig;
+    }
+
+    /// <summary>The race as a duel sends it: the local player's result; null while the player has no skier.</summary>
+    public global::TargetableWorld GetTargetableWorld()
+    {
+      if (this.GetPlayerSkier() == null)
+      {
+        return null;
+      }
+      return new global::TargetableWorld(this.GetPlayerSkier().Session);
+    }
+    // (end of members read by the duels)
   }
 }

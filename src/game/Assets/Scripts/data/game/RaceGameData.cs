@@ -200,6 +200,12 @@ namespace RaceControls
 			IPHONE,
 			ANDROID
 		}
+
+		/// <summary>The race's time (ms), the same as TotalFinalTime.</summary>
+		public int GetTime()
+		{
+			return this.TotalFinalTime();
+		}
 	}
 	
 	[ProtoBuf.ProtoContract]

@@ -85,6 +85,84 @@ public class ModeGameRace : ModeRace
 	/// <summary>The friend duel this race is run for (null when the race is no duel).</summary>
 	public GameServerCalls.FriendDuelData Duel;
 
+	// --- members read by the duels ---
+	private SkiSettings mRaceSettings;
+	private RaceGameData mRaceSession;
+
+	/// <summary>The ski that the player races with: the one set by ApplySettings, else the player's own ski of the
+	/// track, mode and weather (read from the profile).</summary>
+	public SkiSettings GetRaceSettings()
+	{
+		if (mRaceSettings == null)
+		{
+			mRaceSettings = new SkiSettings(CurrentGameMode, CurrentTrackName, CurrentWeather);
+		}
+		return mRaceSettings;
+	}
+
+	/// <summary>The ski edited on the ski screen becomes the one the player's next skier races with.</summary>
+	public void ApplySettings(SkiSettings settings)
+	{
+		mRaceSettings = new SkiSettings(settings);
+	}
+
+	/// <summary>The player changed the avatar: the skiers are dressed again and the ski is read again from the profile.</summary>
+	public void RefreshPlayerSettings()
+	{
+		mRaceSettings = null;
+		if (RaceWorld != null)
+		{
+			RaceWorld.ApplySkierVisuals();
+		}
+	}
+
+	/// <summary>The race that the next skier replays (a duel's or a ghost's replay) and its racer's ranking entry.</summary>
+	public void SetRaceSession(RaceGameData session, Achievements2.GetRankingCommand.RankingEntry rankInfo)
+	{
+		mRaceSession = session;
+		RaceInfo.SetRankInfo(rankInfo);
+	}
+
+	/// <summary>Creates the player's skier in the race world: the replayed race in a replay, else a new race of the
+	/// player (profile name, avatar and ski).</summary>
+	public int CreateSkier()
+	{
+		RaceGameData data = mRaceSession;
+		if (!IsReplay || data == null)
+		{
+			Magic.Game.Common.Profile.XmlProfile profile = State.Get<ProfileManager>().CurrentProfile;
+			Achievements3.SystemInfo2 info = new Achievements3.SystemInfo2();
+			info.Nickname = profile.Player.Nickname;
+			data = new RaceGameData(ToDataType(CurrentRaceType), Credit, info, new Avatars.AvatarData(profile.Settings), GetRaceSettings(), CurrentGameMode);
+			data.rounds.Add(new RaceRoundData());
+		}
+		mRaceSession = null;
+		return RaceWorld.CreateSkier(data, false);
+	}
+
+	/// <summary>The number of ranking entries asked from the server: as many as the result screen's list shows (fewer
+	/// while an ad banner takes the screen's bottom).</summary>
+	public int GetMaxPlayerCount()
+	{
+		return State.Get<AdMobPluginManager>().Enabled ? 7 : 9;
+	}
+
+	/// <summary>Starts the duel from within the race mode: the race is set up from the user config (which the duel
+	/// screen has set to the duel's track, mode and weather) and the duel's start screen is shown.</summary>
+	public void StartDuel(GameServerCalls.FriendDuelData duel)
+	{
+		Duel = duel;
+		Magic.Game.Common.User.XmlUserConfig config = State.Get<UserConfigManager>().Config;
+		CurrentRaceType = (Magic.Game.Common.User.RaceType)config.RaceType;
+		CurrentGameMode = config.GameMode;
+		CurrentWeather = (Magic.Game.Common.User.Weather)config.Weather;
+		CurrentTrackName = config.TrackName;
+		mRaceSettings = null;
+		SetReplay(false);
+		GotoState<StateGameRaceStartDuel>();
+	}
+	// (end of members read by the duels)
+
 	// --- members read by the race states ---
 	/// <summary>The kind of the race now (training, private tournament, duel).</summary>
 	public bool IsTraining
