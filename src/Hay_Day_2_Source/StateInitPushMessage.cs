@@ -28,7 +28,7 @@ StateInitPushMessage : State {
 
     public override void OnEnter () {
         base.OnEnter();
-        XmlGameSettings gameSettings = Get<GameArgumentsBase>().GameSettings;
+        XmlGameSettings gameSettings = (XmlGameSettings)Get<GameArgumentsBase>().GameSettings;
         pushMessagePluginManager = Get<PushMessagePluginManager>();
         pushMessagePluginManager.Register(gameSettings.PushMessageId);
     }

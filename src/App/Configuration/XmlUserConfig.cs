@@ -88,5 +88,22 @@ namespace Magic.Game.Common.User
 		[ProtoMember(26)]
 		[XmlAttribute]
 		public int TournamentId;
+
+		/// <summary>The settings of the edition's tracks (access, race calendar, championship stage).</summary>
+		[XmlIgnore]
+		public List<XmlTrackSetting> TrackSettings
+		{
+			get
+			{
+				XmlAppEdition edition = global::State.Get<GameArgumentsBase>().Edition;
+				return (edition != null && edition.TrackSpecifics != null) ? edition.TrackSpecifics.TrackSettings : new List<XmlTrackSetting>();
+			}
+		}
+
+		/// <summary>The settings of the named track (null for a track the edition has no settings of).</summary>
+		public XmlTrackSetting GetTrackSetting(string trackName)
+		{
+			return TrackSettings.Find(ts => ts.Name.Equals(trackName, System.StringComparison.CurrentCultureIgnoreCase));
+		}
 	}
 }

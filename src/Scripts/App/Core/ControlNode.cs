@@ -314,4 +314,17 @@ public class ControlNode : MagicBehaviour
 	public virtual void ResetState()
 	{
 	}
+
+	/// <summary>The root of the node's GUI layout: a state's RootControl; other nodes have none.</summary>
+	public Magic.Gui.Unity.Controls.GuiLayout RootControl
+	{
+		get
+		{
+			State state = this as State;
+			return (state != null) ? state.RootControl : null;
+		}
+	}
+
+	/// <summary>The same as Broadcast, under the name that the shop's purchase state calls.</summary>
+	public static void Destroy(object message, bool includeInactive) { Broadcast(message, includeInactive); }
 }

@@ -56,4 +56,10 @@ public class XmlTrackActivatorContainer
 			return new XmlTrackActivatorContainer();
 		}
 	}
+
+	/// <summary>The calendar's tracks (decoded from Xml) that match the predicate.</summary>
+	public System.Collections.Generic.IEnumerable<XmlTrackActivatorEntry> Where(Func<XmlTrackActivatorEntry, bool> predicate)
+	{
+		return System.Linq.Enumerable.Where(GetDecoded().Tracks, predicate);
+	}
 }
