@@ -176,7 +176,7 @@ public class Game : MagicGame
 
         State.Get<ServerSyncManager>().OnSync(OnStartComplete);
 
-		//SCRATCH Add<AchievementObserver>();
+		Add<AchievementObserver>();
 		Add<RateAppManager>();
 		Add<AchievementManager>();
 		Add<ServerSyncManager>();
