@@ -14,7 +14,10 @@ public class MaterialSwitcher : MonoBehaviour
 	{
 		OPAQUE = 0,
 		TRANSPARENT = 1,
-		TRANSPARENT_LEGACY = 2
+		TRANSPARENT_LEGACY = 2,
+		// the shadow blob's switchers: its own material, or the one of the first person view (needs four materials)
+		NORMAL = 0,
+		SHADOW = 3
 	}
 
 	/// <summary>
@@ -22,8 +25,29 @@ public class MaterialSwitcher : MonoBehaviour
 	/// </summary>
 	public Material[] Materials;
 
+	private Material originalMaterial;
+
+	/// <summary>
+	/// The material that the renderer showed before any switch.
+	/// </summary>
+	public Material OriginalMaterial
+	{
+		get
+		{
+			if (originalMaterial == null && GetComponent<Renderer>() != null)
+			{
+				originalMaterial = GetComponent<Renderer>().sharedMaterial;
+			}
+			return originalMaterial;
+		}
+	}
+
 	public void Awake()
 	{
+		if (originalMaterial == null && GetComponent<Renderer>() != null)
+		{
+			originalMaterial = GetComponent<Renderer>().sharedMaterial;
+		}
 		if ((Materials == null || Materials.Length == 0) && GetComponent<Renderer>() != null)
 		{
 			Materials = GetComponent<Renderer>().sharedMaterials;

@@ -35,7 +35,7 @@ namespace RaceControls
 		public PedalInputOverlay(PedalInput p_parent)
 		{
 			Controller = p_parent;
-			ThrottleDisabled = p_parent.HasBrake();
+			ThrottleDisabled = p_parent.HasBrake;
 
 			InputRoot = GameObject.Find("Input");
 			Global.SetActiveRecursive(InputRoot, true);
@@ -92,15 +92,15 @@ namespace RaceControls
 		{
 			if (!base.Update()) return false;
 
-			if (Controller.BrakeZone().IsActive() != BrakeActive)
+			if (Controller.BrakeZone.IsActive != BrakeActive)
 			{
-				BrakeActive = Controller.BrakeZone().IsActive();
+				BrakeActive = Controller.BrakeZone.IsActive;
 
 				if (BrakeActive)
 				{
 					EndFadeOut(BrakeTexture);
 					Global.SetActiveRecursive(BrakeButton, true);
-					var brake = Controller.BrakeZone().normalizedPosition;
+					var brake = Controller.BrakeZone.normalizedPosition;
 					ClampToScreen(BrakeTexture, ref brake);
 					BrakeTransform.position = brake;
 				}
@@ -110,15 +110,15 @@ namespace RaceControls
 				}
 			}
 
-			if (!ThrottleDisabled && Controller.ThrottleZone().IsActive() != ThrottleActive)
+			if (!ThrottleDisabled && Controller.ThrottleZone.IsActive != ThrottleActive)
 			{
-				ThrottleActive = Controller.ThrottleZone().IsActive();
+				ThrottleActive = Controller.ThrottleZone.IsActive;
 
 				if (ThrottleActive)
 				{
 					EndFadeOut(ThrottleTexture);
 					Global.SetActiveRecursive(ThrottleButton, true);
-					var throttle = Controller.ThrottleZone().normalizedPosition;
+					var throttle = Controller.ThrottleZone.normalizedPosition;
 					ClampToScreen(ThrottleTexture, ref throttle);
 					ThrottleTransform.position = throttle;
 				}

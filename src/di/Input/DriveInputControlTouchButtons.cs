@@ -52,17 +52,17 @@ namespace RaceControls
 
 			if (!fadeApplied && elapsed >= 3)
 			{
-				if (!steering.HasBrake().IsActive())
+				if (!steering.HasBrake.IsActive)
 				{
 					BeginFadeOut(LeftTexture);
 				}
 
-				if (!steering.BrakeZone().IsActive())
+				if (!steering.BrakeZone.IsActive)
 				{
 					BeginFadeOut(RightTexture);
 				}
 
-				if (!((PedalInput)steering).BrakeZone().IsActive())
+				if (!((PedalInput)steering).BrakeZone.IsActive)
 				{
 					BeginFadeOut(BrakeTexture);
 				}
@@ -70,9 +70,9 @@ namespace RaceControls
 				fadeApplied = true;
 			}
 
-			if (steering.BrakeZone().IsActive() != rightActive)
+			if (steering.BrakeZone.IsActive != rightActive)
 			{
-				rightActive = steering.BrakeZone().IsActive();
+				rightActive = steering.BrakeZone.IsActive;
 
 				if (rightActive)
 				{
@@ -80,7 +80,7 @@ namespace RaceControls
 
 					Global.SetActiveRecursive(RightButton, true);
 
-					var steeringRight = steering.BrakeZone().normalizedPosition;
+					var steeringRight = steering.BrakeZone.normalizedPosition;
 					ClampToScreen(RightTexture, ref steeringRight);
 					rightTransform.position = steeringRight;
 				}
@@ -90,9 +90,9 @@ namespace RaceControls
 				}
 			}
 
-			if (steering.HasBrake().IsActive() != leftActive)
+			if (steering.HasBrake.IsActive != leftActive)
 			{
-				leftActive = steering.HasBrake().IsActive();
+				leftActive = steering.HasBrake.IsActive;
 
 				if (leftActive)
 				{
@@ -100,7 +100,7 @@ namespace RaceControls
 
 					Global.SetActiveRecursive(LeftButton, true);
 
-					var steeringLeft = steering.HasBrake().normalizedPosition;
+					var steeringLeft = steering.HasBrake.normalizedPosition;
 					ClampToScreen(LeftTexture, ref steeringLeft);
 					leftTransform.position = steeringLeft;
 				}

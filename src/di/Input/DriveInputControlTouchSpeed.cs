@@ -95,13 +95,13 @@ namespace RaceControls
 
 			if(!fadeApplied && elapsed >= 3)
 			{
-				if (!SpeedInput.SlowerZone.IsActive() && !SpeedInput.FasterZone.IsActive()) 
+				if (!SpeedInput.SlowerZone.IsActive && !SpeedInput.FasterZone.IsActive) 
 				{
 					BeginFadeOut(SpeedTexture);
 					BeginFadeOut(TextSpeed);
 				}
-				if (!SpeedInput.SlowerZone.IsActive()) BeginFadeOut(SlowerTexture);
-				if (!SpeedInput.FasterZone.IsActive()) BeginFadeOut(FasterTexture);
+				if (!SpeedInput.SlowerZone.IsActive) BeginFadeOut(SlowerTexture);
+				if (!SpeedInput.FasterZone.IsActive) BeginFadeOut(FasterTexture);
 
 				fadeApplied = true;
 			}
@@ -109,10 +109,10 @@ namespace RaceControls
 			var updateBrakeVisual = false;
 			var updateThrottleVisual = false;
 
-			if (SpeedInput.SlowerZone.IsActive() != slowerActive)
+			if (SpeedInput.SlowerZone.IsActive != slowerActive)
 			{
 				updateBrakeVisual = true;
-				slowerActive = SpeedInput.SlowerZone.IsActive();
+				slowerActive = SpeedInput.SlowerZone.IsActive;
 
 				if (slowerActive)
 				{
@@ -129,10 +129,10 @@ namespace RaceControls
 				}
 			}
 
-			if (SpeedInput.FasterZone.IsActive() != fasterActive)
+			if (SpeedInput.FasterZone.IsActive != fasterActive)
 			{
 				updateThrottleVisual = true;
-				fasterActive = SpeedInput.FasterZone.IsActive();
+				fasterActive = SpeedInput.FasterZone.IsActive;
 
 				if (fasterActive)
 				{

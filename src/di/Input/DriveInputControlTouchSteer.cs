@@ -15,7 +15,7 @@ namespace RaceControls
 		public BrakeThrottleOverlay(PedalInput p_parent)
 			: base (p_parent)
 		{
-			hasBrake = p_parent.HasBrake();
+			hasBrake = p_parent.HasBrake;
 
 			if (hasBrake)
 			{
@@ -44,8 +44,8 @@ namespace RaceControls
 
 			if (!fadeApplied && elapsed >= 3)
 			{
-				if (!Controller.BrakeZone().IsActive()) BeginFadeOut(BrakeTexture);
-				if (!Controller.ThrottleZone().IsActive()) BeginFadeOut(ThrottleTexture);
+				if (!Controller.BrakeZone.IsActive) BeginFadeOut(BrakeTexture);
+				if (!Controller.ThrottleZone.IsActive) BeginFadeOut(ThrottleTexture);
 
 				fadeApplied = true;
 			}

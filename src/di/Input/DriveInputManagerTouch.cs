@@ -33,7 +33,7 @@ namespace RaceControls
 			PadTransform.position = position;
 			ThumbTransform.position = position;
 
-			if (p_parent.HasBrake())
+			if (p_parent.HasBrake)
 			{
 				BrakeButton.transform.position = new Vector3(0.92f, 0.1f, 0f);
 			}
@@ -56,7 +56,7 @@ namespace RaceControls
 			if (!initialized)
 			{
 				Global.SetActiveRecursive(BrakeButton, true);
-				Global.SetActiveRecursive(ThrottleButton, !((PedalInput)Steering).HasBrake());
+				Global.SetActiveRecursive(ThrottleButton, !((PedalInput)Steering).HasBrake);
 				Global.SetActiveRecursive(PadButton, true);
 				initialized = true;
 			}
@@ -65,17 +65,17 @@ namespace RaceControls
 
 			if (!fadeApplied && elapsed >= 3)
 			{
-				if (!Steering.BrakeZone().IsActive())
+				if (!Steering.BrakeZone.IsActive)
 				{
 					BeginFadeOut(BrakeTexture);
 				}
 
-				if (!Steering.ThrottleZone().IsActive())
+				if (!Steering.ThrottleZone.IsActive)
 				{
 					BeginFadeOut(ThrottleTexture);
 				}
 
-				if (!Steering.HasBrake().IsActive())
+				if (!Steering.HasBrake().IsActive)
 				{
 					BeginFadeOut(PadThumb);
 					BeginFadeOut(PadBackground);
@@ -84,9 +84,9 @@ namespace RaceControls
 				fadeApplied = true;
 			}
 
-			if (Steering.HasBrake().IsActive() != padActive)
+			if (Steering.HasBrake().IsActive != padActive)
 			{
-				padActive = Steering.HasBrake().IsActive();
+				padActive = Steering.HasBrake().IsActive;
 
 				if (padActive)
 				{

@@ -574,7 +574,7 @@ namespace Skiing
                         startingNumber.IsDirty = true;
                     }
 
-                    avatar.UpdateLeaderStatus(Session.Info.apP, null);
+                    avatar.UpdateLeaderStatus(Session.Info.PlayerName, null);
 
                     foreach (var feature in customizer.AvatarFeatures)
                     {

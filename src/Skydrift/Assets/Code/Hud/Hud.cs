@@ -101,7 +101,7 @@ public abstract class Hud : State {
 		if (!this.gameMode.IsReplay) {
 			this.UpdateInputView();
 		}
-		currentRacer = this.gameMode.RaceWorld.A ();
+		currentRacer = this.gameMode.RaceWorld.GetPlayerSkier ();
 		this.FindComparisonRacer(out this.ghostRecord, out this.ghostStanding);
 		this.UpdateNicknames();
 		this.FindFastestGhosts();
@@ -136,7 +136,7 @@ public abstract class Hud : State {
             }
         }
 		
-		if (((SkierBase)this.currentRacer).GetData ().c () == 0)
+		if (((SkierBase)this.currentRacer).GetData ().GetResultKind () == 0)
 			return q >= p;
 		return p >= q;
 	}
@@ -186,7 +186,7 @@ public abstract class Hud : State {
 	
 	protected void UpdateFinishedFlag ()
 	{
-        foreach (SkierRun skier in this.gameMode.RaceWorld.c ())
+        foreach (SkierRun skier in this.gameMode.RaceWorld.GetSkiers ())
         {
             anySkierFinished |= ((SkierBase)skier).GetStatus () == SkierBase.SkierStatus.FINISHED;
         }
@@ -236,7 +236,7 @@ public abstract class Hud : State {
 		} else if (this.gameMode.IsReplay) {
 			p = this.currentRacer.Session.CurrentRound ().finalTime;
 		} else {
-			GetRankingCommand.RankingEntry ranking = this.gameMode.RaceInfo.GetRankForSkier (this.gameMode.RaceWorld.a ());
+			GetRankingCommand.RankingEntry ranking = this.gameMode.RaceInfo.GetRankForSkier (this.gameMode.RaceWorld.GetCurrentSkierIndex ());
 			p = ((ranking == null) ? 0 : ranking.Points);
 			q = ((ghostRecord == null) ? 0 : ghostStanding.Points);
 		}
@@ -319,7 +319,7 @@ public abstract class Hud : State {
 	{
 		p = null;
 		q = new GetRankingCommand.RankingEntry ();
-		int racerID = this.gameMode.RaceWorld.a ();
+		int racerID = this.gameMode.RaceWorld.GetCurrentSkierIndex ();
 		if (this.gameMode.RaceInfo.SkierCount () <= 1) {
 			return;
 		}
@@ -478,12 +478,12 @@ public abstract class Hud : State {
 	
 	public void ResumeFromCheckpoint ()
 	{
-		currentRacer = gameMode.RaceWorld.A ();
+		currentRacer = gameMode.RaceWorld.GetPlayerSkier ();
 		FindComparisonRacer (out this.ghostRecord, out this.ghostStanding);
 		UpdateNicknames ();
 
-		int p = ((SkierBase)currentRacer).GetData ().J () - 1;
-		int k = ((SkierBase)currentRacer).GetData ().k () - 1;
+		int p = ((SkierBase)currentRacer).GetData ().NextTimeIndex () - 1;
+		int k = ((SkierBase)currentRacer).GetData ().NextMarkerIndex2 () - 1;
 
 		if (startingTimer > 0f) {
 			ChangeState (HudState.STARTING);
@@ -492,7 +492,7 @@ public abstract class Hud : State {
 			lastCheckpoint = new ScoreEvent (k, 0, true);
 			ChangeState (HudState.PRE_CHECKPOINT);
 		} else if (k >= 0 && k == p) {
-			float num = Mathf.Max (gameMode.RaceWorld.D ().C (), 0f);
+			float num = Mathf.Max (gameMode.RaceWorld.GetClock ().GetElapsedTime (), 0f);
 			float num2 = currentRacer.Session.CurrentRound ().checkPointTimes[p] * 0.001f;
 
 			if (num - num2 < 3f) {
@@ -774,8 +774,8 @@ public abstract class Hud : State {
 		if (!this.messageHidden) {
 			return;
 		}
-		float atime = ((SkierBase)this.currentRacer).GetData ().IX;
-		if (this.CurrentState != HudState.STARTING && gameMode.RaceWorld.B()
+		float atime = ((SkierBase)this.currentRacer).GetData ().clockValue;
+		if (this.CurrentState != HudState.STARTING && gameMode.RaceWorld.IsRaceStarted()
 			&& 0f <= atime && atime < 5f) {
 			this.ShowMessage(atime.ToString("0.0"));
 		}
@@ -784,7 +784,7 @@ public abstract class Hud : State {
 	protected void UpdateRaceTime ()
 	{
 		if (this.CurrentState != Hud.HudState.FINISHED && this.CurrentState != Hud.HudState.CHECKPOINT) {
-			float atime = ((SkierBase)this.currentRacer).GetData ().IX;
+			float atime = ((SkierBase)this.currentRacer).GetData ().clockValue;
 			atime = Mathf.Max (atime, 0f);
 			if (this.IsSecondParallelPlayer ()) {
 				atime += currentRacer.Session.rounds [0].finalTime * 0.001f;
@@ -799,8 +799,8 @@ public abstract class Hud : State {
 		float num2 = 0f;
 		int num3 = -1;
 		int num4 = -1;
-		for (int i = 0; i < this.gameMode.RaceWorld.c ().Count; i++) {
-			float avancePercentage = this.gameMode.RaceWorld.c ()[i].GetTrackPosition();
+		for (int i = 0; i < this.gameMode.RaceWorld.GetSkiers ().Count; i++) {
+			float avancePercentage = this.gameMode.RaceWorld.GetSkiers ()[i].GetTrackPosition();
 			if (num3 < 0) {
 				num = avancePercentage;
 				num3 = 0;

@@ -136,7 +136,7 @@ public class MobileHud : Hud
         this.HudCameraButton.SetActive(false);
         if (this.ghostRecord != null)
         {
-            bool flag = this.currentRacer.Record.GetBestScore().TotalTime >= this.ghostRecord.GetBestScore().TotalTime;
+            bool flag = this.currentRacer.Session.TotalFinalTime() >= this.ghostRecord.TotalFinalTime();
             this.UpdateTextureHudTime((!flag) ? this.TextureHudTimeGreen : this.TextureHudTimeRed);
         }
     }

@@ -17,6 +17,29 @@ public class MuscleTestScript : MonoBehaviour
 	public Vec3 ApplyAcceleration;
 
 	private readonly MuscleSimulation simulation = new MuscleSimulation();
+	private float timeScale = 1f;
+
+	// a new model on the rig: the body rests and gives at the normal speed
+	public void Initialize()
+	{
+		simulation.Reset();
+		timeScale = 1f;
+	}
+
+	// a replayed skier gives at the speed that the replay runs at
+	public void SetTimeScale(float scale)
+	{
+		timeScale = scale;
+	}
+
+	// the model's colliders take part in collisions or not (off while the skier's ragdoll is active)
+	public void SetCollisions(bool enabled)
+	{
+		foreach (Collider collider in GetComponentsInChildren<Collider>(true))
+		{
+			collider.enabled = enabled;
+		}
+	}
 
 	// back on the rig: the body rests
 	public void A(RigidBody rig)
@@ -34,7 +57,7 @@ public class MuscleTestScript : MonoBehaviour
 		}
 		else
 		{
-			simulation.Step(ApplyAcceleration, Time.fixedDeltaTime);
+			simulation.Step(ApplyAcceleration, Time.fixedDeltaTime * timeScale);
 		}
 		Place(rig);
 	}

@@ -1120,5 +1120,11 @@ namespace Skiing
 					muscleState = skier.MuscleTest.aE();
 			}
 		}
+
+		/// <summary>The skier has passed the finish (its status is FINISHED or later).</summary>
+		public bool IsFinished()
+		{
+			return ((SkierBase)this).GetStatus() >= SkierBase.SkierStatus.FINISHED;
+		}
 	}
 }

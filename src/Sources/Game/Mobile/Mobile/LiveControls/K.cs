@@ -92,9 +92,9 @@ namespace App.Controls
         protected void UpdateStandardInput()
         {
             this.ResetSent().Update();
-            float tilt = this.ResetSent().ThrottleInput();
-            float acc = this.ResetSent().BrakeInput();
-            float break_ = this.ResetSent().SteerInput();
+            float tilt = this.ResetSent().ThrottleInput;
+            float acc = this.ResetSent().BrakeInput;
+            float break_ = this.ResetSent().SteerInput;
             this.CurrentValues[0] = tilt;
             this.CurrentValues[4] = break_;
             this.CurrentValues[1] = acc;
@@ -142,9 +142,9 @@ namespace App.Controls
         protected void UpdateSmoothedTilt()
         {
             this.ResetSent().Update();
-            float tilt = this.ResetSent().ThrottleInput();
-            float acc = this.ResetSent().BrakeInput();
-            float break_ = this.ResetSent().SteerInput();
+            float tilt = this.ResetSent().ThrottleInput;
+            float acc = this.ResetSent().BrakeInput;
+            float break_ = this.ResetSent().SteerInput;
             if (!this.enableAccelerometerOrientationFilter)
             {
                 this.CurrentValues[0] = tilt;

@@ -81,6 +81,15 @@ public class ModeGameRace : ModeRace
 	{
 	}
 
+	// --- members read by the controls and HUD ---
+	/// <summary>The round of the race now (0: the first run, 1: the second run of a parallel race).</summary>
+	public int GetRaceTick()
+	{
+		SkierRun skier = RaceWorld == null ? null : RaceWorld.GetLocalSkier();
+		return skier == null || skier.Session == null ? 0 : skier.Session.currentRoundIndex;
+	}
+	// (end of members read by the controls and HUD)
+
 	// --- read by the achievement triggers ---
 	/// <summary>The friend duel this race is run for (null when the race is no duel).</summary>
 	public GameServerCalls.FriendDuelData Duel;
