@@ -38,6 +38,5 @@ namespace Magic.Web { }
 namespace Magic.Weblink { }
 namespace Cute { }
 // SCRATCH placeholders (not to be committed to main): each is replaced by the real class
-public class LimbSegment {} public abstract class IPoseSolver { public abstract void SolveStep(Http.PhysicsManager physics, int k, int l); public abstract void ApplyPose(Http.PhysicsManager physics); }
 public class ConnectionState {} public interface IConnection {} public class CryptoSession {} public class WalletPanel {}
 namespace Magic.Game.Common.Race.Parser.Xml { }

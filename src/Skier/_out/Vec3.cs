@@ -203,5 +203,13 @@ namespace Achievements
         {
             return !(lhs == rhs);
         }
+
+        // a copy of another vector
+        public Vec3(Vec3 other)
+        {
+            this.X = other.X;
+            this.Y = other.Y;
+            this.Z = other.Z;
+        }
     }
 }

@@ -46,9 +46,9 @@ namespace Skiing
 			this.ka = segmentRotation;
 			this.kB = jointOffset;
 			this.kA = jointRotation;
-			Achievements.Vec3 zero = Achievements.Vec3.ahQ;
+			Achievements.Vec3 zero = Achievements.Vec3.Zero;
 			bool option = false;
-			Achievements.Vec3 zero2 = Achievements.Vec3.ahQ;
+			Achievements.Vec3 zero2 = Achievements.Vec3.Zero;
 			this.leftSolver = new IPoseSolver(this.joint, this.leftSegment.LG, zero2, zero, option);
 			this.leftSolver.kc[0] = 0.05f;
 			this.leftSolver.kc[1] = float.MaxValue;
@@ -60,11 +60,11 @@ namespace Skiing
 			this.rightSolver.kc[2] = 0.01f;
 			this.rightSolver.kc[3] = 0.01f;
 			this.leftSolver.kB = new Achievements.Vec3(this.leftSegment.LI.ku);
-			this.leftSolver.kb = Achievements.Vec3.ahQ;
+			this.leftSolver.kb = Achievements.Vec3.Zero;
 			this.leftSolver.ka = Matrix3.Identity();
 			this.leftSolver.kA = Matrix3.Identity();
 			this.rightSolver.kB = new Achievements.Vec3(this.rightSegment.LI.ku);
-			this.rightSolver.kb = Achievements.Vec3.ahQ;
+			this.rightSolver.kb = Achievements.Vec3.Zero;
 			this.rightSolver.ka = Matrix3.Identity();
 			this.rightSolver.kA = Matrix3.Identity();
 		}
@@ -114,7 +114,7 @@ namespace Skiing
 			this.leftSolver.kB = this.leftSegment.LI.ku;
 			this.leftSolver.kB.A(1, leftHeight - 0.01f);
 			this.leftSolver.kA = this.leftSegment.LI.kw * this.leftSegment.Lq.Transposed();
-			this.leftSolver.kb = Achievements.Vec3.ahQ;
+			this.leftSolver.kb = Achievements.Vec3.Zero;
 			this.leftSolver.ka = Matrix3.Identity();
 			this.rightSolver.kB = this.rightSegment.LI.ku;
 			this.rightSolver.kB.A(1, rightHeight - 0.01f);
