@@ -31,4 +31,14 @@ namespace UnityEngine
 
 		public static void Vibrate() { VibrateCount++; }
 	}
+
+	public static partial class Mathf
+	{
+		public static float Ceil(float f) { return (float)System.Math.Ceiling(f); }
+	}
+
+	public partial struct Color
+	{
+		public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
+	}
 }

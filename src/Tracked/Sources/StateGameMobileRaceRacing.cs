@@ -42,7 +42,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
         {
         	if (this.RaceMode != null && this.RaceMode.RaceWorld != null)
         	{
-		        RaceGameData race = this.RaceMode.RaceWorld.b().ls;
+		        RaceGameData race = this.RaceMode.RaceWorld.GetSkier().Session;
 		        int meters = race.TotalDistance() * 1000;
 		        State.Get<EconomyManager>().AddRaceMeters(meters);
 		    }
@@ -93,9 +93,9 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
             
             if (racePlayer != null && racePlayer.GetTrack() != null)
             {
-                int ski = racePlayer.GetTrack().GU;
-                int position = racePlayer.GetTrack().Gv;
-                int uniqueID = racePlayer.GetTrack().GV;
+                int ski = racePlayer.GetTrack().FirstValue;
+                int position = racePlayer.GetTrack().ThirdValue;
+                int uniqueID = racePlayer.GetTrack().SecondValue;
                 string trackCode = (ski + "-" + uniqueID + "-" + position);
 
 
@@ -142,7 +142,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
         this.hudMobile = (State.Get<Hud>() as MobileHud);
         if (this.RaceMode.LiveControls is ControlSchemeManager && ((ControlSchemeManager)this.RaceMode.LiveControls).IsCameraTilted() && ((ControlSchemeManager)this.RaceMode.LiveControls).ResetSent() is TiltSteering)
         {
-            MobileTiltCam componentInChildren =  this.RaceMode.RaceWorld.Ox.GetComponentInChildren<MobileTiltCam>();
+            MobileTiltCam componentInChildren =  this.RaceMode.RaceWorld.cameraObject.GetComponentInChildren<MobileTiltCam>();
             if (componentInChildren != null && !this.RaceMode.IsReplay)
             {
                 componentInChildren.Enabled = true;
@@ -181,7 +181,7 @@ public class StateGameMobileRaceRacing : StateGameRaceRacing
         if (callback is StateGameMobileRaceControls.ControlsClosedNotice && this.RaceMode.LiveControls != null)
         {
             ControlSchemeManager liveControls = this.RaceMode.LiveControls as ControlSchemeManager;
-            MobileTiltCam componentInChildren = this.RaceMode.RaceWorld.Ox.GetComponentInChildren<MobileTiltCam>();
+            MobileTiltCam componentInChildren = this.RaceMode.RaceWorld.cameraObject.GetComponentInChildren<MobileTiltCam>();
             
             if (componentInChildren != null && !this.RaceMode.IsReplay)
             {

@@ -339,7 +339,7 @@ namespace RaceControls
 			if (this.crashMap != null)
 			{
 				UnityEngine.Color color;
-				bool flag = this.crashMap.A(this.game.ReapplyDress(), out color, false);
+				bool flag = this.crashMap.GetFeature(this.game.ReapplyDress(), out color, false);
 				if (!flag || !((float)color.a >= this.crashLimit))
 				{
 					if (!this.game.IsStopped())
@@ -483,9 +483,9 @@ namespace RaceControls
 			foreach (Achievements2.GhostData.Ghost current in this.course.activeResults)
 			{
 				RaceGameData bA;
-				if (RaceGameData.TryParse(current.akv, out bA) && bA.rounds[t].Gd < num)
+				if (RaceGameData.TryParse(current.RaceString, out bA) && bA.rounds[t].finalTime < num)
 				{
-					num = bA.rounds[t].Gd;
+					num = bA.rounds[t].finalTime;
 				}
 			}
 			if (num < 2147483647)
@@ -502,7 +502,7 @@ namespace RaceControls
 				return -1f;
 			}
 			UnityEngine.Color color;
-			bool flag = this.boostMap.A(this.game.ReapplyDress(), out color, true);
+			bool flag = this.boostMap.GetFeature(this.game.ReapplyDress(), out color, true);
 			if (!flag)
 			{
 				return -1f;

@@ -184,7 +184,7 @@ public class ModeGameValidation : ModeValidation
 		Global.LogCategoryInfo(LogCat.PHYSICS, "start loading track " + CurrentTrackName, null);
 		string text = GetUnityTrackName();
 		B(text, false);
-		J("Physic" + text);
+		AddBundleToLoad("Physic" + text);
 		
 		GameObject sp_skierScene = GameObject.Find("SkierScene");
 		if (!sp_skierScene)
@@ -195,7 +195,7 @@ public class ModeGameValidation : ModeValidation
 		{
 			B("Arcade", true);
 		}
-		J("PhysicCO");
+		AddBundleToLoad("PhysicCO");
 		StateLoading sp_loading = State.Get<StateLoading>();
 		if (!sp_loading.IsActive())
 		{

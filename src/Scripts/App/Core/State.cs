@@ -970,6 +970,11 @@ public abstract class State : ControlNode
 	public void Add(State state) { AddChild(state); }
 
 	public static void PostEvent(string eventName, Dictionary<string, string> parameters) { TrackEvent(eventName, parameters); }
+	/// <summary>Loads the scene (a track, the skier, the arcade set) through the AssetBundleManager, in place of the loaded one or added to it.</summary>
+	public void B(string sceneName, bool additive)
+	{
+		State.Get<AssetBundleManager>().LoadScene(this, sceneName, null, null, additive);
+	}
 	// (end of race states)
 
 	// --- members called by the menus ---

@@ -225,7 +225,7 @@ public class StateGameRaceRacing : State
 
 		if ( RaceMode.SoundScriptBeep != null )
 		{
-			RaceMode.SoundScriptBeep.PlaySound();
+			RaceMode.SoundScriptBeep.StartPlayback();
 		}
 
 		GameObject fpsObject = GameObject.Find( "GUIFps" );
@@ -296,7 +296,7 @@ public class StateGameRaceRacing : State
 		PlayerRacer = null;
 		if ( RaceMode.SoundScriptBeep != null )
 		{
-			RaceMode.SoundScriptBeep.StopSound();
+			RaceMode.SoundScriptBeep.StopPlayback();
 		}
 		ResetStartCam();	
 		GetProperty<Hud>().UpdateInputView();
@@ -348,7 +348,7 @@ public class StateGameRaceRacing : State
 		
 		if ( PlayerRacer != null )
 		{
-			SkierBase.SkierStatus uiCurrentStatus = PlayerRacer.GetStatus();
+			SkierBase.SkierStatus uiCurrentStatus = ((SkierBase)PlayerRacer).GetStatus();
 			bool statusChanged = uiLastStatus != uiCurrentStatus;
 			
 			switch ( uiCurrentStatus )
@@ -420,7 +420,7 @@ public class StateGameRaceRacing : State
 	protected virtual void SubmitRaceStats()
 	{
 		if (PlayerRacer == null || RaceMode == null || RaceMode.RaceWorld == null ||
-		    PlayerRacer.GetStatus() == SkierBase.SkierStatus.BEFORE_START || RaceMode.IsReplay)
+		    ((SkierBase)PlayerRacer).GetStatus() == SkierBase.SkierStatus.BEFORE_START || RaceMode.IsReplay)
 		{
 			return;
 		}
@@ -516,7 +516,7 @@ public class StateGameRaceRacing : State
 		
 		if ( parent != null )
 		{
-			if ( RaceMode.RaceWorld.GetSkier() != null ) RaceMode.RaceWorld.GetSkier().GetData().Lock();
+			if ( RaceMode.RaceWorld.GetSkier() != null ) ((SkierBase)RaceMode.RaceWorld.GetSkier()).GetData().Lock();
 			GetProperty < StateGameRaceDisqualified >().Reason = reason;
 			SetDesiredState < StateGameRaceDisqualified >();
 		}
@@ -524,7 +524,7 @@ public class StateGameRaceRacing : State
 
 	protected virtual void HandleFinish()
 	{
-		bool valid = PlayerRacer.GetData().IsCompleted();
+		bool valid = ((SkierBase)PlayerRacer).GetData().IsCompleted();
 		
 		if ( Global.IsRuntimeFlagEnabled( FeatureFlags.Raceresults ) )
 		{
@@ -557,7 +557,7 @@ public class StateGameRaceRacing : State
 		bool saveResult = !RaceMode.IsTraining && !RaceMode.IsReplay;
 		if ( saveResult && !valid )
 		{
-			Global.LogCategoryError( LogCat.PHYSICS, "flag check failed. flags: " + PlayerRacer.GetData().FlagIndexes.Count + " passed: " + PlayerRacer.GetData().CountFlagsPassed(), null );
+			Global.LogCategoryError( LogCat.PHYSICS, "flag check failed. flags: " + ((SkierBase)PlayerRacer).GetData().FlagIndexes.Count + " passed: " + ((SkierBase)PlayerRacer).GetData().CountFlagsPassed(), null );
 			Disqualify( StateGameRaceDisqualified.DisqualifiedReason.REASON_FLAGMISSED );
 			return;
 		}
@@ -589,7 +589,7 @@ public class StateGameRaceRacing : State
 
 	protected virtual void PauseRace()
 	{
-		if ( PlayerRacer != null && ((int)PlayerRacer.GetStatus()) >= ( int )SkierBase.SkierStatus.FINISHDISTANCE )
+		if ( PlayerRacer != null && ((int)((SkierBase)PlayerRacer).GetStatus()) >= ( int )SkierBase.SkierStatus.FINISHED )
 		{
 			return;
 		}
@@ -664,11 +664,11 @@ public class StateGameRaceRacing : State
 	{
 		SkierRun player = RaceMode.RaceWorld.GetSkier();
 
-		while ( player.GetData().Events.Count > 0 && RaceMode != null )
+		while ( ((SkierBase)player).GetData().Events.Count > 0 && RaceMode != null )
 		{
-			RaceEventBase raceEvent = player.GetData().Events[0];
+			RaceEventBase raceEvent = ((SkierBase)player).GetData().Events[0];
 			
-			player.GetData().Events.RemoveAt( 0 );
+			((SkierBase)player).GetData().Events.RemoveAt( 0 );
 
 			Global.LogCategoryMessage( LogCat.GAMEPLAY, "Event: " + raceEvent );
 			

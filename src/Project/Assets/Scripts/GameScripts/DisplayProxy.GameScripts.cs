@@ -989,7 +989,7 @@ namespace Skiing
         {
           weatherName = "SNOW";
         }
-        this.groundMap.TextureSwitchAndLoad.SwitchTexture(weatherName);
+        this.groundMap.TextureSwitchAndLoad.SelectTextureById(weatherName);
         this.groundMap.InitializeBounds();
       }
       return true;

@@ -289,7 +289,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 	{
 		ModeGameRace mgr = Get<ModeGameRace>();
 
-		if (mgr.RaceWorld == null || !mgr.RaceWorld.Oy)
+		if (mgr.RaceWorld == null || !mgr.RaceWorld.trackLoaded)
 		{
 			return false;
 		}
@@ -326,7 +326,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 		if (m_OrbitAnimation != null)
 		{
 			// let the race camera orbit with the start menu animation
-			m_GameObject = mgr.RaceWorld.Ox;
+			m_GameObject = mgr.RaceWorld.cameraObject;
 			m_PreviousParent = m_GameObject.transform.parent;
 			m_GameObject.transform.parent = m_OrbitAnimation.transform;
 			m_GameObject.transform.localPosition = Vector3.zero;

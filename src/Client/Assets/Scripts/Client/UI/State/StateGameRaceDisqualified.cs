@@ -129,7 +129,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 		ModeGameRace modeGameRace = State.Get<ModeGameRace>();
 		if (!modeGameRace.IsPaused && Global.RealtimeSeconds() > pauseTime)
 		{
-			modeGameRace.RaceWorld.j();
+			modeGameRace.RaceWorld.PauseSkiers();
 			modeGameRace.SetPaused(true);
 		}
 	}
@@ -148,7 +148,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 		if (showReplay)
 		{
 			ModeGameRace modeGameRace = State.Get<ModeGameRace>();
-			modeGameRace.RaceWorld.j();
+			modeGameRace.RaceWorld.PauseSkiers();
 			StateGameRaceStartReplay stateGameRaceStartReplay = State.Get<StateGameRaceStartReplay>();
 			stateGameRaceStartReplay.ReplayData = modeGameRace.RaceWorld.GetSkier().Session;
 			stateGameRaceStartReplay.RankInfo = modeGameRace.RaceInfo.rankInfo;
