@@ -56,7 +56,7 @@ public class StateGameMobileRacePaused : StateGameRacePaused
     
     void ButtonControls_Click(Button sender)
     {
-        DialogService.Run(this, () => this.OnButtonClicked(sender));
+        DialogService.FadeAndInvoke(this, () => this.OnButtonClicked(sender));
     }
     
     void ButtonShop_Click(Button sender)

@@ -38,14 +38,14 @@ public class StateGameMobileRaceBuyCredits : State
         var edition = (XmlGameEdition) State.Get<GameArgumentsBase>().Edition;
         if (edition.InAppBilling)
         {
-            int currentC = State.Get<IabManager>().Inventory.Balance().Get("c");
+            int currentC = State.Get<IabManager>().Inventory.GetCounts().GetCount("c");
 
             this.LabelPrice.SetCaption(State.Get<EconomyManager>().GetInventoryName(currentC, false));
 
             this.ButtonRepair.Visible = false;
             this.ButtonShop.Visible = false;
             this.CanvasRepair.SetEnabled(currentC > 0);
-            this.ImageCoin.Tint.a = this.ButtonRepair.IsEnabledInTree() ? 1 : 0.65f;
+            this.ImageCoin.Tint.a = ((Control)this.ButtonRepair).IsEnabledInTree() ? 1 : 0.65f;
         }
     }
 }

@@ -803,5 +803,34 @@ namespace RaceControls
 				}
 			}
 		}
+
+		/// <summary>The race events not handled yet, the flags of the track and how many were passed.</summary>
+		public System.Collections.Generic.List<RaceEventBase> Events
+		{
+			get { return this.events; }
+		}
+
+		public System.Collections.Generic.List<GateCrossing> FlagIndexes
+		{
+			get { return this.flags; }
+		}
+
+		public int CountFlagsPassed()
+		{
+			return this.PassedFlagCount();
+		}
+
+		/// <summary>Every flag was passed: the run counts.</summary>
+		public bool IsCompleted()
+		{
+			return this.CheckFlagCounts();
+		}
+
+		/// <summary>The run is over for good (disqualified): it stops running and is not rewound.</summary>
+		public void Lock()
+		{
+			this.Finish();
+			this.SetState(MiniModeBase.ModeState.Idle);
+		}
 	}
 }

@@ -451,7 +451,7 @@ public class StateGameRaceRacing : State
 		int topSpeed = ghostData.MaxTopSpeed();
 		int jumpDistance = ghostData.MaxJumpDistance();
 
-		State.GetProperty <  AdManagerIga >().GetIgaData().GetTracker().UpdateTrackingVariables( trackId, tournamentId, weather, gameMode, raceType, raceTime, trackDistance, crashes, flags, trick, topSpeed, jumpDistance, duration );
+		State.GetProperty <  AdManagerIga >().GetIgaData().GetCurrentProfile().AddPlayerStats( trackId, tournamentId, weather, gameMode, raceType, raceTime, trackDistance, crashes, flags, trick, topSpeed, jumpDistance, duration );
 		
 		XmlGameUserConfig configData = ( XmlGameUserConfig ) GetProperty < UserConfigManager >().Config;
 		configData.TotalRaceTime += raceTime;

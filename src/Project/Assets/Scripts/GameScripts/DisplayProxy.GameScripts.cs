@@ -1034,5 +1034,103 @@ namespace Skiing
     {
       return this.GetPlayerSkier();
     }
+
+    /// <summary>The ghost skiers of the race (every skier but the player's), in the order they were made.</summary>
+    public class GhostSkiers
+    {
+      private global::Skiing.RacePhysicsManager world;
+
+      public GhostSkiers(global::Skiing.RacePhysicsManager world)
+      {
+        this.world = world;
+      }
+
+      public global::Skiing.SkierRun GetSkier(int index)
+      {
+        foreach (global::Skiing.SkierRun skier in this.world.GetSkiers())
+        {
+          if (skier != this.world.GetPlayerSkier() && index-- == 0)
+          {
+            return skier;
+          }
+        }
+        return null;
+      }
+    }
+
+    public global::Skiing.RacePhysicsManager.GhostSkiers Ghosts
+    {
+      get { return new global::Skiing.RacePhysicsManager.GhostSkiers(this); }
+    }
+
+    /// <summary>The player's skier, the skier the camera follows now and the player's skier whose run is shown at the finish.</summary>
+    public global::Skiing.SkierRun GetSkier()
+    {
+      return this.GetPlayerSkier();
+    }
+
+    public global::Skiing.SkierRun GetCurrentSkier()
+    {
+      return this.GetSpectatedSkier();
+    }
+
+    public global::Skiing.SkierRun GetActiveSkier()
+    {
+      return this.GetPlayerSkier();
+    }
+
+    public global::Skiing.SkierRun GetPlayerPhysics()
+    {
+      return this.GetPlayerSkier();
+    }
+
+    /// <summary>The race camera's object (the rig moves it behind the skier).</summary>
+    public UnityEngine.GameObject ThirdPersonCamera
+    {
+      get { return this.cameraObject; }
+    }
+
+    public UnityEngine.GameObject CameraObject
+    {
+      get { return this.cameraObject; }
+    }
+
+    /// <summary>The rig moves the race camera again, or leaves it to a scene animation (the start camera).</summary>
+    public void EnableThirdPersonCamera(bool enabled)
+    {
+      if (this.cameraRig != null)
+      {
+        this.cameraRig.SetPaused(!enabled);
+      }
+    }
+
+    public bool DelegateSetCamera(global::Skiing.CameraRig.CameraType type)
+    {
+      return this.cameraRig != null && this.SetCameraType(type);
+    }
+
+    /// <summary>The rig lets go of the camera (a scene camera takes it over at the finish).</summary>
+    public void ResetCamera()
+    {
+      if (this.cameraRig != null)
+      {
+        this.FreezeCamera();
+      }
+    }
+
+    public bool Starting()
+    {
+      return this.IsRaceStarted();
+    }
+
+    /// <summary>The rounds of the player's run (two on a parallel track).</summary>
+    public int GetRoundCount()
+    {
+      if (this.GetPlayerSkier() == null)
+      {
+        return 1;
+      }
+      return ((global::Skiing.SkierBase)this.GetPlayerSkier()).GetData().lapCount;
+    }
   }
 }

@@ -418,11 +418,11 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 	private void OnSettingsButton(Button b)
 	{
-		DialogService.Run(this, new Action(() => HandleMenuButton(b)));
+		DialogService.FadeAndInvoke(this, new Action(() => HandleMenuButton(b)));
 	}
 
 	private void OnAvatarButton(Button b)
 	{
-		DialogService.Run(this, new Action(() => HandleMenuButton(b)));
+		DialogService.FadeAndInvoke(this, new Action(() => HandleMenuButton(b)));
 	}
 }

@@ -1120,5 +1120,11 @@ namespace Skiing
 					muscleState = skier.MuscleTest.aE();
 			}
 		}
+
+		/// <summary>How far the skier has come along the track.</summary>
+		public float GetDistance()
+		{
+			return GetTrackPosition();
+		}
 	}
 }

@@ -242,7 +242,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 		};
 		
 		ButtonSettings.OnClick = (Button btn) => {
-			transitionHandler.Run(this, () => { OnSettingsButton(btn); });
+			DialogService.FadeAndInvoke(this, () => { OnSettingsButton(btn); });
 		};
 		
 		_isExtraTrack = false;
@@ -250,7 +250,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 		if (!modeGameRace.IsDuel && !modeGameRace.IsPrivateTournament)
 		{
 			StateGameMenuTrackSelection trackSelection = State.Get<StateGameMenuTrackSelection>();
-			_isExtraTrack = trackSelection.CurrentTrack.Entry.IsExtraTrack();
+			_isExtraTrack = trackSelection.CurrentTrack.Setting.IsExtraTrack();
 		}
 		
 		var url = StringTable.TranslateWithFallback("EditionRankingUrl", string.Empty);
@@ -312,7 +312,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			
 			if (GhostDataTraining != null) 
 			{	
-				if (((SkierBase)modeGameRace.RaceWorld.GetSkiers()[0]).GetData().GetResultOrder() == ResultOrder.HighestFirst) {
+				if (((SkierBase)modeGameRace.RaceWorld.GetSkiers()[0]).GetData().GetResultKind() == MiniModeBase.ResultKind.Pending) {
 					_isFirstPlace = ghost.TotalFinalTime() > GhostDataTraining.TotalFinalTime();
 				} else {
 					_isFirstPlace = ghost.TotalFinalTime() < GhostDataTraining.TotalFinalTime();
@@ -365,7 +365,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			
 			if (prevTrainingGhost != null) 
 			{
-				if (((SkierBase)modeGameRace.RaceWorld.GetSkiers()[0]).GetData().GetResultOrder() == ResultOrder.HighestFirst) {
+				if (((SkierBase)modeGameRace.RaceWorld.GetSkiers()[0]).GetData().GetResultKind() == MiniModeBase.ResultKind.Pending) {
 					isBestTime = ghost.TotalFinalTime() > prevTrainingGhost.Time;
 				} else {
 					isBestTime = ghost.TotalFinalTime() < prevTrainingGhost.Time;
@@ -403,7 +403,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			XmlProfile profile = State.Get<ProfileManager>().CurrentProfile;
 
 			if (_edition.IsFacebookEnabled() 
-				&& profile.Player.SocialNetworkType == SocialNetworkType.Facebook
+				&& profile.Player.SocialNetworkType == (int)SocialNetworkType.FACEBOOK
 				&& !string.IsNullOrEmpty(profile.Player.SocialId))
 			{
 			    _rankingPages.Add(new RankingGroup());
@@ -485,7 +485,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 		if ((_adMobManager != null) && (_adMobManager.IsVisible() != menuLocked))			
 			_adMobManager.SetVisible(menuLocked);
 		
-		if (!ConnectionState2.IsTransitionFinished())
+		if (ConnectionState2.CheckMouse())
 		{
 			_disableOnNextUpdate = true;
 		}

@@ -187,7 +187,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 
 	private void OnSettingsClicked(Button button)
 	{
-		DialogService.Run(this, delegate
+		DialogService.FadeAndInvoke(this, delegate
 		{
 			HandleButtonClick(button);
 		});

@@ -131,5 +131,202 @@ public class ModeGameRace : ModeRace
 	{
 		return (ms < 0 ? "-" : "+") + FormatTime(System.Math.Abs(ms));
 	}
+
+	/// <summary>The beep of the start countdown (set in the scene; none: the race starts silent).</summary>
+	public ScriptSoundGroup SoundScriptBeep;
+
+	/// <summary>How many ranking entries the race asks the server for, and the multi ghost race's range of ranks
+	/// above and below the player and its number of ghosts.</summary>
+	public int MaxPlayerCount = 100;
+	public int MultiGhostHighRange = 10;
+	public int MultiGhostLowRange = 10;
+	public int MultiGhostCount = 3;
+
+	// the player's run (live or replayed), its ranking entry, the lane of the ghost in a parallel race,
+	// and whether the next CreateSkier runs the next round of the same run
+	private RaceGameData mRaceSession;
+	private Achievements2.GetRankingCommand.RankingEntry mSessionRankInfo;
+	private int mGhostLane = -1;
+	private bool mNextRound;
+	private SkiSettings mPlayerSettings;
+
+	public int GetMaxPlayerCount()
+	{
+		return MaxPlayerCount;
+	}
+
+	/// <summary>The round of the player's run now (0: the first; a parallel race has two).</summary>
+	public int GetRaceTick()
+	{
+		return mRaceSession == null ? 0 : mRaceSession.currentRoundIndex;
+	}
+
+	/// <summary>The run that the next CreateSkier replays, and the ranking entry shown for it.</summary>
+	public void SetRaceSession(RaceGameData session, Achievements2.GetRankingCommand.RankingEntry rankInfo)
+	{
+		mRaceSession = session;
+		mSessionRankInfo = rankInfo;
+		mNextRound = false;
+	}
+
+	/// <summary>A single ghost's run is replayed from the ghost menu: the race world is set up anew for it.</summary>
+	public void HandleSinglePlayerArgs()
+	{
+		SetupRace();
+	}
+
+	/// <summary>The player's ski for this track, weather and mode (from the profile at first).</summary>
+	public SkiSettings GetRaceSettings()
+	{
+		if (mPlayerSettings == null || mPlayerSettings.Track != CurrentTrackName || mPlayerSettings.Weather != CurrentWeather || mPlayerSettings.Mode != CurrentGameMode)
+		{
+			mPlayerSettings = new SkiSettings(CurrentGameMode, CurrentTrackName, CurrentWeather);
+		}
+		return new SkiSettings(mPlayerSettings);
+	}
+
+	/// <summary>The player skis with these settings from now on (the live run and skier too).</summary>
+	public void ApplySettings(SkiSettings settings)
+	{
+		mPlayerSettings = new SkiSettings(settings);
+		if (IsReplay)
+		{
+			return;
+		}
+		if (mRaceSession != null)
+		{
+			mRaceSession.SetTrack(settings);
+		}
+		if (RaceWorld != null && RaceWorld.GetPlayerSkier() != null)
+		{
+			RaceWorld.GetPlayerSkier().ApplyConfig(settings);
+		}
+	}
+
+	/// <summary>The player changed the avatar: the run and the skiers wear it.</summary>
+	public void RefreshPlayerSettings()
+	{
+		if (mRaceSession != null && !IsReplay)
+		{
+			mRaceSession.Physics = new Avatars.AvatarData(State.Get<ProfileManager>().CurrentProfile.Settings);
+		}
+		if (RaceWorld != null)
+		{
+			RaceWorld.ApplySkierVisuals();
+		}
+	}
+
+	/// <summary>The ghost of a parallel race runs its first round on this lane: the player takes the next one.</summary>
+	public void CycleGhostIndex(int ghostLane)
+	{
+		mGhostLane = ghostLane;
+	}
+
+	/// <summary>The player's skier and the ghosts' skiers of the active results are made in the race world for
+	/// the round now (a new run unless a replay or the next round of a parallel race).</summary>
+	public void CreateSkier()
+	{
+		if (RaceWorld == null)
+		{
+			return;
+		}
+		if (!IsReplay && (!mNextRound || mRaceSession == null))
+		{
+			mRaceSession = CreateRaceSession(IsPrivateTournament && ForceSkiSettings != null ? ForceSkiSettings : GetRaceSettings());
+			mSessionRankInfo = PlayerRankingInfo;
+		}
+		mNextRound = false;
+		RaceWorld.Reset();
+		RaceInfo.ClearSkiers();
+		int round = mRaceSession.currentRoundIndex;
+		while (mRaceSession.rounds.Count <= round)
+		{
+			RaceRoundData roundData = new RaceRoundData();
+			int laneCount = RaceWorld.GetLaneCount();
+			if (CurrentTrackTypeIsParallel && laneCount > 0)
+			{
+				roundData.laneIndex = (mGhostLane + 1 + round) % laneCount;
+			}
+			mRaceSession.rounds.Add(roundData);
+		}
+		int playerId = RaceWorld.CreateSkier(mRaceSession, false);
+		if (playerId < 0)
+		{
+			return;
+		}
+		Achievements2.GhostData.Ghost player = new Achievements2.GhostData.Ghost();
+		player.Entry = mSessionRankInfo ?? new Achievements2.GetRankingCommand.RankingEntry();
+		RaceInfo.AddSkier(player, playerId, true).race = mRaceSession;
+		foreach (Achievements2.GhostData.Ghost ghost in RaceInfo.activeResults)
+		{
+			RaceGameData ghostRace;
+			if (!RaceGameData.TryParse(ghost.RaceString, out ghostRace) || ghostRace.rounds.Count == 0)
+			{
+				continue;
+			}
+			ghostRace.currentRoundIndex = System.Math.Min(round, ghostRace.rounds.Count - 1);
+			int ghostId = RaceWorld.CreateSkier(ghostRace, true);
+			if (ghostId >= 0)
+			{
+				RaceInfo.AddSkier(ghost, ghostId, false).race = ghostRace;
+			}
+		}
+	}
+
+	/// <summary>The next round of a parallel race: the same run goes on, on the other lane.</summary>
+	public void AdvanceLap()
+	{
+		if (mRaceSession != null)
+		{
+			mRaceSession.currentRoundIndex++;
+			mNextRound = true;
+		}
+	}
+
+	/// <summary>The ghosts are shown or hidden.</summary>
+	public void RefreshGhosts(bool visible)
+	{
+		if (RaceWorld == null)
+		{
+			return;
+		}
+		foreach (SkierRun skier in RaceWorld.GetSkiers())
+		{
+			if (skier == RaceWorld.GetPlayerSkier())
+			{
+				continue;
+			}
+			if (visible)
+			{
+				skier.Show();
+			}
+			else
+			{
+				((SkierBase)skier).Hide();
+			}
+		}
+		RaceWorld.RefreshGhostBlending();
+	}
+
+	/// <summary>The race's skiers are made: the player's controls are joined to the race world.</summary>
+	public void FinishRace()
+	{
+		if (LiveControls == null)
+		{
+			LiveControls = CreateLiveControls();
+		}
+		if (LiveControls != null)
+		{
+			OnRaceWorldReady();
+		}
+	}
+
+	private RaceGameData CreateRaceSession(SkiSettings settings)
+	{
+		Magic.Game.Common.Profile.XmlProfile profile = State.Get<ProfileManager>().CurrentProfile;
+		Achievements3.SystemInfo2 info = new Achievements3.SystemInfo2();
+		info.Nickname = profile.Player.Nickname;
+		return new RaceGameData(ToDataType(CurrentRaceType), Credit, info, new Avatars.AvatarData(profile.Settings), settings, CurrentGameMode);
+	}
 	// (end of members read by the race states)
 }
