@@ -1126,5 +1126,11 @@ namespace Skiing
 		{
 			return ((SkierBase)this).GetStatus() >= SkierBase.SkierStatus.FINISHED;
 		}
+
+		/// <summary>How far the skier has come along the track.</summary>
+		public float GetDistance()
+		{
+			return GetTrackPosition();
+		}
 	}
 }
