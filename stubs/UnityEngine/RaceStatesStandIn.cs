@@ -31,4 +31,9 @@ namespace UnityEngine
 
 		public static void Vibrate() { VibrateCount++; }
 	}
+
+	public static partial class Mathf
+	{
+		public static float Ceil(float f) { return (float)System.Math.Ceiling(f); }
+	}
 }

@@ -339,7 +339,7 @@ namespace RaceControls
 			if (this.crashMap != null)
 			{
 				UnityEngine.Color color;
-				bool flag = this.crashMap.A(this.game.ReapplyDress(), out color, false);
+				bool flag = this.crashMap.GetFeature(this.game.ReapplyDress(), out color, false);
 				if (!flag || !((float)color.a >= this.crashLimit))
 				{
 					if (!this.game.IsStopped())
@@ -483,9 +483,9 @@ namespace RaceControls
 			foreach (Achievements2.GhostData.Ghost current in this.course.activeResults)
 			{
 				RaceGameData bA;
-				if (RaceGameData.TryParse(current.akv, out bA) && bA.rounds[t].Gd < num)
+				if (RaceGameData.TryParse(current.RaceString, out bA) && bA.rounds[t].finalTime < num)
 				{
-					num = bA.rounds[t].Gd;
+					num = bA.rounds[t].finalTime;
 				}
 			}
 			if (num < 2147483647)
@@ -502,7 +502,7 @@ namespace RaceControls
 				return -1f;
 			}
 			UnityEngine.Color color;
-			bool flag = this.boostMap.A(this.game.ReapplyDress(), out color, true);
+			bool flag = this.boostMap.GetFeature(this.game.ReapplyDress(), out color, true);
 			if (!flag)
 			{
 				return -1f;
@@ -802,6 +802,35 @@ namespace RaceControls
 					}
 				}
 			}
+		}
+
+		/// <summary>The race events not handled yet, the flags of the track and how many were passed.</summary>
+		public System.Collections.Generic.List<RaceEventBase> Events
+		{
+			get { return this.events; }
+		}
+
+		public System.Collections.Generic.List<GateCrossing> FlagIndexes
+		{
+			get { return this.flags; }
+		}
+
+		public int CountFlagsPassed()
+		{
+			return this.PassedFlagCount();
+		}
+
+		/// <summary>Every flag was passed: the run counts.</summary>
+		public bool IsCompleted()
+		{
+			return this.CheckFlagCounts();
+		}
+
+		/// <summary>The run is over for good (disqualified): it stops running and is not rewound.</summary>
+		public void Lock()
+		{
+			this.Finish();
+			this.SetState(MiniModeBase.ModeState.Idle);
 		}
 	}
 }

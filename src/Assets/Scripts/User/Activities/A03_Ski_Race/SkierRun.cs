@@ -1120,5 +1120,17 @@ namespace Skiing
 					muscleState = skier.MuscleTest.aE();
 			}
 		}
+
+		/// <summary>The skier has passed the finish (its status is FINISHED or later).</summary>
+		public bool IsFinished()
+		{
+			return ((SkierBase)this).GetStatus() >= SkierBase.SkierStatus.FINISHED;
+		}
+
+		/// <summary>How far the skier has come along the track.</summary>
+		public float GetDistance()
+		{
+			return GetTrackPosition();
+		}
 	}
 }
