@@ -2,8 +2,9 @@ using App.Core;
 using UnityEngine;
 
 /// <summary>The application: the state at the top of the control tree that the game's application classes derive from.
-/// RootNode adds it to the root; it runs the start-up states one after another: StateInitApplication (arguments,
-/// edition, language), StateInitLoad (the config bundle, the managers) and StateLoading (the package's bundles).</summary>
+/// RootNode adds it to the root once its start-up states are done (StateInitApplication: arguments, config,
+/// edition, language; StateInitLoad: the managers, the optional bundles); it runs StateLoading (the package's
+/// bundles) and then opens the menu mode.</summary>
 public class MagicApplication : State
 {
 	private GUISkin guiSkin;
@@ -68,22 +69,19 @@ public class MagicApplication : State
 		StringTable.Create();
 		// the screen manager follows the screen's size for the whole run
 		ControlNode.GetRoot().AddChild(State.GetSystem<ScreenManager>());
-		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": starting, state StateInitApplication", null);
-		AddChild(State.Get<StateInitApplication>());
+		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": started, state StateLoading", null);
+		AddChild(State.Get<StateLoading>());
 	}
 
 	public override void OnChildChanged(ControlNode child)
 	{
 		base.OnChildChanged(child);
-		if (child is StateInitApplication)
+		StateLoading loading = child as StateLoading;
+		if (loading != null && !loading.LoadingFailed)
 		{
-			Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": application initialised, state StateInitLoad", null);
-			AddChild(State.Get<StateInitLoad>());
-		}
-		else if (child is StateInitLoad)
-		{
-			Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": init load done, state StateLoading", null);
-			AddChild(State.Get<StateLoading>());
+			// the package's bundles are in: the application opens its menu
+			Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": loading done, mode ModeMenu", null);
+			GotoMode<ModeMenu>(0);
 		}
 	}
 }

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using App.Configuration;
 using App.Core;
 
-/// <summary>The first start-up state: reads the application's arguments (the package's game settings), then runs
+/// <summary>The first start-up state: reads the application's arguments (the package's game settings) and the config
+/// bundle, then runs
 /// its init child states (added with AddInitChildState) one after another and finishes when the last is done.</summary>
 public class StateInitApplication : State
 {
@@ -19,6 +21,19 @@ public class StateInitApplication : State
 			return;
 		}
 		Global.LogCategoryInfo(LogCat.STATE, "StateInitApplication: package " + arguments.PackageTemplateId + ", editions " + string.Join(",", arguments.GameSettings.Editions ?? new string[0]), null);
+		// the editions are config sections: the config bundle comes in before the init child states run
+		ControlNode.GetRoot().AddChild(State.Get<UpdateManager>());
+		ControlNode.GetRoot().AddChild(State.Get<AssetBundleManager>());
+		// the loading starts from the manager's starting values (its ResetState sets the allowed parallel loads)
+		State.Get<AssetBundleManager>().ResetState();
+		Global.LogCategoryInfo(LogCat.STATE, "StateInitApplication: requesting bundle " + StateInitLoad.ConfigBundle, null);
+		State.Get<AssetBundleManager>().RequestBundle(this, StateInitLoad.ConfigBundle, OnConfigLoaded, () => MagicApplication.F("StateInitApplication: could not load bundle " + StateInitLoad.ConfigBundle));
+	}
+
+	private void OnConfigLoaded()
+	{
+		AppConfig2.Load(true);
+		Global.LogCategoryInfo(LogCat.STATE, "StateInitApplication: app config read", null);
 	}
 
 	/// <summary>Queues a state that runs as this state's child before the application goes on.</summary>
@@ -45,7 +60,7 @@ public class StateInitApplication : State
 	public override void UpdateOrdered()
 	{
 		base.UpdateOrdered();
-		if (current != null)
+		if (current != null || !AppConfig2.IsLoaded())
 		{
 			return;
 		}

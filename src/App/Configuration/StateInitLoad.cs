@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using App.Configuration;
 using App.Core;
 
-/// <summary>The second start-up state: requests the config bundle and the optional asset bundles through the
-/// AssetBundleManager, reads the app config from it and finishes when every requested bundle is in.</summary>
+/// <summary>The second start-up state: requests the optional asset bundles through the AssetBundleManager (the config
+/// bundle is in since StateInitApplication) and finishes when every requested bundle is in.</summary>
 public class StateInitLoad : State
 {
 	/// <summary>The asset bundle that holds the app config sections.</summary>
@@ -17,13 +17,7 @@ public class StateInitLoad : State
 	public override void Enter()
 	{
 		base.Enter();
-		ControlNode.GetRoot().AddChild(State.Get<UpdateManager>());
-		ControlNode.GetRoot().AddChild(State.Get<AssetBundleManager>());
-		// the loading starts from the manager's starting values (its ResetState sets the allowed parallel loads)
-		State.Get<AssetBundleManager>().ResetState();
-		List<string> bundles = new List<string>();
-		bundles.Add(ConfigBundle);
-		bundles.AddRange(OptionalAssets);
+		List<string> bundles = new List<string>(OptionalAssets);
 		foreach (string id in bundles)
 		{
 			string bundle = id;
@@ -50,11 +44,6 @@ public class StateInitLoad : State
 	{
 		pending.Remove(id);
 		Global.LogCategoryInfo(LogCat.STATE, "StateInitLoad: bundle " + id + " loaded", null);
-		if (id == ConfigBundle)
-		{
-			AppConfig2.Load(true);
-			Global.LogCategoryInfo(LogCat.STATE, "StateInitLoad: app config read", null);
-		}
 	}
 
 	public override void UpdateOrdered()

@@ -74,11 +74,33 @@ public class RootNode : MonoBehaviour
 		ControlNode root = gameObject.AddComponent<ControlNode>();
 		ControlNode.SetRoot(root);
 		Global.LogInfo("RootNode: control tree root built (" + root.ChildList.Count + " children)", null);
+		// the launcher's pipe (the watchdog) runs from the start: the game's settings read what it answers
+		root.AddChild(State.Get<StateWatchdog>());
+		// the start-up states run one after another; the application comes in once they are done, since its
+		// Initialize reads the edition, the config and the user config that they load
+		startup.Clear();
+		startup.Enqueue(State.Get<StateInitApplication>());
+		startup.Enqueue(State.Get<StateInitLoad>());
+		StartNext(root);
+	}
+
+	private static readonly System.Collections.Generic.Queue<ControlNode> startup = new System.Collections.Generic.Queue<ControlNode>();
+	private static ControlNode starting;
+
+	/// <summary>Runs the next start-up state, or, when they are all done, adds the application to the root.</summary>
+	private static void StartNext(ControlNode root)
+	{
+		if (startup.Count > 0)
+		{
+			starting = startup.Dequeue();
+			Global.LogInfo("RootNode: start-up state " + starting.GetType().Name, null);
+			root.AddChild(starting);
+			return;
+		}
+		starting = null;
 		MagicApplication application = State.Get<MagicApplication>();
 		Global.LogInfo("RootNode: booting " + application.GetType().Name, null);
 		root.AddChild(application);
-		// the launcher's pipe (the watchdog) runs from the start: the game's settings read what it answers
-		root.AddChild(State.Get<StateWatchdog>());
 	}
 
 	public void Update()
@@ -95,6 +117,10 @@ public class RootNode : MonoBehaviour
 			action();
 		}
 		ControlNode root = ControlNode.GetRoot();
+		if (starting != null && starting.Parent == null)
+		{
+			StartNext(root);
+		}
 		if (ConnectionState2.GetKeyDown(KeyCode.Escape))
 		{
 			State.SendBack(root);
