@@ -90,7 +90,10 @@ public class StateLoading : State
 		if (!loaded && pending.Count == 0)
 		{
 			loaded = true;
-			RefreshDisciplineImage();
+			if (RootControl != null)
+			{
+				RefreshDisciplineImage();
+			}
 			Global.LogCategoryInfo(LogCat.STATE, "StateLoading: loading " + (loadingFailed ? "failed" : "finished"), null);
 			if (RemoveParent && Parent != null)
 			{

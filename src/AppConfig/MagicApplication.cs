@@ -69,6 +69,8 @@ public class MagicApplication : State
 		StringTable.Create();
 		// the screen manager follows the screen's size for the whole run
 		ControlNode.GetRoot().AddChild(State.GetSystem<ScreenManager>());
+		// and so do the sound groups' volumes, which the application sets from the user config
+		ControlNode.GetRoot().AddChild(State.GetSystem<SoundGroupManager>());
 		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": started, state StateLoading", null);
 		AddChild(State.Get<StateLoading>());
 	}

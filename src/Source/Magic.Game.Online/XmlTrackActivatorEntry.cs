@@ -6,7 +6,7 @@ using ProtoBuf;
 /// whether it is a qualifier, whether it is enabled and activated on this device, the qualification threshold (ms),
 /// and when it is enabled, starts and ends (UTC, milliseconds since 1970, as the server's times are sent).</summary>
 [ProtoContract]
-[XmlType("Track")]
+[XmlType("TrackActivatorEntry")]
 public class XmlTrackActivatorEntry
 {
 	private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
