@@ -826,15 +826,12 @@ public abstract class State : ControlNode
 		foreach (State mode in modes.ToArray())
 		{
 			mode.OnModeChanged(next.GetType().Name);
-			if (mode != next)
-			{
-				mode.Hide();
-			}
+			mode.Hide();
 		}
 		return next;
 	}
 
-	/// <summary>The mode stays in the stack under the mode that GotoMode runs now.</summary>
+	/// <summary>The mode is in the stack that GotoMode leaves (the mode that it runs now, or one under it).</summary>
 	public virtual void Hide()
 	{
 	}
