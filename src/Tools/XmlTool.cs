@@ -234,7 +234,8 @@ public class XmlTools
 			serializer.UnknownElement += (sender, e) =>
 				Global.LogError(string.Format("LoadXml<{0}>: unknown element:{1}", rootType.Name, e.Element.Name), null);
 			serializer.UnknownNode += (sender, e) =>
-				Global.LogError(string.Format("LoadXml<{0}>: unknown node:{1}\t{2}", rootType.Name, e.Name, e.Text), null);
+				// the type attribute is read by the serializer, as ReportUnknownAttribute knows
+				{ if (!e.Name.Equals("xsi:type")) Global.LogError(string.Format("LoadXml<{0}>: unknown node:{1}\t{2}", rootType.Name, e.Name, e.Text), null); };
 			serializer.UnknownAttribute += (sender, e) => ReportUnknownAttribute(rootType, sender, e);
 		}
 		return serializer;

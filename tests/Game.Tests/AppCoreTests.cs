@@ -49,7 +49,7 @@ namespace Game.Tests
             EngineLoop.Reset();
             StringTable.Destroy();
             EngineLoop.StartScene(typeof(RootNode));
-            for (int i = 0; i < 20 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             Assert.True(State.Get<StateInit>().LoadingFinished);
         }
 

@@ -30,7 +30,7 @@ namespace Game.Tests
             EngineLoop.Reset();
             EngineLoop.StartScene(typeof(RootNode));
             EngineLoop.RunFrame();
-            for (int i = 0; i < 20 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             return State.Get<MagicApplication>();
         }
 

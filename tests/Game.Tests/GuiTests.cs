@@ -28,7 +28,7 @@ namespace Game.Tests
             EngineLoop.Reset();
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
-            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             T state = State.Get<T>();
             ControlNode.GetRoot().AddChild(state);
             EngineLoop.RunFrame();

@@ -31,7 +31,7 @@ namespace Game.Tests
             StringTable.Destroy();
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
-            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             Assert.True(Player.Program.OpenStateAfterBoot(typeof(T).Name));
             var state = State.Get<T>();
             Frames(2);

@@ -155,7 +155,7 @@ namespace Game.Tests
         {
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath)); // package.xml is read from the project folder
             Register(Probe<NetworkProbe>(), "Ben", "b1");
-            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             var search = State.Get<StateSearchPlayers>();
             search.Pattern = "be";
             Assert.True(Player.Program.OpenStateAfterBoot("StateSearchPlayers"));
@@ -187,7 +187,7 @@ namespace Game.Tests
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
             Register(Probe<NetworkProbe>(), "Anna", "a1");
-            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             State.Get<GameArgumentsBase>().SetEdition("WorldCup");
             ProfileManager profiles = State.Get<ProfileManager>();
             profiles.LoginProfile("Anna", "a1");
@@ -209,7 +209,7 @@ namespace Game.Tests
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
             Register(Probe<NetworkProbe>(), "Anna", Global.EncodeValue("a1")); // the screen sends the password encoded
-            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             State.Get<GameArgumentsBase>().SetEdition("WorldCup");
             Assert.True(Player.Program.OpenStateAfterBoot("StateMenuLogin"));
             var login = State.Get<StateMenuLogin>();
@@ -243,7 +243,7 @@ namespace Game.Tests
         {
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
-            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             State.Get<GameArgumentsBase>().SetEdition("WorldCup");
             State.Get<StateMenuRegisterMobile>().Register = true;
             Assert.True(Player.Program.OpenStateAfterBoot("StateMenuRegisterMobile"));
