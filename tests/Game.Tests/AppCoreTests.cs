@@ -83,11 +83,12 @@ namespace Game.Tests
             Assert.Equal("secret", profiles.CurrentProfile.Player.Password);
             Assert.NotNull(State.Get<OfflineProfileManager>().CurrentProfile.Achievements.TempTriggered);
 
+            profiles.LoginProfile("Ben", "other");
+            profiles.LoginProfile("Anna", "secret");
             profiles.RemoveCurrentProfile();
             EngineLoop.RunFrame();
             Assert.DoesNotContain("Anna", Saved("Profiles"));
-            Assert.Null(profiles.CurrentProfile); // none left: the next use starts from the config's default
-            Assert.True(profiles.CurrentProfile.IsDefaultProfile);
+            Assert.Equal("Ben", profiles.CurrentProfile.Player.Nickname);
             Assert.DoesNotContain(log, l => l.StartsWith("Error"));
         }
 

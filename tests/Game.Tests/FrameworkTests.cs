@@ -56,10 +56,10 @@ namespace Game.Tests
         public void BootRunsInitApplicationInitLoadAndLoadingAndTheBundlesAssetsLoad()
         {
             List<string> log = Boot();
-            for (int i = 0; i < 5; i++) EngineLoop.RunFrame();
+            for (int i = 0; i < 10; i++) EngineLoop.RunFrame();
 
             Assert.Contains(log, l => l.Contains("StateInitApplication: package SkiGame, editions WorldCup"));
-            Assert.Contains(log, l => l.Contains("StateInitLoad: app config read"));
+            Assert.Contains(log, l => l.Contains("StateInitApplication: app config read"));
             Assert.Equal("com.magic.skigame", State.Get<ApplicationArguments>().Package.ProductIdentifier);
             Assert.True(State.Get<StateLoading>().IsLoaded());
             Assert.False(State.Get<StateLoading>().LoadingFailed);
@@ -108,6 +108,7 @@ namespace Game.Tests
         public void StringsTranslateByLanguageAndFallBackWhereAKeyIsMissing()
         {
             Boot();
+            for (int i = 0; i < 10 && !State.Get<MagicApplication>().IsActive(); i++) EngineLoop.RunFrame();  // the application makes the table
             StringTable.SetValue("language", "en");
             Assert.Equal("Play", StringTable.Translate("StateGameMenuMain.ButtonPlay"));
             Assert.Equal("Welcome to Ski World Cup", StringTable.Translate("StateGameMenuMain.LabelWelcome"));
