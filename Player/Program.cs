@@ -88,9 +88,6 @@ namespace Player
             if (root == null || !State.Get<StateLoading>().IsLoaded()) return false;
             Type type = Type.GetType(className + ", Assembly-CSharp", true);
             var state = (ControlNode)typeof(State).GetMethod("Get").MakeGenericMethod(type).Invoke(null, null);
-            // what the application adds before any menu: the menu bar manager on the root, the rate-app manager below it
-            root.AddChild(State.Get<MenuBarManager>());
-            State.Get<MagicApplication>().AddChild(State.Get<RateAppManager>());
             root.AddChild(state);
             return true;
         }

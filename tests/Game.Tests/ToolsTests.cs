@@ -200,7 +200,8 @@ namespace Game.Tests
             // the function buttons' canvas is hidden until Functions is clicked: ButtonTrigger waits, ButtonClickAction clicks
             log = OnDebugMenu(out run, new ButtonTrigger(typeof(StateDebugMenuImpl), "ButtonFunction1", "hidden", 0.2f));
             Assert.True(run.Failed);
-            Assert.Contains(log, l => l.Contains("Button ButtonFunction1 not visible, state=StateDebugMenuImpl"));
+            // the debug menu is the game's own (StateGameDebugMenu, the leaf class of StateDebugMenuImpl)
+            Assert.Contains(log, l => l.Contains("Button ButtonFunction1 not visible, state=StateGameDebugMenu"));
 
             PlayerPrefs.SetString("Probe", "1");
             OnDebugMenu(out run, new ButtonClickAction(typeof(StateDebugMenuImpl), "ButtonFunction1", "delete prefs"));
@@ -490,9 +491,12 @@ namespace Game.Tests
             Application.dataPath = Path.Combine(ToolsTests.FindRoot(), "Assets");
             Application.platform = RuntimePlatform.LinuxPlayer;
             var output = new StringWriter();
-            Player.Program.Run("RootNode", 10, new Player.InputScript(), output, null, false, "DevProfileUpload");
+            // the boot runs its start-up states and the application's loading before the state opens: more frames than it takes
+            Player.Program.Run("RootNode", 40, new Player.InputScript(), output, null, false, "DevProfileUpload");
             Assert.Same(ControlNode.GetRoot(), State.Get<DevProfileUpload>().Parent);
-            Assert.Contains("Label (x:0, y:0, w:300, h:50) \"Overload MagicApplication.ProfileExchangeServer to enable this feature\"", output.ToString());
+            // the application is the game's own (MobileGame), which names its profile exchange server: the upload starts
+            // (its address is pointed at the local override like every server address) and the state draws its status
+            Assert.Contains("Label (x:0, y:0, w:300, h:50) \"Uploading Profile...\"", output.ToString());
         }
     }
 }

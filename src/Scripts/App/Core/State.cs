@@ -656,14 +656,17 @@ public abstract class State : ControlNode
 	{
 	}
 
-	/// <summary>Hands the back key to the innermost active states first, then outwards, until one takes it.</summary>
+	/// <summary>Hands the back key to the innermost active states first, then outwards, until one takes it; among
+	/// siblings the one opened last (drawn on top) first.</summary>
 	public static bool SendBack(ControlNode node)
 	{
 		if (node == null || !node.IsActive())
 		{
 			return false;
 		}
-		foreach (ControlNode child in node.ChildList.ToArray())
+		List<ControlNode> children = node.ChildList;
+		children.Reverse();
+		foreach (ControlNode child in children)
 		{
 			if (SendBack(child))
 			{
