@@ -88,9 +88,7 @@ namespace Player
             if (root == null || !State.Get<StateLoading>().IsLoaded()) return false;
             Type type = Type.GetType(className + ", Assembly-CSharp", true);
             var state = (ControlNode)typeof(State).GetMethod("Get").MakeGenericMethod(type).Invoke(null, null);
-            // what the application adds before any menu: the menu bar manager on the root, the rate-app manager below it
-            root.AddChild(State.Get<MenuBarManager>());
-            State.Get<MagicApplication>().AddChild(State.Get<RateAppManager>());
+            // the menu bar manager and the rate-app manager are the application's own (MagicGame/Game add them)
             root.AddChild(state);
             return true;
         }

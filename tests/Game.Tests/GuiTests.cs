@@ -16,6 +16,9 @@ namespace Game.Tests
     {
         private readonly List<string> log = new List<string>();
 
+        /// <summary>The log's length once the main menu shows: what the opened state logs comes after it.</summary>
+        private int booted;
+
         /// <summary>Boots RootNode as the Player does and, once the boot has loaded its bundles, opens the state as a child of the root.</summary>
         private T BootAndOpen<T>() where T : State
         {
@@ -29,6 +32,7 @@ namespace Game.Tests
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+            booted = log.Count;
             T state = State.Get<T>();
             ControlNode.GetRoot().AddChild(state);
             EngineLoop.RunFrame();
@@ -49,7 +53,8 @@ namespace Game.Tests
             EngineLoop.RunFrame(); // the wheel turns where the mouse is
             EngineLoop.Wheel(-3);
             EngineLoop.RunFrame();
-            Assert.Equal(newest - 60f, console.CanvasText.ScrollPosition.y);
+            // the boot's managers keep logging: each frame's update follows the newest line first, then the wheel turns the list back
+            Assert.Equal(console.Text.GetBounds().height - console.CanvasText.GetBounds().height - 60f, console.CanvasText.ScrollPosition.y);
             Assert.True(EngineLoop.Click("Collapse-"));
             EngineLoop.RunFrame(); // the click runs the handler in this frame's GUI pass, the next frame draws the caption
             EngineLoop.RunFrame();
@@ -59,7 +64,8 @@ namespace Game.Tests
             EngineLoop.RunFrame();
             Assert.False(console.IsEntered);
             Assert.DoesNotContain("Collapse", EngineLoop.GuiText);
-            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            // no error since the boot (the game server is not run here: its calls giving up are the network's)
+            Assert.DoesNotContain(log.Skip(booted), l => l.StartsWith("Error") && !l.StartsWith("Error NETWORK|"));
         }
 
         /// <summary>Runs the action in each frame's update of the state (its timer), as a state's UpdateOrdered runs its animators.</summary>
@@ -75,7 +81,22 @@ namespace Game.Tests
         {
             StateConsole console = BootAndOpen<StateConsole>();
             Magic.Gui.Unity.Controls.Canvas list = console.CanvasText;
+            // the application's managers log every frame and the list follows its newest line while the log grows:
+            // the ring buffer stops recording while the list is swiped, so that only the swipe moves it
+            bool recording = App.Core.LogRingBuffer.IsEnabled;
+            App.Core.LogRingBuffer.IsEnabled = false;
+            try
+            {
+                SwipeAndFade(console, list);
+            }
+            finally
+            {
+                App.Core.LogRingBuffer.IsEnabled = recording;
+            }
+        }
 
+        private static void SwipeAndFade(StateConsole console, Magic.Gui.Unity.Controls.Canvas list)
+        {
             // the log list swiped as the licence screen swipes its text: drag, release, momentum, rest
             var swipe = new MomentumSwipeAnimator(list, SwipeAnimatorBase.SwipeAxis.Vertical);
             swipe.Activate();

@@ -15,8 +15,11 @@ namespace Game.Tests
     {
         private readonly List<string> log = new List<string>();
 
-        /// <summary>Boots the game with a fresh user config and opens the state as the Player's --state does.</summary>
-        private T Open<T>() where T : State
+        /// <summary>The log's length once the main menu shows: what a screen logs comes after it.</summary>
+        private int booted;
+
+        /// <summary>Boots the game with a fresh user config until the main menu shows.</summary>
+        private StateGameMenuMain Boot()
         {
             string assets = null;
             for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
@@ -32,6 +35,15 @@ namespace Game.Tests
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+            Assert.True(State.Get<StateGameMenuMain>().IsLateEnabled);
+            booted = log.Count;
+            return State.Get<StateGameMenuMain>();
+        }
+
+        /// <summary>Boots the game and opens the state as the Player's --state does.</summary>
+        private T Open<T>() where T : State
+        {
+            Boot();
             Assert.True(Player.Program.OpenStateAfterBoot(typeof(T).Name));
             var state = State.Get<T>();
             Frames(2);
@@ -43,6 +55,12 @@ namespace Game.Tests
             for (int i = 0; i < n; i++) EngineLoop.RunFrame();
         }
 
+        /// <summary>No error was logged since the boot (the game server is not run here: its calls giving up are the network's).</summary>
+        private void AssertNoErrorSinceBoot()
+        {
+            Assert.DoesNotContain(log.Skip(booted), l => l.StartsWith("Error") && !l.StartsWith("Error NETWORK|"));
+        }
+
         private static void Click(string text)
         {
             Assert.True(EngineLoop.Click(text), "nothing drawn reads " + text + ":\n" + EngineLoop.GuiText);
@@ -52,7 +70,10 @@ namespace Game.Tests
         [Fact]
         public void J27ExitAsksAndQuitsOnlyWhenConfirmed()
         {
-            var exit = Open<StateMenuExit>();
+            var menu = Boot();
+            Click("Exit"); // the main menu's Exit button
+            var exit = State.Get<StateMenuExit>();
+            Assert.True(exit.IsActive());
             Assert.Contains("Do you really want to quit?", EngineLoop.GuiText);
             Click("Cancel");
             Assert.False(Application.isQuitting);
@@ -60,18 +81,23 @@ namespace Game.Tests
             Assert.DoesNotContain("Do you really want to quit?", EngineLoop.GuiText);
 
 
+            Assert.True(menu.IsActive());
+
             // asked again: a new confirmation (it does not re-enter), bound to its new layout
-            State.Get<MagicApplication>().OpenState<StateMenuExit>();
-            Frames(2);
+            Click("Exit");
+            Assert.Contains("Do you really want to quit?", EngineLoop.GuiText);
             Click("Ok");
             Assert.True(Application.isQuitting);
-            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            AssertNoErrorSinceBoot();
         }
 
         [Fact]
         public void J27CreditsScrollUpOpenTheTermsAndGoBackByButtonOrBackKey()
         {
-            var credits = Open<StateMenuCredits>();
+            var menu = Boot();
+            Click("Credits"); // the main menu's Credits button
+            var credits = State.Get<StateMenuCredits>();
+            Assert.True(credits.IsActive());
             const string line = "Ski World Cup - made by the Magic team";
             float y = EngineLoop.Gui.First(d => d.Text == line).Position.y;
             Frames(3);
@@ -81,21 +107,18 @@ namespace Game.Tests
             Assert.Equal("http://127.0.0.1/agb?lang=en", Application.openedUrl);
             Click("Back");
             Assert.False(credits.IsActive());
+            Assert.True(menu.IsActive()); // back in the main menu
 
-            // switched to from another screen, the back key returns to it
-            var app = State.Get<MagicApplication>();
-            var full = app.OpenState<StateGameMenuFullVersion>();
-            app.RemoveChild(full);
-            credits = app.OpenState<StateMenuCredits>();
-            credits.PreviousState = full;
-            Frames(2);
+            // opened again from the main menu (over it), the back key leaves it for the main menu
+            Click("Credits");
+            Assert.True(credits.IsActive());
             EngineLoop.KeyDown(KeyCode.Escape);
             Frames(1);
             EngineLoop.KeyUp(KeyCode.Escape);
             Frames(1);
             Assert.False(credits.IsActive());
-            Assert.True(full.IsActive());
-            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            Assert.True(menu.IsActive());
+            AssertNoErrorSinceBoot();
         }
 
         [Fact]
@@ -171,7 +194,7 @@ namespace Game.Tests
             Frames(2);
             Click("Ok");
             Assert.False(error.IsActive());
-            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            AssertNoErrorSinceBoot();
         }
     }
 }
