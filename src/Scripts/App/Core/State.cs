@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using App.Core;
 using AppConfig;
 using UnityEngine;
@@ -21,15 +22,19 @@ public abstract class State : ControlNode
 
 	public static T Get<T>() where T : ControlNode
 	{
+		// the validator's mode (ModeValidation) is an object of the validation scene, set up there with the admin's login:
+		// asked for as the play mode (ModePlay, ModeRace), the game's own play mode is found or made in its place
+		bool validation = typeof(ModeValidation).IsAssignableFrom(typeof(T));
 		foreach (ControlNode instance in instances)
 		{
 			T found = instance as T;
-			if (found != null)
+			if (found != null && (validation || !(found is ModeValidation)))
 			{
 				return found;
 			}
 		}
-		Type type = Global.FindLeafTypeInAssembly(typeof(T));
+		Type type = validation ? Global.FindLeafTypeInAssembly(typeof(T))
+			: Global.FindMostDerivedType(typeof(T), typeof(T).Assembly.GetTypes().Where(t => !typeof(ModeValidation).IsAssignableFrom(t)), true);
 		if (type.IsAbstract)
 		{
 			Global.LogCategoryError(LogCat.STATE, "State.Get<" + typeof(T).Name + ">: no class to create", null);

@@ -238,9 +238,14 @@ public class StateMenuBar : State
 	}
 
 	/// <summary>Sets up the menu bar of the loaded layout: home leads to the main menu, back goes back, and the user
-	/// sub menu (ButtonToggleUserMenu over CanvasSubUserMenu) opens and closes.</summary>
+	/// sub menu (ButtonToggleUserMenu over CanvasSubUserMenu) opens and closes; the screen's pages are laid out with the
+	/// layout (LayoutPages).</summary>
 	protected void SetupMenuBar()
 	{
+		if (RootControl != null && RootControl.LayoutCallback == null)
+		{
+			RootControl.LayoutCallback = LayoutPages;
+		}
 		if (ButtonHome != null)
 		{
 			ButtonHome.OnClick = b => AddOnceDelegate(GoHome, true);

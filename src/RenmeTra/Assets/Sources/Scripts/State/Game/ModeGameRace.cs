@@ -44,6 +44,21 @@ public class ModeGameRace : ModeRace
 		return track;
 	}
 
+	/// <summary>The race is entered from the menu (MagicGame.OpenPlayMode): the track, weather and mode that the user
+	/// config names are loaded (the track's scene); a track that can't be loaded leaves the race for the mode menu.</summary>
+	public override void Initialize()
+	{
+		base.Initialize();
+		mLoadingFailed = false;
+		Magic.Game.Common.User.XmlUserConfig config = State.Get<UserConfigManager>().Config;
+		CurrentTrackName = config.TrackName;
+		CurrentTrackId = State.Get<GameArgumentsBase>().FindTrackIdByName(CurrentTrackName);
+		CurrentWeather = (Magic.Game.Common.User.Weather)config.Weather;
+		CurrentGameMode = config.GameMode;
+		Global.LogCategoryInfo(LogCat.STATE, "ModeGameRace: loading track " + CurrentTrackName + ", weather " + CurrentWeather + ", mode " + CurrentGameMode, null);
+		State.Get<AssetBundleManager>().LoadScene(this, GetTrackUnityName(CurrentTrackName), null, CheckLoadingFailure, false);
+	}
+
 	public override void SetupRace()
 	{
 		if (RaceWorld != null)
