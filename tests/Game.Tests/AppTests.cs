@@ -67,5 +67,33 @@ namespace Game.Tests
             Assert.Same(play, loading.Parent);
             Assert.True(loading.IsActive());
         }
+
+        [Fact]
+        public void J2_TheTrackSelectionStartsThePlayModeWhichGoesBackToTheMenuMode()
+        {
+            MagicApplication app = Boot();
+            ModeMenu menu = State.Get<ModeMenu>();
+            ModePlay play = State.Get<ModePlay>();
+            var modes = new System.Collections.Generic.List<string>();
+            Action toPlay = menu.GotoModePlayAction, toMenu = play.GotoModeMenuAction;
+            menu.GotoModePlayAction = () => { modes.Add(menu.IsActive() ? "menu" : "?"); toPlay(); };
+            play.GotoModeMenuAction = () => { modes.Add(play.IsActive() && !menu.IsActive() ? "play" : "?"); toMenu(); modes.Add(menu.IsActive() && !play.IsActive() ? "menu" : "?"); };
+            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples/menu-play-menu.txt"));
+            for (int frame = Time.frameCount + 1; frame <= 30; frame++)
+            {
+                foreach (string line in input)
+                {
+                    string[] e = line.Split(' ');
+                    if (e[0] != frame.ToString()) continue;
+                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
+                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
+                }
+                EngineLoop.RunFrame();
+            }
+            Assert.Equal(new[] { "menu", "play", "menu" }, modes);
+            Assert.IsType<ModeGameMobileRace>(play);  // the game's race, not the validator's mode
+            Assert.Same(app, menu.Parent);
+            Assert.True(State.Get<StateGameMenuMain>().IsActive());  // the main menu again
+        }
     }
 }
