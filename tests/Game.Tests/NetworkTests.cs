@@ -73,6 +73,7 @@ namespace Game.Tests
             Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
             for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
                 if (File.Exists(Path.Combine(dir, "Game.sln"))) { Application.dataPath = Path.Combine(dir, "Assets"); break; }
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath)); // the boot's start-up state reads package.xml from the project folder
             Application.platform = RuntimePlatform.LinuxPlayer;
             EngineLoop.Reset();
             EngineLoop.StartScene(typeof(RootNode));
@@ -394,18 +395,22 @@ namespace Game.Tests
         [Fact]
         public void DroppedRequestsAreRetriedButARefusedOneIsNot()
         {
+            // the boot sends its own requests (country, competition calendar): they are answered before the drops start
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+            RunUntil(() => !State.Get<StateGetCountry>().IsActive() && !State.Get<StateGetCompetitionCalendar>().IsActive());
+            int boot = host.Requests;
             NetworkProbe probe = Probe<NetworkProbe>();
             host.DropNext(2);
             var nick = new NameGeneratorCommand(probe);
             Send(probe, Connect(probe, host.Url(), null, null), nick);
             Assert.Equal("Skier1", nick.Name);
-            Assert.Equal(3, host.Requests);
+            Assert.Equal(boot + 3, host.Requests);
             Assert.Empty(probe.Events);
 
             GhostServerProtocol refused = Connect(probe, host.Url("elsewhere"), null, null);
             refused.SendCommand(new NameGeneratorCommand(probe));
             RunUntil(() => probe.Events.OfType<ConnectionErrorEvent>().Any());
-            Assert.Equal(4, host.Requests);
+            Assert.Equal(boot + 4, host.Requests);
         }
 
         [Fact]

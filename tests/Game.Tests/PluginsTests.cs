@@ -53,7 +53,7 @@ namespace Game.Tests
             throw new InvalidOperationException("Game.sln not found");
         }
 
-        private static List<string> BootOnDevice(RuntimePlatform device = RuntimePlatform.Android)
+        private static List<string> BootOnDevice(RuntimePlatform device = RuntimePlatform.Android, Action beforeStart = null)
         {
             Application.dataPath = AssetsPath();
             Application.platform = device;
@@ -67,10 +67,18 @@ namespace Game.Tests
             EngineLoop.Reset();
             StringTable.Destroy();
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            if (beforeStart != null) beforeStart();
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 6; i++) EngineLoop.RunFrame();
             State.Get<UserConfigManager>().Config.TrackedEvents.Clear(); // a new player
             return log;
+        }
+
+        /// <summary>The buttons that the licence feedback draws (after its text; the boot's other screens draw before it).</summary>
+        private static string[] FeedbackButtons()
+        {
+            return EngineLoop.Gui.SkipWhile(d => !d.Text.StartsWith("StateLicenseFeedback."))
+                .Where(d => d.Kind == "Button").Select(d => d.Text).ToArray();
         }
 
         private static T Run<T>() where T : ControlNode
@@ -83,7 +91,20 @@ namespace Game.Tests
         [Fact]
         public void J39LicenceCheckIsRefusedAndTheFeedbackOffersRetryThenQuit()
         {
-            List<string> log = BootOnDevice();
+            // the player's country was checked before (the boot's StateCheckCountry reads it from the player's storage):
+            // no country dialog of the boot (there is no game server here) lies over the licence feedback
+            var storage = new AppConfig.PlayerStorage();
+            List<string> log;
+            try
+            {
+                log = BootOnDevice(beforeStart: () => storage.SaveString("c", "AT"));
+            }
+            finally
+            {
+                storage.SerializeObject("c"); // emptied again for the next boot
+                PlayerPrefs.DeleteKey("c");
+            }
+            Assert.DoesNotContain("StateCheckCountry", EngineLoop.GuiText);
             Listener listener = new GameObject("listener").AddComponent<Listener>();
             ControlNode.GetRoot().AddChild(listener);
             LicensePluginManager licence = Run<LicensePluginManager>();
@@ -96,25 +117,31 @@ namespace Game.Tests
             var refused = (LicensePluginManager.LicenseFailedEvent)Assert.Single(listener.Heard.FindAll(m => m is LicensePluginManager.LicenseFailedEvent));
             Assert.False(refused.Terminal);
 
-            // the application shows the refusal; a refusal that is not for good may be retried
+            // the application (MagicGame.HandleMessage) shows the refusal itself; "not licensed" offers no retry
             StateLicenseFeedback feedback = State.Get<StateLicenseFeedback>();
-            feedback.CanRetry = !refused.Terminal;
-            State.Get<MagicApplication>().AddChild(feedback);
             EngineLoop.RunFrame();
+            Assert.True(feedback.IsActive());
             Assert.Contains("Label (x:220, y:160, w:360, h:100) \"StateLicenseFeedback.Text\"", EngineLoop.GuiText);
-            Assert.Equal(2, EngineLoop.Gui.Count(d => d.Kind == "Button"));
+            Assert.Equal(new[] { "Cancel" }, FeedbackButtons());
 
-            EngineLoop.MouseDown(510, 310); // Retry
-            EngineLoop.MouseUp(510, 310);
+            // a check that gets no answer in time may be retried: the application's feedback offers Retry
+            // (while the modal feedback shows, the refusals reach the application, not the listener beside it)
+            licence.OnCheckTimeout();
+            EngineLoop.RunFrame();
+            Assert.True(feedback.IsActive());
+            Assert.Equal(new[] { "Cancel", "Retry" }, FeedbackButtons());
+
+            EngineLoop.MouseDown(510, 300); // Retry (its lower half lies on a main-menu button drawn below the dialog)
+            EngineLoop.MouseUp(510, 300);
             for (int i = 0; i < 3; i++) EngineLoop.RunFrame();
             Assert.Equal(2, AndroidPlugin.LicenseForwarder.Calls.Count(c => c.StartsWith("CheckLicense")));
-            Assert.Equal(2, listener.Heard.Count(m => m is LicensePluginManager.LicenseFailedEvent));
+            Assert.Equal(2, log.Count(l => l.TrimEnd().EndsWith("|not licensed"))); // refused again
             Assert.DoesNotContain(listener.Heard, m => m is LicensePluginManager.LicensedEvent);
-            Assert.Contains("StateLicenseFeedback.Inprogress.Text", EngineLoop.GuiText);
             Assert.True(feedback.IsActive());
+            Assert.Equal(new[] { "Cancel" }, FeedbackButtons());
 
-            EngineLoop.MouseDown(400, 310); // Cancel
-            EngineLoop.MouseUp(400, 310);
+            EngineLoop.MouseDown(400, 300); // Cancel
+            EngineLoop.MouseUp(400, 300);
             EngineLoop.RunFrame(); // the click's action runs on the next frame
             EngineLoop.RunFrame();
             Assert.True(Application.isQuitting);
@@ -434,10 +461,15 @@ namespace Game.Tests
         {
             List<string> log = BootOnDevice();
             StateIga iga = State.Get<StateIga>();
-            Assert.Contains(log, l => l.Contains("The Button ButtonIgaShop has duplicated id 2"));
+            Assert.DoesNotContain(log, l => l.Contains("duplicated id")); // each configured item has its own location
+            int loaded = log.Count;
+            iga.LoadIgaItems(); // the same items again: each location is taken already and is reported
+            Assert.Contains("The Button ButtonIgaMenu has duplicated id 1", log.Skip(loaded).Single(l => l.Contains("ButtonIgaMenu")));
+            Assert.Equal(3, log.Skip(loaded).Count(l => l.Contains("duplicated id")));
 
+            int counted = log.Count; // (the running managers warn in their frames; no frame runs here)
             iga.RequestAdForLocation(1); // configured: the IGA ad manager is asked to count the view
-            Assert.Single(log.FindAll(l => l.Contains("accessing AdManagerIga before initialization")));
+            Assert.Single(log.Skip(counted).Where(l => l.Contains("accessing AdManagerIga before initialization")));
             int before = log.Count;
             iga.RequestAdForLocation(7); // not configured: nothing is counted
             iga.RefreshIgaControls(null, null, true); // the ad manager is not initialized: nothing is applied
