@@ -63,7 +63,7 @@ namespace Game.Tests
             Assert.Equal("com.magic.skigame", State.Get<ApplicationArguments>().Package.ProductIdentifier);
             Assert.True(State.Get<StateLoading>().IsLoaded());
             Assert.False(State.Get<StateLoading>().LoadingFailed);
-            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            Assert.DoesNotContain(log, l => l.StartsWith("Error") && !l.StartsWith("Error NETWORK|"));  // no game server runs here
             // J7: the precached Menu bundle's index and asset load through the AssetBundleManager
             Assert.Contains("Menu/MenuTitle.txt", State.Get<AssetBundleManager>().GetBundleContents("Menu"));
             var title = (TextAsset)AssetBundleManager.LoadAssetForOwner(null, "Menu/MenuTitle.txt");

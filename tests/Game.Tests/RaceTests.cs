@@ -187,13 +187,14 @@ namespace Game.Tests
         [Fact]
         public void ModePlayReturnsToTheModeMenuOnlyOnceTheLoadingHasFinished()
         {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.IndexOf("/tests/") + 1) + "Assets"));  // package.xml's folder
             Boot(RuntimePlatform.LinuxPlayer);
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));  // package.xml's folder
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             var play = new GameObject("ModePlay").AddComponent<ModePlay>();
             int menus = 0;
             play.GotoModeMenuAction = () => menus++;
             StateLoading loading = State.Get<StateLoading>();
-            loading.Activate();
+            ControlNode.GetRoot().AddChild(loading);  // a loading again (the boot's is done)
             play.ReturnToModeMenu();  // the bundles are still coming in: the display would flicker
             Assert.Equal(0, menus);
             for (int i = 0; i < 20 && !loading.IsLoaded(); i++) EngineLoop.RunFrame();
