@@ -83,7 +83,6 @@ public class XmlGameUserConfig : XmlUserConfig
 	[ProtoMember(21)]
 	[XmlAttribute]
 	public bool TrackTypeIsParallel;
-	// --- members read by the race states ---
 
 	/// <summary>The ghost of the race is shown (single ghost mode).</summary>
 	[ProtoMember(61)]
@@ -119,8 +118,6 @@ public class XmlGameUserConfig : XmlUserConfig
 	[XmlAttribute]
 	public bool FirstPerson;
 
-
-
 	/// <summary>The settings sent with the race's tracking events.</summary>
 	public Dictionary<string, string> GetTrackingParameters()
 	{
@@ -130,5 +127,4 @@ public class XmlGameUserConfig : XmlUserConfig
 		parameters.Add("vibration", Vibration ? "on" : "off");
 		return parameters;
 	}
-	// (end of members read by the race states)
 }

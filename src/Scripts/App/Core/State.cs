@@ -347,7 +347,6 @@ public abstract class State : ControlNode
 		instances.Clear();
 	}
 
-
 	/// <summary>Keeps list equal to the objects of type T in the scene: OnAdded for each new one, onRemoved for each gone.</summary>
 	protected void RegisterAllObjectsOfType<T>(List<T> list, Action<T> onAdded, Action<T> onRemoved) where T : UnityEngine.Object
 	{
@@ -875,7 +874,6 @@ public abstract class State : ControlNode
 		return false;
 	}
 
-	// --- members called by the race states ---
 	public static T GetProperty<T>() where T : ControlNode { return Get<T>(); }
 
 	/// <summary>Goes over to the state of class T in this state's place (SwitchTo).</summary>
@@ -980,16 +978,12 @@ public abstract class State : ControlNode
 	{
 		State.Get<AssetBundleManager>().LoadScene(this, sceneName, null, null, additive);
 	}
-	// (end of race states)
 
-	// --- members called by the menus ---
 	/// <summary>Runs the state as a child of this one (a transfer, a sub screen); OnChildChanged hears it finish.</summary>
 	public void ActivateState(State state) { AddChild(state); }
 
 	public static T Current<T>() where T : ControlNode { return Get<T>(); }
-	// (end of menus)
 
-	// --- members called by the duels ---
 	/// <summary>The state of type T (the same as Get), under the name that the duel result screen calls.</summary>
 	public static T GetRoot<T>() where T : ControlNode { return Get<T>(); }
 
@@ -1049,12 +1043,8 @@ public abstract class State : ControlNode
 	{
 		return ChildList.Exists(match);
 	}
-	// (end of duels)
-
-	// --- members called by the economy, achievements and plug-ins ---
 
 	public T ShowChild<T>() where T : State { return OpenState<T>(); }
-
 
 	public bool IsOpen() { return IsActive(); }
 
@@ -1064,17 +1054,13 @@ public abstract class State : ControlNode
 
 	/// <summary>The state's work is done: it closes.</summary>
 	protected virtual void OnSuccess() { Close(); }
-	// (end of economy, achievements and plug-ins)
 
-	// --- members called by the scene ---
 	/// <summary>Opens the one state of type T (as handed its work before) as a child of this one and returns it.</summary>
 	public T RequireState<T>() where T : State { T state = Get<T>(); RequireState(state); return state; }
 
 	/// <summary>The one instance of T (the same as Get).</summary>
 	public static T Value<T>() where T : ControlNode { return Get<T>(); }
-	// (end of scene)
 
-	// --- members called by the application ---
 	/// <summary>Shows child as this state's running child (attached again if it was taken off).</summary>
 	public void ShowChild(ControlNode child)
 	{
@@ -1093,5 +1079,4 @@ public abstract class State : ControlNode
 			root.SetActive(visible);
 		}
 	}
-	// (end of application)
 }

@@ -1133,7 +1133,6 @@ namespace Skiing
       return ((global::Skiing.SkierBase)this.GetPlayerSkier()).GetData().lapCount;
     }
 
-    // --- members read by the duels ---
     /// <summary>The track is loaded: skiers can be created.</summary>
     public bool IsReady
     {
@@ -1198,6 +1197,5 @@ namespace Skiing
       }
       return new global::TargetableWorld(this.GetPlayerSkier().Session);
     }
-    // (end of members read by the duels)
   }
 }

@@ -199,10 +199,6 @@ public class StateMenuBar : State
 	{
 	}
 
-	// --- members called by the race states ---
-	// (end of race states)
-
-	// --- members called by the menus ---
 	/// <summary>The screen's content (hidden while a sub screen is open over it).</summary>
 	public Canvas CanvasContent;
 
@@ -495,9 +491,7 @@ public class StateMenuBar : State
 		openedAt.Finish();
 		return true;
 	}
-	// (end of menus)
 
-	// --- members called by the duels ---
 	/// <summary>True while the screen can't go back (the same as IsBlocked).</summary>
 	protected bool IsBackDisabled()
 	{
@@ -519,14 +513,5 @@ public class StateMenuBar : State
 	protected virtual void SetupLocalization()
 	{
 	}
-	// (end of duels)
 
-	// --- members called by the economy, achievements and plug-ins ---
-	// (end of economy, achievements and plug-ins)
-
-	// --- members called by the scene ---
-	// (end of scene)
-
-	// --- members called by the application ---
-	// (end of application)
 }

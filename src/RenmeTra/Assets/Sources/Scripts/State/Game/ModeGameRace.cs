@@ -96,11 +96,9 @@ public class ModeGameRace : ModeRace
 	{
 	}
 
-	// --- read by the achievement triggers ---
 	/// <summary>The friend duel this race is run for (null when the race is no duel).</summary>
 	public GameServerCalls.FriendDuelData Duel;
 
-	// --- members read by the duels ---
 	/// <summary>Starts the duel from within the race mode: the race is set up from the user config (which the duel
 	/// screen has set to the duel's track, mode and weather) and the duel's start screen is shown.</summary>
 	public void StartDuel(GameServerCalls.FriendDuelData duel)
@@ -114,9 +112,7 @@ public class ModeGameRace : ModeRace
 		SetReplay(false);
 		GotoState<StateGameRaceStartDuel>();
 	}
-	// (end of members read by the duels)
 
-	// --- members read by the race states ---
 	/// <summary>The kind of the race now (training, private tournament, duel).</summary>
 	public bool IsTraining
 	{
@@ -359,5 +355,4 @@ public class ModeGameRace : ModeRace
 		info.Nickname = profile.Player.Nickname;
 		return new RaceGameData(ToDataType(CurrentRaceType), Credit, info, new Avatars.AvatarData(profile.Settings), settings, CurrentGameMode);
 	}
-	// (end of members read by the race states)
 }
