@@ -1,12 +1,8 @@
 using Magic.Game.Common.User;
-using Magic.Game.SharedUnity.App;
 using Magic.Gui.Unity.Controls;
 using Magic.Gui.Unity.Reader;
-using Magic.Gui.Unity.Texts;
-using Magic.Tracking;
 using System;
 using UnityEngine;
-using Magic.Shop;
 using App.Core;
 using GameServerCalls;
 

@@ -1,5 +1,4 @@
 using App.Core;
-using Cute;
 using GameServerCalls;
 using Magic.Game.Common.User;
 using Magic.Gui.Unity;

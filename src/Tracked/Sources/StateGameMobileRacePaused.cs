@@ -1,9 +1,7 @@
 using System;
 using Magic;
-using Magic.Framework;
 using Magic.Game;
 using Magic.Game.Common.User;
-using Magic.Game.Common.Xml;
 using Magic.Gui;
 using Magic.Gui.Unity.Controls;
 using UnityEngine;

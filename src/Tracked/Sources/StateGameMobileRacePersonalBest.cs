@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using App.Core;
-using Magic.Framework;
-using Magic.Framework.Services;
 using Magic.Game;
 using Magic.Game.Common.User;
 using Magic.Gui;

@@ -1,11 +1,8 @@
 using System;
 using App.Controls;
 using App.Core;
-using Magic.Assets;
-using Magic.Framework;
 using Magic.Game;
 using Magic.Game.Common.User;
-using Magic.Game.Common.Xml;
 using Magic.Gui;
 using Magic.Gui.Unity.Controls;
 using RaceControls;

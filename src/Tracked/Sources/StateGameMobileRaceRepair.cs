@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using Magic;
-using Magic.Assets;
-using Magic.Framework;
 using Magic.Game;
 using Magic.Game.Common.User;
-using Magic.Game.Common.Xml;
-using Magic.Game.Network;
 using Magic.Gui;
 using Magic.Gui.Unity;
 using Magic.Gui.Unity.Controls;

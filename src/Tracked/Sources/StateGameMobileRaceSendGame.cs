@@ -1,8 +1,6 @@
 using Achievements2;
-using Magic.Framework;
 using Magic.Game;
 using Magic.Game.Common.User;
-using Magic.Game.Common.Xml;
 using UnityEngine;
 
 public class StateGameMobileRaceSendGame : StateGameRaceSendGame

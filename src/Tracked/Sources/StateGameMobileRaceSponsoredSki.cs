@@ -1,6 +1,5 @@
 using System;
 using App.Core;
-using Magic.Framework;
 using Magic.Game;
 using Magic.Gui;
 using Magic.Gui.Unity.Controls;

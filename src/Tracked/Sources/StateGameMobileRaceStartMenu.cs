@@ -1,9 +1,6 @@
 using System;
-using Magic.Framework;
 using Magic.Game;
 using Magic.Game.Common.User;
-using Magic.Game.Common.Xml;
-using Magic.Game.Network;
 using Magic.Gui;
 using Magic.Gui.Unity.Controls;
 using Magic.Gui.Unity.Reader;

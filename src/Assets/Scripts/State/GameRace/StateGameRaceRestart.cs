@@ -1,5 +1,4 @@
 using UnityEngine;
-using Magic.Common;
 
 public class StateGameRaceRestart : State
 {

@@ -13,7 +13,6 @@ using Networking;
 
 using Magic.Gui.Unity;
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.Iterator;
 using Magic.Gui.Unity.Reader;
 
 using Canvas = Magic.Gui.Unity.Controls.Canvas;

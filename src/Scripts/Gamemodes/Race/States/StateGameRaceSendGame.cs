@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Magic;
 using Magic.Gui.Unity;
 using Magic.Game.Common.User;
-using Magic.Game.Common.Race.Parser.Xml;
 
 using App.Core;
 using AppConfig;

@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using Magic;
 using Magic.Gui.Unity;
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.Extended;
 using Magic.Gui.Unity.Reader;
 using Magic.Game.Common.User;
-using Magic.Game.Common.Assets;
-using Magic.Game.Common.Race.Parser.Xml;
 
 using UnityEngine;
 

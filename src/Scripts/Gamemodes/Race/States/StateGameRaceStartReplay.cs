@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Magic;
-using Magic.Game.Common.Race.Parser.Xml;
 using Magic.Game.Common.User;
 using App.Core;
 using Achievements2;

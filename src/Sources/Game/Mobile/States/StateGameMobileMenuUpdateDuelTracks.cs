@@ -1,5 +1,4 @@
 using AdGeometry;
-using Magic.Game.Common.Data;
 using Magic.Game.Common.User;
 
 public class StateGameMobileMenuUpdateDuelTracks : StateGameMenuUpdateDuelTracks

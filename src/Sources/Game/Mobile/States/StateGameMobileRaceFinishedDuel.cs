@@ -1,5 +1,4 @@
 using App.Core;
-using Magic.Game.Common.Data;
 using Magic.Game.Common.Profile;
 using Magic.Game.Common.User;
 using Magic.Gui.Unity.Controls;

@@ -2,7 +2,6 @@ using Magic.Gui.Unity.Controls;
 using Magic.Game.Common.User;
 using App.Core;
 using Magic.Gui.Unity.Reader;
-using Magic.Weblink;
 
 public class StateGameMenuDuel : StateGameMenuBar
 {

@@ -9,7 +9,6 @@ using Magic.Gui.Unity.Reader;
 using GameServerCalls;
 using Results;
 using Networking;
-using Magic.Weblink;
 
 public class StateGameMenuFriendDuel : StateGameFriendDuel
 {

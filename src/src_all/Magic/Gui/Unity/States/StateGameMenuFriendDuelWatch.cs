@@ -6,7 +6,6 @@ using Magic.Gui.Unity.Reader;
 using Magic.Game.Common.User;
 using Networking;
 using Results;
-using Magic.Weblink;
 
 public class StateGameMenuFriendDuelWatch : State
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System;
 using Magic.Gui.Unity.Controls;
 using Magic.Gui.Unity.Reader;
-using Magic.Gui.Unity.Model;
 using System.Linq;
 using Achievements2;
 using App.Core;

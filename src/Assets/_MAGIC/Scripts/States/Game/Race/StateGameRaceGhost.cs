@@ -1,4 +1,3 @@
-using Magic.Gui.Unity.Model;
 using Magic.Gui.Unity.Controls;
 using Magic.Game.Common.User;
 

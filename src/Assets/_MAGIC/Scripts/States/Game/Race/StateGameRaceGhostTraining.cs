@@ -1,5 +1,4 @@
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.Model;
 using Magic.Game.Common.Profile;
 using RaceControls;
 

@@ -1,6 +1,5 @@
 using App.Core;
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.States;
 using UnityEngine;
 
 public class StateGameRaceDisqualified : StateGameMenuBar

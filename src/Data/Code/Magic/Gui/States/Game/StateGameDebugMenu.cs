@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Magic.Game.Common.Achievements;
-using Magic.Game.Common.IAB;
 using Magic.Game.Common.Profile;
 using Magic.Game.Common;
 using Magic.Game.Common.User;
-using Magic.Gui.Server;
-using Magic.Gui.States.Gui.Game;
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.Controls.Layout;
-using Magic.Gui.Unity.Controls.Messageboxes;
-using Magic.Web;
 using AdGeometry;
 using App.Configuration;
 using App.Core;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Magic.Game.Common.Profile;
-using Magic.Gui.States.Gui.Game;
 using Magic.Gui.Unity.Controls;
-using Magic.Web;
 using UnityEngine;
 using Achievements2;
 

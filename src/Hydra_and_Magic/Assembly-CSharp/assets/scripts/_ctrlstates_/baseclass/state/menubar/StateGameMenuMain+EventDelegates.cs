@@ -1,6 +1,5 @@
 using Magic.Game.Common.User;
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.States;
 
 public partial class StateGameMenuMain
 {

@@ -1,4 +1,3 @@
-using Magic.Gui.Unity.States;
 
 public partial class StateGameMenuMain
 {

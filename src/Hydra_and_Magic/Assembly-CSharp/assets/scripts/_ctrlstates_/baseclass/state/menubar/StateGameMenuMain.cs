@@ -1,6 +1,5 @@
 using UnityEngine;
 using Magic.Gui.Unity.Controls;
-using Magic.Gui.Unity.States;
 using Magic.Game.Common.Profile;
 using Magic.Game.Common.User;
 using Magic.Gui.Unity.Reader;
