@@ -1,5 +1,6 @@
 // Stand-in for the game's server (not rebuilt): a plain HTTP/1.1 listener on 127.0.0.1 that hands each request's
-// body (POST) or query (GET) under /server (other paths: 404) to GhostServer and answers with its text. Started by Program (console) or in-process
+// body (POST) or query (GET) under /server to GhostServer and answers with its text; /iab/ (the in-app purchase vouchers,
+// IabRedeem.php) answers a paid order's voucher or 402 (not paid); other paths: 404. Started by Program (console) or in-process
 // by the tests (port 0 = a free port).
 using System;
 using System.Net;
@@ -84,7 +85,8 @@ namespace GameServer
                         ? Uri.UnescapeDataString(uri.Query.TrimStart('?'))
                         : Encoding.UTF8.GetString(all, headerEnd + 4, contentLength);
                     Interlocked.Increment(ref Requests);
-                    if (!uri.AbsolutePath.StartsWith("/server"))
+                    bool iab = uri.AbsolutePath.StartsWith("/iab/");
+                    if (!uri.AbsolutePath.StartsWith("/server") && !iab)
                     {
                         byte[] refused = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                         stream.Write(refused, 0, refused.Length);
@@ -96,9 +98,10 @@ namespace GameServer
                         return;
                     }
                     Interlocked.Exchange(ref dropCount, 0);
-                    string answer = server.Answer(uri.AbsolutePath, body);
-                    byte[] payload = Encoding.UTF8.GetBytes(answer);
-                    byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " + payload.Length + "\r\nConnection: close\r\n\r\n");
+                    string answer = iab ? server.Redeem(body) : server.Answer(uri.AbsolutePath, body);
+                    string status = answer != null ? "200 OK" : "402 Payment Required";
+                    byte[] payload = Encoding.UTF8.GetBytes(answer ?? "not paid");
+                    byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " + payload.Length + "\r\nConnection: close\r\n\r\n");
                     stream.Write(header, 0, header.Length);
                     stream.Write(payload, 0, payload.Length);
                     return;

@@ -3,7 +3,8 @@
 // hex alt checksum of the command lines; base64 of the XOR cipher per line under a URL with "/encrypted") and
 // answers one line a command, "NAME;ERRORCODE;value;value..." (an error: "NAME;CODE;message"), from its own
 // in-memory state: players, sessions, versions, nicknames, results and rankings, friends, groups, private tournaments,
-// properties, profiles, achievement settings, the Facebook account each player connected.
+// properties, profiles, achievement settings, the Facebook account each player connected; GhostServer.Economy.cs: the
+// register data, inventories, competition calendars, ghosts and in-app purchase vouchers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +16,7 @@ using E = Networking.ClientCommand.ErrorCodes;
 
 namespace GameServer
 {
-    public class GhostServer
+    public partial class GhostServer
     {
         private const string CipherKey = "CIPHER_KEY_PLACEHOLDER";
 
@@ -31,6 +32,8 @@ namespace GameServer
             public readonly List<string> Friends = new List<string>();
             public readonly Dictionary<string, string> Properties = new Dictionary<string, string>();
             public readonly Dictionary<string, string> Profiles = new Dictionary<string, string>();
+            /// <summary>The register form's fields as the client sent them (register, setregisterdata).</summary>
+            public readonly Dictionary<string, string> RegisterData = new Dictionary<string, string>();
         }
 
         private class Group
@@ -189,6 +192,10 @@ namespace GameServer
                 case "getworldcupleaders": return Ok(name, "(" + string.Join(",", Leaders()) + ")");
                 case "queryplayers": return QueryPlayers(args);
                 case "errorproducer": return Error(name, (E)IntArg(args, "errorcode"), "error " + IntArg(args, "errorcode") + " as asked");
+                case "getinventory": return GetInventory(args);
+                case "setinventory": return SetInventory(args);
+                case "virtualpurchase": return VirtualPurchase(args);
+                case "getcompetitioncalendar": return GetCompetitionCalendar(args);
             }
             if (session == null || session.Player == null)
                 return Error(name, E.ERROR_NOTLOGGEDIN, "not logged in");
@@ -238,6 +245,15 @@ namespace GameServer
                 case "uploadprofile":
                     me.Profiles[Arg(args, "name")] = Arg(args, "data");
                     return Ok(name);
+                case "getregisterdata":
+                    return GetRegisterData(me);
+                case "setregisterdata":
+                    return SetRegisterData(me, args);
+                case "getghost":
+                case "getghostpreview":
+                    return GetGhost(name, me, args);
+                case "getmultighosts":
+                    return GetMultiGhosts(me, args);
             }
             return Error(name, E.ERROR_UNKNOWNCOMMAND, "unknown command " + name);
         }
@@ -306,6 +322,7 @@ namespace GameServer
             var player = new Player { Id = nextPlayerId++, Nick = nick, Password = Arg(args, "pass"), Email = Arg(args, "email") };
             if (IntArg(args, "fk_country") > 0) player.Country = Arg(args, "fk_country");
             player.Location = IntArg(args, "location");
+            KeepRegisterData(player, args);
             players[nick] = player;
             return Ok(name, player.Id);
         }
@@ -339,7 +356,11 @@ namespace GameServer
             if (!results.TryGetValue(session.Game, out best)) results[session.Game] = best = new Dictionary<string, int>();
             int old;
             bool improved = !best.TryGetValue(session.Player.Nick, out old) || time < old;
-            if (improved) best[session.Player.Nick] = time;
+            if (improved)
+            {
+                best[session.Player.Nick] = time;
+                KeepGhost(session.Game, session.Player.Nick, Arg(args, "data"));
+            }
             session.Game = null;
             return Ok("sendgame", improved ? "new best time" : string.Empty, 0);
         }

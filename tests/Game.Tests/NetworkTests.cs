@@ -84,7 +84,7 @@ namespace Game.Tests
             host.Dispose();
             Environment.SetEnvironmentVariable("GAME_SERVER", null);
             // a standalone player saves the profiles beside its data: the next boot (another test's copy) starts without them
-            foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml" })
+            foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b" }) // "b": the in-app inventory
                 File.Delete(Path.Combine(Application.dataPath, saved));
         }
 
@@ -260,6 +260,53 @@ namespace Game.Tests
             Assert.Contains(server.Received, r => r.StartsWith("command=authorize") && r.Contains("nickname=Cleo"));
             Assert.Equal("Cleo", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
             Assert.False(State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile);
+        }
+
+        [Fact]
+        public void J31_VirtualPurchasesAreSentAndPaidFromTheServersInventoryWhichTheClientSetsAndGets()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
+            for (int i = 0; i < 10 && !State.Get<StateLoading>().IsLoaded(); i++) EngineLoop.RunFrame();
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            IabManager iab = State.Get<IabFacebookManagerImpl>();
+            ControlNode.GetRoot().AddChild(iab);
+            iab.RequeueRedeems();
+            var gift = new ItemCounts();
+            gift.Set("credits", 100);
+            iab.Inventory.MergeItems(gift);                                 // transfer from "admin"
+            Assert.True(iab.Inventory.GrantItem("credits", 30, "ski_2", 1)); // bought with 30 credits
+            var send = State.Get<StateSendVirtualPurchases>();
+            ControlNode.GetRoot().AddChild(send);
+            RunUntil(() => !send.IsActive());
+            Assert.Empty(iab.Inventory.GetTransfers());
+            string installation = Global.LoadOrCreateInstallationId();
+            Assert.Equal(new[] { 70, 1 }, new[] { server.InventoryCount(installation, "credits"), server.InventoryCount(installation, "ski_2") });
+
+            NetworkProbe probe = Probe<NetworkProbe>();
+            GhostServerProtocol guest = Connect(probe, host.Url(), null, null);
+            var tooDear = new InAppInventory.TransferRecord { sourceId = "credits", sourceCount = 500, destId = "ski_3", destCount = 1 };
+            string counts = iab.Inventory.GetItemCounts().Serialize("inv1");
+            var upload = new GameServerCalls.SetInventoryRequest(probe, "WorldCup", counts, false);
+            var refused = new GameServerCalls.VirtualPurchaseRequest(probe, "WorldCup", tooDear);
+            var download = new GameServerCalls.GetInventoryRequest(probe, "WorldCup");
+            Send(probe, guest, upload, refused, download);
+            Assert.False(upload.HasError());
+            Assert.Equal(ClientCommand.ErrorCodes.ERROR_INVALIDCREDIT, refused.GetErrorCode());
+            Assert.Equal(counts, download.Items);
+            Assert.Equal(string.Empty, download.Currency);                 // nothing granted on the server to merge
+        }
+
+        [Fact]
+        public void J31_CompetitionCalendarComesWithTheServersTimeAndTheEditionsTracks()
+        {
+            server.AddCalendarTrack("WorldCup", 3, 1, 0, false, DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1));
+            server.AddCalendarTrack("WorldCup", 5, 2, 0, true, DateTime.Now.AddDays(2), DateTime.Now.AddDays(3));
+            NetworkProbe probe = Probe<NetworkProbe>();
+            var calendar = new GetCompetitionCalendar(probe, "WorldCup");
+            Send(probe, Connect(probe, host.Url(), null, null), calendar);
+            Assert.True(Math.Abs((calendar.calendarDate - DateTime.Now).TotalSeconds) < 60);
+            Assert.Contains("TrackId=\"3\" WeatherId=\"1\" RaceClass=\"0\" IsQualifier=\"false\" IsEnabled=\"true\"", calendar.details);
+            Assert.Contains("TrackId=\"5\" WeatherId=\"2\" RaceClass=\"0\" IsQualifier=\"true\" IsEnabled=\"false\"", calendar.details);
         }
 
         [Fact]
