@@ -857,15 +857,7 @@ namespace UnityEngine
         /// <summary>The world box of the mesh that the object's MeshFilter holds (a point at the object's position without one).</summary>
         public Bounds bounds
         {
-            get
-            {
-                MeshFilter filter = GetComponent<MeshFilter>();
-                Mesh mesh = filter == null ? null : filter.sharedMesh;
-                if (mesh == null || mesh.vertices.Length == 0) return new Bounds(transform.position, Vector3.zero);
-                var b = new Bounds(transform.TransformPoint(mesh.vertices[0]), Vector3.zero);
-                foreach (Vector3 v in mesh.vertices) b.Encapsulate(transform.TransformPoint(v));
-                return b;
-            }
+            get { return MeshWorldBounds(); }
         }
     }
 
@@ -1022,20 +1014,26 @@ namespace UnityEngine
         public Collider collider { get; set; }
     }
 
+    public partial class Component
+    {
+        /// <summary>The world box of the mesh that the object's MeshFilter holds (a point at the object's position without one).</summary>
+        internal Bounds MeshWorldBounds()
+        {
+            MeshFilter filter = GetComponent<MeshFilter>();
+            Mesh mesh = filter == null ? null : filter.sharedMesh;
+            if (mesh == null || mesh.vertices.Length == 0) return new Bounds(transform.position, Vector3.zero);
+            var b = new Bounds(transform.TransformPoint(mesh.vertices[0]), Vector3.zero);
+            foreach (Vector3 v in mesh.vertices) b.Encapsulate(transform.TransformPoint(v));
+            return b;
+        }
+    }
+
     public partial class Collider
     {
         /// <summary>The collider's world box: that of the mesh of the object's MeshFilter.</summary>
         public Bounds bounds
         {
-            get
-            {
-                MeshFilter filter = GetComponent<MeshFilter>();
-                Mesh mesh = filter == null ? null : filter.sharedMesh;
-                if (mesh == null || mesh.vertices.Length == 0) return new Bounds(transform.position, Vector3.zero);
-                var b = new Bounds(transform.TransformPoint(mesh.vertices[0]), Vector3.zero);
-                foreach (Vector3 v in mesh.vertices) b.Encapsulate(transform.TransformPoint(v));
-                return b;
-            }
+            get { return MeshWorldBounds(); }
         }
 
         /// <summary>Casts the ray against the collider's box; true with the nearest hit within maxDistance.</summary>

@@ -93,19 +93,8 @@ namespace Achievements
 
         public static Matrix3x3 FromQuaternion(Quat rotation)
         {
-            float xx = rotation.X * rotation.X;
-            float yy = rotation.Y * rotation.Y;
-            float zz = rotation.Z * rotation.Z;
-            float xy = rotation.X * rotation.Y;
-            float zw = rotation.Z * rotation.W;
-            float zx = rotation.Z * rotation.X;
-            float yw = rotation.Y * rotation.W;
-            float yz = rotation.Y * rotation.Z;
-            float xw = rotation.X * rotation.W;
-            return new Matrix3x3(
-                1f - 2f * (yy + zz), 2f * (xy + zw), 2f * (zx - yw),
-                2f * (xy - zw), 1f - 2f * (zz + xx), 2f * (yz + xw),
-                2f * (zx + yw), 2f * (yz - xw), 1f - 2f * (yy + xx));
+            Geometry.Matrix4x42 m = Geometry.Matrix4x42.CreateFromQuaternion(new Geometry.Quaternion2(rotation.X, rotation.Y, rotation.Z, rotation.W));
+            return new Matrix3x3(m.M11, m.M12, m.M13, m.M21, m.M22, m.M23, m.M31, m.M32, m.M33);
         }
 
         public static Matrix3x3 FromQuaternion(Quaternion rotation) { return A(rotation); }
