@@ -483,12 +483,14 @@ namespace Game.Tests
     }
 
     /// <summary>J48: the developers' profile upload starts on its first activation and draws its status.</summary>
+    [Collection("EngineLoop")]
     public class DevProfileUploadTests
     {
         [Fact]
-        public void ProfileUploadMovesUnderTheRootAndSaysWhenTheApplicationNamesNoExchangeServer()
+        public void ProfileUploadMovesUnderTheRootAndStartsTowardsTheApplicationsExchangeServer()
         {
             Application.dataPath = Path.Combine(ToolsTests.FindRoot(), "Assets");
+            Directory.SetCurrentDirectory(ToolsTests.FindRoot());  // package.xml's folder
             Application.platform = RuntimePlatform.LinuxPlayer;
             var output = new StringWriter();
             // the boot runs its start-up states and the application's loading before the state opens: more frames than it takes

@@ -374,15 +374,7 @@ public class StateMenuBar : State
 	/// <summary>The sub screen (a running child state) open over this screen, or null.</summary>
 	protected State GetActiveChild()
 	{
-		for (int i = ChildList.Count - 1; i >= 0; i--)
-		{
-			State child = ChildList[i] as State;
-			if (child != null && child.IsActive())
-			{
-				return child;
-			}
-		}
-		return null;
+		return GetCurrentState();
 	}
 
 	/// <summary>Makes the loaded layout the screen's GUI (its controls bound to the fields of the same id).</summary>
