@@ -62,6 +62,10 @@ namespace Game.Tests
             Assert.Contains(log, l => l.Contains("StateInitApplication: app config read"));
             Assert.Equal("com.magic.skigame", State.Get<ApplicationArguments>().Package.ProductIdentifier);
             Assert.True(State.Get<StateLoading>().IsLoaded());
+            // J1: the application (MobileGame) went to its menu mode, which shows the main menu
+            Assert.IsType<MobileGame>(State.Get<MagicApplication>());
+            Assert.True(State.Get<ModeGameMenu>().IsActive());
+            Assert.True(State.Get<StateGameMenuMain>().IsLateEnabled);
             Assert.False(State.Get<StateLoading>().LoadingFailed);
             Assert.DoesNotContain(log, l => l.StartsWith("Error") && !l.StartsWith("Error NETWORK|"));  // no game server runs here
             // J7: the precached Menu bundle's index and asset load through the AssetBundleManager
