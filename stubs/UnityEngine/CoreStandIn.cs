@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.dll): the parts that the game's framework (RootNode, the control
 // tree, configuration, storage and asset loading) calls. WWW reads file:// URLs from disk and answers other
-// URLs with an error; asset bundles hold the files of a folder; levels load as named scenes and hold nothing;
+// URLs with an error; asset bundles hold the files of a folder; levels load as named scenes, built from the
+// scene's data file when there is one (SceneFile.cs);
 // cameras and audio listeners keep what is set on them; SystemInfo values are plain settable values.
 using System;
 using System.Collections.Generic;
@@ -40,18 +41,20 @@ namespace UnityEngine
         public static string openedUrl { get; private set; }
         public static void OpenURL(string url) { openedUrl = url; }
 
-        public static void LoadLevel(string name) { loadedLevel = name; }
-        public static void LoadLevelAdditive(string name) { loadedLevel = name; }
+        public static void LoadLevel(string name) { loadedLevel = name; SceneFile.Build(name); }
+        public static void LoadLevelAdditive(string name) { loadedLevel = name; SceneFile.Build(name); }
 
         public static AsyncOperation LoadLevelAsync(string name)
         {
             loadedLevel = name;
+            SceneFile.Build(name);
             return new AsyncOperation();
         }
 
         public static AsyncOperation LoadLevelAdditiveAsync(string name)
         {
             loadedLevel = name;
+            SceneFile.Build(name);
             return new AsyncOperation();
         }
     }

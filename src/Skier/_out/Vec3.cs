@@ -4,10 +4,14 @@ using UnityEngine;
 namespace Achievements
 {
     // The game's own 3D vector of the physics code (X, Y, Z), converted to and from Unity's Vector3.
+    [ProtoBuf.ProtoContract]
     public struct Vec3
     {
+        [ProtoBuf.ProtoMember(1)]
         public float X;
+        [ProtoBuf.ProtoMember(2)]
         public float Y;
+        [ProtoBuf.ProtoMember(3)]
         public float Z;
 
         public static readonly Vec3 Zero = new Vec3(0f, 0f, 0f);

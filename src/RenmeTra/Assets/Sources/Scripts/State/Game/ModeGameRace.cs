@@ -56,7 +56,23 @@ public class ModeGameRace : ModeRace
 		CurrentWeather = (Magic.Game.Common.User.Weather)config.Weather;
 		CurrentGameMode = config.GameMode;
 		Global.LogCategoryInfo(LogCat.STATE, "ModeGameRace: loading track " + CurrentTrackName + ", weather " + CurrentWeather + ", mode " + CurrentGameMode, null);
-		State.Get<AssetBundleManager>().LoadScene(this, GetTrackUnityName(CurrentTrackName), null, CheckLoadingFailure, false);
+		State.Get<AssetBundleManager>().LoadScene(this, GetTrackUnityName(CurrentTrackName), OnTrackSceneLoaded, CheckLoadingFailure, false);
+	}
+
+	/// <summary>The track's scene is loaded: its race world (physics, curves, flags, the scene's "Track" root) is
+	/// built as the validator builds it, and the race's start menu shows.</summary>
+	private void OnTrackSceneLoaded()
+	{
+		RaceWorld = new RacePhysicsManager(GetTrackUnityName(CurrentTrackName), CurrentGameMode);
+		RaceWorld.InitializePhysics();
+		if (!mLoadingFailed)
+		{
+			RaceWorld.InitializeTrack(GameObject.Find("Track"));
+		}
+		if (!mLoadingFailed)
+		{
+			ShowChild(State.Get<StateGameRaceStartMenu>());
+		}
 	}
 
 	public override void SetupRace()
