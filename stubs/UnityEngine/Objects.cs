@@ -31,6 +31,7 @@ namespace UnityEngine
         {
             this.name = name;
             var t = new Transform();
+            t.name = name;
             t.gameObjectField = this;
             components.Add(t);
             EngineLoop.AddToScene(this);

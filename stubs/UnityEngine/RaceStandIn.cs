@@ -140,7 +140,7 @@ namespace UnityEngine
     /// <summary>The legacy animation component: its states by name; Play enables one at full weight and rewinds it.</summary>
     public sealed partial class Animation : Behaviour
     {
-        private readonly List<AnimationState> states = new List<AnimationState>();
+        private List<AnimationState> states = new List<AnimationState>();  // not readonly: an instantiated copy keeps the clips
 
         public AnimationClip clip { get; set; }
 

@@ -55,6 +55,7 @@ public class ModeGameRace : ModeRace
 		CurrentTrackId = State.Get<GameArgumentsBase>().FindTrackIdByName(CurrentTrackName);
 		CurrentWeather = (Magic.Game.Common.User.Weather)config.Weather;
 		CurrentGameMode = config.GameMode;
+		CurrentRaceType = (Magic.Game.Common.User.RaceType)config.RaceType;
 		Global.LogCategoryInfo(LogCat.STATE, "ModeGameRace: loading track " + CurrentTrackName + ", weather " + CurrentWeather + ", mode " + CurrentGameMode, null);
 		State.Get<AssetBundleManager>().LoadScene(this, GetTrackUnityName(CurrentTrackName), OnTrackSceneLoaded, CheckLoadingFailure, false);
 	}
