@@ -445,7 +445,7 @@ public abstract class Hud : State {
 			inputViewPanel.ProcessFrame ();
 	}
 	
-	public virtual void Initialize ()
+	public override void Initialize ()
 	{
         Global.LogCategoryMessage(LogCat.HUD, "Init Hud");
 		gameMode = State.Get<ModeGameRace> ();
