@@ -76,6 +76,16 @@ public class ModeGameRace : ModeRace
 		}
 	}
 
+	/// <summary>The race world runs every frame once its track is loaded (the skiers wait until the race starts).</summary>
+	public override void UpdateOrdered()
+	{
+		base.UpdateOrdered();
+		if (RaceWorld != null && RaceWorld.trackLoaded)
+		{
+			RaceWorld.Update();
+		}
+	}
+
 	public override void SetupRace()
 	{
 		if (RaceWorld != null)
