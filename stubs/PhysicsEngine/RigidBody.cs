@@ -238,9 +238,11 @@ namespace Geometry
         /// <summary>Sleeping: switched off, neither moved by the world nor waking others.</summary>
         public bool IsSleeping() { return !this.isActive; }
 
+        /// <summary>The game sets it around its own ray casts (Wheel, SkierRun through PhysicTrackBuilder.SetGhost): true
+        /// leaves the body out (a ghost) while it casts, false takes it back in.</summary>
         public void SetCollidable(bool value)
         {
-            this.isCollidable = value;
+            this.isCollidable = !value;
         }
 
         public void SetDampingType(DampingType value)

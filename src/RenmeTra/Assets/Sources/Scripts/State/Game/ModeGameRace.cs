@@ -311,6 +311,7 @@ public class ModeGameRace : ModeRace
 		Achievements2.GhostData.Ghost player = new Achievements2.GhostData.Ghost();
 		player.Entry = mSessionRankInfo ?? new Achievements2.GetRankingCommand.RankingEntry();
 		RaceInfo.AddSkier(player, playerId, true).race = mRaceSession;
+		State.Get<AchievementObserver>().OnRaceTick(RaceWorld.GetPlayerSkier());  // the achievements watch the player's run
 		foreach (Achievements2.GhostData.Ghost ghost in RaceInfo.activeResults)
 		{
 			RaceGameData ghostRace;
