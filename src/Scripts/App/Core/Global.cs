@@ -564,6 +564,7 @@ namespace App.Core
 
         public static T ProtoClone<T>(T source)
         {
+            MagicSerializer.EnsureTypesRegistered();  // the subtypes ([IdForParent]) are known before the first clone
             using (Stream stream = new MemoryStream())
             {
                 Serializer.Serialize<T>(stream, source);
