@@ -253,5 +253,45 @@ namespace Game.Tests
             Assert.True(skier.GetVelocity().Magnitude() > 10f, "speed " + skier.GetVelocity().Magnitude());
             Assert.True(passedGate, "through the gate");
         }
+
+        [Fact]
+        public void J18_TheRaceStartsFromTheMenuRunsDownTheTrackThroughTheGatesAndFinishes()
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "race-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig"));  // a fresh user config: the track selection's choice
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+
+            // the Player's input: Worldcup, Training (Kitzbuehel), the start menu's Start, the tap that starts the run
+            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/race.txt"));
+            StateGameRaceFinished finished = State.Get<StateGameRaceFinished>();
+            for (int frame = Time.frameCount + 1; frame <= 800 && !finished.IsActive(); frame++)
+            {
+                foreach (string line in input)
+                {
+                    string[] e = line.Split(' ');
+                    if (e[0] != frame.ToString()) continue;
+                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
+                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
+                }
+                EngineLoop.RunFrame();
+            }
+
+            ModeGameRace race = State.Get<ModeGameRace>();
+            Assert.True(race.IsTraining);
+            Assert.True(finished.IsActive(), "the race's finish screen shows");
+            Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
+            Assert.Equal(Skiing.SkierBase.SkierStatus.FINISHED, ((Skiing.SkierBase)skier).GetStatus());
+            int time = skier.Session.CurrentRound().finalTime;
+            Assert.InRange(time, 3000, 20000);  // 125 m down a 12 degree slope
+            Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(time), EngineLoop.GuiText);  // the HUD shows the time
+        }
     }
 }

@@ -32,7 +32,6 @@ public class StateMenuBar : State
 		OnStateEntered(PreviousState);
 		OnActivated(PreviousState);
 		Show(PreviousState);
-		UpdateButtonVisibility();
 	}
 
 	/// <summary>The race's start screens register with the menu bar here (under this name).</summary>
@@ -52,6 +51,7 @@ public class StateMenuBar : State
 	{
 	}
 
+	/// <summary>The back button of a race's start screen: it returns from the sub screen open over it, or leaves.</summary>
 	protected virtual void UpdateButtonVisibility()
 	{
 	}
@@ -61,7 +61,6 @@ public class StateMenuBar : State
 	{
 		base.OnChildChanged(child);
 		OnResume();
-		UpdateButtonVisibility();
 	}
 
 	/// <summary>A sub screen (options, avatar) opened over this one, which came from previous.</summary>
@@ -73,10 +72,10 @@ public class StateMenuBar : State
 		}
 	}
 
-	/// <summary>True when the screen is on top again (no sub screen open).</summary>
+	/// <summary>True while a sub screen is open over the screen: the back button returns from it (else it leaves the screen).</summary>
 	protected virtual bool CanReturnFromState()
 	{
-		return IsActive() && !IsDisabledByModalState;
+		return IsActive() && !IsDisabledByModalState && GetCurrentState() != null;
 	}
 
 	protected virtual void OnResume()
