@@ -292,6 +292,7 @@ namespace Game.Tests
             int time = skier.Session.CurrentRound().finalTime;
             Assert.InRange(time, 3000, 20000);  // 125 m down a 12 degree slope
             Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(time), EngineLoop.GuiText);  // the HUD shows the time
+            File.Delete(Path.Combine(assets, "userconfig"));  // the next boot starts without the race's user config
         }
     }
 }
