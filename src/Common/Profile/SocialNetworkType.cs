@@ -2,5 +2,5 @@
 public enum SocialNetworkType
 {
 	NONE,
-	FACEBOOK
+	FACEBOOK = 2  // the value that a Facebook login stores (StateMenuFbConnect, StateMenuFbGame)
 }
