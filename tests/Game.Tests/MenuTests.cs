@@ -122,6 +122,64 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J25SettingsOpenInTheMainMenuAndBackOrHomeShowTheMainMenuAgain()
+        {
+            var menu = Boot();
+            Click("Settings");
+            var options = State.Get<StateGameOptions>();
+            Assert.True(options.IsActive());
+            Assert.False(menu.CanvasContent.Visible); // the options take the main menu's content area
+            Assert.True(menu.ButtonBack.Visible);
+            Click("Back");
+            Assert.False(options.IsActive());
+            Assert.True(menu.CanvasContent.Visible);
+            Assert.False(menu.ButtonBack.Visible);
+
+            Click("Settings");
+            Assert.True(options.IsActive());
+            Click("Home");
+            Assert.False(options.IsActive());
+            Assert.True(menu.CanvasContent.Visible);
+
+            // a sub screen with its own menu bar: the track selection's Home leads back to the main menu
+            Click("Worldcup");
+            var tracks = State.Get<StateGameMenuTrackSelection>();
+            Assert.True(tracks.IsActive());
+            EngineLoop.MouseDown(150, 15); // its menu bar's Home (no caption)
+            EngineLoop.MouseUp(150, 15);
+            Frames(3);
+            Assert.False(tracks.IsActive());
+            Assert.True(menu.IsActive());
+            Assert.Contains("Settings", EngineLoop.GuiText);
+        }
+
+        [Fact]
+        public void J27OptionsSwitchTheSoundGroupsAndSaveThemAndHelpShowsTheMainMenusQuickHelp()
+        {
+            var menu = Boot();
+            Click("Settings");
+            Click("Sound"); // the ambience group: on (no entry) -> off
+            Click("Music"); // the music group: 0.5 in the app config (shown off) -> on
+            var sounds = State.Get<SoundGroupManager>();
+            Assert.Equal(0f, sounds.GetVolume(SoundGroupManager.SoundGroup.AMBIENCE));
+            Assert.True(sounds.GetVolume(SoundGroupManager.SoundGroup.MUSIC) > 0f); // on, up to the group's maximum
+            Click("Back"); // the options close and save the user config
+            State.Get<UserConfigManager>().MarkForReload();
+            var volumes = State.Get<UserConfigManager>().Config.SoundVolumes;
+            Assert.Equal(0f, volumes.Find(v => v.Id == "AMBIENCE").Value);
+            Assert.Equal(1f, volumes.Find(v => v.Id == "MUSIC").Value);
+
+            Click("Help");
+            var help = State.Get<StateMenuQuickHelp>();
+            Assert.True(help.IsActive());
+            Assert.Contains("Choose a race, or log in to race online.", EngineLoop.GuiText);
+            Click("Ok");
+            Assert.False(help.IsActive());
+            Assert.True(menu.IsActive());
+            AssertNoErrorSinceBoot();
+        }
+
+        [Fact]
         public void J30RateAppPromptPostponesOrDisablesAndClosesEachTime()
         {
             var rate = Open<StateGameRateApp>();
