@@ -195,6 +195,7 @@ namespace Game.Tests
             profiles.LoginProfile("Ben", "b1");
             Assert.True(Player.Program.OpenStateAfterBoot("StateMenuProfileDelete"));
             var delete = State.Get<StateMenuProfileDelete>();
+            var dbg = new List<string>(); EngineLoop.LogWritten += (t, x) => dbg.Add(t + " " + x);
             RunUntil(() => EngineLoop.GuiText.Contains("Cancel"));
             Assert.True(EngineLoop.Click("Ok"));
             RunUntil(() => !delete.IsActive());
@@ -237,6 +238,52 @@ namespace Game.Tests
             RunUntil(() => !login.IsActive());
             Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
             Assert.False(State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile);
+        }
+
+        [Fact]
+        public void J26_MainMenuLoginOpensTheSignupAndLoginThenTheUserMenuAsksBeforeDeletingTheProfile()
+        {
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
+            Register(Probe<NetworkProbe>(), "Anna", Global.EncodeValue("a1")); // the screen sends the password encoded
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            var menu = State.Get<StateGameMenuMain>();
+            Action<string> click = text =>
+            {
+                RunUntil(() => EngineLoop.GuiText.Contains("\"" + text + "\""));
+                Assert.True(EngineLoop.Click(text));
+                EngineLoop.RunFrame(); EngineLoop.RunFrame();
+            };
+            click("Login"); // the main menu bar's Login: the signup
+            Assert.True(State.Get<StateMenuSignup>().IsActive());
+            click("Login"); // the signup's Login: the login screen
+            var login = State.Get<StateMenuLogin>();
+            Assert.True(login.IsActive());
+            foreach (var field in new[] { Tuple.Create(170, "Anna"), Tuple.Create(240, "a1") })
+            {
+                EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
+                EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
+            }
+            click("Login");
+            RunUntil(() => !login.IsActive());
+            Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+            RunUntil(() => menu.CanvasLoggedIn.Visible && EngineLoop.GuiText.Contains("\"Anna\""));
+            Assert.False(menu.CanvasLoggedOut.Visible);
+            // logged in, the main menu syncs the achievements (getachievements), which the server stand-in does not know: Ok
+            RunUntil(() => EngineLoop.GuiText.Contains("unknown command getachievements"));
+            click("Ok");
+            RunUntil(() => !State.Get<StateNetworkTransfer>().IsActive());
+
+            click("User"); // the user menu opens: Logout asks before it deletes the profile; Cancel keeps it
+            click("Logout");
+            var delete = State.Get<StateMenuProfileDelete>();
+            RunUntil(() => EngineLoop.GuiText.Contains("Log out Anna and delete the profile from this device?"));
+            click("Cancel");
+            RunUntil(() => !delete.IsActive());
+            Assert.True(delete.Cancelled);
+            Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+            Assert.True(menu.CanvasLoggedIn.Visible);
         }
 
         [Fact]
