@@ -223,6 +223,10 @@ public class StateGameMenuModeSelection : StateGameMenuBar
 	protected virtual void CreateEntries()
 	{
 		ModeEntries = new List<GameModeEntry>();
+		foreach (StateGameMenuModeSelection.Mode aMode in Edition.GetModeSelectionModes())
+		{
+			ModeEntries.Add(new GameModeEntry(aMode, RootControl.GetControlById<Canvas>("Canvas" + aMode)));
+		}
 	}
 
 	public static Magic.Game.Common.User.GameMode ToGameMode(StateGameMenuModeSelection.Mode n)
