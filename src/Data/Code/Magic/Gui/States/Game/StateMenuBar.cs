@@ -392,11 +392,12 @@ public class StateMenuBar : State
 	/// <summary>The sub screen that OpenAt opened in the content area (none when the content shows).</summary>
 	private State openedAt;
 
-	/// <summary>The sub screen that OpenAt opened left: the content shows again.</summary>
+	/// <summary>The sub screen that OpenAt opened left (or the one it switched over to, as the mode selection
+	/// switches to the track selection): the content shows again.</summary>
 	public override void OnTransferCompleted(ControlNode node)
 	{
 		base.OnTransferCompleted(node);
-		if (node != null && node == openedAt && !openedAt.IsActive())
+		if (node != null && openedAt != null && !openedAt.IsActive() && (node == openedAt || (node is State && ((State)node).PreviousState == openedAt)) && !node.IsActive())
 		{
 			openedAt = null;
 			if (CanvasContent != null)

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Core;
+using Magic.Game.Common.User;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J28-J30: menus reached from the main menu by the Player's input files (Player/examples/menu-*.txt).</summary>
+    [Collection("EngineLoop")]
+    public class MenuFlowTests
+    {
+        private readonly List<string> log = new List<string>();
+
+        /// <summary>Boots the game with a fresh user config from the Player's start, frame by frame as the Player does.</summary>
+        private void Start()
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "menuflow-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig"));  // each test starts without the standalone player's user config
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            StringTable.Destroy();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+        }
+
+        /// <summary>Runs the Player's frames 1..frames on the example input; after each frame, calls the observer.</summary>
+        private void Play(string example, int frames, Action<int> afterFrame)
+        {
+            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples", example));
+            for (int frame = 1; frame <= frames; frame++)
+            {
+                foreach (string[] e in input.Where(l => !l.StartsWith("#")).Select(l => l.Split(' ')).Where(e => e[0] == frame.ToString()))
+                {
+                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
+                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
+                }
+                EngineLoop.RunFrame();
+                afterFrame(frame);
+            }
+        }
+
+        private static bool Active<T>() where T : ControlNode
+        {
+            return State.Get<T>().IsActive();
+        }
+
+        [Fact]
+        public void J28_ChampionshipAndMiniModesOpenTheTrackSelectionForTheirGroup()
+        {
+            Start();
+            var seen = new List<string>();
+            Play("menu-track-mode-selection.txt", 40, frame =>
+            {
+                var config = State.Get<UserConfigManager>().Config as XmlGameUserConfig;
+                string now = config == null ? null : Active<StateGameMenuTrackSelection>() ? "tracks " + config.TrackGroup
+                    : Active<StateGameMenuModeSelection>() ? "modes"
+                    : Active<StateGameMenuMain>() && State.Get<StateGameMenuMain>().CanvasContent?.Visible == true ? "main" : null;
+                if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+            });
+            Assert.Equal(new[] { "main", "tracks CHAMPIONSHIP", "main", "tracks CHAMPIONSHIP", "main" }, seen);
+            Assert.Contains(log, l => l.Contains("StateGameMenuMain: added StateGameMenuModeSelection"));  // the mode selection went on to the tracks
+            Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+        }
+
+        [Fact]
+        public void J29_TheDuelMenuAsksTheGuestForAnOnlineProfileBeforeThePublicDuel()
+        {
+            Start();
+            var seen = new List<string>();
+            StateMenuSignup signup = null;
+            Play("menu-duel.txt", 30, frame =>
+            {
+                if (Active<StateMenuSignup>()) signup = State.Get<StateMenuSignup>();
+                string now = Active<StateMenuSignup>() ? "signup" : Active<StateGameMenuDuel>() ? "duel" : Active<StateGameMenuMain>() ? "main" : null;
+                if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+            });
+            Assert.Equal(new[] { "main", "duel", "signup", "duel" }, seen);
+            Assert.True(signup.Cancelled);  // the guest went back without signing up
+            Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+        }
+    }
+}
