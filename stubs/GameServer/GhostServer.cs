@@ -82,6 +82,14 @@ namespace GameServer
         /// <summary>Every batch line received (plain), for a look at what the client sent.</summary>
         public readonly List<string> Received = new List<string>();
 
+        /// <summary>Registers a player (as the register command does) with the password as the client sends it.</summary>
+        public Player AddPlayer(string nick, string password)
+        {
+            var player = new Player { Id = nextPlayerId++, Nick = nick, Password = password, Email = nick + "@example.org" };
+            players[nick] = player;
+            return player;
+        }
+
         public Player FindPlayer(string nick)
         {
             lock (sync)
@@ -257,6 +265,8 @@ namespace GameServer
                 case "getmultighosts":
                     return GetMultiGhosts(me, args);
             }
+            string duelAnswer = RunDuel(name, args, me);
+            if (duelAnswer != null) return duelAnswer;
             return Error(name, E.ERROR_UNKNOWNCOMMAND, "unknown command " + name);
         }
 

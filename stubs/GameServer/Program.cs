@@ -6,7 +6,8 @@ namespace GameServer
 {
     public static class Program
     {
-        /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N]</summary>
+        /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N] [--player NICK PASSWORD]...
+        /// (--player: a registered player, the password as typed into the login screen)</summary>
         public static int Main(string[] args)
         {
             int port = 8770;
@@ -15,6 +16,7 @@ namespace GameServer
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
                 if (args[i] == "--version") server.RequiredVersion = int.Parse(args[i + 1]);
+                if (args[i] == "--player" && i + 2 < args.Length) server.AddPlayer(args[i + 1], App.Core.Global.EncodeValue(args[i + 2]));
             }
             using (var host = new GameServerHost(server, port))
             {

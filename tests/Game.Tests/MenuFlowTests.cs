@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using App.Core;
+using Magic.Game.Common.Profile;
 using Magic.Game.Common.User;
 using UnityEngine;
 using Xunit;
@@ -40,6 +41,11 @@ namespace Game.Tests
             {
                 foreach (string[] e in input.Where(l => !l.StartsWith("#")).Select(l => l.Split(' ')).Where(e => e[0] == frame.ToString()))
                 {
+                    if (e[1] == "type")
+                    {
+                        EngineLoop.Type(e[2]);
+                        continue;
+                    }
                     EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
                     EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
                 }
@@ -72,20 +78,36 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J29_TheDuelMenuAsksTheGuestForAnOnlineProfileBeforeThePublicDuel()
+        public void J29_TheGuestLogsInFromTheDuelMenuWhichUpdatesTheDuelTracksAndOpensThePublicDuel()
         {
-            Start();
-            var seen = new List<string>();
-            StateMenuSignup signup = null;
-            Play("menu-duel.txt", 30, frame =>
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            using (var host = new GameServer.GameServerHost(server, 0))
             {
-                if (Active<StateMenuSignup>()) signup = State.Get<StateMenuSignup>();
-                string now = Active<StateMenuSignup>() ? "signup" : Active<StateGameMenuDuel>() ? "duel" : Active<StateGameMenuMain>() ? "main" : null;
-                if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
-            });
-            Assert.Equal(new[] { "main", "duel", "signup", "duel" }, seen);
-            Assert.True(signup.Cancelled);  // the guest went back without signing up
-            Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try
+                {
+                    Start();
+                    var seen = new List<string>();
+                    Play("menu-duel.txt", 45, frame =>
+                    {
+                        string now = Active<StateGameMenuPublicDuel>() ? "public duel" : Active<StateMenuSignup>() ? "signup"
+                            : Active<StateMenuLogin>() ? "login" : Active<StateGameMenuDuel>() ? "duel" : Active<StateGameMenuMain>() ? "main" : null;
+                        if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+                    });
+                    Assert.Equal(new[] { "main", "duel", "signup", "login", "duel", "public duel" }, seen);
+                    Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+                    Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
+                    Assert.Contains(log, l => l.Contains("getduelranking"));
+                    Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })  // saved beside the data
+                        File.Delete(Path.Combine(Application.dataPath, saved));
+                }
+            }
         }
     }
 }
