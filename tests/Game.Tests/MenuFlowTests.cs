@@ -17,7 +17,7 @@ namespace Game.Tests
         private readonly List<string> log = new List<string>();
 
         /// <summary>Boots the game with a fresh user config from the Player's start, frame by frame as the Player does.</summary>
-        private void Start()
+        private void Start(bool freshUserConfig = true)
         {
             string assets = null;
             for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
@@ -25,7 +25,7 @@ namespace Game.Tests
             Application.dataPath = assets;
             Application.platform = RuntimePlatform.LinuxPlayer;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "menuflow-" + Path.GetRandomFileName());
-            File.Delete(Path.Combine(assets, "userconfig"));  // each test starts without the standalone player's user config
+            if (freshUserConfig) File.Delete(Path.Combine(assets, "userconfig"));  // a test starts without the standalone player's user config
             Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
             EngineLoop.Reset();
             StringTable.Destroy();
@@ -107,6 +107,32 @@ namespace Game.Tests
                     foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })  // saved beside the data
                         File.Delete(Path.Combine(Application.dataPath, saved));
                 }
+            }
+        }
+
+        [Fact]
+        public void J30_TheSeventhStartAsksToRateTheAppOnTheWayIntoARaceAndLaterPostponesIt()
+        {
+            try
+            {
+                for (int start = 1; start <= 6; start++)  // the Player's six runs with --frames 8
+                {
+                    Start(start == 1);
+                    Play("boot.txt", 8, frame => { });
+                }
+                Start(false);
+                bool asked = false;
+                Play("menu-rate-app-play.txt", 30, frame => asked |= Active<StateGameRateApp>());
+                Assert.True(asked);
+                Assert.False(Active<StateGameRateApp>());
+                var rate = ((XmlGameUserConfig)State.Get<UserConfigManager>().Config).RateDialog;
+                Assert.Equal(1, rate.Later);  // postponed: asked again after more starts
+                Assert.Equal(0, rate.AppStarts);
+                Assert.True(rate.Enabled);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(Application.dataPath, "userconfig"));
             }
         }
     }
