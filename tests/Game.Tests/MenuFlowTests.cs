@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Core;
+using Magic.Game.Common.Profile;
+using Magic.Game.Common.User;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J28-J30: menus reached from the main menu by the Player's input files (Player/examples/menu-*.txt).</summary>
+    [Collection("EngineLoop")]
+    public class MenuFlowTests
+    {
+        private readonly List<string> log = new List<string>();
+
+        /// <summary>Boots the game with a fresh user config from the Player's start, frame by frame as the Player does.</summary>
+        private void Start(bool freshUserConfig = true)
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "menuflow-" + Path.GetRandomFileName());
+            if (freshUserConfig) File.Delete(Path.Combine(assets, "userconfig"));  // a test starts without the standalone player's user config
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            StringTable.Destroy();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+        }
+
+        /// <summary>Runs the Player's frames 1..frames on the example input; after each frame, calls the observer.</summary>
+        private void Play(string example, int frames, Action<int> afterFrame)
+        {
+            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples", example));
+            for (int frame = 1; frame <= frames; frame++)
+            {
+                foreach (string[] e in input.Where(l => !l.StartsWith("#")).Select(l => l.Split(' ')).Where(e => e[0] == frame.ToString()))
+                {
+                    if (e[1] == "type")
+                    {
+                        EngineLoop.Type(e[2]);
+                        continue;
+                    }
+                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
+                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
+                }
+                EngineLoop.RunFrame();
+                afterFrame(frame);
+            }
+        }
+
+        private static bool Active<T>() where T : ControlNode
+        {
+            return State.Get<T>().IsActive();
+        }
+
+        [Fact]
+        public void J28_ChampionshipAndMiniModesOpenTheTrackSelectionForTheirGroup()
+        {
+            Start();
+            var seen = new List<string>();
+            Play("menu-track-mode-selection.txt", 40, frame =>
+            {
+                var config = State.Get<UserConfigManager>().Config as XmlGameUserConfig;
+                string now = config == null ? null : Active<StateGameMenuTrackSelection>() ? "tracks " + config.TrackGroup
+                    : Active<StateGameMenuModeSelection>() ? "modes"
+                    : Active<StateGameMenuMain>() && State.Get<StateGameMenuMain>().CanvasContent?.Visible == true ? "main" : null;
+                if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+            });
+            Assert.Equal(new[] { "main", "tracks CHAMPIONSHIP", "main", "tracks CHAMPIONSHIP", "main" }, seen);
+            Assert.Contains(log, l => l.Contains("StateGameMenuMain: added StateGameMenuModeSelection"));  // the mode selection went on to the tracks
+            Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+        }
+
+        [Fact]
+        public void J29_TheGuestLogsInFromTheDuelMenuWhichUpdatesTheDuelTracksAndOpensThePublicDuel()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            using (var host = new GameServer.GameServerHost(server, 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try
+                {
+                    Start();
+                    var seen = new List<string>();
+                    Play("menu-duel.txt", 45, frame =>
+                    {
+                        string now = Active<StateGameMenuPublicDuel>() ? "public duel" : Active<StateMenuSignup>() ? "signup"
+                            : Active<StateMenuLogin>() ? "login" : Active<StateGameMenuDuel>() ? "duel" : Active<StateGameMenuMain>() ? "main" : null;
+                        if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+                    });
+                    Assert.Equal(new[] { "main", "duel", "signup", "login", "duel", "public duel" }, seen);
+                    Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+                    Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
+                    Assert.Contains(log, l => l.Contains("getduelranking"));
+                    Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })  // saved beside the data
+                        File.Delete(Path.Combine(Application.dataPath, saved));
+                }
+            }
+        }
+
+        [Fact]
+        public void J30_TheSeventhStartAsksToRateTheAppOnTheWayIntoARaceAndLaterPostponesIt()
+        {
+            try
+            {
+                for (int start = 1; start <= 6; start++)  // the Player's six runs with --frames 8
+                {
+                    Start(start == 1);
+                    Play("boot.txt", 8, frame => { });
+                }
+                Start(false);
+                bool asked = false;
+                Play("menu-rate-app-play.txt", 30, frame => asked |= Active<StateGameRateApp>());
+                Assert.True(asked);
+                Assert.False(Active<StateGameRateApp>());
+                var rate = ((XmlGameUserConfig)State.Get<UserConfigManager>().Config).RateDialog;
+                Assert.Equal(1, rate.Later);  // postponed: asked again after more starts
+                Assert.Equal(0, rate.AppStarts);
+                Assert.True(rate.Enabled);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(Application.dataPath, "userconfig"));
+            }
+        }
+    }
+}
