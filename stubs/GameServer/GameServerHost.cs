@@ -1,6 +1,7 @@
 // Stand-in for the game's server (not rebuilt): a plain HTTP/1.1 listener on 127.0.0.1 that hands each request's
 // body (POST) or query (GET) under /server to GhostServer and answers with its text; /iab/ (the in-app purchase vouchers,
-// IabRedeem.php) answers a paid order's voucher or 402 (not paid); other paths: 404. Started by Program (console) or in-process
+// IabRedeem.php) answers a paid order's voucher or 402 (not paid); the update server's live-asset archive (/versions/.../liveassets.par.bin) is
+// empty; other paths: 404. Started by Program (console) or in-process
 // by the tests (port 0 = a free port).
 using System;
 using System.Net;
@@ -86,6 +87,13 @@ namespace GameServer
                         : Encoding.UTF8.GetString(all, headerEnd + 4, contentLength);
                     Interlocked.Increment(ref Requests);
                     bool iab = uri.AbsolutePath.StartsWith("/iab/");
+                    if (uri.AbsolutePath.StartsWith("/versions/") && uri.AbsolutePath.EndsWith("/liveassets.par.bin"))
+                    {
+                        // the update server's live-asset archive: it holds no assets (an empty archive)
+                        byte[] empty = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        stream.Write(empty, 0, empty.Length);
+                        return;
+                    }
                     if (!uri.AbsolutePath.StartsWith("/server") && !iab)
                     {
                         byte[] refused = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");

@@ -1,4 +1,4 @@
-// Stand-in for the game's server (not rebuilt): the commands of the register form's data, the inventory (sessionless: kept
+// Stand-in for the game's server (not rebuilt): the commands of the register form's data, the installations' push registration and the inventory (sessionless: kept
 // per installation id, as StateGetInventory, StateSetInventory and StateSendVirtualPurchases send them), the competition
 // calendar of an edition, the ghosts (the data of each player's best run on a track, as sendgame brought it) and the
 // in-app purchase vouchers (IabManager asks /iab/IabRedeem.php; an order is paid only when a test registered it).
@@ -150,6 +150,16 @@ namespace GameServer
             if (Arg(args, "pass").Length > 0) me.Password = Arg(args, "pass");
             if (args.ContainsKey("email")) me.Email = Arg(args, "email");
             return Ok("setregisterdata");
+        }
+
+        /// <summary>The push registration of each installation (sessionless, as the economy's start and StateInitPushMessage
+        /// send it): its edition, language and push token type ("NONE" without a valid token).</summary>
+        public readonly Dictionary<string, string> InstallationDevices = new Dictionary<string, string>();
+
+        private string RegisterInstallationDevice(Dictionary<string, string> args)
+        {
+            InstallationDevices[Arg(args, "installationid")] = Arg(args, "clientedition") + "," + Arg(args, "language") + "," + Arg(args, "type");
+            return Ok("registerinstallationdevice");
         }
 
         /// <summary>The installation's counts with its key, and the items granted since ("" when none).</summary>

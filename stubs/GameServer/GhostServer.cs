@@ -192,6 +192,7 @@ namespace GameServer
                 case "getworldcupleaders": return Ok(name, "(" + string.Join(",", Leaders()) + ")");
                 case "queryplayers": return QueryPlayers(args);
                 case "errorproducer": return Error(name, (E)IntArg(args, "errorcode"), "error " + IntArg(args, "errorcode") + " as asked");
+                case "registerinstallationdevice": return RegisterInstallationDevice(args);
                 case "getinventory": return GetInventory(args);
                 case "setinventory": return SetInventory(args);
                 case "virtualpurchase": return VirtualPurchase(args);

@@ -40,6 +40,7 @@ public class MobileGame : Game
             ControlNode.GetRoot().AttachNode(this.IabManager);
             this.IabManager.RequeueRedeems();
             ControlNode.GetRoot().AttachNode(State.Get<EconomyManager>());
+            ControlNode.GetRoot().AttachNode(State.Get<LiveAssetManager>());
             stateCheckCountry.NextState = State.Get<StateInitEconomy>();
         }
         this.AttachNode(stateCheckCountry);

@@ -82,7 +82,7 @@ public class UpdateManager : State
       ApplicationArguments applicationArguments = Get<ApplicationArguments>();
       switch (Global.UpdateServer ()) {
         case MagicUpdateServer.DEV:
-          return UPDATE_SERVER_URL_DEV + "/" + applicationArguments.GameId + "/" +
+          return AtServerOverride(UPDATE_SERVER_URL_DEV) + "/" + applicationArguments.GameId + "/" +
             applicationArguments.BuildTargetId + "/" + applicationArguments.PackageTemplateId;
         case MagicUpdateServer.LIVE:
           return UPDATE_SERVER_URL_LIVE + "/" + applicationArguments.GameId + "/" +
@@ -95,6 +95,23 @@ public class UpdateManager : State
           return string.Empty;
       }
     }
+  }
+
+  /// <summary>The update server's URL at the address that the game's requests try first (GAME_SERVER or
+  /// Config/ServerOverride.xml), when one is set.</summary>
+  private static string AtServerOverride(string url)
+  {
+    string ip;
+    int port;
+    AppConfig.AssetLoader.A(out ip, out port);
+    if (string.IsNullOrEmpty(ip))
+    {
+      return url;
+    }
+    System.UriBuilder builder = new System.UriBuilder(url);
+    builder.Host = ip;
+    builder.Port = port;
+    return builder.Uri.ToString().TrimEnd('/');
   }
 
   public string VersionFileUrl
