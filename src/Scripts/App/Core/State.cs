@@ -779,8 +779,9 @@ public abstract class State : ControlNode
 
 	public void Run(State state) { AddChild(state); }
 
-	/// <summary>The same under the name that the economy states call: adds the state as a child and runs it.</summary>
-	public void PushChild(State state) { AddChild(state); }
+	/// <summary>The same under the name that the economy states call: adds the state as a child and runs it (as OpenState
+	/// opens it: made anew once this state has heard it finish).</summary>
+	public void PushChild(State state) { state.opened = true; AddChild(state); }
 
 	/// <summary>The shop's transfer is busy (or no longer): the same as ShowWaitScreen.</summary>
 	public void SetBusy(bool busy) { ShowWaitScreen(busy); }
