@@ -93,10 +93,13 @@ namespace Player
         }
 
         /// <summary>--platform NAME: the device the game runs on; on Android the device's platform plug-ins
-        /// (stubs/Plugins) are there for the game's Java bridge to find.</summary>
+        /// (stubs/Plugins) are there for the game's Java bridge to find, and the app's files are where a device keeps
+        /// them (…/Android/data/PACKAGE/files).</summary>
         public static void UsePlatform(RuntimePlatform platform)
         {
             Application.platform = platform;
+            if (platform == RuntimePlatform.Android && !Application.persistentDataPath.Contains("/Android/"))
+                Application.persistentDataPath = Path.Combine(Application.persistentDataPath, "Android", "data", "com.magic.skigame", "files");
             if (platform == RuntimePlatform.Android) System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Plugins.AndroidPlugin).TypeHandle);
         }
 

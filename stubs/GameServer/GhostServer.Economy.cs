@@ -27,6 +27,7 @@ namespace GameServer
             public int TrackId, WeatherId, RaceClass;
             public bool IsQualifier;
             public long StartMs, EndMs;
+            public string Track;
         }
 
         private class Ghost
@@ -74,14 +75,14 @@ namespace GameServer
             lock (sync) return InventoryOf(installationId).Items.GetCount(item);
         }
 
-        /// <summary>A track of an edition's competition calendar, from start to end.</summary>
-        public void AddCalendarTrack(string edition, int trackId, int weatherId, int raceClass, bool qualifier, DateTime start, DateTime end)
+        /// <summary>A track of an edition's competition calendar, from start to end (with the track's name when given).</summary>
+        public void AddCalendarTrack(string edition, int trackId, int weatherId, int raceClass, bool qualifier, DateTime start, DateTime end, string track = null)
         {
             lock (sync)
             {
                 List<CalendarTrack> calendar;
                 if (!calendars.TryGetValue(edition, out calendar)) calendars[edition] = calendar = new List<CalendarTrack>();
-                calendar.Add(new CalendarTrack { TrackId = trackId, WeatherId = weatherId, RaceClass = raceClass, IsQualifier = qualifier, StartMs = ToMs(start), EndMs = ToMs(end) });
+                calendar.Add(new CalendarTrack { TrackId = trackId, WeatherId = weatherId, RaceClass = raceClass, IsQualifier = qualifier, StartMs = ToMs(start), EndMs = ToMs(end), Track = track });
             }
         }
 
@@ -153,12 +154,12 @@ namespace GameServer
         }
 
         /// <summary>The push registration of each installation (sessionless, as the economy's start and StateInitPushMessage
-        /// send it): its edition, language and push token type ("NONE" without a valid token).</summary>
+        /// send it): "edition,language,type,token" (type NONE and no token without a valid one).</summary>
         public readonly Dictionary<string, string> InstallationDevices = new Dictionary<string, string>();
 
         private string RegisterInstallationDevice(Dictionary<string, string> args)
         {
-            InstallationDevices[Arg(args, "installationid")] = Arg(args, "clientedition") + "," + Arg(args, "language") + "," + Arg(args, "type");
+            InstallationDevices[Arg(args, "installationid")] = Arg(args, "clientedition") + "," + Arg(args, "language") + "," + Arg(args, "type") + "," + Arg(args, "token");
             return Ok("registerinstallationdevice");
         }
 
@@ -200,22 +201,23 @@ namespace GameServer
             return Ok(name);
         }
 
-        /// <summary>The server's time, the edition's calendar as the track activation's XML (each track enabled while it
+        /// <summary>The server's time, the edition's calendar as the track activation's XML (its Track elements, as the client's
+        /// XmlTrackActivatorContainer reads them; each track enabled while it
         /// runs) and the number of its tracks.</summary>
         private string GetCompetitionCalendar(Dictionary<string, string> args)
         {
             List<CalendarTrack> calendar;
             if (!calendars.TryGetValue(Arg(args, "edition"), out calendar)) calendar = new List<CalendarTrack>();
             long now = NowMs();
-            var xml = new StringBuilder("<TrackActivation><Tracks>");
+            var xml = new StringBuilder("<TrackActivation>");
             for (int i = 0; i < calendar.Count; i++)
             {
                 CalendarTrack t = calendar[i];
-                xml.Append("<Track Id=\"" + (i + 1) + "\" TrackId=\"" + t.TrackId + "\" WeatherId=\"" + t.WeatherId + "\" RaceClass=\"" + t.RaceClass
+                xml.Append("<Track Id=\"" + (i + 1) + "\"" + (t.Track != null ? " Track=\"" + t.Track + "\"" : "") + " TrackId=\"" + t.TrackId + "\" WeatherId=\"" + t.WeatherId + "\" RaceClass=\"" + t.RaceClass
                     + "\" IsQualifier=\"" + (t.IsQualifier ? "true" : "false") + "\" IsEnabled=\"" + (t.StartMs <= now && now < t.EndMs ? "true" : "false")
                     + "\" TimeEnable=\"" + t.StartMs + "\" TimeStart=\"" + t.StartMs + "\" TimeEnd=\"" + t.EndMs + "\" />");
             }
-            xml.Append("</Tracks></TrackActivation>");
+            xml.Append("</TrackActivation>");
             return Ok("getcompetitioncalendar", now, xml.ToString(), calendar.Count);
         }
 

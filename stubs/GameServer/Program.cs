@@ -6,7 +6,8 @@ namespace GameServer
 {
     public static class Program
     {
-        /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N]</summary>
+        /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N] [--qualifier EDITION,TRACK,DAYS]
+        /// (a qualifier of the edition's calendar on the track, starting in DAYS days, for a day)</summary>
         public static int Main(string[] args)
         {
             int port = 8770;
@@ -15,6 +16,12 @@ namespace GameServer
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
                 if (args[i] == "--version") server.RequiredVersion = int.Parse(args[i + 1]);
+                if (args[i] == "--qualifier")
+                {
+                    string[] q = args[i + 1].Split(',');
+                    DateTime start = DateTime.UtcNow.AddDays(double.Parse(q[2], System.Globalization.CultureInfo.InvariantCulture));
+                    server.AddCalendarTrack(q[0], 1, 1, 1, true, start, start.AddDays(1), q[1]);
+                }
             }
             using (var host = new GameServerHost(server, port))
             {

@@ -17,6 +17,7 @@ namespace Plugins
         public static TrackingPlugin HasOffersPlugin = new TrackingPlugin();
         public static AdMobPlugin AdMobPlugin = new AdMobPlugin();
         public static AppStore IabPlugin = new AppStore();
+        public static PushMessagePlugin PushMessagePlugin = new PushMessagePlugin();
 
         /// <summary>Makes new plug-ins (a fresh device).</summary>
         public static void Reset()
@@ -29,6 +30,7 @@ namespace Plugins
             HasOffersPlugin = new TrackingPlugin();
             AdMobPlugin = new AdMobPlugin();
             IabPlugin = new AppStore();
+            PushMessagePlugin = new PushMessagePlugin();
         }
     }
 
