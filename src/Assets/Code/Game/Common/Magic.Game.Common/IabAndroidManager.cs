@@ -6,9 +6,9 @@ public class IabAndroidManager : IabStoreManager
     public override void Initialize()
     {
         base.Initialize();
-        // Google Play's billing: the store plug-in's Java class, answering to the Android billing object (the
-        // IabAndroidPlugin of the first commit adds the store's public key, KeyStore, which does not build yet)
-        IabPlugin plugin = new UnityEngine.GameObject("IabAndroidPlugin").AddComponent<IabPlugin>();
+        // Google Play's billing: the store plug-in's Java class, answering to the Android billing object (it sends the
+        // store's public key and the package's products)
+        IabPlugin plugin = new UnityEngine.GameObject("IabAndroidPlugin").AddComponent<IabAndroidPlugin>();
         AddChild(plugin);
         Billing = plugin;
     }
