@@ -85,5 +85,8 @@ public class StateScheduleNotifications : State
 
             yield return 0;
         }
+
+        // scheduled: the sync step is done (the server sync manager goes on with its next one)
+        OnSuccess();
     }
 }

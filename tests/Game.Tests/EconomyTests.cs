@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using AdGeometry;
+using App.Core;
 using Achievements2;
 using GameServer;
 using Http;
@@ -18,8 +19,34 @@ namespace Game.Tests
     /// <summary>The economy and achievements as far as they build: the inventory's counts and their wire form, and the
     /// achievement settings read from the game-server stand-in.</summary>
     [Collection("network")]
-    public class EconomyTests : ServerBootTest
+    public class EconomyTests : DeviceBootTest
     {
+        [Fact]
+        public void J31TheShopSellsAnItemForCoinsAfterConfirmationAndTheNextSyncSendsIt()
+        {
+            BootDevice();
+            IabManager iab = State.Get<IabManager>();
+            Assert.Equal(100, iab.Inventory.GetItemCounts().GetCount("c")); // the initial inventory, uploaded at the start
+            StateGameShop shop = OpenShop();
+            Assert.Contains(EngineLoop.Gui, d => d.Text == "StateGameShop.TextTitle.hp");
+
+            Click(490, 360); // the hp item's Buy button: the confirmation
+            StateGameShopConfirm confirm = State.Get<StateGameShopConfirm>();
+            Assert.True(confirm.IsActive());
+            Click(310, 400); // Ok
+            Assert.True(confirm.Confirmed);
+            Assert.Equal(80, iab.Inventory.GetItemCounts().GetCount("c"));
+            Assert.Equal(1, iab.Inventory.GetItemCounts().GetCount("hp"));
+            Assert.True(State.Get<StateMessage>().IsActive()); // "purchased"
+
+            // the transfer is sent with the next sync of the server sync manager (as the menu bar starts it)
+            string installation = Global.LoadOrCreateInstallationId();
+            Assert.Equal(100, server.InventoryCount(installation, "c"));
+            State.Get<ServerSyncManager>().StartSync();
+            RunUntil(() => iab.Inventory.GetTransfers().Count == 0); // StateSendVirtualPurchases: the server paid it
+            Assert.Equal(new[] { 80, 1 }, new[] { server.InventoryCount(installation, "c"), server.InventoryCount(installation, "hp") });
+        }
+
         [Fact]
         public void J33_AchievementSettingsComeFromTheServer()
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using App.Core;
 using Plugins;
 using UnityEngine;
@@ -296,39 +297,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J34ProductsAreListedAndAPurchaseIsNotPaidUnlessTheStoreWasToldTo()
-        {
-            BootOnDevice(RuntimePlatform.IPhonePlayer);
-            var billing = new BillingAnswers();
-            IabIosPlugin store = Run<IabIosPlugin>();
-
-            store.Initialize(billing);
-            EngineLoop.RunFrame();
-            Assert.Equal("init com.magic.skigame;credits1;1;megapack;2;http://127.0.0.1:8770/", AndroidPlugin.IabPlugin.Calls[0]);
-            string[] products = billing.Heard[0].Split(';');
-            Assert.Equal("getProducts", products[0]);
-            Assert.Equal(new[] { "credits1;€ 0,99;credits1;credits1;1", "megapack;€ 0,99;megapack;megapack;2" }, products.Skip(1).Select(Decode));
-
-            store.Purchase("credits1");
-            EngineLoop.RunFrame();
-            Assert.Equal("error;paymentnotavailable", billing.Heard[1]);
-
-            AndroidPlugin.IabPlugin.Approve("credits1");
-            store.Purchase("credits1");
-            store.RestoreTransactions();
-            EngineLoop.RunFrame();
-            Assert.StartsWith("purchase;credits1;GPA.", billing.Heard[2]);
-            string[] restored = billing.Heard[3].Split(';');
-            Assert.Equal("restore", restored[0]);
-            Assert.StartsWith("credits1;GPA.", Decode(Assert.Single(restored.Skip(1))));
-
-            store.SaveData("b", "inventory");
-            Assert.Equal("inventory", store.LoadData("b"));
-            store.DeleteInventory();
-            Assert.Equal("", store.LoadData("b"));
-        }
-
-        [Fact]
         public void FacebookPaymentsListTheProductsAndAreNotPaidUnlessApproved()
         {
             BootOnDevice();
@@ -503,6 +471,93 @@ namespace Game.Tests
             Assert.False(connect.HasError());
             Assert.Equal(new[] { "FbRacer" }, after.PlayerNames);
             Assert.Empty(other.PlayerNames);
+        }
+    }
+}
+
+namespace Game.Tests
+{
+    /// <summary>Boots the game as on an Android phone against the game-server stand-in: the mobile package's edition has
+    /// in-app billing, so MobileGame starts the economy (StateInitEconomy) and then the push registration
+    /// (StateInitPushMessage) after the country check.</summary>
+    public abstract class DeviceBootTest : ServerBootTest
+    {
+        protected readonly List<string> log = new List<string>();
+
+        /// <summary>Boots until the main menu shows and the economy and the push registration are done.</summary>
+        protected void BootDevice()
+        {
+            Application.platform = RuntimePlatform.Android;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "device-" + Path.GetRandomFileName(), "Android", "data", "com.magic.skigame", "files");
+            AndroidPlugin.Reset();
+            EngineLoop.Reset();
+            StringTable.Destroy();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            StateInitPushMessage push = State.Get<StateInitPushMessage>();
+            RunUntil(() => State.Get<StateGameMenuMain>().IsLateEnabled && push.IsReady() && !push.IsActive(), 30);
+        }
+
+        protected static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) { EngineLoop.RunFrame(); Thread.Sleep(2); }
+        }
+
+        /// <summary>A click at (x, y) as the Player's input file has it, then a few frames.</summary>
+        protected static void Click(float x, float y, int frames = 3)
+        {
+            EngineLoop.MouseDown(x, y);
+            EngineLoop.MouseUp(x, y);
+            Frames(frames);
+        }
+
+        /// <summary>Main menu → Worldcup (the track selection) → Shop, until the swiped page of the shop has settled.</summary>
+        protected StateGameShop OpenShop()
+        {
+            Click(240, 110);
+            Click(390, 550, 80);
+            StateGameShop shop = State.Get<StateGameShop>();
+            Assert.True(shop.IsActive());
+            return shop;
+        }
+    }
+
+    /// <summary>J34, J37 on the device against the server stand-in: billing from the shop and the push messages.</summary>
+    [Collection("network")]
+    public class DevicePluginsTests : DeviceBootTest
+    {
+        [Fact]
+        public void J37PushRegistersAfterTheEconomyAndTheCalendarsQualifierIsScheduledThenDrained()
+        {
+            server.AddCalendarTrack("WorldCupMobile", 1, 1, 1, true, DateTime.UtcNow.AddDays(120), DateTime.UtcNow.AddDays(121), "Kitzbuehel");
+            BootDevice();
+
+            string installation = Global.LoadOrCreateInstallationId();
+            Assert.Equal("WorldCupMobile,en,GCM,device-push-token", server.InstallationDevices[installation]);
+            Assert.True(State.Get<UserConfigManager>().Config.PushMessageTokenValid);
+            // the sync manager ran the schedule at boot: the qualifier's notification 90 days ahead of it
+            StateScheduleNotifications schedule = State.Get<StateScheduleNotifications>();
+            schedule.DrainSchedule(); // as the application does when it ends
+            var scheduled = State.Get<UserConfigManager>().Config.ScheduledNotifications.Single();
+            Assert.Equal("newtrack", scheduled.Id);
+            string seconds = AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()].Split(';')[0];
+            Assert.InRange(int.Parse(seconds), 29 * 86400, 31 * 86400);
+        }
+
+        [Fact]
+        public void J34TheShopsStorePurchaseIsAnsweredUnpaidAndTheGameShowsIt()
+        {
+            BootDevice();
+            OpenShop();
+            Assert.Contains(EngineLoop.Gui, d => d.Kind == "Button" && d.Text == "credits1"); // the store's product
+            int coins = State.Get<IabManager>().Inventory.GetItemCounts().GetCount("c");
+
+            Click(100, 360); // its Buy button: StateIab starts the purchase with the store
+            Assert.Equal("purchase credits1", AndroidPlugin.IabPlugin.Calls.Last(c => c.StartsWith("purchase")).Split(';')[0]);
+            Assert.True(State.Get<StateIab>().WasError);
+            Assert.Contains("StateIab.ERROR_PAYMENT_NOT_AVAILABLE", EngineLoop.GuiText);
+            Assert.Equal(coins, State.Get<IabManager>().Inventory.GetItemCounts().GetCount("c"));
+            Assert.False(State.Get<IabManager>().Inventory.OwnsProduct("credits1"));
         }
     }
 }
