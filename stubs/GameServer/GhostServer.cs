@@ -82,6 +82,14 @@ namespace GameServer
         /// <summary>Every batch line received (plain), for a look at what the client sent.</summary>
         public readonly List<string> Received = new List<string>();
 
+        /// <summary>Registers a player (as the register command does) with the password as the client sends it.</summary>
+        public Player AddPlayer(string nick, string password)
+        {
+            var player = new Player { Id = nextPlayerId++, Nick = nick, Password = password, Email = nick + "@example.org" };
+            players[nick] = player;
+            return player;
+        }
+
         public Player FindPlayer(string nick)
         {
             lock (sync)
@@ -192,6 +200,7 @@ namespace GameServer
                 case "getworldcupleaders": return Ok(name, "(" + string.Join(",", Leaders()) + ")");
                 case "queryplayers": return QueryPlayers(args);
                 case "errorproducer": return Error(name, (E)IntArg(args, "errorcode"), "error " + IntArg(args, "errorcode") + " as asked");
+                case "registerinstallationdevice": return RegisterInstallationDevice(args);
                 case "getinventory": return GetInventory(args);
                 case "setinventory": return SetInventory(args);
                 case "virtualpurchase": return VirtualPurchase(args);
@@ -257,6 +266,8 @@ namespace GameServer
                 case "getmultighosts":
                     return GetMultiGhosts(me, args);
             }
+            string duelAnswer = RunDuel(name, args, me);
+            if (duelAnswer != null) return duelAnswer;
             return Error(name, E.ERROR_UNKNOWNCOMMAND, "unknown command " + name);
         }
 
