@@ -56,6 +56,7 @@ namespace UnityEngine
             GuiText = "";
             Time.time = 0f;
             Time.deltaTime = 0f;
+            Time.timeScale = 1f;
             Time.frameCount = 0;
             Clock.Restart(); // realtimeSinceStartup counts from the start of the run
             Application.isQuitting = false;
@@ -92,8 +93,9 @@ namespace UnityEngine
         public static bool RunFrame()
         {
             Time.frameCount++;
-            Time.deltaTime = TimeStep;
-            Time.time += TimeStep;
+            Time.unscaledDeltaTime = TimeStep;
+            Time.deltaTime = TimeStep * Time.timeScale;  // Unity's frame time is scaled: 0 while the game is paused
+            Time.time += Time.deltaTime;
             List<Event> events = new List<Event>(pending);
             pending.Clear();
             ApplyInput(events);

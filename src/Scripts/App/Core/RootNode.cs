@@ -105,7 +105,7 @@ public class RootNode : MonoBehaviour
 
 	public void Update()
 	{
-		appTime += Time.deltaTime;
+		appTime += Time.unscaledDeltaTime;  // the application's time goes on while the game is paused (time scale 0)
 		if (focused)
 		{
 			appTimeFocused += Time.deltaTime;

@@ -638,6 +638,11 @@ public abstract class State : ControlNode
 			LeaveState();
 			return;
 		}
+		foreach (State dialog in dialogs)
+		{
+			RemoveChild(dialog);
+		}
+		dialogs.Clear();
 		parent.RemoveChild(this);
 		if (next != PreviousState)
 		{
@@ -883,7 +888,10 @@ public abstract class State : ControlNode
 	public void changeState<T>() where T : State { SetDesiredState<T>(); }
 
 	/// <summary>Runs the one state of class T as a dialog over this one (a child) and returns it.</summary>
-	public T PushDialogState<T>() where T : State { return Activate<T>(); }
+	public T PushDialogState<T>() where T : State { T dialog = Activate<T>(); dialogs.Add(dialog); return dialog; }
+
+	/// <summary>The dialogs pushed over this state: they close when it is switched away from.</summary>
+	private readonly List<State> dialogs = new List<State>();
 
 	public T getChild<T>() where T : State { return PushDialogState<T>(); }
 
