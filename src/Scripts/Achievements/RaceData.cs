@@ -163,7 +163,7 @@ namespace Achievements3
             {
                 using (var memoryStream = new MemoryStream())
                 {
-                    ProtoBuf.Meta.RuntimeTypeModel.Default.Serialize(memoryStream, this);
+                    ProtoBuf.Meta.RuntimeTypeModel.Default.Serialize(memoryStream, (object)this);  // as the run-time type (a RaceGameData), as protobuf-net 2 wrote it
                     return Convert.ToBase64String(memoryStream.ToArray());
                 }
             }
