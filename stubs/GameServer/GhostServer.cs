@@ -213,6 +213,7 @@ namespace GameServer
             {
                 case "newgame":
                     session.Game = Key(args);
+                    issuedCredits.Add(session.Id * 100 + 1);
                     return Ok(name, session.Id * 100 + 1, 0);
                 case "sendgame":
                     return SendGame(session, args);
@@ -266,6 +267,8 @@ namespace GameServer
                 case "getmultighosts":
                     return GetMultiGhosts(me, args);
             }
+            string achievementAnswer = RunAchievements(name, args, me);
+            if (achievementAnswer != null) return achievementAnswer;
             string duelAnswer = RunDuel(name, args, me);
             if (duelAnswer != null) return duelAnswer;
             return Error(name, E.ERROR_UNKNOWNCOMMAND, "unknown command " + name);

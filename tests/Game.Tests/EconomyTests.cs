@@ -71,6 +71,31 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J33_FiveCleanTrainingRunsAwardProfessionalWhichThePopupShowsAndTheServerAnswersForTheLogin()
+        {
+            string assets = Application.dataPath;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "achievements-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig"));  // a first start: no rate prompt on entering the race
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            var output = new StringWriter();
+            // the Player's input: login as Anna, then the race of race.txt five times (Escape, Start, a tap)
+            Player.Program.Run("RootNode", 1915, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/achievements.txt"))), output);
+            try
+            {
+                Assert.Contains("getachievements;0;Anna;()", output.ToString());            // the login's sync: answered, no error box
+                Assert.True(State.Get<StateGameRaceFinished>().IsActive());
+                AchievementManager achievements = State.Get<AchievementManager>();
+                Assert.True(achievements.IsTriggeredAchievement(3));                     // Professional: five clean finishes
+                Assert.Contains(achievements.TriggeredAchievements, a => a.Id == 3);
+                Assert.Contains("Label (x:290, y:20, w:300, h:30) \"AchievementNotification\"", output.ToString()); // the popup showed it
+            }
+            finally
+            {
+                File.Delete(Path.Combine(assets, "userconfig"));
+            }
+        }
+
+        [Fact]
         public void InventoryCountsMergeClampAndTravelAsText()
         {
             string rest;

@@ -1,0 +1,60 @@
+// Stand-in for the game's server (not rebuilt): the achievement commands of AchievementManager. sendachievements keeps
+// the triggered achievements (id and count) that a player sends with the credit of a game the stand-in started
+// (newgame); getachievements answers a player's kept ones; getrankinfo answers the quests' ranks (the stand-in runs no
+// competitions: none).
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using E = Networking.ClientCommand.ErrorCodes;
+
+namespace GameServer
+{
+    public partial class GhostServer
+    {
+        /// <summary>Each player's triggered achievements: id → how often it was sent.</summary>
+        private readonly Dictionary<string, Dictionary<int, int>> achievements = new Dictionary<string, Dictionary<int, int>>(System.StringComparer.OrdinalIgnoreCase);
+        /// <summary>The credits that newgame handed out.</summary>
+        private readonly HashSet<int> issuedCredits = new HashSet<int>();
+
+        /// <summary>The triggered achievements kept for a player (id → count).</summary>
+        public Dictionary<int, int> AchievementsOf(string nick)
+        {
+            lock (sync)
+            {
+                Dictionary<int, int> kept;
+                return achievements.TryGetValue(nick, out kept) ? new Dictionary<int, int>(kept) : new Dictionary<int, int>();
+            }
+        }
+
+        private string RunAchievements(string name, Dictionary<string, string> args, Player me)
+        {
+            switch (name)
+            {
+                case "getachievements":
+                {
+                    string nick = Arg(args, "nick").Length > 0 ? Arg(args, "nick") : me.Nick;
+                    Dictionary<int, int> kept;
+                    achievements.TryGetValue(nick, out kept);
+                    string triggered = "(" + string.Join(",", (kept ?? new Dictionary<int, int>()).Select(a => "(" + a.Key + "," + a.Value + ")")) + ")";
+                    return Ok(name, nick, triggered, "()", "()");
+                }
+                case "sendachievements":
+                {
+                    if (!issuedCredits.Contains(IntArg(args, "credit")))
+                        return Error(name, E.ERROR_INVALIDCREDIT, "credit " + Arg(args, "credit") + " was not handed out");
+                    Dictionary<int, int> kept;
+                    if (!achievements.TryGetValue(me.Nick, out kept)) achievements[me.Nick] = kept = new Dictionary<int, int>();
+                    foreach (Match m in Regex.Matches(Arg(args, "achievements"), "\\((-?\\d+),(-?\\d+)\\)"))
+                    {
+                        int id = int.Parse(m.Groups[1].Value), count = int.Parse(m.Groups[2].Value), old;
+                        kept[id] = (kept.TryGetValue(id, out old) ? old : 0) + count;
+                    }
+                    return Ok(name);
+                }
+                case "getrankinfo":
+                    return Ok(name, "()");
+            }
+            return null;
+        }
+    }
+}
