@@ -393,6 +393,39 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J41_TheMainMenusAvatarButtonOpensTheAvatarWhoseChosenDressAndHelmetTheProfileKeeps()
+        {
+            Boot();
+            string assets = Application.dataPath;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "avatar-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig"));
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));  // the boot reads package.xml from the project folder
+            var output = new StringWriter();
+            // the Player's input: Avatar, the next dress, the next feature (Helmet), the next helmet, Back
+            Player.Program.Run("RootNode", 36, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/avatar.txt"))), output);
+            try
+            {
+                // each feature's variation as the screen showed it when opened and after the next arrow
+                var shown = System.Text.RegularExpressions.Regex.Matches(output.ToString(), "Label \\(x:300, y:180, w:200, h:40\\) \"(\\d)/(\\d)\"")
+                    .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value + "/" + m.Groups[2].Value).ToList();
+                Assert.Equal(4, shown.Count);
+                int dress = int.Parse(shown[0].Substring(0, 1)) - 1, helmet = int.Parse(shown[2].Substring(0, 1)) - 1;
+                Assert.Equal((dress + 1) % 3 + 1 + "/3", shown[1]);                                     // the next of three dresses
+                Assert.False(State.Get<StateGameAvatar>().IsActive());                                 // Back closed it
+                var settings = State.Get<ProfileManager>().CurrentProfile.Settings;
+                Assert.Equal(((dress + 1) % 3).ToString(), settings["Dress"]);                         // kept in the profile
+                Assert.Equal(((helmet + 1) % 2).ToString(), settings["Helmet"]);
+                string colour;
+                Assert.True(settings.TryGetValue("DressColor1", out colour));                          // the dress's colours
+            }
+            finally
+            {
+                foreach (string saved in new[] { "userconfig", "Profiles.xml", "OfflineProfiles.xml" })
+                    File.Delete(Path.Combine(assets, saved));
+            }
+        }
+
+        [Fact]
         public void J44_FpsDisplayCountsFramesWhenShowStatsIsOnInTheConfig()
         {
             var output = new StringWriter();
