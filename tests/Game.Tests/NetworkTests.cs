@@ -270,9 +270,7 @@ namespace Game.Tests
             Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
             RunUntil(() => menu.CanvasLoggedIn.Visible && EngineLoop.GuiText.Contains("\"Anna\""));
             Assert.False(menu.CanvasLoggedOut.Visible);
-            // logged in, the main menu syncs the achievements (getachievements), which the server stand-in does not know: Ok
-            RunUntil(() => EngineLoop.GuiText.Contains("unknown command getachievements"));
-            click("Ok");
+            // logged in, the main menu syncs the achievements (getachievements), which the server stand-in answers
             RunUntil(() => !State.Get<StateNetworkTransfer>().IsActive());
 
             click("User"); // the user menu opens: Logout asks before it deletes the profile; Cancel keeps it
