@@ -46,6 +46,7 @@ namespace Plugins
         {
             string[] values = System.Array.ConvertAll(args ?? new object[0], a => a == null ? "" : a.ToString());
             Calls.Add(methodName + " " + string.Join(";", values));
+            UnityEngine.Debug.Log("plug-in " + GetType().Name + ": " + methodName + " " + string.Join(";", values)); // the device's log
             Answer(methodName, values);
         }
 
