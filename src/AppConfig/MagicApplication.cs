@@ -71,13 +71,6 @@ public class MagicApplication : State
 		ControlNode.GetRoot().AddChild(State.GetSystem<ScreenManager>());
 		// and so do the sound groups' volumes, which the application sets from the user config
 		ControlNode.GetRoot().AddChild(State.GetSystem<SoundGroupManager>());
-	}
-
-	/// <summary>The loading screen starts once the whole application has initialized (its plug-ins, such as the ad
-	/// banner that the loading screen shows, are set up by the subclasses' Initialize).</summary>
-	protected override void OnLateEnable()
-	{
-		base.OnLateEnable();
 		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": started, state StateLoading", null);
 		AddChild(State.Get<StateLoading>());
 	}

@@ -55,15 +55,16 @@ public class ControlNode : MagicBehaviour
 	}
 
 	/// <summary>Sends the message to every node of the tree, parents first, until a node consumes it;
-	/// with includeInactive false only active nodes get it.</summary>
-	public static void Broadcast(object message, bool includeInactive)
+	/// with includeInactive false only active nodes get it. True when a node consumed it.</summary>
+	public static bool Broadcast(object message, bool includeInactive)
 	{
 		if (root == null)
 		{
-			return;
+			return false;
 		}
 		bool consumed = false;
 		root.Deliver(message, includeInactive, ref consumed);
+		return consumed;
 	}
 
 	public static void Create(object message, bool includeInactive) { Broadcast(message, includeInactive); }

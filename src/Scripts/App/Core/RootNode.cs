@@ -121,7 +121,8 @@ public class RootNode : MonoBehaviour
 		{
 			StartNext(root);
 		}
-		if (ConnectionState2.GetKeyDown(KeyCode.Escape))
+		// the back key is first the key binding message (a device's web view takes it over the states), then the states' back
+		if (ConnectionState2.GetKeyDown(KeyCode.Escape) && !ControlNode.Broadcast(new EscapeKeyBinding(), false))
 		{
 			State.SendBack(root);
 		}
