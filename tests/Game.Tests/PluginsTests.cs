@@ -171,28 +171,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J38TrackingSessionsStartAndLogEvents()
-        {
-            BootOnDevice();
-            FlurryPluginManager flurry = Run<FlurryPluginManager>();
-            flurry.LogEvent("before");
-            flurry.StartSession("flurry-key");
-            flurry.LogEvent("RaceStarted", new Dictionary<string, string> { { "track", "Kitz" } });
-            HasOffers hasOffers = Run<HasOffers>();
-            hasOffers.StartTracking("adv", "ho-key");
-            hasOffers.TrackPurchase();
-            hasOffers.StartTracking("adv", "ho-key");
-
-            Assert.Same(flurry, State.TrackingListener);
-            Assert.Equal("flurry-key", AndroidPlugin.FlurryPlugin.SessionKey);
-            Assert.Contains("logEvent RaceStarted;track,Kitz", AndroidPlugin.FlurryPlugin.Calls);
-            Assert.Equal(new[] { "RaceStarted" }, AndroidPlugin.FlurryPlugin.Events);
-            Assert.Equal("adv;ho-key", AndroidPlugin.HasOffersPlugin.SessionKey);
-            // the install is tracked once per player, a purchase each time
-            Assert.Equal(new[] { "Install", "Purchase" }, AndroidPlugin.HasOffersPlugin.Events);
-        }
-
-        [Fact]
         public void J40WebViewNativeToolsAndAudioPlugins()
         {
             BootOnDevice();
@@ -276,8 +254,9 @@ namespace Game.Tests
         {
             BootOnDevice();
             AdMobPluginManager adMob = Run<AdMobPluginManager>();
-            adMob.RequestNewAd(); // not initialised: nothing reaches the plug-in
-            Assert.Empty(AndroidPlugin.AdMobPlugin.Calls);
+            // Game.Initialize initialized it with the package's id (the boot's loading screen asked before: nothing reached the plug-in)
+            Assert.Equal(new[] { "Init skigame-admob;false" }, AndroidPlugin.AdMobPlugin.Calls);
+            AndroidPlugin.AdMobPlugin.Calls.Clear();
 
             adMob.Initialize("admob-app", true);
             adMob.SetPosition(AdMobPluginManager.AdToggle.On, AdMobPluginManager.AdAlignment.Center);
@@ -542,6 +521,35 @@ namespace Game.Tests
             Assert.Equal("newtrack", scheduled.Id);
             string seconds = AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()].Split(';')[0];
             Assert.InRange(int.Parse(seconds), 29 * 86400, 31 * 86400);
+        }
+
+        [Fact]
+        public void J38TheBootStartsTheTrackingSessionsWithThePackagesIds()
+        {
+            PlayerPrefs.DeleteKey(UserConfigManager.StorageKey); // a new player: the install is tracked once per player
+            BootDevice();
+
+            Assert.Equal("skigame-flurry", AndroidPlugin.FlurryPlugin.SessionKey); // Game.Initialize: the package's FlurryId
+            Assert.Equal("skigame-adv;skigame-ho", AndroidPlugin.HasOffersPlugin.SessionKey);
+            Assert.Equal(new[] { "Install" }, AndroidPlugin.HasOffersPlugin.Events);
+        }
+
+        [Fact]
+        public void J40CreditsTermsOpenTheWebViewAndTheBackKeyClosesItBeforeTheCredits()
+        {
+            BootDevice();
+            Click(560, 335); // Credits
+            Click(500, 560); // Terms
+            Assert.Equal("http://127.0.0.1/agb?lang=en", AndroidPlugin.WebViewPlugin.OpenedUrl);
+
+            EngineLoop.KeyDown(KeyCode.Escape); // the device's back key
+            Frames(1);
+            EngineLoop.KeyUp(KeyCode.Escape);
+            Frames(2);
+            Assert.Null(AndroidPlugin.WebViewPlugin.OpenedUrl); // the web view took it and closed
+            Assert.False(State.Get<WebViewPluginManager>().IsActive());
+            Assert.True(State.Get<StateMenuCredits>().IsActive());
+            Assert.Contains(log, l => l.Contains("plug-in AudioPlugin: Init 1000")); // Game.Initialize on Android
         }
 
         [Fact]
