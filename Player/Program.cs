@@ -121,7 +121,7 @@ namespace Player
     /// <summary>
     /// The input file: one event a line, "FRAME WHAT ARGS". WHAT is click X Y, click TEXT (the drawn
     /// text of a button), down X Y, up X Y, key NAME (down on the frame, up on the next), keydown NAME,
-    /// keyup NAME, type TEXT, drag X Y (the held mouse moves) or wheel LINES (positive: down). GUI coordinates: pixels from the top left. Lines starting with # are notes.
+    /// keyup NAME, type TEXT, drag X Y (the held mouse moves), wheel LINES (positive: down) or tilt X Y Z (the device's acceleration). GUI coordinates: pixels from the top left. Lines starting with # are notes.
     /// </summary>
     public sealed class InputScript
     {
@@ -171,6 +171,7 @@ namespace Player
                     case "keydown": EngineLoop.KeyDown((KeyCode)Enum.Parse(typeof(KeyCode), arg)); break;
                     case "keyup": EngineLoop.KeyUp((KeyCode)Enum.Parse(typeof(KeyCode), arg)); break;
                     case "type": EngineLoop.Type(arg); break;
+                    case "tilt": Input.acceleration = new Vector3(float.Parse(xy[0]), float.Parse(xy[1]), float.Parse(xy[2])); break;
                     default: throw new FormatException("unknown input event " + what);
                 }
             }

@@ -76,12 +76,18 @@ public class ModeGameRace : ModeRace
 		}
 	}
 
-	/// <summary>The race world runs every frame once its track is loaded (the skiers wait until the race starts).</summary>
+	/// <summary>The race world runs every frame once its track is loaded (the skiers wait until the race starts); the player's controls feed it.</summary>
 	public override void UpdateOrdered()
 	{
 		base.UpdateOrdered();
 		if (RaceWorld != null && RaceWorld.trackLoaded)
 		{
+			// the player's controls are recorded into his round at the step the race world runs next (the ghost replays them)
+			SkierRun player = RaceWorld.GetPlayerSkier();
+			if (LiveControls != null && !IsReplay && player != null && RaceWorld.IsRaceStarted())
+			{
+				LiveControls.Update(ref player.Session.CurrentRound().keyEvents, ((SkierBase)player).GetStateIndex());
+			}
 			RaceWorld.Update();
 		}
 	}

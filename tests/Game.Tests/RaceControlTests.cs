@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J23/J24: the controls, the race camera and the HUD during a race started from the main menu.</summary>
+    [Collection("EngineLoop")]
+    public class RaceControlTests
+    {
+        private static string assets;
+
+        // boots to the main menu as the Player does, then feeds Player/examples/race-controls.txt up to the frame `last`
+        private static void BootAndRace(int last, Action<int> eachFrame)
+        {
+            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))  // the menu's country check asks it
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try { Race(last, eachFrame); }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    File.Delete(Path.Combine(assets, "userconfig"));  // the next boot starts without the race's user config
+                }
+            }
+        }
+
+        private static void Race(int last, Action<int> eachFrame)
+        {
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "race-controls-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig"));  // a first start, as the input expects
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            Input.acceleration = Vector3.zero;
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();
+
+            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/race-controls.txt"));
+            for (int frame = Time.frameCount + 1; frame <= last; frame++)
+            {
+                foreach (string line in input)
+                {
+                    string[] e = line.Split(' ');
+                    if (e[0] != frame.ToString()) continue;
+                    if (e[1] == "click") { EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3])); EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3])); }
+                    if (e[1] == "tilt") Input.acceleration = new Vector3(float.Parse(e[2]), float.Parse(e[3]), float.Parse(e[4]));
+                    if (e[1] == "keydown") EngineLoop.KeyDown((KeyCode)Enum.Parse(typeof(KeyCode), e[2]));
+                }
+                EngineLoop.RunFrame();
+                eachFrame(frame);
+            }
+        }
+
+        [Fact]
+        public void J23_TiltAndThrottleFromTheInputSteerThePlayersSkierAndAreRecordedInHisRound()
+        {
+            float xBeforeTilt = float.NaN, xAfterTilt = float.NaN;
+            BootAndRace(300, frame =>
+            {
+                ModeGameRace r = State.Get<ModeGameRace>();
+                if (frame == 239) xBeforeTilt = r.RaceWorld.GetPlayerSkier().PhysicsSettings.GetPosition().X;
+                if (frame == 300) xAfterTilt = r.RaceWorld.GetPlayerSkier().PhysicsSettings.GetPosition().X;
+            });
+
+            ModeGameRace race = State.Get<ModeGameRace>();
+            Assert.Equal("TiltAuto", ((App.Controls.ControlSchemeManager)race.LiveControls).ResetSent().name);  // a first start's scheme
+            // the tilt (x 0.25, twice at the default sensitivity) is the analog steering, the up key the throttle, both recorded
+            // into the player's round at the step the race world ran next
+            var events = race.RaceWorld.GetPlayerSkier().Session.CurrentRound().keyEvents.GetEvents();
+            var steer = events.Find(e => e.Key == (int)Skiing.ControlInputBase.Controls.STEERING_ANALOG && e.Value != 0f);
+            var throttle = events.Find(e => e.Key == (int)Skiing.ControlInputBase.Controls.THROTTLE && e.Value != 0f);
+            Assert.Equal(0.5f, steer.Value, 3);
+            Assert.Equal(1f, throttle.Value);
+            Assert.True(steer.Frame > 0 && steer.Frame == throttle.Frame);
+            Assert.InRange(xBeforeTilt, -0.1f, 0.1f);  // straight down the slope's middle (+z) until the tilt
+            Assert.True(xAfterTilt > 3f, "the skier turns right: x " + xAfterTilt);
+        }
+
+        [Fact]
+        public void J24_TheHudsCameraButtonSwitchesTheFollowCameraToFirstPersonAndBackAndTheHudShowsTheSpeed()
+        {
+            var seen = new System.Collections.Generic.List<string>();
+            BootAndRace(230, frame =>
+            {
+                ModeGameRace r = State.Get<ModeGameRace>();
+                if (frame != 149 && frame != 170 && frame != 230) return;
+                Vector3 cam = r.RaceWorld.CameraObject.transform.position;
+                Achievements.Vec3 skier = r.RaceWorld.GetPlayerSkier().PhysicsSettings.GetPosition();
+                bool firstPerson = r.RaceWorld.GetRaceUiCameraRig().IsFirstPersonActive;
+                Assert.Equal(firstPerson, (State.Get<UserConfigManager>().Config as XmlGameUserConfig).FirstPerson);  // kept for the next race
+                if (firstPerson) Assert.True(Vector3.Distance(cam, new Vector3(skier.X, skier.Y, skier.Z)) < 2f);  // at the skier's eyes
+                else Assert.True(cam.z < skier.Z - 5f && cam.y > skier.Y + 3f);  // the follow camera: behind and above him
+                seen.Add(frame + (firstPerson ? " first person" : " follow"));
+            });
+            Assert.Equal(new[] { "149 follow", "170 first person", "230 follow" }, seen);
+
+            // the HUD shows the player's speed in km/h
+            int kmh = (int)Mathf.Abs(State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier().GetTotalDistance() * 3.6f);
+            Assert.True(kmh > 20);
+            Assert.Contains("\"" + kmh + " km/h\"", EngineLoop.GuiText);
+        }
+    }
+}
