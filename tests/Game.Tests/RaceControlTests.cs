@@ -21,6 +21,7 @@ namespace Game.Tests
                 finally
                 {
                     Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    Input.acceleration = Vector3.zero;  // the device lies flat again for the next test
                     File.Delete(Path.Combine(assets, "userconfig"));  // the next boot starts without the race's user config
                 }
             }
