@@ -60,6 +60,7 @@ namespace UnityEngine
             Clock.Restart(); // realtimeSinceStartup counts from the start of the run
             Application.isQuitting = false;
             Input.held.Clear();
+            Input.acceleration = Vector3.zero; // a new run starts with the device lying flat
             GUI.ResetAll();
             Application.isQuitting = false;
             ResetScene();
