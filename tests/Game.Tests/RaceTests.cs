@@ -265,33 +265,44 @@ namespace Game.Tests
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "race-" + Path.GetRandomFileName());
             File.Delete(Path.Combine(assets, "userconfig"));  // a fresh user config: the track selection's choice
             Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
-            EngineLoop.Reset();
-            EngineLoop.StartScene(typeof(RootNode));
-            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
-
-            // the Player's input: Worldcup, Training (Kitzbuehel), the start menu's Start, the tap that starts the run
-            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/race.txt"));
-            StateGameRaceFinished finished = State.Get<StateGameRaceFinished>();
-            for (int frame = Time.frameCount + 1; frame <= 800 && !finished.IsActive(); frame++)
+            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
             {
-                foreach (string line in input)
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);  // the boot's country check is answered
+                try
                 {
-                    string[] e = line.Split(' ');
-                    if (e[0] != frame.ToString()) continue;
-                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
-                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
-                }
-                EngineLoop.RunFrame();
-            }
+                    EngineLoop.Reset();
+                    EngineLoop.StartScene(typeof(RootNode));
+                    for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
 
-            ModeGameRace race = State.Get<ModeGameRace>();
-            Assert.True(race.IsTraining);
-            Assert.True(finished.IsActive(), "the race's finish screen shows");
-            Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
-            Assert.Equal(Skiing.SkierBase.SkierStatus.FINISHED, ((Skiing.SkierBase)skier).GetStatus());
-            int time = skier.Session.CurrentRound().finalTime;
-            Assert.InRange(time, 3000, 20000);  // 125 m down a 12 degree slope
-            Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(time), EngineLoop.GuiText);  // the HUD shows the time
+                    // the Player's input: Worldcup, Training (Kitzbuehel), the start menu's Start, the tap that starts the run
+                    string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/race.txt"));
+                    StateGameRaceFinished finished = State.Get<StateGameRaceFinished>();
+                    for (int frame = Time.frameCount + 1; frame <= 800 && !finished.IsActive(); frame++)
+                    {
+                        foreach (string line in input)
+                        {
+                            string[] e = line.Split(' ');
+                            if (e[0] != frame.ToString()) continue;
+                            EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
+                            EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
+                        }
+                        EngineLoop.RunFrame();
+                    }
+
+                    ModeGameRace race = State.Get<ModeGameRace>();
+                    Assert.True(race.IsTraining);
+                    Assert.True(finished.IsActive(), "the race's finish screen shows");
+                    Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
+                    Assert.Equal(Skiing.SkierBase.SkierStatus.FINISHED, ((Skiing.SkierBase)skier).GetStatus());
+                    int time = skier.Session.CurrentRound().finalTime;
+                    Assert.InRange(time, 3000, 20000);  // 125 m down a 12 degree slope
+                    Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(time), EngineLoop.GuiText);  // the HUD shows the time
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                }
+            }
             File.Delete(Path.Combine(assets, "userconfig"));  // the next boot starts without the race's user config
         }
 
