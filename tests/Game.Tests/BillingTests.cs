@@ -14,16 +14,6 @@ namespace Game.Tests
     [Collection("EngineLoop")]
     public class BillingTests
     {
-        private class Listener : ControlNode
-        {
-            public readonly List<object> Heard = new List<object>();
-
-            public override void HandleMessage(object message, ref bool consumed)
-            {
-                Heard.Add(message);
-            }
-        }
-
         private static IabManager BootOnIPhone(List<string> log)
         {
             string assets = null;
@@ -56,7 +46,7 @@ namespace Game.Tests
         {
             var log = new List<string>();
             IabManager iab = BootOnIPhone(log);
-            Listener listener = new GameObject("listener").AddComponent<Listener>();
+            PluginsTests.Listener listener = new GameObject("listener").AddComponent<PluginsTests.Listener>();
             ControlNode.GetRoot().AddChild(listener);
 
             Assert.Equal(new[] { "credits1 € 0,99 CONSUMABLE", "megapack € 0,99 BUNDLE_NON_CONSUMABLE" },

@@ -15,7 +15,7 @@ namespace Game.Tests
     public class PluginsTests
     {
         /// <summary>A node of the control tree that keeps the messages broadcast to it.</summary>
-        private class Listener : ControlNode
+        internal class Listener : ControlNode
         {
             public readonly List<object> Heard = new List<object>();
 

@@ -257,37 +257,15 @@ namespace Game.Tests
         [Fact]
         public void J18_TheRaceStartsFromTheMenuRunsDownTheTrackThroughTheGatesAndFinishes()
         {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
-            Application.dataPath = assets;
-            Application.platform = RuntimePlatform.LinuxPlayer;
-            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "race-" + Path.GetRandomFileName());
-            File.Delete(Path.Combine(assets, "userconfig"));  // a fresh user config: the track selection's choice
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
             using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
             {
                 Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);  // the boot's country check is answered
                 try
                 {
-                    EngineLoop.Reset();
-                    EngineLoop.StartScene(typeof(RootNode));
-                    for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
-
                     // the Player's input: Worldcup, Training (Kitzbuehel), the start menu's Start, the tap that starts the run
-                    string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/race.txt"));
+                    string[] input = BootToMainMenu("race.txt");
                     StateGameRaceFinished finished = State.Get<StateGameRaceFinished>();
-                    for (int frame = Time.frameCount + 1; frame <= 800 && !finished.IsActive(); frame++)
-                    {
-                        foreach (string line in input)
-                        {
-                            string[] e = line.Split(' ');
-                            if (e[0] != frame.ToString()) continue;
-                            EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
-                            EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
-                        }
-                        EngineLoop.RunFrame();
-                    }
+                    for (int frame = Time.frameCount + 1; frame <= 800 && !finished.IsActive(); frame++) RunUntil(input, frame);
 
                     ModeGameRace race = State.Get<ModeGameRace>();
                     Assert.True(race.IsTraining);
@@ -303,7 +281,7 @@ namespace Game.Tests
                     Environment.SetEnvironmentVariable("GAME_SERVER", null);
                 }
             }
-            File.Delete(Path.Combine(assets, "userconfig"));  // the next boot starts without the race's user config
+            File.Delete(Path.Combine(Application.dataPath, "userconfig"));  // the next boot starts without the race's user config
         }
 
         /// <summary>Boots a first start to the main menu (as J18) and returns the input file's clicks by frame.</summary>

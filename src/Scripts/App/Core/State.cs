@@ -870,14 +870,7 @@ public abstract class State : ControlNode
 	/// <summary>True once Get has made the instance of T (a manager that was never asked for is not made just to be told).</summary>
 	public static bool hasReturned<T>() where T : ControlNode
 	{
-		foreach (ControlNode instance in instances)
-		{
-			if (instance is T)
-			{
-				return true;
-			}
-		}
-		return false;
+		return Exists<T>();
 	}
 
 	public static T GetProperty<T>() where T : ControlNode { return Get<T>(); }
