@@ -94,7 +94,7 @@ namespace GameServer
                         stream.Write(empty, 0, empty.Length);
                         return;
                     }
-                    if (!uri.AbsolutePath.StartsWith("/server") && !iab)
+                    if (!uri.AbsolutePath.StartsWith("/server") && !uri.AbsolutePath.EndsWith("/server") && !iab) // also the profile exchange's /sc15m/server
                     {
                         byte[] refused = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                         stream.Write(refused, 0, refused.Length);

@@ -82,6 +82,12 @@ namespace GameServer
         /// <summary>Every batch line received (plain), for a look at what the client sent.</summary>
         public readonly List<string> Received = new List<string>();
 
+        /// <summary>The developers' profiles uploaded without a session (the profile exchange: DevProfileUpload), by name.</summary>
+        public readonly Dictionary<string, string> ExchangeProfiles = new Dictionary<string, string>();
+
+        /// <summary>The ad statistics (stats_iga) that the clients sent without a session, in order.</summary>
+        public readonly List<string> IgaStats = new List<string>();
+
         /// <summary>Registers a player (as the register command does) with the password as the client sends it.</summary>
         public Player AddPlayer(string nick, string password)
         {
@@ -205,6 +211,11 @@ namespace GameServer
                 case "setinventory": return SetInventory(args);
                 case "virtualpurchase": return VirtualPurchase(args);
                 case "getcompetitioncalendar": return GetCompetitionCalendar(args);
+                case "stats_iga": IgaStats.Add(Arg(args, "data")); return Ok(name);
+                case "uploadprofile":
+                    if (session != null && session.Player != null) break;
+                    ExchangeProfiles[Arg(args, "name")] = Arg(args, "data");
+                    return Ok(name);
             }
             if (session == null || session.Player == null)
                 return Error(name, E.ERROR_NOTLOGGEDIN, "not logged in");

@@ -355,21 +355,54 @@ namespace Game.Tests
             Assert.Contains("TrackId=\"5\" WeatherId=\"2\" RaceClass=\"0\" IsQualifier=\"true\" IsEnabled=\"false\"", calendar.details);
         }
 
-        [Fact]
-        public void J10_BatchOfCommandsIsAnsweredInOrder()
+        /// <summary>Boots to the main menu (the boot's country check and calendar answered) and logs in through the
+        /// main menu's Login, the signup's Login and the login screen, as Player/examples/network-account.txt does.</summary>
+        private StateMenuLogin BootAndLogInFromTheMainMenu(string nick, string password, Action beforeSending = null)
         {
-            NetworkProbe probe = Probe<NetworkProbe>();
-            GhostServerProtocol protocol = Connect(probe, host.Url(), null, null);
-            var time = new GetServerTimeCommand(probe);
-            var nick = new NameGeneratorCommand(probe);
-            var ranking = new GetRankingCommand(probe, 3, 1, 10);
-            List<ClientCommand> done = Send(probe, protocol, time, nick, ranking);
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "profiles-" + Path.GetRandomFileName());
+            server.AddPlayer(nick, Global.EncodeValue(password)); // the screen sends the password encoded
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+            RunUntil(() => !State.Get<StateGetCountry>().IsActive() && !State.Get<StateGetCompetitionCalendar>().IsActive());
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            ClickWhenShown("Login");
+            ClickWhenShown("Login");
+            var login = State.Get<StateMenuLogin>();
+            foreach (var field in new[] { Tuple.Create(170, nick), Tuple.Create(240, password) })
+            {
+                EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
+                EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
+            }
+            if (beforeSending != null) beforeSending();
+            ClickWhenShown("Login");
+            return login;
+        }
 
-            Assert.Equal(new ClientCommand[] { time, nick, ranking }, done);
-            Assert.True(Math.Abs((time.ServerTime.ToUniversalTime() - DateTime.UtcNow).TotalSeconds) < 60);
-            Assert.Equal("Skier1", nick.Name);
-            Assert.Empty(ranking.Entries);
-            Assert.Equal(new[] { "command=getservertime", "command=namegenerator" }, server.Received.Take(2));
+        private static void ClickWhenShown(string text)
+        {
+            RunUntil(() => EngineLoop.GuiText.Contains("Button") && EngineLoop.GuiText.Contains("\"" + text + "\""));
+            Assert.True(EngineLoop.Click(text));
+            EngineLoop.RunFrame(); EngineLoop.RunFrame();
+        }
+
+        [Fact]
+        public void J10_TheMenuLoginShowsTheConnectionErrorAndItsRetrySendsTheLoginAgainOnceTheServerAnswers()
+        {
+            // the server stops answering once the boot is done: each request of the login is dropped until the client gives up
+            StateMenuLogin login = BootAndLogInFromTheMainMenu("Anna", "a1", () => host.DropNext(1000));
+            RunUntil(() => EngineLoop.GuiText.Contains("\"StateNetworkTransfer.Text.ConnectionError\""));
+            Assert.True(State.Get<StateNetworkTransfer>().HadConnectionError);
+            Assert.True(login.IsActive());
+            Assert.NotEqual("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+
+            host.DropNext(0);
+            ClickWhenShown("Retry"); // the error box's Retry sends the login's batch again
+            RunUntil(() => !login.IsActive());
+            Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+            // the main menu's batch after the login: its commands are answered in the order sent
+            RunUntil(() => server.Received.Contains("command=getnuminvitations"));
+            List<string> batch = server.Received.SkipWhile(r => r != "command=getlocation").Take(3).ToList();
+            Assert.Equal(new[] { "command=getlocation", "command=getproperty", "command=getnuminvitations" }, batch);
         }
 
         [Fact]
@@ -396,71 +429,30 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J12_RankingsHoldTheResultsSentAndFriendsAreFound()
+        public void J12_AfterTheMenuLoginTheMainMenuAsksForTheWorldCupLeadersRankInfoLocationAndProperties()
         {
-            NetworkProbe probe = Probe<NetworkProbe>();
-            Register(probe, "Anna", "a1");
-            Register(probe, "Ben", "b1");
-            foreach (var run in new[] { Tuple.Create("Ben", "b1", 71500), Tuple.Create("Anna", "a1", 69250) })
-            {
-                GhostServerProtocol session = Login(probe, run.Item1, run.Item2);
-                var result = new GameResultRequest(probe, new GameResultRequest.GameResultData { Credit = 1, Time = run.Item3, Data = "" });
-                Send(probe, session, new NewGameCommand(probe, 3, 1, GameMode.DEFAULT), result);
-                Assert.False(result.HasError());
-                Assert.Equal("new best time", result.Title);
-            }
-
-            GhostServerProtocol anna = Login(probe, "Anna", "a1");
-            var ranking = new GetRankingCommand(probe, 3, 1, 10);
-            var befriend = new SetFriendRequest(probe, "Ben", true);
-            var friends = new GetFriends(probe, 3, (Weather)1, GameMode.DEFAULT);
-            var search = new FindPlayers(probe, "ben");
-            var group = new CreateGroup(probe, "Powder Hounds");
-            var members = new GetGroupCommand(probe);
-            var cup = new CreatePrivateTournament(probe, DateTime.Now.AddHours(1), CreatePrivateTournament.Duration.MIN_30, 3, "night race");
-            var cups = new GetPrivateTournamentsCommand(probe);
-            var leaders = new GetWorldCupLeadersCommand();
-            var query = new QueryPlayersCommand(probe, "n", 3, (Weather)1, GameMode.DEFAULT);
-            Send(probe, anna, ranking, befriend, friends, search, group, members, cup, cups, leaders, query,
-                new SetPropertyRequest(Property.CONTROLS, "tilt"), new SetLocationRequest(7));
-            var controls = new GetPropertyCommand(Property.CONTROLS);
-            var location = new GetLocationCommand();
-            Send(probe, anna, controls, location);
-
-            Assert.Equal(new[] { "Anna: 69250", "Ben: 71500" }, ranking.Entries.Select(e => e.ToString()));
-            Assert.True(befriend.Result);
-            Assert.Equal("Ben: 71500", friends.friends.Single().ToString());
-            Assert.Equal("Ben", search.players.Single().name);
-            Assert.Equal(group.groupId, members.GroupId);
-            Assert.Equal("Anna Powder Hounds", members.Members.Select(m => m.Tag + " " + m.Name).Single());
-            Assert.Equal("Anna", leaders.Leaders.Single().Name);
-            Assert.Equal(new[] { "Anna: 69250", "Ben: 71500" }, query.Players.Select(e => e.ToString()));
-            Assert.Equal("tilt", controls.Properties[Property.CONTROLS]);
-            Assert.Equal(7, location.LocationId);
-            PrivateTournament night = cups.Tournaments.Single();
-            Assert.Equal(new object[] { 3, "Anna", 0, 1800, "night race" }, new object[] { night.Kind, night.Name, night.Status, night.GetIntAttribute(), night.GetStringAttribute() });
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            BootAndLogInFromTheMainMenu("Anna", "a1");
+            var leaders = State.Get<StateWorldLeaders>();
+            RunUntil(() => server.Received.Contains("command=getrankinfo") && !State.Get<StateNetworkTransfer>().IsActive());
+            foreach (string query in new[] { "command=getlocation", "command=getproperty", "command=getworldcupleaders", "command=getrankinfo", "command=getachievements&nick=Anna" })
+                Assert.Contains(query, server.Received);
+            Assert.False(leaders.IsActive());
         }
 
         [Fact]
-        public void J13_SyncManagerRunsItsQueuedUpload()
+        public void J13_TheBootsSyncSendsItsQueuedCalendarSessionlessAndTheDevelopersProfileUploadReachesTheExchange()
         {
-            NetworkProbe login = Probe<NetworkProbe>();
-            Register(login, "Anna", "a1");
-            var sync = State.Get<ServerSyncManager>();
-            var upload = State.Get<UploadProbe>();
-            upload.Url = host.Url();
-            upload.Nick = "Anna";
-            upload.Password = "a1";
-            var profile = new byte[] { 1, 2, 3 };
-            upload.ToSendOnShow.Add(new UploadProfileCommand(upload, "anna-profile", profile));
-            var steps = new List<string>();
-            sync.OnSync(m => { steps.Add("sync"); m.AddSyncState(upload); });
-            ControlNode.GetRoot().RunChildState(sync);
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+            var calendar = State.Get<StateGetCompetitionCalendar>();
+            RunUntil(() => server.Received.Contains("command=getcompetitioncalendar&edition=WorldCup") && !calendar.IsActive());
+            Assert.Contains("command=getcompetitioncalendar&edition=WorldCup", server.Received);
+            Assert.DoesNotContain(server.Received, r => r.StartsWith("command=authorize")); // sessionless
 
-            RunUntil(() => upload.Completed.Count == 1 && !upload.IsActive());
-            Assert.Equal(new[] { "sync" }, steps);
-            Assert.False(upload.Completed[0].HasError());
-            Assert.Equal("AQID", server.FindPlayer("Anna").Profiles["anna-profile"]);
+            Assert.True(Player.Program.OpenStateAfterBoot("DevProfileUpload"));
+            RunUntil(() => server.ExchangeProfiles.Count == 1);
+            Assert.StartsWith(Environment.UserName, server.ExchangeProfiles.Keys.Single());
+            RunUntil(() => EngineLoop.GuiText.Contains("Uploading Profile..."));
         }
 
         [Fact]
