@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using Achievements;
 using Http;
 using UnityEngine;
@@ -217,6 +219,58 @@ namespace Game.Tests
             Assert.Equal(0f, body.GetVelocity().Magnitude());
             scene.LateUpdate();
             Assert.Equal(new Vector3(1f, 1.5f, 3f), flag.transform.position);
+        }
+    }
+    /// <summary>J15 from the Player's start: the race of Player/examples/physics-race.txt runs in the race world that
+    /// the race mode builds (RacePhysicsManager's PhysicsWorld); mid-run its ray cast under the skier hits the slope.</summary>
+    [Collection("EngineLoop")]
+    public class RaceWorldContactTests
+    {
+        [Fact]
+        public void J15_TheRaceFromTheMenuStepsItsPhysicsWorldWhoseRayUnderTheSkierHitsTheSlope()
+        {
+            string root = ToolsTests.FindRoot();
+            Application.dataPath = Path.Combine(root, "Assets");
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "physics-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(Application.dataPath, "userconfig")); // a first start, as race.txt expects
+            Directory.SetCurrentDirectory(root);
+            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);  // the boot's country check is answered
+                try
+                {
+                    var script = Player.InputScript.Parse(File.ReadAllLines(Path.Combine(root, "Player/examples/physics-race.txt")));
+                    Player.Program.Run("RootNode", 200, script, new StringWriter());  // mid-run: the skier is on the slope
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                }
+            }
+            File.Delete(Path.Combine(Application.dataPath, "userconfig"));
+
+            ModeGameRace race = State.Get<ModeGameRace>();
+            PhysicsWorld world = Assert.IsType<PhysicsWorld>(race.RaceWorld.GetClock());
+            Assert.True(world.StepCount > 50, "the race world steps: " + world.StepCount);
+            // the skier's own body (SkierController) probes the snow through the race world's ray casts: under the skier's
+            // model the ray from above hits the slope's collision mesh, which the track builder added to the world
+            Skiing.SkierBase skier = race.RaceWorld.GetPlayerSkier();
+            Vector3 at = skier.CamTarget.position;
+            Assert.True(at.z > 5f, "the skier has left the start: " + at);
+            PhysicsHitInfo hit;
+            Assert.True(world.Raycast(out hit, new Vec3(at.x, at.y + 3f, at.z), new Vec3(at.x, at.y - 3f, at.z)));
+            Assert.InRange(hit.Point.Y, at.y - 1.5f, at.y + 1.5f);
+            Assert.NotNull(hit.Body);
+
+            // a probe there (as SkierRun's obstacle check places one) reports contacts only with moving bodies: the race
+            // world's bodies are the frozen track, fence and flags (the skier's own body is not one of them), so it has none
+            BodyBase probe = world.CreateObject(world.Shapes.GetBoxShape(new Vec3(0.8f, 0.2f, 2.4f)), true, true);
+            probe.interpolator.SetPosition(new Vec3(at.x, at.y, at.z));
+            probe.RestoreState();
+            world.AddObject(probe);
+            world.OnObjectAdded(probe);
+            Assert.False(probe.HasContacts);
         }
     }
 }
