@@ -85,7 +85,7 @@ namespace Game.Tests
             host.Dispose();
             Environment.SetEnvironmentVariable("GAME_SERVER", null);
             // a standalone player saves the profiles beside its data: the next boot (another test's copy) starts without them
-            foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b" }) // "b": the in-app inventory
+            foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "c" }) // "b": the in-app inventory, "c": the country
                 File.Delete(Path.Combine(Application.dataPath, saved));
         }
 
