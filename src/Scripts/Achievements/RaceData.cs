@@ -156,6 +156,21 @@ namespace Achievements3
         }
         
 
+        // protobuf-net 3 calls only the callbacks of a hierarchy's root (RaceData); protobuf-net 2, which the game was
+        // written against, called the run-time type's own as well (RaceGameData keeps its ski settings through them)
+        [ProtoBeforeSerialization]
+        private void BeforeSerializationOfRunTimeType() { InvokeRunTimeTypeCallbacks(typeof(ProtoBeforeSerializationAttribute)); }
+
+        [ProtoAfterDeserialization]
+        private void AfterDeserializationOfRunTimeType() { InvokeRunTimeTypeCallbacks(typeof(ProtoAfterDeserializationAttribute)); }
+
+        private void InvokeRunTimeTypeCallbacks(Type callback)
+        {
+            for (Type type = GetType(); type != typeof(RaceData); type = type.BaseType)
+                foreach (System.Reflection.MethodInfo method in type.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    if (method.IsDefined(callback, false)) method.Invoke(this, null);
+        }
+
         public virtual String CreateSerializedString()
         {
             Version = CurrentVersion;            

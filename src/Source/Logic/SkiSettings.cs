@@ -239,7 +239,7 @@ namespace RaceControls
 				XorCipher m = new XorCipher(new byte[]
 				{
 					// placeholder key
-					0x00, 0x00, 0x00
+					0x00, 0x01, 0x02, 0x03
 				});
 				byte[] n = m.Decrypt(l, 0);
 
