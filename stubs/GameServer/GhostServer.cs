@@ -214,7 +214,7 @@ namespace GameServer
                 case "newgame":
                     session.Game = Key(args);
                     issuedCredits.Add(session.Id * 100 + 1);
-                    return Ok(name, session.Id * 100 + 1, 0);
+                    return Ok(name, session.Id * 100 + 1, 300000);  // the credit, valid for five minutes (milliseconds)
                 case "sendgame":
                     return SendGame(session, args);
                 case "setfriend":

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J19, J21, J22: the ghost race and replay, the disqualification and the mini modes, each started from the
-    /// main menu with the Player's input file.</summary>
+    /// <summary>J19: the ghost race, the ghost training and the replay, started from the main menu with the Player's input
+    /// file.</summary>
     [Collection("EngineLoop")]
     public class RaceModeTests
     {
