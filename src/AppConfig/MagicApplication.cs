@@ -71,6 +71,13 @@ public class MagicApplication : State
 		ControlNode.GetRoot().AddChild(State.GetSystem<ScreenManager>());
 		// and so do the sound groups' volumes, which the application sets from the user config
 		ControlNode.GetRoot().AddChild(State.GetSystem<SoundGroupManager>());
+	}
+
+	/// <summary>The loading starts once the application classes' Initialize is done (Game initializes the AdMob
+	/// banner that the loading screen asks for).</summary>
+	public override void Enter()
+	{
+		base.Enter();
 		Global.LogCategoryInfo(LogCat.STATE, GetType().Name + ": started, state StateLoading", null);
 		AddChild(State.Get<StateLoading>());
 	}
