@@ -716,7 +716,8 @@ public abstract class State : ControlNode
 
 	public T AddState<T>() where T : State { return OpenState<T>(); }
 
-	public void AddState(State state) { AddChild(state); }
+	/// <summary>Goes on to the given state in this one's place (the country check hands over to the state that follows it).</summary>
+	public void AddState(State state) { SwitchToState(state); }
 
 	public T OpenChild<T>() where T : State { return OpenState<T>(); }
 
