@@ -56,10 +56,17 @@ public static class FacebookGraph
 
     static FacebookGraph()
     {
-        Reset();
+        // the graph's first use (the game's first app event, after FB.Init) must not take the SDK back to the start
+        ResetGraph();
     }
 
     public static void Reset()
+    {
+        ResetGraph();
+        FB.Reset();
+    }
+
+    private static void ResetGraph()
     {
         Me = new Person { Id = "100000000000001", Name = "Test User1", Email = "test.user@mail.example", Installed = true };
         Friends = new List<Person>
@@ -78,7 +85,6 @@ public static class FacebookGraph
         GrantedScope = null;
         PageSize = 25;
         lastId = 0;
-        FB.Reset();
     }
 
     /// <summary>A test's own call: the player pays for the next payment of this product URL.</summary>

@@ -29,6 +29,7 @@ namespace GameServer
             public string Country = "AT";
             public int Location;
             public string FacebookId;
+            public string FacebookName = string.Empty;
             public readonly List<string> Friends = new List<string>();
             public readonly Dictionary<string, string> Properties = new Dictionary<string, string>();
             public readonly Dictionary<string, string> Profiles = new Dictionary<string, string>();
@@ -249,6 +250,7 @@ namespace GameServer
                     return Ok(name, string.Concat(AchievementConfigs.Select(c => "(" + string.Join(",", c) + ")")));
                 case "facebookconnect":
                     me.FacebookId = Arg(args, "fbid");
+                    me.FacebookName = Arg(args, "fbname");
                     return Ok(name);
                 case "getplayersbyfbid":
                     return Ok(name, "(" + string.Join(",", players.Values.Where(p => p.FacebookId != null && p.FacebookId == Arg(args, "fbid")).Select(p => p.Nick)) + ")");
@@ -312,7 +314,11 @@ namespace GameServer
             string token = known.Player != null ? known.Player.Nick : string.Empty;
             bool isNew = known.IsNew;
             known.IsNew = false;
-            return Ok(name, isNew ? 1 : 0, token, known.Id, (int)(NowMs() / 1000));
+            // after the token: the player's social account as the client keeps it in its profile (social id, network
+            // type 2 = Facebook or -1 = none, base64 name)
+            Player social = known.Player;
+            bool facebook = social != null && !string.IsNullOrEmpty(social.FacebookId);
+            return Ok(name, isNew ? 1 : 0, token, facebook ? social.FacebookId : string.Empty, facebook ? 2 : -1, facebook ? social.FacebookName : string.Empty);
         }
 
         private string Login(Dictionary<string, string> args, ref Session session)
