@@ -1,7 +1,8 @@
 // Stand-in for the game's server (not rebuilt): a plain HTTP/1.1 listener on 127.0.0.1 that hands each request's
 // body (POST) or query (GET) under /server to GhostServer and answers with its text; /iab/ (the in-app purchase vouchers,
 // IabRedeem.php) answers a paid order's voucher or 402 (not paid); the update server's live-asset archive (/versions/.../liveassets.par.bin) is
-// empty; other paths: 404. Started by Program (console) or in-process
+// empty; its IGA ad contents (/versions/.../AdContent.xml) override the menu's ad (location 1) with an ad image that it
+// serves (/versions/ads/Menu.png); other paths: 404. Started by Program (console) or in-process
 // by the tests (port 0 = a free port).
 using System;
 using System.Net;
@@ -92,6 +93,18 @@ namespace GameServer
                         // the update server's live-asset archive: it holds no assets (an empty archive)
                         byte[] empty = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                         stream.Write(empty, 0, empty.Length);
+                        return;
+                    }
+                    if (uri.AbsolutePath.StartsWith("/versions/") && (uri.AbsolutePath.EndsWith("/AdContent.xml") || uri.AbsolutePath == "/versions/ads/Menu.png"))
+                    {
+                        // the update server's IGA ad contents: the menu's ad (location 1) from this server
+                        string adImage = "http://127.0.0.1:" + Port + "/versions/ads/Menu.png";
+                        byte[] content = uri.AbsolutePath.EndsWith(".png")
+                            ? Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGNgAAIAAAUAAXpeqz8AAAAASUVORK5CYII=")
+                            : Encoding.UTF8.GetBytes("<AdContents><AdContent locationid=\"1\" resourceid=\"2\" resourceurl=\"" + adImage + "\" clickurl=\"http://www.example.com/online-ad\" /></AdContents>");
+                        byte[] adHeader = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\n\r\n");
+                        stream.Write(adHeader, 0, adHeader.Length);
+                        stream.Write(content, 0, content.Length);
                         return;
                     }
                     if (!uri.AbsolutePath.StartsWith("/server") && !iab)
