@@ -254,8 +254,8 @@ namespace Game.Tests
         {
             BootOnDevice();
             AdMobPluginManager adMob = Run<AdMobPluginManager>();
-            // Game.Initialize initialized it with the package's id (the boot's loading screen asked before: nothing reached the plug-in)
-            Assert.Equal(new[] { "Init skigame-admob;false" }, AndroidPlugin.AdMobPlugin.Calls);
+            // Game.Initialize initialized it with the package's id, then the boot's loading screen showed and hid the banner
+            Assert.Equal(new[] { "Init skigame-admob;false", "SetPosition true;right", "SetVisible true", "RequestNewAd ", "SetVisible false" }, AndroidPlugin.AdMobPlugin.Calls);
             AndroidPlugin.AdMobPlugin.Calls.Clear();
 
             adMob.Initialize("admob-app", true);
