@@ -60,6 +60,35 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J26_TheGuestRegistersFromTheMainMenuOnTheDesktopRegisterForm()
+        {
+            var server = new GameServer.GhostServer();
+            using (var host = new GameServer.GameServerHost(server, 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try
+                {
+                    Start();
+                    bool desktopForm = false;
+                    Play("menu-register.txt", 60, frame => desktopForm |= Active<StateMenuRegisterDesktop>());
+                    Assert.True(desktopForm);
+                    Assert.Equal("Bert", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+                    var sent = server.FindPlayer("Bert").RegisterData;
+                    Assert.Equal("1990-02-01", sent["birthday"]);
+                    Assert.Equal("2", sent["fk_country"]);  // the country stepped once: Austria, Germany
+                    Assert.Contains(log, l => l.Contains("authorize;0;0;Bert"));  // logged in after registering
+                    Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })
+                        File.Delete(Path.Combine(Application.dataPath, saved));
+                }
+            }
+        }
+
+        [Fact]
         public void J28_ChampionshipAndMiniModesOpenTheTrackSelectionForTheirGroup()
         {
             Start();
