@@ -17,7 +17,7 @@ namespace Game.Tests
         private readonly List<string> log = new List<string>();
 
         /// <summary>Boots the game with a fresh user config from the Player's start, frame by frame as the Player does.</summary>
-        private void Start(bool freshUserConfig = true)
+        private void Start(bool freshUserConfig = true, string workingFolder = null)
         {
             string assets = null;
             for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
@@ -26,7 +26,7 @@ namespace Game.Tests
             Application.platform = RuntimePlatform.LinuxPlayer;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "menuflow-" + Path.GetRandomFileName());
             if (freshUserConfig) File.Delete(Path.Combine(assets, "userconfig"));  // a test starts without the standalone player's user config
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            Directory.SetCurrentDirectory(workingFolder ?? Path.GetDirectoryName(assets));
             EngineLoop.Reset();
             StringTable.Destroy();
             EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
@@ -89,6 +89,37 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J26_LoggingOutDeletesTheOnlyProfileAndTheDefaultProfileComesBack()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            using (var host = new GameServer.GameServerHost(server, 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try
+                {
+                    Start();
+                    bool loggedIn = false, asked = false;
+                    Play("menu-profile-delete.txt", 50, frame =>
+                    {
+                        loggedIn |= State.Get<ProfileManager>().CurrentProfile.Player.Nickname == "Anna";
+                        asked |= Active<StateConfirm>();
+                    });
+                    Assert.True(loggedIn && asked);
+                    var profiles = State.Get<ProfileManager>().Config.ProfilList;
+                    Assert.True(profiles.Count == 1 && profiles[0].IsDefaultProfile);
+                    Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })
+                        File.Delete(Path.Combine(Application.dataPath, saved));
+                }
+            }
+        }
+
+        [Fact]
         public void J28_ChampionshipAndMiniModesOpenTheTrackSelectionForTheirGroup()
         {
             Start();
@@ -136,6 +167,26 @@ namespace Game.Tests
                     foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })  // saved beside the data
                         File.Delete(Path.Combine(Application.dataPath, saved));
                 }
+            }
+        }
+
+        [Fact]
+        public void J30_ABootOverAPackageWithTwoEditionsRunsTheEditionChooserWhichTakesTheFirst()
+        {
+            string solution = Path.GetDirectoryName(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(solution, "Game.sln"))) solution = Path.GetDirectoryName(solution);
+            try
+            {
+                Start(true, Path.Combine(solution, "Player/examples/editions"));  // the Player's working folder holds package.xml
+                Play("boot.txt", 10, frame => { });
+                Assert.Equal(new[] { "WorldCup", "WorldCupMobile" }, State.Get<GameArgumentsBase>().GameSettings.Editions);
+                Assert.Contains(log, l => l.Contains("Edition Chooser not supported"));
+                Assert.Equal("WorldCup", State.Get<GameArgumentsBase>().Edition.Id);
+                Assert.True(State.Get<StateGameMenuMain>().IsLateEnabled);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(Application.dataPath, "userconfig"));
             }
         }
 

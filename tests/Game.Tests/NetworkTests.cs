@@ -295,12 +295,13 @@ namespace Game.Tests
             Assert.True(Player.Program.OpenStateAfterBoot("StateMenuRegisterMobile"));
             var register = State.Get<StateMenuRegisterMobile>();
             EngineLoop.RunFrame();
-            foreach (var field in new[] { Tuple.Create(120, "Cleo"), Tuple.Create(170, "cleo@example.org"), Tuple.Create(220, "c1"), Tuple.Create(270, "c1") })
+            // on a desktop player the string table names the desktop layout (Gui/StateMenuRegisterDesktop.xml) for the form
+            foreach (var field in new[] { Tuple.Create(280, 77, "Cleo"), Tuple.Create(650, 77, "cleo@example.org"), Tuple.Create(280, 122, "c1"), Tuple.Create(650, 122, "c1") })
             {
-                EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
-                EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
+                EngineLoop.MouseDown(field.Item1, field.Item2); EngineLoop.MouseUp(field.Item1, field.Item2); EngineLoop.RunFrame();
+                EngineLoop.Type(field.Item3); EngineLoop.RunFrame();
             }
-            EngineLoop.MouseDown(520, 340); EngineLoop.MouseUp(520, 340);
+            EngineLoop.MouseDown(520, 520); EngineLoop.MouseUp(520, 520);
             RunUntil(() => !register.IsActive());
             Assert.Equal(Global.EncodeValue("c1"), server.FindPlayer("Cleo").Password);
             Assert.Contains(server.Received, r => r.StartsWith("command=authorize") && r.Contains("nickname=Cleo"));

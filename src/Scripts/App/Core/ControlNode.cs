@@ -54,7 +54,7 @@ public class ControlNode : MagicBehaviour
 		root = null;
 	}
 
-	/// <summary>Sends the message to every node of the tree, parents first, until a node consumes it;
+	/// <summary>Sends the message to every node of the tree, level by level, until a node consumes it;
 	/// with includeInactive false only active nodes get it. True when a node consumed it.</summary>
 	public static bool Broadcast(object message, bool includeInactive)
 	{
@@ -73,20 +73,25 @@ public class ControlNode : MagicBehaviour
 
 	public static void LoadGUI(object message, bool includeInactive) { Broadcast(message, includeInactive); }
 
+	/// <summary>Level by level: every node of a level hears the message before the nodes below it (the ad managers
+	/// beside the application hear a profile change before the application's children, and they take the empty
+	/// profile list's first read, which answers null and brings back the default profile).</summary>
 	private void Deliver(object message, bool includeInactive, ref bool consumed)
 	{
-		if (!includeInactive && !active)
+		var level = new Queue<ControlNode>();
+		level.Enqueue(this);
+		while (level.Count > 0 && !consumed)
 		{
-			return;
-		}
-		HandleMessage(message, ref consumed);
-		foreach (ControlNode child in children.ToArray())
-		{
-			if (consumed)
+			ControlNode node = level.Dequeue();
+			if (!includeInactive && !node.active)
 			{
-				return;
+				continue;
 			}
-			child.Deliver(message, includeInactive, ref consumed);
+			node.HandleMessage(message, ref consumed);
+			foreach (ControlNode child in node.children.ToArray())
+			{
+				level.Enqueue(child);
+			}
 		}
 	}
 
