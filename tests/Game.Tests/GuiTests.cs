@@ -34,9 +34,78 @@ namespace Game.Tests
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
             booted = log.Count;
             T state = State.Get<T>();
+            if (state.IsEntered) return state; // the main menu itself is open
             ControlNode.GetRoot().AddChild(state);
             EngineLoop.RunFrame();
             return state;
+        }
+
+        [Fact]
+        public void J8_J9_MenuScreensFromTheMainMenuToggleRefuseAnEmptyFieldSelectARadioAndSwipeTheTrackList()
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "gui-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig")); // a guest, as MenuTests boot
+            StringTable.Destroy();
+            BootAndOpen<StateGameMenuMain>();
+            Action frames = () => { EngineLoop.RunFrame(); EngineLoop.RunFrame(); };
+            Assert.Contains("Button (x:100, y:80, w:280, h:60) \"Worldcup\"", EngineLoop.GuiText); // the main menu from its mxml
+
+            // the options' toggle button: Music's mark moves between on (520) and off (560)
+            Assert.True(EngineLoop.Click("Settings"));
+            frames();
+            bool on = EngineLoop.GuiText.Contains("Box (x:520, y:130, w:30, h:30)");
+            Assert.True(EngineLoop.Click("Music"));
+            frames();
+            Assert.Contains("Box (x:" + (on ? 560 : 520) + ", y:130, w:30, h:30)", EngineLoop.GuiText);
+            Assert.True(EngineLoop.Click("Back"));
+            frames();
+            frames();
+
+            // the login screen refuses while its password is empty; both inputs typed, its Login button takes clicks
+            Assert.True(EngineLoop.Click("Login"));
+            frames();
+            Assert.True(EngineLoop.Click("Login"));
+            frames();
+            var login = State.Get<StateMenuLogin>();
+            EngineLoop.MouseDown(400, 170); EngineLoop.MouseUp(400, 170);
+            EngineLoop.RunFrame();
+            EngineLoop.Type("Anna");
+            frames();
+            Assert.Equal("Anna", login.TextInputNickname.GetChildren());
+            Assert.False(((Magic.Gui.Unity.Controls.Control)login.ButtonNext).IsEnabledInTree());
+            EngineLoop.MouseDown(400, 240); EngineLoop.MouseUp(400, 240);
+            EngineLoop.RunFrame();
+            EngineLoop.Type("a1");
+            frames();
+            Assert.True(((Magic.Gui.Unity.Controls.Control)login.ButtonNext).IsEnabledInTree());
+            Assert.True(EngineLoop.Click("Back"));
+            frames();
+            Assert.True(EngineLoop.Click("Back"));
+            frames();
+
+            // Worldcup: the track list's radio button Wengen is chosen; a drag moves the swipe list, release snaps it back
+            EngineLoop.MouseDown(240, 110); EngineLoop.MouseUp(240, 110);
+            for (int i = 0; i < 30; i++) EngineLoop.RunFrame();
+            var tracks = State.Get<StateGameMenuTrackSelection>();
+            EngineLoop.MouseDown(370, 180); EngineLoop.MouseUp(370, 180);
+            frames();
+            Assert.Equal("Wengen", tracks.CurrentTrack.Name);
+            float rest = tracks.CanvasSwipeContent.GetBounds().x;
+            EngineLoop.MouseDown(300, 200);
+            EngineLoop.RunFrame();
+            EngineLoop.MouseDrag(260, 200);
+            EngineLoop.RunFrame();
+            EngineLoop.MouseDrag(200, 200);
+            EngineLoop.RunFrame();
+            float dragged = tracks.CanvasSwipeContent.GetBounds().x;
+            Assert.True(dragged < rest - 50f);
+            EngineLoop.MouseUp(200, 200);
+            for (int i = 0; i < 40; i++) EngineLoop.RunFrame();
+            Assert.True(tracks.CanvasSwipeContent.GetBounds().x > dragged + 50f); // its only page snaps back into the middle
+            Assert.DoesNotContain(log.Skip(booted), l => l.StartsWith("Exception"));
         }
 
         [Fact]
