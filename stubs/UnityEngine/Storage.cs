@@ -141,8 +141,9 @@ namespace UnityEngine
         private static readonly string[] TextExtensions = { ".txt", ".xml", ".bytes", ".mxml", ".json", ".csv", ".html" };
         private static readonly string[] ImageExtensions = { ".png", ".jpg", ".tga", ".psd" };
         private static readonly string[] FontExtensions = { ".ttf", ".otf" };
+        private static readonly string[] AudioExtensions = { ".mp3", ".ogg", ".wav" };
 
-        /// <summary>Loads Assets/Resources/PATH.* (path without its extension): text files as TextAsset, images as Texture2D, fonts as Font; null when absent.</summary>
+        /// <summary>Loads Assets/Resources/PATH.* (path without its extension): text files as TextAsset, images as Texture2D, fonts as Font, sounds as AudioClip; null when absent.</summary>
         public static Object Load(string path)
         {
             string root = Path.Combine(Application.dataPath, "Resources");
@@ -156,6 +157,7 @@ namespace UnityEngine
                 if (Array.IndexOf(TextExtensions, ext) >= 0) return new TextAsset(name, File.ReadAllBytes(file));
                 if (Array.IndexOf(ImageExtensions, ext) >= 0) return new Texture2D(0, 0) { name = name };
                 if (Array.IndexOf(FontExtensions, ext) >= 0) return new Font { name = name };
+                if (Array.IndexOf(AudioExtensions, ext) >= 0) return new AudioClip(name, 1f); // the blank placeholder sounds play for a second
             }
             return null;
         }

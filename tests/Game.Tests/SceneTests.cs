@@ -426,6 +426,41 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J42_J43_TheRaceFromTheMenuLaysItsSkiTracksAndShadowBlobDecalsAndTheSkiSoundFollowsTheDistance()
+        {
+            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);  // the boot's country check is answered
+                try
+                {
+                    string assets = null;
+                    for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                        if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+                    Application.dataPath = assets;
+                    Application.platform = RuntimePlatform.LinuxPlayer;
+                    Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "scene-" + Path.GetRandomFileName());
+                    File.Delete(Path.Combine(assets, "userconfig"));
+                    Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+                    string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/scene-race.txt"));
+                    Player.Program.Run("RootNode", 260, Player.InputScript.Parse(input), new StringWriter());
+
+                    Func<string, Mesh> decals = name => ((DecalMesh[])UnityEngine.Object.FindObjectsOfType(typeof(DecalMesh)))
+                        .Single(d => d.name == name).GetComponent<MeshFilter>().mesh;
+                    Assert.True(decals("SkierTracks (DecalMesh)").vertices.Length > 0);  // the skis' stripes in view of the race camera
+                    Assert.Equal(4, decals("ShadowBlobs (DecalMesh)").vertices.Length);  // the blob on the ground under the skier
+                    float ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup)))
+                        .Where(g => g.name == "Ski").Min(g => g.Volume);
+                    Assert.InRange(ski, 0.01f, 0.99f);  // the race skier's ski sound: its distance run over 30 m
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    File.Delete(Path.Combine(Application.dataPath, "userconfig"));
+                }
+            }
+        }
+
+        [Fact]
         public void J44_FpsDisplayCountsFramesWhenShowStatsIsOnInTheConfig()
         {
             var output = new StringWriter();
