@@ -42,8 +42,9 @@ namespace Game.Tests
 
     }
 
-    /// <summary>J46 commands, J48 build post-processing and version history, J45 checks.</summary>
-    public class ToolsTests
+    /// <summary>J46 commands, J48 build post-processing and version history, J45 checks; the server stand-in answers
+    /// the boot's country check.</summary>
+    public class ToolsTests : ServerBootTest
     {
         [Fact]
         public void WithoutPipeArgumentsNoStubAndCommandsApplyOnlyWithTheirArgumentAndDebugMode()
