@@ -39,6 +39,9 @@ namespace GameServer
         /// <summary>The tracks that new friend duels are run on (in turn).</summary>
         public readonly List<int> DuelTracks = new List<int> { 1 };
 
+        /// <summary>How long (ms) the credit of an acquired or challenged duel game is valid.</summary>
+        public int DuelCreditMs = 600000;
+
         /// <summary>The public duel games waiting for an opponent (each sendduel adds the sender's game).</summary>
         public readonly List<DuelGame> DuelPool = new List<DuelGame>();
 
@@ -46,6 +49,18 @@ namespace GameServer
         private readonly Dictionary<string, int> publicDuelWins = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private readonly List<FriendDuel> friendDuels = new List<FriendDuel>();
         private int nextDuelId = 9000;
+
+        /// <summary>Puts a sent public duel game of the player (without a game stream) into the pool.</summary>
+        public DuelGame AddDuelGame(Player owner, int track, int timeMs)
+        {
+            lock (sync)
+            {
+                var game = new DuelGame { Id = nextDuelId++, Owner = owner, Track = track, TimeMs = timeMs };
+                DuelPool.Add(game);
+                if (!publicDuelWins.ContainsKey(owner.Nick)) publicDuelWins[owner.Nick] = 0;
+                return game;
+            }
+        }
 
         private string RunDuel(string name, Dictionary<string, string> args, Player me)
         {
@@ -93,7 +108,8 @@ namespace GameServer
             DuelPool.Remove(game);
             int id = nextDuelId++;
             acquiredDuels[id] = game;
-            return Ok("acquireduel", id, game.Track, game.Weather, game.RaceClass, "(" + game.Id + "," + game.TimeMs + ")", game.Id, game.Stream, 0, game.TimeMs, DuelRecord(game.Owner), DuelRecord(me));
+            // the duel's credit (its game) and the time (ms) that it is valid
+            return Ok("acquireduel", id, game.Track, game.Weather, game.RaceClass, "(" + game.Id + "," + game.TimeMs + ")", game.Id, game.Stream, id, DuelCreditMs, DuelRecord(game.Owner), DuelRecord(me));
         }
 
         private string SendDuel(Player me, Dictionary<string, string> args)
@@ -125,7 +141,7 @@ namespace GameServer
             if (friend == null || friend == me) return Error("friendduelchallenge", E.ERROR_PLAYERNOTFOUND, "no player " + Arg(args, "friendnick"));
             var duel = new FriendDuel { Id = nextDuelId++, Challenger = me, Challenged = friend, Track = DuelTracks[friendDuels.Count % DuelTracks.Count] };
             friendDuels.Add(duel);
-            return Ok("friendduelchallenge", duel.Id, duel.Track, duel.Weather, duel.RaceClass, 0, 0);
+            return Ok("friendduelchallenge", duel.Id, duel.Track, duel.Weather, duel.RaceClass, duel.Id, DuelCreditMs);
         }
 
         private FriendDuel FindFriendDuel(Player me, Dictionary<string, string> args)

@@ -8,7 +8,8 @@ namespace GameServer
     {
         /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N] [--player NICK PASSWORD]...
         /// [--qualifier EDITION,TRACK,DAYS] (--player: a registered player, the password as typed into the login screen;
-        /// --qualifier: a qualifier of the edition's calendar on the track, starting in DAYS days, for a day)</summary>
+        /// --qualifier: a qualifier of the edition's calendar on the track, starting in DAYS days, for a day;
+        /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent)</summary>
         public static int Main(string[] args)
         {
             int port = 8770;
@@ -18,6 +19,11 @@ namespace GameServer
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
                 if (args[i] == "--version") server.RequiredVersion = int.Parse(args[i + 1]);
                 if (args[i] == "--player" && i + 2 < args.Length) server.AddPlayer(args[i + 1], App.Core.Global.EncodeValue(args[i + 2]));
+                if (args[i] == "--duel")
+                {
+                    string[] d = args[i + 1].Split(',');
+                    server.AddDuelGame(server.FindPlayer(d[0]), int.Parse(d[1]), int.Parse(d[2]));
+                }
                 if (args[i] == "--qualifier")
                 {
                     string[] q = args[i + 1].Split(',');

@@ -981,8 +981,9 @@ public abstract class State : ControlNode
 		State.Get<AssetBundleManager>().LoadScene(this, sceneName, null, null, additive);
 	}
 
-	/// <summary>Runs the state as a child of this one (a transfer, a sub screen); OnChildChanged hears it finish.</summary>
-	public void ActivateState(State state) { AddChild(state); }
+	/// <summary>Runs the state as a child of this one (a transfer, a sub screen); OnChildChanged hears it finish (then it
+	/// is made anew, as a state opened by OpenState).</summary>
+	public void ActivateState(State state) { PushChild(state); }
 
 	public static T Current<T>() where T : ControlNode { return Get<T>(); }
 

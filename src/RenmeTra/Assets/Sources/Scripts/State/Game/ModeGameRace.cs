@@ -61,7 +61,7 @@ public class ModeGameRace : ModeRace
 	}
 
 	/// <summary>The track's scene is loaded: its race world (physics, curves, flags, the scene's "Track" root) is
-	/// built as the validator builds it, and the race's start menu shows.</summary>
+	/// built as the validator builds it, and the race's start menu (a duel's start screen for a duel) shows.</summary>
 	private void OnTrackSceneLoaded()
 	{
 		RaceWorld = new RacePhysicsManager(GetTrackUnityName(CurrentTrackName), CurrentGameMode);
@@ -70,7 +70,12 @@ public class ModeGameRace : ModeRace
 		{
 			RaceWorld.InitializeTrack(GameObject.Find("Track"));
 		}
-		if (!mLoadingFailed)
+		if (!mLoadingFailed && IsDuel && Duel != null)
+		{
+			SetCredit(Duel.Level, Duel.Time);
+			ShowChild(State.Get<StateGameRaceStartDuel>());
+		}
+		else if (!mLoadingFailed)
 		{
 			ShowChild(State.Get<StateGameRaceStartMenu>());
 		}
@@ -129,7 +134,8 @@ public class ModeGameRace : ModeRace
 	{
 	}
 
-	/// <summary>The friend duel this race is run for (null when the race is no duel).</summary>
+	/// <summary>The friend duel this race is run for (null when the race is no duel); its Level and Time are the duel
+	/// game's credit and the seconds that it is valid (the duel's start screen surrenders when they run out).</summary>
 	public GameServerCalls.FriendDuelData Duel;
 
 	/// <summary>Starts the duel from within the race mode: the race is set up from the user config (which the duel
@@ -143,6 +149,7 @@ public class ModeGameRace : ModeRace
 		CurrentWeather = (Magic.Game.Common.User.Weather)config.Weather;
 		CurrentTrackName = config.TrackName;
 		SetReplay(false);
+		SetCredit(duel.Level, duel.Time);
 		GotoState<StateGameRaceStartDuel>();
 	}
 
