@@ -125,7 +125,7 @@ namespace GameServer
             publicDuelWins[winner.Nick] = wins + 1;
             if (!publicDuelWins.ContainsKey(me.Nick)) publicDuelWins[me.Nick] = 0;
             DuelPool.Add(new DuelGame { Id = nextDuelId++, Owner = me, Track = opponent.Track, Weather = opponent.Weather, RaceClass = opponent.RaceClass, Stream = Arg(args, "gamestream"), TimeMs = time });
-            return Ok("sendduel", 1);
+            return Ok("sendduel", won ? 1 : 0);  // the client reads whether the sender won the duel
         }
 
         /// <summary>The players by public duel wins ("rec,rec", most wins first) and the leaders (the best three).</summary>

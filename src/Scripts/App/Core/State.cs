@@ -990,14 +990,14 @@ public abstract class State : ControlNode
 	/// <summary>The state of type T (the same as Get), under the name that the duel result screen calls.</summary>
 	public static T GetRoot<T>() where T : ControlNode { return Get<T>(); }
 
-	/// <summary>The sub screen (a state) open over this one, or null.</summary>
+	/// <summary>The sub screen (a state) open over this one, or null; the dialogs pushed over it (its HUD) are no screens.</summary>
 	public State GetTopScreenState()
 	{
 		List<ControlNode> children = ChildList;
 		for (int i = children.Count - 1; i >= 0; i--)
 		{
 			State state = children[i] as State;
-			if (state != null && state.IsActive())
+			if (state != null && state.IsActive() && !dialogs.Contains(state))
 			{
 				return state;
 			}
@@ -1008,7 +1008,9 @@ public abstract class State : ControlNode
 	/// <summary>Opens the state of type T over this one and returns it (the same as OpenState), under the names the duel screens call.</summary>
 	public T RemoveSelfState<T>() where T : State { return OpenState<T>(); }
 
-	public T PushState<T>() where T : State { return OpenState<T>(); }
+	/// <summary>Pushes the state of type T over this one as a dialog (the same as PushDialogState; the duel result
+	/// screen shows the race's HUD, a message, so).</summary>
+	public T PushState<T>() where T : State { return PushDialogState<T>(); }
 
 	public T QueueForActivation<T>() where T : State { return OpenState<T>(); }
 
