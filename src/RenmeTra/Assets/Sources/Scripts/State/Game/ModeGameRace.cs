@@ -81,6 +81,30 @@ public class ModeGameRace : ModeRace
 		}
 	}
 
+	private bool mLeft;
+
+	/// <summary>The race mode is left for the menu (GotoMode): the screens of this race leave with it, and the next
+	/// entry loads the user config's track anew, as the first one did.</summary>
+	public override void Cleanup()
+	{
+		base.Cleanup();
+		foreach (ControlNode child in ChildList.ToArray())
+		{
+			RemoveChild(child);
+		}
+		mLeft = true;
+	}
+
+	public override void OnActivateStateNode()
+	{
+		if (mLeft)
+		{
+			mLeft = false;
+			Initialize();
+		}
+		base.OnActivateStateNode();
+	}
+
 	/// <summary>The race world runs every frame once its track is loaded (the skiers wait until the race starts); the player's controls feed it.</summary>
 	public override void UpdateOrdered()
 	{
