@@ -62,6 +62,17 @@ namespace GameServer
             }
         }
 
+        /// <summary>A friend duel that the challenger opened against the challenged with a sent game (without a game stream).</summary>
+        public void AddFriendDuel(Player challenger, Player challenged, int timeMs)
+        {
+            lock (sync)
+            {
+                var duel = new FriendDuel { Id = nextDuelId++, Challenger = challenger, Challenged = challenged, Track = DuelTracks[friendDuels.Count % DuelTracks.Count] };
+                duel.ChallengerGame = new DuelGame { Id = nextDuelId++, Owner = challenger, Track = duel.Track, TimeMs = timeMs };
+                friendDuels.Add(duel);
+            }
+        }
+
         private string RunDuel(string name, Dictionary<string, string> args, Player me)
         {
             switch (name)

@@ -235,7 +235,7 @@ namespace GameServer
                 case "creategroup":
                     return CreateGroup(me, args);
                 case "getgroup":
-                    return GetGroup(me);
+                    return GetGroup(me, args);
                 case "createprivatetournament":
                     var created = new Tournament { Id = 500 + tournaments.Count, Owner = me, Track = IntArg(args, "tournamentid"), StartMs = long.Parse(Arg(args, "starttime")), DurationSecs = IntArg(args, "duration"), Properties = Arg(args, "properties") };
                     tournaments.Add(created);
@@ -406,9 +406,11 @@ namespace GameServer
         }
 
         /// <summary>"(groupid)" and the members "((id,nick,base64 group name,role),...)"; the founder has role 1.</summary>
-        private string GetGroup(Player me)
+        private string GetGroup(Player me, Dictionary<string, string> args)
         {
             Group group = groups.FirstOrDefault(g => g.Members.Contains(me));
+            // a group of a type (the friend duels' web and private groups) that the player has none of is empty
+            if (group == null && args.ContainsKey("type")) return Ok("getgroup", "(0)", "()");
             if (group == null) return Error("getgroup", E.ERROR_NO_GROUP, "not in a group");
             string name64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(group.Name));
             var members = group.Members.Select((p, i) => "(" + p.Id + "," + p.Nick + "," + name64 + "," + (i == 0 ? 1 : 0) + ")");

@@ -9,7 +9,8 @@ namespace GameServer
         /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N] [--player NICK PASSWORD]...
         /// [--qualifier EDITION,TRACK,DAYS] (--player: a registered player, the password as typed into the login screen;
         /// --qualifier: a qualifier of the edition's calendar on the track, starting in DAYS days, for a day;
-        /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent)</summary>
+        /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent;
+        /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game)</summary>
         public static int Main(string[] args)
         {
             int port = 8770;
@@ -23,6 +24,11 @@ namespace GameServer
                 {
                     string[] d = args[i + 1].Split(',');
                     server.AddDuelGame(server.FindPlayer(d[0]), int.Parse(d[1]), int.Parse(d[2]));
+                }
+                if (args[i] == "--friendduel")
+                {
+                    string[] d = args[i + 1].Split(',');
+                    server.AddFriendDuel(server.FindPlayer(d[0]), server.FindPlayer(d[1]), int.Parse(d[2]));
                 }
                 if (args[i] == "--qualifier")
                 {

@@ -61,7 +61,8 @@ public class ModeGameRace : ModeRace
 	}
 
 	/// <summary>The track's scene is loaded: its race world (physics, curves, flags, the scene's "Track" root) is
-	/// built as the validator builds it, and the race's start menu (a duel's start screen for a duel) shows.</summary>
+	/// built as the validator builds it, and the race's start menu (a duel's start screen for a duel, the replay of a
+	/// finished duel that is watched) shows.</summary>
 	private void OnTrackSceneLoaded()
 	{
 		RaceWorld = new RacePhysicsManager(GetTrackUnityName(CurrentTrackName), CurrentGameMode);
@@ -70,7 +71,11 @@ public class ModeGameRace : ModeRace
 		{
 			RaceWorld.InitializeTrack(GameObject.Find("Track"));
 		}
-		if (!mLoadingFailed && IsDuel && Duel != null)
+		if (!mLoadingFailed && IsDuel && Duel != null && Duel.IsFinished)
+		{
+			ShowChild(State.Get<StateGameRaceStartDuelReplay>());
+		}
+		else if (!mLoadingFailed && IsDuel && Duel != null)
 		{
 			SetCredit(Duel.Level, Duel.Time);
 			ShowChild(State.Get<StateGameRaceStartDuel>());
