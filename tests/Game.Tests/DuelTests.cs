@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Core;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J20, J29: duels from the Player's start on its input files (Player/examples/race-duel.txt,
+    /// menu-friend-duel.txt) against the server stand-in, seeded as the README's runs seed it.</summary>
+    [Collection("EngineLoop")]
+    public class DuelTests
+    {
+        private readonly List<string> log = new List<string>();
+
+        /// <summary>A first start (no user config, no profiles) of the Player as MenuFlowTests boots it.</summary>
+        private void Start()
+        {
+            string assets = null;
+            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "duel-" + Path.GetRandomFileName());
+            DeleteSaved();
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            StringTable.Destroy();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+        }
+
+        private static void DeleteSaved()
+        {
+            foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })  // saved beside the data
+                File.Delete(Path.Combine(Application.dataPath, saved));
+        }
+
+        /// <summary>Runs the Player's frames 1..frames on the example input, noting each new screen that names() sees.</summary>
+        private static List<string> Play(string example, int frames, Func<string> names)
+        {
+            var seen = new List<string>();
+            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples", example));
+            for (int frame = 1; frame <= frames; frame++)
+            {
+                foreach (string[] e in input.Where(l => !l.StartsWith("#")).Select(l => l.Split(' ')).Where(e => e[0] == frame.ToString()))
+                {
+                    if (e[1] == "type")
+                    {
+                        EngineLoop.Type(e[2]);
+                        continue;
+                    }
+                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
+                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
+                }
+                EngineLoop.RunFrame();
+                string now = names();
+                if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+            }
+            return seen;
+        }
+
+        private static bool Active<T>() where T : ControlNode
+        {
+            return State.Get<T>().IsActive();
+        }
+
+        private void WithServer(Action<GameServer.GhostServer> seed, Action<GameServer.GhostServer> run)
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's runs: --player Anna a1 --player Ben b1
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            seed(server);
+            using (var host = new GameServer.GameServerHost(server, 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try
+                {
+                    Start();
+                    run(server);
+                    Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    DeleteSaved();
+                }
+            }
+        }
+
+        [Fact]
+        public void J20_APublicDuelIsRacedSentAndItsResultShownAndTheNextDuelIsSurrendered()
+        {
+            WithServer(server =>
+            {
+                server.AddDuelGame(server.FindPlayer("Ben"), 1, 8000);  // --duel Ben,1,8000 --duel Ben,1,9000
+                server.AddDuelGame(server.FindPlayer("Ben"), 1, 9000);
+            }, server =>
+            {
+                string result = null;
+                List<string> seen = Play("race-duel.txt", 1150, () =>
+                {
+                    var finished = State.Get<StateGameRaceFinishedDuel>();
+                    if (Active<StateGameRaceFinishedDuel>() && finished.CanvasDuelResult.Visible)
+                        result = finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren();
+                    return Active<StateGameRaceDuelResult>() ? "surrendered" : Active<StateGameRaceSurrenderDuel>() ? "surrender"
+                        : Active<StateConfirm>() ? "confirm" : Active<StateGameRaceFinishedDuel>() ? "result"
+                        : Active<StateGameRaceRacing>() ? "racing" : Active<StateGameRaceStartDuel>() ? "start duel"
+                        : Active<StateGameMenuPublicDuel>() ? "public duel" : null;
+                });
+                Assert.Equal(new[] { "public duel", "start duel", "racing", "result", "public duel", "start duel", "confirm", "surrendered" }, seen);
+                // the run was sent with its time; Ben's 9 s beat it: the result screen counts his win
+                string sent = server.Received.Single(l => l.StartsWith("command=sendduel"));
+                Assert.Contains("&result=(", sent);
+                Assert.Equal("Anna 0 - 1 Ben", result);
+                // both of Ben's games were acquired; Anna's sent game waits in the pool for the next opponent
+                Assert.Equal("Anna", server.DuelPool.Single().Owner.Nick);
+                StateGameRaceDuelResult surrendered = State.Get<StateGameRaceDuelResult>();
+                Assert.Equal("Ben", surrendered.LabelP2.GetChildren());
+            });
+        }
+
+        [Fact]
+        public void J29_TheFriendDuelMenuListsBensDuelItsWatchOpensAndAChallengeToBenIsSurrendered()
+        {
+            WithServer(server => server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000),  // --friendduel Ben,Anna,9000
+            server =>
+            {
+                List<string> seen = Play("menu-friend-duel.txt", 130, () =>
+                    Active<StateGameRaceDuelResult>() ? "result" : Active<StateGameRaceSurrenderDuel>() ? "surrender"
+                    : Active<StateConfirm>() ? "confirm" : Active<StateGameRaceStartDuel>() ? "start duel" : Active<StateGameMenuFriendDuelWatch>() ? "watch"
+                    : Active<StateGameMenuFriendDuel>() ? "friend duel" : Active<StateGameMenuUpdateDuelTracks>() ? "update duel tracks"
+                    : Active<StateMenuLogin>() ? "login" : null);
+                Assert.Equal(new[] { "login", "update duel tracks", "friend duel", "watch", "friend duel", "start duel", "confirm", "surrender", "result" }, seen);
+                Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
+                Assert.Contains(server.Received, l => l.StartsWith("command=getfriendduel&friendduelid="));  // Ben's game to watch
+                Assert.Contains(server.Received, l => l.StartsWith("command=friendduelchallenge&friendnick=Ben"));
+                Assert.Contains(server.Received, l => l.StartsWith("command=sendfriendduel") && l.EndsWith("&surrender=1"));
+            });
+        }
+    }
+}
