@@ -111,10 +111,10 @@ namespace Game.Tests
                         : Active<StateGameMenuPublicDuel>() ? "public duel" : null;
                 });
                 Assert.Equal(new[] { "public duel", "start duel", "racing", "result", "public duel", "start duel", "confirm", "surrendered" }, seen);
-                // the run was sent with its time; Ben's 9 s beat it: the result screen counts his win
+                // the run was sent with its time; it beat Ben's 9 s: the result screen counts Anna's win
                 string sent = server.Received.Single(l => l.StartsWith("command=sendduel"));
                 Assert.Contains("&result=(", sent);
-                Assert.Equal("Anna 0 - 1 Ben", result);
+                Assert.Equal("Anna 1 - 0 Ben", result);
                 // both of Ben's games were acquired; Anna's sent game waits in the pool for the next opponent
                 Assert.Equal("Anna", server.DuelPool.Single().Owner.Nick);
                 StateGameRaceDuelResult surrendered = State.Get<StateGameRaceDuelResult>();
