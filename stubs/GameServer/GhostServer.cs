@@ -31,6 +31,7 @@ namespace GameServer
             public string FacebookId;
             public readonly List<string> Friends = new List<string>();
             public readonly Dictionary<string, string> Properties = new Dictionary<string, string>();
+            public string Game;  // the game that newgame started, sent by sendgame in any of the player's sessions
             public readonly Dictionary<string, string> Profiles = new Dictionary<string, string>();
             /// <summary>The register form's fields as the client sent them (register, setregisterdata).</summary>
             public readonly Dictionary<string, string> RegisterData = new Dictionary<string, string>();
@@ -59,7 +60,6 @@ namespace GameServer
             public Player Player;
             public int LastTimestamp;
             public bool IsNew;
-            public string Game;
         }
 
         private readonly object sync = new object();
@@ -223,7 +223,7 @@ namespace GameServer
             switch (name)
             {
                 case "newgame":
-                    session.Game = Key(args);
+                    me.Game = Key(args);
                     issuedCredits.Add(session.Id * 100 + 1);
                     return Ok(name, session.Id * 100 + 1, 300000);  // the credit, valid for five minutes (milliseconds)
                 case "sendgame":
@@ -377,18 +377,18 @@ namespace GameServer
 
         private string SendGame(Session session, Dictionary<string, string> args)
         {
-            if (session.Game == null) return Error("sendgame", E.ERROR_INVALID_STATE, "no game started");
+            if (session.Player.Game == null) return Error("sendgame", E.ERROR_INVALID_STATE, "no game started");
             int time = IntArg(args, "time");
             Dictionary<string, int> best;
-            if (!results.TryGetValue(session.Game, out best)) results[session.Game] = best = new Dictionary<string, int>();
+            if (!results.TryGetValue(session.Player.Game, out best)) results[session.Player.Game] = best = new Dictionary<string, int>();
             int old;
             bool improved = !best.TryGetValue(session.Player.Nick, out old) || time < old;
             if (improved)
             {
                 best[session.Player.Nick] = time;
-                KeepGhost(session.Game, session.Player.Nick, Arg(args, "data"));
+                KeepGhost(session.Player.Game, session.Player.Nick, Arg(args, "data"));
             }
-            session.Game = null;
+            session.Player.Game = null;
             return Ok("sendgame", improved ? "new best time" : string.Empty, 0);
         }
 

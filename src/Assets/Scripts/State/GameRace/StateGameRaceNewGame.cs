@@ -44,6 +44,7 @@ public class StateGameRaceNewGame : State
 
 		ModeGameRace mgr = GetProperty<ModeGameRace>();
 		mgr.SetCredit(command.GameId, command.Duration);
+		mgr.RaceWorld.ForwardSkierInput(command.GameId);  // the player's skier, made at the start menu, races on this credit
 		mgr.RaceInfo.isFinished = false;
 		mgr.RaceInfo.CommitPending();
 		SetDesiredState<StateGameRaceRacing>();
