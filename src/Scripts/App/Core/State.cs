@@ -919,7 +919,20 @@ public abstract class State : ControlNode
 		return null;
 	}
 
-	public State getTopChild() { return GetCurrentState(); }
+	/// <summary>The running child state on top that shows a screen (a layout) over this one, or null: the race's HUD,
+	/// a child that draws itself over the race states without a layout, is no screen over them.</summary>
+	public State getTopChild()
+	{
+		for (int i = ChildList.Count - 1; i >= 0; i--)
+		{
+			State child = ChildList[i] as State;
+			if (child != null && child.IsActive() && child.RootControl != null)
+			{
+				return child;
+			}
+		}
+		return null;
+	}
 
 	/// <summary>The first running child that matches, or null.</summary>
 	public ControlNode findChild(Predicate<ControlNode> match)
