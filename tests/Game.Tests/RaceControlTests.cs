@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -9,52 +8,10 @@ namespace Game.Tests
     [Collection("EngineLoop")]
     public class RaceControlTests
     {
-        private static string assets;
-
         // boots to the main menu as the Player does, then feeds Player/examples/race-controls.txt up to the frame `last`
         private static void BootAndRace(int last, Action<int> eachFrame)
         {
-            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))  // the menu's country check asks it
-            {
-                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
-                try { Race(last, eachFrame); }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
-                    Input.acceleration = Vector3.zero;  // the device lies flat again for the next test
-                    File.Delete(Path.Combine(assets, "userconfig"));  // the next boot starts without the race's user config
-                }
-            }
-        }
-
-        private static void Race(int last, Action<int> eachFrame)
-        {
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
-            Application.dataPath = assets;
-            Application.platform = RuntimePlatform.LinuxPlayer;
-            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "race-controls-" + Path.GetRandomFileName());
-            File.Delete(Path.Combine(assets, "userconfig"));  // a first start, as the input expects
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
-            EngineLoop.Reset();
-            Input.acceleration = Vector3.zero;
-            EngineLoop.StartScene(typeof(RootNode));
-            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();
-
-            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/race-controls.txt"));
-            for (int frame = Time.frameCount + 1; frame <= last; frame++)
-            {
-                foreach (string line in input)
-                {
-                    string[] e = line.Split(' ');
-                    if (e[0] != frame.ToString()) continue;
-                    if (e[1] == "click") { EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3])); EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3])); }
-                    if (e[1] == "tilt") Input.acceleration = new Vector3(float.Parse(e[2]), float.Parse(e[3]), float.Parse(e[4]));
-                    if (e[1] == "keydown") EngineLoop.KeyDown((KeyCode)Enum.Parse(typeof(KeyCode), e[2]));
-                }
-                EngineLoop.RunFrame();
-                eachFrame(frame);
-            }
+            RacePlay.BootAndPlay("race-controls.txt", last, eachFrame);
         }
 
         [Fact]

@@ -1,71 +1,20 @@
 using System;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>J19: the ghost race, the ghost training and the replay, started from the main menu with the Player's input
-    /// file.</summary>
+    /// <summary>J19: the ghost race, the ghost training and the replay; J21: the qualification's gate check and the finish
+    /// screen; started from the main menu with the Player's input files.</summary>
     [Collection("EngineLoop")]
     public class RaceModeTests
     {
-        private static string assets;
-
-        // boots a first start to the main menu as the Player does (the server stand-in answers the menu's country check),
-        // then feeds Player/examples/FILE frame by frame up to `last`, calling eachFrame after each frame
-        private static void BootAndPlay(string file, int last, Action<int> eachFrame)
-        {
-            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
-            {
-                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
-                try { Play(file, last, eachFrame); }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
-                    foreach (string saved in new[] { "userconfig", "OfflineProfiles.xml", "Profiles.xml" })
-                        File.Delete(Path.Combine(assets, saved));  // the next boot is a first start again
-                }
-            }
-        }
-
-        private static void Play(string file, int last, Action<int> eachFrame)
-        {
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
-            Application.dataPath = assets;
-            Application.platform = RuntimePlatform.LinuxPlayer;
-            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "race-modes-" + Path.GetRandomFileName());
-            foreach (string saved in new[] { "userconfig", "OfflineProfiles.xml", "Profiles.xml" })
-                File.Delete(Path.Combine(assets, saved));  // a first start without a kept ghost, as the input expects
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
-            EngineLoop.Reset();
-            Input.acceleration = Vector3.zero;
-            EngineLoop.StartScene(typeof(RootNode));
-            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();
-
-            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/" + file));
-            for (int frame = Time.frameCount + 1; frame <= last; frame++)
-            {
-                foreach (string line in input)
-                {
-                    string[] e = line.Split(' ');
-                    if (e[0] == (frame - 1).ToString() && e[1] == "key") EngineLoop.KeyUp((KeyCode)Enum.Parse(typeof(KeyCode), e[2]));
-                    if (e[0] != frame.ToString()) continue;
-                    if (e[1] == "click") { EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3])); EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3])); }
-                    if (e[1] == "key") EngineLoop.KeyDown((KeyCode)Enum.Parse(typeof(KeyCode), e[2]));
-                }
-                EngineLoop.RunFrame();
-                eachFrame(frame);
-            }
-        }
-
         [Fact]
         public void J19_TheTrainingGhostRacesAgainstThePlayerAndItsReplayPlaysWithTheReplayCameras()
         {
             int ghostRaceSkiers = 0, ghostTime = 0;
             bool replayed = false, replayCamera = false, bottomCamera = false, replayFinished = false;
-            BootAndPlay("race-replay.txt", 1545, frame =>
+            RacePlay.BootAndPlay("race-replay.txt", 1545, frame =>
             {
                 ModeGameRace race = State.Get<ModeGameRace>();
                 if (frame == 975) ghostRaceSkiers = race.RaceWorld.GetSkiers().Count;  // the third run: the player and his ghost
@@ -95,6 +44,50 @@ namespace Game.Tests
             RaceControls.RaceGameData replay = mode.RaceWorld.GetPlayerSkier().Session;
             Assert.Equal(ghostTime, replay.TotalFinalTime());
             Assert.Equal("Kitzbuehel", replay.GetTrack().Track);
+        }
+
+        // the server stand-in as `--player Anna a1 --qualifier WorldCup,Kitzbuehel,-0.5,0` makes it
+        private static GameServer.GhostServer Qualifier()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", App.Core.Global.EncodeValue("a1"));
+            DateTime start = DateTime.UtcNow.AddDays(-0.5);
+            server.AddCalendarTrack("WorldCup", 1, 1, 0, true, start, start.AddDays(1), "Kitzbuehel");
+            return server;
+        }
+
+        [Fact]
+        public void J21_AQualificationRunPastBothGatesIsSentAndOneThatMissesTheSecondGateIsDisqualified()
+        {
+            RacePlay.BootAndPlay("race-qualification.txt", 600, frame => { }, Qualifier());
+            Skiing.SkierRun clean = State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
+            Assert.Equal(2, ((Skiing.SkierBase)clean).GetData().CountFlagsPassed());
+            Assert.True(clean.Session.Credit > 0, "the run is sent with the credit of its new game");
+            Assert.True(State.Get<StateGameRaceFinished>().IsActive());
+            Assert.False(State.Get<StateGameRaceDisqualified>().IsActive());
+
+            RacePlay.BootAndPlay("race-disqualified.txt", 600, frame => { }, Qualifier());  // the tilt steers him right of gate 2
+            Skiing.SkierRun missed = State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
+            Assert.Equal(1, ((Skiing.SkierBase)missed).GetData().CountFlagsPassed());
+            Assert.True(State.Get<StateGameRaceDisqualified>().IsActive());
+            Assert.Equal(StateGameRaceDisqualified.DisqualifiedReason.REASON_FLAGMISSED, State.Get<StateGameRaceDisqualified>().Reason);
+        }
+
+        [Fact]
+        public void J21_TheFinishScreenShowsItsContentAndMenuBarUnderTheHudOnceThePersonalBestIsClosed()
+        {
+            bool personalBest = false;
+            RacePlay.BootAndPlay("race-finished.txt", 725, frame =>
+            {
+                if (frame == 715) personalBest = State.Get<StateGameRacePersonalBest>().IsActive();
+            });
+            StateGameRaceFinished finished = State.Get<StateGameRaceFinished>();
+            Assert.True(personalBest, "the personal best shows over the finish screen");
+            Assert.False(State.Get<StateGameRacePersonalBest>().IsActive());  // closed
+            Assert.True(finished.IsActive());
+            Assert.True(finished.CanvasContent.Visible && finished.CanvasMenuBar.Visible);
+            Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);  // the ranking's time
+            Assert.Contains("Button (x:640, y:460, w:140, h:50)", EngineLoop.GuiText);               // Restart
         }
     }
 }

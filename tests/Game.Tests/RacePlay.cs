@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+namespace Game.Tests
+{
+    /// <summary>The race tests' start: a first start booted to the main menu as the Player boots it (the server stand-in,
+    /// in-process, answers the menu's country check and the race's commands), then a Player input file fed frame by frame
+    /// as the Player feeds it.</summary>
+    internal static class RacePlay
+    {
+        private static readonly string[] Saved = { "userconfig", "OfflineProfiles.xml", "Profiles.xml" };
+
+        /// <summary>The project's Assets folder (beside Game.sln).</summary>
+        internal static string Assets
+        {
+            get
+            {
+                for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+                    if (File.Exists(Path.Combine(dir, "Game.sln"))) return Path.Combine(dir, "Assets");
+                return null;
+            }
+        }
+
+        /// <summary>Boots and plays Player/examples/FILE up to the frame `last`, calling eachFrame after each frame; the
+        /// server is a fresh stand-in unless one is given. The next boot is a first start again.</summary>
+        internal static void BootAndPlay(string file, int last, Action<int> eachFrame, GameServer.GhostServer server = null)
+        {
+            using (var host = new GameServer.GameServerHost(server ?? new GameServer.GhostServer(), 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try { Play(file, last, eachFrame); }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    Input.acceleration = Vector3.zero;  // the device lies flat again for the next test
+                    foreach (string saved in Saved) File.Delete(Path.Combine(Assets, saved));
+                }
+            }
+        }
+
+        private static void Play(string file, int last, Action<int> eachFrame)
+        {
+            string assets = Assets;
+            Application.dataPath = assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "race-" + Path.GetRandomFileName());
+            foreach (string saved in Saved) File.Delete(Path.Combine(assets, saved));  // a first start, as the inputs expect
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
+            EngineLoop.Reset();
+            Input.acceleration = Vector3.zero;
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();
+
+            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/" + file));
+            for (int frame = Time.frameCount + 1; frame <= last; frame++)
+            {
+                foreach (string line in input) Feed(line, frame);
+                EngineLoop.RunFrame();
+                eachFrame(frame);
+            }
+        }
+
+        // one line of the input file on its frame, as the Player's InputScript feeds it
+        private static void Feed(string line, int frame)
+        {
+            string[] e = line.Trim().Split(new[] { ' ' }, 3);
+            if (e.Length < 3 || e[0].StartsWith("#")) return;
+            if (e[1] == "key" && e[0] == (frame - 1).ToString()) EngineLoop.KeyUp((KeyCode)Enum.Parse(typeof(KeyCode), e[2]));
+            if (e[0] != frame.ToString()) return;
+            string[] v = e[2].Split(' ');
+            float x;
+            switch (e[1])
+            {
+                case "click":
+                    if (v.Length == 2 && float.TryParse(v[0], out x)) { EngineLoop.MouseDown(x, float.Parse(v[1])); EngineLoop.MouseUp(x, float.Parse(v[1])); }
+                    else EngineLoop.Click(e[2]);
+                    break;
+                case "key":
+                case "keydown": EngineLoop.KeyDown((KeyCode)Enum.Parse(typeof(KeyCode), e[2])); break;
+                case "keyup": EngineLoop.KeyUp((KeyCode)Enum.Parse(typeof(KeyCode), e[2])); break;
+                case "type": EngineLoop.Type(e[2]); break;
+                case "tilt": Input.acceleration = new Vector3(float.Parse(v[0]), float.Parse(v[1]), float.Parse(v[2])); break;
+            }
+        }
+    }
+}
