@@ -71,6 +71,7 @@ namespace Game.Tests
             Assert.Equal(1, ((Skiing.SkierBase)missed).GetData().CountFlagsPassed());
             Assert.True(State.Get<StateGameRaceDisqualified>().IsActive());
             Assert.Equal(StateGameRaceDisqualified.DisqualifiedReason.REASON_FLAGMISSED, State.Get<StateGameRaceDisqualified>().Reason);
+            RacePlay.Quit();  // Anna's profile is not kept for the next test's boot
         }
 
         [Fact]

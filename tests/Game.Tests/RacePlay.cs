@@ -39,6 +39,14 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>Ends the booted game as the next boot would (its managers save the logged-in profile and the user
+        /// config as they close) and deletes what they saved: the next boot is a first start again.</summary>
+        internal static void Quit()
+        {
+            EngineLoop.Reset();
+            foreach (string saved in Saved) File.Delete(Path.Combine(Assets, saved));
+        }
+
         private static void Play(string file, int last, Action<int> eachFrame)
         {
             string assets = Assets;
