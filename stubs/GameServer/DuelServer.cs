@@ -1,6 +1,6 @@
 // Stand-in for the game's server (not rebuilt), its duels: public duels against a pool of other players' sent games
 // (acquireduel, sendduel, getduelranking) and friend duels (friendduelchallenge, sendfriendduel, getfriendduels,
-// acceptfriendduel, getfriendduel, getfriendduelstats), answered from the duels it holds.
+// acceptfriendduel, getfriendduel, getfriendduelstats, getnuminvitations), answered from the duels it holds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -86,6 +86,8 @@ namespace GameServer
                 case "acceptfriendduel": return AcceptFriendDuel(me, args);
                 case "getfriendduel": return GetFriendDuel(me, args);
                 case "getfriendduelstats": return FriendDuelStats(me, args);
+                case "getnuminvitations": // the open friend duels challenging this player (the challenger's game sent, not yet raced)
+                    return Ok(name, friendDuels.Count(d => d.Challenged == me && d.ChallengerGame != null && d.ChallengedGame == null));
             }
             return null;
         }

@@ -265,8 +265,6 @@ namespace GameServer
                     return Ok(name);
                 case "getplayersbyfbid":
                     return Ok(name, "(" + string.Join(",", players.Values.Where(p => p.FacebookId != null && p.FacebookId == Arg(args, "fbid")).Select(p => p.Nick)) + ")");
-                case "getnuminvitations":
-                    return Ok(name, 0); // the open duel challenges to this player: the stand-in keeps no duels
                 case "uploadprofile":
                     me.Profiles[Arg(args, "name")] = Arg(args, "data");
                     return Ok(name);
