@@ -442,6 +442,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J30_AfterBenChallengedAnnaHerMenuLoginCountsTheInvitationAndShowsTheNotificationPopup()
+        {
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            // as --friendduel Ben,Anna,9000 (Anna is registered by the login helper)
+            BootAndLogInFromTheMainMenu("Anna", "a1", () => server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000));
+            var popup = State.Get<StateNotificationPopup>();
+            RunUntil(() => popup.IsActive());
+            Assert.Equal(1, State.Get<StateGameMenuFriendDuel>().NewChallenges);
+            Assert.Contains("command=getnuminvitations", server.Received);
+        }
+
+        [Fact]
         public void J13_TheBootsSyncSendsItsQueuedCalendarSessionlessAndTheDevelopersProfileUploadReachesTheExchange()
         {
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
