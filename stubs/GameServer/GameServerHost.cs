@@ -1,6 +1,7 @@
 // Stand-in for the game's server (not rebuilt): a plain HTTP/1.1 listener on 127.0.0.1 that hands each request's
 // body (POST) or query (GET) under /server to GhostServer and answers with its text; /iab/ (the in-app purchase vouchers,
-// IabRedeem.php) answers a paid order's voucher or 402 (not paid); the update server's live-asset archive (/versions/.../liveassets.par.bin) is
+// IabRedeem.php) answers a paid order's voucher or 402 (not paid), the folder /iab/ itself an empty page; a request without
+// commands (a plain GET of /server) an empty answer; the update server's live-asset archive (/versions/.../liveassets.par.bin) is
 // empty; its IGA ad contents (/versions/.../AdContent.xml) override the menu's ad (location 1) with an ad image that it
 // serves (/versions/ads/Menu.png); other paths: 404. Started by Program (console) or in-process
 // by the tests (port 0 = a free port).
@@ -119,7 +120,8 @@ namespace GameServer
                         return;
                     }
                     Interlocked.Exchange(ref dropCount, 0);
-                    string answer = iab ? server.Redeem(body) : server.Answer(uri.AbsolutePath, body);
+                    // the voucher folder itself (asked by the server check) answers as a web server's folder does: an empty page
+                    string answer = iab ? (uri.AbsolutePath == "/iab/" ? string.Empty : server.Redeem(body)) : server.Answer(uri.AbsolutePath, body);
                     string status = answer != null ? "200 OK" : "402 Payment Required";
                     byte[] payload = Encoding.UTF8.GetBytes(answer ?? "not paid");
                     byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " + payload.Length + "\r\nConnection: close\r\n\r\n");

@@ -112,6 +112,7 @@ namespace GameServer
             {
                 bool encrypted = path.Contains("/encrypted");
                 List<string> lines = body.Split('\n').Where(l => l.Length > 0).ToList();
+                if (lines.Count == 0) return string.Empty; // no batch (a plain GET of the script, as the server check asks): nothing to answer
                 if (encrypted) lines = lines.Select(Decrypt).ToList();
                 string hash = lines.Count > 0 ? lines[lines.Count - 1] : string.Empty;
                 lines.RemoveAt(lines.Count - 1 < 0 ? 0 : lines.Count - 1);
@@ -461,9 +462,9 @@ namespace GameServer
         {
             Player friend = FindPlayer(Arg(args, "nick"));
             if (friend == null || friend == me) return Error("setfriend", E.ERROR_PLAYERNOTFOUND, "no player " + Arg(args, "nick"));
-            me.Friends.Remove(friend.Nick);
+            bool already = me.Friends.Remove(friend.Nick);
             if (IntArg(args, "active") == 1) me.Friends.Add(friend.Nick);
-            return Ok("setfriend", "(1)");
+            return Ok("setfriend", "(" + (already ? 1 : 0) + ")"); // the client reads 1 as "already friends"
         }
     }
 }

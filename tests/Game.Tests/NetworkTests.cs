@@ -442,6 +442,46 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J12_TheFriendDuelsResultAddsBenAsAFriendThroughTheAddFriendsState()
+        {
+            string assets = Application.dataPath;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "social-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig"));  // a first start
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1 --player Ben b1 --friendduel Ben,Anna,9000
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000);
+            var output = new StringWriter();
+            Player.Program.Run("RootNode", 130, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output);
+            try
+            {
+                Assert.Contains("command=setfriend&nick=Ben&active=1", server.Received);
+                Assert.Contains("setfriend;0;(0)", output.ToString());  // not friends before: the message, not the error
+                Assert.Equal(new[] { "Ben" }, server.FindPlayer("Anna").Friends);
+                Assert.Contains("StateAddFriends: added StateMessage", output.ToString());
+                Assert.False(State.Get<StateAddFriends>().IsActive());  // the message's Ok closed it
+                Assert.True(State.Get<StateGameRaceDuelResult>().IsActive());
+            }
+            finally
+            {
+                File.Delete(Path.Combine(assets, "userconfig"));
+            }
+        }
+
+        [Fact]
+        public void J45_TheServerAvailabilityCheckOfServersTxtPassesAgainstTheGameServerStandIn()
+        {
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+            var log = new List<string>();
+            EngineLoop.LogWritten += (type, text) => log.Add(text);
+            VehiclePhysics.TestExecutionRuntime run = Player.CheckList.Start(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples/servers.txt"));
+            RunUntil(() => run.IsRunning, 60);
+            Global.IsLogSilenced = false;
+            Global.LogFilter = null;
+            Assert.False(run.Failed);
+            Assert.Contains(log, l => l.Contains("check 1 passed: No State found: check server availability"));
+        }
+
+        [Fact]
         public void J30_AfterBenChallengedAnnaHerMenuLoginCountsTheInvitationAndShowsTheNotificationPopup()
         {
             server.AddPlayer("Ben", Global.EncodeValue("b1"));
