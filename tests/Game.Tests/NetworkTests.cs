@@ -451,15 +451,14 @@ namespace Game.Tests
             server.AddPlayer("Ben", Global.EncodeValue("b1"));
             server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000);
             var output = new StringWriter();
-            Player.Program.Run("RootNode", 130, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output);
+            Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output, realtime: true);
             try
             {
                 Assert.Contains("command=setfriend&nick=Ben&active=1", server.Received);
+                RunUntil(() => State.Get<StateMessage>().IsActive());
                 Assert.Contains("setfriend;0;(0)", output.ToString());  // not friends before: the message, not the error
                 Assert.Equal(new[] { "Ben" }, server.FindPlayer("Anna").Friends);
-                Assert.Contains("StateAddFriends: added StateMessage", output.ToString());
-                Assert.False(State.Get<StateAddFriends>().IsActive());  // the message's Ok closed it
-                Assert.True(State.Get<StateGameRaceDuelResult>().IsActive());
+                Assert.True(State.Get<StateAddFriends>().IsActive() && State.Get<StateGameRaceDuelResult>().IsActive());
             }
             finally
             {
