@@ -442,6 +442,57 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J12_TheFriendDuelsResultAddsBenAsAFriendThroughTheAddFriendsState()
+        {
+            string assets = Application.dataPath;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "social-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig"));  // a first start
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1 --player Ben b1 --friendduel Ben,Anna,9000
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000);
+            var output = new StringWriter();
+            Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output, realtime: true);
+            try
+            {
+                Assert.Contains("command=setfriend&nick=Ben&active=1", server.Received);
+                RunUntil(() => State.Get<StateMessage>().IsActive());
+                Assert.Contains("setfriend;0;(0)", output.ToString());  // not friends before: the message, not the error
+                Assert.Equal(new[] { "Ben" }, server.FindPlayer("Anna").Friends);
+                Assert.True(State.Get<StateAddFriends>().IsActive() && State.Get<StateGameRaceDuelResult>().IsActive());
+            }
+            finally
+            {
+                File.Delete(Path.Combine(assets, "userconfig"));
+            }
+        }
+
+        [Fact]
+        public void J45_TheServerAvailabilityCheckOfServersTxtPassesAgainstTheGameServerStandIn()
+        {
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
+            var log = new List<string>();
+            EngineLoop.LogWritten += (type, text) => log.Add(text);
+            VehiclePhysics.TestExecutionRuntime run = Player.CheckList.Start(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples/servers.txt"));
+            RunUntil(() => run.IsRunning, 60);
+            Global.IsLogSilenced = false;
+            Global.LogFilter = null;
+            Assert.False(run.Failed);
+            Assert.Contains(log, l => l.Contains("check 1 passed: No State found: check server availability"));
+        }
+
+        [Fact]
+        public void J30_AfterBenChallengedAnnaHerMenuLoginCountsTheInvitationAndShowsTheNotificationPopup()
+        {
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            // as --friendduel Ben,Anna,9000 (Anna is registered by the login helper)
+            BootAndLogInFromTheMainMenu("Anna", "a1", () => server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000));
+            var popup = State.Get<StateNotificationPopup>();
+            RunUntil(() => popup.IsActive());
+            Assert.Equal(1, State.Get<StateGameMenuFriendDuel>().NewChallenges);
+            Assert.Contains("command=getnuminvitations", server.Received);
+        }
+
+        [Fact]
         public void J13_TheBootsSyncSendsItsQueuedCalendarSessionlessAndTheDevelopersProfileUploadReachesTheExchange()
         {
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
