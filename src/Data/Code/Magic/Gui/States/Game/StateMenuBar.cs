@@ -72,10 +72,30 @@ public class StateMenuBar : State
 		}
 	}
 
-	/// <summary>True while a sub screen is open over the screen: the back button returns from it (else it leaves the screen).</summary>
+	/// <summary>True while a sub screen is open over the screen: the back button returns from it, the sub screen closes
+	/// (else it leaves the screen).</summary>
 	protected virtual bool CanReturnFromState()
 	{
-		return IsActive() && !IsDisabledByModalState && GetCurrentState() != null;
+		State current = GetCurrentState();
+		if (!IsActive() || IsDisabledByModalState || current == null)
+		{
+			return false;
+		}
+		RemoveChild(current);
+		return true;
+	}
+
+	/// <summary>A sub screen asks to be left (ReturnState, which it broadcasts; TargetState names it, or none for the
+	/// one on top): the screen returns from it as from its back button.</summary>
+	public override void HandleMessage(object message, ref bool handled)
+	{
+		base.HandleMessage(message, ref handled);
+		Achievements3.ReturnState returnState = message as Achievements3.ReturnState;
+		State current = GetCurrentState();
+		if (returnState != null && current != null && (returnState.TargetState == null || returnState.TargetState == current))
+		{
+			handled = CanReturnFromState();
+		}
 	}
 
 	protected virtual void OnResume()

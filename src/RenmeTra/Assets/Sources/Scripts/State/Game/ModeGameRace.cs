@@ -71,6 +71,10 @@ public class ModeGameRace : ModeRace
 		{
 			RaceWorld.InitializeTrack(GameObject.Find("Track"));
 		}
+		if (!mLoadingFailed && LiveControls == null)
+		{
+			LiveControls = CreateLiveControls();  // the start menu's Controls edit them before the run
+		}
 		if (!mLoadingFailed && IsDuel && Duel != null && Duel.IsFinished)
 		{
 			ShowChild(State.Get<StateGameRaceStartDuelReplay>());
