@@ -10,7 +10,8 @@ namespace GameServer
         /// [--qualifier EDITION,TRACK,DAYS[,RACECLASS]] (--player: a registered player, the password as typed into the login screen;
         /// --qualifier: a qualifier of the edition's calendar on the track, starting in DAYS days, for a day, of the game mode RACECLASS, 1 unless given;
         /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent;
-        /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game)</summary>
+        /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game;
+        /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device)</summary>
         public static int Main(string[] args)
         {
             int port = 8770;
@@ -29,6 +30,13 @@ namespace GameServer
                 {
                     string[] d = args[i + 1].Split(',');
                     server.AddFriendDuel(server.FindPlayer(d[0]), server.FindPlayer(d[1]), int.Parse(d[2]));
+                }
+                if (args[i] == "--facebook")
+                {
+                    string[] f = args[i + 1].Split(',');
+                    GhostServer.Player player = server.FindPlayer(f[0]);
+                    player.FacebookId = f[1];
+                    player.FacebookName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(f[2]));
                 }
                 if (args[i] == "--qualifier")
                 {

@@ -15,7 +15,7 @@ namespace Game.Tests
     public class PluginBootTests
     {
         /// <summary>Runs the Player on the device with the example input, a fresh device and a fresh data folder.</summary>
-        private static string RunOnDevice(GameServer.GhostServer server, string example, int frames)
+        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames)
         {
             string assets = null;
             for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))

@@ -920,7 +920,7 @@ public abstract class State : ControlNode
 		return null;
 	}
 
-	public State getTopChild() { return GetCurrentState(); }
+	public State getTopChild() { return GetTopScreenState(); }
 
 	/// <summary>The first running child that matches, or null.</summary>
 	public ControlNode findChild(Predicate<ControlNode> match)

@@ -159,11 +159,15 @@ public class StateMultiMessage : State
 		image = shown;
 	}
 
-	/// <summary>Closes the box without an answer.</summary>
+	/// <summary>Closes the box without an answer: the state that shows it takes it away (the mobile Facebook post puts
+	/// its bonus message in the box's place), so the box's parent hears no answer of it.</summary>
 	public void OnBack()
 	{
 		lastClickedButton = null;
-		Close();
+		if (Parent != null)
+		{
+			Parent.RemoveChild(this);
+		}
 	}
 
 	public override void Enter()

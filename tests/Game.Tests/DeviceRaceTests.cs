@@ -1,0 +1,73 @@
+using System.Linq;
+using App.Controls;
+using App.Core;
+using Magic.Game.Common.Profile;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>J18, J23, J35: the race on the device (--platform Android, edition WorldCupMobile) from the Player's start
+    /// on its example inputs, against the server stand-in started in-process.</summary>
+    [Collection("EngineLoop")]
+    public class DeviceRaceTests
+    {
+        [Fact]
+        public void J18_TheDevicesTrackSelectionStartsTheRaceOnTheFreeTrackAndTheSkierFinishes()
+        {
+            string output = PluginBootTests.RunOnDevice(new GameServer.GhostServer(), "device-race.txt", 500);
+
+            ModeGameRace race = State.Get<ModeGameRace>();
+            Assert.IsType<ModeGameMobileRace>(race);
+            Assert.True(race.IsTraining);
+            Assert.True(State.Get<StateGameRaceFinished>().IsActive(), "the finish screen shows");
+            Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
+            Assert.Equal(Skiing.SkierBase.SkierStatus.FINISHED, ((Skiing.SkierBase)skier).GetStatus());
+            Assert.Contains("\"DefaultUser:     " + ModeGameRace.FormatTime(skier.Session.CurrentRound().finalTime) + "\"", output);
+        }
+
+        [Fact]
+        public void J23_TheStartMenusControlsSliderSetsTheTiltSensitivityAndASwipeChangesTheScheme()
+        {
+            string output = PluginBootTests.RunOnDevice(new GameServer.GhostServer(), "device-race-controls.txt", 200);
+
+            Assert.Contains("HorizontalSlider (x:150, y:405, w:500, h:30) \"0.8\"", output);  // dragged from 0.3 to 0.8
+            XmlDictionary<string> controls = State.Get<ProfileManager>().CurrentProfile.Controls;
+            Assert.Equal("TiltMan", controls["CurrentScheme"]);                  // the swipe's scheme, kept on closing
+            Assert.InRange(float.Parse(controls["TiltAutoSensitivity"]), 0.75f, 0.85f);
+            var live = (ControlSchemeManager)State.Get<ModeGameRace>().LiveControls;
+            Assert.Equal("TiltMan", live.ResetSent().name);                       // the race runs with it
+            Assert.True(State.Get<StateGameRaceRacing>().IsActive());
+        }
+
+        [Fact]
+        public void J35_TheBestTimeIsPostedToFacebookOrTheBonusMessageAsksForTheProfilesAccount()
+        {
+            // Anna's Facebook account as the server knows it: the device's (Test User1), then another one
+            foreach (string account in new[] { "100000000000001", "100000000000009" })
+            {
+                var server = new GameServer.GhostServer();
+                GameServer.GhostServer.Player anna = server.AddPlayer("Anna", Global.EncodeValue("a1"));
+                anna.FacebookId = account;
+                anna.FacebookName = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Test User1"));
+                string output = PluginBootTests.RunOnDevice(server, "device-race-facebook.txt", 750);
+
+                Assert.IsType<StateGameMobileRacePersonalBest>(State.Get<StateGameRacePersonalBest>());
+                StateGameBonusMessage bonus = State.Get<StateGameBonusMessage>();
+                if (account == FacebookGraph.Me.Id)
+                {
+                    var post = FacebookGraph.Feeds[FacebookGraph.Me.Id].Single();  // StateGameMobileFbPost's post
+                    Assert.Equal("StateGameRacePersonalBest.PostBestTimeTraining", post["description"]);
+                    Assert.Contains("Transfer SourceId: gfp SourceCount: 0 DestId: c DestCount: 25", output);  // the gift
+                    Assert.False(bonus.IsActive());
+                }
+                else
+                {
+                    Assert.Empty(FacebookGraph.Feeds);
+                    Assert.True(bonus.IsActive(), "the bonus message asks to log in with the profile's account");
+                    Assert.Equal("gfp", bonus.GiftId);
+                    Assert.Contains("Label (x:170, y:170, w:460, h:120) \"Facebook.Retry\"", output);
+                }
+            }
+        }
+    }
+}
