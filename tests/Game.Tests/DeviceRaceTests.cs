@@ -21,7 +21,7 @@ namespace Game.Tests
             Assert.True(race.IsTraining);
             Assert.True(State.Get<StateGameRaceFinished>().IsActive(), "the finish screen shows");
             Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
-            Assert.Equal(Skiing.SkierBase.SkierStatus.FINISHED, ((Skiing.SkierBase)skier).GetStatus());
+            Assert.InRange(skier.Session.CurrentRound().finalTime, 3000, 20000);  // 125 m down the slope
             Assert.Contains("\"DefaultUser:     " + ModeGameRace.FormatTime(skier.Session.CurrentRound().finalTime) + "\"", output);
         }
 
