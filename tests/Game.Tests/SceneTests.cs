@@ -451,6 +451,20 @@ namespace Game.Tests
                     float ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup)))
                         .Where(g => g.name == "Ski").Min(g => g.Volume);
                     Assert.InRange(ski, 0.01f, 0.99f);  // the race skier's ski sound: its distance run over 30 m
+
+                    Func<string, Renderer> lod = name => ((Renderer[])UnityEngine.Object.FindObjectsOfType(typeof(Renderer)))
+                        .Single(r => r.name == name && r.gameObject.activeInHierarchy && r.transform.root.name != "SkierModel");
+                    Assert.Equal(new[] { false, true, false }, new[] { lod("Lod0").enabled, lod("Lod1").enabled, lod("Lod2").enabled });  // the skier's LOD: the camera is near; quality LOW drops the top level
+                    Assert.Equal(0.002f, RenderSettings.fogDensity);  // the race's weather SUN switched the track: fog, sky dome, track material
+                    Assert.Equal("Skybox/Sun", GameObject.Find("Sky").GetComponent<Renderer>().sharedMaterial.shader.name);
+                    Assert.Equal("Track/SunNormal", GameObject.Find("TrackGeo").GetComponentInChildren<Renderer>().sharedMaterial.shader.name);
+                    var snow = ((ParticleEmitter[])UnityEngine.Object.FindObjectsOfType(typeof(ParticleEmitter))).Where(p => p.name == "Snow");
+                    Assert.Contains(snow, p => p.particleCount > 0);  // the skis throw snow
+                    var fall = (ParticleWrapper)UnityEngine.Object.FindObjectsOfType(typeof(ParticleWrapper))[0];
+                    Assert.Equal(new Vector3(0f, 0f, 20f), fall.transform.localPosition);  // the falling snow leads the camera
+                    var blur = (RadialBlur)UnityEngine.Object.FindObjectsOfType(typeof(RadialBlur))[0];
+                    Assert.Same(blur.RenderTarget, Graphics.ScreenSource);  // the image effect chain: radial blur, blitted to the screen
+                    Assert.NotNull(blur.RenderTarget.BlitSource);
                 }
                 finally
                 {

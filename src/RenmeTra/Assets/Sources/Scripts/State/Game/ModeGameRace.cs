@@ -70,6 +70,12 @@ public class ModeGameRace : ModeRace
 		if (!mLoadingFailed)
 		{
 			RaceWorld.InitializeTrack(GameObject.Find("Track"));
+			GameObject weather = GameObject.Find("Weather");  // the track's weather switcher, as the validator applies it
+			WeatherSwitcherBase switcher = weather != null ? weather.GetComponent<WeatherSwitcherBase>() : null;
+			if (switcher != null)
+			{
+				switcher.ApplyWeather(CurrentWeather, null, false);
+			}
 		}
 		if (!mLoadingFailed && IsDuel && Duel != null && Duel.IsFinished)
 		{
