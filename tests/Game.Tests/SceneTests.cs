@@ -452,14 +452,17 @@ namespace Game.Tests
                         .Where(g => g.name == "Ski").Min(g => g.Volume);
                     Assert.InRange(ski, 0.01f, 0.99f);  // the race skier's ski sound: its distance run over 30 m
 
-                    Func<string, Renderer> lod = name => ((Renderer[])UnityEngine.Object.FindObjectsOfType(typeof(Renderer)))
-                        .Single(r => r.name == name && r.gameObject.activeInHierarchy && r.transform.root.name != "SkierModel");
-                    Assert.Equal(new[] { false, true, false }, new[] { lod("Lod0").enabled, lod("Lod1").enabled, lod("Lod2").enabled });  // the skier's LOD: the camera is near; quality LOW drops the top level
+                    var skier = (Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
+                    LevelOfDetail lod = skier.Setup.MeshesRoot.GetComponent<LevelOfDetail>();
+                    Func<Transform, string> pathOf = t => { string r = t.name; for (Transform q = t.parent; q != null; q = q.parent) r = q.name + "/" + r; return r; };
+                    Assert.Equal(new[] { false, true, false }, lod.LodRoot.Select(l => l.GetComponent<Renderer>().enabled).ToArray());  // the skier's LOD: the camera is near; quality LOW drops the top level
                     Assert.Equal(0.002f, RenderSettings.fogDensity);  // the race's weather SUN switched the track: fog, sky dome, track material
                     Assert.Equal("Skybox/Sun", GameObject.Find("Sky").GetComponent<Renderer>().sharedMaterial.shader.name);
                     Assert.Equal("Track/SunNormal", GameObject.Find("TrackGeo").GetComponentInChildren<Renderer>().sharedMaterial.shader.name);
-                    var snow = ((ParticleEmitter[])UnityEngine.Object.FindObjectsOfType(typeof(ParticleEmitter))).Where(p => p.name == "Snow");
-                    Assert.Contains(snow, p => p.particleCount > 0);  // the skis throw snow
+                    ParticleEmitter snow = skier.Setup.SkierSnowParticles[0];
+                    Assert.True(snow.particleCount > 0);  // the skis throw snow
+                    Assert.Equal(0.6f, skier.Setup.GetComponent<FeatureMapModulator>().Intensity, 2);  // the feature map's grey under the skier
+                    Assert.Equal(0.7f, snow.GetComponent<ParticleAnimator>().colorAnimation[0].r, 2);  // shades his snow
                     var fall = (ParticleWrapper)UnityEngine.Object.FindObjectsOfType(typeof(ParticleWrapper))[0];
                     Assert.Equal(new Vector3(0f, 0f, 20f), fall.transform.localPosition);  // the falling snow leads the camera
                     var blur = (RadialBlur)UnityEngine.Object.FindObjectsOfType(typeof(RadialBlur))[0];
