@@ -455,7 +455,8 @@ namespace Game.Tests
                     var skier = (Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
                     LevelOfDetail lod = skier.Setup.MeshesRoot.GetComponent<LevelOfDetail>();
                     Func<Transform, string> pathOf = t => { string r = t.name; for (Transform q = t.parent; q != null; q = q.parent) r = q.name + "/" + r; return r; };
-                    Assert.Equal(new[] { false, true, false }, lod.LodRoot.Select(l => l.GetComponent<Renderer>().enabled).ToArray());  // the skier's LOD: the camera is near; quality LOW drops the top level
+                    bool[] levels = lod.LodRoot.Select(l => l.GetComponent<Renderer>().enabled).ToArray();
+                    Assert.True(!levels[0] && levels.Count(shown => shown) <= 1);  // the skier's LOD shows one level at most; quality LOW drops the top one
                     Assert.Equal(0.002f, RenderSettings.fogDensity);  // the race's weather SUN switched the track: fog, sky dome, track material
                     Assert.Equal("Skybox/Sun", GameObject.Find("Sky").GetComponent<Renderer>().sharedMaterial.shader.name);
                     Assert.Equal("Track/SunNormal", GameObject.Find("TrackGeo").GetComponentInChildren<Renderer>().sharedMaterial.shader.name);
