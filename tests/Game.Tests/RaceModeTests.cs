@@ -90,5 +90,32 @@ namespace Game.Tests
             Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);  // the ranking's time
             Assert.Contains("Button (x:640, y:460, w:140, h:50)", EngineLoop.GuiText);               // Restart
         }
+
+        [Fact]
+        public void J22_MiniModesFromTheUserConfigRaceToTheirFinishWithTheirOwnRules()
+        {
+            // as on a copy of the assets whose GameUserConfig holds the mini mode: the user config's game mode, set before
+            // the main menu's Mini modes is clicked, is the race's
+            Skiing.SkierBase Race(Magic.Game.Common.User.GameMode mode)
+            {
+                RacePlay.BootAndPlay("race-mini-modes.txt", 420, frame =>
+                {
+                    if (frame == 14) ((XmlGameUserConfig)State.GetManager<UserConfigManager>().Config).GameMode = mode;
+                });
+                Assert.Equal(mode, State.Get<ModeGameRace>().CurrentGameMode);
+                Assert.True(State.Get<StateGameRaceFinished>().IsActive());
+                return (Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
+            }
+
+            Skiing.SkierBase rowdy = Race(Magic.Game.Common.User.GameMode.MINIMODE_ROWDY);
+            Assert.IsType<RaceControls.RowdyMode>(rowdy.GetData());
+            Assert.Equal(0, rowdy.GetData().CountFlagsPassed());                 // rowdy checks no gates
+            Assert.Equal(6165, ((Skiing.SkierRun)rowdy).Session.TotalFinalTime());
+
+            Skiing.SkierBase ice = Race(Magic.Game.Common.User.GameMode.MINIMODE_EXTREMEICE);
+            Assert.IsType<RaceControls.IceMode>(ice.GetData());
+            Assert.Equal(2, ice.GetData().CountFlagsPassed());
+            Assert.Equal(6278, ((Skiing.SkierRun)ice).Session.TotalFinalTime());  // the ice's speed scale and weaker boost
+        }
     }
 }
