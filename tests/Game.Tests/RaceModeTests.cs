@@ -116,6 +116,7 @@ namespace Game.Tests
             Assert.IsType<RaceControls.IceMode>(ice.GetData());
             Assert.Equal(2, ice.GetData().CountFlagsPassed());
             Assert.Equal(6278, ((Skiing.SkierRun)ice).Session.TotalFinalTime());  // the ice's speed scale and weaker boost
+            RacePlay.Quit();  // the user config with the mini mode is not kept for the next test's boot
         }
     }
 }
