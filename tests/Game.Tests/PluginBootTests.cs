@@ -15,7 +15,7 @@ namespace Game.Tests
     public class PluginBootTests
     {
         /// <summary>Runs the Player on the device with the example input, a fresh device and a fresh data folder.</summary>
-        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames)
+        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames, bool realtime = false)
         {
             string assets = null;
             for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
@@ -35,7 +35,7 @@ namespace Game.Tests
                 Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
                 try
                 {
-                    Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples", example))), output);
+                    Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples", example))), output, realtime: realtime);
                 }
                 finally
                 {
@@ -66,7 +66,7 @@ namespace Game.Tests
         [Fact]
         public void J36_TheLoadingScreenRequestsTheInitializedBannerAndTheMenusIgaAdIsOverriddenCountedAndOpened()
         {
-            string output = RunOnDevice(new GameServer.GhostServer(), "ads.txt", 55);
+            string output = RunOnDevice(new GameServer.GhostServer(), "ads.txt", 55, realtime: true);  // the update server's ad comes over HTTP in the frames' real time
 
             var admob = AndroidPlugin.AdMobPlugin.Calls;
             Assert.Equal("Init skigame-admob;false", admob[0]);                // initialized before the loading screen asks
