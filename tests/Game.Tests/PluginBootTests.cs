@@ -66,7 +66,7 @@ namespace Game.Tests
         [Fact]
         public void J36_TheLoadingScreenRequestsTheInitializedBannerAndTheMenusIgaAdIsOverriddenCountedAndOpened()
         {
-            string output = RunOnDevice(new GameServer.GhostServer(), "ads.txt", 55, realtime: true);  // the update server's ad comes over HTTP in the frames' real time
+            string output = RunOnDevice(new GameServer.GhostServer(), "ads.txt", 110, realtime: true);  // the update server's ad comes over HTTP in the frames' real time
 
             var admob = AndroidPlugin.AdMobPlugin.Calls;
             Assert.Equal("Init skigame-admob;false", admob[0]);                // initialized before the loading screen asks
