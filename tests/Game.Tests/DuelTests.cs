@@ -42,23 +42,11 @@ namespace Game.Tests
         private static List<string> Play(string example, int frames, Func<string> names)
         {
             var seen = new List<string>();
-            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples", example));
-            for (int frame = 1; frame <= frames; frame++)
+            MenuFlowTests.Play(example, frames, frame =>
             {
-                foreach (string[] e in input.Where(l => !l.StartsWith("#")).Select(l => l.Split(' ')).Where(e => e[0] == frame.ToString()))
-                {
-                    if (e[1] == "type")
-                    {
-                        EngineLoop.Type(e[2]);
-                        continue;
-                    }
-                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
-                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
-                }
-                EngineLoop.RunFrame();
                 string now = names();
                 if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
-            }
+            });
             return seen;
         }
 

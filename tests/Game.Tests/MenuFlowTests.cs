@@ -34,7 +34,7 @@ namespace Game.Tests
         }
 
         /// <summary>Runs the Player's frames 1..frames on the example input; after each frame, calls the observer.</summary>
-        private void Play(string example, int frames, Action<int> afterFrame)
+        internal static void Play(string example, int frames, Action<int> afterFrame)
         {
             string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples", example));
             for (int frame = 1; frame <= frames; frame++)
