@@ -81,13 +81,7 @@ namespace Game.Tests
             string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples/menu-play-menu.txt"));
             for (int frame = Time.frameCount + 1; frame <= 30; frame++)
             {
-                foreach (string line in input)
-                {
-                    string[] e = line.Split(' ');
-                    if (e[0] != frame.ToString()) continue;
-                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
-                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
-                }
+                foreach (string line in input) RacePlay.Feed(line, frame);
                 EngineLoop.RunFrame();
             }
             Assert.Equal(new[] { "menu", "play", "menu" }, modes);

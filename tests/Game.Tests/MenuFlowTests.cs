@@ -54,6 +54,27 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>Starts as Start does with the server stand-in answering (the boot's country check, the menus' commands),
+        /// runs the test and deletes what the run saved beside the data.</summary>
+        private void StartWithServer(GameServer.GhostServer server, Action run)
+        {
+            using (var host = new GameServer.GameServerHost(server, 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try
+                {
+                    Start();
+                    run();
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })  // saved beside the data
+                        File.Delete(Path.Combine(Application.dataPath, saved));
+                }
+            }
+        }
+
         private static bool Active<T>() where T : ControlNode
         {
             return State.Get<T>().IsActive();
@@ -63,29 +84,18 @@ namespace Game.Tests
         public void J26_TheGuestRegistersFromTheMainMenuOnTheDesktopRegisterForm()
         {
             var server = new GameServer.GhostServer();
-            using (var host = new GameServer.GameServerHost(server, 0))
+            StartWithServer(server, () =>
             {
-                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
-                try
-                {
-                    Start();
-                    bool desktopForm = false;
-                    Play("menu-register.txt", 60, frame => desktopForm |= Active<StateMenuRegisterDesktop>());
-                    Assert.True(desktopForm);
-                    Assert.Equal("Bert", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
-                    var sent = server.FindPlayer("Bert").RegisterData;
-                    Assert.Equal("1990-02-01", sent["birthday"]);
-                    Assert.Equal("2", sent["fk_country"]);  // the country stepped once: Austria, Germany
-                    Assert.Contains(log, l => l.Contains("authorize;0;0;Bert"));  // logged in after registering
-                    Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
-                    foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })
-                        File.Delete(Path.Combine(Application.dataPath, saved));
-                }
-            }
+                bool desktopForm = false;
+                Play("menu-register.txt", 60, frame => desktopForm |= Active<StateMenuRegisterDesktop>());
+                Assert.True(desktopForm);
+                Assert.Equal("Bert", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+                var sent = server.FindPlayer("Bert").RegisterData;
+                Assert.Equal("1990-02-01", sent["birthday"]);
+                Assert.Equal("2", sent["fk_country"]);  // the country stepped once: Austria, Germany
+                Assert.Contains(log, l => l.Contains("authorize;0;0;Bert"));  // logged in after registering
+                Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+            });
         }
 
         [Fact]
@@ -93,30 +103,19 @@ namespace Game.Tests
         {
             var server = new GameServer.GhostServer();
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
-            using (var host = new GameServer.GameServerHost(server, 0))
+            StartWithServer(server, () =>
             {
-                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
-                try
+                bool loggedIn = false, asked = false;
+                Play("menu-profile-delete.txt", 50, frame =>
                 {
-                    Start();
-                    bool loggedIn = false, asked = false;
-                    Play("menu-profile-delete.txt", 50, frame =>
-                    {
-                        loggedIn |= State.Get<ProfileManager>().CurrentProfile.Player.Nickname == "Anna";
-                        asked |= Active<StateConfirm>();
-                    });
-                    Assert.True(loggedIn && asked);
-                    var profiles = State.Get<ProfileManager>().Config.ProfilList;
-                    Assert.True(profiles.Count == 1 && profiles[0].IsDefaultProfile);
-                    Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
-                    foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })
-                        File.Delete(Path.Combine(Application.dataPath, saved));
-                }
-            }
+                    loggedIn |= State.Get<ProfileManager>().CurrentProfile.Player.Nickname == "Anna";
+                    asked |= Active<StateConfirm>();
+            });
+            Assert.True(loggedIn && asked);
+            var profiles = State.Get<ProfileManager>().Config.ProfilList;
+            Assert.True(profiles.Count == 1 && profiles[0].IsDefaultProfile);
+            Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+            });
         }
 
         [Fact]
@@ -142,32 +141,21 @@ namespace Game.Tests
         {
             var server = new GameServer.GhostServer();
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
-            using (var host = new GameServer.GameServerHost(server, 0))
+            StartWithServer(server, () =>
             {
-                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
-                try
+                var seen = new List<string>();
+                Play("menu-duel.txt", 45, frame =>
                 {
-                    Start();
-                    var seen = new List<string>();
-                    Play("menu-duel.txt", 45, frame =>
-                    {
-                        string now = Active<StateGameMenuPublicDuel>() ? "public duel" : Active<StateMenuSignup>() ? "signup"
-                            : Active<StateMenuLogin>() ? "login" : Active<StateGameMenuDuel>() ? "duel" : Active<StateGameMenuMain>() ? "main" : null;
-                        if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
-                    });
-                    Assert.Equal(new[] { "main", "duel", "signup", "login", "duel", "public duel" }, seen);
-                    Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
-                    Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
-                    Assert.Contains(log, l => l.Contains("getduelranking"));
-                    Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
-                    foreach (string saved in new[] { "Profiles.xml", "OfflineProfiles.xml", "b", "userconfig" })  // saved beside the data
-                        File.Delete(Path.Combine(Application.dataPath, saved));
-                }
-            }
+                    string now = Active<StateGameMenuPublicDuel>() ? "public duel" : Active<StateMenuSignup>() ? "signup"
+                        : Active<StateMenuLogin>() ? "login" : Active<StateGameMenuDuel>() ? "duel" : Active<StateGameMenuMain>() ? "main" : null;
+                    if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+            });
+            Assert.Equal(new[] { "main", "duel", "signup", "login", "duel", "public duel" }, seen);
+            Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+            Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
+            Assert.Contains(log, l => l.Contains("getduelranking"));
+            Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+            });
         }
 
         [Fact]

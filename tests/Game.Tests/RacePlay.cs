@@ -69,8 +69,8 @@ namespace Game.Tests
             }
         }
 
-        // one line of the input file on its frame, as the Player's InputScript feeds it
-        private static void Feed(string line, int frame)
+        /// <summary>One line of the input file on its frame, as the Player's InputScript feeds it.</summary>
+        internal static void Feed(string line, int frame)
         {
             string[] e = line.Trim().Split(new[] { ' ' }, 3);
             if (e.Length < 3 || e[0].StartsWith("#")) return;

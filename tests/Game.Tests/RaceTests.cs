@@ -257,109 +257,71 @@ namespace Game.Tests
         [Fact]
         public void J18_TheRaceStartsFromTheMenuRunsDownTheTrackThroughTheGatesAndFinishes()
         {
-            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
+            // the Player's input: Worldcup, Training (Kitzbuehel), the start menu's Start, the tap that starts the run
+            string hudAtFinish = null;
+            Skiing.SkierBase.SkierStatus statusAtFinish = Skiing.SkierBase.SkierStatus.BEFORE_START;
+            RacePlay.BootAndPlay("race.txt", 800, frame =>
             {
-                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);  // the boot's country check is answered
-                try
-                {
-                    // the Player's input: Worldcup, Training (Kitzbuehel), the start menu's Start, the tap that starts the run
-                    string[] input = BootToMainMenu("race.txt");
-                    StateGameRaceFinished finished = State.Get<StateGameRaceFinished>();
-                    for (int frame = Time.frameCount + 1; frame <= 800 && !finished.IsActive(); frame++) RunUntil(input, frame);
+                if (hudAtFinish != null || !State.Get<StateGameRaceFinished>().IsActive()) return;
+                hudAtFinish = EngineLoop.GuiText;
+                statusAtFinish = ((Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier()).GetStatus();
+            });
 
-                    ModeGameRace race = State.Get<ModeGameRace>();
-                    Assert.True(race.IsTraining);
-                    Assert.True(finished.IsActive(), "the race's finish screen shows");
-                    Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
-                    Assert.Equal(Skiing.SkierBase.SkierStatus.FINISHED, ((Skiing.SkierBase)skier).GetStatus());
-                    int time = skier.Session.CurrentRound().finalTime;
-                    Assert.InRange(time, 3000, 20000);  // 125 m down a 12 degree slope
-                    Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(time), EngineLoop.GuiText);  // the HUD shows the time
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
-                }
-            }
-            File.Delete(Path.Combine(Application.dataPath, "userconfig"));  // the next boot starts without the race's user config
-        }
-
-        /// <summary>Boots a first start to the main menu (as J18) and returns the input file's clicks by frame.</summary>
-        private static string[] BootToMainMenu(string inputFile)
-        {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
-            Application.dataPath = assets;
-            Application.platform = RuntimePlatform.LinuxPlayer;
-            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "race-" + Path.GetRandomFileName());
-            File.Delete(Path.Combine(assets, "userconfig"));
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
-            EngineLoop.Reset();
-            EngineLoop.StartScene(typeof(RootNode));
-            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();
-            return File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/" + inputFile));
-        }
-
-        /// <summary>Runs the frames up to and with the last one, clicking where the input file says.</summary>
-        private static void RunUntil(string[] input, int last)
-        {
-            for (int frame = Time.frameCount + 1; frame <= last; frame++)
-            {
-                foreach (string line in input)
-                {
-                    string[] e = line.Split(' ');
-                    if (e[0] != frame.ToString()) continue;
-                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
-                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
-                }
-                EngineLoop.RunFrame();
-            }
+            ModeGameRace race = State.Get<ModeGameRace>();
+            Assert.True(race.IsTraining);
+            Assert.True(hudAtFinish != null, "the race's finish screen shows");
+            Assert.Equal(Skiing.SkierBase.SkierStatus.FINISHED, statusAtFinish);
+            Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
+            int time = skier.Session.CurrentRound().finalTime;
+            Assert.InRange(time, 3000, 20000);  // 125 m down a 12 degree slope
+            Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(time), hudAtFinish);  // the HUD shows the time
         }
 
         [Fact]
         public void J21_ThePauseMenuStopsTheRaceResumeCountsBackInAndRestartRunsItAnewToTheFinish()
         {
-            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
+            float pausedAt = 0f;
+            bool finished = false;
+            string hudAtFinish = null;
+            RacePlay.BootAndPlay("race-flow.txt", 900, frame =>
             {
-                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);  // the boot's country check is answered
-                try
+                ModeGameRace race = State.Get<ModeGameRace>();
+                switch (frame)
                 {
-                    string[] input = BootToMainMenu("race-flow.txt");
-                    ModeGameRace race = State.Get<ModeGameRace>();
-                    RunUntil(input, 151);  // the run is under way and the HUD's pause touch has opened the pause menu
-                    Assert.True(State.Get<StateGameRacePaused>().IsActive());
-                    Assert.True(race.IsPaused);
-                    float pausedAt = race.RaceWorld.GetPlayerSkier().GetTrackPosition();
-                    RunUntil(input, 158);
-                    Assert.Equal(pausedAt, race.RaceWorld.GetPlayerSkier().GetTrackPosition());  // the race stands still
-
-                    RunUntil(input, 200);  // Resume: the countdown runs while the race still waits
-                    Assert.True(State.Get<StateGameRaceResume>().IsActive());
-                    Assert.False(State.Get<StateGameRacePaused>().IsActive());
-                    Assert.Equal(pausedAt, race.RaceWorld.GetPlayerSkier().GetTrackPosition());
-                    RunUntil(input, 325);  // three seconds on, the race goes on
-                    Assert.False(race.IsPaused);
-                    Assert.False(State.Get<StateGameRaceResume>().IsActive());
-                    Assert.NotEqual(pausedAt, race.RaceWorld.GetPlayerSkier().GetTrackPosition());
-
-                    RunUntil(input, 345);  // paused again, Restart: a new run waits for its start, the pause menu is gone
-                    Assert.False(State.Get<StateGameRacePaused>().IsActive());
-                    Assert.True(State.Get<StateGameRaceRacing>().IsActive());
-                    Assert.Equal(Skiing.SkierBase.SkierStatus.BEFORE_START, ((Skiing.SkierBase)race.RaceWorld.GetPlayerSkier()).GetStatus());
-                    Assert.Contains("DefaultUser:     00:00.000", EngineLoop.GuiText);
-
-                    StateGameRaceFinished finished = State.Get<StateGameRaceFinished>();
-                    for (int last = 360; last <= 900 && !finished.IsActive(); last += 10) RunUntil(input, last);
-                    Assert.True(finished.IsActive(), "the restarted run finishes");
-                    Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(race.RaceWorld.GetPlayerSkier().Session.CurrentRound().finalTime), EngineLoop.GuiText);
+                    case 151:  // the run is under way and the HUD's pause touch has opened the pause menu
+                        Assert.True(State.Get<StateGameRacePaused>().IsActive());
+                        Assert.True(race.IsPaused);
+                        pausedAt = race.RaceWorld.GetPlayerSkier().GetTrackPosition();
+                        break;
+                    case 158:
+                        Assert.Equal(pausedAt, race.RaceWorld.GetPlayerSkier().GetTrackPosition());  // the race stands still
+                        break;
+                    case 200:  // Resume: the countdown runs while the race still waits
+                        Assert.True(State.Get<StateGameRaceResume>().IsActive());
+                        Assert.False(State.Get<StateGameRacePaused>().IsActive());
+                        Assert.Equal(pausedAt, race.RaceWorld.GetPlayerSkier().GetTrackPosition());
+                        break;
+                    case 325:  // three seconds on, the race goes on
+                        Assert.False(race.IsPaused);
+                        Assert.False(State.Get<StateGameRaceResume>().IsActive());
+                        Assert.NotEqual(pausedAt, race.RaceWorld.GetPlayerSkier().GetTrackPosition());
+                        break;
+                    case 345:  // paused again, Restart: a new run waits for its start, the pause menu is gone
+                        Assert.False(State.Get<StateGameRacePaused>().IsActive());
+                        Assert.True(State.Get<StateGameRaceRacing>().IsActive());
+                        Assert.Equal(Skiing.SkierBase.SkierStatus.BEFORE_START, ((Skiing.SkierBase)race.RaceWorld.GetPlayerSkier()).GetStatus());
+                        Assert.Contains("DefaultUser:     00:00.000", EngineLoop.GuiText);
+                        break;
                 }
-                finally
+                if (frame > 345 && !finished && State.Get<StateGameRaceFinished>().IsActive())
                 {
-                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
-                    File.Delete(Path.Combine(Application.dataPath, "userconfig"));
+                    finished = true;
+                    hudAtFinish = EngineLoop.GuiText;
                 }
-            }
+            });
+            Assert.True(finished, "the restarted run finishes");
+            ModeGameRace ended = State.Get<ModeGameRace>();
+            Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(ended.RaceWorld.GetPlayerSkier().Session.CurrentRound().finalTime), hudAtFinish);
         }
     }
 }
