@@ -616,6 +616,7 @@ namespace UnityEngine
         public void Play()
         {
             PlayCount++;
+            Debug.Log("AudioSource " + name + ": plays at volume " + volume.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
             if (pausedTime >= 0f) startOffset = pausedTime;  // resumes
             else if (startedAt >= 0f) startOffset = 0f;      // starts again from the beginning
             pausedTime = -1f;

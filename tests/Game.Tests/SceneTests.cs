@@ -296,7 +296,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J43_SoundGroupsChangeVolumeAndACollisionPlaysTheLoudestSoundItExceeds()
+        public void SoundGroupsChangeVolumeAndACollisionPlaysTheLoudestSoundItExceeds()
         {
             Boot();
             var manager = State.Get<SoundGroupManager>();
@@ -442,7 +442,8 @@ namespace Game.Tests
                     File.Delete(Path.Combine(assets, "userconfig"));
                     Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
                     string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/scene-race.txt"));
-                    Player.Program.Run("RootNode", 260, Player.InputScript.Parse(input), new StringWriter());
+                    var output = new StringWriter();
+                    Player.Program.Run("RootNode", 260, Player.InputScript.Parse(input), output);
 
                     Func<string, Mesh> decals = name => ((DecalMesh[])UnityEngine.Object.FindObjectsOfType(typeof(DecalMesh)))
                         .Single(d => d.name == name).GetComponent<MeshFilter>().mesh;
@@ -451,6 +452,7 @@ namespace Game.Tests
                     float ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup)))
                         .Where(g => g.name == "Ski").Min(g => g.Volume);
                     Assert.InRange(ski, 0.01f, 0.99f);  // the race skier's ski sound: its distance run over 30 m
+                    Assert.Contains("AudioSource Ski: plays at volume", output.ToString());  // its group, collected as the level loaded
 
                     var skier = (Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
                     LevelOfDetail lod = skier.Setup.MeshesRoot.GetComponent<LevelOfDetail>();

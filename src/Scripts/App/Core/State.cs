@@ -345,6 +345,19 @@ public abstract class State : ControlNode
 	internal static void ClearInstances()
 	{
 		instances.Clear();
+		collectors.Clear();
+	}
+
+	/// <summary>What CollectChildren keeps: for each list, the hand-on of a behaviour that awakes later.</summary>
+	private static readonly List<Action<MagicBehaviour>> collectors = new List<Action<MagicBehaviour>>();
+
+	/// <summary>A scene behaviour awoke (MagicBehaviour.Awake): each list that CollectChildren keeps of its type takes it.</summary>
+	internal static void Collect(MagicBehaviour behaviour)
+	{
+		foreach (Action<MagicBehaviour> collector in collectors.ToArray())
+		{
+			collector(behaviour);
+		}
 	}
 
 	/// <summary>Keeps list equal to the objects of type T in the scene: OnAdded for each new one, onRemoved for each gone.</summary>
@@ -383,11 +396,21 @@ public abstract class State : ControlNode
 		}
 	}
 
-	/// <summary>Keeps list equal to the components of type T on this state's object and below it: onAdded for each new one, onRemoved for each gone.</summary>
+	/// <summary>Keeps list equal to the components of type T on this state's object and below it, and to the scene
+	/// behaviours of type T that awake later (a loaded level's objects stand at the scene's root): onAdded for each
+	/// new one, onRemoved for each gone (destroyed).</summary>
 	protected void CollectChildren<T>(List<T> list, Action<T> onAdded, Action<T> onRemoved) where T : Component
 	{
 		List<T> current = new List<T>(gameObject.GetComponentsInChildren<T>(true));
 		SyncList(list, current, onAdded, onRemoved);
+		collectors.Add(delegate(MagicBehaviour behaviour)
+		{
+			T added = behaviour as T;
+			if (added != null)
+			{
+				SyncList(list, list.FindAll(o => o != null).Concat(new[] { added }).ToList(), onAdded, onRemoved);
+			}
+		});
 	}
 
 	/// <summary>Hands a message (a connection's event) to OnNotify of this state and, with toChildren, of its
