@@ -116,6 +116,10 @@ namespace Game.Tests
             Assert.IsType<RaceControls.IceMode>(ice.GetData());
             Assert.Equal(2, ice.GetData().CountFlagsPassed());
             Assert.Equal(6278, ((Skiing.SkierRun)ice).Session.TotalFinalTime());  // the ice's speed scale and weaker boost
+
+            Skiing.SkierBase arcade = Race(Magic.Game.Common.User.GameMode.MINIMODE_ARCADE);
+            Assert.IsType<RaceControls.ArcadeMode>(arcade.GetData());
+            Assert.Equal(6120, ((Skiing.SkierRun)arcade).Session.TotalFinalTime());  // the fast and agile skis that he collects
             RacePlay.Quit();  // the user config with the mini mode is not kept for the next test's boot
         }
     }
