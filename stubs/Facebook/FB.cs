@@ -3,7 +3,8 @@
 // account, their friends (and which have the game), their feed and the app requests sent. Login succeeds while the
 // account accepts it (the player confirms the dialog); the Graph API answers "me", "me/friends", "<id>/feed" and
 // "me/photos" and the game's product objects as the real one does, in JSON; a canvas payment is not paid unless the test
-// approved it. Callbacks run at once, before the call returns.
+// approved it. Callbacks run at once, before the call returns, one at a time as the SDK delivers them: one that a
+// callback's own call answers runs after that callback has returned.
 using System.Collections.Generic;
 using Facebook;
 using Facebook.MiniJSON;
@@ -151,9 +152,17 @@ public sealed class FB
         Answer(callback, text, error);
     }
 
+    private static readonly Queue<System.Action> pending = new Queue<System.Action>();
+    private static bool answering;
+
     private static void Answer(FacebookDelegate callback, string text, string error)
     {
-        if (callback != null) callback(new FBResult(text ?? "", error));
+        if (callback == null) return;
+        pending.Enqueue(() => callback(new FBResult(text ?? "", error)));
+        if (answering) return;
+        answering = true;
+        try { while (pending.Count > 0) pending.Dequeue()(); }
+        finally { answering = false; }
     }
 
     /// <summary>Back to the start: not initialized, logged out.</summary>
@@ -162,6 +171,7 @@ public sealed class FB
         IsInitialized = false;
         IsLoggedIn = false;
         AppId = null;
+        pending.Clear();
     }
 }
 

@@ -234,6 +234,8 @@ namespace GameServer
                     return SetFriend(me, args);
                 case "getfriends":
                     return Ok(name, RankingList(Key(args), int.MaxValue, me.Friends), "()");
+                case "getbestrank":
+                    return Ok(name, BestRank(me.Nick));
                 case "getlocation":
                     return Ok(name, me.Location);
                 case "setlocation":
@@ -264,6 +266,11 @@ namespace GameServer
                     me.FacebookId = Arg(args, "fbid");
                     me.FacebookName = Arg(args, "fbname");
                     return Ok(name);
+                case "updatefriendranking":
+                    // the players behind the Facebook ids (the player's own first, then his app friends'), ranked on the track
+                    string[] fbIds = Arg(args, "fbfriends").Trim('(', ')').Split(',');
+                    List<string> fbPlayers = players.Values.Where(p => p.FacebookId != null && fbIds.Contains(p.FacebookId)).Select(p => p.Nick).ToList();
+                    return Ok(name, RankingList(GhostKey(args), int.MaxValue, fbPlayers), RankingList(GhostKey(args), int.MaxValue, fbPlayers), fbPlayers.Count);
                 case "getplayersbyfbid":
                     return Ok(name, "(" + string.Join(",", players.Values.Where(p => p.FacebookId != null && p.FacebookId == Arg(args, "fbid")).Select(p => p.Nick)) + ")");
                 case "uploadprofile":
@@ -395,6 +402,15 @@ namespace GameServer
             }
             session.Player.Game = null;
             return Ok("sendgame", improved ? "new best time" : string.Empty, 0);
+        }
+
+        /// <summary>The player's best place over the rankings that hold him, in percent of its runs (first of four: 25); 100 with none.</summary>
+        private int BestRank(string nick)
+        {
+            int best = 100;
+            foreach (Dictionary<string, int> ranking in results.Values.Where(r => r.ContainsKey(nick)))
+                best = Math.Min(best, (ranking.Values.Count(t => t < ranking[nick]) + 1) * 100 / ranking.Count);
+            return best;
         }
 
         /// <summary>"((id,nick,time,0,country),...)" by time, fastest first; only the given nicks when a list is given.</summary>

@@ -69,5 +69,23 @@ namespace Game.Tests
                 }
             }
         }
+
+        [Fact]
+        public void J35_AfterAQualificationTheFinishScreensThirdRankingIsTheFacebookRanking()
+        {
+            var server = new GameServer.GhostServer();
+            GameServer.GhostServer.Player anna = server.AddPlayer("Anna", Global.EncodeValue("a1"));
+            anna.FacebookId = "100000000000001";
+            anna.FacebookName = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Test User1"));
+            System.DateTime start = System.DateTime.UtcNow.AddDays(-0.5);
+            server.AddCalendarTrack("WorldCupMobile", 1, 1, 0, true, start, start.AddDays(1), "Kitzbuehel");
+            string output = PluginBootTests.RunOnDevice(server, "device-race-fb-ranking.txt", 900);
+
+            StateRaceFbRanking ranking = State.Get<StateRaceFbRanking>();
+            Assert.True(ranking.WasSuccess);
+            Assert.Equal("Anna", Assert.Single(ranking.RankingFb).Nickname);  // of her and her app friends' accounts, only hers raced
+            Assert.Contains("command=updatefriendranking&trackid=1&weatherid=0&raceclass=0&fbfriends=(100000000000001,100000000000002,100000000000004)", output);
+            Assert.Contains("Label (x:20, y:135, w:50, h:30) \"1\"", output);  // her place, shown by the finish screen
+        }
     }
 }

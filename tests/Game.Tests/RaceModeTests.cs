@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -63,6 +64,7 @@ namespace Game.Tests
             Skiing.SkierRun clean = State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
             Assert.Equal(2, ((Skiing.SkierBase)clean).GetData().CountFlagsPassed());
             Assert.True(clean.Session.Credit > 0, "the run is sent with the credit of its new game");
+            Assert.Equal("Anna", State.Get<StateGameRaceFinished>().Ranking.Single().Nickname);  // the qualifier's ranking (getranking)
             Assert.True(State.Get<StateGameRaceFinished>().IsActive());
             Assert.False(State.Get<StateGameRaceDisqualified>().IsActive());
 

@@ -1078,7 +1078,7 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
         if (ReferenceEquals(this.button, this.ButtonTraining)) {
             config.RaceType = (int)RaceType.TRAINING;
         } else if (ReferenceEquals(this.button, this.ButtonQualification)) {
-            config.RaceType = (int)RaceType.ONLINE;
+            config.RaceType = (int)RaceType.QUALIFYING;
         } else if (ReferenceEquals(this.button, this.ButtonTournament)) {
             config.RaceType = (int)RaceType.TOURNAMENT;
             config.Weather = this.StateCurrentlySelectedTournament.Players;

@@ -210,6 +210,12 @@ public class FbPluginManager : State, Achievements3.IPluginHost
         }
     }
 
+    /// <summary>The one Facebook manager, initialised at boot: a state that opens it runs the same instance.</summary>
+    public override void ReEnter(ref bool result)
+    {
+        result = true;
+    }
+
     public override void UpdateOrdered()
     {
         base.UpdateOrdered();
