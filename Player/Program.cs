@@ -142,7 +142,7 @@ namespace Player
             return script;
         }
 
-        internal void Feed(int frame, TextWriter output)
+        public void Feed(int frame, TextWriter output)
         {
             foreach (KeyValuePair<int, string[]> e in events)
             {

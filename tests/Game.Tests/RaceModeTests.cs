@@ -94,6 +94,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J21_TheParallelTracksFirstRoundShowsRoundFinishedAndTheSecondRoundEndsTheRace()
+        {
+            bool roundFinished = false;
+            string roundScreen = null;
+            RacePlay.BootAndPlay("race-parallel.txt", 1260, frame =>
+            {
+                if (frame != 860) return;
+                roundFinished = State.Get<StateGameRaceRoundFinished>().IsActive();
+                roundScreen = EngineLoop.GuiText;
+            });
+            Assert.True(State.Get<ModeGameRace>().CurrentTrackTypeIsParallel);  // the edition's track kind PARALLEL
+            Assert.True(roundFinished, "the first round ends in the round finished screen");
+            Assert.Contains("Label (x:330, y:100, w:150, h:30) \"00:06.165\"", roundScreen);  // the first round's time
+            Assert.Equal(2, State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier().Session.rounds.Count);
+            Assert.True(State.Get<StateGameRaceFinished>().IsActive());
+            Assert.Contains("\"DefaultUser:     00:12.330\"", EngineLoop.GuiText);  // both rounds' time
+        }
+
+        [Fact]
         public void J22_MiniModesFromTheUserConfigRaceToTheirFinishWithTheirOwnRules()
         {
             // as on a copy of the assets whose GameUserConfig holds the mini mode: the user config's game mode, set before

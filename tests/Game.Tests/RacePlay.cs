@@ -69,27 +69,10 @@ namespace Game.Tests
             }
         }
 
-        /// <summary>One line of the input file on its frame, as the Player's InputScript feeds it.</summary>
+        /// <summary>One line of the input file on its frame, fed by the Player's InputScript.</summary>
         internal static void Feed(string line, int frame)
         {
-            string[] e = line.Trim().Split(new[] { ' ' }, 3);
-            if (e.Length < 3 || e[0].StartsWith("#")) return;
-            if (e[1] == "key" && e[0] == (frame - 1).ToString()) EngineLoop.KeyUp((KeyCode)Enum.Parse(typeof(KeyCode), e[2]));
-            if (e[0] != frame.ToString()) return;
-            string[] v = e[2].Split(' ');
-            float x;
-            switch (e[1])
-            {
-                case "click":
-                    if (v.Length == 2 && float.TryParse(v[0], out x)) { EngineLoop.MouseDown(x, float.Parse(v[1])); EngineLoop.MouseUp(x, float.Parse(v[1])); }
-                    else EngineLoop.Click(e[2]);
-                    break;
-                case "key":
-                case "keydown": EngineLoop.KeyDown((KeyCode)Enum.Parse(typeof(KeyCode), e[2])); break;
-                case "keyup": EngineLoop.KeyUp((KeyCode)Enum.Parse(typeof(KeyCode), e[2])); break;
-                case "type": EngineLoop.Type(e[2]); break;
-                case "tilt": Input.acceleration = new Vector3(float.Parse(v[0]), float.Parse(v[1]), float.Parse(v[2])); break;
-            }
+            Player.InputScript.Parse(new[] { line }).Feed(frame, TextWriter.Null);
         }
     }
 }
