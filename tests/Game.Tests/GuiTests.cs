@@ -94,17 +94,17 @@ namespace Game.Tests
             frames();
             Assert.Equal("Wengen", tracks.CurrentTrack.Name);
             float rest = tracks.CanvasSwipeContent.GetBounds().x;
-            EngineLoop.MouseDown(300, 200);
+            EngineLoop.MouseDown(200, 200);
             EngineLoop.RunFrame();
-            EngineLoop.MouseDrag(260, 200);
+            EngineLoop.MouseDrag(240, 200);
             EngineLoop.RunFrame();
-            EngineLoop.MouseDrag(200, 200);
+            EngineLoop.MouseDrag(300, 200);
             EngineLoop.RunFrame();
             float dragged = tracks.CanvasSwipeContent.GetBounds().x;
-            Assert.True(dragged < rest - 50f);
-            EngineLoop.MouseUp(200, 200);
+            Assert.True(dragged > rest + 50f);
+            EngineLoop.MouseUp(300, 200);
             for (int i = 0; i < 40; i++) EngineLoop.RunFrame();
-            Assert.True(tracks.CanvasSwipeContent.GetBounds().x > dragged + 50f); // its only page snaps back into the middle
+            Assert.True(tracks.CanvasSwipeContent.GetBounds().x < dragged - 50f); // no page before the first: it snaps back
             Assert.DoesNotContain(log.Skip(booted), l => l.StartsWith("Exception"));
         }
 

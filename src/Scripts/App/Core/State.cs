@@ -215,8 +215,9 @@ public abstract class State : ControlNode
 		get { return rootControl as Magic.Gui.Unity.Controls.Control; }
 	}
 
-	/// <summary>Makes the layout the state's GUI and binds its controls to the state's public fields of the same id.</summary>
-	public void SetLayout(Magic.Gui.Unity.Controls.GuiLayout layout)
+	/// <summary>Makes the layout the state's GUI and binds its controls to the state's public fields of the same id
+	/// (unless not bind: autoAssign binds them then).</summary>
+	public void SetLayout(Magic.Gui.Unity.Controls.GuiLayout layout, bool bind = true)
 	{
 		if (rootControl != null && rootControl != layout && layoutLeaves != leaves)
 		{
@@ -225,7 +226,7 @@ public abstract class State : ControlNode
 		rootControl = layout;
 		layoutLeaves = leaves;
 		Magic.Gui.Unity.Controls.Control control = layout as Magic.Gui.Unity.Controls.Control;
-		if (control != null)
+		if (control != null && bind)
 		{
 			control.BindState(this);
 		}
@@ -917,7 +918,8 @@ public abstract class State : ControlNode
 
 	public void SetGui(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
 
-	public void layout(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout); }
+	/// <summary>Makes the layout the state's GUI; its caller binds the controls with autoAssign.</summary>
+	public void layout(Magic.Gui.Unity.Controls.GuiLayout layout) { SetLayout(layout, false); }
 
 	/// <summary>Binds the controls of the state's layout to its public fields of the same id again.</summary>
 	public void autoAssign()
