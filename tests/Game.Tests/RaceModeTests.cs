@@ -138,6 +138,10 @@ namespace Game.Tests
             Assert.Equal(2, ice.GetData().CountFlagsPassed());
             Assert.Equal(6278, ((Skiing.SkierRun)ice).Session.TotalFinalTime());  // the ice's speed scale and weaker boost
 
+            Skiing.SkierBase extreme = Race(Magic.Game.Common.User.GameMode.MINIMODE_EXTREME);
+            Assert.IsType<RaceControls.GradualSpeedMode>(extreme.GetData());
+            Assert.Equal(6169, ((Skiing.SkierRun)extreme).Session.TotalFinalTime());  // the skis' settings follow his speed factor
+
             Skiing.SkierBase arcade = Race(Magic.Game.Common.User.GameMode.MINIMODE_ARCADE);
             Assert.IsType<RaceControls.ArcadeMode>(arcade.GetData());
             Assert.Equal(6120, ((Skiing.SkierRun)arcade).Session.TotalFinalTime());  // the fast and agile skis that he collects

@@ -389,7 +389,7 @@ namespace RaceControls
 				bV = new ArcadeMode(u, v);
 				break;
 			case Magic.Game.Common.User.GameMode.MINIMODE_EXTREME:
-				bV = new MiniModeBase();
+				bV = new GradualSpeedMode();
 				break;
 			case Magic.Game.Common.User.GameMode.MINIMODE_EXTREMEICE:
 				bV = new IceMode();
