@@ -21,8 +21,7 @@ namespace Game.Tests
 
         public AppCoreTests()
         {
-            string project = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(project, "Game.sln"))) project = Path.GetDirectoryName(project);
+            string project = ToolsTests.FindRoot();
             foreach (string file in Directory.GetFiles(Path.Combine(project, "Assets"), "*", SearchOption.AllDirectories))
             {
                 string target = Path.Combine(data, Path.GetRelativePath(Path.Combine(project, "Assets"), file));

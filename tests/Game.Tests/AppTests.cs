@@ -23,8 +23,7 @@ namespace Game.Tests
 
         private static MagicApplication Boot()
         {
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) Application.dataPath = Path.Combine(dir, "Assets");
+            Application.dataPath = RacePlay.Assets;
             Application.platform = RuntimePlatform.LinuxPlayer;
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath));  // package.xml's folder
             EngineLoop.Reset();

@@ -16,9 +16,7 @@ namespace Game.Tests
     {
         private static IabManager BootOnIPhone(List<string> log)
         {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; dir != null && assets == null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            string assets = RacePlay.Assets;
             Application.dataPath = assets;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "billing-" + Path.GetRandomFileName());
             Application.platform = RuntimePlatform.IPhonePlayer;

@@ -18,9 +18,7 @@ namespace Game.Tests
         /// <summary>A first start (no user config, no profiles) of the Player as MenuFlowTests boots it.</summary>
         private void Start()
         {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            string assets = RacePlay.Assets;
             Application.dataPath = assets;
             Application.platform = RuntimePlatform.LinuxPlayer;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "duel-" + Path.GetRandomFileName());

@@ -22,9 +22,7 @@ namespace Game.Tests
         /// <summary>Boots RootNode as the Player does and, once the boot has loaded its bundles, opens the state as a child of the root.</summary>
         private T BootAndOpen<T>() where T : State
         {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            string assets = RacePlay.Assets;
             Application.dataPath = assets;
             Application.platform = RuntimePlatform.LinuxPlayer;
             Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
@@ -43,9 +41,7 @@ namespace Game.Tests
         [Fact]
         public void J8_J9_MenuScreensFromTheMainMenuToggleRefuseAnEmptyFieldSelectARadioAndSwipeTheTrackList()
         {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            string assets = RacePlay.Assets;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "gui-" + Path.GetRandomFileName());
             File.Delete(Path.Combine(assets, "userconfig")); // a guest, as MenuTests boot
             StringTable.Destroy();

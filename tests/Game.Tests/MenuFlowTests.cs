@@ -19,9 +19,7 @@ namespace Game.Tests
         /// <summary>Boots the game with a fresh user config from the Player's start, frame by frame as the Player does.</summary>
         private void Start(bool freshUserConfig = true, string workingFolder = null)
         {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            string assets = RacePlay.Assets;
             Application.dataPath = assets;
             Application.platform = RuntimePlatform.LinuxPlayer;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "menuflow-" + Path.GetRandomFileName());
@@ -161,8 +159,7 @@ namespace Game.Tests
         [Fact]
         public void J30_ABootOverAPackageWithTwoEditionsRunsTheEditionChooserWhichTakesTheFirst()
         {
-            string solution = Path.GetDirectoryName(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(solution, "Game.sln"))) solution = Path.GetDirectoryName(solution);
+            string solution = ToolsTests.FindRoot();
             try
             {
                 Start(true, Path.Combine(solution, "Player/examples/editions"));  // the Player's working folder holds package.xml

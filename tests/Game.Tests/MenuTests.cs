@@ -21,9 +21,7 @@ namespace Game.Tests
         /// <summary>Boots the game with a fresh user config until the main menu shows.</summary>
         private StateGameMenuMain Boot()
         {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            string assets = RacePlay.Assets;
             Application.dataPath = assets;
             Application.platform = RuntimePlatform.LinuxPlayer;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "menus-" + Path.GetRandomFileName());

@@ -71,8 +71,7 @@ namespace Game.Tests
             host = new GameServerHost(server, 0);
             // the game's override address (Assets/Config/ServerOverride.xml) is tried first: point it at this server
             Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) { Application.dataPath = Path.Combine(dir, "Assets"); break; }
+            Application.dataPath = RacePlay.Assets;
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Application.dataPath)); // the boot's start-up state reads package.xml from the project folder
             Application.platform = RuntimePlatform.LinuxPlayer;
             EngineLoop.Reset();

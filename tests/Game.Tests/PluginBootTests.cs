@@ -17,9 +17,7 @@ namespace Game.Tests
         /// <summary>Runs the Player on the device with the example input, a fresh device and a fresh data folder.</summary>
         internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames, bool realtime = false)
         {
-            string assets = null;
-            for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+            string assets = RacePlay.Assets;
             Application.dataPath = assets;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "pluginboot-" + Path.GetRandomFileName());
             Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));

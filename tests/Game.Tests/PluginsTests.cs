@@ -49,9 +49,7 @@ namespace Game.Tests
 
         private static string AssetsPath()
         {
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) return Path.Combine(dir, "Assets");
-            throw new InvalidOperationException("Game.sln not found");
+            return RacePlay.Assets;
         }
 
         private static List<string> BootOnDevice(RuntimePlatform device = RuntimePlatform.Android, Action beforeStart = null)

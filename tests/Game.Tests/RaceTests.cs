@@ -11,8 +11,7 @@ namespace Game.Tests
     {
         private static void Boot(RuntimePlatform platform)
         {
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) Application.dataPath = Path.Combine(dir, "Assets");
+            Application.dataPath = RacePlay.Assets;
             Application.platform = platform;
             EngineLoop.Reset();
             Input.acceleration = Vector3.zero;

@@ -19,8 +19,7 @@ namespace Game.Tests
     {
         private static List<string> Boot()
         {
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) Application.dataPath = Path.Combine(dir, "Assets");
+            Application.dataPath = RacePlay.Assets;
             Application.platform = RuntimePlatform.LinuxPlayer;
             var log = new List<string>();
             EngineLoop.Reset();
@@ -433,9 +432,7 @@ namespace Game.Tests
                 Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);  // the boot's country check is answered
                 try
                 {
-                    string assets = null;
-                    for (string dir = AppContext.BaseDirectory; assets == null && dir != null; dir = Path.GetDirectoryName(dir))
-                        if (File.Exists(Path.Combine(dir, "Game.sln"))) assets = Path.Combine(dir, "Assets");
+                    string assets = RacePlay.Assets;
                     Application.dataPath = assets;
                     Application.platform = RuntimePlatform.LinuxPlayer;
                     Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "scene-" + Path.GetRandomFileName());

@@ -366,9 +366,7 @@ namespace Game.Tests
 
         internal static string FindRoot()
         {
-            for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (File.Exists(Path.Combine(dir, "Game.sln"))) return dir;
-            throw new InvalidOperationException("Game.sln not found");
+            return Path.GetDirectoryName(RacePlay.Assets);
         }
 
         [Fact]
