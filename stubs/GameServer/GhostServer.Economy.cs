@@ -250,8 +250,8 @@ namespace GameServer
             return IntArg(args, "trackid") + "," + IntArg(args, "weatherid") + "," + IntArg(args, "raceclass");
         }
 
-        /// <summary>getghost / getghostpreview: the ghost that the mode picks (next better than mine or the best, the best, of a rank, of a
-        /// player, nearest a time in ms): its id, its data and "((ghost's entry),(my entry))".</summary>
+        /// <summary>getghost / getghostpreview: the ghost that the mode picks (next better than mine, the leader's own; the best; of a rank; of a
+        /// player; nearest a time in ms): its id, its data and "((ghost's entry),(my entry))".</summary>
         private string GetGhost(string name, Player me, Dictionary<string, string> args)
         {
             if (args.ContainsKey("tournamentid") || args.ContainsKey("privatetournamentid"))
@@ -263,7 +263,7 @@ namespace GameServer
             int pick;
             switch (IntArg(args, "mode"))
             {
-                case 1: pick = Math.Max(0, (mine < 0 ? runs.Count : mine) - 1); break;          // NEXT (the leader's: the best)
+                case 1: pick = Math.Max(0, (mine < 0 ? runs.Count : mine) - 1); break;          // NEXT
                 case 2: pick = 0; break;                                                          // BEST
                 case 3: pick = IntArg(args, "parameter") - 1; break;                              // RANK
                 case 4: pick = runs.FindIndex(r => string.Equals(r.Key, parameter, StringComparison.OrdinalIgnoreCase)); break; // NAME

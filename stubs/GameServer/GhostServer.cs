@@ -270,7 +270,8 @@ namespace GameServer
                     // the players behind the Facebook ids (the player's own first, then his app friends'), ranked on the track
                     string[] fbIds = Arg(args, "fbfriends").Trim('(', ')').Split(',');
                     List<string> fbPlayers = players.Values.Where(p => p.FacebookId != null && fbIds.Contains(p.FacebookId)).Select(p => p.Nick).ToList();
-                    return Ok(name, RankingList(GhostKey(args), int.MaxValue, fbPlayers), RankingList(GhostKey(args), int.MaxValue, fbPlayers), fbPlayers.Count);
+                    string fbRanking = RankingList(GhostKey(args), int.MaxValue, fbPlayers);
+                    return Ok(name, fbRanking, fbRanking, fbPlayers.Count);  // the friends, the opponents (the same players), their count
                 case "getplayersbyfbid":
                     return Ok(name, "(" + string.Join(",", players.Values.Where(p => p.FacebookId != null && p.FacebookId == Arg(args, "fbid")).Select(p => p.Nick)) + ")");
                 case "uploadprofile":

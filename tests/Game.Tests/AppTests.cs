@@ -77,10 +77,10 @@ namespace Game.Tests
             Action toPlay = menu.GotoModePlayAction, toMenu = play.GotoModeMenuAction;
             menu.GotoModePlayAction = () => { modes.Add(menu.IsActive() ? "menu" : "?"); toPlay(); };
             play.GotoModeMenuAction = () => { modes.Add(play.IsActive() && !menu.IsActive() ? "play" : "?"); toMenu(); modes.Add(menu.IsActive() && !play.IsActive() ? "menu" : "?"); };
-            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples/menu-play-menu.txt"));
+            Player.InputScript input = Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples/menu-play-menu.txt")));
             for (int frame = Time.frameCount + 1; frame <= 30; frame++)
             {
-                foreach (string line in input) RacePlay.Feed(line, frame);
+                input.Feed(frame, TextWriter.Null);
                 EngineLoop.RunFrame();
             }
             Assert.Equal(new[] { "menu", "play", "menu" }, modes);

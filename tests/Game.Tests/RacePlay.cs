@@ -60,19 +60,13 @@ namespace Game.Tests
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();
 
-            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/" + file));
+            Player.InputScript input = Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/" + file)));
             for (int frame = Time.frameCount + 1; frame <= last; frame++)
             {
-                foreach (string line in input) Feed(line, frame);
+                input.Feed(frame, TextWriter.Null);
                 EngineLoop.RunFrame();
                 eachFrame(frame);
             }
-        }
-
-        /// <summary>One line of the input file on its frame, fed by the Player's InputScript.</summary>
-        internal static void Feed(string line, int frame)
-        {
-            Player.InputScript.Parse(new[] { line }).Feed(frame, TextWriter.Null);
         }
     }
 }

@@ -427,54 +427,37 @@ namespace Game.Tests
         [Fact]
         public void J42_J43_TheRaceFromTheMenuLaysItsSkiTracksAndShadowBlobDecalsAndTheSkiSoundFollowsTheDistance()
         {
-            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
-            {
-                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);  // the boot's country check is answered
-                try
-                {
-                    string assets = RacePlay.Assets;
-                    Application.dataPath = assets;
-                    Application.platform = RuntimePlatform.LinuxPlayer;
-                    Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "scene-" + Path.GetRandomFileName());
-                    File.Delete(Path.Combine(assets, "userconfig"));
-                    Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
-                    string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/scene-race.txt"));
-                    var output = new StringWriter();
-                    Player.Program.Run("RootNode", 260, Player.InputScript.Parse(input), output);
+            var log = new List<string>();
+            Action<LogType, string> logged = (type, text) => log.Add(text);
+            EngineLoop.LogWritten += logged;
+            try { RacePlay.BootAndPlay("scene-race.txt", 260, frame => { }); }
+            finally { EngineLoop.LogWritten -= logged; }
 
-                    Func<string, Mesh> decals = name => ((DecalMesh[])UnityEngine.Object.FindObjectsOfType(typeof(DecalMesh)))
-                        .Single(d => d.name == name).GetComponent<MeshFilter>().mesh;
-                    Assert.True(decals("SkierTracks (DecalMesh)").vertices.Length > 0);  // the skis' stripes in view of the race camera
-                    Assert.Equal(4, decals("ShadowBlobs (DecalMesh)").vertices.Length);  // the blob on the ground under the skier
-                    float ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup)))
-                        .Where(g => g.name == "Ski").Min(g => g.Volume);
-                    Assert.InRange(ski, 0.01f, 0.99f);  // the race skier's ski sound: its distance run over 30 m
-                    Assert.Contains("AudioSource Ski: plays at volume", output.ToString());  // its group, collected as the level loaded
+            Func<string, Mesh> decals = name => ((DecalMesh[])UnityEngine.Object.FindObjectsOfType(typeof(DecalMesh)))
+                .Single(d => d.name == name).GetComponent<MeshFilter>().mesh;
+            Assert.True(decals("SkierTracks (DecalMesh)").vertices.Length > 0);  // the skis' stripes in view of the race camera
+            Assert.Equal(4, decals("ShadowBlobs (DecalMesh)").vertices.Length);  // the blob on the ground under the skier
+            float ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup)))
+                .Where(g => g.name == "Ski").Min(g => g.Volume);
+            Assert.InRange(ski, 0.01f, 0.99f);  // the race skier's ski sound: its distance run over 30 m
+            Assert.Contains(log, l => l.StartsWith("AudioSource Ski: plays at volume"));  // its group, collected as the level loaded
 
-                    var skier = (Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
-                    LevelOfDetail lod = skier.Setup.MeshesRoot.GetComponent<LevelOfDetail>();
-                    Func<Transform, string> pathOf = t => { string r = t.name; for (Transform q = t.parent; q != null; q = q.parent) r = q.name + "/" + r; return r; };
-                    bool[] levels = lod.LodRoot.Select(l => l.GetComponent<Renderer>().enabled).ToArray();
-                    Assert.True(!levels[0] && levels.Count(shown => shown) <= 1);  // the skier's LOD shows one level at most; quality LOW drops the top one
-                    Assert.Equal(0.002f, RenderSettings.fogDensity);  // the race's weather SUN switched the track: fog, sky dome, track material
-                    Assert.Equal("Skybox/Sun", GameObject.Find("Sky").GetComponent<Renderer>().sharedMaterial.shader.name);
-                    Assert.Equal("Track/SunNormal", GameObject.Find("TrackGeo").GetComponentInChildren<Renderer>().sharedMaterial.shader.name);
-                    ParticleEmitter snow = skier.Setup.SkierSnowParticles[0];
-                    Assert.True(snow.particleCount > 0);  // the skis throw snow
-                    Assert.Equal(0.6f, skier.Setup.GetComponent<FeatureMapModulator>().Intensity, 2);  // the feature map's grey under the skier
-                    Assert.Equal(0.7f, snow.GetComponent<ParticleAnimator>().colorAnimation[0].r, 2);  // shades his snow
-                    var fall = (ParticleWrapper)UnityEngine.Object.FindObjectsOfType(typeof(ParticleWrapper))[0];
-                    Assert.Equal(new Vector3(0f, 0f, 20f), fall.transform.localPosition);  // the falling snow leads the camera
-                    var blur = (RadialBlur)UnityEngine.Object.FindObjectsOfType(typeof(RadialBlur))[0];
-                    Assert.Same(blur.RenderTarget, Graphics.ScreenSource);  // the image effect chain: radial blur, blitted to the screen
-                    Assert.NotNull(blur.RenderTarget.BlitSource);
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
-                    File.Delete(Path.Combine(Application.dataPath, "userconfig"));
-                }
-            }
+            var skier = (Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
+            LevelOfDetail lod = skier.Setup.MeshesRoot.GetComponent<LevelOfDetail>();
+            bool[] levels = lod.LodRoot.Select(l => l.GetComponent<Renderer>().enabled).ToArray();
+            Assert.True(!levels[0] && levels.Count(shown => shown) <= 1);  // the skier's LOD shows one level at most; quality LOW drops the top one
+            Assert.Equal(0.002f, RenderSettings.fogDensity);  // the race's weather SUN switched the track: fog, sky dome, track material
+            Assert.Equal("Skybox/Sun", GameObject.Find("Sky").GetComponent<Renderer>().sharedMaterial.shader.name);
+            Assert.Equal("Track/SunNormal", GameObject.Find("TrackGeo").GetComponentInChildren<Renderer>().sharedMaterial.shader.name);
+            ParticleEmitter snow = skier.Setup.SkierSnowParticles[0];
+            Assert.True(snow.particleCount > 0);  // the skis throw snow
+            Assert.Equal(0.6f, skier.Setup.GetComponent<FeatureMapModulator>().Intensity, 2);  // the feature map's grey under the skier
+            Assert.Equal(0.7f, snow.GetComponent<ParticleAnimator>().colorAnimation[0].r, 2);  // shades his snow
+            var fall = (ParticleWrapper)UnityEngine.Object.FindObjectsOfType(typeof(ParticleWrapper))[0];
+            Assert.Equal(new Vector3(0f, 0f, 20f), fall.transform.localPosition);  // the falling snow leads the camera
+            var blur = (RadialBlur)UnityEngine.Object.FindObjectsOfType(typeof(RadialBlur))[0];
+            Assert.Same(blur.RenderTarget, Graphics.ScreenSource);  // the image effect chain: radial blur, blitted to the screen
+            Assert.NotNull(blur.RenderTarget.BlitSource);
         }
 
         [Fact]

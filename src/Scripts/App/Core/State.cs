@@ -409,7 +409,9 @@ public abstract class State : ControlNode
 			T added = behaviour as T;
 			if (added != null)
 			{
-				SyncList(list, list.FindAll(o => o != null).Concat(new[] { added }).ToList(), onAdded, onRemoved);
+				List<T> live = list.FindAll(o => o != null);  // a destroyed one is gone
+				live.Add(added);
+				SyncList(list, live, onAdded, onRemoved);
 			}
 		});
 	}
