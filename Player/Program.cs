@@ -54,6 +54,7 @@ namespace Player
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
             EngineLoop.Reset();
+            EngineLoop.Realtime = realtime;
             EngineLoop.LogWritten += log;
             var paced = System.Diagnostics.Stopwatch.StartNew();
             try

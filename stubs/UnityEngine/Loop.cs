@@ -13,6 +13,11 @@ namespace UnityEngine
         public const float TimeStep = 0.02f;
 
         internal static readonly Stopwatch Clock = Stopwatch.StartNew();
+
+        /// <summary>Whether realtimeSinceStartup follows the wall clock (the Player's --realtime, for a peer that talks to
+        /// the running game). Otherwise it is the frames' own time, so the same input gives the same frames on any machine.</summary>
+        public static bool Realtime { get; set; }
+        internal static float FrameClock;
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<Object> toDestroy = new List<Object>();
         private static readonly List<Event> pending = new List<Event>();
@@ -59,6 +64,8 @@ namespace UnityEngine
             Time.timeScale = 1f;
             Time.frameCount = 0;
             Clock.Restart(); // realtimeSinceStartup counts from the start of the run
+            FrameClock = 0f;
+            Realtime = false;
             Application.isQuitting = false;
             Input.held.Clear();
             Input.acceleration = Vector3.zero; // a new run starts with the device lying flat
@@ -95,6 +102,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = TimeStep;
+            FrameClock += TimeStep;
             Time.deltaTime = TimeStep * Time.timeScale;  // Unity's frame time is scaled: 0 while the game is paused
             Time.time += Time.deltaTime;
             List<Event> events = new List<Event>(pending);

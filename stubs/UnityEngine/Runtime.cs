@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.dll): time, input, log, application and screen.
-// Time and input advance with EngineLoop's frames; the log goes to EngineLoop.LogWritten.
+// Time and input advance with EngineLoop's frames (realtimeSinceStartup too, unless EngineLoop.Realtime); the log goes to EngineLoop.LogWritten.
 using System;
 using System.Collections.Generic;
 
@@ -10,7 +10,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup { get { return (float)EngineLoop.Clock.Elapsed.TotalSeconds; } }
+        public static float realtimeSinceStartup { get { return EngineLoop.Realtime ? (float)EngineLoop.Clock.Elapsed.TotalSeconds : EngineLoop.FrameClock; } }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
