@@ -22,7 +22,7 @@ namespace Game.Tests
             Assert.True(State.Get<StateGameRaceFinished>().IsActive(), "the finish screen shows");
             Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
             Assert.InRange(skier.Session.CurrentRound().finalTime, 3000, 20000);  // 125 m down the slope
-            Assert.Contains("\"DefaultUser:     " + ModeGameRace.FormatTime(skier.Session.CurrentRound().finalTime) + "\"", output);
+            Assert.Contains("\"Guest:     " + ModeGameRace.FormatTime(skier.Session.CurrentRound().finalTime) + "\"", output);
         }
 
         [Fact]
@@ -56,7 +56,8 @@ namespace Game.Tests
                 if (account == FacebookGraph.Me.Id)
                 {
                     var post = FacebookGraph.Feeds[FacebookGraph.Me.Id].Single();  // StateGameMobileFbPost's post
-                    Assert.Equal("StateGameRacePersonalBest.PostBestTimeTraining", post["description"]);
+                    string time = ModeGameRace.FormatTime(State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier().Session.CurrentRound().finalTime);
+                    Assert.Equal("Test User1 raced Kitzbühel (sun) in " + time + " in training.", post["description"]);
                     Assert.Contains("Transfer SourceId: gfp SourceCount: 0 DestId: c DestCount: 25", output);  // the gift
                     Assert.False(bonus.IsActive());
                 }
@@ -65,7 +66,7 @@ namespace Game.Tests
                     Assert.Empty(FacebookGraph.Feeds);
                     Assert.True(bonus.IsActive(), "the bonus message asks to log in with the profile's account");
                     Assert.Equal("gfp", bonus.GiftId);
-                    Assert.Contains("Label (x:170, y:170, w:460, h:120) \"Facebook.Retry\"", output);
+                    Assert.Contains("Label (x:170, y:170, w:460, h:120) \"This profile belongs to Test User1 on Facebook. Log in again?\"", output);
                 }
             }
         }

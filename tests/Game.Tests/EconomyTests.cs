@@ -28,7 +28,7 @@ namespace Game.Tests
             IabManager iab = State.Get<IabManager>();
             Assert.Equal(100, iab.Inventory.GetItemCounts().GetCount("c")); // the initial inventory, uploaded at the start
             StateGameShop shop = OpenShop();
-            Assert.Contains(EngineLoop.Gui, d => d.Text == "StateGameShop.TextTitle.hp");
+            Assert.Contains(EngineLoop.Gui, d => d.Text == "Helmet");
 
             Click(490, 360); // the hp item's Buy button: the confirmation
             StateGameShopConfirm confirm = State.Get<StateGameShopConfirm>();
@@ -87,7 +87,7 @@ namespace Game.Tests
                 AchievementManager achievements = State.Get<AchievementManager>();
                 Assert.True(achievements.IsTriggeredAchievement(3));                     // Professional: five clean finishes
                 Assert.Contains(achievements.TriggeredAchievements, a => a.Id == 3);
-                Assert.Contains("Label (x:290, y:20, w:300, h:30) \"AchievementNotification\"", output.ToString()); // the popup showed it
+                Assert.Contains("Label (x:290, y:20, w:300, h:30) \"Achievement: Professional\"", output.ToString()); // the popup showed it
             }
             finally
             {

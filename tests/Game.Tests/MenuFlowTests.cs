@@ -200,5 +200,17 @@ namespace Game.Tests
                 File.Delete(Path.Combine(Application.dataPath, "userconfig"));
             }
         }
+
+        [Fact]
+        public void TheTrackSelectionAndTheRaceStartMenuShowTheirCaptionsInGerman()
+        {
+            string trackSelection = null;
+            StartWithServer(new GameServer.GhostServer(), () => Play("menu-german.txt", 24, frame => { if (frame == 19) trackSelection = EngineLoop.GuiText; }));
+            foreach (string caption in new[] { "Zurück", "Start", "Abfahrt", "Kitzbühel", "Training", "Qualifikation", "Turnier", "Rangliste" })
+                Assert.Contains("\"" + caption + "\"", trackSelection);
+            foreach (string caption in new[] { "Einstellungen", "Geist", "Steuerung", "Los" })
+                Assert.Contains("\"" + caption + "\"", EngineLoop.GuiText);
+            Assert.DoesNotMatch("\"[A-Za-z]+\\.[A-Za-z.]+\"", trackSelection + EngineLoop.GuiText);  // no raw string id
+        }
     }
 }

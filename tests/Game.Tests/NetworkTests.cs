@@ -390,7 +390,7 @@ namespace Game.Tests
         {
             // the server stops answering once the boot is done: each request of the login is dropped until the client gives up
             StateMenuLogin login = BootAndLogInFromTheMainMenu("Anna", "a1", () => host.DropNext(1000));
-            RunUntil(() => EngineLoop.GuiText.Contains("\"StateNetworkTransfer.Text.ConnectionError\""));
+            RunUntil(() => EngineLoop.GuiText.Contains("\"The server could not be reached.\""));
             Assert.True(State.Get<StateNetworkTransfer>().HadConnectionError);
             Assert.True(login.IsActive());
             Assert.NotEqual("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);

@@ -15,13 +15,14 @@ namespace Game.Tests
     public class PluginBootTests
     {
         /// <summary>Runs the Player on the device with the example input, a fresh device and a fresh data folder.</summary>
-        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames, bool realtime = false)
+        /// <param name="nextStart">the device's next start: the app's files and user config of the run before are kept</param>
+        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames, bool realtime = false, bool nextStart = false)
         {
             string assets = RacePlay.Assets;
             Application.dataPath = assets;
-            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "pluginboot-" + Path.GetRandomFileName());
+            if (!nextStart) Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "pluginboot-" + Path.GetRandomFileName());
             Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
-            PlayerPrefs.DeleteKey(UserConfigManager.StorageKey);
+            if (!nextStart) PlayerPrefs.DeleteKey(UserConfigManager.StorageKey);
             StringTable.Destroy();
             State.TrackingListener = null;
             Player.Program.UsePlatform(RuntimePlatform.Android);
@@ -80,6 +81,19 @@ namespace Game.Tests
             Assert.True(views[2] >= 1);                                        // the update server's ad (resource 2) took its place
             Assert.Equal("http://www.example.com/online-ad", AndroidPlugin.WebViewPlugin.OpenedUrl);  // the ad's click
             Assert.DoesNotContain("[Exception]", output);
+        }
+
+        [Fact]
+        public void J39_TheMainMenuShowsTheLicenceAgreementUntilItsOkAcceptsIt()
+        {
+            string first = RunOnDevice(new GameServer.GhostServer(), "licence-agreement.txt", 70);
+            Assert.Contains("Button (x:320, y:420, w:160, h:40) \"Ok\"", first);  // StateGameMenuLicense's layout and text
+            Assert.Contains("\"Licence agreement: ", first);
+            Assert.True(((XmlGameUserConfig)State.Get<UserConfigManager>().Config).AcceptedLicense);
+            Assert.True(State.Get<StateGameMenuMain>().IsActive());
+
+            string next = RunOnDevice(new GameServer.GhostServer(), "boot.txt", 70, nextStart: true);
+            Assert.DoesNotContain("Licence agreement", next);  // accepted once for good
         }
     }
 }

@@ -76,7 +76,7 @@ namespace Game.Tests
         /// <summary>The buttons that the licence feedback draws (after its text; the boot's other screens draw before it).</summary>
         private static string[] FeedbackButtons()
         {
-            return EngineLoop.Gui.SkipWhile(d => !d.Text.StartsWith("StateLicenseFeedback."))
+            return EngineLoop.Gui.SkipWhile(d => !d.Text.StartsWith("The licence of this game"))
                 .Where(d => d.Kind == "Button").Select(d => d.Text).ToArray();
         }
 
@@ -120,7 +120,7 @@ namespace Game.Tests
             StateLicenseFeedback feedback = State.Get<StateLicenseFeedback>();
             EngineLoop.RunFrame();
             Assert.True(feedback.IsActive());
-            Assert.Contains("Label (x:220, y:160, w:360, h:100) \"StateLicenseFeedback.Text\"", EngineLoop.GuiText);
+            Assert.Contains("Label (x:220, y:160, w:360, h:100) \"The licence of this game could not be confirmed.\"", EngineLoop.GuiText);
             Assert.Equal(new[] { "Cancel" }, FeedbackButtons());
 
             // a check that gets no answer in time may be retried: the application's feedback offers Retry
@@ -473,6 +473,7 @@ namespace Game.Tests
             EngineLoop.StartScene(typeof(RootNode));
             StateInitPushMessage push = State.Get<StateInitPushMessage>();
             RunUntil(() => State.Get<StateGameMenuMain>().IsLateEnabled && push.IsReady() && !push.IsActive(), 30);
+            Click(400, 440); // the licence agreement (J39) that the main menu opens at the first start: its Ok accepts it
         }
 
         protected static void Frames(int n)
@@ -561,7 +562,7 @@ namespace Game.Tests
             Click(100, 360); // its Buy button: StateIab starts the purchase with the store
             Assert.Equal("purchase credits1", AndroidPlugin.IabPlugin.Calls.Last(c => c.StartsWith("purchase")).Split(';')[0]);
             Assert.True(State.Get<StateIab>().WasError);
-            Assert.Contains("StateIab.ERROR_PAYMENT_NOT_AVAILABLE", EngineLoop.GuiText);
+            Assert.Contains("Payment is not available.", EngineLoop.GuiText);
             Assert.Equal(coins, State.Get<IabManager>().Inventory.GetItemCounts().GetCount("c"));
             Assert.False(State.Get<IabManager>().Inventory.OwnsProduct("credits1"));
         }

@@ -109,7 +109,7 @@ namespace Game.Tests
             Assert.Contains("Label (x:330, y:100, w:150, h:30) \"00:06.165\"", roundScreen);  // the first round's time
             Assert.Equal(2, State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier().Session.rounds.Count);
             Assert.True(State.Get<StateGameRaceFinished>().IsActive());
-            Assert.Contains("\"DefaultUser:     00:12.330\"", EngineLoop.GuiText);  // both rounds' time
+            Assert.Contains("\"Guest:     00:12.330\"", EngineLoop.GuiText);  // both rounds' time
         }
 
         [Fact]

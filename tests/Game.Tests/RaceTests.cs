@@ -273,7 +273,7 @@ namespace Game.Tests
             Skiing.SkierRun skier = race.RaceWorld.GetPlayerSkier();
             int time = skier.Session.CurrentRound().finalTime;
             Assert.InRange(time, 3000, 20000);  // 125 m down a 12 degree slope
-            Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(time), hudAtFinish);  // the HUD shows the time
+            Assert.Contains("Guest:     " + ModeGameRace.FormatTime(time), hudAtFinish);  // the HUD shows the time
         }
 
         [Fact]
@@ -309,7 +309,7 @@ namespace Game.Tests
                         Assert.False(State.Get<StateGameRacePaused>().IsActive());
                         Assert.True(State.Get<StateGameRaceRacing>().IsActive());
                         Assert.Equal(Skiing.SkierBase.SkierStatus.BEFORE_START, ((Skiing.SkierBase)race.RaceWorld.GetPlayerSkier()).GetStatus());
-                        Assert.Contains("DefaultUser:     00:00.000", EngineLoop.GuiText);
+                        Assert.Contains("Guest:     00:00.000", EngineLoop.GuiText);
                         break;
                 }
                 if (frame > 345 && !finished && State.Get<StateGameRaceFinished>().IsActive())
@@ -320,7 +320,7 @@ namespace Game.Tests
             });
             Assert.True(finished, "the restarted run finishes");
             ModeGameRace ended = State.Get<ModeGameRace>();
-            Assert.Contains("DefaultUser:     " + ModeGameRace.FormatTime(ended.RaceWorld.GetPlayerSkier().Session.CurrentRound().finalTime), hudAtFinish);
+            Assert.Contains("Guest:     " + ModeGameRace.FormatTime(ended.RaceWorld.GetPlayerSkier().Session.CurrentRound().finalTime), hudAtFinish);
         }
     }
 }
