@@ -59,7 +59,7 @@ namespace Game.Tests
             var unpaid = (IabManager.IabResultMessage)Assert.Single(listener.Heard.OfType<IabManager.IabResultMessage>());
             Assert.Equal(IabManager.IabResult.ERROR_PAYMENT_NOT_AVAILABLE, unpaid.Result);
             Assert.True(shop.WasError);
-            Assert.Contains("ERROR_PAYMENT_NOT_AVAILABLE", EngineLoop.GuiText); // the message box shows the refusal
+            Assert.Contains("Payment is not available.", EngineLoop.GuiText); // the message box shows the refusal
             Assert.Contains("Retry", EngineLoop.GuiText);
             Assert.Empty(iab.Inventory.GetPurchases());
 

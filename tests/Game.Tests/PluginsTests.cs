@@ -104,6 +104,10 @@ namespace Game.Tests
                 PlayerPrefs.DeleteKey("c");
             }
             Assert.DoesNotContain("StateCheckCountry", EngineLoop.GuiText);
+            for (int i = 0; i < 30 && !State.Get<StateGameMenuLicense>().IsActive(); i++) EngineLoop.RunFrame();
+            EngineLoop.MouseDown(400, 440); // the licence agreement that the main menu opens at the first start: its Ok
+            EngineLoop.MouseUp(400, 440);
+            EngineLoop.RunFrame();
             Listener listener = new GameObject("listener").AddComponent<Listener>();
             ControlNode.GetRoot().AddChild(listener);
             LicensePluginManager licence = Run<LicensePluginManager>();
