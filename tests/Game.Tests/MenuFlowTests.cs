@@ -204,13 +204,19 @@ namespace Game.Tests
         [Fact]
         public void TheTrackSelectionAndTheRaceStartMenuShowTheirCaptionsInGerman()
         {
-            string trackSelection = null;
-            StartWithServer(new GameServer.GhostServer(), () => Play("menu-german.txt", 24, frame => { if (frame == 19) trackSelection = EngineLoop.GuiText; }));
+            string trackSelection = null, startMenu = null;
+            StartWithServer(new GameServer.GhostServer(), () =>
+            {
+                Play("menu-german.txt", 24, frame => { if (frame == 19) trackSelection = EngineLoop.GuiText; });
+                startMenu = EngineLoop.GuiText;
+                RacePlay.Quit();  // the German user config (its file and the player's storage) is not kept for the next test's boot
+                PlayerPrefs.DeleteKey(UserConfigManager.StorageKey);
+            });
             foreach (string caption in new[] { "Zurück", "Start", "Abfahrt", "Kitzbühel", "Training", "Qualifikation", "Turnier", "Rangliste" })
                 Assert.Contains("\"" + caption + "\"", trackSelection);
             foreach (string caption in new[] { "Einstellungen", "Geist", "Steuerung", "Los" })
-                Assert.Contains("\"" + caption + "\"", EngineLoop.GuiText);
-            Assert.DoesNotMatch("\"[A-Za-z]+\\.[A-Za-z.]+\"", trackSelection + EngineLoop.GuiText);  // no raw string id
+                Assert.Contains("\"" + caption + "\"", startMenu);
+            Assert.DoesNotMatch("\"[A-Za-z]+\\.[A-Za-z.]+\"", trackSelection + startMenu);  // no raw string id
         }
     }
 }
