@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Player
@@ -55,6 +57,7 @@ namespace Player
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
             EngineLoop.Reset();
             EngineLoop.Realtime = realtime;
+            EngineLoop.BetweenFrames = AwaitNetwork;
             EngineLoop.LogWritten += log;
             var paced = System.Diagnostics.Stopwatch.StartNew();
             try
@@ -78,6 +81,25 @@ namespace Player
             finally
             {
                 EngineLoop.LogWritten -= log;
+            }
+        }
+
+        /// <summary>Without --realtime a frame takes no real time, while the game's HTTP requests (HttpConnection's
+        /// HttpRequest, asynchronous sockets) are answered in real time by the server on this machine. As a frame of real
+        /// time would, the host waits between frames until each request of the game's connections has its answer or its
+        /// error (at most the connection's own 30 s), so the answer arrives in the same frame on any machine.</summary>
+        public static void AwaitNetwork()
+        {
+            if (ControlNode.GetRoot() == null || !State.Exists<StateConnectionManager>()) return;
+            const BindingFlags field = BindingFlags.Instance | BindingFlags.NonPublic;
+            var networks = (IEnumerable<Http.ProtocolBase>)typeof(StateConnectionManager).GetField("m_networks", field).GetValue(State.Get<StateConnectionManager>());
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            foreach (Http.ProtocolBase network in networks.ToArray())
+            {
+                var request = network == null ? null : typeof(Networking.HttpConnection).GetField("request", field).GetValue(network.GetConnection() as Networking.HttpConnection);
+                while (request != null && !(bool)typeof(Http.HttpRequest).GetField("done", field).GetValue(request)
+                    && typeof(Http.HttpRequest).GetField("error", field).GetValue(request) == null && waited.Elapsed.TotalSeconds < 30)
+                    System.Threading.Thread.Sleep(1);
             }
         }
 

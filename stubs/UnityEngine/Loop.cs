@@ -18,6 +18,10 @@ namespace UnityEngine
         /// the running game). Otherwise it is the frames' own time, so the same input gives the same frames on any machine.</summary>
         public static bool Realtime { get; set; }
         internal static float FrameClock;
+
+        /// <summary>What the host waits for after each frame when the frames don't take real time (the Player: the answers
+        /// to the game's network requests in flight), so that they arrive in the same frame on any machine.</summary>
+        public static Action BetweenFrames;
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<Object> toDestroy = new List<Object>();
         private static readonly List<Event> pending = new List<Event>();
@@ -154,6 +158,7 @@ namespace UnityEngine
             string text = GUI.Dump();
             bool changed = text != GuiText;
             GuiText = text;
+            if (!Realtime && BetweenFrames != null) BetweenFrames();
             return changed;
         }
 
