@@ -104,7 +104,7 @@ namespace Game.Tests
             StartWithServer(server, () =>
             {
                 bool loggedIn = false, asked = false;
-                Play("menu-profile-delete.txt", 50, frame =>
+                Play("menu-profile-delete.txt", 80, frame =>
                 {
                     loggedIn |= State.Get<ProfileManager>().CurrentProfile.Player.Nickname == "Anna";
                     asked |= Active<StateConfirm>();
@@ -153,6 +153,42 @@ namespace Game.Tests
             Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
             Assert.Contains(log, l => l.Contains("getduelranking"));
             Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+            });
+        }
+
+        [Fact]
+        public void Issue23_TheDuelMenusButtonsAnswerAgainAndItsBackReturnsToTheMenuItCameFrom()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            StartWithServer(server, () =>
+            {
+                var seen = new List<string>();
+                Play("menu-duel-back.txt", 62, frame =>
+                {
+                    string now = Active<StateGameMenuPublicDuel>() ? "public duel" : Active<StateMenuSignup>() ? "signup"
+                        : Active<StateMenuLogin>() ? "login" : Active<StateGameMenuDuel>() ? "duel"
+                        : State.Get<StateGameMenuMain>().CanvasContent?.Visible == true ? "main" : null;
+                    if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+                });
+                Assert.Equal(new[] { "main", "duel", "signup", "duel", "signup", "login", "duel", "public duel", "duel", "main" }, seen);
+            });
+        }
+
+        [Fact]
+        public void Issue23_TheUserMenuRollsUnderTheBarCreditsGiveExitBackTheQuickHelpKeepsEscapeAndEditProfileOpensTheForm()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            StartWithServer(server, () =>
+            {
+                var output = new StringWriter();
+                Player.Program.Run("RootNode", 130, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples/menu-user.txt"))), output);
+                Assert.Contains("Button (x:710, y:50, w:85, h:40) \"Edit profile\"", output.ToString());  // open under the bar's User
+                Assert.Contains("Do you really want to quit?", output.ToString());  // the Exit shown again after the credits
+                Assert.False(Active<StateMenuExit>() || Active<StateMenuQuickHelp>());
+                Assert.True(Active<StateMenuRegisterDesktop>());  // the change form, with the server's register data
+                Assert.Contains("command=getregisterdata", server.Received);
             });
         }
 

@@ -273,6 +273,7 @@ namespace Game.Tests
             RunUntil(() => !State.Get<StateNetworkTransfer>().IsActive());
 
             click("User"); // the user menu opens: Logout asks before it deletes the profile; Cancel keeps it
+            RunUntil(() => EngineLoop.GuiText.Contains("(x:710, y:100, w:85, h:40) \"Logout\""));  // rolled up under the bar
             click("Logout");
             var delete = State.Get<StateMenuProfileDelete>();
             RunUntil(() => EngineLoop.GuiText.Contains("Log out Anna and delete the profile from this device?"));

@@ -49,7 +49,7 @@ namespace Game.Tests
         {
             var server = new GameServer.GhostServer();
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
-            string output = RunOnDevice(server, "facebook.txt", 125);
+            string output = RunOnDevice(server, "facebook.txt", 140);
 
             XmlProfile profile = State.Get<ProfileManager>().CurrentProfile;
             Assert.Equal("Anna", profile.Player.Nickname);

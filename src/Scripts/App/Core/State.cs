@@ -183,11 +183,11 @@ public abstract class State : ControlNode
 	{
 		base.OnChildFinished(child);
 		OnChildChanged(child);
-		// once the parent has heard (and not run it again), a state opened by OpenState that does not ReEnter is made
-		// anew: the next Get<T>() (that hands it work before it is opened) reaches the new instance
+		// once the parent has heard (and not run it again), a state opened by OpenState (or switched to) that does not
+		// ReEnter is made anew: the next Get<T>() (that hands it work before it is opened) reaches the new instance
 		State left = child as State;
 		bool reenter = false;
-		if (left != null && left.opened && !left.IsActive() && instances.Contains(left))
+		if (left != null && (left.opened || left.PreviousState != null) && !left.IsActive() && instances.Contains(left))
 		{
 			left.ReEnter(ref reenter);
 			if (!reenter)
@@ -886,10 +886,21 @@ public abstract class State : ControlNode
 	{
 	}
 
-	/// <summary>Runs the one instance of T as a child of this state.</summary>
+	/// <summary>Runs the one instance of T as a child of this state; one that ran and was left before is made anew (as
+	/// OpenState makes it), unless it ReEnters.</summary>
 	public T Add<T>() where T : State
 	{
 		T state = Get<T>();
+		bool reenter = false;
+		if (state.IsReady() && !state.IsActive())
+		{
+			state.ReEnter(ref reenter);
+			if (!reenter)
+			{
+				Forget(state);
+				state = Get<T>();
+			}
+		}
 		AddChild(state);
 		return state;
 	}
@@ -1055,13 +1066,11 @@ public abstract class State : ControlNode
 
 	public T QueueForActivation<T>() where T : State { return OpenState<T>(); }
 
-	/// <summary>Opens the state over this one (its own content hidden by the caller).</summary>
-	public void SetClear(State state) { AddChild(state); }
-
 	/// <summary>Goes over to the state of type T in this one's place (the same as GotoState).</summary>
 	public void SetNextScreen<T>() where T : State { GotoState<T>(); }
 
-	public void Set<T>() where T : State { GotoState<T>(); }
+	/// <summary>Goes over to the state of type T in this one's place, or back to it when it holds this one.</summary>
+	public void Set<T>() where T : State { if (Parent == Get<T>()) Finish(); else GotoState<T>(); }
 
 	/// <summary>Goes over to next in this state's place (the same as SwitchToState).</summary>
 	public void ChangeState(State next) { SwitchToState(next); }

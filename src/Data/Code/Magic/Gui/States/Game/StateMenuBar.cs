@@ -122,6 +122,14 @@ public class StateMenuBar : State
 	/// unless the screen is blocked, it goes back (OnBackPressed, HandleBack).</summary>
 	public override void HandleBackRequest(ref bool back)
 	{
+		foreach (ControlNode child in ChildList)
+		{
+			State dialog = child as State;
+			if (dialog != null && dialog.IsActive() && dialog.IsModal && dialog != openedAt)
+			{
+				return;  // a modal dialog over the screen (the quick help) keeps the back key from it
+			}
+		}
 		base.HandleBackRequest(ref back);
 		OnBackRequested(ref back);
 		HandleBackKey(ref back);
@@ -233,6 +241,9 @@ public class StateMenuBar : State
 	/// <summary>The menu bar's user sub menu (made by GetButtonSubMenuHandler or SetupMenuBar).</summary>
 	private Networking.FadeTransition subMenuTransition;
 
+	/// <summary>The user sub menu whose place was taken from the laid-out layout (Update(true)).</summary>
+	private Networking.FadeTransition placedSubMenu;
+
 	/// <summary>Actions that run on the next update (AddOnceDelegate).</summary>
 	private readonly System.Collections.Generic.List<Action> onceDelegates = new System.Collections.Generic.List<Action>();
 
@@ -334,6 +345,11 @@ public class StateMenuBar : State
 		base.UpdateOrdered();
 		if (subMenuTransition != null)
 		{
+			if (placedSubMenu != subMenuTransition && !RootControl.IsScreenChanged())
+			{
+				placedSubMenu = subMenuTransition;
+				subMenuTransition.Update(true);  // the laid-out sub menu's place and the screen's height, once
+			}
 			subMenuTransition.Update(false);
 		}
 		if (onceDelegates.Count > 0)
@@ -419,10 +435,16 @@ public class StateMenuBar : State
 		if (node != null && openedAt != null && !openedAt.IsActive() && (node == openedAt || (node is State && ((State)node).PreviousState == openedAt)) && !node.IsActive())
 		{
 			openedAt = null;
-			if (CanvasContent != null)
-			{
-				CanvasContent.Visible = true;
-			}
+			ShowMainContent();
+		}
+	}
+
+	/// <summary>The screen shows its content again (the main menu also its bar's Exit in place of Back).</summary>
+	protected virtual void ShowMainContent()
+	{
+		if (CanvasContent != null)
+		{
+			CanvasContent.Visible = true;
 		}
 	}
 
@@ -440,6 +462,9 @@ public class StateMenuBar : State
 
 	/// <summary>The same as InjectOverOnce under the name that the track selection calls.</summary>
 	protected T CreateState<T>() where T : State { return InjectOverOnce<T>(); }
+
+	/// <summary>The same as OpenAt under the name that the duel menu calls (its content hidden by the caller).</summary>
+	public void SetClear(State state) { OpenAt(state); }
 
 	/// <summary>The same as OpenAt under the names that the track selections call.</summary>
 	protected void LoadState(State next) { OpenAt(next); }

@@ -444,7 +444,7 @@ public partial class StateGameMenuMain : StateGameMenuBar
         /// <summary>
         /// Prepares switching back to this state.
         /// </summary>
-    protected virtual void ShowMainContent() 
+    protected override void ShowMainContent() 
     {
         CanvasContent.Visible = true;
         State.Get<ModeGameMenu>().EnabledCameraAds = true;
