@@ -7,8 +7,8 @@ namespace GameServer
     public static class Program
     {
         /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N] [--player NICK PASSWORD]...
-        /// [--qualifier EDITION,TRACK,DAYS[,RACECLASS]] (--player: a registered player, the password as typed into the login screen;
-        /// --qualifier: a qualifier of the edition's calendar on the track, starting in DAYS days, for a day, of the game mode RACECLASS, 1 unless given;
+        /// [--qualifier EDITION,TRACK,DAYS[,RACECLASS[,TRACKID]]] (--player: a registered player, the password as typed into the login screen;
+        /// --qualifier: a qualifier of the edition's calendar on the track, starting in DAYS days, for a day, of the game mode RACECLASS, 1 unless given, on the track id TRACKID, 1 unless given;
         /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent;
         /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game;
         /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device)</summary>
@@ -42,7 +42,7 @@ namespace GameServer
                 {
                     string[] q = args[i + 1].Split(',');
                     DateTime start = DateTime.UtcNow.AddDays(double.Parse(q[2], System.Globalization.CultureInfo.InvariantCulture));
-                    server.AddCalendarTrack(q[0], 1, 1, q.Length > 3 ? int.Parse(q[3]) : 1, true, start, start.AddDays(1), q[1]);
+                    server.AddCalendarTrack(q[0], q.Length > 4 ? int.Parse(q[4]) : 1, 1, q.Length > 3 ? int.Parse(q[3]) : 1, true, start, start.AddDays(1), q[1]);
                 }
             }
             using (var host = new GameServerHost(server, port))

@@ -71,6 +71,36 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J22_J24_J36_J43_MiniModesLeadToACalendarTrackThatTrainingActivatesAndItsRaceHasTheScenesObjects()
+        {
+            var server = new GameServer.GhostServer();
+            System.DateTime start = System.DateTime.UtcNow.AddDays(-0.5);
+            server.AddCalendarTrack("WorldCupMobile", 2, 1, 0, true, start, start.AddDays(1), "Wengen");
+            string output = PluginBootTests.RunOnDevice(server, "device-track-activation.txt", 200);
+
+            Assert.Contains("StateGameMobileMenuTrackSelection: added StateGameMenuActivateSingleTrack", output);
+            Assert.Equal(1, State.Get<IabManager>().Inventory.GetItemCounts().GetCount("Wengen"));  // activated: granted
+            ModeGameRace race = State.Get<ModeGameRace>();
+            Assert.Equal("Wengen", race.CurrentTrackName);
+            Assert.Equal(0f, State.Get<SoundGroupManager>().GetVolume(SoundGroupManager.SoundGroup.MUSIC));
+            float ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup))).Where(g => g.name == "Ski").Max(g => g.AudioSource.volume);
+            Assert.True(ski > 0f, "the music off leaves the skier's sounds");
+            Assert.NotNull(UnityEngine.GameObject.Find("HudIgaRace").GetComponent<UnityEngine.MeshRenderer>().sharedMaterial.mainTexture);  // the race's ad
+            Assert.DoesNotContain("Hud not found", output);  // HudAds and Hud
+            Assert.True(race.RaceWorld.DelegateSetCamera(Skiing.CameraRig.CameraType.CAM_HELICOPTER));
+        }
+
+        [Fact]
+        public void J34_TheShopsMegapackShowsBuyAndRestoreAsksTheStore()
+        {
+            string output = PluginBootTests.RunOnDevice(new GameServer.GhostServer(), "shop-restore.txt", 90);
+
+            Assert.Contains("h:45) \"megapack\"", output);  // its Buy button, captioned with the product
+            Assert.Contains("plug-in AppStore: restore", output);
+            Assert.True(State.Get<StateIab>().IsActive());
+        }
+
+        [Fact]
         public void J35_AfterAQualificationTheFinishScreensThirdRankingIsTheFacebookRanking()
         {
             var server = new GameServer.GhostServer();
