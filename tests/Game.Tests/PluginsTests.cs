@@ -410,7 +410,7 @@ namespace Game.Tests
             int loaded = log.Count;
             iga.LoadIgaItems(); // the same items again: each location is taken already and is reported
             Assert.Contains("The Button ButtonIgaMenu has duplicated id 1", log.Skip(loaded).Single(l => l.Contains("ButtonIgaMenu")));
-            Assert.Equal(3, log.Skip(loaded).Count(l => l.Contains("duplicated id")));
+            Assert.Equal(4, log.Skip(loaded).Count(l => l.Contains("duplicated id")));
 
             int counted = log.Count; // (the running managers warn in their frames; no frame runs here)
             iga.RequestAdForLocation(1); // configured: the IGA ad manager is asked to count the view
