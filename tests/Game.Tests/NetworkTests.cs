@@ -530,9 +530,10 @@ namespace Game.Tests
         [Fact]
         public void DroppedRequestsAreRetriedButARefusedOneIsNot()
         {
-            // the boot sends its own requests (country, competition calendar): they are answered before the drops start
+            // the boot sends its own requests (country, competition calendar, the IGA's online ad): they are answered before the drops start
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
-            RunUntil(() => !State.Get<StateGetCountry>().IsActive() && !State.Get<StateGetCompetitionCalendar>().IsActive());
+            RunUntil(() => !State.Get<StateGetCountry>().IsActive() && !State.Get<StateGetCompetitionCalendar>().IsActive()
+                && State.Get<AdManagerIga>().GetLocationText(1) == "http://www.example.com/online-ad");
             int boot = host.Requests;
             NetworkProbe probe = Probe<NetworkProbe>();
             host.DropNext(2);
