@@ -100,12 +100,12 @@ namespace GameServer
             return parts.Length > 1 && int.TryParse(parts[1], out time) ? time : 0;
         }
 
-        /// <summary>"(id,nick,country,location,language,base64 message,score,public duel wins)".</summary>
+        /// <summary>"(place,nick,country,location,language,base64 message,score,public duel wins)": the place by public duel wins.</summary>
         private string DuelRecord(Player p)
         {
             int wins;
             publicDuelWins.TryGetValue(p.Nick, out wins);
-            return "(" + p.Id + "," + p.Nick + "," + p.Country + "," + p.Location + ",en," + Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Empty)) + "," + wins + "," + wins + ")";
+            return "(" + (publicDuelWins.Count(w => w.Value > wins) + 1) + "," + p.Nick + "," + p.Country + "," + p.Location + ",en," + Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Empty)) + "," + wins + "," + wins + ")";
         }
 
         /// <summary>"(nick,country,location,language,message)".</summary>

@@ -1,7 +1,7 @@
 // Stand-in for the game's server (not rebuilt): the achievement commands of AchievementManager. sendachievements keeps
 // the triggered achievements (id and count) that a player sends with the credit of a game the stand-in started
-// (newgame); getachievements answers a player's kept ones; getrankinfo answers the quests' ranks (the stand-in runs no
-// competitions: none).
+// (newgame); getachievements answers a player's kept ones; getrankinfo answers the player's place on each competition of
+// the calendars (GhostServer.AddCalendarTrack) that he has a time on.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -52,7 +52,18 @@ namespace GameServer
                     return Ok(name);
                 }
                 case "getrankinfo":
-                    return Ok(name, "()");
+                {
+                    // each competition of the calendars that the player has a time on: (its id, his place from 0, his time, finished, promoted)
+                    var ranks = new List<string>();
+                    foreach (List<CalendarTrack> calendar in calendars.Values)
+                        for (int i = 0; i < calendar.Count; i++)
+                        {
+                            Dictionary<string, int> best;
+                            if (!results.TryGetValue(calendar[i].TrackId + "," + calendar[i].WeatherId + "," + calendar[i].RaceClass, out best) || !best.ContainsKey(me.Nick)) continue;
+                            ranks.Add("(" + (i + 1) + "," + best.Values.Count(t => t < best[me.Nick]) + "," + best[me.Nick] + "," + (calendar[i].EndMs <= NowMs() ? 1 : 0) + ",0)");
+                        }
+                    return Ok(name, "(" + string.Join(",", ranks) + ")");
+                }
             }
             return null;
         }

@@ -69,6 +69,8 @@ namespace GameServer
         // best time (ms) of each player, per "track,weather,raceclass"
         private readonly Dictionary<string, Dictionary<string, int>> results = new Dictionary<string, Dictionary<string, int>>();
         private readonly List<Group> groups = new List<Group>();
+        // the games that a validator checked (setcheckedgame), as "track,weather,raceclass,nick"
+        private readonly HashSet<string> checkedGames = new HashSet<string>();
         private readonly List<Tournament> tournaments = new List<Tournament>();
         private int nextPlayerId = 1000;
         private int nextSessionId = 1;
@@ -79,6 +81,10 @@ namespace GameServer
 
         /// <summary>The achievement settings that getachievementconfig answers: (id, level, weather, from frame, to frame).</summary>
         public readonly List<int[]> AchievementConfigs = new List<int[]>();
+
+        /// <summary>How long (ms) the credit of a game that newgame starts is valid: the client sends achievements with it only
+        /// while more than its race time maximum (660 s) is left.</summary>
+        public int GameCreditMs = 900000;
 
         /// <summary>Every batch line received (plain), for a look at what the client sent.</summary>
         public readonly List<string> Received = new List<string>();
@@ -204,7 +210,6 @@ namespace GameServer
                 case "getservertime": return Ok(name, NowMs());
                 case "getcountry": return Ok(name, session != null && session.Player != null ? session.Player.Country : "AT");
                 case "findplayers": return FindPlayers(args);
-                case "getranking": return Ok(name, RankingList(Key(args), IntArg(args, "maxquantity"), null));
                 case "getworldcupleaders": return Ok(name, "(" + string.Join(",", Leaders()) + ")");
                 case "queryplayers": return QueryPlayers(args);
                 case "errorproducer": return Error(name, (E)IntArg(args, "errorcode"), "error " + IntArg(args, "errorcode") + " as asked");
@@ -227,13 +232,23 @@ namespace GameServer
                 case "newgame":
                     me.Game = Key(args);
                     issuedCredits.Add(session.Id * 100 + 1);
-                    return Ok(name, session.Id * 100 + 1, 300000);  // the credit, valid for five minutes (milliseconds)
+                    return Ok(name, session.Id * 100 + 1, GameCreditMs);  // the credit and how long it is valid (milliseconds)
                 case "sendgame":
                     return SendGame(session, args);
                 case "setfriend":
                     return SetFriend(me, args);
                 case "getfriends":
                     return Ok(name, RankingList(Key(args), int.MaxValue, me.Friends), "()");
+                case "getranking":
+                    return Ranking(me, args);
+                case "getuncheckedgames":
+                    return UncheckedGames(args);
+                case "setcheckedgame":  // the validator's verdict on a player's game: a disqualified one (level -1) leaves the ranking
+                    checkedGames.Add(Key(args) + "," + Arg(args, "nick"));
+                    if (IntArg(args, "level") < 0 && results.ContainsKey(Key(args))) results[Key(args)].Remove(Arg(args, "nick"));
+                    return Ok(name);
+                case "startqualifyingmode":  // no message of the day: the qualification goes on
+                    return Ok(name, string.Empty, string.Empty);
                 case "getbestrank":
                     return Ok(name, BestRank(me.Nick));
                 case "getlocation":
@@ -414,7 +429,25 @@ namespace GameServer
             return best;
         }
 
-        /// <summary>"((id,nick,time,0,country),...)" by time, fastest first; only the given nicks when a list is given.</summary>
+        /// <summary>The track's games that no validator checked yet, fastest first, at most maxquantity: one value each,
+        /// "nick,time,level,game data,quantity" (level: the ghost's id, which setcheckedgame's credit names; quantity: its place in the list).</summary>
+        private string UncheckedGames(Dictionary<string, string> args)
+        {
+            List<KeyValuePair<string, int>> runs = GhostRuns(Key(args)).Where(r => !checkedGames.Contains(Key(args) + "," + r.Key)).ToList();
+            return Ok("getuncheckedgames", runs.Take(IntArg(args, "maxquantity")).Select((r, i) =>
+                r.Key + "," + r.Value + "," + ghosts[Key(args)][r.Key].Id + "," + ghosts[Key(args)][r.Key].Data + "," + (i + 1)).Cast<object>().ToArray());
+        }
+
+        /// <summary>The ranking of the player's location, then the international one (which the finish screen shows first).</summary>
+        private string Ranking(Player me, Dictionary<string, string> args)
+        {
+            Dictionary<string, int> best;
+            results.TryGetValue(Key(args), out best);
+            List<string> local = (best ?? new Dictionary<string, int>()).Keys.Where(n => FindPlayer(n).Location == me.Location).ToList();
+            return Ok("getranking", RankingList(Key(args), IntArg(args, "maxquantity"), local), RankingList(Key(args), IntArg(args, "maxquantity"), null));
+        }
+
+        /// <summary>"((place,nick,time,0,country),...)" by time, fastest first (place 0 without a time); only the given nicks when a list is given.</summary>
         private string RankingList(string key, int max, List<string> only)
         {
             Dictionary<string, int> best;
@@ -423,7 +456,7 @@ namespace GameServer
             if (only != null)
                 rows = only.Select(n => new KeyValuePair<string, int>(n, best != null && best.ContainsKey(n) ? best[n] : 0));
             var entries = rows.OrderBy(r => r.Value == 0 ? int.MaxValue : r.Value).Take(max <= 0 ? int.MaxValue : max)
-                .Select(r => { Player p = FindPlayer(r.Key); return "(" + p.Id + "," + p.Nick + "," + r.Value + ",0," + p.Country + ")"; });
+                .Select((r, i) => { Player p = FindPlayer(r.Key); return "(" + (r.Value == 0 ? 0 : i + 1) + "," + p.Nick + "," + r.Value + ",0," + p.Country + ")"; });
             return "(" + string.Join(",", entries) + ")";
         }
 

@@ -1,14 +1,17 @@
 // Stand-in for the game's server (not rebuilt): the console start of GameServerHost.
 using System;
+using System.Linq;
 using System.Threading;
 
 namespace GameServer
 {
     public static class Program
     {
-        /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N] [--player NICK PASSWORD]...
-        /// [--qualifier EDITION,TRACK,DAYS[,RACECLASS]] (--player: a registered player, the password as typed into the login screen;
-        /// --qualifier: a qualifier of the edition's calendar on the track, starting in DAYS days, for a day, of the game mode RACECLASS, 1 unless given;
+        /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N] [--credit MS] [--player NICK PASSWORD]...
+        /// [--qualifier EDITION,TRACK,DAYS[,RACECLASS[,WEATHER]]] (--credit: how long the credit of a new game is valid, 900000 unless given;
+        /// --player: a registered player, the password as typed into the login screen;
+        /// --qualifier: a qualifier of the edition's calendar on the track (its id from the assets' AppSectionTracks.xml), starting
+        /// in DAYS days, for a day, of the game mode RACECLASS, 1 unless given, in the WEATHER, 0 (sun) unless given;
         /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent;
         /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game;
         /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device)</summary>
@@ -20,6 +23,7 @@ namespace GameServer
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
                 if (args[i] == "--version") server.RequiredVersion = int.Parse(args[i + 1]);
+                if (args[i] == "--credit") server.GameCreditMs = int.Parse(args[i + 1]);
                 if (args[i] == "--player" && i + 2 < args.Length) server.AddPlayer(args[i + 1], App.Core.Global.EncodeValue(args[i + 2]));
                 if (args[i] == "--duel")
                 {
@@ -42,7 +46,9 @@ namespace GameServer
                 {
                     string[] q = args[i + 1].Split(',');
                     DateTime start = DateTime.UtcNow.AddDays(double.Parse(q[2], System.Globalization.CultureInfo.InvariantCulture));
-                    server.AddCalendarTrack(q[0], 1, 1, q.Length > 3 ? int.Parse(q[3]) : 1, true, start, start.AddDays(1), q[1]);
+                    int track = System.Xml.Linq.XDocument.Load(UnityEngine.Application.dataPath + "/Resources/__PRECACHED_BUNDLES__/AppConfig/AppSectionTracks.xml")
+                        .Descendants("Track").Where(t => (string)t.Attribute("Name") == q[1]).Select(t => (int)t.Attribute("Id")).First();
+                    server.AddCalendarTrack(q[0], track, q.Length > 4 ? int.Parse(q[4]) : 0, q.Length > 3 ? int.Parse(q[3]) : 1, true, start, start.AddDays(1), q[1]);
                 }
             }
             using (var host = new GameServerHost(server, port))

@@ -76,10 +76,11 @@ namespace Game.Tests
             string assets = Application.dataPath;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "achievements-" + Path.GetRandomFileName());
             File.Delete(Path.Combine(assets, "userconfig"));  // a first start: no rate prompt on entering the race
-            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1 --qualifier WorldCup,Kitzbuehel,-0.5,0
+            server.AddCalendarTrack("WorldCup", 1, 0, 0, true, DateTime.UtcNow.AddDays(-0.5), DateTime.UtcNow.AddDays(0.5), "Kitzbuehel");
             var output = new StringWriter();
-            // the Player's input: login as Anna, then the race of race.txt five times (Escape, Start, a tap)
-            Player.Program.Run("RootNode", 1915, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/achievements.txt"))), output);
+            // the Player's input: login as Anna, the race of race.txt five times (Escape, Start, a tap), then a qualifying run
+            Player.Program.Run("RootNode", 2350, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/achievements.txt"))), output);
             try
             {
                 Assert.Contains("getachievements;0;Anna;()", output.ToString());            // the login's sync: answered, no error box
@@ -88,6 +89,10 @@ namespace Game.Tests
                 Assert.True(achievements.IsTriggeredAchievement(3));                     // Professional: five clean finishes
                 Assert.Contains(achievements.TriggeredAchievements, a => a.Id == 3);
                 Assert.Contains("Label (x:290, y:20, w:300, h:30) \"AchievementNotification\"", output.ToString()); // the popup showed it
+                Assert.Equal(1, server.AchievementsOf("Anna")[3]);                        // sent with the qualifying run's credit
+                var next = new StringWriter();
+                Player.Program.Run("RootNode", 60, Player.InputScript.Parse(new string[0]), next);  // the next start logs Anna in
+                Assert.Contains("getachievements;0;Anna;((3,1))", next.ToString());
             }
             finally
             {

@@ -406,6 +406,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J10_OnAFirstStartWithoutTheServerTheCountryChecksRetryAsksAgainAndGoesOnWithTheBoot()
+        {
+            host.DropNext(1000);  // the server is down: the boot's country check gives up and shows Cancel, Retry over the main menu
+            RunUntil(() => EngineLoop.GuiText.Contains("\"Retry\""));
+            host.DropNext(0);     // started meanwhile
+            ClickWhenShown("Retry");
+            RunUntil(() => !State.Get<StateCheckCountry>().IsActive());  // answered: the check goes on with the boot
+            Assert.Equal("AT", State.Get<StateCheckCountry>().Country);
+        }
+
+        [Fact]
         public void J11_RegisterTakenNicknameAndLogin()
         {
             NetworkProbe probe = Probe<NetworkProbe>();

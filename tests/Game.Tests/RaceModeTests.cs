@@ -53,8 +53,25 @@ namespace Game.Tests
             var server = new GameServer.GhostServer();
             server.AddPlayer("Anna", App.Core.Global.EncodeValue("a1"));
             DateTime start = DateTime.UtcNow.AddDays(-0.5);
-            server.AddCalendarTrack("WorldCup", 1, 1, 0, true, start, start.AddDays(1), "Kitzbuehel");
+            server.AddCalendarTrack("WorldCup", 1, 0, 0, true, start, start.AddDays(1), "Kitzbuehel");
             return server;
+        }
+
+        [Fact]
+        public void J21_AGuestLogsInFromQualificationRacesItAndTheFirstRankingPageAndTheNextRankInfoHoldHisPlace()
+        {
+            GameServer.GhostServer server = Qualifier();
+            RacePlay.BootAndPlay("race-qualification-guest.txt", 701, frame => { }, server);
+            Assert.True(State.Get<StateGameRaceFinished>().IsActive());
+            Assert.Contains("Label (x:20, y:135, w:50, h:30) \"1\"", EngineLoop.GuiText);            // the first page: place,
+            Assert.Contains("Label (x:130, y:135, w:200, h:30) \"Anna\"", EngineLoop.GuiText);       // nickname
+            Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);   // and time
+
+            RacePlay.BootAndPlay("race-qualification-guest.txt", 44, frame => { }, server);  // the next login asks for the rank info
+            Achievements2.RankInfo qualifier = State.Get<GameDataManager>().CompetitionRanks[1];
+            Assert.Equal(1, qualifier.Score);     // his place
+            Assert.Equal(6165, qualifier.Level);  // his time
+            RacePlay.Quit();
         }
 
         [Fact]

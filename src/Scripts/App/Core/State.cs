@@ -752,7 +752,8 @@ public abstract class State : ControlNode
 
 	public void AddChildNode(ControlNode node) { AddChild(node); }
 
-	/// <summary>The running child of class T, or null.</summary>
+	/// <summary>The running child of class T, or null; asked of its own class without such a child, the state runs again
+	/// (a check's Retry: StateCheckCountry, StateCheckVersion).</summary>
 	public T GetChild<T>() where T : ControlNode
 	{
 		foreach (ControlNode child in ChildList)
@@ -762,6 +763,11 @@ public abstract class State : ControlNode
 			{
 				return found;
 			}
+		}
+		if (this is T)
+		{
+			Enter();
+			return this as T;
 		}
 		return null;
 	}

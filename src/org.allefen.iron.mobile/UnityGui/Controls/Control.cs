@@ -2280,7 +2280,7 @@ namespace Magic.Gui.Unity.Controls
                             continue;
                         }
 
-                        if (control.OverlapsWith(other))
+                        if (control.OverlapsWith(other) && !other.GetState().IsDisabledByModalState)
                         {
                             control.IsOccluded = true;
                             break;
