@@ -408,6 +408,7 @@ namespace Game.Tests
         [Fact]
         public void J10_OnAFirstStartWithoutTheServerTheCountryChecksRetryAsksAgainAndGoesOnWithTheBoot()
         {
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "country-" + Path.GetRandomFileName());  // a first start: no country kept
             host.DropNext(1000);  // the server is down: the boot's country check gives up and shows Cancel, Retry over the main menu
             RunUntil(() => EngineLoop.GuiText.Contains("\"Retry\""));
             host.DropNext(0);     // started meanwhile
