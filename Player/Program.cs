@@ -74,6 +74,7 @@ namespace Player
                     if (Application.isQuitting) output.WriteLine("[Player] the game quit (Application.Quit) in frame " + frame);
                     if (checks != null && frame == 1) { CheckList.Start(checks); checks = null; }
                 }
+                EngineLoop.Quit();  // the frames' end is the window closed
             }
             finally
             {

@@ -65,7 +65,7 @@ public class XmlGameUserConfig : XmlUserConfig
 	public bool ShowControlHint = true;
 
 	/// <summary>The device vibrates on crashes.</summary>
-	[ProtoMember(18)]
+	[ProtoMember(18, IsRequired = true)]
 	[XmlAttribute]
 	public bool Vibration = true;
 

@@ -167,6 +167,15 @@ namespace UnityEngine
             foreach (MonoBehaviour b in live) if (Runs(b) && b.started) b.Call(message);
         }
 
+        /// <summary>The player closes (its window, or Application.Quit), as Unity ends it: every behaviour gets
+        /// OnApplicationQuit, then PlayerPrefs are saved.</summary>
+        public static void Quit()
+        {
+            Application.isQuitting = true;
+            foreach (MonoBehaviour b in behaviours.ToArray()) if (Runs(b)) b.Call("OnApplicationQuit");
+            PlayerPrefs.Save();
+        }
+
         private static Vector2 GuiPoint(Vector3 mouse) { return new Vector2(mouse.x, Screen.height - mouse.y); }
 
         private static void ApplyInput(List<Event> events)

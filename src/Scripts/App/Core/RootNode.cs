@@ -65,6 +65,7 @@ public class RootNode : MonoBehaviour
 		focused = true;
 		State.ClearInstances();
 		Global.LogInfo("RootNode.Awake: platform " + Application.platform + ", data path " + Application.dataPath, null);
+		MagicSerializer.EnsureTypesRegistered();  // as the built game's first config section (.protobuf.bytes) did: before any serializer is made
 		Global.InitCachedSettings();
 		if (Global.Settings() != null)
 		{
@@ -138,6 +139,12 @@ public class RootNode : MonoBehaviour
 	public void OnApplicationFocus(bool hasFocus)
 	{
 		focused = hasFocus;
+	}
+
+	/// <summary>The application quits: the control tree is left, each state exits (the application's OnExit).</summary>
+	public void OnApplicationQuit()
+	{
+		ControlNode.GetRoot().Deactivate();
 	}
 
 	public void OnDestroy()
