@@ -41,7 +41,7 @@ namespace Player
                 }
             }
             InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
-            Run(start, frames, script, Console.Out, added, realtime, opened, checks);
+            Run(start, frames, script, Console.Out, added, realtime, opened, checks, true);
             return 0;
         }
 
@@ -49,7 +49,8 @@ namespace Player
         /// <param name="realtime">each frame waits for its time (a time step of real time), as Unity's frames take real time:
         /// the launcher's pipe and the network answer while the game runs</param>
         /// <param name="checks">a check list file (--checks, see CheckList) whose run starts after the first frame</param>
-        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null, bool realtime = false, string opened = null, string checks = null)
+        /// <param name="closes">the frames' end is the window closed (the Player's own run; a test keeps the game as it is)</param>
+        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null, bool realtime = false, string opened = null, string checks = null, bool closes = false)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
@@ -74,7 +75,7 @@ namespace Player
                     if (Application.isQuitting) output.WriteLine("[Player] the game quit (Application.Quit) in frame " + frame);
                     if (checks != null && frame == 1) { CheckList.Start(checks); checks = null; }
                 }
-                EngineLoop.Quit();  // the frames' end is the window closed
+                if (Application.isQuitting || closes) EngineLoop.Quit();  // Application.Quit or the window closed: Unity ends the player
             }
             finally
             {
