@@ -17,12 +17,12 @@ public class XmlGameUserConfig : XmlUserConfig
 	public List<string> SeenLoadingHints = new List<string>();
 
 	/// <summary>The graphics effects (radial blur, skier particles) are on; the options turn them off on slow devices.</summary>
-	[ProtoMember(3)]
+	[ProtoMember(3, IsRequired = true)]
 	[XmlAttribute]
 	public bool GraphicsFx = true;
 
 	/// <summary>The race camera shakes with the skier's speed.</summary>
-	[ProtoMember(4)]
+	[ProtoMember(4, IsRequired = true)]
 	[XmlAttribute]
 	public bool CamJitter = true;
 
@@ -60,7 +60,7 @@ public class XmlGameUserConfig : XmlUserConfig
 	public int MainMenuVisits = -1;
 
 	/// <summary>The race shows the control hint (until the player has raced with it).</summary>
-	[ProtoMember(17)]
+	[ProtoMember(17, IsRequired = true)]
 	[XmlAttribute]
 	public bool ShowControlHint = true;
 
@@ -85,7 +85,7 @@ public class XmlGameUserConfig : XmlUserConfig
 	public bool TrackTypeIsParallel;
 
 	/// <summary>The ghost of the race is shown (single ghost mode).</summary>
-	[ProtoMember(61)]
+	[ProtoMember(61, IsRequired = true)]
 	[XmlAttribute]
 	public bool ShowGhost = true;
 
