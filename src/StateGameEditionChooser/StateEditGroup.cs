@@ -339,7 +339,7 @@ public class StateEditGroup : State
    
     private void Close()
     {
-        Close();
+        base.Close();
     }
 
     private Magic.Gui.Unity.Controls.Canvas PrepareListTemplate(Magic.Gui.Unity.Controls.Canvas list)

@@ -251,6 +251,8 @@ namespace GameServer
                     return CreateGroup(me, args);
                 case "getgroup":
                     return GetGroup(me, args);
+                case "setgroupplayer":
+                    return SetGroupPlayer(me, args);
                 case "createprivatetournament":
                     var created = new Tournament { Id = 500 + tournaments.Count, Owner = me, Track = IntArg(args, "tournamentid"), StartMs = long.Parse(Arg(args, "starttime")), DurationSecs = IntArg(args, "duration"), Properties = Arg(args, "properties") };
                     tournaments.Add(created);
@@ -448,6 +450,24 @@ namespace GameServer
             string name64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(group.Name));
             var members = group.Members.Select((p, i) => "(" + p.Id + "," + p.Nick + "," + name64 + "," + (i == 0 ? 1 : 0) + ")");
             return Ok("getgroup", "(" + group.Id + ")", "(" + string.Join(",", members) + ")");
+        }
+
+        /// <summary>The group of the id (else the player's own, else a new one in his name) takes in the player of the nick
+        /// ("immediate", "invite", "accept") or lets him go (the other actions).</summary>
+        private string SetGroupPlayer(Player me, Dictionary<string, string> args)
+        {
+            Player player = FindPlayer(Arg(args, "nick"));
+            if (player == null) return Error("setgroupplayer", E.ERROR_PLAYERNOTFOUND, "no player " + Arg(args, "nick"));
+            Group group = groups.FirstOrDefault(g => g.Id == IntArg(args, "groupid")) ?? groups.FirstOrDefault(g => g.Members.Contains(me));
+            if (group == null)
+            {
+                group = new Group { Id = 700 + groups.Count, Name = me.Nick };
+                group.Members.Add(me);
+                groups.Add(group);
+            }
+            group.Members.Remove(player);
+            if (new[] { "immediate", "invite", "accept" }.Contains(Arg(args, "action"))) group.Members.Add(player);
+            return Ok("setgroupplayer");
         }
 
         /// <summary>"(track,owner,players,id,start ms,status,base64 of ((1,duration s),(3,properties)))"; status 1 while it runs.</summary>

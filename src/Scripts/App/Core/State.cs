@@ -56,8 +56,8 @@ public abstract class State : ControlNode
 	/// <summary>Deactivates the state of type T (ModePlay closes the loading screen so).</summary>
 	public void DeactivateState<T>() where T : ControlNode { Get<T>().Deactivate(); }
 
-	/// <summary>The platform plug-in manager of the type (the same as Get).</summary>
-	public T GetPlugin<T>() where T : PluginManager { return Get<T>(); }
+	/// <summary>The platform plug-in manager of the type, opened as a child (the same as OpenState): an open web view hears the back key.</summary>
+	public T GetPlugin<T>() where T : PluginManager { return OpenState<T>(); }
 
 	/// <summary>True once the state's GUI layout is built and the bundles it asked for are in.</summary>
 	public bool IsBuildFinished() { return rootControl != null && !IsLoadingBundles; }

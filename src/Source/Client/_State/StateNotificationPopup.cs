@@ -321,6 +321,7 @@ public class StateNotificationPopup : State
                 // attach controls and display
                 SetLayout(GuiReader.LoadGui(this, "StateNotificationPopup", null));
                 RootControl.RefreshTooltipTree();
+                RootControl.InvokeLayout();
 
                 // calculate positions
                 positionY = CanvasDialog.GetBounds().y;

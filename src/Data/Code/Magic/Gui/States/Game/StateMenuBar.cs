@@ -119,9 +119,13 @@ public class StateMenuBar : State
 	}
 
 	/// <summary>The back key: a screen that takes it itself (OnBackRequested, HandleBackKey, OnKeyUp) sets back; else,
-	/// unless the screen is blocked, it goes back (OnBackPressed, HandleBack).</summary>
+	/// unless the screen is blocked, it goes back (OnBackPressed, HandleBack). A screen under a modal state leaves it.</summary>
 	public override void HandleBackRequest(ref bool back)
 	{
+		if (IsDisabledByModalState)
+		{
+			return;
+		}
 		base.HandleBackRequest(ref back);
 		OnBackRequested(ref back);
 		HandleBackKey(ref back);
@@ -432,10 +436,16 @@ public class StateMenuBar : State
 		get { return GetActiveChild(); }
 	}
 
-	/// <summary>True while a sub screen that the menu opened covers the content (back shows the content again).</summary>
+	/// <summary>True while a sub screen that the menu opened covers the content: back saves the profile (its sync sends
+	/// what the sub screen changed) and closes it, the content shows again.</summary>
 	protected bool IsAdByMenu()
 	{
-		return openedAt != null && openedAt.IsActive();
+		if (openedAt == null || !openedAt.IsActive())
+		{
+			return false;
+		}
+		SaveProfileThen(() => CloseOpenedAt(), false);
+		return true;
 	}
 
 	/// <summary>The same as InjectOverOnce under the name that the track selection calls.</summary>
