@@ -489,6 +489,29 @@ namespace Game.Tests
             RunUntil(() => popup.IsActive());
             Assert.Equal(1, State.Get<StateGameMenuFriendDuel>().NewChallenges);
             Assert.Contains("command=getnuminvitations", server.Received);
+            for (int i = 0; i < 100; i++)  // it slides in and waits: two seconds of frames later it still shows
+            {
+                EngineLoop.RunFrame();
+                Assert.True(popup.IsActive());
+            }
+        }
+
+        [Fact]
+        public void Issue23_TheGroupEditorOfThePlayersStateSendsTheSearchedPlayerOnNextAndCloses()
+        {
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            StateMenuLogin login = BootAndLogInFromTheMainMenu("Anna", "a1");
+            RunUntil(() => !login.IsActive() && server.Received.Contains("command=getrankinfo") && !State.Get<StateNetworkTransfer>().IsActive());
+            Assert.True(Player.Program.OpenStateAfterBoot("StateEditGroup"));  // as --state StateEditGroup
+            var editor = State.Get<StateEditGroup>();
+            RunUntil(() => server.Received.Contains("command=getgroup&type=0") && !State.Get<StateNetworkTransfer>().IsActive());
+            EngineLoop.MouseDown(150, 80); EngineLoop.MouseUp(150, 80); EngineLoop.RunFrame();
+            EngineLoop.Type("Ben"); EngineLoop.RunFrame();
+            EngineLoop.MouseDown(340, 80); EngineLoop.MouseUp(340, 80); EngineLoop.RunFrame();  // Search: Ben among the members
+            RunUntil(() => server.Received.Contains("command=findplayers&pattern=Ben") && !State.Get<StateSearchPlayers>().IsActive());
+            EngineLoop.MouseDown(730, 445); EngineLoop.MouseUp(730, 445);                    // Next
+            RunUntil(() => !editor.IsActive());
+            Assert.Contains("command=setgroupplayer&action=immediate&groupid=0&nick=Ben", server.Received);
         }
 
         [Fact]

@@ -81,5 +81,26 @@ namespace Game.Tests
             Assert.Equal("http://www.example.com/online-ad", AndroidPlugin.WebViewPlugin.OpenedUrl);  // the ad's click
             Assert.DoesNotContain("[Exception]", output);
         }
+
+        [Fact]
+        public void Issue23_OnTheDeviceBackClosesTheAdsWebViewAndTheShopWhoseSyncSendsThePurchaseAndLeavesTheLicenceFeedback()
+        {
+            var server = new GameServer.GhostServer();
+            string output = RunOnDevice(server, "menu-device-back.txt", 175);
+
+            Assert.Contains("plug-in WebViewPlugin: onBackPressed", output);           // the ad's web view took the back key
+            Assert.Null(AndroidPlugin.WebViewPlugin.OpenedUrl);
+            Assert.DoesNotContain("added StateMenuExit", output);                      // and no exit question opened
+            Assert.False(State.Get<StateGameShop>().IsActive());                       // Back left the shop
+            Assert.Equal(1, server.InventoryCount(Global.LoadOrCreateInstallationId(), "hp")); // its sync sent the purchase
+
+            Assert.True(Player.Program.OpenStateAfterBoot("StateLicenseFeedback"));   // as --state StateLicenseFeedback
+            EngineLoop.KeyDown(KeyCode.Escape);
+            EngineLoop.RunFrame();
+            EngineLoop.KeyUp(KeyCode.Escape);
+            EngineLoop.RunFrame();
+            Assert.True(State.Get<StateLicenseFeedback>().IsActive());
+            Assert.False(State.Get<StateMenuExit>().IsActive());                       // the menu beneath leaves the back key
+        }
     }
 }

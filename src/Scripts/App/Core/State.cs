@@ -750,7 +750,8 @@ public abstract class State : ControlNode
 	/// <summary>The state of class T opened as a child of this one, to show or ask something (an error, a check).</summary>
 	public T Find<T>() where T : State { return OpenState<T>(); }
 
-	public void AddChildNode(ControlNode node) { AddChild(node); }
+	/// <summary>Opens the child node (a transfer that was handed its work), as PushChild: a state is made anew once this one has heard it finish.</summary>
+	public void AddChildNode(ControlNode node) { if (node is State) ((State)node).opened = true; AddChild(node); }
 
 	/// <summary>The running child of class T, or null.</summary>
 	public T GetChild<T>() where T : ControlNode
