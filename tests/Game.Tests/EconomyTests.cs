@@ -79,7 +79,7 @@ namespace Game.Tests
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
             var output = new StringWriter();
             // the Player's input: login as Anna, then the race of race.txt five times (Escape, Start, a tap)
-            Player.Program.Run("RootNode", 1915, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/achievements.txt"))), output);
+            Player.Program.Run("RootNode", 1940, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/achievements.txt"))), output);
             try
             {
                 Assert.Contains("getachievements;0;Anna;()", output.ToString());            // the login's sync: answered, no error box
