@@ -56,8 +56,8 @@ public abstract class State : ControlNode
 	/// <summary>Deactivates the state of type T (ModePlay closes the loading screen so).</summary>
 	public void DeactivateState<T>() where T : ControlNode { Get<T>().Deactivate(); }
 
-	/// <summary>The platform plug-in manager of the type (the same as Get).</summary>
-	public T GetPlugin<T>() where T : PluginManager { return Get<T>(); }
+	/// <summary>The platform plug-in manager of the type, opened as a child (the same as OpenState): an open web view hears the back key.</summary>
+	public T GetPlugin<T>() where T : PluginManager { return OpenState<T>(); }
 
 	/// <summary>True once the state's GUI layout is built and the bundles it asked for are in.</summary>
 	public bool IsBuildFinished() { return rootControl != null && !IsLoadingBundles; }
@@ -750,7 +750,8 @@ public abstract class State : ControlNode
 	/// <summary>The state of class T opened as a child of this one, to show or ask something (an error, a check).</summary>
 	public T Find<T>() where T : State { return OpenState<T>(); }
 
-	public void AddChildNode(ControlNode node) { AddChild(node); }
+	/// <summary>Opens the child node (a transfer that was handed its work), as PushChild: a state is made anew once this one has heard it finish.</summary>
+	public void AddChildNode(ControlNode node) { if (node is State) ((State)node).opened = true; AddChild(node); }
 
 	/// <summary>The running child of class T, or null; asked of its own class without such a child, the state runs again
 	/// (a check's Retry: StateCheckCountry, StateCheckVersion).</summary>
