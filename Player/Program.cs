@@ -58,7 +58,8 @@ namespace Player
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
             EngineLoop.Reset();
             EngineLoop.Realtime = realtime;
-            EngineLoop.BetweenFrames = AwaitNetwork;
+            EngineLoop.BetweenFrames = () => NetworkGate.Between(AwaitNetwork);
+            string server = realtime ? null : NetworkGate.Redirect();
             EngineLoop.LogWritten += log;
             var paced = System.Diagnostics.Stopwatch.StartNew();
             try
@@ -83,13 +84,14 @@ namespace Player
             finally
             {
                 EngineLoop.LogWritten -= log;
+                if (!realtime) Environment.SetEnvironmentVariable("GAME_SERVER", server);
             }
         }
 
         /// <summary>Without --realtime a frame takes no real time, while the game's HTTP requests (HttpConnection's
         /// HttpRequest, asynchronous sockets) are answered in real time by the server on this machine. As a frame of real
-        /// time would, the host waits between frames until each request of the game's connections has its answer or its
-        /// error (at most the connection's own 30 s), so the answer arrives in the same frame on any machine.</summary>
+        /// time would, the host waits between frames (the NetworkGate open) until each request of the game's connections
+        /// has its answer or its error (at most the connection's own 30 s), so it arrives in the same frame on any machine.</summary>
         public static void AwaitNetwork()
         {
             if (ControlNode.GetRoot() == null || !State.Exists<StateConnectionManager>()) return;

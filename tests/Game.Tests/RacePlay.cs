@@ -56,7 +56,9 @@ namespace Game.Tests
             foreach (string saved in Saved) File.Delete(Path.Combine(assets, saved));  // a first start, as the inputs expect
             Directory.SetCurrentDirectory(Path.GetDirectoryName(assets));
             EngineLoop.Reset();
-            EngineLoop.BetweenFrames = Player.Program.AwaitNetwork;  // the server's answers arrive between frames, as in the Player
+            // the server's answers arrive between frames, as in the Player
+            EngineLoop.BetweenFrames = () => Player.NetworkGate.Between(Player.Program.AwaitNetwork);
+            Player.NetworkGate.Redirect();
             Input.acceleration = Vector3.zero;
             EngineLoop.StartScene(typeof(RootNode));
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();
