@@ -450,7 +450,7 @@ namespace Game.Tests
             server.AddPlayer("Ben", Global.EncodeValue("b1"));
             server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000);
             var output = new StringWriter();
-            Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output, realtime: true);
+            Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output);
             try
             {
                 Assert.Contains("command=setfriend&nick=Ben&active=1", server.Received);

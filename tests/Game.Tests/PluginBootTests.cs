@@ -15,7 +15,7 @@ namespace Game.Tests
     public class PluginBootTests
     {
         /// <summary>Runs the Player on the device with the example input, a fresh device and a fresh data folder.</summary>
-        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames, bool realtime = false)
+        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames, string opened = null)
         {
             string assets = RacePlay.Assets;
             Application.dataPath = assets;
@@ -33,7 +33,7 @@ namespace Game.Tests
                 Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
                 try
                 {
-                    Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples", example))), output, realtime: realtime);
+                    Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples", example))), output, opened: opened);
                 }
                 finally
                 {
@@ -62,9 +62,16 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J39_TheLicenceFeedbacksCancelQuitsOnceTheEconomysMessageOverItHasClosed()
+        {
+            string output = RunOnDevice(new GameServer.GhostServer(), "licence.txt", 62, "StateLicenseFeedback");  // as --state StateLicenseFeedback
+            Assert.Contains("[Player] the game quit (Application.Quit) in frame 61", output);
+        }
+
+        [Fact]
         public void J36_TheLoadingScreenRequestsTheInitializedBannerAndTheMenusIgaAdIsOverriddenCountedAndOpened()
         {
-            string output = RunOnDevice(new GameServer.GhostServer(), "ads.txt", 110, realtime: true);  // the update server's ad comes over HTTP in the frames' real time
+            string output = RunOnDevice(new GameServer.GhostServer(), "ads.txt", 110);
 
             var admob = AndroidPlugin.AdMobPlugin.Calls;
             Assert.Equal("Init skigame-admob;false", admob[0]);                // initialized before the loading screen asks
