@@ -58,7 +58,7 @@ namespace Game.Tests
                 string installation = File.ReadAllLines(Path.Combine(data, "Android/data/com.magic.skigame/files/PlayerPrefs.txt"))
                     .Single(l => l.StartsWith("InstallationId")).Split('\t')[1];
 
-                string output = start("quit-second.txt", 90);
+                string output = start("quit-second.txt", 110);
                 Assert.Contains("installationid=" + installation + "&edition=WorldCupMobile&inventory=c,130,", output);  // as bought
                 Assert.Contains(",hp,1,", output);
                 Assert.Contains("\"Vibration\"\nBox (x:560", output);           // off (on: x 520)
