@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -45,6 +46,48 @@ namespace Game.Tests
             RaceControls.RaceGameData replay = mode.RaceWorld.GetPlayerSkier().Session;
             Assert.Equal(ghostTime, replay.TotalFinalTime());
             Assert.Equal("Kitzbuehel", replay.GetTrack().Track);
+        }
+
+        [Fact]
+        public void J19_AFasterTrainingRunReplacesTheGhostAndRanksFirstASlowerOneDoesNeither()
+        {
+            // three starts of the Player on one data folder: the first (slower) run is kept; the next start's ghost race
+            // is faster and replaces it; the third start's slower ghost race ranks behind that ghost and keeps it
+            string root = Path.GetDirectoryName(RacePlay.Assets);
+            Application.dataPath = RacePlay.Assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ghost-" + Path.GetRandomFileName());
+            Directory.SetCurrentDirectory(root);
+            RacePlay.Quit();  // a first start
+            string Run(string file)
+            {
+                var output = new StringWriter();
+                Player.Program.Run("RootNode", 780, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(root, "Player/examples", file))), output);
+                return output.ToString();
+            }
+            float Ghost() => ((XmlGameOfflineProfile)State.Get<OfflineProfileManager>().CurrentProfile).GetTrainingGhost("Kitzbuehel", Magic.Game.Common.User.Weather.SUN, Magic.Game.Common.User.GameMode.DEFAULT).Time;
+            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try
+                {
+                    Run("race-ghost-slower.txt");
+                    Assert.Equal(6569, Ghost());
+                    string faster = Run("race-ghost-best.txt");
+                    Assert.Equal(6165, Ghost());
+                    Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", faster);  // first: his run
+                    Assert.Contains("Label (x:450, y:175, w:130, h:30) \"0:06.569\"", faster);  // second: the ghost
+                    string slower = Run("race-ghost-slower.txt");
+                    Assert.Equal(6165, Ghost());
+                    Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", slower);  // first: the ghost
+                    Assert.Contains("Label (x:450, y:175, w:130, h:30) \"0:06.569\"", slower);  // second: his run
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    RacePlay.Quit();
+                }
+            }
         }
 
         // the server stand-in as `--player Anna a1 --qualifier WorldCup,Kitzbuehel,-0.5,0` makes it

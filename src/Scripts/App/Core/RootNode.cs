@@ -66,6 +66,7 @@ public class RootNode : MonoBehaviour
 		State.ClearInstances();
 		Global.LogInfo("RootNode.Awake: platform " + Application.platform + ", data path " + Application.dataPath, null);
 		Global.InitCachedSettings();
+		MagicSerializer.EnsureTypesRegistered();  // the subtypes ([IdForParent]) are known before race data is written or read (a kept ghost of an earlier start)
 		if (Global.Settings() != null)
 		{
 			LogCategoryLoader.ApplyCategories();

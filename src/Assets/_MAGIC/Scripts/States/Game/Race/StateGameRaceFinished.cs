@@ -311,7 +311,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			
 			if (GhostDataTraining != null) 
 			{	
-				if (((SkierBase)modeGameRace.RaceWorld.GetSkiers()[0]).GetData().GetResultKind() == MiniModeBase.ResultKind.Pending) {
+				if (((SkierBase)modeGameRace.RaceWorld.GetSkiers()[0]).GetData().GetResultKind() == MiniModeBase.ResultKind.None) {
 					_isFirstPlace = ghost.TotalFinalTime() > GhostDataTraining.TotalFinalTime();
 				} else {
 					_isFirstPlace = ghost.TotalFinalTime() < GhostDataTraining.TotalFinalTime();
@@ -364,7 +364,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 			
 			if (prevTrainingGhost != null) 
 			{
-				if (((SkierBase)modeGameRace.RaceWorld.GetSkiers()[0]).GetData().GetResultKind() == MiniModeBase.ResultKind.Pending) {
+				if (((SkierBase)modeGameRace.RaceWorld.GetSkiers()[0]).GetData().GetResultKind() == MiniModeBase.ResultKind.None) {
 					isBestTime = ghost.TotalFinalTime() > prevTrainingGhost.Time;
 				} else {
 					isBestTime = ghost.TotalFinalTime() < prevTrainingGhost.Time;

@@ -376,7 +376,7 @@ public class ModeGameRace : ModeRace
 			int ghostId = RaceWorld.CreateSkier(ghostRace, true);
 			if (ghostId >= 0)
 			{
-				RaceInfo.AddSkier(ghost, ghostId, false).race = ghostRace;
+				RaceInfo.AddSkier(ghost, ghostId, false).race.currentRoundIndex = ghostRace.currentRoundIndex;
 			}
 		}
 	}
