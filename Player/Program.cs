@@ -34,6 +34,7 @@ namespace Player
                     case "--state": opened = args[i + 1]; break;
                     case "--checks": checks = args[i + 1]; break;
                     case "--platform": UsePlatform((RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), args[i + 1])); break;
+                    case "--screen": string[] size = args[i + 1].Split('x'); Screen.SetResolution(int.Parse(size[0]), int.Parse(size[1]), Screen.fullScreen); break;
                     default:
                         // "-name value" is a player argument that the game reads itself (e.g. the launcher's -pipein/-pipeout)
                         if (args[i].StartsWith("-") && !args[i].StartsWith("--")) break;

@@ -37,9 +37,9 @@ namespace UnityEngine
         public static bool proLicense { get; set; }
         public static bool HasProLicense() { return proLicense; }
 
-        /// <summary>The last URL that the game asked the system to open.</summary>
+        /// <summary>The last URL that the game asked the system to open (each one is logged, as the system's browser would show it).</summary>
         public static string openedUrl { get; private set; }
-        public static void OpenURL(string url) { openedUrl = url; }
+        public static void OpenURL(string url) { openedUrl = url; Debug.Log("Application.OpenURL " + url); }
 
         public static void LoadLevel(string name) { loadedLevel = name; SceneFile.Build(name); }
         public static void LoadLevelAdditive(string name) { loadedLevel = name; SceneFile.Build(name); }

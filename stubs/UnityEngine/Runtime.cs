@@ -41,7 +41,16 @@ namespace UnityEngine
     {
         /// <summary>The stand-in runs as the Linux player unless a test or the Player says otherwise.</summary>
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+        /// <summary>The language of the machine's culture (LANG), as Unity reads the device's; English where it names none that Unity knows.</summary>
+        public static SystemLanguage systemLanguage { get; set; } = MachineLanguage(System.Globalization.CultureInfo.InstalledUICulture);
+
+        private static SystemLanguage MachineLanguage(System.Globalization.CultureInfo culture)
+        {
+            SystemLanguage language;
+            string name = (culture.IsNeutralCulture ? culture : culture.Parent).EnglishName;
+            return Enum.TryParse(name, out language) ? language : SystemLanguage.English;
+        }
+
         public static bool isEditor { get { return platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.WindowsEditor; } }
         public static bool isQuitting { get; internal set; }
 

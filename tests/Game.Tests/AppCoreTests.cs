@@ -52,6 +52,29 @@ namespace Game.Tests
             Assert.True(State.Get<StateInit>().LoadingFinished);
         }
 
+        [Fact]
+        public void J4_J7_ThePlayerOnAGermanMachineWithA1280x720ScreenShowsTheMenuInGermanAndLaysOutToTheScreen()
+        {
+            // the Player in its own process as a German machine starts it (LANG), on the data folder whose config names no language
+            string config = Path.Combine(data, "Resources/__PRECACHED_BUNDLES__/AppConfig/GameUserConfig.xml");
+            File.WriteAllText(config, File.ReadAllText(config).Replace(" Language=\"en\"", ""));
+            File.Delete(Path.Combine(data, "userconfig"));  // a first start: no saved user config
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll")
+                + "\" --frames 15 --screen 1280x720 --state StateConsole") { RedirectStandardOutput = true, UseShellExecute = false };
+            start.Environment["LANG"] = "de_DE.UTF-8";
+            start.Environment.Remove("LC_ALL");
+            start.Environment["GAME_ASSETS"] = data;
+            start.Environment["GAME_PERSISTENT"] = Path.Combine(data, "persistent");
+            string text;
+            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
+            {
+                start.Environment["GAME_SERVER"] = "127.0.0.1:" + host.Port;  // the boot's country check is answered
+                using (var player = System.Diagnostics.Process.Start(start)) { text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); }
+            }
+            Assert.Contains("Button (x:100, y:80, w:280, h:60) \"Weltcup\"", text);        // the main menu in German
+            Assert.Contains("Button (x:1180, y:690, w:100, h:30) \"Schließen\"", text);   // the console's bottom right corner on the screen
+        }
+
         private static T Open<T>() where T : State
         {
             ControlNode.GetRoot().AddChild(State.Get<T>());

@@ -194,6 +194,7 @@ namespace Game.Tests
             Click("Rate now");
             Assert.False(config.RateDialog.Enabled);
             Assert.Equal("http://127.0.0.1/rate?app=com.magic.skigame&platform=StandaloneLinux", Application.openedUrl);
+            Assert.Contains("Log Application.OpenURL http://127.0.0.1/rate?app=com.magic.skigame&platform=StandaloneLinux", log);  // the Player prints it
             Assert.False(State.Get<RateAppManager>().ShouldShowRating());
             // what was saved is read back on the next start
             State.Get<UserConfigManager>().MarkForReload();
@@ -224,6 +225,7 @@ namespace Game.Tests
             var full = Open<StateGameMenuFullVersion>();
             Click("To the store");
             Assert.Equal("http://127.0.0.1/store?app=com.magic.skigame&platform=StandaloneLinux", Application.openedUrl);
+            Assert.Contains("Log Application.OpenURL http://127.0.0.1/store?app=com.magic.skigame&platform=StandaloneLinux", log);
             Assert.True(full.IsActive());
             Click("Cancel");
             Assert.False(full.IsActive());

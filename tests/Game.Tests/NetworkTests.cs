@@ -220,6 +220,7 @@ namespace Game.Tests
                 EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
                 EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
             }
+            Assert.Contains("PasswordField (x:250, y:220, w:300, h:40) \"*****\"", EngineLoop.GuiText);  // the password draws masked
             EngineLoop.MouseDown(520, 340); EngineLoop.MouseUp(520, 340);
             RunUntil(() => server.Received.Any(r => r.Contains("command=authorize")) && State.Get<StateNetworkTransfer>().HadError);
             Assert.True(State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile);
