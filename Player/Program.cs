@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Player
@@ -34,6 +36,7 @@ namespace Player
                     case "--state": opened = args[i + 1]; break;
                     case "--checks": checks = args[i + 1]; break;
                     case "--platform": UsePlatform((RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), args[i + 1])); break;
+                    case "--screen": string[] size = args[i + 1].Split('x'); Screen.SetResolution(int.Parse(size[0]), int.Parse(size[1]), Screen.fullScreen); break;
                     default:
                         // "-name value" is a player argument that the game reads itself (e.g. the launcher's -pipein/-pipeout)
                         if (args[i].StartsWith("-") && !args[i].StartsWith("--")) break;
@@ -41,7 +44,7 @@ namespace Player
                 }
             }
             InputScript script = input == null ? new InputScript() : InputScript.Parse(File.ReadAllLines(input));
-            Run(start, frames, script, Console.Out, added, realtime, opened, checks);
+            Run(start, frames, script, Console.Out, added, realtime, opened, checks, true);
             return 0;
         }
 
@@ -49,12 +52,15 @@ namespace Player
         /// <param name="realtime">each frame waits for its time (a time step of real time), as Unity's frames take real time:
         /// the launcher's pipe and the network answer while the game runs</param>
         /// <param name="checks">a check list file (--checks, see CheckList) whose run starts after the first frame</param>
-        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null, bool realtime = false, string opened = null, string checks = null)
+        /// <param name="closes">the frames' end is the window closed (the Player's own run; a test keeps the game as it is)</param>
+        public static void Run(string start, int frames, InputScript script, TextWriter output, IList<string> added = null, bool realtime = false, string opened = null, string checks = null, bool closes = false)
         {
             Type type = Type.GetType(start + ", Assembly-CSharp", true);
             Action<LogType, string> log = (kind, text) => output.WriteLine("[" + kind + "] " + text.TrimEnd('\r', '\n'));
             EngineLoop.Reset();
             EngineLoop.Realtime = realtime;
+            EngineLoop.BetweenFrames = () => NetworkGate.Between(AwaitNetwork);
+            string server = realtime ? null : NetworkGate.Redirect();
             EngineLoop.LogWritten += log;
             var paced = System.Diagnostics.Stopwatch.StartNew();
             try
@@ -74,10 +80,31 @@ namespace Player
                     if (Application.isQuitting) output.WriteLine("[Player] the game quit (Application.Quit) in frame " + frame);
                     if (checks != null && frame == 1) { CheckList.Start(checks); checks = null; }
                 }
+                if (Application.isQuitting || closes) EngineLoop.Quit();  // Application.Quit or the window closed: Unity ends the player
             }
             finally
             {
                 EngineLoop.LogWritten -= log;
+                if (!realtime) Environment.SetEnvironmentVariable("GAME_SERVER", server);
+            }
+        }
+
+        /// <summary>Without --realtime a frame takes no real time, while the game's HTTP requests (HttpConnection's
+        /// HttpRequest, asynchronous sockets) are answered in real time by the server on this machine. As a frame of real
+        /// time would, the host waits between frames (the NetworkGate open) until each request of the game's connections
+        /// has its answer or its error (at most the connection's own 30 s), so it arrives in the same frame on any machine.</summary>
+        public static void AwaitNetwork()
+        {
+            if (ControlNode.GetRoot() == null || !State.Exists<StateConnectionManager>()) return;
+            const BindingFlags field = BindingFlags.Instance | BindingFlags.NonPublic;
+            var networks = (IEnumerable<Http.ProtocolBase>)typeof(StateConnectionManager).GetField("m_networks", field).GetValue(State.Get<StateConnectionManager>());
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            foreach (Http.ProtocolBase network in networks.ToArray())
+            {
+                var request = network == null ? null : typeof(Networking.HttpConnection).GetField("request", field).GetValue(network.GetConnection() as Networking.HttpConnection);
+                while (request != null && !(bool)typeof(Http.HttpRequest).GetField("done", field).GetValue(request)
+                    && typeof(Http.HttpRequest).GetField("error", field).GetValue(request) == null && waited.Elapsed.TotalSeconds < 30)
+                    System.Threading.Thread.Sleep(1);
             }
         }
 

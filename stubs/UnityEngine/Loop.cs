@@ -18,6 +18,10 @@ namespace UnityEngine
         /// the running game). Otherwise it is the frames' own time, so the same input gives the same frames on any machine.</summary>
         public static bool Realtime { get; set; }
         internal static float FrameClock;
+
+        /// <summary>What the host waits for after each frame when the frames don't take real time (the Player: the answers
+        /// to the game's network requests in flight), so that they arrive in the same frame on any machine.</summary>
+        public static Action BetweenFrames;
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<Object> toDestroy = new List<Object>();
         private static readonly List<Event> pending = new List<Event>();
@@ -154,6 +158,7 @@ namespace UnityEngine
             string text = GUI.Dump();
             bool changed = text != GuiText;
             GuiText = text;
+            if (!Realtime && BetweenFrames != null) BetweenFrames();
             return changed;
         }
 
@@ -165,6 +170,15 @@ namespace UnityEngine
         private static void Each(MonoBehaviour[] live, string message)
         {
             foreach (MonoBehaviour b in live) if (Runs(b) && b.started) b.Call(message);
+        }
+
+        /// <summary>The player closes (its window, or Application.Quit), as Unity ends it: every behaviour gets
+        /// OnApplicationQuit, then PlayerPrefs are saved.</summary>
+        public static void Quit()
+        {
+            Application.isQuitting = true;
+            foreach (MonoBehaviour b in behaviours.ToArray()) if (Runs(b)) b.Call("OnApplicationQuit");
+            PlayerPrefs.Save();
         }
 
         private static Vector2 GuiPoint(Vector3 mouse) { return new Vector2(mouse.x, Screen.height - mouse.y); }

@@ -220,6 +220,7 @@ namespace Game.Tests
                 EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
                 EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
             }
+            Assert.Contains("PasswordField (x:250, y:220, w:300, h:40) \"*****\"", EngineLoop.GuiText);  // the password draws masked
             EngineLoop.MouseDown(520, 340); EngineLoop.MouseUp(520, 340);
             RunUntil(() => server.Received.Any(r => r.Contains("command=authorize")) && State.Get<StateNetworkTransfer>().HadError);
             Assert.True(State.Get<ProfileManager>().CurrentProfile.IsDefaultProfile);
@@ -273,6 +274,7 @@ namespace Game.Tests
             RunUntil(() => !State.Get<StateNetworkTransfer>().IsActive());
 
             click("User"); // the user menu opens: Logout asks before it deletes the profile; Cancel keeps it
+            RunUntil(() => EngineLoop.GuiText.Contains("(x:710, y:100, w:85, h:40) \"Logout\""));  // rolled up under the bar
             click("Logout");
             var delete = State.Get<StateMenuProfileDelete>();
             RunUntil(() => EngineLoop.GuiText.Contains("Log out Anna and delete the profile from this device?"));
@@ -406,6 +408,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J10_OnAFirstStartWithoutTheServerTheCountryChecksRetryAsksAgainAndGoesOnWithTheBoot()
+        {
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "country-" + Path.GetRandomFileName());  // a first start: no country kept
+            host.DropNext(1000);  // the server is down: the boot's country check gives up and shows Cancel, Retry over the main menu
+            RunUntil(() => EngineLoop.GuiText.Contains("\"Retry\""));
+            host.DropNext(0);     // started meanwhile
+            ClickWhenShown("Retry");
+            RunUntil(() => !State.Get<StateCheckCountry>().IsActive());  // answered: the check goes on with the boot
+            Assert.Equal("AT", State.Get<StateCheckCountry>().Country);
+        }
+
+        [Fact]
         public void J11_RegisterTakenNicknameAndLogin()
         {
             NetworkProbe probe = Probe<NetworkProbe>();
@@ -450,7 +464,7 @@ namespace Game.Tests
             server.AddPlayer("Ben", Global.EncodeValue("b1"));
             server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000);
             var output = new StringWriter();
-            Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output, realtime: true);
+            Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output);
             try
             {
                 Assert.Contains("command=setfriend&nick=Ben&active=1", server.Received);
@@ -489,6 +503,29 @@ namespace Game.Tests
             RunUntil(() => popup.IsActive());
             Assert.Equal(1, State.Get<StateGameMenuFriendDuel>().NewChallenges);
             Assert.Contains("command=getnuminvitations", server.Received);
+            for (int i = 0; i < 100; i++)  // it slides in and waits: two seconds of frames later it still shows
+            {
+                EngineLoop.RunFrame();
+                Assert.True(popup.IsActive());
+            }
+        }
+
+        [Fact]
+        public void Issue23_TheGroupEditorOfThePlayersStateSendsTheSearchedPlayerOnNextAndCloses()
+        {
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            StateMenuLogin login = BootAndLogInFromTheMainMenu("Anna", "a1");
+            RunUntil(() => !login.IsActive() && server.Received.Contains("command=getrankinfo") && !State.Get<StateNetworkTransfer>().IsActive());
+            Assert.True(Player.Program.OpenStateAfterBoot("StateEditGroup"));  // as --state StateEditGroup
+            var editor = State.Get<StateEditGroup>();
+            RunUntil(() => server.Received.Contains("command=getgroup&type=0") && !State.Get<StateNetworkTransfer>().IsActive());
+            EngineLoop.MouseDown(150, 80); EngineLoop.MouseUp(150, 80); EngineLoop.RunFrame();
+            EngineLoop.Type("Ben"); EngineLoop.RunFrame();
+            EngineLoop.MouseDown(340, 80); EngineLoop.MouseUp(340, 80); EngineLoop.RunFrame();  // Search: Ben among the members
+            RunUntil(() => server.Received.Contains("command=findplayers&pattern=Ben") && !State.Get<StateSearchPlayers>().IsActive());
+            EngineLoop.MouseDown(730, 445); EngineLoop.MouseUp(730, 445);                    // Next
+            RunUntil(() => !editor.IsActive());
+            Assert.Contains("command=setgroupplayer&action=immediate&groupid=0&nick=Ben", server.Received);
         }
 
         [Fact]
@@ -530,9 +567,10 @@ namespace Game.Tests
         [Fact]
         public void DroppedRequestsAreRetriedButARefusedOneIsNot()
         {
-            // the boot sends its own requests (country, competition calendar): they are answered before the drops start
+            // the boot sends its own requests (country, competition calendar, the IGA's online ad): they are answered before the drops start
             for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();  // until the main menu shows
-            RunUntil(() => !State.Get<StateGetCountry>().IsActive() && !State.Get<StateGetCompetitionCalendar>().IsActive());
+            RunUntil(() => !State.Get<StateGetCountry>().IsActive() && !State.Get<StateGetCompetitionCalendar>().IsActive()
+                && State.Get<AdManagerIga>().GetLocationText(1) == "http://www.example.com/online-ad");
             int boot = host.Requests;
             NetworkProbe probe = Probe<NetworkProbe>();
             host.DropNext(2);

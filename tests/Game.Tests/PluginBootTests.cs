@@ -16,7 +16,7 @@ namespace Game.Tests
     {
         /// <summary>Runs the Player on the device with the example input, a fresh device and a fresh data folder.</summary>
         /// <param name="nextStart">the device's next start: the app's files and user config of the run before are kept</param>
-        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames, bool realtime = false, bool nextStart = false)
+        internal static string RunOnDevice(GameServer.GhostServer server, string example, int frames, string opened = null, bool nextStart = false)
         {
             string assets = RacePlay.Assets;
             Application.dataPath = assets;
@@ -34,7 +34,7 @@ namespace Game.Tests
                 Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
                 try
                 {
-                    Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples", example))), output, realtime: realtime);
+                    Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples", example))), output, opened: opened);
                 }
                 finally
                 {
@@ -50,7 +50,7 @@ namespace Game.Tests
         {
             var server = new GameServer.GhostServer();
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
-            string output = RunOnDevice(server, "facebook.txt", 125);
+            string output = RunOnDevice(server, "facebook.txt", 140);
 
             XmlProfile profile = State.Get<ProfileManager>().CurrentProfile;
             Assert.Equal("Anna", profile.Player.Nickname);
@@ -63,9 +63,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J39_TheLicenceFeedbacksCancelQuitsOnceTheEconomysMessageOverItHasClosed()
+        {
+            RunOnDevice(new GameServer.GhostServer(), "licence-agreement.txt", 70);  // a first start accepts the licence agreement, modal as the feedback
+            string output = RunOnDevice(new GameServer.GhostServer(), "licence.txt", 62, "StateLicenseFeedback", nextStart: true);  // as --state StateLicenseFeedback
+            Assert.Contains("[Player] the game quit (Application.Quit) in frame 61", output);
+        }
+
+        [Fact]
         public void J36_TheLoadingScreenRequestsTheInitializedBannerAndTheMenusIgaAdIsOverriddenCountedAndOpened()
         {
-            string output = RunOnDevice(new GameServer.GhostServer(), "ads.txt", 110, realtime: true);  // the update server's ad comes over HTTP in the frames' real time
+            string output = RunOnDevice(new GameServer.GhostServer(), "ads.txt", 110);
 
             var admob = AndroidPlugin.AdMobPlugin.Calls;
             Assert.Equal("Init skigame-admob;false", admob[0]);                // initialized before the loading screen asks
@@ -81,6 +89,27 @@ namespace Game.Tests
             Assert.True(views[2] >= 1);                                        // the update server's ad (resource 2) took its place
             Assert.Equal("http://www.example.com/online-ad", AndroidPlugin.WebViewPlugin.OpenedUrl);  // the ad's click
             Assert.DoesNotContain("[Exception]", output);
+        }
+
+        [Fact]
+        public void Issue23_OnTheDeviceBackClosesTheAdsWebViewAndTheShopWhoseSyncSendsThePurchaseAndLeavesTheLicenceFeedback()
+        {
+            var server = new GameServer.GhostServer();
+            string output = RunOnDevice(server, "menu-device-back.txt", 175);
+
+            Assert.Contains("plug-in WebViewPlugin: onBackPressed", output);           // the ad's web view took the back key
+            Assert.Null(AndroidPlugin.WebViewPlugin.OpenedUrl);
+            Assert.DoesNotContain("added StateMenuExit", output);                      // and no exit question opened
+            Assert.False(State.Get<StateGameShop>().IsActive());                       // Back left the shop
+            Assert.Equal(1, server.InventoryCount(Global.LoadOrCreateInstallationId(), "hp")); // its sync sent the purchase
+
+            Assert.True(Player.Program.OpenStateAfterBoot("StateLicenseFeedback"));   // as --state StateLicenseFeedback
+            EngineLoop.KeyDown(KeyCode.Escape);
+            EngineLoop.RunFrame();
+            EngineLoop.KeyUp(KeyCode.Escape);
+            EngineLoop.RunFrame();
+            Assert.True(State.Get<StateLicenseFeedback>().IsActive());
+            Assert.False(State.Get<StateMenuExit>().IsActive());                       // the menu beneath leaves the back key
         }
 
         [Fact]

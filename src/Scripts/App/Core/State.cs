@@ -56,8 +56,8 @@ public abstract class State : ControlNode
 	/// <summary>Deactivates the state of type T (ModePlay closes the loading screen so).</summary>
 	public void DeactivateState<T>() where T : ControlNode { Get<T>().Deactivate(); }
 
-	/// <summary>The platform plug-in manager of the type (the same as Get).</summary>
-	public T GetPlugin<T>() where T : PluginManager { return Get<T>(); }
+	/// <summary>The platform plug-in manager of the type, opened as a child (the same as OpenState): an open web view hears the back key.</summary>
+	public T GetPlugin<T>() where T : PluginManager { return OpenState<T>(); }
 
 	/// <summary>True once the state's GUI layout is built and the bundles it asked for are in.</summary>
 	public bool IsBuildFinished() { return rootControl != null && !IsLoadingBundles; }
@@ -183,11 +183,11 @@ public abstract class State : ControlNode
 	{
 		base.OnChildFinished(child);
 		OnChildChanged(child);
-		// once the parent has heard (and not run it again), a state opened by OpenState that does not ReEnter is made
-		// anew: the next Get<T>() (that hands it work before it is opened) reaches the new instance
+		// once the parent has heard (and not run it again), a state opened by OpenState (or switched to) that does not
+		// ReEnter is made anew: the next Get<T>() (that hands it work before it is opened) reaches the new instance
 		State left = child as State;
 		bool reenter = false;
-		if (left != null && left.opened && !left.IsActive() && instances.Contains(left))
+		if (left != null && (left.opened || left.PreviousState != null) && !left.IsActive() && instances.Contains(left))
 		{
 			left.ReEnter(ref reenter);
 			if (!reenter)
@@ -750,9 +750,11 @@ public abstract class State : ControlNode
 	/// <summary>The state of class T opened as a child of this one, to show or ask something (an error, a check).</summary>
 	public T Find<T>() where T : State { return OpenState<T>(); }
 
-	public void AddChildNode(ControlNode node) { AddChild(node); }
+	/// <summary>Opens the child node (a transfer that was handed its work), as PushChild: a state is made anew once this one has heard it finish.</summary>
+	public void AddChildNode(ControlNode node) { if (node is State) ((State)node).opened = true; AddChild(node); }
 
-	/// <summary>The running child of class T, or null.</summary>
+	/// <summary>The running child of class T, or null; asked of its own class without such a child, the state runs again
+	/// (a check's Retry: StateCheckCountry, StateCheckVersion).</summary>
 	public T GetChild<T>() where T : ControlNode
 	{
 		foreach (ControlNode child in ChildList)
@@ -762,6 +764,11 @@ public abstract class State : ControlNode
 			{
 				return found;
 			}
+		}
+		if (this is T)
+		{
+			Enter();
+			return this as T;
 		}
 		return null;
 	}
@@ -886,10 +893,21 @@ public abstract class State : ControlNode
 	{
 	}
 
-	/// <summary>Runs the one instance of T as a child of this state.</summary>
+	/// <summary>Runs the one instance of T as a child of this state; one that ran and was left before is made anew (as
+	/// OpenState makes it), unless it ReEnters.</summary>
 	public T Add<T>() where T : State
 	{
 		T state = Get<T>();
+		bool reenter = false;
+		if (state.IsReady() && !state.IsActive())
+		{
+			state.ReEnter(ref reenter);
+			if (!reenter)
+			{
+				Forget(state);
+				state = Get<T>();
+			}
+		}
 		AddChild(state);
 		return state;
 	}
@@ -1055,13 +1073,11 @@ public abstract class State : ControlNode
 
 	public T QueueForActivation<T>() where T : State { return OpenState<T>(); }
 
-	/// <summary>Opens the state over this one (its own content hidden by the caller).</summary>
-	public void SetClear(State state) { AddChild(state); }
-
 	/// <summary>Goes over to the state of type T in this one's place (the same as GotoState).</summary>
 	public void SetNextScreen<T>() where T : State { GotoState<T>(); }
 
-	public void Set<T>() where T : State { GotoState<T>(); }
+	/// <summary>Goes over to the state of type T in this one's place, or back to it when it holds this one.</summary>
+	public void Set<T>() where T : State { if (Parent == Get<T>()) Finish(); else GotoState<T>(); }
 
 	/// <summary>Goes over to next in this state's place (the same as SwitchToState).</summary>
 	public void ChangeState(State next) { SwitchToState(next); }
