@@ -90,6 +90,18 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void J19_TheSecondTrainingRunOfOneStartShowsItsOwnTimeAndPersonalBestAndKeepsItsFasterGhost()
+        {
+            // one start, two training runs (00:06.261 with the tilt, then 00:06.165): the finish screen, switched to again,
+            // shows the second run
+            bool best = false;
+            RacePlay.BootAndPlay("race-ghost-session.txt", 1211, frame => { if (frame > 1164) best |= State.Get<StateGameRacePersonalBest>().IsActive(); });
+            Assert.True(best);
+            Assert.Equal(6165, ((XmlGameOfflineProfile)State.Get<OfflineProfileManager>().CurrentProfile).GetTrainingGhost("Kitzbuehel", Magic.Game.Common.User.Weather.SUN, Magic.Game.Common.User.GameMode.DEFAULT).Time);
+            Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);
+        }
+
         // the server stand-in as `--player Anna a1 --qualifier WorldCup,Kitzbuehel,-0.5,0` makes it
         private static GameServer.GhostServer Qualifier()
         {

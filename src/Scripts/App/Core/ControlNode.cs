@@ -216,6 +216,12 @@ public class ControlNode : MagicBehaviour
 		return initialized;
 	}
 
+	/// <summary>The node runs Initialize again on its next activation (a state made anew in place).</summary>
+	internal void InitializeAgain()
+	{
+		initialized = false;
+	}
+
 	/// <summary>Ends the node: it leaves its parent, which hears of it in OnChildFinished.</summary>
 	public void Finish()
 	{

@@ -670,6 +670,18 @@ public abstract class State : ControlNode
 		}
 		dialogs.Clear();
 		parent.RemoveChild(this);
+		// a state switched to is made anew on leaving (as OnChildFinished makes it), but in place, so that a state
+		// that goes back to it reaches it: it resets its fields and runs Initialize on its next entry
+		bool reenter = false;
+		if (PreviousState != null)
+		{
+			ReEnter(ref reenter);
+			if (!reenter)
+			{
+				ResetState();
+				InitializeAgain();
+			}
+		}
 		if (next != PreviousState)
 		{
 			next.PreviousState = this;
