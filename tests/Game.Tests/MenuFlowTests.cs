@@ -157,7 +157,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Issue23_TheDuelMenusButtonsAnswerAgainAndItsBackReturnsToTheMenuItCameFrom()
+        public void J29_TheDuelMenusButtonsAnswerAgainAndItsBackReturnsToTheMenuItCameFrom()
         {
             var server = new GameServer.GhostServer();
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
@@ -176,7 +176,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Issue23_TheUserMenuRollsUnderTheBarCreditsGiveExitBackTheQuickHelpKeepsEscapeAndEditProfileOpensTheForm()
+        public void J25_J26_J27_TheUserMenuRollsUnderTheBarCreditsGiveExitBackTheQuickHelpKeepsEscapeAndEditProfileOpensTheForm()
         {
             var server = new GameServer.GhostServer();
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1

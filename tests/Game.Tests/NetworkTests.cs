@@ -511,7 +511,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Issue23_TheGroupEditorOfThePlayersStateSendsTheSearchedPlayerOnNextAndCloses()
+        public void J30_TheGroupEditorOfThePlayersStateSendsTheSearchedPlayerOnNextAndCloses()
         {
             server.AddPlayer("Ben", Global.EncodeValue("b1"));
             StateMenuLogin login = BootAndLogInFromTheMainMenu("Anna", "a1");

@@ -92,7 +92,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Issue23_OnTheDeviceBackClosesTheAdsWebViewAndTheShopWhoseSyncSendsThePurchaseAndLeavesTheLicenceFeedback()
+        public void J31_J36_J39_OnTheDeviceBackClosesTheAdsWebViewAndTheShopWhoseSyncSendsThePurchaseAndLeavesTheLicenceFeedback()
         {
             var server = new GameServer.GhostServer();
             string output = RunOnDevice(server, "menu-device-back.txt", 175);
