@@ -55,9 +55,7 @@ namespace Game.Tests
         [Fact]
         public void J4_J7_ThePlayerOnAGermanMachineWithA1280x720ScreenShowsTheMenuInGermanAndLaysOutToTheScreen()
         {
-            // the Player in its own process as a German machine starts it (LANG), on the data folder whose config names no language
-            string config = Path.Combine(data, "Resources/__PRECACHED_BUNDLES__/AppConfig/GameUserConfig.xml");
-            File.WriteAllText(config, File.ReadAllText(config).Replace(" Language=\"en\"", ""));
+            // the Player in its own process as a German machine starts it (LANG), on the shipped config (it names no language)
             File.Delete(Path.Combine(data, "userconfig"));  // a first start: no saved user config
             var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll")
                 + "\" --frames 15 --screen 1280x720 --state StateConsole") { RedirectStandardOutput = true, UseShellExecute = false };

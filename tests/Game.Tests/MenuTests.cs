@@ -157,15 +157,16 @@ namespace Game.Tests
             var menu = Boot();
             Click("Settings");
             Click("Sound"); // the ambience group: on (no entry) -> off
-            Click("Music"); // the music group: 0.5 in the app config (shown off) -> on
+            Assert.Contains("Box (x:520, y:130, w:30, h:30)", EngineLoop.GuiText); // a fresh config's Music shows on
+            Click("Music"); // the music group: on (1 in the app config) -> off
             var sounds = State.Get<SoundGroupManager>();
             Assert.Equal(0f, sounds.GetVolume(SoundGroupManager.SoundGroup.AMBIENCE));
-            Assert.True(sounds.GetVolume(SoundGroupManager.SoundGroup.MUSIC) > 0f); // on, up to the group's maximum
+            Assert.Equal(0f, sounds.GetVolume(SoundGroupManager.SoundGroup.MUSIC));
             Click("Back"); // the options close and save the user config
             State.Get<UserConfigManager>().MarkForReload();
             var volumes = State.Get<UserConfigManager>().Config.SoundVolumes;
             Assert.Equal(0f, volumes.Find(v => v.Id == "AMBIENCE").Value);
-            Assert.Equal(1f, volumes.Find(v => v.Id == "MUSIC").Value);
+            Assert.Equal(0f, volumes.Find(v => v.Id == "MUSIC").Value);
 
             Click("Help");
             var help = State.Get<StateMenuQuickHelp>();
