@@ -117,6 +117,7 @@ namespace Game.Tests
             Assert.Equal("Anna", Assert.Single(ranking.RankingFb).Nickname);  // of her and her app friends' accounts, only hers raced
             Assert.Contains("command=updatefriendranking&trackid=1&weatherid=0&raceclass=0&fbfriends=(100000000000001,100000000000002,100000000000004)", output);
             Assert.Contains("Label (x:20, y:135, w:50, h:30) \"1\"", output);  // her place, shown by the finish screen
+            Assert.Contains("\"Your Facebook friends' ranking\"", output);  // StateRaceFbRanking's message
         }
     }
 }

@@ -234,6 +234,16 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheLocationScreenDrawsTheEditionsFlags()
+        {
+            var location = Open<StateGameMenuLocation>();
+            Assert.Contains("Box (x:100, y:80, w:120, h:80)", EngineLoop.GuiText);  // an image draws only with its texture
+            Assert.Contains("Box (x:240, y:80, w:120, h:80)", EngineLoop.GuiText);
+            Click("Ok");
+            Assert.False(location.IsActive());
+        }
+
+        [Fact]
         public void ErrorReentersTheSameStateWithItsNewLayoutAndTheMenuBarComesBackWhenHelpCloses()
         {
             var error = Open<StateError>();

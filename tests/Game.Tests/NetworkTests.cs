@@ -470,6 +470,7 @@ namespace Game.Tests
                 Assert.Contains("command=setfriend&nick=Ben&active=1", server.Received);
                 RunUntil(() => State.Get<StateMessage>().IsActive());
                 Assert.Contains("setfriend;0;(0)", output.ToString());  // not friends before: the message, not the error
+                Assert.Contains("\"Friend added.\"", output.ToString());
                 Assert.Equal(new[] { "Ben" }, server.FindPlayer("Anna").Friends);
                 Assert.True(State.Get<StateAddFriends>().IsActive() && State.Get<StateGameRaceDuelResult>().IsActive());
             }

@@ -259,12 +259,20 @@ namespace Game.Tests
             // the Player's input: Worldcup, Training (Kitzbuehel), the start menu's Start, the tap that starts the run
             string hudAtFinish = null;
             Skiing.SkierBase.SkierStatus statusAtFinish = Skiing.SkierBase.SkierStatus.BEFORE_START;
-            RacePlay.BootAndPlay("race.txt", 800, frame =>
+            var errors = new System.Collections.Generic.List<string>();
+            Action<LogType, string> onLog = (type, text) => { if (type == LogType.Error) errors.Add(text); };
+            EngineLoop.LogWritten += onLog;
+            try
             {
-                if (hudAtFinish != null || !State.Get<StateGameRaceFinished>().IsActive()) return;
-                hudAtFinish = EngineLoop.GuiText;
-                statusAtFinish = ((Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier()).GetStatus();
-            });
+                RacePlay.BootAndPlay("race.txt", 800, frame =>
+                {
+                    if (hudAtFinish != null || !State.Get<StateGameRaceFinished>().IsActive()) return;
+                    hudAtFinish = EngineLoop.GuiText;
+                    statusAtFinish = ((Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier()).GetStatus();
+                });
+            }
+            finally { EngineLoop.LogWritten -= onLog; }
+            Assert.DoesNotContain(errors, e => e.Contains("physic deserialization failed!"));  // the baked track (Physic/Kitzbuehel/PhysicTrack.bytes) is read
 
             ModeGameRace race = State.Get<ModeGameRace>();
             Assert.True(race.IsTraining);

@@ -219,6 +219,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J47_TheDebugMenuDrawsAllItsFunctions()
+        {
+            TestExecutionRuntime run;
+            OnDebugMenu(out run);
+            Assert.True(EngineLoop.Click("Functions"));
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            foreach (string function in new[] { "Delete Player Prefs", "Add 60k Coins", "Print Inventory", "Reset Inventory",
+                "Clear Config", "Print Ach Progress", "Remove Ach Progress" })
+                Assert.Contains("\"" + function + "\"", EngineLoop.GuiText);
+        }
+
+        [Fact]
         public void MemoryCheckReportsTheHeapAsABuildStatistic()
         {
             TestExecutionRuntime run;
