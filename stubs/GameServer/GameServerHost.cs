@@ -3,7 +3,8 @@
 // IabRedeem.php) answers a paid order's voucher or 402 (not paid), the folder /iab/ itself an empty page; a request without
 // commands (a plain GET of /server) an empty answer; the update server's live-asset archive (/versions/.../liveassets.par.bin) is
 // empty; its IGA ad contents (/versions/.../AdContent.xml) override the menu's ad (location 1) with an ad image that it
-// serves (/versions/ads/Menu.png); other paths: 404. Started by Program (console) or in-process
+// serves (/versions/ads/Menu.png); the version history and bundles (/versions/.../_PACKAGE.txt.bin, .../NAME.unity3d) come
+// from UpdateServer; other paths: 404. Started by Program (console) or in-process
 // by the tests (port 0 = a free port).
 using System;
 using System.Net;
@@ -22,6 +23,9 @@ namespace GameServer
         private int dropCount;
 
         public Action<string> Log = s => { };
+
+        /// <summary>The update server's version history and bundles (see UpdateServer).</summary>
+        public readonly UpdateServer Updates = new UpdateServer();
 
         public GameServerHost(GhostServer server, int port)
         {
@@ -106,6 +110,18 @@ namespace GameServer
                         byte[] adHeader = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\n\r\n");
                         stream.Write(adHeader, 0, adHeader.Length);
                         stream.Write(content, 0, content.Length);
+                        return;
+                    }
+                    if (uri.AbsolutePath.StartsWith("/versions/") && (uri.AbsolutePath.EndsWith(UpdateManager.VERSION_HISTORY_FILE_ENDING) || uri.AbsolutePath.EndsWith(".unity3d")))
+                    {
+                        // the update server: the package's version history as the build steps write it, the bundles it names
+                        string file = uri.AbsolutePath.Substring(uri.AbsolutePath.LastIndexOf('/') + 1);
+                        string folder = "http://127.0.0.1:" + Port + uri.AbsolutePath.Remove(uri.AbsolutePath.LastIndexOf('/'));
+                        byte[] content = file.EndsWith(".unity3d") ? UpdateServer.Bundle(file.Remove(file.Length - ".unity3d".Length))
+                            : Updates.History(file.Substring(UpdateManager.VERSION_HISTORY_PREFIX.Length, file.Length - UpdateManager.VERSION_HISTORY_PREFIX.Length - UpdateManager.VERSION_HISTORY_FILE_ENDING.Length), folder);
+                        byte[] updateHeader = Encoding.ASCII.GetBytes((content == null ? "HTTP/1.1 404 Not Found" : "HTTP/1.1 200 OK") + "\r\nContent-Length: " + (content == null ? 0 : content.Length) + "\r\nConnection: close\r\n\r\n");
+                        stream.Write(updateHeader, 0, updateHeader.Length);
+                        if (content != null) stream.Write(content, 0, content.Length);
                         return;
                     }
                     if (!uri.AbsolutePath.StartsWith("/server") && !uri.AbsolutePath.EndsWith("/server") && !iab) // also the profile exchange's /sc15m/server

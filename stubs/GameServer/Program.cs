@@ -14,7 +14,9 @@ namespace GameServer
         /// in DAYS days, for a day, of the game mode RACECLASS, 1 unless given, in the WEATHER, 0 (sun) unless given;
         /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent;
         /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game;
-        /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device)</summary>
+        /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device;
+        /// --newversion main|BUNDLE: a later build in the version history: the main bundle changed (mandatory), or a newer
+        /// revision of the bundle)</summary>
         public static int Main(string[] args)
         {
             int port = 8770;
@@ -53,6 +55,8 @@ namespace GameServer
             }
             using (var host = new GameServerHost(server, port))
             {
+                for (int i = 0; i + 1 < args.Length; i++)
+                    if (args[i] == "--newversion") host.Updates.NewVersions.Add(args[i + 1]);
                 host.Log = Console.WriteLine;
                 Console.WriteLine("game server stand-in listening on http://127.0.0.1:" + host.Port + "/");
                 var quit = new ManualResetEvent(false);

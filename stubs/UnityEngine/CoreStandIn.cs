@@ -162,7 +162,7 @@ namespace UnityEngine
         {
             get
             {
-                if (folder == null) return null;
+                if (folder == null) return FromArchive(data);
                 var files = new Dictionary<string, byte[]>();
                 foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
                     files[file.Substring(folder.Length).TrimStart('/', '\\').Replace('\\', '/')] = File.ReadAllBytes(file);

@@ -387,7 +387,7 @@ namespace Game.Tests
             Assert.Equal("cc", written.SelectSingleNode("//Version[@Id='2']/Bundles/Bundle[@Id='track1']/@MD5").Value);
             Assert.NotNull(written.SelectSingleNode("//Version[@Id='1']/Bundles/Bundle[@Id='main']"));
 
-            var read = new VersionHistory(System.Text.Encoding.Unicode.GetBytes(written.OuterXml));
+            var read = new VersionHistory(File.ReadAllBytes(Path.Combine(dir, "versions_plaintext.xml")));  // as written: its bytes say their encoding
             int foundIn;
             Assert.Equal("main", read.FindBundleAtOrBefore("main", 2, out foundIn).Id);
             Assert.Equal(1, foundIn);
@@ -411,6 +411,89 @@ namespace Game.Tests
             Assert.False(history.IsUpdateOptional(2));
             Assert.True(history.IsUpdateOptional(3));
             Assert.Equal(3, history.GetRequiredVersion(2).Id);
+        }
+
+        /// <summary>Boots a new run of a built player (GsEnableUpdateManager on) until the main menu shows, on a copy of
+        /// the assets without run files (a first start) or on the data folder of the run before; the log of the run.</summary>
+        private static List<string> BootWithTheUpdateManager(bool firstStart = true)
+        {
+            string assets = Path.Combine(FindRoot(), "Assets"), copy = Path.Combine(Path.GetTempPath(), "updatemanager-" + Path.GetRandomFileName());
+            foreach (string folder in firstStart ? new[] { "Config", "Resources", "Scenes", "Strings" } : new string[0])
+                foreach (string file in Directory.GetFiles(Path.Combine(assets, folder), "*", SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(copy, Path.GetRelativePath(assets, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+            Global.Settings().GsEnableUpdateManager = true;  // the project's settings, read once in a process
+            if (firstStart) Application.dataPath = copy;
+            Application.persistentDataPath = Path.Combine(Application.dataPath, "persistent");
+            var log = new List<string>();
+            EngineLoop.Reset();
+            EngineLoop.LogWritten += (type, text) => log.Add(type + " " + text);
+            EngineLoop.StartScene(typeof(RootNode));
+            for (int i = 0; i < 20 && !State.Get<StateGameMenuMain>().IsLateEnabled; i++) EngineLoop.RunFrame();
+            RunUntil(() => !State.Get<StateGetCountry>().IsActive() && !State.Get<StateGetCompetitionCalendar>().IsActive());
+            return log;
+        }
+
+        /// <summary>Opens the login screen from the main menu (Login, Login), types the player and presses Next.</summary>
+        private static StateMenuLogin LogIn(string nick, string password)
+        {
+            State.Get<GameArgumentsBase>().SetEdition("WorldCup");
+            ClickWhenShown("Login");
+            ClickWhenShown("Login");
+            foreach (var field in new[] { Tuple.Create(170, nick), Tuple.Create(240, password) })
+            {
+                EngineLoop.MouseDown(400, field.Item1); EngineLoop.MouseUp(400, field.Item1); EngineLoop.RunFrame();
+                EngineLoop.Type(field.Item2); EngineLoop.RunFrame();
+            }
+            ClickWhenShown("Login");
+            return State.Get<StateMenuLogin>();
+        }
+
+        private static void ClickWhenShown(string text)
+        {
+            RunUntil(() => EngineLoop.GuiText.Contains("Button") && EngineLoop.GuiText.Contains("\"" + text + "\""));
+            Assert.True(EngineLoop.Click(text));
+            EngineLoop.RunFrame(); EngineLoop.RunFrame();
+        }
+
+        [Fact]
+        public void UpdateManagerDownloadsTheBuiltHistoryFetchesTheNewerBundleAndItsVersionCheckLetsTheLoginOn()
+        {
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));
+            host.Updates.NewVersions.Add("Menu");  // a later build made a newer revision of the Menu bundle
+            List<string> log = BootWithTheUpdateManager();
+            Assert.Contains(log, l => l.StartsWith("Log STREAMING|assetbundle Menu downloaded in ") && l.Contains(" from http://127.0.0.1:" + host.Port + "/versions/ski/StandaloneLinux/SkiGame/_v2/Menu.unity3d"));
+            Assert.True(State.Get<StateGameMenuMain>().IsLateEnabled);
+            Assert.DoesNotContain(log, l => l.StartsWith("Error") && !l.Contains("Ads_Tracks"));
+
+            StateMenuLogin login = LogIn("Anna", "a1");
+            RunUntil(() => !login.IsActive());
+            Assert.Contains(log, l => l.StartsWith("Log STREAMING|UpdateManager.SetOnlineMode() - SUCCESS"));
+            Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
+        }
+
+        [Fact]
+        public void WithTheServerDownTheVersionCheckShowsItsBoxWhoseRetryGoesOnOnceTheServerHasStarted()
+        {
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));
+            BootWithTheUpdateManager();  // the first start keeps the country
+            int port = host.Port;
+            host.Dispose();  // the server is down from the next start on: the boot cannot download the history
+            BootWithTheUpdateManager(false);
+            StateMenuLogin login = LogIn("Anna", "a1");
+            RunUntil(() => EngineLoop.GuiText.Contains("\"Retry\""));
+            Assert.Contains("The version information could not be loaded", EngineLoop.GuiText);
+            ClickWhenShown("Retry");
+            RunUntil(() => EngineLoop.GuiText.Contains("\"Retry\""));
+            Assert.True(login.IsActive());
+
+            host = new GameServer.GameServerHost(server, port);  // started
+            ClickWhenShown("Retry");
+            RunUntil(() => !login.IsActive());
+            Assert.Equal("Anna", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
         }
 
         [Fact]

@@ -164,6 +164,10 @@ public class ControlNode : MagicBehaviour
 			Initialize();
 		}
 		OnActivateStateNode();
+		if (!active)
+		{
+			return;  // it finished as it was entered (a check that goes on at once): its children stay inactive
+		}
 		lateEnablePending = true;
 		foreach (ControlNode child in children.ToArray())
 		{

@@ -291,11 +291,9 @@ namespace Achievements
         public void WriteEncryptedDocument()
         {
             string plainTextPath = this._PlainTextMasterFileName();
-            StringBuilder builder = new StringBuilder();
-            StringWriter writer = new StringWriter(builder);
-            this._VersionHistoryDocument.Save(writer);
-            UTF8Encoding encoding = new UTF8Encoding();
-            byte[] data = encoding.GetBytes(writer.ToString());
+            MemoryStream stream = new MemoryStream();
+            this._VersionHistoryDocument.Save(stream);
+            byte[] data = stream.ToArray();
             Global.WriteFile2(plainTextPath, data);
         }
 
