@@ -413,6 +413,12 @@ namespace Game.Tests
             Assert.Equal(3, history.GetRequiredVersion(2).Id);
         }
 
+        public override void Dispose()
+        {
+            Global.Settings().GsEnableUpdateManager = false;  // the shipped settings again for the next test
+            base.Dispose();
+        }
+
         /// <summary>Boots a new run of a built player (GsEnableUpdateManager on) until the main menu shows, on a copy of
         /// the assets without run files (a first start) or on the data folder of the run before; the log of the run.</summary>
         private static List<string> BootWithTheUpdateManager(bool firstStart = true)
