@@ -413,17 +413,23 @@ namespace Game.Tests
             Assert.Equal(3, history.GetRequiredVersion(2).Id);
         }
 
+        private string copy;
+
         public override void Dispose()
         {
-            Global.Settings().GsEnableUpdateManager = false;  // the shipped settings again for the next test
+            Global.Settings().GsEnableUpdateManager = false;  // the shipped settings and assets again for the next test
             base.Dispose();
+            if (copy == null) return;
+            Directory.Delete(copy, true);
+            Application.dataPath = RacePlay.Assets;
         }
 
         /// <summary>Boots a new run of a built player (GsEnableUpdateManager on) until the main menu shows, on a copy of
         /// the assets without run files (a first start) or on the data folder of the run before; the log of the run.</summary>
-        private static List<string> BootWithTheUpdateManager(bool firstStart = true)
+        private List<string> BootWithTheUpdateManager(bool firstStart = true)
         {
-            string assets = Path.Combine(FindRoot(), "Assets"), copy = Path.Combine(Path.GetTempPath(), "updatemanager-" + Path.GetRandomFileName());
+            string assets = Path.Combine(FindRoot(), "Assets");
+            if (firstStart) copy = Path.Combine(Path.GetTempPath(), "updatemanager-" + Path.GetRandomFileName());
             foreach (string folder in firstStart ? new[] { "Config", "Resources", "Scenes", "Strings" } : new string[0])
                 foreach (string file in Directory.GetFiles(Path.Combine(assets, folder), "*", SearchOption.AllDirectories))
                 {
@@ -488,12 +494,13 @@ namespace Game.Tests
             BootWithTheUpdateManager();  // the first start keeps the country
             int port = host.Port;
             host.Dispose();  // the server is down from the next start on: the boot cannot download the history
-            BootWithTheUpdateManager(false);
+            List<string> log = BootWithTheUpdateManager(false);
             StateMenuLogin login = LogIn("Anna", "a1");
             RunUntil(() => EngineLoop.GuiText.Contains("\"Retry\""));
             Assert.Contains("The version information could not be loaded", EngineLoop.GuiText);
-            ClickWhenShown("Retry");
-            RunUntil(() => EngineLoop.GuiText.Contains("\"Retry\""));
+            int failed = log.FindAll(l => l.Contains("VersionHistory download failed")).Count;
+            ClickWhenShown("Retry");  // still down: the download fails again and the box stays
+            RunUntil(() => log.FindAll(l => l.Contains("VersionHistory download failed")).Count > failed && EngineLoop.GuiText.Contains("\"Retry\""));
             Assert.True(login.IsActive());
 
             host = new GameServer.GameServerHost(server, port);  // started
