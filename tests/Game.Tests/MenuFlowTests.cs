@@ -78,15 +78,36 @@ namespace Game.Tests
             return State.Get<T>().IsActive();
         }
 
+        /// <summary>Runs the Player on the example input against the server stand-in, as the README's command; its output.</summary>
+        private string RunPlayer(GameServer.GhostServer server, string example, int frames)
+        {
+            var output = new StringWriter();
+            StartWithServer(server, () => Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples", example))), output));
+            return output.ToString();
+        }
+
+        /// <summary>The GUI that the Player's output shows at the frame (the last one printed up to it).</summary>
+        private static string GuiAt(string output, int frame)
+        {
+            string[] lines = output.Split('\n');
+            int start = Array.FindLastIndex(lines, l => l.StartsWith("--- frame ") && int.Parse(l.Split(' ')[2]) <= frame);
+            return string.Join("\n", lines.Skip(start + 1).TakeWhile(l => !l.StartsWith("[") && !l.StartsWith("---")));
+        }
+
         [Fact]
         public void J26_TheGuestRegistersFromTheMainMenuOnTheDesktopRegisterForm()
         {
             var server = new GameServer.GhostServer();
             StartWithServer(server, () =>
             {
-                bool desktopForm = false;
-                Play("menu-register.txt", 60, frame => desktopForm |= Active<StateMenuRegisterDesktop>());
+                bool desktopForm = false, clearPassword = false;
+                Play("menu-register.txt", 60, frame =>
+                {
+                    desktopForm |= Active<StateMenuRegisterDesktop>();
+                    clearPassword |= EngineLoop.GuiText.Contains("\"b2secret\"");
+                });
                 Assert.True(desktopForm);
+                Assert.False(clearPassword);  // the password and its confirmation draw masked, as the login's
                 Assert.Equal("Bert", State.Get<ProfileManager>().CurrentProfile.Player.Nickname);
                 var sent = server.FindPlayer("Bert").RegisterData;
                 Assert.Equal("1990-02-01", sent["birthday"]);
@@ -235,6 +256,64 @@ namespace Game.Tests
             {
                 File.Delete(Path.Combine(Application.dataPath, "userconfig"));
             }
+        }
+
+        [Fact]
+        public void J39_UnderTheLicenceAgreementTheMainMenusButtonsDoNothingUntilOk()
+        {
+            string output = PluginBootTests.RunOnDevice(new GameServer.GhostServer(), "menu-licence-modal.txt", 70);
+            Assert.DoesNotContain("added StateGameMobileMenuTrackSelection", output);  // Worldcup under the agreement
+            int options = output.IndexOf("StateGameMenuMain: added StateGameMobileOptions");
+            Assert.True(options > output.IndexOf("--- frame 65 GUI ---"));  // Settings only after Ok
+        }
+
+        [Fact]
+        public void J27_APressOnTheCreditsClosesThemAndDoesNotOpenTheMainMenusAdBeneath()
+        {
+            string output = RunPlayer(new GameServer.GhostServer(), "menu-credits-click.txt", 16);
+            Assert.DoesNotContain("online-ad", output);
+            Assert.Contains("\"Ski World Cup - made by the Magic team\"", GuiAt(output, 14));  // Credits open again
+        }
+
+        [Fact]
+        public void J2_J28_AfterARacesBackOnlyTheTrackSelectionTakesClicksUntilItsBack()
+        {
+            string output = RunPlayer(new GameServer.GhostServer(), "menu-race-back.txt", 36);
+            Assert.DoesNotContain("added StateGameMobileOptions", output);  // 240 335: the main menu's Settings, hidden
+            Assert.DoesNotContain("\"Settings\"", GuiAt(output, 31));
+            Assert.Contains("\"Training\"", GuiAt(output, 31));
+            Assert.True(Active<StateGameMenuMain>() && State.Get<StateGameMenuMain>().CanvasContent.Visible);
+        }
+
+        [Fact]
+        public void J26_TheChangeFormsBackShowsTheLoginMadeAnewAndASecondEditProfileAsksAgain()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            string output = RunPlayer(server, "menu-change-form-back.txt", 91);
+            string login = GuiAt(output, 91);  // the change form's Back
+            Assert.Contains("PasswordField (x:250, y:220, w:300, h:40) \"\"", login);
+            Assert.DoesNotContain("\"User\"", login);  // no menu bar over it
+
+            server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));
+            output = RunPlayer(server, "menu-edit-profile-again.txt", 152);
+            Assert.Contains(server.Received, l => l.StartsWith("command=setregisterdata"));  // the change form saved
+            Assert.True(Active<StateMenuLogin>());
+            Assert.Equal("", State.Get<StateMenuLogin>().TextInputPassword.GetChildren());
+            Assert.False(State.Get<StateGameMenuMain>().CanvasMenuBar.Visible);
+            Assert.DoesNotContain("StateCheckVersion", output.Substring(output.LastIndexOf("added StateGameMenuLogin")));  // Login on the empty field
+        }
+
+        [Fact]
+        public void J29_EscapeOverThePublicDuelAndTheFriendDuelReturnsToTheDuelMenu()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            string output = RunPlayer(server, "menu-duel-escape.txt", 62);
+            Assert.Contains("StateGameMenuDuel: added StateGameMenuFriendDuel", output);  // Friend duel after the first Escape
+            Assert.Contains("\"Public duel\"", GuiAt(output, 61));                      // the duel menu after the second
+            Assert.True(Active<StateGameMenuDuel>());
         }
 
         [Fact]

@@ -284,7 +284,7 @@ public abstract class State : ControlNode
 		set { blockInput = value; }
 	}
 
-	/// <summary>True while an active modal state, opened outside this state's own subtree, covers it.</summary>
+	/// <summary>True while an active modal state other than this one or a state that holds it covers it (one opened over it too).</summary>
 	public bool IsDisabledByModalState
 	{
 		get { return ModalCovers(GetRoot()); }
@@ -292,12 +292,12 @@ public abstract class State : ControlNode
 
 	private bool ModalCovers(ControlNode node)
 	{
-		if (node == null || !node.IsActive() || node == this)
+		if (node == null || !node.IsActive())
 		{
 			return false;
 		}
 		State state = node as State;
-		if (state != null && state.IsModal && !IsBelow(state))
+		if (state != null && state != this && state.IsModal && !IsBelow(state))
 		{
 			return true;
 		}
@@ -673,7 +673,7 @@ public abstract class State : ControlNode
 		// a state switched to is made anew on leaving (as OnChildFinished makes it), but in place, so that a state
 		// that goes back to it reaches it: it resets its fields and runs Initialize on its next entry
 		bool reenter = false;
-		if (PreviousState != null)
+		if (PreviousState != null || opened)
 		{
 			ReEnter(ref reenter);
 			if (!reenter)

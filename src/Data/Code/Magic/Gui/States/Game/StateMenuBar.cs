@@ -119,7 +119,7 @@ public class StateMenuBar : State
 	}
 
 	/// <summary>The back key: a screen that takes it itself (OnBackRequested, HandleBackKey, OnKeyUp) sets back; else,
-	/// unless the screen is blocked, it goes back (OnBackPressed, HandleBack). A screen under a modal state leaves it.</summary>
+	/// unless the screen is blocked, it goes back (OnBackPressed: by default HandleBack). A screen under a modal state leaves it.</summary>
 	public override void HandleBackRequest(ref bool back)
 	{
 		if (IsDisabledByModalState)
@@ -142,7 +142,6 @@ public class StateMenuBar : State
 			back = true;
 			OnBackRequested();
 			OnBackPressed();
-			HandleBack();
 		}
 	}
 
@@ -173,8 +172,10 @@ public class StateMenuBar : State
 	{
 	}
 
+	/// <summary>The screen's back action: by default it goes back (HandleBack); a screen that overrides it goes back its own way.</summary>
 	protected virtual void OnBackPressed()
 	{
+		HandleBack();
 	}
 
 	/// <summary>True while the screen can't go back (an ad or a transfer holds it).</summary>
@@ -347,6 +348,11 @@ public class StateMenuBar : State
 	public override void UpdateOrdered()
 	{
 		base.UpdateOrdered();
+		State current = GetCurrentState();
+		if (openedAt != null && current != null && (current == openedAt || current.PreviousState == openedAt) && CanvasContent != null)
+		{
+			CanvasContent.Visible = false;  // the sub screen came back with the screen (a race left), over its layout loaded anew
+		}
 		if (subMenuTransition != null)
 		{
 			if (placedSubMenu != subMenuTransition && !RootControl.IsScreenChanged())
@@ -439,7 +445,7 @@ public class StateMenuBar : State
 		if (node != null && openedAt != null && !openedAt.IsActive() && (node == openedAt || (node is State && ((State)node).PreviousState == openedAt)) && !node.IsActive())
 		{
 			openedAt = null;
-			ShowMainContent();
+			AddOnceDelegate(ShowMainContent, false);  // on the next update: the press that closed the sub screen does not reach the content
 		}
 	}
 
