@@ -222,6 +222,16 @@ public class ControlNode : MagicBehaviour
 		initialized = false;
 	}
 
+	/// <summary>Runs Initialize now unless it ran: a node handed work before its first activation keeps it.</summary>
+	public void InitializeNow()
+	{
+		if (!initialized)
+		{
+			initialized = true;
+			Initialize();
+		}
+	}
+
 	/// <summary>Ends the node: it leaves its parent, which hears of it in OnChildFinished.</summary>
 	public void Finish()
 	{

@@ -107,6 +107,7 @@ public class ModeGameRace : ModeRace
 		foreach (ControlNode child in ChildList.ToArray())
 		{
 			RemoveChild(child);
+			child.InitializeAgain();  // the next race's entry initializes its screens anew, as the first one did
 		}
 		mLeft = true;
 	}
@@ -256,6 +257,7 @@ public class ModeGameRace : ModeRace
 	private int mGhostLane = -1;
 	private bool mNextRound;
 	private SkiSettings mPlayerSettings;
+	private bool mGhostsVisible;
 
 	public int GetMaxPlayerCount()
 	{
@@ -276,10 +278,15 @@ public class ModeGameRace : ModeRace
 		mNextRound = false;
 	}
 
-	/// <summary>A single ghost's run is replayed from the ghost menu: the race world is set up anew for it.</summary>
+	/// <summary>A single ghost's run is replayed from the ghost menu: the race world is set up anew for it, and the
+	/// race's screens (the start menu with its ghost menu) leave for the replay.</summary>
 	public void HandleSinglePlayerArgs()
 	{
 		SetupRace();
+		foreach (ControlNode child in ChildList)
+		{
+			RemoveChild(child);
+		}
 	}
 
 	/// <summary>The player's ski for this track, weather and mode (from the profile at first).</summary>
@@ -394,6 +401,7 @@ public class ModeGameRace : ModeRace
 	/// <summary>The ghosts are shown or hidden.</summary>
 	public void RefreshGhosts(bool visible)
 	{
+		mGhostsVisible = visible;
 		if (RaceWorld == null)
 		{
 			return;
@@ -419,6 +427,12 @@ public class ModeGameRace : ModeRace
 	/// <summary>The race's skiers are made: the player's controls are joined to the race world.</summary>
 	public void FinishRace()
 	{
+		if (IsTraining && !IsReplay && !CurrentTrackTypeIsParallel)
+		{
+			CreateSkier();  // the run's start has just set the kept training ghost into the results: it races in this run
+			RefreshGhosts(mGhostsVisible);
+		}
+		State.Get<Hud>().InitializeNow();  // the HUD's first Initialize, when the run pushes it, would drop what is joined to it
 		if (LiveControls == null)
 		{
 			LiveControls = CreateLiveControls();
