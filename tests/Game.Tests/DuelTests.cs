@@ -109,6 +109,27 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J20_TwoDuelsRacedInOneStartEachShowTheirOwnResult()
+        {
+            WithServer(server =>
+            {
+                server.AddDuelGame(server.FindPlayer("Ben"), 1, 8000);
+                server.AddDuelGame(server.FindPlayer("Ben"), 1, 9000);
+            }, server =>
+            {
+                List<string> seen = Play("race-duel-second.txt", 1920, () =>
+                {
+                    var finished = State.Get<StateGameRaceFinishedDuel>();
+                    if (Active<StateGameRaceFinishedDuel>() && finished.CanvasDuelResult.Visible)
+                        return finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren();
+                    return null;
+                });
+                Assert.Equal(2, server.Received.Count(l => l.StartsWith("command=sendduel")));
+                Assert.Equal(new[] { "Anna 1 - 0 Ben", "Anna 2 - 0 Ben" }, seen);  // the second duel's own result
+            });
+        }
+
+        [Fact]
         public void J29_TheFriendDuelMenuListsBensDuelItsWatchOpensAndAChallengeToBenIsSurrendered()
         {
             WithServer(server => server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000),  // --friendduel Ben,Anna,9000

@@ -102,6 +102,55 @@ namespace Game.Tests
             Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);
         }
 
+        [Fact]
+        public void J19_EveryTrainingRunRacesTheBestGhostKeptSoFarAndAReplayAsAStartsFirstActionShowsItsSpeedAlone()
+        {
+            // three Player starts on one data folder: three runs in one start (6.261 kept, 6.165 kept, 6.261); a start's
+            // first run; a start whose first action is the ghost's replay
+            string root = Path.GetDirectoryName(RacePlay.Assets);
+            Application.dataPath = RacePlay.Assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ghost-" + Path.GetRandomFileName());
+            Directory.SetCurrentDirectory(root);
+            RacePlay.Quit();  // a first start
+            string Run(string file, int frames)
+            {
+                var output = new StringWriter();
+                Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(root, "Player/examples", file))), output);
+                return output.ToString();
+            }
+            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try
+                {
+                    string runs = Run("race-ghost-runs.txt", 1880);
+                    Assert.Contains("\"-00:00.096\"", runs);  // run 2 raced run 1's ghost and beat it
+                    Assert.Contains("\"+00:00.096\"", runs);  // run 3 raced run 2's (kept) ghost, not run 1's
+                    Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);  // run 3's ranking:
+                    Assert.Contains("Label (x:450, y:175, w:130, h:30) \"0:06.261\"", EngineLoop.GuiText);  // the ghost first
+                    Assert.Equal(6165, ((XmlGameOfflineProfile)State.Get<OfflineProfileManager>().CurrentProfile).GetTrainingGhost("Kitzbuehel", Magic.Game.Common.User.Weather.SUN, Magic.Game.Common.User.GameMode.DEFAULT).Time);
+
+                    Run("race.txt", 40);  // a start's first run races the kept ghost
+                    Assert.Equal(2, State.Get<ModeGameRace>().RaceWorld.GetSkiers().Count);
+
+                    string replay = Run("race-replay-first.txt", 400);
+                    Assert.DoesNotContain("[Exception]", replay);
+                    string replayed = replay.Substring(replay.IndexOf("\"1x\""));
+                    replayed = replayed.Substring(0, replayed.IndexOf("added StateGameMobileRaceFinished"));
+                    Assert.DoesNotContain("\"Start\"", replayed);   // no start menu
+                    Assert.DoesNotContain("\"Replay\"", replayed);  // nor ghost training over the replay
+                    Assert.True(State.Get<StateGameRaceFinished>().IsActive());
+                    Assert.Equal(6165, State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier().Session.TotalFinalTime());
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("GAME_SERVER", null);
+                    RacePlay.Quit();
+                }
+            }
+        }
+
         // the server stand-in as `--player Anna a1 --qualifier WorldCup,Kitzbuehel,-0.5,0` makes it
         private static GameServer.GhostServer Qualifier()
         {
