@@ -431,6 +431,7 @@ public class ModeGameRace : ModeRace
 		{
 			CreateSkier();  // the run's start has just set the kept training ghost into the results: it races in this run
 			RefreshGhosts(mGhostsVisible);
+			RaceWorld.EnableThirdPersonCamera(true);  // the new camera rig moves the camera as the run's start let the old one
 		}
 		State.Get<Hud>().InitializeNow();  // the HUD's first Initialize, when the run pushes it, would drop what is joined to it
 		if (LiveControls == null)
