@@ -58,14 +58,17 @@ namespace UnityEngine
             return copy;
         }
 
-        // the component's own state: every field below the engine's object, component and behaviour bases
+        // the component's own state: every field below the engine's object, component and behaviour bases; of a script
+        // (MonoBehaviour) only what Unity serializes, its public fields and those marked SerializeField (its private state,
+        // e.g. what it made in Start, is the clone's own, not the original's)
         private static void CopyFields(object from, object to)
         {
             for (Type t = from.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!f.IsInitOnly) f.SetValue(to, f.GetValue(from));
+                    bool serialized = !(from is MonoBehaviour) || (f.IsPublic && !f.IsNotSerialized) || f.IsDefined(typeof(SerializeField), false);
+                    if (!f.IsInitOnly && serialized) f.SetValue(to, f.GetValue(from));
                 }
             }
             var behaviour = from as Behaviour;
