@@ -34,6 +34,7 @@ namespace Player
                     case "--start": start = args[i + 1]; break;
                     case "--add": added.Add(args[i + 1]); break;
                     case "--state": opened = args[i + 1]; break;
+                    case "--mode": ModeStart.Pending = args[i + 1]; break;
                     case "--checks": checks = args[i + 1]; break;
                     case "--platform": UsePlatform((RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), args[i + 1])); break;
                     case "--screen": string[] size = args[i + 1].Split('x'); Screen.SetResolution(int.Parse(size[0]), int.Parse(size[1]), Screen.fullScreen); break;
@@ -70,6 +71,7 @@ namespace Player
                 for (int frame = 1; frame <= frames && !Application.isQuitting; frame++)
                 {
                     if (opened != null && OpenStateAfterBoot(opened)) opened = null;
+                    if (ModeStart.Pending != null && ModeStart.StartAfterBoot(ModeStart.Pending)) ModeStart.Pending = null;
                     script.Feed(frame, output);
                     if (realtime) System.Threading.Thread.Sleep(Math.Max(0, (int)(frame * EngineLoop.TimeStep * 1000 - paced.ElapsedMilliseconds)));
                     if (EngineLoop.RunFrame())

@@ -228,6 +228,19 @@ namespace GameServer
             track[nick] = new Ghost { Id = nextGhostId++, Data = data };
         }
 
+        /// <summary>A sent game of the player on the track (its id, weather 0, game mode 0), kept as sendgame keeps it: the time
+        /// as sent and the game's data (escaped as the client's command line carries it).</summary>
+        public void AddGame(Player player, int track, int timeMs, string data)
+        {
+            lock (sync)
+            {
+                string key = track + ",0,0";
+                if (!results.ContainsKey(key)) results[key] = new Dictionary<string, int>();
+                results[key][player.Nick] = timeMs;
+                KeepGhost(key, player.Nick, Unescape(data));
+            }
+        }
+
         /// <summary>"(id,nick,time,0,country)" of the player's best time (0: none).</summary>
         private string Entry(string key, Player player)
         {

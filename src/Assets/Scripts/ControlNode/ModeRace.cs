@@ -195,6 +195,11 @@ public abstract class ModeRace : ModePlay
 	/// actions); an action that answers false is asked again.</summary>
 	public void InitScene(string reason, i.InitWorldAction action)
 	{
-		Get<AssetBundleManager>().SchedulePostLoadingAction(this, reason, action, null, null);
+		Get<AssetBundleManager>().SchedulePostLoadingAction(this, reason, action, OnSceneInitialized, delegate { });
+	}
+
+	/// <summary>The action of InitScene has run and answered true: the scene is set up.</summary>
+	protected virtual void OnSceneInitialized()
+	{
 	}
 }

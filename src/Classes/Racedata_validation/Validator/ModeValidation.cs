@@ -56,6 +56,11 @@ public abstract class ModeValidation : ModeRace
 		apx = 0;
 		apZ = MaxQuantity;
 		LoadTrack();
+	}
+
+	// the track is loaded and set up (LoadTrack's InitScene): the admin logs in
+	protected override void OnSceneInitialized()
+	{
 		SendLogin();
 	}
 
@@ -93,6 +98,12 @@ public abstract class ModeValidation : ModeRace
 			return;
 		}
 		BeginValidation(apY.UncheckedGames[apx]);
+	}
+
+	// the admin's session lives on the transfer that logged in: it stays the one transfer of the run (not made anew)
+	public override void OnChildFinished(ControlNode child)
+	{
+		if (child is StateNetworkTransfer) OnChildChanged(child); else base.OnChildFinished(child);
 	}
 
 	public override void OnChildChanged(ControlNode child)

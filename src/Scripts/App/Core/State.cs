@@ -1049,7 +1049,7 @@ public abstract class State : ControlNode
 	/// <summary>Loads the scene (a track, the skier, the arcade set) through the AssetBundleManager, in place of the loaded one or added to it.</summary>
 	public void B(string sceneName, bool additive)
 	{
-		State.Get<AssetBundleManager>().LoadScene(this, sceneName, null, null, additive);
+		State.Get<AssetBundleManager>().LoadScene(this, sceneName, delegate { }, delegate { }, additive);
 	}
 
 	/// <summary>Runs the state as a child of this one (a transfer, a sub screen); OnChildChanged hears it finish (then it
