@@ -322,5 +322,28 @@ namespace Game.Tests
             ModeGameRace ended = State.Get<ModeGameRace>();
             Assert.Contains("Guest:     " + ModeGameRace.FormatTime(ended.RaceWorld.GetPlayerSkier().Session.CurrentRound().finalTime), hudAtFinish);
         }
+
+        /// <summary>J49: the validator from its start (the Player's --platform Android --mode ModeGameValidation,...) logs in as
+        /// the admin, fetches the track's unchecked games, replays each, passes Anna's straight one and disqualifies Ben's, sent
+        /// with another time than his data's, and sends both verdicts.</summary>
+        [Fact]
+        public void J49_TheValidatorPassesTheStraightGameAndDisqualifiesTheOneWhoseTimeDoesNotMatchItsData()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("admin", App.Core.Global.EncodeValue("secret"));
+            // the data of the qualifications that Anna and Ben raced (6.165 s each), as their sendgame lines carried it
+            server.AddGame(server.AddPlayer("Anna", "a1"), 1, 6165, "wj5NCjEIlTAYPCCVMCohCAISABICGAESAhgCEgIYAxICGAQSAhgFKgcaBRUzI/O/QPcOSLtyIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIkQMqC8I+CCACOAFICmABMg4KABIAGAEiBEFubmEqADgBQAE\\61");
+            server.AddGame(server.AddPlayer("Ben", "b1"), 1, 5000, "wj5NCjEIlTAYPCCVMCohCAISABICGAESAhgCEgIYAxICGAQSAhgFKgcaBRUzI/O/QPcOSLtyIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIvQUqA8I+ADINCgASABgBIgNCZW4qADgBQAE\\61");
+            Player.ModeStart.Pending = "ModeGameValidation,AdminUser=admin,AdminPass=secret,CurrentTrackName=Kitzbuehel,CurrentTrackId=1,CurrentWeather=SUN,"
+                + "CurrentGameMode=DEFAULT,CurrentTournamentId=-1,MaxQuantity=10,QualifiedMinPosition=1,QualifiedMaxPosition=10";
+            string output = PluginBootTests.RunOnDevice(server, "validation.txt", 300);
+
+            Assert.Contains("network receive: authorize;0;0;admin;", output);
+            Assert.Contains("validation failed, nick=Ben, final time does not match (server time 5000, replay time 6165", output);
+            Assert.Contains("validation succeeded, nick=Anna", output);
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Ben&level=-1", output);
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Anna&level=2", output);
+            Assert.Contains("validation finished, no unchecked games left", output);
+        }
     }
 }
