@@ -345,5 +345,19 @@ namespace Game.Tests
             Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Anna&level=2", output);
             Assert.Contains("validation finished, no unchecked games left", output);
         }
+
+        /// <summary>The scene's game mode stays the validation's (ModeRace's Initialize starts a race in DEFAULT): the unchecked
+        /// games are asked of the mode's race class.</summary>
+        [Fact]
+        public void TheValidationFetchesTheGamesOfTheScenesGameMode()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("admin", App.Core.Global.EncodeValue("secret"));
+            Player.ModeStart.Pending = "ModeGameValidation,AdminUser=admin,AdminPass=secret,CurrentTrackName=Kitzbuehel,CurrentTrackId=1,"
+                + "CurrentGameMode=MINIMODE_ROWDY,CurrentTournamentId=-1,MaxQuantity=10";
+            string output = PluginBootTests.RunOnDevice(server, "validation.txt", 40);
+
+            Assert.Contains("command=getuncheckedgames&track=1&weather=0&minrankingpos=0&maxrankingpos=0&maxlevel=0&maxquantity=10&raceclass=5", output);
+        }
     }
 }

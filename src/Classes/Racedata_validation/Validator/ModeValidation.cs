@@ -51,7 +51,9 @@ public abstract class ModeValidation : ModeRace
 
 	public override void Initialize()
 	{
+		GameMode sceneMode = CurrentGameMode;  // the scene's game mode (ModeRace's Initialize starts a race in DEFAULT)
 		base.Initialize();
+		CurrentGameMode = sceneMode;
 		apY = null;
 		apx = 0;
 		apZ = MaxQuantity;
