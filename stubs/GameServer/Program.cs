@@ -14,9 +14,7 @@ namespace GameServer
         /// in DAYS days, for a day, of the game mode RACECLASS, 1 unless given, in the WEATHER, 0 (sun) unless given;
         /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent;
         /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game;
-        /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device;
-        /// --game NICK,TRACK,TIMEMS,DATA: a game that the registered player sent on the track (its id), with that time and the data
-        /// of a sent game, as the sendgame line of the Player's log carries it)</summary>
+        /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device)</summary>
         public static int Main(string[] args)
         {
             int port = 8770;
@@ -37,6 +35,8 @@ namespace GameServer
                     string[] d = args[i + 1].Split(',');
                     server.AddFriendDuel(server.FindPlayer(d[0]), server.FindPlayer(d[1]), int.Parse(d[2]));
                 }
+                // --game NICK,TRACK,TIMEMS,DATA: a game that the registered player sent on the track (its id), with that time and
+                // the data of a sent game, as the sendgame line of the Player's log carries it
                 if (args[i] == "--game")
                 {
                     string[] g = args[i + 1].Split(',');
