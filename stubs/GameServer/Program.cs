@@ -37,6 +37,13 @@ namespace GameServer
                     string[] d = args[i + 1].Split(',');
                     server.AddFriendDuel(server.FindPlayer(d[0]), server.FindPlayer(d[1]), int.Parse(d[2]));
                 }
+                // --game NICK,TRACK,TIMEMS,DATA: a game that the registered player sent on the track (its id), with that time and
+                // the data of a sent game, as the sendgame line of the Player's log carries it
+                if (args[i] == "--game")
+                {
+                    string[] g = args[i + 1].Split(',');
+                    server.AddGame(server.FindPlayer(g[0]), int.Parse(g[1]), int.Parse(g[2]), g[3]);
+                }
                 if (args[i] == "--facebook")
                 {
                     string[] f = args[i + 1].Split(',');
