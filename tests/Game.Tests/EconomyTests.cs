@@ -92,7 +92,33 @@ namespace Game.Tests
                 Assert.Equal(1, server.AchievementsOf("Anna")[3]);                        // sent with the qualifying run's credit
                 var next = new StringWriter();
                 Player.Program.Run("RootNode", 60, Player.InputScript.Parse(new string[0]), next);  // the next start logs Anna in
-                Assert.Contains("getachievements;0;Anna;((3,1))", next.ToString());
+                Assert.Contains("getachievements;0;Anna;((23,4),(3,1))", next.ToString()); // with Synchronized: runs 3 to 5 and the qualifying run end in the ghost's time
+            }
+            finally
+            {
+                File.Delete(Path.Combine(assets, "userconfig"));
+            }
+        }
+
+        [Fact]
+        public void J33_ThreeFriendDuelsWonByTheirFirstPlayerAwardDuelWinsWhichTheQualifyingRunSends()
+        {
+            string assets = Application.dataPath;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "achievements-" + Path.GetRandomFileName());
+            File.Delete(Path.Combine(assets, "userconfig"));
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run of achievements-duel.txt
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            foreach (int time in new[] { 9000, 9500, 10000 }) server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), time);
+            server.AddCalendarTrack("WorldCup", 1, 0, 0, true, DateTime.UtcNow.AddDays(-0.5), DateTime.UtcNow.AddDays(0.5), "Kitzbuehel");
+            var output = new StringWriter();
+            Player.Program.Run("RootNode", 560, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/achievements-duel.txt"))), output);
+            try
+            {
+                AchievementManager achievements = State.Get<AchievementManager>();
+                Assert.True(achievements.IsTriggeredAchievement(9));                     // DuelWins: the third replay
+                Assert.False(achievements.IsTriggeredAchievement(19));                   // Nemesis: three wins of five
+                Assert.Contains("\"Achievement: Duel winner\"", output.ToString());
+                Assert.Equal(new[] { 9 }, server.AchievementsOf("Anna").Keys);           // sent with the qualifying run's credit
             }
             finally
             {

@@ -233,6 +233,40 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J27ScreensWithoutACallerOpenByStateDrawTheirTextsAndTheSponsoredSkiAndSplashClose()
+        {
+            // the menu help pages through the string table (no button of it closes it: first-commit)
+            Open<StateGameMenuHelp>();
+            Assert.Contains("Tilt your device to steer and ski through every gate.", EngineLoop.GuiText);
+            Click("Next");
+            Assert.Contains("Log in to race the qualification and to duel your friends.", EngineLoop.GuiText);
+            Click("Previous");
+            Assert.Contains("Racing", EngineLoop.GuiText);
+
+            Assert.True(Player.Program.OpenStateAfterBoot("StateGameMobileRaceBuyCredits"));
+            Frames(2);
+            Assert.Contains(EngineLoop.Gui, d => d.Kind == "Button" && d.Text == "Repair");
+            Assert.Contains(EngineLoop.Gui, d => d.Kind == "Button" && d.Text == "Shop");
+
+            var won = State.Get<StateGameMobileRaceSponsoredSki>();
+            Assert.True(Player.Program.OpenStateAfterBoot("StateGameMobileRaceSponsoredSki"));
+            Frames(2);
+            Assert.Contains("You won a pair of sponsored skis!", EngineLoop.GuiText);
+            Click("Ok");
+            Assert.False(won.IsActive());
+
+            var splash = State.Get<StateGameInitSplashAnimator>();
+            Assert.True(Player.Program.OpenStateAfterBoot("StateGameInitSplashAnimator"));
+            Frames(3);
+            Assert.Contains(EngineLoop.Gui, d => d.Kind == "Texture" && d.Texture == "Splash01");
+            EngineLoop.MouseDown(500, 500);
+            EngineLoop.MouseUp(500, 500);
+            Frames(2);
+            Assert.False(splash.IsActive());
+            AssertNoErrorSinceBoot();
+        }
+
+        [Fact]
         public void ErrorReentersTheSameStateWithItsNewLayoutAndTheMenuBarComesBackWhenHelpCloses()
         {
             var error = Open<StateError>();
