@@ -53,14 +53,14 @@ namespace GameServer
                 }
                 case "getrankinfo":
                 {
-                    // each competition of the calendars that the player has a time on: (its id, his place from 0, his time, finished, promoted)
+                    // each competition of the calendars that the player has a time on: (its id over all editions, his place from 0, his time, finished, promoted)
                     var ranks = new List<string>();
                     foreach (List<CalendarTrack> calendar in calendars.Values)
                         for (int i = 0; i < calendar.Count; i++)
                         {
                             Dictionary<string, int> best;
                             if (!results.TryGetValue(calendar[i].TrackId + "," + calendar[i].WeatherId + "," + calendar[i].RaceClass, out best) || !best.ContainsKey(me.Nick)) continue;
-                            ranks.Add("(" + (i + 1) + "," + best.Values.Count(t => t < best[me.Nick]) + "," + best[me.Nick] + "," + (calendar[i].EndMs <= NowMs() ? 1 : 0) + ",0)");
+                            ranks.Add("(" + calendar[i].Id + "," + best.Values.Count(t => t < best[me.Nick]) + "," + best[me.Nick] + "," + (calendar[i].EndMs <= NowMs() ? 1 : 0) + ",0)");
                         }
                     return Ok(name, "(" + string.Join(",", ranks) + ")");
                 }

@@ -20,11 +20,13 @@ namespace GameServer
             public string Key = string.Empty;
             /// <summary>Items granted on the server that the client has not merged yet (getinventory's second value).</summary>
             public readonly ItemCounts Pending = new ItemCounts();
+            /// <summary>The timestamps of the transfers taken (virtualpurchase): each is taken once.</summary>
+            public readonly HashSet<string> Transfers = new HashSet<string>();
         }
 
         private class CalendarTrack
         {
-            public int TrackId, WeatherId, RaceClass;
+            public int Id, TrackId, WeatherId, RaceClass;
             public bool IsQualifier;
             public long StartMs, EndMs;
             public string Track;
@@ -82,7 +84,7 @@ namespace GameServer
             {
                 List<CalendarTrack> calendar;
                 if (!calendars.TryGetValue(edition, out calendar)) calendars[edition] = calendar = new List<CalendarTrack>();
-                calendar.Add(new CalendarTrack { TrackId = trackId, WeatherId = weatherId, RaceClass = raceClass, IsQualifier = qualifier, StartMs = ToMs(start), EndMs = ToMs(end), Track = track });
+                calendar.Add(new CalendarTrack { Id = calendars.Values.Sum(c => c.Count) + 1, TrackId = trackId, WeatherId = weatherId, RaceClass = raceClass, IsQualifier = qualifier, StartMs = ToMs(start), EndMs = ToMs(end), Track = track });
             }
         }
 
@@ -183,7 +185,7 @@ namespace GameServer
         }
 
         /// <summary>A transfer of the client's inventory: the source's count is paid (refused when the installation has too
-        /// few), the item's count is added.</summary>
+        /// few), the item's count is added; a transfer sent again (its timestamp) is answered without being taken again.</summary>
         private string VirtualPurchase(Dictionary<string, string> args)
         {
             const string name = "virtualpurchase";
@@ -191,6 +193,7 @@ namespace GameServer
             string item = Arg(args, "item"), source = Arg(args, "sourceitem");
             int quantity = IntArg(args, "quantity"), price = IntArg(args, "sourcequantity");
             if (item.Length == 0 || quantity < 0 || price < 0) return Error(name, E.ERROR_WRONGARGUMENTS, "no such transfer");
+            if (inventory.Transfers.Contains(Arg(args, "timestamp"))) return Ok(name);
             if (price > 0)
             {
                 int have = inventory.Items.GetCount(source);
@@ -198,6 +201,7 @@ namespace GameServer
                 inventory.Items.Set(source, have - price);
             }
             inventory.Items.Set(item, inventory.Items.GetCount(item) + quantity);
+            inventory.Transfers.Add(Arg(args, "timestamp"));
             return Ok(name);
         }
 
@@ -213,7 +217,7 @@ namespace GameServer
             for (int i = 0; i < calendar.Count; i++)
             {
                 CalendarTrack t = calendar[i];
-                xml.Append("<Track Id=\"" + (i + 1) + "\"" + (t.Track != null ? " Track=\"" + t.Track + "\"" : "") + " TrackId=\"" + t.TrackId + "\" WeatherId=\"" + t.WeatherId + "\" RaceClass=\"" + t.RaceClass
+                xml.Append("<Track Id=\"" + t.Id + "\"" + (t.Track != null ? " Track=\"" + t.Track + "\"" : "") + " TrackId=\"" + t.TrackId + "\" WeatherId=\"" + t.WeatherId + "\" RaceClass=\"" + t.RaceClass
                     + "\" IsQualifier=\"" + (t.IsQualifier ? "true" : "false") + "\" IsEnabled=\"" + (t.StartMs <= now && now < t.EndMs ? "true" : "false")
                     + "\" TimeEnable=\"" + t.StartMs + "\" TimeStart=\"" + t.StartMs + "\" TimeEnd=\"" + t.EndMs + "\" />");
             }

@@ -473,7 +473,7 @@ namespace GameServer
             return Ok("creategroup", group.Id);
         }
 
-        /// <summary>"(groupid)" and the members "((id,nick,base64 group name,role),...)"; the founder has role 1.</summary>
+        /// <summary>"(groupid)" and the members "((id,nick,base64 group name,role),...)"; each member has role 1.</summary>
         private string GetGroup(Player me, Dictionary<string, string> args)
         {
             Group group = groups.FirstOrDefault(g => g.Members.Contains(me));
@@ -481,7 +481,7 @@ namespace GameServer
             if (group == null && args.ContainsKey("type")) return Ok("getgroup", "(0)", "()");
             if (group == null) return Error("getgroup", E.ERROR_NO_GROUP, "not in a group");
             string name64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(group.Name));
-            var members = group.Members.Select((p, i) => "(" + p.Id + "," + p.Nick + "," + name64 + "," + (i == 0 ? 1 : 0) + ")");
+            var members = group.Members.Select(p => "(" + p.Id + "," + p.Nick + "," + name64 + ",1)");
             return Ok("getgroup", "(" + group.Id + ")", "(" + string.Join(",", members) + ")");
         }
 

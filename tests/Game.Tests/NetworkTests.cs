@@ -357,6 +357,54 @@ namespace Game.Tests
             Assert.Contains("TrackId=\"5\" WeatherId=\"2\" RaceClass=\"0\" IsQualifier=\"true\" IsEnabled=\"false\"", calendar.details);
         }
 
+        [Fact]
+        public void J31_RankInfoOfQualifiersOfBothEditionsReadsBackWithTheCalendarsIds()
+        {
+            server.AddCalendarTrack("WorldCup", 3, 1, 0, true, DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1));
+            server.AddCalendarTrack("WorldCupMobile", 3, 1, 0, true, DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1));
+            NetworkProbe probe = Probe<NetworkProbe>();
+            Register(probe, "Anna", "a1");
+            GhostServerProtocol anna = Login(probe, "Anna", "a1");
+            Send(probe, anna, new NewGameCommand(probe, 3, 1), new GameResultRequest(probe, new GameResultRequest.GameResultData { Time = 6165 }));
+            var calendar = new GetCompetitionCalendar(probe, "WorldCupMobile");
+            var ranks = new GetRankInfoCommand(probe);
+            Send(probe, anna, calendar, ranks);
+            Assert.Contains("<Track Id=\"2\"", calendar.details);      // the second edition's qualifier has its own id
+            Assert.Equal(new[] { 1, 2 }, ranks.RankInfos.Keys.OrderBy(k => k));
+            Assert.Equal(6165, ranks.RankInfos[2].Level);
+        }
+
+        [Fact]
+        public void J30_APlayerAddedToTheGroupReadsBackAsAMember()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            Register(probe, "Anna", "a1");
+            Register(probe, "Ben", "b1");
+            GhostServerProtocol anna = Login(probe, "Anna", "a1");
+            Send(probe, anna, new SetGroupPlayerRequest(probe, SetGroupPlayerRequest.GroupAction.Immediate, 0, "Ben"));
+            var group = new GetGroupCommand(probe, GetGroupCommand.GroupType.WEB);
+            Send(probe, anna, group);
+            Assert.Equal(GetGroupMembershipsCommand.GroupRole.Level1, group.Members.Single(m => m.Tag == "Ben").Role);
+        }
+
+        [Fact]
+        public void J31_ATransferSentAgainAtTheNextStartIsTakenOnce()
+        {
+            NetworkProbe probe = Probe<NetworkProbe>();
+            GhostServerProtocol guest = Connect(probe, host.Url(), null, null);
+            var credits = new ItemCounts();
+            credits.Set("credits", 100);
+            Send(probe, guest, new GameServerCalls.SetInventoryRequest(probe, "WorldCup", credits.Serialize("inv1"), false));
+            var bought = new InAppInventory.TransferRecord { sourceId = "credits", sourceCount = 30, destId = "ski_2", destCount = 1, timestamp = 1765400000000 };
+            var first = new GameServerCalls.VirtualPurchaseRequest(probe, "WorldCup", bought);
+            var again = new GameServerCalls.VirtualPurchaseRequest(probe, "WorldCup", bought);
+            Send(probe, guest, first);
+            Send(probe, guest, again);
+            Assert.False(again.HasError());
+            string installation = Global.LoadOrCreateInstallationId();
+            Assert.Equal(new[] { 70, 1 }, new[] { server.InventoryCount(installation, "credits"), server.InventoryCount(installation, "ski_2") });
+        }
+
         /// <summary>Boots to the main menu (the boot's country check and calendar answered) and logs in through the
         /// main menu's Login, the signup's Login and the login screen, as Player/examples/network-account.txt does.</summary>
         private StateMenuLogin BootAndLogInFromTheMainMenu(string nick, string password, Action beforeSending = null)
