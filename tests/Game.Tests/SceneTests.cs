@@ -461,6 +461,15 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J43_SoundOffInTheOptionsSilencesTheRacesSkiSound()
+        {
+            RacePlay.BootAndPlay("race-sound-off.txt", 110, frame => { });
+            ScriptSoundGroup[] ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup))).Where(g => g.name == "Ski").ToArray();
+            Assert.True(ski.Max(g => g.Volume) > 0f);               // the skier runs: his distance gives the ski sound its volume
+            Assert.Equal(0f, ski.Max(g => g.AudioSource.volume));   // the group that Sound switches off silences it
+        }
+
+        [Fact]
         public void J44_FpsDisplayCountsFramesWhenShowStatsIsOnInTheConfig()
         {
             var output = new StringWriter();
