@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.dll): Object.Instantiate, which clones a game object with its
-// children and components (references inside the clone point at the clone's own objects, as in Unity), and the
+// children and components (references inside the clone point at the clone's own objects and the objects of serializable
+// classes in its lists are copies, as in Unity), and the
 // untyped GetComponentsInChildren that the skier cluster calls, and finding a scene object that has no behaviour.
 using System;
 using System.Collections;
@@ -72,7 +73,19 @@ namespace UnityEngine
             if (behaviour != null) ((Behaviour)to).enabled = behaviour.enabled;
         }
 
-        // fields that point into the original's hierarchy point into the clone's (lists and arrays: a new copy)
+        // an item of a list: an object of a serializable class is copied with its fields, as Unity serializes it
+        private static object Copy(object item, Dictionary<object, object> map)
+        {
+            Type type = item == null ? null : item.GetType();
+            if (type == null || !type.IsSerializable || !type.IsClass || type.IsArray || type.Assembly == typeof(object).Assembly || item is Object) return item;
+            object copy = Activator.CreateInstance(type, true);
+            CopyFields(item, copy);
+            Remap(copy, map);
+            return copy;
+        }
+
+        // fields that point into the original's hierarchy point into the clone's (lists and arrays: a new copy; a list's
+        // serializable objects: copies)
         private static void Remap(object clone, Dictionary<object, object> map)
         {
             for (Type t = clone.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
@@ -102,7 +115,7 @@ namespace UnityEngine
                         var list = (IList)Activator.CreateInstance(value.GetType());
                         foreach (object item in (IList)value)
                         {
-                            list.Add(item != null && map.TryGetValue(item, out mapped) ? mapped : item);
+                            list.Add(item != null && map.TryGetValue(item, out mapped) ? mapped : Copy(item, map));
                         }
                         f.SetValue(clone, list);
                     }

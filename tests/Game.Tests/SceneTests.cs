@@ -425,6 +425,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J41_TheAvatarChosenInTheAvatarScreenShowsOnTheRacesSkier()
+        {
+            RacePlay.BootAndPlay("avatar-race.txt", 60, frame => { });
+            var settings = State.Get<ProfileManager>().CurrentProfile.Settings;
+            Transform shown = ((Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier()).Setup.MeshesRoot;  // the avatar's model
+            Material dress = shown.Find("Dress").GetComponent<Renderer>().sharedMaterials[3];
+            Assert.Equal("Dress" + settings["Dress"], dress.mainTexture.name);                                // the chosen dress
+            Assert.Equal(Magic.Game.Common.Profile.XmlProfile.ColorFromString(settings["DressColor1"]), dress.color);  // its colour
+            Assert.Equal("Helmet" + settings["Helmet"], shown.Find("Helmet").GetComponent<Renderer>().sharedMaterial.mainTexture.name);
+        }
+
+        [Fact]
         public void J42_J43_TheRaceFromTheMenuLaysItsSkiTracksAndShadowBlobDecalsAndTheSkiSoundFollowsTheDistance()
         {
             var log = new List<string>();
