@@ -284,9 +284,10 @@ namespace UnityEngine
             return b == null || !b.destroyed;
         }
 
-        /// <summary>The live behaviours of the given type.</summary>
+        /// <summary>The live behaviours of the given type (of GameObject: the active game objects, as the ad manager finds its slots).</summary>
         public static Object[] FindObjectsOfType(Type type)
         {
+            if (type == typeof(GameObject)) return EngineLoop.ActiveGameObjects();
             List<Component> found = EngineLoop.AllComponents(type);
             var result = (Object[])Array.CreateInstance(type, found.Count);
             for (int i = 0; i < found.Count; i++) result.SetValue(found[i], i);

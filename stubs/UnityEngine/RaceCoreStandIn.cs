@@ -153,5 +153,11 @@ namespace UnityEngine
                 if (o.name == name && o.activeInHierarchy) return o;
             return null;
         }
+
+        /// <summary>The active GameObjects of the scene.</summary>
+        internal static GameObject[] ActiveGameObjects()
+        {
+            return sceneObjects.FindAll(o => o.activeInHierarchy).ToArray();
+        }
     }
 }

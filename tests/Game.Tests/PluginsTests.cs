@@ -406,6 +406,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J36TheBootLoadsTheAdsTracksBundleAndTheRacesAdSlotShowsItsGroupsTexture()
+        {
+            var log = new List<string>();
+            Action<LogType, string> logged = (type, text) => log.Add(text);
+            EngineLoop.LogWritten += logged;
+            // as --state AdManager: the slot ad manager under the root once the boot is done; then the race on Kitzbuehel
+            try { RacePlay.BootAndPlay("ads-slot.txt", 30, frame => { if (!State.Exists<AdManager>()) Player.Program.OpenStateAfterBoot("AdManager"); }); }
+            finally { EngineLoop.LogWritten -= logged; }
+
+            Assert.Contains(log, l => l.StartsWith("STATE|StateInitLoad: bundle Ads_Tracks loaded"));
+            AdSlot slot = GameObject.Find("AdBanner").GetComponent<AdSlot>();
+            Assert.True(slot.enabled);                                  // enabled from the bundle's Ads/Tracks/Kitzbuehel.ad.xml
+            Assert.Equal(4711, slot.AdGroup.BannerId);                  // its group's banner (Ads/WorldCup/banners.xml)
+            Assert.Equal("Banner", slot.GetComponent<Renderer>().sharedMaterial.mainTexture.name);  // the group's texture shows
+        }
+
+        [Fact]
         public void J36IgaItemsLoadFromTheAppConfigAndOnlyConfiguredLocationsAreCounted()
         {
             List<string> log = BootOnDevice();
