@@ -477,8 +477,11 @@ namespace Game.Tests
         {
             RacePlay.BootAndPlay("race-sound-off.txt", 110, frame => { });
             ScriptSoundGroup[] ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup))).Where(g => g.name == "Ski").ToArray();
-            Assert.True(ski.Max(g => g.Volume) > 0f);               // the skier runs: his distance gives the ski sound its volume
-            Assert.Equal(0f, ski.Max(g => g.AudioSource.volume));   // the group that Sound switches off silences it
+            float relative = ski.Max(g => g.Volume), volume = ski.Max(g => g.AudioSource.volume);
+            RacePlay.Quit();  // the user config with Sound off is not kept for the next test's boot
+            PlayerPrefs.DeleteKey(UserConfigManager.StorageKey);
+            Assert.True(relative > 0f);   // the skier runs: his distance gives the ski sound its volume
+            Assert.Equal(0f, volume);     // the group that Sound switches off silences it
         }
 
         [Fact]
