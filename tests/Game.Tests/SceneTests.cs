@@ -425,6 +425,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J41_TheAvatarChosenInTheAvatarScreenShowsOnTheRacesSkier()
+        {
+            RacePlay.BootAndPlay("avatar-race.txt", 60, frame => { });
+            var settings = State.Get<ProfileManager>().CurrentProfile.Settings;
+            Transform shown = ((Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier()).Setup.MeshesRoot;  // the avatar's model
+            Material dress = shown.Find("Dress").GetComponent<Renderer>().sharedMaterials[3];
+            Assert.Equal("Dress" + settings["Dress"], dress.mainTexture.name);                                // the chosen dress
+            Assert.Equal(Magic.Game.Common.Profile.XmlProfile.ColorFromString(settings["DressColor1"]), dress.color);  // its colour
+            Assert.Equal("Helmet" + settings["Helmet"], shown.Find("Helmet").GetComponent<Renderer>().sharedMaterial.mainTexture.name);
+        }
+
+        [Fact]
         public void J42_J43_TheRaceFromTheMenuLaysItsSkiTracksAndShadowBlobDecalsAndTheSkiSoundFollowsTheDistance()
         {
             var log = new List<string>();
@@ -458,6 +470,18 @@ namespace Game.Tests
             var blur = (RadialBlur)UnityEngine.Object.FindObjectsOfType(typeof(RadialBlur))[0];
             Assert.Same(blur.RenderTarget, Graphics.ScreenSource);  // the image effect chain: radial blur, blitted to the screen
             Assert.NotNull(blur.RenderTarget.BlitSource);
+        }
+
+        [Fact]
+        public void J43_SoundOffInTheOptionsSilencesTheRacesSkiSound()
+        {
+            RacePlay.BootAndPlay("race-sound-off.txt", 110, frame => { });
+            ScriptSoundGroup[] ski = ((ScriptSoundGroup[])UnityEngine.Object.FindObjectsOfType(typeof(ScriptSoundGroup))).Where(g => g.name == "Ski").ToArray();
+            float relative = ski.Max(g => g.Volume), volume = ski.Max(g => g.AudioSource.volume);
+            RacePlay.Quit();  // the user config with Sound off is not kept for the next test's boot
+            PlayerPrefs.DeleteKey(UserConfigManager.StorageKey);
+            Assert.True(relative > 0f);   // the skier runs: his distance gives the ski sound its volume
+            Assert.Equal(0f, volume);     // the group that Sound switches off silences it
         }
 
         [Fact]
