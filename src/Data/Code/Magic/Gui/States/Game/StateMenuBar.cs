@@ -141,7 +141,6 @@ public class StateMenuBar : State
 		{
 			back = true;
 			OnBackRequested();
-			OnBackPressed();
 		}
 	}
 
@@ -168,8 +167,10 @@ public class StateMenuBar : State
 	{
 	}
 
+	/// <summary>The screen's own back action (the disqualification's, the health check's); by default OnBackPressed.</summary>
 	protected virtual void OnBackRequested()
 	{
+		OnBackPressed();
 	}
 
 	/// <summary>The screen's back action: by default it goes back (HandleBack); a screen that overrides it goes back its own way.</summary>

@@ -98,6 +98,7 @@ public class ModeGameRace : ModeRace
 	}
 
 	private bool mLeft;
+	private State mScreen;
 
 	/// <summary>The race mode is left for the menu (GotoMode): the screens of this race leave with it, and the next
 	/// entry loads the user config's track anew, as the first one did.</summary>
@@ -126,6 +127,15 @@ public class ModeGameRace : ModeRace
 	public override void UpdateOrdered()
 	{
 		base.UpdateOrdered();
+		State screen = GetCurrentState();
+		if (screen != mScreen)
+		{
+			mScreen = screen;
+			if (screen != null)
+			{
+				State.Get<AchievementObserver>().OnStateChanged(this, screen);  // the achievements see the race's screens change (a finish screen)
+			}
+		}
 		if (RaceWorld != null && RaceWorld.trackLoaded)
 		{
 			// the player's controls are recorded into his round at the step the race world runs next (the ghost replays them)
