@@ -126,6 +126,7 @@ namespace Game.Tests
                 });
                 Assert.Equal(2, server.Received.Count(l => l.StartsWith("command=sendduel")));
                 Assert.Equal(new[] { "Anna 1 - 0 Ben", "Anna 2 - 0 Ben" }, seen);  // the second duel's own result
+                Assert.Equal(2, State.Get<AchievementManager>().GetTriggeredProgressCount(9));  // each won duel's finish counts for DuelWins
             });
         }
 
