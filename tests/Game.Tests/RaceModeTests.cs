@@ -151,6 +151,22 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void J19_ALiveRunAfterAReplayInOneStartDoesNotShowTheReplaysSpeed()
+        {
+            // one start: a run kept as the ghost, its replay (speed "1x"), then a live run
+            bool replaySpeed = false, live = false, liveSpeed = false;
+            RacePlay.BootAndPlay("race-replay-live.txt", 1000, frame =>
+            {
+                bool racing = State.Get<StateGameRaceRacing>().IsActive(), replay = State.Get<ModeGameRace>().IsReplay;
+                if (frame > 430 && frame < 800 && racing && replay) replaySpeed |= EngineLoop.GuiText.Contains("\"1x\"");
+                if (frame > 812 && racing && !replay) { live = true; liveSpeed |= EngineLoop.GuiText.Contains("\"1x\""); }
+            });
+            Assert.True(replaySpeed, "the replay shows its speed");
+            Assert.True(live, "the live run runs");
+            Assert.False(liveSpeed, "the live run shows no replay speed");
+        }
+
         // the server stand-in as `--player Anna a1 --qualifier WorldCup,Kitzbuehel,-0.5,0` makes it
         private static GameServer.GhostServer Qualifier()
         {
