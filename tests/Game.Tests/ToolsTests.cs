@@ -511,6 +511,7 @@ namespace Game.Tests
             StateMenuLogin login = LogIn("Anna", "a1");
             RunUntil(() => EngineLoop.GuiText.Contains("\"Retry\""));
             Assert.Contains("The version information could not be loaded", EngineLoop.GuiText);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, "\"(Ok|Cancel|Retry)\"").Count);  // the box alone: no bare copy beneath it
             int failed = log.FindAll(l => l.Contains("VersionHistory download failed")).Count;
             ClickWhenShown("Retry");  // still down: the download fails again and the box stays
             RunUntil(() => log.FindAll(l => l.Contains("VersionHistory download failed")).Count > failed && EngineLoop.GuiText.Contains("\"Retry\""));

@@ -106,6 +106,12 @@ public class StateNetworkMessage : State
 			return;
 		}
 		Text.SetCaption(text);
+		// an opener that loads the network transfer's layout itself (the version check) would show it unfilled beneath this box
+		State opener = Parent as State;
+		if (opener != null && opener.RootControl != null && opener.RootControl.GetControlById<Canvas>("CanvasCancelRetry") != null)
+		{
+			opener.RootControl.Visible = false;
+		}
 		Canvas shown = retry ? CanvasCancelRetry : (busy ? CanvasCancel : CanvasOk);
 		CanvasCancel.Visible = CanvasCancelRetry.Visible = CanvasOk.Visible = false;
 		shown.Visible = true;
