@@ -411,8 +411,8 @@ namespace Game.Tests
             var log = new List<string>();
             Action<LogType, string> logged = (type, text) => log.Add(text);
             EngineLoop.LogWritten += logged;
-            // as --state AdManager: the slot ad manager under the root once the boot is done; then the race on Kitzbuehel
-            try { RacePlay.BootAndPlay("ads-slot.txt", 30, frame => { if (!State.Exists<AdManager>()) Player.Program.OpenStateAfterBoot("AdManager"); }); }
+            // the program's own start (MagicGame adds the slot ad manager); then the race on Kitzbuehel
+            try { RacePlay.BootAndPlay("ads-slot.txt", 30, frame => { }); }
             finally { EngineLoop.LogWritten -= logged; }
 
             Assert.Contains(log, l => l.StartsWith("STATE|StateInitLoad: bundle Ads_Tracks loaded"));

@@ -63,6 +63,7 @@ public class MagicGame : MagicApplication
 
         ControlNode.GetRoot().AddChild(Get<MenuBarManager>());
         ControlNode.GetRoot().AddChild(Get<GameDataManager>());
+        ControlNode.GetRoot().AddChild(Get<AdManager>());
         
         Get<ModeMenu>().GotoModePlayAction = OpenPlayMode;
         Get<ModePlay>().GotoModeMenuAction = OpenMenuMode;
