@@ -380,10 +380,9 @@ namespace Game.Tests
         [Fact]
         public void J36AdSlotEnabledInTheSceneGetsItsBannerFromTheAdManagerAndItsViewsAreRecorded()
         {
-            List<string> log = BootOnDevice();
+            List<string> log = BootOnDevice(RuntimePlatform.LinuxPlayer); // the desktop edition WorldCup
             Global.SetRuntimeFlag(AppConfig.FeatureFlags.PerfHalfAdvert, true); // every slot is evaluated
-            State.Get<GameArgumentsBase>().SetEdition("WorldCup"); // as the application sets it
-            AdManager ads = Run<AdManager>(); // the edition's banners.xml: group 7 shows banner 4711
+            AdManager ads = State.Get<AdManager>(); // MagicGame's: the edition's banners.xml, group 7 shows banner 4711
             var slot = new GameObject("billboard").AddComponent<AdSlotGui>();
             slot.enabled = false;
             slot.Id = 3;
