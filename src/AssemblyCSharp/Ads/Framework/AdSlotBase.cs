@@ -70,6 +70,13 @@ public abstract class AdSlotBase : MagicBehaviour
 		}
 	}
 
+	/// <summary>A new run of the application (State.ClearInstances): no slot of the run before is enabled or tracked.</summary>
+	internal static void Forget()
+	{
+		mEnabledSlots.Clear();
+		mTrackedSlots = null;
+	}
+
 	private void EnterTracking()
 	{
 		if (mTrackedSlots != null && !mTrackedSlots.Contains(this))

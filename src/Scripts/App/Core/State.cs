@@ -347,6 +347,7 @@ public abstract class State : ControlNode
 	{
 		instances.Clear();
 		collectors.Clear();
+		AdSlotBase.Forget();
 	}
 
 	/// <summary>What CollectChildren keeps: for each list, the hand-on of a behaviour that awakes later.</summary>
