@@ -380,10 +380,9 @@ namespace Game.Tests
         [Fact]
         public void J36AdSlotEnabledInTheSceneGetsItsBannerFromTheAdManagerAndItsViewsAreRecorded()
         {
-            List<string> log = BootOnDevice();
+            List<string> log = BootOnDevice(RuntimePlatform.LinuxPlayer); // the desktop edition WorldCup
             Global.SetRuntimeFlag(AppConfig.FeatureFlags.PerfHalfAdvert, true); // every slot is evaluated
-            State.Get<GameArgumentsBase>().SetEdition("WorldCup"); // as the application sets it
-            AdManager ads = Run<AdManager>(); // the edition's banners.xml: group 7 shows banner 4711
+            AdManager ads = State.Get<AdManager>(); // MagicGame's: the edition's banners.xml, group 7 shows banner 4711
             var slot = new GameObject("billboard").AddComponent<AdSlotGui>();
             slot.enabled = false;
             slot.Id = 3;
@@ -411,8 +410,8 @@ namespace Game.Tests
             var log = new List<string>();
             Action<LogType, string> logged = (type, text) => log.Add(text);
             EngineLoop.LogWritten += logged;
-            // as --state AdManager: the slot ad manager under the root once the boot is done; then the race on Kitzbuehel
-            try { RacePlay.BootAndPlay("ads-slot.txt", 30, frame => { if (!State.Exists<AdManager>()) Player.Program.OpenStateAfterBoot("AdManager"); }); }
+            // the program's own start (MagicGame adds the slot ad manager); then the race on Kitzbuehel
+            try { RacePlay.BootAndPlay("ads-slot.txt", 30, frame => { }); }
             finally { EngineLoop.LogWritten -= logged; }
 
             Assert.Contains(log, l => l.StartsWith("STATE|StateInitLoad: bundle Ads_Tracks loaded"));
