@@ -92,7 +92,7 @@ namespace Game.Tests
                 Assert.Equal(1, server.AchievementsOf("Anna")[3]);                        // sent with the qualifying run's credit
                 var next = new StringWriter();
                 Player.Program.Run("RootNode", 60, Player.InputScript.Parse(new string[0]), next);  // the next start logs Anna in
-                Assert.Contains("getachievements;0;Anna;((23,4),(3,1))", next.ToString()); // with Synchronized: runs 3 to 5 and the qualifying run end in the ghost's time
+                Assert.Contains("getachievements;0;Anna;((23,5),(3,1))", next.ToString()); // with Synchronized: runs 2 to 5 and the qualifying run end in the ghost's time
             }
             finally
             {
