@@ -434,6 +434,9 @@ namespace Game.Tests
             Assert.Equal("Dress" + settings["Dress"], dress.mainTexture.name);                                // the chosen dress
             Assert.Equal(Magic.Game.Common.Profile.XmlProfile.ColorFromString(settings["DressColor1"]), dress.color);  // its colour
             Assert.Equal("Helmet" + settings["Helmet"], shown.Find("Helmet").GetComponent<Renderer>().sharedMaterial.mainTexture.name);
+            var number = shown.Find("Number").GetComponent<SkierStartingNumber>();
+            Assert.Equal(Mathf.Clamp(int.Parse(settings["StartingNumber"]), 1, 99), number.Number);  // the avatar's starting number
+            Assert.False(number.IsDirty);  // drawn into the number's texture
         }
 
         [Fact]
