@@ -11,6 +11,30 @@ namespace Game.Tests
     [Collection("EngineLoop")]
     public class RaceModeTests
     {
+        /// <summary>Points the player at the project folder and a new data folder, with no start kept before.</summary>
+        private static void FirstStartOnANewDataFolder()
+        {
+            Application.dataPath = RacePlay.Assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ghost-" + Path.GetRandomFileName());
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(RacePlay.Assets));
+            RacePlay.Quit();
+        }
+
+        /// <summary>One start of the Player on Player/examples/FILE for that many frames; its output.</summary>
+        private static string RunStart(string file, int frames)
+        {
+            var output = new StringWriter();
+            Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine("Player/examples", file))), output);
+            return output.ToString();
+        }
+
+        /// <summary>The time of the training ghost that the profile keeps for Kitzbuehel.</summary>
+        private static float Ghost()
+        {
+            return ((XmlGameOfflineProfile)State.Get<OfflineProfileManager>().CurrentProfile).GetTrainingGhost("Kitzbuehel", Magic.Game.Common.User.Weather.SUN, Magic.Game.Common.User.GameMode.DEFAULT).Time;
+        }
+
         [Fact]
         public void J19_TheTrainingGhostRacesAgainstThePlayerAndItsReplayPlaysWithTheReplayCameras()
         {
@@ -53,19 +77,8 @@ namespace Game.Tests
         {
             // three starts of the Player on one data folder: the first (slower) run is kept; the next start's ghost race
             // is faster and replaces it; the third start's slower ghost race ranks behind that ghost and keeps it
-            string root = Path.GetDirectoryName(RacePlay.Assets);
-            Application.dataPath = RacePlay.Assets;
-            Application.platform = RuntimePlatform.LinuxPlayer;
-            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ghost-" + Path.GetRandomFileName());
-            Directory.SetCurrentDirectory(root);
-            RacePlay.Quit();  // a first start
-            string Run(string file)
-            {
-                var output = new StringWriter();
-                Player.Program.Run("RootNode", 780, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(root, "Player/examples", file))), output);
-                return output.ToString();
-            }
-            float Ghost() => ((XmlGameOfflineProfile)State.Get<OfflineProfileManager>().CurrentProfile).GetTrainingGhost("Kitzbuehel", Magic.Game.Common.User.Weather.SUN, Magic.Game.Common.User.GameMode.DEFAULT).Time;
+            FirstStartOnANewDataFolder();
+            string Run(string file) => RunStart(file, 780);
             using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
             {
                 Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
@@ -98,7 +111,7 @@ namespace Game.Tests
             bool best = false;
             RacePlay.BootAndPlay("race-ghost-session.txt", 1211, frame => { if (frame > 1164) best |= State.Get<StateGameRacePersonalBest>().IsActive(); });
             Assert.True(best);
-            Assert.Equal(6165, ((XmlGameOfflineProfile)State.Get<OfflineProfileManager>().CurrentProfile).GetTrainingGhost("Kitzbuehel", Magic.Game.Common.User.Weather.SUN, Magic.Game.Common.User.GameMode.DEFAULT).Time);
+            Assert.Equal(6165, Ghost());
             Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);
         }
 
@@ -107,34 +120,23 @@ namespace Game.Tests
         {
             // three Player starts on one data folder: three runs in one start (6.261 kept, 6.165 kept, 6.261); a start's
             // first run; a start whose first action is the ghost's replay
-            string root = Path.GetDirectoryName(RacePlay.Assets);
-            Application.dataPath = RacePlay.Assets;
-            Application.platform = RuntimePlatform.LinuxPlayer;
-            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ghost-" + Path.GetRandomFileName());
-            Directory.SetCurrentDirectory(root);
-            RacePlay.Quit();  // a first start
-            string Run(string file, int frames)
-            {
-                var output = new StringWriter();
-                Player.Program.Run("RootNode", frames, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(root, "Player/examples", file))), output);
-                return output.ToString();
-            }
+            FirstStartOnANewDataFolder();
             using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
             {
                 Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
                 try
                 {
-                    string runs = Run("race-ghost-runs.txt", 1880);
+                    string runs = RunStart("race-ghost-runs.txt", 1880);
                     Assert.Contains("\"-00:00.096\"", runs);  // run 2 raced run 1's ghost and beat it
                     Assert.Contains("\"+00:00.096\"", runs);  // run 3 raced run 2's (kept) ghost, not run 1's
                     Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);  // run 3's ranking:
                     Assert.Contains("Label (x:450, y:175, w:130, h:30) \"0:06.261\"", EngineLoop.GuiText);  // the ghost first
-                    Assert.Equal(6165, ((XmlGameOfflineProfile)State.Get<OfflineProfileManager>().CurrentProfile).GetTrainingGhost("Kitzbuehel", Magic.Game.Common.User.Weather.SUN, Magic.Game.Common.User.GameMode.DEFAULT).Time);
+                    Assert.Equal(6165, Ghost());
 
-                    Run("race.txt", 40);  // a start's first run races the kept ghost
+                    RunStart("race.txt", 40);  // a start's first run races the kept ghost
                     Assert.Equal(2, State.Get<ModeGameRace>().RaceWorld.GetSkiers().Count);
 
-                    string replay = Run("race-replay-first.txt", 400);
+                    string replay = RunStart("race-replay-first.txt", 400);
                     Assert.DoesNotContain("[Exception]", replay);
                     string replayed = replay.Substring(replay.IndexOf("\"1x\""));
                     replayed = replayed.Substring(0, replayed.IndexOf("added StateGameMobileRaceFinished"));
