@@ -158,11 +158,7 @@ public class ControlNode : MagicBehaviour
 			return;
 		}
 		active = true;
-		if (!initialized)
-		{
-			initialized = true;
-			Initialize();
-		}
+		InitializeNow();
 		OnActivateStateNode();
 		if (!active)
 		{
