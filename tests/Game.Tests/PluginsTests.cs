@@ -422,6 +422,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J36TheDevicesRaceShowsItsSlotAdToo()
+        {
+            PluginBootTests.RunOnDevice(new GameServer.GhostServer(), "device-race.txt", 100);  // WorldCupMobile: Worldcup, Training
+
+            AdSlot slot = GameObject.Find("AdBanner").GetComponent<AdSlot>();
+            Assert.True(slot.enabled);                                  // Ads/WorldCupMobile/banners.xml: group 7
+            Assert.Equal(4711, slot.AdGroup.BannerId);
+            Assert.Equal("Banner", slot.GetComponent<Renderer>().sharedMaterial.mainTexture.name);  // the group's device texture
+        }
+
+        [Fact]
         public void J36IgaItemsLoadFromTheAppConfigAndOnlyConfiguredLocationsAreCounted()
         {
             List<string> log = BootOnDevice();
