@@ -299,5 +299,78 @@ namespace Game.Tests
             Assert.False(error.IsActive());
             AssertNoErrorSinceBoot();
         }
+
+        [Fact]
+        public void J33TheMainMenusAchievementsListTheAchievementsWithTheirProgress()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
+            var shown = new Dictionary<int, string>();
+            RacePlay.BootAndPlay("menu-achievements.txt", 161, frame => shown[frame] = EngineLoop.GuiText, server);
+
+            Assert.True(State.Get<StateGameAchievements>().IsActive());
+            Assert.Contains("\"Distance in the sun Bronze\"", shown[149]);  // the first entry, the collectible, and its value
+            Assert.Contains("\"0.00 km skied\"", shown[149]);
+            Assert.Contains("\"Kitzbühel\"", shown[151]);                  // a tap on the second icon: the track's entry
+            Assert.Contains("\"Best place: ?\"", shown[151]);
+            Assert.Contains("\"Kitzbühel\"", shown[156]);                  // a tap between the rows selects nothing
+            Assert.Contains("\"Battlesome\"", shown[161]);                 // the seventh icon: a triggered achievement's progress
+            Assert.Contains("\"0 x\"", shown[161]);
+        }
+
+        [Fact]
+        public void J18TheRaceStartMenusSkiSettingsAreKeptForTheRun()
+        {
+            string sum = null;
+            RacePlay.BootAndPlay("race-ski.txt", 440, frame => { if (frame == 39) sum = EngineLoop.GuiText; });
+
+            Assert.Contains("\"Sum: 99 of 100\"", sum);                    // carve + twice, speed - once
+            Assert.False(State.Get<StateGameSki>().IsActive());             // Back closed them
+            ModeGameRace race = State.Get<ModeGameRace>();
+            Assert.True(State.Get<StateGameRaceFinished>().IsActive(), "the run finished");
+            foreach (RaceControls.SkiSettings ski in new[] { race.GetRaceSettings(), race.RaceWorld.GetPlayerSkier().Session.GetTrack() })
+            {
+                Assert.Equal(72, ski.FirstValue);   // carve
+                Assert.Equal(14, ski.SecondValue);  // grip
+                Assert.Equal(13, ski.ThirdValue);   // speed
+            }
+        }
+
+        [Fact]
+        public void J12TheGroupEditorsSearchListsTwoPlayersAndAClickAddsOneAndItsMistakesShowTheirMessages()
+        {
+            var server = new GameServer.GhostServer();
+            foreach (string[] player in new[] { new[] { "Anna", "a1" }, new[] { "Bert", "b1" }, new[] { "Berta", "b2" } })
+                server.AddPlayer(player[0], Global.EncodeValue(player[1]));
+            // network-account.txt logs Anna in; then the editor opens as --state StateEditGroup does and its input plays
+            Player.InputScript search = Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(RacePlay.Assets), "Player/examples/menu-search-players.txt")));
+            var shown = new Dictionary<int, string>();
+            RacePlay.BootAndPlay("network-account.txt", 120, frame =>
+            {
+                if (frame == 50) Assert.True(Player.Program.OpenStateAfterBoot("StateEditGroup"));
+                if (frame >= 50) search.Feed(frame - 50 + 7, TextWriter.Null);  // the example's frames as after the boot's frame 6
+                shown[frame - 50 + 6] = EngineLoop.GuiText;
+            }, server);
+
+            Assert.Contains("\"Enter at least three letters.\"", shown[25]);      // "Be"
+            Assert.Contains("\"No player of that name was found.\"", shown[39]);  // "Zed"
+            Assert.Contains("Button (x:250, y:60, w:300, h:50) \"Bert\"", shown[55]);  // "Ber": the result list
+            Assert.Contains("Button (x:250, y:120, w:300, h:50) \"Berta\"", shown[55]);
+            Assert.Contains("\"Berta\"", shown[60]);                                 // her click added her to the group
+            Assert.DoesNotContain("\"Bert\"", shown[60]);
+            Assert.Contains("command=setgroupplayer&action=immediate&groupid=0&nick=Berta", server.Received);
+        }
+
+        [Fact]
+        public void J28TheChampionshipsTrackSelectionListsItsTrackAndTrainingRacesIt()
+        {
+            RacePlay.BootAndPlay("menu-championship.txt", 400, frame => { });
+
+            Assert.Equal(TrackGroup.CHAMPIONSHIP, ((XmlGameUserConfig)State.Get<UserConfigManager>().Config).TrackGroup);
+            ModeGameRace race = State.Get<ModeGameRace>();
+            Assert.Equal("Kitzbuehel", race.CurrentTrackName);
+            Assert.True(race.IsTraining);
+            Assert.True(State.Get<StateGameRaceFinished>().IsActive(), "the finish screen shows");
+        }
     }
 }
