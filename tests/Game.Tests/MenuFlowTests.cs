@@ -276,6 +276,16 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J25_J27_HomeOverTheCreditsShowsTheMainMenuWhoseButtonsAct()
+        {
+            string output = RunPlayer(new GameServer.GhostServer(), "menu-credits-home.txt", 40);
+            Assert.Contains("\"Settings\"", GuiAt(output, 13));                  // the press on Home closed the credits
+            Assert.Contains("StateGameMenuMain: added StateGameMobileOptions", output);
+            Assert.DoesNotContain("online-ad", output);                         // the press on the credits did one thing
+            Assert.Contains("StateGameMenuMain: added StateGameMobileMenuTrackSelection", output);
+        }
+
+        [Fact]
         public void J2_J28_AfterARacesBackOnlyTheTrackSelectionTakesClicksUntilItsBack()
         {
             string output = RunPlayer(new GameServer.GhostServer(), "menu-race-back.txt", 36);

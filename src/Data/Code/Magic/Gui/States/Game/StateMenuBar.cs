@@ -335,12 +335,12 @@ public class StateMenuBar : State
 	}
 
 	/// <summary>Runs action on the next update, once; takeover drops the actions waiting before it (the last
-	/// choice wins) and blocks the screen's input until it ran.</summary>
+	/// choice wins; the content shown again after a sub screen closed stays) and blocks the screen's input until it ran.</summary>
 	protected void AddOnceDelegate(Action action, bool takeover)
 	{
 		if (takeover)
 		{
-			onceDelegates.Clear();
+			onceDelegates.RemoveAll(waiting => waiting != (Action)ShowMainContent);
 			SetBlockInput(true);
 		}
 		onceDelegates.Add(action);
