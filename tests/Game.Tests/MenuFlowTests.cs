@@ -185,14 +185,18 @@ namespace Game.Tests
             StartWithServer(server, () =>
             {
                 var seen = new List<string>();
+                string duelMenu = null;
                 Play("menu-duel-back.txt", 62, frame =>
                 {
                     string now = Active<StateGameMenuPublicDuel>() ? "public duel" : Active<StateMenuSignup>() ? "signup"
                         : Active<StateMenuLogin>() ? "login" : Active<StateGameMenuDuel>() ? "duel"
                         : State.Get<StateGameMenuMain>().CanvasContent?.Visible == true ? "main" : null;
                     if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+                    if (frame == 19) duelMenu = EngineLoop.GuiText;
                 });
                 Assert.Equal(new[] { "main", "duel", "signup", "duel", "signup", "login", "duel", "public duel", "duel", "main" }, seen);
+                Assert.Contains("\"Public duel\"", duelMenu);
+                Assert.DoesNotContain("\"Home\"", duelMenu);  // the duel menu binds its bar's Back only
             });
         }
 
