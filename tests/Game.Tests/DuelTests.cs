@@ -131,6 +131,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J18_J33_AfterThreePublicDuelsAQualificationInTheSameStartIsRacedAndSentWithTheDuelsAchievement()
+        {
+            WithServer(server =>
+            {
+                foreach (int ms in new[] { 8000, 9000, 9500 })  // --duel Ben,1,8000 --duel Ben,1,9000 --duel Ben,1,9500
+                    server.AddDuelGame(server.FindPlayer("Ben"), 1, ms);
+                DateTime start = DateTime.UtcNow.AddDays(-0.5);  // --qualifier WorldCup,Kitzbuehel,-0.5,0
+                server.AddCalendarTrack("WorldCup", 1, 0, 0, true, start, start.AddDays(1), "Kitzbuehel");
+            }, server =>
+            {
+                List<string> seen = Play("race-duels-qualification.txt", 3400, () =>
+                    Active<StateGameRaceFinished>() ? "finished" : Active<StateGameRaceRacing>() ? "racing" : null);
+                Assert.Equal(3, server.Received.Count(l => l.StartsWith("command=sendduel")));
+                Assert.Equal("finished", seen.Last());  // the qualification raced to its finish
+                Assert.Contains(server.Received, l => l.StartsWith("command=sendgame"));
+                Assert.Contains(server.Received, l => l.StartsWith("command=sendachievements") && l.Contains("achievements=(9,1)"));  // Duel winner
+            });
+        }
+
+        [Fact]
         public void J29_TheFriendDuelMenuListsBensDuelItsWatchOpensAndAChallengeToBenIsSurrendered()
         {
             WithServer(server => server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000),  // --friendduel Ben,Anna,9000

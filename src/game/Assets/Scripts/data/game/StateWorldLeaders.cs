@@ -13,11 +13,28 @@ public class StateWorldLeaders : State
 	public override void Initialize()
 	{
 		base.Initialize();
+		AskLeaders();
+	}
+
+	private void AskLeaders()
+	{
 		mCommand = new GetWorldCupLeadersCommand();
 		StateNetworkTransfer transfer = Get<StateNetworkTransfer>();
 		transfer.AddCommand(mCommand);
 		transfer.SilentError = true;
 		Open<StateNetworkTransfer>();
+	}
+
+	// A screen that opens the one shared transfer meanwhile (the public duel's ranking) takes it over with its own
+	// batch, so this state would never hear it finish: it asks again once the transfer is free.
+	public override void UpdateOrdered()
+	{
+		base.UpdateOrdered();
+		StateNetworkTransfer transfer = Get<StateNetworkTransfer>();
+		if (mCommand != null && transfer.Parent != this && !transfer.IsActive())
+		{
+			AskLeaders();
+		}
 	}
 
 	public override void OnChildChanged(ControlNode child)
