@@ -185,14 +185,18 @@ namespace Game.Tests
             StartWithServer(server, () =>
             {
                 var seen = new List<string>();
+                string duelMenu = null;
                 Play("menu-duel-back.txt", 62, frame =>
                 {
                     string now = Active<StateGameMenuPublicDuel>() ? "public duel" : Active<StateMenuSignup>() ? "signup"
                         : Active<StateMenuLogin>() ? "login" : Active<StateGameMenuDuel>() ? "duel"
                         : State.Get<StateGameMenuMain>().CanvasContent?.Visible == true ? "main" : null;
                     if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+                    if (frame == 19) duelMenu = EngineLoop.GuiText;
                 });
                 Assert.Equal(new[] { "main", "duel", "signup", "duel", "signup", "login", "duel", "public duel", "duel", "main" }, seen);
+                Assert.Contains("\"Public duel\"", duelMenu);
+                Assert.DoesNotContain("\"Home\"", duelMenu);  // the duel menu binds its bar's Back only
             });
         }
 
@@ -273,6 +277,16 @@ namespace Game.Tests
             string output = RunPlayer(new GameServer.GhostServer(), "menu-credits-click.txt", 16);
             Assert.DoesNotContain("online-ad", output);
             Assert.Contains("\"Ski World Cup - made by the Magic team\"", GuiAt(output, 14));  // Credits open again
+        }
+
+        [Fact]
+        public void J25_J27_HomeOverTheCreditsShowsTheMainMenuWhoseButtonsAct()
+        {
+            string output = RunPlayer(new GameServer.GhostServer(), "menu-credits-home.txt", 40);
+            Assert.Contains("\"Settings\"", GuiAt(output, 13));                  // the press on Home closed the credits
+            Assert.Contains("StateGameMenuMain: added StateGameMobileOptions", output);
+            Assert.DoesNotContain("online-ad", output);                         // the press on the credits did one thing
+            Assert.Contains("StateGameMenuMain: added StateGameMobileMenuTrackSelection", output);
         }
 
         [Fact]
