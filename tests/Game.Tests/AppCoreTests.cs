@@ -84,6 +84,19 @@ namespace Game.Tests
         [Fact]
         public void ProfilesAreCreatedSavedLoadedInTheNextRunAndDeleted()
         {
+            var server = new GameServer.GhostServer();  // the boot's country check and the logins are answered
+            server.AddPlayer("Anna", Global.EncodeValue("secret"));
+            server.AddPlayer("Ben", Global.EncodeValue("other"));
+            using (var host = new GameServer.GameServerHost(server, 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try { CreateSaveLoadAndDeleteProfiles(); }
+                finally { Environment.SetEnvironmentVariable("GAME_SERVER", null); }
+            }
+        }
+
+        private void CreateSaveLoadAndDeleteProfiles()
+        {
             Boot();
             ProfileManager profiles = Open<ProfileManager>();
             Open<OfflineProfileManager>();
