@@ -216,6 +216,32 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J21_TheQualificationsGhostScreenStepsThroughItsModesShowsTheServersMessageAndReplaysAnotherPlayersGhost()
+        {
+            GameServer.GhostServer server = Qualifier();  // and Ben's qualification kept (--player Ben b1 --game 'Ben,1,5000,...')
+            server.AddPlayer("Ben", App.Core.Global.EncodeValue("b1"));
+            server.AddGame(server.FindPlayer("Ben"), 1, 5000, "wj5NCjEIlTAYPCCVMCohCAISABICGAESAhgCEgIYAxICGAQSAhgFKgcaBRUzI/O/QPcOSLtyIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIvQUqA8I+ADINCgASABgBIgNCZW4qADgBQAE\\61");
+            string opened = null, named = null, message = null;
+            bool backToStartMenu = false;
+            RacePlay.BootAndPlay("race-qualification-ghost.txt", 200, frame =>
+            {
+                if (frame == 61) opened = EngineLoop.GuiText;
+                if (frame == 64) backToStartMenu = !State.Get<StateGameRaceGhost>().IsActive() && State.Get<StateGameRaceStartMenu>().IsActive();
+                if (frame == 77) named = EngineLoop.GuiText;
+                if (frame == 90) message = EngineLoop.GuiText;
+            }, server);
+            Assert.Contains("Label (x:240, y:155, w:380, h:30) \"Show ghost\"", opened);
+            Assert.Contains("Label (x:410, y:235, w:220, h:30) \"Next better player\"", opened);
+            Assert.True(backToStartMenu, "Back closes the ghost screen");
+            Assert.Contains("Label (x:410, y:235, w:220, h:30) \"Player by name\"", named);  // four steps of the ghost type
+            Assert.Contains("\"no ghost for mode 4 Nobody\"", message);                       // the server's message
+            Assert.True(State.Get<ModeGameRace>().IsReplay);                                    // Ben's ghost replays
+            Assert.Contains("\"1x\"", EngineLoop.GuiText);
+            Assert.Contains("\"Ben: ", EngineLoop.GuiText);
+            RacePlay.Quit();  // Anna's profile is not kept for the next test's boot
+        }
+
+        [Fact]
         public void J21_TheFinishScreenShowsItsContentAndMenuBarUnderTheHudOnceThePersonalBestIsClosed()
         {
             bool personalBest = false;
