@@ -301,14 +301,13 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J33TheMainMenusAchievementsListTheAchievementsWithTheirProgress()
+        public void J33TheMainMenusAchievementsListTheAchievementsWithTheirProgressAndBackEscapeAndHomeReturn()
         {
             var server = new GameServer.GhostServer();
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1
             var shown = new Dictionary<int, string>();
-            RacePlay.BootAndPlay("menu-achievements.txt", 161, frame => shown[frame] = EngineLoop.GuiText, server);
+            RacePlay.BootAndPlay("menu-achievements.txt", 201, frame => shown[frame] = EngineLoop.GuiText, server);
 
-            Assert.True(State.Get<StateGameAchievements>().IsActive());
             Assert.Contains("\"Distance in the sun Bronze\"", shown[149]);  // the first entry, the collectible, and its value
             Assert.Contains("\"0.00 km skied\"", shown[149]);
             Assert.Contains("\"Kitzbühel\"", shown[151]);                  // a tap on the second icon: the track's entry
@@ -316,6 +315,14 @@ namespace Game.Tests
             Assert.Contains("\"Kitzbühel\"", shown[156]);                  // a tap between the rows selects nothing
             Assert.Contains("\"Battlesome\"", shown[161]);                 // the seventh icon: a triggered achievement's progress
             Assert.Contains("\"0 x\"", shown[161]);
+            foreach (int back in new[] { 166, 186, 196 })                 // the bar's Back, Escape, the bar's Home
+            {
+                Assert.Contains("\"Worldcup\"", shown[back]);            // the main menu's content again, no entry's name
+                Assert.DoesNotContain("Label (x:500, y:180", shown[back]);
+            }
+            Assert.Contains("\"Music\"", shown[171]);                    // whose Settings then opens the options
+            Assert.Contains("\"Music\"", shown[201]);
+            Assert.False(State.Get<StateGameAchievements>().IsActive());
         }
 
         [Fact]

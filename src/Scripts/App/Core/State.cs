@@ -297,7 +297,7 @@ public abstract class State : ControlNode
 			return false;
 		}
 		State state = node as State;
-		if (state != null && state != this && state.IsModal && !IsBelow(state))
+		if (state != null && state != this && state.IsModal && !IsBelow(state) && !IsOpenedAt(state))
 		{
 			return true;
 		}
@@ -308,6 +308,12 @@ public abstract class State : ControlNode
 				return true;
 			}
 		}
+		return false;
+	}
+
+	/// <summary>True for the sub screen that this screen opened in its content area (StateMenuBar.OpenAt): its bar stays enabled.</summary>
+	protected virtual bool IsOpenedAt(State state)
+	{
 		return false;
 	}
 

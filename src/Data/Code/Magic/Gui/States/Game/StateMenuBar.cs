@@ -438,6 +438,11 @@ public class StateMenuBar : State
 	/// <summary>The sub screen that OpenAt opened in the content area (none when the content shows).</summary>
 	private State openedAt;
 
+	protected override bool IsOpenedAt(State state)
+	{
+		return state == openedAt;
+	}
+
 	/// <summary>The sub screen that OpenAt opened left (or the one it switched over to, as the mode selection
 	/// switches to the track selection): the content shows again.</summary>
 	public override void OnTransferCompleted(ControlNode node)
