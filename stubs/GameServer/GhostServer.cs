@@ -218,6 +218,8 @@ namespace GameServer
                 case "setinventory": return SetInventory(args);
                 case "virtualpurchase": return VirtualPurchase(args);
                 case "getcompetitioncalendar": return GetCompetitionCalendar(args);
+                case "getachievementconfig":  // the achievements screen asks a guest's too, without a login (AddOfflineCommand)
+                    return Ok(name, string.Concat(AchievementConfigs.Select(c => "(" + string.Join(",", c) + ")")));
                 case "stats_iga": IgaStats.Add(Arg(args, "data")); return Ok(name);
                 case "uploadprofile":
                     if (session != null && session.Player != null) break;
@@ -277,8 +279,6 @@ namespace GameServer
                         ? Ok(name) : Error(name, E.ERROR_PRIVATETOURNAMENT_ILLEGAL, "no such tournament of yours");
                 case "getprivatetournaments":
                     return Ok(name, "(" + NowMs() + ")", "(" + string.Join(",", tournaments.Select(TournamentEntry)) + ")");
-                case "getachievementconfig":
-                    return Ok(name, string.Concat(AchievementConfigs.Select(c => "(" + string.Join(",", c) + ")")));
                 case "facebookconnect":
                     me.FacebookId = Arg(args, "fbid");
                     me.FacebookName = Arg(args, "fbname");
