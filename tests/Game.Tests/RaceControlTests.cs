@@ -62,5 +62,19 @@ namespace Game.Tests
             Assert.True(kmh > 20);
             Assert.Contains("\"" + kmh + " km/h\"", EngineLoop.GuiText);
         }
+
+        [Fact]
+        public void J23_TheStartMenusControlsClosedThenStartTheRunRacesToItsFinishAndTheReplayShowsItsSpeed()
+        {
+            bool finished = false, replaySpeed = false;
+            RacePlay.BootAndPlay("race-start-controls.txt", 530, frame =>
+            {
+                ModeGameRace r = State.Get<ModeGameRace>();
+                finished |= !r.IsReplay && State.Get<StateGameRaceFinished>().IsActive();
+                replaySpeed |= r.IsReplay && EngineLoop.GuiText.Contains("\"1x\"");
+            });
+            Assert.True(finished, "the run after the Controls races to its finish");
+            Assert.True(replaySpeed, "its replay shows \"1x\"");
+        }
     }
 }

@@ -77,6 +77,7 @@ public class ModeGameRace : ModeRace
 			{
 				switcher.ApplyWeather(CurrentWeather, null, false);
 			}
+			State.Get<Hud>().InitializeNow();  // the HUD finds its texts while the scene shows them all (the start menu's Controls hide the overlay's)
 		}
 		if (!mLoadingFailed && LiveControls == null)
 		{
