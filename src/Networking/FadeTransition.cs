@@ -205,4 +205,14 @@ namespace Networking
             FadeAndInvoke(state, run);
         }
     }
+
+    public static class FadeTransitionExtensions
+    {
+        /// <summary>Closes the user sub menu if the screen has one, then runs the action (the race start menu has none).</summary>
+        public static void CloseAndRun(this FadeTransition subMenu, State state, Action run)
+        {
+            if (subMenu != null) subMenu.FadeAndInvoke(state, run);
+            else run();
+        }
+    }
 }

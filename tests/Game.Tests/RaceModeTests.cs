@@ -286,5 +286,19 @@ namespace Game.Tests
             Assert.Equal(6120, ((Skiing.SkierRun)arcade).Session.TotalFinalTime());  // the fast and agile skis that he collects
             RacePlay.Quit();  // the user config with the mini mode is not kept for the next test's boot
         }
+
+        [Fact]
+        public void J2_TheRaceStartMenusSettingsAndAvatarOpenTheirScreensAndReturnToTheStartMenu()
+        {
+            var seen = new System.Collections.Generic.List<string>();
+            RacePlay.BootAndPlay("race-start-menu.txt", 70, frame =>
+            {
+                if (frame != 30 && frame != 40 && frame != 50 && frame != 60) return;
+                seen.Add(frame + (State.Get<StateGameOptions>().IsActive() ? " options" : State.Get<StateGameAvatar>().IsActive() ? " avatar"
+                    : State.Get<StateGameRaceStartMenu>().IsActive() ? " start menu" : " other"));
+            });
+            Assert.Equal(new[] { "30 options", "40 start menu", "50 avatar", "60 start menu" }, seen);
+            Assert.True(State.Get<StateGameRaceRacing>().IsActive());  // Start still starts the run
+        }
     }
 }

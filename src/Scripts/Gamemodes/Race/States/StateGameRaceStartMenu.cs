@@ -415,11 +415,11 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 
 	private void OnSettingsButton(Button b)
 	{
-		DialogService.FadeAndInvoke(this, new Action(() => HandleMenuButton(b)));
+		DialogService.CloseAndRun(this, new Action(() => HandleMenuButton(b)));
 	}
 
 	private void OnAvatarButton(Button b)
 	{
-		DialogService.FadeAndInvoke(this, new Action(() => HandleMenuButton(b)));
+		DialogService.CloseAndRun(this, new Action(() => HandleMenuButton(b)));
 	}
 }
