@@ -41,12 +41,13 @@ namespace UnityEngine
         public static string openedUrl { get; private set; }
         public static void OpenURL(string url) { openedUrl = url; Debug.Log("Application.OpenURL " + url); }
 
-        public static void LoadLevel(string name) { loadedLevel = name; SceneFile.Build(name); }
+        public static void LoadLevel(string name) { loadedLevel = name; SceneFile.DestroyLoaded(); SceneFile.Build(name); }
         public static void LoadLevelAdditive(string name) { loadedLevel = name; SceneFile.Build(name); }
 
         public static AsyncOperation LoadLevelAsync(string name)
         {
             loadedLevel = name;
+            SceneFile.DestroyLoaded();
             SceneFile.Build(name);
             return new AsyncOperation();
         }

@@ -741,7 +741,11 @@ namespace UnityEngine
             if (obj != null) obj.DestroyNow();
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) SceneFile.Kept.Add(go.transform.root.gameObject);
+        }
     }
 
 

@@ -285,6 +285,28 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J18_ASecondLoadOfTheTrackInOneStartDrawsOneHudAndOneAdBanner()
+        {
+            // two races in one start, the track loaded again for the second (Player/examples/race-two-loads.txt)
+            int first = 0, second = 0;
+            var errors = new System.Collections.Generic.List<string>();
+            Action<LogType, string> onLog = (type, text) => { if (type == LogType.Error) errors.Add(text); };
+            EngineLoop.LogWritten += onLog;
+            try
+            {
+                RacePlay.BootAndPlay("race-two-loads.txt", 700, frame =>
+                {
+                    if (frame == 200) first = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, "GUIText \\(").Count;
+                    if (frame == 600) second = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, "GUIText \\(").Count;
+                });
+            }
+            finally { EngineLoop.LogWritten -= onLog; }
+            Assert.True(State.Get<StateGameRaceRacing>().IsActive());  // the second run is under way
+            Assert.Equal(first, second);  // the HUD's texts of the track loaded again, not of both loads
+            Assert.DoesNotContain(errors, e => e.Contains("Unexpected error"));  // one AdBanner at its path
+        }
+
+        [Fact]
         public void J21_ThePauseMenuStopsTheRaceResumeCountsBackInAndRestartRunsItAnewToTheFinish()
         {
             float pausedAt = 0f;

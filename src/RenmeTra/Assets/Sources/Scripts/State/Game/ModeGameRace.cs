@@ -77,7 +77,8 @@ public class ModeGameRace : ModeRace
 			{
 				switcher.ApplyWeather(CurrentWeather, null, false);
 			}
-			State.Get<Hud>().InitializeNow();  // the HUD finds its texts while the scene shows them all (the start menu's Controls hide the overlay's)
+			State.Get<Hud>().InitializeAgain();  // each loaded track's HUD finds its texts, while the scene shows them all
+			State.Get<Hud>().InitializeNow();  // (the start menu's Controls hide the overlay's)
 		}
 		if (!mLoadingFailed && LiveControls == null)
 		{
