@@ -40,6 +40,51 @@ namespace Game.Tests
                 "launcher: >Unknown;x", "game: >ERROR", "launcher: >AppQuit", "game: >OK" }, transcript.GetRange(transcript.IndexOf("launcher: >SetFullscreen;1"), 10));
         }
 
+        [Fact]
+        public void LauncherMutesAndUnmutesTheSkiSoundDuringARunAndItsAppQuitQuits()
+        {
+            // a first start on a copy of the assets (the server stand-in answers the menu's country check); the Player's
+            // input starts a training run, the launcher's commands mute and unmute once it is under way, then quit
+            string root = ToolsTests.FindRoot(), temp = Path.Combine(Path.GetTempPath(), "launcher-" + Path.GetRandomFileName());
+            foreach (string file in Directory.GetFiles(Path.Combine(root, "Assets"), "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(temp, Path.GetRelativePath(root, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            foreach (string saved in new[] { "userconfig", "Profiles.xml", "OfflineProfiles.xml" }) File.Delete(Path.Combine(temp, "Assets", saved));
+            var launcher = new LauncherPeer("-pluginmode 1 -game ski");
+            foreach (string line in File.ReadAllLines(Path.Combine(root, "stubs/Launcher/examples/mute-race.txt")))
+                if (!line.StartsWith("#")) launcher.Send(line);
+            Directory.SetCurrentDirectory(root);
+            string output;
+            using (var host = new GameServer.GameServerHost(new GameServer.GhostServer(), 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                Environment.SetEnvironmentVariable("GAME_ASSETS", Path.Combine(temp, "Assets"));
+                Environment.SetEnvironmentVariable("GAME_PERSISTENT", temp);
+                try
+                {
+                    output = launcher.Run("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" --frames 6000 --realtime --input Player/examples/launcher-race.txt", TimeSpan.FromSeconds(180));
+                }
+                finally
+                {
+                    foreach (string name in new[] { "GAME_SERVER", "GAME_ASSETS", "GAME_PERSISTENT" }) Environment.SetEnvironmentVariable(name, null);
+                    Directory.Delete(temp, true);
+                }
+            }
+            Assert.DoesNotContain("[Exception]", output);
+            string[] lines = output.Split('\n');
+            int run = Array.FindIndex(lines, l => l.Contains("AudioSource Ski: plays"));
+            int mute = Array.FindIndex(lines, l => l.Contains("SetMute: 1")), unmute = Array.FindIndex(lines, l => l.Contains("SetMute: 0"));
+            Assert.True(run >= 0 && run < mute, "the run is under way when the launcher mutes");
+            Assert.Contains(lines[mute..unmute], l => l.TrimEnd().EndsWith("AudioSource Ski: plays at volume 0"));  // muted
+            Assert.Contains(lines[unmute..], l => l.Contains("AudioSource Ski: plays at volume 0."));  // heard again
+            Assert.Contains("[Player] the game quit (Application.Quit)", output);
+            Assert.Equal(new[] { "launcher: >SetMute;1", "game: >OK" }, launcher.Transcript.GetRange(launcher.Transcript.IndexOf("launcher: >SetMute;1"), 2));
+            Assert.Equal(new[] { "launcher: >SetMute;0", "game: >OK" }, launcher.Transcript.GetRange(launcher.Transcript.IndexOf("launcher: >SetMute;0"), 2));
+        }
+
     }
 
     /// <summary>J46 commands, J48 build post-processing and version history, J45 checks; the server stand-in answers

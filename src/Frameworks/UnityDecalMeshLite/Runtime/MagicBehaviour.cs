@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>Base of the game's scene behaviours; AssetBundleManager counts the assets that each one holds. One that
-/// awakes is handed to the states that collect its type (State.CollectChildren).</summary>
+/// awakes, or is disabled as it is destroyed, is handed to the states that collect its type (State.CollectChildren).</summary>
 public class MagicBehaviour : MonoBehaviour
 {
 	public virtual void Awake()
@@ -15,5 +15,6 @@ public class MagicBehaviour : MonoBehaviour
 
 	public virtual void OnDisable()
 	{
+		State.Collect(this);
 	}
 }

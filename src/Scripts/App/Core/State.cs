@@ -353,7 +353,7 @@ public abstract class State : ControlNode
 	/// <summary>What CollectChildren keeps: for each list, the hand-on of a behaviour that awakes later.</summary>
 	private static readonly List<Action<MagicBehaviour>> collectors = new List<Action<MagicBehaviour>>();
 
-	/// <summary>A scene behaviour awoke (MagicBehaviour.Awake): each list that CollectChildren keeps of its type takes it.</summary>
+	/// <summary>A scene behaviour awoke or was disabled (MagicBehaviour): each list that CollectChildren keeps of its type takes it, or drops it destroyed.</summary>
 	internal static void Collect(MagicBehaviour behaviour)
 	{
 		foreach (Action<MagicBehaviour> collector in collectors.ToArray())
@@ -400,7 +400,7 @@ public abstract class State : ControlNode
 
 	/// <summary>Keeps list equal to the components of type T on this state's object and below it, and to the scene
 	/// behaviours of type T that awake later (a loaded level's objects stand at the scene's root): onAdded for each
-	/// new one, onRemoved for each gone (destroyed).</summary>
+	/// new one, onRemoved for each gone (destroyed: one of type T is pruned as it goes).</summary>
 	protected void CollectChildren<T>(List<T> list, Action<T> onAdded, Action<T> onRemoved) where T : Component
 	{
 		List<T> current = new List<T>(gameObject.GetComponentsInChildren<T>(true));
@@ -410,8 +410,8 @@ public abstract class State : ControlNode
 			T added = behaviour as T;
 			if (added != null)
 			{
-				List<T> live = list.FindAll(o => o != null);  // a destroyed one is gone
-				live.Add(added);
+				List<T> live = list.FindAll(o => o);  // a destroyed one is gone
+				if (added) live.Add(added);
 				SyncList(list, live, onAdded, onRemoved);
 			}
 		});
