@@ -376,6 +376,31 @@ namespace Game.Tests
             Assert.Contains("validation finished, no unchecked games left", output);
         }
 
+        /// <summary>J49 on a desktop: the desktop skier's sound controller finds the scene's desktop sounds, so the validator
+        /// replays the unchecked game and sends its verdict.</summary>
+        [Fact]
+        public void J49_OnADesktopTheValidatorReplaysWithTheDesktopSkierSoundsAndSendsItsVerdict()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("admin", App.Core.Global.EncodeValue("secret"));
+            server.AddGame(server.AddPlayer("Ben", "b1"), 1, 5000, "wj5NCjEIlTAYPCCVMCohCAISABICGAESAhgCEgIYAxICGAQSAhgFKgcaBRUzI/O/QPcOSLtyIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIvQUqA8I+ADINCgASABgBIgNCZW4qADgBQAE\\61");
+            Player.ModeStart.Pending = "ModeGameValidation,AdminUser=admin,AdminPass=secret,CurrentTrackName=Kitzbuehel,CurrentTrackId=1,CurrentWeather=SUN,"
+                + "CurrentGameMode=DEFAULT,CurrentTournamentId=-1,MaxQuantity=10,QualifiedMinPosition=1,QualifiedMaxPosition=10";
+            Application.dataPath = RacePlay.Assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "validation-" + Path.GetRandomFileName());
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(RacePlay.Assets));
+            var output = new StringWriter();
+            using (var host = new GameServer.GameServerHost(server, 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try { Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines("Player/examples/validation.txt")), output); }
+                finally { Environment.SetEnvironmentVariable("GAME_SERVER", null); }
+            }
+            Assert.DoesNotContain("[Exception]", output.ToString());
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Ben&level=-1", output.ToString());
+        }
+
         /// <summary>The scene's game mode stays the validation's (ModeRace's Initialize starts a race in DEFAULT): the unchecked
         /// games are asked of the mode's race class.</summary>
         [Fact]
