@@ -376,6 +376,27 @@ namespace Game.Tests
             Assert.Contains("validation finished, no unchecked games left", output);
         }
 
+        /// <summary>J49 with KeepDisqualified: the disqualified game stays unchecked on the server, and the one run judges the
+        /// others after it.</summary>
+        [Fact]
+        public void J49_KeepingTheDisqualifiedGameUncheckedTheValidatorJudgesEveryOtherUncheckedGameInOneRun()
+        {
+            const string Data = "wj5NCjEIlTAYPCCVMCohCAISABICGAESAhgCEgIYAxICGAQSAhgFKgcaBRUzI/O/QPcOSLtyIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIvQUqA8I+ADINCgASABgBIgNCZW4qADgBQAE\\61";
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("admin", App.Core.Global.EncodeValue("secret"));
+            server.AddGame(server.AddPlayer("Ben", "b1"), 1, 5000, Data);  // his data's time is 6.165 s: the first, disqualified
+            server.AddGame(server.AddPlayer("Anna", "a1"), 1, 6165, Data);
+            server.AddGame(server.AddPlayer("Cleo", "c1"), 1, 6165, Data);
+            Player.ModeStart.Pending = "ModeGameValidation,AdminUser=admin,AdminPass=secret,CurrentTrackName=Kitzbuehel,CurrentTrackId=1,CurrentWeather=SUN,"
+                + "CurrentGameMode=DEFAULT,CurrentTournamentId=-1,MaxQuantity=10,QualifiedMinPosition=1,QualifiedMaxPosition=10,KeepDisqualified=true";
+            string output = PluginBootTests.RunOnDevice(server, "validation.txt", 100);
+
+            Assert.DoesNotContain("nick=Ben&level", output);  // kept unchecked
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Anna&level=2", output);
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Cleo&level=2", output);
+            Assert.Contains("validation finished, no unchecked games left", output);
+        }
+
         /// <summary>J49 on a desktop: the desktop skier's sound controller finds the scene's desktop sounds, so the validator
         /// replays the unchecked game and sends its verdict.</summary>
         [Fact]

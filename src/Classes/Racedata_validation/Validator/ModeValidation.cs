@@ -137,6 +137,13 @@ public abstract class ModeValidation : ModeRace
 				ValidateNext();
 				break;
 			case gS.SEND:
+				if (KeepDisqualified)
+				{
+					// the games kept unchecked stay before the next one: the list is fetched anew, which the one sent has left
+					FetchUncheckedGames();
+					apx--;
+					break;
+				}
 				ValidateNext();
 				break;
 		}
