@@ -4,7 +4,9 @@
 // answered "<OK;results" or "<ERROR;reason") and sends its own commands (">Name;args"), one at a time, each
 // once the game has answered the one before (">OK" or ">ERROR") and the pipe has been quiet for a moment (the
 // game reads the pipe a line at a time through a buffered stream, so lines written together would wait).
-// Values are escaped as the game escapes them (\92 \61 \38 \10 \59).
+// Values are escaped as the game escapes them (\92 \61 \38 \10 \59). A line "when TEXT" among the commands holds the next
+// ones back until the game's output shows TEXT after the commands before it were answered (a user who clicks once the game
+// shows something).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -24,6 +26,8 @@ namespace Launcher
 		private bool loggedIn;
 		private bool waitingForAnswer;
 		private readonly Stopwatch sinceLastWrite = Stopwatch.StartNew();
+		private readonly StringBuilder output = new StringBuilder();
+		private int whenFrom = -1;
 
 		/// <summary>How long the pipe stays quiet before the next command goes out.</summary>
 		public static readonly TimeSpan QuietTime = TimeSpan.FromMilliseconds(200);
@@ -68,7 +72,6 @@ namespace Launcher
 				{
 					toGame.DisposeLocalCopyOfClientHandle();
 					fromGame.DisposeLocalCopyOfClientHandle();
-					var output = new StringBuilder();
 					game.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
 					game.BeginOutputReadLine();
 					var writer = new StreamWriter(toGame, new ASCIIEncoding());
@@ -120,6 +123,19 @@ namespace Launcher
 			{
 				if (!loggedIn || waitingForAnswer || commands.Count == 0 || sinceLastWrite.Elapsed < QuietTime)
 				{
+					return;
+				}
+				if (commands.Peek().StartsWith("when "))
+				{
+					lock (output)
+					{
+						if (whenFrom < 0) whenFrom = output.Length;
+						if (output.ToString(whenFrom, output.Length - whenFrom).Contains(commands.Peek().Substring(5)))
+						{
+							commands.Dequeue();
+							whenFrom = -1;
+						}
+					}
 					return;
 				}
 				waitingForAnswer = true;

@@ -44,7 +44,8 @@ namespace Game.Tests
         public void LauncherMutesAndUnmutesTheSkiSoundDuringARunAndItsAppQuitQuits()
         {
             // a first start on a copy of the assets (the server stand-in answers the menu's country check); the Player's
-            // input starts a training run, the launcher's commands mute and unmute once it is under way, then quit
+            // input starts a training run; the launcher's commands (stubs/Launcher/examples/mute-race.txt) wait for the run's
+            // ski sound, mute it, unmute it, then quit
             string root = ToolsTests.FindRoot(), temp = Path.Combine(Path.GetTempPath(), "launcher-" + Path.GetRandomFileName());
             foreach (string file in Directory.GetFiles(Path.Combine(root, "Assets"), "*", SearchOption.AllDirectories))
             {
