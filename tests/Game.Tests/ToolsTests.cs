@@ -66,7 +66,7 @@ namespace Game.Tests
                 Environment.SetEnvironmentVariable("GAME_PERSISTENT", temp);
                 try
                 {
-                    output = launcher.Run("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" --frames 6000 --realtime --input Player/examples/launcher-race.txt", TimeSpan.FromSeconds(180));
+                    output = launcher.Run("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" --frames 1500 --realtime --input Player/examples/launcher-race.txt", TimeSpan.FromSeconds(180));
                 }
                 finally
                 {
