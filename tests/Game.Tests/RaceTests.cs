@@ -285,6 +285,28 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J18_ASecondLoadOfTheTrackInOneStartDrawsOneHudAndOneAdBanner()
+        {
+            // two races in one start, the track loaded again for the second (Player/examples/race-two-loads.txt)
+            int first = 0, second = 0;
+            var errors = new System.Collections.Generic.List<string>();
+            Action<LogType, string> onLog = (type, text) => { if (type == LogType.Error) errors.Add(text); };
+            EngineLoop.LogWritten += onLog;
+            try
+            {
+                RacePlay.BootAndPlay("race-two-loads.txt", 700, frame =>
+                {
+                    if (frame == 200) first = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, "GUIText \\(").Count;
+                    if (frame == 600) second = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, "GUIText \\(").Count;
+                });
+            }
+            finally { EngineLoop.LogWritten -= onLog; }
+            Assert.True(State.Get<StateGameRaceRacing>().IsActive());  // the second run is under way
+            Assert.Equal(first, second);  // the HUD's texts of the track loaded again, not of both loads
+            Assert.DoesNotContain(errors, e => e.Contains("Unexpected error"));  // one AdBanner at its path
+        }
+
+        [Fact]
         public void J21_ThePauseMenuStopsTheRaceResumeCountsBackInAndRestartRunsItAnewToTheFinish()
         {
             float pausedAt = 0f;
@@ -352,6 +374,52 @@ namespace Game.Tests
             Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Ben&level=-1", output);
             Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Anna&level=2", output);
             Assert.Contains("validation finished, no unchecked games left", output);
+        }
+
+        /// <summary>J49 with KeepDisqualified: the disqualified game stays unchecked on the server, and the one run judges the
+        /// others after it.</summary>
+        [Fact]
+        public void J49_KeepingTheDisqualifiedGameUncheckedTheValidatorJudgesEveryOtherUncheckedGameInOneRun()
+        {
+            const string Data = "wj5NCjEIlTAYPCCVMCohCAISABICGAESAhgCEgIYAxICGAQSAhgFKgcaBRUzI/O/QPcOSLtyIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIvQUqA8I+ADINCgASABgBIgNCZW4qADgBQAE\\61";
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("admin", App.Core.Global.EncodeValue("secret"));
+            server.AddGame(server.AddPlayer("Ben", "b1"), 1, 5000, Data);  // his data's time is 6.165 s: the first, disqualified
+            server.AddGame(server.AddPlayer("Anna", "a1"), 1, 6165, Data);
+            server.AddGame(server.AddPlayer("Cleo", "c1"), 1, 6165, Data);
+            Player.ModeStart.Pending = "ModeGameValidation,AdminUser=admin,AdminPass=secret,CurrentTrackName=Kitzbuehel,CurrentTrackId=1,CurrentWeather=SUN,"
+                + "CurrentGameMode=DEFAULT,CurrentTournamentId=-1,MaxQuantity=10,QualifiedMinPosition=1,QualifiedMaxPosition=10,KeepDisqualified=true";
+            string output = PluginBootTests.RunOnDevice(server, "validation.txt", 100);
+
+            Assert.DoesNotContain("nick=Ben&level", output);  // kept unchecked
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Anna&level=2", output);
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Cleo&level=2", output);
+            Assert.Contains("validation finished, no unchecked games left", output);
+        }
+
+        /// <summary>J49 on a desktop: the desktop skier's sound controller finds the scene's desktop sounds, so the validator
+        /// replays the unchecked game and sends its verdict.</summary>
+        [Fact]
+        public void J49_OnADesktopTheValidatorReplaysWithTheDesktopSkierSoundsAndSendsItsVerdict()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("admin", App.Core.Global.EncodeValue("secret"));
+            server.AddGame(server.AddPlayer("Ben", "b1"), 1, 5000, "wj5NCjEIlTAYPCCVMCohCAISABICGAESAhgCEgIYAxICGAQSAhgFKgcaBRUzI/O/QPcOSLtyIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIvQUqA8I+ADINCgASABgBIgNCZW4qADgBQAE\\61");
+            Player.ModeStart.Pending = "ModeGameValidation,AdminUser=admin,AdminPass=secret,CurrentTrackName=Kitzbuehel,CurrentTrackId=1,CurrentWeather=SUN,"
+                + "CurrentGameMode=DEFAULT,CurrentTournamentId=-1,MaxQuantity=10,QualifiedMinPosition=1,QualifiedMaxPosition=10";
+            Application.dataPath = RacePlay.Assets;
+            Application.platform = RuntimePlatform.LinuxPlayer;
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "validation-" + Path.GetRandomFileName());
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(RacePlay.Assets));
+            var output = new StringWriter();
+            using (var host = new GameServer.GameServerHost(server, 0))
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + host.Port);
+                try { Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines("Player/examples/validation.txt")), output); }
+                finally { Environment.SetEnvironmentVariable("GAME_SERVER", null); }
+            }
+            Assert.DoesNotContain("[Exception]", output.ToString());
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Ben&level=-1", output.ToString());
         }
 
         /// <summary>The scene's game mode stays the validation's (ModeRace's Initialize starts a race in DEFAULT): the unchecked
