@@ -193,26 +193,15 @@ namespace Networking
         {
             ToggleTarget();
         }
-
-        /// <summary>The same as FadeAndInvoke, under the names that the duel screens call.</summary>
-        public void Show(State state, Action run)
-        {
-            FadeAndInvoke(state, run);
-        }
-
-        public void Request(State state, Action run)
-        {
-            FadeAndInvoke(state, run);
-        }
     }
+}
 
-    public static class FadeTransitionExtensions
+public static class FadeTransitionExtensions
+{
+    /// <summary>Closes the user sub menu if the screen has one, then runs the action (the race's screens have none): the menu bar screens' DialogService.CloseAndRun.</summary>
+    public static void CloseAndRun(this Networking.FadeTransition subMenu, State state, System.Action run)
     {
-        /// <summary>Closes the user sub menu if the screen has one, then runs the action (the race start menu has none).</summary>
-        public static void CloseAndRun(this FadeTransition subMenu, State state, Action run)
-        {
-            if (subMenu != null) subMenu.FadeAndInvoke(state, run);
-            else run();
-        }
+        if (subMenu != null) subMenu.FadeAndInvoke(state, run);
+        else run();
     }
 }

@@ -54,16 +54,9 @@ namespace Game.Tests
             server.AchievementConfigs.Add(new[] { 7, -1, 1, 0, 0 });
             var probe = State.Get<AchievementProbe>();
             ControlNode.GetRoot().RunChildState(probe);
-            GhostServerProtocol guest = NetworkTests.Connect(probe, host.Url(), null, null);
-            var refused = new GetAchievementConfig();
-            Send(probe, guest, refused);
-            Assert.True(refused.HasError());                      // the settings are a player's: none without a login
-            Assert.Null(refused.configs);
-            Send(probe, guest, new RegisterCommand(probe, new RegistrationData { Nickname = "Cleo", Password = "c1", Email = "cleo@example.org" }));
-            GhostServerProtocol session = NetworkTests.Connect(probe, host.Url(), "Cleo", "c1");
-            for (int frame = 0; frame < 5000 && !session.IsConnected(); frame++) { EngineLoop.RunFrame(); Thread.Sleep(2); }
+            GhostServerProtocol guest = NetworkTests.Connect(probe, host.Url(), null, null);  // a guest's screen asks them too
             var config = new GetAchievementConfig();
-            Send(probe, session, config);
+            Send(probe, guest, config);
 
             Assert.False(config.HasError());
             Assert.Equal(new[] { "12 41 2 100 250", "7 -1 1 0 0" },

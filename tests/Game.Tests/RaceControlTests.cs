@@ -76,5 +76,18 @@ namespace Game.Tests
             Assert.True(finished, "the run after the Controls races to its finish");
             Assert.True(replaySpeed, "its replay shows \"1x\"");
         }
+
+        [Fact]
+        public void J21_J23_ThePauseMenusControlsOpenTheControlSettingsAndTheResumedRunFinishes()
+        {
+            bool controls = false, finished = false;
+            RacePlay.BootAndPlay("race-pause-controls.txt", 800, frame =>
+            {
+                controls |= EngineLoop.GuiText.Contains("\"Camera tilt\"");
+                finished |= State.Get<StateGameRaceFinished>().IsActive();
+            });
+            Assert.True(controls, "the pause menu's Controls open the control settings");
+            Assert.True(finished, "the resumed run finishes");
+        }
     }
 }

@@ -1267,11 +1267,11 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
     }
 
     private void HandleButtonClicked_Settings(Button btn) {
-        DialogService.FadeAndInvoke(this, () => this.OnMenuButton(btn));
+        DialogService.CloseAndRun(this, () => this.OnMenuButton(btn));
     }
 
     private void HandleButtonClicked_Credits(Button btn) {
-        DialogService.FadeAndInvoke(this, () => this.OnMenuButton(btn));
+        DialogService.CloseAndRun(this, () => this.OnMenuButton(btn));
     }
 
     private void HandleUserMenuClicked_UserEntrySelected(Button btn) {

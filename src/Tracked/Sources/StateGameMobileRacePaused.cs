@@ -54,7 +54,7 @@ public class StateGameMobileRacePaused : StateGameRacePaused
     
     void ButtonControls_Click(Button sender)
     {
-        DialogService.FadeAndInvoke(this, () => this.OnButtonClicked(sender));
+        DialogService.CloseAndRun(this, () => this.OnButtonClicked(sender));
     }
     
     void ButtonShop_Click(Button sender)

@@ -50,7 +50,7 @@ public class StateGameMobileRaceDisqualified : StateGameRaceDisqualified
 
     private void ButtonControlsOnClick(Button button)
     {
-        DialogService.FadeAndInvoke(this, () => this.HandleButtonClick(button));
+        DialogService.CloseAndRun(this, () => this.HandleButtonClick(button));
     }
 
     private void ButtonShopOnClick(Button button)

@@ -67,7 +67,7 @@ public class StateGameMobileRaceFinished : StateGameRaceFinished
 
     private void ButtonControlsOnClick(Button sender)
     {
-        DialogService.FadeAndInvoke(this, () => this.OnSettingsButton(sender));
+        DialogService.CloseAndRun(this, () => this.OnSettingsButton(sender));
     }
 
     private void ButtonShopOnClick(Button sender)

@@ -111,6 +111,6 @@ public class StateGameMobileRaceFinishedDuel : StateGameRaceFinishedDuel
 
 	private void ButtonPressedControls(Button vButton)
 	{
-		DialogService.Show(this, () => this.OnButtonPressed(vButton));
+		DialogService.CloseAndRun(this, () => this.OnButtonPressed(vButton));
 	}
 }

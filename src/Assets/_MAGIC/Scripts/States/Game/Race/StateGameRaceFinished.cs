@@ -241,7 +241,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 		};
 		
 		ButtonSettings.OnClick = (Button btn) => {
-			DialogService.FadeAndInvoke(this, () => { OnSettingsButton(btn); });
+			DialogService.CloseAndRun(this, () => { OnSettingsButton(btn); });
 		};
 		
 		_isExtraTrack = false;

@@ -186,7 +186,7 @@ public class StateGameRaceDisqualified : StateGameMenuBar
 
 	private void OnSettingsClicked(Button button)
 	{
-		DialogService.FadeAndInvoke(this, delegate
+		DialogService.CloseAndRun(this, delegate
 		{
 			HandleButtonClick(button);
 		});

@@ -427,12 +427,12 @@ public class StateGameRaceStartDuel : StateGameMenuBar
 
     private void OnMenuConfig(Button sender)
     {
-        DialogService.Request(this, () => OnButtonClicked(sender));
+        DialogService.CloseAndRun(this, () => OnButtonClicked(sender));
     }
 
     private void OnAvatarChanging(Button sender)
     {
-        DialogService.Request(this, () => OnButtonClicked(sender));
+        DialogService.CloseAndRun(this, () => OnButtonClicked(sender));
     }
 
     private float CreditExpireTimestamp;

@@ -49,7 +49,7 @@ public partial class StateGameMenuMain
         /// <param name="n">button instance calling the callback</param>
     private void OnPressButtonSettings(Magic.Gui.Unity.Controls.Button n) 
     {
-        DialogService.FadeAndInvoke(this, () => HandleButton(n));
+        DialogService.CloseAndRun(this, () => HandleButton(n));
     }
 
         /// <summary>
@@ -59,7 +59,7 @@ public partial class StateGameMenuMain
         /// <param name="n">button instance calling the callback</param>
     private void OnPressButtonCredits(Magic.Gui.Unity.Controls.Button n) 
     {
-        DialogService.FadeAndInvoke(this, () => HandleButton(n));
+        DialogService.CloseAndRun(this, () => HandleButton(n));
     }
 
         /// <summary>
