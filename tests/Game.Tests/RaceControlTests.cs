@@ -83,7 +83,7 @@ namespace Game.Tests
             bool controls = false, finished = false;
             RacePlay.BootAndPlay("race-pause-controls.txt", 800, frame =>
             {
-                controls |= EngineLoop.GuiText.Contains("\"Camera tilt\"");
+                controls |= State.Get<StateGameMobileRaceControls>().IsActive() && EngineLoop.GuiText.Contains("HorizontalSlider");
                 finished |= State.Get<StateGameRaceFinished>().IsActive();
             });
             Assert.True(controls, "the pause menu's Controls open the control settings");
