@@ -20,7 +20,7 @@ namespace GameServer
             public string Key = string.Empty;
             /// <summary>Items granted on the server that the client has not merged yet (getinventory's second value).</summary>
             public readonly ItemCounts Pending = new ItemCounts();
-            /// <summary>The timestamps of the transfers taken (virtualpurchase): each is taken once.</summary>
+            /// <summary>The transfers taken (virtualpurchase: timestamp, source, price, item, count): each is taken once.</summary>
             public readonly HashSet<string> Transfers = new HashSet<string>();
         }
 
@@ -185,7 +185,8 @@ namespace GameServer
         }
 
         /// <summary>A transfer of the client's inventory: the source's count is paid (refused when the installation has too
-        /// few), the item's count is added; a transfer sent again (its timestamp) is answered without being taken again.</summary>
+        /// few), the item's count is added; a transfer sent again (its timestamp and items: one installation records several
+        /// in one millisecond, as MergeItems and a bundle's contents do) is answered without being taken again.</summary>
         private string VirtualPurchase(Dictionary<string, string> args)
         {
             const string name = "virtualpurchase";
@@ -193,7 +194,8 @@ namespace GameServer
             string item = Arg(args, "item"), source = Arg(args, "sourceitem");
             int quantity = IntArg(args, "quantity"), price = IntArg(args, "sourcequantity");
             if (item.Length == 0 || quantity < 0 || price < 0) return Error(name, E.ERROR_WRONGARGUMENTS, "no such transfer");
-            if (inventory.Transfers.Contains(Arg(args, "timestamp"))) return Ok(name);
+            string transfer = string.Join(",", Arg(args, "timestamp"), source, price, item, quantity);
+            if (inventory.Transfers.Contains(transfer)) return Ok(name);
             if (price > 0)
             {
                 int have = inventory.Items.GetCount(source);
@@ -201,7 +203,7 @@ namespace GameServer
                 inventory.Items.Set(source, have - price);
             }
             inventory.Items.Set(item, inventory.Items.GetCount(item) + quantity);
-            inventory.Transfers.Add(Arg(args, "timestamp"));
+            inventory.Transfers.Add(transfer);
             return Ok(name);
         }
 

@@ -388,17 +388,15 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J31_ATransferSentAgainAtTheNextStartIsTakenOnce()
+        public void J31_TransfersOfOneMillisecondAreEachTakenAndOneSentAgainAtTheNextStartIsTakenOnce()
         {
             NetworkProbe probe = Probe<NetworkProbe>();
             GhostServerProtocol guest = Connect(probe, host.Url(), null, null);
-            var credits = new ItemCounts();
-            credits.Set("credits", 100);
-            Send(probe, guest, new GameServerCalls.SetInventoryRequest(probe, "WorldCup", credits.Serialize("inv1"), false));
+            // the admin's gift and the purchase recorded in one millisecond (one timestamp), as a fast client records them
+            var gift = new InAppInventory.TransferRecord { sourceId = "admin", sourceCount = 0, destId = "credits", destCount = 100, timestamp = 1765400000000 };
             var bought = new InAppInventory.TransferRecord { sourceId = "credits", sourceCount = 30, destId = "ski_2", destCount = 1, timestamp = 1765400000000 };
-            var first = new GameServerCalls.VirtualPurchaseRequest(probe, "WorldCup", bought);
             var again = new GameServerCalls.VirtualPurchaseRequest(probe, "WorldCup", bought);
-            Send(probe, guest, first);
+            Send(probe, guest, new GameServerCalls.VirtualPurchaseRequest(probe, "WorldCup", gift), new GameServerCalls.VirtualPurchaseRequest(probe, "WorldCup", bought));
             Send(probe, guest, again);
             Assert.False(again.HasError());
             string installation = Global.LoadOrCreateInstallationId();
