@@ -109,7 +109,8 @@ namespace Game.Tests
             EngineLoop.RunFrame();
             Assert.DoesNotContain("Anna", Saved("Profiles"));
             Assert.Equal("Ben", profiles.CurrentProfile.Player.Nickname);
-            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
+            // no server answers the boot's country check: whether its refusal is logged before the end depends on the frames' speed
+            Assert.DoesNotContain(log, l => l.StartsWith("Error") && !l.StartsWith("Error NETWORK|"));
         }
 
         [Fact]
