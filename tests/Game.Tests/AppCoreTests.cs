@@ -122,8 +122,7 @@ namespace Game.Tests
             EngineLoop.RunFrame();
             Assert.DoesNotContain("Anna", Saved("Profiles"));
             Assert.Equal("Ben", profiles.CurrentProfile.Player.Nickname);
-            // no server answers the boot's country check: whether its refusal is logged before the end depends on the frames' speed
-            Assert.DoesNotContain(log, l => l.StartsWith("Error") && !l.StartsWith("Error NETWORK|"));
+            Assert.DoesNotContain(log, l => l.StartsWith("Error"));
         }
 
         [Fact]
