@@ -78,15 +78,18 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J21_J23_ThePauseMenusControlsOpenTheControlSettingsAndTheResumedRunFinishes()
+        public void J21_J23_ThePauseMenusControlsOpenTheControlSettingsAHeldTapClosesThemWithoutARestartAndTheResumedRunFinishes()
         {
-            bool controls = false, finished = false;
+            bool controls = false, closed = false, finished = false;
             RacePlay.BootAndPlay("race-pause-controls.txt", 800, frame =>
             {
                 controls |= State.Get<StateGameMobileRaceControls>().IsActive() && EngineLoop.GuiText.Contains("HorizontalSlider");
+                // the tap held 175-177 above the pause menu's Restart closes the controls; the race stays paused, not restarted
+                if (frame == 178) closed = !State.Get<StateGameMobileRaceControls>().IsActive() && State.Get<StateGameRacePaused>().IsActive();
                 finished |= State.Get<StateGameRaceFinished>().IsActive();
             });
             Assert.True(controls, "the pause menu's Controls open the control settings");
+            Assert.True(closed, "the held tap closes them and does not restart the race");
             Assert.True(finished, "the resumed run finishes");
         }
     }

@@ -38,6 +38,12 @@ public class StateGameRacePaused : StateGameMenuBar
 		base.OnExit();
 	}
 
+	public override void UpdateOrdered()
+	{
+		base.UpdateOrdered();
+		CanvasContent.Visible = GetCurrentState() == null;  // a sub screen (the control settings, the shop) covers the buttons: they take no press
+	}
+
 	public override void OnBackPressed(ref bool block)
 	{
 		block = true;
