@@ -105,6 +105,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J9_J26_AfterSwipesOnTheTrackListTheUserMenuOverTheCardsTakesLogoutAndNoCardBeneathTakesTheClick()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));
+            string track = null;
+            RacePlay.BootAndPlay("menu-swipe-user.txt", 305, frame =>
+            {
+                if (frame == 284) track = State.Get<StateGameMenuTrackSelection>().CurrentTrack.Name;  // before Logout (285)
+            }, server);
+            Assert.True(State.Get<StateConfirm>().IsActive(), "Logout asks its question");
+            Assert.Equal(track, State.Get<StateGameMenuTrackSelection>().CurrentTrack.Name);  // the card under Logout took no click
+            RacePlay.Quit();
+        }
+
+        [Fact]
         public void ConsoleScreenIsDrawnFromItsMxmlAndItsButtonsRunTheStatesHandlers()
         {
             StateConsole console = BootAndOpen<StateConsole>();
