@@ -1,7 +1,7 @@
 // Stand-in for the game's server (not rebuilt): the achievement commands of AchievementManager. sendachievements keeps
 // the triggered achievements (id and count) that a player sends with the credit of a game the stand-in started
 // (newgame); getachievements answers a player's kept ones; getrankinfo answers the player's place on each competition of
-// the calendars (GhostServer.AddCalendarTrack) that he has a time on.
+// the calendars (GhostServer.AddCalendarTrack) that he has a time on, and on each tournament, with whether he qualified for it.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -53,14 +53,18 @@ namespace GameServer
                 }
                 case "getrankinfo":
                 {
-                    // each competition of the calendars that the player has a time on: (its id over all editions, his place from 0, his time, finished, promoted)
+                    // each competition of the calendars that the player has a time on, and each tournament: (its id over all editions,
+                    // his place from 0 (-1: none), his time (0: none), finished, promoted: he qualified for the tournament)
                     var ranks = new List<string>();
                     foreach (List<CalendarTrack> calendar in calendars.Values)
                         for (int i = 0; i < calendar.Count; i++)
                         {
                             Dictionary<string, int> best;
-                            if (!results.TryGetValue(calendar[i].TrackId + "," + calendar[i].WeatherId + "," + calendar[i].RaceClass, out best) || !best.ContainsKey(me.Nick)) continue;
-                            ranks.Add("(" + calendar[i].Id + "," + best.Values.Count(t => t < best[me.Nick]) + "," + best[me.Nick] + "," + (calendar[i].EndMs <= NowMs() ? 1 : 0) + ",0)");
+                            string key = calendar[i].IsQualifier ? calendar[i].TrackId + "," + calendar[i].WeatherId + "," + calendar[i].RaceClass : TournamentKey(calendar[i].Id);
+                            bool hasTime = results.TryGetValue(key, out best) && best.ContainsKey(me.Nick);
+                            if (!hasTime && calendar[i].IsQualifier) continue;
+                            bool promoted = !calendar[i].IsQualifier && Qualifiers(calendar[i]).Any(r => r.Key == me.Nick);
+                            ranks.Add("(" + calendar[i].Id + "," + (hasTime ? best.Values.Count(t => t < best[me.Nick]) : -1) + "," + (hasTime ? best[me.Nick] : 0) + "," + (calendar[i].EndMs <= NowMs() ? 1 : 0) + "," + (promoted ? 1 : 0) + ")");
                         }
                     return Ok(name, "(" + string.Join(",", ranks) + ")");
                 }

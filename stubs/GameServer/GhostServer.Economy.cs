@@ -1,6 +1,7 @@
 // Stand-in for the game's server (not rebuilt): the commands of the register form's data, the installations' push registration and the inventory (sessionless: kept
 // per installation id, as StateGetInventory, StateSetInventory and StateSendVirtualPurchases send them), the competition
-// calendar of an edition, the ghosts (the data of each player's best run on a track, as sendgame brought it) and the
+// calendar of an edition (a tournament on it is raced by the first places of its track's qualifier: starttournamentmode),
+// the ghosts (the data of each player's best run on a track or tournament, as sendgame brought it) and the
 // in-app purchase vouchers (IabManager asks /iab/IabRedeem.php; an order is paid only when a test registered it).
 using System;
 using System.Collections.Generic;
@@ -30,6 +31,8 @@ namespace GameServer
             public bool IsQualifier;
             public long StartMs, EndMs;
             public string Track;
+            /// <summary>A tournament's: how many of the first places of the qualifier's ranking on its track qualify for it.</summary>
+            public int Qualified;
         }
 
         private class Ghost
@@ -77,14 +80,15 @@ namespace GameServer
             lock (sync) return InventoryOf(installationId).Items.GetCount(item);
         }
 
-        /// <summary>A track of an edition's competition calendar, from start to end (with the track's name when given).</summary>
-        public void AddCalendarTrack(string edition, int trackId, int weatherId, int raceClass, bool qualifier, DateTime start, DateTime end, string track = null)
+        /// <summary>A track of an edition's competition calendar, from start to end (with the track's name when given); a tournament
+        /// (not a qualifier) is open to the first `qualified` places of the qualifier's ranking on its track.</summary>
+        public void AddCalendarTrack(string edition, int trackId, int weatherId, int raceClass, bool qualifier, DateTime start, DateTime end, string track = null, int qualified = 0)
         {
             lock (sync)
             {
                 List<CalendarTrack> calendar;
                 if (!calendars.TryGetValue(edition, out calendar)) calendars[edition] = calendar = new List<CalendarTrack>();
-                calendar.Add(new CalendarTrack { Id = calendars.Values.Sum(c => c.Count) + 1, TrackId = trackId, WeatherId = weatherId, RaceClass = raceClass, IsQualifier = qualifier, StartMs = ToMs(start), EndMs = ToMs(end), Track = track });
+                calendar.Add(new CalendarTrack { Id = calendars.Values.Sum(c => c.Count) + 1, TrackId = trackId, WeatherId = weatherId, RaceClass = raceClass, IsQualifier = qualifier, StartMs = ToMs(start), EndMs = ToMs(end), Track = track, Qualified = qualified });
             }
         }
 
@@ -209,7 +213,7 @@ namespace GameServer
 
         /// <summary>The server's time, the edition's calendar as the track activation's XML (its Track elements, as the client's
         /// XmlTrackActivatorContainer reads them; each track enabled while it
-        /// runs) and the number of its tracks.</summary>
+        /// runs; a tournament's qualification threshold: the time of its last qualified place) and the number of its tracks.</summary>
         private string GetCompetitionCalendar(Dictionary<string, string> args)
         {
             List<CalendarTrack> calendar;
@@ -221,10 +225,45 @@ namespace GameServer
                 CalendarTrack t = calendar[i];
                 xml.Append("<Track Id=\"" + t.Id + "\"" + (t.Track != null ? " Track=\"" + t.Track + "\"" : "") + " TrackId=\"" + t.TrackId + "\" WeatherId=\"" + t.WeatherId + "\" RaceClass=\"" + t.RaceClass
                     + "\" IsQualifier=\"" + (t.IsQualifier ? "true" : "false") + "\" IsEnabled=\"" + (t.StartMs <= now && now < t.EndMs ? "true" : "false")
+                    + (t.IsQualifier ? "" : "\" QualificationThreshold=\"" + Qualifiers(t).Select(r => r.Value).DefaultIfEmpty(0).Last())
                     + "\" TimeEnable=\"" + t.StartMs + "\" TimeStart=\"" + t.StartMs + "\" TimeEnd=\"" + t.EndMs + "\" />");
             }
             xml.Append("</TrackActivation>");
             return Ok("getcompetitioncalendar", now, xml.ToString(), calendar.Count);
+        }
+
+        /// <summary>The key of a calendar tournament's results and ghosts (its id).</summary>
+        private static string TournamentKey(int id)
+        {
+            return "tournament " + id;
+        }
+
+        /// <summary>The calendar's tournament of that id (null if none).</summary>
+        private CalendarTrack FindTournament(int id)
+        {
+            return calendars.Values.SelectMany(c => c).FirstOrDefault(t => !t.IsQualifier && t.Id == id);
+        }
+
+        /// <summary>The players that qualified for the tournament: the first of the qualifier's ranking on its track (the track's
+        /// results in its weather and game mode), as many as the tournament takes, fastest first.</summary>
+        private List<KeyValuePair<string, int>> Qualifiers(CalendarTrack tournament)
+        {
+            Dictionary<string, int> best;
+            results.TryGetValue(tournament.TrackId + "," + tournament.WeatherId + "," + tournament.RaceClass, out best);
+            return (best ?? new Dictionary<string, int>()).OrderBy(r => r.Value).Take(tournament.Qualified).ToList();
+        }
+
+        /// <summary>starttournamentmode: the tournament of the track and game mode that runs now, for a player who qualified:
+        /// code, id, title, open, capacity, message (none: the race starts), track, weather, tournament id, start, end.</summary>
+        private string StartTournamentMode(Player me, Dictionary<string, string> args)
+        {
+            const string name = "starttournamentmode";
+            CalendarTrack t = calendars.Values.SelectMany(c => c).FirstOrDefault(c => !c.IsQualifier && c.TrackId == IntArg(args, "trackid") && c.RaceClass == IntArg(args, "raceclass"));
+            if (t == null) return Error(name, E.ERROR_NOTOURNAMENT, "no tournament on track " + Arg(args, "trackid"));
+            if (NowMs() < t.StartMs) return Error(name, E.ERROR_TOURNAMENTNOTSTARTED, "the tournament has not started");
+            if (NowMs() >= t.EndMs) return Error(name, E.ERROR_TOURNAMENTOVER, "the tournament is over");
+            if (!Qualifiers(t).Any(r => r.Key == me.Nick)) return Error(name, E.ERROR_NOTQUALIFIED, me.Nick + " did not qualify");
+            return Ok(name, "T" + t.Id, t.Id, t.Track ?? string.Empty, 1, t.Qualified, string.Empty, t.TrackId, t.WeatherId, t.Id, t.StartMs, t.EndMs);
         }
 
         private void KeepGhost(string key, string nick, string data)
@@ -266,6 +305,7 @@ namespace GameServer
 
         private static string GhostKey(Dictionary<string, string> args)
         {
+            if (args.ContainsKey("tournamentid")) return TournamentKey(IntArg(args, "tournamentid"));
             return IntArg(args, "trackid") + "," + IntArg(args, "weatherid") + "," + IntArg(args, "raceclass");
         }
 
@@ -273,8 +313,8 @@ namespace GameServer
         /// player; nearest a time in ms): its id, its data and "((ghost's entry),(my entry))".</summary>
         private string GetGhost(string name, Player me, Dictionary<string, string> args)
         {
-            if (args.ContainsKey("tournamentid") || args.ContainsKey("privatetournamentid"))
-                return Error(name, E.ERROR_NOTOURNAMENT, "no ghosts are kept for tournaments");
+            if (args.ContainsKey("privatetournamentid"))
+                return Error(name, E.ERROR_NOTOURNAMENT, "no ghosts are kept for private tournaments");
             string key = GhostKey(args);
             List<KeyValuePair<string, int>> runs = GhostRuns(key);
             string parameter = Arg(args, "parameter");
@@ -303,8 +343,8 @@ namespace GameServer
         private string GetMultiGhosts(Player me, Dictionary<string, string> args)
         {
             const string name = "getmultighosts";
-            if (args.ContainsKey("tournamentid") || args.ContainsKey("privatetournamentid"))
-                return Error(name, E.ERROR_NOTOURNAMENT, "no ghosts are kept for tournaments");
+            if (args.ContainsKey("privatetournamentid"))
+                return Error(name, E.ERROR_NOTOURNAMENT, "no ghosts are kept for private tournaments");
             string key = GhostKey(args);
             List<KeyValuePair<string, int>> runs = GhostRuns(key);
             int mine = runs.FindIndex(r => r.Key == me.Nick);

@@ -232,7 +232,9 @@ namespace GameServer
             switch (name)
             {
                 case "newgame":
-                    me.Game = Key(args);
+                    if (args.ContainsKey("tournamentid") && FindTournament(IntArg(args, "tournamentid")) == null)
+                        return Error(name, E.ERROR_NOTOURNAMENT, "no tournament " + Arg(args, "tournamentid"));
+                    me.Game = ResultKey(args);
                     issuedCredits.Add(session.Id * 100 + 1);
                     return Ok(name, session.Id * 100 + 1, GameCreditMs);  // the credit and how long it is valid (milliseconds)
                 case "sendgame":
@@ -251,6 +253,8 @@ namespace GameServer
                     return Ok(name);
                 case "startqualifyingmode":  // no message of the day: the qualification goes on
                     return Ok(name, string.Empty, string.Empty);
+                case "starttournamentmode":
+                    return StartTournamentMode(me, args);
                 case "getbestrank":
                     return Ok(name, BestRank(me.Nick));
                 case "getlocation":
@@ -405,6 +409,12 @@ namespace GameServer
             return IntArg(args, "track") + "," + IntArg(args, "weather") + "," + IntArg(args, "raceclass");
         }
 
+        /// <summary>The key of the results that a game or ranking names: its calendar tournament's, else its track's.</summary>
+        private static string ResultKey(Dictionary<string, string> args)
+        {
+            return args.ContainsKey("tournamentid") ? TournamentKey(IntArg(args, "tournamentid")) : Key(args);
+        }
+
         private string SendGame(Session session, Dictionary<string, string> args)
         {
             if (session.Player.Game == null) return Error("sendgame", E.ERROR_INVALID_STATE, "no game started");
@@ -440,13 +450,14 @@ namespace GameServer
                 r.Key + "," + r.Value + "," + ghosts[Key(args)][r.Key].Id + "," + ghosts[Key(args)][r.Key].Data + "," + (i + 1)).Cast<object>().ToArray());
         }
 
-        /// <summary>The ranking of the player's location, then the international one (which the finish screen shows first).</summary>
+        /// <summary>The ranking of the player's location, then the international one (which the finish screen shows first), on the
+        /// track or of the calendar tournament.</summary>
         private string Ranking(Player me, Dictionary<string, string> args)
         {
             Dictionary<string, int> best;
-            results.TryGetValue(Key(args), out best);
+            results.TryGetValue(ResultKey(args), out best);
             List<string> local = (best ?? new Dictionary<string, int>()).Keys.Where(n => FindPlayer(n).Location == me.Location).ToList();
-            return Ok("getranking", RankingList(Key(args), IntArg(args, "maxquantity"), local), RankingList(Key(args), IntArg(args, "maxquantity"), null));
+            return Ok("getranking", RankingList(ResultKey(args), IntArg(args, "maxquantity"), local), RankingList(ResultKey(args), IntArg(args, "maxquantity"), null));
         }
 
         /// <summary>"((place,nick,time,0,country),...)" by time, fastest first (place 0 without a time); only the given nicks when a list is given.</summary>

@@ -8,10 +8,12 @@ namespace GameServer
     public static class Program
     {
         /// <summary>dotnet run --project stubs/GameServer -- [--port N] [--version N] [--credit MS] [--player NICK PASSWORD]...
-        /// [--qualifier EDITION,TRACK,DAYS[,RACECLASS[,WEATHER]]] (--credit: how long the credit of a new game is valid, 900000 unless given;
+        /// [--qualifier EDITION,TRACK,DAYS[,RACECLASS[,WEATHER]]] [--tournament EDITION,TRACK,DAYS,QUALIFIED[,RACECLASS[,WEATHER]]] (--credit: how long the credit of a new game is valid, 900000 unless given;
         /// --player: a registered player, the password as typed into the login screen;
         /// --qualifier: a qualifier of the edition's calendar on the track (its id from the assets' AppSectionTracks.xml), starting
         /// in DAYS days, for a day, of the game mode RACECLASS, 1 unless given, in the WEATHER, 0 (sun) unless given;
+        /// --tournament EDITION,TRACK,DAYS,QUALIFIED[,RACECLASS[,WEATHER]]: a tournament of the edition's calendar on the track, as a
+        /// qualifier is given, open to the first QUALIFIED places of the qualifier's ranking on the track (its weather and game mode);
         /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent;
         /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game;
         /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device;
@@ -51,13 +53,16 @@ namespace GameServer
                     player.FacebookId = f[1];
                     player.FacebookName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(f[2]));
                 }
-                if (args[i] == "--qualifier")
+                if (args[i] == "--qualifier" || args[i] == "--tournament")
                 {
+                    bool qualifier = args[i] == "--qualifier";
                     string[] q = args[i + 1].Split(',');
+                    int qualified = qualifier ? 0 : int.Parse(q[3]);
+                    if (!qualifier) q = q.Where((value, n) => n != 3).ToArray();  // the rest as a qualifier's
                     DateTime start = DateTime.UtcNow.AddDays(double.Parse(q[2], System.Globalization.CultureInfo.InvariantCulture));
                     int track = System.Xml.Linq.XDocument.Load(UnityEngine.Application.dataPath + "/Resources/__PRECACHED_BUNDLES__/AppConfig/AppSectionTracks.xml")
                         .Descendants("Track").Where(t => (string)t.Attribute("Name") == q[1]).Select(t => (int)t.Attribute("Id")).First();
-                    server.AddCalendarTrack(q[0], track, q.Length > 4 ? int.Parse(q[4]) : 0, q.Length > 3 ? int.Parse(q[3]) : 1, true, start, start.AddDays(1), q[1]);
+                    server.AddCalendarTrack(q[0], track, q.Length > 4 ? int.Parse(q[4]) : 0, q.Length > 3 ? int.Parse(q[3]) : 1, qualifier, start, start.AddDays(1), q[1], qualified);
                 }
             }
             using (var host = new GameServerHost(server, port))

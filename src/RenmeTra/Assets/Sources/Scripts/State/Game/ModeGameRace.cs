@@ -56,7 +56,8 @@ public class ModeGameRace : ModeRace
 		CurrentWeather = (Magic.Game.Common.User.Weather)config.Weather;
 		CurrentGameMode = config.GameMode;
 		CurrentRaceType = (Magic.Game.Common.User.RaceType)config.RaceType;
-		CurrentTournamentId = -1;  // no tournament: the ghost screen asks for the track's ghost
+		// the tournament that the track selection's Tournament started (starttournamentmode), else none: the ghost screen asks for the track's ghost
+		CurrentTournamentId = CurrentRaceType == Magic.Game.Common.User.RaceType.TOURNAMENT ? config.TournamentId : -1;
 		CurrentTrackTypeIsParallel = ((XmlGameEdition)State.Get<GameArgumentsBase>().Edition).IsParallelTrack(CurrentTrackName);  // as the loading screen reads it
 		Global.LogCategoryInfo(LogCat.STATE, "ModeGameRace: loading track " + CurrentTrackName + ", weather " + CurrentWeather + ", mode " + CurrentGameMode, null);
 		State.Get<AssetBundleManager>().LoadScene(this, GetTrackUnityName(CurrentTrackName), OnTrackSceneLoaded, CheckLoadingFailure, false);
