@@ -299,6 +299,19 @@ namespace Game.Tests
             Assert.True(Active<StateGameMenuMain>() && State.Get<StateGameMenuMain>().CanvasContent.Visible);
         }
 
+        [Theory]
+        [InlineData("a1", false)]  // as Player/examples/menu-achievements-login.txt: the first Next logs Anna in
+        [InlineData("b1", true)]   // a password that the server refuses: its box with Ok
+        public void J26_J33_AfterTheGuestsAchievementsTheLoginsFirstNextLogsInOrShowsTheRefusal(string password, bool refused)
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue(password));
+            string output = RunPlayer(server, "menu-achievements-login.txt", 65);
+            Assert.Equal(refused, output.Contains("\"wrong password\""));
+            Assert.Equal(!refused, State.Get<ProfileManager>().CurrentProfile.Player.Nickname == "Anna");
+            Assert.DoesNotContain("[Exception]", output);
+        }
+
         [Fact]
         public void J26_TheChangeFormsBackShowsTheLoginMadeAnewAndASecondEditProfileAsksAgain()
         {

@@ -244,8 +244,9 @@ public class ControlNode : MagicBehaviour
 		}
 	}
 
-	/// <summary>Adds the state as a child and runs it.</summary>
-	public void RunChildState(State child) { AddChild(child); }
+	/// <summary>Adds the state as a child and runs it; once this node has heard it finish it is made anew (as a state
+	/// opened by OpenState), so that the work that the next Get hands it reaches the instance that is opened.</summary>
+	public void RunChildState(State child) { child.opened = true; AddChild(child); }
 
 	/// <summary>The same under the name that the mobile screens call: adds the state as a child and runs it.</summary>
 	public void RequireState(State child) { AddChild(child); }

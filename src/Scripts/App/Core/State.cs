@@ -653,7 +653,7 @@ public abstract class State : ControlNode
 		return state;
 	}
 
-	private bool opened;
+	internal bool opened;
 
 	/// <summary>Runs the one state of type T (a manager keeps what it holds) as a child of this one and returns it.</summary>
 	public T Activate<T>() where T : State { T state = Get<T>(); AddChild(state); return state; }
