@@ -296,14 +296,29 @@ namespace Game.Tests
             {
                 RacePlay.BootAndPlay("race-two-loads.txt", 700, frame =>
                 {
-                    if (frame == 200) first = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, "GUIText \\(").Count;
-                    if (frame == 600) second = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, "GUIText \\(").Count;
+                    if (frame == 200) first = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, " km/h\"").Count;
+                    if (frame == 600) second = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, " km/h\"").Count;
                 });
             }
             finally { EngineLoop.LogWritten -= onLog; }
             Assert.True(State.Get<StateGameRaceRacing>().IsActive());  // the second run is under way
             Assert.Equal(first, second);  // the HUD's texts of the track loaded again, not of both loads
             Assert.DoesNotContain(errors, e => e.Contains("Unexpected error"));  // one AdBanner at its path
+        }
+
+        [Fact]
+        public void J2_J21_AfterARacesBackTheMenuDrawsNoHudTextAndTheNextRaceDrawsItsHud()
+        {
+            // race-two-loads.txt: after the finish, Escape and the start menu's Back (410); Worldcup, Training, Start, a tap
+            string menu = null, nextRun = null;
+            RacePlay.BootAndPlay("race-two-loads.txt", 600, frame =>
+            {
+                if (frame == 415) menu = EngineLoop.GuiText;
+                if (frame == 600) nextRun = EngineLoop.GuiText;
+            });
+            Assert.Contains("\"Training\"", menu);                        // the track selection
+            Assert.DoesNotMatch("GUIText [^\n]*\"[^\"]", menu);            // no HUD text drawn over it
+            Assert.Matches("GUIText [^\n]*\"\\d+ km/h\"", nextRun);        // the next run's HUD
         }
 
         [Fact]
