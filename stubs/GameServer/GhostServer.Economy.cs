@@ -238,12 +238,6 @@ namespace GameServer
             return "tournament " + id;
         }
 
-        /// <summary>The calendar's tournament of that id (null if none).</summary>
-        private CalendarTrack FindTournament(int id)
-        {
-            return calendars.Values.SelectMany(c => c).FirstOrDefault(t => !t.IsQualifier && t.Id == id);
-        }
-
         /// <summary>The players that qualified for the tournament: the first of the qualifier's ranking on its track (the track's
         /// results in its weather and game mode), as many as the tournament takes, fastest first.</summary>
         private List<KeyValuePair<string, int>> Qualifiers(CalendarTrack tournament)

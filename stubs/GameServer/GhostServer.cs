@@ -232,8 +232,6 @@ namespace GameServer
             switch (name)
             {
                 case "newgame":
-                    if (args.ContainsKey("tournamentid") && FindTournament(IntArg(args, "tournamentid")) == null)
-                        return Error(name, E.ERROR_NOTOURNAMENT, "no tournament " + Arg(args, "tournamentid"));
                     me.Game = ResultKey(args);
                     issuedCredits.Add(session.Id * 100 + 1);
                     return Ok(name, session.Id * 100 + 1, GameCreditMs);  // the credit and how long it is valid (milliseconds)

@@ -244,15 +244,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheTrackSelectionAndTheStartMenusControlsDrawTheTexturesTheirCodeLoadsByName()
-        {
-            var drawn = new HashSet<string>();
-            RacePlay.BootAndPlay("race-start-controls.txt", 60, frame => drawn.UnionWith(EngineLoop.Gui.Select(d => d.Texture)));
-            Assert.Contains("LoadingBarDh", drawn);     // the track selection's discipline (an image draws only with its texture)
-            Assert.Contains("Scheme_TiltAuto", drawn);  // the control settings' picture of the first scheme
-        }
-
-        [Fact]
         public void J27ScreensWithoutACallerOpenByStateDrawTheirTextsAndTheSponsoredSkiAndSplashClose()
         {
             // the menu help pages through the string table (no button of it closes it: first-commit)

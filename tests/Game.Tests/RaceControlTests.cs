@@ -67,14 +67,18 @@ namespace Game.Tests
         public void J23_TheStartMenusControlsClosedThenStartTheRunRacesToItsFinishAndTheReplayShowsItsSpeed()
         {
             bool finished = false, replaySpeed = false;
+            var drawn = new System.Collections.Generic.HashSet<string>();
             RacePlay.BootAndPlay("race-start-controls.txt", 530, frame =>
             {
+                foreach (GuiDraw d in EngineLoop.Gui) drawn.Add(d.Texture);
                 ModeGameRace r = State.Get<ModeGameRace>();
                 finished |= !r.IsReplay && State.Get<StateGameRaceFinished>().IsActive();
                 replaySpeed |= r.IsReplay && EngineLoop.GuiText.Contains("\"1x\"");
             });
             Assert.True(finished, "the run after the Controls races to its finish");
             Assert.True(replaySpeed, "its replay shows \"1x\"");
+            Assert.Contains("LoadingBarDh", drawn);     // the textures that the code loads by a built name: the track selection's
+            Assert.Contains("Scheme_TiltAuto", drawn);  // discipline, the control settings' first scheme (an image draws only with its texture)
         }
 
         [Fact]

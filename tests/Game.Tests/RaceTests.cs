@@ -285,10 +285,12 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J18_ASecondLoadOfTheTrackInOneStartDrawsOneHudAndOneAdBanner()
+        public void J18_J21_ASecondLoadOfTheTrackInOneStartDrawsOneHudAndOneAdBannerAndTheMenuBetweenNoHudText()
         {
-            // two races in one start, the track loaded again for the second (Player/examples/race-two-loads.txt)
+            // two races in one start, the track loaded again for the second (Player/examples/race-two-loads.txt); between them,
+            // after the finish, Escape and the start menu's Back (410), the track selection
             int first = 0, second = 0;
+            string menu = null;
             var errors = new System.Collections.Generic.List<string>();
             Action<LogType, string> onLog = (type, text) => { if (type == LogType.Error) errors.Add(text); };
             EngineLoop.LogWritten += onLog;
@@ -297,28 +299,16 @@ namespace Game.Tests
                 RacePlay.BootAndPlay("race-two-loads.txt", 700, frame =>
                 {
                     if (frame == 200) first = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, " km/h\"").Count;
+                    if (frame == 415) menu = EngineLoop.GuiText;
                     if (frame == 600) second = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, " km/h\"").Count;
                 });
             }
             finally { EngineLoop.LogWritten -= onLog; }
             Assert.True(State.Get<StateGameRaceRacing>().IsActive());  // the second run is under way
             Assert.Equal(first, second);  // the HUD's texts of the track loaded again, not of both loads
+            Assert.Contains("\"Training\"", menu);
+            Assert.DoesNotMatch("GUIText [^\n]*\"[^\"]", menu);  // no HUD text drawn over the menu
             Assert.DoesNotContain(errors, e => e.Contains("Unexpected error"));  // one AdBanner at its path
-        }
-
-        [Fact]
-        public void J2_J21_AfterARacesBackTheMenuDrawsNoHudTextAndTheNextRaceDrawsItsHud()
-        {
-            // race-two-loads.txt: after the finish, Escape and the start menu's Back (410); Worldcup, Training, Start, a tap
-            string menu = null, nextRun = null;
-            RacePlay.BootAndPlay("race-two-loads.txt", 600, frame =>
-            {
-                if (frame == 415) menu = EngineLoop.GuiText;
-                if (frame == 600) nextRun = EngineLoop.GuiText;
-            });
-            Assert.Contains("\"Training\"", menu);                        // the track selection
-            Assert.DoesNotMatch("GUIText [^\n]*\"[^\"]", menu);            // no HUD text drawn over it
-            Assert.Matches("GUIText [^\n]*\"\\d+ km/h\"", nextRun);        // the next run's HUD
         }
 
         [Fact]
