@@ -426,8 +426,15 @@ namespace GameServer
                 best[session.Player.Nick] = time;
                 KeepGhost(session.Player.Game, session.Player.Nick, Arg(args, "data"));
             }
+            // the calendar's tournaments that the game's track, weather and game mode qualify for and the player qualified for now
+            // (getrankinfo's promoted)
+            List<int> qualified = calendars.Values.SelectMany(c => c).Where(t => !t.IsQualifier && t.TrackId + "," + t.WeatherId + "," + t.RaceClass == session.Player.Game
+                && Qualifiers(t).Any(r => r.Key == session.Player.Nick)).Select(t => t.Id).ToList();
             session.Player.Game = null;
-            return Ok("sendgame", improved ? "new best time" : string.Empty, 0);
+            // bonus code (none), the count of qualification messages (none), the best-time message, the status list (none), the
+            // tournaments that the run qualified for
+            return Ok("sendgame", string.Empty, 0, improved ? "new best time" : string.Empty, string.Empty,
+                qualified.Count > 0 ? "(" + string.Join(",", qualified) + ")" : string.Empty);
         }
 
         /// <summary>The player's best place over the rankings that hold him, in percent of its runs (first of four: 25); 100 with none.</summary>

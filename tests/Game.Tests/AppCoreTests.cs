@@ -70,7 +70,7 @@ namespace Game.Tests
                 using (var player = System.Diagnostics.Process.Start(start)) { text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); }
             }
             Assert.Contains("Button (x:100, y:80, w:280, h:60) \"Weltcup\"", text);        // the main menu in German
-            Assert.Contains("Button (x:1180, y:690, w:100, h:30) \"Schließen\"", text);   // the console's bottom right corner on the screen
+            Assert.Contains("Button (x:1220, y:690, w:60, h:30) \"Schließen\"", text);   // the console's bottom right corner on the screen
         }
 
         private static T Open<T>() where T : State

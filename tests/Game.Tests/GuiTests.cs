@@ -124,7 +124,7 @@ namespace Game.Tests
         {
             StateConsole console = BootAndOpen<StateConsole>();
 
-            Assert.Contains("Button (x:100, y:738, w:100, h:30) \"Collapse-\"", EngineLoop.GuiText);
+            Assert.Contains("Button (x:60, y:738, w:60, h:30) \"Collapse-\"", EngineLoop.GuiText);
             Assert.Contains("StateConsole", console.Text.GetChildren()); // the log ring buffer shows in the bound text
             float newest = console.CanvasText.ScrollPosition.y; // the log list starts at its newest line
             Assert.True(newest > 0f);
@@ -146,6 +146,36 @@ namespace Game.Tests
             Assert.DoesNotContain("Collapse", EngineLoop.GuiText);
             // no error since the boot (the game server is not run here: its calls giving up are the network's)
             Assert.DoesNotContain(log.Skip(booted), l => l.StartsWith("Error") && !l.StartsWith("Error NETWORK|"));
+        }
+
+        [Fact]
+        public void ConsoleAtTheLeftAndRightSideTakesTheClicksOfItsFourButtons()
+        {
+            StateConsole console = BootAndOpen<StateConsole>();
+            Action frames = () => { EngineLoop.RunFrame(); EngineLoop.RunFrame(); };
+            foreach (KeyCode side in new[] { KeyCode.LeftArrow, KeyCode.RightArrow })
+            {
+                EngineLoop.KeyDown(side);
+                frames();
+                EngineLoop.KeyUp(side);
+                Assert.Equal(250f, console.Canvas.GetBounds().width);  // SetMode: as wide as its bottom height
+                bool collapsed = EngineLoop.GuiText.Contains("\"Collapse+\""), wrapped = EngineLoop.GuiText.Contains("\"Wordwrap+\"");
+                Assert.True(EngineLoop.Click(collapsed ? "Collapse+" : "Collapse-"));
+                frames();
+                Assert.True(EngineLoop.Click(wrapped ? "Wordwrap+" : "Wordwrap-"));
+                frames();
+                Assert.Contains("Button (x:" + (side == KeyCode.LeftArrow ? 60 : 834) + ", y:738, w:60, h:30) \"Collapse" + (collapsed ? "-" : "+") + "\"", EngineLoop.GuiText);
+                Assert.Contains("\"Wordwrap" + (wrapped ? "-" : "+") + "\"", EngineLoop.GuiText);
+                Global.LogMessage("before Clear at the side " + side);
+                Assert.Contains("before Clear", LogRingBuffer.DumpAll(false));
+                Assert.True(EngineLoop.Click("Clear"));
+                frames();
+                Assert.DoesNotContain("before Clear", LogRingBuffer.DumpAll(false));
+                Assert.Contains("Button (x:" + (side == KeyCode.LeftArrow ? 190 : 964) + ", y:738, w:60, h:30) \"Close\"", EngineLoop.GuiText);  // not covered
+            }
+            Assert.True(EngineLoop.Click("Close"));
+            frames();
+            Assert.False(console.IsEntered);
         }
 
         /// <summary>Runs the action in each frame's update of the state (its timer), as a state's UpdateOrdered runs its animators.</summary>

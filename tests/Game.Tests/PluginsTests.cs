@@ -539,6 +539,8 @@ namespace Game.Tests
         public void J37PushRegistersAfterTheEconomyAndTheCalendarsQualifierIsScheduledThenDrained()
         {
             server.AddCalendarTrack("WorldCupMobile", 1, 1, 1, true, DateTime.UtcNow.AddDays(120), DateTime.UtcNow.AddDays(121), "Kitzbuehel");
+            DateTime tournament = DateTime.UtcNow.AddDays(120);
+            server.AddCalendarTrack("WorldCupMobile", 2, 0, 0, false, tournament, tournament.AddDays(1), "Wengen", 1);
             BootDevice();
 
             string installation = Global.LoadOrCreateInstallationId();
@@ -547,10 +549,13 @@ namespace Game.Tests
             // the sync manager ran the schedule at boot: the qualifier's notification 90 days ahead of it
             StateScheduleNotifications schedule = State.Get<StateScheduleNotifications>();
             schedule.DrainSchedule(); // as the application does when it ends
-            var scheduled = State.Get<UserConfigManager>().Config.ScheduledNotifications.Single();
-            Assert.Equal("newtrack", scheduled.Id);
+            var scheduled = State.Get<UserConfigManager>().Config.ScheduledNotifications.Single(n => n.Id == "newtrack");
             string seconds = AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()].Split(';')[0];
             Assert.InRange(int.Parse(seconds), 29 * 86400, 31 * 86400);
+            // and the calendar's tournament, its text with the title and its start filled in
+            scheduled = State.Get<UserConfigManager>().Config.ScheduledNotifications.Single(n => n.Id == "TRACKS_CALENDAR_NOTIFICATION");
+            Assert.EndsWith(";World Cup: the tournament starts at " + tournament.ToLocalTime().Hour + ":" + tournament.ToLocalTime().Minute + ".",
+                AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()]);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>J18, J28: the calendar's tournament on Wengen, open to the first place of its qualifier, started from the main
-    /// menu with the Player's input files (race-tournament.txt, race-tournament-not-qualified.txt).</summary>
+    /// menu with the Player's input files (race-tournament.txt, race-tournament-not-qualified.txt, race-tournament-qualifying.txt).</summary>
     [Collection("EngineLoop")]
     public class TournamentTests
     {
@@ -69,6 +69,40 @@ namespace Game.Tests
             Assert.Contains("Label (x:420, y:10, w:200, h:30) \"Anna\"", anna);  // logged in
             Assert.False(guestEnabled || annaEnabled, "Tournament stays disabled");
             Assert.DoesNotContain(server.Received, l => l.StartsWith("command=starttournamentmode"));
+            RacePlay.Quit();
+        }
+
+        [Fact]
+        public void J18_AQualifierRunThatTakesTheTournamentsPlaceQualifiesInTheSameStartAndTheTrackShowsItsTimeAndWeather()
+        {
+            // the server of race-tournament-qualifying.txt: Anna's 6.500 s takes the tournament's one place, Mia's 7.000 s does not
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", App.Core.Global.EncodeValue("a1"));
+            server.AddPlayer("Mia", App.Core.Global.EncodeValue("m1"));
+            DateTime start = DateTime.UtcNow.AddDays(-0.5);
+            server.AddCalendarTrack("WorldCup", 2, 0, 0, true, start, start.AddDays(1), "Wengen");
+            server.AddCalendarTrack("WorldCup", 2, 0, 0, false, start, start.AddDays(1), "Wengen", 1);
+            server.AddGame(server.FindPlayer("Anna"), 2, 6500, "DATA");
+            server.AddGame(server.FindPlayer("Mia"), 2, 7000, "DATA");
+            string before = null, back = null;
+            bool enabledBefore = true, enabledBack = false, message = false;
+            RacePlay.BootAndPlay("race-tournament-qualifying.txt", 1780, frame =>
+            {
+                if (frame == 99) { before = EngineLoop.GuiText; enabledBefore = TournamentEnabled(); }
+                if (frame == 964) { back = EngineLoop.GuiText; enabledBack = TournamentEnabled(); }
+                message |= EngineLoop.GuiText.Contains("Label (x:200, y:200, w:400, h:60)");  // a message box's text
+            }, server);
+            // the running tournament's canvas: no tournament time yet, the weather
+            Assert.Contains("Label (x:520, y:230, w:200, h:30) \"--:--.---\"", before);
+            Assert.Contains("Label (x:720, y:230, w:60, h:30) \"Sun\"", before);
+            Assert.Contains("\"You did not qualify for the tournament.\"", before);
+            Assert.False(enabledBefore);
+            // back from her qualification run (6.165 s, first) in the same start: qualified
+            Assert.Contains("\"The tournament is running: ", back);
+            Assert.True(enabledBack, "Tournament is enabled");
+            Assert.False(message, "no bonus code message after the improved runs");
+            Assert.Contains("command=starttournamentmode&trackid=2&raceclass=0", server.Received);
+            Assert.Contains("Label (x:520, y:230, w:200, h:30) \"0:06.165 (1.)\"", EngineLoop.GuiText);  // her tournament time and place
             RacePlay.Quit();
         }
     }
