@@ -138,6 +138,7 @@ namespace Networking
             }
             if (this.request != null)
             {
+                bool done = this.request.IsDone();  // read before the error: a request that fails meanwhile is done with its error set
                 if (this.request.GetErrorMessage() != null)
                 {
                     if (!this.receiveErrorLogged)
@@ -147,7 +148,7 @@ namespace Networking
                     }
                     return null;
                 }
-                if (this.request.IsDone())
+                if (done)
                 {
                     this.receiveErrorLogged = false;
                     byte[] buffer1 = this.request.GetResponseBody();

@@ -280,10 +280,22 @@ namespace UnityEngine
         /// <summary>As in Unity, an object tests true while it is alive (not null and not destroyed).</summary>
         public static implicit operator bool(Object o)
         {
-            if (ReferenceEquals(o, null)) return false;
-            var b = o as MonoBehaviour;
-            return b == null || !b.destroyed;
+            return !ReferenceEquals(o, null) && !o.dead;
         }
+
+        /// <summary>As in Unity, a destroyed object compares equal to null.</summary>
+        public static bool operator ==(Object x, Object y)
+        {
+            if (ReferenceEquals(x, null)) return !y;
+            if (ReferenceEquals(y, null)) return !x;
+            return ReferenceEquals(x, y);
+        }
+
+        public static bool operator !=(Object x, Object y) { return !(x == y); }
+
+        public override bool Equals(object other) { return base.Equals(other); }
+
+        public override int GetHashCode() { return base.GetHashCode(); }
 
         /// <summary>The live behaviours of the given type (of GameObject: the active game objects, as the ad manager finds its slots).</summary>
         public static Object[] FindObjectsOfType(Type type)

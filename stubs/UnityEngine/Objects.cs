@@ -10,6 +10,7 @@ namespace UnityEngine
     public partial class Object
     {
         public string name { get; set; }
+        internal bool dead;  // destroyed, once its OnDisable and OnDestroy have run: it compares equal to null
 
         public static void Destroy(Object obj)
         {
@@ -74,6 +75,7 @@ namespace UnityEngine
             foreach (var c in new List<Component>(components)) c.DestroyNow();
             transform.parent = null;
             EngineLoop.RemoveFromScene(this);
+            dead = true;
         }
     }
 
@@ -90,6 +92,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (gameObjectField != null && !(this is Transform)) gameObjectField.components.Remove(this);
+            dead = true;
         }
     }
 

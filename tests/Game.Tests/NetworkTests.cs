@@ -150,6 +150,28 @@ namespace Game.Tests
             return protocol;
         }
 
+        /// <summary>A request refused on its own thread while the connection reads it: the error lands, then done.</summary>
+        private class RefusedWhileRead : ConnectionRequest
+        {
+            private int errorReads;
+            public byte[] GetResponseBody() { return null; }
+            public string GetErrorMessage() { return errorReads++ == 0 ? null : "Connection refused"; }
+            public int GetErrorCode() { return -1; }
+            public bool IsDone() { return errorReads > 0; }
+            public void Start(string uri, byte[] data) { }
+            public void Start(string uri) { }
+        }
+
+        [Fact]
+        public void J10_ARequestRefusedWhileTheConnectionReadsItIsNotTakenAsAnAnswerSoUpdateRetriesIt()
+        {
+            var connection = new HttpConnection(null);
+            typeof(HttpConnection).GetField("request", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(connection, new RefusedWhileRead());
+            Assert.Null(connection.Receive());
+            Assert.False(connection.IsIdle());  // the failed request stays, for Update to retry or give up on
+        }
+
         [Fact]
         public void SearchStateSendsThroughTheNetworkTransferAndRefusesAShortPatternOrAnOfflineProfile()
         {

@@ -96,5 +96,35 @@ namespace Game.Tests
             Assert.True(closed, "the held tap closes them and does not restart the race");
             Assert.True(finished, "the resumed run finishes");
         }
+
+        [Fact]
+        public void J21_J23_TheControlSettingsOpenedAgainInOneRaceEachDrawTheSchemesTakeASwipeAndSaveItAndTheRaceFinishes()
+        {
+            // Player/examples/race-controls-again.txt: the start menu's Controls, then twice the pause menu's, in one race
+            var saved = new System.Collections.Generic.List<string>();
+            var drawnAt = new System.Collections.Generic.HashSet<int>();
+            var errors = new System.Collections.Generic.List<string>();
+            int openings = 0;
+            bool wasOpen = false, finished = false;
+            Action<LogType, string> onLog = (type, text) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); };
+            EngineLoop.LogWritten += onLog;
+            try
+            {
+                RacePlay.BootAndPlay("race-controls-again.txt", 1000, frame =>
+                {
+                    bool open = State.Get<StateGameMobileRaceControls>().IsActive();
+                    if (open && !wasOpen) openings++;
+                    if (open && System.Linq.Enumerable.Any(EngineLoop.Gui, d => d.Texture != null && d.Texture.StartsWith("Scheme_"))) drawnAt.Add(openings);
+                    if (wasOpen && !open) saved.Add(State.Get<ProfileManager>().CurrentProfile.Controls["CurrentScheme"]);
+                    wasOpen = open;
+                    finished |= State.Get<StateGameRaceFinished>().IsActive();
+                });
+            }
+            finally { EngineLoop.LogWritten -= onLog; }
+            Assert.Equal(new[] { 1, 2, 3 }, drawnAt);  // each opening draws the schemes
+            Assert.Equal(new[] { "TiltMan", "Digital", "TiltMan" }, saved);  // each close saves the scheme that its swipe showed
+            Assert.True(finished, "the resumed run finishes");
+            Assert.Empty(errors);
+        }
     }
 }

@@ -285,29 +285,35 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J18_J21_ASecondLoadOfTheTrackInOneStartDrawsOneHudAndOneAdBannerAndTheMenuBetweenNoHudText()
+        public void J18_J21_ASecondLoadOfTheTrackInOneStartDrawsOneHudAndOneAdBannerAndTheMenuAfterEitherRaceNoHudText()
         {
             // two races in one start, the track loaded again for the second (Player/examples/race-two-loads.txt); between them,
-            // after the finish, Escape and the start menu's Back (410), the track selection
+            // after the finish, Escape and the start menu's Back (410), the track selection; after the second the same (825)
             int first = 0, second = 0;
-            string menu = null;
+            bool secondUnderWay = false;
+            string menu = null, menuAgain = null;
             var errors = new System.Collections.Generic.List<string>();
             Action<LogType, string> onLog = (type, text) => { if (type == LogType.Error) errors.Add(text); };
             EngineLoop.LogWritten += onLog;
             try
             {
-                RacePlay.BootAndPlay("race-two-loads.txt", 700, frame =>
+                RacePlay.BootAndPlay("race-two-loads.txt", 830, frame =>
                 {
                     if (frame == 200) first = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, " km/h\"").Count;
                     if (frame == 415) menu = EngineLoop.GuiText;
                     if (frame == 600) second = System.Text.RegularExpressions.Regex.Matches(EngineLoop.GuiText, " km/h\"").Count;
+                    if (frame == 700) secondUnderWay = State.Get<StateGameRaceRacing>().IsActive();
+                    if (frame == 830) menuAgain = EngineLoop.GuiText;  // the second race left as the first (Escape 815, Back 825)
                 });
             }
             finally { EngineLoop.LogWritten -= onLog; }
-            Assert.True(State.Get<StateGameRaceRacing>().IsActive());  // the second run is under way
+            Assert.True(secondUnderWay);  // the second run is under way
             Assert.Equal(first, second);  // the HUD's texts of the track loaded again, not of both loads
-            Assert.Contains("\"Training\"", menu);
-            Assert.DoesNotMatch("GUIText [^\n]*\"[^\"]", menu);  // no HUD text drawn over the menu
+            foreach (string left in new[] { menu, menuAgain })
+            {
+                Assert.Contains("\"Training\"", left);
+                Assert.DoesNotMatch("GUIText [^\n]*\"[^\"]", left);  // no HUD text drawn over the menu, after either race
+            }
             Assert.DoesNotContain(errors, e => e.Contains("Unexpected error"));  // one AdBanner at its path
         }
 

@@ -82,6 +82,7 @@ public class StateMenuBar : State
 			return false;
 		}
 		RemoveChild(current);
+		current.InitializeAgain();  // opened again, the sub screen builds anew what its Deactivate dropped (the one instance that Get gives)
 		return true;
 	}
 
