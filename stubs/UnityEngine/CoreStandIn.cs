@@ -277,17 +277,20 @@ namespace UnityEngine
 
     public partial class Object
     {
-        /// <summary>As in Unity, an object tests true while it is alive (not null and not destroyed).</summary>
+        /// <summary>As in Unity, an object tests true while it is alive (not null and not destroyed; a behaviour tests false
+        /// from the start of its destruction, so the lists that its OnDisable hands it to drop it).</summary>
         public static implicit operator bool(Object o)
         {
-            return !ReferenceEquals(o, null) && !o.dead;
+            if (ReferenceEquals(o, null) || o.dead) return false;
+            var b = o as MonoBehaviour;
+            return ReferenceEquals(b, null) || !b.destroyed;
         }
 
-        /// <summary>As in Unity, a destroyed object compares equal to null.</summary>
+        /// <summary>As in Unity, a destroyed object (once its OnDisable and OnDestroy have run) compares equal to null.</summary>
         public static bool operator ==(Object x, Object y)
         {
-            if (ReferenceEquals(x, null)) return !y;
-            if (ReferenceEquals(y, null)) return !x;
+            if (ReferenceEquals(x, null)) return ReferenceEquals(y, null) || y.dead;
+            if (ReferenceEquals(y, null)) return x.dead;
             return ReferenceEquals(x, y);
         }
 

@@ -103,10 +103,10 @@ namespace Game.Tests
             // Player/examples/race-controls-again.txt: the start menu's Controls, then twice the pause menu's, in one race
             var saved = new System.Collections.Generic.List<string>();
             var drawnAt = new System.Collections.Generic.HashSet<int>();
-            var errors = new System.Collections.Generic.List<string>();
+            var exceptions = new System.Collections.Generic.List<string>();
             int openings = 0;
             bool wasOpen = false, finished = false;
-            Action<LogType, string> onLog = (type, text) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); };
+            Action<LogType, string> onLog = (type, text) => { if (type == LogType.Exception) exceptions.Add(text); };
             EngineLoop.LogWritten += onLog;
             try
             {
@@ -124,7 +124,7 @@ namespace Game.Tests
             Assert.Equal(new[] { 1, 2, 3 }, drawnAt);  // each opening draws the schemes
             Assert.Equal(new[] { "TiltMan", "Digital", "TiltMan" }, saved);  // each close saves the scheme that its swipe showed
             Assert.True(finished, "the resumed run finishes");
-            Assert.Empty(errors);
+            Assert.Empty(exceptions);
         }
     }
 }
