@@ -62,13 +62,15 @@ namespace GameServer
             }
         }
 
-        /// <summary>A friend duel that the challenger opened against the challenged with a sent game (without a game stream).</summary>
-        public void AddFriendDuel(Player challenger, Player challenged, int timeMs)
+        /// <summary>A friend duel that the challenger opened against the challenged with a sent game (without a game stream),
+        /// decided by the challenged's game when its time is given.</summary>
+        public void AddFriendDuel(Player challenger, Player challenged, int timeMs, int challengedTimeMs = 0)
         {
             lock (sync)
             {
                 var duel = new FriendDuel { Id = nextDuelId++, Challenger = challenger, Challenged = challenged, Track = DuelTracks[friendDuels.Count % DuelTracks.Count] };
                 duel.ChallengerGame = new DuelGame { Id = nextDuelId++, Owner = challenger, Track = duel.Track, TimeMs = timeMs };
+                if (challengedTimeMs > 0) Decide(duel, new DuelGame { Id = nextDuelId++, Owner = challenged, Track = duel.Track, TimeMs = challengedTimeMs });
                 friendDuels.Add(duel);
             }
         }
@@ -100,18 +102,18 @@ namespace GameServer
             return parts.Length > 1 && int.TryParse(parts[1], out time) ? time : 0;
         }
 
-        /// <summary>"(place,nick,country,location,language,base64 message,score,public duel wins)": the place by public duel wins.</summary>
+        /// <summary>"(place,nick,edition,location,language,base64 message,score,public duel wins)": the place by public duel wins.</summary>
         private string DuelRecord(Player p)
         {
             int wins;
             publicDuelWins.TryGetValue(p.Nick, out wins);
-            return "(" + (publicDuelWins.Count(w => w.Value > wins) + 1) + "," + p.Nick + "," + p.Country + "," + p.Location + ",en," + Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Empty)) + "," + wins + "," + wins + ")";
+            return "(" + (publicDuelWins.Count(w => w.Value > wins) + 1) + "," + p.Nick + "," + p.Edition + "," + p.Location + ",en," + Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Empty)) + "," + wins + "," + wins + ")";
         }
 
-        /// <summary>"(nick,country,location,language,message)".</summary>
+        /// <summary>"(nick,edition,location,language,message)".</summary>
         private static string FriendRecord(Player p)
         {
-            return "(" + p.Nick + "," + p.Country + "," + p.Location + ",en,)";
+            return "(" + p.Nick + "," + p.Edition + "," + p.Location + ",en,)";
         }
 
         private string AcquireDuel(Player me)
@@ -173,12 +175,11 @@ namespace GameServer
             if (me == duel.Challenger && duel.ChallengerGame == null)
             {
                 duel.ChallengerGame = game;
+                return Ok(name);  // the duel stays open: no result until the challenged player's game
             }
             else if (me == duel.Challenged && duel.ChallengerGame != null && duel.ChallengedGame == null)
             {
-                duel.ChallengedGame = game;
-                int own = game.TimeMs, other = duel.ChallengerGame.TimeMs;
-                duel.Winner = own > 0 && (other <= 0 || own < other) ? duel.Challenged : duel.Challenger;
+                Decide(duel, game);
             }
             else
             {
@@ -188,16 +189,24 @@ namespace GameServer
             return Ok(name, 0, token, IntArg(args, "credit"), duel.Winner == me ? 1 : 0);
         }
 
+        /// <summary>The challenged player's game decides the duel: the faster sent time wins (a surrender has none).</summary>
+        private static void Decide(FriendDuel duel, DuelGame game)
+        {
+            duel.ChallengedGame = game;
+            int own = game.TimeMs, other = duel.ChallengerGame.TimeMs;
+            duel.Winner = own > 0 && (other <= 0 || own < other) ? duel.Challenged : duel.Challenger;
+        }
+
         private int FriendWins(Player winner, Player other)
         {
             return friendDuels.Count(d => d.Winner == winner && (d.Challenger == other || d.Challenged == other));
         }
 
-        /// <summary>"(id,challenged,challenger,track,weather,raceclass,open,message,challenged's wins,challenger's wins)" (wins over each other).</summary>
+        /// <summary>"(id,challenger,challenged,track,weather,raceclass,decided,message,challenger's wins,challenged's wins)" (wins over each other).</summary>
         private string FriendDuelEntry(FriendDuel d)
         {
-            bool open = d.ChallengedGame == null;
-            return "(" + d.Id + "," + d.Challenged.Nick + "," + d.Challenger.Nick + "," + d.Track + "," + d.Weather + "," + d.RaceClass + "," + (open ? 1 : 0) + ",," + FriendWins(d.Challenged, d.Challenger) + "," + FriendWins(d.Challenger, d.Challenged) + ")";
+            bool decided = d.ChallengedGame != null;
+            return "(" + d.Id + "," + d.Challenger.Nick + "," + d.Challenged.Nick + "," + d.Track + "," + d.Weather + "," + d.RaceClass + "," + (decided ? 1 : 0) + ",," + FriendWins(d.Challenger, d.Challenged) + "," + FriendWins(d.Challenged, d.Challenger) + ")";
         }
 
         private string AcceptFriendDuel(Player me, Dictionary<string, string> args)
@@ -212,7 +221,8 @@ namespace GameServer
                 return Ok(name, duel.Id, 0, string.Empty, string.Empty, string.Empty, FriendRecord(duel.Challenger), FriendRecord(me));
             }
             DuelGame game = duel.ChallengerGame;
-            return Ok(name, duel.Id, game.TimeMs, game.Id, game.Stream, "(" + game.Id + "," + game.TimeMs + ")", FriendRecord(duel.Challenger), FriendRecord(me));
+            // the duel's credit and how long (ms) it is valid, the challenger's ghost (id, game stream) and score, the two records
+            return Ok(name, duel.Id, DuelCreditMs, game.Id, game.Stream, "(" + game.Id + "," + game.TimeMs + ")", FriendRecord(duel.Challenger), FriendRecord(me));
         }
 
         /// <summary>Both games of a duel: ghost id, game stream and "(id,time)" of the challenger, the same of the challenged, their records.</summary>
@@ -226,13 +236,12 @@ namespace GameServer
                 FriendRecord(duel.Challenger), FriendRecord(duel.Challenged));
         }
 
-        /// <summary>The decided duels with player2, the wins of the player among them, the two records.</summary>
+        /// <summary>The wins of the player over player2 and those of player2 over him (as the duel lines show them), the two records.</summary>
         private string FriendDuelStats(Player me, Dictionary<string, string> args)
         {
             Player other = FindPlayer(Arg(args, "player2"));
             if (other == null) return Error("getfriendduelstats", E.ERROR_PLAYERNOTFOUND, "no player " + Arg(args, "player2"));
-            int played = friendDuels.Count(d => d.Winner != null && ((d.Challenger == me && d.Challenged == other) || (d.Challenger == other && d.Challenged == me)));
-            return Ok("getfriendduelstats", played, FriendWins(me, other), FriendRecord(me), FriendRecord(other));
+            return Ok("getfriendduelstats", FriendWins(me, other), FriendWins(other, me), FriendRecord(me), FriendRecord(other));
         }
     }
 }

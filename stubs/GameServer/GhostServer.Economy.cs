@@ -280,12 +280,12 @@ namespace GameServer
             }
         }
 
-        /// <summary>"(id,nick,time,0,country)" of the player's best time (0: none).</summary>
+        /// <summary>"(id,nick,time,0,edition,0,0,,location)" of the player's best time (0: none).</summary>
         private string Entry(string key, Player player)
         {
             Dictionary<string, int> best;
             int time = results.TryGetValue(key, out best) && best.ContainsKey(player.Nick) ? best[player.Nick] : 0;
-            return "(" + player.Id + "," + player.Nick + "," + time + ",0," + player.Country + ")";
+            return "(" + player.Id + "," + player.Nick + "," + time + ",0," + player.Edition + ",0,0,," + player.Location + ")";
         }
 
         /// <summary>The players with a ghost on the track, fastest first.</summary>

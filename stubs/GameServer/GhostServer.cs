@@ -28,6 +28,7 @@ namespace GameServer
             public string Email;
             public string Country = "AT";
             public int Location;
+            public string Edition = string.Empty;  // the client edition that he registered with (none when seeded)
             public string FacebookId;
             public string FacebookName = string.Empty;
             public readonly List<string> Friends = new List<string>();
@@ -381,6 +382,7 @@ namespace GameServer
             var player = new Player { Id = nextPlayerId++, Nick = nick, Password = Arg(args, "pass"), Email = Arg(args, "email") };
             if (IntArg(args, "fk_country") > 0) player.Country = Arg(args, "fk_country");
             player.Location = IntArg(args, "location");
+            player.Edition = Arg(args, "clientedition");
             KeepRegisterData(player, args);
             players[nick] = player;
             return Ok(name, player.Id);
@@ -458,7 +460,7 @@ namespace GameServer
             return Ok("getranking", RankingList(ResultKey(args), IntArg(args, "maxquantity"), local), RankingList(ResultKey(args), IntArg(args, "maxquantity"), null));
         }
 
-        /// <summary>"((place,nick,time,0,country),...)" by time, fastest first (place 0 without a time); only the given nicks when a list is given.</summary>
+        /// <summary>"((place,nick,time,0,edition,0,0,,location),...)" by time, fastest first (place 0 without a time); only the given nicks when a list is given.</summary>
         private string RankingList(string key, int max, List<string> only)
         {
             Dictionary<string, int> best;
@@ -467,7 +469,7 @@ namespace GameServer
             if (only != null)
                 rows = only.Select(n => new KeyValuePair<string, int>(n, best != null && best.ContainsKey(n) ? best[n] : 0));
             var entries = rows.OrderBy(r => r.Value == 0 ? int.MaxValue : r.Value).Take(max <= 0 ? int.MaxValue : max)
-                .Select((r, i) => { Player p = FindPlayer(r.Key); return "(" + (r.Value == 0 ? 0 : i + 1) + "," + p.Nick + "," + r.Value + ",0," + p.Country + ")"; });
+                .Select((r, i) => { Player p = FindPlayer(r.Key); return "(" + (r.Value == 0 ? 0 : i + 1) + "," + p.Nick + "," + r.Value + ",0," + p.Edition + ",0,0,," + p.Location + ")"; });
             return "(" + string.Join(",", entries) + ")";
         }
 

@@ -15,7 +15,8 @@ namespace GameServer
         /// --tournament EDITION,TRACK,DAYS,QUALIFIED[,RACECLASS[,WEATHER]]: a tournament of the edition's calendar on the track, as a
         /// qualifier is given, open to the first QUALIFIED places of the qualifier's ranking on the track (its weather and game mode);
         /// --duel NICK,TRACK,TIMEMS: a public duel game of that registered player waiting in the pool for an opponent;
-        /// --friendduel NICK,FRIEND,TIMEMS: a friend duel that NICK opened against FRIEND with a sent game;
+        /// --friendduel NICK,FRIEND,TIMEMS[,FRIENDTIMEMS]: a friend duel that NICK opened against FRIEND with a sent game, decided
+        /// by FRIEND's game when its time is given;
         /// --facebook NICK,FBID,NAME: the Facebook account that the registered player connected, on another device;
         /// --newversion main|BUNDLE: a later build in the version history: the main bundle changed (mandatory), or a newer
         /// revision of the bundle)</summary>
@@ -37,7 +38,7 @@ namespace GameServer
                 if (args[i] == "--friendduel")
                 {
                     string[] d = args[i + 1].Split(',');
-                    server.AddFriendDuel(server.FindPlayer(d[0]), server.FindPlayer(d[1]), int.Parse(d[2]));
+                    server.AddFriendDuel(server.FindPlayer(d[0]), server.FindPlayer(d[1]), int.Parse(d[2]), d.Length > 3 ? int.Parse(d[3]) : 0);
                 }
                 // --game NICK,TRACK,TIMEMS,DATA: a game that the registered player sent on the track (its id), with that time and
                 // the data of a sent game, as the sendgame line of the Player's log carries it

@@ -5,11 +5,12 @@ using System.Linq;
 using App.Core;
 using UnityEngine;
 using Xunit;
+using Gui = Magic.Gui.Unity.Controls;
 
 namespace Game.Tests
 {
     /// <summary>J20, J29: duels from the Player's start on its input files (Player/examples/race-duel.txt,
-    /// menu-friend-duel.txt) against the server stand-in, seeded as the README's runs seed it.</summary>
+    /// menu-friend-duel.txt, race-friend-duels.txt) against the server stand-in, seeded as the README's runs seed it.</summary>
     [Collection("EngineLoop")]
     public class DuelTests
     {
@@ -153,7 +154,7 @@ namespace Game.Tests
         [Fact]
         public void J29_TheFriendDuelMenuListsBensDuelItsWatchOpensAndAChallengeToBenIsSurrendered()
         {
-            WithServer(server => server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000),  // --friendduel Ben,Anna,9000
+            WithServer(server => server.AddFriendDuel(server.FindPlayer("Anna"), server.FindPlayer("Ben"), 9000, 8000),  // --friendduel Anna,Ben,9000,8000
             server =>
             {
                 List<string> seen = Play("menu-friend-duel.txt", 130, () =>
@@ -163,10 +164,55 @@ namespace Game.Tests
                     : Active<StateMenuLogin>() ? "login" : null);
                 Assert.Equal(new[] { "login", "update duel tracks", "friend duel", "watch", "friend duel", "start duel", "confirm", "surrender", "result" }, seen);
                 Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
-                Assert.Contains(server.Received, l => l.StartsWith("command=getfriendduel&friendduelid="));  // Ben's game to watch
+                Assert.Contains(server.Received, l => l.StartsWith("command=getfriendduel&friendduelid="));  // the decided duel to watch
                 Assert.Contains(server.Received, l => l.StartsWith("command=friendduelchallenge&friendnick=Ben"));
                 Assert.Contains(server.Received, l => l.StartsWith("command=sendfriendduel") && l.EndsWith("&surrender=1"));
             });
+        }
+
+        [Fact]
+        public void J29_J12_J18_AChallengeIsAcceptedRacedAndFetchedByItsChallengerASecondDeclinedAndARankingDrawsTheRegisteredPlayersFlag()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Konrad", Global.EncodeValue("k8r"));  // as the README's run: --player Konrad k8r --player Ilse i4p
+            server.AddPlayer("Ilse", Global.EncodeValue("i4p"));
+            server.AddFriendDuel(server.FindPlayer("Ilse"), server.FindPlayer("Konrad"), 9100, 8400);  // --friendduel Ilse,Konrad,9100,8400
+            server.AddDuelGame(server.FindPlayer("Ilse"), 1, 9000);  // --duel Ilse,1,9000
+            var finishes = new List<string> { null };
+            var flags = new Dictionary<string, string>();
+            string line = null, result = null, replayed = null;
+            RacePlay.BootAndPlay("race-friend-duels.txt", 5450, frame =>
+            {
+                string me = State.Get<ProfileManager>().CurrentProfile.Player.Nickname;
+                var finished = State.Get<StateGameRaceFinishedDuel>();
+                var duel = State.Get<ModeGameRace>().Duel;
+                var konrad = Active<StateGameMenuFriendDuel>() && me == "Ilse" && line == null ? State.Get<StateGameMenuFriendDuel>().CanvasSwipe.GetControlById<Gui.Canvas>("CanvasLinekonrad") : null;
+                if (konrad != null) line = konrad.GetControlById<Gui.Label>("LabelInvitations").GetChildren() + " " + konrad.GetControlById<Gui.Image>("ImageVs").GetBottom().name;
+                if (!Active<StateGameRaceFinishedDuel>())
+                {
+                    if (finishes.LastOrDefault() != null) finishes.Add(null);
+                    return;
+                }
+                // each finish: its player and whether the duel is decided
+                finishes[finishes.Count - 1] = me + (duel.IsFinished ? " replay" : !duel.IsActive ? " sent" : duel.IsHost ? " won" : " lost");
+                if (me == "Vreni")
+                    foreach (var row in finished.CanvasRank.GetParent().GetChildren().Where(c => c.GetControlById<Gui.Image>("ImageFlag") != null))
+                        flags[row.GetControlById<Gui.Label>("LabelName").GetChildren()] = row.GetControlById<Gui.Image>("ImageFlag").GetBottom().name;
+                if (me == "Ilse" && finished.CanvasDuelResult.Visible)
+                    result = finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren();
+                if (duel.IsFinished)  // the watched replay's runs and their times
+                    replayed = string.Join(" ", State.Get<ModeGameRace>().RaceWorld.GetPlayers().Select(p => p.Session.Info.Nickname + " " + p.Session.TotalFinalTime()));
+            }, server);
+            finishes.Remove(null);
+            Assert.Equal(new[] { "Vreni won", "Konrad sent", "Ilse won", "Konrad sent", "Konrad replay" }, finishes);  // an opening game decides nothing
+            Assert.Equal("1 ImageVsIn", line);                        // Ilse's line: Konrad's challenge to accept
+            Assert.Equal("Ilse 1 - 1 Konrad", result);                // her 6.165 s beat his 6.234 s
+            Assert.Equal("Konrad 6234 Ilse 6165", replayed);
+            int accepted = server.Received.FindIndex(l => l.StartsWith("command=acceptfriendduel") && l.EndsWith("&accept=1"));
+            Assert.Contains("command=getfriendduel&" + server.Received[accepted].Split('&')[1], server.Received.Skip(accepted));  // Konrad fetches it
+            Assert.Single(server.Received, l => l.StartsWith("command=acceptfriendduel") && l.EndsWith("&accept=0"));  // the second, removed
+            Assert.Equal(new[] { "Austria", "Switzerland" }[server.FindPlayer("Vreni").Location - 1], flags["Vreni"]);  // WorldCup's locations 1, 2
+            Assert.Equal("INT", flags["Ilse"]);
         }
     }
 }

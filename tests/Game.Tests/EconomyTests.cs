@@ -101,7 +101,7 @@ namespace Game.Tests
             File.Delete(Path.Combine(assets, "userconfig"));
             server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run of achievements-duel.txt
             server.AddPlayer("Ben", Global.EncodeValue("b1"));
-            foreach (int time in new[] { 9000, 9500, 10000 }) server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), time);
+            foreach (int time in new[] { 9000, 9500, 10000 }) server.AddFriendDuel(server.FindPlayer("Anna"), server.FindPlayer("Ben"), time, time + 500);
             server.AddCalendarTrack("WorldCup", 1, 0, 0, true, DateTime.UtcNow.AddDays(-0.5), DateTime.UtcNow.AddDays(0.5), "Kitzbuehel");
             var output = new StringWriter();
             Player.Program.Run("RootNode", 560, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/achievements-duel.txt"))), output);

@@ -506,9 +506,9 @@ namespace Game.Tests
             string assets = Application.dataPath;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "social-" + Path.GetRandomFileName());
             File.Delete(Path.Combine(assets, "userconfig"));  // a first start
-            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1 --player Ben b1 --friendduel Ben,Anna,9000
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));  // as the Player's run: --player Anna a1 --player Ben b1 --friendduel Anna,Ben,9000,8000
             server.AddPlayer("Ben", Global.EncodeValue("b1"));
-            server.AddFriendDuel(server.FindPlayer("Ben"), server.FindPlayer("Anna"), 9000);
+            server.AddFriendDuel(server.FindPlayer("Anna"), server.FindPlayer("Ben"), 9000, 8000);
             var output = new StringWriter();
             Player.Program.Run("RootNode", 200, Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(assets), "Player/examples/network-social2.txt"))), output);
             try
