@@ -71,6 +71,12 @@ public class StateGameMenuActivateTracks : State
         base.OnHide();
     }
 
+    /// <summary>The one instance keeps the last calendar's server time (the sync's and its own) for its next opening.</summary>
+    public override void ReEnter(ref bool result)
+    {
+        result = true;
+    }
+
     public bool IsWithinCompetition(XmlTrackActivatorEntry entry)
     {
         if (entry == null)
