@@ -146,6 +146,7 @@ namespace UnityEngine
                 {
                     if (!Runs(b) || !b.Has("OnGUI")) continue;
                     Event.current = new Event { type = e.type, mousePosition = e.mousePosition, keyCode = e.keyCode, character = e.character, delta = e.delta };
+                    GUI.tooltip = string.Empty;  // as in Unity, each OnGUI call starts without a tooltip: the controls drawn under the mouse set it
                     b.Call("OnGUI");
                 }
             }
