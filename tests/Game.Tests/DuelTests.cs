@@ -157,16 +157,19 @@ namespace Game.Tests
             WithServer(server => server.AddFriendDuel(server.FindPlayer("Anna"), server.FindPlayer("Ben"), 9000, 8000),  // --friendduel Anna,Ben,9000,8000
             server =>
             {
-                bool staleTooltip = false;
+                bool staleTooltip = false, mainUnderDuels = false;
                 List<string> seen = Play("menu-friend-duel.txt", 160, () =>
                     (staleTooltip |= Active<StateGameRaceStartDuel>() && EngineLoop.GuiText.Contains("\"Challenge your friend\"")) ? "stale tooltip"
+                    : (mainUnderDuels |= Active<StateGameMenuFriendDuel>() && EngineLoop.GuiText.Contains("\"Mini modes\"")) ? "main menu under the duels"
                     : Active<StateGameRaceDuelResult>() ? "result" : Active<StateGameRaceSurrenderDuel>() ? "surrender"
                     : Active<StateConfirm>() ? "confirm" : Active<StateGameRaceStartDuel>() ? "start duel" : Active<StateGameMenuFriendDuelWatch>() ? "watch"
                     : Active<StateGameMenuFriendDuel>() ? "friend duel" : Active<StateGameMenuUpdateDuelTracks>() ? "update duel tracks"
                     : Active<StateMenuLogin>() ? "login" : null);
                 Assert.Equal(new[] { "login", "update duel tracks", "friend duel", "watch", "friend duel", "start duel", "confirm", "surrender", "result", "friend duel" }, seen);
                 Assert.False(staleTooltip);  // the clicked Challenge's tooltip is not drawn over the duel's start screen
+                Assert.False(mainUnderDuels);  // the Home brings back the duel menu alone, no main menu button under it
                 Assert.False(Active<StateGameMenuDuel>());  // the Home's friend duels took the two Backs: the main menu shows
+                Assert.True(Active<StateGameOptions>());  // and takes its Settings click
                 Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
                 Assert.Contains(server.Received, l => l.StartsWith("command=getfriendduel&friendduelid="));  // the decided duel to watch
                 Assert.Contains(server.Received, l => l.StartsWith("command=friendduelchallenge&friendnick=Ben"));

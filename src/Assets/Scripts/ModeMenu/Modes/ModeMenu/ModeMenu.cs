@@ -56,6 +56,8 @@ public class ModeMenu : State
         if (r != null && r.FindCommand<SetPropertyRequest>() != null)
         {
             Get<ProfileManager>().CurrentProfile.Settings.OnlineSaved = !r.HadError;
+            ActiveChild = ChildList.OfType<State>().FirstOrDefault();
+            DetachNode(ActiveChild);
             OpenState<StateLoading>();
             InvokeGotoModePlay();
         }
