@@ -98,6 +98,35 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J21_J23_TheBackKeyOverThePauseMenusControlsClosesThemSavingTheSchemeAndTheNextResumes()
+        {
+            // Player/examples/race-pause-escape.txt: twice the pause menu's Controls, a swipe each, closed by Escape
+            var seen = new System.Collections.Generic.List<string>();
+            var saved = new System.Collections.Generic.List<string>();
+            var exceptions = new System.Collections.Generic.List<string>();
+            bool wasOpen = false, finished = false;
+            Action<LogType, string> onLog = (type, text) => { if (type == LogType.Exception) exceptions.Add(text); };
+            EngineLoop.LogWritten += onLog;
+            try
+            {
+                RacePlay.BootAndPlay("race-pause-escape.txt", 900, frame =>
+                {
+                    bool open = State.Get<StateGameMobileRaceControls>().IsActive();
+                    if (wasOpen && !open) saved.Add(State.Get<ProfileManager>().CurrentProfile.Controls["CurrentScheme"]);
+                    wasOpen = open;
+                    string now = open ? "controls" : State.Get<StateGameRaceResume>().IsActive() ? "resume" : State.Get<StateGameRacePaused>().IsActive() ? "paused" : null;
+                    if (now != null && (seen.Count == 0 || seen[seen.Count - 1] != now)) seen.Add(now);
+                    finished |= State.Get<StateGameRaceFinished>().IsActive();
+                });
+            }
+            finally { EngineLoop.LogWritten -= onLog; }
+            Assert.Equal(new[] { "paused", "controls", "paused", "resume", "paused", "controls", "paused", "resume" }, seen);
+            Assert.Equal(new[] { "TiltMan", "Digital" }, saved);  // each Escape saves the scheme that its swipe showed
+            Assert.True(finished, "the resumed run finishes");
+            Assert.Empty(exceptions);
+        }
+
+        [Fact]
         public void J21_J23_TheControlSettingsOpenedAgainInOneRaceEachDrawTheSchemesTakeASwipeAndSaveItAndTheRaceFinishes()
         {
             // Player/examples/race-controls-again.txt: the start menu's Controls, then twice the pause menu's, in one race

@@ -47,7 +47,10 @@ public class StateGameRacePaused : StateGameMenuBar
 	public override void OnBackPressed(ref bool block)
 	{
 		block = true;
-		OnButtonClicked(ButtonResume);
+		if (!CanReturnFromState())  // a sub screen over the menu (the control settings) closes first, as its own close does
+		{
+			OnButtonClicked(ButtonResume);
+		}
 	}
 
 	protected virtual void OnButtonClicked(Button sender)
