@@ -408,6 +408,7 @@ namespace Game.Tests
                 var shown = System.Text.RegularExpressions.Regex.Matches(output.ToString(), "Label \\(x:300, y:180, w:200, h:40\\) \"(\\d)/(\\d)\"")
                     .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value + "/" + m.Groups[2].Value).ToList();
                 Assert.Equal(4, shown.Count);
+                Assert.Contains("Button (x:520, y:120, w:60, h:40) \">\"", output.ToString());  // the next arrow's caption from the strings
                 int dress = int.Parse(shown[0].Substring(0, 1)) - 1, helmet = int.Parse(shown[2].Substring(0, 1)) - 1;
                 Assert.Equal((dress + 1) % 3 + 1 + "/3", shown[1]);                                     // the next of three dresses
                 Assert.False(State.Get<StateGameAvatar>().IsActive());                                 // Back closed it
