@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine.dll): the parts that the game's framework (RootNode, the control
 // tree, configuration, storage and asset loading) calls. WWW reads file:// URLs from disk and answers other
 // URLs with an error; asset bundles hold the files of a folder; levels load as named scenes, built from the
-// scene's data file when there is one (SceneFile.cs);
+// scene's data file when there is one (SceneFile.cs); the bundles that LoadFromCacheOrDownload downloaded are kept
+// in Unity's cache (Caching) under the persistent data;
 // cameras and audio listeners keep what is set on them; SystemInfo values are plain settable values.
 using System;
 using System.Collections.Generic;
@@ -175,10 +176,14 @@ namespace UnityEngine
 
         public static string EscapeURL(string s) { return Uri.EscapeDataString(s ?? ""); }
 
+        private WWW(string url, byte[] data) { this.url = url; this.data = data; }
+
+        /// <summary>The url+version from the cache when it was downloaded before (no download), else downloaded and kept there.</summary>
         public static WWW LoadFromCacheOrDownload(string url, int version)
         {
+            if (Caching.IsVersionCached(url, version)) return new WWW(url, File.ReadAllBytes(Caching.FileOf(url, version)));
             var www = new WWW(url);
-            if (www.error == null) Caching.MarkCached(url, version);
+            if (www.error == null && www.data != null) Caching.MarkCached(url, version, www.data);
             return www;
         }
     }
@@ -211,14 +216,16 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Unity's cache of downloaded asset bundles: the url+version pairs that were downloaded this run.</summary>
+    /// <summary>Unity's cache of downloaded asset bundles, kept in the device's storage: one file per url+version under
+    /// the persistent data's UnityCache folder, there on the next start.</summary>
     public static partial class Caching
     {
-        private static readonly HashSet<string> cached = new HashSet<string>();
+        private static string Folder { get { return Path.Combine(Application.persistentDataPath, "UnityCache"); } }
 
-        public static bool IsVersionCached(string url, int version) { return cached.Contains(url + "#" + version); }
-        internal static void MarkCached(string url, int version) { cached.Add(url + "#" + version); }
-        public static bool CleanCache() { cached.Clear(); return true; }
+        internal static string FileOf(string url, int version) { return Path.Combine(Folder, Uri.EscapeDataString(url) + "#" + version); }
+        public static bool IsVersionCached(string url, int version) { return File.Exists(FileOf(url, version)); }
+        internal static void MarkCached(string url, int version, byte[] data) { Directory.CreateDirectory(Folder); File.WriteAllBytes(FileOf(url, version), data); }
+        public static bool CleanCache() { if (Directory.Exists(Folder)) Directory.Delete(Folder, true); return true; }
     }
 
     public partial class Camera : Behaviour

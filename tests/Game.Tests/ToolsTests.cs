@@ -570,6 +570,27 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void BundlesThatTheUpdateManagerFetchedComeFromTheCacheAtTheNextStartWithNoServer()
+        {
+            BootWithTheUpdateManager();  // the first start keeps the country
+            string layout = Path.Combine(copy, "Resources", "__PRECACHED_BUNDLES__", "Gui", "StateMenuMain.xml");
+            string shipped = File.ReadAllText(layout);
+            File.WriteAllText(layout, shipped.Replace("\"ButtonLogin\" x=\"210\" y=\"5\" width=\"120\"", "\"ButtonLogin\" x=\"110\" y=\"5\" width=\"220\""));
+            host.Updates.NewVersions.Add("Gui");  // a later build widened the main menu's Login, then made a newer Menu
+            host.Updates.NewVersions.Add("Menu");
+            List<string> log = BootWithTheUpdateManager(false);
+            Assert.Contains(log, l => l.StartsWith("Log STREAMING|assetbundle Gui downloaded in ") && l.Contains("/_v2/Gui.unity3d"));
+            File.WriteAllText(layout, shipped);  // the client's own bundles are the shipped ones
+            host.Dispose();  // no server at the next start
+
+            log = BootWithTheUpdateManager(false);
+            Assert.DoesNotContain(log, l => l.StartsWith("Error STATE"));
+            Assert.Contains("Button (x:530, y:5, w:220, h:40) \"Login\"", EngineLoop.GuiText);
+            EngineLoop.MouseDown(560, 25); EngineLoop.MouseUp(560, 25);  // covered by the wider Login only
+            RunUntil(() => EngineLoop.GuiText.Contains("\"Register\""));
+        }
+
+        [Fact]
         public void ObfuscarRuleStepWarnsForTheWebPlayerAndTreatsOnlyTheGameAssembly()
         {
             var rules = new GameObject("build").AddComponent<AutomaticObfuscarRules>();
