@@ -70,8 +70,8 @@ namespace GameServer
         // best time (ms) of each player, per "track,weather,raceclass"
         private readonly Dictionary<string, Dictionary<string, int>> results = new Dictionary<string, Dictionary<string, int>>();
         private readonly List<Group> groups = new List<Group>();
-        // the games that a validator checked (setcheckedgame), as "track,weather,raceclass,nick"
-        private readonly HashSet<string> checkedGames = new HashSet<string>();
+        // the games that a validator checked, by the id of the game's ghost (setcheckedgame's credit): a newer game has its own
+        private readonly HashSet<int> checkedGames = new HashSet<int>();
         private readonly List<Tournament> tournaments = new List<Tournament>();
         private int nextPlayerId = 1000;
         private int nextSessionId = 1;
@@ -247,7 +247,7 @@ namespace GameServer
                 case "getuncheckedgames":
                     return UncheckedGames(args);
                 case "setcheckedgame":  // the validator's verdict on a player's game: a disqualified one (level -1) leaves the ranking
-                    checkedGames.Add(Key(args) + "," + Arg(args, "nick"));
+                    checkedGames.Add(IntArg(args, "credit"));
                     if (IntArg(args, "level") < 0 && results.ContainsKey(Key(args))) results[Key(args)].Remove(Arg(args, "nick"));
                     return Ok(name);
                 case "startqualifyingmode":  // no message of the day: the qualification goes on
@@ -452,7 +452,7 @@ namespace GameServer
         /// "nick,time,level,game data,quantity" (level: the ghost's id, which setcheckedgame's credit names; quantity: its place in the list).</summary>
         private string UncheckedGames(Dictionary<string, string> args)
         {
-            List<KeyValuePair<string, int>> runs = GhostRuns(Key(args)).Where(r => !checkedGames.Contains(Key(args) + "," + r.Key)).ToList();
+            List<KeyValuePair<string, int>> runs = GhostRuns(Key(args)).Where(r => !checkedGames.Contains(ghosts[Key(args)][r.Key].Id)).ToList();
             return Ok("getuncheckedgames", runs.Take(IntArg(args, "maxquantity")).Select((r, i) =>
                 r.Key + "," + r.Value + "," + ghosts[Key(args)][r.Key].Id + "," + ghosts[Key(args)][r.Key].Data + "," + (i + 1)).Cast<object>().ToArray());
         }

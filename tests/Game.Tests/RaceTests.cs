@@ -408,6 +408,30 @@ namespace Game.Tests
             Assert.Contains("validation finished, no unchecked games left", output);
         }
 
+        /// <summary>J49: the check belongs to the game, not to the player: Ben's game checked, his faster game sent on the track
+        /// after it (replacing his ghost) is unchecked, and the validator's next fetch offers it and sends its verdict.</summary>
+        [Fact]
+        public void J49_APlayersFasterGameSentAfterHisCheckedOneIsOfferedToTheValidator()
+        {
+            const string Mode = "ModeGameValidation,AdminUser=admin,AdminPass=secret,CurrentTrackName=Kitzbuehel,CurrentTrackId=1,CurrentWeather=SUN,"
+                + "CurrentGameMode=DEFAULT,CurrentTournamentId=-1,MaxQuantity=10,QualifiedMinPosition=1,QualifiedMaxPosition=10";
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("admin", App.Core.Global.EncodeValue("secret"));
+            GameServer.GhostServer.Player ben = server.AddPlayer("Ben", "b1");
+            // his qualification tilted right before the finish (6.277 s), as its sendgame line carried it
+            server.AddGame(ben, 1, 6277, "wj5lCkkIhTEYPCCFMSo5CAISABICGAESAhgCEgIYAxICGAQSAhgFEg0IkgEQkgEYASXNzMw+EgcImwEQCRgBKgcaBRUzI/O/QPcOSPRxIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIkQMqA8I+ADINCgASABgBIgNCZW4qADgBQAE\\61");
+            Player.ModeStart.Pending = Mode;
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Ben&level=2", PluginBootTests.RunOnDevice(server, "validation.txt", 100));
+
+            // then his straight one (6.165 s)
+            server.AddGame(ben, 1, 6165, "wj5NCjEIlTAYPCCVMCohCAISABICGAESAhgCEgIYAxICGAQSAhgFKgcaBRUzI/O/QPcOSLtyIhhDRWNTREJnT0lBbExhSFo1WW5SbmEyVnQIvQUqA8I+ADINCgASABgBIgNCZW4qADgBQAE\\61");
+            Player.ModeStart.Pending = Mode;
+            string output = PluginBootTests.RunOnDevice(server, "validation.txt", 100);
+            Assert.Contains("getuncheckedgames;0;Ben,6165,", output);
+            Assert.Contains("validation succeeded, nick=Ben", output);
+            Assert.Contains("command=setcheckedgame&track=1&weather=0&nick=Ben&level=2", output);
+        }
+
         /// <summary>J49 on a desktop: the desktop skier's sound controller finds the scene's desktop sounds, so the validator
         /// replays the unchecked game and sends its verdict.</summary>
         [Fact]
