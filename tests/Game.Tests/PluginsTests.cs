@@ -538,8 +538,10 @@ namespace Game.Tests
         [Fact]
         public void J37PushRegistersAfterTheEconomyAndTheCalendarsQualifierIsScheduledThenDrained()
         {
-            server.AddCalendarTrack("WorldCupMobile", 1, 1, 1, true, DateTime.UtcNow.AddDays(120), DateTime.UtcNow.AddDays(121), "Kitzbuehel");
-            DateTime tournament = DateTime.UtcNow.AddDays(120);
+            // a qualifier at 04:08 and a tournament at 07:04, 120 days ahead
+            DateTime qualifier = DateTime.Today.AddDays(120).AddHours(4).AddMinutes(8);
+            server.AddCalendarTrack("WorldCupMobile", 1, 1, 1, true, qualifier, qualifier.AddDays(1), "Kitzbuehel");
+            DateTime tournament = DateTime.Today.AddDays(120).AddHours(7).AddMinutes(4);
             server.AddCalendarTrack("WorldCupMobile", 2, 0, 0, false, tournament, tournament.AddDays(1), "Wengen", 1);
             BootDevice();
 
@@ -552,10 +554,10 @@ namespace Game.Tests
             var scheduled = State.Get<UserConfigManager>().Config.ScheduledNotifications.Single(n => n.Id == "newtrack");
             string seconds = AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()].Split(';')[0];
             Assert.InRange(int.Parse(seconds), 29 * 86400, 31 * 86400);
-            // and the calendar's tournament, its text with the title and its start filled in
+            Assert.EndsWith(";World Cup: a new track opens at 4:08.", AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()]);
+            // and the calendar's tournament, its text with the title and its start filled in (the minutes with two digits)
             scheduled = State.Get<UserConfigManager>().Config.ScheduledNotifications.Single(n => n.Id == "TRACKS_CALENDAR_NOTIFICATION");
-            Assert.EndsWith(";World Cup: the tournament starts at " + tournament.ToLocalTime().Hour + ":" + tournament.ToLocalTime().Minute + ".",
-                AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()]);
+            Assert.EndsWith(";World Cup: the tournament starts at 7:04.", AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()]);
         }
 
         [Fact]
