@@ -188,9 +188,14 @@ namespace Game.Tests
             var finishes = new List<string> { null };
             var flags = new Dictionary<string, string>();
             string line = null, result = null, replayed = null;
-            RacePlay.BootAndPlay("race-friend-duels.txt", 5450, frame =>
+            var afterReplay = new List<string>();
+            RacePlay.BootAndPlay("race-friend-duels.txt", 5845, frame =>
             {
                 string me = State.Get<ProfileManager>().CurrentProfile.Player.Nickname;
+                string now = replayed == null || Active<StateGameRaceFinishedDuel>() ? null  // the replay's Home: the line Ilse, her duel to watch
+                    : Active<StateGameMenuFriendDuelWatch>() ? (EngineLoop.GuiText.Contains("\"Kitzbühel, sun\"") ? "watch Kitzbühel" : "watch")
+                    : Active<StateGameMenuFriendDuel>() ? (EngineLoop.GuiText.Contains("\"Ilse\"") ? "friend duel Ilse" : "friend duel") : null;
+                if (now != null && afterReplay.LastOrDefault() != now) afterReplay.Add(now);
                 var finished = State.Get<StateGameRaceFinishedDuel>();
                 var duel = State.Get<ModeGameRace>().Duel;
                 var konrad = Active<StateGameMenuFriendDuel>() && me == "Ilse" && line == null ? State.Get<StateGameMenuFriendDuel>().CanvasSwipe.GetControlById<Gui.Canvas>("CanvasLinekonrad") : null;
@@ -215,6 +220,7 @@ namespace Game.Tests
             Assert.Equal("1 ImageVsIn", line);                        // Ilse's line: Konrad's challenge to accept
             Assert.Equal("Ilse 1 - 1 Konrad", result);                // her 6.165 s beat his 6.234 s
             Assert.Equal("Konrad 6234 Ilse 6165", replayed);
+            Assert.Equal(new[] { "friend duel", "friend duel Ilse", "watch Kitzbühel", "friend duel Ilse" }, afterReplay);  // asked anew, opened again
             int accepted = server.Received.FindIndex(l => l.StartsWith("command=acceptfriendduel") && l.EndsWith("&accept=1"));
             Assert.Contains("command=getfriendduel&" + server.Received[accepted].Split('&')[1], server.Received.Skip(accepted));  // Konrad fetches it
             Assert.Single(server.Received, l => l.StartsWith("command=acceptfriendduel") && l.EndsWith("&accept=0"));  // the second, removed

@@ -110,7 +110,7 @@ public class ModeMenu : State
             var transfer = Get<StateNetworkTransfer>();
             transfer.AddCommand(new SetPropertyRequest(Property.APPEARANCE, profile.Settings.ToString()));
             transfer.SilentError = true;
-            AttachNode(transfer);
+            RunChildState(transfer);
             return;
         }
 
