@@ -152,6 +152,27 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J20_J29_ADuelStartedAfterASurrenderedDuelsResultShowsItsStartScreenAloneAndIsRacedAndSent()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));
+            server.AddPlayer("Ben", Global.EncodeValue("b1"));
+            foreach (int ms in new[] { 8000, 9000, 9500, 8500 })  // --duel Ben,1,8000 --duel Ben,1,9000 --duel Ben,1,9500 --duel Ben,1,8500
+                server.AddDuelGame(server.FindPlayer("Ben"), 1, ms);
+            var results = new List<string>();
+            RacePlay.BootAndPlay("race-duel-after-surrender.txt", 1870, frame =>
+            {
+                var finished = State.Get<StateGameRaceFinishedDuel>();
+                string now = Active<StateGameRaceFinishedDuel>() && finished.CanvasDuelResult.Visible
+                    ? finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren() : null;
+                if (now != null && !results.Contains(now)) results.Add(now);
+            }, server);
+            // the duels started from the surrender's result (its Home, then Start duel; its Next duel) are raced and sent
+            Assert.Equal(2, server.Received.Count(l => l.StartsWith("command=sendduel")));
+            Assert.Equal(new[] { "Anna 1 - 0 Ben", "Anna 2 - 0 Ben" }, results);
+        }
+
+        [Fact]
         public void J29_TheFriendDuelMenuListsBensDuelItsWatchOpensAndAChallengeToBenIsSurrenderedWhoseHomeLeadsBackToTheMainMenu()
         {
             WithServer(server => server.AddFriendDuel(server.FindPlayer("Anna"), server.FindPlayer("Ben"), 9000, 8000),  // --friendduel Anna,Ben,9000,8000

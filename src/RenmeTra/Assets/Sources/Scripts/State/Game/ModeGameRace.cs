@@ -111,6 +111,7 @@ public class ModeGameRace : ModeRace
 		base.Cleanup();
 		foreach (ControlNode child in ChildList.ToArray())
 		{
+			child.DeparentUnlessSelected();  // the screens opened over it (a surrendered duel's result) leave with it
 			RemoveChild(child);
 			child.InitializeAgain();  // the next race's entry initializes its screens anew, as the first one did
 		}
