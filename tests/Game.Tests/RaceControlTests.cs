@@ -155,5 +155,28 @@ namespace Game.Tests
             Assert.True(finished, "the resumed run finishes");
             Assert.Empty(exceptions);
         }
+
+        [Fact]
+        public void J23_J8_TheStartMenusControlsOpenedAgainDrawTheSliderAndCameraTiltOverTheStartMenuAndSaveTheSchemeChosen()
+        {
+            // Player/examples/race-start-controls-again.txt: the start menu's Controls four times, closed by a tap or Escape
+            var saved = new System.Collections.Generic.List<string>();
+            var coveredAt = new System.Collections.Generic.HashSet<int>();
+            int openings = 0;
+            bool wasOpen = false, startMenuLeft = false;
+            RacePlay.BootAndPlay("race-start-controls-again.txt", 372, frame =>
+            {
+                bool open = State.Get<StateGameMobileRaceControls>().IsActive();
+                if (open && !wasOpen) openings++;
+                if (open && EngineLoop.GuiText.Contains("HorizontalSlider") && EngineLoop.GuiText.Contains("\"Camera tilt\"")
+                    && System.Linq.Enumerable.Any(EngineLoop.Gui, d => d.Kind == "Label" && d.Text == "Start")) coveredAt.Add(openings);
+                if (wasOpen && !open) saved.Add(State.Get<ProfileManager>().CurrentProfile.Controls["CurrentScheme"]);
+                wasOpen = open;
+                if (frame >= 30 && frame < 370) startMenuLeft |= !State.Get<StateGameRaceStartMenu>().IsActive();
+            });
+            Assert.Equal(new[] { 1, 2, 3 }, coveredAt);  // the slider and Camera tilt over the covered Start (Digital, the fourth, has none)
+            Assert.Equal(new[] { "TiltAuto", "TiltMan", "Digital", "Digital" }, saved);  // each close saves the scheme shown
+            Assert.False(startMenuLeft, "the click on the covered Start starts no race");
+        }
     }
 }

@@ -626,7 +626,7 @@ public abstract class State : ControlNode
 	public static void AdSlotsEnter(List<AdSlotBase> slots, Action<AdSlotBase> add, Action<AdSlotBase> remove) { AdSlotBase.Track(slots, add, remove); }
 
 	/// <summary>Forgets the instance, so that the next Get makes a new one.</summary>
-	private static void Forget(ControlNode instance)
+	protected static void Forget(ControlNode instance)
 	{
 		instances.Remove(instance);
 		UnityEngine.Object.Destroy(instance.gameObject);

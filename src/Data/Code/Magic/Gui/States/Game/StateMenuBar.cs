@@ -82,7 +82,7 @@ public class StateMenuBar : State
 			return false;
 		}
 		RemoveChild(current);
-		current.InitializeAgain();  // opened again, the sub screen builds anew what its Deactivate dropped (the one instance that Get gives)
+		Timer.AddAfterFrames(() => Forget(current), 0);  // made anew once its close was heard (the start menu reads its ski settings after it): opened again, it starts as a new one does
 		return true;
 	}
 
