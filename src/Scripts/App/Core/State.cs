@@ -913,7 +913,7 @@ public abstract class State : ControlNode
 	}
 
 	/// <summary>Runs the one instance of T as a child of this state; one that ran and was left before is made anew (as
-	/// OpenState makes it, once its parent has heard it finish), unless it ReEnters.</summary>
+	/// OpenState makes it), unless it ReEnters.</summary>
 	public T Add<T>() where T : State
 	{
 		T state = Get<T>();
@@ -927,7 +927,6 @@ public abstract class State : ControlNode
 				state = Get<T>();
 			}
 		}
-		state.opened = true;
 		AddChild(state);
 		return state;
 	}

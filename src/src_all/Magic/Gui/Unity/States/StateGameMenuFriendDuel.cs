@@ -204,7 +204,7 @@ public class StateGameMenuFriendDuel : StateGameFriendDuel
 		controlById9.OnClick = b =>
 		{
 			State.Get<StateGameMenuFriendDuelWatch>().FriendNick = nameAccount;
-			Add<StateGameMenuFriendDuelWatch>();
+			OpenState<StateGameMenuFriendDuelWatch>();
 		};
 		if (!isMobile)
 		{
@@ -251,7 +251,7 @@ public class StateGameMenuFriendDuel : StateGameFriendDuel
 		controlById8.OnClick = b =>
 		{
 			State.Get<StateGameMenuFriendDuelWatch>().FriendNick = nameAccount;
-			Add<StateGameMenuFriendDuelWatch>();
+			OpenState<StateGameMenuFriendDuelWatch>();
 		};
 		if (!isMobile)
 		{
