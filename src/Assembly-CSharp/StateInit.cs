@@ -4,12 +4,15 @@ using App.Core;
 /// (StateLoading is loaded), from when on the managers keep their data saved.</summary>
 public class StateInit : State
 {
+	private bool loadingFinished;
+
 	public bool LoadingFinished
 	{
 		get
 		{
 			StateLoading loading = State.Get<StateLoading>();
-			return loading.IsLoaded() && !loading.LoadingFailed;
+			loadingFinished |= loading.IsLoaded() && !loading.LoadingFailed;  // kept: a race's loading, once finished, is made anew
+			return loadingFinished;
 		}
 	}
 }

@@ -15,6 +15,7 @@ public class XmlDynamicTypeAttribute : Attribute
 public class XmlTools
 {
 	private Type[] dynamicTypes;
+	private readonly Dictionary<Type, XmlSerializer> savers = new Dictionary<Type, XmlSerializer>();  // .NET builds a serializer with extra types anew on each call
 	private Dictionary<Type, string> xmlNamesByType;
 	private Dictionary<string, Type> typesByXmlName;
 
@@ -183,7 +184,7 @@ public class XmlTools
 			using (TextWriter writer = new StreamWriter(fileName, false))
 			{
 				writer.NewLine = "\r\n";
-				XmlSerializer serializer = new XmlSerializer(obj.GetType(), Instance.dynamicTypes);
+				XmlSerializer serializer = GetSaver(obj.GetType());
 				serializer.Serialize(writer, obj);
 			}
 		}
@@ -208,7 +209,7 @@ public class XmlTools
 				using (StringWriter writer = new StringWriter())
 				{
 					writer.NewLine = "\r\n";
-					XmlSerializer serializer = new XmlSerializer(obj.GetType(), Instance.dynamicTypes);
+					XmlSerializer serializer = GetSaver(obj.GetType());
 					serializer.Serialize(writer, obj);
 					return writer.ToString();
 				}
@@ -224,6 +225,16 @@ public class XmlTools
 			double elapsed = Global.RealtimeSeconds() - startTime;
 			Global.LogCategoryInfo(LogCat.PERFORMANCE, elapsed.ToString("0.00") + "s SaveXml(" + obj.GetType().Name + ")", null);
 		}
+	}
+
+	private static XmlSerializer GetSaver(Type type)
+	{
+		XmlSerializer serializer;
+		if (!Instance.savers.TryGetValue(type, out serializer))
+		{
+			serializer = Instance.savers[type] = new XmlSerializer(type, Instance.dynamicTypes);
+		}
+		return serializer;
 	}
 
 	private static XmlSerializer CreateSerializer(Type rootType, bool verbatim, string metaInfo)

@@ -157,26 +157,34 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J23_J8_TheStartMenusControlsOpenedAgainDrawTheSliderAndCameraTiltOverTheStartMenuAndSaveTheSchemeChosen()
+        public void J23_J8_TheStartMenusControlsOpenedAgainDrawTheSliderAndCameraTiltWhileTheStartMenuIsHiddenAndSaveTheSchemeChosen()
         {
-            // Player/examples/race-start-controls-again.txt: the start menu's Controls four times, closed by a tap or Escape
+            // Player/examples/race-start-controls-again.txt: the start menu's Controls four times, closed by a tap or Escape;
+            // with Digital shown (no slider) the clicks on Start, Avatar and Settings open nothing
             var saved = new System.Collections.Generic.List<string>();
-            var coveredAt = new System.Collections.Generic.HashSet<int>();
+            var sliderAt = new System.Collections.Generic.HashSet<int>();
+            var menuLiveAt = new System.Collections.Generic.HashSet<int>();
             int openings = 0;
-            bool wasOpen = false, startMenuLeft = false;
+            bool wasOpen = false, startMenuLeft = false, menuShownAgain = false;
             RacePlay.BootAndPlay("race-start-controls-again.txt", 372, frame =>
             {
                 bool open = State.Get<StateGameMobileRaceControls>().IsActive();
                 if (open && !wasOpen) openings++;
-                if (open && EngineLoop.GuiText.Contains("HorizontalSlider") && EngineLoop.GuiText.Contains("\"Camera tilt\"")
-                    && System.Linq.Enumerable.Any(EngineLoop.Gui, d => d.Kind == "Label" && d.Text == "Start")) coveredAt.Add(openings);
+                if (open && EngineLoop.GuiText.Contains("HorizontalSlider") && EngineLoop.GuiText.Contains("\"Camera tilt\"")) sliderAt.Add(openings);
+                bool startDrawn = System.Linq.Enumerable.Any(EngineLoop.Gui, d => d.Text == "Start" || d.Text == "Avatar" || d.Text == "Settings");
+                if (open && startDrawn) menuLiveAt.Add(openings);
                 if (wasOpen && !open) saved.Add(State.Get<ProfileManager>().CurrentProfile.Controls["CurrentScheme"]);
                 wasOpen = open;
-                if (frame >= 30 && frame < 370) startMenuLeft |= !State.Get<StateGameRaceStartMenu>().IsActive();
+                if (frame >= 30 && frame < 370)
+                    startMenuLeft |= !State.Get<StateGameRaceStartMenu>().IsActive()
+                        || System.Linq.Enumerable.Any(State.Get<StateGameRaceStartMenu>().ChildList, c => c is StateGameAvatar || c is StateGameOptions);
+                if (frame == 365) menuShownAgain = !open && startDrawn;
             });
-            Assert.Equal(new[] { 1, 2, 3 }, coveredAt);  // the slider and Camera tilt over the covered Start (Digital, the fourth, has none)
+            Assert.Equal(new[] { 1, 2, 3 }, sliderAt);  // Digital, the fourth, has no slider
+            Assert.Empty(menuLiveAt);  // the start menu's buttons are hidden under each opening
             Assert.Equal(new[] { "TiltAuto", "TiltMan", "Digital", "Digital" }, saved);  // each close saves the scheme shown
-            Assert.False(startMenuLeft, "the click on the covered Start starts no race");
+            Assert.False(startMenuLeft, "the clicks on the hidden Start, Avatar and Settings open nothing");
+            Assert.True(menuShownAgain, "Escape shows the start menu again");
         }
     }
 }

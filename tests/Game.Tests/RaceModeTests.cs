@@ -207,11 +207,27 @@ namespace Game.Tests
             Assert.True(State.Get<StateGameRaceFinished>().IsActive());
             Assert.False(State.Get<StateGameRaceDisqualified>().IsActive());
 
-            RacePlay.BootAndPlay("race-disqualified.txt", 600, frame => { }, Qualifier());  // the tilt steers him right of gate 2
-            Skiing.SkierRun missed = State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier();
-            Assert.Equal(1, ((Skiing.SkierBase)missed).GetData().CountFlagsPassed());
-            Assert.True(State.Get<StateGameRaceDisqualified>().IsActive());
-            Assert.Equal(StateGameRaceDisqualified.DisqualifiedReason.REASON_FLAGMISSED, State.Get<StateGameRaceDisqualified>().Reason);
+            string disqualified = null;
+            bool raced = false;
+            int flagsPassed = 0;
+            StateGameRaceDisqualified.DisqualifiedReason reason = 0;
+            RacePlay.BootAndPlay("race-disqualified.txt", 600, frame =>  // the tilt steers him right of gate 2
+            {
+                if (frame == 535)
+                {
+                    disqualified = State.Get<StateGameRaceDisqualified>().IsActive() ? EngineLoop.GuiText : null;
+                    flagsPassed = ((Skiing.SkierBase)State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier()).GetData().CountFlagsPassed();
+                    reason = State.Get<StateGameRaceDisqualified>().Reason;
+                }
+                if (frame > 535) raced |= State.Get<StateGameRaceRacing>().IsActive();
+            }, Qualifier());
+            Assert.Equal(1, flagsPassed);
+            Assert.Equal(StateGameRaceDisqualified.DisqualifiedReason.REASON_FLAGMISSED, reason);
+            Assert.Contains("\"Back\"", disqualified);
+            Assert.Contains("\"Replay\"", disqualified);
+            Assert.DoesNotContain("\"Home\"", disqualified);
+            Assert.False(raced, "the click where a Home would lie races nothing again");
+            Assert.True(State.Get<StateGameRaceStartMenu>().IsActive());  // Back returns to the start menu
             RacePlay.Quit();  // Anna's profile is not kept for the next test's boot
         }
 
@@ -256,6 +272,7 @@ namespace Game.Tests
             Assert.True(finished.CanvasContent.Visible && finished.CanvasMenuBar.Visible);
             Assert.Contains("Label (x:450, y:135, w:130, h:30) \"0:06.165\"", EngineLoop.GuiText);  // the ranking's time
             Assert.Contains("Button (x:640, y:460, w:140, h:50)", EngineLoop.GuiText);               // Restart
+            Assert.DoesNotContain("\"Home\"", EngineLoop.GuiText);  // the menu bar offers its Back only
         }
 
         [Fact]

@@ -441,6 +441,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J32_J6_ADressChosenAfterATrainingRaceIsWrittenToProfilesXml()
+        {
+            string raced = null, chosen = null, saved = null;
+            RacePlay.BootAndPlay("avatar-race.txt", 475, frame =>
+            {
+                if (frame == 100) raced = State.Get<ProfileManager>().CurrentProfile.Settings["Dress"];
+                if (frame == 475)
+                {
+                    chosen = State.Get<ProfileManager>().CurrentProfile.Settings["Dress"];
+                    saved = File.ReadAllText(Path.Combine(RacePlay.Assets, "Profiles.xml"));
+                }
+            });
+            Assert.NotEqual(raced, chosen);                   // the next dress, chosen after the race
+            Assert.Contains("Dress:" + chosen + ",", saved);  // the next start reads it
+        }
+
+        [Fact]
         public void J42_J43_TheRaceFromTheMenuLaysItsSkiTracksAndShadowBlobDecalsAndTheSkiSoundFollowsTheDistance()
         {
             var log = new List<string>();

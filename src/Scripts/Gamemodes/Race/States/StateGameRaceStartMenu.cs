@@ -213,6 +213,7 @@ public class StateGameRaceStartMenu : StateGameMenuBar
 	public override void UpdateOrdered()
 	{
 		base.UpdateOrdered();
+		if (CanvasContent != null) CanvasContent.Visible = IsMenuActive;  // a sub screen (controls, avatar) covers the menu: its buttons take no press
 
 		// AdMobManager - check if the banner should be hidden or shown
 		if (m_AdMobManager.IsVisible() != IsMenuActive)
