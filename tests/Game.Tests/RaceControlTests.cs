@@ -171,14 +171,14 @@ namespace Game.Tests
                 bool open = State.Get<StateGameMobileRaceControls>().IsActive();
                 if (open && !wasOpen) openings++;
                 if (open && EngineLoop.GuiText.Contains("HorizontalSlider") && EngineLoop.GuiText.Contains("\"Camera tilt\"")) sliderAt.Add(openings);
-                bool startDrawn = System.Linq.Enumerable.Any(EngineLoop.Gui, d => d.Text == "Start" || d.Text == "Avatar" || d.Text == "Settings");
-                if (open && startDrawn) menuLiveAt.Add(openings);
+                bool menuDrawn = System.Linq.Enumerable.Any(EngineLoop.Gui, d => d.Text == "Start" || d.Text == "Avatar" || d.Text == "Settings");
+                if (open && menuDrawn) menuLiveAt.Add(openings);
                 if (wasOpen && !open) saved.Add(State.Get<ProfileManager>().CurrentProfile.Controls["CurrentScheme"]);
                 wasOpen = open;
                 if (frame >= 30 && frame < 370)
                     startMenuLeft |= !State.Get<StateGameRaceStartMenu>().IsActive()
                         || System.Linq.Enumerable.Any(State.Get<StateGameRaceStartMenu>().ChildList, c => c is StateGameAvatar || c is StateGameOptions);
-                if (frame == 365) menuShownAgain = !open && startDrawn;
+                if (frame == 365) menuShownAgain = !open && menuDrawn;
             });
             Assert.Equal(new[] { 1, 2, 3 }, sliderAt);  // Digital, the fourth, has no slider
             Assert.Empty(menuLiveAt);  // the start menu's buttons are hidden under each opening
