@@ -275,6 +275,76 @@ namespace Game.Tests
             Assert.DoesNotContain("\"Home\"", EngineLoop.GuiText);  // the menu bar offers its Back only
         }
 
+        // the GUI text at each frame that a sub screen (the options, the control settings) closed over the result screen, a
+        // few frames on, and the scheme that its close saved
+        private static void WatchCloses(int frame, ref bool wasOpen, ref int closedAt, System.Collections.Generic.List<string> shownAgain)
+        {
+            bool open = State.Get<StateGameMobileRaceControls>().IsActive() || State.Get<StateGameOptions>().IsActive();
+            if (wasOpen && !open) closedAt = frame;
+            string scheme;
+            if (frame == closedAt + 5 && State.Get<ProfileManager>().CurrentProfile.Controls.TryGetValue("CurrentScheme", out scheme))
+                shownAgain.Add(scheme + " " + EngineLoop.GuiText);
+            else if (frame == closedAt + 5)
+                shownAgain.Add("none " + EngineLoop.GuiText);
+            wasOpen = open;
+        }
+
+        [Fact]
+        public void J21_J27_J23_TheFinishScreensSettingsAndControlsOpenOverItSaveWhatChangedAndShowItAgain()
+        {
+            // Player/examples/race-finished-settings.txt: Settings (Music off, Back), Controls (a swipe, a tap), Controls (Escape)
+            string options = null;
+            bool wasOpen = false, replayed = false;
+            int closedAt = -10;
+            var shownAgain = new System.Collections.Generic.List<string>();
+            RacePlay.BootAndPlay("race-finished-settings.txt", 920, frame =>
+            {
+                if (frame == 745) options = EngineLoop.GuiText;
+                WatchCloses(frame, ref wasOpen, ref closedAt, shownAgain);
+                replayed |= State.Get<ModeGameRace>().IsReplay;
+            });
+            Assert.Contains("\"Music\"", options);
+            Assert.DoesNotContain("\"Restart\"", options);  // the finish screen's content is hidden under the options
+            Assert.Equal(3, shownAgain.Count);
+            foreach (string gui in shownAgain)
+            {
+                Assert.Contains("\"Restart\"", gui);  // shown again, without the closed sub screen
+                Assert.DoesNotContain("\"Music\"", gui);
+                Assert.DoesNotContain("Camera tilt", gui);
+            }
+            Assert.Equal(new[] { "none", "TiltMan", "TiltMan" }, shownAgain.Select(g => g.Split(' ')[0]));
+            State.Get<UserConfigManager>().MarkForReload();  // the options' close saved the music switched off
+            Assert.Equal(0f, State.Get<UserConfigManager>().Config.SoundVolumes.Find(v => v.Id == "MUSIC").Value);
+            Assert.True(replayed, "the finish screen's Replay replays the run");
+        }
+
+        [Fact]
+        public void J21_J27_J23_TheDisqualifiedScreensSettingsAndControlsOpenOverItSaveWhatChangedAndShowItAgain()
+        {
+            // Player/examples/race-disqualified-settings.txt: Settings (Sound off, Escape), Controls (a swipe, Back), Controls (a tap)
+            bool wasOpen = false, restarted = false;
+            int closedAt = -10;
+            var shownAgain = new System.Collections.Generic.List<string>();
+            RacePlay.BootAndPlay("race-disqualified-settings.txt", 740, frame =>
+            {
+                WatchCloses(frame, ref wasOpen, ref closedAt, shownAgain);
+                restarted |= frame > 710 && State.Get<StateGameRaceRacing>().IsActive();
+            }, Qualifier());
+            Assert.Equal(3, shownAgain.Count);
+            foreach (string gui in shownAgain)
+            {
+                Assert.Contains("\"You missed a gate.\"", gui);  // shown again, without the closed sub screen
+                Assert.Contains("\"Restart\"", gui);
+                Assert.DoesNotContain("\"Sound\"", gui);
+                Assert.DoesNotContain("Camera tilt", gui);
+            }
+            Assert.Equal(new[] { "none", "TiltMan", "TiltMan" }, shownAgain.Select(g => g.Split(' ')[0]));
+            State.Get<UserConfigManager>().MarkForReload();  // the options' close saved the sound switched off
+            Assert.Equal(0f, State.Get<UserConfigManager>().Config.SoundVolumes.Find(v => v.Id == "AMBIENCE").Value);
+            Assert.True(restarted, "the disqualified screen's Restart sets the race up anew");
+            RacePlay.Quit();  // Anna's profile is not kept for the next test's boot
+        }
+
         [Fact]
         public void J21_TheParallelTracksFirstRoundShowsRoundFinishedAndTheSecondRoundEndsTheRace()
         {

@@ -13,11 +13,11 @@ public class StateGameMobileRaceDisqualified : StateGameRaceDisqualified
 
         if (sender == this.ButtonControls)
         {
-            this.SwitchTo(State.Get<StateGameMobileRaceControls>());
+            this.OpenSubState(State.Get<StateGameMobileRaceControls>());
         }
         else if (sender == this.ButtonShop)
         {
-            this.SwitchTo(State.Get<StateGameShop>());
+            this.OpenSubState(State.Get<StateGameShop>());
             State.Get<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
         }
     }

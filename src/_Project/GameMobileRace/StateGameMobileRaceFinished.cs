@@ -17,11 +17,11 @@ public class StateGameMobileRaceFinished : StateGameRaceFinished
 
         if (sender == this.ButtonControls)
         {
-            this.SwitchTo(State.Get<StateGameMobileRaceControls>());
+            this.OpenSubState(State.Get<StateGameMobileRaceControls>());
         }
         else if (sender == this.ButtonShop)
         {
-            this.SwitchTo(State.Get<StateGameShop>());
+            this.OpenSubState(State.Get<StateGameShop>());
             State.Get<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
         }
     }

@@ -112,7 +112,7 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
     }
 
     protected override void OnBackPressed() {
-        if (CheckBackAvailable()) {
+        if (IsBlocked()) {
             if (CanvasContent != null && !State.GetRoot<ModeGameRace>().IsReplay) {
                 CanvasContent.Visible = true;
             }
@@ -434,7 +434,7 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
 
     protected void RestartRace()
     {
-        CheckBackAvailable();
+        IsBlocked();
         SetNextScreen<StateGameRaceRestart>();
     }
 
@@ -634,7 +634,7 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
     }
 
     private void QuitGame(bool aShowReplay) {
-        CheckBackAvailable();
+        IsBlocked();
         if (aShowReplay) {
             ModeGameRace raceMode = State.GetRoot<ModeGameRace>();
             StateGameRaceStartReplay replayState = State.GetRoot<StateGameRaceStartReplay>();

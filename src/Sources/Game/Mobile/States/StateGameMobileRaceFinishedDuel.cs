@@ -30,12 +30,12 @@ public class StateGameMobileRaceFinishedDuel : StateGameRaceFinishedDuel
         base.OnButtonPressed(vButton);
         if (vButton == this.ButtonShop)
         {
-            this.ChangeState(State.Get<StateGameShop>());
+            this.OpenSubState(State.Get<StateGameShop>());
             State.Get<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
         }
 		else if (vButton == this.ButtonControls)
 		{
-            this.ChangeState(State.Get<StateGameMobileRaceControls>());
+            this.OpenSubState(State.Get<StateGameMobileRaceControls>());
 		}
     }
 

@@ -24,14 +24,15 @@ public class StateMenuBar : State
 		}
 	}
 
-	/// <summary>The screen is shown: it hears the state that it came from and sets its buttons.</summary>
+	/// <summary>The screen is shown: the hooks of a sub screen's opening hear it with none (the result screens set their
+	/// ad there) and it sets its buttons.</summary>
 	public override void Enter()
 	{
 		base.Enter();
 		EnterRace();
-		OnStateEntered(PreviousState);
-		OnActivated(PreviousState);
-		Show(PreviousState);
+		OnStateEntered(null);
+		OnActivated(null);
+		Show(null);
 	}
 
 	/// <summary>The race's start screens register with the menu bar here (under this name).</summary>
@@ -39,16 +40,21 @@ public class StateMenuBar : State
 	{
 	}
 
-	protected virtual void OnStateEntered(State previous)
+	/// <summary>The same as OpenSubState under the names that the finish, disqualified and duel finish screens call (the
+	/// screen's Enter calls them with none).</summary>
+	protected virtual void OnStateEntered(State subState)
 	{
+		if (subState != null) OpenSubState(subState);
 	}
 
-	protected virtual void OnActivated(State previous)
+	protected virtual void OnActivated(State subState)
 	{
+		if (subState != null) OpenSubState(subState);
 	}
 
-	protected virtual void Show(State previous)
+	protected virtual void Show(State subState)
 	{
+		if (subState != null) OpenSubState(subState);
 	}
 
 	/// <summary>The back button of a race's start screen: it returns from the sub screen open over it, or leaves.</summary>
@@ -96,6 +102,10 @@ public class StateMenuBar : State
 		if (returnState != null && current != null && (returnState.TargetState == null || returnState.TargetState == current))
 		{
 			handled = CanReturnFromState();
+			if (handled)
+			{
+				AddOnceDelegate(ShowMainContent, false);  // the screen's content shows again, as its back button shows it
+			}
 		}
 	}
 
@@ -180,10 +190,11 @@ public class StateMenuBar : State
 		HandleBack();
 	}
 
-	/// <summary>True while the screen can't go back (an ad or a transfer holds it).</summary>
+	/// <summary>True when a sub screen was open over the screen (not its HUD or messages): it closes (CanReturnFromState)
+	/// and the screen (the finish and duel finish screens) shows its content again, instead of going back.</summary>
 	protected virtual bool IsBlocked()
 	{
-		return !CheckBackAvailable();
+		return GetTopScreenState() != null && CanReturnFromState();
 	}
 
 	/// <summary>True when there is a screen to go back to; a sub screen open in the content area (OpenAt) is closed
@@ -222,10 +233,10 @@ public class StateMenuBar : State
 	{
 	}
 
-	/// <summary>True once an interstitial ad is ready to show over the screen.</summary>
+	/// <summary>The same as IsBlocked under the name that the disqualified screen calls.</summary>
 	protected virtual bool CheckAdReady()
 	{
-		return false;
+		return IsBlocked();
 	}
 
 	/// <summary>The screen's pages are laid out (screens that page through their content).</summary>
@@ -552,10 +563,10 @@ public class StateMenuBar : State
 		return true;
 	}
 
-	/// <summary>True while the screen can't go back (the same as IsBlocked).</summary>
+	/// <summary>True while the screen can't go back (no screen to go back to).</summary>
 	protected bool IsBackDisabled()
 	{
-		return IsBlocked();
+		return !CheckBackAvailable();
 	}
 
 	/// <summary>The clicked button's fade as the screen leaves (drawn only; screens with a fade animation override it).</summary>
