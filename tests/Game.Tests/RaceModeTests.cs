@@ -169,6 +169,24 @@ namespace Game.Tests
             Assert.False(liveSpeed, "the live run shows no replay speed");
         }
 
+        [Fact]
+        public void J19_BackFromAReplayStartedFromTheGhostScreenTheStartMenuShowsAloneItsAvatarOpensAloneAndStartRaces()
+        {
+            // the ghost training's Replay, Escape after it, Avatar, Back, Start and the tap
+            bool menuAlone = false, avatarAlone = false, raced = false;
+            RacePlay.BootAndPlay("race-ghost-replay-back.txt", 1210, frame =>
+            {
+                string gui = EngineLoop.GuiText;
+                if (frame == 805) menuAlone = gui.Contains("\"Start\"") && !gui.Contains("\"Show ghost\"") && !State.Get<StateGameRaceGhostTraining>().IsActive();
+                if (frame == 815) avatarAlone = State.Get<StateGameAvatar>().IsActive() && !gui.Contains("\"Show ghost\"") && !gui.Contains("\"Start\"");
+                if (frame > 840) raced |= State.Get<StateGameRaceRacing>().IsActive() && !State.Get<ModeGameRace>().IsReplay;
+            });
+            Assert.True(menuAlone, "back from the replay the start menu shows without the ghost screen");
+            Assert.True(avatarAlone, "Avatar opens alone");
+            Assert.True(raced, "Start races");
+            Assert.True(State.Get<StateGameRaceFinished>().IsActive());
+        }
+
         // the server stand-in as `--player Anna a1 --qualifier WorldCup,Kitzbuehel,-0.5,0` makes it
         private static GameServer.GhostServer Qualifier()
         {

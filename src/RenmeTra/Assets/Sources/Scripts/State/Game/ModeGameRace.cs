@@ -300,6 +300,7 @@ public class ModeGameRace : ModeRace
 		SetupRace();
 		foreach (ControlNode child in ChildList)
 		{
+			child.DeparentUnlessSelected();  // the ghost menu closes (it saves its choices as it leaves): back from the replay the start menu shows alone
 			RemoveChild(child);
 		}
 	}
