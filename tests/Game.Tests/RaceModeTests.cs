@@ -343,5 +343,44 @@ namespace Game.Tests
             Assert.Equal(new[] { "30 options", "40 start menu", "50 avatar", "60 start menu" }, seen);
             Assert.True(State.Get<StateGameRaceRacing>().IsActive());  // Start still starts the run
         }
+
+        [Fact]
+        public void J7_AnAvatarScreenClosedAndMadeAnewHandsItsAssetsBackSoTheNextStartRemovesThemAndKeepsThoseStillHeld()
+        {
+            // Player/examples/assets-release.txt: the start menu's Avatar opened, closed, opened again (a new screen) and closed;
+            // Start releases the unused assets; after the run the avatar opened a third time loads and draws its own again
+            var releases = new System.Collections.Generic.List<int[]>();  // each ReleaseUnusedAssets: input frame, removed, kept
+            int kept = 0, played = 0;
+            bool avatarDrawnAgain = false;
+            Action<LogType, string> heard = (type, text) =>
+            {
+                if (text.StartsWith("ASSET_REFCOUNTING|could not delete asset ")) kept++;
+                if (!text.StartsWith("ASSET_REFCOUNTING|removing ")) return;
+                releases.Add(new[] { played + 1, int.Parse(text.Split(' ')[1]), kept });
+                kept = 0;
+            };
+            EngineLoop.LogWritten += heard;
+            try
+            {
+                RacePlay.BootAndPlay("assets-release.txt", 452, frame =>
+                {
+                    played = frame;
+                    if (frame == 15) App.Core.Global.SetLogCategoryEnabled(LogCat.ASSET_REFCOUNTING, true);  // off in the shipped settings
+                    if (frame == 432) avatarDrawnAgain = State.Get<StateGameAvatar>().IsActive() && EngineLoop.GuiText.Contains("\"Dress\"");
+                });
+            }
+            finally
+            {
+                EngineLoop.LogWritten -= heard;
+                App.Core.Global.SetLogCategoryEnabled(LogCat.ASSET_REFCOUNTING, false);
+            }
+            // the race's loading (Training at 20), Start (its click at 50) and Start again (450)
+            int[] loading = releases.First(r => r[0] < 50), start = releases.Single(r => r[0] > 50 && r[0] < 60), again = releases.Single(r => r[0] > 450);
+            Assert.All(releases.Where(r => r[0] < 50), r => Assert.Equal(0, r[1]));  // the menus that the race returns to keep theirs
+            Assert.True(start[1] > 0, "Start removes the assets of the avatar screens closed: removing " + start[1]);
+            Assert.True(start[2] >= loading[2], "the screens still open keep theirs: " + start[2] + " kept, " + loading[2] + " at the loading");
+            Assert.True(avatarDrawnAgain, "the avatar opened again after the release draws");
+            Assert.True(again[1] > 0, "its assets, loaded anew for it, are removed at the next Start: removing " + again[1]);
+        }
     }
 }

@@ -17,4 +17,11 @@ public class MagicBehaviour : MonoBehaviour
 	{
 		State.Collect(this);
 	}
+
+	/// <summary>Hands the assets that it holds back to AssetBundleManager: the next ReleaseUnusedAssets removes those
+	/// that no living owner holds.</summary>
+	public virtual void OnDestroy()
+	{
+		AssetBundleManager.ReleaseOwnerAssets(this);
+	}
 }
