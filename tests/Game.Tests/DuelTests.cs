@@ -87,8 +87,10 @@ namespace Game.Tests
             }, server =>
             {
                 string result = null;
+                bool resultBack = false;
                 List<string> seen = Play("race-duel.txt", 1150, () =>
                 {
+                    resultBack |= Active<StateGameRaceDuelResult>() && EngineLoop.GuiText.Contains("\"Back\"");
                     var finished = State.Get<StateGameRaceFinishedDuel>();
                     if (Active<StateGameRaceFinishedDuel>() && finished.CanvasDuelResult.Visible)
                         result = finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren();
@@ -97,7 +99,9 @@ namespace Game.Tests
                         : Active<StateGameRaceRacing>() ? "racing" : Active<StateGameRaceStartDuel>() ? "start duel"
                         : Active<StateGameMenuPublicDuel>() ? "public duel" : null;
                 });
-                Assert.Equal(new[] { "public duel", "start duel", "racing", "result", "public duel", "start duel", "confirm", "surrendered" }, seen);
+                // the surrender's result offers Home, no Back; Escape leaves it as its Home does, for the public duel
+                Assert.Equal(new[] { "public duel", "start duel", "racing", "result", "public duel", "start duel", "confirm", "surrendered", "public duel" }, seen);
+                Assert.False(resultBack);
                 // the run was sent with its time; it beat Ben's 9 s: the result screen counts Anna's win
                 string sent = server.Received.Single(l => l.StartsWith("command=sendduel"));
                 Assert.Contains("&result=(", sent);
@@ -178,9 +182,10 @@ namespace Game.Tests
             WithServer(server => server.AddFriendDuel(server.FindPlayer("Anna"), server.FindPlayer("Ben"), 9000, 8000),  // --friendduel Anna,Ben,9000,8000
             server =>
             {
-                bool staleTooltip = false, mainUnderDuels = false;
+                bool staleTooltip = false, mainUnderDuels = false, resultBack = false;
                 List<string> seen = Play("menu-friend-duel.txt", 160, () =>
-                    (staleTooltip |= Active<StateGameRaceStartDuel>() && EngineLoop.GuiText.Contains("\"Challenge your friend\"")) ? "stale tooltip"
+                    (resultBack |= Active<StateGameRaceDuelResult>() && EngineLoop.GuiText.Contains("\"Back\"")) ? "result with Back"
+                    : (staleTooltip |= Active<StateGameRaceStartDuel>() && EngineLoop.GuiText.Contains("\"Challenge your friend\"")) ? "stale tooltip"
                     : (mainUnderDuels |= Active<StateGameMenuFriendDuel>() && EngineLoop.GuiText.Contains("\"Mini modes\"")) ? "main menu under the duels"
                     : Active<StateGameRaceDuelResult>() ? "result" : Active<StateGameRaceSurrenderDuel>() ? "surrender"
                     : Active<StateConfirm>() ? "confirm" : Active<StateGameRaceStartDuel>() ? "start duel" : Active<StateGameMenuFriendDuelWatch>() ? "watch"
@@ -194,7 +199,8 @@ namespace Game.Tests
                 Assert.True(server.FindPlayer("Anna").Properties.ContainsKey("tracklist"));  // the duel tracks sent
                 Assert.Contains(server.Received, l => l.StartsWith("command=getfriendduel&friendduelid="));  // the decided duel to watch
                 Assert.Contains(server.Received, l => l.StartsWith("command=friendduelchallenge&friendnick=Ben"));
-                Assert.Contains(server.Received, l => l.StartsWith("command=sendfriendduel") && l.EndsWith("&surrender=1"));
+                Assert.False(resultBack);  // the result offers Home, no Back that would go back to the surrender
+                Assert.Single(server.Received, l => l.StartsWith("command=sendfriendduel") && l.EndsWith("&surrender=1"));  // the result's Escape sends nothing again
             });
         }
 

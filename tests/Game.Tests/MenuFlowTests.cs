@@ -31,22 +31,14 @@ namespace Game.Tests
             EngineLoop.StartScene(typeof(RootNode));
         }
 
-        /// <summary>Runs the Player's frames 1..frames on the example input; after each frame, calls the observer.</summary>
+        /// <summary>Runs the Player's frames 1..frames on the example input, fed as the Player feeds it; after each frame,
+        /// calls the observer.</summary>
         internal static void Play(string example, int frames, Action<int> afterFrame)
         {
-            string[] input = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples", example));
+            Player.InputScript input = Player.InputScript.Parse(File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Player/examples", example)));
             for (int frame = 1; frame <= frames; frame++)
             {
-                foreach (string[] e in input.Where(l => !l.StartsWith("#")).Select(l => l.Split(' ')).Where(e => e[0] == frame.ToString()))
-                {
-                    if (e[1] == "type")
-                    {
-                        EngineLoop.Type(e[2]);
-                        continue;
-                    }
-                    EngineLoop.MouseDown(float.Parse(e[2]), float.Parse(e[3]));
-                    EngineLoop.MouseUp(float.Parse(e[2]), float.Parse(e[3]));
-                }
+                input.Feed(frame, TextWriter.Null);
                 EngineLoop.RunFrame();
                 afterFrame(frame);
             }

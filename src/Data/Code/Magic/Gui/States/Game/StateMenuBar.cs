@@ -168,9 +168,18 @@ public class StateMenuBar : State
 	{
 	}
 
-	/// <summary>The screen's own back action (the disqualification's, the health check's); by default OnBackPressed.</summary>
+	/// <summary>The screen's own back action (the disqualification's, the health check's); by default OnBackPressed, or the
+	/// Home of a screen that may close (CanClose: the duel's surrender result).</summary>
 	protected virtual void OnBackRequested()
 	{
+		bool canClose = false;
+		CanClose(ref canClose);
+		Button home = canClose && RootControl != null ? RootControl.GetControlById<Button>("ButtonHome") : null;
+		if (home != null)
+		{
+			home.ShouldSkipLayout();  // pressed as a click presses it
+			return;
+		}
 		OnBackPressed();
 	}
 
