@@ -95,12 +95,14 @@ namespace Game.Tests
                     if (Active<StateGameRaceFinishedDuel>() && finished.CanvasDuelResult.Visible)
                         result = finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren();
                     return Active<StateGameRaceDuelResult>() ? "surrendered" : Active<StateGameRaceSurrenderDuel>() ? "surrender"
-                        : Active<StateConfirm>() ? "confirm" : Active<StateGameRaceFinishedDuel>() ? "result"
+                        : Active<StateConfirm>() ? "confirm" : Active<StateGameMobileRaceControls>() ? "controls"
+                        : Active<StateGameRaceFinishedDuel>() ? (EngineLoop.GuiText.Contains("\"Next duel\"") ? "result" : "hidden")
                         : Active<StateGameRaceRacing>() ? "racing" : Active<StateGameRaceStartDuel>() ? "start duel"
                         : Active<StateGameMenuPublicDuel>() ? "public duel" : null;
                 });
                 // the surrender's result offers Home, no Back; Escape leaves it as its Home does, for the public duel
-                Assert.Equal(new[] { "public duel", "start duel", "racing", "result", "public duel", "start duel", "confirm", "surrendered", "public duel" }, seen);
+                // the result's Controls open over it, Escape closes them and shows it again
+                Assert.Equal(new[] { "public duel", "start duel", "racing", "hidden", "result", "controls", "result", "public duel", "start duel", "confirm", "surrendered", "public duel" }, seen);
                 Assert.False(resultBack);
                 // the run was sent with its time; it beat Ben's 9 s: the result screen counts Anna's win
                 string sent = server.Received.Single(l => l.StartsWith("command=sendduel"));
