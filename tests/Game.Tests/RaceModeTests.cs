@@ -307,6 +307,20 @@ namespace Game.Tests
             wasOpen = open;
         }
 
+        // the options' close, then the control settings' two closes (a swipe to TiltMan before the first) each show the screen
+        // again (its own text and Restart), without the closed sub screen
+        private static void AssertShownAgain(System.Collections.Generic.List<string> shownAgain, string screenText)
+        {
+            Assert.Equal(new[] { "none", "TiltMan", "TiltMan" }, shownAgain.Select(g => g.Split(' ')[0]));
+            foreach (string gui in shownAgain)
+            {
+                Assert.Contains(screenText, gui);
+                Assert.Contains("\"Restart\"", gui);
+                Assert.DoesNotContain("\"Sound\"", gui);
+                Assert.DoesNotContain("Camera tilt", gui);
+            }
+        }
+
         [Fact]
         public void J21_J27_J23_TheFinishScreensSettingsAndControlsOpenOverItSaveWhatChangedAndShowItAgain()
         {
@@ -323,14 +337,7 @@ namespace Game.Tests
             });
             Assert.Contains("\"Music\"", options);
             Assert.DoesNotContain("\"Restart\"", options);  // the finish screen's content is hidden under the options
-            Assert.Equal(3, shownAgain.Count);
-            foreach (string gui in shownAgain)
-            {
-                Assert.Contains("\"Restart\"", gui);  // shown again, without the closed sub screen
-                Assert.DoesNotContain("\"Music\"", gui);
-                Assert.DoesNotContain("Camera tilt", gui);
-            }
-            Assert.Equal(new[] { "none", "TiltMan", "TiltMan" }, shownAgain.Select(g => g.Split(' ')[0]));
+            AssertShownAgain(shownAgain, "\"Training\"");
             State.Get<UserConfigManager>().MarkForReload();  // the options' close saved the music switched off
             Assert.Equal(0f, State.Get<UserConfigManager>().Config.SoundVolumes.Find(v => v.Id == "MUSIC").Value);
             Assert.True(replayed, "the finish screen's Replay replays the run");
@@ -348,15 +355,7 @@ namespace Game.Tests
                 WatchCloses(frame, ref wasOpen, ref closedAt, shownAgain);
                 restarted |= frame > 710 && State.Get<StateGameRaceRacing>().IsActive();
             }, Qualifier());
-            Assert.Equal(3, shownAgain.Count);
-            foreach (string gui in shownAgain)
-            {
-                Assert.Contains("\"You missed a gate.\"", gui);  // shown again, without the closed sub screen
-                Assert.Contains("\"Restart\"", gui);
-                Assert.DoesNotContain("\"Sound\"", gui);
-                Assert.DoesNotContain("Camera tilt", gui);
-            }
-            Assert.Equal(new[] { "none", "TiltMan", "TiltMan" }, shownAgain.Select(g => g.Split(' ')[0]));
+            AssertShownAgain(shownAgain, "\"You missed a gate.\"");
             State.Get<UserConfigManager>().MarkForReload();  // the options' close saved the sound switched off
             Assert.Equal(0f, State.Get<UserConfigManager>().Config.SoundVolumes.Find(v => v.Id == "AMBIENCE").Value);
             Assert.True(restarted, "the disqualified screen's Restart sets the race up anew");
