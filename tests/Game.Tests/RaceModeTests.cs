@@ -300,10 +300,8 @@ namespace Game.Tests
             bool open = State.Get<StateGameMobileRaceControls>().IsActive() || State.Get<StateGameOptions>().IsActive();
             if (wasOpen && !open) closedAt = frame;
             string scheme;
-            if (frame == closedAt + 5 && State.Get<ProfileManager>().CurrentProfile.Controls.TryGetValue("CurrentScheme", out scheme))
-                shownAgain.Add(scheme + " " + EngineLoop.GuiText);
-            else if (frame == closedAt + 5)
-                shownAgain.Add("none " + EngineLoop.GuiText);
+            if (frame == closedAt + 5)
+                shownAgain.Add((State.Get<ProfileManager>().CurrentProfile.Controls.TryGetValue("CurrentScheme", out scheme) ? scheme : "none") + " " + EngineLoop.GuiText);
             wasOpen = open;
         }
 
