@@ -116,6 +116,48 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J20_J8_TheDuelResultsControlsDrawBackWithoutHomeTheBarsSettingsReplacesThemAndEachCloseShowsTheResultWithHome()
+        {
+            WithServer(server => server.AddDuelGame(server.FindPlayer("Ben"), 1, 9000), server =>
+            {
+                bool both = false;
+                List<string> seen = Play("race-duel-controls.txt", 1120, () =>
+                {
+                    both |= Active<StateGameMobileRaceControls>() && Active<StateGameOptions>();
+                    string bar = EngineLoop.GuiText.Contains("\"Home\"") ? " Home" : EngineLoop.GuiText.Contains("\"Back\"") ? " Back" : "";
+                    return !Active<StateGameRaceFinishedDuel>() ? null : Active<StateGameMobileRaceControls>() ? "controls" + bar
+                        : Active<StateGameOptions>() ? "options" + bar : EngineLoop.GuiText.Contains("\"Next duel\"") ? "result" + bar : null;
+                });
+                // Controls, the bar's Settings, Back; Controls, a tap; Controls, Back
+                Assert.Equal(new[] { "result Home", "controls Back", "options Back", "result Home", "controls Back", "result Home", "controls Back", "result Home" }, seen);
+                Assert.False(both, "one screen over the result at a time");
+            });
+        }
+
+        [Fact]
+        public void J20_J21_EscapeInADuelsReplayOpensItsResultWhichStaysAndTheNextDuelAfterItsHomeIsRacedAndSent()
+        {
+            WithServer(server =>
+            {
+                server.AddDuelGame(server.FindPlayer("Ben"), 1, 8000);
+                server.AddDuelGame(server.FindPlayer("Ben"), 1, 9000);
+            }, server =>
+            {
+                int resultFrames = 0;
+                List<string> seen = Play("race-duel-replay-escape.txt", 1750, () =>
+                {
+                    if (Active<StateGameRaceDuelResult>()) resultFrames++;
+                    return Active<StateGameRaceDuelResult>() ? "duel result" : Active<StateGameRaceFinishedDuel>() ? "finished"
+                        : Active<StateGameRaceRacing>() ? (State.Get<ModeGameRace>().IsReplay ? "replay" : "racing")
+                        : Active<StateGameRaceStartDuel>() ? "start duel" : Active<StateGameMenuPublicDuel>() ? "public duel" : null;
+                });
+                Assert.Equal(new[] { "public duel", "start duel", "racing", "finished", "replay", "duel result", "public duel", "start duel", "racing", "finished" }, seen);
+                Assert.True(resultFrames >= 50, "the result that the Escape opened stays until the next Escape");
+                Assert.Equal(2, server.Received.Count(l => l.StartsWith("command=sendduel")));  // the next duel raced and sent (WithServer: no exception)
+            });
+        }
+
+        [Fact]
         public void J20_TwoDuelsRacedInOneStartEachShowTheirOwnResult()
         {
             WithServer(server =>

@@ -98,6 +98,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J21_OneEscapeDuringALiveRunPausesItThePauseMenuStaysAndTheNextEscapeResumesIt()
+        {
+            // Player/examples/race-escape.txt: Escape at 200 and at 260 during the training run
+            var seen = new System.Collections.Generic.List<string>();
+            bool finished = false;
+            RacePlay.BootAndPlay("race-escape.txt", 600, frame =>
+            {
+                string now = State.Get<StateGameRaceResume>().IsActive() ? "resume" : State.Get<StateGameRacePaused>().IsActive() ? "paused" : null;
+                if (now != null && (seen.Count == 0 || !seen[seen.Count - 1].StartsWith(now))) seen.Add(now + (frame < 260 ? "" : " at 260"));
+                finished |= State.Get<StateGameRaceFinished>().IsActive();
+            });
+            Assert.Equal(new[] { "paused", "resume at 260" }, seen);  // the first press pauses and the pause menu stays until the second
+            Assert.True(finished, "the resumed run finishes");
+        }
+
+        [Fact]
         public void J21_J23_TheBackKeyOverThePauseMenusControlsClosesThemSavingTheSchemeAndTheNextResumes()
         {
             // Player/examples/race-pause-escape.txt: twice the pause menu's Controls, a swipe each, closed by Escape

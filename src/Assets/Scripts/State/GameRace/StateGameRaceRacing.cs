@@ -237,6 +237,7 @@ public class StateGameRaceRacing : State
 
 		if ( message is EscapeKeyBinding )
 		{
+			block = !RaceMode.IsPaused;  // the key that pauses is taken here: the screen that it opens does not also hear it as its back
 			TryPause();
 		}
 	}

@@ -30,12 +30,12 @@ public class StateGameMobileRaceFinishedDuel : StateGameRaceFinishedDuel
         base.OnButtonPressed(vButton);
         if (vButton == this.ButtonShop)
         {
-            this.OpenSubState(State.Get<StateGameShop>());
+            this.Show(State.Get<StateGameShop>());
             State.Get<StateGameShop>().SetRaceDisplayMode(StateGameMobileRaceDisplay.DisplayMode.Wallet);
         }
 		else if (vButton == this.ButtonControls)
 		{
-            this.OpenSubState(State.Get<StateGameMobileRaceControls>());
+            this.Show(State.Get<StateGameMobileRaceControls>());
 		}
     }
 
@@ -74,6 +74,11 @@ public class StateGameMobileRaceFinishedDuel : StateGameRaceFinishedDuel
     public override void HandleMessage(object sender, ref bool handled)
     {
         base.HandleMessage(sender, ref handled);
+        if (sender is Achievements3.ReturnState && handled)
+        {
+            this.ButtonHome.Visible = true;  // the control settings' tap closed them: the result shows as its Back shows it
+            this.ButtonBack.Visible = false;
+        }
         if (sender is StateGameShop.StateHolder)
         {
             this.OnButtonPressed(this.ButtonShop);

@@ -52,9 +52,10 @@ public class StateMenuBar : State
 		if (subState != null) OpenSubState(subState);
 	}
 
+	/// <summary>The duel finish screen's: one sub screen at a time (the bar's Settings over its Controls), the one open before closes.</summary>
 	protected virtual void Show(State subState)
 	{
-		if (subState != null) OpenSubState(subState);
+		if (subState != null && subState != GetTopScreenState() && (GetTopScreenState() == null || IsBlocked())) OpenSubState(subState);
 	}
 
 	/// <summary>The back button of a race's start screen: it returns from the sub screen open over it, or leaves.</summary>

@@ -109,6 +109,11 @@ public class ModeGameRace : ModeRace
 	public override void Cleanup()
 	{
 		base.Cleanup();
+		if (RaceWorld != null)
+		{
+			RaceWorld.RestartRace();  // the race world's skiers leave with it (a replay left before its end), as the validator's do
+			RaceWorld = null;
+		}
 		foreach (ControlNode child in ChildList.ToArray())
 		{
 			child.DeparentUnlessSelected();  // the screens opened over it (a surrendered duel's result) leave with it
