@@ -2,7 +2,7 @@
 // (/versions/GAME/TARGET/PACKAGE/_PACKAGE.txt.bin), as the build steps write it (Achievements.VersionHistory: a first
 // version with the package's bundles of the assets' AppSectionPackages.xml, then one version per later build), encrypted
 // as the client reads it (EncryptedFile); and the bundles that the history names (.../_vN/NAME.unity3d): the archive of
-// the bundle's index and its files in the assets' precached bundles.
+// the bundle's index and the files it names in the assets' precached bundles.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -57,14 +57,14 @@ namespace GameServer
         /// <summary>The bundle's archive: its index and its files as the bundle holds them; null when there is no such bundle.</summary>
         public static byte[] Bundle(string name)
         {
-            string folder = Path.Combine(Bundles, name);
-            if (!Directory.Exists(folder)) return null;
+            string index = Path.Combine(Bundles, name + "__INDEX__.xml");
+            if (!File.Exists(index)) return null;
             var archive = new MemoryStream();
             using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, true))
             {
-                Add(zip, Path.Combine(Bundles, name + "__INDEX__.xml"), "__INDEX__.xml");
-                foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
-                    Add(zip, file, AssetBundleManager.BUNDLED_ASSET_PREFIX + "/" + Path.GetRelativePath(Bundles, file).Replace('\\', '/'));
+                Add(zip, index, "__INDEX__.xml");
+                foreach (string file in XDocument.Load(index).Descendants("Name").Select(n => n.Value))  // as AssetBundleManager.GetBundleContents reads it
+                    Add(zip, Path.Combine(Bundles, file), AssetBundleManager.BUNDLED_ASSET_PREFIX + "/" + file);
             }
             return archive.ToArray();
         }

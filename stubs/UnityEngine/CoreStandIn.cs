@@ -90,7 +90,7 @@ namespace UnityEngine
         public bool allowSceneActivation { get; set; } = true;
     }
 
-    /// <summary>An asset bundle: the files of a folder, loaded by name (text as TextAsset).</summary>
+    /// <summary>An asset bundle: the files of a folder, loaded by name (images as Texture2D, other files as TextAsset).</summary>
     public partial class AssetBundle : Object
     {
         private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
@@ -107,6 +107,7 @@ namespace UnityEngine
         public Object Load(string name)
         {
             string key = Find(name);
+            if (key != null && Array.IndexOf(Resources.ImageExtensions, Path.GetExtension(key).ToLowerInvariant()) >= 0) return new Texture2D(0, 0) { name = Path.GetFileNameWithoutExtension(key) };  // an image is a texture, as Resources.Load gives it
             return key == null ? null : new TextAsset(Path.GetFileNameWithoutExtension(key), files[key]);
         }
 

@@ -139,7 +139,7 @@ namespace UnityEngine
     public static partial class Resources
     {
         private static readonly string[] TextExtensions = { ".txt", ".xml", ".bytes", ".mxml", ".json", ".csv", ".html" };
-        private static readonly string[] ImageExtensions = { ".png", ".jpg", ".tga", ".psd" };
+        internal static readonly string[] ImageExtensions = { ".png", ".jpg", ".tga", ".psd" };
         private static readonly string[] FontExtensions = { ".ttf", ".otf" };
         private static readonly string[] AudioExtensions = { ".mp3", ".ogg", ".wav" };
 

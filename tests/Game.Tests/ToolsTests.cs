@@ -547,6 +547,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheNewerIgaBundleIsFetchedWithTheFilesOfItsIndexAndTheIgaAdsStartFromIt()
+        {
+            host.Updates.NewVersions.Add("Iga_WorldCup");  // a later build made a newer revision of the edition's IGA bundle (Iga/WorldCup/...)
+            List<string> log = BootWithTheUpdateManager();
+            Assert.Contains(log, l => l.StartsWith("Log STREAMING|assetbundle Iga_WorldCup downloaded in ") && l.Contains("/_v2/Iga_WorldCup.unity3d"));
+            RunUntil(() => State.Get<AdManagerIga>().IsInitialized);
+            Assert.Equal("Menu", State.Get<AdManagerIga>().GetTexture(3)?.name);  // the race's ad: the bundle's own image
+            Assert.DoesNotContain(log, l => l.Contains("no IGA bundle defined"));
+        }
+
+        [Fact]
         public void WithTheServerDownTheVersionCheckShowsItsBoxWhoseRetryGoesOnOnceTheServerHasStarted()
         {
             server.AddPlayer("Anna", Global.EncodeValue("a1"));
