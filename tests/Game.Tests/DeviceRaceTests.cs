@@ -102,6 +102,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J34_AfterAPurchaseInTheRaceShopItsWalletRunsToTheNewCountWithoutReopeningTheShop()
+        {
+            var server = new GameServer.GhostServer();
+            server.AddPlayer("Anna", Global.EncodeValue("a1"));
+            System.DateTime start = System.DateTime.UtcNow.AddDays(-0.5);
+            server.AddCalendarTrack("WorldCupMobile", 1, 0, 0, true, start, start.AddDays(1), "Kitzbuehel");
+            string output = PluginBootTests.RunOnDevice(server, "device-race-shop.txt", 740);
+
+            Assert.Equal(130, State.Get<EconomyManager>().GetCoins());  // 150 less the Helmet's 20
+            Assert.Contains("Label (x:600, y:550, w:100, h:40) \"130\"", output);  // the wallet, in the shop opened once
+        }
+
+        [Fact]
         public void J35_AfterAQualificationTheFinishScreensThirdRankingIsTheFacebookRanking()
         {
             var server = new GameServer.GhostServer();

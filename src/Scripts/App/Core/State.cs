@@ -122,7 +122,7 @@ public abstract class State : ControlNode
 	}
 
 	/// <summary>A broadcast message (ControlNode.Broadcast), under the names that the achievement manager
-	/// (ProcessMessage) and the economy manager (OnAssetChanged) override.</summary>
+	/// (ProcessMessage), the economy manager (OnAssetChanged) and the race's wallet and result screens (OnNotify) override.</summary>
 	public override void HandleMessage(object message, ref bool consumed)
 	{
 		base.HandleMessage(message, ref consumed);
@@ -130,6 +130,7 @@ public abstract class State : ControlNode
 		OnAssetChanged(message, ref consumed);
 		OnDataChanged(message, ref consumed);
 		HandleLoginNotification(message, ref consumed);
+		OnNotify(message, ref consumed);
 	}
 
 	/// <summary>The same under the names that the mode selection (a profile or the language changed) and the
