@@ -115,6 +115,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J21_ThePauseMenusBackClosesItsShopOrControlsAndLeavesTheRunOnlyWithNothingOpenOverIt()
+        {
+            // Player/examples/race-pause-back.txt: Back with nothing open over the pause menu, then over its Shop and its Controls
+            string output = PluginBootTests.RunOnDevice(new GameServer.GhostServer(), "race-pause-back.txt", 1000);
+
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, "logEvent race_finished;.*reason,cancelled"));  // the first Back
+            Assert.DoesNotContain("nothing drawn", output);  // the pause menu showed again for its Controls and Resume
+            Assert.Equal("TiltMan", State.Get<ProfileManager>().CurrentProfile.Controls["CurrentScheme"]);  // saved by the Back
+            Assert.True(State.Get<StateGameRaceFinished>().IsActive(), "the resumed run finishes");
+        }
+
+        [Fact]
         public void J35_AfterAQualificationTheFinishScreensThirdRankingIsTheFacebookRanking()
         {
             var server = new GameServer.GhostServer();

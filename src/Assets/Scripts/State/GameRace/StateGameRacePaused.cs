@@ -64,7 +64,7 @@ public class StateGameRacePaused : StateGameMenuBar
 		{
 			race.SetDesiredState<StateGameRaceRestart>();
 		}
-		else if (sender == ButtonBack && race != null)
+		else if (sender == ButtonBack && race != null && !CanReturnFromState())  // over a sub screen (the control settings, the shop) it closes that, as the back key does
 		{
 			GetProperty<ModeGameRace>().SetPaused(false);
 			race.SetDesiredState<StateGameRaceStartMenu>();
