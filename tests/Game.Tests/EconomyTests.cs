@@ -29,6 +29,8 @@ namespace Game.Tests
             Assert.Equal(100, iab.Inventory.GetItemCounts().GetCount("c")); // the initial inventory, uploaded at the start
             StateGameShop shop = OpenShop();
             Assert.Contains(EngineLoop.Gui, d => d.Text == "Helmet");
+            const string wallet = "Label (x:555, y:550, w:60, h:40) ";  // the track selection's wallet, beside its Shop
+            Assert.Contains(wallet + "\"100\"", EngineLoop.GuiText);
 
             Click(490, 360); // the hp item's Buy button: the confirmation
             StateGameShopConfirm confirm = State.Get<StateGameShopConfirm>();
@@ -38,6 +40,8 @@ namespace Game.Tests
             Assert.Equal(80, iab.Inventory.GetItemCounts().GetCount("c"));
             Assert.Equal(1, iab.Inventory.GetItemCounts().GetCount("hp"));
             Assert.True(State.Get<StateMessage>().IsActive()); // "purchased"
+            Frames(25);
+            Assert.Contains(wallet + "\"80\"", EngineLoop.GuiText);  // the wallet ran to the new count, the shop still open
 
             // the transfer is sent with the next sync of the server sync manager (as the menu bar starts it)
             string installation = Global.LoadOrCreateInstallationId();
