@@ -79,6 +79,7 @@ namespace Player
                         output.WriteLine("--- frame " + frame + " GUI ---");
                         output.Write(EngineLoop.GuiText);
                     }
+                    script.Drawn(EngineLoop.GuiText);
                     if (Application.isQuitting) output.WriteLine("[Player] the game quit (Application.Quit) in frame " + frame);
                     if (checks != null && frame == 1) { CheckList.Start(checks); checks = null; }
                 }
@@ -152,10 +153,13 @@ namespace Player
     /// The input file: one event a line, "FRAME WHAT ARGS". WHAT is click X Y, click TEXT (the drawn
     /// text of a button), down X Y, up X Y, key NAME (down on the frame, up on the next), keydown NAME,
     /// keyup NAME, type TEXT, drag X Y (the held mouse moves), wheel LINES (positive: down) or tilt X Y Z (the device's acceleration). GUI coordinates: pixels from the top left. Lines starting with # are notes.
+    /// "FRAME while TEXT" holds the events after it back while the drawn GUI shows TEXT; their frames then count from the
+    /// first frame that no longer shows it, so an input of a --realtime run waits for what the network brings.
     /// </summary>
     public sealed class InputScript
     {
         private readonly List<KeyValuePair<int, string[]>> events = new List<KeyValuePair<int, string[]>>();
+        private int held = -1, passed = -1, delay;  // the waiting "while" event, the last one passed, the frames they held
 
         public static InputScript Parse(IEnumerable<string> lines)
         {
@@ -174,10 +178,13 @@ namespace Player
 
         public void Feed(int frame, TextWriter output)
         {
-            foreach (KeyValuePair<int, string[]> e in events)
+            if (held >= 0) { delay++; return; }
+            for (int i = passed + 1; i < events.Count; i++)
             {
-                if (e.Key != frame) continue;
+                KeyValuePair<int, string[]> e = events[i];
+                if (e.Key != frame - delay) continue;
                 string what = e.Value[0], arg = e.Value[1];
+                if (what == "while") { if (EngineLoop.GuiText.Contains(arg)) { held = i; return; } continue; }
                 string[] xy = arg.Split(' ');
                 bool point = xy.Length == 2 && float.TryParse(xy[0], out _) && float.TryParse(xy[1], out _);
                 switch (what)
@@ -205,6 +212,12 @@ namespace Player
                     default: throw new FormatException("unknown input event " + what);
                 }
             }
+        }
+
+        /// <summary>A frame's GUI: the "while" holding the events back passes once it no longer shows its text.</summary>
+        public void Drawn(string gui)
+        {
+            if (held >= 0 && !gui.Contains(events[held].Value[1])) { passed = held; held = -1; }
         }
     }
 }

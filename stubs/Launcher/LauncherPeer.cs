@@ -72,8 +72,10 @@ namespace Launcher
 				{
 					toGame.DisposeLocalCopyOfClientHandle();
 					fromGame.DisposeLocalCopyOfClientHandle();
-					game.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-					game.BeginOutputReadLine();
+					// read on a thread of its own, as the pipe is: on a loaded machine the thread pool is slow to hand the lines on
+					var read = new Thread(() => { string line; while ((line = game.StandardOutput.ReadLine()) != null) lock (output) output.AppendLine(line); });
+					read.IsBackground = true;
+					read.Start();
 					var writer = new StreamWriter(toGame, new ASCIIEncoding());
 					writer.AutoFlush = true;
 					var reader = new StreamReader(fromGame, Encoding.ASCII);
@@ -91,6 +93,7 @@ namespace Launcher
 						SendNext(writer);
 					}
 					game.WaitForExit();
+					read.Join();
 					talk.Join(1000);
 					lock (output) return output.ToString();
 				}

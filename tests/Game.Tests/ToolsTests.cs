@@ -53,7 +53,7 @@ namespace Game.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
-            foreach (string saved in new[] { "userconfig", "Profiles.xml", "OfflineProfiles.xml" }) File.Delete(Path.Combine(temp, "Assets", saved));
+            foreach (string saved in new[] { "userconfig", "Profiles.xml", "OfflineProfiles.xml", "c" }) File.Delete(Path.Combine(temp, "Assets", saved));  // c: the country
             var launcher = new LauncherPeer("-pluginmode 1 -game ski");
             foreach (string line in File.ReadAllLines(Path.Combine(root, "stubs/Launcher/examples/mute-race.txt")))
                 if (!line.StartsWith("#")) launcher.Send(line);
