@@ -179,10 +179,10 @@ namespace Player
         public void Feed(int frame, TextWriter output)
         {
             if (held >= 0) { delay++; return; }
-            for (int i = passed + 1; i < events.Count; i++)
+            for (int i = 0; i < events.Count; i++)
             {
                 KeyValuePair<int, string[]> e = events[i];
-                if (e.Key != frame - delay) continue;
+                if (e.Key != frame - delay || (i <= passed && e.Key <= events[passed].Key)) continue;
                 string what = e.Value[0], arg = e.Value[1];
                 if (what == "while") { if (EngineLoop.GuiText.Contains(arg)) { held = i; return; } continue; }
                 string[] xy = arg.Split(' ');
@@ -217,7 +217,7 @@ namespace Player
         /// <summary>A frame's GUI: the "while" holding the events back passes once it no longer shows its text.</summary>
         public void Drawn(string gui)
         {
-            if (held >= 0 && !gui.Contains(events[held].Value[1])) { passed = held; held = -1; }
+            if (held >= 0 && !gui.Contains(events[held].Value[1])) { passed = held; held = -1; delay++; }
         }
     }
 }
