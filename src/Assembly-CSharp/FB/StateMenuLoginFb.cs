@@ -41,6 +41,8 @@ public class StateMenuLoginFb : State
 				
 				Get<StateNetworkTransfer> ().AddLoginCommand (Nick, string.Empty);
 				Open<StateNetworkTransfer> ();
+			} else {
+				Close ();
 			}
 		}
 		
