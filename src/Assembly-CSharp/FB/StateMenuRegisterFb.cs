@@ -39,6 +39,7 @@ public class StateMenuRegisterFb : State
 					return;
 				}
 			}
+			Close ();
 		}
 	}
 
