@@ -120,7 +120,7 @@ public class GameConfigManager<TType> : State where TType : XmlSection, new()
 	{
 		if (this.reloadMarked)
 		{
-			return;
+			this.reloadMarked = false;
 		}
 		if (this.UsePlayerPrefs())
 		{
