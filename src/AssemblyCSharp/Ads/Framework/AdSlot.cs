@@ -79,6 +79,8 @@ public class AdSlot : AdSlotBase
 	{
 		base.OnEnable();
 
+		this.mAdInstances.Clear();
+		this.mNearAdInstances.Clear();
 		for (int i = 0; i < this.AdRects.Count; i += 4)
 		{
 			if (mRandom <= PercentageOfAdsEvaluated)
