@@ -360,8 +360,8 @@ namespace Networking
                     }
                     else
                     {
-                        touched = this.snapTarget;
                         touchedIndex = this.currentIndex;
+                        touched = this.snapTarget ?? this.FindNearestItem(true, out touchedIndex);
                         notify = true;
                     }
                     this.SnapTo(touched, touchedIndex, notify);
