@@ -100,6 +100,7 @@ public class DecalMesh : MonoBehaviour {
         hasColors = false;
         hasNormals = false;
         hasUvs = false;
+        hasTangents = false;
 
         LinkedListNode<DecalBuffer> node = decals.First;
         float deltaTime = Time.deltaTime;
@@ -148,10 +149,10 @@ public class DecalMesh : MonoBehaviour {
                 this.vertexCount += decal.VertexCount;
                 this.triangleCount += decal.IndexCount;
 
-                hasNormals = decal.GetNormals() != null && decal.GetNormals().Length > 0;
-                hasTangents = decal.GetTangents() != null && decal.GetTangents().Length > 0;
-                hasColors = decal.GetColors() != null && decal.GetColors().Length > 0;
-                hasUvs = decal.GetUvs() != null && decal.GetUvs().Length > 0;
+                hasNormals |= decal.GetNormals() != null && decal.GetNormals().Length > 0;
+                hasTangents |= decal.GetTangents() != null && decal.GetTangents().Length > 0;
+                hasColors |= decal.GetColors() != null && decal.GetColors().Length > 0;
+                hasUvs |= decal.GetUvs() != null && decal.GetUvs().Length > 0;
             }
             else {
                 decal.IsInView = false;
@@ -197,7 +198,7 @@ public class DecalMesh : MonoBehaviour {
             }
 
             if(normals != null) {
-                if(b.GetNormals().Length > 0) {
+                if(b.GetNormals() != null && b.GetNormals().Length > 0) {
                     Array.Copy(b.GetNormals(), 0, normals, currentVertexOffset, b.VertexCount);
                 }
                 else {
@@ -206,7 +207,7 @@ public class DecalMesh : MonoBehaviour {
             }
 
             if(tangents != null) {
-                if(b.GetTangents().Length > 0) {
+                if(b.GetTangents() != null && b.GetTangents().Length > 0) {
                     Array.Copy(b.GetTangents(), 0, tangents, currentVertexOffset, b.VertexCount);
                 }
                 else {
@@ -215,7 +216,7 @@ public class DecalMesh : MonoBehaviour {
             }
 
             if(colors != null) {
-                if(b.GetColors().Length > 0) {
+                if(b.GetColors() != null && b.GetColors().Length > 0) {
                     float alpha = 1f;
 
                     // calculate fluent fog between cull distance and fade distance
@@ -252,7 +253,7 @@ public class DecalMesh : MonoBehaviour {
             }
 
             if(uvs != null) {
-                if(b.GetUvs().Length > 0) {
+                if(b.GetUvs() != null && b.GetUvs().Length > 0) {
                     Array.Copy(b.GetUvs(), 0, uvs, currentVertexOffset, b.VertexCount);
                 }
                 else {
