@@ -46,7 +46,7 @@ namespace App.Configuration {
         }
 
         public double NextDouble() {
-            return System.Convert.ToDouble(NextToken());
+            return System.Convert.ToDouble(NextToken(), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public int NextInt() {
