@@ -42,12 +42,19 @@ namespace AppConfig
 
     public void Remove (Action callback)
     {
-      while (true) {
-        int index = mCallbacks.IndexOfValue (callback);
-        if (index < 0) {
-          return;
+      for (int index = mCallbacks.Count - 1; index >= 0; index--) {
+        Action combined = mCallbacks.Values [index];
+        Action remaining = combined - callback;
+        while (remaining != null && remaining != combined) {
+          combined = remaining;
+          remaining = combined - callback;
         }
-        mCallbacks.RemoveAt (index);
+        if (remaining == null) {
+          mCallbacks.RemoveAt (index);
+        }
+        else {
+          mCallbacks [mCallbacks.Keys [index]] = remaining;
+        }
       }
     }
 
