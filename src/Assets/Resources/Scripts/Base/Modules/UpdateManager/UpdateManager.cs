@@ -248,6 +248,9 @@ public class UpdateManager : State
     revision = 0;
     size = 0;
     if (Global.CurrentMagicPlatform () == MagicPlatform.WEBPLAYER) {
+      if (mVersionHistory == null) {
+        return false;
+      }
       XmlBundle xmlBundle = mVersionHistory.FindLatestBundle (bundleName, out revision);
       if (xmlBundle == null) {
         Global.LogCategoryError (LogCat.STREAMING, "bundle " + bundleName + ", version " + revision + " not defined in version history", null);
