@@ -43,6 +43,8 @@ namespace Skiing
             this.fallbackTimer = 1f;
             this.started = false;
             this.completed = false;
+            this.elapsed = 0f;
+            this.mirrored = false;
         }
 
         public void Update(float deltaTime)
