@@ -31,6 +31,7 @@ public class AchievementManager : State
     /// Temp dictionary holding all triggered achievements
     /// </summary>
     private Dictionary<int,int> PendingAchievements = new Dictionary<int,int>();
+    private Dictionary<int,int> SentAchievements;
     private int AchievementSumCredits;
     
     private float AchievementTimestamp;
@@ -185,7 +186,8 @@ public class AchievementManager : State
 
             if (credit > 0)
             {
-                ClientCommand command = new SendAchievementsRequest(credit, this.PendingAchievements);
+                this.SentAchievements = new Dictionary<int,int>(this.PendingAchievements);
+                ClientCommand command = new SendAchievementsRequest(credit, this.SentAchievements);
                 Global.LogCategoryMessage(LogCat.ACHIEVEMENTS, "CreateCommandSendAchievments: Creating sendAchievements command with credit: " + credit);
                 return command;
             }
@@ -293,12 +295,12 @@ public class AchievementManager : State
             if (!sendCommand.HasError())
             {
                 Global.LogCategoryMessage(LogCat.ACHIEVEMENTS, "sendachivements successful");
-                this.ClearPendingAchievements();
+                this.RemoveSentAchievements();
             }
             else if (sendCommand.GetErrorCode() == ClientCommand.ErrorCodes.ERROR_INVALIDCREDIT)
             {
                 Global.LogCategoryMessage(LogCat.ACHIEVEMENTS, "achievements had invalid credit");
-                this.ClearPendingAchievements();
+                this.RemoveSentAchievements();
             }
         }
 
@@ -326,11 +328,35 @@ public class AchievementManager : State
             this.AchievementTournamentLeaderboardHasReceived = true;
             State.GetState<GameDataManager>().CompetitionRanks = achievementLeaderboard.RankInfos;
 
-            if (this.achievementMessages != null)
+            if (this.achievementMessages != null && !this.achievementMessages.HasError())
             {
                 this.SetAchievements(this.achievementMessages.levels, this.achievementMessages.progress, this.achievementMessages.rewards);
             }
         }
+    }
+
+    private void RemoveSentAchievements()
+    {
+        if (this.SentAchievements == null)
+        {
+            return;
+        }
+        foreach (KeyValuePair<int,int> sent in this.SentAchievements)
+        {
+            int value;
+            if (this.PendingAchievements.TryGetValue(sent.Key, out value))
+            {
+                if (value > sent.Value)
+                {
+                    this.PendingAchievements[sent.Key] = value - sent.Value;
+                }
+                else
+                {
+                    this.PendingAchievements.Remove(sent.Key);
+                }
+            }
+        }
+        this.SentAchievements = null;
     }
 
     /// <summary>
