@@ -106,7 +106,7 @@ namespace CustomAvatar
         // Changes the texture the patch is set to in a particlar Option
         public void SetPatchVariation(TexturePatch patch, int indexInPatch, Texture2D texture)
         {
-            while (GetVariationCount() <= indexInPatch)
+            while (EconomyId.Count <= indexInPatch)
             {
                 EconomyId.Add(null);
             }
