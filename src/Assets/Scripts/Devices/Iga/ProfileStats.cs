@@ -407,7 +407,7 @@ namespace AdGeometry
         {
             bool found = false;
 
-            foreach (SlotStats ad in Slots.Where(candidate => candidate.MatchesSlot(slot)))
+            foreach (SlotStats ad in Slots.Where(candidate => slot.AdGroup && candidate.MatchesSlot(slot)))
             {
                 ad.UpdateFrom(slot);
                 found = true;
