@@ -125,7 +125,7 @@ public class StateIga : State
                 if (o == null)
                 {
                     Global.LogCategoryWarning(LogCat.DIGA, "Can't find a defined gameobject with " + txtname + " in the scene");
-                    break;
+                    continue;
                 }
                 else
                 {
@@ -134,7 +134,7 @@ public class StateIga : State
                     {
                         o.SetActive(false);
                         Global.LogCategoryWarning(LogCat.DIGA, "Couldn't find a texture for button = " + igaItems[key]);
-                        break;
+                        continue;
                     }
                     MeshRenderer meshRenderer = o.GetComponent<MeshRenderer>();
                     meshRenderer.material.mainTexture = texture;
@@ -178,7 +178,7 @@ public class StateIga : State
                     {
                         Global.LogCategoryWarning(LogCat.DIGA, "Couldn't find a texture for button = " + igaItems[id]);
                         button.Visible = false;
-                        break;
+                        continue;
                     }
                     button.SetBackground(texture);
                     string action = State.GetInstance<AdManagerIga>().GetLocationText(id);
@@ -209,7 +209,7 @@ public class StateIga : State
                     {
                         Global.LogCategoryWarning(LogCat.DIGA, "Couldn't find a texture for image = " + igaItems[id]);
                         image.Visible = false;
-                        break;
+                        continue;
                     }
                     image.SetTexture(texture);
 
