@@ -345,7 +345,9 @@ namespace Achievements
             {
                 XmlNode parent = nodes [0].ParentNode;
                 Global.Assert(parent != null);
-                parent.ReplaceChild(version.CreateNode(this._VersionHistoryDocument), nodes [0]);
+                XmlNode newNode = version.CreateNode(this._VersionHistoryDocument);
+                parent.ReplaceChild(newNode, nodes [0]);
+                this._VersionDocumentNodes[versionId] = newNode;
             }
         }
 
