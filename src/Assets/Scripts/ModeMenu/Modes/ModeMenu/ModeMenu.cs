@@ -58,6 +58,7 @@ public class ModeMenu : State
             Get<ProfileManager>().CurrentProfile.Settings.OnlineSaved = !r.HadError;
             ActiveChild = ChildList.OfType<State>().FirstOrDefault();
             DetachNode(ActiveChild);
+            m_mainStateCallback = ReAttachGui;
             OpenState<StateLoading>();
             InvokeGotoModePlay();
         }
