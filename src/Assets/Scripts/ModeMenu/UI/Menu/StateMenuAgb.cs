@@ -155,7 +155,10 @@ public class StateMenuAgb : State
             LabelPages.SetCaption((m_currentIndex + 1) + "/" + m_entries.Count);
         }
         Text.SetCaption(m_entries[m_currentIndex].Value);
-        CanvasText.ScrollPosition = UnityEngine.Vector2.zero;
+        if(CanvasText != null)
+        {
+            CanvasText.ScrollPosition = UnityEngine.Vector2.zero;
+        }
     }
 
 
