@@ -25,7 +25,7 @@ namespace Achievements
         [DllImport("libc.dylib", EntryPoint="open")]
         public static extern int open(string path, int flags);
         [DllImport("libc.dylib", EntryPoint="select")]
-        public static extern int select(int descriptorCount, [In] MacFdSet readDescriptors, IntPtr writeDescriptors, IntPtr errorDescriptors, ref MacTimeVal timeout);
+        public static extern int select(int descriptorCount, ref MacFdSet readDescriptors, IntPtr writeDescriptors, IntPtr errorDescriptors, ref MacTimeVal timeout);
         [DllImport("libc.dylib", EntryPoint="fflush")]
         public static extern int fflush(IntPtr stream);
 
@@ -33,6 +33,7 @@ namespace Achievements
         {
             private const int BitsPerWord = 0x20;
             public const int MaxDescriptors = 0x400;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = MaxDescriptors / BitsPerWord)]
             public int[] Bits;
 
             public void ClearBit(int fd)

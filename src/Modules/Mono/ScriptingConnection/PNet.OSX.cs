@@ -89,7 +89,7 @@ namespace Achievements { public class PosixPipeChannel : PipeClient {
     MacNative.MacTimeVal timeout = new MacNative.MacTimeVal();
 
     // check the input pipe
-    int readyFDs = MacNative.select(inputPipeFD + 1, readFDs, System.IntPtr.Zero, System.IntPtr.Zero, ref timeout);
+    int readyFDs = MacNative.select(inputPipeFD + 1, ref readFDs, System.IntPtr.Zero, System.IntPtr.Zero, ref timeout);
 
     // check error cases
     if (readyFDs < 0) {
