@@ -454,7 +454,7 @@ namespace Achievements
                 this.UnescapeValue(out value, list[i]);
                 list[i] = value;
             }
-            if (list.Count < 2)
+            if (list.Count < 1)
             {
                 return false;
             }
