@@ -198,23 +198,22 @@ namespace Skiing {
 
 				if (filters.Count <= 0) {
 					Global.LogError("Mesh not found!", null);
-					return;
+				} else {
+					foreach (MeshFilter filter in filters) {
+						Global.LogCategoryMessage(LogCat.PHYSICS, filter.name);
+					}
+
+					Results.CollisionShape obstacleShape = this.BuildShape(filters);
+
+					if (obstacleShape == null) {
+						Global.LogError("shape not found!", null);
+						return;
+					}
+
+					shapes.Add(ObstacleObjectName, new List<Results.CollisionShape> {
+						obstacleShape
+					});
 				}
-
-				foreach (MeshFilter filter in filters) {
-					Global.LogCategoryMessage(LogCat.PHYSICS, filter.name);
-				}
-
-				Results.CollisionShape obstacleShape = this.BuildShape(filters);
-
-				if (obstacleShape == null) {
-					Global.LogError("shape not found!", null);
-					return;
-				}
-
-				shapes.Add(ObstacleObjectName, new List<Results.CollisionShape> {
-					obstacleShape
-				});
 			}
 
 			double createTime = Global.RealtimeSeconds();
