@@ -123,7 +123,10 @@ public class DebugReplayCam : TargetCameraBase
         transform.position = Target.position - transform.rotation * Vector3.forward * distance;
 
         worldPos = transform.position;
-        transformRotation = Quaternion.Inverse(transform.rotation);
+        yHelper2 = Quaternion.Euler(0, rYPlusTen, 0);
+        yHelper = Quaternion.Euler(rXPlusTen, 0, 0);
+        xHelper = Quaternion.identity;
+        transformRotation = yHelper2 * yHelper * xHelper;
 
         ResetPositionEnabled = false;
     }
