@@ -78,9 +78,12 @@ public class HelicopterCam : TargetCameraBase
             Ray ray = new Ray(new Vector3(cachedTransform.position.x, cachedTransform.position.y + RayDistance, cachedTransform.position.z),
                                Vector3.down);
 
-            if (Physics.Raycast(ray, out hit))
+            foreach (Collider groundCollider in groundColliders)
             {
-                lowestY = Mathf.Max(hit.point.y + MarginHeight, lowestY);
+                if (groundCollider.Raycast(ray, out hit, Mathf.Infinity))
+                {
+                    lowestY = Mathf.Max(hit.point.y + MarginHeight, lowestY);
+                }
             }
         }
 
