@@ -223,7 +223,7 @@ public class ScreenManager : State
 
 	public void SyncScreenMode()
 	{
-		if (!Screen.fullScreen)
+		if (Screen.fullScreen)
 		{
 			ApplyFullscreen();
 		}
