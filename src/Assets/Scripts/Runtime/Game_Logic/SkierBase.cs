@@ -99,7 +99,7 @@ namespace Skiing
             SkinnedMeshRenderer[] renderers = Setup.MeshesRoot.GetComponentsInChildren<SkinnedMeshRenderer>();
             foreach (SkinnedMeshRenderer renderer in renderers)
             {
-                renderer.quality = HighQuality ? SkinQuality.Bone1 : SkinQuality.Bone4;
+                renderer.quality = HighQuality ? SkinQuality.Bone4 : SkinQuality.Bone1;
             }
         }
 
