@@ -94,6 +94,7 @@ namespace Skiing {
 						this.curves = Serializer.Deserialize<List<AppConfig.FinishCurve>>(stream);
 					} catch (Exception ex) {
 						Global.LogError(ex.Message, null);
+						this.curves = null;
 					}
 					stream.Close();
 				}
@@ -108,6 +109,7 @@ namespace Skiing {
 					Global.LogCategoryInfo(LogCat.PHYSICS, "Deserialize = " + (endTime - assetTime), null);
 				} else {
 					Global.LogCategoryMessage(LogCat.PHYSICS, "track curve loading failed.");
+					this.curves = new List<AppConfig.FinishCurve>();
 				}
 
 				Resources.UnloadAsset(asset);
