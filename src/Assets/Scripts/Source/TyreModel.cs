@@ -178,7 +178,7 @@ namespace VehiclePhysics
             SlipFade = 0f;
             if (maxForce2 <= forceLen2 && maxForce2 > 1E-05f)
             {
-                float ratio = maxForce2 / forceLen2;
+                float ratio = MathUtil.H(maxForce2 / forceLen2);
                 latForce = latForce * ratio;
                 longForce = longForce * ratio;
             }
