@@ -668,7 +668,7 @@ public class StateGameAchievements : State
               RankedTournamentId = trackLevel.Id.ToString()
             };
             XmlAppTournamentAchievement tournament = this.Section.Tournaments.FirstOrDefault(rankFilter.MatchesRankedTournament);
-            if (tournament.Ranking < currentTournament.Ranking)
+            if (tournament != null && (currentTournament == null || tournament.Ranking < currentTournament.Ranking))
             {
               eData = trackLevel;
               currentTournament = tournament;
