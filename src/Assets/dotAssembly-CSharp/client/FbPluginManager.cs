@@ -79,6 +79,7 @@ public class FbPluginManager : State, Achievements3.IPluginHost
         if ((methodName != "init") && !this.Initialized)
         {
             this.Error("FbPluginManager not initialized.");
+            return;
         }
         this.ReturnParams = null;
         Global.LogCategoryMessage(LogCat.FACEBOOK, "FBPluginManager Call: " + methodName);
