@@ -195,7 +195,7 @@ namespace Achievements2
 
         public override bool ParseResponse()
         {
-            return base.HasError();
+            return !base.HasError();
         }
     }
 
@@ -335,7 +335,7 @@ namespace Achievements2
 
         public override bool ParseResponse()
         {
-            return base.HasError();
+            return !base.HasError();
         }
 
         /// <summary>The property's name and its value as sent.</summary>
@@ -369,7 +369,7 @@ namespace Achievements2
 
         public override bool ParseResponse()
         {
-            return base.HasError();
+            return !base.HasError();
         }
     }
 }
