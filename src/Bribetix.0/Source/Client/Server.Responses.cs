@@ -203,7 +203,7 @@ namespace GameServerCalls
 
 		public override bool ParseResponse()
 		{
-			if (!base.HasError() && base.GetResponseCount() > 2)
+			if (!base.HasError() && base.GetResponseCount() > 1)
 			{
 				string friends;
 				base.GetResponseAt(0, out friends);
@@ -1175,7 +1175,7 @@ namespace GameServerCalls
 
 		public override bool ParseResponse()
 		{
-			return base.HasError();
+			return !base.HasError();
 		}
 	}
 
