@@ -414,7 +414,7 @@ namespace VehiclePhysics
                             Global.LogInfo("##teamcity[blockClosed name='Full Log']", null);
 
                             string logString = LogFileWriter.Escape(TrimLog(trimmedLog));
-                            this.Report("##teamcity[testFailed name='Check Unity Log' message='SPAM or Errors found in the Unity Log. Please Investigate. " + trimmingError + "' details='" + logString + "']");
+                            this.Report("##teamcity[testFailed name='Check Unity Log' message='SPAM or Errors found in the Unity Log. Please Investigate. " + LogFileWriter.Escape(trimmingError ?? string.Empty) + "' details='" + logString + "']");
                         }
 
                         Report("##teamcity[testFinished name='Check Unity Log']");
