@@ -16,6 +16,10 @@ public class AchievementTriFabulous : AchievementTri
 		base.OnRaceFinished(pauseEvent);
 		
 		AvatarData avatar = raceTick.Session.Physics as AvatarData;
+		if(avatar == null)
+		{
+			return;
+		}
 		string wayPoint = avatar.ToString();
 		wayPoint = Convert.ToBase64String(Encoding.UTF8.GetBytes(wayPoint));
 
