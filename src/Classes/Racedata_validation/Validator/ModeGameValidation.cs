@@ -147,6 +147,7 @@ public class ModeGameValidation : ModeValidation
 	{
 		if (RaceGameData.TryParse(fq.Track, out this.mCurrentRaceData))
 		{
+			this.mRound = 0;
 			this.mFinalTime = (float)this.mCurrentRaceData.TotalFinalTime() / 1000f + 1f;
 			this.ResetRaceWorld();
 			this.CreateRaceWorld();
