@@ -81,7 +81,7 @@ namespace Magic.Game.Common.Profile
 				keyValuePair = new KeyValuePair<string, int>(string.Empty, value);
 				if (!value2.ContainsKey(keyValuePair.Key))
 				{
-					value2.Add(keyValuePair.Key, keyValuePair.Value);
+					value2.Add(keyValuePair.Key, 0);
 				}
 				num = value2[keyValuePair.Key];
 				num += value;
