@@ -52,7 +52,10 @@ public class OfflineProfileManager : GameConfigManager<XmlOfflineProfiles>
 			if (xmlOfflineProfile == null)
 			{
 				xmlOfflineProfile = CreateProfile(nickname);
-				Config.ProfilList.Add(xmlOfflineProfile);
+				if (xmlOfflineProfile != null)
+				{
+					Config.ProfilList.Add(xmlOfflineProfile);
+				}
 			}
 		}
 		return xmlOfflineProfile;
