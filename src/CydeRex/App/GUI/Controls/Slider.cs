@@ -204,9 +204,9 @@ namespace Magic.Gui.Unity.Controls
 
                     if (new_value != Value)
                     {
+                        Value = new_value;
                         if (ValueChanged != null)
                         {
-                            Value = new_value;
                             ValueChanged(this);
                         }
                     }
