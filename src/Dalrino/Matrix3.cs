@@ -35,7 +35,7 @@ namespace Skiing
 
         public Matrix3(bool makeIdentityMatrix)
         {
-            if (makeIdentityMatrix)
+            if (!makeIdentityMatrix)
             {
                 M11 = M12 = M13 = M21 = M22 = M23 = M31 = M32 = M33 = 0;
                 return;
