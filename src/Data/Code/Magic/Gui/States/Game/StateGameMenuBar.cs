@@ -70,7 +70,7 @@ public class StateGameMenuBar : StateMenuBar
                 if (!transfer.HadError) profile.Player.OnlineSaved = true;
             }
             List<SetPropertyRequest> messages = transfer.FindCommands<SetPropertyRequest>();
-            if (messages.Count > 0)
+            if (messages.Count > 0 && !transfer.HadError)
             {
                 foreach (SetPropertyRequest message in messages)
                 {
