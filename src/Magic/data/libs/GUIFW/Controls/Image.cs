@@ -351,7 +351,7 @@ namespace Magic.Gui.Unity.Controls
                 {
                     Color color = pixels[posY * target.width + posX];
                     float colorLevel = (color.r * 0.3f) + (color.g * 0.59f) + (color.b * 0.11f);
-                    pixels[posY * target.width + posX] = new UnityEngine.Color(colorLevel, colorLevel, colorLevel, 1.0f);
+                    pixels[posY * target.width + posX] = new UnityEngine.Color(colorLevel, colorLevel, colorLevel, color.a);
                 }
             }
 
