@@ -58,7 +58,7 @@ namespace Magic.Gui.Unity.Controls
             string path = string.Empty;
 
             // replace inverse slashes
-            name.Replace('\\', '/');
+            name = name.Replace('\\', '/');
 
             // split path and name
             int lastSlash = name.LastIndexOf('/');
