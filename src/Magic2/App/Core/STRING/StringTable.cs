@@ -58,6 +58,7 @@ namespace App.Core
 			}
 			else
 			{
+				mStringContents = new StringDatabase();
 				UnityEngine.TextAsset ta = AssetBundleManager.LoadAssetForOwner(null, SerializedStringFilePath) as UnityEngine.TextAsset;
 				
 				if(ta == null)
@@ -249,6 +250,7 @@ namespace App.Core
 					if(string.IsNullOrEmpty(insert))
 					{
 						Global.LogWarning("StringTable: internal replacement '[" + intReplacement + "]' not found", null);
+						foundStart = foundEnd;
 					}
 					else
 					{
@@ -263,7 +265,7 @@ namespace App.Core
 				}
 				
 				int old = foundStart;
-				foundStart = value.IndexOf("[");
+				foundStart = value.IndexOf("[", old);
 				
 				if(old == foundStart)
 				{
