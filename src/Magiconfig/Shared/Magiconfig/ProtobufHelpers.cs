@@ -107,7 +107,7 @@ namespace App.Configuration
 		{
 			if ( mObject == null )
 			{
-				writer.WriteAttributeString( "xsi:nil", "true" );
+				writer.WriteAttributeString( "xsi", "nil", XmlSchema.InstanceNamespace, "true" );
 			}
 			else
 			{
