@@ -415,7 +415,7 @@ public class StateMenuRegisterDesktop : StateMenuRegister
         string postCode = this.TextInputPostcode.GetChildren();
         bool postErrorCheck = false;
         if (postCode != null)
-            postErrorCheck = System.Text.RegularExpressions.Regex.IsMatch(postCode, "^[A-Za-z0-9\\\\s\\\\-]{3,12}");
+            postErrorCheck = System.Text.RegularExpressions.Regex.IsMatch(postCode, "^[A-Za-z0-9\\s\\-]{3,12}$");
         bool checkPostCode = postErrorCheck && this.TextInputPostcode.GetBottom();
         return checkPostCode;
     }
