@@ -190,6 +190,10 @@ public class ShadowBlobCaster : MonoBehaviour
 		this._ShadowBlobDecal.AddVertex(new Vector3(1f, 0f, -1f), null, new Color32(255, 255, 255, 255), new Vector2(1f, 0f), null);
 		this._ShadowBlobDecal.AddVertex(new Vector3(1f, 0f, 1f), null, new Color32(255, 255, 255, 255), new Vector2(1f, 1f), null);
 		this._ShadowBlobDecal.AddVertex(new Vector3(-1f, 0f, 1f), null, new Color32(255, 255, 255, 255), new Vector2(0f, 1f), null);
+		if (this._ShadowBlobDecalMesh != null)
+		{
+			this._ShadowBlobDecalMesh.AddDecal(this._ShadowBlobDecal);
+		}
 	}
 
 	private void UpdateMesh(Vector3 p_rotation, Vector3 p_up, float p_distance)
