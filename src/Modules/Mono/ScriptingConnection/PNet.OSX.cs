@@ -8,11 +8,11 @@ namespace Achievements { public class PosixPipeChannel : PipeClient {
   /// Close the handles and descriptors.
   /// </summary>
   override public bool IsAvailable() {
-    if (inputFileHandle.ToInt32() != 0) {
+    if (inputFileHandle != System.IntPtr.Zero) {
       MacNative.fclose(inputFileHandle);
       inputFileHandle = System.IntPtr.Zero;
     }
-    if (outputFileHandle.ToInt32() != 0) {
+    if (outputFileHandle != System.IntPtr.Zero) {
       MacNative.fclose(outputFileHandle);
       outputFileHandle = System.IntPtr.Zero;
     }
@@ -102,7 +102,7 @@ namespace Achievements { public class PosixPipeChannel : PipeClient {
       System.IntPtr result = MacNative.fgets(buffer, 512, inputFileHandle);
       
       // message handling
-      if (result.ToInt32() == 0) {
+      if (result == System.IntPtr.Zero) {
         App.Core.Global.LogError("could not read from pipe.", null);
         return false;
       }
@@ -171,7 +171,7 @@ namespace Achievements { public class PosixPipeChannel : PipeClient {
     outputFileHandle = MacNative.fdopen(outputFD, "w");
 
     // handle file handle errors
-    if (inputFileHandle.ToInt32() == 0 || outputFileHandle.ToInt32() == 0)
+    if (inputFileHandle == System.IntPtr.Zero || outputFileHandle == System.IntPtr.Zero)
     {
       App.Core.Global.LogError("fdopen failed.", null);
       return false;
