@@ -90,10 +90,10 @@ public class WindowsNamedPipeChannel : PipeClient {
   override protected bool TryWriteLine(string msg) {
     bool pending;
     bool retVal = TrySendCommand(msg, out pending);
-    while (!retVal && pending) {
+    while (retVal && pending) {
       retVal = TryReadStatus(out pending);
     }
-    return true;
+    return retVal;
   }
 
   override protected bool TrySendCommand(string msg, out bool pending) {
