@@ -124,7 +124,7 @@ namespace Networking
 
         public void RemoveAuthorizeCommands()
         {
-            for (int i = this.commands.Count - 1; i > 0; i--)
+            for (int i = this.commands.Count - 1; i >= 0; i--)
             {
                 if (this.commands[i] is AuthorizeCommand)
                 {
