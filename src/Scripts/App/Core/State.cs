@@ -412,8 +412,14 @@ public abstract class State : ControlNode
 	{
 		List<T> current = new List<T>(gameObject.GetComponentsInChildren<T>(true));
 		SyncList(list, current, onAdded, onRemoved);
-		collectors.Add(delegate(MagicBehaviour behaviour)
+		Action<MagicBehaviour> collector = null;
+		collector = delegate(MagicBehaviour behaviour)
 		{
+			if (!this)
+			{
+				collectors.Remove(collector);  // the state is destroyed: its list is no longer kept
+				return;
+			}
 			T added = behaviour as T;
 			if (added != null)
 			{
@@ -421,7 +427,8 @@ public abstract class State : ControlNode
 				if (added) live.Add(added);
 				SyncList(list, live, onAdded, onRemoved);
 			}
-		});
+		};
+		collectors.Add(collector);
 	}
 
 	/// <summary>Hands a message (a connection's event) to OnNotify of this state and, with toChildren, of its
@@ -512,7 +519,7 @@ public abstract class State : ControlNode
 	public void AddBundleToLoad(string name)
 	{
 		bundlesToLoad.Add(name);
-		State.Get<AssetBundleManager>().RequestBundle(this, name, () => BundleLoaded(name), () => OnBundleError(name));
+		State.Get<AssetBundleManager>().RequestBundle(this, name, () => BundleLoaded(name), () => { OnBundleError(name); BundleLoaded(name); });
 	}
 
 	/// <summary>The bundle is in (or is given up on): the state no longer waits for it.</summary>
