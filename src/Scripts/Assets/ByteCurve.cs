@@ -94,6 +94,7 @@ namespace Achievements3 {
 			if(Keys[k].Frame==j){return ((ByteKey) (object) Keys[k]).Value;}
 			if(Keys[k].Frame>j){return ((ByteKey) (object) Keys[k-1]).Value;}
 		}
+		if (Keys.Count > 0) {return ((ByteKey) (object) Keys[Keys.Count-1]).Value;}
 		return 0;
 	}
 }
