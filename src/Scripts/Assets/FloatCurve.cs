@@ -79,9 +79,9 @@ namespace Achievements3 {
 				if (s) {
 					k= r;
 				} else {
-					for(int v= l + 1; v < m; v++){Keys[v].Removed=true;}
-					l= m;
-					m++;
+					for(int v= l + 1; v < m - 1; v++){Keys[v].Removed=true;}
+					l= m - 1;
+					m= l + 1;
 					if (m >= Keys.Count) { break; }
 					k = (((FloatKey) (object) Keys[m]).Value-((FloatKey) (object) Keys[l]).Value)/(m - l);
 				}
@@ -149,7 +149,7 @@ namespace Achievements3 {
 			}
 		}
 		public void ToDeltas(){
-			for (int j= 1; j < Keys.Count; j++) {
+			for (int j= Keys.Count - 1; j > 0; j--) {
 				((FloatKey) (object) Keys[j]).Value-= ((FloatKey) (object) Keys[j-1]).Value;
 			}
 			((FloatKey) (object) Keys[0]).Value= 0;
