@@ -33,7 +33,7 @@ namespace Achievements3 {
 			if (n < 0 || o < 0) { return; }
 			m= 0f;
 			for (int p= n+1; p < o; p++) {
-				float q= GetProjectionRatio(((Vector3Key) (object) Keys[n]).Value, ((Vector3Key) (object) Keys[o]).Value, ((Vector3Key) (object) Keys[p]).Value);
+				float q= GetError(n, o, p);
 				if (q > m) { m= q; l= Keys [p].Frame; }
 			}
 		}
@@ -91,9 +91,9 @@ namespace Achievements3 {
 				if (s) {
 					k= r;
 				} else {
-					for(int v= l + 1; v < m; v++){Keys[v].Removed=true; }
-					l= m;
-					m++;
+					for(int v= l + 1; v < m - 1; v++){Keys[v].Removed=true; }
+					l= m - 1;
+					m= l + 1;
 					if (m >= Keys.Count) {
 						break; 
 					}
