@@ -84,9 +84,9 @@ namespace Achievements3 {
 				if (s) {
 					k= r;
 				} else {
-					for(int v= l + 1; v < m; v++){Keys[v].Removed=true; }
-					l= m;
-					m++;
+					for(int v= l + 1; v < m - 1; v++){Keys[v].Removed=true; }
+					l= m - 1;
+					m= l + 1;
 					if (m >= Keys.Count) { break; }
 					k = Quat.Scale(((Vector4Key) (object) Keys[m]).Value-((Vector4Key) (object) Keys[l]).Value, 1f/(m - l));
 				}
