@@ -132,8 +132,8 @@ namespace VehiclePhysics
 			if ( 0f < this.clutchTimer )
 			{
 				engine.BlendFactor = 0f;
-				this.clutchTimer--;
-				if ( this.clutchTimer >= 0f )
+				this.clutchTimer -= timeStep;
+				if ( this.clutchTimer <= 0f )
 				{
 					engine.BlendFactor = 1f;
 				}
