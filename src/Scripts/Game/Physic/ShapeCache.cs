@@ -72,7 +72,7 @@ namespace Http
 				cylinderHeight = ( ( cylinderHeight >= 0f ) ? cylinderHeight : 0f );
 				Shape capsuleShape = this.GetCapsuleShape( cylinderHeight, radius );
 				Achievements.Vec3 capsuleCenter = new Achievements.Vec3( capsuleCollider.center );
-				capsuleCenter = basis.A( 0 ) * capsuleCenter.X * radius + basis.A( 1 ) * capsuleCenter.Y * scale.Y + basis.A( 2 ) * capsuleCenter.Z * radius;
+				capsuleCenter = basis.A( 0 ) * capsuleCenter.X * scale.X + basis.A( 1 ) * capsuleCenter.Y * scale.Y + basis.A( 2 ) * capsuleCenter.Z * scale.Z;
 				return new BodyDescription( capsuleShape, position, rotation, capsuleCenter, mass );
 			}
 			else
