@@ -156,6 +156,7 @@ namespace Results
             if(initialContent != null)
             {
                 texture.SetPixels32(initialContent.GetPixels32());
+                mode = WriteMode.DirectWrite;
                 stats.NativelyWrittenPixels += initialContent.width * initialContent.height;
             }
         }
