@@ -32,8 +32,10 @@ public class DSplineController : SplineControllerBase {
         if (mChildArray == null || mChildArray.Length < 2) {
             return;
         }
-        UpdateSplineInterp(dSplineInterpolator, mChildArray);
-        dSplineInterpolator.CalculateCatmullRom(null, false, WrapMode);
+        if (!Application.isPlaying || SplineInterp == null) {
+            UpdateSplineInterp(dSplineInterpolator, mChildArray);
+            dSplineInterpolator.CalculateCatmullRom(null, false, WrapMode);
+        }
         Vector3 p = mChildArray[0].position;
         for (int i = 1; i <= DrawSteps; i++) {
             float t = i/(float) DrawSteps;
