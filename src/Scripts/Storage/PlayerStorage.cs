@@ -12,6 +12,10 @@ namespace AppConfig {
             if (Global.CurrentPlatform() != ApplicationPlatform.WEBPLAYER) {
                 Global.WriteFile2(this.Deserialize(key), new ASCIIEncoding().GetBytes(string.Empty));
             }
+
+            if (!Application.isEditor) {
+                PlayerPrefs.DeleteKey(key);
+            }
         }
 
         public override string ReadValue(string key) {
