@@ -51,6 +51,10 @@ public class PhysicsSceneObject : MonoBehaviour
         if (this.Id == -1)
         {
             this.Id = sceneObjects.Length - 1;
+            while (Array.Exists(sceneObjects, o => o != this && o.Id == this.Id))
+            {
+                this.Id++;
+            }
         }
         PhysicsSceneObject[] others = sceneObjects;
         for (int i = 0; i < others.Length; i++)
