@@ -46,7 +46,7 @@ public class SmoothFollowGameDesktop : TargetCameraBase
 		{
 			cachedTransform.position = DoSplineCalcs(
 					Target.position + new Vector3(0,Height,0),
-					TargetDirection, TargetVelocity, Vector3.zero);
+					TargetDirection, TargetVelocity, cachedTransform.position);
 			cachedTransform.rotation = QuaternionForPosition(cachedTransform.position);
 
 			cachedTransform.LookAt(Target);
