@@ -17,6 +17,7 @@ public class StateEditGroup : State
     private List<StateEditGroup.MemberListItem> MembersControls = new List<StateEditGroup.MemberListItem>();
     private List<GetGroupCommand.GroupEntry> AllFbFriends = new List<GetGroupCommand.GroupEntry>();
     private List<GetGroupCommand.GroupEntry> GroupEntries = new List<GetGroupCommand.GroupEntry>();
+    private GetGroupCommand FbGroupCommand;
 
     private int AddToGroupInsteadOf = 0;
     private string CurrentPlayerNick;
@@ -71,6 +72,7 @@ public class StateEditGroup : State
             GetGroupCommand nextGroup = new GetGroupCommand(this, GroupType);
             Get<StateNetworkTransfer>().AddCommand(nextGroup);
             GetGroupCommand nextGroup2 = new GetGroupCommand(this, GetGroupCommand.GroupType.Facebook);
+            FbGroupCommand = nextGroup2;
             Get<StateNetworkTransfer>().AddCommand(nextGroup2);
             Open<StateNetworkTransfer>();
             return;
@@ -84,7 +86,7 @@ public class StateEditGroup : State
                 AddToGroupInsteadOf = createGroup.groupId;
             }
             List<GetGroupCommand> groupCommands = networkTransfer.FindCommands<GetGroupCommand>();
-            foreach (var groupCommand in groupCommands)
+            foreach (var groupCommand in groupCommands.OrderBy(c => c == FbGroupCommand ? 0 : 1))
             {
                 if (groupCommand != null && !groupCommand.HasError() && !(networkTransfer.HadError))
                 {
