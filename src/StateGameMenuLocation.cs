@@ -96,7 +96,7 @@ public class StateGameMenuLocation : State
                     {
                         holderFlag = flag;
                     }
-                    if (flag.Image.ContainsPoint(Control.GetMousePosition()))
+                    if (flag.Image != null && flag.Image.ContainsPoint(Control.GetMousePosition()))
                     {
                         didHit = true;
                         flag.SetSelected();
@@ -173,7 +173,10 @@ public class StateGameMenuLocation : State
         /// </summary>
         public virtual void SetSelected(bool markAsActive = true)
         {
-            this.Image.Tint.a = markAsActive ? SelectedScale : UnselectedAlpha;
+            if (this.Image != null)
+            {
+                this.Image.Tint.a = markAsActive ? SelectedScale : UnselectedAlpha;
+            }
         }
     }
 }
