@@ -16,6 +16,7 @@ public class XmlTools
 {
 	private Type[] dynamicTypes;
 	private readonly Dictionary<Type, XmlSerializer> savers = new Dictionary<Type, XmlSerializer>();  // .NET builds a serializer with extra types anew on each call
+	private readonly Dictionary<Type, XmlSerializer> loaders = new Dictionary<Type, XmlSerializer>();
 	private Dictionary<Type, string> xmlNamesByType;
 	private Dictionary<string, Type> typesByXmlName;
 
@@ -239,7 +240,16 @@ public class XmlTools
 
 	private static XmlSerializer CreateSerializer(Type rootType, bool verbatim, string metaInfo)
 	{
-		XmlSerializer serializer = new XmlSerializer(rootType, Instance.dynamicTypes);
+		if (!verbatim)
+		{
+			return GetSaver(rootType);
+		}
+		XmlSerializer serializer;
+		if (Instance.loaders.TryGetValue(rootType, out serializer))
+		{
+			return serializer;
+		}
+		serializer = new XmlSerializer(rootType, Instance.dynamicTypes);
 		if (verbatim)
 		{
 			serializer.UnknownElement += (sender, e) =>
@@ -249,6 +259,7 @@ public class XmlTools
 				{ if (!e.Name.Equals("xsi:type")) Global.LogError(string.Format("LoadXml<{0}>: unknown node:{1}\t{2}", rootType.Name, e.Name, e.Text), null); };
 			serializer.UnknownAttribute += (sender, e) => ReportUnknownAttribute(rootType, sender, e);
 		}
+		Instance.loaders[rootType] = serializer;
 		return serializer;
 	}
 
