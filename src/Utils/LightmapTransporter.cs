@@ -92,6 +92,10 @@ public class LightmapTransporter : MonoBehaviour
 
 	public void Refresh()
 	{
+		if(mShowSource)
+		{
+			RestoreRenderers(false);
+		}
 		CaptureTargets();
 		RestoreRenderers(true);
 	}
