@@ -32,13 +32,14 @@ public class LodGrid : MonoBehaviour
 			string indexString = go.GetChild(i).name.Substring(go.GetChild(i).name.Length - 1, 1);
 			if(int.TryParse(indexString, out childIndex))
 			{
-				info.lodObjects[childIndex] = child.gameObject;
+				if(childIndex < info.lodObjects.Length)
+					info.lodObjects[childIndex] = child.gameObject;
 				while(childeren.Count < childIndex+1)
 					childeren.Add(null);
 				childeren[childIndex] = child.gameObject;
 			}
 		}
-		if( childeren.Count < go.childCount )
+		if( childeren.Count != go.childCount )
 		{
 			info.lodObjects = childeren.ToArray();
 		}
@@ -98,9 +99,9 @@ public class LodGrid : MonoBehaviour
 		int minY = Y(pos.y - Radius);
 		int maxY = Y(pos.y + Radius);
 		float radSqrt = Radius*Radius;
-		for(int x = minX; x < maxX; x++)
+		for(int x = minX; x <= maxX; x++)
 		{
-			for(int y = minY; y < maxY; y++)
+			for(int y = minY; y <= maxY; y++)
 			{
 				GridCell content = mGrid.Get(x, y) as GridCell;
 				if(content == null) continue;
@@ -351,7 +352,8 @@ public class LodGrid : MonoBehaviour
 			{
 				for(int lod = 0; lod < info.lodObjects.Length; lod++)
 				{
-					info.lodObjects[lod].renderer.enabled = lod == state;
+					if(info.lodObjects[lod] != null)
+						info.lodObjects[lod].renderer.enabled = lod == state;
 				}
 			}
 		}
