@@ -244,8 +244,8 @@ namespace VehiclePhysics
 			if (this.State == null)
 			{
 				this.State = new VehicleState();
-				this.State.EngineRedline = this.Engine.Curve.MinSpeed;
-				this.State.EngineIdleRpm = this.Engine.Curve.MaxSpeed;
+				this.State.EngineRedline = this.Engine.Curve.MaxSpeed;
+				this.State.EngineIdleRpm = this.Engine.Curve.MinSpeed;
 				this.State.WheelGrounded.Clear();
 				this.State.SurfaceIds.Clear();
 				
