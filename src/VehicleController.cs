@@ -337,7 +337,7 @@ namespace VehiclePhysics
 				this.bodyShape = base.World.Shapes.GetScaledShape(this.boxShape, this.Specs.ColliderCenter - this.Specs.GroundOffset, default(Quat));
 				this.Body = base.World.CreateObject(this.bodyShape, false, false);
 				
-				Vec3 p = UnityConversions.ComputeBoxInertia(this.Specs.ColliderSize, o);
+				Vec3 p = UnityConversions.ComputeBoxInertia(n, o);
 				
 				base.Body.ApplyForceAt(o, p);
 			}
@@ -426,9 +426,9 @@ namespace VehiclePhysics
 			}
 			BrakeSettings l = this.Specs.AxleSettings;
 			this.TireModels[0].Attach(l);
-			this.TireModels[0].IsFront = false;
+			this.TireModels[0].IsFront = true;
 			this.TireModels[1].Attach(l);
-			this.TireModels[1].IsFront = true;
+			this.TireModels[1].IsFront = false;
 			return true;
 		}
 		

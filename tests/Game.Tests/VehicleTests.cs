@@ -76,7 +76,7 @@ namespace Game.Tests
 
             car.ThrottleInput = 0f;
             car.BrakeInput = 1f;
-            Drive(world, car, 3.5f);
+            Drive(world, car, 3f);
             Assert.InRange(car.SpeedKmh, -5f, 5f);
         }
 
