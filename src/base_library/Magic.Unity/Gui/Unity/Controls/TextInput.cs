@@ -93,6 +93,14 @@ namespace Magic.Gui.Unity.Controls
             :
                 base(other)
         {
+            IsPassword = other.IsPassword;
+            Constraint = other.Constraint;
+            MaxChars = other.MaxChars;
+            MinChars = other.MinChars;
+            stateToEnter = other.stateToEnter;
+            _cursorColor = other._cursorColor;
+            _selectionColor = other._selectionColor;
+            ourControlId = GUIUtility.GetControlID(FocusType.Keyboard);
         }
 
         /// <exclude />
@@ -282,7 +290,7 @@ namespace Magic.Gui.Unity.Controls
         /// <returns>Password mask</returns>
         private string GetDisplayText(bool isMasked, string text)
         {
-            if (!isMasked)
+            if (!isMasked || text == null)
             {
                 return text;
             }
