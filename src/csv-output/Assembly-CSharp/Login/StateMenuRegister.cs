@@ -153,6 +153,8 @@ public class StateMenuRegister:State
 
 			var text = global::App.Core.StringTable.TranslateWithFallback("RegistrationInfoText" + i, string.Empty);
 			canvas.Visible = !string.IsNullOrEmpty(text);
+			if (string.IsNullOrEmpty(text))
+				infoAccepted.Add(false);
 
 			if (!string.IsNullOrEmpty(text))
 			{
