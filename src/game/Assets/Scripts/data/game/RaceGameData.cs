@@ -298,8 +298,7 @@ namespace RaceControls
 				this.result = ghost;
 				this.skierId = id;
 				this.updateRank = isUpdatingRank;
-				RaceGameData.TryParse(ghost.Data, out this.race);
-				if (this.result.IsLoaded)
+				if (RaceGameData.TryParse(ghost.Data, out this.race) && this.result.IsLoaded)
 				{
 					this.race.Info.OsName = StringTable.Translate("Trainer");
 					this.result.Entry.Nickname = StringTable.Translate("Trainer");
