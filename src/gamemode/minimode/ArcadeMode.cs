@@ -109,7 +109,10 @@ namespace RaceControls
 
 		public override void Cleanup()
 		{
-			UnityEngine.Object.Destroy(this.rootNode.gameObject);
+			if (this.rootNode != null)
+			{
+				UnityEngine.Object.Destroy(this.rootNode.gameObject);
+			}
 			base.Cleanup();
 		}
 
@@ -375,7 +378,10 @@ namespace RaceControls
 
 		public override void SetActive(bool t)
 		{
-			this.rootNode.gameObject.SetActive(t);
+			if (this.rootNode != null)
+			{
+				this.rootNode.gameObject.SetActive(t);
+			}
 		}
 
 		private bool LoadItemTemplates()
