@@ -100,7 +100,7 @@ namespace Client
     {
       var isPrevClose = a > control.Tint.a;
 
-      var isClose = isPrevClose
+      var isClose = (isPrevClose || a > 0)
                     && (control == imageMinus && IsOn()
                         || control == LabelMinus && !IsOn());
 
