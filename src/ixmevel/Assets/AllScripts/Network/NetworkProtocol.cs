@@ -69,11 +69,11 @@ namespace Http
         public string Unescape(string str)
         {
             return str
-                .Replace("\\92", "\\")
                 .Replace("\\61", "=")
                 .Replace("\\38", "&")
                 .Replace("\\10", "\n")
-                .Replace("\\59", ";");
+                .Replace("\\59", ";")
+                .Replace("\\92", "\\");
         } // Unescape()
 
         public string Escape(string str)
