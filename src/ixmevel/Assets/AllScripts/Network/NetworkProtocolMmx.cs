@@ -58,9 +58,7 @@ namespace Http {
                     if (buffer.Length == 1)
                         return;
 
-                    BatchRequest localrequest = null;
-
-                    if (requests.Count > 0) localrequest = requests[0];
+                    BatchRequest localrequest = currentrequest;
 
                     if (localrequest == null) {
                         Global.LogCategoryInfo(LogCat.NETWORK, "ProtocolMmx: batch request cancelled", null);
@@ -72,7 +70,8 @@ namespace Http {
                         Close();
                     }
 
-                    if (requests.Count > 0) requests.RemoveAt(0);
+                    currentrequest = null;
+                    queueNextRequest();
 
                     break;
                 case SEND_BYTE_ROUTING:
