@@ -144,7 +144,7 @@ namespace Achievements2
             {
                 try
                 {
-                    double doublePoints = System.Convert.ToDouble(pointsString);
+                    double doublePoints = System.Convert.ToDouble(pointsString, System.Globalization.CultureInfo.InvariantCulture);
                     points = (int)(doublePoints * 1000);
                 }
                 catch (System.FormatException)
