@@ -48,6 +48,8 @@ namespace Achievements2
                         this.Memberships.Add(eventStates);
                     }
 				}
+
+				return true;
 			}
 			
 			return false;
