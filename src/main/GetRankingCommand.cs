@@ -145,7 +145,7 @@ namespace Achievements2
                     this.Id = Convert.ToInt32(strArray[0]);
                     this.Nickname = strArray[1];
                     this.Points = Convert.ToInt32(strArray[2]);
-                    this.Ratio = (float)Convert.ToDouble(strArray[3]);
+                    this.Ratio = (float)Convert.ToDouble(strArray[3], System.Globalization.CultureInfo.InvariantCulture);
                     this.Country = strArray[4];
                     if (strArray.Length >= 9)
                     {
