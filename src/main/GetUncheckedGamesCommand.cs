@@ -60,7 +60,7 @@ namespace Achievements2
 					}
 				}
 			}
-			return false;
+			return !this.HasError();
 		}
 		
 		public class UncheckedGame
