@@ -40,7 +40,7 @@ namespace Achievements2
 		#region logic
 		public override bool ParseResponse()
 		{
-			return this.HasError();
+			return !this.HasError();
 		}
 		#endregion
 	}
