@@ -1275,6 +1275,7 @@ namespace Magic.Gui.Unity.Controls
             if (this.GetParent() != null)
             {
                 this.GetParent().GetChildren().Remove(this);
+                this.SetParent(null);
             }
         }
 
