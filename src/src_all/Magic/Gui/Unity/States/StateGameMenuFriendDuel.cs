@@ -156,7 +156,8 @@ public class StateGameMenuFriendDuel : StateGameFriendDuel
 
 	protected void BindFriendLine(Canvas c, string nameAccount)
 	{
-		GetFriendDuelsRequest.FriendDuelEntry friendGroup = FriendDuels[nameAccount][0];
+		var duelEntries = FriendDuels[nameAccount];
+		GetFriendDuelsRequest.FriendDuelEntry friendGroup = duelEntries[0];
 		Label controlById = c.GetControlById<Label>("LabelName");
 		if (friendGroup != null && friendGroup.OpponentRecord != null)
 		{
@@ -175,9 +176,9 @@ public class StateGameMenuFriendDuel : StateGameFriendDuel
 		Button controlById5 = c.GetControlById<Button>("ButtonChallenge");
 		Label controlById6 = controlById4.GetControlById<Label>("LabelInvitations");
 		Image controlById7 = c.GetControlById<Image>("ImageVs");
-		int num = FriendDuels[nameAccount].FindAll(entry => !entry.IsActive && entry.Created.Equals(PlayerNick)).Count;
+		int num = duelEntries.FindAll(entry => !entry.IsActive && entry.Created.Equals(PlayerNick)).Count;
 		controlById6.SetCaption(string.Empty + ((num > 99) ? "99+" : num.ToString()));
-		GetFriendDuelsRequest.FriendDuelEntry challengeEntry = FriendDuels[nameAccount].FirstOrDefault(entry => !entry.IsActive && entry.Created.Equals(PlayerNick));
+		GetFriendDuelsRequest.FriendDuelEntry challengeEntry = duelEntries.FirstOrDefault(entry => !entry.IsActive && entry.Created.Equals(PlayerNick));
 		controlById4.Visible = (challengeEntry != null);
 		if (challengeEntry != null)
 		{
