@@ -130,7 +130,7 @@ public class StateGameMenuFriendDuelWatch : State
 			};
 			replay.Players.Load();
 			bool flag = replay.IsPlayer1Winner();
-			bool flag2 = flag && replay.Players.Challenger.Ranking.Nickname.Equals(MyNick, System.StringComparison.CurrentCultureIgnoreCase);
+			bool flag2 = flag == replay.Players.Challenger.Ranking.Nickname.Equals(MyNick, System.StringComparison.CurrentCultureIgnoreCase);
 			controlById.SetCaption(StringTable.Translate(flag2 ? "Duel.Won" : "Duel.Lost"));
 			m_allLines.Add(canvas);
 			((Control)CanvasSwipe).AddChild((Control)canvas);
@@ -158,7 +158,7 @@ public class StateGameMenuFriendDuelWatch : State
 				allLine.Detach();
 			}
 		}
-		m_currentOnlineProfile.DuelReplays.Clear();
+		m_currentOnlineProfile.DuelReplays.RemoveAll(Filter);
 		CheckNextDuel();
 	}
 
