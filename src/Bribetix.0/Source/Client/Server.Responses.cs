@@ -578,7 +578,7 @@ namespace GameServerCalls
 			this.Score = -1f;
 			if (!string.IsNullOrEmpty(array[6]))
 			{
-				this.Score = (float)System.Convert.ToDouble(array[6]);
+				this.Score = (float)System.Convert.ToDouble(array[6], System.Globalization.CultureInfo.InvariantCulture);
 			}
 			this.Level = -1;
 			if (!string.IsNullOrEmpty(array[7]))

@@ -796,7 +796,7 @@ namespace App.Core
         {
             try
             {
-                return Convert.ToDouble(text);
+                return Convert.ToDouble(text, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -808,7 +808,7 @@ namespace App.Core
         {
             try
             {
-                return Convert.ToSingle(text);
+                return Convert.ToSingle(text, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {

@@ -124,7 +124,7 @@ namespace Magic.Gui.Unity.Reader
             {
                 try
                 {
-                    value = Convert.ToSingle(strval);
+                    value = Convert.ToSingle(strval, System.Globalization.CultureInfo.InvariantCulture);
                     return true;
                 }
                 catch (FormatException)
@@ -170,7 +170,7 @@ namespace Magic.Gui.Unity.Reader
             {
                 try
                 {
-                    value = Convert.ToSingle(strval);
+                    value = Convert.ToSingle(strval, System.Globalization.CultureInfo.InvariantCulture);
                     return true;
                 }
                 catch (FormatException)
@@ -192,7 +192,7 @@ namespace Magic.Gui.Unity.Reader
                 try
                 {
                     hasPercent = strval.EndsWith("%");
-                    value = Convert.ToSingle(strval.TrimEnd('%'));
+                    value = Convert.ToSingle(strval.TrimEnd('%'), System.Globalization.CultureInfo.InvariantCulture);
                     return true;
                 }
                 catch (FormatException)

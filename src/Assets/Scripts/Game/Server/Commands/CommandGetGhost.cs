@@ -150,7 +150,7 @@ namespace Achievements2
 			{
 				try
 				{
-					double num = Convert.ToDouble(text);
+					double num = Convert.ToDouble(text, System.Globalization.CultureInfo.InvariantCulture);
 					result = (int)(num * 1000.0);
 				}
 				catch (FormatException)
