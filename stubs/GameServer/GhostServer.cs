@@ -165,7 +165,7 @@ namespace GameServer
 
         private static string Unescape(string s)
         {
-            return s.Replace("\\92", "\\").Replace("\\61", "=").Replace("\\38", "&").Replace("\\10", "\n").Replace("\\59", ";");
+            return s.Replace("\\61", "=").Replace("\\38", "&").Replace("\\10", "\n").Replace("\\59", ";").Replace("\\92", "\\");
         }
 
         private static string Escape(string s)
