@@ -53,7 +53,7 @@ public class StateGameMenuUpdateDuelTracks : State
                     // profile change tracklist -> flag tracklist online saved
                     if (values.Count > 0 && values[0].Equals(Property.TRACKLIST.ToString(), System.StringComparison.CurrentCultureIgnoreCase))
                     {
-                        profile.TrackList.OnlineSaved = true;
+                        if (!transfer.HadError) profile.TrackList.OnlineSaved = true;
                         this.Finish();
                     }
                 }
