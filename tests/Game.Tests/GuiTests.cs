@@ -258,6 +258,43 @@ namespace Game.Tests
             Assert.False(console.IsGuiActionKeyBlocked);
         }
 
+        [Fact]
+        public void J9_J23_ATapBesideTheRaceControlsSwipeCardBeforeAnySwipeSnapsToTheCard()
+        {
+            // the user would see the controls' swipe list freeze on an exception after a tap on its empty edge
+            StateConsole console = BootAndOpen<StateConsole>();
+            Magic.Gui.Unity.Controls.Control layout = GuiReader.LoadGui(console, "StateGameRaceControls");
+            layout.GetControlById<Magic.Gui.Unity.Controls.Canvas>("CanvasControl").SetId("ContentTouch"); // a scheme's card, as BuildLayoutForSchemes names it
+            console.RootControl.AddChild(layout);
+            console.RootControl.RelayoutPending = true;
+            console.RootControl.InvokeLayout();
+            var swipe = new SwipeAnimator(layout.GetControlById<Magic.Gui.Unity.Controls.Canvas>("CanvasSwipe"));
+            swipe.Activate(); // the card moves right by a third of its width: the viewport's left edge is empty
+            EveryFrame(console, swipe.Update);
+            EngineLoop.RunFrame();
+            EngineLoop.MouseDown(200, 200);
+            EngineLoop.RunFrame();
+            EngineLoop.MouseUp(200, 200);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Assert.Equal(SwipeAnimatorBase.SwipePhase.Snapping, ((SwipeAnimatorBase)swipe).Phase);
+            Assert.DoesNotContain(log.Skip(booted), l => l.StartsWith("Exception"));
+        }
+
+        [Fact]
+        public void J23_TheCameraTiltMarkStaysHiddenWhileTiltIsOffAndItsRowFades()
+        {
+            // the user would see the camera tilt marked on, though it is off, as the race controls fade its row
+            StateConsole console = BootAndOpen<StateConsole>();
+            var row = GuiReader.LoadGui(console, "StateGameRaceControls").GetControlById<Magic.Gui.Unity.Controls.Canvas>("CanvasCamTilt");
+            var camTilt = new Client.ToggleButton(row);
+            camTilt.SetOn(false);
+            camTilt.SetOpacity(1f); // as StateGameMobileRaceControls.UpdateCamTilt fades it down
+            camTilt.SetOpacity(0.5f);
+            Assert.True(row.GetControlById<Magic.Gui.Unity.Controls.Button>("ButtonCamTilt").Visible);
+            Assert.False(row.GetControlById<Magic.Gui.Unity.Controls.Image>("ImageCamTilt").Visible);
+        }
+
         /// <summary>Controls made by the reader's factories from mxml elements, placed on the open state's layout.</summary>
         private static T Place<T>(StateConsole state, Func<State, System.Xml.XmlNode, Magic.Gui.Unity.Controls.Control> create, string element)
             where T : Magic.Gui.Unity.Controls.Control
