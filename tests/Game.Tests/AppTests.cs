@@ -88,5 +88,23 @@ namespace Game.Tests
             Assert.Same(app, menu.Parent);
             Assert.True(State.Get<StateGameMenuMain>().IsActive());  // the main menu again
         }
+
+        [Fact]
+        public void InputWhileFeedsTheEventsOfItsOwnFrameOnceItPassesAndReleasesTheKeysItHeld()
+        {
+            Boot();
+            string shown = EngineLoop.GuiText.Split('\n')[0];  // a draw call of the booted screen: the "while" waits on it
+            Player.InputScript input = Player.InputScript.Parse(new[] { "1 key F1", "1 while " + shown, "1 key F2" });
+            string[] guis = { shown, "", "", "" };  // frame 2 no longer shows it: the frames after count from there
+            var held = new System.Collections.Generic.List<string>();
+            for (int frame = 1; frame <= 4; frame++)
+            {
+                input.Feed(frame, TextWriter.Null);
+                EngineLoop.RunFrame();
+                input.Drawn(guis[frame - 1]);
+                held.Add((Input.GetKey(KeyCode.F1) ? "F1" : "") + (Input.GetKey(KeyCode.F2) ? "F2" : ""));
+            }
+            Assert.Equal(new[] { "F1", "F1", "F1F2", "" }, held);  // F2 after the hold, and both released
+        }
     }
 }
