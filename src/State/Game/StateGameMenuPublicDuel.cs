@@ -271,7 +271,7 @@ public class StateGameMenuPublicDuel : State
 
         if (label != null)
         {
-            Color color = label.GetHeight();
+            Color color = label.GetTextColor();
 
             color.a = 1;
             label.SetTextColor(color);

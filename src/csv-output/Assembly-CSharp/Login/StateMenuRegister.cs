@@ -179,14 +179,14 @@ public class StateMenuRegister:State
 			var labelColorRegisterGood = rootControl.GetControlById<Magic.Gui.Unity.Controls.Label>("LabelColorRegisterGood");
 			if (labelColorRegisterGood != null)
 			{
-				ValidColor = labelColorRegisterGood.GetHeight();
+				ValidColor = labelColorRegisterGood.GetTextColor();
 				labelColorRegisterGood.GetParent().GetChildren().Remove(labelColorRegisterGood);
 			}
 
 			var labelColorRegisterBad = rootControl.GetControlById<Magic.Gui.Unity.Controls.Label>("LabelColorRegisterBad");
 			if (labelColorRegisterBad != null)
 			{
-				ErrorColor = labelColorRegisterBad.GetHeight();
+				ErrorColor = labelColorRegisterBad.GetTextColor();
 				labelColorRegisterBad.GetParent().GetChildren().Remove(labelColorRegisterBad);
 			}
 		}

@@ -395,7 +395,7 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
             if (currentRankFadeTimer_ >= kFadeTime_) {
                 IsRankingShown = false;
                 currentRankFadeTimer_ = 0.0f;
-                hideSocial_ = CanvasRank.GetControlById<Label>("LabelName").GetHeight().a == 1.0f;
+                hideSocial_ = CanvasRank.GetControlById<Label>("LabelName").GetTextColor().a == 1.0f;
             }
             if (!IsRankingShown) {
                 foreach (Canvas rankCanvas in RankCanvases) {
@@ -489,12 +489,12 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
         Label playerNameLabel = aCanvas.GetControlById<Label>("LabelName");
 
         if (socialNameLabel != null && playerNameLabel != null) {
-            Color socialColor = socialNameLabel.GetHeight();
+            Color socialColor = socialNameLabel.GetTextColor();
             socialColor.a = Mathf.Clamp01(hideSocial_ ? currentRankFadeTimer_ / kFadeHalfLife_ : 1.0f - currentRankFadeTimer_ / kFadeHalfLife_);
             socialNameLabel.SetTextColor(socialColor);
             socialNameLabel.Visible = true;
 
-            Color nameColor = playerNameLabel.GetHeight();
+            Color nameColor = playerNameLabel.GetTextColor();
             nameColor.a = 1.0f - socialColor.a;
             playerNameLabel.SetTextColor(nameColor);
         }
@@ -552,7 +552,7 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
 
         label = aCanvas.GetControlById<Label>("LabelName");
         if (label != null) {
-            Color nameColor = label.GetHeight();
+            Color nameColor = label.GetTextColor();
             nameColor.a = 1.0f;
             label.SetTextColor(nameColor);
             label.SetCaption(StringTable.TranslateWithFallback(aData.Nickname, aData.Nickname));

@@ -211,7 +211,7 @@ namespace Magic.Gui.Unity.Controls
         /// <summary>
         /// Gets Unity's style normal state
         /// </summary>
-        public new Color GetHeight()
+        public Color GetTextColor()
         {
             return style.normal.textColor;
         }

@@ -512,7 +512,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 				_showReverse = false;
 				_showReverseTimer = 0f;
 				
-				_showReverseLeft = CanvasRank.GetControlById<Label>("LabelName").GetHeight().a == 1f;
+				_showReverseLeft = CanvasRank.GetControlById<Label>("LabelName").GetTextColor().a == 1f;
 			}
 			
 			if (!_showReverse) 
@@ -639,12 +639,12 @@ public class StateGameRaceFinished : StateGameMenuBar
 		
 		if ((labelMyName != null) && (labelName != null))
 		{
-			Color tmpColor = labelMyName.GetHeight();
+			Color tmpColor = labelMyName.GetTextColor();
 			tmpColor.a = Mathf.Clamp01((_showReverseLeft) ? (_showReverseTimer / ANIM_TIME) : (1 - _showReverseTimer / ANIM_TIME));
 			labelMyName.SetTextColor(tmpColor);
 			labelMyName.Visible = true;
 			
-			Color tmpOtherColor = labelName.GetHeight();
+			Color tmpOtherColor = labelName.GetTextColor();
 			tmpOtherColor.a = 1 - tmpColor.a;
 			labelName.SetTextColor(tmpOtherColor);
 		}
@@ -728,7 +728,7 @@ public class StateGameRaceFinished : StateGameMenuBar
 		
 		if (label != null)
 		{
-			Color color = label.GetHeight();
+			Color color = label.GetTextColor();
 			color.a = 1f;
 			label.SetTextColor(color);
 			label.SetCaption(StringTable.TranslateWithFallback(rankingData.Nickname, rankingData.Nickname));
