@@ -13,11 +13,11 @@ namespace Http
 
 		protected CollisionFilter Filter = null;
 		private readonly List<BodyBase> objects = new List<BodyBase>();
-		private float stepSize;
+		private float stepRate;
 		private float unitScale;
 
-		public float GetStepSize() { return stepSize; }
-		private void SetStepSize(float value) { stepSize = value; }
+		public float GetStepRate() { return stepRate; }
+		private void SetStepRate(float value) { stepRate = value; }
 		public float GetElapsedTime() { float time = this.StepCount * GetUnitScale(); return time; }
 		public void SetElapsedTime(float time) { this.StepCount = (int)( time / GetUnitScale() ); }
 		public float GetUnitScale() { return unitScale; }
@@ -25,8 +25,8 @@ namespace Http
 
 		protected void Configure(float value)
 		{
-			this.SetStepSize( value );
-			this.SetUnitScale( 1f / GetStepSize() );
+			this.SetStepRate( value );
+			this.SetUnitScale( 1f / GetStepRate() );
 		}
 
 		public virtual void AddObject(BodyBase body)

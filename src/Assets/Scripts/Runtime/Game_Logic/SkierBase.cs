@@ -82,7 +82,7 @@ namespace Skiing
 
         public float GetStateValue()
         {
-            return SkierState.GetStepSize();
+            return SkierState.GetStepRate();
         }
 
         public void ApplyQualitySettings()

@@ -15,15 +15,15 @@ namespace Http
 
         private Geometry.DynamicsWorld nativeWorld;
 
-        public PhysicsWorld(float stepSize)
+        public PhysicsWorld(float stepRate)
         {
             this.Shapes = new ShapeFactory();
-            this.Configure(stepSize);
+            this.Configure(stepRate);
         }
 
         [CompilerGenerated]
         [SpecialName]
-        public Geometry.DynamicsWorld GetStepSize()
+        public Geometry.DynamicsWorld GetNativeWorld()
         {
             return this.nativeWorld;
         }
@@ -38,7 +38,7 @@ namespace Http
         public override void AddObject(BodyBase body)
         {
             base.AddObject(body);
-            if (this.GetStepSize() != null && body is PhysicsBody)
+            if (this.GetNativeWorld() != null && body is PhysicsBody)
             {
                 PhysicsBody physicsBody = body as PhysicsBody;
                 if (physicsBody.NativeBody != null)
@@ -48,7 +48,7 @@ namespace Http
                         this.staticBodies.Add(physicsBody.NativeBody, physicsBody);
                         return;
                     }
-                    this.GetStepSize().AddBody(physicsBody.NativeBody);
+                    this.GetNativeWorld().AddBody(physicsBody.NativeBody);
                     this.bodies.Add(physicsBody.NativeBody, physicsBody);
                 }
             }
@@ -63,7 +63,7 @@ namespace Http
                 Geometry.RigidBody nativeBody = physicsBody.NativeBody;
                 body.HasContacts = false;
                 body.Contacts.Clear();
-                foreach (Geometry.RigidBody other in this.GetStepSize().GetBodies())
+                foreach (Geometry.RigidBody other in this.GetNativeWorld().GetBodies())
                 {
                     if (!other.IsStatic())
                     {
@@ -161,9 +161,9 @@ namespace Http
         public override bool Close()
         {
             base.Close();
-            if (this.GetStepSize() != null)
+            if (this.GetNativeWorld() != null)
             {
-                this.GetStepSize().Clear();
+                this.GetNativeWorld().Clear();
             }
             this.SetNativeWorld(null);
             this.collisionSystem = null;
@@ -172,7 +172,7 @@ namespace Http
 
         public override BodyBase CreateObject(Shape shape, bool isFrozen, bool isStatic = false)
         {
-            return new PhysicsBody(shape, isFrozen, this.GetStepSize(), isStatic);
+            return new PhysicsBody(shape, isFrozen, this.GetNativeWorld(), isStatic);
         }
 
         public override bool IsReady()
@@ -181,13 +181,13 @@ namespace Http
             this.collisionSystem = new Results.SweepAndPruneCollisionSystem();
             this.collisionSystem.UseMultithreading = false;
             this.SetNativeWorld(new Geometry.DynamicsWorld(this.collisionSystem));
-            this.GetStepSize().GetContactSettings().SetAllowedPenetration(0.1f);
+            this.GetNativeWorld().GetContactSettings().SetAllowedPenetration(0.1f);
             return true;
         }
 
         public override void RemoveObject(BodyBase body)
         {
-            if (this.GetStepSize() != null && body is PhysicsBody)
+            if (this.GetNativeWorld() != null && body is PhysicsBody)
             {
                 PhysicsBody physicsBody = body as PhysicsBody;
                 if (physicsBody.NativeBody != null)
@@ -198,7 +198,7 @@ namespace Http
                     }
                     else
                     {
-                        this.GetStepSize().RemoveBody(physicsBody.NativeBody);
+                        this.GetNativeWorld().RemoveBody(physicsBody.NativeBody);
                         this.bodies.Remove(physicsBody.NativeBody);
                     }
                 }
@@ -217,9 +217,9 @@ namespace Http
         public override void Step()
         {
             this.SleepAll();
-            if (this.GetStepSize() != null)
+            if (this.GetNativeWorld() != null)
             {
-                this.GetStepSize().Step(this.GetUnitScale(), false);
+                this.GetNativeWorld().Step(this.GetUnitScale(), false);
             }
             base.Step();
             this.WakeAll();
