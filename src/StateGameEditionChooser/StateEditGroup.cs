@@ -90,7 +90,7 @@ public class StateEditGroup : State
             {
                 if (groupCommand != null && !groupCommand.HasError() && !(networkTransfer.HadError))
                 {
-                    if (groupCommand.GetErrorCode() == GetGroupCommand.GroupType.Facebook)
+                    if (groupCommand.GetGroupType() == GetGroupCommand.GroupType.Facebook)
                     {
                         AllFbFriends.Clear();
                         AllFbFriends = groupCommand.Members;

@@ -30,7 +30,7 @@ namespace Achievements2
 			this.AddParameter("type", (int)groupType);
 		}
 		#region properties - start
-		public new GetGroupCommand.GroupType GetErrorCode()
+		public GetGroupCommand.GroupType GetGroupType()
 		{
 			return this.groupType;
 		}

@@ -437,7 +437,7 @@ public class StateGameFriendDuel : State
 
         List<GetGroupCommand.GroupEntry> groups = group.Members;
         groups.RemoveAll(IsOwnGroupEntry);
-        this.GroupMembers.Add(group.GetErrorCode(), groups);
+        this.GroupMembers.Add(group.GetGroupType(), groups);
     }
 
     private void HandleDuels(IEnumerable<GetFriendDuelsRequest.FriendDuelEntry> data)
