@@ -58,7 +58,7 @@ namespace Game.Tests
             Assert.Equal(new[] { "149 follow", "170 first person", "230 follow" }, seen);
 
             // the HUD shows the player's speed in km/h
-            int kmh = (int)Mathf.Abs(State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier().GetTotalDistance() * 3.6f);
+            int kmh = (int)Mathf.Abs(State.Get<ModeGameRace>().RaceWorld.GetPlayerSkier().GetSpeed() * 3.6f);
             Assert.True(kmh > 20);
             Assert.Contains("\"" + kmh + " km/h\"", EngineLoop.GuiText);
         }

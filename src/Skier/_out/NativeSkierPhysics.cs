@@ -313,7 +313,7 @@ namespace Skiing
             return body;
         }
 
-        public float GetGroundAlignment()
+        public float GetSpeed()
         {
             return body.A().a(this.RightSkiDirection());
         }

@@ -17,7 +17,7 @@ public class AchievementTriFluxCapacitor : AchievementTri
 		{
 			if(!hasTriggered)
 			{
-				float minSpeed = Mathf.Abs(raceTick.GetTotalDistance() * 3.6f);
+				float minSpeed = Mathf.Abs(raceTick.GetSpeed() * 3.6f);
 				float speedLimit = triggerData.TriggerAtValue * 0.001f;
 				
 				if(minSpeed >= speedLimit)

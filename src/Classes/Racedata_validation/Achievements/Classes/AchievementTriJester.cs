@@ -11,7 +11,7 @@ public class AchievementTriJester : AchievementTri
 	{
 		if(scoreEvent.IsValid == false &&
 		   scoreEvent.Lap == ((SkierBase)raceTick).GetData().flagTimes.Count - 1 && 
-		   raceTick.GetTotalDistance() < 0) // backwards
+		   raceTick.GetSpeed() < 0) // backwards
 		{
 			achievementManager.TriggerAchievement(triggerId, null);
 		}

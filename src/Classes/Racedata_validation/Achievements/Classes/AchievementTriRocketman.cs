@@ -13,7 +13,7 @@ public class AchievementTriRocketman : AchievementTri
 		
 		if(raceMode.CurrentGameMode == GameMode.MINIMODE_ROWDY && !hasTriggered)
 		{
-			int speed = (int)Mathf.Abs(raceTick.GetTotalDistance() * 3.6f);
+			int speed = (int)Mathf.Abs(raceTick.GetSpeed() * 3.6f);
 			
 			if(speed >= triggerData.TriggerAtValue)
 			{

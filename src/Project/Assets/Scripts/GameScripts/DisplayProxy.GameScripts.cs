@@ -86,7 +86,7 @@ namespace Skiing
       float minWindSpeed = 10f;
       float maxWindSpeed = 40f;
       float fullVolumeSpeed = 15f;
-      float speed = UnityEngine.Mathf.Abs(this.skier.GetTotalDistance());
+      float speed = UnityEngine.Mathf.Abs(this.skier.GetSpeed());
       float windVolume = (speed - minWindSpeed) / (maxWindSpeed - minWindSpeed);
       if (windVolume > 0.2f)
       {

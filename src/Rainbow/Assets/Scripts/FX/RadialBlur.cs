@@ -86,7 +86,7 @@ public class RadialBlur : ImageEffectBase
             return srcTex;
         }
 
-        float speedScale = race.RaceWorld.GetLocalSkier().GetTotalDistance() * 3.6f - MinKmH;
+        float speedScale = race.RaceWorld.GetLocalSkier().GetSpeed() * 3.6f - MinKmH;
         speedScale = (speedScale < 0) ? 0 : speedScale;
         speedScale = (speedScale > blurScale) ? blurScale : speedScale;
         speedScale /= blurScale;

@@ -752,7 +752,7 @@ public abstract class Hud : State {
 	protected void UpdateSpeed ()
 	{
 		if (this.HudSpeed.IsActive ()) {
-			int num = (int)Mathf.Abs (this.currentRacer.GetTotalDistance() * 3.6f);
+			int num = (int)Mathf.Abs (this.currentRacer.GetSpeed() * 3.6f);
 			string s = num + " km/h";
 			this.SetSpeedText (s);
 		}

@@ -171,9 +171,9 @@ namespace Skiing
 			return snapshotIndex;
 		}
 
-		public float GetTotalDistance()
+		public float GetSpeed()
 		{
-			return controller.GetGroundAlignment();
+			return controller.GetSpeed();
 		}
 
 		public float GetTrackPosition()
@@ -430,7 +430,7 @@ namespace Skiing
 			axisZ.Normalize();
 			Matrix3x3 basis = new Matrix3x3(ref axisX, ref axisY, ref axisZ, false);
 
-			float speed = controller.GetGroundAlignment();
+			float speed = controller.GetSpeed();
 			controller.PlaceOnGround(point, Quat.A(basis), resetVelocity);
 			if (MuscleTest != null)
 				MuscleTest.A(controller.GetRig());
@@ -837,7 +837,7 @@ namespace Skiing
 					Session.CurrentRound().SetMaxJumpDistance(jumpDistance);
 			}
 
-			int speed = (int)(controller.GetGroundAlignment() * 1000f);
+			int speed = (int)(controller.GetSpeed() * 1000f);
 			if (speed > Session.CurrentRound().GetTopSpeed())
 				Session.CurrentRound().SetTopSpeed(speed);
 		}
@@ -977,7 +977,7 @@ namespace Skiing
 			foreach (SkierTracks tracks in Tracks)
 			{
 				bool wasPaused = tracks.Paused;
-				if (controller.GetBracing() || GetTotalDistance() < 10f || IsStopped())
+				if (controller.GetBracing() || GetSpeed() < 10f || IsStopped())
 				{
 					if (controller.GetBracing() && !controller.GetCanTurn())
 						tracks.TrimTail(4f);

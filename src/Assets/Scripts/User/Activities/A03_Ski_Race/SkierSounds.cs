@@ -65,7 +65,7 @@ namespace Skiing
 			SkierBase.SkierStatus lStatus = ((SkierBase)skier).GetStatus();
 			if ((int)lStatus>=(int)SkierBase.SkierStatus.STARTING && (int)lStatus<=(int)SkierBase.SkierStatus.RACING)
 			{
-				float lMovementVolume = skier.GetTotalDistance() / 30.0f;
+				float lMovementVolume = skier.GetSpeed() / 30.0f;
 				lMovementVolume = Mathf.Min(lMovementVolume, 1.0f);
 
 				mSoundGroundMovement.Volume = lMovementVolume;

@@ -43,7 +43,7 @@ namespace Skiing
                 }
                 if (!this.skier.IsActive2() && !this.skier.IsStopped() && (intensity > 0f))
                 {
-                    float speedScale = (this.skier.GetTotalDistance() - 5f) / 20f;
+                    float speedScale = (this.skier.GetSpeed() - 5f) / 20f;
                     speedScale = Mathf.Clamp(speedScale, 0.5f, 1.25f);
                     Vector3 velocity = (((this.controller.LeftSkiDirection().A() * carve) * speedScale) * 0.5f) + this.controller.RightSkiDirection().A();
                     float sizeFactor = 1f;
