@@ -266,7 +266,7 @@ namespace VehiclePhysics
 			return Body.GetVelocity();
 		}
 		
-		public Vec3 GetForwardAxis()
+		public Vec3 GetVelocityDirection()
 		{
 			Vec3 j = GetVelocity();
 			j.Normalize();

@@ -442,7 +442,7 @@ namespace VehiclePhysics
 			Vec3 k0 = s.A(1);
 			Vec3 k1 = s.A(2);
 			
-			float k2 = Vec3.a(this.GetForwardAxis(), k1);
+			float k2 = Vec3.a(this.GetVelocityDirection(), k1);
 			if (0f > k2)
 			{
 				k2 = 0f;
