@@ -540,7 +540,7 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
 
     #endregion
     #region methods
-    protected virtual void OnPageChanged(int idx, int max) {}
+    protected virtual void OnPageChanged(int index, int oldIndex) {}
 
     protected virtual void OnMenuButton(Button btn) {
         this.CanvasContent.Visible = false;

@@ -34,10 +34,10 @@ public class StateGameMobileMenuTrackSelection : StateGameMenuTrackSelection
 
     private WalletPanel m_iabController;
 
-    protected override void OnPageChanged(int prev, int curr)
+    protected override void OnPageChanged(int index, int oldIndex)
     {
-        this.CurrentTrack = this.TrackPages[prev].Tracks[0];
-        if (prev == curr)
+        this.CurrentTrack = this.TrackPages[index].Tracks[0];
+        if (index == oldIndex)
         {
             return;
         }
