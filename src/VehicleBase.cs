@@ -18,7 +18,7 @@ namespace VehiclePhysics
 		
 		public TyreModelBase[] WheelSimulators = new TyreModelBase[4];
 		public Wheel[] WheelControllers = new Wheel[4];
-		protected Brake[] TireModels = new Brake[2];
+		protected Brake[] Brakes = new Brake[2];
 		protected float EffectiveSpeed;
 		public bool EnableLogging;
 		

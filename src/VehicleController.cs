@@ -260,7 +260,7 @@ namespace VehiclePhysics
 			for (int k = 0; k < 2; k = k + 1)
 			{
 				Differentials[k] = new Differential();
-				TireModels[k] = new Brake();
+				Brakes[k] = new Brake();
 			}
 			Gearbox = new Gearbox();
 			Engine = new Engine();
@@ -425,10 +425,10 @@ namespace VehiclePhysics
 				}
 			}
 			BrakeSettings l = this.Specs.AxleSettings;
-			this.TireModels[0].Attach(l);
-			this.TireModels[0].IsFront = true;
-			this.TireModels[1].Attach(l);
-			this.TireModels[1].IsFront = false;
+			this.Brakes[0].Attach(l);
+			this.Brakes[0].IsFront = true;
+			this.Brakes[1].Attach(l);
+			this.Brakes[1].IsFront = false;
 			return true;
 		}
 		
@@ -730,11 +730,11 @@ namespace VehiclePhysics
 					
 					if (p)
 					{
-						q = TireModels[1];
+						q = Brakes[1];
 					}
 					else
 					{
-						q = TireModels[0];
+						q = Brakes[0];
 					}
 					
 					l.SlipCurveMultiplier = EffectiveSpeed * 1.1f;
