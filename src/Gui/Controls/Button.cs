@@ -218,7 +218,7 @@ namespace Magic.Gui.Unity.Controls
 
 			if (ok && State.ButtonsDeactivated == false)
 			{
-				ShouldSkipLayout();
+				Click();
 
 				if (!String.IsNullOrEmpty(ClickSound))
 				{
@@ -229,7 +229,7 @@ namespace Magic.Gui.Unity.Controls
 			}
 		} //DrawButton
 
-		public void ShouldSkipLayout()
+		public void Click()
 		{
 			if (OnAfterDraw())
 				RootNode.GuiAction = DoCallActionIfAny;

@@ -213,7 +213,7 @@ namespace Magic.Gui.Unity.Controls
 					if (def != null)
 					{
 						do_use = true;
-						def.ShouldSkipLayout();
+						def.Click();
 					}
 				}
 				if (current is KeyCodeBinding)
@@ -222,7 +222,7 @@ namespace Magic.Gui.Unity.Controls
 					if (def != null)
 					{
 						do_use = true;
-						def.ShouldSkipLayout();
+						def.Click();
 					}
 				}
 			}

@@ -1880,7 +1880,7 @@ namespace Magic.Gui.Unity.Controls
                         if (button != null)
                         {
                             done = true;
-                            button.ShouldSkipLayout();
+                            button.Click();
                         }
                     }
                 }

@@ -643,7 +643,7 @@ public class StateGameRaceFinishedDuel : StateGameMenuBar {
             SetNextScreen<StateGameRaceStartReplay>();
         }
         else if (ButtonHome != null) {
-            ButtonHome.ShouldSkipLayout();
+            ButtonHome.Click();
         }
     }
 

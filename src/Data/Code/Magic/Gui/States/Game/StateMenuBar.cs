@@ -188,7 +188,7 @@ public class StateMenuBar : State
 		Button home = canClose && RootControl != null ? RootControl.GetControlById<Button>("ButtonHome") : null;
 		if (home != null)
 		{
-			home.ShouldSkipLayout();  // pressed as a click presses it
+			home.Click();  // pressed as a click presses it
 			return;
 		}
 		OnBackPressed();
