@@ -236,7 +236,7 @@ public class StateEditGroup : State
 
     public void OpenPlayerSearch()
     {
-        string searchPattern = TextInputSearch.GetChildren();
+        string searchPattern = TextInputSearch.GetCaption();
 
         // player is not allowed to add themselves
         if (searchPattern.Equals(CurrentPlayerNick, StringComparison.CurrentCultureIgnoreCase))
@@ -259,7 +259,7 @@ public class StateEditGroup : State
         existingNicks.Add(CurrentPlayerNick);
 
         Get<StateSearchPlayers>().ExistingNicks = existingNicks;
-        Get<StateSearchPlayers>().Pattern = TextInputSearch.GetChildren();
+        Get<StateSearchPlayers>().Pattern = TextInputSearch.GetCaption();
         Open<StateSearchPlayers>();
     }
 

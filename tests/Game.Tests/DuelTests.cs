@@ -93,7 +93,7 @@ namespace Game.Tests
                     resultBack |= Active<StateGameRaceDuelResult>() && EngineLoop.GuiText.Contains("\"Back\"");
                     var finished = State.Get<StateGameRaceFinishedDuel>();
                     if (Active<StateGameRaceFinishedDuel>() && finished.CanvasDuelResult.Visible)
-                        result = finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren();
+                        result = finished.LabelP1.GetCaption() + " " + finished.LabelWinsP1.GetCaption() + " - " + finished.LabelWinsP2.GetCaption() + " " + finished.LabelP2.GetCaption();
                     return Active<StateGameRaceDuelResult>() ? "surrendered" : Active<StateGameRaceSurrenderDuel>() ? "surrender"
                         : Active<StateConfirm>() ? "confirm" : Active<StateGameMobileRaceControls>() ? "controls"
                         : Active<StateGameRaceFinishedDuel>() ? (EngineLoop.GuiText.Contains("\"Next duel\"") ? "result" : "hidden")
@@ -111,7 +111,7 @@ namespace Game.Tests
                 // both of Ben's games were acquired; Anna's sent game waits in the pool for the next opponent
                 Assert.Equal("Anna", server.DuelPool.Single().Owner.Nick);
                 StateGameRaceDuelResult surrendered = State.Get<StateGameRaceDuelResult>();
-                Assert.Equal("Ben", surrendered.LabelP2.GetChildren());
+                Assert.Equal("Ben", surrendered.LabelP2.GetCaption());
             });
         }
 
@@ -170,7 +170,7 @@ namespace Game.Tests
                 {
                     var finished = State.Get<StateGameRaceFinishedDuel>();
                     if (Active<StateGameRaceFinishedDuel>() && finished.CanvasDuelResult.Visible)
-                        return finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren();
+                        return finished.LabelP1.GetCaption() + " " + finished.LabelWinsP1.GetCaption() + " - " + finished.LabelWinsP2.GetCaption() + " " + finished.LabelP2.GetCaption();
                     return null;
                 });
                 Assert.Equal(2, server.Received.Count(l => l.StartsWith("command=sendduel")));
@@ -212,7 +212,7 @@ namespace Game.Tests
             {
                 var finished = State.Get<StateGameRaceFinishedDuel>();
                 string now = Active<StateGameRaceFinishedDuel>() && finished.CanvasDuelResult.Visible
-                    ? finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren() : null;
+                    ? finished.LabelP1.GetCaption() + " " + finished.LabelWinsP1.GetCaption() + " - " + finished.LabelWinsP2.GetCaption() + " " + finished.LabelP2.GetCaption() : null;
                 if (now != null && !results.Contains(now)) results.Add(now);
             }, server);
             // the duels started from the surrender's result (its Home, then Start duel; its Next duel) are raced and sent
@@ -270,7 +270,7 @@ namespace Game.Tests
                 var finished = State.Get<StateGameRaceFinishedDuel>();
                 var duel = State.Get<ModeGameRace>().Duel;
                 var konrad = Active<StateGameMenuFriendDuel>() && me == "Ilse" && line == null ? State.Get<StateGameMenuFriendDuel>().CanvasSwipe.GetControlById<Gui.Canvas>("CanvasLinekonrad") : null;
-                if (konrad != null) line = konrad.GetControlById<Gui.Label>("LabelInvitations").GetChildren() + " " + konrad.GetControlById<Gui.Image>("ImageVs").GetBottom().name;
+                if (konrad != null) line = konrad.GetControlById<Gui.Label>("LabelInvitations").GetCaption() + " " + konrad.GetControlById<Gui.Image>("ImageVs").GetBottom().name;
                 if (!Active<StateGameRaceFinishedDuel>())
                 {
                     if (finishes.LastOrDefault() != null) finishes.Add(null);
@@ -280,9 +280,9 @@ namespace Game.Tests
                 finishes[finishes.Count - 1] = me + (duel.IsFinished ? " replay" : !duel.IsActive ? " sent" : duel.IsHost ? " won" : " lost");
                 if (me == "Vreni")
                     foreach (var row in finished.CanvasRank.GetParent().GetChildren().Where(c => c.GetControlById<Gui.Image>("ImageFlag") != null))
-                        flags[row.GetControlById<Gui.Label>("LabelName").GetChildren()] = row.GetControlById<Gui.Image>("ImageFlag").GetBottom().name;
+                        flags[row.GetControlById<Gui.Label>("LabelName").GetCaption()] = row.GetControlById<Gui.Image>("ImageFlag").GetBottom().name;
                 if (me == "Ilse" && finished.CanvasDuelResult.Visible)
-                    result = finished.LabelP1.GetChildren() + " " + finished.LabelWinsP1.GetChildren() + " - " + finished.LabelWinsP2.GetChildren() + " " + finished.LabelP2.GetChildren();
+                    result = finished.LabelP1.GetCaption() + " " + finished.LabelWinsP1.GetCaption() + " - " + finished.LabelWinsP2.GetCaption() + " " + finished.LabelP2.GetCaption();
                 if (duel.IsFinished)  // the watched replay's runs and their times
                     replayed = string.Join(" ", State.Get<ModeGameRace>().RaceWorld.GetPlayers().Select(p => p.Session.Info.Nickname + " " + p.Session.TotalFinalTime()));
             }, server);

@@ -70,7 +70,7 @@ namespace Game.Tests
             EngineLoop.RunFrame();
             EngineLoop.Type("Anna");
             frames();
-            Assert.Equal("Anna", login.TextInputNickname.GetChildren());
+            Assert.Equal("Anna", login.TextInputNickname.GetCaption());
             Assert.False(((Magic.Gui.Unity.Controls.Control)login.ButtonNext).IsEnabledInTree());
             EngineLoop.MouseDown(400, 240); EngineLoop.MouseUp(400, 240);
             EngineLoop.RunFrame();
@@ -125,7 +125,7 @@ namespace Game.Tests
             StateConsole console = BootAndOpen<StateConsole>();
 
             Assert.Contains("Button (x:60, y:738, w:60, h:30) \"Collapse-\"", EngineLoop.GuiText);
-            Assert.Contains("StateConsole", console.Text.GetChildren()); // the log ring buffer shows in the bound text
+            Assert.Contains("StateConsole", console.Text.GetCaption()); // the log ring buffer shows in the bound text
             float newest = console.CanvasText.ScrollPosition.y; // the log list starts at its newest line
             Assert.True(newest > 0f);
             EngineLoop.MouseDown(500, 600);
@@ -341,11 +341,11 @@ namespace Game.Tests
             EngineLoop.RunFrame();
             EngineLoop.Type("Ski!");
             EngineLoop.RunFrame();
-            Assert.Equal("Ski", name.GetChildren()); // the nickname rule drops what it does not allow
+            Assert.Equal("Ski", name.GetCaption()); // the nickname rule drops what it does not allow
             Assert.True(name.GetBottom());
             EngineLoop.Type("er_World");
             EngineLoop.RunFrame();
-            Assert.Equal("Skier_Wo", name.GetChildren()); // cut at its maximum
+            Assert.Equal("Skier_Wo", name.GetCaption()); // cut at its maximum
         }
 
         [Fact]

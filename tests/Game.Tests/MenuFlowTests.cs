@@ -319,7 +319,7 @@ namespace Game.Tests
             output = RunPlayer(server, "menu-edit-profile-again.txt", 152);
             Assert.Contains(server.Received, l => l.StartsWith("command=setregisterdata"));  // the change form saved
             Assert.True(Active<StateMenuLogin>());
-            Assert.Equal("", State.Get<StateMenuLogin>().TextInputPassword.GetChildren());
+            Assert.Equal("", State.Get<StateMenuLogin>().TextInputPassword.GetCaption());
             Assert.False(State.Get<StateGameMenuMain>().CanvasMenuBar.Visible);
             Assert.DoesNotContain("StateCheckVersion", output.Substring(output.LastIndexOf("added StateGameMenuLogin")));  // Login on the empty field
         }

@@ -118,7 +118,7 @@ namespace Magic.Gui.Unity.Controls
 
 		public override Vector2 GetContentSize()
 		{
-			return style.CalcSize(new GUIContent(GetChildren()));
+			return style.CalcSize(new GUIContent(GetCaption()));
 		}
 
 		public override void DrawBackground()
@@ -163,26 +163,26 @@ namespace Magic.Gui.Unity.Controls
 
 			Rect border = new Rect(Bounds);
 			border.x--;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 			border.y--;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 			border.x++;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 			border.x++;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 			border.y++;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 			border.y++;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 			border.x--;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 			border.x--;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 			border.x++;
 			border.y--;
 
 			OutlineStyle.normal.textColor = style.normal.textColor;
-			GUI.Label(border, GetChildren(), OutlineStyle);
+			GUI.Label(border, GetCaption(), OutlineStyle);
 		}
 
 		protected virtual void DrawButton()
@@ -193,7 +193,7 @@ namespace Magic.Gui.Unity.Controls
 				if (DisabledStyle != null)
 				{
 					GUI.enabled = true;
-					GUI.Box(Bounds, GetChildren(), DisabledStyle);
+					GUI.Box(Bounds, GetCaption(), DisabledStyle);
 					return;
 				}
 
@@ -203,7 +203,7 @@ namespace Magic.Gui.Unity.Controls
 			if (IsOccluded)
 			{
 				GUI.enabled = true;
-				GUI.Label(Bounds, GetChildren(), style);
+				GUI.Label(Bounds, GetCaption(), style);
 				GetHoverAdjustedStyle(style);
 				return;
 			}
@@ -212,8 +212,8 @@ namespace Magic.Gui.Unity.Controls
 
 			GUI.SetNextControlName(GetId());
 			bool ok = AutoRepeat
-				? GUI.RepeatButton(Bounds, new GUIContent(GetChildren(), hasDisabledLook ? GetTooltip() : String.Empty), ((Control)this).GetHoverAdjustedStyle(style))
-				: GUI.Button(Bounds, new GUIContent(GetChildren(), hasDisabledLook ? GetTooltip() : String.Empty), ((Control)this).GetHoverAdjustedStyle(style));
+				? GUI.RepeatButton(Bounds, new GUIContent(GetCaption(), hasDisabledLook ? GetTooltip() : String.Empty), ((Control)this).GetHoverAdjustedStyle(style))
+				: GUI.Button(Bounds, new GUIContent(GetCaption(), hasDisabledLook ? GetTooltip() : String.Empty), ((Control)this).GetHoverAdjustedStyle(style));
 			GetHoverAdjustedStyle(style);
 
 			if (ok && State.ButtonsDeactivated == false)

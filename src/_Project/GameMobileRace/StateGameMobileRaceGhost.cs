@@ -51,9 +51,9 @@ public class StateGameMobileRaceGhost : StateGameRaceGhost
             if (this.CanvasSearch.Visible)
             {
                 config.GhostMode = this.ghostMode.ToString();
-                config.GhostParam = this.TextInput.Visible ? this.TextInput.GetChildren() : string.Empty;
+                config.GhostParam = this.TextInput.Visible ? this.TextInput.GetCaption() : string.Empty;
                 this.raceMode.SingleGhostMode = this.ghostMode;
-                this.raceMode.SingleGhostModeParameter = this.TextInput.Visible ? this.TextInput.GetChildren() : string.Empty;
+                this.raceMode.SingleGhostModeParameter = this.TextInput.Visible ? this.TextInput.GetCaption() : string.Empty;
             }
 
             State.Get<UserConfigManager>().Save();
@@ -112,9 +112,9 @@ public class StateGameMobileRaceGhost : StateGameRaceGhost
     public override void UpdateOrdered()
     {
         base.UpdateOrdered();
-        if (this.lastSearchText != this.TextInput.GetChildren())
+        if (this.lastSearchText != this.TextInput.GetCaption())
         {
-            this.lastSearchText = this.TextInput.GetChildren();
+            this.lastSearchText = this.TextInput.GetCaption();
             this.ButtonReplay.SetEnabled(!this.TextInput.Visible || this.SearchTextIsValid());
         }
     }
@@ -138,11 +138,11 @@ public class StateGameMobileRaceGhost : StateGameRaceGhost
         int currentTournamentId = this.raceMode.CurrentTournamentId;
         if (currentTournamentId == -1)
         {
-            State.Get<StateNetworkTransfer>().AddCommand(new GhostData(null, this.ghostMode, this.TextInput.GetChildren(), this.raceMode.CurrentTrackId, (int) this.raceMode.CurrentWeather, this.raceMode.CurrentGameMode));
+            State.Get<StateNetworkTransfer>().AddCommand(new GhostData(null, this.ghostMode, this.TextInput.GetCaption(), this.raceMode.CurrentTrackId, (int) this.raceMode.CurrentWeather, this.raceMode.CurrentGameMode));
         }
         else
         {
-            State.Get<StateNetworkTransfer>().AddCommand(new GhostData(null, this.ghostMode, this.TextInput.GetChildren(), currentTournamentId, false));
+            State.Get<StateNetworkTransfer>().AddCommand(new GhostData(null, this.ghostMode, this.TextInput.GetCaption(), currentTournamentId, false));
         }
         this.Open<StateNetworkTransfer>();
     }
@@ -169,7 +169,7 @@ public class StateGameMobileRaceGhost : StateGameRaceGhost
 
     private bool SearchTextIsValid()
     {
-        return this.TextInput.GetBottom() && (this.ghostMode != GhostMode.TIME || Regex.IsMatch(this.TextInput.GetChildren(), "^\\d{0,2}:\\d{0,2}.\\d{0,1}$"));
+        return this.TextInput.GetBottom() && (this.ghostMode != GhostMode.TIME || Regex.IsMatch(this.TextInput.GetCaption(), "^\\d{0,2}:\\d{0,2}.\\d{0,1}$"));
     }
 
     private void ShowToggle()

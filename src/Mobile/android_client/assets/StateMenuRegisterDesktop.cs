@@ -192,19 +192,19 @@ public class StateMenuRegisterDesktop : StateMenuRegister
 
         RegistrationData data = new RegistrationData
         {
-            Nickname = this.TextInputNickname != null ? this.TextInputNickname.GetChildren() : string.Empty,
+            Nickname = this.TextInputNickname != null ? this.TextInputNickname.GetCaption() : string.Empty,
             Password = base.GetRegistrationPassword(),
-            Email = this.TextInputEmail != null ? this.TextInputEmail.GetChildren() : string.Empty,
-            FirstName = this.TextInputName != null ? this.TextInputName.GetChildren() : string.Empty,
-            LastName = this.TextInputLastName != null ? this.TextInputLastName.GetChildren() : string.Empty,
-            Day = this.TextInputBirthDay != null ? this.TextInputBirthDay.GetChildren() : string.Empty,
-            Month = this.TextInputBirthMonth != null ? this.TextInputBirthMonth.GetChildren() : string.Empty,
-            Year = this.TextInputBirthYear != null ? this.TextInputBirthYear.GetChildren() : string.Empty,
+            Email = this.TextInputEmail != null ? this.TextInputEmail.GetCaption() : string.Empty,
+            FirstName = this.TextInputName != null ? this.TextInputName.GetCaption() : string.Empty,
+            LastName = this.TextInputLastName != null ? this.TextInputLastName.GetCaption() : string.Empty,
+            Day = this.TextInputBirthDay != null ? this.TextInputBirthDay.GetCaption() : string.Empty,
+            Month = this.TextInputBirthMonth != null ? this.TextInputBirthMonth.GetCaption() : string.Empty,
+            Year = this.TextInputBirthYear != null ? this.TextInputBirthYear.GetCaption() : string.Empty,
             Country = this._countryKeys != null ? Convert.ToInt32(this._countryKeys[this._selectedCountry].Key.Replace("Country", string.Empty)) : (int?)0,
-            Street = this.TextInputStreet != null ? this.TextInputStreet.GetChildren() : string.Empty,
-            StreetNumber = this.TextInputNr != null ? this.TextInputNr.GetChildren() : string.Empty,
-            Place = this.TextInputPlace != null ? this.TextInputPlace.GetChildren() : string.Empty,
-            ZipCode = this.TextInputPostcode != null ? this.TextInputPostcode.GetChildren() : string.Empty,
+            Street = this.TextInputStreet != null ? this.TextInputStreet.GetCaption() : string.Empty,
+            StreetNumber = this.TextInputNr != null ? this.TextInputNr.GetCaption() : string.Empty,
+            Place = this.TextInputPlace != null ? this.TextInputPlace.GetCaption() : string.Empty,
+            ZipCode = this.TextInputPostcode != null ? this.TextInputPostcode.GetCaption() : string.Empty,
             IsMale = this.RadioButtonGenderM != null ? this.RadioButtonGenderM.GetBottom() : true,
             Location = pm.CurrentProfile.Player.Location,
             ClientEdition = State.Get<GameArgumentsBase>().Edition.Id,
@@ -350,7 +350,7 @@ public class StateMenuRegisterDesktop : StateMenuRegister
         bool lastNameValid = this.TextInputLastName.GetBottom();
         this.LabelLastNameD.SetTextColor(lastNameValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
         bool dateValid = this.TextInputBirthDay.GetBottom() && this.TextInputBirthMonth.GetBottom() && this.TextInputBirthYear.GetBottom() &&
-            DateTime.TryParseExact(this.TextInputBirthDay.GetChildren() + "." + this.TextInputBirthMonth.GetChildren() + "." + this.TextInputBirthYear.GetChildren(), "d.M.yyyy", _de, DateTimeStyles.None, out DateTime birthdate) && birthdate < DateTime.Now && birthdate > _minBirthdate;
+            DateTime.TryParseExact(this.TextInputBirthDay.GetCaption() + "." + this.TextInputBirthMonth.GetCaption() + "." + this.TextInputBirthYear.GetCaption(), "d.M.yyyy", _de, DateTimeStyles.None, out DateTime birthdate) && birthdate < DateTime.Now && birthdate > _minBirthdate;
         this.LabelBirthDateD.SetTextColor(dateValid ? StateMenuRegister.ValidColor : StateMenuRegister.ErrorColor);
 
         bool genderValid = this.RadioButtonGenderF.GetBottom() || this.RadioButtonGenderM.GetBottom();
@@ -398,7 +398,7 @@ public class StateMenuRegisterDesktop : StateMenuRegister
     /// <param name="aValue">The value.</param>
     private void checkAndFillInputTextFieldWithValue(TextControl aTextField, string aValue)
     {
-        if (string.IsNullOrEmpty(aTextField.GetChildren()))
+        if (string.IsNullOrEmpty(aTextField.GetCaption()))
         {
             aTextField.SetCaption(aValue);
         }
@@ -412,7 +412,7 @@ public class StateMenuRegisterDesktop : StateMenuRegister
     /// </returns>
     private bool isPostCodeValid()
     {
-        string postCode = this.TextInputPostcode.GetChildren();
+        string postCode = this.TextInputPostcode.GetCaption();
         bool postErrorCheck = false;
         if (postCode != null)
             postErrorCheck = System.Text.RegularExpressions.Regex.IsMatch(postCode, "^[A-Za-z0-9\\s\\-]{3,12}$");

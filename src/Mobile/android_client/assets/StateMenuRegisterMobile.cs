@@ -35,9 +35,9 @@ public class StateMenuRegisterMobile : StateMenuRegister
         ProfileManager pm = State.Get<ProfileManager>();
         RegistrationData data = new RegistrationData
         {
-            Nickname = this.TextInputNickname != null ? this.TextInputNickname.GetChildren() : string.Empty,
+            Nickname = this.TextInputNickname != null ? this.TextInputNickname.GetCaption() : string.Empty,
             Password = this.GetRegistrationPassword(),
-            Email = this.TextInputEmail != null ? this.TextInputEmail.GetChildren() : string.Empty,
+            Email = this.TextInputEmail != null ? this.TextInputEmail.GetCaption() : string.Empty,
             Location = pm.CurrentProfile.Player.Location,
             ClientEdition = State.Get<GameArgumentsBase>().Edition.Id,
             Language = um.Config.Language,

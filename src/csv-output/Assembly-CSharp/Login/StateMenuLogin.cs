@@ -47,8 +47,8 @@ public class StateMenuLogin:State
 			StateCheckVersion checkVersionState = commandNode as StateCheckVersion;
 			if (checkVersionState.CanPlayOnline)
 			{
-				var passwordHashed = global::App.Core.Global.EncodeValue(TextInputPassword.GetChildren());
-				Get<StateNetworkTransfer>().AddLoginCommand(TextInputNickname.GetChildren(), passwordHashed);
+				var passwordHashed = global::App.Core.Global.EncodeValue(TextInputPassword.GetCaption());
+				Get<StateNetworkTransfer>().AddLoginCommand(TextInputNickname.GetCaption(), passwordHashed);
 				Open<StateNetworkTransfer>();
 			}
 		}

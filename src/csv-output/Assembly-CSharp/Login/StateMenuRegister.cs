@@ -66,7 +66,7 @@ public class StateMenuRegister:State
 			if (checkVersionState.CanPlayOnline)
 			{
 				var passwordHashed = this.GetRegistrationPassword();
-				Get<StateNetworkTransfer>().AddLoginCommand(TextInputNickname.GetChildren(), passwordHashed);
+				Get<StateNetworkTransfer>().AddLoginCommand(TextInputNickname.GetCaption(), passwordHashed);
 				Open<StateNetworkTransfer>();
 			}
 			else
@@ -205,7 +205,7 @@ public class StateMenuRegister:State
 
 	protected virtual System.String GetRegistrationPassword()
 	{
-		var passwordHashed = TextInputPassword != null && TextInputPassword.Visible ? global::App.Core.Global.EncodeValue(TextInputPassword.GetChildren()) : Get<ProfileManager>().CurrentProfile.Player.Password;
+		var passwordHashed = TextInputPassword != null && TextInputPassword.Visible ? global::App.Core.Global.EncodeValue(TextInputPassword.GetCaption()) : Get<ProfileManager>().CurrentProfile.Player.Password;
 		return passwordHashed;
 	}
 
@@ -259,7 +259,7 @@ public class StateMenuRegister:State
 
 	protected System.Boolean IsEmailValid()
 	{
-		var email = TextInputEmail.GetChildren();
+		var email = TextInputEmail.GetCaption();
 		var isEmail = false;
 		if (email != null)
 			isEmail = System.Text.RegularExpressions.Regex.IsMatch(email, @"^[\w-]+(?:\.[\w-]+)*@(?:[\w-]+\.)+[a-zA-Z]{2,7}$");
@@ -276,7 +276,7 @@ public class StateMenuRegister:State
 
 		var passwordConfirmValidate = (!TextInputPassword.Visible) || 
 										(TextInputConfirm.GetBottom() &&
-										TextInputPassword.GetChildren() == TextInputConfirm.GetChildren());
+										TextInputPassword.GetCaption() == TextInputConfirm.GetCaption());
 
 		LabelConfirmD.SetTextColor(passwordConfirmValidate ? ValidColor : ErrorColor);
 
@@ -290,7 +290,7 @@ public class StateMenuRegister:State
 
 	protected System.Boolean IsNicknameValid()
 	{
-		var nickname = TextInputNickname.GetChildren();
+		var nickname = TextInputNickname.GetCaption();
 		var isValidNickname = false;
 		if (nickname != null)
 			isValidNickname = System.Text.RegularExpressions.Regex.IsMatch(nickname, @"^[A-Za-z0-9_]{3,13}$");

@@ -56,7 +56,7 @@ namespace Magic.Gui.Unity.Controls
         /// </summary>
         public override void SetCaption(string value)
         {
-            if (this.GetChildren() != value)
+            if (this.GetCaption() != value)
             {
                 base.SetCaption(value);
                 if (this.calcAutoHeight())
@@ -104,9 +104,9 @@ namespace Magic.Gui.Unity.Controls
 
         private bool calcAutoHeight()
         {
-            if (!string.IsNullOrEmpty(this.GetChildren()) && !string.IsNullOrEmpty(autoHeight))
+            if (!string.IsNullOrEmpty(this.GetCaption()) && !string.IsNullOrEmpty(autoHeight))
             {
-                float delta = style.CalcHeight(new GUIContent(this.GetChildren()), Bounds.width) - Bounds.height;
+                float delta = style.CalcHeight(new GUIContent(this.GetCaption()), Bounds.width) - Bounds.height;
                 if (delta != 0)
                 {
                     if (autoHeight == "top")

@@ -149,7 +149,7 @@ namespace Magic.Gui.Unity.Controls
             return fontSize;
         }
 
-        public new string GetChildren()
+        public string GetCaption()
         {
             return text;
         }
@@ -187,9 +187,9 @@ namespace Magic.Gui.Unity.Controls
         public override void UpdateTooltipText(bool value)
         {
             base.UpdateTooltipText(value);
-            if (value || string.IsNullOrEmpty(this.GetChildren()))
+            if (value || string.IsNullOrEmpty(this.GetCaption()))
             {
-                this.SetId(StringTable.TranslateWithFallback(base.GetQualifiedId(), null) ?? StringTable.TranslateWithFallback(this.GetId(), null) ?? this.GetChildren());
+                this.SetId(StringTable.TranslateWithFallback(base.GetQualifiedId(), null) ?? StringTable.TranslateWithFallback(this.GetId(), null) ?? this.GetCaption());
             }
         }
 

@@ -139,7 +139,7 @@ public class StateGameMobileMenuTrackSelection : StateGameMenuTrackSelection
 
         int trackPrice = this.m_economyManager.GetItemCredits(this.CurrentTrack.Name, string.Empty, 0, true);
         this.LabelTrackCoins.SetCaption(this.m_economyManager.GetInventoryName(trackPrice, false));
-        string text = this.TextPremium.GetChildren();
+        string text = this.TextPremium.GetCaption();
         text = text.Replace("%c%", trackPrice.ToString());
         this.TextPremium.SetCaption(text);
     }
@@ -156,7 +156,7 @@ public class StateGameMobileMenuTrackSelection : StateGameMenuTrackSelection
     protected override void RefreshProfileInfo()
     {
         base.RefreshProfileInfo();
-        this.LabelUsernameWallet.SetCaption(this.LabelUsername.GetChildren());
+        this.LabelUsernameWallet.SetCaption(this.LabelUsername.GetCaption());
     }
 
     private void OnBuyButton()

@@ -112,12 +112,12 @@ namespace Magic.Gui.Unity.Controls
       if (IsOccluded)
       {
         GUI.enabled = true;
-          GUI.Label(Bounds, GetChildren(), ShouldDrawFrame() ? checkedStyle : style);
+          GUI.Label(Bounds, GetCaption(), ShouldDrawFrame() ? checkedStyle : style);
         return;
       }
 
       var newValue = GUI.Toggle(Bounds, ShouldDrawFrame(),
-        new GUIContent(GetChildren(),GetTooltip()), style);
+        new GUIContent(GetCaption(),GetTooltip()), style);
 
       if (State.ButtonsDeactivated==false)
       {

@@ -75,7 +75,7 @@ namespace Magic.Gui.Unity.Controls
         /// </returns>
         public override Vector2 GetContentSize()
         {
-            return this.style.CalcSize(new GUIContent(this.GetChildren()));
+            return this.style.CalcSize(new GUIContent(this.GetCaption()));
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Magic.Gui.Unity.Controls
         public override void DrawBackground()
         {
             base.DrawBackground();
-            UnityEngine.GUI.Label(this.Bounds, new GUIContent(this.GetChildren(), this.GetTooltip()), this.style);
+            UnityEngine.GUI.Label(this.Bounds, new GUIContent(this.GetCaption(), this.GetTooltip()), this.style);
         }
 
         /// <summary>

@@ -145,7 +145,7 @@ namespace Magic.Gui.Unity.Controls
                 if (this.DisabledStyle != null)
                 {
                     UnityEngine.GUI.enabled = true;
-                    UnityEngine.GUI.Box(this.Bounds, this.GetChildren(), this.DisabledStyle);
+                    UnityEngine.GUI.Box(this.Bounds, this.GetCaption(), this.DisabledStyle);
                     return;
                 }
 
@@ -156,7 +156,7 @@ namespace Magic.Gui.Unity.Controls
             if (this.IsOccluded)
             {
                 UnityEngine.GUI.enabled = true;
-                UnityEngine.GUI.Label(this.Bounds, this.GetChildren(), this.style);
+                UnityEngine.GUI.Label(this.Bounds, this.GetCaption(), this.style);
                 this.GetHoverAdjustedStyle(this.style);
                 return;
             }
@@ -165,7 +165,7 @@ namespace Magic.Gui.Unity.Controls
             UnityEngine.GUI.SetNextControlName(this.GetId());
             bool buttonHit = UnityEngine.GUI.Button(
                 this.Bounds, 
-                new GUIContent(this.GetChildren(), initialHoverCheck ? this.GetTooltip() : string.Empty), 
+                new GUIContent(this.GetCaption(), initialHoverCheck ? this.GetTooltip() : string.Empty), 
                 this.GetBottom() ? this.selectedSkin : ((Control)this).GetHoverAdjustedStyle(this.style));
             this.GetHoverAdjustedStyle(this.style);
 

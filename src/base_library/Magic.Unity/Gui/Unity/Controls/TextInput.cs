@@ -186,7 +186,7 @@ namespace Magic.Gui.Unity.Controls
             if (IsOccluded || !((Control)this).IsEnabledInTree() || GetState().IsDisabledByModalState)
             {
                 GUI.enabled = true;
-                GUI.Label(Bounds, GetDisplayText(IsPassword, GetChildren()), style);
+                GUI.Label(Bounds, GetDisplayText(IsPassword, GetCaption()), style);
                 return;
             }
 
@@ -202,7 +202,7 @@ namespace Magic.Gui.Unity.Controls
                 GUI.skin.settings.selectionColor = _selectionColor ?? GUI.skin.settings.selectionColor;
             }
 
-            if (GetChildren() == null)
+            if (GetCaption() == null)
             {
                 SetId(string.Empty);
             }
@@ -210,7 +210,7 @@ namespace Magic.Gui.Unity.Controls
             // set current name for focus control
             GUI.SetNextControlName(GetId());
 
-            string text = IsPassword ? GUI.PasswordField(Bounds, GetChildren(), '*', GetHoverAdjustedStyle(style)) : GUI.TextField(Bounds, GetChildren(), GetHoverAdjustedStyle(style));
+            string text = IsPassword ? GUI.PasswordField(Bounds, GetCaption(), '*', GetHoverAdjustedStyle(style)) : GUI.TextField(Bounds, GetCaption(), GetHoverAdjustedStyle(style));
             
             if (_selectAll)
             {
@@ -222,7 +222,7 @@ namespace Magic.Gui.Unity.Controls
                 this._textEditor.selectPos = _selectPos;
             }
 
-            if (text != GetChildren())
+            if (text != GetCaption())
             {
                 _pos = text.Length;
                 _selectPos = text.Length;
@@ -235,9 +235,9 @@ namespace Magic.Gui.Unity.Controls
 
                 GuiValidateByRegexp();
 
-                if (GetChildren() != null && GetChildren().Length > MaxChars)
+                if (GetCaption() != null && GetCaption().Length > MaxChars)
                 {
-                    SetId(GetChildren().Substring(0, MaxChars));
+                    SetId(GetCaption().Substring(0, MaxChars));
                 }
             }
             else if (_enterControlId != null)
@@ -330,7 +330,7 @@ namespace Magic.Gui.Unity.Controls
 
 		public bool GetBottom()
         {
-            return GetChildren() != null && GetChildren().Length >= this.MinChars && GetChildren().Length <= this.MaxChars;
+            return GetCaption() != null && GetCaption().Length >= this.MinChars && GetCaption().Length <= this.MaxChars;
         }
 
         public void SetEnterButton( Button button )
@@ -343,23 +343,23 @@ namespace Magic.Gui.Unity.Controls
 
 		private void GuiValidateByRegexp()
         {
-            if (string.IsNullOrEmpty(GetChildren()))
+            if (string.IsNullOrEmpty(GetCaption()))
             {
                 return;
             }
 
-            char last = GetChildren()[GetChildren().Length - 1];
+            char last = GetCaption()[GetCaption().Length - 1];
 
             if (this.Constraint == "digits")
             {
-                SetId(Regex.Replace(GetChildren(), @"\D", string.Empty));
+                SetId(Regex.Replace(GetCaption(), @"\D", string.Empty));
             }
             else if (this.Constraint == "nickname")
             {
                 bool isLettersOrDigit = (last >= '0' && last <= '9') || (last >= 'a' && last <= 'z') || (last >= 'A' && last <= 'Z') || last == '_';
                 if (isLettersOrDigit == false)
                 {
-                    SetId(GetChildren().Substring(0, GetChildren().Length - 1));
+                    SetId(GetCaption().Substring(0, GetCaption().Length - 1));
                 }
             }
             else if (this.Constraint == "email")
@@ -367,7 +367,7 @@ namespace Magic.Gui.Unity.Controls
                 bool isEmailSymbols = (last >= '0' && last <= '9') || (last >= 'a' && last <= 'z') || (last >= 'A' && last <= 'Z') || last == '-' || last == '_' || last == '@' || last == '.';
                 if (isEmailSymbols == false)
                 {
-                    SetId(GetChildren().Substring(0, GetChildren().Length - 1));
+                    SetId(GetCaption().Substring(0, GetCaption().Length - 1));
                 }
             }
             else if (this.Constraint == "zip")
@@ -375,13 +375,13 @@ namespace Magic.Gui.Unity.Controls
                 bool isZipSymbols = (last >= '0' && last <= '9') || (last >= 'a' && last <= 'z') || (last >= 'A' && last <= 'Z') || last == '-' || last == ' ';
                 if (isZipSymbols == false)
                 {
-                    SetId(GetChildren().Substring(0, GetChildren().Length - 1));
+                    SetId(GetCaption().Substring(0, GetCaption().Length - 1));
                 }
             }
             else
             {
                 //replace default enter symbol with blank string
-                SetId(GetChildren().Replace("\n", string.Empty));
+                SetId(GetCaption().Replace("\n", string.Empty));
             }
         }
 
