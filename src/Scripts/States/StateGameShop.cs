@@ -472,7 +472,7 @@ public class StateGameShop : State
             pageCanvas.Visible = true;
         }
 
-        Rect dotsCoords = ImageDots.GetChildren();
+        Rect dotsCoords = ImageDots.GetTextureCoords();
         dotsCoords.width = Mathf.Clamp01(pages.Count * 0.1f);
         ImageDots.SetTextureCoords(dotsCoords);
     }
@@ -536,7 +536,7 @@ public class StateGameShop : State
             canvas.SetX(canvas.GetBounds().x + canvas.GetBounds().width * index);
         }
 
-        float offset = ImageDots.GetBounds().width * (1f - ImageDots.GetChildren().width) * 0.5f;
+        float offset = ImageDots.GetBounds().width * (1f - ImageDots.GetTextureCoords().width) * 0.5f;
         CanvasDots.SetX(CanvasDots.GetBounds().xMin + offset);
         swipeAnimator.Activate();
         var firstPage = pages[0];

@@ -184,7 +184,7 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
         }
         var dots = this.ImageDots.GetBounds();
         var cr = this.CanvasDots.GetBounds();
-        var posx = dots.width * (1f - this.ImageDots.GetChildren().width) * 0.5f;
+        var posx = dots.width * (1f - this.ImageDots.GetTextureCoords().width) * 0.5f;
         this.CanvasDots.SetX(cr.xMin + posx);
         this.mSwipeInput.Activate();
         this.mIsInitialized = true;
@@ -1164,7 +1164,7 @@ public class StateGameMenuTrackSelection : StateGameMenuBar {
 
             this.TrackPages.Add(canvasHandheld);
         }
-        var barRect = this.ImageDots.GetChildren();
+        var barRect = this.ImageDots.GetTextureCoords();
         barRect.width = Mathf.Clamp01(this.TrackPages.Count * 0.1f);
         this.ImageDots.SetTextureCoords(barRect);
     }

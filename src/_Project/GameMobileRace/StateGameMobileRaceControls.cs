@@ -183,7 +183,7 @@ public class StateGameMobileRaceControls : State
             this.SwipeUnits.Add(swipeUnit);
         }
 
-        Rect rect = this.ImageDots.GetChildren();
+        Rect rect = this.ImageDots.GetTextureCoords();
         rect.width = Mathf.Clamp01(this.swipeUnits.Count * 0.1f);
         this.ImageDots.SetTextureCoords(rect);
     }
@@ -201,7 +201,7 @@ public class StateGameMobileRaceControls : State
             }
         }
 
-        float posX = this.ImageDots.GetBounds().width * (1 - this.ImageDots.GetChildren().width) * 0.5f;
+        float posX = this.ImageDots.GetBounds().width * (1 - this.ImageDots.GetTextureCoords().width) * 0.5f;
         CanvasDots.SetX(CanvasDots.GetBounds().xMin + posX);
 
         this.mUnitySwipe.Activate();

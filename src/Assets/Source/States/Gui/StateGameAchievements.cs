@@ -270,7 +270,7 @@ public class StateGameAchievements : State
       Canvas canvas = this.Pages[i].Canvas;
       canvas.SetX(i * canvas.GetBounds().width);
     }
-    float dx = this.ImageDots.GetBounds().width * (1f - this.ImageDots.GetChildren().width) * 0.5f;
+    float dx = this.ImageDots.GetBounds().width * (1f - this.ImageDots.GetTextureCoords().width) * 0.5f;
     this.CanvasDots.SetX(this.CanvasDots.GetBounds().xMin + dx);
     this.SwipeController.Activate();
     this.SwipeController.GetItemSize(this.Pages[0].Canvas);
@@ -605,7 +605,7 @@ public class StateGameAchievements : State
       this.Pages.Add(content);
     }
     this.CurrentPage = this.Pages[0];
-    Rect rect = this.ImageDots.GetChildren();
+    Rect rect = this.ImageDots.GetTextureCoords();
     rect.width = Mathf.Clamp01(this.Pages.Count * 0.1f);
     this.ImageDots.SetTextureCoords(rect);
   }

@@ -134,7 +134,7 @@ namespace Magic.Gui.Unity.Controls
         /// <returns>
         /// The texture coordinates.
         /// </returns>
-        public Rect GetChildren()
+        public Rect GetTextureCoords()
         {
             return this.textureCoords;
         }
@@ -164,8 +164,8 @@ namespace Magic.Gui.Unity.Controls
             {
                 this.workRect.x = this.Bounds.x;
                 this.workRect.y = this.Bounds.y;
-                this.workRect.width = this.Bounds.width * this.GetChildren().width;
-                this.workRect.height = this.Bounds.height * this.GetChildren().height;
+                this.workRect.width = this.Bounds.width * this.GetTextureCoords().width;
+                this.workRect.height = this.Bounds.height * this.GetTextureCoords().height;
                 this.LayoutDirty = false;
             }
 
@@ -266,9 +266,9 @@ namespace Magic.Gui.Unity.Controls
             var oldState = UnityEngine.GUI.enabled;
             UnityEngine.GUI.enabled = true;
 
-            if (this.GetChildren().xMin != 0f || this.GetChildren().yMin != 0f || this.GetChildren().width != 1f || this.GetChildren().height != 1f)
+            if (this.GetTextureCoords().xMin != 0f || this.GetTextureCoords().yMin != 0f || this.GetTextureCoords().width != 1f || this.GetTextureCoords().height != 1f)
             {
-                UnityEngine.GUI.DrawTextureWithTexCoords(this.IsEnabledInTree(), this.skin.normal.background, this.GetChildren());
+                UnityEngine.GUI.DrawTextureWithTexCoords(this.IsEnabledInTree(), this.skin.normal.background, this.GetTextureCoords());
             }
             else
             {
