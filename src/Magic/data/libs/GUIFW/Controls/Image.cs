@@ -158,7 +158,7 @@ namespace Magic.Gui.Unity.Controls
         /// Gets the resulting coordinates.
         /// </summary>
         /// <returns>The resulting coordinates.</returns>
-        public Rect IsEnabledInTree()
+        public Rect GetResultingCoords()
         {
             if (this.LayoutDirty)
             {
@@ -268,7 +268,7 @@ namespace Magic.Gui.Unity.Controls
 
             if (this.GetTextureCoords().xMin != 0f || this.GetTextureCoords().yMin != 0f || this.GetTextureCoords().width != 1f || this.GetTextureCoords().height != 1f)
             {
-                UnityEngine.GUI.DrawTextureWithTexCoords(this.IsEnabledInTree(), this.skin.normal.background, this.GetTextureCoords());
+                UnityEngine.GUI.DrawTextureWithTexCoords(this.GetResultingCoords(), this.skin.normal.background, this.GetTextureCoords());
             }
             else
             {
