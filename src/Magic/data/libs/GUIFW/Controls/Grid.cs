@@ -108,7 +108,7 @@ namespace Magic.Gui.Unity.Controls
         /// <returns>
         /// The actual overall height of all rows.
         /// </returns>
-        public float GetChildren()
+        public float GetActualHeight()
         {
             return this.actualHeight;
         }

@@ -140,7 +140,7 @@ namespace Magic.Gui.Unity.Controls
                 if (this.HeightIsPercent)
                 {
                     // total height reduced by the ones taken by absolutely sized rows
-                    var columnsHeight = grid.GetBounds().height - grid.GetChildren();
+                    var columnsHeight = grid.GetBounds().height - grid.GetActualHeight();
 
                     // total height reduced by absolute gaps
                     var totalHeight = grid.GetBounds().height - (((Control)grid).GetChildren().Count - 1) * grid.GetHorizontalCenter();
