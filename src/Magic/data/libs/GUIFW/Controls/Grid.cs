@@ -163,7 +163,7 @@ namespace Magic.Gui.Unity.Controls
         /// <returns>
         /// The overall requested rows height.
         /// </returns>
-        public float GetHeight()
+        public float GetRequestedHeight()
         {
             return this.requestedHeight;
         }

@@ -146,11 +146,11 @@ namespace Magic.Gui.Unity.Controls
                     var totalHeight = grid.GetBounds().height - (((Control)grid).GetChildren().Count - 1) * grid.GetHorizontalCenter();
 
                     // requested (percentage) height scaled to totalHeight
-                    var scaledHeight = totalHeight * grid.GetHeight() / 100;
+                    var scaledHeight = totalHeight * grid.GetRequestedHeight() / 100;
 
                     // clamped height (values above 100% of the column - in relative to actual rows - get clamped)
                     this.Bounds.height = scaledHeight > columnsHeight
-                        ? this.GetHeight().Value * columnsHeight / grid.GetHeight()
+                        ? this.GetHeight().Value * columnsHeight / grid.GetRequestedHeight()
                         : totalHeight * this.GetHeight().Value / 100;
                 }
                 else
