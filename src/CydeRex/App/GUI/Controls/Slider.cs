@@ -97,7 +97,7 @@ namespace Magic.Gui.Unity.Controls
         public new bool GetBottom() { return this.horizontal; }
         private void SetHorizontal(bool value) { this.horizontal = value; }
 
-        public new bool GetChildren() { return this.dragging; }
+        public bool IsDragging() { return this.dragging; }
         #endregion // Getters & Setters
         #region Overrides
         protected override void ComputeLayout(float left, float top)
