@@ -144,7 +144,7 @@ namespace Magic.Gui.Unity.Controls
             fontSize = value;
         }
 
-        public new int GetBottom()
+        public int GetFontSize()
         {
             return fontSize;
         }
