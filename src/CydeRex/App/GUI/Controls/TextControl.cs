@@ -128,7 +128,7 @@ namespace Magic.Gui.Unity.Controls
                 }
                 if (!string.IsNullOrEmpty(textString))
                 {
-                    this.SetId(textString);
+                    this.SetText(textString);
                 }
             }
         }
@@ -154,7 +154,7 @@ namespace Magic.Gui.Unity.Controls
             return text;
         }
 
-        protected new void SetId(string value)
+        protected void SetText(string value)
         {
             text = value;
         }
@@ -189,7 +189,7 @@ namespace Magic.Gui.Unity.Controls
             base.UpdateTooltipText(value);
             if (value || string.IsNullOrEmpty(this.GetCaption()))
             {
-                this.SetId(StringTable.TranslateWithFallback(base.GetQualifiedId(), null) ?? StringTable.TranslateWithFallback(this.GetId(), null) ?? this.GetCaption());
+                this.SetText(StringTable.TranslateWithFallback(base.GetQualifiedId(), null) ?? StringTable.TranslateWithFallback(this.GetId(), null) ?? this.GetCaption());
             }
         }
 
@@ -247,7 +247,7 @@ namespace Magic.Gui.Unity.Controls
 
         public virtual void SetCaption(string value)
         {
-            this.SetId(value);
+            this.SetText(value);
         }
 
         private void setupFont()

@@ -204,7 +204,7 @@ namespace Magic.Gui.Unity.Controls
 
             if (GetCaption() == null)
             {
-                SetId(string.Empty);
+                SetText(string.Empty);
             }
 
             // set current name for focus control
@@ -226,7 +226,7 @@ namespace Magic.Gui.Unity.Controls
             {
                 _pos = text.Length;
                 _selectPos = text.Length;
-                SetId(text);
+                SetText(text);
 
                 if (_enterControlId == null)
                 {
@@ -237,7 +237,7 @@ namespace Magic.Gui.Unity.Controls
 
                 if (GetCaption() != null && GetCaption().Length > MaxChars)
                 {
-                    SetId(GetCaption().Substring(0, MaxChars));
+                    SetText(GetCaption().Substring(0, MaxChars));
                 }
             }
             else if (_enterControlId != null)
@@ -352,14 +352,14 @@ namespace Magic.Gui.Unity.Controls
 
             if (this.Constraint == "digits")
             {
-                SetId(Regex.Replace(GetCaption(), @"\D", string.Empty));
+                SetText(Regex.Replace(GetCaption(), @"\D", string.Empty));
             }
             else if (this.Constraint == "nickname")
             {
                 bool isLettersOrDigit = (last >= '0' && last <= '9') || (last >= 'a' && last <= 'z') || (last >= 'A' && last <= 'Z') || last == '_';
                 if (isLettersOrDigit == false)
                 {
-                    SetId(GetCaption().Substring(0, GetCaption().Length - 1));
+                    SetText(GetCaption().Substring(0, GetCaption().Length - 1));
                 }
             }
             else if (this.Constraint == "email")
@@ -367,7 +367,7 @@ namespace Magic.Gui.Unity.Controls
                 bool isEmailSymbols = (last >= '0' && last <= '9') || (last >= 'a' && last <= 'z') || (last >= 'A' && last <= 'Z') || last == '-' || last == '_' || last == '@' || last == '.';
                 if (isEmailSymbols == false)
                 {
-                    SetId(GetCaption().Substring(0, GetCaption().Length - 1));
+                    SetText(GetCaption().Substring(0, GetCaption().Length - 1));
                 }
             }
             else if (this.Constraint == "zip")
@@ -375,13 +375,13 @@ namespace Magic.Gui.Unity.Controls
                 bool isZipSymbols = (last >= '0' && last <= '9') || (last >= 'a' && last <= 'z') || (last >= 'A' && last <= 'Z') || last == '-' || last == ' ';
                 if (isZipSymbols == false)
                 {
-                    SetId(GetCaption().Substring(0, GetCaption().Length - 1));
+                    SetText(GetCaption().Substring(0, GetCaption().Length - 1));
                 }
             }
             else
             {
                 //replace default enter symbol with blank string
-                SetId(GetCaption().Replace("\n", string.Empty));
+                SetText(GetCaption().Replace("\n", string.Empty));
             }
         }
 
