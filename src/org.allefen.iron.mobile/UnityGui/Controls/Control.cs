@@ -1850,7 +1850,7 @@ namespace Magic.Gui.Unity.Controls
             }
             else if (this.GetId().Equals("LabelTooltip"))
             {
-                labelTooltipStyle = (this as Label).IsEnabledInTree();
+                labelTooltipStyle = (this as Label).GetStyle();
             }
         }
         

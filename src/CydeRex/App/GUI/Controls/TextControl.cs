@@ -162,7 +162,7 @@ namespace Magic.Gui.Unity.Controls
         /// <summary>
         /// Gets Unity's GUIStyle
         /// </summary>
-        public new GUIStyle IsEnabledInTree()
+        public GUIStyle GetStyle()
         {
             return style;
         }
