@@ -15,7 +15,7 @@ namespace Magic.Gui.Unity.Controls
         private Text(State state, XmlNode xml) : base(state, xml, "label")
         {
             // Text always wraps
-            this.SetEnabled(true);
+            this.SetWordWrap(true);
 
             // XML attributes
             GuiReader.TryGetAttribute(xml, "autoHeight", out autoHeight, string.Empty);
@@ -80,7 +80,7 @@ namespace Magic.Gui.Unity.Controls
         /// <summary>
         /// Sets Unity GUIStyle wordWrap
         /// </summary>
-        public new void SetEnabled(bool state)
+        public void SetWordWrap(bool state)
         {
             style.wordWrap = state;
         }

@@ -154,7 +154,7 @@ public class StateConsole : StateConsoleBase
     
     private void SetWordWrap(bool ww)
     {
-        Text.SetEnabled(wordwrap = ww);
+        Text.SetWordWrap(wordwrap = ww);
 
         lastRenderCount = -1;
         ButtonWordWrap.SetCaption(ww ? "Wordwrap+" : "Wordwrap-");
