@@ -94,7 +94,7 @@ namespace Magic.Gui.Unity.Controls
         }
         #endregion // Initialization
         #region Getters & Setters
-        public new bool GetBottom() { return this.horizontal; }
+        public bool IsHorizontal() { return this.horizontal; }
         private void SetHorizontal(bool value) { this.horizontal = value; }
 
         public bool IsDragging() { return this.dragging; }
