@@ -15,11 +15,11 @@ namespace Skiing
         {
             if (makeIdentityMatrix)
             {
-                this.Reset();
+                this.SetIdentity();
             }
             else
             {
-                this.SetIdentity();
+                this.Reset();
             }
         }
 
