@@ -332,11 +332,11 @@ namespace Http
 				}
 				else if (!chunked && readUntilClose)
 				{
-					done = true;
 					socket.Close ();
 
 					body = new byte[received.Length - bodyStart];
 					Array.Copy (received, bodyStart, body, 0, body.Length);
+					done = true;
 				}
 				else if (error == null)
 				{
