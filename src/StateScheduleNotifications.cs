@@ -13,7 +13,7 @@ public class StateScheduleNotifications : State
 
     private const string NOTIFICATION_TYPE_TOURNAMENT_START = "tournamentstart";
     private const string NOTIFICATION_TYPE_NEW_TRACK = "newtrack";
-    private const int NOTIFICATION_TIME_IN_ADVANCE = 60 * 60 * 24 * 90;
+    private const int NOTIFICATION_TIME_IN_ADVANCE = 60 * 90;
 
     override public void Enter()
     {

@@ -538,22 +538,23 @@ namespace Game.Tests
         [Fact]
         public void J37PushRegistersAfterTheEconomyAndTheCalendarsQualifierIsScheduledThenDrained()
         {
-            // a qualifier at 04:08 and a tournament at 07:04, 120 days ahead
-            DateTime qualifier = DateTime.Today.AddDays(120).AddHours(4).AddMinutes(8);
+            // a qualifier at 04:08 and a tournament at 07:04, two days ahead
+            DateTime qualifier = DateTime.Today.AddDays(2).AddHours(4).AddMinutes(8);
             server.AddCalendarTrack("WorldCupMobile", 1, 1, 1, true, qualifier, qualifier.AddDays(1), "Kitzbuehel");
-            DateTime tournament = DateTime.Today.AddDays(120).AddHours(7).AddMinutes(4);
+            DateTime tournament = DateTime.Today.AddDays(2).AddHours(7).AddMinutes(4);
             server.AddCalendarTrack("WorldCupMobile", 2, 0, 0, false, tournament, tournament.AddDays(1), "Wengen", 1);
             BootDevice();
 
             string installation = Global.LoadOrCreateInstallationId();
             Assert.Equal("WorldCupMobile,en,GCM,device-push-token", server.InstallationDevices[installation]);
             Assert.True(State.Get<UserConfigManager>().Config.PushMessageTokenValid);
-            // the sync manager ran the schedule at boot: the qualifier's notification 90 days ahead of it
+            // the sync manager ran the schedule at boot: the qualifier's notification 90 minutes ahead of it
             StateScheduleNotifications schedule = State.Get<StateScheduleNotifications>();
             schedule.DrainSchedule(); // as the application does when it ends
             var scheduled = State.Get<UserConfigManager>().Config.ScheduledNotifications.Single(n => n.Id == "newtrack");
             string seconds = AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()].Split(';')[0];
-            Assert.InRange(int.Parse(seconds), 29 * 86400, 31 * 86400);
+            double ahead = qualifier.Subtract(DateTime.Now).TotalSeconds - 90 * 60;
+            Assert.InRange(int.Parse(seconds), ahead - 1, ahead + 600);
             Assert.EndsWith(";World Cup: a new track opens at 4:08.", AndroidPlugin.PushMessagePlugin.Scheduled[scheduled.RequestCode.ToString()]);
             // and the calendar's tournament, its text with the title and its start filled in (the minutes with two digits)
             scheduled = State.Get<UserConfigManager>().Config.ScheduledNotifications.Single(n => n.Id == "TRACKS_CALENDAR_NOTIFICATION");
