@@ -490,6 +490,7 @@ namespace VehiclePhysics
 			
 			float r = q * 0.93f * k;
 			m *= -n;
+			base.Body.MoveTo(m * r);
 			
 			if (this.DebugTrace)
 			{
@@ -508,6 +509,8 @@ namespace VehiclePhysics
 			float p = k.GetLength() - l.GetLength();
 			float q = m * p;
 			Vec3 r = Vec3.ahp;
+			base.Body.SetTransformAndVelocity(k.State.ContactPoint, r * -q);
+			base.Body.SetTransformAndVelocity(l.State.ContactPoint, r * q);
 			
 			if (this.DebugTrace)
 			{

@@ -33,7 +33,7 @@ namespace Game.Tests
         }
     
         // a rear-wheel-drive car with five gears on a flat frozen ground slab, placed as the game places it
-        private static VehicleController CarOnGround(out PhysicsWorld world)
+        private static VehicleController CarOnGround(out PhysicsWorld world, float height = 0f)
         {
             world = new PhysicsWorld(60f);
             world.IsReady();
@@ -47,7 +47,7 @@ namespace Game.Tests
             specs.Driveline.GearRatios.AddRange(new[] { 0.28f, 0.45f, 0.65f, 0.85f, 1.05f });
             var car = new VehicleController(world) { Specs = specs };
             Assert.True(car.Position());
-            car.PlaceOnGround(Vec3.Zero, new Matrix3x3(1, 0, 0, 0, 1, 0, 0, 0, 1), Vec3.Zero);
+            car.PlaceOnGround(Vec3.Zero, new Matrix3x3(1, 0, 0, 0, 1, 0, 0, 0, 1), new Vec3(0f, height, 0f));
             return car;
         }
 
@@ -78,6 +78,33 @@ namespace Game.Tests
             car.BrakeInput = 1f;
             Drive(world, car, 3f);
             Assert.InRange(car.SpeedKmh, -5f, 5f);
+        }
+
+        [Fact]
+        public void AirDragSlowsTheCarAndAntiRollBarsKeepItLevelInATurn()
+        {
+            PhysicsWorld world;
+            VehicleController car = CarOnGround(out world, 100f);
+            car.Body.SetVelocity(new Vec3(0f, 0f, 40f));
+            car.LockRequested = false;
+            Drive(world, car, 1f); // in the air: the drag alone, about 0.7 m/s at 40 m/s
+            Assert.InRange(car.Body.GetVelocity().Z, 39f, 39.6f);
+
+            // the same turn with and without anti-roll bars: the bars lean the body less
+            var lean = new List<float>();
+            foreach (float stiffness in new[] { 0f, 50000f })
+            {
+                car = CarOnGround(out world);
+                car.Specs.AntiRollFront = car.Specs.AntiRollRear = stiffness;
+                car.LockRequested = false;
+                car.ThrottleInput = 1f;
+                Drive(world, car, 6f);
+                car.ThrottleInput = 0.3f;
+                car.SteerInput = 1f;
+                Drive(world, car, 1f);
+                lean.Add(Math.Abs(car.WheelControllers[2].GetLength() - car.WheelControllers[3].GetLength()));
+            }
+            Assert.True(lean[1] < lean[0] * 0.8f, "lean " + lean[1] + " with the bars, " + lean[0] + " without");
         }
 
         [Fact]
