@@ -379,7 +379,7 @@ namespace VehiclePhysics
 			}
 			if (this.Engine != null)
 			{
-				this.State.EngineTorque = this.Engine.AngularVelocity;
+				this.State.EngineTorque = this.Engine.GetTorque(this.Engine.AngularVelocity);
 				this.State.ThrottleCommand = this.Engine.Throttle;
 			}
 			if (this.Gearbox != null)
