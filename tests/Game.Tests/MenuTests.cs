@@ -270,10 +270,13 @@ namespace Game.Tests
             Assert.True(Player.Program.OpenStateAfterBoot("StateGameInitSplashAnimator"));
             Frames(3);
             Assert.Contains(EngineLoop.Gui, d => d.Kind == "Texture" && d.Texture == "Splash01");
+            Frames(160); // the first image fades in, shows and fades out (3 s); the second fades in
+            Assert.Contains(EngineLoop.Gui, d => d.Kind == "Texture" && d.Texture == "Splash02");
             EngineLoop.MouseDown(500, 500);
             EngineLoop.MouseUp(500, 500);
             Frames(2);
             Assert.False(splash.IsActive());
+            Assert.Equal(UnityEngine.Color.white, UnityEngine.GUI.color); // the colour from before the splash, not a faded one
             AssertNoErrorSinceBoot();
         }
 

@@ -445,6 +445,7 @@ public class StateGameInitSplashAnimator : State
     {
         base.Enter();
 
+        mSplashColor = UnityEngine.GUI.color;
         Cleanup();
 
         mBlackTexture = new Texture2D(1, 1);
@@ -584,7 +585,6 @@ public class StateGameInitSplashAnimator : State
 
     private void Cleanup()
     {
-        mSplashColor = UnityEngine.GUI.color;
         mElapsedTime = 0.0f;
         mDuration = 3.0f;
         mAlpha = 0.0f;
